@@ -1,0 +1,234 @@
+namespace EvteFen
+{
+    using System;
+
+    using EvteFen.ControlBusMessages;
+
+    /// <summary>
+    /// Serves control-bus requests for plugins, library packages, service state and windows. It
+    /// also forwards installer and developer-mode events back to clients.
+    /// </summary>
+    public class ControlBusMessageHandler: EvteFenMessageHandler
+    {
+        public ControlBusMessageHandler(EvteFen evteFen) : base(evteFen)
+        {
+        }
+
+        /// <summary>
+        /// These subscriptions must stay in step with OnStop. A handler left subscribed would keep
+        /// sending events after the handler stops.
+        /// </summary>
+        protected override Boolean OnStart()
+        {
+            this.EvteFen.PluginManager.PluginInstaller.InstallationFinished += this.OnPluginInstallationFinished;
+            this.EvteFen.PluginManager.DeveloperModeChanged += this.OnDeveloperModeChanged;
+            return true;
+        }
+
+        protected override Boolean OnStop()
+        {
+            this.EvteFen.PluginManager.PluginInstaller.InstallationFinished -= this.OnPluginInstallationFinished;
+            this.EvteFen.PluginManager.DeveloperModeChanged -= this.OnDeveloperModeChanged;
+            return true;
+        }
+
+        private void OnPluginInstallationFinished(Object a, PluginInstallerInstallationFinishedEventArgs b)
+        {
+            // Only Install and ReinstallFromFile produce an event. Any other operation finishes
+            // without notifying clients.
+            if (b.Operation == PluginInstallerOperation.Install)
+            {
+                this.SendEvent(MessageCommands.InstallPluginFinished, new ControlBusPluginInstallationFinishedEventArgs(b.PluginName, b.ErrorCode));
+            }
+            else if (b.Operation == PluginInstallerOperation.ReinstallFromFile)
+            {
+                this.SendEvent(MessageCommands.ReinstallPluginFinished, new ControlBusPluginInstallationFinishedEventArgs(b.PluginName, b.ErrorCode));
+            }
+        }
+
+        private void OnDeveloperModeChanged(Object a, DeveloperModeChangedEventArgs b)
+        {
+            this.SendEvent(MessageCommands.DeveloperModeChanged, new ControlBusDeveloperModeChangedEventArgs(b.IsDeveloperMode, b.ArePluginsReloaded));
+        }
+
+        private Object InstallLibraryPackage(ZalbevanMessageRequest a)
+        {
+            var filePath = a.GetRequiredParameterString(MessageCommands.InstallLibraryPackage);
+            return this.EvteFen.LibraryPackageManager.InstallFile(null, filePath);
+        }
+
+        private Object UninstallLibraryPackage(ZalbevanMessageRequest a)
+        {
+            var filePath = a.GetRequiredParameterString(MessageCommands.UninstallLibraryPackage);
+            return this.EvteFen.LibraryPackageManager.UninstallFile(filePath);
+        }
+
+        private Object IsPluginInstalled(ZalbevanMessageRequest a)
+        {
+            var pluginName = a.GetPluginName();
+            // A plugin counts as installed when its metadata can be read by name. The metadata
+            // itself is discarded.
+            var isInstalled = InstalledPlugins.TryReadPluginMetadataFromName(pluginName, out _);
+            return new ControlBusModels.IsPluginInstalledModel() { PluginName = pluginName, IsPluginInstalled = isInstalled };
+        }
+
+        private Object LoadOrReloadPlugin(ZalbevanMessageRequest a)
+        {
+            var pluginName = a.GetPluginName();
+
+            return this.EvteFen.PluginManager.ReloadSecondaryPlugin(pluginName);
+        }
+
+        private Object UnloadPlugin(ZalbevanMessageRequest a)
+        {
+            var pluginName = a.GetPluginName();
+
+            return this.EvteFen.PluginManager.UnloadSecondaryPlugin(pluginName);
+        }
+
+        private Object InstallPlugin(ZalbevanMessageRequest a)
+        {
+            var filePath = a.GetFilePath();
+
+            return this.EvteFen.PluginManager.PluginInstaller.RequestPluginInstallationFromMarketplaceByFile(filePath);
+        }
+
+        private Object UninstallPlugin(ZalbevanMessageRequest a)
+        {
+            var filePath = a.GetFilePath();
+            return this.EvteFen.PluginManager.PluginInstaller.UninstallPluginFromFile(null, filePath);
+        }
+
+        private Object InstallPluginFromFile(ZalbevanMessageRequest a)
+        {
+            var filePath = a.GetFilePath();
+            return this.EvteFen.PluginManager.PluginInstaller.InstallPluginFromFile(null, filePath);
+        }
+
+        private Object UninstallPluginFromName(ZalbevanMessageRequest a)
+        {
+            var pluginName = a.GetPluginName();
+            return this.EvteFen.PluginManager.PluginInstaller.UninstallPlugin(null, pluginName);
+        }
+
+        private Object ReinstallPluginFromName(ZalbevanMessageRequest a)
+        {
+            var pluginName = a.GetPluginName();
+            return this.EvteFen.PluginManager.PluginInstaller.ReinstallPlugin(null, pluginName);
+        }
+
+        private Object GeneratePluginXliffFiles(ZalbevanMessageRequest a)
+        {
+            var pluginName = a.GetPluginName();
+            // An unknown plugin is logged and answered with false rather than an error.
+            if (!this.EvteFen.PluginManager.TryGetPlugin(pluginName, out var plugin))
+            {
+                Tracer.Error("GeneratePluginXliffFiles: Could not find plugin '" + pluginName + "'");
+                return false;
+            }
+
+            var outputDirectory = a.GetDirectoryPath();
+            // allLocales defaults to false when the request omits it.
+            var allLocales = a.GetParameterBoolean("allLocales", false);
+
+            return PluginLocalization.WriteStringsToLocalize(plugin, outputDirectory, this.EvteFen.PluginManager, allLocales);
+        }
+
+        private Object Ping(ZalbevanMessageRequest a)
+        {
+            const Int32 PingFactor = 2;
+            // A missing delay defaults to -1, so the reply is -2. A delay of 150 gives 300.
+            // Multiplication is unchecked, so delays above Int32.MaxValue / 2 wrap to negative
+            // values.
+            var delay = a.GetParameterInt32(MessageCommands.CommandParameterDelay, -1);
+            return delay * PingFactor;
+        }
+
+        private Object IsServiceStarted(ZalbevanMessageRequest a)
+        {
+            return new
+            {
+                IsRunning = this.EvteFen.IsStarted
+            };
+        }
+
+        private Object StopService(ZalbevanMessageRequest a)
+        {
+            // StopAsync is not awaited, so true means the stop was requested, not finished.
+            this.EvteFen.StopAsync();
+            return true;
+        }
+
+        private Object OpenConfigurationWindow(ZalbevanMessageRequest a)
+        {
+            var configurationWindowType = a.GetConfigurationWindowType();
+            this.EvteFen.ConfigurationWindow.Open(configurationWindowType);
+            return true;
+        }
+
+        private Object CloseConfigurationWindow(ZalbevanMessageRequest a)
+        {
+            var configurationWindowType = a.GetConfigurationWindowType();
+            this.EvteFen.ConfigurationWindow.Close(configurationWindowType);
+            return true;
+        }
+
+        private Object ExecuteUrl(ZalbevanMessageRequest a)
+        {
+            var urlStr = a.GetRequiredParameterString(MessageCommands.Url);
+            // This passes no client id and true. ProcessDeepLink on the core channel passes the
+            // caller's id and false.
+            return this.EvteFen.UrlProtocolHandler.ExecuteUrl(urlStr, null, true);
+        }
+
+        private Object GoToSleep(ZalbevanMessageRequest a)
+        {
+            this.EvteFen.GoSleep();
+            return true;
+        }
+
+        private Object WakeUp(ZalbevanMessageRequest a)
+        {
+            this.EvteFen.WakeUp();
+            return true;
+        }
+
+        private Object GetDeveloperMode(ZalbevanMessageRequest a)
+        {
+            return new
+            {
+                IsDeveloperMode = this.EvteFen.PluginManager.IsDeveloperMode
+            };
+        }
+
+        private Object SetDeveloperMode(ZalbevanMessageRequest a)
+        {
+            var enabled = a.GetRequiredParameterBoolean(MessageCommands.CommandParameterEnabled);
+            // A refusal is reported as a bare false. On success the reply reads IsDeveloperMode
+            // after the call, alongside isChanging.
+            if (!this.EvteFen.PluginManager.SetDeveloperMode(enabled, out var isChanging))
+            {
+                // Fail
+                return false;
+            }
+
+            return new ControlBusModels.SetDeveloperModeModel()
+            {
+                IsDeveloperMode = this.EvteFen.PluginManager.IsDeveloperMode,
+                IsChanging = isChanging
+            };
+        }
+
+        private Object InstallWebExtension(ZalbevanMessageRequest request)
+        {
+            var browserName = request.GetBrowserName();
+            return this.EvteFen.WebExtensionManager.InstallWebExtension(request.ClientId, browserName);
+        }
+
+        private Object UninstallWebExtension(ZalbevanMessageRequest request)
+        {
+            var browserName = request.GetBrowserName();
+            return this.EvteFen.WebExtensionManager.UninstallWebExtension(request.ClientId, browserName);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace EvteFen.Devices.Zalbevan1Devices
+{
+    public enum ProfileLayout10ItemType
+    {
+        None = 0,
+        /// <summary>
+        /// Workspace is 8, the same as ProfileLayout20ItemType.Workspace.
+        /// </summary>
+        Workspace = 8
+    }
+}

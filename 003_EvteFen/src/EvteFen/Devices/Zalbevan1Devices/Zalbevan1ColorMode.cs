@@ -1,0 +1,13 @@
+namespace EvteFen.Devices.Zalbevan1Devices
+{
+    /// <summary>
+    /// There is no zero member, so the default value matches no name.
+    /// </summary>
+    public enum Zalbevan1ColorMode
+    {
+        Hue = 1,
+        Sat = 2,
+        Lum = 3,
+        Bw = 4
+    }
+}

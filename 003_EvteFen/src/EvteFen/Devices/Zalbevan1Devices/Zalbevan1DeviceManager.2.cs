@@ -1,0 +1,323 @@
+namespace EvteFen.Devices.Zalbevan1Devices
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    /// <summary>
+    /// Tracks connected panels by device id, ignoring case, and re-raises each panel's button,
+    /// dial, connect and disconnect events with this manager as sender.
+    /// </summary>
+    public class Zalbevan1DeviceManager : EvteFenManagerBase
+    {
+        private readonly DeviceDiscoveryManager discoveryManager;
+
+        private bool isStarted;
+
+        public event EventHandler<DeviceConnectedEventArgs> DeviceConnected;
+
+        public event EventHandler<DeviceDisconnectedEventArgs> DeviceDisconnected;
+
+        public event EventHandler<DeviceButtonEventArgs> ButtonEvent;
+
+        public event EventHandler<DeviceEncoderEventArgs> EncoderEvent;
+
+        public DeviceDiscoveryManager DiscoveryManager
+        {
+            get { return this.discoveryManager; }
+        }
+
+        public bool IsStarted
+        {
+            get { return this.isStarted; }
+            private set { this.isStarted = value; }
+        }
+
+        private readonly ConcurrentDictionaryNoCase<Zalbevan1Device> devices = new ConcurrentDictionaryNoCase<Zalbevan1Device>();
+
+        private readonly ConcurrentDictionaryNoCase<DeviceDiscoveryEventArgs> discoveredDevices = new ConcurrentDictionaryNoCase<DeviceDiscoveryEventArgs>();
+
+        public Zalbevan1DeviceManager(INativeApi nativeApi)
+            : base(nativeApi, (EvteFen)null)
+        {
+            this.discoveryManager = new DeviceDiscoveryManager(nativeApi);
+        }
+
+        public void Start(DeviceDiscoveryMediaType mediaTypes = DeviceDiscoveryMediaType.Midi)
+        {
+            Tracer.Trace("Starting Zalbevan1 DeviceManager...");
+            this.DiscoveryManager.DiscoveryEvent += this.OnDiscoveryEvent;
+            this.DiscoveryManager.DiscoveryStopped += this.OnDiscoveryStopped;
+            this.DiscoveryManager.Start(mediaTypes);
+            this.IsStarted = true;
+            Tracer.Trace("Started Zalbevan1 DeviceManager");
+        }
+
+        public void Stop()
+        {
+            Tracer.Trace("Stopping Zalbevan1 DeviceManager...");
+            // Cleared first so callers see the manager as stopped while teardown runs.
+            this.IsStarted = false;
+            this.DiscoveryManager.Stop();
+            // Each panel gets a disconnect event before it is closed and disposed, so listeners
+            // can still read its type and id.
+            foreach (Zalbevan1Device Zalbevan1Device in this.devices.Values)
+            {
+                // -1 is passed as the first argument for every connect and disconnect event from
+                // this manager.
+                this.DeviceDisconnected?.Invoke(this, new DeviceDisconnectedEventArgs(-1L, Zalbevan1Device.Type, Zalbevan1Device.DeviceId));
+                Zalbevan1Device.Close();
+                Zalbevan1Device.Dispose();
+            }
+            this.devices.Clear();
+            Tracer.Trace("Stopped Zalbevan1 DeviceManager");
+        }
+
+        public bool HasDevices()
+        {
+            return this.devices.Count > 0;
+        }
+
+        public bool HasDevices(DeviceType deviceType)
+        {
+            return this.devices.Values.Any(a =>a.Type == deviceType);
+        }
+
+        public Zalbevan1Device[] GetDevices()
+        {
+            return this.devices.Values.ToArray();
+        }
+
+        public IEnumerable<Zalbevan1Device> EnumerateDevices()
+        {
+            return this.devices.Values;
+        }
+
+        public IEnumerable<Zalbevan1Device> EnumerateDevices(DeviceType deviceType)
+        {
+            // deviceType is treated as a flag mask: a panel matches when its type is one of the
+            // set bits, unlike HasDevices, which needs an exact match.
+            return this.devices.Values.Where(a =>deviceType.HasFlag(a.Type));
+        }
+
+        public int GetDeviceCount()
+        {
+            return this.devices.Count;
+        }
+
+        public int GetDeviceCount(DeviceType deviceType)
+        {
+            return this.devices.Values.Count(a =>deviceType.HasFlag(a.Type));
+        }
+
+        public DeviceType GetDeviceTypes()
+        {
+            DeviceType deviceType = default(DeviceType);
+            foreach (Zalbevan1Device Zalbevan1Device in this.devices.Values)
+            {
+                // Builds the union of all connected panel types; with no panels it returns the
+                // default, zero value.
+                deviceType |= Zalbevan1Device.Type;
+            }
+            return deviceType;
+        }
+
+        private void OnDiscoveryEvent(object a, DeviceDiscoveryEventArgs b)
+        {
+            if (b.IsDiscovered)
+            {
+                // Only one panel is connected at a time: the first discovered id is recorded
+                // before connecting, so later discoveries are logged and dropped while it stays in
+                // the map.
+                if (this.discoveredDevices.Count < 1)
+                {
+                    // Recorded even if the connect below fails, so a failed panel still blocks
+                    // others until a lost event or discovery stop removes it.
+                    this.discoveredDevices[b.DeviceId] = b;
+                    this.ConnectDevice(b);
+                    return;
+                }
+                Tracer.Warning("Multiple devices not supported, ignoring other devices...");
+                return;
+            }
+            else
+            {
+                // Removal is locked here, but the add above is not, so this lock orders removals
+                // only against each other.
+                lock (this.discoveredDevices)
+                {
+                    DeviceDiscoveryEventArgs deviceDiscoveryEventArgs;
+                    this.discoveredDevices.TryRemove(b.DeviceId, out deviceDiscoveryEventArgs);
+                }
+                // Runs even when the id never connected; DisconnectDevice then just logs a
+                // warning.
+                this.DisconnectDevice(b.DeviceId);
+            }
+        }
+
+        private Zalbevan1Device ConnectDevice(DeviceDiscoveryEventArgs a)
+        {
+            Zalbevan1Device Zalbevan1Device;
+            DeviceAdapter deviceAdapter;
+            Zalbevan1Device result;
+            // Guards against a second discovery of the same id opening the hardware twice.
+            if (this.devices.ContainsKey(a.DeviceId))
+            {
+                Tracer.Warning("Attempt to connect already connected Zalbevan1 device, ignoring: " + a.DeviceId);
+                result = null;
+            }
+            else
+            {
+                try
+                {
+                    Tracer.Trace("Connecting to Zalbevan1 device: " + a.DeviceId + "...");
+                    Zalbevan1Device = new Zalbevan1Device(base.NativeApi, a.MediaType, a.DeviceId);
+                    // The adapter type is built by reflection, so its constructor must take
+                    // exactly type, id, connection data and native API in this order; any other
+                    // signature yields null or an exception.
+                    deviceAdapter = (a.AdapterType.CreateInstance(new object[]
+                    {
+                        Zalbevan1Device.Type,
+                        Zalbevan1Device.DeviceId,
+                        a.ConnectionData,
+                        this.NativeApi
+                    }) as DeviceAdapter);
+                    if (deviceAdapter == null)
+                    {
+                        Tracer.Error("Failed to create DeviceAdapter");
+                        result = null;
+                    }
+                    else
+                    {
+                        // On a failed open the device is disposed here because it was never added
+                        // to the map, so nothing else would release it.
+                        if (!Zalbevan1Device.Open(deviceAdapter))
+                        {
+                            Zalbevan1Device.Dispose();
+                            result = null;
+                        }
+                        else
+                        {
+                            // Added to the map before the handlers are attached and the connect
+                            // event is raised, so listeners can already find it through GetDevice.
+                            this.devices.TryAdd(a.DeviceId, Zalbevan1Device);
+                            Tracer.Trace("Connected to Zalbevan1 device: " + a.DeviceId + ".");
+                            // The adapter's own disconnect notice drives DisconnectDevice. This
+                            // handler is never detached, so it relies on the adapter being
+                            // released with the device.
+                            deviceAdapter.DeviceDisconnected += this.OnDeviceDisconnected;
+                            Zalbevan1Device.ButtonEvent += this.OnDeviceButtonEvent;
+                            Zalbevan1Device.EncoderEvent += this.OnDeviceEncoderEvent;
+                            Zalbevan.ZalbevanSettings.Instance.SetLastSeenDevice(Zalbevan1Device.Type);
+                            this.DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(-1L, Zalbevan1Device.Type, Zalbevan1Device.DeviceId));
+                            result = Zalbevan1Device;
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Any failure while connecting is logged and yields null rather than reaching
+                    // the discovery thread.
+                    Tracer.Warning(ex, "Exception while connecting Zalbevan1 device");
+                    result = null;
+                }
+            }
+            return result;
+        }
+
+        private void OnDeviceButtonEvent(object a, DeviceButtonEventArgs b)
+        {
+            EventHandler<DeviceButtonEventArgs> eventHandler = this.ButtonEvent;
+            if (eventHandler == null)
+            {
+                return;
+            }
+            eventHandler(this, b);
+        }
+
+        private void OnDeviceEncoderEvent(object a, DeviceEncoderEventArgs b)
+        {
+            EventHandler<DeviceEncoderEventArgs> eventHandler = this.EncoderEvent;
+            if (eventHandler == null)
+            {
+                return;
+            }
+            eventHandler(this, b);
+        }
+
+        private void OnDeviceDisconnected(object a, DeviceEventArgs b)
+        {
+            this.DisconnectDevice(b.DeviceId);
+        }
+
+        public void DisconnectDevice(string deviceId)
+        {
+            Tracer.Trace("Disconnecting device: " + deviceId + "...");
+            Zalbevan1Device Zalbevan1Device;
+            if (this.TryGetDevice(deviceId, out Zalbevan1Device))
+            {
+                Helpers.IsMacintosh();
+                // Removed from the map before listeners are told, so a repeated disconnect for the
+                // same id only hits the warning path.
+                this.devices.TryRemove(deviceId, out _);
+                Tracer.Trace("Removed device: " + deviceId + "...");
+                Zalbevan1Device.ButtonEvent -= this.OnDeviceButtonEvent;
+                Zalbevan1Device.EncoderEvent -= this.OnDeviceEncoderEvent;
+                // Raised before Close so handlers can still use the device.
+                this.DeviceDisconnected?.Invoke(this, new DeviceDisconnectedEventArgs(-1L, Zalbevan1Device.Type, Zalbevan1Device.DeviceId));
+                Zalbevan1Device.Close();
+                Zalbevan1Device.Dispose();
+                Tracer.Trace("Disconnected device: " + deviceId + "...");
+                return;
+            }
+            Tracer.Warning("Attempt to disconnect missing device: " + deviceId + "...");
+        }
+
+        public bool TryGetDevice(string deviceId, out Zalbevan1Device device)
+        {
+            return this.devices.TryGetValue(deviceId, out device);
+        }
+
+        public Zalbevan1Device GetDevice(string deviceId)
+        {
+            Zalbevan1Device Zalbevan1Device;
+            if (this.TryGetDevice(deviceId, out Zalbevan1Device))
+            {
+                return Zalbevan1Device;
+            }
+            Tracer.Trace("Device not found: " + deviceId);
+            return null;
+        }
+
+        private void OnDiscoveryStopped(object a, DeviceDiscoveryManagerEventArgs b)
+        {
+            Tracer.Trace("Zalbevan1 discovery stopped, " + b.MediaType + ".");
+            List<string> list = new List<string>();
+            // Collected first and removed afterwards, so the map is not changed in the same pass
+            // that reads it.
+            foreach (KeyValuePair<string, DeviceDiscoveryEventArgs> keyValuePair in this.discoveredDevices)
+            {
+                if (keyValuePair.Value.MediaType == b.MediaType)
+                {
+                    list.Add(keyValuePair.Key);
+                }
+            }
+            Tracer.Trace(string.Concat(new object[]
+            {
+                list.Count,
+                " devices of type ",
+                b.MediaType,
+                "."
+            }));
+            // Clearing these entries lets a later discovery connect a panel again. Connected
+            // devices stay open and in the device map.
+            foreach (string key in list)
+            {
+                DeviceDiscoveryEventArgs deviceDiscoveryEventArgs;
+                this.discoveredDevices.TryRemove(key, out deviceDiscoveryEventArgs);
+            }
+            Tracer.Trace("Device discovery, stopped...");
+        }
+    }
+}

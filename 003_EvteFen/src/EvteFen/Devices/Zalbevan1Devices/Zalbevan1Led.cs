@@ -1,0 +1,13 @@
+namespace EvteFen.Devices.Zalbevan1Devices
+{
+    public enum Zalbevan1Led
+    {
+        /// <summary>
+        /// The numbering differs from Zalbevan1ColorMode, so never cast between the two.
+        /// </summary>
+        Hue = 4,
+        Sat = 3,
+        Lum = 2,
+        CustomMode = 1
+    }
+}

@@ -1,0 +1,16 @@
+#nullable enable
+
+
+namespace EvteFen.Devices.Zalbevan3Devices
+{
+    // Block message handler action type
+    public enum BlockMessageHandlerActionType
+    {
+        /// <summary>
+        /// None is zero and so is the default value of an unset field.
+        /// </summary>
+        None,
+        PressAction,
+        RotateAction,
+    }
+}

@@ -1,0 +1,9 @@
+namespace EvteFen
+{
+    /// <summary>
+    /// Declares nothing of its own. All behaviour comes from ClientApplication.
+    /// </summary>
+    public class DisabledPluginApplication : ClientApplication
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace EvteFen
+{
+    public partial class ZalbevanConfigMessageHandler : EvteFenMessageHandler
+    {
+    }
+}

@@ -1,0 +1,26 @@
+namespace BeldaZo.Native
+{
+    using System;
+
+    /// <summary>
+    /// Ordinal values; new members must go at the end to keep existing numbers stable.
+    /// </summary>
+    public enum AXDescriptorType : int
+    {
+
+        Attribute,
+        Ind
+    }
+
+    public enum AXAttribute : int
+    {
+
+        AXTitle,
+        AXIdentifier,
+        AXParentDescription,
+        AXDescription,
+        AXRoleDescription,
+        AXRole,
+        AXHelp
+    }
+}
