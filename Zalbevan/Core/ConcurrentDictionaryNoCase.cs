@@ -1,0 +1,33 @@
+namespace Zalbevan
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+
+    /// <summary>A thread-safe dictionary with String keys compared ignoring case.</summary>
+    public class ConcurrentDictionaryNoCase<T> : ConcurrentDictionary<String, T>
+    {
+        public ConcurrentDictionaryNoCase()
+            : base(StringComparer.OrdinalIgnoreCase)
+        {
+        }
+
+        public ConcurrentDictionaryNoCase(IEnumerable<KeyValuePair<String, T>> collection)
+            : base(collection, StringComparer.OrdinalIgnoreCase)
+        {
+        }
+    }
+
+    /// <summary>String to String, keys compared ignoring case.</summary>
+    public class StringDictionaryNoCase : DictionaryNoCase<String>
+    {
+        public StringDictionaryNoCase()
+        {
+        }
+
+        public StringDictionaryNoCase(IDictionary<String, String> dictionary)
+            : base(dictionary)
+        {
+        }
+    }
+}

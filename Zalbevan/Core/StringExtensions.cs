@@ -1,0 +1,212 @@
+namespace Zalbevan
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.Linq;
+    using System.Text;
+
+    // Also compiled by link into 002 (net48): depends on no other shared type.
+
+    /// <summary>String helpers; "NoCase" compares ordinally, ignoring case.</summary>
+    public static class StringExtensions
+    {
+        public static CultureInfo CultureInfo => CultureInfo.InvariantCulture;
+
+        public static Boolean EqualsNoCase(this String value, String other) => String.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+
+        public static Int32 CompareToNoCase(this String value, String other) => String.Compare(value, other, StringComparison.OrdinalIgnoreCase);
+
+        public static Boolean StartsWithNoCase(this String value, String prefix) => value != null && prefix != null && value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+
+        public static Boolean EndsWithNoCase(this String value, String suffix) => value != null && suffix != null && value.EndsWith(suffix, StringComparison.OrdinalIgnoreCase);
+
+        public static Int32 IndexOfNoCase(this String value, String part) => value == null || part == null ? -1 : value.IndexOf(part, StringComparison.OrdinalIgnoreCase);
+
+        public static Boolean ContainsNoCase(this String value, String part) => value.IndexOfNoCase(part) >= 0;
+
+        public static Boolean ContainsNoCase(this IEnumerable<String> values, String value) => values != null && values.Any(v => v.EqualsNoCase(value));
+
+        /// <summary>Index of the first item equal to the value ignoring case, or -1.</summary>
+        public static Int32 IndexOfNoCase(this IEnumerable<String> values, String value)
+        {
+            if (values != null)
+            {
+                var index = 0;
+                foreach (var item in values)
+                {
+                    if (item.EqualsNoCase(value))
+                    {
+                        return index;
+                    }
+
+                    index++;
+                }
+            }
+
+            return -1;
+        }
+
+        /// <summary>Removes every item equal to the value ignoring case; returns how many were removed.</summary>
+        public static Int32 RemoveNoCase(this ICollection<String> values, String value)
+        {
+            if (values == null)
+            {
+                return 0;
+            }
+
+            if (values is List<String> list)
+            {
+                return list.RemoveAll(v => v.EqualsNoCase(value));
+            }
+
+            var found = values.Where(v => v.EqualsNoCase(value)).ToArray();
+            foreach (var item in found)
+            {
+                values.Remove(item);
+            }
+
+            return found.Length;
+        }
+
+        public static Boolean AddUniqueNoCase(this ICollection<String> values, String value)
+        {
+            if (values.ContainsNoCase(value))
+            {
+                return false;
+            }
+
+            values.Add(value);
+            return true;
+        }
+
+        public static void AddRangeUniqueNoCase(this ICollection<String> values, IEnumerable<String> newValues)
+        {
+            if (newValues != null)
+            {
+                foreach (var value in newValues)
+                {
+                    values.AddUniqueNoCase(value);
+                }
+            }
+        }
+
+        public static String ReplaceNoCase(this String value, String oldValue, String newValue)
+        {
+            if (String.IsNullOrEmpty(value) || String.IsNullOrEmpty(oldValue))
+            {
+                return value;
+            }
+
+            var result = new StringBuilder();
+            var start = 0;
+            Int32 index;
+            while ((index = value.IndexOf(oldValue, start, StringComparison.OrdinalIgnoreCase)) >= 0)
+            {
+                result.Append(value, start, index - start).Append(newValue);
+                start = index + oldValue.Length;
+            }
+
+            return result.Append(value, start, value.Length - start).ToString();
+        }
+
+        public static String Format(String format, params Object[] args) => String.Format(CultureInfo, format, args);
+
+        /// <summary>Parses hexadecimal digits, with or without a leading "0x".</summary>
+        public static Boolean TryParseHex(String text, out Int32 value)
+        {
+            text = text?.Trim();
+            if (text != null && text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+            {
+                text = text.Substring(2);
+            }
+
+            return Int32.TryParse(text, NumberStyles.AllowHexSpecifier, CultureInfo, out value);
+        }
+
+        public static String CheckNullOrEmptyArgument(this String value, String argumentName)
+        {
+            if (value == null)
+            {
+                throw new ArgumentNullException(argumentName);
+            }
+
+            if (value.Length == 0)
+            {
+                throw new ArgumentException("Argument is empty", argumentName);
+            }
+
+            return value;
+        }
+
+        public static T CheckNullArgument<T>(this T value, String argumentName)
+            where T : class
+            => value ?? throw new ArgumentNullException(argumentName);
+
+        public static String ToStringAndClear(this StringBuilder builder)
+        {
+            var text = builder.ToString();
+            builder.Clear();
+            return text;
+        }
+    }
+
+    public static class ArrayExtensions
+    {
+        public static void Fill<T>(this T[] array, T value)
+        {
+            for (var i = 0; i < array.Length; i++)
+            {
+                array[i] = value;
+            }
+        }
+
+        public static T[] CheckNullOrEmptyArgument<T>(T[] array, String argumentName)
+        {
+            if (array == null)
+            {
+                throw new ArgumentNullException(argumentName);
+            }
+
+            if (array.Length == 0)
+            {
+                throw new ArgumentException("Array is empty", argumentName);
+            }
+
+            return array;
+        }
+
+        /// <summary>Both hold the same strings (ignoring case), in any order.</summary>
+        public static Boolean SequenceEqualInAnyOrderNoCase(this IEnumerable<String> first, IEnumerable<String> second)
+        {
+            if (first == null || second == null)
+            {
+                return first == null && second == null;
+            }
+
+            var a = first.Select(s => s?.ToUpperInvariant()).OrderBy(s => s, StringComparer.Ordinal);
+            var b = second.Select(s => s?.ToUpperInvariant()).OrderBy(s => s, StringComparer.Ordinal);
+            return a.SequenceEqual(b);
+        }
+    }
+
+    public static class ByteArrayExtensions
+    {
+        public static String ToHexString(this Byte[] bytes, String separator = " ")
+        {
+            if (bytes == null)
+            {
+                return null;
+            }
+
+            return String.Join(separator, bytes.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
+        }
+
+        public static Byte[] SubArray(Byte[] bytes, Int32 offset, Int32 count)
+        {
+            var result = new Byte[count];
+            Array.Copy(bytes, offset, result, 0, count);
+            return result;
+        }
+    }
+}
