@@ -13,7 +13,7 @@
     {
         private readonly IconRendererManager _manager;
 
-        public ActionIconMessageHandler(EvteFen service, IconRendererManager manager)
+        public ActionIconMessageHandler(Zalbevan.EvteFen service, IconRendererManager manager)
             : base(service, null)
         {
             base.ChannelName = StringResources.Lookup(23024);

@@ -6,7 +6,7 @@ internal class EasySwitchMessageHandler : EvteFenMessageHandler
 {
     private readonly EasySwitchManager _manager;
 
-    public EasySwitchMessageHandler(EvteFen evteFen, EasySwitchManager manager)
+    public EasySwitchMessageHandler(Zalbevan.EvteFen evteFen, EasySwitchManager manager)
         : base(evteFen, null)
     {
         // Messages for this handler travel on the shared info channel.

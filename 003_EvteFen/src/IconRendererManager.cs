@@ -20,7 +20,7 @@ internal class IconRendererManager : EvteFenManagerBase
 
     internal ActionIconMessageHandler MessageHandler => this._handler;
 
-    public IconRendererManager(EvteFen evteFen) : base(evteFen)
+    public IconRendererManager(Zalbevan.EvteFen evteFen) : base(evteFen)
     {
         this._handler = new ActionIconMessageHandler(evteFen, this);
     }

@@ -23,7 +23,7 @@ internal class PluginUsageManager : EvteFenManagerBase
     /// Start must run before IncreaseActionCounter, because the recorded date decides when the
     /// first daily report is sent.
     /// </summary>
-    internal PluginUsageManager(INativeApi nativeApi, EvteFen evteFen)
+    internal PluginUsageManager(INativeApi nativeApi, Zalbevan.EvteFen evteFen)
         : base(nativeApi, evteFen)
     {
     }

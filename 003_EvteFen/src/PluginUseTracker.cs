@@ -18,7 +18,7 @@ internal class PluginUseTracker : EvteFenManagerBase
     private readonly ConcurrentDictionaryNoCase<Int32> _actionRunHourMinuteMap = new ConcurrentDictionaryNoCase<Int32>();
     private readonly Object _actionRunMapLock = new Object();
 
-    internal PluginUseTracker(INativeApi nativeApi, EvteFen service)
+    internal PluginUseTracker(INativeApi nativeApi, Zalbevan.EvteFen service)
         : base(nativeApi, service)
     {
     }

@@ -8,20 +8,20 @@ using Service = EvteFen;
 
 class SupportedApplicationLoader
 {
-    private readonly EvteFen service;
+    private readonly Zalbevan.EvteFen service;
 
     private readonly List<Service.SupportedApplication> applications;
 
     /// <summary>
     /// The caller's list is filled in place; loaded applications are appended to it.
     /// </summary>
-    public static void Load(EvteFen service, List<Service.SupportedApplication> applications)
+    public static void Load(Zalbevan.EvteFen service, List<Service.SupportedApplication> applications)
     {
         var loader = new SupportedApplicationLoader(service, applications);
         loader.Load();
     }
 
-    public static void Load(EvteFen service, DeviceType deviceType, List<Service.SupportedApplication> applications)
+    public static void Load(Zalbevan.EvteFen service, DeviceType deviceType, List<Service.SupportedApplication> applications)
     {
         var loader = new SupportedApplicationLoader(service, applications);
         loader.Load(deviceType);
@@ -32,7 +32,7 @@ class SupportedApplicationLoader
         return this.applications.Any<Service.SupportedApplication>(q => q.DeviceType == deviceType && q.Name.EqualsNoCase(applicationName));
     }
 
-    SupportedApplicationLoader(EvteFen service, List<Service.SupportedApplication> applications)
+    SupportedApplicationLoader(Zalbevan.EvteFen service, List<Service.SupportedApplication> applications)
     {
         this.service = service;
         this.applications = applications;

@@ -10,7 +10,7 @@ using EvteFen.Devices.Zalbevan2Devices;
 /// </summary>
 class TouchDeviceController
 {
-    private readonly EvteFen service;
+    private readonly Zalbevan.EvteFen service;
     private readonly Zalbevan2Device device;
     private readonly Boolean isZalbevan50;
     private readonly Boolean isZalbevan60;
@@ -58,7 +58,7 @@ class TouchDeviceController
     /// <summary>
     /// Constructor.
     /// </summary>
-    public TouchDeviceController(EvteFen service, Zalbevan2Device device)
+    public TouchDeviceController(Zalbevan.EvteFen service, Zalbevan2Device device)
     {
         this.service = service;
         this.device = device;

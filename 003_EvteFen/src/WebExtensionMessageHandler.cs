@@ -10,7 +10,7 @@ internal class WebExtensionMessageHandler : EvteFenMessageHandler
 
     private string _lastCursorType = "";
 
-    public WebExtensionMessageHandler(EvteFen service, WebExtensionManager webExtensionManager,
+    public WebExtensionMessageHandler(Zalbevan.EvteFen service, WebExtensionManager webExtensionManager,
         WebExtension webExtension) : base(service)
     {
         _webExtensionManager = webExtensionManager;

@@ -8,7 +8,7 @@ using EvteFen.Devices.Zalbevan2Devices;
 
 internal class Zalbevan2Renderer
 {
-    readonly EvteFen _evteFen;
+    readonly Zalbevan.EvteFen _evteFen;
     readonly Zalbevan2Device _zalbevan2Device;
 
     readonly Boolean _isZalbevan50;
@@ -56,7 +56,7 @@ internal class Zalbevan2Renderer
     readonly TaggedTimer[] _encoderAdjustmentTimers = new TaggedTimer[EmbeddedData.GetIntValue(9)];
     readonly LiveEncoderButtonInfo[] _encoderAdjustmentInfos = new LiveEncoderButtonInfo[EmbeddedData.GetIntValue(9)];
 
-    public Zalbevan2Renderer(EvteFen evteFen, Zalbevan2Device zalbevan2Device)
+    public Zalbevan2Renderer(Zalbevan.EvteFen evteFen, Zalbevan2Device zalbevan2Device)
     {
         _evteFen = evteFen;
         _zalbevan2Device = zalbevan2Device;

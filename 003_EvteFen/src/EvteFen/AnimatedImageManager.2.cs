@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public class AnimatedImageManager : EvteFenManagerBase
     {
         private readonly String cachePath;

@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Builds the assignable commands and adjustments for one profile and device, keyed by plugin

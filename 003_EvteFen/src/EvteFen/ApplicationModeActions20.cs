@@ -5,6 +5,7 @@ using Zalbevan;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <summary>
     /// Builds the selectable workspace and page actions for one layout mode, plus their 90-pixel
     /// images. The four link lists are computed once, here.

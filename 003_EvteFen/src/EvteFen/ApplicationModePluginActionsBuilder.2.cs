@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Builds the per-plugin command, adjustment and profile-template lists shown for one device

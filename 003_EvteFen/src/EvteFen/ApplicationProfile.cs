@@ -7,6 +7,7 @@ namespace EvteFen
     using System.Reflection;
     
     using EvteFen.Devices.Zalbevan1Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
     
     // This class handles an application profile, which dictates the layout, behaviour and icons of the keys and dials
     // Stores the data and methods necessary to edit actions in the active profile

@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class ApplicationProfile70ModePreview
     {

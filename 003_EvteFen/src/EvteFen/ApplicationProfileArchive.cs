@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.IO;
     using System.IO.Compression;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Wraps the path of a profile archive; every read reopens the file, so an instance holds no

@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.Xml.Serialization;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Base for converters. The name comes from the concrete type, and errors in Load and Unload

@@ -5,6 +5,7 @@ using System.Reflection;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <summary>
     /// Loads every ApplicationProfileConverter subclass in this assembly and runs them over stored
     /// profiles, then prunes empty folders left behind under the applications directory.

@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Concurrent;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public static partial class ApplicationProfileImages
     {

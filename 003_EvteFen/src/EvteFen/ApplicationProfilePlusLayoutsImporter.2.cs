@@ -8,6 +8,7 @@ namespace EvteFen
     using System.Xml.Serialization;
 
     using EvteFen.Devices.Zalbevan1Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Imports layouts from XML files in the emergency import folder. Each device type and plugin

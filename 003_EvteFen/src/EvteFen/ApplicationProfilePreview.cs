@@ -4,6 +4,7 @@ using System.IO;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public class ApplicationProfilePreview
     {
         public const String FileName = "ProfilePreview.json";

@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.Threading;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Tracks the two configuration apps only as processes, found by process name. A type counts as

@@ -7,6 +7,7 @@ namespace EvteFen
 
     using EvteFen.Devices;
     using EvteFen.Devices.Zalbevan7Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler
     {

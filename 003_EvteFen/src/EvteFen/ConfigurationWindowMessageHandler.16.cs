@@ -11,6 +11,7 @@ namespace EvteFen
 
     using ZalbevanShared;
     using ZalbevanShared.Updates;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     // Handles communication between the configuration window and the service
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler

@@ -5,6 +5,7 @@ namespace EvteFen
     using System.Linq;
 
     using Newtonsoft.Json.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler
     {
@@ -115,7 +116,7 @@ namespace EvteFen
         {
             private struct LayoutLookup
             {
-                public EvteFen.Devices.Zalbevan7Devices.ProfileLayoutMode7 layoutMode;
+                public global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutMode7 layoutMode;
                 public String workspaceName;
             }
 
@@ -158,11 +159,11 @@ namespace EvteFen
                 // the defaults below come from the profile layout alone.
                 var deviceState = this.service.StateManager.GetDeviceStates().Where(this.MatchesDevice).FirstOrDefault();
 
-                var profileState7 = deviceState?.ProfileState as EvteFen.Devices.Zalbevan7Devices.ProfileState7;
+                var profileState7 = deviceState?.ProfileState as global::EvteFen.Devices.Zalbevan7Devices.ProfileState7;
 
                 if (profileState7 != null)
                 {
-                    layoutLookup.layoutMode = deviceState?.ProfileState.LayoutMode as EvteFen.Devices.Zalbevan7Devices.ProfileLayoutMode7;
+                    layoutLookup.layoutMode = deviceState?.ProfileState.LayoutMode as global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutMode7;
                 }
 
                 // No layout mode from the live device state, so profileState7 is dropped. This
@@ -171,7 +172,7 @@ namespace EvteFen
                 if (layoutLookup.layoutMode == null)
                 {
                     profileState7 = null;
-                    layoutLookup.layoutMode = profile.Layout.LayoutModes.FirstOrDefault() as EvteFen.Devices.Zalbevan7Devices.ProfileLayoutMode7;
+                    layoutLookup.layoutMode = profile.Layout.LayoutModes.FirstOrDefault() as global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutMode7;
                 }
 
                 if (layoutLookup.layoutMode == null)
@@ -192,16 +193,16 @@ namespace EvteFen
                 var rotatePageName = profileState7?.RotatePageName ?? layoutLookup.layoutMode.Workspaces.FirstOrDefault()?.RotatePages.FirstOrDefault()?.Name;
                 // The out page is used only when TryGetLayoutPage returns true, so the page models
                 // never wrap a null page.
-                this.firstPressPage = TryGetLayoutPage(pressPageName, EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Press, DeviceControlActionType.PressButton, out var pressPage, ref layoutLookup) ? new ButtonPageModel(pressPage, null) : null;
-                this.firstRotatePage = TryGetLayoutPage(rotatePageName, EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Rotate, DeviceControlActionType.RotationNotched, out var rotatePage, ref layoutLookup) ? new EncoderPageModel(rotatePage) : null;
-                this.pressPageCount = CountPages(EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Press, ref layoutLookup);
-                this.rotatePageCount = CountPages(EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Rotate, ref layoutLookup);
+                this.firstPressPage = TryGetLayoutPage(pressPageName, global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Press, DeviceControlActionType.PressButton, out var pressPage, ref layoutLookup) ? new ButtonPageModel(pressPage, null) : null;
+                this.firstRotatePage = TryGetLayoutPage(rotatePageName, global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Rotate, DeviceControlActionType.RotationNotched, out var rotatePage, ref layoutLookup) ? new EncoderPageModel(rotatePage) : null;
+                this.pressPageCount = CountPages(global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Press, ref layoutLookup);
+                this.rotatePageCount = CountPages(global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Rotate, ref layoutLookup);
             }
             private Boolean MatchesDevice(DeviceState deviceState)
             {
                 return deviceState.DeviceInfo.Type == this.profile.DeviceType && deviceState.ApplicationProfile.Name.EqualsNoCase(this.profile.Name);
             }
-            private static Boolean TryGetLayoutPage(String pageName, EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType pageType, DeviceControlActionType actionType, out EvteFen.Devices.Zalbevan7Devices.ProfileLayoutPage7 page, ref LayoutLookup layoutLookup)
+            private static Boolean TryGetLayoutPage(String pageName, global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType pageType, DeviceControlActionType actionType, out global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutPage7 page, ref LayoutLookup layoutLookup)
             {
                 // When the named page is not in the chosen workspace, this takes the first page of
                 // that type in any workspace of the layout mode. The page returned can therefore
@@ -219,7 +220,7 @@ namespace EvteFen
             /// from another workspace through the fallback. A count of 0 is possible even when
             /// FirstPressPage or FirstRotatePage is set.
             /// </summary>
-            private static Int32 CountPages(EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType pageType, ref ProfileImageBuilder.LayoutLookup layoutLookup)
+            private static Int32 CountPages(global::EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType pageType, ref ProfileImageBuilder.LayoutLookup layoutLookup)
             {
                 return layoutLookup.layoutMode.GetPages(layoutLookup.workspaceName, pageType).Count();
             }

@@ -8,6 +8,7 @@ namespace EvteFen
     using Newtonsoft.Json.Linq;
 
     using EvteFen.Devices.Zalbevan7Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler
     {

@@ -9,6 +9,7 @@ namespace EvteFen
 
     using EvteFen.Devices.Zalbevan1Devices;
     using EvteFen.Devices.Zalbevan7Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler
     {

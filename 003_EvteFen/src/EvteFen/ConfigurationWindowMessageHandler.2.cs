@@ -6,6 +6,7 @@ namespace EvteFen
     using System.Collections.Generic;
     using System.Linq;
     using System.Runtime.CompilerServices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler
     {

@@ -5,6 +5,7 @@ namespace EvteFen
     using System.Timers;
 
     using EvteFen.Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ContextualWheel : EvteFenManagerBase
     {

@@ -1,6 +1,7 @@
 namespace EvteFen
 {
     using System;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Serves the ContextualWheel channel, passing device connect, disconnect and click requests to

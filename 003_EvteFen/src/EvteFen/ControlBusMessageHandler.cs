@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
 
     using EvteFen.ControlBusMessages;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Serves control-bus requests for plugins, library packages, service state and windows. It

@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
 
     using EvteFen.CoreMessages;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Serves the core channel: protocol handshake, service status, login, overlay, logging and

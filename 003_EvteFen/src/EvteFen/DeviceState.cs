@@ -5,6 +5,7 @@ using System.Threading;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <summary>
     /// Keeps one cached ProfileState for each application and mode pair, plus a stack of nested
     /// views above the current state. Device-specific subclasses receive plugin, language, lock and

@@ -7,6 +7,7 @@ using EvteFen.Devices.Zalbevan2Devices;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <summary>
     /// Tracks one DeviceState per connected console, keyed case-insensitively by device id, and one
     /// ApplicationState per device type. It decides which application profile each device type

@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Holds the devices last reported on the EasySwitch channel and passes switch requests on.

@@ -6,6 +6,7 @@ namespace EvteFen
     using System.Linq;
 
     using EvteFen.Devices.Zalbevan7Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class EventSourceManager : EvteFenManagerBase
     {

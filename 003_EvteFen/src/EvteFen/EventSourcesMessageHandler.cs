@@ -1,6 +1,7 @@
 namespace EvteFen
 {
     using System;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     // Handles messages coming from apps related to event sources
     public class EventSourcesMessageHandler : EvteFenMessageHandler

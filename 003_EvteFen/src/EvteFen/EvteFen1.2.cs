@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
 
     using EvteFen.Devices.Zalbevan1Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class EvteFen1 : EvteFenManagerBase
     {

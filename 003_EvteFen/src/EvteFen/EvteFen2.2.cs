@@ -4,6 +4,7 @@ namespace EvteFen
 
     using EvteFen.Devices;
     using EvteFen.Devices.Zalbevan2Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class EvteFen2 : EvteFenManagerBase
     {

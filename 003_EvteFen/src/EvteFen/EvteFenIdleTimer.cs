@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Threading.Tasks;
     using System.Timers;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// The timer ticks every 1000 ms. The first tick after Start or Reset raises IdleStart. Each

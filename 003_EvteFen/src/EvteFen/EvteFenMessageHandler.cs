@@ -1,5 +1,6 @@
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public abstract class EvteFenMessageHandler : ZalbevanMessageHandler
     {
         private EvteFen evteFen;

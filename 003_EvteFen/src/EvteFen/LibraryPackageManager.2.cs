@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public partial class LibraryPackageManager : EvteFenManagerBase
     {
         public LibraryPackageManager(INativeApi nativeApi, EvteFen evteFen)

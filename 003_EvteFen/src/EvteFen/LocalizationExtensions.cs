@@ -2,6 +2,7 @@ namespace EvteFen
 {
     using System;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public static class LocalizationExtensions
     {

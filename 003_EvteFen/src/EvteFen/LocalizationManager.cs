@@ -8,6 +8,7 @@ namespace EvteFen
     using System.Linq;
     using System.Reflection;
     using System.Threading;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class LocalizationManager : IPluginLocalizationEngineCallbacks, IDisposable
     {

@@ -1,5 +1,6 @@
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public class LogiEventTracingMessageHandler : EvteFenMessageHandler
     {
         /// <summary>

@@ -3,6 +3,7 @@ using System.Threading;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <summary>
     /// Owns client sessions keyed by id. Per-session calls return false and log a warning when the
     /// id is unknown or already removed.

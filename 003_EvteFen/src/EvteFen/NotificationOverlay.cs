@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.Timers;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// An immutable pair of address and title for one tab.

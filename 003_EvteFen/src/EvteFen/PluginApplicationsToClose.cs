@@ -4,6 +4,7 @@ namespace EvteFen
     using System.Collections.Generic;
     using System.Linq;
     using System.Timers;
+    using EvteFen = global::Zalbevan.EvteFen;
     
     /// <summary>
     /// Tracks running applications that plugin metadata says must close before installing. It

@@ -4,8 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using EvteFen = global::Zalbevan.EvteFen;
 
-public class PluginInstaller : EvteFenManagerBase
+public partial class PluginInstaller : EvteFenManagerBase
 {
     public class MarketplacePluginInfoModel
     {

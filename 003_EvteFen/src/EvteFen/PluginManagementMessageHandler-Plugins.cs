@@ -6,6 +6,7 @@ namespace EvteFen
     using System.Linq;
 
     using Newtonsoft.Json;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class PluginManagementMessageHandler : EvteFenMessageHandler
     {

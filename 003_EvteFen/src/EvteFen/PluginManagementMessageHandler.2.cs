@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class PluginManagementMessageHandler : EvteFenMessageHandler
     {

@@ -4,6 +4,7 @@ namespace EvteFen
     using System.Collections.Generic;
 
     using Newtonsoft.Json;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class PluginManagementMessageHandler : EvteFenMessageHandler
     {

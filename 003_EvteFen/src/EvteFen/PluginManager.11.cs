@@ -5,6 +5,7 @@ namespace EvteFen
 {
     using System;
     using System.Collections.Generic;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class PluginManager
     {

@@ -2,6 +2,7 @@ namespace EvteFen
 {
     using System;
     using System.Collections.Generic;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     #region Plugin Manager
     public partial class PluginManager

@@ -4,6 +4,7 @@ using System.Reflection;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <summary>
     /// Base for one physical control. Its action slots are public string properties whose names
     /// match a DeviceControlActionType member, so adding such a property adds a slot with no other

@@ -2,6 +2,7 @@ namespace EvteFen;
 
 using System;
 using System.Collections.Generic;
+using EvteFen = global::Zalbevan.EvteFen;
 
 public abstract class ProfileLayoutMode
 {

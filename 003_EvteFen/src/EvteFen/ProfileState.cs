@@ -1,6 +1,7 @@
 namespace EvteFen
 {
     using System;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// State for one application mode: its profile, layout and layout mode, plus the current step

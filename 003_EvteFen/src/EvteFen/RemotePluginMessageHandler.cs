@@ -2,6 +2,7 @@ namespace EvteFen
 {
     using System;
     using System.Collections.Generic;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Keeps the mapping between websocket clients and remote plugins, forwards commands to the

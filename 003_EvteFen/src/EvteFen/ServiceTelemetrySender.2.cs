@@ -15,6 +15,7 @@ namespace EvteFen
     using Newtonsoft.Json.Linq;
 
     using Timer = System.Timers.Timer;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public static class ServiceTelemetrySender
     {

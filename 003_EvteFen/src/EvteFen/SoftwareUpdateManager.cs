@@ -10,6 +10,7 @@ namespace EvteFen
 
     using EvteFen.Devices;
     using EvteFen.Devices.Zalbevan2Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Looks up desktop software and device firmware packages by package type and caches the

@@ -4,6 +4,7 @@ namespace EvteFen
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Holds the supported applications of every device type in one list, keyed by device type plus

@@ -2,6 +2,7 @@ namespace EvteFen
 {
     using System;
     using System.Collections.Generic;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Per-type hardware facts and factories. Every new DeviceType needs a case in each count

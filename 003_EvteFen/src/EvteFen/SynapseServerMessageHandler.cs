@@ -6,6 +6,7 @@ namespace EvteFen
 
     using EvteFen.Devices;
     using EvteFen.Devices.Zalbevan2Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class SynapseServerMessageHandler : WebSocketMultiServerMessageHandler
     {

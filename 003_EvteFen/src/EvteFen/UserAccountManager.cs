@@ -2,6 +2,7 @@ namespace EvteFen
 {
     using System;
     using System.Threading.Tasks;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Tracks sign-in state. When "ignore_producer_login" is set, Login and Logout change the state

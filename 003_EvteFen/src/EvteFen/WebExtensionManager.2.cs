@@ -6,6 +6,7 @@ namespace EvteFen
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class WebExtensionTabInfo
     {

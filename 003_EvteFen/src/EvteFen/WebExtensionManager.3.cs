@@ -4,6 +4,7 @@ namespace EvteFen
     using System.IO;
     using System.Linq;
     using System.Threading.Tasks;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Handles communication between plugin applications and web extension applications.

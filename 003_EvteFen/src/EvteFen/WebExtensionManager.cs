@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using EvteFen = global::Zalbevan.EvteFen;
 
 // This class implements an Event Source component that manages the browser extension event source registration and communication.
 

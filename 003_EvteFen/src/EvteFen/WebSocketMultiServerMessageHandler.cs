@@ -1,5 +1,6 @@
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <inheritdoc />
     public abstract class WebSocketMultiServerMessageHandler : DuplexWebSocketServerMessageHandler
     {

@@ -7,6 +7,7 @@ using Zalbevan.Cloud;
 
 using ClientHelpers = Zalbevan.Cloud.ServiceHelpers;
 using OtherHelpers = Zalbevan.ServiceHelpers;
+using EvteFen = global::Zalbevan.EvteFen;
 
 public class ZalbevanCloudManager : EvteFenManagerBase
 {

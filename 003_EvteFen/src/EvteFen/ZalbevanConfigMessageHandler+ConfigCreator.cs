@@ -5,6 +5,7 @@ namespace EvteFen
     using System.Linq;
     using Service.Devices.Zalbevan1Devices;
     using Service.Devices.Zalbevan7Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ZalbevanConfigMessageHandler : EvteFenMessageHandler
     {

@@ -1,5 +1,6 @@
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     #region Namespaces
 
     using System;

@@ -4,6 +4,7 @@ namespace EvteFen
     using System.Linq;
 
     using Newtonsoft.Json.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ZalbevanConfigMessageHandler : EvteFenMessageHandler
     {

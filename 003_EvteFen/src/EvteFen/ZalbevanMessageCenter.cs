@@ -5,6 +5,7 @@ using JetBrains.Annotations;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     /// <summary>
     /// Message Center service.
     /// </summary>

@@ -21,6 +21,7 @@ namespace EvteFen
     using LogMessage = LogiEventTracing.Diagnostics.LogMessage;
 
     using DeviceModeExtensions = EvteFen.DeviceModeExtensions;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ZalbevanWebSocketServer
     {

@@ -12,6 +12,7 @@ namespace EvteFen
 
     using WebSocketSharp;
     using WebSocketSharp.Server;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ZalbevanWebSocketServer
     {

@@ -6,6 +6,7 @@ using EvteFen.Devices.Zalbevan7Devices;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public partial class ZalbevanWebSocketServer
     {
         #region Device Model

@@ -16,6 +16,7 @@ namespace EvteFen
     using WebSocketSharp.Server;
 
     using Action = System.Action;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ZalbevanWebSocketServer
     {

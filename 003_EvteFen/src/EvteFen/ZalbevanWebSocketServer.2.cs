@@ -14,6 +14,7 @@ namespace EvteFen
 
     using WebSocketSharp;
     using WebSocketSharp.Server;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ZalbevanWebSocketServer
     {

@@ -17,6 +17,7 @@ namespace EvteFen
     using EvteFen.Devices.Zalbevan7Devices;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ZalbevanWebSocketServer
     {

@@ -5,6 +5,7 @@ using System.Linq;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public partial class ZalbevanWebSocketServer
     {
         private readonly EvteFen evteFen;

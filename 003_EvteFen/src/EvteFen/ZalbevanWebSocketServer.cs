@@ -11,6 +11,7 @@ using Zalbevan;
 
 namespace EvteFen
 {
+    using EvteFen = global::Zalbevan.EvteFen;
     public partial class ZalbevanWebSocketServer
     {
         private const String AuthenticationKey = "YOUR_AUTHENTICATION_KEY";

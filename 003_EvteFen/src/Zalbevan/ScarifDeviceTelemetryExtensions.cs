@@ -2,9 +2,9 @@ namespace Zalbevan
 {
     using System;
     using System.Security.Cryptography;
-    using EvteFen;
-    using EvteFen.Devices.Zalbevan1Devices;
-    using EvteFen.Devices.Zalbevan2Devices;
+    using global::EvteFen;
+    using global::EvteFen.Devices.Zalbevan1Devices;
+    using global::EvteFen.Devices.Zalbevan2Devices;
 
     using Newtonsoft.Json.Linq;
 
