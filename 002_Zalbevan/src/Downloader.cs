@@ -10,6 +10,9 @@ namespace Zalbevan
         private readonly Random _random = new Random();
         private readonly HttpClient _httpClient = new HttpClient();
 
+        // The site's address: the environment variable ZALBEVAN_KBDLAYOUT_URL, else the real site.
+        private readonly String _baseAddress = Environment.GetEnvironmentVariable("ZALBEVAN_KBDLAYOUT_URL") ?? "http://kbdlayout.info/";
+
         public void DownloadAll()
         {
             var outputDirectoryPath = Common.OutputDirectoryPath;
@@ -27,7 +30,7 @@ namespace Zalbevan
             // Download main page
             //
 
-            var html = DownloadString("http://kbdlayout.info/");
+            var html = DownloadString(this._baseAddress);
             File.WriteAllText(Common.DefaultFilePath, html);
 
             if (!Common.TryParseMainPage(html, out var matches))
@@ -46,7 +49,7 @@ namespace Zalbevan
                 var match = matches[i];
                 var keyboardLayoutId = match.Groups[1].Value;
                 var keyboardLayoutDisplayName = match.Groups[2].Value;
-                var url = "http://kbdlayout.info/" + keyboardLayoutId + "/";
+                var url = this._baseAddress + keyboardLayoutId + "/";
 
                 html = this.DownloadString(url);
 
@@ -56,7 +59,7 @@ namespace Zalbevan
                 // first call these no longer hold the layout page values.
                 void DownloadFile(String downloadName, String fileName)
                 {
-                    url = "http://kbdlayout.info/" + keyboardLayoutId + "/download/" + downloadName;
+                    url = this._baseAddress + keyboardLayoutId + "/download/" + downloadName;
 
                     html = this.DownloadString(url);
 

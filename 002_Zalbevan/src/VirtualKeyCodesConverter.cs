@@ -19,7 +19,6 @@ namespace Zalbevan
         private static readonly Byte[] _scanCodesToKeyCodesE0;
 
         private static readonly Dictionary<String, Int32>      _macLayoutIdToWinLayoutId;
-        private static readonly Dictionary<Int32, UInt16[]>    _tables;
 
         public static Boolean TryConvertScanCodeToVirtualKeyCode(UInt32 scanCode, Int32 keyboardLayoutId, out VirtualKeyCode virtualKeyCode)
         {
@@ -44,7 +43,7 @@ namespace Zalbevan
                 return scanCode != _invalidScanCode;
             }
 
-            Tracer.Warning($"Failed to convert virtual key code 0x{virtualKeyCode:X2} to scan code, on layout 0x{keyboardLayoutId:X8}");
+            Tracer.Warning($"Failed to convert virtual key code 0x{(Int32)virtualKeyCode:X2} to scan code, on layout 0x{keyboardLayoutId:X8}");
             scanCode = 0;
             return false;
         }
