@@ -20,10 +20,10 @@ namespace Zalbevan
         private readonly INativeSystemEvents nativeSystemEvents;
         private readonly PluginUseTracker pluginUseTracker;
         private readonly BackgroundQueueEx<SleepRequest> sleepStateTask;
-        private readonly Service.ZalbevanMessageServer controlBusServer;
-        private readonly Service.ZalbevanMessageServer messageServer;
+        private readonly ZalbevanMessageServer controlBusServer;
+        private readonly ZalbevanMessageServer messageServer;
         private readonly Service.ZalbevanWebSocketServer webSocketServer;
-        private readonly Service.DuplexWebSocketServer multiServer;
+        private readonly DuplexWebSocketServer multiServer;
         private readonly Service.ZalbevanMessageCenter messageCenter;
         private readonly Service.LibraryPackageManager libraryPackageManager;
         private readonly Service.UrlProtocolHandler urlProtocolHandler;
@@ -58,13 +58,13 @@ namespace Zalbevan
 
         public INativeApi NativeApi => this.nativeApi;
 
-        public Service.ZalbevanMessageServer ControlBusServer => this.controlBusServer;
+        public ZalbevanMessageServer ControlBusServer => this.controlBusServer;
 
-        public Service.ZalbevanMessageServer MessageServer => this.messageServer;
+        public ZalbevanMessageServer MessageServer => this.messageServer;
 
         public Service.ZalbevanWebSocketServer WebSocketServer => this.webSocketServer;
 
-        public Service.DuplexWebSocketServer MultiServer => this.multiServer;
+        public DuplexWebSocketServer MultiServer => this.multiServer;
 
         public Service.ZalbevanMessageCenter MessageCenter => this.messageCenter;
 
@@ -147,7 +147,7 @@ namespace Zalbevan
             TimeElapsed t = new TimeElapsed();
             this.logiEventTracer = new LogiEventTracer(Tracer.GetLogFileDirectory());
 
-            Helpers.StartNewTask<bool>(Service.ServiceHelpers.WeAreInside);
+            Helpers.StartNewTask<bool>(ServiceHelpers.WeAreInside);
 
             // Delete crash triggering indication file left from previous crashes
             IoHelpers.DeleteFile(Path.Combine(Helpers.GetZalbevanDataDirectory(), "ServiceCrashTriggerFile"));
@@ -188,8 +188,8 @@ namespace Zalbevan
             this.urlProtocolHandler = new Service.UrlProtocolHandler(this.NativeApi, this);
             this.pluginManager = new Service.PluginManager(this.NativeApi, this);
             this.cloudManager = new Service.ZalbevanCloudManager(this.NativeApi, this);
-            this.controlBusServer = new Service.ZalbevanMessageServer();
-            this.messageServer = new Service.ZalbevanMessageServer();
+            this.controlBusServer = new ZalbevanMessageServer();
+            this.messageServer = new ZalbevanMessageServer();
             this.animatedImageManager = new Service.AnimatedImageManager(this.NativeApi, this);
             this.evteFen1 = new Service.EvteFen1(this.NativeApi, this);
             this.evteFen2 = new Service.EvteFen2(this.NativeApi, this);
@@ -202,7 +202,7 @@ namespace Zalbevan
             this.overlay = new Service.ZalbevanOverlay(this.NativeApi);
             this.overlay72 = new Service.ZalbevanOverlay72(this);
             this.webSocketServer = new Service.ZalbevanWebSocketServer(this.NativeApi, this);
-            this.multiServer = new Service.DuplexWebSocketServer();
+            this.multiServer = new DuplexWebSocketServer();
             this.contextualWheel = new Service.ContextualWheel(this.NativeApi, this);
             // The queue is created here but only started near the end of Start. It is stopped
             // early in Stop.
@@ -361,6 +361,7 @@ namespace Zalbevan
 
             this.messageServer.AddChannel(new Service.CoreMessageHandler(this));
             this.messageServer.AddChannel(new Service.ConfigurationWindowMessageHandler(this));
+            this.messageServer.AddChannel(new Service.ZalbevanConfigMessageHandler(this));
             this.messageServer.AddChannel(this.EventSourceManager.MessageHandler);
             this.messageServer.AddChannel(this.ContextualWheel.MessageHandler);
             this.messageServer.AddChannel(this.EasySwitchManager.MessageHandler);
@@ -368,7 +369,7 @@ namespace Zalbevan
             this.messageServer.AddChannel(new Service.LogiEventTracingMessageHandler(this));
             this.messageServer.AddChannel(this.multiIconRenderer.MessageHandler);
 
-            this.messageServer.Start(Service.ServiceStrings.MessageServerName);
+            this.messageServer.Start(ServiceStrings.MessageServerName);
             stepTimer.AddStep("MessageServer.Start()");
 
             // The configuration window arguments read WebSocketServer.Port.
