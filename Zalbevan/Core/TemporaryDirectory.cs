@@ -1,0 +1,23 @@
+namespace Zalbevan
+{
+    using System;
+    using System.IO;
+
+    /// <summary>A new empty directory in the program's temp directory, deleted with everything in it on Dispose.</summary>
+    public class TemporaryDirectory : IDisposable
+    {
+        public TemporaryDirectory()
+        {
+            this.DirectoryPath = Path.Combine(Helpers.GetZalbevanTempDirectory(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(this.DirectoryPath);
+        }
+
+        public String DirectoryPath { get; }
+
+        public String MakeFilePath(String fileName) => Path.Combine(this.DirectoryPath, fileName);
+
+        public Boolean CopyAllFrom(String sourceDirectoryPath) => IoHelpers.CopyDirectory(sourceDirectoryPath, this.DirectoryPath, true);
+
+        public void Dispose() => IoHelpers.DeleteDirectory(this.DirectoryPath);
+    }
+}
