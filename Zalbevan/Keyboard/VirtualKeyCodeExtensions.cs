@@ -5,6 +5,31 @@ namespace Zalbevan
     public static class VirtualKeyCodeExtensions
     {
         /// <summary>
+        /// True for the Shift, Ctrl, Alt (Option) and Windows (Command) keys, generic, left or right.
+        /// </summary>
+        public static Boolean IsModifierKey(this VirtualKeyCode virtualKeyCode)
+        {
+            switch ((VirtualKeyCodes)virtualKeyCode)
+            {
+                case VirtualKeyCodes.VK_SHIFT:
+                case VirtualKeyCodes.VK_CONTROL:
+                case VirtualKeyCodes.VK_MENU:
+                case VirtualKeyCodes.VK_LSHIFT:
+                case VirtualKeyCodes.VK_RSHIFT:
+                case VirtualKeyCodes.VK_LCONTROL:
+                case VirtualKeyCodes.VK_RCONTROL:
+                case VirtualKeyCodes.VK_LMENU:
+                case VirtualKeyCodes.VK_RMENU:
+                case VirtualKeyCodes.VK_LWIN:
+                case VirtualKeyCodes.VK_RWIN:
+                    return true;
+
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
         /// True for the keys whose scan code carries the 0xE0 prefix (the extended keys of the
         /// enhanced keyboard): right Ctrl and Alt, the navigation block, the arrows, keypad Divide,
         /// Num Lock, Print Screen, Break, the Windows and Application keys and the browser, media
