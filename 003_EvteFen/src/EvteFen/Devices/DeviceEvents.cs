@@ -98,7 +98,7 @@ namespace EvteFen.Devices
 		}
 	}
 
-	public class DeviceDiscoveryEventArgs : DeviceEventArgs
+	public partial class DeviceDiscoveryEventArgs : DeviceEventArgs
 	{
 		private readonly Boolean isDiscovered;
 

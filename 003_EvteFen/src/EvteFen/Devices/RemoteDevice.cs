@@ -1,6 +1,7 @@
 namespace EvteFen.Devices
 {
     using System;
+    using EvteFen.Devices.Zalbevan3Devices;
 
     /// <summary>
     /// Base for an opened device; turns raw button and dial input into press, long press, release

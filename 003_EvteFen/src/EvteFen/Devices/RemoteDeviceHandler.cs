@@ -1,6 +1,8 @@
 namespace EvteFen.Devices
 {
     using System;
+    using EvteFen.Devices.Detection;
+    using EvteFen.Devices.Zalbevan3Devices;
 
     /// <summary>
     /// Holds the open devices keyed by device id, ignoring case, and raises their events

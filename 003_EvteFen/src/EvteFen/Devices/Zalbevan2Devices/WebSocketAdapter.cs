@@ -93,6 +93,18 @@ namespace EvteFen.Devices.Zalbevan2Devices
             return true;
         }
 
+        protected override Boolean DoSend(Byte[] data)
+        {
+            var webSocket = this._webSocket;
+            if (webSocket == null || webSocket.ReadyState != WebSocketState.Open)
+            {
+                return false;
+            }
+
+            webSocket.Send(data);
+            return true;
+        }
+
         private void OnWebSocketMessage(Object sender, MessageEventArgs e)
         {
             if (e.IsBinary)

@@ -1,0 +1,20 @@
+namespace EvteFen
+{
+    using System;
+
+    /// <summary>
+    /// The names under which the service's multi-endpoint websocket server (the duplex server of the
+    /// remote plugins) serves its endpoints and records the port it picked.
+    /// </summary>
+    public static class WebSocketMultiServer
+    {
+        /// <summary>The name of the remote plugin endpoint.</summary>
+        public const String RemotePluginDomainName = "RemotePlugin";
+
+        /// <summary>The path of the remote plugin endpoint.</summary>
+        public const String RemotePluginHandlerPath = RemotePluginMessageHandler.RootPath;
+
+        /// <summary>The file the server writes its port to, in the service's temporary directory.</summary>
+        public const String PortFileName = "WebSocketMultiServer.port";
+    }
+}
