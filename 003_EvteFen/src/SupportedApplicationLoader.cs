@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using Zalbevan;
 using EvteFen;
-using Service = EvteFen;
 
 class SupportedApplicationLoader
 {

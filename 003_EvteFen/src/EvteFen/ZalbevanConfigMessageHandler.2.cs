@@ -1,6 +1,7 @@
 namespace EvteFen
 {
     using System.Collections.Concurrent;
+    using System.Collections.Generic;
     using System.Linq;
 
     using Newtonsoft.Json.Linq;

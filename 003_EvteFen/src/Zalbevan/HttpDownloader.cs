@@ -12,7 +12,7 @@ namespace Zalbevan
     using System.Threading;
     using System.Threading.Tasks;
 
-    public class HttpDownloader
+    public partial class HttpDownloader
     {
         private const String LogPrefix = "LogiPluginService";
 
