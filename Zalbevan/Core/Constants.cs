@@ -1,0 +1,116 @@
+namespace Zalbevan
+{
+    using System;
+
+    /// <summary>
+    /// Names and numbers shared across the program. Values written in plain sight in the program are used as they
+    /// are; the others are plain names.
+    /// </summary>
+    public static class Constants
+    {
+        // Configuration window channel, its events and request parameters
+        public const String ConfigurationWindowChannelName = "zalbevanConfig";
+        public const String StateAddedEvent = "stateAdded";
+        public const String StateChangedEvent = "stateChanged";
+        public const String StateRemovedEvent = "deviceRemoved";
+        public const String StateSynchronizedEvent = "deviceSyncRequest";
+        public const String FollowActiveWorkspaceChangedEvent = "followActiveApplicationModeChanged";
+        public const String Action = "action";
+        public const String Color = "color";
+        public const String ColorQueryKey = "color";
+        public const String Image = "image";
+        public const String ImagePath = "imagePath";
+        public const String InMessageImageQueryKey = "image";
+        public const String FilePathQueryKey = "filePath";
+        public const String McuId = "mcuId";
+
+        // Action names
+        public const String ActionNameSeparator = "$@";
+        public const String PluginNameSeparator = ActionString.PluginNamePartSeparator;
+        public const String ActionNameStartParameterToken = "$@";
+        public const String ActionDataActionParameterName = "actionData";
+        public const String KeyboardKeyActionName = "KeyboardKey";
+        public const String KeyboardKeyTemplateName = "KeyboardKey";
+        public const String KeyboardKeyParameterName = "keyboardKey";
+        public const String KDialTemplateName = "KDial";
+        public const String EncoderUpDownTemplateName = "EncoderUpDown";
+        public const String EncoderCycle2Name = "EncoderCycle2";
+        public const String EncoderStepsName = "EncoderSteps";
+        public const String ManifestFileGenericPluginName = "Generic";
+        public const String StandardAPINamespace = "Zalbevan.PluginApi";
+        public const String StandardUIAPINamespaceDot = "Zalbevan.PluginApi.UI.";
+
+        // Adjustment-as-command navigation page: the keys after the first one (which shows the action name)
+        public const Int32 DecreaseAdjustmentKeyId = 1;
+        public const Int32 IncreaseAdjustmentKeyId = 2;
+        public const Int32 ResetAdjustmentKeyId = 3;
+        public const Int32 ExitOrOpenKeyId = 4;
+
+        // Files and settings sections
+        public const String DEVICE_LINK_FILE_EXTENSION = ".link";
+        public const String HIDDEN_DEVICE_LINK_FILE_EXTENSION = ".hiddenlink";
+        public const String ForceDevModeFileName = "ForceDevMode";
+        public const String ManagerSection = "ScreenSaverManager";
+
+        // Zalbevan2 devices: emulator runtime files, network adapters and Bluetooth names
+        public const String ZalbevanEmulatorFolder = "runtime";
+        public const String EmulatorDiscoveryFileName = "Zalbevan2DeviceSimulator.*";
+        public const String ZalbevanDevicePartialSubnetIpv4 = "192.168.";
+        public const String ZalbevanDevicePartialSubnetIpv4Suffix = ".2";
+        public const Int32 ZalbevanDevicePort = 6260;
+        public const String ZalbevanDevicePartialBluetoothName = "Zalbevan";
+
+        // Overlay window on macOS
+        public const Int32 MaximumWindowLevel = 2147483631;
+        public const UInt64 OverlayMacWindowStyle = 1UL << 7;
+        public const Double OverlayMacPositionScalerHeight = 0.2;
+        public const Double OverlayMacPositionScalerWidth = 0.5;
+
+        // macOS keyboard input source property and the autostart page
+        public const String TISPropertyLocalizedName = "TISPropertyLocalizedName";
+        public const String UrlSetupAutoLaunchFailed = "https://support.zalbevan.example/autostart";
+
+        public static class ConfigurationWindowParameterNames
+        {
+            public const String ApplicationName = "applicationName";
+            public const String OriginalApplicationProfile = "originalApplicationProfile";
+            public const String CopyExisting = "copyExisting";
+            public const String MakeDefault = "makeDefault";
+            public const String NativeApplicationProcess = "nativeApplicationProcess";
+            public const String NativeApplicationsType = "nativeApplicationsType";
+            public const String AppInsightsEventName = "appInsightsEventName";
+        }
+
+        public static class Events
+        {
+            public const String ZalbevanUpdateAvailable = "zalbevanUpdateAvailable";
+            public const String FirmwareUpdateAvailable = "firmwareUpdateAvailable";
+            public const String FirmwareUpdateProgress = "firmwareUpdateProgress";
+            public const String FirmwareUpdateCompleted = "firmwareUpdateCompleted";
+            public const String UserStatusChanged = "userStateChanged";
+        }
+
+        public static class Actions
+        {
+            public const String ActivateTouchPage = "ActivateTouchPage";
+            public const String ActivateEncoderPage = "ActivateEncoderPage";
+            public const String RedirectToTouchPageOfModule = "RedirectToTouchPageOfModule";
+            public const String TAB_ACTION_PREFIX = "Tab";
+        }
+
+        public static class SystemModule
+        {
+            public const String PluginName = "System";
+            public const String FullAdjustmentName = "SystemAdjustment";
+        }
+
+        public static class Plugin
+        {
+            public static class Webassistant
+            {
+                /// <summary>The longest file name (with extension) that fits the path limit of the platforms.</summary>
+                public const Int32 MaxAllowedPath = 255;
+            }
+        }
+    }
+}
