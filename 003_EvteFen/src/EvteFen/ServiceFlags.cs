@@ -12,16 +12,6 @@ namespace EvteFen
         UpdateVersion6_Possible = 1,
     }
 
-    /// <summary>Operating systems a plugin, template or package supports.</summary>
-    [Flags]
-    public enum ZalbevanOperatingSystem
-    {
-        None = 0,
-        Windows = 1,
-        OsX = 2,
-        All = Windows | OsX,
-    }
-
     /// <summary>Kinds of event sources the event source manager serves.</summary>
     public enum EventSourceType
     {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using Zalbevan.Cloud;
 
 using ClientHelpers = Zalbevan.Cloud.ServiceHelpers;
-using OtherHelpers = Zalbevan.ServiceHelpers;
+using OtherHelpers = global::EvteFen.ServiceHelpers;
 using EvteFen = global::Zalbevan.EvteFen;
 
 public class ZalbevanCloudManager : EvteFenManagerBase
