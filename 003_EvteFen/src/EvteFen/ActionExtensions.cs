@@ -1,4 +1,3 @@
-using EvteFen.PluginEvents;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks.Sources;
 

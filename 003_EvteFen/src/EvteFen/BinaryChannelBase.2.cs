@@ -3,7 +3,6 @@ namespace EvteFen
     using System;
     using System.IO;
     using System.Threading;
-    using LogiConnection;
 
     /// <summary>
     /// Provides common functionality for sending and receiving binary messages.

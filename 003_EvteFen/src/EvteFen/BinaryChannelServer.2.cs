@@ -1,7 +1,6 @@
 namespace EvteFen
 {
     using System;
-    using LogiConnection;
 
     /// <summary>
     /// Simple server for sending and receiving binary messages.

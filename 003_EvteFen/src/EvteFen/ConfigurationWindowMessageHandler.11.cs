@@ -4,7 +4,6 @@ namespace EvteFen
     using System.Collections.Generic;
     using System.IO;
     using System.Threading.Tasks;
-    using Zalbevan.Shared.Lib;
     using static EvteFen;
 
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler

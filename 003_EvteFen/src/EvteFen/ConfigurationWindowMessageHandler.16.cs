@@ -9,8 +9,6 @@ namespace EvteFen
 
     using EvteFen.Devices;
 
-    using ZalbevanShared;
-    using ZalbevanShared.Updates;
     using EvteFen = global::Zalbevan.EvteFen;
 
     // Handles communication between the configuration window and the service

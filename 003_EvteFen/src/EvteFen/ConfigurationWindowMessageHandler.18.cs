@@ -6,12 +6,8 @@ namespace EvteFen
     using System.Net.NetworkInformation;
     using System.Xml.Serialization;
 
-    using Zalbevan.ApplicationProfiles;
     using EvteFen.Devices.Zalbevan1Devices;
     using EvteFen.Devices.Zalbevan2Devices;
-    using EvteFen.Messaging.ConfigurationMessages;
-    using EvteFen.Resources;
-    using Zalbevan.Utilities;
 
     using Newtonsoft.Json;
 

@@ -2,7 +2,6 @@ namespace EvteFen;
 
 using System;
 
-using Zalbevan.ConfigurationWindowMessages;
 using EvteFen.Devices.Zalbevan1Devices;
 using EvteFen.Devices.Zalbevan7Devices;
 

@@ -5,7 +5,6 @@ namespace EvteFen
     using Zalbevan;
     using EvteFen.Devices;
     using EvteFen.Devices.Zalbevan2Devices;
-    using Zalbevan.Shared;
     using WebSocketSharp.Server;
 
     public class DeviceControlMessageHandler : WebSocketMultiServerMessageHandler

@@ -1,7 +1,6 @@
 namespace EvteFen
 {
     using System;
-    using Zalbevan.ServiceMessages;
 
     partial class PluginInstaller
     {

@@ -2,7 +2,6 @@ namespace EvteFen;
 
 using System;
 using System.Diagnostics;
-using Zalbevan5Cloud;
 using EvteFen = global::Zalbevan.EvteFen;
 
 public partial class PluginManager

@@ -4,7 +4,6 @@ namespace EvteFen
     #region Usings
 
 
-    using Zalbevan.SimpleWebSocket;
 
     using Newtonsoft.Json;
 

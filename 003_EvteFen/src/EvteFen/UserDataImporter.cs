@@ -9,7 +9,6 @@ namespace EvteFen
 
     using Microsoft.Data.Sqlite;
 
-    using Zalbevan.Serialization;
 
     public partial class UserDataImporter
     {

@@ -4,9 +4,6 @@ namespace EvteFen
     using System.Collections.Concurrent;
     using System.IO;
 
-    using EvteFen.Plugins;
-    using Zalbevan.Shared;
-    using Zalbevan.Shared.WebExtensionCommunication.v1;
 
     /// <summary>
     /// The web extension interface for plugins.

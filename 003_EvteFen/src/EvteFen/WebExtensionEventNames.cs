@@ -3,9 +3,6 @@ namespace EvteFen
     using System;
     using System.Collections.Generic;
 
-    using Zalbevan.Serialization;
-    using Zalbevan.Shared;
-    using Zalbevan.Shared.WebExtensionCommunication.v1;
 
     /// <summary>
     /// Each constant's value equals its own name. CursorChangedEventNames maps a CSS cursor value

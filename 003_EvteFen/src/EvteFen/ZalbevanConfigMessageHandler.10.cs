@@ -7,10 +7,8 @@ namespace EvteFen
     using System.Diagnostics;
     using System.Linq;
     using System.Security.Cryptography;
-    using Zalbevan.Json.Newtonsoft;
     using EvteFen.Devices.Zalbevan2Devices;
     using EvteFen.Devices.Zalbevan7Devices;
-    using EvteFen.Wizard;
 
     public partial class ZalbevanConfigMessageHandler : EvteFenMessageHandler
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Zalbevan.PluginApi.ExtendedUI;
 using EvteFen.Devices.Zalbevan1Devices;
 using EvteFen.Devices.Zalbevan2Devices;
 using EvteFen.Devices.Zalbevan7Devices;

@@ -7,7 +7,6 @@ namespace EvteFen
 
     using EvteFen.Devices.Zalbevan1Devices;
     using EvteFen.Devices.Zalbevan7Devices;
-    using Zalbevan.UpdateModule;
 
     using Newtonsoft.Json;
 

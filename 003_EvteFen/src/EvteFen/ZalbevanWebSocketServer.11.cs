@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 
-using Zalbevan.CloudStorage;
-using EvteFen.QA;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,7 +16,6 @@ namespace EvteFen
     using EvteFen.Devices;
     using EvteFen.Devices.Zalbevan2Devices;
 
-    using LogMessage = LogiEventTracing.Diagnostics.LogMessage;
 
     using DeviceModeExtensions = EvteFen.DeviceModeExtensions;
     using EvteFen = global::Zalbevan.EvteFen;

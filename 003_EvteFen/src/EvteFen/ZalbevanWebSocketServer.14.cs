@@ -4,17 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using LogiEventTracing;
 
-using EvteFen.Common;
 using EvteFen.Devices;
 using EvteFen.Devices.Zalbevan7Devices;
-using EvteFen.ZalbevanPlugInfrastructure;
-using EvteFen.ZalbevanWindowApps;
-using EvteFen.Services.Notifications;
-using EvteFen.Settings;
-using EvteFen.Settings.CachedSettings;
-using Zalbevan5CloudNetApi;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -6,8 +6,6 @@ namespace EvteFen
     using System.Net.Sockets;
     using System.Web;
 
-    using Zalbevan.ZalbevanCloud;
-    using Zalbevan.ServiceProtocol;
 
     using Newtonsoft.Json;
 

@@ -9,9 +9,7 @@ namespace EvteFen
     using EvteFen.Devices;
     using EvteFen.Devices.Zalbevan1Devices;
     using EvteFen.Devices.Zalbevan7Devices;
-    using EvteFen.Library;
 
-    using static Zalbevan.ServiceApp.ServiceStrings;
 
     public partial class ZalbevanWebSocketServer
     {
