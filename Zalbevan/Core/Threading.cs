@@ -17,4 +17,28 @@ namespace Zalbevan
 
         public void Set(Boolean value) => Volatile.Write(ref this._value, value ? 1 : 0);
     }
+
+    /// <summary>Runs an action on the caller's thread unless it is already running; a call that comes meanwhile is dropped.</summary>
+    public class RunSingle
+    {
+        private Int32 _running;
+
+        public Boolean Execute(Action action)
+        {
+            if (Interlocked.CompareExchange(ref this._running, 1, 0) != 0)
+            {
+                return false;
+            }
+
+            try
+            {
+                action();
+                return true;
+            }
+            finally
+            {
+                Volatile.Write(ref this._running, 0);
+            }
+        }
+    }
 }
