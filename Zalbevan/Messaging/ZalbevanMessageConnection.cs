@@ -60,7 +60,7 @@ namespace Zalbevan
         }
 
         /// <summary>Sends the request with a new sequence number and waits for its response; false on a failed send, a timeout or an error response.</summary>
-        public Boolean SendAndReceive(ZalbevanMessageRequest request, Func<ZalbevanMessageRequest, Boolean> send, TimeSpan timeout, out ZalbevanMessageResponse response)
+        public Boolean SendAndReceive(ZalbevanMessageBase request, Func<ZalbevanMessageBase, Boolean> send, TimeSpan timeout, out ZalbevanMessageResponse response)
         {
             request.SequenceNumber = NextSequenceNumber();
             var waiter = new TaskCompletionSource<ZalbevanMessageResponse>(TaskCreationOptions.RunContinuationsAsynchronously);

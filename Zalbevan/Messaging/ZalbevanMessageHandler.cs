@@ -2,22 +2,18 @@ namespace Zalbevan
 {
     using System;
     using System.Collections.Concurrent;
-    using System.Collections.Generic;
     using System.Linq;
-    using System.Reflection;
 
     /// <summary>
     /// One channel of a message server. A request is answered by the handler's method of the request's name
-    /// (any access, one parameter taking the request); an event goes to the method of its name taking the event.
+    /// (any case and access, one parameter taking the request); an event goes to the method of its name (or its
+    /// name and "Event") taking the event.
     /// The method's return value is the answer; a thrown ZalbevanException gives an error answer with its code.
     /// Before the lookup TryPreProcessRequest may answer instead; a request no method takes goes to
     /// TryPostProcessRequest, and when that declines, the answer is the NotSupported error.
     /// </summary>
     public abstract class ZalbevanMessageHandler
     {
-        private static readonly ConcurrentDictionary<Type, Dictionary<String, MethodInfo>> s_requestMethods = new ConcurrentDictionary<Type, Dictionary<String, MethodInfo>>();
-        private static readonly ConcurrentDictionary<Type, Dictionary<String, MethodInfo>> s_eventMethods = new ConcurrentDictionary<Type, Dictionary<String, MethodInfo>>();
-
         private readonly ConcurrentDictionary<String, String> _clients = new ConcurrentDictionary<String, String>();
         private readonly Object _startLock = new Object();
 
@@ -175,9 +171,9 @@ namespace Zalbevan
                     return new ZalbevanMessageResponse(request, preProcessed);
                 }
 
-                if (GetMethods(s_requestMethods, this.GetType(), typeof(ZalbevanMessageRequest)).TryGetValue(request.Name ?? String.Empty, out var method))
+                if (ZalbevanMessageMethods.TryGetMethod(this, typeof(ZalbevanMessageHandler), typeof(ZalbevanMessageRequest), request.Name, out var method))
                 {
-                    return new ZalbevanMessageResponse(request, Invoke(method, request));
+                    return new ZalbevanMessageResponse(request, ZalbevanMessageMethods.Invoke(this, method, request));
                 }
 
                 if (this.TryPostProcessRequest(request, out var postProcessed))
@@ -202,7 +198,7 @@ namespace Zalbevan
 
         internal void ProcessEvent(ZalbevanMessageEvent messageEvent)
         {
-            if (!GetMethods(s_eventMethods, this.GetType(), typeof(ZalbevanMessageEvent)).TryGetValue(messageEvent.Name ?? String.Empty, out var method))
+            if (!ZalbevanMessageMethods.TryGetMethod(this, typeof(ZalbevanMessageHandler), typeof(ZalbevanMessageEvent), messageEvent.Name, out var method))
             {
                 Tracer.Trace($"{this.ChannelName}: no method for event '{messageEvent.Name}'");
                 return;
@@ -210,45 +206,12 @@ namespace Zalbevan
 
             try
             {
-                Invoke(method, messageEvent);
+                ZalbevanMessageMethods.Invoke(this, method, messageEvent);
             }
             catch (Exception ex)
             {
                 Tracer.Error(ex, $"{this.ChannelName}: event {messageEvent.Name} failed");
             }
         }
-
-        private Object Invoke(MethodInfo method, ZalbevanMessageBase message)
-        {
-            try
-            {
-                return method.Invoke(this, new Object[] { message });
-            }
-            catch (TargetInvocationException ex) when (ex.InnerException != null)
-            {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
-                throw;
-            }
-        }
-
-        /// <summary>The handler's methods by name (any case) that take one parameter of the message type; the most derived wins.</summary>
-        private static Dictionary<String, MethodInfo> GetMethods(ConcurrentDictionary<Type, Dictionary<String, MethodInfo>> cache, Type handlerType, Type messageType)
-            => cache.GetOrAdd(handlerType, type =>
-            {
-                var methods = new Dictionary<String, MethodInfo>(StringComparer.OrdinalIgnoreCase);
-                for (var t = type; t != null && t != typeof(ZalbevanMessageHandler); t = t.BaseType)
-                {
-                    foreach (var method in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        var parameters = method.GetParameters();
-                        if (parameters.Length == 1 && parameters[0].ParameterType == messageType && !method.IsGenericMethodDefinition && !methods.ContainsKey(method.Name))
-                        {
-                            methods[method.Name] = method;
-                        }
-                    }
-                }
-
-                return methods;
-            });
     }
 }

@@ -26,6 +26,10 @@ namespace Zalbevan
             => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message, Settings));
 
         public static Boolean TryDeserialize(Byte[] bytes, out ZalbevanMessageBase message)
+            => TryDeserialize(bytes, typeof(ZalbevanMessageRequest), typeof(ZalbevanMessageEvent), out message);
+
+        /// <summary>Reads a message into the given request or event class (a response is always a ZalbevanMessageResponse); false for anything else.</summary>
+        internal static Boolean TryDeserialize(Byte[] bytes, Type requestType, Type eventType, out ZalbevanMessageBase message)
         {
             message = null;
             try
@@ -38,19 +42,8 @@ namespace Zalbevan
                     return false;
                 }
 
-                switch (messageType)
-                {
-                    case ZalbevanMessageType.Response:
-                        message = json.ToObject<ZalbevanMessageResponse>(DataSerializer);
-                        break;
-                    case ZalbevanMessageType.Event:
-                        message = json.ToObject<ZalbevanMessageEvent>(DataSerializer);
-                        break;
-                    default:
-                        message = json.ToObject<ZalbevanMessageRequest>(DataSerializer);
-                        break;
-                }
-
+                var messageClass = messageType == ZalbevanMessageType.Response ? typeof(ZalbevanMessageResponse) : messageType == ZalbevanMessageType.Event ? eventType : requestType;
+                message = (ZalbevanMessageBase)json.ToObject(messageClass, DataSerializer);
                 message.Type = messageType;
                 return message.Name != null || messageType == ZalbevanMessageType.Response;
             }
