@@ -15,6 +15,10 @@ namespace Zalbevan
 
         public static Boolean EqualsNoCase(this String value, String other) => String.Equals(value, other, StringComparison.OrdinalIgnoreCase);
 
+        public static Boolean EqualsNoCase(this Char value, Char other) => Char.ToUpperInvariant(value) == Char.ToUpperInvariant(other);
+
+        public static Boolean IsNullOrEmpty(this String value) => String.IsNullOrEmpty(value);
+
         public static Int32 CompareToNoCase(this String value, String other) => String.Compare(value, other, StringComparison.OrdinalIgnoreCase);
 
         public static Boolean StartsWithNoCase(this String value, String prefix) => value != null && prefix != null && value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
@@ -143,6 +147,74 @@ namespace Zalbevan
             where T : class
             => value ?? throw new ArgumentNullException(argumentName);
 
+        public static Boolean EqualsExactly(this String value, String other) => String.Equals(value, other, StringComparison.Ordinal);
+
+        public static Boolean StartsWithExactly(this String value, String prefix) => value != null && prefix != null && value.StartsWith(prefix, StringComparison.Ordinal);
+
+        public static Boolean EndsWithExactly(this String value, String suffix) => value != null && suffix != null && value.EndsWith(suffix, StringComparison.Ordinal);
+
+        public static String ReplaceExactly(this String value, String oldValue, String newValue)
+            => String.IsNullOrEmpty(value) || String.IsNullOrEmpty(oldValue) ? value : value.Replace(oldValue, newValue);
+
+        /// <summary>Splits at the separator, trimming the parts; null or empty text gives no parts.</summary>
+        public static String[] SplitCsv(this String value, Char separator)
+            => String.IsNullOrEmpty(value) ? new String[0] : value.Split(separator).Select(part => part.Trim()).ToArray();
+
+        /// <summary>Splits at the first separator only: one part if there is none, else two.</summary>
+        public static String[] SplitByFirst(this String value, Char separator)
+        {
+            var index = value.IndexOf(separator);
+            return index < 0 ? new[] { value } : new[] { value.Substring(0, index), value.Substring(index + 1) };
+        }
+
+        /// <summary>Each line break (CR LF, CR or LF) becomes one space.</summary>
+        public static String ReplaceNewLineWithSpaces(this String value)
+            => value?.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
+
+        public static String RemoveNonPrintableCharacters(this String value, String replacement)
+        {
+            if (value == null)
+            {
+                return null;
+            }
+
+            var result = new StringBuilder(value.Length);
+            foreach (var c in value)
+            {
+                if (Char.IsControl(c) && c != '\r' && c != '\n')
+                {
+                    result.Append(replacement);
+                }
+                else
+                {
+                    result.Append(c);
+                }
+            }
+
+            return result.ToString();
+        }
+
+        public static String FirstCharToUpper(this String value)
+            => String.IsNullOrEmpty(value) ? value : Char.ToUpper(value[0], CultureInfo) + value.Substring(1);
+
+        public static String ToLowerSafe(this String value) => value?.ToLowerInvariant();
+
+        /// <summary>The part of the text that exists from startIndex on, at most length characters.</summary>
+        public static String SubstringSafe(this String value, Int32 startIndex, Int32 length)
+        {
+            if (value == null || startIndex >= value.Length)
+            {
+                return "";
+            }
+
+            startIndex = Math.Max(0, startIndex);
+            return value.Substring(startIndex, Math.Min(length, value.Length - startIndex));
+        }
+
+        /// <summary>True for a usable file name: not empty, no characters that a file system refuses, not "." or "..".</summary>
+        public static Boolean IsSafeFileName(this String value)
+            => !String.IsNullOrWhiteSpace(value) && value != "." && value != ".." && value == IoHelpers.ReplaceInvalidFileNameChars(value, null);
+
         public static String ToStringAndClear(this StringBuilder builder)
         {
             var text = builder.ToString();
@@ -200,6 +272,31 @@ namespace Zalbevan
             }
 
             return String.Join(separator, bytes.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
+        }
+
+        public static String ToBase64String(this Byte[] bytes) => bytes == null ? null : Convert.ToBase64String(bytes);
+
+        /// <summary>A new array: these bytes followed by the others.</summary>
+        public static Byte[] Append(this Byte[] bytes, params Byte[][] others) => others.Aggregate((IEnumerable<Byte>)bytes, (all, next) => all.Concat(next)).ToArray();
+
+        public static Boolean IsEqualTo(this Byte[] bytes, Byte[] other) => bytes != null && other != null && bytes.SequenceEqual(other);
+
+        /// <summary>The first count bytes equal other's count bytes from otherOffset on.</summary>
+        public static Boolean IsEqualTo(this Byte[] bytes, Byte[] other, Int32 otherOffset, Int32 count)
+            => bytes != null && other != null && bytes.Length >= count && other.Length >= otherOffset + count
+                && bytes.Take(count).SequenceEqual(other.Skip(otherOffset).Take(count));
+
+        /// <summary>Reads 4 bytes, most significant first.</summary>
+        public static Boolean TryGetBigEndianUInt32(this Byte[] bytes, Int32 offset, out UInt32 value)
+        {
+            value = 0;
+            if (bytes == null || offset < 0 || bytes.Length < offset + 4)
+            {
+                return false;
+            }
+
+            value = ((UInt32)bytes[offset] << 24) | ((UInt32)bytes[offset + 1] << 16) | ((UInt32)bytes[offset + 2] << 8) | bytes[offset + 3];
+            return true;
         }
 
         public static Byte[] SubArray(Byte[] bytes, Int32 offset, Int32 count)

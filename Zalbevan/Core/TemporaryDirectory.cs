@@ -18,6 +18,10 @@ namespace Zalbevan
 
         public Boolean CopyAllFrom(String sourceDirectoryPath) => IoHelpers.CopyDirectory(sourceDirectoryPath, this.DirectoryPath, true);
 
+        public Boolean CopyAllTo(String targetDirectoryPath) => IoHelpers.CopyDirectory(this.DirectoryPath, targetDirectoryPath, true);
+
+        public void Delete() => IoHelpers.DeleteDirectory(this.DirectoryPath);
+
         public void Dispose() => IoHelpers.DeleteDirectory(this.DirectoryPath);
     }
 }
