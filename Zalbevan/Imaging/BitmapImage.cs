@@ -146,7 +146,7 @@ namespace Zalbevan
         /// Scales the image to the given size in place; the result is a PNG. An SVG is drawn at
         /// that size.
         /// </summary>
-        public void Resize(Int32 width, Int32 height)
+        public Boolean Resize(Int32 width, Int32 height)
         {
             if (width <= 0 || height <= 0)
             {
@@ -156,6 +156,7 @@ namespace Zalbevan
             using var bitmap = this.DecodePixels(width, height);
             this._data = SkiaImaging.Encode(bitmap, BitmapImageFormat.Png);
             this.UpdateImageInfo();
+            return true;
         }
 
         public void Resize(PluginImageSize imageSize) => this.Resize(imageSize.GetWidth(), imageSize.GetWidth());

@@ -9,5 +9,11 @@ namespace Zalbevan
         /// for null.
         /// </summary>
         public static Boolean IsValid(this ActionString actionString) => actionString != null && !String.IsNullOrEmpty(actionString.ActionName);
+
+        public static Boolean IsGenericPlugin(this ActionString actionString) => global::EvteFen.ServiceStrings.IsGenericPlugin(actionString);
+
+        public static Boolean IsProfileAction(this ActionString actionString) => global::EvteFen.ServiceStrings.IsProfileAction(actionString);
+
+        public static Boolean IsMacroAction(this ActionString actionString) => global::EvteFen.ServiceStrings.IsMacroAction(actionString);
     }
 }
