@@ -2,7 +2,6 @@ namespace EvteFen
 {
     using System;
 
-    using EvteFen.ControlBusMessages;
     using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
@@ -37,11 +36,11 @@ namespace EvteFen
         {
             // Only Install and ReinstallFromFile produce an event. Any other operation finishes
             // without notifying clients.
-            if (b.Operation == PluginInstallerOperation.Install)
+            if (b.Operation == PluginInstallationOperation.Install)
             {
                 this.SendEvent(MessageCommands.InstallPluginFinished, new ControlBusPluginInstallationFinishedEventArgs(b.PluginName, b.ErrorCode));
             }
-            else if (b.Operation == PluginInstallerOperation.ReinstallFromFile)
+            else if (b.Operation == PluginInstallationOperation.Reinstall)
             {
                 this.SendEvent(MessageCommands.ReinstallPluginFinished, new ControlBusPluginInstallationFinishedEventArgs(b.PluginName, b.ErrorCode));
             }

@@ -2,7 +2,6 @@ namespace EvteFen
 {
     using System;
 
-    using EvteFen.CoreMessages;
     using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>

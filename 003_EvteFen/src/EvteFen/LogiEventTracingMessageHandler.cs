@@ -1,8 +1,8 @@
 namespace EvteFen
 {
     using System;
+    using EvteFen = global::Zalbevan.EvteFen;
 
-    using EvteFen.LogiEventTracingMessages;
 
     public class LogiEventTracingMessageHandler: EvteFenMessageHandler
     {
