@@ -8,6 +8,14 @@ namespace EvteFen
     /// </summary>
     public class BatchedMessage
     {
+        public BatchedMessage(byte[] data, MessagePriority priority)
+        {
+            Data = data;
+            Priority = priority;
+            Timestamp = DateTime.UtcNow;
+            Size = data?.Length ?? 0;
+        }
+
         public byte[] Data { get; set; }
         public MessagePriority Priority { get; set; }
         public DateTime Timestamp { get; set; }

@@ -134,7 +134,8 @@ namespace EvteFen
 
                         // A failed connection is not fatal. The handler is still created, but the
                         // main logging system is left uninitialized.
-                        if (localClient.Connect("<plugin-server-address>"))
+                        localClient.ChannelName = WebExtensionPlugin.GetChannelName(Constants.BrowserName);
+                        if (localClient.Connect(Constants.BrowserName))
                         {
                             // Initialize the main logging system after connection is established
                             Log.InitializeLogging();
@@ -142,7 +143,15 @@ namespace EvteFen
                         }
 
                         // Step 6: Create message handler with timeout parameters
-                        handler = new(localClient, inputStream!, outputStream!, messageReadTimeoutSeconds: 37, processingTimeoutSeconds: 43, broadcastTimeoutSeconds: 39);
+                        handler = new(localClient, inputStream!, outputStream!);
+
+                        // Browser messages go on to the service's web-extension channel
+                        var forwardingHandler = new ProtocolForwardingHandler(localClient);
+                        handler.MessageReceived += message =>
+                        {
+                            forwardingHandler.HandleMessage(message);
+                            return Task.CompletedTask;
+                        };
 
                         // Subscribe to Chrome disconnection event (works on all platforms)
                         handler.ChromeDisconnected += () =>

@@ -5,12 +5,12 @@ namespace EvteFen
     /// </summary>
     public sealed class ProtocolForwardingHandler : IMessageHandler
     {
-        private readonly LogiLocalClient _client;
+        private readonly GarlanixLocalClient _client;
 
         /// <summary>
         /// The client is stored as given; no null check is made here.
         /// </summary>
-        public ProtocolForwardingHandler(LogiLocalClient client)
+        public ProtocolForwardingHandler(GarlanixLocalClient client)
         {
             _client = client;
         }
@@ -18,6 +18,6 @@ namespace EvteFen
         /// <summary>
         /// Each message goes to the client unchanged; this handler adds no framing or buffering.
         /// </summary>
-        public void HandleMessage(byte[] message) => _client.SendMessage(message);
+        public void HandleMessage(byte[] message) => _client.SendToService(message);
     } 
 }

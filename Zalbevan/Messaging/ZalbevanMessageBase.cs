@@ -31,6 +31,7 @@ namespace Zalbevan
             this.Name = name;
         }
 
+        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public ZalbevanMessageType Type { get; set; }
 
         public String Name { get; set; }

@@ -48,6 +48,7 @@ namespace Zalbevan
             this.Data = data;
         }
 
+        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public ZalbevanErrorCodes ErrorCode { get; set; } = ZalbevanErrorCodes.Success;
 
         public String ErrorMessage { get; set; }

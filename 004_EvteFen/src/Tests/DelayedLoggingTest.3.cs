@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Zalbevan.ServiceApp;
-using Zalbevan.ServiceApp.LogUploader;
 
 namespace EvteFen.Tests
 {

@@ -1,4 +1,3 @@
-using ZalbevanShared;
 using EvteFen;
 using System;
 using System.IO;
@@ -116,7 +115,7 @@ namespace EvteFen.Tests
 
                 // Using blocks dispose in reverse order, so the handler is disposed before both
                 // streams and the client it was given.
-                using (var logiClient = new LogiLocalClient())
+                using (var logiClient = new GarlanixLocalClient())
                 {
                     Logger.Trace("  4. Testing plugin communication functionality...");
 
@@ -152,7 +151,7 @@ namespace EvteFen.Tests
 
                 Logger.Trace("  1. Testing safe JSON object usage (no static dependencies)...");
 
-                using (var logiClient = new LogiLocalClient())
+                using (var logiClient = new GarlanixLocalClient())
                 {
                     // Test that we can create and use objects without static initialization issues
                     var testObj = new { TestProperty = "test", Number = 42 };
@@ -269,7 +268,7 @@ namespace EvteFen.Tests
         {
             Logger.Trace("  1. Testing plugin communication path safety...");
 
-            using (var logiClient = new LogiLocalClient())
+            using (var logiClient = new GarlanixLocalClient())
             using (var outputStream = new MemoryStream())
             using (var inputStream = new MemoryStream())
             using (var plugin = new AsyncNativeMessagingHandler(logiClient, outputStream, inputStream))
@@ -303,7 +302,7 @@ namespace EvteFen.Tests
                 Logger.Trace("  2. Testing that the plugin handles errors without crashing...");
 
                 // Test that the plugin can handle the exception without crashing
-                using (var logiClient = new LogiLocalClient())
+                using (var logiClient = new GarlanixLocalClient())
                 {
                     // Null is passed on purpose. Any exception type counts as handled, and only
                     // its type name is logged. A call that returns normally also passes.
@@ -346,7 +345,7 @@ namespace EvteFen.Tests
                 // streams it uses.
                 using (var outputStream = new MemoryStream())
                 using (var inputStream = new MemoryStream())
-                using (var logiClient = new LogiLocalClient())
+                using (var logiClient = new GarlanixLocalClient())
                 using (var plugin = new AsyncNativeMessagingHandler(logiClient, outputStream, inputStream))
                 {
                     // Start the plugin

@@ -1,0 +1,150 @@
+namespace Zalbevan.Tests.Host004
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Text;
+    using System.Threading.Tasks;
+
+    using Xunit;
+
+    /// <summary>Runs alone: the host connects to the service's message server name, which no other test may hold meanwhile.</summary>
+    [CollectionDefinition(nameof(NativeMessagingHostTests), DisableParallelization = true)]
+    public class NativeMessagingHostCollection
+    {
+    }
+
+    /// <summary>
+    /// The native-messaging host as the browser starts it (frames on stdin/stdout), with the shared library's
+    /// message server standing in for the service: a channel of the browser's web-extension name.
+    /// </summary>
+    [Collection(nameof(NativeMessagingHostTests))]
+    public class NativeMessagingHostTests
+    {
+        private class WebExtensionChannel : ZalbevanMessageHandler
+        {
+            public WebExtensionChannel() => this.ChannelName = WebExtensionPlugin.GetChannelName("Chrome");
+
+            public BlockingCollection<ZalbevanMessageRequest> Requests { get; } = new BlockingCollection<ZalbevanMessageRequest>();
+
+            protected override Boolean TryPostProcessRequest(ZalbevanMessageRequest request, out Object response)
+            {
+                this.Requests.Add(request);
+                response = true;
+                return true;
+            }
+        }
+
+        private static Process StartHost()
+        {
+            var hostPath = typeof(global::EvteFen.ChromeNativeMessaging).Assembly.Location;
+            var startInfo = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            startInfo.ArgumentList.Add(hostPath);
+            startInfo.ArgumentList.Add("chrome-extension://test/");
+            return Process.Start(startInfo);
+        }
+
+        private static void WriteFrame(Stream stream, String json)
+        {
+            var body = Encoding.UTF8.GetBytes(json);
+            stream.Write(BitConverter.GetBytes(body.Length));
+            stream.Write(body);
+            stream.Flush();
+        }
+
+        private static String ReadFrame(Stream stream)
+        {
+            var header = ReadExactly(stream, 4);
+            return header == null ? null : Encoding.UTF8.GetString(ReadExactly(stream, BitConverter.ToInt32(header)));
+        }
+
+        private static Byte[] ReadExactly(Stream stream, Int32 length)
+        {
+            var buffer = new Byte[length];
+            for (var offset = 0; offset < length;)
+            {
+                var read = stream.Read(buffer, offset, length - offset);
+                if (read == 0)
+                {
+                    return null;
+                }
+
+                offset += read;
+            }
+
+            return buffer;
+        }
+
+        private static void RunWithHost(Action<WebExtensionChannel, Process> test)
+        {
+            var server = new ZalbevanMessageServer();
+            var channel = new WebExtensionChannel();
+            server.AddChannel(channel);
+            Assert.True(server.Start(global::EvteFen.ServiceStrings.MessageServerName));
+            using var host = StartHost();
+            try
+            {
+                Assert.True(Task.Run(() => { while (channel.ClientIds.Length == 0) { Task.Delay(50).Wait(); } }).Wait(TimeSpan.FromSeconds(20)), "the host did not attach to the web-extension channel");
+                test(channel, host);
+            }
+            finally
+            {
+                if (!host.HasExited)
+                {
+                    host.Kill();
+                }
+
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void BrowserFrameReachesTheServiceAndServiceMessageComesBackAsFrame()
+        {
+            RunWithHost((channel, host) =>
+            {
+                WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"OpenTab\",\"Parameters\":{\"url\":\"https://example.test/\"}}");
+                Assert.True(channel.Requests.TryTake(out var request, TimeSpan.FromSeconds(10)));
+                Assert.Equal("OpenTab", request.Name);
+                Assert.Equal("https://example.test/", request.GetRequiredParameterString("url"));
+
+                var pluginMessage = new ZalbevanMessageRequest("HighlightTab");
+                pluginMessage.Parameters["tabId"] = "7";
+                Assert.True(channel.SendMessage(pluginMessage));
+                var frame = Task.Run(() => ReadFrame(host.StandardOutput.BaseStream));
+                Assert.True(frame.Wait(TimeSpan.FromSeconds(10)));
+                var relayed = Newtonsoft.Json.JsonConvert.DeserializeObject<ZalbevanMessageRequest>(frame.Result);
+                Assert.Equal("HighlightTab", relayed.Name);
+                Assert.Equal("7", relayed.GetRequiredParameterString("tabId"));
+            });
+        }
+
+        [Fact]
+        public void BadFramesAreNotRelayed()
+        {
+            // A frame that is no JSON shape is rejected by the reader, which then stops reading: the next frame is not relayed either.
+            RunWithHost((channel, host) =>
+            {
+                WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"Unbalanced\"");
+                WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"AfterRejection\"}");
+                Assert.False(channel.Requests.TryTake(out _, TimeSpan.FromSeconds(3)));
+            });
+
+            // JSON that is not a request ends the host, as any failed deserialization in its client does.
+            RunWithHost((channel, host) =>
+            {
+                WriteFrame(host.StandardInput.BaseStream, "[1,2]");
+                Assert.True(host.WaitForExit(10000));
+                Assert.Equal(0, host.ExitCode);
+                Assert.Empty(channel.Requests);
+            });
+        }
+    }
+}
