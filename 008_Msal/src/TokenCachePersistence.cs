@@ -10,7 +10,7 @@ using Microsoft.Identity.Client;
 /// MSAL calls these hooks around every cache access. On disk, the cache is stored only in protected
 /// form.
 /// </summary>
-internal static class TokenCachePersistence
+internal static partial class TokenCachePersistence
 {
     private static readonly String filePath;
 

@@ -67,13 +67,13 @@ namespace Zalbevan.Cloud.Msal
                 // The "/.default" scope asks for the permissions configured on this app's own
                 // registration.
                 this.scopes.Add(NativeAuthenticator.ProdClientId + "/.default");
-                this.authority = NativeAuthenticator.ProdAuthority;
+                this.authority = Zalbevan.Cloud.ServiceHelpers.GetSignInAuthority(NativeAuthenticator.ProdAuthority);
                 this.clientId = NativeAuthenticator.ProdClientId;
             }
             else
             {
                 this.scopes.Add(NativeAuthenticator.StagingClientId + "/.default");
-                this.authority = NativeAuthenticator.StagingAuthority;
+                this.authority = Zalbevan.Cloud.ServiceHelpers.GetSignInAuthority(NativeAuthenticator.StagingAuthority);
                 this.clientId = NativeAuthenticator.StagingClientId;
             }
         }

@@ -1,0 +1,97 @@
+namespace Zalbevan.Tests.Cloud
+{
+    using System;
+    using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Runtime.InteropServices;
+    using System.Threading.Tasks;
+
+    using Xunit;
+
+    using Zalbevan.Cloud;
+    using Zalbevan.Stubs.SignIn;
+
+    /// <summary>
+    /// The service's cloud sign-in (ZalbevanCloudClient over 008's NativeAuthenticator and MSAL) against the
+    /// sign-in stand-in, with the browser stand-in (signin/xdg-open) playing the user's browser.
+    /// </summary>
+    [Collection("Cloud")]
+    public class CloudSignInTests
+    {
+        [DllImport("libc", SetLastError = true)]
+        private static extern Int32 setenv(String name, String value, Int32 overwrite);
+
+        internal static Int32 FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static async Task<ZalbevanUserData> NextUser(ZalbevanCloudClient client, Func<Task> action)
+        {
+            var changed = new TaskCompletionSource<ZalbevanUserData>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var failed = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.LoginStatusChanged += (_, e) => changed.TrySetResult(e.UserData);
+            client.LoginFailed += (_, e) => failed.TrySetResult(e.Error);
+            await action();
+            var first = await Task.WhenAny(changed.Task, failed.Task, Task.Delay(TimeSpan.FromSeconds(60)));
+            Assert.True(first == changed.Task, first == failed.Task ? failed.Task.Result.ToString() : "no sign-in event within 60 s");
+            return changed.Task.Result;
+        }
+
+        [Fact]
+        public async Task SignInThroughTheAuthorityPersistsTheTokenCacheForTheNextStart()
+        {
+            var dataDirectory = Directory.CreateTempSubdirectory("zb-cloud-signin-").FullName;
+            Environment.SetEnvironmentVariable(Tracer.DataDirectoryVariable, dataDirectory);
+            var browserDirectory = Path.Combine(AppContext.BaseDirectory, "signin");
+            Environment.SetEnvironmentVariable("PATH", browserDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+
+            // The authority's certificate is trusted through OpenSSL's variable, which the native side reads
+            // when the process first checks a certificate (the server's own start does).
+            var server = new SignInServer(Path.Combine(dataDirectory, "authority"), Path.Combine(browserDirectory, "users.json"));
+            Assert.Equal(0, setenv("SSL_CERT_FILE", server.CertificateBundlePath, 1));
+            Environment.SetEnvironmentVariable("ZB_SIGNIN_CERT", server.CertificatePemPath);
+            await server.StartAsync(FreePort());
+            ZalbevanUserData user;
+            try
+            {
+                Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, server.BaseUrl);
+
+                var client = new ZalbevanCloudClient();
+                client.Start();
+                user = await NextUser(client, () => client.LoginAsync("en", "lng=en", "sfw=6.2.0", "mod=remote", "dev=4"));
+                Assert.Equal("5b0c3f52-8d0e-4c55-9a4e-2f6a1c7d9e10", user.AccountId);
+                Assert.Equal("user@zalbevan.example", user.EmailAddress);
+                Assert.Equal("Sample User", user.DisplayName);
+                client.Stop();
+            }
+            finally
+            {
+                await server.DisposeAsync();
+            }
+
+            // The cache file is written protected (no token in plain text) ...
+            var cacheFile = Path.Combine(dataDirectory, "CloudTokenCache.bin");
+            Assert.DoesNotContain("refresh_token", File.ReadAllText(cacheFile));
+
+            // ... and the next start signs the user in from it, with the authority gone.
+            var next = new ZalbevanCloudClient();
+            var again = await NextUser(next, () => Task.Run(next.Start));
+            Assert.Equal(user.AccountId, again.AccountId);
+
+            // Signing out empties the cache: a later start finds no user.
+            Assert.Null(await NextUser(next, next.LogoutAsync));
+            var later = new ZalbevanCloudClient();
+            var signedIn = false;
+            later.LoginStatusChanged += (_, e) => signedIn = e.UserData != null;
+            later.Start();
+            await Task.Delay(2000);
+            Assert.False(signedIn);
+        }
+    }
+}
