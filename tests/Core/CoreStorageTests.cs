@@ -1,0 +1,82 @@
+namespace Zalbevan.Tests.Core
+{
+    using System;
+    using System.IO;
+    using System.IO.Compression;
+    using System.Security.Cryptography;
+    using System.Text;
+
+    using Xunit;
+
+    // Tests that point ZALBEVAN_DATA_DIRECTORY elsewhere run one at a time (the "Cloud" collection sets it too).
+    [Collection("Cloud")]
+    public class CoreStorageTests
+    {
+        private static String NewDirectory() => Directory.CreateTempSubdirectory("zb-core-").FullName;
+
+        [Fact]
+        public void SettingsPersistInTheirFile()
+        {
+            var filePath = Path.Combine(NewDirectory(), ZalbevanSettings.FileName);
+            var settings = new ZalbevanSettings(filePath);
+            String changedKey = null;
+            settings.SettingChanged += (sender, e) => changedKey = e.Key;
+
+            settings.Set("ScaleFactor", 150, SettingsCategory.Device);
+            Assert.Equal("ScaleFactor", changedKey);
+            settings.SetLastSeenDevice(DeviceType.Zalbevan2);
+
+            var reloaded = new ZalbevanSettings(filePath);
+            Assert.Equal(150, reloaded.Get("ScaleFactor", 100, SettingsCategory.Device));
+            Assert.Equal(100, reloaded.Get("ScaleFactor", 100));
+            Assert.Equal(DeviceType.Zalbevan2, reloaded.GetLastSeenAlkuperainenDevice());
+            Assert.Equal(DeviceType.Unknown, reloaded.GetLastSeenExtendedFamilyDevice());
+            Assert.True(reloaded.Get("ScaleFactor", true, SettingsCategory.Device));
+        }
+
+        [Fact]
+        public void LoggingAndProtectedDataLiveInTheDataDirectory()
+        {
+            var dataDirectory = NewDirectory();
+            Environment.SetEnvironmentVariable(Tracer.DataDirectoryVariable, dataDirectory);
+
+            Tracer.EnableLogFilePermanently(true);
+            Assert.True(File.Exists(Path.Combine(dataDirectory, "EnableLogging")));
+            Assert.True(Tracer.IsLogFileEnabled());
+            Tracer.Trace("core test {0}", 42);
+            Assert.Contains("core test 42", File.ReadAllText(Tracer.GetLogFilePath()));
+            Tracer.EnableLogFilePermanently(false);
+            Assert.False(Tracer.IsLogFileEnabled());
+
+            var data = Encoding.UTF8.GetBytes("refresh token");
+            var protectedData = ProtectedDataHelper.Protect(data, Encoding.UTF8.GetBytes("entropy A"));
+            Assert.True(File.Exists(Path.Combine(dataDirectory, ProtectedDataHelper.KeyFileName)));
+            Assert.Equal(data, ProtectedDataHelper.Unprotect(protectedData, Encoding.UTF8.GetBytes("entropy A")));
+            Assert.ThrowsAny<CryptographicException>(() => ProtectedDataHelper.Unprotect(protectedData, Encoding.UTF8.GetBytes("entropy B")));
+        }
+
+        [Fact]
+        public void ZipRoundTripRefusesEntriesOutsideTheTarget()
+        {
+            var directory = NewDirectory();
+            var profileDirectory = Path.Combine(directory, "profile");
+            IoHelpers.WriteTextFile(Path.Combine(profileDirectory, "info.json"), "{\"name\":\"A\"}");
+            IoHelpers.WriteBinaryFile(Path.Combine(profileDirectory, "Icons", "a.png"), new Byte[] { 1, 2, 3 });
+
+            var zipFilePath = Path.Combine(directory, "profile.zip");
+            Assert.True(ZipHelpers.ZipDirectory(zipFilePath, profileDirectory, true));
+            Assert.Equal("{\"name\":\"A\"}", ZipHelpers.ExtractTextFile(zipFilePath, "profile/info.json"));
+            Assert.True(ZipHelpers.ExtractToDirectory(zipFilePath, Path.Combine(directory, "out")));
+            Assert.Equal(new Byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(directory, "out", "profile", "Icons", "a.png")));
+
+            var evilFilePath = Path.Combine(directory, "evil.zip");
+            using (var archive = ZipFile.Open(evilFilePath, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("../escaped.txt");
+            }
+
+            Assert.False(ZipHelpers.ExtractToDirectory(evilFilePath, Path.Combine(directory, "evil")));
+            Assert.False(File.Exists(Path.Combine(directory, "escaped.txt")));
+        }
+    }
+}
