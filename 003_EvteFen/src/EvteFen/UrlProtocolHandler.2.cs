@@ -6,7 +6,7 @@ namespace EvteFen
     using System.Threading;
     using System.Threading.Tasks;
 
-    public class UrlProtocolHandler : EvteFenManagerBase
+    public partial class UrlProtocolHandler : EvteFenManagerBase
     {
         private class UrlRequest
         {
@@ -108,7 +108,7 @@ namespace EvteFen
                 var url = request.Url;
                 Tracer.Trace($"[UrlProtocolHandler] {url} requested by {request.ClientId}.");
 
-                var match = Regex.Match(url, @"^log(i)?(d)?(s)?://([\s\S]*?)/([\s\S]*)$", RegexOptions.IgnoreCase);
+                var match = Regex.Match(url, @"^zalbevan://([\s\S]*?)/([\s\S]*)$", RegexOptions.IgnoreCase);
                 if (!match.Success)
                 {
                     throw this.InvalidUrlStructure();
@@ -267,7 +267,7 @@ namespace EvteFen
 
         private Boolean ExecutePlugin(String url, String argument)
         {
-            var match = Regex.Match(argument, @"^([:\w\.]+)/(install|reinstall|uninstall|reload|unload)(/([\s\S]*))?$", RegexOptions.IgnoreCase);
+            var match = Regex.Match(argument, @"^([:\w\.]+)/(install|reinstall|uninstall|reload|unload)(?:/([\s\S]*))?$", RegexOptions.IgnoreCase);
             if (!match.Success)
             {
                 Tracer.Error("Invalid plugin action format.");
