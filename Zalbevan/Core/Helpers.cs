@@ -50,6 +50,14 @@ namespace Zalbevan
         /// <summary>The macOS code paths run on every OS but Windows (on Linux over the stand-ins of Apple's frameworks).</summary>
         public static Boolean IsMacintosh() => !IsWindows();
 
+        // Keys of a macOS application bundle's Info.plist.
+        public const String ApplicationBundleIconFileKey = "CFBundleIconFile";
+        public const String ApplicationBundleVersionKey = "CFBundleShortVersionString";
+        public const String ApplicationBundleDisplayNameKey = "CFBundleDisplayName";
+
+        /// <summary>The operating system as plugins name it (the macOS one on every OS but Windows).</summary>
+        public static ZalbevanOperatingSystem GetOperatingSystem() => IsWindows() ? ZalbevanOperatingSystem.Windows : ZalbevanOperatingSystem.Mac;
+
         public static Boolean IsDebugBuild()
         {
 #if DEBUG
