@@ -52,26 +52,38 @@ namespace Zalbevan
         public ZalbevanException GetParameterException(String parameterName)
             => new ZalbevanException($"Missing or invalid parameter '{parameterName}' in message '{this.Name}'", ZalbevanErrorCodes.InvalidParameter, null);
 
-        public Boolean TryGetParameterString(String parameterName, out String value)
+        /// <summary>True and the value when the parameter is present; otherwise value stays as it was.</summary>
+        public Boolean TryGetParameterString(String parameterName, ref String value)
+        {
+            if (!this.TryGetParameter(parameterName, out var found))
+            {
+                return false;
+            }
+
+            value = found;
+            return true;
+        }
+
+        private Boolean TryGetParameter(String parameterName, out String value)
         {
             value = null;
             return parameterName != null && this.Parameters != null && this.Parameters.TryGetValue(parameterName, out value) && value != null;
         }
 
         public String GetParameterString(String parameterName, String defaultValue = null)
-            => this.TryGetParameterString(parameterName, out var value) ? value : defaultValue;
+            => this.TryGetParameter(parameterName, out var value) ? value : defaultValue;
 
         public String GetRequiredParameterString(String parameterName)
-            => this.TryGetParameterString(parameterName, out var value) ? value : throw this.GetParameterException(parameterName);
+            => this.TryGetParameter(parameterName, out var value) ? value : throw this.GetParameterException(parameterName);
 
         public Boolean GetParameterBoolean(String parameterName, Boolean defaultValue)
-            => this.TryGetParameterString(parameterName, out var value) && Boolean.TryParse(value.Trim(), out var result) ? result : defaultValue;
+            => this.TryGetParameter(parameterName, out var value) && Boolean.TryParse(value.Trim(), out var result) ? result : defaultValue;
 
         public Boolean GetRequiredParameterBoolean(String parameterName)
             => Boolean.TryParse(this.GetRequiredParameterString(parameterName).Trim(), out var result) ? result : throw this.GetParameterException(parameterName);
 
         public Int32 GetParameterInt32(String parameterName, Int32 defaultValue)
-            => this.TryGetParameterString(parameterName, out var value) && Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : defaultValue;
+            => this.TryGetParameter(parameterName, out var value) && Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : defaultValue;
 
         public Int32 GetRequiredParameterInt32(String parameterName)
             => Int32.TryParse(this.GetRequiredParameterString(parameterName), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : throw this.GetParameterException(parameterName);
@@ -90,14 +102,14 @@ namespace Zalbevan
             => TryParseEnum<T>(this.GetRequiredParameterString(parameterName), false, out var result) ? result : throw this.GetParameterException(parameterName);
 
         public T GetParameterEnum<T>(String parameterName, T defaultValue) where T : struct, Enum
-            => this.TryGetParameterString(parameterName, out var value) && TryParseEnum<T>(value, false, out var result) ? result : defaultValue;
+            => this.TryGetParameter(parameterName, out var value) && TryParseEnum<T>(value, false, out var result) ? result : defaultValue;
 
         /// <summary>Flags take a combination: "A, B" or a number.</summary>
         public T GetRequiredParameterFlagsEnum<T>(String parameterName) where T : struct, Enum
             => TryParseEnum<T>(this.GetRequiredParameterString(parameterName), true, out var result) ? result : throw this.GetParameterException(parameterName);
 
         public T GetParameterFlagsEnum<T>(String parameterName, T defaultValue) where T : struct, Enum
-            => this.TryGetParameterString(parameterName, out var value) && TryParseEnum<T>(value, true, out var result) ? result : defaultValue;
+            => this.TryGetParameter(parameterName, out var value) && TryParseEnum<T>(value, true, out var result) ? result : defaultValue;
 
         private static Boolean TryParseEnum<T>(String value, Boolean flags, out T result) where T : struct, Enum
         {

@@ -99,8 +99,8 @@ namespace Zalbevan
 
         public Boolean Stop() => this.Stop(true);
 
-        /// <summary>Stops listening and the channels; the channels stay added (for a later Start) unless removeChannels.</summary>
-        public Boolean Stop(Boolean removeChannels)
+        /// <summary>Stops listening; with stopChannels also the channels' handlers (OnStop). The channels stay added for a later Start.</summary>
+        public Boolean Stop(Boolean stopChannels)
         {
             lock (this._startLock)
             {
@@ -109,14 +109,12 @@ namespace Zalbevan
                     return false;
                 }
 
-                foreach (var handler in this._channels.Values)
+                if (stopChannels)
                 {
-                    handler.Stop();
-                }
-
-                if (removeChannels)
-                {
-                    this._channels.Clear();
+                    foreach (var handler in this._channels.Values)
+                    {
+                        handler.Stop();
+                    }
                 }
             }
 
