@@ -3,6 +3,7 @@ namespace EvteFen
     using System;
     using System.IO;
     using System.Threading;
+    using Zalbevan.LogiConnection;
 
     /// <summary>
     /// Provides common functionality for sending and receiving binary messages.

@@ -1,6 +1,7 @@
 namespace EvteFen
 {
     using System;
+    using Zalbevan.LogiConnection;
 
     /// <summary>
     /// Simple server for sending and receiving binary messages.

@@ -11,7 +11,6 @@ namespace EvteFen
 
     using Newtonsoft.Json;
 
-    using Action = Zalbevan.ApplicationProfiles.Action;
     using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler

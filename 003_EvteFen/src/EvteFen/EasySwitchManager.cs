@@ -85,7 +85,7 @@ internal class EasySwitchMessageHandler : EvteFen.EvteFenMessageHandler
         this._easysSwitchManager = EasySwitchManager;
     }
 
-    private System.Object UpdateEasySwitch(EvteFen.ZalbevanMessageRequest messageRequest)
+    private System.Object UpdateEasySwitch(ZalbevanMessageRequest messageRequest)
     {
         // Devices must not be null, because UpdateEasySwitch clears the list before it enumerates
         // the input.

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using EvteFen = global::Zalbevan.EvteFen;
 
-public partial class PluginInstaller : EvteFenManagerBase
+public class PluginInstaller : EvteFenManagerBase
 {
     public class MarketplacePluginInfoModel
     {

@@ -21,7 +21,6 @@ namespace EvteFen
 
     public partial class ZalbevanWebSocketServer
     {
-        private readonly EvteFen evteFen;
 
         /// <summary>
         /// Resolves the application named in the request for the request's device type; an unknown

@@ -8,9 +8,6 @@ namespace EvteFen
     using EvteFen = global::Zalbevan.EvteFen;
     public partial class ZalbevanWebSocketServer
     {
-        private readonly EvteFen evteFen;
-        private ApplicationProfileInfo?   activeProfileInfo;
-        private readonly List<CopiedMacro> copiedMacros;
 
         /// <summary>
         /// Prepares a copied entry for the transfer area. Supported modes are dropped, group names
