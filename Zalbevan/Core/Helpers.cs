@@ -115,16 +115,16 @@ namespace Zalbevan
             }
         }
 
-        /// <summary>Runs the function on another thread; false if it fails, throws or is not done within the timeout (ms, -1 for none).</summary>
-        public static Boolean TryExecuteBooleanFunc(Func<Boolean> function, Int32 timeout)
+        /// <summary>Runs the function on another thread; false if it fails, throws or is not done within the timeout (seconds, -1 for none).</summary>
+        public static Boolean TryExecuteBooleanFunc(Func<Boolean> function, Int32 timeoutSeconds)
         {
             var task = StartNewTask(() => TryExecuteBooleanFunc(function), TaskCreationOptions.LongRunning);
-            if (task.Wait(timeout))
+            if (task.Wait(timeoutSeconds < 0 ? Timeout.Infinite : timeoutSeconds * 1000))
             {
                 return task.Result;
             }
 
-            Tracer.Error($"{function.Method.Name} did not finish within {timeout} ms");
+            Tracer.Error($"{function.Method.Name} did not finish within {timeoutSeconds} s");
             return false;
         }
 
