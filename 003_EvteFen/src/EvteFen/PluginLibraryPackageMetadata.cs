@@ -27,6 +27,12 @@ namespace EvteFen
 
         public String PluginFileName { get; set; }
 
+        /// <summary>For a remote plugin: the runtime that hosts it (see <see cref="PluginRuntimeType"/>).</summary>
+        public String PluginRuntime { get; set; }
+
+        /// <summary>For a remote plugin: its entry point, relative to the package directory or absolute.</summary>
+        public String EntryPoint { get; set; }
+
         public String PluginFolderWin { get; set; } = "bin/win";
 
         public String PluginFolderMac { get; set; } = "bin/mac";
@@ -81,6 +87,9 @@ namespace EvteFen
 
         [YamlIgnore]
         public Boolean IsVirtualPlugin => String.Equals(this.PluginType, VirtualPluginType, StringComparison.OrdinalIgnoreCase);
+
+        public PluginRuntimeType GetPluginRuntime()
+            => Enum.TryParse<PluginRuntimeType>(this.PluginRuntime, true, out var runtimeType) ? runtimeType : PluginRuntimeType.Unknown;
 
         /// <summary>The plugin's assembly for the running operating system.</summary>
         public String GetPluginFilePath(String pluginDirectoryPath)

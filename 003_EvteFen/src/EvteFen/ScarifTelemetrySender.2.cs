@@ -10,7 +10,7 @@ namespace EvteFen
     /// Uploads telemetry files from one folder to the pipeline server, or only renames them when
     /// uploading is off.
     /// </summary>
-    public class ScarifTelemetrySender
+    public partial class ScarifTelemetrySender
     {
         private Task _watcherTask;
 
@@ -268,7 +268,7 @@ namespace EvteFen
             }
 
             // Every environment uses the same batch path, e.g. PRD_SERVER_URL + "/ec/v1/batch".
-            return server + "/ec/v1/batch";
+            return GetTelemetryServerUrl(server) + "/ec/v1/batch";
         }
     }
 }

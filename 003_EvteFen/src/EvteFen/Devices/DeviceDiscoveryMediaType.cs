@@ -14,6 +14,24 @@ namespace EvteFen.Devices
         Remote = 32,
         Hid = 64,
         /// <summary>
+        /// The device simulator running on this machine, announced by its runtime port file.
+        /// </summary>
+        Emulator = 128,
+        Network = NetworkAdapter,
+        HTTP = NetworkAdapter,
+        /// <summary>
+        /// Devices attached to this machine: USB serial ones and the simulator standing in for one.
+        /// </summary>
+        Usb = Serial | Emulator,
+        /// <summary>
+        /// The console family's connection (MIDI over USB or the network).
+        /// </summary>
+        EthernetAndUsb = Midi,
+        USB = Usb,
+        UsbViaRawUsbProtocol = Hid,
+        Bt = Bluetooth,
+        BluetoothDirectIo = 256,
+        /// <summary>
         /// Every bit except the sign bit is set, so All contains each flag.
         /// </summary>
         All = Int32.MaxValue
