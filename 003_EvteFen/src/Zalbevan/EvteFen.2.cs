@@ -360,7 +360,6 @@ namespace Zalbevan
             this.controlBusServer.Start(Service.ControlBus.GetServerName());
 
             this.messageServer.AddChannel(new Service.CoreMessageHandler(this));
-            this.messageServer.AddChannel(new Service.ConfigurationWindowMessageHandler(this));
             this.messageServer.AddChannel(new Service.ZalbevanConfigMessageHandler(this));
             this.messageServer.AddChannel(this.EventSourceManager.MessageHandler);
             this.messageServer.AddChannel(this.ContextualWheel.MessageHandler);
