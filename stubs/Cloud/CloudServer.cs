@@ -133,7 +133,7 @@ namespace Zalbevan.Stubs.Cloud
         private void HandleMarketplace(HttpListenerResponse response, String[] segments, String query)
         {
             // "packages" alone is the list; "[<filter>/]packages/<name>" one entry. The filters ("included=prereleases",
-            // "excluded=prereleases") come in the query or as the path segment before "packages".
+            // "excluded=prereleases", "prereleases") come in the query or as the path segment before "packages".
             var packagesIndex = Array.IndexOf(segments, "packages");
             if (packagesIndex < 0 || packagesIndex > 1 || segments.Length > packagesIndex + 2)
             {
@@ -141,8 +141,9 @@ namespace Zalbevan.Stubs.Cloud
                 return;
             }
 
-            var filters = query + (packagesIndex == 1 ? "&" + segments[0] : "");
-            var includePrereleases = filters.Contains("included=prereleases", StringComparison.OrdinalIgnoreCase);
+            var filter = packagesIndex == 1 ? segments[0] : "";
+            var includePrereleases = (query + "&" + filter).Contains("included=prereleases", StringComparison.OrdinalIgnoreCase)
+                                     || filter.Equals("prereleases", StringComparison.OrdinalIgnoreCase);
             var packages = CloudMarketplace.ReadPackages(Path.Combine(this._dataDirectory, "marketplace"), this.BaseUrl + "/files/marketplace/", includePrereleases);
             if (segments.Length == packagesIndex + 1)
             {
