@@ -14,6 +14,14 @@ namespace Zalbevan
         Debug
     }
 
+    /// <summary>The level of a log line written with Tracer.Trace(message, traceType).</summary>
+    public enum TraceType
+    {
+        Trace,
+        Warning,
+        Error
+    }
+
     public class LoggingEnabledChangedEventArgs : EventArgs
     {
         public LoggingEnabledChangedEventArgs(Boolean enabled) => this.Enabled = enabled;
@@ -71,6 +79,22 @@ namespace Zalbevan
         }
 
         public static void Trace(String message) => WriteIfEnabled("TRC", message, null, null);
+
+        public static void Trace(String message, TraceType traceType)
+        {
+            switch (traceType)
+            {
+                case TraceType.Error:
+                    Error(message);
+                    break;
+                case TraceType.Warning:
+                    Warning(message);
+                    break;
+                default:
+                    Trace(message);
+                    break;
+            }
+        }
 
         public static void Trace(String format, params Object[] args) => WriteIfEnabled("TRC", format, args, null);
 

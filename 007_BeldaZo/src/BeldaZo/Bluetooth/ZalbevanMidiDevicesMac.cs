@@ -6,6 +6,7 @@ using Zalbevan.Midi;
 using CoreMidi;
 
 namespace BeldaZo.Bluetooth {
+    using Midi = CoreMidi.Midi;
     public class ZalbevanMidiDevicesMac: IZalbevanMidiDevices {
         public enum DeviceCategory {
             NONE,
@@ -20,7 +21,9 @@ namespace BeldaZo.Bluetooth {
         }
         public enum MidiPortType {
             INPUT,
-            OUTPUT
+            OUTPUT,
+            kMidiPortTypeIn = INPUT,
+            kMidiPortTypeOut = OUTPUT
         }
 
         /// <summary>

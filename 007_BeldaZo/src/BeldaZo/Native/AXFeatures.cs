@@ -19,6 +19,9 @@ namespace BeldaZo.Native
     /// </summary>
     public class AXFeatures
     {
+        /// <summary>The identifier that the Camera Raw dialog's own elements carry.</summary>
+        public const String StandardCameraRawIdentifierWindow = "CameraRawDialog";
+
 #region Constants
 
         /// <summary>

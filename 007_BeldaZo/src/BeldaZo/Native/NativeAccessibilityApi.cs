@@ -9,7 +9,9 @@ namespace BeldaZo.Native
     {
 
         Attribute,
-        Ind
+        Ind,
+        Attributes = Attribute,
+        IndexPath = Ind
     }
 
     public enum AXAttribute : int
@@ -21,6 +23,11 @@ namespace BeldaZo.Native
         AXDescription,
         AXRoleDescription,
         AXRole,
-        AXHelp
+        AXHelp,
+        AXValue,
+        AXParent,
+        kAXValueAttribute = AXValue,
+        kAXDescriptionAttribute = AXDescription,
+        kAXParentAttribute = AXParent
     }
 }

@@ -70,6 +70,10 @@ namespace BeldaZo.Native
         None = 0,
         HoldDown = 1,
         HoldUp = 2,
-        PushRelease = 3
+        PushRelease = 3,
+        KeyDown = HoldDown,
+        KeyUp = HoldUp,
+        KeyPress = PushRelease,
+        Tap = PushRelease
     }
 }

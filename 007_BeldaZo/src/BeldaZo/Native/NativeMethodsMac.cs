@@ -55,6 +55,8 @@ namespace BeldaZo.Native
             PREVIOUS        = 18,
             ILLUMINATION_UP   = 21,
             ILLUMINATION_DOWN = 22,
+            NX_KEYTYPE_BRIGHTNESS_UP = BRIGHTNESS_UP,
+            NX_KEYTYPE_BRIGHTNESS_DOWN = BRIGHTNESS_DOWN,
         };
 
         [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit", EntryPoint = "IORegistryEntryFromPath")]
@@ -590,7 +592,7 @@ namespace BeldaZo.Native
                 return;
             }
 
-            using (var source = new CGEventSource(CGEventSourceStateID.HidSystem))
+            using (var source = new CGEventSource(CoreGraphics.CGEventSourceStateID.HidSystem))
             {
                 foreach (var character in text)
                 {

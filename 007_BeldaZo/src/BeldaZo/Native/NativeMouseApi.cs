@@ -7,13 +7,17 @@ namespace BeldaZo.Native
     public enum CGEventField : uint {
 
         kCGMouseEventClickState = 1,
+        MouseEventClickState = kCGMouseEventClickState,
     }
 
     public enum CGMouseButton {
 
         kCGMouseButtonLeft = 0,
         kCGMouseButtonRight = 1,
-        kCGMouseButtonCenter = 2
+        kCGMouseButtonCenter = 2,
+        Left = kCGMouseButtonLeft,
+        Right = kCGMouseButtonRight,
+        Center = kCGMouseButtonCenter
     }
 
     /// <summary>
@@ -31,7 +35,8 @@ namespace BeldaZo.Native
 
         kCGHIDEventTap = 0,
         kCGSessionEventTap = 1,
-        kCGAnnotatedSessionEventTap = 2
+        kCGAnnotatedSessionEventTap = 2,
+        HID = kCGHIDEventTap
 
     }
 

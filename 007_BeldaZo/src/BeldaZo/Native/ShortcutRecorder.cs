@@ -55,7 +55,7 @@ namespace BeldaZo.Native
             }
 
             var virtualKeyCode = default(VirtualKeyCode);
-            if (!VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, ref virtualKeyCode))
+            if (!VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, out virtualKeyCode))
             {
                 Tracer.Warning("Error converting key code");
                 return;

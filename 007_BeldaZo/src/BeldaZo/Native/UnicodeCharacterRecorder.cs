@@ -72,7 +72,7 @@ namespace BeldaZo.Native
             var virtualKeyCode = default(VirtualKeyCode);
             // If conversion fails, the marker checks are skipped and the key is judged by its text
             // alone.
-            if (VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, ref virtualKeyCode))
+            if (VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, out virtualKeyCode))
             {
                 var modifiers = ParseModifierFlags(e.ModifierFlags);
 

@@ -1,0 +1,295 @@
+namespace Zalbevan.Tests.Native
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+
+    using AppKit;
+
+    using MacFrameworks;
+
+    using NativeInteropMac.IOKit;
+
+    using Xunit;
+
+    using Zalbevan.Midi;
+
+    /// <summary>
+    /// One job of the macOS native layer a test, through NativeAppMac as the service calls it; the
+    /// effect is read from what the framework stand-ins kept, or from the files written.
+    /// </summary>
+    [Collection("Native layer")]
+    public class NativeLayerJobTests
+    {
+        private readonly INativeApi _nativeApi;
+
+        public NativeLayerJobTests(NativeAppMacFixture fixture) => this._nativeApi = fixture.NativeApi;
+
+        [Fact]
+        public void KeyMouseAndMediaKeysArePostedAsQuartzEvents()
+        {
+            var nativeMethods = this._nativeApi.GetNativeMethods();
+
+            nativeMethods.SendKeyboardShortcut(VirtualKeyCode.C, ModifierKey.Command);
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "KeyDown keycode=8 flags=0x100008"));
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "KeyUp keycode=8 flags=0x100008"));
+
+            MacHost.MouseX = 100;
+            MacHost.MouseY = 200;
+            nativeMethods.MouseMove(10, -5);
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "MouseMoved at 110,195"));
+            nativeMethods.MouseDoubleClick(MouseButton.Right);
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "RightMouseUp at 110,195 button=Right clicks=2"));
+
+            nativeMethods.MediaPlayPause();
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "SystemDefined subtype=8 data1=0x10000A"));
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "SystemDefined subtype=8 data1=0x10000B"));
+        }
+
+        [Fact]
+        public void ShortcutTypedWhileRecordingIsReportedWithItsName()
+        {
+            var keyboard = this._nativeApi.GetNativeKeyboard();
+            var recorded = new BlockingCollection<NativeKeyboardShortcutEventArgs>();
+            keyboard.KeyboardShortcutRecorded += (sender, e) => recorded.Add(e);
+
+            Assert.True(keyboard.StartKeyboardShortcutRecording());
+            // The helper watches the keyboard now; the user presses C (macOS key code 8).
+            System.Threading.Thread.Sleep(300);
+            NativeAppMacFixture.UserTypesKey(8, 0, "c", "U.S.");
+
+            var shortcut = NativeAppMacFixture.Next(recorded);
+            Assert.Equal(VirtualKeyCode.C, shortcut.KeyboardKey.VirtualKeyCode);
+            Assert.Equal("C", shortcut.DisplayName);
+            Assert.Equal((UInt32)0x409, shortcut.KeyboardLayoutId);
+        }
+
+        [Fact]
+        public void ApplicationLaunchActivationAndExitAreReported()
+        {
+            var processEvents = this._nativeApi.GetNativeProcessEvents();
+            var events = new BlockingCollection<String>();
+            processEvents.ProcessStarted += (sender, e) => events.Add("started " + e.ProcessName);
+            processEvents.ProcessActivated += (sender, e) => events.Add("activated " + e.ProcessName);
+            processEvents.ProcessExited += (sender, e) => events.Add("exited " + e.ProcessName);
+
+            var application = NSWorkspace.SharedWorkspace.LaunchApplication(4242, "com.example.editor", "Editor", "/Applications/Editor.app");
+            var launched = new[] { NativeAppMacFixture.Next(events), NativeAppMacFixture.Next(events) };
+            Assert.Contains("started com.example.editor", launched);
+            Assert.Contains("activated com.example.editor", launched);
+            Assert.Equal("com.example.editor", this._nativeApi.GetNativeMethods().GetActiveProcessName());
+
+            application.Terminate();
+            Assert.Equal("exited com.example.editor", NativeAppMacFixture.Next(events));
+        }
+
+        [Fact]
+        public void ClipboardTextGoesThroughThePasteboard()
+        {
+            var nativeMethods = this._nativeApi.GetNativeMethods();
+
+            nativeMethods.ClipboardSetText("copied text");
+            Assert.Equal("copied text", MacHost.PasteboardString);
+            Assert.Equal("copied text", nativeMethods.ClipboardGetText());
+
+            nativeMethods.ClipboardClear();
+            Assert.Null(nativeMethods.ClipboardGetText());
+        }
+
+        [Fact]
+        public void SleepWakeAndScreenLockAreReported()
+        {
+            var systemEvents = this._nativeApi.GetNativeSystemEvents();
+            var events = new BlockingCollection<String>();
+            systemEvents.SystemPowerModeChanged += (sender, e) => events.Add(e.IsSystemResumed ? "resumed" : "suspended");
+            systemEvents.SystemLockChanged += (sender, e) => events.Add(e.IsSystemLocked ? "locked" : "unlocked");
+            systemEvents.StartListening();
+            try
+            {
+                NSWorkspace.Notifications.Post(NSWorkspace.Notifications.WillSleepName);
+                Assert.Equal("suspended", NativeAppMacFixture.Next(events));
+                NSWorkspace.Notifications.Post(NSWorkspace.Notifications.DidWakeName);
+                Assert.Equal("resumed", NativeAppMacFixture.Next(events));
+                Foundation.NSDistributedNotificationCenter.DefaultCenter.PostNotificationName("com.apple.screenIsLocked");
+                Assert.Equal("locked", NativeAppMacFixture.Next(events));
+            }
+            finally
+            {
+                systemEvents.StopListening();
+                ((IDisposable)systemEvents).Dispose();
+            }
+        }
+
+        [Fact]
+        public void UsbSerialDevicePluggedInAndOutIsReported()
+        {
+            var usbEvents = this._nativeApi.GetNativeUsbEvents();
+            var events = new BlockingCollection<String>();
+            usbEvents.DeviceConnected += (deviceId, vid, pid) => events.Add($"connected {deviceId} {vid:X4}:{pid:X4}");
+            usbEvents.DeviceDisconnected += (deviceId, vid, pid) => events.Add($"disconnected {deviceId}");
+            usbEvents.StartListening();
+            var portTarget = Path.GetTempFileName();
+            try
+            {
+                SerialPortIOKit.Plug("zb-test-serial", 0x046D, 0xC232, "/dev/cu.usbmodemZBTEST1", portTarget);
+                Assert.Equal("connected zb-test-serial 046D:C232", NativeAppMacFixture.Next(events));
+                Assert.Contains(usbEvents.GetSerialUsbDevices(), d => d.SerialPortName == "/dev/cu.usbmodemZBTEST1" && d.Pid == 0xC232);
+
+                SerialPortIOKit.Unplug("zb-test-serial");
+                Assert.Equal("disconnected zb-test-serial", NativeAppMacFixture.Next(events));
+            }
+            finally
+            {
+                usbEvents.Dispose();
+                File.Delete(portTarget);
+            }
+        }
+
+        [Fact]
+        public void MidiDeviceIsFoundAndExchangesShortAndSysExMessages()
+        {
+            var device = CoreMidi.Midi.AddDevice("Zalbevan Live");
+            try
+            {
+                var devices = this._nativeApi.GetZalbevanMidiDevices();
+                var index = devices.GetFirstInputDeviceIndex();
+                Assert.Equal(index, devices.GetFirstOutputDeviceIndex());
+                Assert.Contains("Zalbevan Live", devices.GetInputDeviceNames());
+
+                using (var midiDevice = this._nativeApi.GetMidiDevice())
+                {
+                    var received = new BlockingCollection<String>();
+                    midiDevice.ShortMessageReceived += (sender, e) => received.Add("short " + BitConverter.ToString(e.Data));
+                    midiDevice.LongMessageReceived += (sender, e) => received.Add("sysex " + BitConverter.ToString(e.Data));
+                    midiDevice.Open(index, index);
+
+                    midiDevice.SendShortMessage(new Byte[] { 0xE7, 0xEB, 0x01 });
+                    Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: E7-EB-01"));
+
+                    device.Source.Receive(new Byte[] { 0x90, 0x3C, 0x7F });
+                    Assert.Equal("short 90-3C-7F", NativeAppMacFixture.Next(received));
+                    device.Source.Receive(new Byte[] { 0xF0, 0x00, 0x01, 0xF7 });
+                    Assert.Equal("sysex F0-00-01-F7", NativeAppMacFixture.Next(received));
+                }
+            }
+            finally
+            {
+                CoreMidi.Midi.RemoveDevice(device);
+            }
+        }
+
+        [Fact]
+        public void OverlayIsShownPaintedAndHidden()
+        {
+            var overlay = this._nativeApi.GetNativeOverlay();
+            Assert.NotNull(overlay);
+            var icon = MakePng(SkiaSharp.SKColors.Red);
+            overlay.Create(new List<Byte[]> { MakePng(SkiaSharp.SKColors.Blue) }, null);
+
+            overlay.Show("Volume", icon, "50 %", 0);
+            Assert.NotNull(MacHost.WaitFor("NSWindow.OrderFront", "OverlayPanel"));
+            Assert.NotNull(MacHost.WaitFor("SKCanvasView.Paint"));
+
+            overlay.Hide();
+            Assert.NotNull(MacHost.WaitFor("NSWindow.OrderOut", "OverlayPanel"));
+        }
+
+        [Fact]
+        public void SoundIsPlayedAndItsEndReported()
+        {
+            var wavePath = Path.Combine(Path.GetTempPath(), $"zb-sound-{Guid.NewGuid():N}.wav");
+            WriteWave(wavePath, 0.2);
+            try
+            {
+                using (var player = this._nativeApi.CreateNativeSoundPlayer())
+                {
+                    var stopped = new BlockingCollection<Object>();
+                    player.Tag = "beep";
+                    player.PlaybackStopped += (sender, e) => stopped.Add(e.Tag);
+                    Assert.True(player.Load(wavePath));
+
+                    Assert.True(player.Play(0.5f, null));
+                    Assert.Equal(NativeSoundPlayerPlaybackState.Playing, player.GetPlaybackState());
+                    Assert.NotNull(MacHost.WaitFor("AVAudioPlayer.Play", Path.GetFileName(wavePath)));
+                    Assert.Equal("beep", NativeAppMacFixture.Next(stopped));
+                    Assert.Equal(NativeSoundPlayerPlaybackState.Stopped, player.GetPlaybackState());
+                }
+            }
+            finally
+            {
+                File.Delete(wavePath);
+            }
+        }
+
+        [Fact]
+        public void AutostartWritesAndRemovesTheLaunchAgent()
+        {
+            var service = this._nativeApi.GetNativeService();
+            var plistPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "LaunchAgents", "com.garlanix.pluginservice.launch.plist");
+            service.EnableServiceAutoStartup(false);
+            Assert.False(service.IsServiceAutoStartupEnabled());
+
+            service.EnableServiceAutoStartup(true);
+            Assert.True(service.IsServiceAutoStartupEnabled());
+            var plist = File.ReadAllText(plistPath);
+            Assert.Contains(Path.Combine("Zalbevan Service", "Zalbevan Service.app"), plist);
+            Assert.DoesNotContain("##TARGET-PROCESS-PATH##", plist);
+
+            service.EnableServiceAutoStartup(false);
+            Assert.False(File.Exists(plistPath));
+        }
+
+        [Fact]
+        public void BlockAdjustmentFollowsTheDraggedPointer()
+        {
+            var block = this._nativeApi.GetNativeBlock();
+            var events = new BlockingCollection<String>();
+            block.AdjustmentStarted += (sender, e) => events.Add($"started {e.DeviceId} {e.ControlId}");
+            block.AdjustmentChanged += (sender, e) => events.Add($"changed {e.DY}");
+            block.AdjustmentStopped += (sender, e) => events.Add($"stopped {e.ControlId}");
+
+            block.StartAdjustment("block-1", 3);
+            Assert.Equal("started block-1 3", NativeAppMacFixture.Next(events));
+            NSEvent.UserDragsMouse(-4);
+            Assert.Equal("changed -4", NativeAppMacFixture.Next(events));
+            NSEvent.UserReleasesMouse();
+            Assert.Equal("stopped 3", NativeAppMacFixture.Next(events));
+        }
+
+        private static Byte[] MakePng(SkiaSharp.SKColor color)
+        {
+            using (var bitmap = new SkiaSharp.SKBitmap(16, 16))
+            {
+                bitmap.Erase(color);
+                using (var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+                {
+                    return data.ToArray();
+                }
+            }
+        }
+
+        private static void WriteWave(String path, Double seconds)
+        {
+            const Int32 SampleRate = 8000;
+            var samples = (Int32)(SampleRate * seconds);
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write("RIFF"u8.ToArray());
+                writer.Write(36 + samples);
+                writer.Write("WAVEfmt "u8.ToArray());
+                writer.Write(16);
+                writer.Write((Int16)1);
+                writer.Write((Int16)1);
+                writer.Write(SampleRate);
+                writer.Write(SampleRate);
+                writer.Write((Int16)1);
+                writer.Write((Int16)8);
+                writer.Write("data"u8.ToArray());
+                writer.Write(samples);
+                writer.Write(new Byte[samples]);
+            }
+        }
+    }
+}
