@@ -9,7 +9,7 @@ using ClientHelpers = Zalbevan.Cloud.ServiceHelpers;
 using OtherHelpers = global::EvteFen.ServiceHelpers;
 using EvteFen = global::Zalbevan.EvteFen;
 
-public class ZalbevanCloudManager : EvteFenManagerBase
+public partial class ZalbevanCloudManager : EvteFenManagerBase
 {
     private readonly ZalbevanCloudClient ZalbevanCloudClient;
 
@@ -103,6 +103,8 @@ public class ZalbevanCloudManager : EvteFenManagerBase
                 // login that was started.
                 return ZalbevanErrorCodes.Success;
             }
+
+            this.LoginStatusRequested?.Invoke(this, EventArgs.Empty);
 
             var serviceVersion = new List<String> { Helpers.ZalbevanSoftwareVersion.ToString() };
 
