@@ -14,6 +14,16 @@ namespace EvteFen
         /// <summary>The path of the remote plugin endpoint.</summary>
         public const String RemotePluginHandlerPath = RemotePluginMessageHandler.RootPath;
 
+        /// <summary>The name of the endpoint of the Synapse application (devices, profiles, login status).</summary>
+        public const String SynapseDomainName = "Synapse";
+
+        public const String SynapseHandlerPath = "/synapse";
+
+        /// <summary>The name of the endpoint of device-control clients (the device list and its changes).</summary>
+        public const String DeviceControlDomainName = "DeviceControl";
+
+        public const String DeviceControlHandlerPath = "/devicecontrol";
+
         /// <summary>The file the server writes its port to, in the service's temporary directory.</summary>
         public const String PortFileName = "WebSocketMultiServer.port";
     }

@@ -292,6 +292,8 @@ namespace Zalbevan
             stepTimer.AddStep("ConfigurationWindow.Start()");
 
             this.MultiServer.AddEndpoint(this.PluginManager.RemotePluginMessageHandler, Service.WebSocketMultiServer.RemotePluginDomainName, Service.WebSocketMultiServer.RemotePluginHandlerPath);
+            this.MultiServer.AddEndpoint(new Service.SynapseServerMessageHandler(this.nativeApi, this), Service.WebSocketMultiServer.SynapseDomainName, Service.WebSocketMultiServer.SynapseHandlerPath);
+            this.MultiServer.AddEndpoint(new Service.DeviceControlMessageHandler(this.nativeApi, this), Service.WebSocketMultiServer.DeviceControlDomainName, Service.WebSocketMultiServer.DeviceControlHandlerPath);
             // Port 0 lets the server pick a free port, which it records under PortFileName.
             this.MultiServer.Start(0, Service.WebSocketMultiServer.PortFileName);
 
