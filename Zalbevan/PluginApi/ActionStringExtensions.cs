@@ -5,6 +5,12 @@ namespace Zalbevan
     public static class ActionStringExtensions
     {
         /// <summary>
+        /// Separates a dynamic folder's name from "Command" / "Adjustment" in the names of its
+        /// command and adjustment.
+        /// </summary>
+        public const String DynamicFolderCommandSeparator = "__df__";
+
+        /// <summary>
         /// True when the action is named (an action name, with or without a plugin name); false
         /// for null.
         /// </summary>

@@ -22,6 +22,55 @@ namespace Zalbevan
         protected virtual String GetBundleName() => "";
 
         /// <summary>
+        /// The name the operating system knows the application by (bundle name on macOS).
+        /// </summary>
+        public String GetProcessOrBundleName() => Helpers.IsMacintosh() && !String.IsNullOrEmpty(this.BundleName) ? this.BundleName : this.ProcessName;
+
+        /// <summary>
+        /// True when the application is in the foreground.
+        /// </summary>
+        public Boolean IsActive()
+        {
+            var name = this.GetProcessOrBundleName();
+            return !String.IsNullOrEmpty(name) && String.Equals(this.Plugin?.GetNativeMethods()?.GetActiveProcessName(), name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Raised when the application comes to the foreground.
+        /// </summary>
+        public event EventHandler<EventArgs> ApplicationActivated;
+
+        /// <summary>
+        /// Every name the operating system may know the application by: its process name and its
+        /// bundle name, those that are set.
+        /// </summary>
+        public String[] GetProcessOrBundleNames() => Array.FindAll(new[] { this.ProcessName, this.BundleName }, name => !String.IsNullOrEmpty(name));
+
+        protected void OnApplicationActivated() => this.ApplicationActivated?.Invoke(this, EventArgs.Empty);
+
+        public Boolean IsRunning()
+        {
+            var name = this.GetProcessOrBundleName();
+            return !String.IsNullOrEmpty(name) && (this.Plugin?.GetNativeMethods()?.IsProcessRunning(name) ?? false);
+        }
+
+        /// <summary>
+        /// Brings the application to the foreground; false for a plugin without application.
+        /// </summary>
+        public Boolean Activate()
+        {
+            var name = this.GetProcessOrBundleName();
+            var nativeMethods = this.Plugin?.GetNativeMethods();
+            if (String.IsNullOrEmpty(name) || nativeMethods == null)
+            {
+                return false;
+            }
+
+            nativeMethods.ActivateProcess(name);
+            return true;
+        }
+
+        /// <summary>
         /// Sends a key with its modifiers; false when the application takes no keyboard input or
         /// the plugin has no native API.
         /// </summary>

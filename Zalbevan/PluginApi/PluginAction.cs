@@ -1,6 +1,7 @@
 namespace Zalbevan
 {
     using System;
+    using System.Collections.Generic;
 
     /// <summary>
     /// An action of a plugin: a command (runs once per press) or an adjustment (turned by a dial,
@@ -43,6 +44,31 @@ namespace Zalbevan
         }
 
         public Boolean HasParameter { get; protected set; }
+
+        /// <summary>
+        /// A disabled action is not run.
+        /// </summary>
+        public Boolean IsEnabled { get; set; } = true;
+
+        /// <summary>
+        /// An action that can be assigned as it is (enabled and shown).
+        /// </summary>
+        public Boolean IsReadyToUse => this.IsEnabled && !this.IsHidden;
+
+        /// <summary>
+        /// Whether the names of the action's parameters are offered for translation.
+        /// </summary>
+        public Boolean LocalizeParameters { get; set; } = true;
+
+        /// <summary>
+        /// The parameters the action can be assigned with (none for a plain action).
+        /// </summary>
+        public virtual IEnumerable<PluginActionParameter> GetActionParameters() => Array.Empty<PluginActionParameter>();
+
+        /// <summary>
+        /// The name of the adjustment's reset command.
+        /// </summary>
+        public String CreateResetAction() => this.GetResetActionName();
 
         /// <summary>
         /// Whether holding the control repeats the command.

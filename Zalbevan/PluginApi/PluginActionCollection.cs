@@ -101,6 +101,31 @@ namespace Zalbevan
             return true;
         }
 
+        /// <summary>
+        /// The name an action shows for an assignment's values (a reset command's that of its
+        /// adjustment); false when the action gives none.
+        /// </summary>
+        public Boolean TryGetCommandDisplayName(String actionName, ActionEditorActionParameters actionParameters, out String displayName)
+        {
+            displayName = this._actions.TryGetAction(PluginAction.RemoveResetPrefix(actionName), out T action) ? action.InvokeGetDisplayName(actionParameters) : null;
+            return !String.IsNullOrEmpty(displayName);
+        }
+
+        public Boolean TryGetAdjustmentDisplayName(String actionName, ActionEditorActionParameters actionParameters, out String displayName) => this.TryGetCommandDisplayName(actionName, actionParameters, out displayName);
+
+        public Boolean TryGetCommandImage(String actionName, ActionEditorActionParameters actionParameters, PluginImageSize imageSize, out BitmapImage image)
+        {
+            image = this._actions.TryGetAction(PluginAction.RemoveResetPrefix(actionName), out T action) ? action.InvokeGetImage(actionParameters, imageSize) : null;
+            return image != null;
+        }
+
+        /// <summary>
+        /// The image for a state; actions without states draw one image for all.
+        /// </summary>
+        public Boolean TryGetCommandImage(String actionName, ActionEditorActionParameters actionParameters, String stateName, PluginImageSize imageSize, out BitmapImage image) => this.TryGetCommandImage(actionName, actionParameters, imageSize, out image);
+
+        public Boolean TryGetAdjustmentImage(String actionName, ActionEditorActionParameters actionParameters, PluginImageSize imageSize, out BitmapImage image) => this.TryGetCommandImage(actionName, actionParameters, imageSize, out image);
+
         public IEnumerator<T> GetEnumerator() => this._actions.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();

@@ -41,4 +41,21 @@ namespace Zalbevan
         /// </summary>
         public String Value => this.Name;
     }
+
+    /// <summary>
+    /// A parameter of an adjustment with the limits of its value.
+    /// </summary>
+    public class PluginAdjustmentParameter : PluginActionParameter
+    {
+        public PluginAdjustmentParameter(String name, String displayName, String groupName, Double? adjustmentMinValue, Double? adjustmentMaxValue)
+            : base(name, displayName, groupName)
+        {
+            this.AdjustmentMinValue = adjustmentMinValue;
+            this.AdjustmentMaxValue = adjustmentMaxValue;
+        }
+
+        public Double? AdjustmentMinValue { get; }
+
+        public Double? AdjustmentMaxValue { get; }
+    }
 }

@@ -24,12 +24,23 @@ namespace Zalbevan
             }
         }
 
+        /// <summary>
+        /// The name of the command that changes workspaces.
+        /// </summary>
+        public const String ChangeWorkspaceCommand = "ChangeWorkspace";
+
         public Plugin Plugin { get; internal set; }
 
+        public override IEnumerable<PluginActionParameter> GetActionParameters() => this.GetParameters();
+
         /// <summary>
-        /// A disabled action is not run.
+        /// The parameters; false when the action has none.
         /// </summary>
-        public Boolean IsEnabled { get; set; } = true;
+        public Boolean TryGetParameters(out PluginActionParameter[] parameters)
+        {
+            parameters = this.GetParameters();
+            return parameters != null && parameters.Length > 0;
+        }
 
         /// <summary>
         /// Adds a parameter value the action can be assigned with.
@@ -194,6 +205,13 @@ namespace Zalbevan
             : base(false, displayName, description, groupName, hasReset, supportedDevices)
         {
         }
+
+        /// <summary>
+        /// The lowest and highest value the adjustment reaches, when it has limits.
+        /// </summary>
+        public Double? AdjustmentMinValue { get; protected set; }
+
+        public Double? AdjustmentMaxValue { get; protected set; }
 
         protected virtual void ApplyAdjustment(String actionParameter, Int32 diff)
         {

@@ -75,9 +75,9 @@ namespace Zalbevan
         /// The command that opens the folder and runs its buttons (the folder's action name is
         /// its parameter).
         /// </summary>
-        public String CommandName => $"{this.Name}{ActionString.PluginNamePartSeparator}Command";
+        public String CommandName => $"{this.Name}{ActionStringExtensions.DynamicFolderCommandSeparator}Command";
 
-        public String AdjustmentName => $"{this.Name}{ActionString.PluginNamePartSeparator}Adjustment";
+        public String AdjustmentName => $"{this.Name}{ActionStringExtensions.DynamicFolderCommandSeparator}Adjustment";
 
         public DeviceType SupportedDevices { get; protected set; } = DeviceType.All;
 

@@ -12,6 +12,8 @@ namespace Zalbevan
 
         public static Boolean HasOnlyOneMode(this Plugin plugin) => plugin.GetFlatModes().Length <= 1;
 
+        public static PluginMode[] GetFlatModes(Plugin plugin) => plugin.GetFlatModes();
+
         public static Boolean IsGenericPlugin(this Plugin plugin) => plugin != null && global::EvteFen.ServiceStrings.IsGenericPluginName(plugin.Name);
     }
 }

@@ -30,6 +30,11 @@ namespace Zalbevan
 
         public BitmapImage Icon256x256 { get; set; }
 
+        /// <summary>
+        /// The largest icon the plugin has.
+        /// </summary>
+        public BitmapImage Icon => this.Icon256x256 ?? this.Icon48x48 ?? this.Icon32x32 ?? this.Icon16x16;
+
         public UInt32 BackgroundColor { get; set; }
 
         public UInt32 ForegroundColor { get; set; }

@@ -26,6 +26,11 @@ namespace Zalbevan
     {
         event EventHandler<LanguageChangedEventArgs> ZalbevanLanguageChanged;
 
+        /// <summary>
+        /// The language the service shows its own texts in.
+        /// </summary>
+        String ZalbevanLanguage { get; }
+
         String GetPluginLanguage(String pluginName);
 
         CultureInfo GetPluginCultureInfo(String pluginName);
@@ -59,6 +64,8 @@ namespace Zalbevan
         }
 
         public String CurrentLanguage => this._callbacks.GetPluginLanguage(this._pluginName);
+
+        public String ZalbevanLanguage => this._callbacks.ZalbevanLanguage;
 
         public CultureInfo CurrentCultureInfo => this._callbacks.GetPluginCultureInfo(this._pluginName);
 
@@ -109,6 +116,11 @@ namespace Zalbevan
         public String CurrentLanguage => this.Engine?.CurrentLanguage ?? "en";
 
         public String[] SupportedLanguages => this.Engine?.SupportedLanguages ?? new[] { "en" };
+
+        /// <summary>
+        /// The service's language ("en" before the service sets it).
+        /// </summary>
+        public String ZalbevanLanguage => this.Engine?.ZalbevanLanguage ?? "en";
 
         public Boolean TryGetString(String text, out String result)
         {

@@ -22,7 +22,7 @@ namespace Zalbevan
             this.PluginName = String.IsNullOrEmpty(pluginName) ? "Plugin" : Path.GetFileName(pluginName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         }
 
-        public String PluginName { get; }
+        public String PluginName { get; private set; }
 
         public static String GetLogFilePath(String pluginName) => Path.Combine(PluginLogFile.GetLogDirectoryPath(), $"{pluginName}.log");
 
@@ -43,7 +43,14 @@ namespace Zalbevan
             }
         }
 
-        public void Start() => this.Info("Log started");
+        /// <summary>
+        /// Names the log after the plugin once its name is known, and starts it.
+        /// </summary>
+        public void Start(String pluginName)
+        {
+            this.PluginName = pluginName;
+            this.Info("Log started");
+        }
 
         public void Verbose(String message) => this.Write("VERBOSE", message, null);
 
