@@ -186,7 +186,7 @@ namespace EvteFen
 				{
 					return ModelFactory.CreateProfileActionModel(evteFen, action.Name, null);
 				}
-				return ZalbevanWebSocketServer.CreatePluginActionModel(parameter, plugin, action.Name, false, action.GroupName);
+				return ZalbevanWebSocketServer.CreatePluginActionModel(action, parameter, plugin);
 			}
 
 			foreach (PluginAction item in plugin.GetActions().Where((PluginAction action) => action.IsDeviceSupported(deviceType)))

@@ -24,15 +24,15 @@ namespace EvteFen
 
             if (ppa.ProfileMacro != null)
             {
-                ppa.ProfileMacro.GroupName = ExtractSubgroupName(ppa.ProfileMacro.GroupName, ap);
+                ppa.ProfileMacro.GroupName = ExtractSubgroupName(ppa.ProfileMacro.GroupName, ap, stateName);
             }
             else if (ppa.ProfileAction1 != null)
             {
-                ppa.ProfileAction1.GroupName = ExtractSubgroupName(ppa.ProfileAction1.GroupName, ap);
+                ppa.ProfileAction1.GroupName = ExtractSubgroupName(ppa.ProfileAction1.GroupName, ap, stateName);
             }
             else if (ppa.ProfileAction2 != null)
             {
-                ppa.ProfileAction2.GroupName = ExtractSubgroupName(ppa.ProfileAction2.GroupName, ap);
+                ppa.ProfileAction2.GroupName = ExtractSubgroupName(ppa.ProfileAction2.GroupName, ap, stateName);
             }
 
             if (ppa.ProfileMacro != null)

@@ -56,6 +56,67 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// LastButton aliases PadButton15 at 41. A loop from 0 to LastButton covers every control
         /// except TouchPanel, and ToString may return either name.
         /// </summary>
-        LastButton = 41
+        LastButton = 41,
+
+        // Other names the touch consoles' code uses for these controls.
+        Screen = TouchWheel,
+        TouchGrid = TouchPanel,
+        Encoder1 = LeftEncoder1,
+        Encoder2 = LeftEncoder2,
+        Encoder8 = RightEncoder3,
+        Button1 = RoundButton1,
+        Button2 = RoundButton2,
+        ButtonC = RoundButton8,
+        RoundButton12 = RoundButton8,
+
+        // Controls outside the grid.
+        ScrollWheel = 42,
+        ScrollWheelClick = 43,
+        Dpad1 = 44,
+        Dpad2 = 45,
+        ButtonF = 46,
+        Function = ButtonF,
+        OptionBack = 47,
+        Scrubber = 48,
+        KeyLeft0 = 49,
+        KeyLeft1 = 50,
+        KeyLeft7 = 56,
+        KeyRight1 = 57,
+        SquareButton1 = 58,
+        SquareButton8 = 65,
+
+        /// <summary>
+        /// The system keys, Reserved1 (home) to Reserved56; Reserved8 is the long-press key.
+        /// </summary>
+        Reserved1 = 66,
+        Reserved8 = 73,
+        Reserved56 = 121,
+
+        /// <summary>
+        /// LEDs are addressed by the code of the control they light, as one byte: the chain runs
+        /// from the first encoder (Knob1, also the logo end of the chain) to the last control of
+        /// each model (Button385 on the Live and Live S, TouchButton369 on the 2, Touch15 on the
+        /// stream controller).
+        /// </summary>
+        Knob1 = LeftEncoder1,
+        Knob = LeftEncoder1,
+        Logo = LeftEncoder1,
+        Encoder1LED = LeftEncoder1,
+        Button385 = RoundButton8,
+        TouchButton369 = RightEncoder3,
+        Touch15 = PadButton15,
+        ModeLedA = 122,
+        ModeLedB = 123,
+        ModeLedF = 124,
+        EncoderTapLedBlueVertical = 125,
+        LeftButtonLight = 126,
+        MiddleButtonLight = 127,
+        GreenWheelLight = 128,
+        RedWheelLight = 129,
+
+        /// <summary>
+        /// The loopback test message, sent with this code as its message type.
+        /// </summary>
+        Loopback = 0xC8,
     }
 }

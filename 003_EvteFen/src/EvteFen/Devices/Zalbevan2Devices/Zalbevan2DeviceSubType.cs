@@ -16,5 +16,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
         Zalbevan20 = 3,
         [DisplayName("Zalbevan CT CR")]
         Zalbevan21 = 4,
+
+        // The names the device code gives the models.
+        Unknown = None,
+        ZalbevanLive = Zalbevan30,
+        ZalbevanCt = Zalbevan20,
+        [DisplayName("Zalbevan Live S")]
+        ZalbevanLiveS = 5,
+        [DisplayName("Zalbevan Live S Bema")]
+        ZalbevanLiveSBema = 6,
     }
 }

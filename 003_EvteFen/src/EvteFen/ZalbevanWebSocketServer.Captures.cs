@@ -1,0 +1,164 @@
+namespace EvteFen
+{
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// The state that the helpers of the copy, paste and image steps (ZalbevanWebSocketServer.11.cs)
+    /// take by reference, and the forms their callers use, which put the callers' values into that
+    /// state.
+    /// </summary>
+    public partial class ZalbevanWebSocketServer
+    {
+        private struct DeviceRequestContext
+        {
+            public DeviceType deviceType;
+            public String serialNumber;
+            public String profileName;
+            public String applicationName;
+        }
+
+        private struct CopyProfileActionsContext
+        {
+            public ApplicationProfile profile;
+        }
+
+        private struct CopySessionHolder
+        {
+            public JsonProfileWriter item;
+        }
+
+        private struct ActionCopyState
+        {
+            public String name;
+        }
+
+        private struct ActionLookupContext
+        {
+            public String name;
+            public ApplicationProfile profile;
+            public ProfileActionData state;
+        }
+
+        private struct PasteState
+        {
+            public String text;
+        }
+
+        private struct CallSiteHolder
+        {
+            public JsonProfileReader callSites;
+        }
+
+        private struct DefaultGroupHolder
+        {
+            public String key;
+        }
+
+        private struct MacroPasteState
+        {
+            public ApplicationProfile profile;
+        }
+
+        private struct ProfileHolder
+        {
+            public ApplicationProfile profile;
+        }
+
+        private struct ModeActionsHolder
+        {
+            public ApplicationModeActions modeActions;
+        }
+
+        private struct EncoderHolder
+        {
+            public ProfileLayoutEncoder encoder;
+        }
+
+        private struct DynamicPagesHolder
+        {
+            public ProfileLayoutMode mode;
+        }
+
+        private struct EventPayloadHolder
+        {
+            public Object language;
+        }
+
+        private struct PluginHolder
+        {
+            public Plugin plugin;
+        }
+
+        private void WriteProfileMacroAction(ApplicationProfileMacro profileMacro, ApplicationProfile profile, JsonProfileWriter writer, ref String groupName)
+        {
+            var context = new CopyProfileActionsContext { profile = profile };
+            var session = new CopySessionHolder { item = writer };
+            var copyState = new ActionCopyState { name = groupName };
+            this.WriteProfileMacroAction(profileMacro, ref context, ref session, ref copyState);
+        }
+
+        private void WriteProfileActionEntry(ApplicationAction profileAction, ApplicationProfile profile, JsonProfileWriter writer, ref String groupName)
+        {
+            var context = new CopyProfileActionsContext { profile = profile };
+            var session = new CopySessionHolder { item = writer };
+            var copyState = new ActionCopyState { name = groupName };
+            this.WriteProfileActionEntry(profileAction, ref context, ref session, ref copyState);
+        }
+
+        private void WriteApplicationProfileAction(ApplicationProfileAction profileAction, ApplicationProfile profile, JsonProfileWriter writer, ref String groupName)
+        {
+            var context = new CopyProfileActionsContext { profile = profile };
+            var session = new CopySessionHolder { item = writer };
+            var copyState = new ActionCopyState { name = groupName };
+            this.WriteApplicationProfileAction(profileAction, ref context, ref session, ref copyState);
+        }
+
+        /// <summary>The group of a copied action relative to the copied group.</summary>
+        private static String ExtractSubgroupName(String groupName, ApplicationProfile profile, String copiedGroupName)
+        {
+            var context = new ActionLookupContext { name = copiedGroupName, profile = profile };
+            return ExtractSubgroupName(groupName, ref context);
+        }
+
+        private static void CopyActionMetadata(String actionName, String stateName, ProfileActionData actionData, ApplicationProfile profile)
+        {
+            var context = new ActionLookupContext { profile = profile, state = actionData };
+            CopyActionMetadata(actionName, stateName, ref context);
+        }
+
+        private static String CombineActionGroup(String groupName, String targetGroupName, JsonProfileReader transfer, String pastedGroupName)
+        {
+            var pasteState = new PasteState { text = pastedGroupName };
+            var callSite = new CallSiteHolder { callSites = transfer };
+            var defaultGroup = new DefaultGroupHolder { key = targetGroupName };
+            return CombineActionGroup(groupName, ref pasteState, ref callSite, ref defaultGroup);
+        }
+
+        private void PasteProfileActions2(ApplicationProfile profile, List<String> actionNames)
+        {
+            var state = new MacroPasteState { profile = profile };
+            this.PasteProfileActions2(actionNames, ref state);
+        }
+
+        private void CopyActionImage(DeviceControlActionType controlActionType, ApplicationProfile profile, ApplicationModeActions modeActions, ProfileLayoutEncoder encoder)
+        {
+            var profileHolder = new ProfileHolder { profile = profile };
+            var modeActionsHolder = new ModeActionsHolder { modeActions = modeActions };
+            var encoderHolder = new EncoderHolder { encoder = encoder };
+            CopyActionImage(controlActionType, ref profileHolder, ref modeActionsHolder, ref encoderHolder);
+        }
+
+        private void AddPluginPages(String pluginName, String modeName, ProfileLayoutMode layoutMode)
+        {
+            var pages = new DynamicPagesHolder { mode = layoutMode };
+            this.AddPluginPages(pluginName, modeName, ref pages);
+        }
+
+        private static Action2 CreatePluginActionModel(PluginAction pluginAction, PluginActionParameter pluginActionParameter, Plugin plugin)
+        {
+            var pluginHolder = new PluginHolder { plugin = plugin };
+            return CreatePluginActionModel(pluginAction, pluginActionParameter, ref pluginHolder);
+        }
+    }
+}
