@@ -46,14 +46,13 @@ namespace Zalbevan.Tests.Cloud
         [Fact]
         public async Task SignInThroughTheAuthorityPersistsTheTokenCacheForTheNextStart()
         {
-            var dataDirectory = Directory.CreateTempSubdirectory("zb-cloud-signin-").FullName;
-            Environment.SetEnvironmentVariable(Tracer.DataDirectoryVariable, dataDirectory);
+            var authorityDirectory = Directory.CreateTempSubdirectory("zb-cloud-signin-").FullName;
             var browserDirectory = Path.Combine(AppContext.BaseDirectory, "signin");
             Environment.SetEnvironmentVariable("PATH", browserDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
             // The authority's certificate is trusted through OpenSSL's variable, which the native side reads
             // when the process first checks a certificate (the server's own start does).
-            var server = new SignInServer(Path.Combine(dataDirectory, "authority"), Path.Combine(browserDirectory, "users.json"));
+            var server = new SignInServer(authorityDirectory, Path.Combine(browserDirectory, "users.json"));
             Assert.Equal(0, setenv("SSL_CERT_FILE", server.CertificateBundlePath, 1));
             Environment.SetEnvironmentVariable("ZB_SIGNIN_CERT", server.CertificatePemPath);
             await server.StartAsync(FreePort());
@@ -76,7 +75,7 @@ namespace Zalbevan.Tests.Cloud
             }
 
             // The cache file is written protected (no token in plain text) ...
-            var cacheFile = Path.Combine(dataDirectory, "CloudTokenCache.bin");
+            var cacheFile = Path.Combine(Helpers.GetZalbevanDataDirectory(), "CloudTokenCache.bin");
             Assert.DoesNotContain("refresh_token", File.ReadAllText(cacheFile));
 
             // ... and the next start signs the user in from it, with the authority gone.
