@@ -22,7 +22,7 @@ namespace Zalbevan
         Released,
     }
 
-    public static class DeviceButtonEventTypeExtensions
+    public static class DeviceButtonEventExtensions
     {
         public static Boolean IsPress(this DeviceButtonEventType eventType)
             => eventType == DeviceButtonEventType.Press || eventType == DeviceButtonEventType.Down || eventType == DeviceButtonEventType.Pressed;

@@ -115,10 +115,8 @@ namespace Zalbevan
 
         public Int32 DeltaY { get; }
 
-        /// <summary>True when the finger went down on the screen.</summary>
-        public Boolean IsPress() => this.EventType == DeviceTouchEventType.Touch || this.EventType == DeviceTouchEventType.TouchDown || this.EventType == DeviceTouchEventType.Down;
+        public Boolean IsPress() => this.EventType.IsPress();
 
-        /// <summary>True when the finger left the screen.</summary>
-        public Boolean IsTouchUp() => this.EventType == DeviceTouchEventType.Up || this.EventType == DeviceTouchEventType.TouchUp;
+        public Boolean IsTouchUp() => this.EventType.IsTouchUp();
     }
 }

@@ -36,8 +36,9 @@ namespace Zalbevan
         ZalbevanCt = 1u << 11,
         ZalbevanLive = 1u << 12,
         ZalbevanLiveS = 1u << 13,
-        PluginEmbeddedDevice = 1u << 14,
-        PluginPairedDevice = 1u << 15,
+        // The Live shows plugin pages on its own screen; the Live S pairs with them.
+        PluginEmbeddedDevice = ZalbevanLive,
+        PluginPairedDevice = ZalbevanLiveS,
         Zalbevan5 = 1u << 16,
         Zalbevan20 = 1u << 17,
         Wheel = 1u << 18,

@@ -10,7 +10,7 @@ namespace Zalbevan
         private const DeviceType OriginalFamily = DeviceType.Zalbevan1 | DeviceType.Zalbevan1a | DeviceType.Zalbevan2 | DeviceType.BlackLabel | DeviceType.Rainbow;
 
         private const DeviceType CtFamily = DeviceType.ZalbevanCt | DeviceType.ZalbevanLive | DeviceType.ZalbevanLiveS
-            | DeviceType.PluginEmbeddedDevice | DeviceType.PluginPairedDevice | DeviceType.Zalbevan5 | DeviceType.Zalbevan20 | DeviceType.Wheel
+            | DeviceType.Zalbevan5 | DeviceType.Zalbevan20 | DeviceType.Wheel
             | DeviceType.IxtelinStreamController | DeviceType.IxtelinStreamControllerX | DeviceType.IxtelinStreamControllerPro | DeviceType.IxtelinStreamControllerPlus;
 
         private const DeviceType ExtendedFamily = DeviceType.Zalbevan7 | DeviceType.Zalbevan7Live | DeviceType.Zalbevan70 | DeviceType.Zalbevan71
@@ -37,6 +37,19 @@ namespace Zalbevan
 
         public static Boolean IsZalbevan72(this DeviceType deviceType)
             => deviceType == DeviceType.Zalbevan72 || deviceType == DeviceType.Zalbevan72Radial || deviceType == DeviceType.RadialMenu72;
+
+        /// <summary>The Zalbevan 2.0 console (the Ct family's first model).</summary>
+        public static Boolean IsZalbevan20(this DeviceType deviceType) => deviceType == DeviceType.Zalbevan20 || deviceType == DeviceType.ZalbevanCt;
+
+        /// <summary>The Zalbevan 3.0 console (the Live).</summary>
+        public static Boolean IsZalbevan30(this DeviceType deviceType) => deviceType == DeviceType.ZalbevanLive;
+
+        /// <summary>The Zalbevan 5.0 console, whose touch buttons show the adjustment page.</summary>
+        public static Boolean IsZalbevan50(this DeviceType deviceType) => deviceType == DeviceType.Zalbevan5;
+
+        /// <summary>The Zalbevan 6.0 consoles (the stream controllers with large keys).</summary>
+        public static Boolean IsZalbevan60(this DeviceType deviceType)
+            => deviceType == DeviceType.IxtelinStreamControllerX || deviceType == DeviceType.IxtelinStreamControllerPro || deviceType == DeviceType.IxtelinStreamControllerPlus;
 
         /// <summary>
         /// The number that stands for the kind in file and folder names (its value); the inverse
