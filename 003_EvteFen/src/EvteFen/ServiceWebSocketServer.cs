@@ -4,6 +4,7 @@ namespace EvteFen
     #region Usings
 
 
+    using Zalbevan.SimpleWebSocket;
 
     using Newtonsoft.Json;
 

@@ -23,7 +23,7 @@ namespace Zalbevan
         private readonly ZalbevanMessageServer controlBusServer;
         private readonly ZalbevanMessageServer messageServer;
         private readonly Service.ZalbevanWebSocketServer webSocketServer;
-        private readonly DuplexWebSocketServer multiServer;
+        private readonly Service.DuplexWebSocketServer multiServer;
         private readonly Service.ZalbevanMessageCenter messageCenter;
         private readonly Service.LibraryPackageManager libraryPackageManager;
         private readonly Service.UrlProtocolHandler urlProtocolHandler;
@@ -64,7 +64,7 @@ namespace Zalbevan
 
         public Service.ZalbevanWebSocketServer WebSocketServer => this.webSocketServer;
 
-        public DuplexWebSocketServer MultiServer => this.multiServer;
+        public Service.DuplexWebSocketServer MultiServer => this.multiServer;
 
         public Service.ZalbevanMessageCenter MessageCenter => this.messageCenter;
 
@@ -202,7 +202,7 @@ namespace Zalbevan
             this.overlay = new Service.ZalbevanOverlay(this.NativeApi);
             this.overlay72 = new Service.ZalbevanOverlay72(this);
             this.webSocketServer = new Service.ZalbevanWebSocketServer(this.NativeApi, this);
-            this.multiServer = new DuplexWebSocketServer();
+            this.multiServer = new Service.DuplexWebSocketServer();
             this.contextualWheel = new Service.ContextualWheel(this.NativeApi, this);
             // The queue is created here but only started near the end of Start. It is stopped
             // early in Stop.

@@ -16,15 +16,15 @@ namespace EvteFen.Devices.Zalbevan2Devices
         WheelCompressed = 0x44,
         TouchDirect888 = 0x38,
 
-        // The screen saver's names: the rectangular touch display and the round wheel display.
+        // Other names of the touch display and the round wheel display.
         Rectangular = Touch,
+        Center = Touch,
         Round = Wheel,
+        Knob = Wheel,
 
         // Displays and screen areas of the other touch console models.
-        Center = 0x60,
         Main = 0x61,
         Encoder = 0x62,
-        Knob = 0x63,
         Crown = 0x64,
         Dial = 0x65,
         Middle = 0x66,
