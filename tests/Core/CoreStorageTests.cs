@@ -8,8 +8,13 @@ namespace Zalbevan.Tests.Core
 
     using Xunit;
 
-    // Tests that point ZALBEVAN_DATA_DIRECTORY elsewhere run one at a time (the "Cloud" collection sets it too).
-    [Collection("Cloud")]
+    // A test that points ZALBEVAN_DATA_DIRECTORY elsewhere for a while runs alone, after the parallel ones.
+    [CollectionDefinition(nameof(CoreStorageTests), DisableParallelization = true)]
+    public class CoreStorageTestsCollection
+    {
+    }
+
+    [Collection(nameof(CoreStorageTests))]
     public class CoreStorageTests
     {
         private static String NewDirectory() => Directory.CreateTempSubdirectory("zb-core-").FullName;
@@ -38,21 +43,28 @@ namespace Zalbevan.Tests.Core
         public void LoggingAndProtectedDataLiveInTheDataDirectory()
         {
             var dataDirectory = NewDirectory();
+            var processDataDirectory = Environment.GetEnvironmentVariable(Tracer.DataDirectoryVariable);
             Environment.SetEnvironmentVariable(Tracer.DataDirectoryVariable, dataDirectory);
+            try
+            {
+                Tracer.EnableLogFilePermanently(true);
+                Assert.True(File.Exists(Path.Combine(dataDirectory, "EnableLogging")));
+                Assert.True(Tracer.IsLogFileEnabled());
+                Tracer.Trace("core test {0}", 42);
+                Assert.Contains("core test 42", File.ReadAllText(Tracer.GetLogFilePath()));
+                Tracer.EnableLogFilePermanently(false);
+                Assert.False(Tracer.IsLogFileEnabled());
 
-            Tracer.EnableLogFilePermanently(true);
-            Assert.True(File.Exists(Path.Combine(dataDirectory, "EnableLogging")));
-            Assert.True(Tracer.IsLogFileEnabled());
-            Tracer.Trace("core test {0}", 42);
-            Assert.Contains("core test 42", File.ReadAllText(Tracer.GetLogFilePath()));
-            Tracer.EnableLogFilePermanently(false);
-            Assert.False(Tracer.IsLogFileEnabled());
-
-            var data = Encoding.UTF8.GetBytes("refresh token");
-            var protectedData = ProtectedDataHelper.Protect(data, Encoding.UTF8.GetBytes("entropy A"));
-            Assert.True(File.Exists(Path.Combine(dataDirectory, ProtectedDataHelper.KeyFileName)));
-            Assert.Equal(data, ProtectedDataHelper.Unprotect(protectedData, Encoding.UTF8.GetBytes("entropy A")));
-            Assert.ThrowsAny<CryptographicException>(() => ProtectedDataHelper.Unprotect(protectedData, Encoding.UTF8.GetBytes("entropy B")));
+                var data = Encoding.UTF8.GetBytes("refresh token");
+                var protectedData = ProtectedDataHelper.Protect(data, Encoding.UTF8.GetBytes("entropy A"));
+                Assert.True(File.Exists(Path.Combine(dataDirectory, ProtectedDataHelper.KeyFileName)));
+                Assert.Equal(data, ProtectedDataHelper.Unprotect(protectedData, Encoding.UTF8.GetBytes("entropy A")));
+                Assert.ThrowsAny<CryptographicException>(() => ProtectedDataHelper.Unprotect(protectedData, Encoding.UTF8.GetBytes("entropy B")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(Tracer.DataDirectoryVariable, processDataDirectory);
+            }
         }
 
         [Fact]
