@@ -1,3 +1,5 @@
+using EvteFen;
+
 /// <summary>
 /// Builds key and dial images for plugin actions. Unknown, empty or failing actions get cached
 /// placeholder images instead.
