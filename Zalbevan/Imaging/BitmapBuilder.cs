@@ -14,6 +14,8 @@ namespace Zalbevan
 
         private readonly SKCanvas _canvas;
 
+        private BitmapImageFormat _imageFormat = BitmapImageFormat.Png;
+
         public BitmapBuilder(Int32 width, Int32 height)
         {
             if (width <= 0 || height <= 0)
@@ -74,6 +76,29 @@ namespace Zalbevan
             this._canvas.DrawCircle(centerX, centerY, radius, paint);
         }
 
+        /// <summary>
+        /// Writes text centred in an area, on as many lines as it needs (words are not split);
+        /// lines that do not fit are left out.
+        /// </summary>
+        public void DrawText(String text, Int32 x, Int32 y, Int32 width, Int32 height, BitmapColor color, Int32 fontSize)
+        {
+            if (String.IsNullOrEmpty(text) || width <= 0 || height <= 0 || fontSize <= 0)
+            {
+                return;
+            }
+
+            using var font = new SKFont(SKTypeface.Default, fontSize);
+            using var paint = new SKPaint { Color = BitmapBuilder.ToSkColor(color), IsAntialias = true };
+            var lines = BitmapBuilder.WrapText(text, font, width);
+            var lineHeight = font.Spacing;
+            var visibleLines = Math.Max(1, Math.Min(lines.Count, (Int32)(height / lineHeight)));
+            var top = y + ((height - (visibleLines * lineHeight)) / 2) - font.Metrics.Ascent;
+            for (var i = 0; i < visibleLines; i++)
+            {
+                this._canvas.DrawText(lines[i], x + (width / 2f), top + (i * lineHeight), SKTextAlign.Center, font, paint);
+            }
+        }
+
         public void Translate(Single x, Single y) => this._canvas.Translate(x, y);
 
         public void Scale(Single x, Single y) => this._canvas.Scale(x, y);
@@ -85,12 +110,26 @@ namespace Zalbevan
 
         public void ResetMatrix() => this._canvas.ResetMatrix();
 
+        /// <summary>
+        /// The image encoded as PNG, or as JPEG when the builder was made for JPEG.
+        /// </summary>
         public BitmapImage ToImage() => BitmapImage.FromArray(this.ToArray());
 
+        public Byte[] ToArray() => this.ToArray(this._imageFormat);
+
         /// <summary>
-        /// The image as PNG.
+        /// Makes ToImage and ToArray encode in a file format (PNG or JPEG); device pixel formats
+        /// are written with ToArray(format) only.
         /// </summary>
-        public Byte[] ToArray() => this.ToArray(BitmapImageFormat.Png);
+        internal BitmapBuilder WithImageFormat(BitmapImageFormat format)
+        {
+            if (format == BitmapImageFormat.Png || format == BitmapImageFormat.Jpeg || format == BitmapImageFormat.HighQualityJpeg)
+            {
+                this._imageFormat = format;
+            }
+
+            return this;
+        }
 
         public Byte[] ToArray(BitmapImageFormat format)
         {
@@ -120,6 +159,32 @@ namespace Zalbevan
         }
 
         internal SKCanvas Canvas => this._canvas;
+
+        private static System.Collections.Generic.List<String> WrapText(String text, SKFont font, Int32 width)
+        {
+            var lines = new System.Collections.Generic.List<String>();
+            foreach (var paragraph in text.Replace("\r", "").Split('\n'))
+            {
+                var line = "";
+                foreach (var word in paragraph.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    var candidate = line.Length == 0 ? word : line + " " + word;
+                    if (line.Length > 0 && font.MeasureText(candidate) > width)
+                    {
+                        lines.Add(line);
+                        line = word;
+                    }
+                    else
+                    {
+                        line = candidate;
+                    }
+                }
+
+                lines.Add(line);
+            }
+
+            return lines;
+        }
 
         internal static SKColor ToSkColor(BitmapColor color) => color.IsValid() ? new SKColor(color.R, color.G, color.B, color.A) : SKColors.Transparent;
 

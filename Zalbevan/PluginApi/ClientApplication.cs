@@ -1,6 +1,8 @@
 namespace Zalbevan
 {
     using System;
+    using System.Diagnostics;
+    using System.Linq;
 
     /// <summary>
     /// The application a plugin works with, found by its process name (Windows) or bundle name
@@ -20,6 +22,73 @@ namespace Zalbevan
         protected virtual String GetProcessName() => "";
 
         protected virtual String GetBundleName() => "";
+
+        /// <summary>
+        /// Whether a process is this application (by default: its process or bundle name).
+        /// </summary>
+        protected virtual Boolean IsProcessNameSupported(String processName)
+            => !String.IsNullOrEmpty(processName) && (String.Equals(processName, this.ProcessName, StringComparison.OrdinalIgnoreCase) || String.Equals(processName, this.BundleName, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// IsProcessNameSupported, false when the plugin's code throws.
+        /// </summary>
+        public Boolean IsProcessNameSupportedProxy(String processName)
+        {
+            try
+            {
+                return this.IsProcessNameSupported(processName);
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"{this.GetType().Name}.{nameof(this.IsProcessNameSupported)} failed");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Whether the application is installed on this computer (always for a plugin without
+        /// application).
+        /// </summary>
+        public virtual Boolean IsInstalled()
+        {
+            var name = this.GetProcessOrBundleName();
+            if (String.IsNullOrEmpty(name))
+            {
+                return true;
+            }
+
+            var applications = this.Plugin?.GetNativeMethods()?.GetInstalledApplications();
+            return applications != null && applications.Any(a => this.IsProcessNameSupportedProxy(a.ProcessName) || this.IsProcessNameSupportedProxy(a.BundleName));
+        }
+
+        /// <summary>
+        /// Starts the application: by its bundle name with macOS's open program, otherwise by its
+        /// process name. False when there is nothing to start or it cannot be started.
+        /// </summary>
+        public virtual Boolean Start()
+        {
+            try
+            {
+                if (Helpers.IsMacintosh() && !String.IsNullOrEmpty(this.BundleName))
+                {
+                    using var open = Process.Start(new ProcessStartInfo("open") { ArgumentList = { "-b", this.BundleName }, UseShellExecute = false });
+                    return open != null;
+                }
+
+                if (String.IsNullOrEmpty(this.ProcessName))
+                {
+                    return false;
+                }
+
+                using var process = Process.Start(new ProcessStartInfo(this.ProcessName) { UseShellExecute = true });
+                return process != null;
+            }
+            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException)
+            {
+                Tracer.Warning(ex, $"Application of plugin {this.Plugin?.Name} cannot be started");
+                return false;
+            }
+        }
 
         /// <summary>
         /// The name the operating system knows the application by (bundle name on macOS).

@@ -66,6 +66,18 @@ namespace Zalbevan
 
         public Boolean HasAction(String actionName) => this.TryGetAction(actionName, out _);
 
+        public Boolean TryGetDynamicAction(String actionName, out PluginDynamicAction dynamicAction)
+        {
+            dynamicAction = this.TryGetAction(actionName, out var action) ? action as PluginDynamicAction : null;
+            return dynamicAction != null;
+        }
+
+        public Boolean TryGetActionParameter(String actionName, String parameterName, out PluginActionParameter actionParameter)
+        {
+            actionParameter = this.GetActionParameterValues(actionName)?.FirstOrDefault(p => String.Equals(p.Name, parameterName, StringComparison.OrdinalIgnoreCase));
+            return actionParameter != null;
+        }
+
         public ActionEditorAction GetActionEditorAction(String actionName) => this.TryGetActionEditorAction(actionName, out var action) ? action : null;
 
         public Boolean TryGetActionEditorAction(String actionName, out ActionEditorAction action)

@@ -347,6 +347,13 @@ namespace Zalbevan
 
         public Boolean IsSupportedByAnyDevice(DeviceType deviceTypes) => (this.SupportedDevices & deviceTypes) != 0;
 
+        public Boolean IsModeCustomizable(String modeName) => this.GetModeOrSubMode(modeName)?.IsCustomizable ?? false;
+
+        /// <summary>
+        /// Whether the plugin's application is installed (always for a plugin without one).
+        /// </summary>
+        public virtual Boolean IsApplicationInstalled() => this.HasNoApplication || (this.ClientApplication?.IsInstalled() ?? false);
+
         // Status
 
         protected void OnPluginStatusChanged(Zalbevan.PluginStatus status, String message) => this.OnPluginStatusChanged(status, message, null, null);

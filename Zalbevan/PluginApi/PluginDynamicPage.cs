@@ -29,6 +29,16 @@ namespace Zalbevan
 
         public Boolean IsVisible { get; set; } = true;
 
+        public String Description { get; set; }
+
+        public String GroupName { get; set; }
+
+        public String SuperGroupName { get; set; }
+
+        public DeviceType SupportedDevices { get; set; } = DeviceType.All;
+
+        public Boolean IsDeviceSupported(DeviceType deviceType) => deviceType == DeviceType.None || (this.SupportedDevices & deviceType) != 0;
+
         public IEnumerable<String> SupportedModes => this._supportedModes;
 
         public void SetSupportedModes(IEnumerable<String> modeNames) => this._supportedModes = modeNames?.ToArray();
@@ -46,6 +56,11 @@ namespace Zalbevan
     public class PluginDynamicButtonPage : PluginDynamicPage
     {
         private const Char ParameterSeparator = '|';
+
+        /// <summary>
+        /// Whether the page's own button (that opens it) is left out of the page.
+        /// </summary>
+        public Boolean HidePageButton { get; set; }
 
         public PluginDynamicButtonPage(String pluginName, String name, String displayName)
             : base(pluginName, name, displayName)
