@@ -7,7 +7,8 @@ namespace CoreMidi
     using System.Collections.Generic;
     using System.Linq;
     using System.Runtime.InteropServices;
-    using System.Threading.Tasks;
+    using System.Collections.Concurrent;
+    using System.Threading;
 
     using Foundation;
 
@@ -95,8 +96,25 @@ namespace CoreMidi
             var args = new MidiPacketsEventArgs(new[] { new MidiPacket(0, bytes) });
             foreach (var port in ports)
             {
-                Task.Run(() => port.RaiseMessageReceived(args));
+                ReceiveQueue.Add(() => port.RaiseMessageReceived(args));
             }
+        }
+
+        /// <summary>Core MIDI's receive thread: packets reach the input ports one after another, in order.</summary>
+        private static readonly BlockingCollection<Action> ReceiveQueue = StartReceiveThread();
+
+        private static BlockingCollection<Action> StartReceiveThread()
+        {
+            var queue = new BlockingCollection<Action>();
+            new Thread(() =>
+            {
+                foreach (var deliver in queue.GetConsumingEnumerable())
+                {
+                    deliver();
+                }
+            })
+            { IsBackground = true, Name = "CoreMIDI receive" }.Start();
+            return queue;
         }
     }
 

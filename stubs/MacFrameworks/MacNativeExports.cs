@@ -27,6 +27,7 @@ namespace MacFrameworks
         private const Int32 AXErrorActionUnsupported = -25206;
         private const Int32 AXErrorInvalidUIElement = -25202;
         private const Int32 AXErrorNoValue = -25212;
+        private const Int32 AXErrorAPIDisabled = -25211;
 
         // Type ids as the macOS layer tells values apart (AXFeatures.GetType).
         private const Int32 TypeIdNumber = 5;
@@ -227,6 +228,11 @@ namespace MacFrameworks
         [UnmanagedCallersOnly]
         private static Int32 AXUIElementCopyAttributeValue(IntPtr element, IntPtr attribute, IntPtr* value)
         {
+            if (!MacHost.AccessibilityTrusted)
+            {
+                return AXErrorAPIDisabled;
+            }
+
             var ax = MacHandles.Get<AXElement>(element);
             if (ax == null)
             {
@@ -246,6 +252,11 @@ namespace MacFrameworks
         [UnmanagedCallersOnly]
         private static Int32 AXUIElementCopyActionNames(IntPtr element, IntPtr* names)
         {
+            if (!MacHost.AccessibilityTrusted)
+            {
+                return AXErrorAPIDisabled;
+            }
+
             var ax = MacHandles.Get<AXElement>(element);
             if (ax == null)
             {
@@ -259,6 +270,11 @@ namespace MacFrameworks
         [UnmanagedCallersOnly]
         private static Int32 AXUIElementCopyAttributeValues(IntPtr element, IntPtr attribute, Int32 index, Int32 maxValues, IntPtr* values)
         {
+            if (!MacHost.AccessibilityTrusted)
+            {
+                return AXErrorAPIDisabled;
+            }
+
             var ax = MacHandles.Get<AXElement>(element);
             if (ax?.Get(StringOf(attribute)) is not AXElement[] elements)
             {
@@ -272,6 +288,11 @@ namespace MacFrameworks
         [UnmanagedCallersOnly]
         private static Int32 AXUIElementCopyAttributeNames(IntPtr element, IntPtr* names)
         {
+            if (!MacHost.AccessibilityTrusted)
+            {
+                return AXErrorAPIDisabled;
+            }
+
             var ax = MacHandles.Get<AXElement>(element);
             if (ax == null)
             {
@@ -285,6 +306,11 @@ namespace MacFrameworks
         [UnmanagedCallersOnly]
         private static Int32 AXUIElementPerformAction(IntPtr element, IntPtr action)
         {
+            if (!MacHost.AccessibilityTrusted)
+            {
+                return AXErrorAPIDisabled;
+            }
+
             var ax = MacHandles.Get<AXElement>(element);
             var name = StringOf(action);
             if (ax == null || !ax.Actions.Contains(name))
@@ -299,6 +325,11 @@ namespace MacFrameworks
         [UnmanagedCallersOnly]
         private static Int32 AXUIElementSetAttributeValue(IntPtr element, IntPtr attribute, IntPtr value)
         {
+            if (!MacHost.AccessibilityTrusted)
+            {
+                return AXErrorAPIDisabled;
+            }
+
             var ax = MacHandles.Get<AXElement>(element);
             var name = StringOf(attribute);
             if (ax == null || !ax.IsSettable(name))
@@ -315,6 +346,11 @@ namespace MacFrameworks
         [UnmanagedCallersOnly]
         private static Int32 AXUIElementIsAttributeSettable(IntPtr element, IntPtr attribute, Int32* settable)
         {
+            if (!MacHost.AccessibilityTrusted)
+            {
+                return AXErrorAPIDisabled;
+            }
+
             var ax = MacHandles.Get<AXElement>(element);
             if (ax == null)
             {

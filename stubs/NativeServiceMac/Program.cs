@@ -1,6 +1,7 @@
 // Stand-in for the NativeService.Mac helper binary: the trusted helper process that watches the keyboard
 // for the service and reports each key as a "KeyEvent" request over the service's web socket
-// (ws://127.0.0.1:47152/nativeservice-v1, as NativeServiceWebSocketMessageHandler listens). The keys the user
+// (ws://127.0.0.1:47152/nativeservice-v1, as NativeServiceWebSocketMessageHandler listens; the environment variable
+// ZALBEVAN_NATIVE_SERVICE_PORT moves the port, as it does the service's). The keys the user
 // types are, on this machine, the lines of <Zalbevan temp directory>/NativeService.Mac.keys, one key a line:
 // keyCode TAB modifierFlags TAB characters TAB charactersWithoutModifiers TAB keyboardLayoutId TAB keyboardLayoutName.
 // Only lines added while the service has keyboard monitoring on are reported.
@@ -34,7 +35,8 @@ namespace NativeServiceMac
 
         public static Int32 Main(String[] args)
         {
-            var url = args.Length > 0 ? args[0] : "ws://127.0.0.1:47152/nativeservice-v1";
+            var port = Int32.TryParse(Environment.GetEnvironmentVariable("ZALBEVAN_NATIVE_SERVICE_PORT"), out var setPort) && setPort > 0 ? setPort : 47152;
+            var url = args.Length > 0 ? args[0] : $"ws://127.0.0.1:{port}/nativeservice-v1";
             var keysFilePath = Path.Combine(Helpers.GetZalbevanTempDirectory(), KeysFileName);
 
             // The service may still be starting: try for a while.

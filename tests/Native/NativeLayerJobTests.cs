@@ -64,6 +64,30 @@ namespace Zalbevan.Tests.Native
             Assert.Equal(VirtualKeyCode.C, shortcut.KeyboardKey.VirtualKeyCode);
             Assert.Equal("C", shortcut.DisplayName);
             Assert.Equal((UInt32)0x409, shortcut.KeyboardLayoutId);
+            Assert.Equal(0x409, keyboard.GetActiveKeyboardLayout());
+        }
+
+        [Fact]
+        public void CharacterTypedWhileRecordingIsReportedAndShortcutRecordingWaits()
+        {
+            var keyboard = this._nativeApi.GetNativeKeyboard();
+            var characters = new BlockingCollection<Char>();
+            keyboard.UnicodeCharacterRecorded += (sender, e) => characters.Add(e.UnicodeChar);
+
+            Assert.True(keyboard.StartUnicodeCharacterRecording());
+            try
+            {
+                // One recording at a time.
+                Assert.False(keyboard.StartKeyboardShortcutRecording());
+
+                System.Threading.Thread.Sleep(300);
+                NativeAppMacFixture.UserTypesKey(9, 0, "v", "U.S.");
+                Assert.Equal('v', NativeAppMacFixture.Next(characters));
+            }
+            finally
+            {
+                Assert.True(keyboard.StopUnicodeCharacterRecording());
+            }
         }
 
         [Fact]
@@ -96,6 +120,14 @@ namespace Zalbevan.Tests.Native
 
             nativeMethods.ClipboardClear();
             Assert.Null(nativeMethods.ClipboardGetText());
+        }
+
+        [Fact]
+        public void HostIdIsTheHashOfTheMachinesPlatformId()
+        {
+            var expected = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(MacHost.SystemId))).ToLowerInvariant();
+            Assert.Equal(expected, this._nativeApi.GetNativeMethods().GetHostId());
+            Assert.Equal(new Version(14, 5, 0), this._nativeApi.GetNativeMethods().GetOperatingSystemVersion());
         }
 
         [Fact]

@@ -19,8 +19,11 @@ namespace BeldaZo.Native
     /// </summary>
     public class AXFeatures
     {
-        /// <summary>The identifier that the Camera Raw dialog's own elements carry.</summary>
-        public const String StandardCameraRawIdentifierWindow = "CameraRawDialog";
+        /// <summary>
+        /// What GetAttributes lists for the Camera Raw dialog's elements after their identifier: their
+        /// children, a requested attribute that is not text, as an empty text.
+        /// </summary>
+        public const String StandardCameraRawIdentifierWindow = "";
 
 #region Constants
 

@@ -10,8 +10,13 @@ namespace BeldaZo.Native
     /// </summary>
     public class NativeServiceWebSocketMessageHandler : NativeServiceMessageHandler
     {
+        /// <summary>The setting (an environment variable, which the helper inherits) that moves the first port.</summary>
+        public const String PortVariable = "ZALBEVAN_NATIVE_SERVICE_PORT";
+
         /// <summary>The ports the service listens on for the helper, the first one first.</summary>
-        public static readonly Int32[] Ports = { 47152, 47153 };
+        public static readonly Int32[] Ports = Int32.TryParse(Environment.GetEnvironmentVariable(PortVariable), out var port) && port > 0
+            ? new[] { port }
+            : new[] { 47152, 47153 };
 
         /// <summary>This machine: the helper runs beside the service.</summary>
         public static readonly String Host = "127.0.0.1";

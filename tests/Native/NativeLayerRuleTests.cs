@@ -1,0 +1,156 @@
+namespace Zalbevan.Tests.Native
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+
+    using AppKit;
+
+    using MacFrameworks;
+
+    using Xunit;
+
+    using Zalbevan.PhotoshopPlugin;
+
+    /// <summary>
+    /// The rules and error paths the native layer's jobs rest on.
+    /// </summary>
+    [Collection("Native layer")]
+    public class NativeLayerRuleTests
+    {
+        private readonly INativeApi _nativeApi;
+
+        public NativeLayerRuleTests(NativeAppMacFixture fixture) => this._nativeApi = fixture.NativeApi;
+
+        [Fact]
+        public void MidiPacketIsSplitIntoShortMessagesAndBrokenSysExIsDropped()
+        {
+            var device = CoreMidi.Midi.AddDevice("Zalbevan CT");
+            try
+            {
+                var index = this._nativeApi.GetZalbevanMidiDevices().GetFirstInputDeviceIndex();
+                using (var midiDevice = this._nativeApi.GetMidiDevice())
+                {
+                    var received = new BlockingCollection<String>();
+                    midiDevice.ShortMessageReceived += (sender, e) => received.Add(BitConverter.ToString(e.Data));
+                    midiDevice.LongMessageReceived += (sender, e) => received.Add("sysex " + BitConverter.ToString(e.Data));
+                    midiDevice.Open(index, index);
+
+                    // Two short messages and a stray byte in one packet; then a SysEx without its end.
+                    device.Source.Receive(new Byte[] { 0x90, 0x3C, 0x7F, 0x80, 0x3C, 0x00, 0x01 });
+                    device.Source.Receive(new Byte[] { 0xF0, 0x00, 0x01, 0x02 });
+                    device.Source.Receive(new Byte[] { 0xB0, 0x07, 0x40 });
+
+                    Assert.Equal("90-3C-7F", NativeAppMacFixture.Next(received));
+                    Assert.Equal("80-3C-00", NativeAppMacFixture.Next(received));
+                    Assert.Equal("B0-07-40", NativeAppMacFixture.Next(received));
+                    Assert.False(received.TryTake(out _, 200));
+                }
+            }
+            finally
+            {
+                CoreMidi.Midi.RemoveDevice(device);
+            }
+        }
+
+        [Fact]
+        public void PausedSoundResumesAndStoppedSoundReportsNoEnd()
+        {
+            var wavePath = Path.Combine(Path.GetTempPath(), $"zb-sound-{Guid.NewGuid():N}.wav");
+            File.WriteAllBytes(wavePath, MakeWave(samples: 8000));
+            try
+            {
+                using (var player = this._nativeApi.CreateNativeSoundPlayer())
+                {
+                    var stopped = new BlockingCollection<Object>();
+                    player.PlaybackStopped += (sender, e) => stopped.Add(e.Tag);
+                    Assert.False(player.Pause());
+                    Assert.True(player.Load(wavePath));
+                    Assert.True(player.Play());
+                    Thread.Sleep(50);
+
+                    Assert.True(player.Pause());
+                    Assert.Equal(NativeSoundPlayerPlaybackState.Paused, player.GetPlaybackState());
+                    Assert.False(player.Pause());
+                    Assert.True(player.Resume());
+                    Assert.Equal(NativeSoundPlayerPlaybackState.Playing, player.GetPlaybackState());
+
+                    Assert.True(player.Stop());
+                    Assert.Equal(NativeSoundPlayerPlaybackState.Stopped, player.GetPlaybackState());
+                    Assert.False(stopped.TryTake(out _, 1200));
+                }
+            }
+            finally
+            {
+                File.Delete(wavePath);
+            }
+        }
+
+        [Fact]
+        public void CameraRawOffItsBasicPanelOrUntrustedGivesNoValueAndTellsTheUser()
+        {
+            const Int32 PhotoshopProcessId = 7302;
+            // The dialog shows another panel: fewer slider fields than the basic panel's 13.
+            var dialog = new AXElement("AXWindow", "Camera Raw")
+                .Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
+                .Add(new AXElement("AXColorWell", identifier: "AXColorWell").Set("AXEnabled", true));
+            for (var i = 0; i < 5; i++)
+            {
+                dialog.Add(new AXElement("AXTextField", identifier: "check_box_3").Set("AXValue", "10", settable: true));
+            }
+
+            dialog.Add(new AXElement("AXButton", identifier: "done_button"));
+
+            MacAccessibility.AddApplication(PhotoshopProcessId, new AXElement("AXApplication", "Adobe Photoshop").Add(dialog));
+            var plugin = (PhotoshopExamplePlugin)PluginLoader.CreatePlugin(typeof(PhotoshopExamplePlugin).Assembly, this._nativeApi);
+            Assert.True(plugin.TryLoad());
+            var photoshop = NSWorkspace.SharedWorkspace.LaunchApplication(PhotoshopProcessId, "com.adobe.Photoshop", "Adobe Photoshop", "/Applications/Adobe Photoshop.app");
+            try
+            {
+                for (var i = 0; i < 100 && !plugin.CameraRaw.IsOpen(); i++)
+                {
+                    Thread.Sleep(50);
+                }
+
+                Assert.Equal(0f, plugin.CameraRaw.GetValue("Exposure"));
+                Assert.NotNull(MacHost.WaitFor("NSUserNotificationCenter.Deliver", "ID_NavigateToCameraRawBasic_Title"));
+
+                // The user takes the service's accessibility trust away.
+                MacHost.AccessibilityTrusted = false;
+                Assert.False(plugin.CameraRaw.IsOpen());
+                Assert.NotNull(MacHost.WaitFor("NSUserNotificationCenter.Deliver", "ID_AXNotSupported_Title"));
+            }
+            finally
+            {
+                MacHost.AccessibilityTrusted = true;
+                photoshop.Terminate();
+                plugin.Unload();
+            }
+        }
+
+        private static Byte[] MakeWave(Int32 samples)
+        {
+            using (var stream = new MemoryStream())
+            using (var writer = new BinaryWriter(stream))
+            {
+                writer.Write("RIFF"u8.ToArray());
+                writer.Write(36 + samples);
+                writer.Write("WAVEfmt "u8.ToArray());
+                writer.Write(16);
+                writer.Write((Int16)1);
+                writer.Write((Int16)1);
+                writer.Write(8000);
+                writer.Write(8000);
+                writer.Write((Int16)1);
+                writer.Write((Int16)8);
+                writer.Write("data"u8.ToArray());
+                writer.Write(samples);
+                writer.Write(new Byte[samples]);
+                writer.Flush();
+                return stream.ToArray();
+            }
+        }
+    }
+}
