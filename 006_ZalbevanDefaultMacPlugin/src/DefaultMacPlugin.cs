@@ -2,9 +2,7 @@ namespace Zalbevan.DefaultMacPlugin
 {
     using System;
 
-    using NativeMethods = NativeMac.Native.NativeMethods;
     using NativeGui = NativeMac.Native.NativeGui;
-    using static NativeMac.Native.NativeKeycodes;
 
     /// <summary>
     /// Maps console commands and dial adjustments to macOS media keys, volume, brightness and
