@@ -14,9 +14,9 @@ internal sealed class NativePluginProfileConverter : EvteFen.ApplicationProfileC
         bool modified = profile.Fix(applicationInfo);
 
         EvteFen.ProfileLayout layout = profile.Layout;
-        string pluginName = EvteFen.ServiceStrings.GetDefaultPluginName();
+        string pluginName = ServiceStrings.GetDefaultPluginName();
         // The default plugin name of the other platform; on Windows this is the Mac name.
-        string otherPluginName = Zalbevan.Helpers.IsWindows() ? EvteFen.ServiceStrings.DefaultPluginNameMac : EvteFen.ServiceStrings.DefaultPluginNameWin;
+        string otherPluginName = Zalbevan.Helpers.IsWindows() ? ServiceStrings.DefaultPluginNameMac : ServiceStrings.DefaultPluginNameWin;
 
         if (profile.NativePluginName.EqualsNoCase(otherPluginName))
         {
@@ -37,10 +37,10 @@ internal sealed class NativePluginProfileConverter : EvteFen.ApplicationProfileC
         }
 
         // The application name is derived from the plugin name, so it is swapped in the same way.
-        string otherApplicationName = EvteFen.ServiceStrings.MakeApplicationName(otherPluginName);
+        string otherApplicationName = ServiceStrings.MakeApplicationName(otherPluginName);
         if (profile.ApplicationName.EqualsNoCase(otherApplicationName))
         {
-            profile.ApplicationName = EvteFen.ServiceStrings.MakeApplicationName(pluginName);
+            profile.ApplicationName = ServiceStrings.MakeApplicationName(pluginName);
             modified = true;
         }
 
@@ -83,7 +83,7 @@ internal sealed class NativePluginProfileConverter : EvteFen.ApplicationProfileC
         {
             foreach (EvteFen.ProfileLayoutMode layoutMode in layout.LayoutModes)
             {
-                if (!layoutMode.ModeName.EqualsNoCase(EvteFen.ServiceStrings.DefaultModeName))
+                if (!layoutMode.ModeName.EqualsNoCase(ServiceStrings.DefaultModeName))
                 {
                     modesToRemove.Add(layoutMode.ModeName);
                 }
@@ -125,7 +125,7 @@ internal sealed class NativePluginProfileConverter : EvteFen.ApplicationProfileC
             {
                 continue;
             }
-            EvteFen.ApplicationAction legacyAction = EvteFen.ApplicationAction.CreateLegacyProfileAction(action);
+            EvteFen.ApplicationAction legacyAction = global::EvteFen.ApplicationAction.CreateLegacyProfileAction(action);
             removedActionNames.Add(action.Name);
             addedActions.Add(legacyAction);
             profile.ReplaceAction(action.Name, legacyAction.Name);

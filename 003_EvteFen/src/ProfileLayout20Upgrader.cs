@@ -110,25 +110,25 @@ internal sealed class ProfileLayout20Upgrader : EvteFen.ApplicationProfileConver
 
         // Round and square pages belong to the whole layout, while touch and encoder pages belong
         // to each mode.
-        FixPage(layout.RoundPage, EvteFen.SupportedDevices.GetNumberOfRoundButtons(layout.DeviceType), buttons, ref state);
-        FixPage(layout.SquarePage, EvteFen.SupportedDevices.GetNumberOfSquareButtons(layout.DeviceType), buttons, ref state);
+        FixPage(layout.RoundPage, global::EvteFen.SupportedDevices.GetNumberOfRoundButtons(layout.DeviceType), buttons, ref state);
+        FixPage(layout.SquarePage, global::EvteFen.SupportedDevices.GetNumberOfSquareButtons(layout.DeviceType), buttons, ref state);
 
         foreach (EvteFen.ProfileLayoutMode mode in layout.LayoutModes)
         {
             EvteFen.ProfileLayoutMode20 mode20 = (mode as EvteFen.ProfileLayoutMode20);
             if (mode20 != null)
             {
-                FixPages(mode20.TouchPages, EvteFen.SupportedDevices.GetNumberOfTouchButtons(layout.DeviceType), buttons, ref state);
-                FixPages(mode20.EncoderPages, EvteFen.SupportedDevices.GetNumberOfEncoders(layout.DeviceType), encoders, ref state);
+                FixPages(mode20.TouchPages, global::EvteFen.SupportedDevices.GetNumberOfTouchButtons(layout.DeviceType), buttons, ref state);
+                FixPages(mode20.EncoderPages, global::EvteFen.SupportedDevices.GetNumberOfEncoders(layout.DeviceType), encoders, ref state);
             }
         }
         // Page navigation is added to every mode's touch pages only when the layout already uses
         // it. It runs after the touch pages have been padded.
-        if (EvteFen.PageNavigationHelper.HasPageNavigationOnTouchPages(layout))
+        if (global::EvteFen.PageNavigationHelper.HasPageNavigationOnTouchPages(layout))
         {
             foreach (EvteFen.ProfileLayoutMode mode in layout.LayoutModes)
             {
-                EvteFen.PageNavigationHelper.AddPageNavigationToTouchPages(layout, (mode as EvteFen.ProfileLayoutMode20));
+                global::EvteFen.PageNavigationHelper.AddPageNavigationToTouchPages(layout, (mode as EvteFen.ProfileLayoutMode20));
             }
         }
         FixMacroSuperGroups(state.Profile.MacroCommands, ref state);

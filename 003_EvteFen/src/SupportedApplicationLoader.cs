@@ -112,7 +112,7 @@ class SupportedApplicationLoader
                 continue;
             }
 
-            var applicationName = ServiceStrings.MakeApplicationName(plugin.Name);
+            var applicationName = Service.ServiceStrings.MakeApplicationName(plugin.Name);
             if (!this.ApplicationExists(deviceType, applicationName))
             {
                 // May be null; the application is then created and saved without a default

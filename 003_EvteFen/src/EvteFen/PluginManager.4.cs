@@ -57,11 +57,11 @@ namespace EvteFen
         /// </remarks>
         public void ExecuteAction(ActionString actionString, Int32 valueDiff)
         {
-            Tracer.Trace($"{global::StringResources.GetString(43284)}{actionString}{global::StringResources.GetString(43268)}{valueDiff}");
+            Tracer.Trace($"{StringResources.GetString(43284)}{actionString}{StringResources.GetString(43268)}{valueDiff}");
 
             if (!this.TryGetPluginAndAction(actionString, out var plugin, out var action))
             {
-                Tracer.Error($"{global::StringResources.GetString(43321)}{actionString}{global::StringResources.GetString(43334)}");
+                Tracer.Error($"{StringResources.GetString(43321)}{actionString}{StringResources.GetString(43334)}");
                 return;
             }
 
@@ -80,7 +80,7 @@ namespace EvteFen
             {
                 // This branch only logs, then falls through, so the executed notification at the
                 // end is still raised for a non-command with a zero diff.
-                Tracer.Error($"{global::StringResources.GetString(43137)}{actionString}{global::StringResources.GetString(43334)}");
+                Tracer.Error($"{StringResources.GetString(43137)}{actionString}{StringResources.GetString(43334)}");
             }
             // Adjustments can be enqueued, or sometimes just immediately evaluated
             else if (!this.TryApplyAdjustment(actionString, null, valueDiff))
@@ -106,11 +106,11 @@ namespace EvteFen
         /// </remarks>
         public void ExecuteAction(ActionString templateActionString, ActionEditorActionParameters actionParameters, Int32 valueDiff)
         {
-            Tracer.Trace($"{global::StringResources.GetString(43102)}{templateActionString}{global::StringResources.GetString(44944)}{actionParameters?.Count}{global::StringResources.GetString(44849)}{valueDiff}");
+            Tracer.Trace($"{StringResources.GetString(43102)}{templateActionString}{StringResources.GetString(44944)}{actionParameters?.Count}{StringResources.GetString(44849)}{valueDiff}");
 
             if (!this.TryGetPluginAndAction(templateActionString, out var plugin, out var action))
             {
-                Tracer.Error($"{global::StringResources.GetString(44495)}{templateActionString}{global::StringResources.GetString(44528)}");
+                Tracer.Error($"{StringResources.GetString(44495)}{templateActionString}{StringResources.GetString(44528)}");
                 return;
             }
 
@@ -127,7 +127,7 @@ namespace EvteFen
 
             if (valueDiff == 0)
             {
-                Tracer.Error($"{global::StringResources.GetString(44425)}{templateActionString}{global::StringResources.GetString(44528)}");
+                Tracer.Error($"{StringResources.GetString(44425)}{templateActionString}{StringResources.GetString(44528)}");
                 return;
             }
 

@@ -147,7 +147,7 @@ namespace Zalbevan
             TimeElapsed t = new TimeElapsed();
             this.logiEventTracer = new LogiEventTracer(Tracer.GetLogFileDirectory());
 
-            Helpers.StartNewTask<bool>(ServiceHelpers.WeAreInside);
+            Helpers.StartNewTask<bool>(Service.ServiceHelpers.WeAreInside);
 
             // Delete crash triggering indication file left from previous crashes
             IoHelpers.DeleteFile(Path.Combine(Helpers.GetZalbevanDataDirectory(), "ServiceCrashTriggerFile"));
@@ -362,7 +362,6 @@ namespace Zalbevan
             this.controlBusServer.Start(Service.ControlBus.GetServerName());
 
             this.messageServer.AddChannel(new Service.CoreMessageHandler(this));
-            this.messageServer.AddChannel(new Service.ZalbevanConfigMessageHandler(this));
             this.messageServer.AddChannel(this.EventSourceManager.MessageHandler);
             this.messageServer.AddChannel(this.ContextualWheel.MessageHandler);
             this.messageServer.AddChannel(this.EasySwitchManager.MessageHandler);
@@ -370,7 +369,7 @@ namespace Zalbevan
             this.messageServer.AddChannel(new Service.LogiEventTracingMessageHandler(this));
             this.messageServer.AddChannel(this.multiIconRenderer.MessageHandler);
 
-            this.messageServer.Start(ServiceStrings.MessageServerName);
+            this.messageServer.Start(Service.ServiceStrings.MessageServerName);
             stepTimer.AddStep("MessageServer.Start()");
 
             // The configuration window arguments read WebSocketServer.Port.
