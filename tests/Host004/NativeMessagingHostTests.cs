@@ -36,7 +36,7 @@ namespace Zalbevan.Tests.Host004
             }
         }
 
-        private static Process StartHost()
+        private static Process StartHost(String argument = "chrome-extension://test/")
         {
             var hostPath = typeof(global::EvteFen.ChromeNativeMessaging).Assembly.Location;
             var startInfo = new ProcessStartInfo("dotnet")
@@ -47,7 +47,7 @@ namespace Zalbevan.Tests.Host004
                 UseShellExecute = false,
             };
             startInfo.ArgumentList.Add(hostPath);
-            startInfo.ArgumentList.Add("chrome-extension://test/");
+            startInfo.ArgumentList.Add(argument);
             return Process.Start(startInfo);
         }
 
@@ -145,6 +145,23 @@ namespace Zalbevan.Tests.Host004
                 Assert.Equal(0, host.ExitCode);
                 Assert.Empty(channel.Requests);
             });
+        }
+
+        [Theory]
+        [InlineData("test-cross-platform-compatibility")]
+        [InlineData("test-type-initialization-exception")]
+        [InlineData("test-type-initialization-exception-safety")]
+        [InlineData("test-plugin-communication")]
+        [InlineData("test-delayed-logging")]
+        [InlineData("test-garlanix-service-disconnection")]
+        public void SelfCheckCommandPasses(String command)
+        {
+            using var host = StartHost(command);
+            host.StandardInput.Close();
+            host.StandardOutput.ReadToEndAsync();
+            host.StandardError.ReadToEndAsync();
+            Assert.True(host.WaitForExit(60000), command + " did not end");
+            Assert.Equal(0, host.ExitCode);
         }
     }
 }
