@@ -16,6 +16,8 @@ namespace Zalbevan
             : base(collection, StringComparer.OrdinalIgnoreCase)
         {
         }
+
+        public Boolean Remove(String key) => key != null && this.TryRemove(key, out _);
     }
 
     /// <summary>String to String, keys compared ignoring case.</summary>

@@ -16,9 +16,9 @@ namespace Zalbevan
         private static readonly Char[] InvalidFileNameChars = Path.GetInvalidFileNameChars()
             .Concat(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).Distinct().ToArray();
 
-        public static Boolean FileExists(String filePath) => !String.IsNullOrEmpty(filePath) && File.Exists(filePath);
+        public static Boolean FileExists(this String filePath) => !String.IsNullOrEmpty(filePath) && File.Exists(filePath);
 
-        public static Boolean DirectoryExists(String directoryPath) => !String.IsNullOrEmpty(directoryPath) && Directory.Exists(directoryPath);
+        public static Boolean DirectoryExists(this String directoryPath) => !String.IsNullOrEmpty(directoryPath) && Directory.Exists(directoryPath);
 
         public static Boolean CreateDirectory(String directoryPath) => EnsureDirectoryExists(directoryPath);
 
@@ -94,7 +94,7 @@ namespace Zalbevan
         }
 
         /// <summary>Deletes a directory with all its content; true if it is gone.</summary>
-        public static Boolean DeleteDirectory(String directoryPath)
+        public static Boolean DeleteDirectory(this String directoryPath)
         {
             try
             {
@@ -275,7 +275,7 @@ namespace Zalbevan
             return false;
         }
 
-        public static Boolean WriteTextFile(String filePath, String text)
+        public static Boolean WriteTextFile(this String filePath, String text)
         {
             try
             {
@@ -323,7 +323,7 @@ namespace Zalbevan
         public static Boolean CreateEmptyFile(String filePath) => WriteBinaryFile(filePath, new Byte[0]);
 
         /// <summary>Replaces each character not allowed in a file name on any platform by defaultChar; null removes them.</summary>
-        public static String ReplaceInvalidFileNameChars(String fileName, Char? defaultChar = '_')
+        public static String ReplaceInvalidFileNameChars(this String fileName, Char? defaultChar = '_')
         {
             if (String.IsNullOrEmpty(fileName))
             {
@@ -345,6 +345,24 @@ namespace Zalbevan
 
             return result.ToString();
         }
+
+        /// <summary>The existing subdirectory of that name.</summary>
+        public static Boolean TryGetDirectoryInfo(this DirectoryInfo directory, String name, out DirectoryInfo subdirectory)
+        {
+            subdirectory = new DirectoryInfo(Path.Combine(directory.FullName, name));
+            if (subdirectory.Exists)
+            {
+                return true;
+            }
+
+            subdirectory = null;
+            return false;
+        }
+
+        public static Boolean HasDirectories(this DirectoryInfo directory) => directory.Exists && directory.EnumerateDirectories().Any();
+
+        /// <summary>The path of a file or directory of that name in the directory.</summary>
+        public static String Combine(this DirectoryInfo directory, String name) => Path.Combine(directory.FullName, name);
 
         /// <summary>Combines a directory and a name that comes from outside, so that the result stays inside the directory.</summary>
         public static String CombinePathSafe(String directoryPath, String name)

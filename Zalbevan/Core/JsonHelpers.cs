@@ -82,7 +82,7 @@ namespace Zalbevan
 
         public static T DeserializeAnyObjectFromFile<T>(String filePath) => DeserializeAnyObject<T>(File.ReadAllText(filePath));
 
-        public static Boolean TryDeserializeAnyObjectFromFile<T>(String filePath, out T value)
+        public static Boolean TryDeserializeAnyObjectFromFile<T>(this String filePath, out T value)
         {
             value = default;
             return IoHelpers.TryReadTextFile(filePath, out var json) && TryDeserializeAnyObject(json, out value);

@@ -47,6 +47,8 @@ namespace Zalbevan
             }
         }
 
+        public void Close() => this.Dispose();
+
         public void Dispose()
         {
             lock (this._syncObject)

@@ -157,7 +157,7 @@ namespace Zalbevan
             => String.IsNullOrEmpty(value) || String.IsNullOrEmpty(oldValue) ? value : value.Replace(oldValue, newValue);
 
         /// <summary>Splits at the separator, trimming the parts; null or empty text gives no parts.</summary>
-        public static String[] SplitCsv(this String value, Char separator)
+        public static String[] SplitCsv(this String value, Char separator = ',')
             => String.IsNullOrEmpty(value) ? new String[0] : value.Split(separator).Select(part => part.Trim()).ToArray();
 
         /// <summary>Splits at the first separator only: one part if there is none, else two.</summary>
@@ -215,6 +215,53 @@ namespace Zalbevan
         public static Boolean IsSafeFileName(this String value)
             => !String.IsNullOrWhiteSpace(value) && value != "." && value != ".." && value == IoHelpers.ReplaceInvalidFileNameChars(value, null);
 
+        /// <summary>The first characters for logs, with "..." when there are more.</summary>
+        public static String GetExtract(this String value, Int32 maxLength)
+            => value == null ? "" : value.Length <= maxLength ? value : value.Substring(0, maxLength) + "...";
+
+        public static UInt64 GetKnuthHash(this String value)
+        {
+            var hash = 3074457345618258791UL;
+            foreach (var c in value)
+            {
+                hash += c;
+                hash *= 3074457345618258799UL;
+            }
+
+            return hash;
+        }
+
+        /// <summary>A name for people from an identifier: "MyCoolPlugin" and "my_cool-plugin" give "My Cool Plugin" and "my cool plugin".</summary>
+        public static String MakeDisplayName(this String value)
+        {
+            if (String.IsNullOrEmpty(value))
+            {
+                return value;
+            }
+
+            var result = new StringBuilder(value.Length + 8);
+            for (var i = 0; i < value.Length; i++)
+            {
+                var c = value[i];
+                if (c == '_' || c == '-')
+                {
+                    c = ' ';
+                }
+                else if (i > 0 && Char.IsUpper(c) && (Char.IsLower(value[i - 1]) || Char.IsDigit(value[i - 1])))
+                {
+                    result.Append(' ');
+                }
+
+                result.Append(c);
+            }
+
+            return String.Join(" ", result.ToString().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        public static Boolean TryGetEnumValue<T>(this String value, out T result)
+            where T : struct
+            => Enum.TryParse(value, true, out result) && Enum.IsDefined(typeof(T), result);
+
         public static String ToStringAndClear(this StringBuilder builder)
         {
             var text = builder.ToString();
@@ -233,7 +280,7 @@ namespace Zalbevan
             }
         }
 
-        public static T[] CheckNullOrEmptyArgument<T>(T[] array, String argumentName)
+        public static T[] CheckNullOrEmptyArgument<T>(this T[] array, String argumentName)
         {
             if (array == null)
             {
@@ -299,8 +346,30 @@ namespace Zalbevan
             return true;
         }
 
-        public static Byte[] SubArray(Byte[] bytes, Int32 offset, Int32 count)
+        /// <summary>The first bytes in hexadecimal for logs, with "..." when there are more.</summary>
+        public static String GetExtract(this Byte[] bytes, Int32 maxCount)
+            => bytes == null ? "" : bytes.Take(maxCount).ToArray().ToHexString() + (bytes.Length > maxCount ? " ..." : "");
+
+        public static UInt64 GetKnuthHash(this Byte[] bytes)
         {
+            var hash = 3074457345618258791UL;
+            foreach (var b in bytes)
+            {
+                hash += b;
+                hash *= 3074457345618258799UL;
+            }
+
+            return hash;
+        }
+
+        /// <summary>A copy of count bytes from the offset on (all the rest when count is left out).</summary>
+        public static Byte[] SubArray(this Byte[] bytes, Int32 offset, Int32 count = -1)
+        {
+            if (count < 0)
+            {
+                count = bytes.Length - offset;
+            }
+
             var result = new Byte[count];
             Array.Copy(bytes, offset, result, 0, count);
             return result;

@@ -16,6 +16,9 @@ namespace Zalbevan
 
         public String MakeFilePath(String fileName) => Path.Combine(this.DirectoryPath, fileName);
 
+        /// <summary>The path of a new file name in the directory (the file is not created).</summary>
+        public String GetTempFileName() => this.MakeFilePath(Guid.NewGuid().ToString("N") + ".tmp");
+
         public Boolean CopyAllFrom(String sourceDirectoryPath) => IoHelpers.CopyDirectory(sourceDirectoryPath, this.DirectoryPath, true);
 
         public Boolean CopyAllTo(String targetDirectoryPath) => IoHelpers.CopyDirectory(this.DirectoryPath, targetDirectoryPath, true);

@@ -32,6 +32,16 @@ namespace Zalbevan
 
         public Double TotalSeconds => this._stopwatch.Elapsed.TotalSeconds;
 
+        /// <summary>Starts counting again from zero (the steps stay).</summary>
+        public void Start()
+        {
+            lock (this._steps)
+            {
+                this._stopwatch.Restart();
+                this._lastStep = TimeSpan.Zero;
+            }
+        }
+
         /// <summary>Records the time since the previous step under the name.</summary>
         public void AddStep(String name)
         {
