@@ -1,0 +1,63 @@
+namespace Zalbevan
+{
+    using System;
+
+    /// <summary>
+    /// Names shared by the service and the plugin API: the generic plugin and its actions, group separators,
+    /// assemblies, folders and files. Values written in plain sight in the program are used as they are; the
+    /// others are plain names.
+    /// </summary>
+    public static class CommonStrings
+    {
+        public const String GenericPluginName = EvteFen.ServiceStrings.GenericPluginName;
+
+        public const String GenericActionGroupName = "Generic";
+
+        /// <summary>Joins group names into a path: "Audio" + separator + "Mix" is the subgroup Mix of Audio.</summary>
+        public const String SubgroupSeparator = "###";
+
+        public const String EmptyGroupDisplayName = "";
+
+        public const String PrimaryWorkspaceDisplayName = "Primary";
+
+        /// <summary>The first characters of the name of a profile action that holds in all applications.</summary>
+        public const String ProfileActionGlobalProperty = EvteFen.ServiceStrings.ProfileActionGlobalIndicator;
+
+        public const String Reset = "Reset";
+
+        // Action names of the generic plugin
+        public const String CommandActionName = "Command";
+        public const String AdjustmentActionName = "Adjustment";
+        public const String CommandStartActionName = "CommandStart";
+        public const String AdjustmentStartActionName = "AdjustmentStart";
+        public const String CommandFolderActionName = "CommandFolder";
+        public const String AdjustmentFolderActionName = "AdjustmentFolder";
+        public const String FunctionButtonActionName = "FunctionButton";
+        public const String ShiftButtonActionName = "ShiftButton";
+        public const String DynamicFolderActivate = "DynamicFolderActivate";
+        public const String DynamicFolderBack = "DynamicFolderBack";
+        public const String GenericPageActionGoToPage = "GoToPage";
+        public const String GenericPageActionGoToNextPage = "GoToNextPage";
+        public const String GenericPageActionGoToPreviousPage = "GoToPreviousPage";
+        public const String GenericPageActionGoToFirstPage = "GoToFirstPage";
+        public const String GenericPageActionGoToLastPage = "GoToLastPage";
+        public const String GenericPageActionBack = "Back";
+
+        // Assemblies whose types the service reads back from its files
+        public const String PluginApiAssemblyName = "Zalbevan";
+        public const String ZalbevanSharedAssemblyName = "Zalbevan";
+        public const String EvteFenAssemblyName = "EvteFen";
+
+        // Folders and files
+        public const String ApplicationName = "Zalbevan";
+        public const String IconsDirectoryName = "Icons";
+        public const String SoundsDirectoryName = "Sounds";
+        public const String DefaultProfileFileName = "Default";
+        public const String ZalbevanPackageResourcesDirectoryName = "Localization";
+        public const String ZalbevanPackageLocalizationStringsFileExtension = ".xliff";
+
+        // Messages
+        public const String UrlIsNotValid = "The URL is not valid";
+        public const String UrlArgumentsNotValid = "The URL's arguments are not valid";
+    }
+}
