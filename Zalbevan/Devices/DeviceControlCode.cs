@@ -1,5 +1,7 @@
 namespace Zalbevan
 {
+    using System;
+
     /// <summary>
     /// The controls of the console family (Zalbevan1 devices). The device reports a control by
     /// this number (below 127). The order matters: the trackball and arrow controls come first
@@ -124,5 +126,14 @@ namespace Zalbevan
         public const DeviceControlCode Knob09 = DeviceControlCode.Knob09;
         public const DeviceControlCode VideoJog = DeviceControlCode.VideoJog;
         public const DeviceControlCode AudioRing = DeviceControlCode.AudioRing;
+    }
+
+    public static class DeviceControlCodeExtensions
+    {
+        /// <summary>The knobs (potentiometers on the models that have them).</summary>
+        public static Boolean IsCrop(this DeviceControlCode controlCode) => controlCode >= DeviceControlCode.Knob01 && controlCode <= DeviceControlCode.Knob09;
+
+        /// <summary>The wheels (the jog wheel and the ring).</summary>
+        public static Boolean IsColorWheel(this DeviceControlCode controlCode) => controlCode == DeviceControlCode.VideoJog || controlCode == DeviceControlCode.AudioRing;
     }
 }

@@ -29,6 +29,16 @@ namespace EvteFen.Devices
 
 		public Int32 PressDuration => this.pressDuration;
 
+		/// <summary>
+		/// The console family's names of the button event types.
+		/// </summary>
+		public static class ButtonEventType
+		{
+			public const DeviceButtonEventType ButtonPress = DeviceButtonEventType.Press;
+
+			public const DeviceButtonEventType ButtonRelease = DeviceButtonEventType.Release;
+		}
+
 		public DeviceButtonEventArgs(
 		Int64 timeStamp,
 		DeviceType deviceType,

@@ -19,6 +19,13 @@ namespace EvteFen.Devices
 
 		public static Boolean IsRazerDeckDevice(this NativeUsbDevice nativeUsbDevice) => nativeUsbDevice.IsRazerDevice() && nativeUsbDevice.PidIsOneOf(0x0D06, 0x0D09);
 
+		/// <summary>
+		/// The touch consoles: the vendor's serial devices other than the MIDI consoles.
+		/// </summary>
+		public static Boolean IsZalbevan2Device(this NativeUsbDevice nativeUsbDevice) => nativeUsbDevice.IsZalbevanDevice() && !nativeUsbDevice.IsZalbevan1Device();
+
+		public static Boolean IsIxtelinDeckDevice(this NativeUsbDevice nativeUsbDevice) => nativeUsbDevice.IsRazerDeckDevice();
+
 		private static Boolean PidIsOneOf(this NativeUsbDevice device, params Int32[] pids)
 		{
 			// Runs before Contains, which would throw on a null array.

@@ -8,6 +8,11 @@ namespace EvteFen.Devices.Zalbevan1Devices
         Hue = 1,
         Sat = 2,
         Lum = 3,
-        Bw = 4
+        Bw = 4,
+        HueSatFlat = 5,
+        Standard = 6,
+        Advanced = 7,
+        Custom = 8,
+        ThousandsOfColors = 9,
     }
 }

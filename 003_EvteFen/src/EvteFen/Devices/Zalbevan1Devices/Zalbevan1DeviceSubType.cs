@@ -8,6 +8,11 @@ namespace EvteFen.Devices.Zalbevan1Devices
         /// <summary>
         /// NotSet is 255, not zero, so the default value matches no name.
         /// </summary>
-        NotSet = 255
+        NotSet = 255,
+        Unknown = NotSet,
+        Undefined = NotSet,
+        Smart = 83,
+        MCC = 77,
+        Prototype = 84,
     }
 }

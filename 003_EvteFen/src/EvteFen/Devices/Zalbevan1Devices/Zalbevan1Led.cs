@@ -8,6 +8,11 @@ namespace EvteFen.Devices.Zalbevan1Devices
         Hue = 4,
         Sat = 3,
         Lum = 2,
-        CustomMode = 1
+        CustomMode = 1,
+        Custom = CustomMode,
+        AllLedsOff = 0,
+        Standard = 5,
+        HueFlat = 6,
+        Advanced = 7,
     }
 }

@@ -45,7 +45,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
             {
                 var rgbSender = this.CreateRgbSender();
                 rgbSender.AddAll(0x00, 0x00, 0x00);
-                _ = rgbSender.SendAll(suppressSendingRgb: true);
+                rgbSender.SendAll();
             }
 
             // Logos are drawn only over a wired connection at API level 1.
@@ -70,7 +70,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
                 }
             }
 
-            this.MessageSender.SetBacklightLevel(newValue: 0);
+            this.MessageSender.SetBacklightLevel(0);
 
             // Blocks the caller for 3 seconds with the backlight off.
             System.Threading.Thread.Sleep(3000);
@@ -95,7 +95,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
         void ClearDisplay(Zalbevan2DeviceDisplayType displayType, Int32 width, Int32 height)
         {
             using var b = new BitmapBuilder(width, height);
-            this.DrawDisplay(displayType, b.ToArray(), 0, 0, width, height, suppressSendingRgb: false);
+            this.DrawDisplay(displayType, b.ToArray(), 0, 0, width, height, false);
         }
         #endregion Local method
 
@@ -107,7 +107,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
         // switch off RGB buttons
         var rgbSender = this.CreateRgbSender();
         rgbSender.AddAll(0);
-        _ = rgbSender.SendAll(suppressSendingRgb: true);
+        rgbSender.SendAll();
     }
 
     public Boolean IsSameMcuId(Byte[] otherMcuId)

@@ -12,7 +12,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// Reports whether the payload length matches exactly. On a mismatch it logs both lengths.
         /// The packet is only read, never modified.
         /// </summary>
-        private static bool ValidateDataLength(int expectedLength, ref Zalbevan2Device.Packet packet)
+        private bool ValidateDataLength(int expectedLength, ref Zalbevan2Device.Packet packet)
         {
             bool result;
             if (packet.RawArgs.Data.Length == expectedLength)

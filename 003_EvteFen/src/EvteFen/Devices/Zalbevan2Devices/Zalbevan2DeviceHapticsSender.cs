@@ -15,6 +15,12 @@ namespace EvteFen.Devices.Zalbevan2Devices
         private int feedbackDurationLimit;
         private readonly List<byte[]> buttonEvents = new List<Byte[]>();
 
+        public Zalbevan2DeviceHapticsSender(Zalbevan2Device device, int waveformIndex)
+        {
+            this.device = device;
+            this.Update(waveformIndex);
+        }
+
         /// <summary>
         /// Parallel tables with one row per setting. Only vibrationIds.Length bounds the index, so
         /// all six tables must keep the same length.

@@ -139,7 +139,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     {
                         // Each device is reset while still open, then DisconnectDevice-style
                         // events are raised, then it is closed.
-                        device.Reset(keepOpen: true);
+                        device.Reset(isDeviceClosing: false);
 
                         if (this.DeviceDisconnected != null)
                         {
@@ -482,7 +482,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
                 // Skip resetting device during a firmware flashing: the device is going to disconnect and reconnect anyway
                 if (!_isFlashingOngoing) {
-                    device.Reset(keepOpen: false);
+                    device.Reset(isDeviceClosing: true);
                 }
 
                 ZalbevanSettings.Instance.SetLastSeenDevice(device.Type);

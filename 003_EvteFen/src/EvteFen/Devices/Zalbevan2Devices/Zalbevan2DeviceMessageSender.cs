@@ -114,7 +114,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                                       (byte)((width >> 0) & 0xFF), // width-offset low byte
                                       (byte)((height >> 8) & 0xFF), // height-offset high byte
                                       (byte)((height >> 0) & 0xFF), // height-offset low byte
-                                      0 // padding
+                                      (byte)0 // padding
                                   });
             messageRequest.Append(image);
             Send(messageRequest);

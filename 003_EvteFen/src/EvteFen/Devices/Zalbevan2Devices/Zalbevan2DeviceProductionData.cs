@@ -403,7 +403,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.SequenceNumber = sequenceNumber.ToString();
             // DeviceVersionNumber must be two byte values joined by '.', e.g. "3.1" gives subtype
             // 3 and revision 1. ProductionBatch must parse as UInt16.
-            var splitDeviceVersion = this.DeviceVersionNumber.SplitCsv(new[] { '.' });
+            var splitDeviceVersion = this.DeviceVersionNumber.SplitCsv('.');
             if (splitDeviceVersion.Length != 2)
             {
                 return false;

@@ -12,5 +12,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
         None,
         PressAction,
         RotateAction,
+        Press = PressAction,
+        Rotate = RotateAction,
     }
 }

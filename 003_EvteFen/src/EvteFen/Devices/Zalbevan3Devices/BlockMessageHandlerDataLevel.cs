@@ -12,7 +12,10 @@ namespace EvteFen.Devices.Zalbevan3Devices
         None,
         Profile,
         Device,
-        Model
+        Model,
+        User = Profile,
+        MachineUser = Device,
+        Machine = Model,
     }
 
 }

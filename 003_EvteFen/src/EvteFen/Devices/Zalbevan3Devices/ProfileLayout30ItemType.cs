@@ -12,6 +12,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
         /// Profile has the explicit value 128; renumbering it changes what existing stored layouts
         /// decode to.
         /// </summary>
-        Profile = 128
+        Profile = 128,
+        Controls = Control,
     }
 }

@@ -14,6 +14,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
         /// <summary>
         /// The bits match ProfileLayout20ItemType. FolderPage at 256 exists only here.
         /// </summary>
-        FolderPage = 256
+        FolderPage = 256,
+        Layout = 16,
+        AdjustmentAsCommandImage = 32,
+        PluginActionImage = ActionImage,
     }
 }

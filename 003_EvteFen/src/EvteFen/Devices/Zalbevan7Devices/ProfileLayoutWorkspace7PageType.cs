@@ -9,5 +9,15 @@ namespace EvteFen.Devices.Zalbevan7Devices
         Press = 1,
         Rotate = 2,
         Folder = 3,
+
+        // Other names the extended family's code uses for the page types.
+        Touch = Press,
+        Main = Press,
+        Workspace = Press,
+        PressActions = Press,
+        FaceActions = 4,
+        Encoder = Rotate,
+        RotateActions = Rotate,
+        Radial = Rotate,
     }
 }

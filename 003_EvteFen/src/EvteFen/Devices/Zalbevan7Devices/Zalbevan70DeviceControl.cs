@@ -13,6 +13,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
         /// <summary>
         /// LastButton aliases NextPageButton at 10.
         /// </summary>
-        LastButton = 10
+        LastButton = 10,
+        LastTouchButton = LastDisplayButton,
+        PageSwitch = NextPageButton,
+        Logo = 11,
     }
 }

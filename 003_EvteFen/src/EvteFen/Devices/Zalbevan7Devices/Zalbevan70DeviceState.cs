@@ -15,6 +15,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
         OnboardingBright = 165,
         Dfu = 166,
         Idle = 210,
-        LowPower = 211
+        LowPower = 211,
+        ApplicationMode = Streaming,
+        DFU_PINGED_CRADLE_MODE = 167,
+        StandbyUnknown = 168,
     }
 }

@@ -9,6 +9,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
         DisplayBrightness = 1,
         EncoderReverseClicks = 2,
         EncoderClicksMultiplier = 3,
-        ScaleFactor = 4
+        ScaleFactor = 4,
+        ReverseClicks = EncoderReverseClicks,
+        ClickMultiplier = EncoderClicksMultiplier,
+        ClicksMultiplier = EncoderClicksMultiplier,
     }
 }
