@@ -44,8 +44,8 @@ namespace Zalbevan.Tests.Native
             Assert.NotNull(MacHost.WaitFor("CGEventPost", "RightMouseUp at 110,195 button=Right clicks=2"));
 
             nativeMethods.MediaPlayPause();
-            Assert.NotNull(MacHost.WaitFor("CGEventPost", "SystemDefined subtype=8 data1=0x10000A"));
-            Assert.NotNull(MacHost.WaitFor("CGEventPost", "SystemDefined subtype=8 data1=0x10000B"));
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "SystemDefined subtype=8 data1=0x100A00"));
+            Assert.NotNull(MacHost.WaitFor("CGEventPost", "SystemDefined subtype=8 data1=0x100B00"));
         }
 
         [Fact]
@@ -104,6 +104,7 @@ namespace Zalbevan.Tests.Native
             Assert.Contains("started com.example.editor", launched);
             Assert.Contains("activated com.example.editor", launched);
             Assert.Equal("com.example.editor", this._nativeApi.GetNativeMethods().GetActiveProcessName());
+            Assert.Contains(this._nativeApi.GetNativeMethods().GetRunningApplications(), a => a.BundleName == "com.example.editor" && a.DisplayName == "Editor");
 
             application.Terminate();
             Assert.Equal("exited com.example.editor", NativeAppMacFixture.Next(events));

@@ -741,13 +741,13 @@ namespace BeldaZo.Native
 
         private void MultimediaKeyPress(UInt32 key, Boolean isDown)
         {
-            const UInt32 NX_KEYDOWN = 0xa;
-            const UInt32 NX_KEYUP   = 0xb;
+            const UInt32 NX_KEYDOWN = 0xa00;
+            const UInt32 NX_KEYUP   = 0xb00;
             const Int16 NX_SUBTYPE_AUX_CONTROL_BUTTONS = 8;
 
             var flags = (NSEventModifierMask)(isDown ? NX_KEYDOWN : NX_KEYUP);
             // data1 puts the key type in the upper 16 bits and the down/up code in the low bits.
-            // For example, PLAY (16) pressed gives (16 << 16) | 0xa = 0x10000A. The same down/up
+            // For example, PLAY (16) pressed gives (16 << 16) | 0xa00 = 0x100A00. The same down/up
             // code is also used as the modifier flags.
             var data1 = (IntPtr)(UInt32)((key << 0x10) | (isDown ? NX_KEYDOWN : NX_KEYUP));
 
