@@ -846,7 +846,7 @@ namespace EvteFen
 
         #region Fallback actions
 
-        public void SendAction(String actionName, Int32 clicks)
+        public void SendAction(String actionName, Int32 clicks = 0)
         {
             this.SendAction(new ActionString(actionName), clicks);
         }

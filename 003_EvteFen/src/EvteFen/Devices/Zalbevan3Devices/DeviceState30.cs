@@ -45,6 +45,22 @@ namespace EvteFen.Devices.Zalbevan3Devices
         {
         }
 
+        /// <summary>
+        /// Redraws every control of the current page.
+        /// </summary>
+        protected override void OnRedrawDevice()
+        {
+            if (this.ProfileState30 == null)
+            {
+                return;
+            }
+
+            foreach (var profileLayoutControl in this.ProfileState30.EnumerateControls())
+            {
+                this.RequestControlRedraw(this.GetControlAssignment(profileLayoutControl));
+            }
+        }
+
         protected override void OnProfileStateChanged(ProfileState profileState)
         {
             this.OnRedrawDevice();
