@@ -162,6 +162,34 @@ namespace Zalbevan
         public void Resize(PluginImageSize imageSize) => this.Resize(imageSize.GetWidth(), imageSize.GetWidth());
 
         /// <summary>
+        /// Turns the image in place (clockwise, the result is a PNG); false when there is nothing
+        /// to turn.
+        /// </summary>
+        public Boolean Rotate(BitmapRotation rotation)
+        {
+            if (rotation.IsNone() || !this.VerifyBitmapImage())
+            {
+                return false;
+            }
+
+            using var source = this.DecodePixels(this.Width, this.Height);
+            var swap = rotation.SwapsSides();
+            using var rotated = new SKBitmap(new SKImageInfo(swap ? source.Height : source.Width, swap ? source.Width : source.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+            using (var canvas = new SKCanvas(rotated))
+            {
+                canvas.Clear(SKColors.Transparent);
+                canvas.Translate(rotated.Width / 2f, rotated.Height / 2f);
+                canvas.RotateDegrees((Int32)rotation);
+                canvas.Translate(-source.Width / 2f, -source.Height / 2f);
+                canvas.DrawBitmap(source, 0, 0);
+            }
+
+            this._data = SkiaImaging.Encode(rotated, BitmapImageFormat.Png);
+            this.UpdateImageInfo();
+            return true;
+        }
+
+        /// <summary>
         /// Draws an SVG image as pixels of the given size, in the given colour; an image that is
         /// not SVG is returned as it is.
         /// </summary>

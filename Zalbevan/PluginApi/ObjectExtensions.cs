@@ -103,6 +103,12 @@ namespace Zalbevan
         }
 
         /// <summary>
+        /// Calls a method that returns Boolean; its result, or false when there is no such method
+        /// or it throws.
+        /// </summary>
+        public static Boolean TryInvokeBooleanMethod(this Object target, String methodName, params Object[] arguments) => target.TryInvokeMethod<Boolean>(methodName, out var result, arguments) && result;
+
+        /// <summary>
         /// Calls a method and waits at most timeout milliseconds for it; false when there is no
         /// such method, it throws or it takes longer.
         /// </summary>

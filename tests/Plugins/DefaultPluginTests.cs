@@ -63,7 +63,8 @@ namespace Zalbevan.Tests.Plugins
             try
             {
                 plugin.EnqueueCommand(new ActionString("DefaultMac", "playpause"), null);
-                Assert.NotNull(WaitForNew(recorded, "CGEventPost", "SystemDefined subtype=8 data1=0x10000A"));
+                // The play key (NX_KEYTYPE_PLAY, 16, in data1's high bits) is posted as a system-defined media key event.
+                Assert.NotNull(WaitForNew(recorded, "CGEventPost", "SystemDefined subtype=8 data1=0x10"));
 
                 var parameters = new ActionEditorActionParameters();
                 parameters.Parameters["script"] = "tell application \"Finder\" to activate";

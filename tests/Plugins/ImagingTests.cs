@@ -81,6 +81,22 @@ namespace Zalbevan.Tests.Plugins
         }
 
         [Fact]
+        public void RotationTurnsClockwise()
+        {
+            using var builder = new BitmapBuilder(2, 1);
+            builder.FillRectangle(0, 0, 1, 1, new BitmapColor(255, 0, 0));
+            builder.FillRectangle(1, 0, 1, 1, new BitmapColor(0, 0, 255));
+            var image = builder.ToImage();
+
+            Assert.False(image.Rotate(BitmapRotation.None));
+            Assert.True(image.Rotate(BitmapRotation.Rotation90));
+            Assert.Equal(1, image.Width);
+            Assert.Equal(2, image.Height);
+            Assert.Equal(new SKColor(255, 0, 0), PixelOf(image, 0, 0));
+            Assert.Equal(new SKColor(0, 0, 255), PixelOf(image, 0, 1));
+        }
+
+        [Fact]
         public void UnreadableDataIsNoImage()
         {
             Assert.False(BitmapImage.TryCreateFromArray(new Byte[] { 1, 2, 3 }, out _));
