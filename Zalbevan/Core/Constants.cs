@@ -113,4 +113,10 @@ namespace Zalbevan
             }
         }
     }
+
+    public static class CmdLineSwitchesConstants
+    {
+        /// <summary>The format of the day that telemetry counts actions by.</summary>
+        public const String TELEMETRY_DATE_FORMAT = "yyyy-MM-dd";
+    }
 }

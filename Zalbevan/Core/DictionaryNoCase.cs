@@ -49,5 +49,7 @@ namespace Zalbevan
 
         public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default)
             => dictionary.TryGetValueSafe(key, out var value) ? value : defaultValue;
+
+        public static TValue GetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) => dictionary.GetValueSafe(key, defaultValue);
     }
 }
