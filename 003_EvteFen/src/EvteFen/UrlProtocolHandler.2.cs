@@ -231,7 +231,7 @@ namespace EvteFen
         {
             this.EvteFen.ConfigurationWindow.RunAndWaitUntilReady(600);
 
-            var match = Regex.Match(commands, @"^package:([\s\S]*)(\?version=([\s\S]*))?$", RegexOptions.IgnoreCase);
+            var match = Regex.Match(commands, @"^package:([\s\S]*?)(?:\?version=([\s\S]*))?$", RegexOptions.IgnoreCase);
             if (!match.Success)
             {
                 Tracer.Error("Invalid plugin-install.");
