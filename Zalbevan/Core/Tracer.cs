@@ -6,6 +6,7 @@ namespace Zalbevan
     using System.IO;
     using System.Reflection;
     using System.Text;
+    using System.Threading;
 
     // Also compiled by link into 002 (net48): depends on no other shared type.
 
@@ -58,7 +59,7 @@ namespace Zalbevan
 
         private static Boolean _logFileEnabled;
 
-        private static Int32? _logFileEnabledCheckTime;
+        private static Int64 _logFileEnabledCheckTime = Int64.MinValue;
 
         public static event EventHandler<LoggingEnabledChangedEventArgs> LoggingEnabledChanged;
 
@@ -176,11 +177,12 @@ namespace Zalbevan
         public static Boolean IsLogFileEnabled()
         {
             // Checked at most once a second: Trace is called very often.
-            var now = Environment.TickCount;
-            if (_logFileEnabledCheckTime == null || unchecked(now - _logFileEnabledCheckTime.Value) > 1000)
+            var now = DateTime.UtcNow.Ticks;
+            var checkTime = Interlocked.Read(ref _logFileEnabledCheckTime);
+            if (checkTime == Int64.MinValue || now - checkTime > TimeSpan.TicksPerSecond)
             {
                 _logFileEnabled = IsEnabledInFileOrArgs(EnableLoggingName);
-                _logFileEnabledCheckTime = now;
+                Interlocked.Exchange(ref _logFileEnabledCheckTime, now);
             }
 
             return _logFileEnabled;
@@ -214,7 +216,7 @@ namespace Zalbevan
                 Warning(ex, $"Cannot change the logging enable file '{filePath}'");
             }
 
-            _logFileEnabledCheckTime = null;
+            Interlocked.Exchange(ref _logFileEnabledCheckTime, Int64.MinValue);
             Write("TRC", $"Logging to file {(enable ? "enabled" : "disabled")}", null, null);
             LoggingEnabledChanged?.Invoke(null, new LoggingEnabledChangedEventArgs(IsLogFileEnabled()));
         }
