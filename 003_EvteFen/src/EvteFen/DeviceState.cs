@@ -854,7 +854,7 @@ namespace EvteFen
         /// <summary>
         /// Passes -1 as the click rate limit, the value used when no limit is given.
         /// </summary>
-        public void SendAction(ActionString actionString, Int32 clicks)
+        public void SendAction(ActionString actionString, Int32 clicks = 0)
         {
             this._evteFen.ActionExecutor.ExecuteAction(this, actionString, clicks, -1);
         }

@@ -14,7 +14,7 @@ namespace Zalbevan
         /// The settings section that the service's components write their settings to; the screen
         /// saver manager reads the same values back from the manager section.
         /// </summary>
-        public static String SettingsFilename => Constants.ManagerSection;
+        public String SettingsFilename => Constants.ManagerSection;
 
         /// <summary>
         /// Raised once a stop requested with <see cref="StopAsync"/> has finished, so that the process

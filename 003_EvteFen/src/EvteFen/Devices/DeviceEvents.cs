@@ -52,6 +52,14 @@ namespace EvteFen.Devices
 			this.pressDuration = pressDuration;
 		}
 
+		/// <summary>
+		/// An event whose press duration is not known (-1).
+		/// </summary>
+		public DeviceButtonEventArgs(Int64 timeStamp, DeviceType deviceType, String deviceId, Int32 controlId, DeviceButtonEventType eventType)
+		: this(timeStamp, deviceType, deviceId, controlId, eventType, -1)
+		{
+		}
+
 		public DeviceButtonEventArgs(
 		DeviceEventArgs deviceEvent,
 		Int32 controlId,

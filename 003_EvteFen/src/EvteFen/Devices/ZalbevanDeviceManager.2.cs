@@ -82,7 +82,7 @@ namespace EvteFen.Devices
 
                         // Crash-report device details are refreshed once the initial counts are in
                         // place.
-                        this.ServiceTelemetrySender.UpdateSentryDeviceInfo();
+                        ServiceTelemetrySender.UpdateSentryDeviceInfo();
 
                         Tracer.Trace("ZalbevanDeviceManager::Start // Started");
                     }
@@ -161,7 +161,7 @@ namespace EvteFen.Devices
 
             // The count is updated before the crash-report refresh and before the event is
             // forwarded, so listeners already see the new count.
-            this.ServiceTelemetrySender.UpdateSentryDeviceInfo();
+            ServiceTelemetrySender.UpdateSentryDeviceInfo();
 
             // The event is re-raised with this manager as sender, not the family manager that
             // raised it. The original event args are passed through unchanged.
@@ -172,7 +172,7 @@ namespace EvteFen.Devices
         {
             this.DecrementConnectedDeviceTypeCount(disconnectedEventArgs.DeviceType);
 
-            this.ServiceTelemetrySender.UpdateSentryDeviceInfo();
+            ServiceTelemetrySender.UpdateSentryDeviceInfo();
 
             this.DeviceDisconnected?.Invoke(this, disconnectedEventArgs);
         }

@@ -169,6 +169,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             public byte[] SendAndReceive(byte[] binaryMessage, int timeout = 2500)
             {
                 Request request;
+                byte[] error;
 
                 // The event is reset before enqueueing so a signal left over from an earlier
                 // response is discarded. Resetting after enqueueing could wipe this request's own
@@ -214,7 +215,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                                     this.label}, sn: {sn}, timeout: {timeout}");
                             return null;
                     }
-                } while (!(resposeReceived = this.responseCache.TryRemove(sn, out byte[] error)));
+                } while (!(resposeReceived = this.responseCache.TryRemove(sn, out error)));
 
                 return error;
             }

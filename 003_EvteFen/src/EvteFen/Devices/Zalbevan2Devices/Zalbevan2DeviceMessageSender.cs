@@ -242,6 +242,17 @@ namespace EvteFen.Devices.Zalbevan2Devices
             // Only the 6-byte reply length is checked here. No status byte is compared.
             return messageResponse.CheckLength(cHeaderLength + 1 + 1 + 1);
         }
+        /// <summary>
+        /// Tells the device to write the firmware uploaded with UploadFile into its flash; true
+        /// when it acknowledges.
+        /// </summary>
+        public bool FlashFirmware()
+        {
+            var messageRequest = new Zalbevan2DeviceMessageRequest((byte)Zalbevan2DeviceMessageType.System_FlashFirmware,
+                                                                    cHeaderLength); // header
+            var messageResponse = SendAndReceive(messageRequest, cLongResponseInMs);
+            return messageResponse.CheckLengthAndStatus(cHeaderLength + 1, cAckMessage);
+        }
         public bool ClearMemoryImages()
         {
             var messageRequest = new Zalbevan2DeviceMessageRequest((byte)Zalbevan2DeviceMessageType.LCD_ClearMemoryImages,

@@ -49,6 +49,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         System_UploadFile = 0x11,
         System_ReadConfigurationRegisters = 0x12,
         System_WriteConfigurationRegisters = 0x13,
+        System_FlashFirmware = 0x14,
         TouchInterface_SetRgb = 0x20,
         LCD_SetBacklightBrightness = 0x30,
         LCD_DrawMemoryImage = 0x31,

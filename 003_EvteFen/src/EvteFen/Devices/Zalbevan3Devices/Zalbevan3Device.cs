@@ -31,7 +31,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
             }
             catch (Exception ex)
             {
-                Tracer.Warning(ex, $"{DeviceType}: Error opening device with ID: {DeviceId}");
+                Tracer.Warning(ex, $"{Type}: Error opening device with ID: {DeviceId}");
                 return false;
             }
         }
@@ -51,7 +51,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
             }
             catch (Exception ex)
             {
-                Tracer.Error(ex, $"{DeviceType}: Error closing device with ID: {DeviceId}");
+                Tracer.Error(ex, $"{Type}: Error closing device with ID: {DeviceId}");
                 return false;
             }
         }

@@ -1,5 +1,7 @@
 namespace EvteFen.Devices.Zalbevan7Devices;
 
+using System.Collections.Generic;
+
 /// <summary>
 /// Presents a plugin's dynamic folder as a profile whose touch press pages are built from the
 /// folder's action names.
