@@ -36,6 +36,7 @@ namespace Zalbevan
             this.Localization = new PluginLocalization(this);
             this.PluginEvents = new PluginEvents(this);
             this.ServiceEvents = new PluginServiceEvents();
+            this.PluginPreferences = new PluginPreferences(this);
             this._commandQueue = new PluginCommandQueue(this.Name, this.ProcessCommandQueue, this.MaxCommandQueueSize);
             this._adjustmentQueue = new PluginAdjustmentQueue(this.Name, this.ProcessAdjustmentQueue, this.MaxAdjustmentQueueSize, this.MinAdjustmentQueueLag);
         }
@@ -91,7 +92,12 @@ namespace Zalbevan
 
         public PluginServiceEvents ServiceEvents { get; }
 
-        public IEnumerable<PluginPreference> PluginPreferences { get; protected set; } = Array.Empty<PluginPreference>();
+        public PluginPreferences PluginPreferences { get; }
+
+        /// <summary>
+        /// The file the plugin was loaded from (empty for plugins made by the service).
+        /// </summary>
+        public String AssemblyFilePath => this.Assembly.Location;
 
         /// <summary>
         /// How keys are sent for this plugin (set from the package metadata by the service).

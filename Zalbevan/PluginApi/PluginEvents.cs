@@ -170,6 +170,79 @@ namespace Zalbevan
 
         public String DisplayName { get; }
 
-        public String Value { get; set; }
+        public String Value { get; internal set; }
+    }
+
+    public class PluginPreferenceChangedEventArgs : PluginEventArgs
+    {
+        public PluginPreferenceChangedEventArgs(String pluginName, PluginPreference preference)
+            : base(pluginName)
+        {
+            this.Preference = preference;
+        }
+
+        public PluginPreference Preference { get; }
+    }
+
+    /// <summary>
+    /// A plugin's preferences; a changed value is announced to the service.
+    /// </summary>
+    public class PluginPreferences : IEnumerable<PluginPreference>
+    {
+        private readonly Object _lock = new Object();
+
+        private readonly List<PluginPreference> _preferences = new List<PluginPreference>();
+
+        private readonly Plugin _plugin;
+
+        public PluginPreferences(Plugin plugin)
+        {
+            this._plugin = plugin;
+        }
+
+        public event EventHandler<PluginPreferenceChangedEventArgs> PluginPreferenceChanged;
+
+        public PluginPreference Add(String name, String displayName, String value)
+        {
+            var preference = new PluginPreference(name, displayName, value);
+            lock (this._lock)
+            {
+                this._preferences.RemoveAll(p => String.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+                this._preferences.Add(preference);
+            }
+
+            return preference;
+        }
+
+        /// <summary>
+        /// Sets a preference's value; false for an unknown preference or the same value.
+        /// </summary>
+        public Boolean SetValue(String name, String value)
+        {
+            PluginPreference preference;
+            lock (this._lock)
+            {
+                preference = this._preferences.FirstOrDefault(p => String.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (preference == null || String.Equals(preference.Value, value, StringComparison.Ordinal))
+                {
+                    return false;
+                }
+
+                preference.Value = value;
+            }
+
+            this.PluginPreferenceChanged?.Invoke(this._plugin, new PluginPreferenceChangedEventArgs(this._plugin.Name, preference));
+            return true;
+        }
+
+        public IEnumerator<PluginPreference> GetEnumerator()
+        {
+            lock (this._lock)
+            {
+                return this._preferences.ToList().GetEnumerator();
+            }
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.GetEnumerator();
     }
 }
