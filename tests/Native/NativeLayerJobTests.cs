@@ -57,7 +57,6 @@ namespace Zalbevan.Tests.Native
 
             Assert.True(keyboard.StartKeyboardShortcutRecording());
             // The helper watches the keyboard now; the user presses C (macOS key code 8).
-            System.Threading.Thread.Sleep(300);
             NativeAppMacFixture.UserTypesKey(8, 0, "c", "U.S.");
 
             var shortcut = NativeAppMacFixture.Next(recorded);
@@ -80,7 +79,6 @@ namespace Zalbevan.Tests.Native
                 // One recording at a time.
                 Assert.False(keyboard.StartKeyboardShortcutRecording());
 
-                System.Threading.Thread.Sleep(300);
                 NativeAppMacFixture.UserTypesKey(9, 0, "v", "U.S.");
                 Assert.Equal('v', NativeAppMacFixture.Next(characters));
             }
