@@ -82,6 +82,13 @@ namespace EvteFen
         /// <summary>The accounts (sign-in services) the plugin declares, as written in the metadata.</summary>
         public List<Dictionary<String, Object>> Accounts { get; set; }
 
+        /// <summary>Issues found in the package when it was checked (by the marketplace or the installer).</summary>
+        public List<PluginIssue> Issues { get; set; } = new List<PluginIssue>();
+
+        /// <summary>Whether the metadata names the plugin and, for a native plugin, its assembly.</summary>
+        [YamlIgnore]
+        public Boolean IsMetadataValid => !String.IsNullOrEmpty(this.Name) && (!this.IsNativePlugin || !String.IsNullOrEmpty(this.PluginFileName ?? this.Name));
+
         [YamlIgnore]
         public Boolean IsNativePlugin => String.Equals(this.PluginType, NativePluginType, StringComparison.OrdinalIgnoreCase);
 

@@ -15,6 +15,7 @@ namespace EvteFen
         NotSignedAvailableInMarketplace,
         FailedVerification,
         Unsafe,
+        PluginInUseDuringStart,
     }
 
     /// <summary>The step a plugin load has reached; a failed load is reported with it.</summary>

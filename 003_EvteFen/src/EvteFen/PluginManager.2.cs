@@ -118,7 +118,7 @@ public partial class PluginManager
     {
         add
         {
-            var oldHandler = this.pluginLoadedHandler;
+            var oldHandler = this.pluginLoaded;
             EventHandler<PluginLoadedEventArgs> comparand;
             // Lock-free subscribe: read the current delegate, build the combined one, and swap it
             // in only if the field still holds what was read. If another thread changed it in
@@ -128,19 +128,19 @@ public partial class PluginManager
             {
                 comparand = oldHandler;
                 var newHandler = (EventHandler<PluginLoadedEventArgs>)Delegate.Combine(comparand, value);
-                oldHandler = Interlocked.CompareExchange(ref this.pluginLoadedHandler, newHandler, comparand);
+                oldHandler = Interlocked.CompareExchange(ref this.pluginLoaded, newHandler, comparand);
             }
             while (oldHandler != comparand);
         }
         remove
         {
-            var oldHandler = this.pluginLoadedHandler;
+            var oldHandler = this.pluginLoaded;
             EventHandler<PluginLoadedEventArgs> comparand;
             do
             {
                 comparand = oldHandler;
                 var newHandler = (EventHandler<PluginLoadedEventArgs>)Delegate.Remove(comparand, value);
-                oldHandler = Interlocked.CompareExchange(ref this.pluginLoadedHandler, newHandler, comparand);
+                oldHandler = Interlocked.CompareExchange(ref this.pluginLoaded, newHandler, comparand);
             }
             while (oldHandler != comparand);
         }

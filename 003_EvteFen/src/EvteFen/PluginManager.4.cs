@@ -17,8 +17,8 @@ namespace EvteFen
 
         public event EventHandler<PluginActionEditorControlsInvalidatedEventArgs> ActionEditorControlsInvalidated
         {
-            add => this.actionEditorControlsInvalidatedHandler += value;
-            remove => this.actionEditorControlsInvalidatedHandler -= value;
+            add => this.actionEditorControlsInvalidated += value;
+            remove => this.actionEditorControlsInvalidated -= value;
         }
 
         public event EventHandler<PluginActionEditorControlValueChangedEventArgs> ActionEditorControlValueChanged
@@ -39,7 +39,7 @@ namespace EvteFen
         /// </summary>
         private void OnActionEditorListboxItemsChanged(Object _, PluginActionEditorListboxItemsChangedEventArgs __) => this.actionEditorListboxItemsChangedHandler?.Invoke(_, __);
 
-        private void OnActionEditorControlsInvalidated(Object _, PluginActionEditorControlsInvalidatedEventArgs __) => this.actionEditorControlsInvalidatedHandler?.Invoke(_, __);
+        private void OnActionEditorControlsInvalidated(Object _, PluginActionEditorControlsInvalidatedEventArgs __) => this.actionEditorControlsInvalidated?.Invoke(_, __);
 
         private void OnActionEditorControlValueChanged(Object _, PluginActionEditorControlValueChangedEventArgs __) => this.actionEditorControlValueChangedHandler?.Invoke(_, __);
 

@@ -60,7 +60,7 @@ namespace EvteFen
             {
                 String title = LocalizationManager.Instance.GetString("Plugins.LoadPlugin");
                 String message;
-                if (plugin is DisabledPlugin disabledPlugin && disabledPlugin.DisableReason == PluginDisableReason.PluginInUseDuringStart)
+                if (plugin is DisabledPlugin disabledPlugin && disabledPlugin.DisableReason == DisabledPluginReason.PluginInUseDuringStart)
                 {
                     message = LocalizationManager.Instance.GetString("Plugins.PluginInUse") + ": " + plugin.Info.DisplayName;
                     this.evteFen.MessageCenter.AddItem(ZalbevanMessageCenterItemSeverity.Warning, message, title, null);
