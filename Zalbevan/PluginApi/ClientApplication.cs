@@ -46,6 +46,24 @@ namespace Zalbevan
         }
 
         /// <summary>
+        /// Whether the plugin works with a web page (a browser extension plugin); none by default.
+        /// </summary>
+        protected virtual Boolean IsBrowserUrlSupported(String browserUrl) => false;
+
+        public Boolean IsBrowserUrlSupportedProxy(String browserUrl)
+        {
+            try
+            {
+                return this.IsBrowserUrlSupported(browserUrl);
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"{this.GetType().Name}.{nameof(this.IsBrowserUrlSupported)} failed");
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Whether the application is installed on this computer (always for a plugin without
         /// application).
         /// </summary>

@@ -45,6 +45,30 @@ namespace EvteFen
         /// <summary>The default action icon template of the plugin's package; null when the package has none.</summary>
         public ActionIcon GetDefaultActionIcon() => this._defaultActionIcon;
 
+        /// <summary>
+        /// Runs the plugin's own installation step (InstallAdmin); false when it fails or throws.
+        /// </summary>
+        public Boolean InvokeInstall() => this.InvokeInstall(out _);
+
+        public Boolean InvokeInstall(out Exception exception) => this.Invoke(this.Plugin.InstallAdmin, out exception);
+
+        public Boolean InvokeUninstall() => this.Invoke(this.Plugin.UninstallAdmin, out _);
+
+        private Boolean Invoke(Func<Boolean> step, out Exception exception)
+        {
+            exception = null;
+            try
+            {
+                return step();
+            }
+            catch (Exception ex)
+            {
+                exception = ex;
+                this.Log.Error(ex, $"Plugin {this.Name}: {step.Method.Name} failed");
+                return false;
+            }
+        }
+
         public void LoadDefaultActionIcon()
         {
             var directoryPath = this.Plugin.PluginPackage?.ActionIconTemplatesDirectoryPath;
@@ -54,7 +78,7 @@ namespace EvteFen
             }
 
             ActionIcon icon = null;
-            if (ActionIcon.TryReadFromFile(Path.Combine(directoryPath, PluginConditionInfo.DefaultActionIconFileName), ref icon))
+            if (ActionIcon.TryReadFromFile(Path.Combine(directoryPath, "Default.ict"), ref icon))
             {
                 this._defaultActionIcon = icon;
             }
