@@ -156,9 +156,11 @@ namespace Zalbevan
         public static String ReplaceExactly(this String value, String oldValue, String newValue)
             => String.IsNullOrEmpty(value) || String.IsNullOrEmpty(oldValue) ? value : value.Replace(oldValue, newValue);
 
-        /// <summary>Splits at the separator, trimming the parts; null or empty text gives no parts.</summary>
-        public static String[] SplitCsv(this String value, Char separator = ',')
-            => String.IsNullOrEmpty(value) ? new String[0] : value.Split(separator).Select(part => part.Trim()).ToArray();
+        /// <summary>Splits at the separators (a comma if none is given), trimming the parts; null or empty text gives no parts.</summary>
+        public static String[] SplitCsv(this String value, params Char[] separators)
+            => String.IsNullOrEmpty(value)
+                ? new String[0]
+                : value.Split(separators == null || separators.Length == 0 ? new[] { ',' } : separators).Select(part => part.Trim()).ToArray();
 
         /// <summary>Splits at the first separator only: one part if there is none, else two.</summary>
         public static String[] SplitByFirst(this String value, Char separator)
@@ -216,7 +218,7 @@ namespace Zalbevan
             => !String.IsNullOrWhiteSpace(value) && value != "." && value != ".." && value == IoHelpers.ReplaceInvalidFileNameChars(value, null);
 
         /// <summary>The first characters for logs, with "..." when there are more.</summary>
-        public static String GetExtract(this String value, Int32 maxLength)
+        public static String GetExtract(this String value, Int32 maxLength = 100)
             => value == null ? "" : value.Length <= maxLength ? value : value.Substring(0, maxLength) + "...";
 
         public static UInt64 GetKnuthHash(this String value)
@@ -347,7 +349,7 @@ namespace Zalbevan
         }
 
         /// <summary>The first bytes in hexadecimal for logs, with "..." when there are more.</summary>
-        public static String GetExtract(this Byte[] bytes, Int32 maxCount)
+        public static String GetExtract(this Byte[] bytes, Int32 maxCount = 100)
             => bytes == null ? "" : bytes.Take(maxCount).ToArray().ToHexString() + (bytes.Length > maxCount ? " ..." : "");
 
         public static UInt64 GetKnuthHash(this Byte[] bytes)

@@ -103,6 +103,8 @@ namespace Zalbevan
 
         public static void Trace(Exception exception, String message) => WriteIfEnabled("TRC", message, null, exception);
 
+        public static void Trace(Exception exception, String format, params Object[] args) => WriteIfEnabled("TRC", format, args, exception);
+
         public static void Warning(String message) => Write("WRN", message, null, null);
 
         public static void Warning(String format, params Object[] args) => Write("WRN", format, args, null);
@@ -111,6 +113,8 @@ namespace Zalbevan
 
         public static void Warning(Exception exception, String message) => Write("WRN", message, null, exception);
 
+        public static void Warning(Exception exception, String format, params Object[] args) => Write("WRN", format, args, exception);
+
         public static void Error(String message) => Write("ERR", message, null, null);
 
         public static void Error(String format, params Object[] args) => Write("ERR", format, args, null);
@@ -118,6 +122,8 @@ namespace Zalbevan
         public static void Error(Exception exception) => Write("ERR", null, null, exception);
 
         public static void Error(Exception exception, String message) => Write("ERR", message, null, exception);
+
+        public static void Error(Exception exception, String format, params Object[] args) => Write("ERR", format, args, exception);
 
         public static void Fatal(String message) => Write("FTL", message, null, null);
 

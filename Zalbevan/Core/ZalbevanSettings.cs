@@ -59,7 +59,7 @@ namespace Zalbevan
 
         public static ZalbevanSettings Instance => LazyInstance.Value;
 
-        public T Get<T>(String name, T defaultValue, String section = null)
+        public T Get<T>(String name, T defaultValue = default, String section = null)
         {
             lock (this._sections)
             {
