@@ -238,7 +238,10 @@ namespace Foundation
         public NSFileHandle WriteHandle { get; } = new NSFileHandle();
     }
 
-    /// <summary>A child process. Not run here: its launch is kept in MacHost's record, and it ends at once with status 0.</summary>
+    /// <summary>
+    /// A child process. Not run here: its launch is kept in MacHost's record, and it ends at once with status 0;
+    /// a shell command for iconutil runs iconutil's stand-in.
+    /// </summary>
     public class NSTask : NSObject
     {
         public String LaunchPath { get; set; }
@@ -253,9 +256,23 @@ namespace Foundation
 
         public Boolean IsRunning { get; private set; }
 
-        public void Launch() => MacHost.Record("NSTask.Launch", this.LaunchPath + " " + String.Join(" ", this.Arguments ?? new String[0]));
+        public void Launch()
+        {
+            MacHost.Record("NSTask.Launch", this.LaunchPath + " " + String.Join(" ", this.Arguments ?? new String[0]));
 
-        public void WaitUntilExit() => this.TerminationStatus = 0;
+            var arguments = this.Arguments ?? new String[0];
+            var command = this.LaunchPath == "/bin/bash" && arguments.Length > 0 ? arguments[arguments.Length - 1] : null;
+            var words = command == null ? null : IconUtil.SplitShellWords(command);
+            if (words != null && words.Count > 0 && words[0] == "iconutil")
+            {
+                this.TerminationStatus = IconUtil.Run(words, out var error);
+                (this.StandardError as NSPipe)?.ReadHandle.SetData(Encoding.UTF8.GetBytes(error));
+            }
+        }
+
+        public void WaitUntilExit()
+        {
+        }
     }
 
     public class NSAppleEventDescriptor : NSObject

@@ -109,6 +109,41 @@ namespace Zalbevan.Tests.Native
         }
 
         [Fact]
+        public void ApplicationIsDescribedFromItsBundleWithItsIcon()
+        {
+            var bundleId = "com.example.painter" + Guid.NewGuid().ToString("N");
+            var bundlePath = Path.Combine(Path.GetTempPath(), $"zb-apps-{Guid.NewGuid():N}", "Painter.app");
+            Directory.CreateDirectory(Path.Combine(bundlePath, "Contents", "Resources"));
+            File.WriteAllText(Path.Combine(bundlePath, "Contents", "Info.plist"),
+                "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>" +
+                $"<key>CFBundleIdentifier</key><string>{bundleId}</string><key>CFBundleShortVersionString</key><string>2.1</string>" +
+                "<key>CFBundleDisplayName</key><string>Painter</string><key>CFBundleIconFile</key><string>AppIcon</string></dict></plist>");
+            var png = MakePng(SkiaSharp.SKColors.Green, 128);
+            var icns = new List<Byte>();
+            icns.AddRange("icns"u8.ToArray());
+            icns.AddRange(BigEndian(8 + 8 + png.Length));
+            icns.AddRange("ic07"u8.ToArray());
+            icns.AddRange(BigEndian(8 + png.Length));
+            icns.AddRange(png);
+            File.WriteAllBytes(Path.Combine(bundlePath, "Contents", "Resources", "AppIcon.icns"), icns.ToArray());
+            try
+            {
+                var application = this._nativeApi.GetNativeMethods().GetNativeApplication(bundlePath);
+
+                Assert.Equal("Painter", application.DisplayName);
+                Assert.Equal(bundleId, application.GetProcessOrBundleName());
+                Assert.Equal(bundlePath, application.ExecutablePath);
+                Assert.True(BitmapImage.TryCreateFromArray(application.Icon, out var icon));
+                Assert.Equal(128, icon.Width);
+                Assert.NotNull(MacHost.WaitFor("NSTask.Launch", "iconutil -c iconset"));
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(bundlePath), true);
+            }
+        }
+
+        [Fact]
         public void ClipboardTextGoesThroughThePasteboard()
         {
             var nativeMethods = this._nativeApi.GetNativeMethods();
@@ -289,9 +324,11 @@ namespace Zalbevan.Tests.Native
             Assert.Equal("stopped 3", NativeAppMacFixture.Next(events));
         }
 
-        private static Byte[] MakePng(SkiaSharp.SKColor color)
+        private static Byte[] BigEndian(Int32 value) => new[] { (Byte)(value >> 24), (Byte)(value >> 16), (Byte)(value >> 8), (Byte)value };
+
+        private static Byte[] MakePng(SkiaSharp.SKColor color, Int32 size = 16)
         {
-            using (var bitmap = new SkiaSharp.SKBitmap(16, 16))
+            using (var bitmap = new SkiaSharp.SKBitmap(size, size))
             {
                 bitmap.Erase(color);
                 using (var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
