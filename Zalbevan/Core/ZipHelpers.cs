@@ -26,8 +26,14 @@ namespace Zalbevan
                 {
                     if (directory.Exists)
                     {
+                        var zipFullPath = Path.GetFullPath(zipFilePath);
                         foreach (var file in directory.EnumerateFiles("*", SearchOption.AllDirectories))
                         {
+                            if (String.Equals(file.FullName, zipFullPath, StringComparison.Ordinal))
+                            {
+                                continue;
+                            }
+
                             var relativePath = file.FullName.Substring(directory.FullName.TrimEnd(Path.DirectorySeparatorChar).Length + 1);
                             AddFile(archive, file.FullName, prefix + relativePath.Replace(Path.DirectorySeparatorChar, '/'));
                         }
