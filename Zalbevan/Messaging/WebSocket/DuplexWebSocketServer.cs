@@ -13,7 +13,7 @@ namespace EvteFen
     /// <summary>
     /// A websocket server on this machine (the loopback address) with named endpoints, each a message handler
     /// under its own path. Port 0 lets the server pick a free port, which it writes to the port file in the
-    /// temporary directory for its clients to find.
+    /// temporary directory for its clients to find; a given port is known to the clients already.
     /// </summary>
     public class DuplexWebSocketServer
     {
@@ -80,6 +80,7 @@ namespace EvteFen
                 try
                 {
                     this.Port = port > 0 ? port : GetFreePort();
+                    this._portFilePath = port > 0 || String.IsNullOrEmpty(portFileName) ? null : Path.Combine(Helpers.GetZalbevanTempDirectory(), portFileName);
                     var server = new WebSocketServer(IPAddress.Loopback, this.Port, false);
                     foreach (var endpoint in this._endpoints.Values)
                     {
@@ -95,9 +96,8 @@ namespace EvteFen
                     return false;
                 }
 
-                if (!String.IsNullOrEmpty(portFileName))
+                if (this._portFilePath != null)
                 {
-                    this._portFilePath = Path.Combine(Helpers.GetZalbevanTempDirectory(), portFileName);
                     File.WriteAllText(this._portFilePath, this.Port.ToString(CultureInfo.InvariantCulture));
                 }
 
