@@ -12,7 +12,7 @@ namespace Zalbevan.Devices.Zalbevan2Devices
         private readonly Timer _timer = new Timer(1000);
 
         public WheelToolAnalogClock()
-            : base("GenericAnalogClock", "Analog clock")
+            : base("Analog clock", "Generic")
         {
             this._timer.Elapsed += this.OnTimerElapsed;
         }

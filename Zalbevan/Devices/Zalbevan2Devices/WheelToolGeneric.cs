@@ -6,7 +6,7 @@ namespace Zalbevan.Devices.Zalbevan2Devices
     /// <summary>
     /// The wheel tool a profile page sets up with actions: turning the wheel changes the page's
     /// adjustment ("adjustmentName"), and the commands of "actionNames" sit around the ring, each
-    /// run by a tap on its sector. The page's template names start with "Generic".
+    /// run by a tap on its sector.
     /// </summary>
     public class WheelToolGeneric : WheelTool
     {
@@ -20,12 +20,12 @@ namespace Zalbevan.Devices.Zalbevan2Devices
         private static readonly Char[] ActionNameSeparators = { (Char)0x1E, (Char)0x20AC };
 
         public WheelToolGeneric()
-            : this("Generic", "Actions")
+            : this("Actions", "Generic")
         {
         }
 
-        protected WheelToolGeneric(String templateName, String templateDisplayName)
-            : base(templateName, templateDisplayName)
+        protected WheelToolGeneric(String templateDisplayName, String templateGroupName)
+            : base(templateDisplayName, templateGroupName)
         {
         }
 
@@ -41,27 +41,34 @@ namespace Zalbevan.Devices.Zalbevan2Devices
                && (String.Equals(this.AdjustmentName, actionName, StringComparison.OrdinalIgnoreCase)
                    || this.ActionNames.Any(name => String.Equals(name, actionName, StringComparison.OrdinalIgnoreCase)));
 
-        public override void ProcessEncoderEvent(DeviceEncoderEvent deviceEncoderEvent)
+        public override Boolean ProcessEncoderEvent(DeviceEncoderEvent deviceEncoderEvent)
         {
             var adjustmentName = this.AdjustmentName;
-            if (!String.IsNullOrEmpty(adjustmentName) && deviceEncoderEvent.Clicks != 0)
+            if (String.IsNullOrEmpty(adjustmentName) || deviceEncoderEvent.Clicks == 0)
             {
-                this.Execute(adjustmentName, deviceEncoderEvent.Clicks);
+                return false;
             }
+
+            this.ExecuteAction(adjustmentName, deviceEncoderEvent.Clicks);
+            return true;
         }
 
-        public override void ProcessTouchEvent(DeviceTouchEvent deviceTouchEvent)
+        public override Boolean ProcessTouchEvent(DeviceTouchEvent deviceTouchEvent)
         {
             if (deviceTouchEvent.EventType != DeviceTouchEventType.Tap && !deviceTouchEvent.IsTouchUp())
             {
-                return;
+                return false;
             }
 
-            var actionIndex = GetSector(deviceTouchEvent.X, deviceTouchEvent.Y, this.ActionNames.Length);
-            if (actionIndex >= 0)
+            var actionNames = this.ActionNames;
+            var actionIndex = GetSector(deviceTouchEvent.X, deviceTouchEvent.Y, actionNames.Length);
+            if (actionIndex < 0)
             {
-                this.Execute(this.ActionNames[actionIndex], 0);
+                return false;
             }
+
+            this.ExecuteAction(actionNames[actionIndex]);
+            return true;
         }
 
         protected override BitmapImage CreateImage()
@@ -115,7 +122,7 @@ namespace Zalbevan.Devices.Zalbevan2Devices
 
         private void DrawActionImage(BitmapBuilder builder, String actionName, PluginImageSize imageSize, Int32 centerX, Int32 centerY)
         {
-            using var image = this.GetActionImage?.Invoke(actionName, imageSize);
+            using var image = this.GetActionImage(actionName, imageSize);
             if (image != null)
             {
                 builder.DrawImage(image, centerX - image.Width / 2, centerY - image.Height / 2);
