@@ -5,6 +5,7 @@ namespace EvteFen.Devices
     using EvteFen.Devices.Zalbevan1Devices;
     using EvteFen.Devices.Zalbevan2Devices;
     using EvteFen.Devices.Zalbevan7Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class ZalbevanDeviceManager : EvteFenManagerBase
     {

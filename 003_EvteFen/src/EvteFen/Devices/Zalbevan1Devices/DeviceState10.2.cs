@@ -4,6 +4,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class DeviceState10 : DeviceState
     {

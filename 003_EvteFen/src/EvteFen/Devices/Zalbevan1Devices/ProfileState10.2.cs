@@ -2,6 +2,8 @@ using System;
 
 namespace EvteFen.Devices.Zalbevan1Devices
 {
+    using EvteFen = global::Zalbevan.EvteFen;
+
     /// <summary>
     /// Runtime state for one mode: the custom page flag and the color mode, plus lookups that pick
     /// the workspace from those flags.

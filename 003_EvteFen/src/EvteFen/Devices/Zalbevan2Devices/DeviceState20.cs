@@ -6,6 +6,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
     using System.Linq;
     using System.Runtime.CompilerServices;
     using System.Threading.Tasks;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     using Zalbevan.Devices.Zalbevan2Devices;
 

@@ -2,6 +2,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 {
     using System;
     using System.Collections.Generic;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class ProfileState20 : ProfileState
     {

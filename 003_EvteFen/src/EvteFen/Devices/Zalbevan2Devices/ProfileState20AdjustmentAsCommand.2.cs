@@ -2,6 +2,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 {
     using System;
     using Zalbevan.ServiceRepresentation;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Temporary layout that drives a single adjustment as a command: the touch page carries fixed

@@ -3,6 +3,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
     using System;
     using System.Linq;
     using Zalbevan.ServiceRepresentation;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public partial class ProfileState20DynamicFolder : ProfileState20
     {

@@ -2,6 +2,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 {
     using System;
     using Zalbevan.ServiceRepresentation;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Temporary layout for a command folder: button actions go 15 per touch page, and the encoder

@@ -6,6 +6,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
     using System.Reflection;
     using System.Timers;
     using Zalbevan.Devices.Zalbevan2Devices;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class Zalbevan2DeviceScreenSaverManager : EvteFenManagerBase
     {

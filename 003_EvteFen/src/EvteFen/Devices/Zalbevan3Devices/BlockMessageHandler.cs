@@ -5,6 +5,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
     using System.IO;
     using System.Linq;
     using System.Threading.Tasks;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     using EvteFen.Devices;
 

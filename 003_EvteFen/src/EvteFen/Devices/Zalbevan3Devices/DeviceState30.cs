@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace EvteFen.Devices.Zalbevan3Devices
 {
+    using EvteFen = global::Zalbevan.EvteFen;
+
     /// <summary>
     /// Device state that maps control presses and turns to profile actions and rebuilds control
     /// images when assignments change.

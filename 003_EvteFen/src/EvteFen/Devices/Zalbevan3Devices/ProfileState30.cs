@@ -3,6 +3,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class ProfileState30 : ProfileState
     {

@@ -4,6 +4,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class Zalbevan3DeviceManager : EvteFenManagerBase
     {

@@ -1,6 +1,7 @@
 namespace EvteFen.Devices.Zalbevan7Devices
 {
     using System;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Passes button presses and dial turns to the derived state only when CanProcessEvent allows

@@ -4,6 +4,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
     using System.Collections;
     using System.Collections.Generic;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     using Zalbevan.Utilities;
 

@@ -1,6 +1,7 @@
 namespace EvteFen.Devices.Zalbevan7Devices
 {
 	using System.Text;
+	using EvteFen = global::Zalbevan.EvteFen;
 
 	/// <summary>
 	/// Model with no drawing of its own, so redraw and reset do nothing. Press and rotate actions

@@ -2,6 +2,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
 {
     using System;
     using System.Collections.Generic;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class DeviceState72 : DeviceState7
     {

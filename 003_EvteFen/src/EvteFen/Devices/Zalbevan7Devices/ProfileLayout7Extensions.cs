@@ -2,6 +2,7 @@ namespace EvteFen.Devices.Zalbevan7Devices;
 
 using System;
 using System.Linq;
+using EvteFen = global::Zalbevan.EvteFen;
 
  public static class ProfileLayout7Extensions
  {

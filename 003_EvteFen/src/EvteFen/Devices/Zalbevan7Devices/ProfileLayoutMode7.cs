@@ -3,6 +3,7 @@ namespace EvteFen.Devices.Zalbevan7Devices;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EvteFen = global::Zalbevan.EvteFen;
 
  public class ProfileLayoutMode7 : ProfileLayoutMode
  {

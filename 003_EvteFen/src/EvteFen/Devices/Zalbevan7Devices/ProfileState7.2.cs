@@ -5,6 +5,8 @@ using System.Collections.Generic;
 
 namespace EvteFen.Devices.Zalbevan7Devices
 {
+    using EvteFen = global::Zalbevan.EvteFen;
+
     /// <summary>
     /// Holds the current workspace and the current press and rotate page names for one profile, and
     /// keeps them pointing at pages that exist whenever the layout mode is a ProfileLayoutMode7.

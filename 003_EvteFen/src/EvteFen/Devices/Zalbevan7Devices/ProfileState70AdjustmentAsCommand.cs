@@ -2,6 +2,8 @@ using System;
 
 namespace EvteFen.Devices.Zalbevan7Devices
 {
+    using EvteFen = global::Zalbevan.EvteFen;
+
     /// <summary>
     /// A temporary profile state that turns one adjustment into press buttons. One shows the name,
     /// two step back and forward, an optional one resets, one exits, and all other buttons send

@@ -1,6 +1,7 @@
 namespace EvteFen.Devices.Zalbevan7Devices;
 
 using System.Collections.Generic;
+using EvteFen = global::Zalbevan.EvteFen;
 
 /// <summary>
 /// Presents a plugin's dynamic folder as a profile whose touch press pages are built from the

@@ -3,6 +3,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class RadialMenuMessageHandler : EvteFenMessageHandler
     {

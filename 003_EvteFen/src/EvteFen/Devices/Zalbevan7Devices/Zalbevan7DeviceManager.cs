@@ -6,6 +6,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     public class Zalbevan7DeviceManager : EvteFenManagerBase
     {

@@ -1,7 +1,7 @@
 namespace Zalbevan.Devices.Zalbevan2Devices {
     using System;
-    using EvteFen;
-    using EvteFen.Devices.Zalbevan2Devices;
+    using global::EvteFen;
+    using global::EvteFen.Devices.Zalbevan2Devices;
 
     /// <summary>
     /// Thin wrapper that exposes only the device operations the screen savers use.

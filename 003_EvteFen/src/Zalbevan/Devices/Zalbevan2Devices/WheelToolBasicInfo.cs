@@ -5,8 +5,8 @@ namespace Zalbevan.Devices.Zalbevan2Devices
     using System.Reflection;
     using System.Timers;
 
-    using EvteFen;
-    using EvteFen.Devices.Zalbevan2Devices;
+    using global::EvteFen;
+    using global::EvteFen.Devices.Zalbevan2Devices;
 
     public class WheelToolBasicInfo : WheelTool
     {

@@ -1,6 +1,6 @@
 namespace Zalbevan.Devices.Zalbevan2Devices
 {
-    using EvteFen.Devices.Zalbevan2Devices;
+    using global::EvteFen.Devices.Zalbevan2Devices;
 
     public class WheelToolBlank : WheelTool
     {
