@@ -43,6 +43,30 @@ namespace Zalbevan
         public const String GenericPageActionGoToLastPage = "GoToLastPage";
         public const String GenericPageActionBack = "Back";
 
+        // Action names of the generic plugin that the service runs itself (service: ActionExecutor)
+        public const String GenericMacroName = EvteFen.ServiceStrings.Macro;
+        public const String GenericMacroCommandName = EvteFen.ServiceStrings.MacroCommand;
+        public const String GenericMacroAdjustment = EvteFen.ServiceStrings.MacroAdjustment;
+        public const String GenericMacroAdjustmentDescending = "MacroAdjustmentDescending";
+        public const String GenericDeviceMacroName = "DeviceMacro";
+        public const String GenericDeviceMacroCommandName = "DeviceMacroCommand";
+        public const String GenericDeviceMacroAdjustment = "DeviceMacroAdjustment";
+        public const String GenericDeviceMacroAdjustmentDescending = "DeviceMacroAdjustmentDescending";
+        public const String GenericProfileActionName = "ProfileAction";
+        public const String GenericProfileModeAction = "ProfileMode";
+        public const String GenericMultiActionName = "MultiAction";
+        public const String GenericCancelMultiActionName = "CancelMultiAction";
+        public const String GenericLockUnlockActionName = "LockUnlockApplication";
+        public const String GenericToggleLockName = "ToggleLock";
+        public const String GenericLockAppName = "LockApplication";
+        public const String GenericUnlockAppName = "UnlockApplication";
+        public const String GenericLockDefaultAppName = "LockDefaultApplication";
+        public const String GenericFollowAppName = "FollowActiveApplication";
+        public const String GenericActivateAppAction = "ActivateApplication";
+        public const String GenericConfigurationAction = "OpenConfiguration";
+        public const String GenericZalbevanAppAction = "OpenZalbevanApplication";
+        public const String GenericSleepName = "Sleep";
+
         // Assemblies whose types the service reads back from its files
         public const String PluginApiAssemblyName = "Zalbevan";
         public const String ZalbevanSharedAssemblyName = "Zalbevan";
