@@ -14,9 +14,9 @@ namespace Zalbevan
 
         private readonly PluginAdjustmentQueue _adjustmentQueue;
 
-        public PluginActionCollection<PluginDynamicCommand> DynamicCommands { get; } = new PluginActionCollection<PluginDynamicCommand>();
+        public PluginDynamicActions<PluginDynamicCommand> DynamicCommands { get; } = new PluginDynamicActions<PluginDynamicCommand>();
 
-        public PluginActionCollection<PluginDynamicAdjustment> DynamicAdjustments { get; } = new PluginActionCollection<PluginDynamicAdjustment>();
+        public PluginDynamicActions<PluginDynamicAdjustment> DynamicAdjustments { get; } = new PluginDynamicActions<PluginDynamicAdjustment>();
 
         public ActionEditorActionCollection<ActionEditorCommand> ActionEditorCommands { get; } = new ActionEditorActionCollection<ActionEditorCommand>();
 
@@ -329,6 +329,13 @@ namespace Zalbevan
         /// Turns an adjustment declared by the plugin; diff is the number of steps (negative down).
         /// </summary>
         public virtual void ApplyAdjustment(String adjustmentName, String parameter, Int32 diff)
+        {
+        }
+
+        /// <summary>
+        /// A plugin's dynamic actions of one kind (commands or adjustments).
+        /// </summary>
+        public class PluginDynamicActions<T> : PluginActionCollection<T> where T : PluginDynamicAction
         {
         }
 
