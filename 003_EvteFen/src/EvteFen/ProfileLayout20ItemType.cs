@@ -15,5 +15,12 @@ namespace EvteFen
         SquarePage = 0x20,
         ActionImage = 0x40,
         Profile = 0x80,
+        EncoderPressTouch = 0x100,
+        EncoderRotatePressTouch = 0x200,
+        TouchAdjustment = 0x400,
+        Led = 0x800,
+        Adjustments = 0x1000,
+        Commands = 0x2000,
+        Folders = 0x4000,
     }
 }

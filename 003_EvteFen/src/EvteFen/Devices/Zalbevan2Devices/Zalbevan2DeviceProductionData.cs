@@ -307,7 +307,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             data = new Byte[512];
             // Unused bytes stay 0xFF, which Parse treats as the end of the text. Encoding.ASCII
             // turns non-ASCII characters into '?', so the text itself never holds 0xFF.
-            data.Fill(0xFF);
+            data.Fill((Byte)0xFF);
             // 20 bytes go to the hash and the length, leaving 492 bytes for the serial number, its
             // zero and all "NAME=value," entries.
             if (configData.Length > 512 - 20)

@@ -61,7 +61,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
         /// Cached so each input event avoids a profile manager lookup.
         /// </summary>
         protected override void OnProfileStateChanged(ProfileState profileState) =>
-            this._isProfileStateEnabled = this._evteFen.ProfileManager.IsApplicationEnabled(profileState?.Application?.Name);
+            this._isProfileStateEnabled = this._evteFen.ProfileManager.IsApplicationEnabled(this.DeviceInfo.Type, profileState?.Application?.Name);
 
         private void OnButtonEvent(Object sender, DeviceButtonEventArgs e)
         {

@@ -6,8 +6,6 @@ namespace EvteFen.Devices.Zalbevan7Devices
     using System.Linq;
     using EvteFen = global::Zalbevan.EvteFen;
 
-    using Zalbevan.Utilities;
-
     // Zalbevan7 device feature state functionality
     public class DeviceState70 : DeviceState7
     {

@@ -95,8 +95,8 @@ using EvteFen = global::Zalbevan.EvteFen;
          var profilePreview = new ApplicationProfilePreview();
          // Only the first press page and the first rotate page go into the preview. A workspace
          // without one leaves that list empty.
-         this.AddControlPreviews(profilePreview.ButtonPages, workspace.PressPages.FirstOrDefault(), pressPage: true);
-         this.AddControlPreviews(profilePreview.EncoderPages, workspace.RotatePages.FirstOrDefault(), pressPage: false);
+         AddControlPreviews(profilePreview.ButtonPages, workspace.PressPages.FirstOrDefault(), pressPage: true);
+         AddControlPreviews(profilePreview.EncoderPages, workspace.RotatePages.FirstOrDefault(), pressPage: false);
          return profilePreview;
 
          void AddControlPreviews(List<ApplicationProfileControlPreview> controlPreviews, ProfileLayoutPage7 controlPages, Boolean pressPage)

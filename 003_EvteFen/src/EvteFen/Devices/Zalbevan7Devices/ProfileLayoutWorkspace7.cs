@@ -76,7 +76,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
 
         public Boolean TryGetPageIndex(ProfileLayoutWorkspace7PageType pageType, String pageName, out Int32 pageIndex)
         {
-            pageIndex = this.GetPages(pageType).IndexOf(p => p.Name.EqualsNoCase(pageName));
+            pageIndex = this.GetPages(pageType).FindIndex(p => p.Name.EqualsNoCase(pageName));
             return pageIndex >= 0;
         }
 
