@@ -146,6 +146,31 @@ namespace EvteFen
         }
 
         /// <summary>
+        /// An icon for an action with an image, a text, or both: the template's layout (its parts
+        /// for what the action lacks hidden), or the plain layout of that kind.
+        /// </summary>
+        public static ActionIcon Create(ActionIcon template, Boolean hasImage, Boolean hasText)
+        {
+            if (template == null)
+            {
+                return ActionIcon.Create(hasImage && hasText ? ActionIconType.ImageAndText : hasImage ? ActionIconType.Image : hasText ? ActionIconType.Text : ActionIconType.Custom);
+            }
+
+            var icon = template.CreateModifiedCopy(null, ActionIconModifiableFeatures.None);
+            if (!hasImage)
+            {
+                icon.HideAllImageItems();
+            }
+
+            if (!hasText)
+            {
+                icon.HideAllTextItems();
+            }
+
+            return icon;
+        }
+
+        /// <summary>
         /// A text icon: the text in its colour on the background colour.
         /// </summary>
         public static ActionIcon Create(String text, BitmapColor textColor, BitmapColor backgroundColor)
@@ -237,6 +262,11 @@ namespace EvteFen
         /// Sets the image of the first image part (adding one when there is none).
         /// </summary>
         public void SetImage(BitmapImage image) => this.GetOrAdd<ActionIconImageItem>().Image = image?.ToArray();
+
+        /// <summary>
+        /// Sets the encoded image bytes of the first image part.
+        /// </summary>
+        public void SetImage(Byte[] imageData) => this.GetOrAdd<ActionIconImageItem>().Image = imageData;
 
         public void SetImageColor(BitmapColor color) => this.Items.OfType<ActionIconImageItem>().ToList().ForEach(i => i.ImageColor = color);
 

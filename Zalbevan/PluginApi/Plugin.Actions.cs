@@ -51,6 +51,8 @@ namespace Zalbevan
         /// <summary>
         /// The commands or adjustments that belong to a mode (all of them for an empty mode name).
         /// </summary>
+        public PluginAction[] GetPluginActions(PluginMode mode, Boolean isCommand) => this.GetPluginActions(mode?.Name, isCommand);
+
         public PluginAction[] GetPluginActions(String modeName, Boolean isCommand)
             => this.GetActions().Where(a => a.IsCommand == isCommand && (String.IsNullOrEmpty(modeName) || a.IsModeSupported(modeName))).ToArray();
 

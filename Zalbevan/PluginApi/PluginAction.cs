@@ -66,9 +66,10 @@ namespace Zalbevan
         public virtual IEnumerable<PluginActionParameter> GetActionParameters() => Array.Empty<PluginActionParameter>();
 
         /// <summary>
-        /// The name of the adjustment's reset command.
+        /// The reset command of this adjustment, as an action of its own.
         /// </summary>
-        public String CreateResetAction() => this.GetResetActionName();
+        public PluginAction CreateResetAction()
+            => new PluginAction(true, this.GetResetActionName(), this.GetResetDisplayName(), this.Description, this.ResetGroupName ?? this.GroupName, this.HasParameter, false, null, this.SuperGroupName, this.SupportedDevices);
 
         /// <summary>
         /// Whether holding the control repeats the command.
