@@ -37,4 +37,28 @@ namespace EvteFen
     {
         public Boolean HasReset { get; set; }
     }
+
+    /// <summary>The commands the service sends to a remote plugin over the /remote endpoint.</summary>
+    public static class RemoteCommand
+    {
+        public const String GetActionList = "getActionList";
+        public const String ExecuteCommand = "executeCommand";
+        public const String ExecuteAdjustment = "executeAdjustment";
+        public const String GetActionText = "getActionText";
+        public const String GetActionImage = "getActionImage";
+        public const String StopPluginConfirmed = "stopPluginConfirmed";
+    }
+
+    /// <summary>The parameters of the messages between the service and a remote plugin.</summary>
+    public static class RemotePluginMessageProperty
+    {
+        public const String PluginName = "pluginName";
+        public const String ModuleId = "moduleId";
+        public const String ActionId = "actionId";
+        public const String AdjustmentId = "adjustmentId";
+        public const String ActionParameter = "actionParameter";
+        public const String TicksNumber = "ticks";
+        public const String ItemName = "itemName";
+        public const String CustomEvent = "customEvent";
+    }
 }
