@@ -18,6 +18,10 @@ namespace Zalbevan
         [ThreadStatic]
         private static INativeApi _loadingNativeApi;
 
+        // The service's native API, once a plugin was given it: plugins created without
+        // PluginLoader have it in their constructor too.
+        private static INativeApi _serviceNativeApi;
+
         private PluginMode[] _modes = Array.Empty<PluginMode>();
 
         private PluginMode _currentMode;
@@ -26,7 +30,7 @@ namespace Zalbevan
 
         protected Plugin()
         {
-            this.NativeApi = Plugin._loadingNativeApi;
+            this.NativeApi = Plugin._loadingNativeApi ?? Plugin._serviceNativeApi;
             this.Name = this.GetType().Name.EndsWith("Plugin", StringComparison.Ordinal) && this.GetType().Name.Length > "Plugin".Length
                 ? this.GetType().Name.Substring(0, this.GetType().Name.Length - "Plugin".Length)
                 : this.GetType().Name;
@@ -193,6 +197,11 @@ namespace Zalbevan
         internal Boolean InternalLoad(ClientApplication clientApplication, INativeApi nativeApi)
         {
             this.NativeApi ??= nativeApi;
+            if (nativeApi != null)
+            {
+                Plugin._serviceNativeApi ??= nativeApi;
+            }
+
             this.ClientApplication = clientApplication ?? this.FindClientApplication() ?? new ClientApplication();
             this.ClientApplication.Plugin = this;
             this.OnInitialized();
