@@ -22,5 +22,8 @@ namespace EvteFen
         Adjustments = 0x1000,
         Commands = 0x2000,
         Folders = 0x4000,
+        Plugin = 0x8000,
+        Actions = 0x10000,
+        WheelButton = 0x20000,
     }
 }
