@@ -86,6 +86,11 @@ namespace Zalbevan
 
         public Boolean HasState => !String.IsNullOrEmpty(this.ActionState);
 
+        /// <summary>
+        /// True when the action is named (an action name, with or without a plugin name).
+        /// </summary>
+        public Boolean IsValid => !String.IsNullOrEmpty(this.ActionName);
+
         public Boolean HasPluginName(String pluginName) => String.Equals(this.PluginName, pluginName, StringComparison.OrdinalIgnoreCase);
 
         public Boolean IsNoAction() => ActionString.IsNoAction(this.ToString());
@@ -93,7 +98,7 @@ namespace Zalbevan
         /// <summary>
         /// True for a named action that is not the "no action" assignment.
         /// </summary>
-        public Boolean IsAction() => this.IsValid() && !this.IsNoAction();
+        public Boolean IsAction() => this.IsValid && !this.IsNoAction();
 
         public Boolean IsResetAction() => this.ActionName.StartsWith(ActionString.ResetActionPrefix, StringComparison.OrdinalIgnoreCase);
 
@@ -163,7 +168,7 @@ namespace Zalbevan
             }
 
             var parsed = new ActionString(actionString);
-            if (!parsed.IsValid())
+            if (!parsed.IsValid)
             {
                 return false;
             }

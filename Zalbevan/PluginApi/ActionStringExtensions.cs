@@ -11,10 +11,9 @@ namespace Zalbevan
         public const String DynamicFolderCommandSeparator = "__df__";
 
         /// <summary>
-        /// True when the action is named (an action name, with or without a plugin name); false
-        /// for null.
+        /// True when the action is named; false for null.
         /// </summary>
-        public static Boolean IsValid(this ActionString actionString) => actionString != null && !String.IsNullOrEmpty(actionString.ActionName);
+        public static Boolean IsValid(ActionString actionString) => actionString != null && actionString.IsValid;
 
         public static Boolean IsGenericPlugin(this ActionString actionString) => global::EvteFen.ServiceStrings.IsGenericPlugin(actionString);
 

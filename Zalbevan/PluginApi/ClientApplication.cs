@@ -32,6 +32,13 @@ namespace Zalbevan
         /// <summary>
         /// IsProcessNameSupported, false when the plugin's code throws.
         /// </summary>
+        /// <summary>
+        /// The same, for a process known by its name and file (the file's name counts too).
+        /// </summary>
+        public Boolean IsProcessNameSupportedProxy(String processName, String processFilePath)
+            => this.IsProcessNameSupportedProxy(processName)
+                || (!String.IsNullOrEmpty(processFilePath) && this.IsProcessNameSupportedProxy(System.IO.Path.GetFileNameWithoutExtension(processFilePath)));
+
         public Boolean IsProcessNameSupportedProxy(String processName)
         {
             try

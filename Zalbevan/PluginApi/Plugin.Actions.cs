@@ -53,6 +53,8 @@ namespace Zalbevan
         /// </summary>
         public PluginAction[] GetPluginActions(PluginMode mode, Boolean isCommand) => this.GetPluginActions(mode?.Name, isCommand);
 
+        public PluginAction[] GetPluginActions(PluginMode mode, Boolean isCommand, DeviceType deviceType) => this.GetPluginActions(mode?.Name, isCommand).Where(a => a.IsDeviceSupported(deviceType)).ToArray();
+
         public PluginAction[] GetPluginActions(String modeName, Boolean isCommand)
             => this.GetActions().Where(a => a.IsCommand == isCommand && (String.IsNullOrEmpty(modeName) || a.IsModeSupported(modeName))).ToArray();
 
@@ -73,6 +75,11 @@ namespace Zalbevan
             dynamicAction = this.TryGetAction(actionName, out var action) ? action as PluginDynamicAction : null;
             return dynamicAction != null;
         }
+
+        /// <summary>
+        /// One parameter of an action; null when the action has no such parameter.
+        /// </summary>
+        public PluginActionParameter GetActionParameter(String actionName, String parameterName) => this.TryGetActionParameter(actionName, parameterName, out var parameter) ? parameter : null;
 
         public Boolean TryGetActionParameter(String actionName, String parameterName, out PluginActionParameter actionParameter)
         {
