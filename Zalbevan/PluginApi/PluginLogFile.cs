@@ -4,8 +4,8 @@ namespace Zalbevan
     using System.IO;
 
     /// <summary>
-    /// A plugin's own log: one text file per plugin in the plugin logs folder, besides the
-    /// service's trace.
+    /// A plugin's own log: one text file per plugin in the Plugins folder of the service's log
+    /// folder, besides the service's trace.
     /// </summary>
     public class PluginLogFile
     {
@@ -64,11 +64,10 @@ namespace Zalbevan
 
         public void Error(Exception exception, String message) => this.Write("ERROR", message, exception);
 
-        private static String GetLogDirectoryPath()
-        {
-            var home = Environment.GetEnvironmentVariable("ZALBEVAN_PLUGIN_LOGS");
-            return String.IsNullOrEmpty(home) ? Path.Combine(Path.GetTempPath(), "Zalbevan", "PluginLogs") : home;
-        }
+        /// <summary>
+        /// The plugins' logs are kept in a folder of the service's log folder.
+        /// </summary>
+        private static String GetLogDirectoryPath() => Path.Combine(Tracer.GetLogFileDirectory(), "Plugins");
 
         private void Write(String level, String message, Exception exception)
         {
