@@ -6,7 +6,8 @@ namespace Zalbevan
 
     /// <summary>
     /// A client of a message server, attached to one channel (ChannelName). Requests from the server are
-    /// answered through TryPreProcessRequest (a request it declines gets the NotSupported error); the loss of
+    /// answered through TryPreProcessRequest (its answer object is the response data, or the whole response when it
+    /// is a ZalbevanMessageResponse; a request it declines gets the NotSupported error); the loss of
     /// the server calls OnClientDisconnected.
     /// </summary>
     public class ZalbevanMessageSimpleClient : IDisposable
@@ -111,7 +112,7 @@ namespace Zalbevan
             try
             {
                 response = this.TryPreProcessRequest(request, out var data)
-                    ? new ZalbevanMessageResponse(request, data)
+                    ? data as ZalbevanMessageResponse ?? new ZalbevanMessageResponse(request, data)
                     : ZalbevanMessageResponse.FromError(request, ZalbevanErrorCodes.NotSupported, $"Unknown method '{request.Name}'");
             }
             catch (ZalbevanException ex)

@@ -1,0 +1,284 @@
+// Part of the stand-in for the extended family's device wrapper (Agent3): see Program.cs.
+
+namespace Zalbevan7Agent
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+
+    using Newtonsoft.Json.Linq;
+
+    using Zalbevan;
+
+    /// <summary>
+    /// The wrapper's side of channel zalbevan7_devices with one stand-in Zalbevan70: it announces
+    /// itself (WrapperStarted), presents the device when the service wakes it and takes it away when
+    /// the service sleeps, answers the device requests, keeps the images the service draws and sends
+    /// the presses dropped into its input folder.
+    /// </summary>
+    public sealed class AgentClient : ZalbevanMessageSimpleClient
+    {
+        public const String Channel = "zalbevan7_devices";
+
+        public const String DeviceId = "Zalbevan70-StandIn";
+
+        /// <summary>The Zalbevan70's product id, by which the service knows the kind of device.</summary>
+        public const Int32 ProductId = 0x4004;
+
+        private const Int32 Columns = 3;
+
+        private const Int32 Rows = 3;
+
+        private const Int32 KeySize = 90;
+
+        private const Int32 Streaming = 160;
+
+        private const Int32 Standby = 161;
+
+        private readonly Object _lock = new Object();
+
+        private readonly String _inputDirectory;
+
+        private readonly String _outputDirectory;
+
+        private Timer _inputTimer;
+
+        private Boolean _isConnected;
+
+        private Int32 _state = Standby;
+
+        private Int32 _brightness = 100;
+
+        private Int32 _imageCount;
+
+        public AgentClient()
+        {
+            var directory = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent");
+            this._inputDirectory = Path.Combine(directory, "in");
+            this._outputDirectory = Path.Combine(directory, "out");
+            this.ChannelName = Channel;
+        }
+
+        /// <summary>Raised when the service asks the wrapper to stop or goes away.</summary>
+        public event EventHandler Stopped;
+
+        public Boolean Start()
+        {
+            Directory.CreateDirectory(this._inputDirectory);
+            Directory.CreateDirectory(this._outputDirectory);
+            if (!this.Connect(global::EvteFen.ServiceStrings.MessageServerName, "Agent3"))
+            {
+                return false;
+            }
+
+            this.SendMessage(new ZalbevanMessageEvent("WrapperStarted"));
+            this._inputTimer = new Timer(_ => this.ReadInput(), null, 200, 200);
+            return true;
+        }
+
+        public override void Dispose()
+        {
+            this._inputTimer?.Dispose();
+            base.Dispose();
+        }
+
+        protected override Boolean TryPreProcessRequest(ZalbevanMessageRequest request, out Object response)
+        {
+            response = null;
+            switch (request.Name)
+            {
+                case "WakeUp":
+                    this.ConnectDevice();
+                    return true;
+
+                case "GoSleep":
+                    this.DisconnectDevice();
+                    return true;
+
+                case "Stop":
+                    this.DisconnectDevice();
+                    this.Stopped?.Invoke(this, EventArgs.Empty);
+                    return true;
+
+                case "IsDevioLoggingEnabled":
+                    response = Answer(request, "enabled", "false");
+                    return true;
+
+                case "EnableDevioLogging":
+                    return true;
+            }
+
+            if (!String.Equals(request.GetParameterString("id"), DeviceId, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new ZalbevanException($"No device '{request.GetParameterString("id")}'", ZalbevanErrorCodes.NotSupported);
+            }
+
+            switch (request.Name)
+            {
+                case "GetDeviceInfo":
+                    response = CreateDeviceInfo();
+                    return true;
+
+                case "GetDeviceState":
+                    response = Answer(request, "state", $"{this._state}");
+                    return true;
+
+                case "SetDeviceState":
+                    this.SetState(request.GetRequiredParameterInt32("state"));
+                    return true;
+
+                case "GetBrightness":
+                    response = Answer(request, "brightness", $"{this._brightness}");
+                    return true;
+
+                case "SetBrightness":
+                    this._brightness = request.GetRequiredParameterInt32("brightness");
+                    return true;
+
+                case "SetDisplayImage":
+                    this.SaveImage(request);
+                    return true;
+
+                case "ClearScreen":
+                case "StartKeepAlive":
+                case "StopKeepAlive":
+                case "ForceDeviceReset":
+                case "StartAuthentificationSession":
+                case "EndAuthentificationSession":
+                case "EnterDfuMode":
+                case "ExitDfuMode":
+                    return true;
+            }
+
+            return false;
+        }
+
+        protected override void OnClientDisconnected(String clientId)
+        {
+            base.OnClientDisconnected(clientId);
+            this.Stopped?.Invoke(this, EventArgs.Empty);
+        }
+
+        private static ZalbevanMessageResponse Answer(ZalbevanMessageRequest request, String name, String value)
+        {
+            var response = new ZalbevanMessageResponse(request, null);
+            response.Parameters[name] = value;
+            return response;
+        }
+
+        private static Object CreateDeviceInfo()
+        {
+            var keys = Enumerable.Range(0, Columns * Rows)
+                .Select(i => new { Shape = "Rectangle", Location = new { X = i % Columns * KeySize, Y = i / Columns * KeySize, Width = KeySize, Height = KeySize } })
+                .ToArray();
+            return new
+            {
+                DeviceId,
+                Pid = ProductId,
+                DisplayName = "Zalbevan70 (stand-in)",
+                SerialNumber = "STANDIN0001",
+                FirmwareVersion = "1.0.0",
+                MaxImageFps = 30,
+                MaxImageSize = Columns * KeySize * Rows * KeySize * 4,
+                DisplayArea = new { Shape = "Rectangle", Location = new { X = 0, Y = 0, Width = Columns * KeySize, Height = Rows * KeySize } },
+                ButtonsAreas = keys,
+                KeepAliveTimeoutMin = 5,
+                KeepAliveTimeoutMax = 60,
+                ImageWidth = Columns * KeySize,
+                ImageHeight = Rows * KeySize,
+            };
+        }
+
+        private void ConnectDevice()
+        {
+            lock (this._lock)
+            {
+                if (this._isConnected)
+                {
+                    return;
+                }
+
+                this._isConnected = true;
+            }
+
+            this.SendMessage(new ZalbevanMessageEvent("DeviceConnected", CreateDeviceInfo()));
+        }
+
+        private void DisconnectDevice()
+        {
+            lock (this._lock)
+            {
+                if (!this._isConnected)
+                {
+                    return;
+                }
+
+                this._isConnected = false;
+            }
+
+            this.SendDeviceEvent("DeviceDisconnected");
+        }
+
+        private void SetState(Int32 state)
+        {
+            var oldState = this._state;
+            this._state = state;
+            var message = new ZalbevanMessageEvent("DeviceStateChanged");
+            message.Parameters["id"] = DeviceId;
+            message.Parameters["oldState"] = $"{oldState}";
+            message.Parameters["state"] = $"{state}";
+            this.SendMessage(message);
+        }
+
+        private void SaveImage(ZalbevanMessageRequest request)
+        {
+            var data = request.Data as JObject ?? (request.Data == null ? null : JObject.FromObject(request.Data));
+            var image = data?.Value<String>("Image") ?? data?.Value<String>("image");
+            if (String.IsNullOrEmpty(image))
+            {
+                return;
+            }
+
+            var format = (data.Value<String>("ImageFormat") ?? data.Value<String>("imageFormat") ?? "png").ToLowerInvariant();
+            File.WriteAllBytes(Path.Combine(this._outputDirectory, $"display.{format}"), Convert.FromBase64String(image));
+            File.WriteAllText(Path.Combine(this._outputDirectory, "images"), $"{Interlocked.Increment(ref this._imageCount)}");
+        }
+
+        /// <summary>A file press-N (N = 1 to 9) in the input folder is a click of key N.</summary>
+        private void ReadInput()
+        {
+            String[] files;
+            try
+            {
+                files = Directory.GetFiles(this._inputDirectory, "press-*");
+            }
+            catch (IOException)
+            {
+                return;
+            }
+
+            foreach (var file in files)
+            {
+                File.Delete(file);
+                if (this._isConnected && Int32.TryParse(Path.GetFileName(file).Substring("press-".Length), out var key) && key >= 1 && key <= Columns * Rows)
+                {
+                    this.SendDeviceEvent("ButtonPressed", key);
+                    this.SendDeviceEvent("ButtonReleased", key);
+                }
+            }
+        }
+
+        private void SendDeviceEvent(String name, Int32 index = 0)
+        {
+            var message = new ZalbevanMessageEvent(name);
+            message.Parameters["id"] = DeviceId;
+            if (index > 0)
+            {
+                message.Parameters["index"] = $"{index}";
+            }
+
+            this.SendMessage(message);
+        }
+    }
+}
