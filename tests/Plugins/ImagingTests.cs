@@ -81,6 +81,28 @@ namespace Zalbevan.Tests.Plugins
         }
 
         [Fact]
+        public void ActionImagesPutTheValueBelowAndFrameWhenAsked()
+        {
+            BitmapImage red;
+            using (var small = new BitmapBuilder(20, 20))
+            {
+                small.Clear(new BitmapColor(255, 0, 0));
+                red = small.ToImage();
+            }
+
+            // A small picture keeps its size, centred in the area above the value.
+            var withValue = ActionImageBuilder.GetBitmapImage(red, "volume", "50 %", PluginImageSize.Width90, BitmapRotation.None, BitmapColor.White, BitmapColor.Black, ActionImageBuilderFlags.None).ToImage();
+            Assert.Equal(new SKColor(255, 0, 0), PixelOf(withValue, 45, 34));
+            var withoutValue = ActionImageBuilder.GetBitmapImage(red, "volume", "50 %", PluginImageSize.Width90, BitmapRotation.None, BitmapColor.White, BitmapColor.Black, ActionImageBuilderFlags.NoAdjustmentValue).ToImage();
+            Assert.Equal(new SKColor(255, 0, 0), PixelOf(withoutValue, 45, 45));
+            Assert.Equal(SKColors.Black, PixelOf(withoutValue, 45, 34 - 12));
+
+            var framed = ActionImageBuilder.GetUnknownImage(PluginImageSize.Width60, false, true).ToImage();
+            Assert.Equal(SKColors.Gray, PixelOf(framed, 0, 30));
+            Assert.Equal(SKColors.Black, PixelOf(ActionImageBuilder.GetUnknownImage(PluginImageSize.Width60, false, false).ToImage(), 0, 30));
+        }
+
+        [Fact]
         public void RotationTurnsClockwise()
         {
             using var builder = new BitmapBuilder(2, 1);
