@@ -108,6 +108,11 @@ namespace Zalbevan
         /// </summary>
         public KeyboardShortcutSettings KeyboardShortcutSettings { get; private set; }
 
+        /// <summary>
+        /// The accounts the plugin can sign in with (set from the package metadata by the service).
+        /// </summary>
+        public IReadOnlyList<IDictionary<String, Object>> Accounts { get; private set; }
+
         public DeviceType SupportedDevices { get; set; } = DeviceType.All;
 
         public Boolean IsUnloadable { get; set; }

@@ -19,5 +19,20 @@ namespace Zalbevan
         protected INativeMethods NativeMethods => this.NativeApi?.GetNativeMethods() ?? throw new InvalidOperationException($"Plugin {this.Name} has no native API");
 
         protected INativeGui NativeGui => this.NativeApi?.GetNativeGui() ?? throw new InvalidOperationException($"Plugin {this.Name} has no native API");
+
+        /// <summary>
+        /// The service that runs the plugin (given to system plugins when they are initialised).
+        /// </summary>
+        protected Object Service { get; private set; }
+
+        // Called by the service through reflection, before the plugin loads.
+        private void Initialize(Object service, INativeApi nativeApi)
+        {
+            this.Service = service;
+            if (this.ClientApplication == null)
+            {
+                this.InternalLoad(null, nativeApi);
+            }
+        }
     }
 }

@@ -74,6 +74,9 @@ namespace Zalbevan
 
         public IEnumerable<ActionEditorControlBase> GetControlsInternal() => this._controls.ToArray();
 
+        // Read by the service by name: the controls a new assignment of the action starts with.
+        private IEnumerable<ActionEditorControlBase> GetTemplateActionEditorControls() => this.GetControlsInternal();
+
         public Boolean InvokeActionEditorStartedEvent(ActionEditorState actionEditorState)
         {
             this.Started?.Invoke(this, new ActionEditorStateEventArgs(actionEditorState, null));
