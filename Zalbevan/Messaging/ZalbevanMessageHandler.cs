@@ -24,6 +24,9 @@ namespace Zalbevan
 
         public Boolean IsStarted { get; private set; }
 
+        /// <summary>While false the channel sends nothing to its clients (a sleeping device wrapper, for example).</summary>
+        public Boolean IsEnabled { get; set; } = true;
+
         internal ZalbevanMessageServer Server { get; set; }
 
         /// <summary>The ids of the clients attached to this channel.</summary>
@@ -121,6 +124,11 @@ namespace Zalbevan
             response = null;
             var server = this.Server;
             var clientId = this._clients.Keys.FirstOrDefault();
+            if (!this.IsEnabled)
+            {
+                return false;
+            }
+
             if (server == null || clientId == null)
             {
                 Tracer.Warning($"{this.ChannelName}: no client for {request.Name}");
@@ -142,7 +150,7 @@ namespace Zalbevan
         private Boolean SendToClients(String clientId, ZalbevanMessageBase message)
         {
             var server = this.Server;
-            if (server == null)
+            if (server == null || !this.IsEnabled)
             {
                 return false;
             }
