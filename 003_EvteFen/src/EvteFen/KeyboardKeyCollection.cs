@@ -29,6 +29,9 @@ namespace EvteFen
             ["AltGr"] = ModifierKey.AltGr,
         };
 
+        /// <summary>Whether the text is a series of shortcuts.</summary>
+        public static Boolean IsValid(String text) => TryParse(text, out _);
+
         /// <summary>False when the text is empty or a part of it is not a shortcut.</summary>
         public static Boolean TryParse(String text, out KeyboardKeyCollection keyboardKeys)
         {

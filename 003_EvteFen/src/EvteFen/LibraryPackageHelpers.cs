@@ -24,7 +24,7 @@ namespace EvteFen
             => Path.Combine(GetRootDirectoryPath(libraryPackageType), libraryPackageName);
 
         /// <summary>The package kind named in a URL or request, ignoring case; false for an unknown name.</summary>
-        public static Boolean TryGetLibraryPackageType(String name, out LibraryPackageType libraryPackageType)
+        public static Boolean TryGetLibraryPackageType(this String name, out LibraryPackageType libraryPackageType)
             => Enum.TryParse(name, true, out libraryPackageType) && Enum.IsDefined(libraryPackageType) && libraryPackageType != LibraryPackageType.Unknown;
     }
 }
