@@ -642,7 +642,7 @@ namespace EvteFen
             }, TaskCreationOptions.LongRunning);
         }
 
-        private Task UpdateMarketplaceInfo()
+        internal Task UpdateMarketplaceInfo()
         {
             lock (this._marketplaceInfoSyncRoot)
             {
@@ -692,7 +692,7 @@ namespace EvteFen
             }
         }
 
-        private void UpdateMarketplaceInfoFromBackup(string marketplaceInfoFilePath)
+        internal void UpdateMarketplaceInfoFromBackup(string marketplaceInfoFilePath)
         {
             try
             {

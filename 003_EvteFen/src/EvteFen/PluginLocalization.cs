@@ -35,7 +35,7 @@ namespace EvteFen
             this Plugin plugin,
             String xliffDirectoryPath,
             PluginManager pluginManager,
-            Boolean useFakeLanguage)
+            Boolean useFakeLanguage = false)
         {
             try
             {

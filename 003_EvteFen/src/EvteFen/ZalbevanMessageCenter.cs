@@ -57,7 +57,7 @@ namespace EvteFen
         /// <param name="title">Title.</param>
         /// <param name="supportUrl">Support URL.</param>
         /// <returns>(String) <see langword="null"/> if item was not added (probably was added before).</returns>
-        public String AddItem(ZalbevanMessageCenterItemSeverity severity, String message, String title, String supportUrl)
+        public String AddItem(ZalbevanMessageCenterItemSeverity severity, String message, String title, String supportUrl = null)
         {
             // Only the message is required; title and supportUrl may be null or empty.
             message.CheckNullOrEmptyArgument(nameof(message));
