@@ -70,6 +70,13 @@ namespace Zalbevan
         public const String TISPropertyLocalizedName = "TISPropertyLocalizedName";
         public const String UrlSetupAutoLaunchFailed = "https://support.zalbevan.example/autostart";
 
+        /// <summary>What is assumed of a device whose information is not known.</summary>
+        public static class DefaultDeviceInfo
+        {
+            /// <summary>One frame at 60 frames a second, the rate assumed where a device does not give its own.</summary>
+            public const Int32 DisplayRefreshIntervalInMilliseconds = 1000 / 60;
+        }
+
         public static class ConfigurationWindowParameterNames
         {
             public const String ApplicationName = "applicationName";

@@ -58,7 +58,7 @@ namespace Zalbevan
 
         public static T DeserializeAnyObject<T>(String json) => JsonConvert.DeserializeObject<T>(json, AnyObjectJsonSerializerSettings.This);
 
-        public static Boolean TryDeserializeAnyObject<T>(String json, out T value)
+        public static Boolean TryDeserializeAnyObject<T>(this String json, out T value)
         {
             value = default;
             if (String.IsNullOrEmpty(json))
