@@ -22,6 +22,9 @@ namespace Zalbevan
         // PluginLoader have it in their constructor too.
         private static INativeApi _serviceNativeApi;
 
+        // The plugins loaded now, by name: actions and their images are found by full name.
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<String, Plugin> LoadedPlugins = new System.Collections.Concurrent.ConcurrentDictionary<String, Plugin>(StringComparer.OrdinalIgnoreCase);
+
         private PluginMode[] _modes = Array.Empty<PluginMode>();
 
         private PluginMode _currentMode;
@@ -242,6 +245,7 @@ namespace Zalbevan
 
                 this._commandQueue.Start();
                 this._adjustmentQueue.Start();
+                Plugin.LoadedPlugins[this.Name] = this;
                 return true;
             }
             catch (Exception ex)
@@ -253,6 +257,7 @@ namespace Zalbevan
 
         public virtual void TryUnload()
         {
+            Plugin.LoadedPlugins.TryRemove(new System.Collections.Generic.KeyValuePair<String, Plugin>(this.Name, this));
             try
             {
                 this._commandQueue.Stop();
@@ -265,6 +270,11 @@ namespace Zalbevan
                 this.Log.Error(ex, $"Plugin {this.Name} did not unload");
             }
         }
+
+        /// <summary>
+        /// A loaded plugin by name; false when no plugin of that name is loaded.
+        /// </summary>
+        internal static Boolean TryGetLoadedPlugin(String pluginName, out Plugin plugin) => Plugin.LoadedPlugins.TryGetValue(pluginName ?? "", out plugin);
 
         internal static T CreateWithNativeApi<T>(Func<T> create, INativeApi nativeApi)
         {

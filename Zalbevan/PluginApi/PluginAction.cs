@@ -109,6 +109,16 @@ namespace Zalbevan
         /// </summary>
         public String GetAdjustmentNameOfResetCommand() => PluginAction.RemoveResetPrefix(this.Name);
 
+        /// <summary>
+        /// An action of a loaded plugin by its full name ("Plugin___Action"); null when there is
+        /// no such plugin or action.
+        /// </summary>
+        public static PluginAction GetAction(String actionString)
+        {
+            var name = new ActionString(actionString);
+            return Plugin.TryGetLoadedPlugin(name.PluginName, out var plugin) && plugin.TryGetAction(name.ActionName, out var action) ? action : null;
+        }
+
         public static Boolean IsResetAction(String actionName) => actionName != null && actionName.StartsWith(PluginAction.ResetActionPrefix, StringComparison.OrdinalIgnoreCase);
 
         public static String RemoveResetPrefix(String actionName) => PluginAction.IsResetAction(actionName) ? actionName.Substring(PluginAction.ResetActionPrefix.Length) : actionName;

@@ -111,7 +111,11 @@ namespace Zalbevan.Tests.Plugins
             var parameters = new ActionEditorActionParameters();
             parameters.Parameters["applescript-filepath"] = "/nonexistent/script.scpt";
             Assert.False(plugin.ExecuteCommand("ExecuteAppleScript", null, parameters));
+
+            // Loaded plugins' actions are found by full name (wheel tools look them up so), until unloaded.
+            Assert.NotNull(PluginAction.GetAction("DefaultMac___volume"));
             plugin.TryUnload();
+            Assert.Null(PluginAction.GetAction("DefaultMac___volume"));
         }
     }
 }
