@@ -13,6 +13,12 @@ namespace EvteFen
     /// </summary>
     public abstract class DeviceState
     {
+        /// <summary>
+        /// The encoder in the middle of the extended family's dials (their first encoder), which
+        /// turns the contextual wheel's adjustment when there is one.
+        /// </summary>
+        public const Int32 CenterEncoderId = 0;
+
         private readonly ProfileStateList _profileStates = new ProfileStateList();
 
         private readonly Stack<ProfileState> _previousProfileStates = new Stack<ProfileState>();

@@ -1727,7 +1727,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             {
                 return this.TryGetProfileAction(new ActionString(actionName), out var profileAction)
                     ? profileAction.DisplayName
-                    : ApplicationProfileImages.GetActionDisplayName(_evteFen, this.ApplicationProfile, actionName);
+                    : ApplicationProfileImages.GetActionDisplayName(_evteFen, this.ApplicationProfile, actionName, PluginImageSize.Width90);
             }
 
             if (!ActionString.IsNoAction(pressActionName))

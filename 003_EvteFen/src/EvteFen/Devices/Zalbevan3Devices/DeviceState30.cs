@@ -192,7 +192,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
             return new ControlActionAssignment(ApplicationProfileImages.GetActionDisplayName(this._evteFen, this.ApplicationProfile, actionName, PluginImageSize.Width40),
                                                ApplicationProfileImages.CreateActionImage(this._evteFen, this, actionName, PluginImageSize.Width90, BitmapRotation.R0, actionFlags),
                                                ApplicationProfileImages.GetActionImage(this._evteFen, this.ProfileState, actionName, PluginImageSize.Width90),
-                                               ApplicationProfileImages.GetActionBackgroundColor(this._evteFen, this.ProfileState, actionName));
+                                               ApplicationProfileImages.GetActionBackgroundColor(this._evteFen, this.ProfileState, actionName, 0));
         }
 
         /// <summary>

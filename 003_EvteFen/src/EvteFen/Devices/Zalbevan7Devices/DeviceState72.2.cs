@@ -204,7 +204,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
             // meaningful while the width matches a defined size value.
             BitmapImage image = ApplicationProfileImages.CreateActionImage(this._evteFen, this, actionName, (PluginImageSize)this._imageWidth, BitmapRotation.Rotate0, flags);
             BitmapImage activeImage = ApplicationProfileImages.CreateActionImage(this._evteFen, this, actionName, (PluginImageSize)this._imageWidth, BitmapRotation.Rotate0, flags | ActionImageBuilderFlags.ActiveState);
-            return new DeviceState72ControlActionAssignment(actionName, displayName, activeImage, image, ApplicationProfileImages.GetPluginBackgroundColor(this._evteFen, this.ApplicationProfile, actionName), ApplicationProfileImages.GetPluginForegroundColor(this._evteFen, this.ApplicationProfile, actionName), ApplicationProfileImages.GetActionBackgroundColor(this._evteFen, this.ProfileState, actionName), ApplicationProfileImages.GetActionForegroundColor(this._evteFen, this.ProfileState, actionName), this._evteFen.PluginManager.TryGetPluginAdjustmentValue(actionName, out PluginAdjustmentValue adjustmentValue) ? adjustmentValue : null);
+            return new DeviceState72ControlActionAssignment(actionName, displayName, activeImage, image, ApplicationProfileImages.GetPluginBackgroundColor(this._evteFen, this.ApplicationProfile, actionName, 0), ApplicationProfileImages.GetPluginForegroundColor(this._evteFen, this.ApplicationProfile, actionName, 0), ApplicationProfileImages.GetActionBackgroundColor(this._evteFen, this.ProfileState, actionName, 0), ApplicationProfileImages.GetActionForegroundColor(this._evteFen, this.ProfileState, actionName, 0), this._evteFen.PluginManager.TryGetPluginAdjustmentValue(actionName, out PluginAdjustmentValue adjustmentValue) ? adjustmentValue : null);
         }
 
         protected override void OnButtonEvent(DeviceButtonEvent2 deviceButtonEvent)
@@ -216,7 +216,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 ActionString action = new ActionString(actionName);
                 if (deviceButtonEvent.IsPress())
                 {
-                    ServiceTelemetrySender.RegisterButtonClick(this.DeviceInfo, action, deviceButtonEvent.ControlId, this.ApplicationProfile.ApplicationName, this.ApplicationProfile.Name, isAssignedToPluginAction: true);
+                    ServiceTelemetrySender.RegisterButtonClick(this.DeviceInfo, action, deviceButtonEvent.ControlId, this.ApplicationProfile.ApplicationName, this.ApplicationProfile.Name);
                 }
                 if (this.TryProcessButtonEvent(action, deviceButtonEvent))
                 {
@@ -224,7 +224,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 }
                 if (deviceButtonEvent.IsPress())
                 {
-                    this.SendAction(action, updateAdjustment: true);
+                    this.SendAction(action);
                 }
             }
         }
@@ -238,7 +238,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 ActionString action = new ActionString(actionName);
                 // Here telemetry is recorded before processing, so it counts even when the encoder
                 // processing consumes the event.
-                ServiceTelemetrySender.RegisterEncoderRotation(this.DeviceInfo, action, deviceEncoderEvent.ControlId, deviceEncoderEvent.Clicks, this.ApplicationProfile.ApplicationName, this.ApplicationProfile.Name, isAssignedToPluginAction: true);
+                ServiceTelemetrySender.RegisterEncoderRotation(this.DeviceInfo, action, deviceEncoderEvent.ControlId, deviceEncoderEvent.Clicks, this.ApplicationProfile.ApplicationName, this.ApplicationProfile.Name);
                 if (!this.TryProcessEncoderEvent(action, deviceEncoderEvent))
                 {
                     this.SendAction(action, deviceEncoderEvent.Clicks);
