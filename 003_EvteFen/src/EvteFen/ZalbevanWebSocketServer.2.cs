@@ -463,7 +463,7 @@ namespace EvteFen
                 // requested value.
                 this.webSocketServer.Start();
 
-                var portFilename = this.GetPortFileName();
+                var portFilename = GetPortFileName();
                 var text = this.Port.ToString();
                 IoHelpers.WriteTextFile(portFilename, text);
 
