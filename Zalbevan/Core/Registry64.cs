@@ -12,8 +12,8 @@ namespace Zalbevan
     }
 
     /// <summary>
-    /// A key of the 64-bit view of the Windows registry. Only Windows has one: callers check Helpers.IsWindows()
-    /// first, and elsewhere opening a key throws PlatformNotSupportedException.
+    /// A key of the 64-bit view of the Windows registry. Only Windows has one (callers check Helpers.IsWindows()
+    /// first); elsewhere the key is empty: no value exists and deleting does nothing.
     /// </summary>
     public sealed class Registry64 : IDisposable
     {
@@ -23,7 +23,7 @@ namespace Zalbevan
         {
             if (!OperatingSystem.IsWindows())
             {
-                throw new PlatformNotSupportedException("The registry exists only on Windows");
+                return;
             }
 
             using (var baseKey = RegistryKey.OpenBaseKey(hive == Registry64Hive.LocalMachine ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, RegistryView.Registry64))
