@@ -11,6 +11,7 @@ namespace EvteFen
 {
 	public partial class ZalbevanWebSocketServer
 	{
+		[WebSocketServerMethod]
 		private object SetServiceSettings(WebSocketRequest request)
 		{
 			switch (request.GetSettingName())
@@ -29,11 +30,13 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object RestartService(WebSocketRequest request)
 		{
 			return evteFen.RestartService();
 		}
 
+		[WebSocketServerMethod]
 		private object SetOverlaySettings(WebSocketRequest request)
 		{
 			OverlaySettingsModel model = request.GetDataAsObject<OverlaySettingsModel>();
@@ -48,6 +51,7 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object SetApplicationBackupSettings(WebSocketRequest request)
 		{
 			ApplicationBackupSettingsModel model = request.GetDataAsObject<ApplicationBackupSettingsModel>();
@@ -65,6 +69,7 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object EnableServiceAutoStartup(WebSocketRequest request)
 		{
 			bool enable = request.GetEnable();
@@ -73,6 +78,7 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object EnableBluetooth(WebSocketRequest request)
 		{
 			bool enable = request.GetEnable();
@@ -86,6 +92,7 @@ namespace EvteFen
 			return CreateServiceStateModel();
 		}
 
+		[WebSocketServerMethod]
 		private object PairBluetoothDevice(WebSocketRequest request)
 		{
 			string serialNumber = request.GetSerialNumber();
@@ -98,6 +105,7 @@ namespace EvteFen
 			return CreateServiceStateModel();
 		}
 
+		[WebSocketServerMethod]
 		private object SetDeviceSettings(WebSocketRequest request)
 		{
 			// A missing device ends the request with true, not an error. The true argument is
@@ -146,11 +154,13 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object GetExtendedDeviceSettings(WebSocketRequest request)
 		{
 			return new DeviceSettingsSnapshot(evteFen.Zalbevan7DeviceManager.DeviceSettings);
 		}
 
+		[WebSocketServerMethod]
 		private object SetExtendedDeviceSettings(WebSocketRequest request)
 		{
 			Zalbevan7DeviceSettings deviceSettings = evteFen.Zalbevan7DeviceManager.DeviceSettings;
@@ -183,6 +193,7 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object SetCurrentLanguage(WebSocketRequest request)
 		{
 			string language = request.GetRequiredParameterString("language");
@@ -220,6 +231,7 @@ namespace EvteFen
 			}
 		}
 
+		[WebSocketServerMethod]
 		private object EnableTelemetry(WebSocketRequest request)
 		{
 			bool enable = request.GetEnable();
@@ -231,6 +243,7 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object SetPersonalDataConsent(WebSocketRequest request)
 		{
 			bool enable = request.GetEnable();
@@ -241,6 +254,7 @@ namespace EvteFen
 		}
 
 
+		[WebSocketServerMethod]
 		private object RestartConfigurationUI(WebSocketRequest request)
 		{
 			string commandLineArgument = request.GetParameterString("commandLineArgument");
@@ -254,6 +268,7 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object ConfigurationUIReady(WebSocketRequest request)
 		{
 			// The returned device type is discarded; the call only checks that the request
@@ -327,6 +342,7 @@ namespace EvteFen
 			SendEvent("licensesChanged", e);
 		}
 
+		[WebSocketServerMethod]
 		private object GetAccessibilityPermissionState(WebSocketRequest request)
 		{
 			return new
@@ -340,6 +356,7 @@ namespace EvteFen
 			SendEvent("macAccessibilityPermissionRequired", null);
 		}
 
+		[WebSocketServerMethod]
 		private object RunPluginAction(WebSocketRequest request)
 		{
 			// Executing plugin actions from the socket is limited to test mode; otherwise the
@@ -363,6 +380,7 @@ namespace EvteFen
 			return true;
 		}
 
+		[WebSocketServerMethod]
 		private object GetPluginAdjustmentValue(WebSocketRequest request)
 		{
 			CheckTestAllowed();
@@ -380,6 +398,7 @@ namespace EvteFen
 			return null;
 		}
 
+		[WebSocketServerMethod]
 		private object GetCurrentActionState(WebSocketRequest request)
 		{
 			CheckTestAllowed();
@@ -442,6 +461,7 @@ namespace EvteFen
 			SendEvent("pluginActionStateChanged", e);
 		}
 
+		[WebSocketServerMethod]
 		private object GetPluginActions(WebSocketRequest request)
 		{
 			IEnumerable<Plugin> plugins;
@@ -504,6 +524,7 @@ namespace EvteFen
 			}
 		}
 
+		[WebSocketServerMethod]
 		private object ProcessZalbevanUrl(WebSocketRequest request)
 		{
 			string url = request.GetRequiredParameterString("url");
@@ -564,6 +585,7 @@ namespace EvteFen
 			eventNames.Clear();
 		}
 
+		[WebSocketServerMethod]
 		private object SetDeviceDisplayImage(WebSocketRequest request)
 		{
 			// With no devices connected the request returns false and does not enter setup mode.

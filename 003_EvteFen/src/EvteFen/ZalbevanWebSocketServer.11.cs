@@ -24,6 +24,7 @@ namespace EvteFen
     {
         #region Serivce methods for configuring Zalbevan Wizard hardware
 
+        [WebSocketServerMethod]
         private object SetDeviceLeds(WebSocketRequest request)
         {
             // Returns false, not an error, when the service cannot enter wizard mode at all; the

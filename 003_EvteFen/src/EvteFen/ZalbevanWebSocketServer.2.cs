@@ -25,6 +25,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object ExportApplicationProfile(WebSocketRequest request)
         {
             DeviceType deviceType = request.GetDeviceType();
@@ -42,6 +43,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object ImportApplicationProfile(WebSocketRequest request)
         {
             String fileName = request.GetFileName();
@@ -60,6 +62,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object ImportNewApplicationProfile(WebSocketRequest request)
         {
             String fileName = request.GetFileName();
@@ -76,6 +79,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object ParseApplicationProfileFile(WebSocketRequest request)
         {
             String fileName = request.GetFileName();
@@ -88,6 +92,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object CreateApplicationProfileSnapshot(WebSocketRequest request)
         {
             DeviceType deviceType = request.GetDeviceType();
@@ -102,6 +107,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object DeleteApplicationProfileSnapshot(WebSocketRequest request)
         {
             String snapshotId = request.GetSnapshotId();
@@ -114,6 +120,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object DeleteApplicationProfileSnapshots(WebSocketRequest request)
         {
             // The whole request data is taken as the id array, not a named parameter.
@@ -127,6 +134,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object RestoreApplicationProfileSnapshot(WebSocketRequest request)
         {
             String snapshotId = request.GetSnapshotId();
@@ -139,6 +147,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object DeleteAllApplicationProfileSnapshots(WebSocketRequest request)
         {
             return evteFen.ProfileManager.DeleteAllApplicationProfileSnapshots();
@@ -149,6 +158,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object GetNativeApplications(WebSocketRequest request)
         {
             DeviceType deviceType = request.GetDeviceType();
@@ -195,6 +205,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object GetNativeApplication(WebSocketRequest request)
         {
             DeviceType deviceType = request.GetDeviceType();
@@ -279,6 +290,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private object GetFirmwareUpdateInfo(WebSocketRequest request)
         {
             return this.evteFen.SoftwareUpdateManager.GetFirmwareUpdateInfo();
@@ -289,6 +301,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private object StartFirmwareUpdate(WebSocketRequest request)
         {
             var deviceMcuId = request.GetDeviceMcuId();
@@ -299,6 +312,7 @@ namespace EvteFen
         /// Executes the isFirmwareUpdateAvailable API method.
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
+        [WebSocketServerMethod]
         private object IsFirmwareUpdateAvailable(WebSocketRequest request)
         {
             var deviceMcuId = request.GetDeviceMcuId();
@@ -327,6 +341,7 @@ namespace EvteFen
         /// Executes the loginUser API method.
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
+        [WebSocketServerMethod]
         private object LoginUser(WebSocketRequest request)
         {
             // Errors from the cloud call are turned into exceptions here, so a failed login
@@ -338,6 +353,7 @@ namespace EvteFen
         /// Executes the logoutUser API method.
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
+        [WebSocketServerMethod]
         private object LogoutUser(WebSocketRequest request)
         {
             // Errors are raised as exceptions here in the same way as for login.
@@ -348,6 +364,7 @@ namespace EvteFen
         /// Executes the getUserInfo API method.
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
+        [WebSocketServerMethod]
         private object GetUserInfo(WebSocketRequest request)
         {
             var userInfo = this.evteFen.CloudManager.UserInfo;
@@ -389,6 +406,7 @@ namespace EvteFen
         /// </summary>
         /// <param name="request">The corresponding request object.</param>
         /// <returns>This method can return a value that will be serialized and is included in the resulting WebSocket response message. To return an empty response, simply return null.</returns>
+        [WebSocketServerMethod]
         private Object SendAppInsightsEvent(WebSocketRequest request)
         {
             var name = request.GetRequiredParameterString("name");

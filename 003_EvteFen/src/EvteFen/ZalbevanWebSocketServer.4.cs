@@ -184,6 +184,7 @@ namespace EvteFen
             return deviceState;
         }
 
+        [WebSocketServerMethod]
         private object ModifyRoundPageControl(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -193,6 +194,7 @@ namespace EvteFen
             return profileLayout.ModifyRoundPageControl(controlIndex, actionType, action);
         }
 
+        [WebSocketServerMethod]
         private object ModifySquarePageControl(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -207,6 +209,7 @@ namespace EvteFen
         /// LandscapeKeyAndControls page on the ProfileLayout7 layout. Any other family throws the
         /// not-supported exception.
         /// </summary>
+        [WebSocketServerMethod]
         private object CreateTouchPage(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -234,6 +237,7 @@ namespace EvteFen
             throw this.GetDeviceNotSupportedException(deviceType);
         }
 
+        [WebSocketServerMethod]
         private object CreateDynamicTouchPage(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -259,6 +263,7 @@ namespace EvteFen
         /// The result is the layout's boolean outcome, returned as is, so a failed delete is false
         /// rather than an exception.
         /// </summary>
+        [WebSocketServerMethod]
         private object DeleteTouchPage(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -280,6 +285,7 @@ namespace EvteFen
             throw this.GetDeviceNotSupportedException(deviceType);
         }
 
+        [WebSocketServerMethod]
         private object ModifyTouchPage(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -323,6 +329,7 @@ namespace EvteFen
         /// Dispatches by device family to the layout-specific handler; every branch resolves its
         /// own layout from the request.
         /// </summary>
+        [WebSocketServerMethod]
         private object ModifyTouchPageControl(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -341,6 +348,7 @@ namespace EvteFen
             throw this.GetDeviceNotSupportedException(deviceType);
         }
 
+        [WebSocketServerMethod]
         private object ModifyTouchPageControl10(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout10(request);
@@ -361,6 +369,7 @@ namespace EvteFen
             return this.GetTouchPageModel(profileLayout, modeName, workspaceName);
         }
 
+        [WebSocketServerMethod]
         private object ModifyTouchPageControl20(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -383,6 +392,7 @@ namespace EvteFen
             return this.GetTouchPageModel(profileLayout, modeName, pageName);
         }
 
+        [WebSocketServerMethod]
         private object ModifyTouchPageControl70(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout70(request);

@@ -54,6 +54,7 @@ namespace EvteFen
         /// Creates an encoder page for the CT or the extended family. Any other device type throws
         /// DeviceNotSupported before the layout is touched.
         /// </summary>
+        [WebSocketServerMethod]
         private Object CreateEncoderPage(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -96,6 +97,7 @@ namespace EvteFen
         /// <summary>
         /// This handler has no device-type check. It always uses the CT layout.
         /// </summary>
+        [WebSocketServerMethod]
         private Object CreateDynamicEncoderPage(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -125,6 +127,7 @@ namespace EvteFen
         /// The return value is whatever the layout's delete returns, passed to the client
         /// unchanged.
         /// </summary>
+        [WebSocketServerMethod]
         private Object DeleteEncoderPage(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -153,6 +156,7 @@ namespace EvteFen
         /// <summary>
         /// Renames a page and sets its description. The request's display name is the new name.
         /// </summary>
+        [WebSocketServerMethod]
         private Object ModifyEncoderPage(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -192,6 +196,7 @@ namespace EvteFen
         /// <summary>
         /// The original family (10) is accepted here but not by the other encoder page handlers.
         /// </summary>
+        [WebSocketServerMethod]
         private Object ModifyEncoderPageControl(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -218,6 +223,7 @@ namespace EvteFen
         /// In the original layout there are no named pages. A control is addressed by mode,
         /// workspace and control index.
         /// </summary>
+        [WebSocketServerMethod]
         private Object ModifyEncoderPageControl10(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout10(request);
@@ -270,6 +276,7 @@ namespace EvteFen
             return PageModelFactory.CreateEncoderPageModel(modeName, workspace0, workspace1, isCustomMode);
         }
 
+        [WebSocketServerMethod]
         private Object ModifyEncoderPageControl20(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -290,6 +297,7 @@ namespace EvteFen
             return null;
         }
 
+        [WebSocketServerMethod]
         private Object ModifyEncoderPageControl70(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout70(request);
@@ -325,6 +333,7 @@ namespace EvteFen
         /// The template must resolve to a wheel tool through the profile's native plugin. The
         /// tool's parameters become the initial parameters of the new page.
         /// </summary>
+        [WebSocketServerMethod]
         private Object CreateWheelPage(WebSocketRequest request)
         {
             var applicationProfile = this.GetApplicationProfile(request);
@@ -348,6 +357,7 @@ namespace EvteFen
             return this.GetWheelPageModel(profileLayout, modeName, wheelPageName);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteWheelPage(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -358,6 +368,7 @@ namespace EvteFen
             return profileLayout.DeleteWheelPage(modeName, workspaceName, pageName);
         }
 
+        [WebSocketServerMethod]
         private Object ModifyWheelPage(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -375,6 +386,7 @@ namespace EvteFen
             }
             return null;
         }
+        [WebSocketServerMethod]
         private Object ModifyWheelPageParameter(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -391,6 +403,7 @@ namespace EvteFen
             return null;
         }
 
+        [WebSocketServerMethod]
         private Object GetWheelPageTemplates(WebSocketRequest request)
         {
             var applicationProfile = this.GetApplicationProfile(request);
@@ -416,6 +429,7 @@ namespace EvteFen
             return null;
         }
 
+        [WebSocketServerMethod]
         private Object CreateWorkspace(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -429,6 +443,7 @@ namespace EvteFen
             return new CreatedWorkspaceModel(profileLayout, modeName, workspaceName);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteWorkspace(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -439,6 +454,7 @@ namespace EvteFen
             return profileLayout.DeleteWorkspace(modeName, workspaceName);
         }
 
+        [WebSocketServerMethod]
         private Object ModifyWorkspace(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -451,6 +467,7 @@ namespace EvteFen
             return profileLayout.ModifyWorkspace(modeName, workspaceName, newWorkspaceName, description);
         }
 
+        [WebSocketServerMethod]
         private Object ChangeWorkspacePageOrder(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -516,6 +533,7 @@ namespace EvteFen
             return new WorkspaceModel(modeName, workspace);
         }
 
+        [WebSocketServerMethod]
         private Object SetHomeWorkspace(WebSocketRequest request)
         {
             var profileLayout = this.GetProfileLayout20(request);
@@ -545,12 +563,14 @@ namespace EvteFen
             this.SendEvent(SendEvent_event_libraryPackageContentChanged, args);
         }
 
+        [WebSocketServerMethod]
         private Object GetLibraryPackageList(WebSocketRequest request)
         {
             var type = request.GetLibraryPackageType();
             return this.evteFen.LibraryPackageManager.GetLibraryPackageList(type);
         }
 
+        [WebSocketServerMethod]
         private Object GetLibraryPackageContent(WebSocketRequest request)
         {
             var type = request.GetLibraryPackageType();
@@ -562,6 +582,7 @@ namespace EvteFen
         /// This makes one content call per listed package. It does not catch errors, so a failure
         /// for any single package fails the whole reply.
         /// </summary>
+        [WebSocketServerMethod]
         private Object GetAllLibraryPackagesContent(WebSocketRequest request)
         {
             var type = request.GetLibraryPackageType();
@@ -574,6 +595,7 @@ namespace EvteFen
             return list;
         }
 
+        [WebSocketServerMethod]
         private Object DeleteLibraryPackage(WebSocketRequest request)
         {
             var type = request.GetLibraryPackageType();
@@ -589,6 +611,7 @@ namespace EvteFen
             this.SendEvent(args.ClientId, SendEvent_event_installLibraryPackageFromMarketplaceRequest, args);
         }
 
+        [WebSocketServerMethod]
         private Object InstallLibraryPackageFromMarketplace(WebSocketRequest request)
         {
             // Login is checked before the job starts, so an unauthenticated request throws and no
@@ -616,6 +639,7 @@ namespace EvteFen
             this.SendEvent(SendEvent_event_installProfileFromFileRequest, args);
         }
 
+        [WebSocketServerMethod]
         private Object ParseLibraryPackageFile(WebSocketRequest request)
         {
             var fileName = request.GetFileName();
@@ -630,6 +654,7 @@ namespace EvteFen
         /// <summary>
         /// Unlike the marketplace install, there is no login check on this path.
         /// </summary>
+        [WebSocketServerMethod]
         private Object InstallLibraryPackageFromFile(WebSocketRequest request)
         {
             var filePath = request.GetFileName();
@@ -672,6 +697,7 @@ namespace EvteFen
             this.SendEvent(args.ClientId, SendEvent_event_libraryPackageInstallationFinished, args);
         }
 
+        [WebSocketServerMethod]
         private Object StartLibraryPackageUpdateCheck(WebSocketRequest request)
         {
             // This only starts the check. Any results arrive later through
@@ -693,6 +719,7 @@ namespace EvteFen
             this.evteFen.ConfigurationWindow.Activate(ConfigurationWindowType.Notification);
         }
 
+        [WebSocketServerMethod]
         private Object GetMessageCenterItems(WebSocketRequest request)
         {
             return this.evteFen.MessageCenter.GetItems();

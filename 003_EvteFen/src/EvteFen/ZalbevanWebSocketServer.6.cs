@@ -23,18 +23,21 @@ namespace EvteFen
 {
     public partial class ZalbevanWebSocketServer
     {
+        [WebSocketServerMethod]
         private object RemoveAllMessageCenterItems(WebSocketRequest request)
         {
             evteFen.MessageCenter.Clear();
             return true;
         }
 
+        [WebSocketServerMethod]
         private object RemoveMessageCenterItem(WebSocketRequest request)
         {
             var messageCenterItemId = request.GetRequiredParameterString(ServiceStrings.Id);
             return evteFen.MessageCenter.RemoveItem(messageCenterItemId);
         }
 
+        [WebSocketServerMethod]
         private object GetPlugins(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -47,12 +50,14 @@ namespace EvteFen
             return plugins;
         }
 
+        [WebSocketServerMethod]
         private object EnablePlugin(WebSocketRequest request)
         {
             var pluginName = request.GetPluginName();
             return evteFen.PluginManager.EnablePlugin(pluginName);
         }
 
+        [WebSocketServerMethod]
         private object GetDynamicButtonPages(WebSocketRequest request)
         {
             var plugin = GetPlugin(request);
@@ -60,6 +65,7 @@ namespace EvteFen
             return plugin.DynamicButtonPages.GetVisiblePages(modeName);
         }
 
+        [WebSocketServerMethod]
         private object GetDynamicEncoderPages(WebSocketRequest request)
         {
             var plugin = GetPlugin(request);
@@ -84,6 +90,7 @@ namespace EvteFen
             this.SendEvent(args.ClientId, ServiceStrings.OnInstallPluginFromMarketplaceRequest, args);
         }
 
+        [WebSocketServerMethod]
         private object InstallPluginFromMarketplace(WebSocketRequest request)
         {
             // Marketplace install and cancel operations require a logged-in session; the check
@@ -94,6 +101,7 @@ namespace EvteFen
             return evteFen.PluginManager.PluginInstaller.InstallPluginFromMarketplace(request.ClientId, cloudPluginId);
         }
 
+        [WebSocketServerMethod]
         private object InstallPluginsFromMarketplace(WebSocketRequest request)
         {
             this.RequireLogin();
@@ -102,6 +110,7 @@ namespace EvteFen
             return evteFen.PluginManager.PluginInstaller.InstallPluginsFromMarketplace(request.ClientId, cloudPluginIds);
         }
 
+        [WebSocketServerMethod]
         private object CancelPluginInstallationFromMarketplace(WebSocketRequest request)
         {
             this.RequireLogin();
@@ -109,18 +118,21 @@ namespace EvteFen
             return evteFen.PluginManager.PluginInstaller.CancelPluginInstallationFromMarketplace(request.ClientId);
         }
 
+        [WebSocketServerMethod]
         private object ParsePluginPackageFile(WebSocketRequest request)
         {
             var filePath = request.GetFileName();
             return evteFen.PluginManager.PluginInstaller.ParsePluginPackageFile(request.ClientId, filePath);
         }
 
+        [WebSocketServerMethod]
         private object InstallPluginFromFile(WebSocketRequest request)
         {
             var filePath = request.GetFileName();
             return evteFen.PluginManager.PluginInstaller.InstallPluginFromFile(request.ClientId, filePath);
         }
 
+        [WebSocketServerMethod]
         private object UninstallPlugin(WebSocketRequest request)
         {
             var pluginName = request.GetPluginName();
@@ -151,12 +163,14 @@ namespace EvteFen
             this.SendEvent(ServiceStrings.OnPluginUnloaded, args);
         }
 
+        [WebSocketServerMethod]
         private object GetPluginsForInstalledApplications(WebSocketRequest request)
         {
             var deviceType = request.GetSingleDeviceTypeOrNone();
             return evteFen.PluginManager.PluginInstaller.GetPluginsForInstalledApplications(request.ClientId, deviceType);
         }
 
+        [WebSocketServerMethod]
         private object GetPluginsForMarketplacePackages(WebSocketRequest request)
         {
             var deviceType = request.GetSingleDeviceTypeOrNone();
@@ -164,6 +178,7 @@ namespace EvteFen
             return evteFen.PluginManager.PluginInstaller.GetPluginsForMarketplacePackages(request.ClientId, deviceType, packageIds);
         }
 
+        [WebSocketServerMethod]
         private object StartPluginApplicationsCheck(WebSocketRequest request)
         {
             var pluginName = request.GetParameterString(ServiceStrings.PluginName, null);
@@ -178,6 +193,7 @@ namespace EvteFen
             return evteFen.PluginManager.PluginInstaller.ApplicationsToClose.Start(request.ClientId, packageIds);
         }
 
+        [WebSocketServerMethod]
         private object CancelPluginApplicationsCheck(WebSocketRequest request)
         {
             // Cancel always reports success to the caller, whatever state the check was in.
@@ -189,12 +205,14 @@ namespace EvteFen
         {
             this.SendEvent(args.ClientId, ServiceStrings.OnPluginApplicationsToCloseListChanged, args);
         }
+        [WebSocketServerMethod]
         private object GetPluginColors(WebSocketRequest request)
         {
             var pluginName = request.GetPluginName();
             return evteFen.PluginManager.GetPluginColors(pluginName);
         }
 
+        [WebSocketServerMethod]
         private object SetPluginColors(WebSocketRequest request)
         {
             var pluginName = request.GetPluginName();
@@ -212,6 +230,7 @@ namespace EvteFen
             return this.evteFen.PluginManager.GetPluginColors(pluginName);
         }
 
+        [WebSocketServerMethod]
         private object ResetPluginColors(WebSocketRequest request)
         {
             var pluginName = request.GetPluginName();
@@ -238,6 +257,7 @@ namespace EvteFen
             }, TaskCreationOptions.LongRunning);
         }
 
+        [WebSocketServerMethod]
         private object ReportProfileActionEditorStarted(WebSocketRequest request)
         {
             var actionName = request.GetActionName();
@@ -253,6 +273,7 @@ namespace EvteFen
             return evteFen.PluginManager.InvokeActionEditorStartedEvent(actionName);
         }
 
+        [WebSocketServerMethod]
         private object ReportProfileActionEditorFinished(WebSocketRequest request)
         {
             var actionName = request.GetActionName();
@@ -285,6 +306,7 @@ namespace EvteFen
             editedActionName = null;
         }
 
+        [WebSocketServerMethod]
         private object ReportProfileActionControlValueChanged(WebSocketRequest request)
         {
             var actionName = request.GetActionName();
@@ -293,6 +315,7 @@ namespace EvteFen
             return evteFen.PluginManager.InvokeActionEditorControlValueChangedEvent(actionName, states, controlName);
         }
 
+        [WebSocketServerMethod]
         private object GetProfileActionListboxItems(WebSocketRequest request)
         {
             var actionName = request.GetActionName();
@@ -301,6 +324,7 @@ namespace EvteFen
             return evteFen.PluginManager.InvokeActionEditorListboxItemsRequestedEvent(actionName, states, controlName);
         }
 
+        [WebSocketServerMethod]
         private object GetProfileActionControlsState(WebSocketRequest request)
         {
             var actionName = request.GetActionName();
@@ -308,6 +332,7 @@ namespace EvteFen
             return evteFen.PluginManager.InvokeActionEditorControlsStateRequestedEvent(actionName, states);
         }
 
+        [WebSocketServerMethod]
         private object GetProfileActionControlPropertyValue(WebSocketRequest request)
         {
             var actionName = request.GetActionName();
@@ -317,11 +342,13 @@ namespace EvteFen
             return evteFen.PluginManager.GetActionEditorControlPropertyValue(actionName, controlName, controlValue, propertyName);
         }
 
+        [WebSocketServerMethod]
         private object GetFontNames(WebSocketRequest request)
         {
             return new { value = BitmapFonts.GetFontNames() };
         }
 
+        [WebSocketServerMethod]
         private object SetProfileActionControlPropertyValue(WebSocketRequest request)
         {
             var actionName = request.GetActionName();
@@ -352,6 +379,7 @@ namespace EvteFen
             this.SendEvent(ServiceStrings.OnActionEditorControlPropertyValueChanged, args);
         }
 
+        [WebSocketServerMethod]
         private object GetProfileActions(WebSocketRequest request)
         {
             var profile = GetApplicationProfile(request);
@@ -359,6 +387,7 @@ namespace EvteFen
             return new ProfileActionCollector(evteFen, profile, superGroupName);
         }
 
+        [WebSocketServerMethod]
         private object CreateProfileAction(WebSocketRequest request)
         {
             var profile = GetApplicationProfile(request);
@@ -382,6 +411,7 @@ namespace EvteFen
             return this.CreateProfileActionModels(actions);
         }
 
+        [WebSocketServerMethod]
         private object DeleteProfileAction(WebSocketRequest request)
         {
             var profile = GetApplicationProfile(request);
@@ -389,6 +419,7 @@ namespace EvteFen
             return profile.DeleteProfileAction(actionName);
         }
 
+        [WebSocketServerMethod]
         private object ModifyProfileAction(WebSocketRequest request)
         {
             var profile = GetApplicationProfile(request);
@@ -406,6 +437,7 @@ namespace EvteFen
             return CreateProfileActionModels(actions);
         }
 
+        [WebSocketServerMethod]
         private object MoveProfileAction(WebSocketRequest request)
         {
             var profile = GetApplicationProfile(request);
@@ -423,6 +455,7 @@ namespace EvteFen
             return actions == null ? null : actions.Select(action => new ProfileActionModel(action.CreateProfileActionInfo(), action.SupportsActivationPage, action.Type.CreateUIModel(), action.ActionParameters, action.DynamicSymbol));
         }
 
+        [WebSocketServerMethod]
         private object CopyProfileActions(WebSocketRequest request)
         {
             var profile = GetApplicationProfile(request);
@@ -437,6 +470,7 @@ namespace EvteFen
             return CopyProfileActions(profile, null, null, actionNames, operation);
         }
 
+        [WebSocketServerMethod]
         private object CopyProfileActionGroup(WebSocketRequest request)
         {
             var profile = GetApplicationProfile(request);

@@ -89,6 +89,7 @@ namespace EvteFen
         /// Only the first entry is inspected. A transfer whose first entry is empty reports false
         /// even if later entries hold items.
         /// </summary>
+        [WebSocketServerMethod]
         private Object CanPasteProfileActions(WebSocketRequest request)
         {
             request.GetSuperGroupName();
@@ -112,6 +113,7 @@ namespace EvteFen
         /// inside one profile, or pastes and then deletes the source when the profiles differ.
         /// Items pasted before a failure stay pasted even though the request then throws.
         /// </summary>
+        [WebSocketServerMethod]
         private Object PasteProfileActions(WebSocketRequest request)
         {
             var ap = GetApplicationProfile(request);
@@ -470,6 +472,7 @@ namespace EvteFen
             Tracer.Warning($"Could not copy/paste plugin {pluginName}");
         }
 
+        [WebSocketServerMethod]
         private Object CopyMacro(WebSocketRequest request)
         {
             var ap = GetApplicationProfile(request);
@@ -491,6 +494,7 @@ namespace EvteFen
             return true;
         }
 
+        [WebSocketServerMethod]
         private Object CopyMacroGroup(WebSocketRequest request)
         {
             var ap = GetApplicationProfile(request);
@@ -543,6 +547,7 @@ namespace EvteFen
             copiedMacros.Add(m);
         }
 
+        [WebSocketServerMethod]
         private Object GetCopiedMacro(WebSocketRequest request)
         {
             var macros = GetCopiedMacros();
@@ -555,6 +560,7 @@ namespace EvteFen
             return macros[0].Macro;
         }
 
+        [WebSocketServerMethod]
         private Object GetCopiedMacros(WebSocketRequest request)
         {
             var macros = GetCopiedMacros();
@@ -568,11 +574,13 @@ namespace EvteFen
 
         private List<CopiedMacro>? GetCopiedMacros() => copiedMacros.IsNullOrEmpty() ? null : copiedMacros;
 
+        [WebSocketServerMethod]
         private Object PasteMacro(WebSocketRequest request)
         {
             return PasteMacrosInternal(request)[0];
         }
 
+        [WebSocketServerMethod]
         private Object PasteMacros(WebSocketRequest request)
         {
             return PasteMacrosInternal(request);

@@ -17,6 +17,7 @@ namespace EvteFen
     {
         #region Requests  
 
+        [WebSocketServerMethod]
         private Object GetProfileData(WebSocketRequest request)
         {
             var app = this.GetApplication(request);
@@ -54,6 +55,7 @@ namespace EvteFen
             return profile;
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileData2(WebSocketRequest request)
         {
             var app = this.GetApplication(request);
@@ -68,6 +70,7 @@ namespace EvteFen
             return new PageModelFactory(evteFen, app, profile);
         }
 
+        [WebSocketServerMethod]
         private Object GetDefaultProfilePreview(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -83,6 +86,7 @@ namespace EvteFen
             return preview;
         }
 
+        [WebSocketServerMethod]
         private Object GetProfilePreview(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -95,6 +99,7 @@ namespace EvteFen
             return preview;
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionImages(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -151,6 +156,7 @@ namespace EvteFen
             return actionImages;
         }
 
+        [WebSocketServerMethod]
         private Object GetDefaultProfileActionImage(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -177,6 +183,7 @@ namespace EvteFen
             }
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionSymbols(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -189,6 +196,7 @@ namespace EvteFen
             return symbols;
         }
 
+        [WebSocketServerMethod]
         private Object GetUniqueProfileActionSymbols(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -208,6 +216,7 @@ namespace EvteFen
             };
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionColors(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -226,6 +235,7 @@ namespace EvteFen
             return actionColors;
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileWheelPageImages(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -379,6 +389,7 @@ namespace EvteFen
             }
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileSetting(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -395,6 +406,7 @@ namespace EvteFen
             return value;
         }
 
+        [WebSocketServerMethod]
         private Object SetProfileSetting(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -403,6 +415,7 @@ namespace EvteFen
             return profile.SetProfileSetting(settingName, value);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteProfileSetting(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -410,6 +423,7 @@ namespace EvteFen
             return profile.DeleteProfileSetting(settingName);
         }
 
+        [WebSocketServerMethod]
         private Object GetAdditionalNativePlugins(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType(DeviceType.Unknown);
@@ -418,6 +432,7 @@ namespace EvteFen
             return plugins;
         }
 
+        [WebSocketServerMethod]
         private Object SetAdditionalNativePlugins(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -455,6 +470,7 @@ namespace EvteFen
         }
 
 
+        [WebSocketServerMethod]
         private Object GetAdditionalPluginActions(WebSocketRequest request)
         {
             var pluginNames = request.GetDataAsStringArray();
@@ -477,6 +493,7 @@ namespace EvteFen
             return actions;
         }
 
+        [WebSocketServerMethod]
         private Object GetPluginProfileData2(WebSocketRequest request)
         {
             var app = this.GetApplication(request);
@@ -496,6 +513,7 @@ namespace EvteFen
 
         #region Private Methods
 
+        [WebSocketServerMethod]
         private Object AddAdditionalNativePlugin(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -509,6 +527,7 @@ namespace EvteFen
             return profile.AddAdditionalNativePlugin(plugin.Name);
         }
 
+        [WebSocketServerMethod]
         private Object RemoveAdditionalNativePlugin(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -516,6 +535,7 @@ namespace EvteFen
             return profile.RemoveAdditionalNativePlugin(pluginName);
         }
 
+        [WebSocketServerMethod]
         private Object CreateMacroCommand(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -527,6 +547,7 @@ namespace EvteFen
             return macroName;
         }
 
+        [WebSocketServerMethod]
         private Object CreateMacroMultiCommand(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -536,12 +557,14 @@ namespace EvteFen
             return macroName;
         }
 
+        [WebSocketServerMethod]
         private Object DeleteMacroCommand(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
             var macroName = request.GetMacroName();
             return profile.DeleteMacroCommand(macroName);
         }
+        [WebSocketServerMethod]
         private Object MoveMacroCommand(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -558,6 +581,7 @@ namespace EvteFen
             return profile.MoveMacroCommand(macroName, groupName) ? macroName : null;
         }
 
+        [WebSocketServerMethod]
         private Object ModifyMacroCommand(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -566,6 +590,7 @@ namespace EvteFen
             return profile.ModifyMacroCommand(macroName, commandDescr);
         }
 
+        [WebSocketServerMethod]
         private Object ModifyMacroMultiCommand(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -574,6 +599,7 @@ namespace EvteFen
             return profile.ModifyMacroCommand(macroName, macroDescr);
         }
 
+        [WebSocketServerMethod]
         private Object CreateMacroAdjustment(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -584,6 +610,7 @@ namespace EvteFen
             return macroName;
         }
 
+        [WebSocketServerMethod]
         private Object DeleteMacroAdjustment(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -591,6 +618,7 @@ namespace EvteFen
             return profile.DeleteMacroAdjustment(macroName);
         }
 
+        [WebSocketServerMethod]
         private Object MoveMacroAdjustment(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);

@@ -14,6 +14,7 @@ namespace EvteFen
     public partial class ZalbevanWebSocketServer
     {
         #region Private Methods
+        [WebSocketServerMethod]
         private Object ModifyMacroAdjustment(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -24,6 +25,7 @@ namespace EvteFen
             return profile.ModifyMacroAdjustment(macroName, adjustment);
         }
 
+        [WebSocketServerMethod]
         private Object RenameMacroGroup(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -34,6 +36,7 @@ namespace EvteFen
             return profile.RenameMacroGroup(oldGroupName, newGroupName);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteMacroGroup(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -43,6 +46,7 @@ namespace EvteFen
             return profile.DeleteMacroGroup(groupName);
         }
 
+        [WebSocketServerMethod]
         private Object GetMacroList(WebSocketRequest request)
         {
             dynamic obj = new ExpandoObject();
@@ -54,6 +58,7 @@ namespace EvteFen
             return obj;
         }
 
+        [WebSocketServerMethod]
         private Object GetMacro(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -63,6 +68,7 @@ namespace EvteFen
             return profile.GetMacroAction(macroName);
         }
 
+        [WebSocketServerMethod]
         private Object GetMacros(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -77,6 +83,7 @@ namespace EvteFen
             return macros.ToArray();
         }
 
+        [WebSocketServerMethod]
         private Object CreateProfileCommand(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -100,6 +107,7 @@ namespace EvteFen
                 ?? throw new RequestException("Failed To Create Profile Action", ZalbevanErrorCodes.BadOperation);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteProfileCommand(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -109,6 +117,7 @@ namespace EvteFen
             return profile.DeleteProfileCommand(actionName);
         }
 
+        [WebSocketServerMethod]
         private Object ModifyProfileCommand(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -135,6 +144,7 @@ namespace EvteFen
             return error;
         }
 
+        [WebSocketServerMethod]
         private Object MoveProfileCommand(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -145,6 +155,7 @@ namespace EvteFen
             return profile.MoveProfileCommand(actionName, groupName, null);
         }
 
+        [WebSocketServerMethod]
         private Object CreateProfileAdjustment(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -182,6 +193,7 @@ namespace EvteFen
                 ?? throw new RequestException("Failed To Create Profile Adjustment", ZalbevanErrorCodes.BadOperation);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteProfileAdjustment(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -194,6 +206,7 @@ namespace EvteFen
             return profile.DeleteProfileAdjustment(actionName);
         }
 
+        [WebSocketServerMethod]
         private Object ModifyProfileAdjustment(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -214,6 +227,7 @@ namespace EvteFen
             return profile.ModifyProfileAdjustment(actionName, displayName, description, groupName, parameterName);
         }
 
+        [WebSocketServerMethod]
         private Object MoveProfileAdjustment(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -224,6 +238,7 @@ namespace EvteFen
             return profile.MoveProfileAdjustment(actionName, groupName, null);
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionList(WebSocketRequest request)
         {
             ActionString actionString = new ActionString(request.GetActionName());
@@ -232,6 +247,7 @@ namespace EvteFen
             return plugin.GetActionParameters(actionString.ActionName);
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionData(WebSocketRequest request)
         {
             ActionString actionString = new ActionString(request.GetActionName());
@@ -240,6 +256,7 @@ namespace EvteFen
             return plugin.TryGetProfileActionData(actionString.ActionName, out PluginProfileActionData profileActionData) ? profileActionData : null;
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileAction(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -270,6 +287,7 @@ namespace EvteFen
             throw new ZalbevanException($"Action Not Found: {actionName}", ZalbevanErrorCodes.BadParameter);
         }
 
+        [WebSocketServerMethod]
         private Object CreateProfileCommandGroup(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -280,6 +298,7 @@ namespace EvteFen
             return profile.CreateProfileGroup(groupName, superGroupName);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteProfileCommandGroup(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -290,6 +309,7 @@ namespace EvteFen
             return profile.DeleteProfileGroup(groupName, superGroupName);
         }
 
+        [WebSocketServerMethod]
         private Object RenameProfileCommandGroup(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -301,6 +321,7 @@ namespace EvteFen
             return profile.RenameProfileGroup(groupName, superGroupName, newName);
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionImage(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -311,6 +332,7 @@ namespace EvteFen
             return profile.GetActionImage(actionName, paramName)?.ToBase64String() ?? "";
         }
 
+        [WebSocketServerMethod]
         private Object SetProfileActionImage(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -331,6 +353,7 @@ namespace EvteFen
             return profile.SetActionImage(actionName, stateName, image);
         }
 
+        [WebSocketServerMethod]
         private Object SetProfileActionStateImages(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -389,6 +412,7 @@ namespace EvteFen
             return true;
         }
 
+        [WebSocketServerMethod]
         private Object DeleteProfileActionImage(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -399,6 +423,7 @@ namespace EvteFen
             return profile.DeleteActionImage(actionName, paramName);
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionColor(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -409,6 +434,7 @@ namespace EvteFen
             return profile.GetActionColor(actionName, paramName);
         }
 
+        [WebSocketServerMethod]
         private Object SetProfileActionColor(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -420,6 +446,7 @@ namespace EvteFen
             return profile.SetActionColor(actionName, paramName, color);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteProfileActionColor(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -430,11 +457,13 @@ namespace EvteFen
             return profile.DeleteActionColor(actionName, paramName);
         }
 
+        [WebSocketServerMethod]
         private Object GetRgbColorPalette(WebSocketRequest request)
         {
             return RgbColorPalette.Instance;
         }
 
+        [WebSocketServerMethod]
         private Object GetProfileActionMetadata(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -456,6 +485,7 @@ namespace EvteFen
             return jsonObject;
         }
 
+        [WebSocketServerMethod]
         private Object SetProfileActionMetadata(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -471,6 +501,7 @@ namespace EvteFen
             return profile.SetActionMetadata(actionName, metadataName, jsonString);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteProfileActionMetadata(WebSocketRequest request)
         {
             ApplicationProfile profile = this.GetApplicationProfile(request);
@@ -481,6 +512,7 @@ namespace EvteFen
             return profile.DeleteActionMetadata(actionName, metadataName);
         }
 
+        [WebSocketServerMethod]
         private Object GetServiceState(WebSocketRequest request)
         {
             String action = request.GetParameterString(Constants.Action);

@@ -6,13 +6,28 @@ namespace EvteFen
 
     /// <summary>
     /// How each session of the /api/v1 endpoint is joined to the server when the server starts: the
-    /// session's requests go to the server's request processing, and a closed session ends the action
-    /// editor it had started.
+    /// session's requests go to the server's request processing (each handler gets the request), and
+    /// a closed session ends the action editor it had started.
     /// </summary>
     public partial class ZalbevanWebSocketServer
     {
         /// <summary>The server sets no limit to the number of sessions (reported as 0).</summary>
         private const Int32 ConnectionLimit = 0;
+
+        /// <summary>The arguments of a request handler: the request itself for its one parameter.</summary>
+        private Object[] GetMethodParameterValues(WebSocketRequest request, System.Reflection.MethodInfo method)
+        {
+            var parameters = method.GetParameters();
+            var values = new Object[parameters.Length];
+            for (var i = 0; i < parameters.Length; i++)
+            {
+                values[i] = parameters[i].ParameterType.IsInstanceOfType(request)
+                    ? request
+                    : throw new ZalbevanException($"Method '{request.Name}' takes a parameter the API cannot give", ZalbevanErrorCodes.UnknownMethod, null);
+            }
+
+            return values;
+        }
 
         private void OnApiClientClosed()
         {

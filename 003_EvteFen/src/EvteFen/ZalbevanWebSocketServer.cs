@@ -33,6 +33,7 @@ namespace EvteFen
 
         #region Websocket WebSocketRequest Methods
 
+        [WebSocketServerMethod]
         private Object GetActionIcon(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -55,6 +56,7 @@ namespace EvteFen
             throw new ZalbevanException("Action Icon for actionName: \"" + actionName+ "\" not found!", ZalbevanErrorCodes.ActionNotFound);
         }
 
+        [WebSocketServerMethod]
         private Object GetMultiStateActionIcons(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -99,6 +101,7 @@ namespace EvteFen
             return new { ActionName = actionName, Icon = mapping };
         }
 
+        [WebSocketServerMethod]
         private Object SetActionIcon(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -108,6 +111,7 @@ namespace EvteFen
             return profile.SetActionIcon(actionName, icon);
         }
 
+        [WebSocketServerMethod]
         private Object SetMultiStateActionIcons(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -121,6 +125,7 @@ namespace EvteFen
             return profile.SetMultiStateActionIcons(actionName, iconMapping);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteActionIcon(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -128,6 +133,7 @@ namespace EvteFen
             return profile.DeleteActionIcon(actionName);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteMultiStateActionIcons(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -135,6 +141,7 @@ namespace EvteFen
             return profile.DeleteMultiStateActionIcons(actionName);
         }
 
+        [WebSocketServerMethod]
         private Object RenderActionIcon(WebSocketRequest request)
         {
             var width = request.GetRequiredParameterInt32("width");
@@ -153,6 +160,7 @@ namespace EvteFen
             return null;
         }
 
+        [WebSocketServerMethod]
         private Object GetDefaultActionIcon(WebSocketRequest request)
         {
             var profile = this.GetApplicationProfile(request);
@@ -167,6 +175,7 @@ namespace EvteFen
             throw new ZalbevanException("Action Icon for actionName: \"" + actionName + "\" not found!", ZalbevanErrorCodes.ActionNotFound);
         }
 
+        [WebSocketServerMethod]
         private Object SaveActionIcon(WebSocketRequest request)
         {
             var fileName = request.GetFileName();
@@ -264,6 +273,7 @@ namespace EvteFen
             return this.evteFen.PluginManager.CreateActionIcon(pluginPackageName, label, actionImage);
         }
 
+        [WebSocketServerMethod]
         private Object GetApplicationList(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -277,6 +287,7 @@ namespace EvteFen
             return list.OrderBy(x => x.displayName);
         }
 
+        [WebSocketServerMethod]
         private Object GetApplicationProfileList(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -291,6 +302,7 @@ namespace EvteFen
             return list.OrderBy(x => x.DisplayName);
         }
 
+        [WebSocketServerMethod]
         private Object GetApplicationData(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -351,6 +363,7 @@ namespace EvteFen
 
         #endregion
 
+        [WebSocketServerMethod]
         private Object ModifyApplication(WebSocketRequest request)
         {
             var applicationName = request.GetApplicationName();
@@ -360,6 +373,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.ModifyApplication(applicationName, displayName, description);
         }
 
+        [WebSocketServerMethod]
         private Object GetApplicationIcon(WebSocketRequest request)
         {
             var applicationName = request.GetApplicationName();
@@ -367,6 +381,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.GetApplicationIcon(applicationName)?.ToBitmapBase64String() ?? "";
         }
 
+        [WebSocketServerMethod]
         private Object SetApplicationIcon(WebSocketRequest request)
         {
             var applicationName = request.GetApplicationName();
@@ -376,6 +391,7 @@ namespace EvteFen
             }
         }
 
+        [WebSocketServerMethod]
         private Object SetDefaultApplicationProfile(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -385,6 +401,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.SetDefaultApplicationProfile(deviceType, applicationName, profileName);
         }
 
+        [WebSocketServerMethod]
         private Object SetCurrentApplication(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -393,6 +410,7 @@ namespace EvteFen
             return this.evteFen.StateManager.SetCurrentApplicationName(deviceType, applicationName);
         }
 
+        [WebSocketServerMethod]
         private Object LockApplication(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -401,6 +419,7 @@ namespace EvteFen
             return this.evteFen.StateManager.LockApplication(deviceType, applicationName);
         }
 
+        [WebSocketServerMethod]
         private Object UnlockApplication(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -408,6 +427,7 @@ namespace EvteFen
             return this.evteFen.StateManager.UnlockApplication(deviceType);
         }
 
+        [WebSocketServerMethod]
         private Object EnableApplication(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -417,6 +437,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.EnableApplication(deviceType, applicationName, enable);
         }
 
+        [WebSocketServerMethod]
         private Object EnableApplicationList(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -432,6 +453,7 @@ namespace EvteFen
             return ret;
         }
 
+        [WebSocketServerMethod]
         private Object GetApplicationProfileTemplates(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -445,6 +467,7 @@ namespace EvteFen
             return this.evteFen.PluginManager.GetProfileTemplates(nativePluginName, deviceType);
         }
 
+        [WebSocketServerMethod]
         private Object CreateApplicationProfile(WebSocketRequest request)
         {
             // Need to handle CreateApplicationProfile differently depending on if it's a native plugin or not.
@@ -499,6 +522,7 @@ namespace EvteFen
             }
         }
 
+        [WebSocketServerMethod]
         private Object CreateNewApplicationProfile(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -509,6 +533,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.CreateNewApplicationProfile(deviceType, crossPlatformName, applicationDisplayName, profileDisplayName, Zalbevan.ApplicationProfileFlags.None);
         }
 
+        [WebSocketServerMethod]
         private Object DuplicateApplicationProfile(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -520,6 +545,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.DuplicateApplicationProfile(deviceType, applicationName, profileName, displayName, description);
         }
 
+        [WebSocketServerMethod]
         private Object DeleteApplicationProfile(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
@@ -529,6 +555,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.DeleteApplicationProfile(deviceType, applicationName, profileName);
         }
 
+        [WebSocketServerMethod]
         private Object ModifyApplicationProfile(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
