@@ -42,30 +42,10 @@ namespace Zalbevan
         public void OnDynamicPageActionsChanged(String pageName)
             => this.DynamicPageActionsChanged?.Invoke(this, new DynamicPageActionsChangedEventArgs(this.Name, pageName));
 
-        /// <summary>
-        /// Asks the service to run another plugin's action (the generic plugin's by default).
-        /// </summary>
-        public void RunGenericAction(String actionName, String actionParameter, Int32 diff)
-            => this.ExecuteGenericActionRequest?.Invoke(this, new ExecuteGenericActionRequestEventArgs(this, actionName, actionParameter, diff));
-
         internal void OnActionEditorControlsInvalidated(String actionEditorName)
             => this.ActionEditorControlsInvalidated?.Invoke(this, new PluginActionEditorControlsInvalidatedEventArgs(this.Name, actionEditorName));
 
         internal void OnActionEditorListboxItemsChanged(String actionEditorName, String controlName)
             => this.ActionEditorListboxItemsChanged?.Invoke(this, new PluginActionEditorListboxItemsChangedEventArgs(this.Name, actionEditorName, controlName));
-
-        /// <summary>
-        /// Reads a stored setting of the plugin through the service; false when it is not set.
-        /// </summary>
-        public Boolean TryGetPluginSetting(String settingName, out String settingValue)
-        {
-            var request = new PluginSettingRequestEventArgs(this.Name, PluginSettingRequestType.GetValue, settingName, null, false);
-            this.PluginSettingRequest?.Invoke(this, request);
-            settingValue = request.SettingValue;
-            return request.Found;
-        }
-
-        public void SetPluginSetting(String settingName, String settingValue, Boolean backupOnline)
-            => this.PluginSettingRequest?.Invoke(this, new PluginSettingRequestEventArgs(this.Name, PluginSettingRequestType.SetValue, settingName, settingValue, backupOnline));
     }
 }

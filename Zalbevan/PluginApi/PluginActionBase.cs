@@ -81,11 +81,5 @@ namespace Zalbevan
             this.SupportedOs = supportedOs;
             return (T)this;
         }
-
-        public T SetSupportedDevices(DeviceType supportedDevices)
-        {
-            this.SupportedDevices = supportedDevices;
-            return (T)this;
-        }
     }
 }

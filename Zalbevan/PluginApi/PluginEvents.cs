@@ -141,12 +141,6 @@ namespace Zalbevan
 
         private event EventHandler<GetOnlineFileContentEventArgs> GetOnlineFileContentRequest;
 
-        /// <summary>
-        /// Asks the service for a file of the plugin's online configuration; the content comes
-        /// with OnlineFileContentReceived.
-        /// </summary>
-        public void GetOnlineFileContent(String pluginName, String fileName) => this.GetOnlineFileContentRequest?.Invoke(this, new GetOnlineFileContentEventArgs(pluginName, fileName));
-
         private void OnOnlineFileContentReceived(OnlineFileContentReceivedEventArgs e) => this.OnlineFileContentReceived?.Invoke(this, e);
 
         private void RaiseUrlCallbackReceived(UrlCallbackReceivedEventArgs e) => this.UrlCallbackReceived?.Invoke(this, e);

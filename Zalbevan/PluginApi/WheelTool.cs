@@ -126,7 +126,6 @@ namespace Zalbevan
                 this._parameters = copy;
             }
 
-            this.OnParametersChanged();
             if (this._isStarted)
             {
                 this.Draw();
@@ -210,8 +209,6 @@ namespace Zalbevan
 
         protected BitmapImage GetActionImage(String actionName, PluginImageSize imageSize) => this._getActionImage?.Invoke(actionName, imageSize);
 
-        protected String GetActionImageString(String actionName, PluginImageSize imageSize) => this._getActionImageString?.Invoke(actionName, imageSize);
-
         protected abstract BitmapImage CreateImage();
 
         protected virtual void OnStart()
@@ -219,10 +216,6 @@ namespace Zalbevan
         }
 
         protected virtual void OnStop()
-        {
-        }
-
-        protected virtual void OnParametersChanged()
         {
         }
     }

@@ -31,7 +31,7 @@ namespace Zalbevan
         }
 
         /// <summary>
-        /// "value", "enabled", "visible" or "error".
+        /// What changes ("value": the control's value).
         /// </summary>
         public String Type { get; }
 
@@ -76,15 +76,6 @@ namespace Zalbevan
         }
 
         public void SetValue(String controlName, String value) => this.Change(controlName, "value", value, s => s.Value = value);
-
-        public void SetEnabled(String controlName, Boolean isEnabled) => this.Change(controlName, "enabled", isEnabled ? "true" : "false", s => s.IsEnabled = isEnabled);
-
-        public void SetVisibility(String controlName, Boolean isVisible) => this.Change(controlName, "visible", isVisible ? "true" : "false", s => s.IsVisible = isVisible);
-
-        /// <summary>
-        /// Shows an error at a control (null clears it).
-        /// </summary>
-        public void SetError(String controlName, String errorMessage) => this.Messages.Add(new ActionEditorMessage(controlName, "error", errorMessage));
 
         private void Change(String controlName, String type, String value, Action<ActionEditorControlState> apply)
         {
