@@ -14,7 +14,21 @@ namespace Zalbevan
             this.PluginName = pluginName;
         }
 
+        /// <summary>An event of a plugin and of the application it serves (null for a plugin that serves none).</summary>
+        public PluginEventArgs(String pluginName, String applicationName)
+            : this(pluginName)
+        {
+            this.ApplicationName = applicationName;
+        }
+
+        public PluginEventArgs(Plugin plugin)
+            : this(plugin?.Name, plugin == null || plugin.HasNoApplication ? null : global::EvteFen.ServiceStrings.MakeApplicationName(plugin.Name))
+        {
+        }
+
         public String PluginName { get; }
+
+        public String ApplicationName { get; }
     }
 
     public class PluginChangedEventArgs : PluginEventArgs

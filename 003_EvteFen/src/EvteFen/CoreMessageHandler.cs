@@ -26,7 +26,7 @@ namespace EvteFen
             this.EvteFen.ConfigurationWindow.OpenRequested += this.OnConfigurationWindowOpenRequested;
             this.EvteFen.UserAccount.LoginRequested += this.OnUserAccountLoginRequested;
             this.EvteFen.UserAccount.LogoutRequested += this.OnUserAccountLogoutRequested;
-            this.EvteFen.Overlay72.OverlaySettingsChanged += this.OnOverlaySettingsChanged;
+            this.EvteFen.Overlay72.SettingsChanged += this.OnOverlaySettingsChanged;
             return true;
         }
 
@@ -35,7 +35,7 @@ namespace EvteFen
             this.EvteFen.ConfigurationWindow.OpenRequested -= this.OnConfigurationWindowOpenRequested;
             this.EvteFen.UserAccount.LoginRequested -= this.OnUserAccountLoginRequested;
             this.EvteFen.UserAccount.LogoutRequested -= this.OnUserAccountLogoutRequested;
-            this.EvteFen.Overlay72.OverlaySettingsChanged -= this.OnOverlaySettingsChanged;
+            this.EvteFen.Overlay72.SettingsChanged -= this.OnOverlaySettingsChanged;
             return true;
         }
 
