@@ -25,6 +25,9 @@ namespace EvteFen
 
         public String[] ClientIds => this._sessions.Keys.ToArray();
 
+        /// <summary>The number of clients connected to the endpoint.</summary>
+        public Int32 ConnectionCount => this._sessions.Count;
+
         public virtual Boolean Start() => true;
 
         public virtual Boolean Stop() => true;
