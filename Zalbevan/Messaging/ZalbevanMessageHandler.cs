@@ -85,8 +85,6 @@ namespace Zalbevan
         protected String GetMessageName(String methodName)
             => methodName != null && methodName.Length > 2 && methodName.StartsWith("On", StringComparison.Ordinal) && Char.IsUpper(methodName[2]) ? methodName.Substring(2) : methodName;
 
-        public String GetClientType(String clientId) => clientId != null && this._clients.TryGetValue(clientId, out var clientType) ? clientType : null;
-
         public void SetClientType(String clientId, String clientType) => this.SetClientType(clientId, clientType, true);
 
         internal void SetClientType(String clientId, String clientType, Boolean overwrite)

@@ -4,7 +4,6 @@ namespace Zalbevan.LocalConnection
     using System.Collections.Concurrent;
     using System.IO;
     using System.IO.Pipes;
-    using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
 
@@ -19,8 +18,6 @@ namespace Zalbevan.LocalConnection
         private String _serverName;
 
         public Boolean IsListening => this._cancellation != null;
-
-        public String[] ClientIds => this._connections.Keys.ToArray();
 
         public event Action<String> ClientConnected;
 
@@ -85,8 +82,6 @@ namespace Zalbevan.LocalConnection
 
             return sent;
         }
-
-        public Boolean IsClientConnected(String clientId) => clientId != null && this._connections.ContainsKey(clientId);
 
         private static NamedPipeServerStream CreateStream(String serverName)
             => new NamedPipeServerStream(serverName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
