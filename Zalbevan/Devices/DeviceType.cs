@@ -24,8 +24,8 @@ namespace Zalbevan
         Rainbow = 1u << 4,
 
         // Block family: button grids (Zalbevan3 devices and their emulators).
-        Zalbevan3 = 1u << 5,
         Zalbevan = Zalbevan3,
+        Zalbevan3 = 1u << 5,
         ZalbevanRazer = 1u << 6,
         ZalbevanWow = 1u << 7,
         RaiderMolly = 1u << 8,
@@ -33,12 +33,12 @@ namespace Zalbevan
         HyperblockEmuWindowed = 1u << 10,
 
         // Ct family: touch consoles with encoders (ProfileLayout20).
-        ZalbevanCt = 1u << 11,
-        ZalbevanLive = 1u << 12,
-        ZalbevanLiveS = 1u << 13,
         // The Live shows plugin pages on its own screen; the Live S pairs with them.
         PluginEmbeddedDevice = ZalbevanLive,
         PluginPairedDevice = ZalbevanLiveS,
+        ZalbevanCt = 1u << 11,
+        ZalbevanLive = 1u << 12,
+        ZalbevanLiveS = 1u << 13,
         Zalbevan5 = 1u << 16,
         Zalbevan20 = 1u << 17,
         Wheel = 1u << 18,

@@ -5,6 +5,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
     [Flags]
     public enum ProfileLayout70ItemTypes
     {
+        PluginActionImage = ActionImage,
         None = 0,
         TouchPage = 1,
         EncoderPage = 2,
@@ -17,6 +18,5 @@ namespace EvteFen.Devices.Zalbevan7Devices
         FolderPage = 256,
         Layout = 16,
         AdjustmentAsCommandImage = 32,
-        PluginActionImage = ActionImage,
     }
 }
