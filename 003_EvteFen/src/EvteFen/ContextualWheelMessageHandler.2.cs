@@ -7,7 +7,7 @@ namespace EvteFen
     /// Serves the ContextualWheel channel, passing device connect, disconnect and click requests to
     /// the wheel and sending context events back.
     /// </summary>
-    public class ContextualWheelMessageHandler : EvteFenMessageHandler
+    public partial class ContextualWheelMessageHandler : EvteFenMessageHandler
     {
         private readonly ContextualWheel contextualWheel;
 

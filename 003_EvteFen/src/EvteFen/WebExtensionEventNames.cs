@@ -32,6 +32,11 @@ namespace EvteFen
         public const String CursorChanged = "CursorChanged";
 
         /// <summary>
+        /// Event name of the navigation events (the tab's address changed): the <c>TabUrlChanged</c> event.
+        /// </summary>
+        public const String NavigationEvents = TabUrlChanged;
+
+        /// <summary>
         /// Type to plugin cursor kind conversion
         /// </summary>
         public static readonly Dictionary<String, String> CursorChangedEventNames = new Dictionary<String, String>

@@ -2,13 +2,16 @@ namespace EvteFen
 {
     using System;
 
-    /// <summary>The parameters of the browser extension's requests that the service reads.</summary>
+    /// <summary>
+    /// The parameters of the browser extension's requests that the service reads, named as the web-extension
+    /// events name their data (WebExtensionEventNames): the tab's address, its title and the CSS cursor.
+    /// </summary>
     public static class WebExtensionMessageParameterNames
     {
-        public const String ParameterNameWindowId = "windowId";
+        public const String ParameterNameWindowId = "pageUrl";
 
-        public const String ParameterNameTitle = "title";
+        public const String ParameterNameTitle = "pageTitle";
 
-        public const String ParameterNameCursorType = "cursorType";
+        public const String ParameterNameCursorType = "cursor";
     }
 }
