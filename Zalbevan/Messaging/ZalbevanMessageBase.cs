@@ -88,14 +88,8 @@ namespace Zalbevan
         public Int32 GetRequiredParameterInt32(String parameterName)
             => Int32.TryParse(this.GetRequiredParameterString(parameterName), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : throw this.GetParameterException(parameterName);
 
-        public Int32 GetRequiredParameterInt(String parameterName) => this.GetRequiredParameterInt32(parameterName);
-
-        public Int32 GetParameterInt(String parameterName, Int32 defaultValue) => this.GetParameterInt32(parameterName, defaultValue);
-
         public UInt32 GetRequiredParameterUInt32(String parameterName)
             => UInt32.TryParse(this.GetRequiredParameterString(parameterName), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : throw this.GetParameterException(parameterName);
-
-        public UInt32 GetRequiredParameterUInt(String parameterName) => this.GetRequiredParameterUInt32(parameterName);
 
         /// <summary>Enum values are matched by name (any case) or by number; a number must name a defined value.</summary>
         public T GetRequiredParameterEnum<T>(String parameterName) where T : struct, Enum

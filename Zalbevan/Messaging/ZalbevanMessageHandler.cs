@@ -22,7 +22,7 @@ namespace Zalbevan
         /// <summary>Seconds SendAndReceiveMessage waits for the answer.</summary>
         public Int32 MessageTimeout { get; set; } = 30;
 
-        public Boolean IsStarted { get; private set; }
+        internal Boolean IsStarted { get; private set; }
 
         /// <summary>While false the channel sends nothing to its clients (a sleeping device wrapper, for example).</summary>
         public Boolean IsEnabled { get; set; } = true;

@@ -34,7 +34,7 @@ namespace Zalbevan
 
         public event EventHandler<ZalbevanMessageServerStartedEventArgs> Started;
 
-        public String ServerName { get; private set; }
+        private String ServerName { get; set; }
 
         public Boolean IsStarted => this._listener.IsListening;
 

@@ -18,6 +18,16 @@ namespace EvteFen
 
         private const String PluginModeChangedEventName = "PluginModeChanged";
 
+        private const String PluginModeChangedEventDisplayName = "Plugin mode changed";
+
+        private const String PluginModeChangedEventDescription = "The plugin has changed its mode.";
+
+        private const String PluginAdjustmentValueChangedEventName = "PluginAdjustmentValueChanged";
+
+        private const String PluginAdjustmentValueChangedEventDisplayName = "Adjustment value changed";
+
+        private const String PluginAdjustmentValueChangedEventDescription = "A value of one of the plugin's adjustments has changed.";
+
         public const String PluginPackageEventsDirectoryName = "events";
 
 

@@ -20,6 +20,12 @@ namespace EvteFen
 
         public const String PackagePreviewFileName = "PackagePreview.json";
 
+        /// <summary>The metadata directory as a package's own files name it.</summary>
+        public const String PackageMetadataDirectoryName = MetadataDirectoryName;
+
+        /// <summary>The directory of the package's icons, in its metadata directory.</summary>
+        public const String PackageIconsDirectoryName = "icons";
+
         private String _packageDirectoryPath;
 
         public String Type { get; set; }

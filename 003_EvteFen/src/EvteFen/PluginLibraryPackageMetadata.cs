@@ -22,6 +22,9 @@ namespace EvteFen
 
         public const String VirtualPluginType = "virtual";
 
+        /// <summary>The file of the plugin's largest icon, in the package's icons directory.</summary>
+        public const String Icon256x256FileName = "Icon256x256.png";
+
         /// <summary>native (an assembly the service loads), virtual (actions defined in files) or remote (its own process).</summary>
         public String PluginType { get; set; } = NativePluginType;
 
@@ -53,6 +56,9 @@ namespace EvteFen
 
         /// <summary>Patterns (regular expressions) of the process names of the applications the plugin serves.</summary>
         public List<String> ApplicationProcessNames { get; set; } = new List<String>();
+
+        /// <summary>Patterns (regular expressions) of the addresses of the web pages the plugin serves.</summary>
+        public List<String> ApplicationBrowserUrls { get; set; } = new List<String>();
 
         /// <summary>Patterns (regular expressions) of the bundle names of the applications the plugin serves.</summary>
         public List<String> ApplicationBundleNames { get; set; } = new List<String>();
@@ -164,6 +170,9 @@ namespace EvteFen
             || (!String.IsNullOrEmpty(processFilePath) && Matches(this.ApplicationProcessNames, Path.GetFileNameWithoutExtension(processFilePath)))
             || Matches(this.ApplicationBundleNames, bundleName);
 
+        /// <summary>Whether a web page (by its address) is an application of the plugin.</summary>
+        public Boolean MatchesBrowserUrl(String browserUrl) => Matches(this.ApplicationBrowserUrls, browserUrl);
+
         private static Boolean Matches(IEnumerable<String> patterns, String name)
         {
             if (String.IsNullOrEmpty(name) || patterns == null)
@@ -188,5 +197,16 @@ namespace EvteFen
 
             return false;
         }
+    }
+}
+
+namespace EvteFen
+{
+    using System;
+
+    /// <summary>Plugin packages as the plugin installer makes and installs them.</summary>
+    public static class PluginApiPackageMetadata
+    {
+        public const String PackageExtension = ".lplug";
     }
 }

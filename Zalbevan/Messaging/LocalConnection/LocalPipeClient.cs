@@ -2,21 +2,15 @@ namespace Zalbevan.LocalConnection
 {
     using System;
     using System.Threading;
-    using System.Threading.Tasks;
 
     /// <summary>
-    /// The client end of the local transport: one connection to a server by name; with AutoReconnect it
-    /// connects again (once a second) after the server went away, until Disconnect.
+    /// The client end of the local transport: one connection to a server by name.
     /// </summary>
     internal sealed class LocalPipeClient
     {
+        private const Int32 ConnectTimeoutMilliseconds = 3000;
+
         private LocalPipeConnection _connection;
-        private String _serverName;
-        private Boolean _wantConnected;
-
-        public Boolean AutoReconnect { get; set; }
-
-        public Int32 ConnectTimeout { get; set; } = 3000;
 
         public Boolean IsConnected => this._connection?.IsConnected == true;
 
@@ -27,24 +21,7 @@ namespace Zalbevan.LocalConnection
         public Boolean Connect(String serverName)
         {
             this.Disconnect();
-            this._serverName = serverName;
-            this._wantConnected = true;
-            return this.TryConnect();
-        }
-
-        public Boolean Disconnect()
-        {
-            this._wantConnected = false;
-            var connection = Interlocked.Exchange(ref this._connection, null);
-            connection?.Close();
-            return connection != null;
-        }
-
-        public Boolean Send(Byte[] message) => this._connection?.Send(message) == true;
-
-        private Boolean TryConnect()
-        {
-            var connection = LocalPipeConnection.Connect(this._serverName, this.ConnectTimeout);
+            var connection = LocalPipeConnection.Connect(serverName, ConnectTimeoutMilliseconds);
             if (connection == null)
             {
                 return false;
@@ -57,20 +34,19 @@ namespace Zalbevan.LocalConnection
             return true;
         }
 
+        public Boolean Disconnect()
+        {
+            var connection = Interlocked.Exchange(ref this._connection, null);
+            connection?.Close();
+            return connection != null;
+        }
+
+        public Boolean Send(Byte[] message) => this._connection?.Send(message) == true;
+
         private void OnClosed(LocalPipeConnection connection)
         {
             Interlocked.CompareExchange(ref this._connection, null, connection);
             this.Disconnected?.Invoke(connection.ClientId);
-            if (this.AutoReconnect && this._wantConnected)
-            {
-                Task.Run(async () =>
-                {
-                    while (this.AutoReconnect && this._wantConnected && !this.IsConnected && !this.TryConnect())
-                    {
-                        await Task.Delay(1000).ConfigureAwait(false);
-                    }
-                });
-            }
         }
     }
 }

@@ -56,12 +56,6 @@ namespace Zalbevan.LogiConnection
             this._client.Disconnected += this.RaiseClientDisconnected;
         }
 
-        public Boolean AutoReconnect
-        {
-            get => this._client.AutoReconnect;
-            set => this._client.AutoReconnect = value;
-        }
-
         public Boolean IsConnected => this._client.IsConnected;
 
         public Boolean Connect(String serverName) => this._client.Connect(serverName);

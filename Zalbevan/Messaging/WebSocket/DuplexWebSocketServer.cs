@@ -24,8 +24,6 @@ namespace EvteFen
 
         public Int32 Port { get; private set; }
 
-        public Boolean IsStarted => this._server != null;
-
         public Boolean AddEndpoint(DuplexWebSocketServerMessageHandler handler, String name, String path)
         {
             path = path.StartsWith("/", StringComparison.Ordinal) ? path : "/" + path;
