@@ -16,6 +16,9 @@ namespace Zalbevan
         /// </summary>
         public String SettingsFilename => Constants.ManagerSection;
 
+        /// <summary>The directory, in a folder of plugin packages, that holds the service's own package (read from the instance, as its callers do).</summary>
+        public String EvteFenPluginsPackageDirectoryName => "EvteFen";
+
         /// <summary>
         /// Raised once a stop requested with <see cref="StopAsync"/> has finished, so that the process
         /// that hosts the service can dispose it and exit.
