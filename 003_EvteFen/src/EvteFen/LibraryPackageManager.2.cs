@@ -336,7 +336,7 @@ namespace EvteFen
 
                 IoHelpers.DeleteDirectory(libraryPackageDirectoryPath);
                 Tracer.Trace("Uninstall directory succeeded.");
-                ServiceTelemetrySender.LibraryPackageUninstalled(metadata.GetPackageType(), metadata.Name, metadata.Version, ZalbevanErrorCodes.Success);
+                ServiceTelemetrySender.LibraryPackageUninstalled(metadata.GetPackageType(), metadata.Name, metadata.Version, ZalbevanErrorCodes.Success, null);
             }
             catch (Exception ex)
             {
