@@ -8,6 +8,9 @@ namespace EvteFen
         /// </summary>
         Touch = 1,
         Encoder = 2,
-        Wheel = 4
+        Wheel = 4,
+        TouchPage = Touch,
+        EncoderPage = Encoder,
+        WheelPage = Wheel,
     }
 }
