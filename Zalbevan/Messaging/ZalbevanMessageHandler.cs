@@ -177,7 +177,7 @@ namespace Zalbevan
                     return new ZalbevanMessageResponse(request, preProcessed);
                 }
 
-                if (ZalbevanMessageMethods.TryGetMethod(this, typeof(ZalbevanMessageHandler), typeof(ZalbevanMessageRequest), request.Name, out var method))
+                if (ZalbevanMessageMethods.TryGetRequestMethod(this, typeof(ZalbevanMessageHandler), typeof(ZalbevanMessageRequest), request.Name, out var method))
                 {
                     return new ZalbevanMessageResponse(request, ZalbevanMessageMethods.Invoke(this, method, request));
                 }
@@ -204,7 +204,7 @@ namespace Zalbevan
 
         internal void ProcessEvent(ZalbevanMessageEvent messageEvent)
         {
-            if (!ZalbevanMessageMethods.TryGetMethod(this, typeof(ZalbevanMessageHandler), typeof(ZalbevanMessageEvent), messageEvent.Name, out var method))
+            if (!ZalbevanMessageMethods.TryGetEventMethod(this, typeof(ZalbevanMessageHandler), typeof(ZalbevanMessageEvent), messageEvent.Name, out var method))
             {
                 Tracer.Trace($"{this.ChannelName}: no method for event '{messageEvent.Name}'");
                 return;

@@ -16,6 +16,9 @@ namespace Zalbevan.Tests.Messaging
             private Object Add(ZalbevanMessageRequest request)
                 => request.GetRequiredParameterInt32("a") + request.GetRequiredParameterInt32("b");
 
+            // A helper of the handler's own: no request reaches it.
+            private Int32 Operand(ZalbevanMessageRequest request) => request.GetRequiredParameterInt32("a");
+
             protected override void OnClientDisconnected(String clientId) => this.Disconnected.Set();
         }
 
@@ -51,6 +54,8 @@ namespace Zalbevan.Tests.Messaging
 
                 Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("Multiply"), out var unknown));
                 Assert.Equal(ZalbevanErrorCodes.NotSupported, unknown.ErrorCode);
+                Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("Operand"), out var helper));
+                Assert.Equal(ZalbevanErrorCodes.NotSupported, helper.ErrorCode);
 
                 var missing = new ZalbevanMessageRequest("Add");
                 missing.Parameters["a"] = "2";

@@ -88,7 +88,7 @@ namespace EvteFen
             message.ClientId = session.Id;
             if (message is DuplexWebSocketEvent webSocketEvent)
             {
-                if (!ZalbevanMessageMethods.TryGetMethod(this, typeof(DuplexWebSocketServerMessageHandler), typeof(DuplexWebSocketEvent), webSocketEvent.Name, out var eventMethod))
+                if (!ZalbevanMessageMethods.TryGetEventMethod(this, typeof(DuplexWebSocketServerMessageHandler), typeof(DuplexWebSocketEvent), webSocketEvent.Name, out var eventMethod))
                 {
                     Tracer.Trace($"{this.GetType().Name}: no method for event '{webSocketEvent.Name}'");
                     return;
@@ -110,7 +110,7 @@ namespace EvteFen
             ZalbevanMessageResponse response;
             try
             {
-                response = ZalbevanMessageMethods.TryGetMethod(this, typeof(DuplexWebSocketServerMessageHandler), typeof(DuplexWebSocketRequest), request.Name, out var method)
+                response = ZalbevanMessageMethods.TryGetRequestMethod(this, typeof(DuplexWebSocketServerMessageHandler), typeof(DuplexWebSocketRequest), request.Name, out var method)
                     ? new ZalbevanMessageResponse(request, ZalbevanMessageMethods.Invoke(this, method, request))
                     : ZalbevanMessageResponse.FromError(request, ZalbevanErrorCodes.NotSupported, $"Unknown method '{request.Name}'");
             }
