@@ -2,6 +2,7 @@ namespace Zalbevan.Tests.Cloud
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Runtime.InteropServices;
@@ -43,24 +44,35 @@ namespace Zalbevan.Tests.Cloud
             return changed.Task.Result;
         }
 
-        [Fact]
-        public async Task SignInThroughTheAuthorityPersistsTheTokenCacheForTheNextStart()
+        /// <summary>
+        /// One certificate for the whole run (kept in one folder): the process trusts it through OpenSSL's variable,
+        /// which the native side reads when the process first checks a certificate (the server's own start does).
+        /// </summary>
+        private static readonly Lazy<String> AuthorityDirectory = new Lazy<String>(() =>
         {
-            var authorityDirectory = Directory.CreateTempSubdirectory("zb-cloud-signin-").FullName;
+            var directory = Directory.CreateTempSubdirectory("zb-cloud-signin-").FullName;
             var browserDirectory = Path.Combine(AppContext.BaseDirectory, "signin");
             Environment.SetEnvironmentVariable("PATH", browserDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            return directory;
+        });
 
-            // The authority's certificate is trusted through OpenSSL's variable, which the native side reads
-            // when the process first checks a certificate (the server's own start does).
-            var server = new SignInServer(authorityDirectory, Path.Combine(browserDirectory, "users.json"));
+        private static async Task<SignInServer> StartAuthority()
+        {
+            var server = new SignInServer(AuthorityDirectory.Value, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
             Assert.Equal(0, setenv("SSL_CERT_FILE", server.CertificateBundlePath, 1));
             Environment.SetEnvironmentVariable("ZB_SIGNIN_CERT", server.CertificatePemPath);
             await server.StartAsync(FreePort());
+            Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, server.BaseUrl);
+            return server;
+        }
+
+        [Fact]
+        public async Task SignInThroughTheAuthorityPersistsTheTokenCacheForTheNextStart()
+        {
+            var server = await StartAuthority();
             ZalbevanUserData user;
             try
             {
-                Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, server.BaseUrl);
-
                 var client = new ZalbevanCloudClient();
                 client.Start();
                 user = await NextUser(client, () => client.LoginAsync("en", "lng=en", "sfw=6.2.0", "mod=remote", "dev=4"));
@@ -91,6 +103,27 @@ namespace Zalbevan.Tests.Cloud
             later.Start();
             await Task.Delay(2000);
             Assert.False(signedIn);
+        }
+
+        [Fact]
+        public async Task BareSignInValuesGoToTheAuthorityUnderTheirNames()
+        {
+            var server = await StartAuthority();
+            try
+            {
+                var client = new ZalbevanCloudClient();
+                client.Start();
+                await NextUser(client, () => client.LoginAsync("de", "6.2.0", "4"));
+                var parameters = server.AuthorizeRequests.Last();
+                Assert.Equal("de", parameters["ui_locales"]);
+                Assert.Equal("6.2.0", parameters["sfw"]);
+                Assert.Equal("4", parameters["dev"]);
+                Assert.Null(await NextUser(client, client.LogoutAsync));
+            }
+            finally
+            {
+                await server.DisposeAsync();
+            }
         }
     }
 }
