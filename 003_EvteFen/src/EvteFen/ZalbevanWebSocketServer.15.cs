@@ -333,7 +333,7 @@ namespace EvteFen
             }
         }
 
-        private class CommandActionModel
+        private partial class CommandActionModel
             : Action2
         {
             public Boolean IsDynamicFolderCommand { get; protected set; }
