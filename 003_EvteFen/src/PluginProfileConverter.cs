@@ -78,7 +78,7 @@ internal sealed class PluginProfileConverter : ApplicationProfileConverter
             foreach (var layoutMode in layout.LayoutModes)
             {
                 // Layout modes that the plugin does not know at all are marked for removal.
-                if (!nativePlugin.TryGetModeOrSubMode(layoutMode.ModeName, ref existingMode))
+                if (!nativePlugin.TryGetModeOrSubMode(layoutMode.ModeName, out existingMode))
                 {
                     layoutModeNamesToRemove.Add(layoutMode.ModeName);
                 }
@@ -87,7 +87,7 @@ internal sealed class PluginProfileConverter : ApplicationProfileConverter
             PluginMode modeOrSubMode = default;
             foreach (var layoutMode in layout.LayoutModes)
             {
-                if (!nativePlugin.TryGetModeOrSubMode(layoutMode.ModeName, ref modeOrSubMode))
+                if (!nativePlugin.TryGetModeOrSubMode(layoutMode.ModeName, out modeOrSubMode))
                 {
                     continue;
                 }

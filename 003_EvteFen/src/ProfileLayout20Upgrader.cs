@@ -84,12 +84,12 @@ internal sealed class ProfileLayout20Upgrader : EvteFen.ApplicationProfileConver
                 {
                     if (!wheelPage.Parameters.ContainsKey("text1"))
                     {
-                        wheelPage.SetParameter("text1", Zalbevan.ActionString.ToString("ToggleLayoutTopLeftActionMacro"));
+                        wheelPage.SetParameter("text1", Zalbevan.ActionString.ToString(null, "ToggleLayoutTopLeftActionMacro"));
                         state.Modified = true;
                     }
                     if (!wheelPage.Parameters.ContainsKey("text2"))
                     {
-                        wheelPage.SetParameter("text2", Zalbevan.ActionString.ToString("ToggleLayoutTopRightActionMacro"));
+                        wheelPage.SetParameter("text2", Zalbevan.ActionString.ToString(null, "ToggleLayoutTopRightActionMacro"));
                         state.Modified = true;
                     }
                 }

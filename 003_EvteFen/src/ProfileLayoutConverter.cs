@@ -48,7 +48,7 @@ internal sealed class ProfileLayoutConverter : ApplicationProfileConverter
 
             // Creating a workspace here does not set modifiedProfile; the home-workspace pass that
             // follows sets it when it assigns the new workspace.
-            newLayout20.CreateWorkspace(newLayoutMode20.ModeName);
+            newLayout20.CreateWorkspace(newLayoutMode20.ModeName, null);
         }
 
         // This cast loop throws InvalidCastException if any mode is not ProfileLayoutMode20,

@@ -1224,8 +1224,8 @@ namespace EvteFen
                         var deviceType = this._syncDeviceType;
                         // The application to restore is looked up for the process that was active
                         // when the request was made.
-                        var application = this._evteFen.StateManager.GetApplicationByProcessName(deviceType, request.ProcessName, request.ProcessFilePath);
-                        this.SetSyncMode(deviceType, false, application?.Name);
+                        var activeApplication = this._evteFen.StateManager.GetApplicationByProcessName(deviceType, request.ProcessName, request.ProcessFilePath);
+                        this.SetSyncMode(deviceType, false, activeApplication?.Name);
                     }
                     // The screen saver is re-enabled even when nothing was mirrored, so a desync
                     // request always restores it.

@@ -4,7 +4,7 @@ namespace EvteFen
     using System.Collections.Generic;
     using System.Linq;
 
-    public class ProfileLayout20 : ProfileLayout
+    public partial class ProfileLayout20 : ProfileLayout
     {
         #region Properties and Constructors
 

@@ -2,7 +2,7 @@ namespace EvteFen;
 
 using System;
 
-public class ProfileLayoutButtonPage : ProfileLayoutPage<ProfileLayoutButton>
+public partial class ProfileLayoutButtonPage : ProfileLayoutPage<ProfileLayoutButton>
 {
     public ProfileLayoutButtonPage()
     {

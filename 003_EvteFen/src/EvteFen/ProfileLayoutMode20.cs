@@ -140,7 +140,7 @@ namespace EvteFen
                 {
                     // A rotate action takes precedence over a press action. One entry is added per
                     // control, so list positions match control indexes.
-                    var action = page.GetRotateAction(key, autoAdd: false) ?? page.GetPressAction(key, autoAdd: false);
+                    var action = page.GetRotateAction(key, false) ?? page.GetPressAction(key, false);
 
                     var controlPreview = ApplicationProfilePreview.CreateControlPreview(evteFen, applicationProfile, key, action);
                     controlPreviewList.Add(controlPreview);

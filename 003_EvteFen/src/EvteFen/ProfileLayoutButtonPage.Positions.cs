@@ -1,0 +1,20 @@
+namespace EvteFen
+{
+    using System;
+
+    public partial class ProfileLayoutButtonPage
+    {
+        /// <summary>
+        /// Where a new dynamic touch page puts the button that opens it again: the index of the
+        /// button, or none.
+        /// </summary>
+        public static class PageButtonPosition
+        {
+            // A negative index leaves every button free.
+            public const Int32 NoButton = -1;
+
+            // The middle button of the five-by-three touch page.
+            public const Int32 Center = ProfileLayout20.NumberOfTouchButtons / 2;
+        }
+    }
+}
