@@ -1,6 +1,7 @@
 namespace Zalbevan
 {
     using System;
+    using System.Xml;
 
     /// <summary>
     /// Family tests and conversions of <see cref="DeviceType"/>.
@@ -63,19 +64,35 @@ namespace Zalbevan
         /// </summary>
         public static DeviceType ToDeviceType(this String text, DeviceType defaultValue = DeviceType.None)
         {
+            return text.TryParseDeviceType(out var deviceType) ? deviceType : defaultValue;
+        }
+
+        /// <summary>
+        /// Reads a device type from its name or number; false (and None) for anything else.
+        /// </summary>
+        public static Boolean TryParseDeviceType(this String text, out DeviceType deviceType)
+        {
+            deviceType = DeviceType.None;
             if (String.IsNullOrWhiteSpace(text))
             {
-                return defaultValue;
+                return false;
             }
 
             text = text.Trim();
             if (UInt32.TryParse(text, out var number))
             {
-                return (DeviceType)number;
+                deviceType = (DeviceType)number;
+                return true;
             }
 
-            return Enum.TryParse<DeviceType>(text, true, out var deviceType) ? deviceType : defaultValue;
+            return Enum.TryParse(text, true, out deviceType);
         }
+
+        public static Boolean IsNone(this DeviceType deviceType) => deviceType == DeviceType.None;
+
+        /// <summary>The device type an XML element names in an attribute (None when it names none).</summary>
+        public static DeviceType FromXmlDeviceTypeAttribute(this XmlNode node, String attributeName)
+            => node?.Attributes?[attributeName]?.Value.ToDeviceType() ?? DeviceType.None;
 
         private static Boolean IsInFamily(DeviceType deviceType, DeviceType family) => deviceType != DeviceType.None && (deviceType & ~family) == 0;
     }

@@ -18,5 +18,6 @@ namespace EvteFen.Devices.Zalbevan7Devices
         FolderPage = 256,
         Layout = 16,
         AdjustmentAsCommandImage = 32,
+        Document = 512,
     }
 }
