@@ -1,0 +1,37 @@
+namespace EvteFen
+{
+    using System;
+
+    using Zalbevan;
+
+    public partial class PluginManager
+    {
+        /// <summary>
+        /// The property names the configuration window sets on a keyboard key control of an action
+        /// editor (and the one it is told back), and the characters the recording reacts to.
+        /// </summary>
+        private partial class ActionEditorSession
+        {
+            // "true" starts recording a key, "false" stops it.
+            private const String PN_TRIGGER = "trigger";
+
+            // One character typed into the control.
+            private const String PN_CHAR = "char";
+
+            // A key picked by its virtual key code.
+            private const String PN_KEYBOARD_KEY = Constants.KeyboardKeyParameterName;
+
+            // Take the character from the clipboard.
+            private const String PN_PASTE = "paste";
+
+            // Sent to the window: whether recording is on.
+            private const String PN_RECORDING = "recording";
+
+            // Ctrl+V while recording a character pastes from the clipboard.
+            private const Char CTRL_V = '\u0016';
+
+            // No character.
+            private const Char DEFAULT_KEYBOARD_CHAR = '\0';
+        }
+    }
+}
