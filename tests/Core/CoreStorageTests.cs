@@ -68,6 +68,32 @@ namespace Zalbevan.Tests.Core
         }
 
         [Fact]
+        public void CloudBaseAddressIsASettingThatDefaultsToThisMachine()
+        {
+            var processCloudUrl = Environment.GetEnvironmentVariable(EvteFen.ServiceHelpers.CloudBaseUrlVariable);
+            try
+            {
+                EvteFen.ServiceHelpers.SetMarketplaceUrlFromClient(null);
+                Environment.SetEnvironmentVariable(EvteFen.ServiceHelpers.CloudBaseUrlVariable, null);
+                Assert.Equal("http://127.0.0.1:8790", EvteFen.ServiceHelpers.GetCloudBaseUrl());
+
+                Environment.SetEnvironmentVariable(EvteFen.ServiceHelpers.CloudBaseUrlVariable, "http://127.0.0.1:9000/");
+                Assert.Equal("http://127.0.0.1:9000", EvteFen.ServiceHelpers.GetCloudBaseUrl());
+
+                Assert.False(EvteFen.ServiceHelpers.SetMarketplaceUrlFromClient("not a url"));
+                Assert.True(EvteFen.ServiceHelpers.SetMarketplaceUrlFromClient("http://localhost:9100"));
+                Assert.Equal("http://localhost:9100", EvteFen.ServiceHelpers.GetCloudBaseUrl());
+                Assert.True(EvteFen.ServiceHelpers.SetMarketplaceUrlFromClient(null));
+                Assert.Equal("http://127.0.0.1:9000", EvteFen.ServiceHelpers.GetCloudBaseUrl());
+            }
+            finally
+            {
+                EvteFen.ServiceHelpers.SetMarketplaceUrlFromClient(null);
+                Environment.SetEnvironmentVariable(EvteFen.ServiceHelpers.CloudBaseUrlVariable, processCloudUrl);
+            }
+        }
+
+        [Fact]
         public void ZipRoundTripRefusesEntriesOutsideTheTarget()
         {
             var directory = NewDirectory();
