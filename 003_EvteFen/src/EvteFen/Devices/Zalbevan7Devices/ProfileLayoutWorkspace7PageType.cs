@@ -19,5 +19,11 @@ namespace EvteFen.Devices.Zalbevan7Devices
         Encoder = Rotate,
         RotateActions = Rotate,
         Radial = Rotate,
+        DisplayPage = Press,
+        Grid = Press,
+        LandscapeKeyAndControls = Press,
+        Newpage = Press,
+        EncoderPage = Rotate,
+        RotaryEncoder = Rotate,
     }
 }
