@@ -174,7 +174,7 @@ namespace EvteFen
             if (this.TryGetCurrentState(out var state, out clickRateLimit))
             {
                 pluginAdjustmentActionString = state.PluginAdjustmentActionString;
-                return pluginAdjustmentActionString.IsValid();
+                return pluginAdjustmentActionString.IsValid;
             }
             else
             {

@@ -81,19 +81,19 @@ namespace EvteFen
             switch (reason)
             {
                 case DisabledPluginReason.UnsupportedOs:
-                    this.OnPluginStatusChanged(PluginStatus.Disabled, "Unsupported OS", $"The {this.Name} plugin is not supported on your operating system", "Unsupported operating system");
+                    this.OnPluginStatusChanged(global::Zalbevan.PluginStatus.Disabled, "Unsupported OS", $"The {this.Name} plugin is not supported on your operating system", "Unsupported operating system");
                     break;
 
                 case DisabledPluginReason.ConflictingPrototype:
-                    this.OnPluginStatusChanged(PluginStatus.Disabled, "Conflicting prototype", $"The {this.Name} has conflict with other loaded plugin: {pluginPackageHash}", "Conflicting prototype");
+                    this.OnPluginStatusChanged(global::Zalbevan.PluginStatus.Disabled, "Conflicting prototype", $"The {this.Name} has conflict with other loaded plugin: {pluginPackageHash}", "Conflicting prototype");
                     break;
 
                 case DisabledPluginReason.UnspecifiedConflictingPlugin:
-                    this.OnPluginStatusChanged(PluginStatus.Disabled, "Conflicting plugin", $"The {this.Name} has conflict with other loaded plugin: {pluginPackageHash}", "Conflicting plugin", $"The {this.Name} plugin is disabled", "Disabled plugin");
+                    this.OnPluginStatusChanged(global::Zalbevan.PluginStatus.Disabled, "Conflicting plugin", $"The {this.Name} has conflict with other loaded plugin: {pluginPackageHash}", "Conflicting plugin", $"The {this.Name} plugin is disabled", "Disabled plugin");
                     break;
 
                 case DisabledPluginReason.UnsupportedApiVersion:
-                    this.OnPluginStatusChanged(PluginStatus.Disabled, $"Action Deck Software requires a higher version");
+                    this.OnPluginStatusChanged(global::Zalbevan.PluginStatus.Disabled, $"Action Deck Software requires a higher version");
                     break;
 
                 // Any reason without a case throws, which makes the constructor fail. Each new

@@ -77,7 +77,7 @@ namespace EvteFen
             var page = profileLayout20.GetTouchPage(modeName, pageName);
             if (page == null) return false;
 
-            var pressAction = page.GetPressAction(controlIndex, autoAdd: false);
+            var pressAction = page.GetPressAction(controlIndex, false);
             if (pressAction.IsNullOrEmpty()) return false;
 
             // A reserved control counts as read-only only while it still holds its own arrow

@@ -298,7 +298,7 @@ public sealed class RemotePlugin : Plugin
         {
             this.PluginState = RemotePluginState.Error;
             Tracer.Error($"{message}");
-            base.OnPluginStatusChanged(PluginStatus.Error, "Plugin failed to start.");
+            base.OnPluginStatusChanged(global::Zalbevan.PluginStatus.Error, "Plugin failed to start.");
         }
     }
 

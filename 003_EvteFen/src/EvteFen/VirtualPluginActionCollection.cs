@@ -111,7 +111,7 @@ namespace EvteFen
         {
             // Commands are searched first, so a command shadows an adjustment that has the same
             // name.
-            action = this.Commands.FirstOrDefault(a => a.Name == actionName)
+            action = (VirtualPluginAction)this.Commands.FirstOrDefault(a => a.Name == actionName)
                 ?? this.Adjustments.FirstOrDefault(a => a.Name == actionName);
             return action is not null;
         }

@@ -104,7 +104,7 @@ namespace EvteFen
         {
             // A parameter is required, so the bare action name alone is not treated as a virtual
             // plugin action.
-            return actionString.IsValid() && actionString.ActionName.EqualsNoCase(
+            return actionString.IsValid && actionString.ActionName.EqualsNoCase(
                 ActionString.ToString(
                     "pluginapplication",
                     "dynamic_command_action_name"))
@@ -113,7 +113,7 @@ namespace EvteFen
 
         public static Boolean IsVirtualPluginAdjustment(this ActionString actionString)
         {
-            return actionString.IsValid() && actionString.ActionName.EqualsNoCase(
+            return actionString.IsValid && actionString.ActionName.EqualsNoCase(
                 ActionString.ToString(
                     "pluginapplication",
                     "dynamic_adjustment_action_name"))
