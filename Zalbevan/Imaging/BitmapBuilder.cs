@@ -60,6 +60,33 @@ namespace Zalbevan
         }
 
         /// <summary>
+        /// Draws the image turned by the rotation, its top left corner at (x, y); at 90 and 270
+        /// degrees it takes the area of its swapped sides.
+        /// </summary>
+        public void DrawImage(BitmapImage image, Int32 x, Int32 y, BitmapRotation rotation)
+        {
+            if (rotation.IsNone())
+            {
+                this.DrawImage(image, x, y);
+                return;
+            }
+
+            if (image == null)
+            {
+                throw new ArgumentNullException(nameof(image));
+            }
+
+            using var bitmap = image.DecodePixels(image.Width, image.Height);
+            var width = rotation.SwapSides(image.Height, image.Width);
+            var height = rotation.SwapSides(image.Width, image.Height);
+            this._canvas.Save();
+            this._canvas.Translate(x + (width / 2f), y + (height / 2f));
+            this._canvas.RotateDegrees((Int32)rotation);
+            this._canvas.DrawBitmap(bitmap, -image.Width / 2f, -image.Height / 2f);
+            this._canvas.Restore();
+        }
+
+        /// <summary>
         /// Draws an encoded image (PNG, JPEG ...) at its own size.
         /// </summary>
         public void DrawImage(Byte[] imageBytes, Int32 x, Int32 y) => this.DrawImage(BitmapImage.FromArray(imageBytes), x, y);
@@ -96,6 +123,36 @@ namespace Zalbevan
             for (var i = 0; i < visibleLines; i++)
             {
                 this._canvas.DrawText(lines[i], x + (width / 2f), top + (i * lineHeight), SKTextAlign.Center, font, paint);
+            }
+        }
+
+        /// <summary>
+        /// Writes text centred in an area like DrawText above, with a line height (0 or less: the
+        /// font's), at most a number of lines (0 or less: as many as fit) and a font family (null:
+        /// the default font).
+        /// </summary>
+        public void DrawText(String text, Int32 x, Int32 y, Int32 width, Int32 height, BitmapColor color, Int32 fontSize, Int32 lineHeight, Int32 maxLines, String fontName)
+        {
+            if (String.IsNullOrEmpty(text) || width <= 0 || height <= 0 || fontSize <= 0)
+            {
+                return;
+            }
+
+            using var typeface = String.IsNullOrEmpty(fontName) ? null : SKTypeface.FromFamilyName(fontName);
+            using var font = new SKFont(typeface ?? SKTypeface.Default, fontSize);
+            using var paint = new SKPaint { Color = BitmapBuilder.ToSkColor(color), IsAntialias = true };
+            var lines = BitmapBuilder.WrapText(text, font, width);
+            var spacing = lineHeight > 0 ? lineHeight : font.Spacing;
+            var visibleLines = Math.Max(1, Math.Min(lines.Count, (Int32)(height / spacing)));
+            if (maxLines > 0)
+            {
+                visibleLines = Math.Min(visibleLines, maxLines);
+            }
+
+            var top = y + ((height - (visibleLines * spacing)) / 2) - font.Metrics.Ascent;
+            for (var i = 0; i < visibleLines; i++)
+            {
+                this._canvas.DrawText(lines[i], x + (width / 2f), top + (i * spacing), SKTextAlign.Center, font, paint);
             }
         }
 
