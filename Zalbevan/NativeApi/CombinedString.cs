@@ -6,7 +6,7 @@ namespace Zalbevan
     /// One string made of several parts, e.g. a lookup key of an action's name, parameter and state;
     /// null parts count as empty.
     /// </summary>
-    public static class CombinedString
+    public partial class CombinedString
     {
         public static String GetString(params String[] parts) => parts == null ? "" : String.Concat(parts);
     }

@@ -226,9 +226,9 @@ namespace EvteFen
                 // Colours are taken from the action string's plugin name, not from the plugin
                 // argument.
                 var colors = this.GetAllPluginBitmapColors(actionString.PluginName);
-                icon.BackgroundColor = colors.BackgroundColor;
-                icon.SetImageColor(colors.BackgroundColor);
-                icon.SetTextColor(colors.TextColor);
+                icon.BackgroundColor = colors.background;
+                icon.SetImageColor(colors.background);
+                icon.SetTextColor(colors.text);
                 return true;
             }
             catch (Exception ex)
@@ -433,7 +433,7 @@ namespace EvteFen
             {
                 // Both name and MD5 must match exactly. A rebuilt plugin with a different hash is
                 // no longer allowed under the same name.
-                return this.AllowedUnsafePlugins.Any(plugin => plugin.Name == name && plugin.MD5Sum == md5);
+                return this.AllowedUnsafePlugins.Any(plugin => plugin.PluginName == name && plugin.PluginPackageHash == md5);
             }
         }
     }

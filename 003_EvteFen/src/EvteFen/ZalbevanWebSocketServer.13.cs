@@ -182,7 +182,7 @@ namespace EvteFen
             public SoftwareUpdateInfo ForcedUpdate { get; set; }
         }
 
-        public class PluginInfoModel
+        public partial class PluginInfoModel
         {
             public Boolean IsEnabled { get; set; }
 
