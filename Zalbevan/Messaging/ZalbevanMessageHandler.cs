@@ -174,17 +174,17 @@ namespace Zalbevan
             {
                 if (this.TryPreProcessRequest(request, out var preProcessed))
                 {
-                    return new ZalbevanMessageResponse(request, preProcessed);
+                    return ZalbevanMessageResponse.FromAnswer(request, preProcessed);
                 }
 
                 if (ZalbevanMessageMethods.TryGetRequestMethod(this, typeof(ZalbevanMessageHandler), typeof(ZalbevanMessageRequest), request.Name, out var method))
                 {
-                    return new ZalbevanMessageResponse(request, ZalbevanMessageMethods.Invoke(this, method, request));
+                    return ZalbevanMessageResponse.FromAnswer(request, ZalbevanMessageMethods.Invoke(this, method, request));
                 }
 
                 if (this.TryPostProcessRequest(request, out var postProcessed))
                 {
-                    return new ZalbevanMessageResponse(request, postProcessed);
+                    return ZalbevanMessageResponse.FromAnswer(request, postProcessed);
                 }
 
                 Tracer.Warning($"{this.ChannelName}: unknown request '{request.Name}'");

@@ -112,7 +112,7 @@ namespace Zalbevan
             try
             {
                 response = this.TryPreProcessRequest(request, out var data)
-                    ? data as ZalbevanMessageResponse ?? new ZalbevanMessageResponse(request, data)
+                    ? ZalbevanMessageResponse.FromAnswer(request, data)
                     : ZalbevanMessageResponse.FromError(request, ZalbevanErrorCodes.NotSupported, $"Unknown method '{request.Name}'");
             }
             catch (ZalbevanException ex)

@@ -55,6 +55,10 @@ namespace Zalbevan
 
         public Boolean IsSuccess => this.ErrorCode == ZalbevanErrorCodes.Success;
 
+        /// <summary>The answer to a request: a response made by the answering code itself as it is, anything else as the answer's data.</summary>
+        public static ZalbevanMessageResponse FromAnswer(ZalbevanMessageBase request, Object answer)
+            => answer as ZalbevanMessageResponse ?? new ZalbevanMessageResponse(request, answer);
+
         public static ZalbevanMessageResponse FromError(ZalbevanMessageBase request, ZalbevanErrorCodes errorCode, String errorMessage)
             => new ZalbevanMessageResponse(request, null) { ErrorCode = errorCode, ErrorMessage = errorMessage };
     }

@@ -111,7 +111,7 @@ namespace EvteFen
             try
             {
                 response = ZalbevanMessageMethods.TryGetRequestMethod(this, typeof(DuplexWebSocketServerMessageHandler), typeof(DuplexWebSocketRequest), request.Name, out var method)
-                    ? new ZalbevanMessageResponse(request, ZalbevanMessageMethods.Invoke(this, method, request))
+                    ? ZalbevanMessageResponse.FromAnswer(request, ZalbevanMessageMethods.Invoke(this, method, request))
                     : ZalbevanMessageResponse.FromError(request, ZalbevanErrorCodes.NotSupported, $"Unknown method '{request.Name}'");
             }
             catch (ZalbevanException ex)
