@@ -70,7 +70,7 @@ namespace EvteFen
 
             // A new adjustment value also changes the action's image, so image subscribers are
             // raised after the adjustment subscribers.
-            this.OnPluginActionImageChanged(plugin, args);
+            this.OnPluginActionImageChanged(plugin, new ActionImageChangedEventArgs(args.PluginName, args.ActionName, args.ActionParameter, args.AffectsAllParameters));
 
             var adjustmentValue = default(string);
 

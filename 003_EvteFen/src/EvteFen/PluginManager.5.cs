@@ -497,7 +497,7 @@ namespace EvteFen
                 // The event is raised only when there are subscribers.
                 if (this.pluginLoaded != null)
                 {
-                    _ = Helpers.BeginInvoke(this.pluginLoaded, this, new PluginLoadedEventArgs(plugin));
+                    Helpers.BeginInvoke(this.pluginLoaded, this, new PluginLoadedEventArgs(plugin));
                 }
 
                 loadStage = PluginLoadStage.Finished;

@@ -433,7 +433,7 @@ namespace EvteFen
 
             if (actionEditorAction.ActionEditor.TryInvokeBooleanMethodWithTimeout(nameof(ActionEditor.InvokeActionEditorStartedEvent), PluginAction.DefaultTimeout, actionEditorState))
             {
-                return actionEditorState.GetMessages();
+                return ActionEditorExtensions.GetMessages(actionEditorState);
             }
 
             // Null when the plugin returns false or does not answer within the default timeout.
@@ -469,7 +469,7 @@ namespace EvteFen
 
             // Messages are returned only when the plugin handled the change in time. Otherwise the
             // result is null.
-            return actionEditorAction.ActionEditor.TryInvokeBooleanMethodWithTimeout(nameof(ActionEditor.InvokeActionEditorControlValueChangedEvent), PluginAction.DefaultTimeout, actionEditorState, controlName) ? actionEditorState.GetMessages() : null;
+            return actionEditorAction.ActionEditor.TryInvokeBooleanMethodWithTimeout(nameof(ActionEditor.InvokeActionEditorControlValueChangedEvent), PluginAction.DefaultTimeout, actionEditorState, controlName) ? ActionEditorExtensions.GetMessages(actionEditorState) : null;
         }
 
         internal ActionEditorListboxItemsRequestedEventArgs InvokeActionEditorListboxItemsRequestedEvent(string actionString, ActionEditorControlState[] stateFromService, string controlName)
@@ -494,7 +494,7 @@ namespace EvteFen
             }
 
             // Null on failure or timeout, as for the other editor events.
-            return actionEditorAction.ActionEditor.TryInvokeBooleanMethodWithTimeout(nameof(ActionEditor.InvokeActionEditorControlsStateRequestedEvent), PluginAction.DefaultTimeout, actionEditorState) ? actionEditorState.GetMessages() : null;
+            return actionEditorAction.ActionEditor.TryInvokeBooleanMethodWithTimeout(nameof(ActionEditor.InvokeActionEditorControlsStateRequestedEvent), PluginAction.DefaultTimeout, actionEditorState) ? ActionEditorExtensions.GetMessages(actionEditorState) : null;
         }
 
         // Utility methods

@@ -32,6 +32,15 @@ namespace EvteFen
 
             // No character.
             private const Char DEFAULT_KEYBOARD_CHAR = '\0';
+
+            /// <summary>
+            /// The window asks for the recording state by its property name ("true"/"false", as
+            /// it is sent); the control has no other readable property.
+            /// </summary>
+            public String GetPropertyValue(String propertyName, String propertyType)
+            {
+                return propertyName.EqualsNoCase(PN_RECORDING) ? this.isRecording.ToString().ToLower() : null;
+            }
         }
     }
 }
