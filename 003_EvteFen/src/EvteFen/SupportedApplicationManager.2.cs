@@ -10,7 +10,7 @@ namespace EvteFen
     /// Holds the supported applications of every device type in one list, keyed by device type plus
     /// a case-insensitive application name. It raises change events for the service.
     /// </summary>
-    public class SupportedApplicationManager
+    public partial class SupportedApplicationManager
     {
         /// <summary>
         /// Guards the application list in the lookups and in AddApplication and RemoveApplication.

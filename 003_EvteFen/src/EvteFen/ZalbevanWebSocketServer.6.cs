@@ -270,7 +270,7 @@ namespace EvteFen
                 evteFen.PluginManager.InvokeActionEditorFinishedEvent(editedActionName, false);
             }
             editedActionName = actionName;
-            return evteFen.PluginManager.InvokeActionEditorStartedEvent(actionName);
+            return evteFen.PluginManager.InvokeActionEditorStartedEvent(actionName, null);
         }
 
         [WebSocketServerMethod]
