@@ -72,7 +72,7 @@ namespace EvteFen
                     }
 
                     // A null result counts as no parameters, so the action adds no entries.
-                    var actionParameters = this._evteFen.PluginManager.GetActionParameters(a, actionName, deviceType) ?? new PluginActionParameter[0];
+                    var actionParameters = this._evteFen.PluginManager.GetActionParameters(plugin, actionName, deviceType) ?? new PluginActionParameter[0];
                     var pluginParameters = actionParameters.Select(p => new ApplicationAction(plugin.Name, a, p));
 
                     if (pluginParameters == null)

@@ -102,7 +102,7 @@ namespace EvteFen
                     yield return CreateActionSymbolEntry(actionName, null);
                     continue;
                 }
-                var actionParameters = plugin.GetActionParameters(actionName);
+                var actionParameters = plugin.GetActionParameters(actionName, DeviceType.All);
                 if (actionParameters == null || actionParameters.Length == 0)
                 {
                     yield return CreateActionSymbolEntry(actionName, null);

@@ -9,5 +9,7 @@ namespace EvteFen
         None = 0,
         ArrowUp = 1,
         ArrowDown = 2,
+        Left = 3,
+        Right = 4,
     }
 }

@@ -244,7 +244,7 @@ namespace EvteFen
             ActionString actionString = new ActionString(request.GetActionName());
             Plugin plugin = this.GetPlugin(actionString.PluginName);
 
-            return plugin.GetActionParameters(actionString.ActionName);
+            return plugin.GetActionParameters(actionString.ActionName, DeviceType.All);
         }
 
         [WebSocketServerMethod]
