@@ -8,7 +8,7 @@ namespace EvteFen
     {
         private static readonly String ActionResetAndParameters = "ActionResetAndParameters";
 
-        public static Boolean WriteStringsToLocalize(this Plugin plugin, String xliffDirectoryPath, PluginManager pluginManager, Boolean useFakeLanguage)
+        public static Boolean WriteStringsToLocalize(this Plugin plugin, String xliffDirectoryPath, PluginManager pluginManager, Boolean useFakeLanguage = false)
         {
             try
             {
@@ -125,7 +125,7 @@ namespace EvteFen
                     continue;
                 }
 
-                var parameters = plugin.GetActionParameters(actionName)?.Where(p => p.Localize).ToList();
+                var parameters = plugin.GetActionParameters(actionName, DeviceType.All)?.Where(p => p.Localize).ToList();
                 // An action with parameters but no localizable ones still contributes its group
                 // name, so the group title gets translated even though no per-parameter entries
                 // are written.
@@ -158,7 +158,7 @@ namespace EvteFen
                     PluginActionParameter[] parameters = null;
                     // The group is opened only when at least one parameter came back, so no empty
                     // parameter group is written; otherwise only the group name is kept.
-                    if (action.LocalizeParameters && action.TryGetParameters(ref parameters) && parameters != null && parameters.Length > 0)
+                    if (action.LocalizeParameters && action.TryGetParameters(out parameters) && parameters != null && parameters.Length > 0)
                     {
                         xliffFileWriter.WriteStartGroup(ActionString.ToString(plugin.Name, actionName));
                         foreach (var parameter in parameters)
