@@ -9,7 +9,7 @@ namespace EvteFen
     /// Base for converters. The name comes from the concrete type, and errors in Load and Unload
     /// are caught and reported as false.
     /// </summary>
-    public abstract class ApplicationProfileConverter
+    public abstract partial class ApplicationProfileConverter
     {
         private readonly String m_strName;
         private Zalbevan.EvteFen m_EvteFen;

@@ -132,8 +132,8 @@ namespace EvteFen
                 return;
             }
 
-            var actionBackgroundColor = ApplicationProfileImages.GetActionBackgroundColor(this._evteFen, profileState, actionName);
-            var actionIconColor = ApplicationProfileImages.GetActionForegroundColor(this._evteFen, profileState, actionName);
+            var actionBackgroundColor = ApplicationProfileImages.GetActionBackgroundColor(this._evteFen, profileState, actionName, 0xff303030);
+            var actionIconColor = ApplicationProfileImages.GetActionForegroundColor(this._evteFen, profileState, actionName, 0xffffffff);
 
             var radialMenuActionImageSize = this._evteFen.Zalbevan7DeviceManager.RadialMenuDevice.ImageWidth;
 

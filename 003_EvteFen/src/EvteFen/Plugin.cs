@@ -26,7 +26,7 @@ namespace EvteFen
             return plugin switch
             {
                 null or DisabledPlugin => true,
-                _ => (plugin.PluginStatus.Status == PluginLifecycleState.Unavailable)
+                _ => (plugin.PluginStatus.Status == global::Zalbevan.PluginStatus.NotInstalled)
             };
         }
     }

@@ -300,7 +300,7 @@ namespace EvteFen
             var nativePluginName = plugin.Name;
             // The new default profile gets only the first mode of the default plugin.
             var modes = new[] { new ApplicationMode(plugin.Modes[0]) };
-            var applicationProfile = new ApplicationProfile(guid, name, deviceType, applicationName, nativePluginName, modes);
+            var applicationProfile = new ApplicationProfile(guid, name, deviceType, applicationName, nativePluginName, modes, ApplicationProfileFlags.None);
             if (applicationProfile != null) {
                 applicationProfile.ApplicationName = defaultApplicationName;
                 applicationProfile.NativePluginName = plugin.Name;
