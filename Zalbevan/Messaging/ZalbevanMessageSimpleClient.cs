@@ -34,7 +34,8 @@ namespace Zalbevan
 
         public Boolean Connect(String serverName, String clientName)
         {
-            this._connection?.Close();
+            // A connection still open ends first, so that its end doesn't close the new one.
+            this.Disconnect();
             this._connection = new ZalbevanMessageConnection(this.Process);
             this._serverName = serverName;
             this.ClientName = clientName;
