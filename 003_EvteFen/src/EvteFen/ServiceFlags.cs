@@ -27,4 +27,13 @@ namespace EvteFen
         Move,
         COPY_THEN_DELETE,
     }
+
+    public static class ProfileActionCopyPasteOperationExtensions
+    {
+        /// <summary>
+        /// The operation a request names (any case).
+        /// </summary>
+        public static Boolean TryParseOperationName(this String operationName, out ProfileActionCopyPasteOperation operation)
+            => Enum.TryParse(operationName, true, out operation) && Enum.IsDefined(operation);
+    }
 }

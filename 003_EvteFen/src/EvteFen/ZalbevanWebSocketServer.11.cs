@@ -158,7 +158,7 @@ namespace EvteFen
                 this.IsEnabled = supportedApplication.IsEnabled;
                 // The icon is sent inline as a base64 bitmap string; when no icon exists the field
                 // stays null.
-                this.ApplicationIcon = supportedApplication.TryGetIcon(out var icon) ? icon.ToBitmapBase64String() : null;
+                this.ApplicationIcon = supportedApplication.TryGetIcon(out var icon) ? icon.ToBase64String() : null;
                 this.InstallationStatus = supportedApplication.GetInstallationStatus(service);
                 this.HasNativePlugin = supportedApplication.HasNativePlugin;
                 // NativePluginName is reported only when HasNativePlugin is true, so clients see

@@ -305,7 +305,7 @@ namespace EvteFen
                 var wsx = ex as ZalbevanException;
                 if (wsx != null)
                 {
-                    errorCode = wsx.ErrorCode;
+                    errorCode = (Int32)wsx.ErrorCode;
                 }
                 else
                 {

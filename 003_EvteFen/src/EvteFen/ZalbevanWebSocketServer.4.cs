@@ -252,7 +252,7 @@ namespace EvteFen
             var pageName = profileLayout.CreateTouchPage(modeName, workspaceName, displayName, dynamicPageName, dynamicPagePluginName, hidePageButton);
             // A null or empty page name means nothing was created, so the reply is null rather
             // than a page lookup.
-            if (pageName.IsNullOrEmpty())
+            if (String.IsNullOrEmpty(pageName))
             {
                 return null;
             }
@@ -366,7 +366,7 @@ namespace EvteFen
             {
                 return null;
             }
-            return this.GetTouchPageModel(profileLayout, modeName, workspaceName);
+            return GetTouchPageModel(profileLayout, modeName, workspaceName);
         }
 
         [WebSocketServerMethod]

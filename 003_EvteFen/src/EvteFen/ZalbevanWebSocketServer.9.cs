@@ -493,7 +493,8 @@ namespace EvteFen
             String actionName = request.GetActionName();
             String metadataName = request.GetMetadataName();
 
-            if (!JsonHelpers.TrySerializeAnyObject(request.Data, out string jsonString))
+            String jsonString = null;
+            if (!JsonHelpers.TrySerializeAnyObject(request.Data, ref jsonString))
             {
                 throw new ZalbevanException("Failed to serialize data to a JSON string", ZalbevanErrorCodes.InvalidValueType, null);
             }

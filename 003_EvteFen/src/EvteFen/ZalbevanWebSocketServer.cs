@@ -378,7 +378,7 @@ namespace EvteFen
         {
             var applicationName = request.GetApplicationName();
 
-            return this.evteFen.ProfileManager.GetApplicationIcon(applicationName)?.ToBitmapBase64String() ?? "";
+            return this.evteFen.ProfileManager.GetApplicationIcon(applicationName)?.ToBase64String() ?? "";
         }
 
         [WebSocketServerMethod]
