@@ -5,6 +5,12 @@ namespace EvteFen
     public partial class ProfileLayoutButtonPage
     {
         /// <summary>
+        /// The control count the pages of the device-side folders are created with: a full touch
+        /// page.
+        /// </summary>
+        public const Int32 InitialColor = ProfileLayout20.NumberOfTouchButtons;
+
+        /// <summary>
         /// Where a new dynamic touch page puts the button that opens it again: the index of the
         /// button, or none.
         /// </summary>

@@ -9,7 +9,7 @@ namespace EvteFen
     /// method and in HasLeds, plus a family check in each factory, or those calls throw
     /// NotSupportedException.
     /// </summary>
-    public static class SupportedDevices
+    public static partial class SupportedDevices
     {
         private static readonly List<DeviceType> deviceTypes;
         private static readonly List<DeviceType> extendedFamilyDeviceTypes;
