@@ -197,6 +197,31 @@ namespace EvteFen
             return profile;
         }
 
+        /// <summary>Renames the application (null keeps a text) and saves it when something changed.</summary>
+        public Boolean Modify(String displayName, String description)
+        {
+            var modified = false;
+            if (displayName != null && displayName != this.DisplayName)
+            {
+                this.DisplayName = displayName;
+                modified = true;
+            }
+
+            if (description != null && description != this.Description)
+            {
+                this.Description = description;
+                modified = true;
+            }
+
+            if (modified)
+            {
+                this.Save();
+                this.ApplicationChanged?.Invoke(this, new ApplicationChangedEventArgs(this.DeviceType, this.Name));
+            }
+
+            return true;
+        }
+
         /// <summary>Removes the profile from the application and its folder from the disk.</summary>
         public Boolean DeleteProfile(String profileName)
         {

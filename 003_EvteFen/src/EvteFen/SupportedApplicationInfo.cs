@@ -17,6 +17,8 @@ namespace EvteFen
 
         public String DisplayName { get; set; }
 
+        public String Description { get; set; }
+
         public DeviceType DeviceType { get; set; }
 
         public String NativePluginName { get; set; }

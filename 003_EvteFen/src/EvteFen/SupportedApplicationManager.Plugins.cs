@@ -38,5 +38,35 @@ namespace EvteFen
 
             return added;
         }
+
+        /// <summary>
+        /// Renames the application of this name on every device kind that has it.
+        /// </summary>
+        public Boolean ModifyApplication(String applicationName, String displayName, String description)
+        {
+            var applications = this.GetApplications(applicationName).ToList();
+            if (applications.Count == 0)
+            {
+                Tracer.Warning($"ModifyApplication: application '{applicationName}' not found");
+                return false;
+            }
+
+            return applications.Aggregate(true, (result, application) => application.Modify(displayName, description) && result);
+        }
+
+        /// <summary>
+        /// Deletes a profile (its folder too) where it may be deleted: an application with a
+        /// native plugin keeps its last profile.
+        /// </summary>
+        public Boolean DeleteApplicationProfile(DeviceType deviceType, String applicationName, String profileName)
+        {
+            if (!this.CanDeleteApplicationProfile(deviceType, applicationName, profileName, out var application, out _))
+            {
+                Tracer.Warning($"DeleteApplicationProfile: {deviceType}:{applicationName}:{profileName} cannot be deleted");
+                return false;
+            }
+
+            return application.DeleteProfile(profileName);
+        }
     }
 }

@@ -284,7 +284,7 @@ namespace EvteFen
             {
                 list.Add(new ApplicationListItem(x, this.evteFen));
             }
-            return list.OrderBy(x => x.displayName);
+            return list.OrderBy(x => x.DisplayName);
         }
 
         [WebSocketServerMethod]
@@ -296,7 +296,7 @@ namespace EvteFen
             SupportedApplicationHelpers.ForEachProfile(this.evteFen.ProfileManager.GetApplications(deviceType), 
                 (app, profile) =>
                 {
-                    list.Add(new ApplicationProfileInfo(app, profile));
+                    list.Add(new ApplicationProfileInfo(profile, app));
                 });
             
             return list.OrderBy(x => x.DisplayName);
