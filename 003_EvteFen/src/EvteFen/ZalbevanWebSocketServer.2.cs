@@ -197,7 +197,7 @@ namespace EvteFen
                 .Where(application => application.HasIcon == true)
                 .DistinctBy(application => application.GetProcessOrBundleName())
                 .Select(application => this.CreateNativeApplicationModel(deviceType, application))
-                .OrderBy(application => application.Name);
+                .OrderBy(application => application.DisplayName);
         }
 
         /// <summary>
@@ -332,8 +332,8 @@ namespace EvteFen
                 DeviceId = zalbevan.DeviceId,
                 DeviceMcuId = zalbevan.McuIdString,
                 FirmwareVersion = zalbevan.FirmwareVersionString,
-                AvailableUpdate = this.evteFen.SoftwareUpdateManager.GetFirmwareUpdateInfo(zalbevan, isForcedUpdate: false),
-                ForcedUpdate = this.evteFen.SoftwareUpdateManager.GetFirmwareUpdateInfo(zalbevan, isForcedUpdate: true)
+                AvailableUpdate = this.evteFen.SoftwareUpdateManager.GetFirmwareUpdateInfo(zalbevan, forForcedUpdate: false),
+                ForcedUpdate = this.evteFen.SoftwareUpdateManager.GetFirmwareUpdateInfo(zalbevan, forForcedUpdate: true)
             };
         }
 
