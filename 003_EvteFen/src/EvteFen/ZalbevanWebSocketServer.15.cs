@@ -148,7 +148,7 @@ namespace EvteFen
             public UInt32 Color { get; set; }
         }
 
-        public class WizardDeviceButtonEventModel
+        public partial class WizardDeviceButtonEventModel
         {
             public String DeviceId { get; set; }
 
