@@ -17,7 +17,7 @@ namespace EvteFen
     using Timer = System.Timers.Timer;
     using EvteFen = global::Zalbevan.EvteFen;
 
-    public static class ServiceTelemetrySender
+    public static partial class ServiceTelemetrySender
     {
         private const Int32 MaxEventDurationSeconds = 600;
         private const Int32 ControlEventDuration = 300;

@@ -141,14 +141,14 @@ namespace EvteFen
                 Tracer.Trace("[ZalbevanWebSocketServer.OnOpen]");
                 // Reports the live session count against the configured limit so telemetry can see
                 // how close the server is to its connection cap.
-                ServiceTelemetrySender.UpdateConnectionContext(this.Sessions.Count, this.connectionLimit, isEditor: true);
+                ServiceTelemetrySender.UpdateEditorConnectionContext(this.Sessions.Count, this.connectionLimit);
             }
             protected override void OnClose(CloseEventArgs e)
             {
                 Tracer.Trace($"[ZalbevanWebSocketServer.OnClose] Reason='{e.Reason}', WasClean={e.WasClean}, Code={e.Code}.");
                 // Sessions.Count is read before closeCallback runs, so telemetry reflects the
                 // count the library holds at this point.
-                ServiceTelemetrySender.UpdateConnectionContext(this.Sessions.Count, this.connectionLimit, isEditor: true);
+                ServiceTelemetrySender.UpdateEditorConnectionContext(this.Sessions.Count, this.connectionLimit);
                 this.closeCallback();
             }
             protected override void OnError(WebSocketSharp.ErrorEventArgs e)
