@@ -5,6 +5,9 @@ namespace EvteFen
     [Serializable]
     public class AnimatedImageFrames
     {
+        // The extension of the files the frames are cached in.
+        public const String FileExtension = ".frames";
+
         /// <summary>
         /// Durations below 60 are raised to 60, bounding the frame rate and keeping every frame
         /// visible.

@@ -180,7 +180,7 @@ namespace EvteFen
                         continue;
                     }
 
-                    if (!animatedImage.TryGetFrame(this.timeElapsed.TotalMilliseconds, out var frame))
+                    if (!animatedImage.TryGetFrame((Int64)this.timeElapsed.TotalMilliseconds, out var frame))
                     {
                         continue;
                     }

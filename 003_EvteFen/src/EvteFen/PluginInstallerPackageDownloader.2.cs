@@ -2,6 +2,7 @@ namespace EvteFen
 {
     using System;
     using System.IO;
+    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Provides functionality for downloading plugin installer packages and plugin information.

@@ -7,6 +7,7 @@ namespace EvteFen.CanvasDrawing
         /// </summary>
         None = 0,
         Rectangle = 1,
-        Round = 2
+        Round = 2,
+        Ellipse = Round
     }
 }
