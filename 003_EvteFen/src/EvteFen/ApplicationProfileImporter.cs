@@ -68,7 +68,9 @@ namespace EvteFen
                         FromXmlAttributeValue(node, "version"),
                         node.FromXmlDeviceTypeAttribute("deviceType"),
                         platform,
-                        FromXmlAttributeValue(node, "applicationName")
+                        FromXmlAttributeValue(node, "applicationName"),
+                        Array.Empty<ApplicationMode>(),
+                        ApplicationProfileFlags.None
                     );
             }
             catch (Exception ex)
@@ -475,7 +477,7 @@ namespace EvteFen
             this.ApplyReplacement(profileLayout.RoundPage);
 
             // Dynamic
-            foreach (var layoutMode in profileLayout.LayoutModes)
+            foreach (var layoutMode in profileLayout.LayoutModes.OfType<ProfileLayoutMode20>())
             {
                 foreach (var touchPage in layoutMode.TouchPages)
                 {

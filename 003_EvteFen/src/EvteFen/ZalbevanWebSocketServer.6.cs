@@ -452,7 +452,7 @@ namespace EvteFen
             // A null result from the profile operation is passed through as null rather than an
             // empty list, so callers can tell a failed operation from one that affected no
             // actions.
-            return actions == null ? null : actions.Select(action => new ProfileActionModel(action.CreateProfileActionInfo(), action.SupportsActivationPage, action.Type.CreateUIModel(), action.ActionParameters, action.DynamicSymbol));
+            return actions == null ? null : actions.Select(action => new ProfileActionModel(action));
         }
 
         [WebSocketServerMethod]

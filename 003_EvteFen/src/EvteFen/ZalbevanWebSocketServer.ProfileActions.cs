@@ -1,0 +1,54 @@
+namespace EvteFen
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    using Zalbevan;
+
+    public partial class ZalbevanWebSocketServer
+    {
+        /// <summary>
+        /// How the profile actions that extend a plugin are grouped: under the plugin's name.
+        /// </summary>
+        private static class PluginNames
+        {
+            public const String SuperGroupPrefix = "";
+
+            public const String ExtensionPluginSuffix = "";
+        }
+
+        private partial class ProfileActionModel
+        {
+            /// <summary>
+            /// A profile action as the window lists it (as the application action made of it).
+            /// </summary>
+            public ProfileActionModel(ApplicationProfileAction profileAction)
+                : this(new ApplicationAction(profileAction), null)
+            {
+            }
+        }
+
+        /// <summary>
+        /// The actions of a plugin as the window lists them: one per parameter for an action with
+        /// parameters, else one per action; profile actions are listed by the profile.
+        /// </summary>
+        private IEnumerable<Action2> EnumeratePluginActions(Plugin plugin)
+        {
+            foreach (var action in plugin.GetActions().Where(a => !a.IsProfileAction))
+            {
+                var parameters = action.HasParameter ? this.evteFen.PluginManager.GetActionParameters(plugin, action.Name) : null;
+                if (parameters == null || parameters.Length == 0)
+                {
+                    yield return new CommandActionModel(plugin.Name, action, null);
+                    continue;
+                }
+
+                foreach (var parameter in parameters)
+                {
+                    yield return new CommandActionModel(plugin.Name, action, parameter);
+                }
+            }
+        }
+    }
+}
