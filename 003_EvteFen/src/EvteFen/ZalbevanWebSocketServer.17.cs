@@ -72,8 +72,8 @@ namespace EvteFen
 				foreach (ProfileLayoutMode20 item2 in list)
 				{
 					Modes.Add(new ModeModel(item2));
-					Workspaces.AddRange(item2.Workspaces.Select((ProfileLayoutWorkspace20 workspace) => new WorkspaceModel(workspace, item2.ModeName)));
-					TouchPages.AddRange(item2.TouchPages.Select((ProfileLayoutButtonPage page) => new TouchPageModel(page, item2.ModeName)));
+					Workspaces.AddRange(item2.Workspaces.Select((ProfileLayoutWorkspace20 workspace) => new WorkspaceModel(item2.ModeName, workspace)));
+					TouchPages.AddRange(item2.TouchPages.Select((ProfileLayoutButtonPage page) => new TouchPageModel(page, profile.DeviceType)));
 					EncoderPages.AddRange(item2.EncoderPages.Select((ProfileLayoutEncoderPage page) => new EncoderPageModel(page)));
 					WheelPages.AddRange(item2.WheelPages.Select((ProfileLayoutWheelPage page) => new WheelPageModel(page)));
 					AppendNavigationActions(item2, flag2, profile.DeviceType);
@@ -104,7 +104,7 @@ namespace EvteFen
 			foreach (ProfileLayoutMode7 item3 in list2)
 			{
 				Modes.Add(new ModeModel(item3));
-				Workspaces.AddRange(item3.Workspaces.Select((ProfileLayoutWorkspace7 workspace) => new WorkspaceModel(workspace, item3.ModeName)));
+				Workspaces.AddRange(item3.Workspaces.Select((ProfileLayoutWorkspace7 workspace) => new WorkspaceModel(item3.ModeName, workspace)));
 				TouchPages.AddRange(item3.GetPages(ProfileLayoutWorkspace7PageType.DisplayPage).Select((ProfileLayoutPage7 page) => new TouchPageModel(page)));
 				EncoderPages.AddRange(item3.GetPages(ProfileLayoutWorkspace7PageType.EncoderPage).Select((ProfileLayoutPage7 page) => new EncoderPageModel(page)));
 				AppendNavigationActions(item3, flag3);

@@ -33,6 +33,28 @@ namespace EvteFen
             public const String PluginModeHomeButtonPageName = "";
         }
 
+        /// <summary>
+        /// Which layout modes of a profile with a native plugin the page model shows, per console
+        /// family: the modes the plugin declares as customizable (its widget modes).
+        /// </summary>
+        private static class Zalbevan10WebSocket
+        {
+            public static Boolean IsValidWidgetModeName(String modeName, Plugin plugin) => IsCustomizableModeOf(modeName, plugin);
+        }
+
+        private static class Zalbevan20WebSocket
+        {
+            public static Boolean IsValidWidgetModeName(String modeName, Plugin plugin) => IsCustomizableModeOf(modeName, plugin);
+        }
+
+        private static class Zalbevan7WebSocket
+        {
+            public static Boolean IsValidWidgetModeName(String modeName, Plugin plugin) => IsCustomizableModeOf(modeName, plugin);
+        }
+
+        private static Boolean IsCustomizableModeOf(String modeName, Plugin plugin)
+            => plugin != null && plugin.TryGetModeOrSubMode(modeName, out var mode) && mode.IsCustomizable;
+
         private partial class CommandActionModel
         {
             /// <summary>
