@@ -45,6 +45,9 @@ namespace EvteFen
 
         public String LegacyProfileActionParameter { get; set; }
 
+        /// <summary>True when the action's name carries a parameter.</summary>
+        public Boolean HasParameter => !String.IsNullOrEmpty(new ActionString(this.Name).ActionParameter);
+
         public Int32 ClickRateLimit { get; set; }
 
         /// <summary>

@@ -171,7 +171,7 @@ namespace EvteFen
             public PluginMultistateDynamicCommandState[] States => this.states;
         }
 
-        private static class ModelFactory
+        private static partial class ModelFactory
         {
             public static ProfileActionModel CreateProfileActionModel(EvteFen service, ApplicationAction applicationAction)
             {

@@ -18,6 +18,25 @@ namespace EvteFen
             public const String ExtensionPluginSuffix = "";
         }
 
+        private static partial class ModelFactory
+        {
+            /// <summary>
+            /// The model of a profile action (as the application action made of it).
+            /// </summary>
+            public static ProfileActionModel CreateProfileActionModel(ApplicationProfileAction profileAction)
+                => profileAction == null ? null : new ProfileActionModel(profileAction);
+
+            /// <summary>
+            /// The template entry of a plugin's profile action: the plugin action (with the
+            /// parameter) offered as a template for new profile actions.
+            /// </summary>
+            public static Action2 CreateProfileActionModel(EvteFen service, String actionName, PluginActionParameter parameter)
+            {
+                var pluginAction = service?.PluginManager.GetPluginAction(actionName);
+                return pluginAction == null ? null : new CommandActionModel(new ActionString(actionName).PluginName, pluginAction, parameter);
+            }
+        }
+
         private partial class ProfileActionModel
         {
             /// <summary>
