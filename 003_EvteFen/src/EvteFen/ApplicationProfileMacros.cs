@@ -35,6 +35,18 @@ namespace EvteFen
 
         public Boolean IsMultiState { get; set; } = false;
 
+        /// <summary>The parameter of the action the profile action was made from (null: none).</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public String Parameter => new ActionString(this.TemplateActionName).ActionParameter;
+
+        /// <summary>The group the action is listed under.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public String DisplayGroupName => this.GroupName;
+
+        /// <summary>The super group (folder) the action is listed in.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public String DirectoryName => this.SuperGroupName;
+
         public ApplicationProfileAction()
         {
         }
