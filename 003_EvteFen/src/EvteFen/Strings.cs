@@ -5,6 +5,9 @@ namespace EvteFen
     /// <summary>The service's texts for the user that its converters and managers name.</summary>
     public static partial class Strings
     {
+        /// <summary>The text of a key in the service's language; the key itself when there is none.</summary>
+        public static String GetString(String key) => global::Zalbevan.Strings.GetString(key);
+
         public const String KeyboardShortcutActionDisplayNamePrefix = "Shortcut: ";
 
         public const String KeyboardShortcutActionDisplayNameSuffix = "";
