@@ -321,7 +321,7 @@ namespace EvteFen
 
             if (!includeAllLayoutModes)
             {
-                SupportedApplicationHelpers.ForEachProfile(apps, (app, profile) => profile.Pages.ForEach(x => x.LayoutMode = null));
+                SupportedApplicationHelpers.ForEachProfile(apps, (app, profile) => profile.Layout?.LayoutModes.Clear());
             }
             else
             {
