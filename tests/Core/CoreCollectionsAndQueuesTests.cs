@@ -5,7 +5,7 @@ namespace Zalbevan.Tests.Core
     using System.Collections.Generic;
     using System.Threading;
 
-    using EvteFen;
+    using global::EvteFen;
     using Xunit;
 
     public class CoreCollectionsAndQueuesTests

@@ -7,6 +7,7 @@ namespace Zalbevan.Tests.Core
     using System.Text;
 
     using Xunit;
+    using EvteFen = global::EvteFen;
 
     // A test that points ZALBEVAN_DATA_DIRECTORY elsewhere for a while runs alone, after the parallel ones.
     [CollectionDefinition(nameof(CoreStorageTests), DisableParallelization = true)]

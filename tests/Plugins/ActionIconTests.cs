@@ -1,6 +1,6 @@
 namespace Zalbevan.Tests.Plugins
 {
-    using EvteFen;
+    using global::EvteFen;
 
     using SkiaSharp;
 

@@ -1,6 +1,7 @@
 namespace EvteFen
 {
     using System;
+    using System.Collections.Generic;
     using System.Linq;
 
     using Zalbevan;
@@ -67,6 +68,37 @@ namespace EvteFen
             }
 
             return application.DeleteProfile(profileName);
+        }
+
+        /// <summary>
+        /// Creates a profile of the application (the native plugin's default profile, else an
+        /// empty one) and binds the action the plugin names for this device kind to the first free
+        /// button of the first touch page. Returns the new profile's name (null on failure).
+        /// </summary>
+        public String CreateApplicationProfile(DeviceType deviceType, String applicationName, String displayName, Dictionary<DeviceType, String> actionBindings)
+        {
+            var profileName = this.CreateApplicationProfile(deviceType, applicationName, displayName, null, ApplicationProfileFlags.None, false);
+            if (profileName == null || actionBindings == null || !actionBindings.TryGetValue(deviceType, out var actionName) || String.IsNullOrEmpty(actionName))
+            {
+                return profileName;
+            }
+
+            if (!this.TryGetApplicationProfile(deviceType, applicationName, profileName, out var profile)
+                || profile.Layout is not ProfileLayout20 layout
+                || layout.LayoutModes.FirstOrDefault() is not ProfileLayoutMode20 mode
+                || mode.TouchPages.FirstOrDefault() is not ProfileLayoutButtonPage page)
+            {
+                Tracer.Warning($"CreateApplicationProfile: no touch page in '{profileName}' to bind '{actionName}' to");
+                return profileName;
+            }
+
+            var index = Array.FindIndex(page.Controls, c => String.IsNullOrEmpty(c.PressAction));
+            if (index < 0 || !layout.ModifyTouchPageControl(mode.ModeName, page.Name, index, DeviceControlActionType.Press, actionName))
+            {
+                Tracer.Warning($"CreateApplicationProfile: '{actionName}' not bound in '{profileName}'");
+            }
+
+            return profileName;
         }
     }
 }
