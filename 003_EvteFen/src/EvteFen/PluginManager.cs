@@ -9,14 +9,14 @@ namespace EvteFen
     {
         private readonly INativeApi nativeApi;
         private readonly EvteFen evteFen;
-        private readonly DictionaryNoCase<Plugin> pluginsByName;
+        private readonly DictionaryNoCase<Plugin> pluginsByName = new DictionaryNoCase<Plugin>();
         private readonly DevicePressEventRepeater devicePressEventRepeater;
         private readonly PluginInstaller pluginInstaller;
         private EventHandler<PluginLoadedEventArgs> pluginLoaded;
         private EventHandler<PluginUnloadedEventArgs> pluginUnloadedHandler;
         private EventHandler<PluginModeChangedEventArgs> pluginModeChangedHandler;
-        private readonly StringDictionaryNoCase developerPluginLinks;
-        private readonly HiddenEventSubscriber hiddenEventSubscriber;
+        private readonly StringDictionaryNoCase developerPluginLinks = new StringDictionaryNoCase();
+        private readonly HiddenEventSubscriber hiddenEventSubscriber = new HiddenEventSubscriber();
         private EventHandler<PluginActionsChangedEventArgs> pluginActionsChangedHandler;
         private EventHandler<PluginActionImageChangedEventArgs> actionImageChangedHandler;
         private EventHandler<PluginAdjustmentValueChangedEventArgs> adjustmentValueChangedHandler;
@@ -33,20 +33,20 @@ namespace EvteFen
         private Plugin cachedPlugin;
         private Plugin defaultPlugin;
         private String lastKnownName;
-        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapA;
-        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapB;
-        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapC;
-        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapD;
-        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapE;
-        private readonly ConcurrentDictionaryNoCase<UInt32> backgroundColors;
-        private readonly DictionaryNoCase<PluginContext> pluginContexts;
+        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapA = new ConcurrentDictionaryNoCase<UInt32>();
+        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapB = new ConcurrentDictionaryNoCase<UInt32>();
+        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapC = new ConcurrentDictionaryNoCase<UInt32>();
+        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapD = new ConcurrentDictionaryNoCase<UInt32>();
+        private readonly ConcurrentDictionaryNoCase<UInt32> concurrentUintMapE = new ConcurrentDictionaryNoCase<UInt32>();
+        private readonly ConcurrentDictionaryNoCase<UInt32> backgroundColors = new ConcurrentDictionaryNoCase<UInt32>();
+        private readonly DictionaryNoCase<PluginContext> pluginContexts = new DictionaryNoCase<PluginContext>();
         private PluginApprovalState approvalState;
         private readonly Boolean featureEnabled;
         private EventHandler<DeveloperModeChangedEventArgs> developerModeChangedHandler;
-        private readonly DictionaryNoCase<ActionEditorSession> actionEditorSessions;
+        private readonly DictionaryNoCase<ActionEditorSession> actionEditorSessions = new DictionaryNoCase<ActionEditorSession>();
         private ActionEditorEventRelay actionEditorRelay;
         private const String WheelToolTypeName = "Zalbevan.Devices.Zalbevan2Devices.WheelTool";
-        private readonly DictionaryNoCase<PluginWrapper> pluginWrappers;
+        private readonly DictionaryNoCase<PluginWrapper> pluginWrappers = new DictionaryNoCase<PluginWrapper>();
 
         /// <summary>
         /// Records the untranslated name as the icon's original text only if the icon's text still

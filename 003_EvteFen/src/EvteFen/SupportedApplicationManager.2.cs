@@ -299,7 +299,7 @@ namespace EvteFen
             var applicationName = defaultApplicationName;
             var nativePluginName = plugin.Name;
             // The new default profile gets only the first mode of the default plugin.
-            var modes = new[] { new ApplicationMode(plugin.Modes[0]) };
+            var modes = new[] { plugin.Modes.Length > 0 ? new ApplicationMode(plugin.Modes[0]) : new ApplicationMode() };
             var applicationProfile = new ApplicationProfile(guid, name, deviceType, applicationName, nativePluginName, modes, ApplicationProfileFlags.None);
             if (applicationProfile != null) {
                 applicationProfile.ApplicationName = defaultApplicationName;
