@@ -15,6 +15,15 @@ namespace EvteFen
         private static readonly List<DeviceType> extendedFamilyDeviceTypes;
         private static readonly Dictionary<DeviceType, String> deviceModels;
 
+        /// <summary>The types every count table below handles; model names as the other copy (SupportedDevices.2.cs) names them.</summary>
+        static SupportedDevices()
+        {
+            extendedFamilyDeviceTypes = new List<DeviceType> { DeviceType.Zalbevan70, DeviceType.Zalbevan71, DeviceType.Zalbevan72 };
+            deviceTypes = new List<DeviceType> { DeviceType.Zalbevan1, DeviceType.Zalbevan1a, DeviceType.ZalbevanCt, DeviceType.ZalbevanLive, DeviceType.IxtelinStreamController, DeviceType.ZalbevanLiveS, DeviceType.IxtelinStreamControllerX };
+            deviceTypes.AddRange(extendedFamilyDeviceTypes);
+            deviceModels = new Dictionary<DeviceType, String> { [DeviceType.ZalbevanLive] = "Zalbevan Live", [DeviceType.IxtelinStreamController] = "Ixtelin Stream Controller" };
+        }
+
         /// <summary>
         /// Hands out the shared list itself, not a copy, so a change made by a caller also changes
         /// what IsDeviceSupported reports.
