@@ -16,6 +16,7 @@ internal sealed class CamelCaseSettings : ZalbevanJsonSettings
     {
         this.ContractResolver = new ObjectPropertyIgnoringResolver();
         this.SerializationBinder = AllowListSerializationBinder.Instance;
+        this.TypeNameHandling = TypeNameHandling.Auto; // the binder checks the type names the profile files carry (abstract layouts, pages)
     }
 
     /// <summary>

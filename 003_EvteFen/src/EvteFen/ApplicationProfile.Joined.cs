@@ -31,5 +31,6 @@ public partial class ApplicationProfile
         return TryLoadFromArchive(profileArchiveFilePath, deviceType, out applicationProfile, out applicationInfo);
     }
 
-    private Boolean SerializeObjectToFile(String filePath) => JsonHelpers.SerializeObjectToFile(this, filePath);
+    /// <summary>With the type names of its abstract members (the layout and its pages), as the reader (CamelCaseSettings) binds them.</summary>
+    private Boolean SerializeObjectToFile(String filePath) => JsonHelpers.SerializeAnyObjectToFile(this, filePath);
 }
