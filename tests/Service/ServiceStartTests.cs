@@ -1,0 +1,76 @@
+namespace Zalbevan.Tests.Service
+{
+    using System;
+    using System.IO;
+    using System.Runtime.CompilerServices;
+    using System.Threading;
+
+    using BeldaZo.Native;
+    using NativeMac.Native;
+
+    using Xunit;
+
+    // The service owns the machine's message server names: its tests run alone, after the parallel ones.
+    [CollectionDefinition(nameof(ServiceStartTests), DisableParallelization = true)]
+    public class ServiceStartTestsCollection
+    {
+    }
+
+    [Collection(nameof(ServiceStartTests))]
+    public class ServiceStartTests
+    {
+        /// <summary>
+        /// The start program's path: native layer, service, Start; then a client of the control bus
+        /// pings the running service and stops it, and the service reports it stopped.
+        /// </summary>
+        [Fact]
+        public void TheServiceStartsAnswersPingOnTheControlBusAndStopsWhenAskedTo()
+        {
+            DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                using var stopped = new ManualResetEventSlim(false);
+                service.Stopped += (sender, e) => stopped.Set();
+
+                Assert.True(service.Start());
+                Assert.True(service.IsStarted);
+
+                using var client = new ZalbevanMessageSimpleClient { ChannelName = "ControlBus", MessageTimeout = 10 };
+                Assert.True(client.Connect(global::EvteFen.ControlBus.GetServerName(), "service test"));
+
+                var ping = new ZalbevanMessageRequest("Ping");
+                ping.Parameters[global::EvteFen.MessageCommands.CommandParameterDelay] = "150";
+                Assert.True(client.SendAndReceiveMessage(ping, out var pong));
+                Assert.Equal(300, pong.GetDataAsObject<Int32>());
+
+                Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("StopService"), out _));
+                Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)));
+                Assert.False(service.IsStarted);
+            }
+            finally
+            {
+                nativeApi.Stop();
+            }
+        }
+
+        /// <summary>
+        /// The primary plugins where the service loads them, as the start program's build puts them
+        /// (ServiceHost/deploy-plugins.targets): PluginsDefault/name/bin/mac and its metadata.
+        /// </summary>
+        private static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
+        {
+            var hostDirectory = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFilePath), "..", "..", "ServiceHost"));
+            foreach (var (name, assembly) in new[] { ("Generic", "GenericPlugin.dll"), ("DefaultMac", "DefaultMacPlugin.dll") })
+            {
+                var packageDirectory = Path.Combine(AppContext.BaseDirectory, "PluginsDefault", name);
+                Directory.CreateDirectory(Path.Combine(packageDirectory, "bin", "mac"));
+                Directory.CreateDirectory(Path.Combine(packageDirectory, "metadata"));
+                File.Copy(Path.Combine(AppContext.BaseDirectory, assembly), Path.Combine(packageDirectory, "bin", "mac", assembly), true);
+                File.Copy(Path.Combine(hostDirectory, "Plugins", name, "metadata", "LibraryPackage.yaml"), Path.Combine(packageDirectory, "metadata", "LibraryPackage.yaml"), true);
+            }
+        }
+    }
+}
