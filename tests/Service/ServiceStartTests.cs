@@ -56,6 +56,41 @@ namespace Zalbevan.Tests.Service
             }
         }
 
+        private class ServiceStatus
+        {
+            public String Version { get; set; }
+
+            public Int64 Uptime { get; set; }
+        }
+
+        /// <summary>
+        /// A client of the service's message server reads the service state on the core channel.
+        /// </summary>
+        [Fact]
+        public void TheServiceStateIsReadOverTheMessageServer()
+        {
+            DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+
+                using var client = new ZalbevanMessageSimpleClient { ChannelName = global::EvteFen.MessageChannelNames.Core, MessageTimeout = 10 };
+                Assert.True(client.Connect(global::EvteFen.ServiceStrings.MessageServerName, "service test"));
+                Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetServiceStatus"), out var answer));
+                var status = answer.GetDataAsObject<ServiceStatus>();
+                Assert.Equal(Helpers.ZalbevanSoftwareVersion.ToString(), status.Version);
+                Assert.True(status.Uptime >= 0);
+                client.Disconnect();
+            }
+            finally
+            {
+                nativeApi.Stop();
+            }
+        }
+
         /// <summary>
         /// The primary plugins where the service loads them, as the start program's build puts them
         /// (ServiceHost/deploy-plugins.targets): PluginsDefault/name/bin/mac and its metadata.
