@@ -64,7 +64,7 @@ namespace EvteFen
 
             try
             {
-                var jsonText = ZipHelpers.ExtractTextFile(this._fileName, "profile/info.json");
+                var jsonText = ZipHelpers.ExtractTextFile(this._fileName, ApplicationProfile.ProfileFileName);
                 if (jsonText == null)
                 {
                     Tracer.Warning("ApplicationProfileArchive.TryReadProfileInfo: Info not found");
@@ -90,7 +90,7 @@ namespace EvteFen
         {
             try
             {
-                var jsonText = ZipHelpers.ExtractTextFile(this._fileName, "profile/profile.json");
+                var jsonText = ZipHelpers.ExtractTextFile(this._fileName, ApplicationProfile.ProfileFileName);
                 if (jsonText == null)
                 {
                     Tracer.Warning("ApplicationProfileArchive.ReadProfile: Profile not found");
@@ -213,8 +213,8 @@ namespace EvteFen
                     return null;
                 }
 
-                var sourceProfilePath = Path.Combine(profileDirectoryPath, ApplicationProfile.ProfileFileName);
-                var targetProfilePath = tempDirectory.MakeFilePath(ApplicationProfile.ProfileFileName);
+                var sourceProfilePath = Path.Combine(profileDirectoryPath, "app/info.json"); // the application file Create writes; the converter reads it two folders above the profile
+                var targetProfilePath = tempDirectory.MakeFilePath(ApplicationConstants.ApplicationConfigurationFileName);
 
                 if (File.Exists(sourceProfilePath))
                 {

@@ -15,6 +15,12 @@ namespace EvteFen
             this.DisplayName = displayName;
         }
 
+        /// <summary>For the JSON reader: the entries come from the Parameters property (a copy that keeps references can't pass them to the constructor).</summary>
+        [Newtonsoft.Json.JsonConstructor]
+        private ProfileLayoutWheelPage()
+        {
+        }
+
         public String TemplateName { get; set; }
 
         public StringDictionaryNoCase Parameters { get => this.parameters; set => this.parameters = value; }
