@@ -56,6 +56,33 @@ namespace Zalbevan.Tests.Service
             }
         }
 
+        /// <summary>
+        /// The screen lock and unlock the native layer reports reach the running service.
+        /// </summary>
+        [Fact]
+        public void ScreenLockAndUnlockFromTheNativeLayerReachTheService()
+        {
+            DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+                Assert.False(service.IsSystemLocked);
+
+                Foundation.NSDistributedNotificationCenter.DefaultCenter.PostNotificationName("com.apple.screenIsLocked");
+                Assert.True(SpinWait.SpinUntil(() => service.IsSystemLocked, TimeSpan.FromSeconds(10)));
+
+                Foundation.NSDistributedNotificationCenter.DefaultCenter.PostNotificationName("com.apple.screenIsUnlocked");
+                Assert.True(SpinWait.SpinUntil(() => !service.IsSystemLocked, TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                nativeApi.Stop();
+            }
+        }
+
         private class ServiceStatus
         {
             public String Version { get; set; }
