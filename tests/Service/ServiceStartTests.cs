@@ -2,8 +2,12 @@ namespace Zalbevan.Tests.Service
 {
     using System;
     using System.IO;
+    using System.Net.WebSockets;
     using System.Runtime.CompilerServices;
+    using System.Text;
     using System.Threading;
+
+    using Newtonsoft.Json.Linq;
 
     using BeldaZo.Native;
     using NativeMac.Native;
@@ -49,6 +53,48 @@ namespace Zalbevan.Tests.Service
                 Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("StopService"), out _));
                 Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)));
                 Assert.False(service.IsStarted);
+            }
+            finally
+            {
+                nativeApi.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A websocket client reads the service state from the API on the port the service wrote.
+        /// </summary>
+        [Fact]
+        public void TheServiceStateIsReadOverTheWebsocketApi()
+        {
+            DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+
+                var port = Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim());
+                using var client = new ClientWebSocket();
+                client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
+                Assert.Equal(WebSocketState.Open, client.State);
+
+                var request = Encoding.UTF8.GetBytes("{\"Id\":7,\"Name\":\"GetServiceState\"}");
+                client.SendAsync(request, WebSocketMessageType.Text, true, CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
+
+                var buffer = new Byte[1 << 20];
+                var count = 0;
+                WebSocketReceiveResult received;
+                do
+                {
+                    received = client.ReceiveAsync(new ArraySegment<Byte>(buffer, count, buffer.Length - count), new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token).Result;
+                    count += received.Count;
+                }
+                while (!received.EndOfMessage);
+
+                var response = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, count));
+                Assert.Equal(7, response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>());
+                Assert.Null(response.GetValue("Error", StringComparison.OrdinalIgnoreCase)?.ToObject<Object>());
             }
             finally
             {
