@@ -32,13 +32,23 @@ namespace Zalbevan.Tests.ConfigApi
         private Int32 _lastId;
 
         public ConfigApiService()
+            : this(Path.Combine(Path.GetTempPath(), "zb-configapi-" + Guid.NewGuid().ToString("N").Substring(0, 8)))
         {
-            this.RootDirectory = Path.Combine(Path.GetTempPath(), "zb-configapi-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        }
+
+        /// <summary>A service on the data an earlier one left in that folder (it keeps the folder).</summary>
+        internal ConfigApiService(String rootDirectory)
+        {
+            this.KeepFiles = Directory.Exists(rootDirectory);
+            this.RootDirectory = rootDirectory;
             this.DataDirectory = Path.Combine(this.RootDirectory, "data");
             this.TempDirectory = Path.Combine(this.RootDirectory, "temp");
             Directory.CreateDirectory(this.DataDirectory);
             Directory.CreateDirectory(this.TempDirectory);
             Directory.CreateDirectory(Path.Combine(this.RootDirectory, "common"));
+
+            var portFile = Path.Combine(this.TempDirectory, "port.txt");
+            File.Delete(portFile);
 
             var hostDirectory = FindHostDirectory();
             var startInfo = new ProcessStartInfo("dotnet")
@@ -61,7 +71,6 @@ namespace Zalbevan.Tests.ConfigApi
             this._process.BeginErrorReadLine();
 
             // The service writes its port once the API listens.
-            var portFile = Path.Combine(this.TempDirectory, "port.txt");
             var stopwatch = Stopwatch.StartNew();
             while (!File.Exists(portFile) || String.IsNullOrWhiteSpace(File.ReadAllText(portFile)))
             {
@@ -79,6 +88,9 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         public String RootDirectory { get; }
+
+        /// <summary>Leaves the folder in place when the service stops (for a service started on it again).</summary>
+        public Boolean KeepFiles { get; set; }
 
         public String DataDirectory { get; }
 
@@ -177,7 +189,10 @@ namespace Zalbevan.Tests.ConfigApi
             this._process.Dispose();
             try
             {
-                Directory.Delete(this.RootDirectory, true);
+                if (!this.KeepFiles)
+                {
+                    Directory.Delete(this.RootDirectory, true);
+                }
             }
             catch (Exception)
             {

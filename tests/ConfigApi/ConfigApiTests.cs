@@ -1,0 +1,207 @@
+namespace Zalbevan.Tests.ConfigApi
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+
+    using Newtonsoft.Json.Linq;
+
+    using Xunit;
+
+    /// <summary>
+    /// The configuration API (websocket /api/v1) of the running service, one request group a test:
+    /// each test makes its own application and profile, works on them through the API, and reads
+    /// the result back from the service and from the files the service writes.
+    /// </summary>
+    [Collection("ConfigApi")]
+    public sealed class ConfigApiTests : IClassFixture<ConfigApiService>
+    {
+        private const String DeviceType = "ZalbevanCt";
+
+        private const String ModeName = "Default";
+
+        private readonly ConfigApiService _service;
+
+        public ConfigApiTests(ConfigApiService service) => this._service = service;
+
+        [Fact]
+        public void Applications_AreCreatedRenamedDisabledAndMadeCurrent()
+        {
+            var (application, _) = this.CreateApplication("cfgtest-apps.app", "Apps");
+
+            Assert.True((Boolean)this._service.Call("modifyApplication", new { applicationName = application, displayName = "Renamed App", description = "made by the test" }));
+            Assert.True((Boolean)this._service.Call("enableApplication", new { deviceType = DeviceType, applicationName = application, enable = false }));
+
+            var item = this.FindApplication(application);
+            Assert.Equal("Renamed App", (String)item["DisplayName"]);
+            Assert.False((Boolean)item["IsEnabled"]);
+            Assert.Contains("Renamed App", File.ReadAllText(Path.Combine(this.ApplicationDirectory(application), "ApplicationInfo.json")));
+
+            Assert.True((Boolean)this._service.Call("enableApplication", new { deviceType = DeviceType, applicationName = application, enable = true }));
+            Assert.True((Boolean)this._service.Call("setCurrentApplication", new { deviceType = DeviceType, applicationName = application }));
+            Assert.NotNull(this._service.Call("getServiceState")["FollowActiveApplications"]);
+        }
+
+        [Fact]
+        public void Profiles_AreDuplicatedRenamedAndSet_UnknownProfileGetsTheServiceError()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-profiles.app", "First");
+
+            var copy = (String)this._service.Call("duplicateApplicationProfile", this.Ids(application, profile, new { displayName = "Second", description = "a copy" }));
+            Assert.False(String.IsNullOrEmpty(copy));
+            Assert.True((Boolean)this._service.Call("modifyApplicationProfile", this.Ids(application, copy, new { displayName = "Second renamed", description = "changed" })));
+            Assert.True((Boolean)this._service.Call("setProfileSetting", this.Ids(application, profile, new { settingName = "cfgtest", settingValue = "42" })));
+            Assert.Equal("42", (String)this._service.Call("getProfileSetting", this.Ids(application, profile, new { settingName = "cfgtest" })));
+            Assert.NotNull(this._service.Call("getProfilePreview", this.Ids(application, profile))["ButtonPages"]);
+
+            var profiles = this._service.Call("getApplicationProfileList", new { deviceType = DeviceType });
+            Assert.Contains(profiles, p => (String)p["Name"] == copy && (String)p["DisplayName"] == "Second renamed");
+            Assert.Contains("Second renamed", File.ReadAllText(this.ProfileFile(application, copy)));
+            Assert.Contains("cfgtest", File.ReadAllText(this.ProfileFile(application, profile)));
+
+            var failed = this._service.Send("getProfileData", this.Ids(application, "no-such-profile"));
+            Assert.True((Boolean)failed["Failed"]);
+            Assert.Equal((Int32)ZalbevanErrorCodes.BadRequest, (Int32)failed["ErrorCode"]);
+            Assert.Contains("no-such-profile", (String)failed["ErrorMessage"]);
+        }
+
+        [Fact]
+        public void ProfilePackages_AreExportedParsedImportedAndSnapshotted()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-export.app", "Exported");
+            var archive = Path.Combine(this._service.RootDirectory, "exported.lzip");
+
+            Assert.True((Boolean)this._service.Call("exportApplicationProfile", this.Ids(application, profile, new { fileName = archive })));
+            Assert.True(File.Exists(archive));
+            Assert.Equal("Exported", (String)this._service.Call("parseApplicationProfileFile", new { fileName = archive })["DisplayName"]);
+
+            var imported = (String)this._service.Call("importApplicationProfile", new { deviceType = DeviceType, applicationName = application, fileName = archive, profileDisplayName = "Imported" });
+            Assert.NotEqual(profile, imported);
+            Assert.True(File.Exists(this.ProfileFile(application, imported)));
+
+            var other = (String)this._service.Call("importNewApplicationProfile", new { deviceType = DeviceType, fileName = archive, processOrBundleName = "cfgtest-imported.app", applicationDisplayName = "Imported App", profileDisplayName = "New" });
+            Assert.True(File.Exists(this.ProfileFile("cfgtest-imported.app", other)));
+            Assert.Equal("Imported App", (String)this.FindApplication("cfgtest-imported.app")["DisplayName"]);
+
+            var snapshot = (String)this._service.Call("createApplicationProfileSnapshot", this.Ids(application, profile));
+            Assert.Contains(this._service.DataFiles("*"), path => path.Contains(snapshot));
+            Assert.True((Boolean)this._service.Call("deleteApplicationProfileSnapshot", new { snapshotId = snapshot }));
+            Assert.True((Boolean)this._service.Call("setApplicationBackupSettings", data: new { Schedule = "Daily", DirectoryPath = Path.Combine(this._service.RootDirectory, "backups") }));
+        }
+
+        [Fact]
+        public void Workspaces_PagesAndControlActions_AreMadeAndSaved()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-layout.app", "Layout");
+
+            var workspace = this._service.Call("createWorkspace", this.Ids(application, profile, new { modeName = ModeName, displayName = "Second workspace" }));
+            var workspaceName = (String)workspace["Name"];
+            var pageName = (String)workspace["TouchPages"][0]["Name"];
+            Assert.True((Boolean)this._service.Call("modifyWorkspace", this.Ids(application, profile, new { modeName = ModeName, workspaceName, displayName = "Renamed workspace", description = "d" })));
+            Assert.True((Boolean)this._service.Call("setHomeWorkspace", this.Ids(application, profile, new { modeName = ModeName, workspaceName })));
+            Assert.NotNull(this._service.Call("createTouchPage", this.Ids(application, profile, new { modeName = ModeName, workspaceName, displayName = "Page 2" }))["Name"]);
+
+            var page = this._service.Call("modifyTouchPageControl", this.Ids(application, profile, new { modeName = ModeName, pageName, controlIndex = 3, actionType = "PressAction", actionName = "DefaultMac___alttab" }));
+            Assert.Equal("DefaultMac___alttab", (String)page["Controls"][3]["PressAction"]);
+
+            var layout = JObject.Parse(File.ReadAllText(this.ProfileFile(application, profile)))["Layout"]["LayoutModes"][0];
+            Assert.Equal(workspaceName, (String)layout["HomeWorkspaceName"]);
+            Assert.Contains(layout["Workspaces"], w => (String)w["DisplayName"] == "Renamed workspace");
+            Assert.Contains("DefaultMac___alttab", layout["TouchPages"].ToString());
+        }
+
+        [Fact]
+        public void ProfileActionsAndMacros_AreCreatedInGroups()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-actions.app", "Actions");
+
+            Assert.NotNull((String)this._service.Call("createProfileCommandGroup", this.Ids(application, profile, new { groupName = "Group", superGroupName = "Super" })));
+            var command = (String)this._service.Call("createProfileCommand", this.Ids(application, profile, new { actionName = "DefaultMac___alttab", parameterName = "p1", displayName = "My command", description = "d", groupName = "Group", superGroupName = "Super" }));
+            var action = this._service.Call("getProfileAction", this.Ids(application, profile, new { actionName = command }));
+            Assert.Equal("My command", (String)action["DisplayName"]);
+            Assert.Equal("DefaultMac___alttab", (String)action["TemplateActionName"]);
+
+            var macro = (String)this._service.Call("createMacroCommand", this.Ids(application, profile), new { DisplayName = "My macro", GroupName = "Macros" });
+            var macros = this._service.Call("getMacroList", this.Ids(application, profile));
+            Assert.Contains(macros["MacroCommands"], m => (String)m["Name"] == macro && (String)m["DisplayName"] == "My macro");
+
+            var file = File.ReadAllText(this.ProfileFile(application, profile));
+            Assert.Contains("My command", file);
+            Assert.Contains("My macro", file);
+        }
+
+        [Fact]
+        public void Macros_AreCopiedAndPastedIntoAnotherProfile()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-paste.app", "Source");
+            var target = (String)this._service.Call("duplicateApplicationProfile", this.Ids(application, profile, new { displayName = "Target", description = "t" }));
+
+            var macro = (String)this._service.Call("createMacroCommand", this.Ids(application, profile), new { DisplayName = "Copied macro", GroupName = "Macros" });
+            Assert.True((Boolean)this._service.Call("copyMacro", this.Ids(application, profile, new { macroName = macro })));
+            Assert.Equal("Copied macro", (String)this._service.Call("getCopiedMacro")["DisplayName"]);
+
+            var pasted = (String)this._service.Call("pasteMacro", this.Ids(application, target, new { groupName = "Pasted" }));
+            var macros = this._service.Call("getMacroList", this.Ids(application, target));
+            Assert.Contains(macros["MacroCommands"], m => (String)m["Name"] == pasted && (String)m["DisplayName"] == "Copied macro");
+            Assert.Contains("Copied macro", File.ReadAllText(this.ProfileFile(application, target)));
+        }
+
+        [Fact]
+        public void ActionColoursAndMetadata_AreSetAndReadBack()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-icons.app", "Icons");
+            var command = (String)this._service.Call("createProfileCommand", this.Ids(application, profile, new { actionName = "DefaultMac___alttab", parameterName = "p1", displayName = "Coloured", description = "d" }));
+
+            Assert.True((Boolean)this._service.Call("setProfileActionColor", this.Ids(application, profile, new { actionName = command, color = 4278190335u })));
+            Assert.Equal(4278190335u, (UInt32)this._service.Call("getProfileActionColor", this.Ids(application, profile, new { actionName = command })));
+            Assert.True((Boolean)this._service.Call("setProfileActionMetadata", this.Ids(application, profile, new { actionName = command, metadataName = "note" }), new { text = "hello" }));
+            Assert.Equal("hello", (String)this._service.Call("getProfileActionMetadata", this.Ids(application, profile, new { actionName = command, metadataName = "note" }))["text"]);
+            Assert.NotEmpty(this._service.Call("getRgbColorPalette")["NormalColors"]);
+
+            Assert.Contains(Directory.GetFiles(this.ProfileDirectory(application, profile), "*", SearchOption.AllDirectories), path => File.ReadAllText(path).Contains("4278190335"));
+        }
+
+        [Fact]
+        public void Settings_ServiceExtendedDeviceLanguageAndMessageCentre()
+        {
+            Assert.True((Boolean)this._service.Call("setServiceSettings", new { settingName = "alwaysShowEncoderPage", settingValue = "true" }));
+            Assert.True((Boolean)this._service.Call("setExtendedDeviceSettings", new { settingName = "displayBrightness", settingValue = "55" }));
+            Assert.Equal(55, (Int32)this._service.Call("getExtendedDeviceSettings")["DisplayBrightness"]);
+            Assert.True((Boolean)this._service.Call("setCurrentLanguage", new { language = "en-US" }));
+            Assert.NotNull(this._service.Call("getMessageCenterItems"));
+
+            var failed = this._service.Send("setServiceSettings", new { settingName = "noSuchSetting", settingValue = "1" });
+            Assert.Equal((Int32)ZalbevanErrorCodes.InvalidParameter, (Int32)failed["ErrorCode"]);
+        }
+
+        private (String Application, String Profile) CreateApplication(String bundleName, String profileDisplayName)
+        {
+            var profile = (String)this._service.Call("createNewApplicationProfile", new { deviceType = DeviceType, processOrBundleName = bundleName, applicationDisplayName = bundleName, profileDisplayName });
+            Assert.False(String.IsNullOrEmpty(profile));
+            return (bundleName.ToLowerInvariant(), profile);
+        }
+
+        private JObject Ids(String application, String profile, Object more = null)
+        {
+            var ids = new JObject { ["deviceType"] = DeviceType, ["applicationName"] = application, ["profileName"] = profile };
+            if (more != null)
+            {
+                ids.Merge(JObject.FromObject(more));
+            }
+
+            return ids;
+        }
+
+        private JToken FindApplication(String application)
+            => this._service.Call("getApplicationList", new { deviceType = DeviceType }).Single(item => (String)item["Name"] == application);
+
+        private String ApplicationDirectory(String application)
+            => Path.Combine(this._service.DataDirectory, "Applications", DeviceType, application);
+
+        private String ProfileDirectory(String application, String profile)
+            => Path.Combine(this.ApplicationDirectory(application), "Profiles", profile);
+
+        private String ProfileFile(String application, String profile)
+            => Path.Combine(this.ProfileDirectory(application, profile), "ProfileInfo.json");
+    }
+}
