@@ -213,9 +213,10 @@ namespace Zalbevan
             return value.Substring(startIndex, Math.Min(length, value.Length - startIndex));
         }
 
-        /// <summary>True for a usable file name: not empty, no characters that a file system refuses, not "." or "..".</summary>
+        /// <summary>True for a usable file name: not empty, no characters that this machine's file system refuses (the
+        /// service's own folder names such as "*DefaultMac" are valid here), not "." or "..".</summary>
         public static Boolean IsSafeFileName(this String value)
-            => !String.IsNullOrWhiteSpace(value) && value != "." && value != ".." && value == IoHelpers.ReplaceInvalidFileNameChars(value, null);
+            => !String.IsNullOrWhiteSpace(value) && value != "." && value != ".." && value.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0;
 
         /// <summary>The first characters for logs, with "..." when there are more.</summary>
         public static String GetExtract(this String value, Int32 maxLength = 100)

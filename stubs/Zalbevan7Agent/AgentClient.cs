@@ -184,7 +184,7 @@ namespace Zalbevan7Agent
                 DisplayArea = new { Shape = "Rectangle", Location = new { X = 0, Y = 0, Width = Columns * KeySize, Height = Rows * KeySize } },
                 ButtonsAreas = keys,
                 KeepAliveTimeoutMin = 5,
-                KeepAliveTimeoutMax = 60,
+                KeepAliveTimeoutMax = 300,
                 ImageWidth = Columns * KeySize,
                 ImageHeight = Rows * KeySize,
             };
