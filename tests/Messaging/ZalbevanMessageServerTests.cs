@@ -41,6 +41,7 @@ namespace Zalbevan.Tests.Messaging
             server.AddChannel(handler);
             var serverName = NewServerName();
             Assert.True(server.Start(serverName));
+            Assert.False(new ZalbevanMessageServer().Start(serverName), "a second server took the name");
             using var client = new ZalbevanMessageSimpleClient { ChannelName = "calculator", MessageTimeout = 10 };
             try
             {
