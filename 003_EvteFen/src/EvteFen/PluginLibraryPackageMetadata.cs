@@ -22,6 +22,8 @@ namespace EvteFen
 
         public const String VirtualPluginType = "virtual";
 
+        public const String RemotePluginType = "remote";
+
         /// <summary>The file of the plugin's largest icon, in the package's icons directory.</summary>
         public const String Icon256x256FileName = "Icon256x256.png";
 
@@ -100,6 +102,9 @@ namespace EvteFen
 
         [YamlIgnore]
         public Boolean IsVirtualPlugin => String.Equals(this.PluginType, VirtualPluginType, StringComparison.OrdinalIgnoreCase);
+
+        [YamlIgnore]
+        public Boolean IsRemotePlugin => String.Equals(this.PluginType, RemotePluginType, StringComparison.OrdinalIgnoreCase);
 
         public PluginRuntimeType GetPluginRuntime()
             => Enum.TryParse<PluginRuntimeType>(this.PluginRuntime, true, out var runtimeType) ? runtimeType : PluginRuntimeType.Unknown;

@@ -231,6 +231,17 @@ namespace EvteFen
                         return this.CreateCrashedOnLoadPluginContext(pluginDirectoryPath, metadata, protect, out context);
                     }
                 }
+                if (metadata.IsRemotePlugin)
+                {
+                    if (this.CreateRemotePluginContext(pluginDirectoryPath, metadata, out context))
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return this.CreateCrashedOnLoadPluginContext(pluginDirectoryPath, metadata, protect, out context);
+                    }
+                }
                 log.Error("Plugin type not supported, type=\"" + metadata.PluginType + "\"");
                 return this.CreateCrashedOnLoadPluginContext(pluginDirectoryPath, metadata, protect, out context);
 

@@ -104,6 +104,24 @@ namespace EvteFen
             return true;
         }
 
+        /// <summary>
+        /// A remote plugin runs in a process of its own that connects back to the /remote endpoint; it
+        /// is registered with the endpoint once its load succeeded, and UnloadPlugin removes it again.
+        /// </summary>
+        private Boolean CreateRemotePluginContext(String pluginPackageDirectoryPath, PluginLibraryPackageMetadata pluginPackageMetaData, out PluginContext pluginContext)
+        {
+            pluginContext = null;
+            var remotePlugin = new RemotePlugin(pluginPackageDirectoryPath, pluginPackageMetaData, this.RemotePluginMessageHandler);
+            if (!remotePlugin.InvokeInternalLoad(new RemotePluginApplication(pluginPackageMetaData), this.nativeApi))
+            {
+                return false;
+            }
+
+            pluginContext = new PluginContext(remotePlugin, assemblyLoadContext: null, isUnloadable: true, pluginPackageMetaData);
+            this.RemotePluginMessageHandler.AddPlugin(remotePlugin);
+            return true;
+        }
+
         public List<DisabledPlugin> GetDisabledPlugins(DeviceType deviceTypes)
             => this.pluginsByName.Values.OfType<DisabledPlugin>().Where(disabledPlugin => disabledPlugin.IsSupportedByAnyDevice(deviceTypes)).ToList();
 

@@ -1,0 +1,147 @@
+namespace Zalbevan.Tests.PluginJobs
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+
+    using Newtonsoft.Json.Linq;
+
+    using Xunit;
+
+    using Zalbevan.Tests.ConfigApi;
+
+    using ServiceStrings = global::EvteFen.ServiceStrings;
+
+    /// <summary>
+    /// The plugin jobs from the service's start (ServiceHost, through the configuration API's fixture): a plugin
+    /// package made for them installed from its file, listed, unloaded, reloaded and uninstalled, its approval as an
+    /// unsigned plugin, developer mode, and the colours of a plugin. In the ConfigApi collection: one service at a time
+    /// owns the message server's and the control bus's names.
+    /// </summary>
+    [Collection("ConfigApi")]
+    public sealed class PluginJobsTests : IClassFixture<PluginJobsTests.Service>
+    {
+        private const String DeviceType = "ZalbevanCt";
+
+        private readonly ConfigApiService _service;
+
+        public PluginJobsTests(Service service) => this._service = service.ConfigApi;
+
+        /// <summary>One service for the class's tests, started as the configuration API's tests start it.</summary>
+        public sealed class Service : IDisposable
+        {
+            public ConfigApiService ConfigApi { get; } = new ConfigApiService();
+
+            public void Dispose() => this.ConfigApi.Dispose();
+        }
+
+        [Fact]
+        public void PluginPackage_IsInstalledFromItsFileAndUninstalled()
+        {
+            var package = PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsInstall");
+
+            Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = package }));
+            WaitUntil(() => this.FindPlugin("ZbJobsInstall") != null, "the installed plugin is listed");
+            Assert.Contains(this._service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsInstall" + Path.DirectorySeparatorChar));
+
+            Assert.True((Boolean)this._service.Call("uninstallPlugin", new { pluginName = "ZbJobsInstall" }));
+            WaitUntil(() => this.FindPlugin("ZbJobsInstall") == null, "the uninstalled plugin is no longer listed");
+            Assert.DoesNotContain(this._service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsInstall" + Path.DirectorySeparatorChar));
+        }
+
+        [Fact]
+        public void Catalogue_ListsPlugins_UnloadsAndReloadsOne_SetsAndResetsItsColors()
+        {
+            Assert.NotNull(this.FindPlugin("DefaultMac"));
+            var package = PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsCatalogue");
+            this.Install(package, "ZbJobsCatalogue");
+
+            this.ProcessUrl("zalbevan://plugin/ZbJobsCatalogue/unload");
+            WaitUntil(() => this.FindPlugin("ZbJobsCatalogue") == null, "the unloaded plugin is no longer listed");
+            this.ProcessUrl("zalbevan://plugin/ZbJobsCatalogue/reload");
+            WaitUntil(() => this.FindPlugin("ZbJobsCatalogue") != null, "the reloaded plugin is listed again");
+
+            var colors = this._service.Call("setPluginColors", new { pluginName = "DefaultMac", pixelCount = 0x00FF0000u, debossRimPixelCount = 0x0000FF00u, bezelPixelCount = 0x000000FFu });
+            Assert.NotNull(colors);
+            Assert.Equal(colors.ToString(), this._service.Call("getPluginColors", new { pluginName = "DefaultMac" }).ToString());
+            var reset = this._service.Call("resetPluginColors", new { pluginName = "DefaultMac" });
+            Assert.NotEqual(colors.ToString(), reset.ToString());
+        }
+
+        [Fact]
+        public void DeveloperSupport_DeveloperModeIsPersisted_UnsafePluginApprovalIsAnswered()
+        {
+            this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsUnsafe"), "ZbJobsUnsafe");
+
+            using (var pluginManagement = new ZalbevanMessageSimpleClient { ChannelName = ServiceStrings.PluginManagementChannelName })
+            {
+                Assert.True(pluginManagement.Connect(ServiceStrings.MessageServerName, "PluginJobsTests"));
+                // The developer profile of the service: a setting in the service's settings file.
+                this.ProcessUrl("zalbevan://developer/profile-on");
+                WaitUntil(() => this._service.DataFiles("Settings.json").Any(IsDeveloperModeOn), "developer mode is on in the settings");
+
+                Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("AllowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out var allowed), "AllowUnsafePlugins failed");
+                Assert.True((Boolean)JToken.FromObject(allowed.Data));
+                Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("DisallowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out _), "DisallowUnsafePlugins failed");
+                Assert.True((Boolean)this.FindPlugin("ZbJobsUnsafe")["IsEnabled"]);
+            }
+        }
+
+        [Fact]
+        public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
+        {
+            // The service's .NET 10 plugin runtime is this machine's dotnet; it runs the stand-in plugin host.
+            var runtimePath = Path.Combine(this._service.DataDirectory, "Server", "DotNet", "v10", "dotnet");
+            Directory.CreateDirectory(Path.GetDirectoryName(runtimePath));
+            if (!File.Exists(runtimePath))
+            {
+                File.CreateSymbolicLink(runtimePath, Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? Environment.ProcessPath);
+            }
+
+            var package = PluginPackageFile.CreateRemote(this._service.RootDirectory, "ZbJobsRemote", Path.Combine(AppContext.BaseDirectory, "RemotePluginHost.dll"));
+            this.Install(package, "ZbJobsRemote");
+
+            var actions = this._service.Call("getPluginActions", new { pluginName = "ZbJobsRemote" }).ToString();
+            Assert.Contains("Count", actions);
+            Assert.Contains("Level", actions);
+        }
+
+        /// <summary>Whether the settings file (which the service replaces as it saves it) holds developer mode on.</summary>
+        private static Boolean IsDeveloperModeOn(String settingsPath)
+        {
+            try
+            {
+                return JObject.Parse(File.ReadAllText(settingsPath)).SelectTokens("..DeveloperMode").Any(value => value.Type == JTokenType.Boolean && (Boolean)value);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>Installs the package from its file and waits until the catalogue lists its plugin.</summary>
+        private void Install(String packagePath, String pluginName)
+        {
+            Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = packagePath }));
+            WaitUntil(() => this.FindPlugin(pluginName) != null, $"the installed plugin {pluginName} is listed");
+        }
+
+        /// <summary>The URL handler runs the URL in its queue; its result shows in the catalogue and the files.</summary>
+        private void ProcessUrl(String url) => Assert.True((Boolean)this._service.Call("processZalbevanUrl", new { url }));
+
+        private void WaitUntil(Func<Boolean> condition, String what)
+        {
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"not within 30 s: {what}. Output:\n{this._service.Output}");
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>The plugin's entry in the catalogue (loaded plugins first, then disabled ones); null when it is not listed.</summary>
+        private JObject FindPlugin(String pluginName)
+            => ((JArray)this._service.Call("getPlugins", new { deviceType = DeviceType })).OfType<JObject>()
+                .FirstOrDefault(plugin => pluginName.Equals((String)plugin["Name"], StringComparison.OrdinalIgnoreCase));
+    }
+}

@@ -1,0 +1,48 @@
+namespace Zalbevan.Tests.PluginJobs
+{
+    using System;
+    using System.IO;
+    using System.IO.Compression;
+
+    /// <summary>
+    /// A plugin package file made for the jobs: a zip (.lplug4) holding metadata/LibraryPackage.yaml and, for a
+    /// virtual plugin, its action list virtual/actions.json (one command with a shortcut); not signed.
+    /// </summary>
+    internal static class PluginPackageFile
+    {
+        /// <summary>A remote plugin: its host program (the entry point) runs on the service's .NET 10 plugin runtime.</summary>
+        public static String CreateRemote(String directory, String pluginName, String entryPointPath)
+            => Create(directory, pluginName, "1.0.0", $"pluginType: remote\npluginRuntime: DotNetV10\nentryPoint: {entryPointPath}\n", null);
+
+        public static String CreateVirtual(String directory, String pluginName, String version = "1.0.0")
+            => Create(directory, pluginName, version, "pluginType: virtual\n",
+                "{ \"Languages\": [ \"en-US\" ], \"GroupNames\": [ \"Tests\" ], " +
+                "\"Commands\": [ { \"Name\": \"Hello\", \"DisplayName\": \"Hello\", \"GroupName\": \"Tests\", \"Shortcuts\": { \"en-US\": \"Ctrl+H\" } } ], " +
+                "\"Adjustments\": [] }");
+
+        private static String Create(String directory, String pluginName, String version, String pluginTypeYaml, String virtualActionsJson)
+        {
+            var contentDirectory = Path.Combine(directory, pluginName + "-" + version);
+            Directory.CreateDirectory(Path.Combine(contentDirectory, "metadata"));
+            File.WriteAllText(Path.Combine(contentDirectory, "metadata", "LibraryPackage.yaml"),
+                "type: Plugin\n" +
+                $"name: {pluginName}\n" +
+                $"displayName: {pluginName} (made by the plugin job tests)\n" +
+                $"version: {version}\n" +
+                pluginTypeYaml +
+                "supportedOperatingSystems:\n" +
+                "  - mac\n" +
+                "  - win\n");
+            if (virtualActionsJson != null)
+            {
+                Directory.CreateDirectory(Path.Combine(contentDirectory, "virtual"));
+                File.WriteAllText(Path.Combine(contentDirectory, "virtual", "actions.json"), virtualActionsJson);
+            }
+
+            var packagePath = Path.Combine(directory, $"{pluginName}-{version}.lplug4");
+            File.Delete(packagePath);
+            ZipFile.CreateFromDirectory(contentDirectory, packagePath);
+            return packagePath;
+        }
+    }
+}
