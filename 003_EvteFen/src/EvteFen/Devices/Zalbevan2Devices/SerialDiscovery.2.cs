@@ -14,10 +14,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
     public class SerialDiscovery : DeviceDiscovery
     {
         private INativeUsbEvents _nativeUsbEvents;
-        private readonly DictionaryNoCase<NativeUsbDevice> _serialUsbDevices;
-        private readonly Object _syncRoot;
-        private readonly ThreadSafeBoolean _discoveryOnBusy;
-        private readonly System.Timers.Timer _timer;
+        private readonly DictionaryNoCase<NativeUsbDevice> _serialUsbDevices = new DictionaryNoCase<NativeUsbDevice>();
+        private readonly Object _syncRoot = new Object();
+        private readonly ThreadSafeBoolean _discoveryOnBusy = new ThreadSafeBoolean();
+        private readonly System.Timers.Timer _timer = new System.Timers.Timer();
 
         public SerialDiscovery(INativeApi nativeApi) : base(DeviceDiscoveryMediaType.Usb, typeof(SerialAdapter), nativeApi)
         {

@@ -10,8 +10,13 @@ namespace Zalbevan.Devices.Zalbevan2Devices
     /// </summary>
     public class LedRainbowScreenSaver : ScreenSaver
     {
-        private readonly System.Timers.Timer _timer;
-        private readonly UInt32[] _rainbowColors;
+        private readonly System.Timers.Timer _timer = new System.Timers.Timer(100);
+        private readonly UInt32[] _rainbowColors = new UInt32[] {
+                0xFF0000, 0xFF1600, 0xFF2B00, 0xFF4000, 0xFF5500, 0xFF6A00, 0xFF8000, 0xFF9500, 0xFFAA00,
+                0xFFBF00, 0xFFD500, 0xFFEA00, 0xFFFF00, 0xD5FF00, 0xAAFF00, 0x80FF00, 0x55FF00, 0x2AFF00,
+                0x00FF00, 0x00FF2A, 0x00FF55, 0x00FF80, 0x00FFAA, 0x00FFD5, 0x00FFFF, 0x00D5FF, 0x00AAFF,
+                0x0080FF, 0x0055FF, 0x002AFF, 0x0000FF, 0x2A00FF, 0x5500FF, 0x8000FF, 0xAA00FF, 0xD500FF,
+                0xFF00FF, 0xFF00D5, 0xFF00AA, 0xFF0080, 0xFF0055, 0xFF002A };
         private UInt32[] _ledColors;
         private int _end;
         private int _NextIndex;
