@@ -48,7 +48,7 @@ internal sealed class JsonProfileReader : IDisposable
 
 			// open+read
 			this._streamReader = new StreamReader(path);
-			this._jsonReader = new JsonTextReader(this._streamReader);
+			this._jsonReader = new JsonTextReader(this._streamReader) { DateParseHandling = DateParseHandling.None }; // the timestamp is read as the text the writer wrote
 			this._jsonSerializer = new JsonSerializer()
 			{
 				Formatting = Formatting.None,
@@ -113,7 +113,7 @@ internal sealed class JsonProfileReader : IDisposable
 			return false;
 		}
 
-		actionInfo = this._jsonSerializer.Deserialize(this._jsonReader) as ProfileActionData;
+		actionInfo = this._jsonSerializer.Deserialize<ProfileActionData>(this._jsonReader);
 		return actionInfo != null;
 	}
 
@@ -158,7 +158,7 @@ internal sealed class JsonProfileReader : IDisposable
 		value = null;
 		if (this.TryReadProperty(propertyName) && this._jsonReader.Read())
 		{
-			value = this._jsonSerializer.Deserialize(this._jsonReader) as T;
+			value = this._jsonSerializer.Deserialize<T>(this._jsonReader);
 		}
 		return value != null;
 	}

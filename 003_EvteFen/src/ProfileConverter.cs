@@ -39,13 +39,10 @@ internal static class CopyPasteTempFile
 internal class ProfileActionData
 {
     /// <summary>
-    /// Live profile objects are left out of the JSON. Only colors, images and metadata are saved.
+    /// The copied action (one of the three) with its colors, images and metadata: paste reads them back.
     /// </summary>
-    [JsonIgnore]
     public ApplicationProfileMacro ProfileMacro { get; set; }
-    [JsonIgnore]
     public ApplicationAction ProfileAction1 { get; set; }
-    [JsonIgnore]
     public ApplicationProfileAction ProfileAction2 { get; set; }
 
     public List<StateColor> ActionColors { get; set; }

@@ -131,10 +131,18 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
-        public void Macros_AreCopiedAndPastedIntoAnotherProfile()
+        public void ProfileActionsAndMacros_AreCopiedAndPastedIntoAnotherProfile()
         {
             var (application, profile) = this.CreateApplication("cfgtest-paste.app", "Source");
             var target = (String)this._service.Call("duplicateApplicationProfile", this.Ids(application, profile, new { displayName = "Target", description = "t" }));
+
+            var command = (String)this._service.Call("createProfileCommand", this.Ids(application, profile, new { actionName = "DefaultMac___alttab", parameterName = "p1", displayName = "Copied command", description = "d", groupName = "Group", superGroupName = "Super" }));
+            Assert.True((Boolean)this._service.Call("setProfileActionColor", this.Ids(application, profile, new { actionName = command, color = 4278190335u })));
+            Assert.True((Boolean)this._service.Call("copyProfileActions", this.Ids(application, profile, new { operation = "Copy" }), new[] { command }));
+            Assert.True((Boolean)this._service.Call("canPasteProfileActions", this.Ids(application, target, new { superGroupName = "Super" })));
+            Assert.Contains("Super", this._service.Call("pasteProfileActions", this.Ids(application, target, new { superGroupName = "Super", groupName = "Pasted" }))["ModifiedSuperGroupNames"].Values<String>());
+            Assert.Contains("Copied command", this._service.Call("getProfileActions", this.Ids(application, target, new { superGroupName = "Super" })).ToString());
+            Assert.Contains("Copied command", File.ReadAllText(this.ProfileFile(application, target)));
 
             var macro = (String)this._service.Call("createMacroCommand", this.Ids(application, profile), new { DisplayName = "Copied macro", GroupName = "Macros" });
             Assert.True((Boolean)this._service.Call("copyMacro", this.Ids(application, profile, new { macroName = macro })));

@@ -1,0 +1,53 @@
+namespace Zalbevan.Tests.ConfigApi
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+
+    using Newtonsoft.Json.Linq;
+
+    using Xunit;
+
+    /// <summary>
+    /// Older data brought up to date when the service starts: the profile converters run over the
+    /// profile files the service finds (here the layout upgrader on a profile written before
+    /// workspaces were kept in every mode).
+    /// </summary>
+    [Collection("ConfigApi")]
+    public sealed class ProfileMigrationTests
+    {
+        [Fact]
+        public void OlderProfileWithoutWorkspaces_IsUpgradedAtStart()
+        {
+            String root;
+            String profileFile;
+            String profile;
+            using (var first = new ConfigApiService())
+            {
+                first.KeepFiles = true;
+                root = first.RootDirectory;
+                profile = (String)first.Call("createNewApplicationProfile", new { deviceType = "ZalbevanCt", processOrBundleName = "cfgtest-old.app", applicationDisplayName = "Old", profileDisplayName = "Old layout" });
+                profileFile = Path.Combine(first.DataDirectory, "Applications", "ZalbevanCt", "cfgtest-old.app", "Profiles", profile, "ProfileInfo.json");
+            }
+
+            // The profile as an older version left it: a mode without workspaces, its home naming none.
+            var json = JObject.Parse(File.ReadAllText(profileFile));
+            var mode = json["Layout"]["LayoutModes"][0];
+            mode["Workspaces"] = new JArray();
+            mode["HomeWorkspaceName"] = "missing";
+            File.WriteAllText(profileFile, json.ToString());
+
+            using (var second = new ConfigApiService(root))
+            {
+                second.KeepFiles = false;
+                var data = second.Call("getProfileData", new { deviceType = "ZalbevanCt", applicationName = "cfgtest-old.app", profileName = profile });
+                var upgraded = data["Layout"]["LayoutModes"][0];
+                var workspace = (String)upgraded["Workspaces"].Single()["Name"];
+                Assert.Equal(workspace, (String)upgraded["HomeWorkspaceName"]);
+
+                var saved = JObject.Parse(File.ReadAllText(profileFile))["Layout"]["LayoutModes"][0];
+                Assert.Equal(workspace, (String)saved["HomeWorkspaceName"]);
+            }
+        }
+    }
+}
