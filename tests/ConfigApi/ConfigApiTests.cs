@@ -43,7 +43,7 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
-        public void Profiles_AreDuplicatedRenamedAndSet_UnknownProfileGetsTheServiceError()
+        public void Profiles_AreDuplicatedRenamedSetAndDeleted_UnknownProfileGetsTheServiceError()
         {
             var (application, profile) = this.CreateApplication("cfgtest-profiles.app", "First");
 
@@ -59,6 +59,9 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.Contains("Second renamed", File.ReadAllText(this.ProfileFile(application, copy)));
             Assert.Contains("cfgtest", File.ReadAllText(this.ProfileFile(application, profile)));
 
+            Assert.True((Boolean)this._service.Call("deleteApplicationProfile", this.Ids(application, copy)));
+            Assert.False(Directory.Exists(this.ProfileDirectory(application, copy)));
+
             var failed = this._service.Send("getProfileData", this.Ids(application, "no-such-profile"));
             Assert.True((Boolean)failed["Failed"]);
             Assert.Equal((Int32)ZalbevanErrorCodes.BadRequest, (Int32)failed["ErrorCode"]);
@@ -66,7 +69,7 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
-        public void ProfilePackages_AreExportedParsedImportedAndSnapshotted()
+        public void ProfilePackages_AreExportedParsedImported_SnapshotsRestoreAndDelete()
         {
             var (application, profile) = this.CreateApplication("cfgtest-export.app", "Exported");
             var archive = Path.Combine(this._service.RootDirectory, "exported.lzip");
@@ -85,7 +88,14 @@ namespace Zalbevan.Tests.ConfigApi
 
             var snapshot = (String)this._service.Call("createApplicationProfileSnapshot", this.Ids(application, profile));
             Assert.Contains(this._service.DataFiles("*"), path => path.Contains(snapshot));
-            Assert.True((Boolean)this._service.Call("deleteApplicationProfileSnapshot", new { snapshotId = snapshot }));
+            Assert.True((Boolean)this._service.Call("modifyApplicationProfile", this.Ids(application, profile, new { displayName = "Changed after the snapshot", description = "c" })));
+            Assert.True((Boolean)this._service.Call("restoreApplicationProfileSnapshot", new { snapshotId = snapshot }));
+            Assert.Contains(this._service.Call("getApplicationProfileList", new { deviceType = DeviceType }), p => (String)p["Name"] == profile && (String)p["DisplayName"] == "Exported");
+            Assert.Contains("\"Exported\"", File.ReadAllText(this.ProfileFile(application, profile)));
+
+            var second = (String)this._service.Call("createApplicationProfileSnapshot", this.Ids(application, profile));
+            Assert.True((Boolean)this._service.Call("deleteApplicationProfileSnapshot", new { snapshotId = second }));
+            Assert.DoesNotContain(this._service.DataFiles("*"), path => path.Contains(second));
             Assert.True((Boolean)this._service.Call("setApplicationBackupSettings", data: new { Schedule = "Daily", DirectoryPath = Path.Combine(this._service.RootDirectory, "backups") }));
         }
 
