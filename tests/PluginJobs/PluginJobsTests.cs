@@ -88,6 +88,22 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void ActionEditorSession_OfADefaultPluginAction_ReportsControlValuesAndListBoxItemsUntilItIsFinished()
+        {
+            const String action = "DefaultMac___ExecuteAppleScript";
+            var states = new[] { new { Name = "applescript-subroutine", Value = "Main" } };
+
+            Assert.IsType<JArray>(this._service.Call("reportProfileActionEditorStarted", new { actionName = action }));
+            Assert.IsType<JArray>(this._service.Call("reportProfileActionControlValueChanged", new { actionName = action, controlName = "applescript-subroutine" }, states));
+            var items = this._service.Call("getProfileActionListboxItems", new { actionName = action, controlName = "applescript-subroutine" }, states);
+            Assert.Equal("applescript-subroutine", (String)items["ControlName"]);
+
+            Assert.True((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
+            // The session is over: a second finish of the same editor is ignored.
+            Assert.False((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
+        }
+
+        [Fact]
         public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
         {
             // The service's .NET 10 plugin runtime is this machine's dotnet; it runs the stand-in plugin host.
