@@ -20,6 +20,9 @@ namespace Zalbevan.Tests.ConfigApi
 
         private const String ModeName = "Default";
 
+        /// <summary>A 16x16 red PNG image.</summary>
+        private const String RedSquarePng = "iVBORw0KGgoAAAANSUhEUgAAABAAAAAQCAIAAACQkWg2AAAAF0lEQVR4nGP4z8BAEiJN9aiGUQ1DSgMAkPn/Afnh+ngAAAAASUVORK5CYII=";
+
         private readonly ConfigApiService _service;
 
         public ConfigApiTests(ConfigApiService service) => this._service = service;
@@ -165,7 +168,7 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
-        public void ActionColoursAndMetadata_AreSetAndReadBack()
+        public void ActionColoursMetadataImagesAndIcons_AreSetAndReadBack()
         {
             var (application, profile) = this.CreateApplication("cfgtest-icons.app", "Icons");
             var command = (String)this._service.Call("createProfileCommand", this.Ids(application, profile, new { actionName = "DefaultMac___alttab", parameterName = "p1", displayName = "Coloured", description = "d" }));
@@ -175,6 +178,11 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("setProfileActionMetadata", this.Ids(application, profile, new { actionName = command, metadataName = "note" }), new { text = "hello" }));
             Assert.Equal("hello", (String)this._service.Call("getProfileActionMetadata", this.Ids(application, profile, new { actionName = command, metadataName = "note" }))["text"]);
             Assert.NotEmpty(this._service.Call("getRgbColorPalette")["NormalColors"]);
+
+            Assert.True((Boolean)this._service.Call("setProfileActionImage", this.Ids(application, profile, new { actionName = command, image = RedSquarePng })));
+            Assert.Equal(RedSquarePng, (String)this._service.Call("getProfileActionImage", this.Ids(application, profile, new { actionName = command })));
+            var icon = this._service.Call("getActionIcon", this.Ids(application, profile, new { actionName = command }))["Icon"];
+            Assert.Equal(80, (Int32)this._service.Call("renderActionIcon", new { width = 80, height = 80 }, icon)["Width"]);
 
             Assert.Contains(Directory.GetFiles(this.ProfileDirectory(application, profile), "*", SearchOption.AllDirectories), path => File.ReadAllText(path).Contains("4278190335"));
         }

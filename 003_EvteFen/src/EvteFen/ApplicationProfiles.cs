@@ -536,6 +536,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
             }
 
             var filePath = this.GetActionImageFilePath(actionName, stateName);
+            IoHelpers.EnsureFileDirectoryExists(filePath);
             image.SaveToFile(filePath);
 
             this.OnLayoutModified(ProfileLayout20ItemType.WheelButton, actionName);
