@@ -1,0 +1,111 @@
+namespace Zalbevan.Tests.Cloud
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+
+    using Newtonsoft.Json.Linq;
+
+    using Xunit;
+
+    using Zalbevan.Stubs.Cloud;
+    using Zalbevan.Stubs.SignIn;
+    using Zalbevan.Tests.ConfigApi;
+
+    /// <summary>
+    /// The service as the README starts it, with its cloud and sign-in pointed at the stand-ins (stubs/Cloud,
+    /// stubs/SignIn, and the browser stand-in signin/xdg-open on its PATH), reached through its configuration API.
+    /// </summary>
+    public sealed class CloudService : IDisposable
+    {
+        public CloudService()
+        {
+            this.InboxDirectory = Directory.CreateTempSubdirectory("zb-cloud-inbox-").FullName;
+            this.Cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "cloud-data"), this.InboxDirectory);
+            this.Cloud.Start(CloudSignInTests.FreePort());
+            this.SignIn = new SignInServer(Directory.CreateTempSubdirectory("zb-cloud-authority-").FullName, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
+            this.SignIn.StartAsync(CloudSignInTests.FreePort()).Wait();
+
+            // The service's process inherits these (ConfigApiService starts it with this process's environment).
+            Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, this.Cloud.BaseUrl);
+            Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, this.SignIn.BaseUrl);
+            Environment.SetEnvironmentVariable("SSL_CERT_FILE", this.SignIn.CertificateBundlePath);
+            Environment.SetEnvironmentVariable("ZB_SIGNIN_CERT", this.SignIn.CertificatePemPath);
+            var browserDirectory = Path.Combine(AppContext.BaseDirectory, "signin");
+            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(browserDirectory, StringComparison.Ordinal))
+            {
+                Environment.SetEnvironmentVariable("PATH", browserDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            }
+
+            // The installed software's version (the setting that stands for the installed application's own), so
+            // that the service looks for an update of it.
+            var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-cloud-service-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.Combine(rootDirectory, "data"));
+            File.WriteAllText(Path.Combine(rootDirectory, "data", "Settings.json"), "{ \"EvteFenVersion\": { \"Updates\": \"6.0.0\" } }");
+            this.Service = new ConfigApiService(rootDirectory) { KeepFiles = false };
+        }
+
+        public CloudServer Cloud { get; }
+
+        public SignInServer SignIn { get; }
+
+        public String InboxDirectory { get; }
+
+        public ConfigApiService Service { get; }
+
+        public static void WaitFor(Func<Boolean> condition, String what, Int32 seconds = 30)
+            => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(seconds)), what);
+
+        public void Dispose()
+        {
+            this.Service.Dispose();
+            this.SignIn.DisposeAsync().AsTask().Wait();
+            this.Cloud.Dispose();
+        }
+    }
+
+    [Collection("ConfigApi")]
+    public class CloudServiceTests : IClassFixture<CloudService>
+    {
+        private readonly ConfigApiService _service;
+
+        public CloudServiceTests(CloudService cloud) => this._service = cloud.Service;
+
+        [Fact]
+        public void AccountUrlsSignTheUserInAndOutThroughTheCloudSignIn()
+        {
+            this._service.Call("processZalbevanUrl", new { url = "zalbevan://account/login" });
+            CloudService.WaitFor(() => (this._service.Call("getUserInfo") as JObject)?.Value<String>("Id") == "5b0c3f52-8d0e-4c55-9a4e-2f6a1c7d9e10", "signed in", 60);
+            Assert.Equal("Sample User", this._service.Call("getUserInfo").Value<String>("DisplayName"));
+
+            this._service.Call("processZalbevanUrl", new { url = "zalbevan://account/logout" });
+            CloudService.WaitFor(() => (this._service.Call("getUserInfo") as JObject) == null, "signed out");
+        }
+
+        [Fact]
+        public void SoftwareUpdateIsFoundAndDownloadedFromTheCloud()
+        {
+            CloudService.WaitFor(() => this._service.Call("getServiceState")["SoftwareUpdateInfo"]?.Type == JTokenType.Object, "update found");
+            var update = this._service.Call("getServiceState")["SoftwareUpdateInfo"];
+            Assert.Equal("6.2.0", update.Value<String>("Version"));
+
+            // What the service read of the cloud's answer describes the package the cloud serves.
+            var served = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "cloud-data", "updates", "mac-0", "6.2.0", "ZalbevanSoftware-6.2.0.pkg"));
+            Assert.Equal(served.Length, update.Value<Int32>("PackageSize"));
+            Assert.Equal(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(served)), update.Value<String>("PackageHash"));
+            Assert.Contains("Zalbevan 6.2.0", update.Value<String>("ReleaseInfo"));
+        }
+
+        [Fact]
+        public void MarketplacePackageIsInstalledFromTheCloud()
+        {
+            // Installing from the marketplace needs a signed-in user.
+            this._service.Call("loginUser");
+            CloudService.WaitFor(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
+
+            Assert.True((Boolean)this._service.Call("installLibraryPackageFromMarketplace", new { packageUrl = "SampleMedia" }));
+            CloudService.WaitFor(() => Directory.GetFiles(this._service.RootDirectory, "LibraryPackage.yaml", SearchOption.AllDirectories).Any(path => File.ReadAllText(path).Contains("name: SampleMedia")), "package installed", 60);
+        }
+    }
+}
