@@ -1,0 +1,91 @@
+namespace Zalbevan.Tests.Devices
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.IO;
+    using System.Linq;
+    using System.Runtime.CompilerServices;
+    using System.Threading;
+
+    using BeldaZo.Native;
+
+    using MacFrameworks;
+
+    using NativeMac.Native;
+
+    using Xunit;
+
+    using global::EvteFen.Devices.Zalbevan7Devices;
+
+    /// <summary>
+    /// A device as the running service drives it: the extended family's stand-in device (Agent3) is
+    /// found and gets a device state, a key given an action is rendered to the device's screen, and
+    /// a press on that key runs the action down to the native layer.
+    /// </summary>
+    [Collection(nameof(Zalbevan.Tests.Service.ServiceStartTests))]
+    public class DeviceServiceTests
+    {
+        [Fact]
+        public void TheServiceRendersTheDevicesPageAndAPressRunsTheKeysAction()
+        {
+            DeployPrimaryPlugins();
+            var agentDirectory = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent");
+            var imagesFile = Path.Combine(agentDirectory, "out", "images");
+            IoHelpers.DeleteFile(imagesFile);
+            var recorded = new BlockingCollection<MacHostEntry>();
+            Action<MacHostEntry> record = recorded.Add;
+            MacHost.Recorded += record;
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+
+                DeviceState70 deviceState = null;
+                Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState70>().FirstOrDefault()) != null, TimeSpan.FromSeconds(20)), "no device state");
+                var device = service.Zalbevan7DeviceManager.GetDevices().OfType<Zalbevan70Device>().Single();
+                Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 != null && device.IsStreaming(), TimeSpan.FromSeconds(10)), "device not streaming");
+
+                // Key 1 (control 0) gets the play/pause command; its image reaches the device.
+                var imagesBefore = File.Exists(imagesFile) ? Int32.Parse(File.ReadAllText(imagesFile)) : 0;
+                Assert.True(deviceState.ProfileState7.TryGetPage(ProfileLayoutWorkspace7PageType.Touch, out var page));
+                Assert.True(page.SetActionName(0, DeviceControlActionType.Button, "DefaultMac___playpause"));
+                service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image sent");
+
+                File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
+                {
+                    // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
+                    if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
+                    {
+                        return;
+                    }
+                }
+
+                Assert.Fail("the key's action did not run");
+            }
+            finally
+            {
+                MacHost.Recorded -= record;
+                nativeApi.Stop();
+            }
+        }
+
+        /// <summary>The primary plugins where the service loads them (as ServiceHost/deploy-plugins.targets puts them).</summary>
+        private static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
+        {
+            var hostDirectory = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFilePath), "..", "..", "ServiceHost"));
+            foreach (var (name, assembly) in new[] { ("Generic", "GenericPlugin.dll"), ("DefaultMac", "DefaultMacPlugin.dll") })
+            {
+                var packageDirectory = Path.Combine(AppContext.BaseDirectory, "PluginsDefault", name);
+                Directory.CreateDirectory(Path.Combine(packageDirectory, "bin", "mac"));
+                Directory.CreateDirectory(Path.Combine(packageDirectory, "metadata"));
+                File.Copy(Path.Combine(AppContext.BaseDirectory, assembly), Path.Combine(packageDirectory, "bin", "mac", assembly), true);
+                File.Copy(Path.Combine(hostDirectory, "Plugins", name, "metadata", "LibraryPackage.yaml"), Path.Combine(packageDirectory, "metadata", "LibraryPackage.yaml"), true);
+            }
+        }
+    }
+}
