@@ -117,10 +117,21 @@ namespace Zalbevan.Tests.ConfigApi
             var page = this._service.Call("modifyTouchPageControl", this.Ids(application, profile, new { modeName = ModeName, pageName, controlIndex = 3, actionType = "PressAction", actionName = "DefaultMac___alttab" }));
             Assert.Equal("DefaultMac___alttab", (String)page["Controls"][3]["PressAction"]);
 
+            var encoderPage = (String)this._service.Call("createEncoderPage", this.Ids(application, profile, new { modeName = ModeName, workspaceName, displayName = "Dials 2" }))["Name"];
+            var dials = this._service.Call("modifyEncoderPageControl", this.Ids(application, profile, new { modeName = ModeName, pageName = encoderPage, controlIndex = 1, actionType = "RotateAction", actionName = "DefaultMac___alttab" }));
+            Assert.Equal("DefaultMac___alttab", (String)dials["Controls"][1]["RotateAction"]);
+            var order = this._service.Call("changeWorkspacePageOrder", this.Ids(application, profile, new { modeName = ModeName, workspaceName, pageType = "EncoderPage" }), new[] { encoderPage, (String)workspace["EncoderPages"][0]["Name"] });
+            Assert.Equal(encoderPage, (String)order["EncoderPageNames"][0]);
+
             var layout = JObject.Parse(File.ReadAllText(this.ProfileFile(application, profile)))["Layout"]["LayoutModes"][0];
             Assert.Equal(workspaceName, (String)layout["HomeWorkspaceName"]);
             Assert.Contains(layout["Workspaces"], w => (String)w["DisplayName"] == "Renamed workspace");
             Assert.Contains("DefaultMac___alttab", layout["TouchPages"].ToString());
+            Assert.Contains("DefaultMac___alttab", layout["EncoderPages"].ToString());
+
+            var other = (String)this._service.Call("createWorkspace", this.Ids(application, profile, new { modeName = ModeName, displayName = "To delete" }))["Name"];
+            Assert.True((Boolean)this._service.Call("deleteWorkspace", this.Ids(application, profile, new { modeName = ModeName, workspaceName = other })));
+            Assert.DoesNotContain(other, File.ReadAllText(this.ProfileFile(application, profile)));
         }
 
         [Fact]
@@ -198,6 +209,9 @@ namespace Zalbevan.Tests.ConfigApi
 
             var failed = this._service.Send("setServiceSettings", new { settingName = "noSuchSetting", settingValue = "1" });
             Assert.Equal((Int32)ZalbevanErrorCodes.InvalidParameter, (Int32)failed["ErrorCode"]);
+            var noDevice = this._service.Send("setDeviceSettings", new { deviceId = "no-such-device" }, new { backlightLevel = 3 });
+            Assert.True((Boolean)noDevice["Failed"]);
+            Assert.Contains("no-such-device", (String)noDevice["ErrorMessage"]);
         }
 
         private (String Application, String Profile) CreateApplication(String bundleName, String profileDisplayName)
