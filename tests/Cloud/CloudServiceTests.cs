@@ -1,11 +1,14 @@
 namespace Zalbevan.Tests.Cloud
 {
     using System;
+    using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
     using System.Threading;
 
     using Newtonsoft.Json.Linq;
+
+    using WebSocketSharp;
 
     using Xunit;
 
@@ -106,6 +109,55 @@ namespace Zalbevan.Tests.Cloud
 
             Assert.True((Boolean)this._service.Call("installLibraryPackageFromMarketplace", new { packageUrl = "SampleMedia" }));
             CloudService.WaitFor(() => Directory.GetFiles(this._service.RootDirectory, "LibraryPackage.yaml", SearchOption.AllDirectories).Any(path => File.ReadAllText(path).Contains("name: SampleMedia")), "package installed", 60);
+        }
+
+        /// <summary>A client of one endpoint of the service's multi-server: answers and events apart.</summary>
+        private sealed class EndpointClient : IDisposable
+        {
+            private readonly WebSocket _socket;
+
+            public EndpointClient(ConfigApiService service, String path)
+            {
+                var port = File.ReadAllText(Path.Combine(service.TempDirectory, global::EvteFen.WebSocketMultiServer.PortFileName)).Trim();
+                this._socket = new WebSocket($"ws://127.0.0.1:{port}{path}");
+                this._socket.OnMessage += (sender, e) =>
+                {
+                    var message = JObject.Parse(e.Data);
+                    (message.Value<String>("Type") == "Event" ? this.Events : this.Answers).Add(message);
+                };
+                this._socket.Connect();
+            }
+
+            public BlockingCollection<JObject> Answers { get; } = new BlockingCollection<JObject>();
+
+            public BlockingCollection<JObject> Events { get; } = new BlockingCollection<JObject>();
+
+            public JToken Call(String name, JObject parameters = null)
+            {
+                this._socket.Send(new JObject { ["Name"] = name, ["SequenceNumber"] = 1, ["Parameters"] = parameters ?? new JObject() }.ToString());
+                Assert.True(this.Answers.TryTake(out var answer, TimeSpan.FromSeconds(10)), name + " not answered");
+                return answer["Data"];
+            }
+
+            public void Dispose() => this._socket.Close();
+        }
+
+        [Fact]
+        public void SynapseReportsItsLoginAndIsAskedForItWhenALoginStarts()
+        {
+            using var synapse = new EndpointClient(this._service, global::EvteFen.WebSocketMultiServer.SynapseHandlerPath);
+            Assert.True((Boolean)synapse.Call("LoginStatus", new JObject { ["enabled"] = "true", ["extCode"] = "partner-code" }));
+
+            this._service.Call("loginUser");
+            Assert.True(synapse.Events.TryTake(out var requested, TimeSpan.FromSeconds(10)), "no LoginStatusRequested");
+            Assert.Equal("LoginStatusRequested", requested.Value<String>("Name"));
+        }
+
+        [Fact]
+        public void DeviceControlListsTheConnectedDevices()
+        {
+            using var deviceControl = new EndpointClient(this._service, global::EvteFen.WebSocketMultiServer.DeviceControlHandlerPath);
+            Assert.Equal(JTokenType.Array, deviceControl.Call("GetDeviceList").Type);
         }
     }
 }
