@@ -10,11 +10,13 @@ namespace Zalbevan.Tests.PluginJobs
 
     using Xunit;
 
+    using Zalbevan.Stubs.Cloud;
     using Zalbevan.Tests.ConfigApi;
 
     /// <summary>
-    /// Library packages left for the service in its shared data folder (Zalbevan/) are installed by its library
-    /// package manager when it starts. In the ConfigApi collection: one service at a time.
+    /// Library packages and the marketplace, each on a service of its own: a package left in the service's shared data
+    /// folder (Zalbevan/) installed when it starts; a plugin reinstalled from the marketplace that the cloud stand-in
+    /// (stubs/Cloud) serves from a folder made for the test. In the ConfigApi collection: one service at a time.
     /// </summary>
     [Collection("ConfigApi")]
     public sealed class LibraryPackageJobsTests
@@ -41,6 +43,66 @@ namespace Zalbevan.Tests.PluginJobs
                 Assert.False(File.Exists(package));
                 Assert.Contains(service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsDropped" + Path.DirectorySeparatorChar));
             }
+        }
+
+        [Fact]
+        public void InstalledPlugin_IsReinstalledFromTheMarketplace_WithItsMarketplaceVersion()
+        {
+            var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-pluginjobs-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var marketplaceDirectory = Path.Combine(rootDirectory, "cloud", "marketplace");
+            Directory.CreateDirectory(marketplaceDirectory);
+            PluginPackageFile.CreateVirtual(marketplaceDirectory, "ZbJobsMarket", "1.0.1");
+            Directory.Delete(Path.Combine(marketplaceDirectory, "ZbJobsMarket-1.0.1"), true);
+
+            using (var cloud = new CloudServer(Path.Combine(rootDirectory, "cloud"), Path.Combine(rootDirectory, "inbox")))
+            {
+                cloud.Start(FreePort());
+                var service = StartWithCloud(Path.Combine(rootDirectory, "service"), cloud.BaseUrl);
+                using (service)
+                {
+                    service.Call("installPluginFromFile", new { fileName = PluginPackageFile.CreateVirtual(rootDirectory, "ZbJobsMarket", "1.0.0") });
+                    WaitForVersion(service, "ZbJobsMarket", "1.0.0");
+
+                    Assert.True((Boolean)service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ZbJobsMarket/reinstall" }));
+                    WaitForVersion(service, "ZbJobsMarket", "1.0.1");
+                }
+            }
+
+            Directory.Delete(rootDirectory, true);
+        }
+
+        /// <summary>The service with its cloud address pointed at the cloud stand-in (the service takes it from its environment).</summary>
+        private static ConfigApiService StartWithCloud(String rootDirectory, String cloudBaseUrl)
+        {
+            var before = Environment.GetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable);
+            Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, cloudBaseUrl);
+            try
+            {
+                return new ConfigApiService(rootDirectory);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, before);
+            }
+        }
+
+        private static void WaitForVersion(ConfigApiService service, String pluginName, String version)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (!((JArray)service.Call("getPlugins", new { deviceType = "ZalbevanCt" })).OfType<JObject>().Any(plugin => pluginName.Equals((String)plugin["Name"]) && version.Equals((String)plugin["Version"])))
+            {
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"{pluginName} {version} is not listed. Output:\n{service.Output}");
+                Thread.Sleep(200);
+            }
+        }
+
+        private static Int32 FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }
