@@ -159,5 +159,37 @@ namespace Zalbevan.Tests.Cloud
             using var deviceControl = new EndpointClient(this._service, global::EvteFen.WebSocketMultiServer.DeviceControlHandlerPath);
             Assert.Equal(JTokenType.Array, deviceControl.Call("GetDeviceList").Type);
         }
+
+        private static ZalbevanMessageSimpleClient ConnectToChannel(String channelName)
+        {
+            var client = new ZalbevanMessageSimpleClient { ChannelName = channelName, MessageTimeout = 10 };
+            Assert.True(client.Connect(global::EvteFen.ServiceStrings.MessageServerName, "cloud test"));
+            return client;
+        }
+
+        [Fact]
+        public void EventTracingIsSwitchedOnOverItsChannel()
+        {
+            using var client = ConnectToChannel("event-tracing");
+            var enable = new ZalbevanMessageRequest("EnableEventTracing");
+            enable.Parameters["enabled"] = "true";
+            Assert.True(client.SendAndReceiveMessage(enable, out var answer));
+            Assert.True(answer.GetDataAsObject<JObject>().Value<Boolean>("tracingEnabled"));
+        }
+
+        [Fact]
+        public void ContextualWheelTakesClicksOnlyFromAnAnnouncedActiveDevice()
+        {
+            using var client = ConnectToChannel("ContextualWheel");
+            var clicks = new ZalbevanMessageRequest("SendClicks");
+            clicks.Parameters["clicks"] = "1";
+            Assert.False(client.SendAndReceiveMessage(clicks, out var refused));
+            Assert.Equal(ZalbevanErrorCodes.DeviceNotConnected, refused.ErrorCode);
+
+            Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("DeviceConnected"), out _));
+            Assert.False(client.SendAndReceiveMessage(clicks, out var inactive));
+            Assert.Equal(ZalbevanErrorCodes.InvalidState, inactive.ErrorCode);
+            Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("DeviceDisconnected"), out _));
+        }
     }
 }
