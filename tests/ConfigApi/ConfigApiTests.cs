@@ -149,9 +149,18 @@ namespace Zalbevan.Tests.ConfigApi
             var macros = this._service.Call("getMacroList", this.Ids(application, profile));
             Assert.Contains(macros["MacroCommands"], m => (String)m["Name"] == macro && (String)m["DisplayName"] == "My macro");
 
+            var multi = (String)this._service.Call("createMacroMultiCommand", this.Ids(application, profile), new { DisplayName = "My multi-action", GroupName = "Macros", States = new[] { new { Name = "On" }, new { Name = "Off" } } });
+            var multiAction = this._service.Call("getMacro", this.Ids(application, profile, new { macroName = multi }));
+            Assert.True((Boolean)multiAction["IsMultiState"]);
+            Assert.Equal(new[] { "On", "Off" }, multiAction["States"].Select(state => (String)state["Name"]));
+
+            Assert.True((Boolean)this._service.Call("moveProfileCommand", this.Ids(application, profile, new { actionName = command, groupName = "Moved" })));
+            Assert.Equal("Moved", (String)this._service.Call("getProfileAction", this.Ids(application, profile, new { actionName = command }))["GroupName"]);
+
             var file = File.ReadAllText(this.ProfileFile(application, profile));
             Assert.Contains("My command", file);
             Assert.Contains("My macro", file);
+            Assert.Contains("My multi-action", file);
         }
 
         [Fact]
