@@ -1,0 +1,69 @@
+namespace Zalbevan.Tests.PluginJobs
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Threading;
+
+    using Newtonsoft.Json.Linq;
+
+    using Xunit;
+
+    using Zalbevan.Tests.ConfigApi;
+
+    /// <summary>
+    /// Running a plugin action on demand (the configuration API's RunPluginAction, open to test clients where the
+    /// service's test network host resolves: the setting points it at this machine), on a service of its own: a remote
+    /// plugin's command and adjustment, run in its host process, which records them in its plugin folder.
+    /// In the ConfigApi collection: one service at a time.
+    /// </summary>
+    [Collection("ConfigApi")]
+    public sealed class ActionOnDemandTests
+    {
+        [Fact]
+        public void RemotePluginCommandAndAdjustment_RunOnDemand_InTheirHostProcess()
+        {
+            var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-pluginjobs-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var dataDirectory = Path.Combine(rootDirectory, "data");
+            var runtimePath = Path.Combine(dataDirectory, "Server", "DotNet", "v10", "dotnet");
+            Directory.CreateDirectory(Path.GetDirectoryName(runtimePath));
+            File.CreateSymbolicLink(runtimePath, Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? Environment.ProcessPath);
+            File.WriteAllText(Path.Combine(dataDirectory, "Settings.json"), "{ \"Service\": { \"InsideNetworkHostName\": \"localhost\" } }");
+
+            using (var service = new ConfigApiService(rootDirectory) { KeepFiles = false })
+            {
+                service.Call("installPluginFromFile", new { fileName = PluginPackageFile.CreateRemote(rootDirectory, "ZbJobsActions", Path.Combine(AppContext.BaseDirectory, "RemotePluginHost.dll")) });
+                var stopwatch = Stopwatch.StartNew();
+                String[] actionNames;
+                while ((actionNames = ActionNames(service, "ZbJobsActions")).Length < 2)
+                {
+                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"the remote plugin's actions are not listed. Output:\n{service.Output}");
+                    Thread.Sleep(200);
+                }
+
+                Assert.True((Boolean)service.Call("runPluginAction", new { actionName = actionNames.Single(name => name.Contains("Count")) }));
+                Assert.True((Boolean)service.Call("runPluginAction", new { actionName = actionNames.Single(name => name.Contains("Level")), diff = 3 }));
+
+                var log = Path.Combine(dataDirectory, "Plugins", "ZbJobsActions", "actions.log");
+                stopwatch.Restart();
+                while (!File.Exists(log) || File.ReadAllLines(log).Length < 2)
+                {
+                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"the host did not run both actions ({String.Join(", ", actionNames)}). Output:\n{service.Output}");
+                    Thread.Sleep(200);
+                }
+
+                var lines = File.ReadAllLines(log);
+                Assert.Contains(lines, line => line.StartsWith("executeCommand Count") && line.EndsWith("count=1"));
+                Assert.Contains(lines, line => line.StartsWith("executeAdjustment Level") && line.EndsWith("level=3"));
+            }
+        }
+
+        /// <summary>The names of the plugin's actions; none while it is not loaded yet.</summary>
+        private static String[] ActionNames(ConfigApiService service, String pluginName)
+        {
+            var response = service.Send("getPluginActions", new { pluginName });
+            return (Boolean)response["Failed"] ? new String[0] : ((JArray)response["Data"]["PluginActionModels"]).Select(action => (String)action["Name"]).ToArray();
+        }
+    }
+}
