@@ -7,7 +7,7 @@ namespace Zalbevan
     using BeldaZo.Native;
 
     /// <summary>
-    /// The service's start: creates the native layer with the service's own desktop interface, starts
+    /// The service's start: creates the native layer with its desktop interface (NativeGui), starts
     /// it, creates and starts the service, and runs until it is stopped (Ctrl+C, SIGTERM or the control
     /// bus Stop), then disposes it. The command line reaches the service as it is: the service reads
     /// its arguments from the process's command line itself.
@@ -20,7 +20,7 @@ namespace Zalbevan
 
             using (var stopRequested = new ManualResetEventSlim(false))
             {
-                var nativeGui = new ServiceGui();
+                var nativeGui = new global::NativeMac.Native.NativeGui();
                 var nativeApi = new NativeAppMac(nativeGui);
                 nativeApi.Start();
 
