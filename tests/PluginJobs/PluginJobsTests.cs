@@ -3,6 +3,7 @@ namespace Zalbevan.Tests.PluginJobs
     using System;
     using System.IO;
     using System.Linq;
+    using System.Threading;
 
     using Newtonsoft.Json.Linq;
 
@@ -66,6 +67,19 @@ namespace Zalbevan.Tests.PluginJobs
             Assert.Equal(colors.ToString(), this._service.Call("getPluginColors", new { pluginName = "DefaultMac" }).ToString());
             var reset = this._service.Call("resetPluginColors", new { pluginName = "DefaultMac" });
             Assert.NotEqual(colors.ToString(), reset.ToString());
+        }
+
+        [Fact]
+        public void PluginPackage_ForANewerSoftwareVersion_IsRefused_AndLeavesNoPluginFolder()
+        {
+            var package = PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsTooNew", minimumVersion: "99.0.0");
+            Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = package }));
+
+            // The installer copies the package into the plugins folder, fails to load it and removes it again.
+            WaitUntil(() => this._service.Output.Contains("ZbJobsTooNew") || this._service.DataFiles("ZbJobsTooNew*.log").Length > 0, "the installer tried the package");
+            Thread.Sleep(1000);
+            Assert.Null(this.FindPlugin("ZbJobsTooNew"));
+            Assert.DoesNotContain(this._service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsTooNew" + Path.DirectorySeparatorChar));
         }
 
         [Fact]

@@ -14,8 +14,9 @@ namespace Zalbevan.Tests.PluginJobs
         public static String CreateRemote(String directory, String pluginName, String entryPointPath)
             => Create(directory, pluginName, "1.0.0", $"pluginType: remote\npluginRuntime: DotNetV10\nentryPoint: {entryPointPath}\n", null);
 
-        public static String CreateVirtual(String directory, String pluginName, String version = "1.0.0")
-            => Create(directory, pluginName, version, "pluginType: virtual\n",
+        /// <param name="minimumVersion">The lowest software version the plugin runs on; null for any.</param>
+        public static String CreateVirtual(String directory, String pluginName, String version = "1.0.0", String minimumVersion = null)
+            => Create(directory, pluginName, version, "pluginType: virtual\n" + (minimumVersion == null ? "" : $"minimumZalbevanVersion: {minimumVersion}\n"),
                 "{ \"Languages\": [ \"en-US\" ], \"GroupNames\": [ \"Tests\" ], " +
                 "\"Commands\": [ { \"Name\": \"Hello\", \"DisplayName\": \"Hello\", \"GroupName\": \"Tests\", \"Shortcuts\": { \"en-US\": \"Ctrl+H\" } } ], " +
                 "\"Adjustments\": [] }");
