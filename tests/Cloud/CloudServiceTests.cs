@@ -27,20 +27,10 @@ namespace Zalbevan.Tests.Cloud
             this.InboxDirectory = Directory.CreateTempSubdirectory("zb-cloud-inbox-").FullName;
             this.Cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "cloud-data"), this.InboxDirectory);
             this.Cloud.Start(CloudSignInTests.FreePort());
-            this.SignIn = new SignInServer(Directory.CreateTempSubdirectory("zb-cloud-authority-").FullName, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
-            this.SignIn.StartAsync(CloudSignInTests.FreePort()).Wait();
+            this.SignIn = CloudSignInTests.StartAuthority().Result;
 
             // The service's process inherits these (ConfigApiService starts it with this process's environment).
             Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, this.Cloud.BaseUrl);
-            Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, this.SignIn.BaseUrl);
-            Environment.SetEnvironmentVariable("SSL_CERT_FILE", this.SignIn.CertificateBundlePath);
-            Environment.SetEnvironmentVariable("ZB_SIGNIN_CERT", this.SignIn.CertificatePemPath);
-            var browserDirectory = Path.Combine(AppContext.BaseDirectory, "signin");
-            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(browserDirectory, StringComparison.Ordinal))
-            {
-                Environment.SetEnvironmentVariable("PATH", browserDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            }
-
             // The installed software's version (the setting that stands for the installed application's own), so
             // that the service looks for an update of it.
             var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-cloud-service-" + Guid.NewGuid().ToString("N").Substring(0, 8));

@@ -5,6 +5,7 @@ namespace Zalbevan.Tests.Cloud
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
+    using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Threading.Tasks;
 
@@ -45,22 +46,27 @@ namespace Zalbevan.Tests.Cloud
         }
 
         /// <summary>
-        /// One certificate for the whole run (kept in one folder): the process trusts it through OpenSSL's variable,
-        /// which the native side reads when the process first checks a certificate (the server's own start does).
+        /// One authority certificate for the whole test run, trusted through OpenSSL's variable SSL_CERT_FILE. The
+        /// native side reads it when the process first checks a certificate, so it is set when the test assembly
+        /// loads, before any test runs; the browser stand-in (signin/xdg-open) goes on the PATH.
         /// </summary>
-        private static readonly Lazy<String> AuthorityDirectory = new Lazy<String>(() =>
-        {
-            var directory = Directory.CreateTempSubdirectory("zb-cloud-signin-").FullName;
-            var browserDirectory = Path.Combine(AppContext.BaseDirectory, "signin");
-            Environment.SetEnvironmentVariable("PATH", browserDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            return directory;
-        });
+        internal static String AuthorityDirectory { get; private set; }
 
-        private static async Task<SignInServer> StartAuthority()
+        [ModuleInitializer]
+        internal static void TrustTheAuthority()
         {
-            var server = new SignInServer(AuthorityDirectory.Value, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
-            Assert.Equal(0, setenv("SSL_CERT_FILE", server.CertificateBundlePath, 1));
-            Environment.SetEnvironmentVariable("ZB_SIGNIN_CERT", server.CertificatePemPath);
+            AuthorityDirectory = Directory.CreateTempSubdirectory("zb-cloud-authority-").FullName;
+            var authority = new SignInServer(AuthorityDirectory, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
+            authority.PrepareCertificate();
+            setenv("SSL_CERT_FILE", authority.CertificateBundlePath, 1);
+            Environment.SetEnvironmentVariable("SSL_CERT_FILE", authority.CertificateBundlePath);
+            Environment.SetEnvironmentVariable("ZB_SIGNIN_CERT", authority.CertificatePemPath);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(AppContext.BaseDirectory, "signin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        internal static async Task<SignInServer> StartAuthority()
+        {
+            var server = new SignInServer(AuthorityDirectory, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
             await server.StartAsync(FreePort());
             Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, server.BaseUrl);
             return server;
