@@ -76,7 +76,9 @@ namespace Zalbevan.Tests.ConfigApi
             {
                 if (this._process.HasExited || stopwatch.Elapsed > TimeSpan.FromSeconds(90))
                 {
-                    throw new InvalidOperationException($"The service wrote no port file (exited: {this._process.HasExited}). Output:\n{this.Output}");
+                    var output = this.Output;
+                    this.Dispose();
+                    throw new InvalidOperationException($"The service wrote no port file. Output:\n{output}");
                 }
 
                 Thread.Sleep(100);
