@@ -89,15 +89,15 @@ namespace Zalbevan.Tests.PluginJobs
 
             using (var pluginManagement = new ZalbevanMessageSimpleClient { ChannelName = ServiceStrings.PluginManagementChannelName })
             {
-                Assert.True(pluginManagement.Connect(ServiceStrings.MessageServerName, "PluginJobsTests"));
+                Assert.True(pluginManagement.Connect(ServiceStrings.MessageServerName, "PluginJobsTests"), "no connection to the message server");
                 // The developer profile of the service: a setting in the service's settings file.
                 this.ProcessUrl("zalbevan://developer/profile-on");
                 WaitUntil(() => this._service.DataFiles("Settings.json").Any(IsDeveloperModeOn), "developer mode is on in the settings");
 
                 Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("AllowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out var allowed), "AllowUnsafePlugins failed");
-                Assert.True((Boolean)JToken.FromObject(allowed.Data));
+                Assert.True((Boolean)JToken.FromObject(allowed.Data), "AllowUnsafePlugins answered false");
                 Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("DisallowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out _), "DisallowUnsafePlugins failed");
-                Assert.True((Boolean)this.FindPlugin("ZbJobsUnsafe")["IsEnabled"]);
+                WaitUntil(() => this.FindPlugin("ZbJobsUnsafe") is JObject plugin && (Boolean)plugin["IsEnabled"], "the approved plugin is listed enabled");
             }
         }
 
