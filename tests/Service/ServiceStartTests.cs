@@ -129,6 +129,36 @@ namespace Zalbevan.Tests.Service
             }
         }
 
+        /// <summary>
+        /// The system sleep and wake the native layer reports reach the running service: its device
+        /// discovery stops on sleep and resumes on wake with the media it ran with.
+        /// </summary>
+        [Fact]
+        public void SleepAndWakeFromTheNativeLayerReachTheService()
+        {
+            DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+                var discovery = service.EvteFen2.DeviceManager.DiscoveryManager;
+                var mediaTypes = discovery.GetMediaTypes();
+                Assert.NotEqual(global::EvteFen.Devices.DeviceDiscoveryMediaType.None, mediaTypes);
+
+                AppKit.NSWorkspace.Notifications.Post(AppKit.NSWorkspace.Notifications.WillSleepName);
+                Assert.True(SpinWait.SpinUntil(() => discovery.GetMediaTypes() == global::EvteFen.Devices.DeviceDiscoveryMediaType.None, TimeSpan.FromSeconds(10)));
+
+                AppKit.NSWorkspace.Notifications.Post(AppKit.NSWorkspace.Notifications.DidWakeName);
+                Assert.True(SpinWait.SpinUntil(() => discovery.GetMediaTypes() == mediaTypes, TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                nativeApi.Stop();
+            }
+        }
+
         private class ServiceStatus
         {
             public String Version { get; set; }
