@@ -19,6 +19,15 @@ namespace Zalbevan.Tests.ConfigApi
     using Xunit;
 
     /// <summary>
+    /// The tests that start the service run alone: the service holds the machine-wide message-server
+    /// and control-bus names that other tests listen on themselves.
+    /// </summary>
+    [CollectionDefinition("ConfigApi", DisableParallelization = true)]
+    public sealed class ConfigApiCollection
+    {
+    }
+
+    /// <summary>
     /// The service as the README starts it (ServiceHost, the service's start program), with the
     /// directories Helpers reads (data, temp, common data) in a folder of its own, and a websocket
     /// client of its configuration API at /api/v1 on the port the service writes to its port file.
