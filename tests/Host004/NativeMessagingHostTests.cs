@@ -5,6 +5,7 @@ namespace Zalbevan.Tests.Host004
     using System.Diagnostics;
     using System.IO;
     using System.Text;
+    using System.Threading;
     using System.Threading.Tasks;
 
     using Xunit;
@@ -87,7 +88,8 @@ namespace Zalbevan.Tests.Host004
             var server = new ZalbevanMessageServer();
             var channel = new WebExtensionChannel();
             server.AddChannel(channel);
-            Assert.True(server.Start(global::EvteFen.ServiceStrings.MessageServerName));
+            // A service that an earlier test stopped may still hold the name for a moment.
+            Assert.True(SpinWait.SpinUntil(() => server.Start(global::EvteFen.ServiceStrings.MessageServerName), TimeSpan.FromSeconds(30)));
             using var host = StartHost();
             try
             {
