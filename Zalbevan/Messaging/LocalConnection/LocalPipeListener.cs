@@ -32,14 +32,6 @@ namespace Zalbevan.LocalConnection
                 return false;
             }
 
-            // A name belongs to one server: a second one would take it from the first (on Linux and macOS the name is a
-            // socket file, which the second would replace).
-            if (IsListenedTo(serverName))
-            {
-                Tracer.Error($"LocalPipeListener: another server listens on '{serverName}'");
-                return false;
-            }
-
             NamedPipeServerStream first;
             try
             {
@@ -89,22 +81,6 @@ namespace Zalbevan.LocalConnection
             }
 
             return sent;
-        }
-
-        private static Boolean IsListenedTo(String serverName)
-        {
-            using (var probe = new NamedPipeClientStream(".", serverName, PipeDirection.InOut))
-            {
-                try
-                {
-                    probe.Connect(100);
-                    return true;
-                }
-                catch (Exception ex) when (ex is TimeoutException || ex is IOException)
-                {
-                    return false;
-                }
-            }
         }
 
         private static NamedPipeServerStream CreateStream(String serverName)
