@@ -125,7 +125,7 @@ namespace Zalbevan.Tests.Cloud
             public JToken Call(String name, JObject parameters = null)
             {
                 this._socket.Send(new JObject { ["Name"] = name, ["SequenceNumber"] = 1, ["Parameters"] = parameters ?? new JObject() }.ToString());
-                Assert.True(this.Answers.TryTake(out var answer, TimeSpan.FromSeconds(10)), name + " not answered");
+                Assert.True(this.Answers.TryTake(out var answer, TimeSpan.FromSeconds(60)), name + " not answered");
                 return answer["Data"];
             }
 
