@@ -607,13 +607,17 @@ namespace EvteFen
 
         public event EventHandler<LibraryPackageUpdatesAvailableEventArgs> LibraryPackageUpdatesAvailable;
 
-        public void StartLibraryPackageUpdateCheck()
+        /// <summary>With false the marketplace list the service already has is used (as after a plugin load).</summary>
+        public void StartLibraryPackageUpdateCheck(Boolean updateMarketplaceInfo = true)
         {
             _ = Helpers.StartNewTask(() =>
             {
                 Tracer.Trace("Starting library package update check.");
-                this.UpdateMarketplaceInfo().Wait();
-                Tracer.Trace("Marketplace info updated.");
+                if (updateMarketplaceInfo)
+                {
+                    this.UpdateMarketplaceInfo().Wait();
+                    Tracer.Trace("Marketplace info updated.");
+                }
                 var libraryPackageInfos = this.GetLibraryPackageList();
                 var updatedPlugins = new List<LibraryPackageInfo>();
                 foreach (var info in libraryPackageInfos)
