@@ -70,16 +70,20 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
-        public void PluginPackage_ForANewerSoftwareVersion_IsRefused_AndLeavesNoPluginFolder()
+        public void PluginPackage_ForANewerSoftwareVersion_IsListedDisabled_AndIsEnabledOnceItRunsOnThisVersion()
         {
             var package = PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsTooNew", minimumVersion: "99.0.0");
-            Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = package }));
+            this.Install(package, "ZbJobsTooNew");
 
-            // The installer copies the package into the plugins folder, fails to load it and removes it again.
-            WaitUntil(() => this._service.Output.Contains("ZbJobsTooNew") || this._service.DataFiles("ZbJobsTooNew*.log").Length > 0, "the installer tried the package");
-            Thread.Sleep(1000);
-            Assert.Null(this.FindPlugin("ZbJobsTooNew"));
-            Assert.DoesNotContain(this._service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsTooNew" + Path.DirectorySeparatorChar));
+            var disabled = this.FindPlugin("ZbJobsTooNew");
+            Assert.False((Boolean)disabled["IsEnabled"]);
+            Assert.Contains("requires a higher version", (String)disabled["PluginStatus"]["Message"]);
+
+            // The plugin in its folder no longer asks for a newer version: enabling loads it anew.
+            var metadataPath = this._service.DataFiles("LibraryPackage.yaml").Single(path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsTooNew" + Path.DirectorySeparatorChar));
+            File.WriteAllLines(metadataPath, File.ReadAllLines(metadataPath).Where(line => !line.StartsWith("minimumZalbevanVersion")));
+            Assert.True((Boolean)this._service.Call("enablePlugin", new { pluginName = "ZbJobsTooNew" }));
+            WaitUntil(() => this.FindPlugin("ZbJobsTooNew") is JObject plugin && (Boolean)plugin["IsEnabled"], "the enabled plugin is listed enabled");
         }
 
         [Fact]
