@@ -5,6 +5,7 @@ namespace Zalbevan7Agent
     using System;
     using System.IO;
     using System.Linq;
+    using System.Text;
     using System.Threading;
 
     using Newtonsoft.Json.Linq;
@@ -241,8 +242,19 @@ namespace Zalbevan7Agent
             }
 
             var format = (data.Value<String>("ImageFormat") ?? data.Value<String>("imageFormat") ?? "png").ToLowerInvariant();
-            File.WriteAllBytes(Path.Combine(this._outputDirectory, $"display.{format}"), Convert.FromBase64String(image));
-            File.WriteAllText(Path.Combine(this._outputDirectory, "images"), $"{Interlocked.Increment(ref this._imageCount)}");
+            lock (this._lock)
+            {
+                this.WriteOutput($"display.{format}", Convert.FromBase64String(image));
+                this.WriteOutput("images", Encoding.ASCII.GetBytes($"{++this._imageCount}"));
+            }
+        }
+
+        /// <summary>The file appears whole: a reader never sees it half written.</summary>
+        private void WriteOutput(String name, Byte[] data)
+        {
+            var path = Path.Combine(this._outputDirectory, name);
+            File.WriteAllBytes(path + ".part", data);
+            File.Move(path + ".part", path, true);
         }
 
         /// <summary>A file press-N (N = 1 to 9) in the input folder is a click of key N.</summary>

@@ -74,6 +74,33 @@ namespace Zalbevan.Tests.Devices
             }
         }
 
+        /// <summary>
+        /// The service starts its screen-saver manager, which finds the screen savers of its
+        /// assembly: the blank one first, the others by display name. (They draw only on the touch
+        /// consoles' device states, whose devices this machine can't connect: see the report.)
+        /// </summary>
+        [Fact]
+        public void TheServiceStartsTheScreenSaverManagerWithTheScreenSaversItFound()
+        {
+            DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+
+                Assert.Equal(
+                    new[] { "Blank Screen Saver", "Game of Life", "LED: rainbow", "Starfield" },
+                    service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().Select(s => s.DisplayName));
+                Assert.Equal(typeof(Zalbevan.Devices.Zalbevan2Devices.BlankScreenSaver).FullName, service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().First().Name);
+            }
+            finally
+            {
+                nativeApi.Stop();
+            }
+        }
+
         /// <summary>The primary plugins where the service loads them (as ServiceHost/deploy-plugins.targets puts them).</summary>
         private static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
         {
