@@ -35,7 +35,14 @@ namespace Zalbevan.Tests.Cloud
             // that the service looks for an update of it.
             var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-cloud-service-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(Path.Combine(rootDirectory, "data"));
-            File.WriteAllText(Path.Combine(rootDirectory, "data", "Settings.json"), "{ \"EvteFenVersion\": { \"Updates\": \"6.0.0\" } }");
+            // The test network host resolves to this machine: the configuration API's test requests (RunPluginAction) are open.
+            File.WriteAllText(Path.Combine(rootDirectory, "data", "Settings.json"), "{ \"EvteFenVersion\": { \"Updates\": \"6.0.0\" }, \"Service\": { \"InsideNetworkHostName\": \"localhost\" } }");
+            // The browser extension's plugin (stubs/WebExtension) in the service's Plugins folder, as its package installs it.
+            var pluginDirectory = Path.Combine(rootDirectory, "data", "Plugins", "ChromeExtension");
+            Directory.CreateDirectory(Path.Combine(pluginDirectory, "metadata"));
+            Directory.CreateDirectory(Path.Combine(pluginDirectory, "bin", "mac"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "ChromeExtension", "metadata", "LibraryPackage.yaml"), Path.Combine(pluginDirectory, "metadata", "LibraryPackage.yaml"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "ChromeExtensionPlugin.dll"), Path.Combine(pluginDirectory, "bin", "mac", "ChromeExtensionPlugin.dll"));
             this.Service = new ConfigApiService(rootDirectory) { KeepFiles = false };
         }
 
@@ -165,6 +172,86 @@ namespace Zalbevan.Tests.Cloud
             enable.Parameters["enabled"] = "true";
             Assert.True(client.SendAndReceiveMessage(enable, out var answer));
             Assert.True(answer.GetDataAsObject<JObject>().Value<Boolean>("tracingEnabled"));
+        }
+
+        /// <summary>A raw client of one message-server channel: every message the service sends it, in arrival order.</summary>
+        private sealed class ChannelMessages : IDisposable
+        {
+            private readonly Garlanix.LocalConnection.GarlanixConnectionRawClient _client = new Garlanix.LocalConnection.GarlanixConnectionRawClient();
+
+            public ChannelMessages(String channelName, String requestName)
+            {
+                this._client.MessageReceived += (sender, e) =>
+                {
+                    if (ZalbevanMessageSerializer.TryDeserialize(e.Message, out var message))
+                    {
+                        this.Messages.Add(message);
+                    }
+                };
+                Assert.True(this._client.Connect(global::EvteFen.ServiceStrings.MessageServerName));
+                // Its first request attaches it to the channel.
+                this._client.SendMessageAsync(ZalbevanMessageSerializer.Serialize(new ZalbevanMessageRequest(requestName) { ChannelName = channelName, ClientType = "cloud test", SequenceNumber = 1 }));
+            }
+
+            public BlockingCollection<ZalbevanMessageBase> Messages { get; } = new BlockingCollection<ZalbevanMessageBase>();
+
+            public ZalbevanMessageBase Take(Func<ZalbevanMessageBase, Boolean> match, String what)
+            {
+                while (this.Messages.TryTake(out var message, TimeSpan.FromSeconds(20)))
+                {
+                    if (match(message))
+                    {
+                        return message;
+                    }
+                }
+
+                Assert.Fail(what + " not received");
+                return null;
+            }
+
+            public void Dispose() => this._client.Disconnect();
+        }
+
+        [Fact]
+        public void BrowserFramesReachTheWebExtensionPluginAndItsMessageComesBack()
+        {
+            using var eventSources = new ChannelMessages(global::EvteFen.ServiceStrings.EventSourcesChannelName, "GetEventSources");
+            var sources = (JObject)eventSources.Take(message => message is ZalbevanMessageResponse, "GetEventSources answer").Data;
+            var webExtensionEvents = sources["EventSources"].Single(source => source.Value<String>("Name") == "WebExtension___Default")["Events"].Select(item => item.Value<String>("Name")).ToArray();
+
+            // The browser starts the 004 host, which attaches to the service's channel of the Chrome extension.
+            using var host = Tests.Host004.NativeMessagingHostTests.StartHost();
+            try
+            {
+                var browser = host.StandardInput.BaseStream;
+                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"TabActivated\",\"Parameters\":{\"pageUrl\":\"https://example.test/\",\"pageTitle\":\"Example\"}}");
+                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"CursorChanged\",\"Parameters\":{\"cursor\":\"Zoom-In\"}}");
+                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"TabUrlChanged\",\"Parameters\":{\"pageUrl\":\"https://example.test/next\",\"pageTitle\":\"Next\"}}");
+                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"PageLoaded\",\"Parameters\":{\"tabId\":\"7\"}}");
+
+                // Each frame raises its event of the web extension's event source, which lists it.
+                foreach (var eventName in new[] { "TabActivated", "Tab_Cursor_zoomIn", "TabUrlChanged" })
+                {
+                    var raised = eventSources.Take(message => message.Name == global::EvteFen.ServiceStrings.EventSourcesEventRaisedEvent, eventName);
+                    Assert.Equal(eventName, ((JObject)raised.Data)["Event"].Value<String>("EventName"));
+                    Assert.Contains(eventName, webExtensionEvents);
+                }
+
+                // A request no handler method takes is passed to the extension's plugin, which logs it.
+                var pluginLog = Path.Combine(this._service.DataDirectory, "Logs", "Plugins", "ChromeExtension.log");
+                CloudService.WaitFor(() => File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("Browser message PageLoaded: [tabId, 7]"), "request passed to the plugin");
+
+                // The plugin's message goes back to the browser as a frame.
+                var actionName = this._service.Call("getPluginActions", new { pluginName = "ChromeExtension" })["PluginActionModels"].Single().Value<String>("Name");
+                Assert.True((Boolean)this._service.Call("runPluginAction", new { actionName }));
+                var frame = System.Threading.Tasks.Task.Run(() => Tests.Host004.NativeMessagingHostTests.ReadFrame(host.StandardOutput.BaseStream));
+                Assert.True(frame.Wait(TimeSpan.FromSeconds(20)), "no frame to the browser");
+                Assert.Equal("ReloadTab", JObject.Parse(frame.Result).Value<String>("Name"));
+            }
+            finally
+            {
+                host.Kill();
+            }
         }
 
         [Fact]

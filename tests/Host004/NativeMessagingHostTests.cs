@@ -37,7 +37,7 @@ namespace Zalbevan.Tests.Host004
             }
         }
 
-        private static Process StartHost(String argument = "chrome-extension://test/")
+        internal static Process StartHost(String argument = "chrome-extension://test/")
         {
             var hostPath = typeof(global::EvteFen.ChromeNativeMessaging).Assembly.Location;
             var startInfo = new ProcessStartInfo("dotnet")
@@ -52,7 +52,7 @@ namespace Zalbevan.Tests.Host004
             return Process.Start(startInfo);
         }
 
-        private static void WriteFrame(Stream stream, String json)
+        internal static void WriteFrame(Stream stream, String json)
         {
             var body = Encoding.UTF8.GetBytes(json);
             stream.Write(BitConverter.GetBytes(body.Length));
@@ -60,7 +60,7 @@ namespace Zalbevan.Tests.Host004
             stream.Flush();
         }
 
-        private static String ReadFrame(Stream stream)
+        internal static String ReadFrame(Stream stream)
         {
             var header = ReadExactly(stream, 4);
             return header == null ? null : Encoding.UTF8.GetString(ReadExactly(stream, BitConverter.ToInt32(header)));

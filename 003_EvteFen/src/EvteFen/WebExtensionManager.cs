@@ -231,6 +231,8 @@ public class WebExtensionManager : EvteFenManagerBase
         CopyEmbeddedFile(@"Actions\Actions.yaml", @"Embedded\WebExtension\Actions.yaml");
         CopyEmbeddedFile(@"Images\Images.yaml", @"Embedded\WebExtension\Images.yaml");
         CopyEmbeddedFile(@"ZalbevanPlugin.xml", @"Embedded\WebExtension\Plugin.xml");
+        // The event source itself (the events the message handler raises), read below from the package folder of the manifest path.
+        CopyEmbeddedFile(Path.Combine(this.EvteFen.EvteFenPluginsPackageDirectoryName, EventSourceManager.DefaultPluginEventSourceFileName), @"Embedded\WebExtension\DefaultEventSource.yaml");
 
         if (this.EvteFen.EventSourceManager.TryReadPluginEventSourceFile(manifestFile, out var eventSource))
         {
