@@ -46,6 +46,39 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void FollowActiveApplication_IsSwitchedOffToANamedApplicationAndOnAgain()
+        {
+            var (application, _) = this.CreateApplication("cfgtest-follow.app", "Follow");
+
+            Assert.True((Boolean)this._service.Call("setFollowActiveApplicationMode", new { deviceType = DeviceType, enable = false, activeApp = application }));
+            Assert.False((Boolean)this._service.Call("getFollowActiveApplicationMode", new { deviceType = DeviceType })["FollowActiveApplicationMode"]);
+            Assert.False((Boolean)this._service.NextEvent("followActiveApplicationModeChanged")["Data"]["FollowActiveApplication"]);
+            var settings = JObject.Parse(File.ReadAllText(this._service.DataFiles("Settings.json").First()))["General"];
+            Assert.Equal(application, (String)settings[DeviceType]);
+            Assert.False((Boolean)settings[$"FollowActiveApplicationMode.{DeviceType}"]);
+
+            // Switched on again it follows the active application; none has been activated here, so the answer may be false.
+            this._service.Send("setFollowActiveApplicationMode", new { deviceType = DeviceType, enable = true });
+            Assert.True((Boolean)this._service.Call("getFollowActiveApplicationMode", new { deviceType = DeviceType })["FollowActiveApplicationMode"]);
+            Assert.True((Boolean)this._service.NextEvent("followActiveApplicationModeChanged")["Data"]["FollowActiveApplication"]);
+        }
+
+        [Fact]
+        public void WheelPages_TemplatesComeBackAndAPageIsMadeFromOne()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-wheel.app", "Wheel");
+
+            var templates = this._service.Call("getWheelPageTemplates", this.Ids(application, profile, new { modeName = ModeName }));
+            Assert.Contains(templates, template => (String)template["Name"] == "WheelToolGeneric" && !String.IsNullOrEmpty((String)template["Image"]));
+            Assert.Contains(templates, template => (String)template["Name"] == "WheelToolBlank");
+
+            var workspaceName = (String)JObject.Parse(File.ReadAllText(this.ProfileFile(application, profile)))["Layout"]["LayoutModes"][0]["Workspaces"][0]["Name"];
+            var page = this._service.Call("createWheelPage", this.Ids(application, profile, new { modeName = ModeName, workspaceName, templateName = "WheelToolBlank", displayName = "Blank wheel" }));
+            Assert.Equal("WheelToolBlank", (String)page["TemplateName"]);
+            Assert.Contains("WheelToolBlank", File.ReadAllText(this.ProfileFile(application, profile)));
+        }
+
+        [Fact]
         public void Profiles_AreDuplicatedRenamedSetAndDeleted_UnknownProfileGetsTheServiceError()
         {
             var (application, profile) = this.CreateApplication("cfgtest-profiles.app", "First");

@@ -71,7 +71,9 @@ namespace EvteFen
 
         private Type FindWheelToolInAssembly(String wheelToolName, Assembly assembly)
         {
-            return assembly?.GetClass(wheelToolName, Constants.StandardAPINamespace);
+            // By base type, as the versions PluginManager_PluginColors.cs and .8.2.cs look them up: no wheel tool lives in
+            // the API namespace constants (StandardAPINamespace, StandardUIAPINamespaceDot) name.
+            return assembly?.GetClass(wheelToolName, typeof(WheelTool).FullName);
         }
         
         private Type FindWheelToolInPlugin(String pluginName, String wheelToolName)
@@ -159,7 +161,7 @@ namespace EvteFen
         {
             try
             {
-                var apiTemplateTypes = assembly.GetClasses(Constants.StandardUIAPINamespaceDot);
+                var apiTemplateTypes = assembly.GetClasses(typeof(WheelTool).FullName);
                 foreach (var apiTemplateType in apiTemplateTypes)
                 {
                     // A per-class catch, so one bad class is logged and skipped while the rest of

@@ -401,6 +401,28 @@ namespace EvteFen
             return this.evteFen.ProfileManager.SetDefaultApplicationProfile(deviceType, applicationName, profileName);
         }
 
+        // Get/SetFollowActiveApplicationMode: as the left-out edition ConfigurationWindowMessageHandler.22.cs has them.
+        [WebSocketServerMethod]
+        private Object GetFollowActiveApplicationMode(WebSocketRequest request)
+        {
+            var deviceType = request.GetDeviceType();
+            return new { DeviceType = deviceType, FollowActiveApplicationMode = this.evteFen.StateManager.GetFollowActiveApplicationMode(deviceType) };
+        }
+
+        [WebSocketServerMethod]
+        private Object SetFollowActiveApplicationMode(WebSocketRequest request)
+        {
+            var deviceType = request.GetDeviceType();
+            var enable = request.GetEnable();
+            if (this.evteFen.StateManager.SetFollowActiveApplicationMode(deviceType, enable))
+            {
+                return enable || this.evteFen.StateManager.SetCurrentApplicationName(deviceType, request.GetRequiredParameterString("activeApp"));
+            }
+
+            Tracer.Error($"Failed to set the follow active app mode to {enable} for the {deviceType} device");
+            return false;
+        }
+
         [WebSocketServerMethod]
         private Object SetCurrentApplication(WebSocketRequest request)
         {
