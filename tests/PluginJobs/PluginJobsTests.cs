@@ -43,6 +43,14 @@ namespace Zalbevan.Tests.PluginJobs
 
             Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = package }));
             WaitUntil(() => this.FindPlugin("ZbJobsInstall") != null, "the installed plugin is listed");
+            // The installation's end is told to the websocket client that asked for it (the event carries its client id).
+            JObject finished;
+            do
+            {
+                finished = this._service.NextEvent(ServiceStrings.OnPluginInstallationFinished);
+            }
+            while ((String)finished["Data"]["PluginName"] != "ZbJobsInstall");
+            Assert.Equal(0, (Int32)finished["Data"]["ErrorCode"]);
             Assert.Contains(this._service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsInstall" + Path.DirectorySeparatorChar));
 
             Assert.True((Boolean)this._service.Call("uninstallPlugin", new { pluginName = "ZbJobsInstall" }));

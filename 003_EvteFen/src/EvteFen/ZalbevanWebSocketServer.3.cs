@@ -215,8 +215,9 @@ namespace EvteFen
         /// </summary>
         private Boolean SendEvent(String id, String eventName, Object paramsObject)
         {
-            // Check parameters
-            if (!String.IsNullOrEmpty(id) && !id.EqualsNoCase("request"))
+            // Events for no client, or for the client id that ProcessMessage gives every websocket request, go to the
+            // websocket clients; events for another server's client (a message-server client id) do not.
+            if (!String.IsNullOrEmpty(id) && !id.EqualsNoCase("CLIENT_ID_NOT_PROVIDED"))
             {
                 return false;
             }
