@@ -130,6 +130,30 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void ActionEditorSession_OfAKeyboardKeyControl_RecordsTheShortcutTheUserTypes()
+        {
+            const String action = "ShortcutEditor___SendShortcut";
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+
+            this._service.Call("reportProfileActionEditorStarted", new { actionName = action });
+            Assert.True((Boolean)this._service.Call("setProfileActionControlPropertyValue", new { actionName = action, controlName = "shortcut", controlValue = "", propertyName = "status", propertyValue = "true" }));
+            Assert.Equal("true", (String)this._service.Call("getProfileActionControlPropertyValue", new { actionName = action, controlName = "shortcut", controlValue = "", propertyName = "status" }));
+
+            // The user presses C (macOS key code 8); the native service stand-in reports it while the keyboard is watched.
+            File.AppendAllText(Path.Combine(this._service.TempDirectory, "NativeService.Mac.keys"), "8\t0\tc\tc\tU.S.\tU.S.\n");
+            JObject recorded;
+            do
+            {
+                recorded = this._service.NextEvent(ServiceStrings.OnActionEditorControlValueChanged);
+            }
+            while ((String)recorded["Data"]["Value"] == null);
+            Assert.Equal("C", (String)recorded["Data"]["Value"]);
+            WaitUntil(() => (String)this._service.Call("getProfileActionControlPropertyValue", new { actionName = action, controlName = "shortcut", controlValue = "", propertyName = "status" }) == "false", "the recording is over");
+
+            Assert.True((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
+        }
+
+        [Fact]
         public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
         {
             // The service's .NET 10 plugin runtime is this machine's dotnet; it runs the stand-in plugin host.

@@ -6,13 +6,18 @@ namespace Zalbevan.Tests.PluginJobs
 
     /// <summary>
     /// A plugin package file made for the jobs: a zip (.lplug4) holding metadata/LibraryPackage.yaml and, for a
-    /// virtual plugin, its action list virtual/actions.json (one command with a shortcut); not signed.
+    /// virtual plugin, its action list virtual/actions.json (one command with a shortcut), for a native one its
+    /// assembly; not signed.
     /// </summary>
     internal static class PluginPackageFile
     {
         /// <summary>A remote plugin: its host program (the entry point) runs on the service's .NET 10 plugin runtime.</summary>
         public static String CreateRemote(String directory, String pluginName, String entryPointPath)
             => Create(directory, pluginName, "1.0.0", $"pluginType: remote\npluginRuntime: DotNetV10\nentryPoint: {entryPointPath}\n", null);
+
+        /// <summary>A native plugin: its assembly, beside the metadata, is loaded into the service.</summary>
+        public static String CreateNative(String directory, String pluginName, String assemblyPath)
+            => Create(directory, pluginName, "1.0.0", $"pluginType: native\npluginFileName: {Path.GetFileName(assemblyPath)}\npluginFolderMac: .\npluginFolderWin: .\n", null, assemblyPath);
 
         /// <param name="minimumVersion">The lowest software version the plugin runs on; null for any.</param>
         public static String CreateVirtual(String directory, String pluginName, String version = "1.0.0", String minimumVersion = null)
@@ -21,7 +26,7 @@ namespace Zalbevan.Tests.PluginJobs
                 "\"Commands\": [ { \"Name\": \"Hello\", \"DisplayName\": \"Hello\", \"GroupName\": \"Tests\", \"Shortcuts\": { \"en-US\": \"Ctrl+H\" } } ], " +
                 "\"Adjustments\": [] }");
 
-        private static String Create(String directory, String pluginName, String version, String pluginTypeYaml, String virtualActionsJson)
+        private static String Create(String directory, String pluginName, String version, String pluginTypeYaml, String virtualActionsJson, String assemblyPath = null)
         {
             var contentDirectory = Path.Combine(directory, pluginName + "-" + version);
             Directory.CreateDirectory(Path.Combine(contentDirectory, "metadata"));
@@ -38,6 +43,11 @@ namespace Zalbevan.Tests.PluginJobs
             {
                 Directory.CreateDirectory(Path.Combine(contentDirectory, "virtual"));
                 File.WriteAllText(Path.Combine(contentDirectory, "virtual", "actions.json"), virtualActionsJson);
+            }
+
+            if (assemblyPath != null)
+            {
+                File.Copy(assemblyPath, Path.Combine(contentDirectory, Path.GetFileName(assemblyPath)), true);
             }
 
             var packagePath = Path.Combine(directory, $"{pluginName}-{version}.lplug4");
