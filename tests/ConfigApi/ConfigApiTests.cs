@@ -1,6 +1,7 @@
 namespace Zalbevan.Tests.ConfigApi
 {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.Linq;
 
@@ -168,6 +169,36 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void RoundSquareAndZalbevan70TouchPages_GetTheirActionsAndAreSaved()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-round.app", "Round");
+            Assert.True((Boolean)this._service.Call("modifyRoundPageControl", this.Ids(application, profile, new { controlIndex = 1, actionType = "PressAction", actionName = "DefaultMac___alttab" })));
+            Assert.True((Boolean)this._service.Call("modifySquarePageControl", this.Ids(application, profile, new { controlIndex = 2, actionType = "PressAction", actionName = "DefaultMac___alttab" })));
+            var layout = JObject.Parse(File.ReadAllText(this.ProfileFile(application, profile)))["Layout"];
+            Assert.Equal("DefaultMac___alttab", (String)layout["RoundPage"]["Controls"][1]["PressAction"]);
+            Assert.Equal("DefaultMac___alttab", (String)layout["SquarePage"]["Controls"][2]["PressAction"]);
+
+            // The extended family's touch pages: the control's press slot is set under the name the API gives it.
+            var (application70, profile70) = this.CreateApplication("cfgtest-touch70.app", "Touch", "Zalbevan70");
+            var ids = new JObject { ["deviceType"] = "Zalbevan70", ["applicationName"] = application70, ["profileName"] = profile70, ["modeName"] = ModeName };
+            var workspace = this._service.Call("getProfileData", ids)["Layout"]["LayoutModes"][0]["Workspaces"][0];
+            ids["workspaceName"] = (String)workspace["Name"];
+            var created = (String)this._service.Call("createTouchPage", new JObject(ids) { ["displayName"] = "Second" })["Name"];
+            ids["pageName"] = (String)workspace["PressPages"][0]["Name"];
+            var page = this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "2", ["actionType"] = "PressRelease", ["actionName"] = "DefaultMac___alttab" });
+            Assert.Equal("DefaultMac___alttab", (String)page["Controls"][2]["PressAction"]);
+            Assert.Equal("Renamed", (String)this._service.Call("modifyTouchPage", new JObject(ids) { ["displayName"] = "Renamed", ["description"] = "d" })["DisplayName"]);
+            Assert.Equal("DefaultMac___alttab", (String)this._service.Call("getProfilePreview", ids)["ButtonPages"][2]["ActionName"]);
+            ids["pageName"] = created;
+            Assert.True((Boolean)this._service.Call("deleteTouchPage", ids));
+
+            var file = File.ReadAllText(Path.Combine(this._service.DataDirectory, "Applications", "Zalbevan70", application70, "Profiles", profile70, "ProfileInfo.json"));
+            var pages = JObject.Parse(file)["Layout"]["LayoutModes"][0]["Workspaces"][0]["PressPages"];
+            Assert.Equal("DefaultMac___alttab", (String)pages.Single()["Controls"][2]["PressAction"]);
+            Assert.Equal("Renamed", (String)pages.Single()["DisplayName"]);
+        }
+
+        [Fact]
         public void ProfileActionsAndMacros_AreCreatedInGroups()
         {
             var (application, profile) = this.CreateApplication("cfgtest-actions.app", "Actions");
@@ -194,6 +225,43 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.Contains("My command", file);
             Assert.Contains("My macro", file);
             Assert.Contains("My multi-action", file);
+        }
+
+        [Fact]
+        public void ProfileActionsAndGroups_AreMovedRenamedAndDeleted()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-groups.app", "Groups");
+
+            // A profile action made from an action-editor template comes back with its template and values.
+            var created = this._service.Call("createProfileAction", this.Ids(application, profile, new { templateActionName = "DefaultMac___ExecuteAppleScript", displayName = "Script", description = "d", groupName = "Scripts" }), new Dictionary<String, String> { ["applescript-filepath"] = "/tmp/cfgtest.scpt" }).Single();
+            Assert.Equal("DefaultMac___ExecuteAppleScript", (String)created["TemplateActionName"]);
+            Assert.Equal("/tmp/cfgtest.scpt", (String)created["ActionParameters"]["applescript-filepath"]);
+            var action = (String)created["Name"];
+            Assert.Equal("Moved", (String)this._service.Call("moveProfileAction", this.Ids(application, profile, new { actionName = action, groupName = "Moved" })).Single()["GroupName"]);
+            Assert.Contains("\"Moved\"", File.ReadAllText(this.ProfileFile(application, profile)));
+            Assert.True((Boolean)this._service.Call("deleteProfileAction", this.Ids(application, profile, new { actionName = action })));
+            Assert.Empty(this._service.Call("getProfileActions", this.Ids(application, profile, new { superGroupName = "Desktop" }))["ProfileActions"]);
+
+            // The default plugin's commands belong to its super group.
+            var ids = this.Ids(application, profile, new { superGroupName = "Desktop" });
+            var kept = (String)this._service.Call("createProfileCommand", new JObject(ids) { ["actionName"] = "DefaultMac___alttab", ["parameterName"] = "p1", ["displayName"] = "Kept", ["description"] = "d", ["groupName"] = "Old" });
+            var deleted = (String)this._service.Call("createProfileCommand", new JObject(ids) { ["actionName"] = "DefaultMac___alttab", ["parameterName"] = "p2", ["displayName"] = "Deleted", ["description"] = "d", ["groupName"] = "Old" });
+            Assert.True((Boolean)this._service.Call("renameProfileCommandGroup", new JObject(ids) { ["groupName"] = "Old", ["newName"] = "New" }));
+            Assert.Equal("New", (String)this._service.Call("getProfileAction", this.Ids(application, profile, new { actionName = kept }))["GroupName"]);
+            Assert.True((Boolean)this._service.Call("deleteProfileCommand", this.Ids(application, profile, new { actionName = deleted })));
+            Assert.Equal((Int32)ZalbevanErrorCodes.BadParameter, (Int32)this._service.Send("getProfileAction", this.Ids(application, profile, new { actionName = deleted }))["ErrorCode"]);
+            Assert.True((Boolean)this._service.Call("deleteProfileCommandGroup", new JObject(ids) { ["groupName"] = "New" }));
+            Assert.True((Boolean)this._service.Send("getProfileAction", this.Ids(application, profile, new { actionName = kept }))["Failed"]);
+
+            var macro = (String)this._service.Call("createMacroCommand", this.Ids(application, profile), new { DisplayName = "Grouped macro", GroupName = "Macros" });
+            Assert.True((Boolean)this._service.Call("renameMacroGroup", this.Ids(application, profile, new { oldName = "Macros", newName = "Renamed macros" })));
+            Assert.Equal(new[] { "Renamed macros" }, this._service.Call("getMacroList", this.Ids(application, profile))["MacroGroups"].Values<String>());
+            Assert.True((Boolean)this._service.Call("deleteMacroGroup", this.Ids(application, profile, new { groupName = "Renamed macros" })));
+            Assert.Empty(this._service.Call("getMacroList", this.Ids(application, profile))["MacroCommands"]);
+
+            var file = File.ReadAllText(this.ProfileFile(application, profile));
+            Assert.DoesNotContain(kept, file);
+            Assert.DoesNotContain(macro, file);
         }
 
         [Fact]
@@ -256,9 +324,9 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.Contains("no-such-device", (String)noDevice["ErrorMessage"]);
         }
 
-        private (String Application, String Profile) CreateApplication(String bundleName, String profileDisplayName)
+        private (String Application, String Profile) CreateApplication(String bundleName, String profileDisplayName, String deviceType = DeviceType)
         {
-            var profile = (String)this._service.Call("createNewApplicationProfile", new { deviceType = DeviceType, processOrBundleName = bundleName, applicationDisplayName = bundleName, profileDisplayName });
+            var profile = (String)this._service.Call("createNewApplicationProfile", new { deviceType, processOrBundleName = bundleName, applicationDisplayName = bundleName, profileDisplayName });
             Assert.False(String.IsNullOrEmpty(profile));
             return (bundleName.ToLowerInvariant(), profile);
         }

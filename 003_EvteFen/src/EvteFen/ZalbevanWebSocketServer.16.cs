@@ -118,8 +118,7 @@ namespace EvteFen
             }
 
             /// <summary>
-            /// isProfileAction is never assigned in the constructor shown, so it keeps its default
-            /// of false.
+            /// Set for a profile action (the constructor of ZalbevanWebSocketServer.ProfileActions.cs).
             /// </summary>
             public Boolean IsProfileAction => this.isProfileAction;
 
@@ -130,8 +129,7 @@ namespace EvteFen
             public String TemplateActionName => this.templateActionName;
 
             /// <summary>
-            /// actionParameters is never assigned in the constructor shown, so this property
-            /// returns null.
+            /// Set for a profile action (the constructor of ZalbevanWebSocketServer.ProfileActions.cs).
             /// </summary>
             public Dictionary<String, String> ActionParameters => this.actionParameters;
 

@@ -40,11 +40,16 @@ namespace EvteFen
         private partial class ProfileActionModel
         {
             /// <summary>
-            /// A profile action as the window lists it (as the application action made of it).
+            /// A profile action as the window lists it (as the application action made of it), with
+            /// what the window edits it by: its template action and the editor's values.
             /// </summary>
             public ProfileActionModel(ApplicationProfileAction profileAction)
                 : this(new ApplicationAction(profileAction), null)
             {
+                this.isProfileAction = true;
+                this.templateActionName = profileAction.TemplateActionName;
+                this.actionParameters = profileAction.ActionParameters?.Parameters;
+                this.IsMultiState = profileAction.IsMultiState;
             }
         }
 

@@ -161,12 +161,19 @@ namespace EvteFen.Devices.Zalbevan7Devices
         {
             if (this.TryGetControl(controlId, out var control))
             {
+                // The callers name the two slots differently: Press/Rotate (GetActionName), PressRelease/LongPress
+                // (the configuration API), RotateClockwise (the radial menu).
                 switch (actionType)
                 {
                 case DeviceControlActionType.Button:
+                case DeviceControlActionType.Press:
+                case DeviceControlActionType.PressRelease:
                     control.PressAction = actionName;
                     break;
                 case DeviceControlActionType.KnobTurn:
+                case DeviceControlActionType.Rotate:
+                case DeviceControlActionType.RotateClockwise:
+                case DeviceControlActionType.LongPress:
                     control.RotateAction = actionName;
                     break;
                 default:
