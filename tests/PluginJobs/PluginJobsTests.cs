@@ -95,6 +95,22 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void PluginThatCrashedOnLoad_IsListedDisabled_AndIsEnabledAgain()
+        {
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+
+            // The service ended while it loaded the plugin's assembly: the marker of that load is left behind.
+            var crashReports = Path.Combine(this._service.DataDirectory, "PluginCrashReports");
+            Directory.CreateDirectory(crashReports);
+            File.WriteAllText(Path.Combine(crashReports, "ShortcutEditorPlugin.dll.loading"), "");
+            this.ProcessUrl("zalbevan://plugin/ShortcutEditor/reload");
+            WaitUntil(() => this.FindPlugin("ShortcutEditor") is JObject plugin && !(Boolean)plugin["IsEnabled"], "the crashed plugin is listed disabled");
+
+            Assert.True((Boolean)this._service.Call("enablePlugin", new { pluginName = "ShortcutEditor" }));
+            WaitUntil(() => this.FindPlugin("ShortcutEditor") is JObject plugin && (Boolean)plugin["IsEnabled"], "the enabled plugin is listed enabled");
+        }
+
+        [Fact]
         public void DeveloperSupport_DeveloperModeIsPersisted_UnsafePluginApprovalIsAnswered()
         {
             this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsUnsafe"), "ZbJobsUnsafe");

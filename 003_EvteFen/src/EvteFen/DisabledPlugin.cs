@@ -35,6 +35,7 @@ namespace EvteFen
             this._hasNoApplication = metadata.IsApplicationPlugin == false;
             this._usesApplicationApiOnly = metadata.IsUniversalPlugin;
             this._disableReason = disableReason;
+            this._filePath = pluginPackageDirectoryPath;
             // This runs last because the status messages use Name, which is set above.
             this.SetPluginStatus(disableReason, pluginPackageHash);
         }

@@ -135,9 +135,17 @@ namespace EvteFen
             return this.UnloadPlugin(pluginName);
         }
 
-        /// <summary>Replaces a disabled plugin by the plugin itself, loaded anew from its directory.</summary>
+        /// <summary>
+        /// Replaces a disabled plugin by the plugin itself, loaded anew from its directory; its crash reports are deleted
+        /// first (as the other copy of the manager does), so that a plugin disabled for a crash on load loads again.
+        /// </summary>
         public Boolean EnablePlugin(String pluginName)
         {
+            if (this.TryGetPlugin(pluginName, out var plugin) && plugin is DisabledPlugin disabledPlugin && this.TryGetPluginLibraryPackageMetadata(pluginName, out var metadata))
+            {
+                PluginCrashChecker.DeleteCrashReports(metadata.GetPluginFilePath(disabledPlugin.FilePath));
+            }
+
             if (!this.RemoveDisabledPlugin(pluginName))
             {
                 return false;
