@@ -37,6 +37,9 @@ namespace Zalbevan7Agent
 
         private const Int32 Standby = 161;
 
+        /// <summary>The firmware-update (DFU) mode the service reads as such (DFU_PINGED_CRADLE_MODE).</summary>
+        private const Int32 DfuMode = 167;
+
         private readonly Object _lock = new Object();
 
         private readonly String _inputDirectory;
@@ -126,7 +129,25 @@ namespace Zalbevan7Agent
                     return true;
 
                 case "SetDeviceState":
+                    // In DFU mode the device runs its boot loader, which streams nothing.
+                    if (this._state == DfuMode)
+                    {
+                        throw new ZalbevanException("The device is in DFU mode", ZalbevanErrorCodes.InvalidState);
+                    }
+
                     this.SetState(request.GetRequiredParameterInt32("state"));
+                    return true;
+
+                case "EnterDfuMode":
+                    this.SetState(DfuMode);
+                    return true;
+
+                case "ExitDfuMode":
+                    if (this._state == DfuMode)
+                    {
+                        this.SetState(Standby);
+                    }
+
                     return true;
 
                 case "GetBrightness":
@@ -147,8 +168,6 @@ namespace Zalbevan7Agent
                 case "ForceDeviceReset":
                 case "StartAuthentificationSession":
                 case "EndAuthentificationSession":
-                case "EnterDfuMode":
-                case "ExitDfuMode":
                     return true;
             }
 
@@ -201,6 +220,14 @@ namespace Zalbevan7Agent
                 }
 
                 this._isConnected = true;
+            }
+
+            // A file "dfu" in the input folder: the device comes up in DFU mode, as after an interrupted firmware update.
+            var dfuFile = Path.Combine(this._inputDirectory, "dfu");
+            if (File.Exists(dfuFile))
+            {
+                File.Delete(dfuFile);
+                this._state = DfuMode;
             }
 
             this.SendMessage(new ZalbevanMessageEvent("DeviceConnected", CreateDeviceInfo()));

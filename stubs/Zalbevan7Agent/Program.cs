@@ -4,7 +4,9 @@
 // zalbevan7_devices, in the messages the service's ExtendedDevicesMessageHandler sends and reads.
 //   - the keys' images the service draws arrive with SetDisplayImage; the latest one is written to
 //     <temp>/Zalbevan7Agent/out/display.<format>, and out/images counts them;
-//   - a key press is made by dropping a file named press-<key> (1 to 9) into <temp>/Zalbevan7Agent/in.
+//   - a key press is made by dropping a file named press-<key> (1 to 9) into <temp>/Zalbevan7Agent/in;
+//   - a file named dfu in that folder brings the device up in DFU (firmware-update) mode, as an interrupted update
+//     leaves it; it streams again only after ExitDfuMode.
 // <temp> is the service's temporary directory (Helpers.GetZalbevanTempDirectory).
 
 namespace Zalbevan7Agent

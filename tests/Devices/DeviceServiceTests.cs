@@ -75,6 +75,37 @@ namespace Zalbevan.Tests.Devices
         }
 
         /// <summary>
+        /// A device that comes up in its firmware-update (DFU) mode, as an interrupted update leaves
+        /// it, is taken out of that mode by the service's device state, and then streams (the
+        /// stand-in streams nothing while in DFU mode).
+        /// </summary>
+        [Fact]
+        public void ADeviceFoundInItsFirmwareUpdateModeIsTakenOutOfItAndStreams()
+        {
+            DeployPrimaryPlugins();
+            var dfuFile = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent", "in", "dfu");
+            Directory.CreateDirectory(Path.GetDirectoryName(dfuFile));
+            File.WriteAllText(dfuFile, "");
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+
+                Assert.True(SpinWait.SpinUntil(() => service.StateManager.GetDeviceStates().OfType<DeviceState70>().Any(), TimeSpan.FromSeconds(20)), "no device state");
+                Assert.False(File.Exists(dfuFile), "the device did not come up in DFU mode");
+                var device = service.Zalbevan7DeviceManager.GetDevices().OfType<Zalbevan70Device>().Single();
+                Assert.True(SpinWait.SpinUntil(device.IsStreaming, TimeSpan.FromSeconds(10)), $"device not streaming: {device.DeviceState}");
+            }
+            finally
+            {
+                IoHelpers.DeleteFile(dfuFile);
+                nativeApi.Stop();
+            }
+        }
+
+        /// <summary>
         /// The service starts its screen-saver manager, which finds the screen savers of its
         /// assembly: the blank one first, the others by display name. (They draw only on the touch
         /// consoles' device states, whose devices this machine can't connect: see the report.)
