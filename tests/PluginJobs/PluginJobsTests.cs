@@ -59,6 +59,26 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void LibraryPackage_IsInstalledFromItsFile_ListedWithItsContent_AndDeleted()
+        {
+            var package = PluginPackageFile.CreateLibrary(this._service.RootDirectory, "PluginFramework", "ZbJobsFramework", "runtime.txt");
+            var names = new { libraryPackageType = "PluginFramework", libraryPackageName = "ZbJobsFramework" };
+
+            Assert.True((Boolean)this._service.Call("installLibraryPackageFromFile", new { fileName = package }));
+            JObject finished;
+            do
+            {
+                finished = this._service.NextEvent("libraryPackageInstallationFinished", 30000);
+            }
+            while ((String)finished["Data"]["LibraryPackageName"] != "ZbJobsFramework");
+            Assert.Contains(this._service.Call("getLibraryPackageList", new { libraryPackageType = "PluginFramework" }), info => (String)info["Name"] == "ZbJobsFramework");
+            Assert.Contains(this._service.Call("getLibraryPackageContent", names)["LibraryPackageItems"], item => ((String)item["FilePath"]).EndsWith("runtime.txt"));
+
+            Assert.True((Boolean)this._service.Call("deleteLibraryPackage", names));
+            Assert.Empty(this._service.Call("getLibraryPackageList", new { libraryPackageType = "PluginFramework" }));
+        }
+
+        [Fact]
         public void Catalogue_ListsPlugins_UnloadsAndReloadsOne_SetsAndResetsItsColors()
         {
             Assert.NotNull(this.FindPlugin("DefaultMac"));

@@ -26,6 +26,19 @@ namespace Zalbevan.Tests.PluginJobs
                 "\"Commands\": [ { \"Name\": \"Hello\", \"DisplayName\": \"Hello\", \"GroupName\": \"Tests\", \"Shortcuts\": { \"en-US\": \"Ctrl+H\" } } ], " +
                 "\"Adjustments\": [] }");
 
+        /// <summary>A library package of another kind: its metadata and one file of its content.</summary>
+        public static String CreateLibrary(String directory, String type, String name, String contentFileName)
+        {
+            var contentDirectory = Path.Combine(directory, name + "-1.0.0");
+            Directory.CreateDirectory(Path.Combine(contentDirectory, "metadata"));
+            File.WriteAllText(Path.Combine(contentDirectory, "metadata", "LibraryPackage.yaml"), $"type: {type}\nname: {name}\ndisplayName: {name}\nversion: 1.0.0\n");
+            File.WriteAllText(Path.Combine(contentDirectory, contentFileName), name);
+            var packagePath = Path.Combine(directory, $"{name}-1.0.0.lplug4");
+            File.Delete(packagePath);
+            ZipFile.CreateFromDirectory(contentDirectory, packagePath);
+            return packagePath;
+        }
+
         private static String Create(String directory, String pluginName, String version, String pluginTypeYaml, String virtualActionsJson, String assemblyPath = null)
         {
             var contentDirectory = Path.Combine(directory, pluginName + "-" + version);
