@@ -16,7 +16,8 @@ namespace Zalbevan.Tests.PluginJobs
     /// <summary>
     /// Library packages and the marketplace, each on a service of its own: a package left in the service's shared data
     /// folder (Zalbevan/) installed when it starts; a plugin reinstalled from the marketplace that the cloud stand-in
-    /// (stubs/Cloud) serves from a folder made for the test. In the ConfigApi collection: one service at a time.
+    /// (stubs/Cloud) serves from a folder made for the test, once the update check found its newer version. In the
+    /// ConfigApi collection: one service at a time.
     /// </summary>
     [Collection("ConfigApi")]
     public sealed class LibraryPackageJobsTests
@@ -62,6 +63,16 @@ namespace Zalbevan.Tests.PluginJobs
                 {
                     service.Call("installPluginFromFile", new { fileName = PluginPackageFile.CreateVirtual(rootDirectory, "ZbJobsMarket", "1.0.0") });
                     WaitForVersion(service, "ZbJobsMarket", "1.0.0");
+
+                    // The update check finds the marketplace's newer version.
+                    Assert.True((Boolean)service.Call("startLibraryPackageUpdateCheck"));
+                    JObject updates;
+                    do
+                    {
+                        updates = service.NextEvent("libraryPackageUpdatesAvailable", 30000);
+                    }
+                    while (!updates["Data"]["Updates"].Any(update => (String)update["Name"] == "ZbJobsMarket"));
+                    Assert.Equal("1.0.1", (String)updates["Data"]["Updates"].First(update => (String)update["Name"] == "ZbJobsMarket")["Version"]);
 
                     Assert.True((Boolean)service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ZbJobsMarket/reinstall" }));
                     WaitForVersion(service, "ZbJobsMarket", "1.0.1");
