@@ -6,6 +6,7 @@
 //   GET  /files/<path>                        a file of the data folder (update and package downloads, icons)
 //   GET  /api/marketplace/packages?<filters>  the marketplace list, made from the packages in data/marketplace/
 //   GET  /api/marketplace/[<filter>/]packages/<name>[/]   one package's entry (CloudMarketplace.cs)
+//   GET  /plugins/api/v3.1[_prerelease]/packages?packageName=<name>   the same entry, for the plugin installer
 //   GET  /apps/apis/v1/zalbevan_storage/<key> the storage key kept in data/storage/<key>
 //   POST /ec/..., /api/<project>/...           telemetry batches and error reports: each is kept as a file in
 //                                             the inbox folder (telemetry/, errors/) and answered 200.
@@ -113,6 +114,10 @@ namespace Zalbevan.Stubs.Cloud
                     {
                         WriteStatus(response, 404);
                     }
+                }
+                else if (segments.Length == 4 && segments[0] == "plugins" && segments[1] == "api" && segments[3] == "packages" && query.TryGetValue("packageName", out var packageName))
+                {
+                    this.HandleMarketplace(response, new[] { "packages", packageName }, segments[2].EndsWith("_prerelease", StringComparison.Ordinal) ? "?included=prereleases" : "");
                 }
                 else if (segments.Length >= 3 && segments[0] == "api" && segments[1] == "marketplace")
                 {

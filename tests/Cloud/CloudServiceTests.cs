@@ -255,6 +255,56 @@ namespace Zalbevan.Tests.Cloud
         }
 
         [Fact]
+        public void UrlsReachTheServiceThroughTheControlBusAndTheCoreChannel()
+        {
+            using var controlBus = new ZalbevanMessageSimpleClient { ChannelName = "ControlBus", MessageTimeout = 10 };
+            Assert.True(controlBus.Connect(global::EvteFen.ControlBus.GetServerName(), "cloud test"));
+
+            // An install link asks the configuration window to install the marketplace plugin the cloud describes.
+            var install = new ZalbevanMessageRequest("ExecuteUrl");
+            install.Parameters[global::EvteFen.MessageCommands.Url] = "zalbevan://install/package:plugin?version=SamplePlugin";
+            Assert.True(controlBus.SendAndReceiveMessage(install, out _));
+            Assert.Contains("Sample Plugin", this._service.NextEvent(global::EvteFen.ServiceStrings.OnInstallPluginFromMarketplaceRequest, 60000).ToString());
+
+            // A test link the service doesn't know ends with the arguments' error.
+            var unknownTest = new ZalbevanMessageRequest("ExecuteUrl");
+            unknownTest.Parameters[global::EvteFen.MessageCommands.Url] = "zalbevan://test/nothing";
+            Assert.True(controlBus.SendAndReceiveMessage(unknownTest, out _));
+            var finished = this._service.NextEvent("urlProtocolHandlerFinished");
+            while (!finished.ToString().Contains("test/nothing"))
+            {
+                finished = this._service.NextEvent("urlProtocolHandlerFinished");
+            }
+
+            Assert.Equal((Int32)ZalbevanErrorCodes.UrlArgumentsNotValid, finished["Data"].Value<Int32>("ErrorCode"));
+
+            // A deep link of the core channel switches the developer profile on and off.
+            using var core = ConnectToChannel(global::EvteFen.MessageChannelNames.Core);
+            foreach (var (url, on) in new[] { ("zalbevan://developer/profile-on", true), ("zalbevan://developer/profile-off", false) })
+            {
+                var deepLink = new ZalbevanMessageRequest("ProcessDeepLink");
+                deepLink.Parameters[global::EvteFen.MessageCommands.DeepLinkUrl] = url;
+                Assert.True(core.SendAndReceiveMessage(deepLink, out _));
+                CloudService.WaitFor(() => this._service.Call("getServiceState").Value<Boolean>("IsDeveloperMode") == on, url);
+            }
+        }
+
+        [Fact]
+        public void EasySwitchTakesTheDeviceListOfItsChannel()
+        {
+            using var client = ConnectToChannel("EasySwitch");
+            var update = new ZalbevanMessageRequest("UpdateEasySwitch")
+            {
+                Data = new { Devices = new[] { new { DeviceId = "keyboard-1", DisplayName = "Keyboard", Channel = 1, Channels = new[] { new { Channel = 1, DisplayName = "Laptop" }, new { Channel = 2, DisplayName = "Desktop" } } } } },
+            };
+            Assert.True(client.SendAndReceiveMessage(update, out var answer));
+            Assert.True(answer.GetDataAsObject<Boolean>());
+
+            // A list is what the channel takes: a request without one is refused.
+            Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("UpdateEasySwitch") { Data = new { } }, out _));
+        }
+
+        [Fact]
         public void ContextualWheelTakesClicksOnlyFromAnAnnouncedActiveDevice()
         {
             using var client = ConnectToChannel("ContextualWheel");
@@ -267,6 +317,33 @@ namespace Zalbevan.Tests.Cloud
             Assert.False(client.SendAndReceiveMessage(clicks, out var inactive));
             Assert.Equal(ZalbevanErrorCodes.InvalidState, inactive.ErrorCode);
             Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("DeviceDisconnected"), out _));
+        }
+    }
+
+    /// <summary>The telemetry of a service of its own, sent to the telemetry address (a setting pointed at the cloud stand-in).</summary>
+    [Collection("ConfigApi")]
+    public class TelemetryTests
+    {
+        [Fact]
+        public void TelemetryFilesAreSentToTheTelemetryAddressWhenTheServiceStops()
+        {
+            var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-telemetry-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Path.Combine(rootDirectory, "data"));
+            using var cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "cloud-data"), Path.Combine(rootDirectory, "inbox"));
+            cloud.Start(CloudSignInTests.FreePort());
+            File.WriteAllText(Path.Combine(rootDirectory, "data", "Settings.json"), $"{{ \"Telemetry\": {{ \"SendToScarif\": true }}, \"Service\": {{ \"TelemetryBaseUrl\": \"{cloud.BaseUrl}\" }} }}");
+            var telemetryDirectory = Path.Combine(rootDirectory, "data", "Telemetry");
+            using (var service = new ConfigApiService(rootDirectory) { KeepFiles = true })
+            {
+                // The service's start writes what it reports (overlay, autostart) into a telemetry file.
+                CloudService.WaitFor(() => Directory.Exists(telemetryDirectory) && Directory.GetFiles(telemetryDirectory, "*.scarif").Length > 0, "telemetry file written");
+            }
+
+            var batches = Directory.GetFiles(Path.Combine(rootDirectory, "inbox", "telemetry"), "*.body").Select(File.ReadAllText).ToArray();
+            Assert.Contains(batches, batch => batch.Contains("\"AutoStartup\""));
+            // Sent files are kept apart from those still to send.
+            Assert.Empty(Directory.GetFiles(telemetryDirectory, "*.scarif"));
+            Directory.Delete(rootDirectory, true);
         }
     }
 }

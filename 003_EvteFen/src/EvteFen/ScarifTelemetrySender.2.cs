@@ -143,8 +143,8 @@ namespace EvteFen
                     }
                     else
                     {
-                        // Rename the file so we know it has been sent
-                        IoHelpers.MoveFile(filePath, filePath.Replace(ScarifTelemetry.TEMP_FILE_EXTENSION, ScarifTelemetry.TMP_FILE_EXTENSION), true);
+                        // Rename the file so we know it has been sent (a swept .scarif file too: replacing ".temp" kept its name, and it was sent again)
+                        IoHelpers.MoveFile(filePath, Path.ChangeExtension(filePath, ScarifTelemetry.TMP_FILE_EXTENSION), true);
                     }
 
                     succeeded = true;

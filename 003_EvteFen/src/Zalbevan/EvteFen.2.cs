@@ -453,6 +453,7 @@ namespace Zalbevan
 
             Service.ServiceTelemetrySender.TrackCounterEvents();
             ScarifTelemetry.Instance.Flush();
+            new Service.ScarifTelemetrySender().Stop(); // its final sweep sends the telemetry files (nothing else in the tree creates the sender)
 
             this.WebSocketServer?.Stop();
 
