@@ -43,6 +43,10 @@ namespace Zalbevan.Tests.Cloud
             Directory.CreateDirectory(Path.Combine(pluginDirectory, "bin", "mac"));
             File.Copy(Path.Combine(AppContext.BaseDirectory, "ChromeExtension", "metadata", "LibraryPackage.yaml"), Path.Combine(pluginDirectory, "metadata", "LibraryPackage.yaml"));
             File.Copy(Path.Combine(AppContext.BaseDirectory, "ChromeExtensionPlugin.dll"), Path.Combine(pluginDirectory, "bin", "mac", "ChromeExtensionPlugin.dll"));
+            // A plugin with an event source of its own in its package's events folder.
+            Directory.Move(Path.ChangeExtension(Tests.PluginJobs.PluginPackageFile.CreateVirtual(rootDirectory, "ZbEvents"), null), Path.Combine(rootDirectory, "data", "Plugins", "ZbEvents"));
+            Directory.CreateDirectory(Path.Combine(rootDirectory, "data", "Plugins", "ZbEvents", "events"));
+            File.WriteAllText(Path.Combine(rootDirectory, "data", "Plugins", "ZbEvents", "events", "DefaultEventSource.yaml"), "displayName: Jobs\nevents:\n  - name: JobFinished\n    displayName: Job finished\n");
             this.Service = new ConfigApiService(rootDirectory) { KeepFiles = false };
         }
 
@@ -123,6 +127,9 @@ namespace Zalbevan.Tests.Cloud
                     (message.Value<String>("Type") == "Event" ? this.Events : this.Answers).Add(message);
                 };
                 this._socket.Connect();
+                // websocket-sharp's server drops a connection whose first message comes in while it opens the
+                // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
+                Thread.Sleep(500);
             }
 
             public BlockingCollection<JObject> Answers { get; } = new BlockingCollection<JObject>();
@@ -252,6 +259,19 @@ namespace Zalbevan.Tests.Cloud
             {
                 host.Kill();
             }
+        }
+
+        [Fact]
+        public void PluginEventSourceIsListedAndDepartsWithItsPlugin()
+        {
+            using var eventSources = new ChannelMessages(global::EvteFen.ServiceStrings.EventSourcesChannelName, "GetEventSources");
+            var sources = (JObject)eventSources.Take(message => message is ZalbevanMessageResponse, "GetEventSources answer").Data;
+            var source = sources["EventSources"].Single(item => item.Value<String>("Name") == "ZbEvents.EventSource.Default");
+            Assert.Equal(new[] { "JobFinished" }, source["Events"].Select(item => item.Value<String>("Name")));
+
+            Assert.True((Boolean)this._service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ZbEvents/unload" }));
+            var departed = eventSources.Take(message => message.Name == global::EvteFen.ServiceStrings.EventSourcesEventSourceDepartedEvent, "event source departed");
+            Assert.Equal("ZbEvents.EventSource.Default", ((JObject)departed.Data)["EventSource"].Value<String>("EventSourceName"));
         }
 
         [Fact]
