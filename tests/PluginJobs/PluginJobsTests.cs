@@ -79,6 +79,27 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void LibraryPackage_IsInstalledAndUninstalledOverTheControlBus()
+        {
+            var package = PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsControlBus");
+            using var controlBus = new ZalbevanMessageSimpleClient { ChannelName = "ControlBus", MessageTimeout = 10 };
+            Assert.True(controlBus.Connect(global::EvteFen.ControlBus.GetServerName(), "plugin jobs test"));
+            Boolean Send(String command)
+            {
+                var request = new ZalbevanMessageRequest(command);
+                request.Parameters["filePath"] = package;
+                Assert.True(controlBus.SendAndReceiveMessage(request, out var response), $"{command} failed");
+                return response.GetDataAsObject<Boolean>();
+            }
+            Boolean IsListed() => ((JArray)this._service.Call("getLibraryPackageList", new { libraryPackageType = "Plugin" })).Any(info => (String)info["Name"] == "ZbJobsControlBus");
+
+            Assert.True(Send("InstallLibraryPackage"));
+            Assert.True(IsListed());
+            Assert.True(Send("UninstallLibraryPackage"));
+            Assert.False(IsListed());
+        }
+
+        [Fact]
         public void Catalogue_ListsPlugins_UnloadsAndReloadsOne_SetsAndResetsItsColors()
         {
             Assert.NotNull(this.FindPlugin("DefaultMac"));
