@@ -15,9 +15,10 @@ namespace Zalbevan.Tests.PluginJobs
 
     /// <summary>
     /// The plugin jobs from the service's start (ServiceHost, through the configuration API's fixture): a plugin
-    /// package made for them installed from its file, listed, unloaded, reloaded and uninstalled, its approval as an
-    /// unsigned plugin, developer mode, and the colours of a plugin. In the ConfigApi collection: one service at a time
-    /// owns the message server's and the control bus's names.
+    /// package made for them installed from its file, listed, unloaded, reloaded, enabled and uninstalled, its approval as
+    /// an unsigned plugin, developer mode, the colours of a plugin, action-editor sessions (shortcut recording on the
+    /// plugin of stubs/ShortcutEditorPlugin), and library packages over the API and the control bus. In the ConfigApi
+    /// collection: one service at a time owns the message server's and the control bus's names.
     /// </summary>
     [Collection("ConfigApi")]
     public sealed class PluginJobsTests : IClassFixture<PluginJobsTests.Service>
