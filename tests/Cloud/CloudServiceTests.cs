@@ -186,8 +186,12 @@ namespace Zalbevan.Tests.Cloud
         {
             private readonly Garlanix.LocalConnection.GarlanixConnectionRawClient _client = new Garlanix.LocalConnection.GarlanixConnectionRawClient();
 
-            public ChannelMessages(String channelName, String requestName)
+            private readonly String _channelName;
+            private Int64 _sequenceNumber;
+
+            public ChannelMessages(String channelName)
             {
+                this._channelName = channelName;
                 this._client.MessageReceived += (sender, e) =>
                 {
                     if (ZalbevanMessageSerializer.TryDeserialize(e.Message, out var message))
@@ -196,8 +200,6 @@ namespace Zalbevan.Tests.Cloud
                     }
                 };
                 Assert.True(this._client.Connect(global::EvteFen.ServiceStrings.MessageServerName));
-                // Its first request attaches it to the channel.
-                this._client.SendMessageAsync(ZalbevanMessageSerializer.Serialize(new ZalbevanMessageRequest(requestName) { ChannelName = channelName, ClientType = "cloud test", SequenceNumber = 1 }));
             }
 
             public BlockingCollection<ZalbevanMessageBase> Messages { get; } = new BlockingCollection<ZalbevanMessageBase>();
@@ -216,15 +218,29 @@ namespace Zalbevan.Tests.Cloud
                 return null;
             }
 
+            /// <summary>Sends the request (the first one attaches the client to the channel) and answers its response's data.</summary>
+            public Object Call(String requestName)
+            {
+                this._client.SendMessageAsync(ZalbevanMessageSerializer.Serialize(new ZalbevanMessageRequest(requestName) { ChannelName = this._channelName, ClientType = "cloud test", SequenceNumber = ++this._sequenceNumber }));
+                return this.Take(message => message is ZalbevanMessageResponse && message.SequenceNumber == this._sequenceNumber, requestName + " answer").Data;
+            }
+
             public void Dispose() => this._client.Disconnect();
+        }
+
+        /// <summary>The event source of that name once the event-sources channel lists it (the service registers its sources last at start).</summary>
+        private static JToken ListedEventSource(ChannelMessages eventSources, String name)
+        {
+            JToken source = null;
+            CloudService.WaitFor(() => (source = ((JObject)eventSources.Call("GetEventSources"))["EventSources"].FirstOrDefault(item => item.Value<String>("Name") == name)) != null, name + " listed");
+            return source;
         }
 
         [Fact]
         public void BrowserFramesReachTheWebExtensionPluginAndItsMessageComesBack()
         {
-            using var eventSources = new ChannelMessages(global::EvteFen.ServiceStrings.EventSourcesChannelName, "GetEventSources");
-            var sources = (JObject)eventSources.Take(message => message is ZalbevanMessageResponse, "GetEventSources answer").Data;
-            var webExtensionEvents = sources["EventSources"].Single(source => source.Value<String>("Name") == "WebExtension___Default")["Events"].Select(item => item.Value<String>("Name")).ToArray();
+            using var eventSources = new ChannelMessages(global::EvteFen.ServiceStrings.EventSourcesChannelName);
+            var webExtensionEvents = ListedEventSource(eventSources, "WebExtension___Default")["Events"].Select(item => item.Value<String>("Name")).ToArray();
 
             // The browser starts the 004 host, which attaches to the service's channel of the Chrome extension.
             using var host = Tests.Host004.NativeMessagingHostTests.StartHost();
@@ -264,10 +280,8 @@ namespace Zalbevan.Tests.Cloud
         [Fact]
         public void PluginEventSourceIsListedAndDepartsWithItsPlugin()
         {
-            using var eventSources = new ChannelMessages(global::EvteFen.ServiceStrings.EventSourcesChannelName, "GetEventSources");
-            var sources = (JObject)eventSources.Take(message => message is ZalbevanMessageResponse, "GetEventSources answer").Data;
-            var source = sources["EventSources"].Single(item => item.Value<String>("Name") == "ZbEvents.EventSource.Default");
-            Assert.Equal(new[] { "JobFinished" }, source["Events"].Select(item => item.Value<String>("Name")));
+            using var eventSources = new ChannelMessages(global::EvteFen.ServiceStrings.EventSourcesChannelName);
+            Assert.Equal(new[] { "JobFinished" }, ListedEventSource(eventSources, "ZbEvents.EventSource.Default")["Events"].Select(item => item.Value<String>("Name")));
 
             Assert.True((Boolean)this._service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ZbEvents/unload" }));
             var departed = eventSources.Take(message => message.Name == global::EvteFen.ServiceStrings.EventSourcesEventSourceDepartedEvent, "event source departed");
