@@ -352,14 +352,20 @@ namespace Zalbevan
         public String ControlName { get; }
     }
 
+    /// <summary>
+    /// A value of an action editor's control that the service set (a recorded key): the action (by its action string,
+    /// as the editor's session and the handlers that route the event by it name it), the control, the value and its
+    /// display name.
+    /// </summary>
     public class PluginActionEditorControlValueChangedEventArgs : PluginEventArgs
     {
-        public PluginActionEditorControlValueChangedEventArgs(String pluginName, String actionName, String controlName, String value)
-            : base(pluginName)
+        public PluginActionEditorControlValueChangedEventArgs(String actionName, String controlName, String value, String displayName)
+            : base(new ActionString(actionName).PluginName)
         {
             this.ActionName = actionName;
             this.ControlName = controlName;
             this.Value = value;
+            this.DisplayName = displayName;
         }
 
         public String ActionName { get; }
@@ -367,21 +373,27 @@ namespace Zalbevan
         public String ControlName { get; }
 
         public String Value { get; }
+
+        public String DisplayName { get; }
     }
 
+    /// <summary>A property of an action editor's control that the service changed (whether it records): as above.</summary>
     public class PluginActionEditorControlPropertyValueChangedEventArgs : PluginEventArgs
     {
-        public PluginActionEditorControlPropertyValueChangedEventArgs(String pluginName, String actionName, String controlName, String propertyValue)
-            : base(pluginName)
+        public PluginActionEditorControlPropertyValueChangedEventArgs(String actionName, String controlName, String propertyName, String propertyValue)
+            : base(new ActionString(actionName).PluginName)
         {
             this.ActionName = actionName;
             this.ControlName = controlName;
+            this.PropertyName = propertyName;
             this.PropertyValue = propertyValue;
         }
 
         public String ActionName { get; }
 
         public String ControlName { get; }
+
+        public String PropertyName { get; }
 
         public String PropertyValue { get; }
     }

@@ -205,7 +205,7 @@ namespace Zalbevan.Tests.PluginJobs
                 recorded = this._service.NextEvent(ServiceStrings.OnActionEditorControlValueChanged);
             }
             while ((String)recorded["Data"]["Value"] == null);
-            Assert.Equal("C", (String)recorded["Data"]["Value"]);
+            Assert.Equal((action, "shortcut", "C"), ((String)recorded["Data"]["ActionName"], (String)recorded["Data"]["ControlName"], (String)recorded["Data"]["DisplayName"]));
             WaitUntil(() => (String)this._service.Call("getProfileActionControlPropertyValue", new { actionName = action, controlName = "shortcut", controlValue = "", propertyName = "status" }) == "false", "the recording is over");
 
             Assert.True((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
