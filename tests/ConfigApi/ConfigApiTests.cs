@@ -47,6 +47,26 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void ApplicationData_ListsEachApplicationWithItsProfilesAndIcon()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-data.app", "First");
+            var second = (String)this._service.Call("duplicateApplicationProfile", this.Ids(application, profile, new { displayName = "Second", description = "d" }));
+            Assert.True((Boolean)this._service.Call("setDefaultApplicationProfile", this.Ids(application, second)));
+            Assert.True((Boolean)this._service.Call("setApplicationIcon", new { deviceType = DeviceType, applicationName = application, icon = RedSquarePng }));
+
+            var applications = this._service.Call("getApplicationData", new { deviceType = DeviceType, includeProfileImages = true });
+            var item = applications.Single(a => (String)a["Name"] == application);
+            Assert.Equal(second, (String)item["DefaultProfileName"]);
+            Assert.Equal(new[] { profile, second }.OrderBy(n => n), item["Profiles"].Select(p => (String)p["Name"]).OrderBy(n => n));
+
+            // The default application's plugin declares no modes: its profile keeps its layout mode.
+            Assert.NotEmpty(applications.Single(a => (String)a["Name"] == "*DefaultMac")["Profiles"][0]["Layout"]["LayoutModes"]);
+
+            Assert.Equal(RedSquarePng, (String)this._service.Call("getApplicationIcon", new { deviceType = DeviceType, applicationName = application }));
+            Assert.True(File.Exists(Path.Combine(this.ApplicationDirectory(application), "display", "icon.png")));
+        }
+
+        [Fact]
         public void FollowActiveApplication_IsSwitchedOffToANamedApplicationAndOnAgain()
         {
             var (application, _) = this.CreateApplication("cfgtest-follow.app", "Follow");

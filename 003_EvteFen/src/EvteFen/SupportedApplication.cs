@@ -50,7 +50,8 @@ namespace EvteFen
 
         public event EventHandler<ApplicationProfileChangedEventArgs> DefaultProfileChanged;
 
-        [JsonIgnore]
+        /// <summary>Written with the application where it is sent whole (application data), not to its file (SaveTo).</summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Reuse)]
         public List<ApplicationProfile> Profiles { get; } = new List<ApplicationProfile>();
 
         public static String GetDisplayName(Plugin plugin) => plugin?.Info?.DisplayName ?? plugin?.Name;

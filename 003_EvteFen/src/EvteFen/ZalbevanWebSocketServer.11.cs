@@ -349,9 +349,9 @@ namespace EvteFen
             // An unloaded plugin contributes no pages rather than failing.
             if (this.evteFen.PluginManager.GetPlugin(pluginName) is { } loadedPlugin)
             {
-                // With no mode given the plugin's first mode is used; this assumes the plugin has
-                // at least one mode.
-                modeName = modeName ?? loadedPlugin.Modes[0].Name;
+                // With no mode given the plugin's first mode is used (none for a plugin without
+                // modes, such as the default plugin).
+                modeName = modeName ?? loadedPlugin.Modes.FirstOrDefault()?.Name;
 
                 // Pages are appended, so calling this twice for one plugin adds its visible pages
                 // twice.

@@ -246,9 +246,9 @@ namespace EvteFen
         {
             // Remove non-configurable layout modes.
             var plugin = this.evteFen.PluginManager.GetPlugin(profile.NativePluginName);
-            // Without the native plugin there is no way to tell which modes are customisable, so
-            // all of them are kept.
-            if (plugin == null)
+            // Without the native plugin, or with one that declares no modes (such as the default
+            // plugin), there is no way to tell which modes are customisable, so all of them are kept.
+            if (plugin == null || plugin.Modes.Length == 0)
             {
                 return;
             }

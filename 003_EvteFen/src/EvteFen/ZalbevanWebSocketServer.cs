@@ -310,7 +310,8 @@ namespace EvteFen
             var includeProfileImages = request.GetParameterBoolean("includeProfileImages", false);
 
             // Always make a copy of the data so we don't alter it when converting it to JSON
-            var apps = this.evteFen.ProfileManager.GetApplications(deviceType).CreateDeepCopy(true);
+            // (of a list: the filtered sequence itself can't be read back into a copy)
+            var apps = this.evteFen.ProfileManager.GetApplications(deviceType).ToList().CreateDeepCopy(true);
 
             // Hide the non-customizable layout modes (Plus, None) from the client and include the dynamic pages
             SupportedApplicationHelpers.ForEachProfile(apps, (app, profile) =>
