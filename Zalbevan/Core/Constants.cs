@@ -47,8 +47,10 @@ namespace Zalbevan
         public const Int32 ExitOrOpenKeyId = 4;
 
         // Files and settings sections
-        public const String DEVICE_LINK_FILE_EXTENSION = ".link";
-        public const String HIDDEN_DEVICE_LINK_FILE_EXTENSION = ".hiddenlink";
+        // A developer plugin's link file in the plugins folder (it names the plugin's folder): the plugin manager loads
+        // the "*.lplug" links at its start (PluginManager.5.cs), its other copy the "*.lplug4" ones (PluginManager.5.2.cs).
+        public const String DEVICE_LINK_FILE_EXTENSION = ".lplug";
+        public const String HIDDEN_DEVICE_LINK_FILE_EXTENSION = ".lplug4";
         public const String ForceDevModeFileName = "ForceDevMode";
         public const String ManagerSection = "ScreenSaverManager";
 
