@@ -14,7 +14,8 @@ namespace Zalbevan.Tests.PluginJobs
 
     /// <summary>
     /// A developer's plugin, on a service of its own: the link file in the service's plugins folder names the folder
-    /// the developer builds the plugin in; the service loads it from there at its start and again when it is reloaded.
+    /// the developer builds the plugin in; the service loads it from there at its start and again when it is reloaded,
+    /// and an uninstall removes only the link.
     /// In the ConfigApi collection: one service at a time.
     /// </summary>
     [Collection("ConfigApi")]
@@ -38,6 +39,17 @@ namespace Zalbevan.Tests.PluginJobs
                 File.WriteAllText(metadataPath, File.ReadAllText(metadataPath).Replace("version: 1.0.0", "version: 1.0.1"));
                 Assert.True((Boolean)service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ZbJobsDev/reload" }));
                 WaitForVersion(service, "1.0.1");
+
+                // Uninstalled, the developer's plugin loses its link; its folder stays the developer's.
+                Assert.True((Boolean)service.Call("uninstallPlugin", new { pluginName = "ZbJobsDev" }));
+                var stopwatch = Stopwatch.StartNew();
+                while (File.Exists(Path.Combine(pluginsDirectory, "ZbJobsDev.lplug")))
+                {
+                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"the link is not removed. Output:\n{service.Output}");
+                    Thread.Sleep(200);
+                }
+
+                Assert.True(File.Exists(metadataPath));
             }
         }
 
