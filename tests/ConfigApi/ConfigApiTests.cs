@@ -325,6 +325,17 @@ namespace Zalbevan.Tests.ConfigApi
             var icon = this._service.Call("getActionIcon", this.Ids(application, profile, new { actionName = command }))["Icon"];
             Assert.Equal(80, (Int32)this._service.Call("renderActionIcon", new { width = 80, height = 80 }, icon)["Width"]);
 
+            // The action's own icons (one per state for a multi-state one) are kept in the profile's icon folder, which goes with the last.
+            icon["BackgroundColor"] = 4278255360u;
+            Assert.True((Boolean)this._service.Call("setActionIcon", this.Ids(application, profile, new { actionName = command }), icon));
+            Assert.Equal(4278255360u, (UInt32)this._service.Call("getActionIcon", this.Ids(application, profile, new { actionName = command }))["Icon"]["BackgroundColor"]);
+            Assert.True((Boolean)this._service.Call("setMultiStateActionIcons", this.Ids(application, profile, new { actionName = command }), new JObject { ["On"] = icon, ["Off"] = icon }));
+            var iconDirectory = Path.Combine(this.ProfileDirectory(application, profile), "ActionIcons");
+            Assert.Equal(3, Directory.GetFiles(iconDirectory).Length);
+            Assert.True((Boolean)this._service.Call("deleteMultiStateActionIcons", this.Ids(application, profile, new { actionName = command })));
+            Assert.True((Boolean)this._service.Call("deleteActionIcon", this.Ids(application, profile, new { actionName = command })));
+            Assert.False(Directory.Exists(iconDirectory));
+
             Assert.Contains(Directory.GetFiles(this.ProfileDirectory(application, profile), "*", SearchOption.AllDirectories), path => File.ReadAllText(path).Contains("4278190335"));
         }
 

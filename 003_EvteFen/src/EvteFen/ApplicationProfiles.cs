@@ -334,7 +334,8 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
         actionIcon.Normalize();
 
         filePath = this.GetActionIconFilePath(actionName);
-        if (!actionIcon.SerializeAnyObjectToFile(filePath))
+        // The icon folder goes when its last icon is deleted (DeleteActionIcon), so it is made again here.
+        if (!IoHelpers.EnsureFileDirectoryExists(filePath) || !actionIcon.SerializeAnyObjectToFile(filePath))
         {
             return false;
         }
@@ -425,9 +426,10 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
     }
 
     /// <summary>
-    /// Builds a search pattern by placing "*" as the state part, turning it into a file name, and
-    /// then rewriting every "*" as "*_". Only the top level of the icon folder is searched, and a
-    /// missing folder yields an empty array.
+    /// Builds a search pattern by placing a placeholder as the state part, turning it into a file
+    /// name, and then putting "*" in the placeholder's place ("*" itself is no file name character:
+    /// the file name would hold "_" for it). Only the top level of the icon folder is searched, and
+    /// a missing folder yields an empty array.
     /// </summary>
     private FileInfo[] GetMultiStateActionIconFileInfos(String actionName)
     {
@@ -436,9 +438,9 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
             return Array.Empty<FileInfo>();
         }
 
-        actionName = ActionString.SetStateName(actionName, "*");
-        var fileName = this.GetActionIconFileName(actionName);
-        fileName = fileName.ReplaceNoCase(@"*", @"*_");
+        var placeholder = Guid.NewGuid().ToString("N");
+        var fileName = this.GetActionIconFileName(ActionString.SetStateName(actionName, placeholder));
+        fileName = fileName.ReplaceNoCase(placeholder, "*");
 
         return this.ActionIconDirectory.GetFiles(fileName, SearchOption.TopDirectoryOnly);
     }
