@@ -42,6 +42,10 @@ namespace Zalbevan.Tests.PluginJobs
         {
             var package = PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsInstall");
 
+            // The package as the window shows it before it asks for the installation.
+            var parsed = this._service.Call("parsePluginPackageFile", new { fileName = package });
+            Assert.Equal(("ZbJobsInstall (made by the plugin job tests)", "1.0.0"), ((String)parsed["DisplayName"], (String)parsed["Version"]));
+
             Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = package }));
             WaitUntil(() => this.FindPlugin("ZbJobsInstall") != null, "the installed plugin is listed");
             // The installation's end is told to the websocket client that asked for it (the event carries its client id).
