@@ -67,6 +67,18 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void DeviceApplications_AreResetToTheDefaultApplication_NoDeviceTypeIsRefused()
+        {
+            // The extended family's stand-in device is connected: its state takes the default application again.
+            var (application, _) = this.CreateApplication("cfgtest-reset.app", "Reset", "Zalbevan70");
+            Assert.Equal((Int32)ZalbevanErrorCodes.InvalidData, (Int32)this._service.Send("resetDeviceApplicationProfiles", data: Array.Empty<String>())["ErrorCode"]);
+
+            Assert.True((Boolean)this._service.Call("resetDeviceApplicationProfiles", data: new[] { "Zalbevan70" }));
+            Assert.Equal(new[] { "*DefaultMac" }, this._service.Call("getApplicationList", new { deviceType = "Zalbevan70" }).Select(a => (String)a["Name"]));
+            Assert.False(Directory.Exists(Path.Combine(this._service.DataDirectory, "Applications", "Zalbevan70", application)));
+        }
+
+        [Fact]
         public void FollowActiveApplication_IsSwitchedOffToANamedApplicationAndOnAgain()
         {
             var (application, _) = this.CreateApplication("cfgtest-follow.app", "Follow");

@@ -424,6 +424,24 @@ namespace EvteFen
             return false;
         }
 
+        // ResetDeviceApplicationProfiles: as the left-out edition ConfigurationWindowMessageHandler.9.cs has it.
+        [WebSocketServerMethod]
+        private Object ResetDeviceApplicationProfiles(WebSocketRequest request)
+        {
+            var devices = request.GetDataAsStringArray()?.Select(name => name.ToDeviceType()).ToArray();
+            if (devices is null || devices.Length < 1)
+            {
+                throw new ZalbevanException("devices are empty", ZalbevanErrorCodes.InvalidData);
+            }
+
+            foreach (var device in devices)
+            {
+                this.evteFen.ProfileManager.ResetApplications(device);
+            }
+
+            return true;
+        }
+
         [WebSocketServerMethod]
         private Object SetCurrentApplication(WebSocketRequest request)
         {
