@@ -108,8 +108,8 @@ namespace Zalbevan.Tests.Cloud
             this._service.Call("loginUser");
             CloudService.WaitFor(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
 
-            Assert.True((Boolean)this._service.Call("installLibraryPackageFromMarketplace", new { packageUrl = "SampleMedia" }));
-            CloudService.WaitFor(() => Directory.GetFiles(this._service.RootDirectory, "LibraryPackage.yaml", SearchOption.AllDirectories).Any(path => File.ReadAllText(path).Contains("name: SampleMedia")), "package installed", 60);
+            Assert.True((Boolean)this._service.Call("installLibraryPackageFromMarketplace", new { packageUrl = "SamplePlugin" }));
+            CloudService.WaitFor(() => File.Exists(Path.Combine(this._service.DataDirectory, "Plugins", "SamplePlugin", "metadata", "LibraryPackage.yaml")), "package installed", 60);
         }
 
         /// <summary>A client of one endpoint of the service's multi-server: answers and events apart.</summary>
