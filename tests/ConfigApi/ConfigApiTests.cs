@@ -358,6 +358,10 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("setExtendedDeviceSettings", new { settingName = "displayBrightness", settingValue = "55" }));
             Assert.Equal(55, (Int32)this._service.Call("getExtendedDeviceSettings")["DisplayBrightness"]);
             Assert.True((Boolean)this._service.Call("setCurrentLanguage", new { language = "en-US" }));
+            Assert.Contains("en-US", this._service.Call("getCurrentPluginLanguage", new { pluginName = "DefaultMac" })["SupportedLanguages"].Values<String>());
+            Assert.False((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "de-DE" })["Success"]);
+            Assert.True((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "en-US" })["Success"]);
+            Assert.Contains("DefaultMac", File.ReadAllText(this._service.DataFiles("PluginLanguages.json").Single()));
             Assert.NotNull(this._service.Call("getMessageCenterItems"));
 
             var failed = this._service.Send("setServiceSettings", new { settingName = "noSuchSetting", settingValue = "1" });

@@ -200,6 +200,22 @@ namespace EvteFen
 			return evteFen.LocalizationManager.SetCurrentLanguage(language);
 		}
 
+		// Get/SetCurrentPluginLanguage: as the left-out edition ConfigurationWindowMessageHandler.11.2.cs has them.
+		[WebSocketServerMethod]
+		private object GetCurrentPluginLanguage(WebSocketRequest request)
+		{
+			var pluginName = request.GetPluginName();
+			return new { PluginName = pluginName, Language = evteFen.LocalizationManager.GetPluginLanguage(pluginName), SupportedLanguages = evteFen.LocalizationManager.GetSupportedLanguages(pluginName) };
+		}
+
+		[WebSocketServerMethod]
+		private object SetCurrentPluginLanguage(WebSocketRequest request)
+		{
+			var pluginName = request.GetPluginName();
+			var success = evteFen.LocalizationManager.SetUserPluginLanguage(pluginName, request.GetRequiredParameterString("language"));
+			return new { Success = success, PluginName = pluginName, Language = evteFen.LocalizationManager.GetPluginLanguage(pluginName), SupportedLanguages = evteFen.LocalizationManager.GetSupportedLanguages(pluginName) };
+		}
+
 		private void OnCurrentLanguageChanged(object sender, LanguageChangedEventArgs e)
 		{
 			var eventData = new CurrentLanguage();
