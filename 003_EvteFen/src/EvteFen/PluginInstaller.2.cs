@@ -305,7 +305,7 @@ public class PluginInstaller : EvteFenManagerBase
 
     private readonly PluginInstallerPackageDownloader _packageDownloader;
     private readonly BackgroundQueueUnique<InstallationRequest> _operationsQueue;
-    private readonly PluginServiceClient _appInstaller = new();
+    private readonly InstallationManager _appInstaller = new();
 
     //// [Constructors]
 
