@@ -357,6 +357,9 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("setServiceSettings", new { settingName = "alwaysShowEncoderPage", settingValue = "true" }));
             Assert.True((Boolean)this._service.Call("setExtendedDeviceSettings", new { settingName = "displayBrightness", settingValue = "55" }));
             Assert.Equal(55, (Int32)this._service.Call("getExtendedDeviceSettings")["DisplayBrightness"]);
+            Assert.Contains("ZalbevanCt", (String)this._service.Send("resetExtendedDeviceSettings", data: new[] { "ZalbevanCt" })["ErrorMessage"]);
+            Assert.True((Boolean)this._service.Call("resetExtendedDeviceSettings", data: new[] { "Zalbevan7" }));
+            Assert.NotEqual(55, (Int32)this._service.Call("getExtendedDeviceSettings")["DisplayBrightness"]);
             Assert.True((Boolean)this._service.Call("setCurrentLanguage", new { language = "en-US" }));
             Assert.Contains("en-US", this._service.Call("getCurrentPluginLanguage", new { pluginName = "DefaultMac" })["SupportedLanguages"].Values<String>());
             Assert.False((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "de-DE" })["Success"]);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Zalbevan;
 using EvteFen;
 using EvteFen.Devices;
@@ -188,6 +189,28 @@ namespace EvteFen
 
 				default:
 					throw new ZalbevanException($"Unknown extended device setting name '{request.GetSettingName()}'.", ZalbevanErrorCodes.InvalidParameter);
+			}
+
+			return true;
+		}
+
+		// ResetExtendedDeviceSettings: as the left-out edition ConfigurationWindowMessageHandler.3.cs has it.
+		[WebSocketServerMethod]
+		private object ResetExtendedDeviceSettings(WebSocketRequest request)
+		{
+			var deviceTypes = request.GetDataAsStringArray()?.Select(name => name.ToDeviceType()).ToArray();
+			if (deviceTypes == null || deviceTypes.Length == 0)
+			{
+				throw new ZalbevanException("No Zalbevan7 devices provided to settings reset");
+			}
+
+			foreach (var deviceType in deviceTypes)
+			{
+				if (!deviceType.IsZalbevanExtendedFamily())
+				{
+					throw new ZalbevanException($"Device '{deviceType}' is not a Zalbevan7 device");
+				}
+				evteFen.Zalbevan7DeviceManager.DeviceSettings.Reset(deviceType);
 			}
 
 			return true;
