@@ -11,7 +11,8 @@ namespace Zalbevan.Tests.ConfigApi
     /// <summary>
     /// Older data brought up to date when the service starts: the profile converters run over the
     /// profile files the service finds (here the layout upgrader on a profile written before
-    /// workspaces were kept in every mode).
+    /// workspaces were kept in every mode), and profile archives left waiting in the import folder
+    /// are imported.
     /// </summary>
     [Collection("ConfigApi")]
     public sealed class ProfileMigrationTests
@@ -47,6 +48,29 @@ namespace Zalbevan.Tests.ConfigApi
 
                 var saved = JObject.Parse(File.ReadAllText(profileFile))["Layout"]["LayoutModes"][0];
                 Assert.Equal(workspace, (String)saved["HomeWorkspaceName"]);
+            }
+        }
+
+        [Fact]
+        public void ProfileArchiveWaitingInTheImportFolder_IsImportedAtStart()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "zb-configapi-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var waiting = Path.Combine(root, "data", "ImportedProfiles-2048", "waiting.lcp");
+            String profile;
+            using (var first = new ConfigApiService())
+            {
+                profile = (String)first.Call("createNewApplicationProfile", new { deviceType = "ZalbevanCt", processOrBundleName = "cfgtest-waiting.app", applicationDisplayName = "Waiting", profileDisplayName = "Waiting profile" });
+                Directory.CreateDirectory(Path.GetDirectoryName(waiting));
+                Assert.True((Boolean)first.Call("exportApplicationProfile", new { deviceType = "ZalbevanCt", applicationName = "cfgtest-waiting.app", profileName = profile, fileName = waiting }));
+            }
+
+            // A service on other data finds the archive in its import folder (of the device type's number) when it starts.
+            using (var second = new ConfigApiService(root))
+            {
+                second.KeepFiles = false;
+                Assert.Contains(second.Call("getApplicationProfileList", new { deviceType = "ZalbevanCt" }), p => (String)p["ApplicationName"] == "cfgtest-waiting.app" && (String)p["DisplayName"] == "Waiting profile");
+                Assert.True(File.Exists(Path.Combine(second.DataDirectory, "Applications", "ZalbevanCt", "cfgtest-waiting.app", "ApplicationInfo.json")));
+                Assert.False(File.Exists(waiting));
             }
         }
     }
