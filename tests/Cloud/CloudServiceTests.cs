@@ -112,6 +112,23 @@ namespace Zalbevan.Tests.Cloud
             CloudService.WaitFor(() => File.Exists(Path.Combine(this._service.DataDirectory, "Plugins", "SamplePlugin", "metadata", "LibraryPackage.yaml")), "package installed", 60);
         }
 
+        [Fact]
+        public void MarketplacePluginIsInstalledByItsCloudIdAndItsEndToldToTheClient()
+        {
+            this._service.Call("loginUser");
+            CloudService.WaitFor(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
+
+            Assert.True((Boolean)this._service.Call("installPluginFromMarketplace", new { cloudPluginId = "SamplePlugin" }));
+            JObject finished;
+            do
+            {
+                finished = this._service.NextEvent(global::EvteFen.ServiceStrings.OnPluginInstallationFinished, 60000);
+            }
+            while ((String)finished["Data"]["PluginName"] != "SamplePlugin");
+            Assert.Equal((0, "SamplePlugin", "1.0.0"), ((Int32)finished["Data"]["ErrorCode"], (String)finished["Data"]["PackageName"], (String)finished["Data"]["PluginVersion"]));
+            Assert.Contains(this._service.Call("getPlugins", new { deviceType = "ZalbevanCt" }), plugin => (String)plugin["Name"] == "SamplePlugin");
+        }
+
         /// <summary>A client of one endpoint of the service's multi-server: answers and events apart.</summary>
         private sealed class EndpointClient : IDisposable
         {

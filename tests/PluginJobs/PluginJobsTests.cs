@@ -218,20 +218,40 @@ namespace Zalbevan.Tests.PluginJobs
         [Fact]
         public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
         {
-            // The service's .NET 10 plugin runtime is this machine's dotnet; it runs the stand-in plugin host.
-            var runtimePath = Path.Combine(this._service.DataDirectory, "Server", "DotNet", "v10", "dotnet");
-            Directory.CreateDirectory(Path.GetDirectoryName(runtimePath));
-            if (!File.Exists(runtimePath))
-            {
-                File.CreateSymbolicLink(runtimePath, Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? Environment.ProcessPath);
-            }
-
+            this.ProvidePluginRuntime();
             var package = PluginPackageFile.CreateRemote(this._service.RootDirectory, "ZbJobsRemote", Path.Combine(AppContext.BaseDirectory, "RemotePluginHost.dll"));
             this.Install(package, "ZbJobsRemote");
 
             var actions = this._service.Call("getPluginActions", new { pluginName = "ZbJobsRemote" }).ToString();
             Assert.Contains("Count", actions);
             Assert.Contains("Level", actions);
+        }
+
+        [Fact]
+        public void RemotePluginThatFailsToStart_ItsStatusChangeIsSentToTheClients()
+        {
+            this.ProvidePluginRuntime();
+            this.Install(PluginPackageFile.CreateRemote(this._service.RootDirectory, "ZbJobsNoHost", Path.Combine(this._service.RootDirectory, "missing", "Host.dll")), "ZbJobsNoHost");
+
+            JObject changed;
+            do
+            {
+                changed = this._service.NextEvent(ServiceStrings.PluginStatusChanged, 30000);
+            }
+            while ((String)changed["Data"]["PluginStatus"]["PluginName"] != "ZbJobsNoHost");
+            Assert.Equal(((Int32)PluginStatus.Error).ToString(), (String)changed["Data"]["PluginStatus"]["Status"]);
+            Assert.Equal("Plugin failed to start.", (String)changed["Data"]["PluginStatus"]["Message"]);
+        }
+
+        /// <summary>The service's .NET 10 plugin runtime is this machine's dotnet; it runs the stand-in plugin host.</summary>
+        private void ProvidePluginRuntime()
+        {
+            var runtimePath = Path.Combine(this._service.DataDirectory, "Server", "DotNet", "v10", "dotnet");
+            Directory.CreateDirectory(Path.GetDirectoryName(runtimePath));
+            if (!File.Exists(runtimePath))
+            {
+                File.CreateSymbolicLink(runtimePath, Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? Environment.ProcessPath);
+            }
         }
 
         /// <summary>Whether the settings file (which the service replaces as it saves it) holds developer mode on.</summary>
