@@ -20,8 +20,9 @@ namespace Zalbevan.Tests.PluginJobs
             => Create(directory, pluginName, "1.0.0", $"pluginType: native\npluginFileName: {Path.GetFileName(assemblyPath)}\npluginFolderMac: .\npluginFolderWin: .\n", null, assemblyPath);
 
         /// <param name="minimumVersion">The lowest software version the plugin runs on; null for any.</param>
-        public static String CreateVirtual(String directory, String pluginName, String version = "1.0.0", String minimumVersion = null)
-            => Create(directory, pluginName, version, "pluginType: virtual\n" + (minimumVersion == null ? "" : $"minimumZalbevanVersion: {minimumVersion}\n"),
+        /// <param name="moreYaml">More lines of its metadata (application patterns, installation needs ...).</param>
+        public static String CreateVirtual(String directory, String pluginName, String version = "1.0.0", String minimumVersion = null, String moreYaml = "")
+            => Create(directory, pluginName, version, "pluginType: virtual\n" + (minimumVersion == null ? "" : $"minimumZalbevanVersion: {minimumVersion}\n") + moreYaml,
                 "{ \"Languages\": [ \"en-US\" ], \"GroupNames\": [ \"Tests\" ], " +
                 "\"Commands\": [ { \"Name\": \"Hello\", \"DisplayName\": \"Hello\", \"GroupName\": \"Tests\", \"Shortcuts\": { \"en-US\": \"Ctrl+H\" } } ], " +
                 "\"Adjustments\": [] }");
