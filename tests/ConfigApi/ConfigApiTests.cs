@@ -2,8 +2,10 @@ namespace Zalbevan.Tests.ConfigApi
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using System.Threading;
 
     using Newtonsoft.Json.Linq;
 
@@ -69,7 +71,14 @@ namespace Zalbevan.Tests.ConfigApi
         [Fact]
         public void DeviceApplications_AreResetToTheDefaultApplication_NoDeviceTypeIsRefused()
         {
-            // The extended family's stand-in device is connected: its state takes the default application again.
+            // The extended family's stand-in device (started with the service) is connected: its state takes the default application again.
+            var stopwatch = Stopwatch.StartNew();
+            while (!this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"))
+            {
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), "the Zalbevan70 stand-in device did not connect");
+                Thread.Sleep(200);
+            }
+
             var (application, _) = this.CreateApplication("cfgtest-reset.app", "Reset", "Zalbevan70");
             Assert.Equal((Int32)ZalbevanErrorCodes.InvalidData, (Int32)this._service.Send("resetDeviceApplicationProfiles", data: Array.Empty<String>())["ErrorCode"]);
 
