@@ -16,8 +16,9 @@ namespace Zalbevan.Tests.PluginJobs
     /// <summary>
     /// The plugin jobs from the service's start (ServiceHost, through the configuration API's fixture): a plugin
     /// package made for them installed from its file, listed, unloaded, reloaded, enabled and uninstalled, its approval as
-    /// an unsigned plugin, developer mode, the colours of a plugin, action-editor sessions (shortcut recording on the
-    /// plugin of stubs/ShortcutEditorPlugin), and library packages over the API and the control bus. In the ConfigApi
+    /// an unsigned plugin, developer mode, the colours of a plugin, a plugin's status change sent to the clients,
+    /// action-editor sessions (shortcut recording on the plugin of stubs/ShortcutEditorPlugin), remote plugins, and
+    /// library packages over the API and the control bus. In the ConfigApi
     /// collection: one service at a time owns the message server's and the control bus's names.
     /// </summary>
     [Collection("ConfigApi")]
