@@ -217,6 +217,18 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void DynamicButtonPageThatAPluginFillsItself_IsGivenToTheClient()
+        {
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+
+            // The plugin may still be reloading from an earlier install of the same package: asked again until it answers.
+            JToken pages = null;
+            WaitUntil(() => this._service.Send("getDynamicButtonPages", new { pluginName = "ShortcutEditor", modeName = "Default" }) is var answer && !(Boolean)answer["Failed"] && (pages = answer["Data"]).Any(), "the plugin's pages are given");
+            var page = pages.Single();
+            Assert.Equal(("ShortcutEditor", "Shortcuts", "Shortcut keys"), ((String)page["PluginName"], (String)page["Name"], (String)page["DisplayName"]));
+        }
+
+        [Fact]
         public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
         {
             this.ProvidePluginRuntime();
