@@ -5,6 +5,7 @@ namespace Zalbevan
     using System.Linq;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
+    using Newtonsoft.Json.Serialization;
 
     /// <summary>The program's JSON settings for objects of known types.</summary>
     public class ZalbevanJsonSettings : JsonSerializerSettings
@@ -22,6 +23,26 @@ namespace Zalbevan
         {
             this.TypeNameHandling = TypeNameHandling.Auto;
             this.NullValueHandling = NullValueHandling.Ignore;
+            this.ContractResolver = new EnumKeyResolver();
+        }
+
+        /// <summary>
+        /// Enum keys of dictionaries by their .NET names: Json.NET names a flags value with every zero-valued
+        /// alias too (DeviceType's None, Unknown, Undefined, Unsupported), "Unknown, Undefined, Unsupported, ZalbevanCt".
+        /// </summary>
+        private sealed class EnumKeyResolver : DefaultContractResolver
+        {
+            protected override JsonDictionaryContract CreateDictionaryContract(Type objectType)
+            {
+                var contract = base.CreateDictionaryContract(objectType);
+                var keyType = Nullable.GetUnderlyingType(contract.DictionaryKeyType ?? typeof(Object)) ?? contract.DictionaryKeyType;
+                if (keyType?.IsEnum == true)
+                {
+                    contract.DictionaryKeyResolver = key => Enum.TryParse(keyType, key, out var value) ? value.ToString() : key;
+                }
+
+                return contract;
+            }
         }
     }
 

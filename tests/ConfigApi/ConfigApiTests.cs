@@ -95,9 +95,9 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("setFollowActiveApplicationMode", new { deviceType = DeviceType, enable = false, activeApp = application }));
             Assert.False((Boolean)this._service.Call("getFollowActiveApplicationMode", new { deviceType = DeviceType })["FollowActiveApplicationMode"]);
             Assert.False((Boolean)this._service.NextEvent("followActiveApplicationModeChanged")["Data"]["FollowActiveApplication"]);
-            var settings = JObject.Parse(File.ReadAllText(this._service.DataFiles("Settings.json").First()))["General"];
-            Assert.Equal(application, (String)settings[DeviceType]);
-            Assert.False((Boolean)settings[$"FollowActiveApplicationMode.{DeviceType}"]);
+            var state = this._service.Call("getServiceState");
+            Assert.Equal(application, (String)state["CurrentApplications"][DeviceType]);
+            Assert.False((Boolean)state["FollowActiveApplications"][DeviceType]);
 
             // Switched on again it follows the active application; none has been activated here, so the answer may be false.
             this._service.Send("setFollowActiveApplicationMode", new { deviceType = DeviceType, enable = true });
