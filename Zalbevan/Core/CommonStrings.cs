@@ -34,7 +34,8 @@ namespace Zalbevan
         public const String AdjustmentFolderActionName = "AdjustmentFolder";
         public const String FunctionButtonActionName = "FunctionButton";
         public const String ShiftButtonActionName = "ShiftButton";
-        public const String DynamicFolderActivate = "DynamicFolderActivate";
+        // The action that opens a plugin's dynamic folder, as the folder wrapper names it (ApplicationActionType.DynamicFolder).
+        public const String DynamicFolderActivate = "Button folder";
         public const String DynamicFolderBack = "DynamicFolderBack";
         public const String GenericPageActionGoToPage = "GoToPage";
         public const String GenericPageActionGoToNextPage = "GoToNextPage";

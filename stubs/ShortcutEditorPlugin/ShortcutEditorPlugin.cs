@@ -1,10 +1,14 @@
 // A plugin made for the tests (it stands for a third-party plugin whose action editor records a keyboard shortcut;
 // no plugin of the tree has a keyboard-key control): one command whose action editor has the keyboard-key control
 // "shortcut". The service runs the recording of that control (its action-editor session). It also fills a dynamic
-// button page of its own (no plugin of the tree has one), which the service gives the configuration window.
+// button page of its own and has a dynamic folder (no plugin of the tree has either): the service gives the page to
+// the configuration window and opens the folder on a device; the folder notes its opening and its buttons in the
+// plugin's log.
 namespace ShortcutEditorPlugin
 {
     using System;
+    using System.Collections.Generic;
+    using System.Linq;
 
     using Zalbevan;
 
@@ -31,5 +35,23 @@ namespace ShortcutEditorPlugin
             this.DisplayName = "Send Shortcut";
             this.ActionEditor.AddControl(new ActionEditorKeyboardKey(ShortcutControlName, "Shortcut"));
         }
+    }
+
+    public class ShortcutFolder : PluginDynamicFolder
+    {
+        public ShortcutFolder() => this.DisplayName = "Shortcut folder";
+
+        // Its navigation (the key that leaves it) on the keys, ahead of its buttons.
+        public override PluginDynamicFolderNavigation GetNavigationArea(DeviceType deviceType) => PluginDynamicFolderNavigation.ButtonsArea;
+
+        public override IEnumerable<String> GetButtonPressActionNames() => new[] { "One", "Two" }.Select(button => ActionString.ToString(this.Plugin.Name, this.CommandName, button));
+
+        public override Boolean Activate()
+        {
+            this.Plugin.Log.Info("Folder opened");
+            return true;
+        }
+
+        public override void RunCommand(String actionParameter) => this.Plugin.Log.Info($"Folder button {actionParameter}");
     }
 }

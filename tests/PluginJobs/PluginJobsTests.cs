@@ -229,6 +229,30 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void DynamicFolder_IsOpenedOnTheDeviceByItsKey_AndItsButtonRuns()
+        {
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+            WaitUntil(() => this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"), "the Zalbevan70 stand-in device is connected");
+
+            // The device shows the default application's profile: its first key gets the action that opens the folder.
+            var application = this._service.Call("getApplicationList", new { deviceType = "Zalbevan70" }).Single(item => (String)item["Name"] == "*DefaultMac");
+            var ids = new JObject { ["deviceType"] = "Zalbevan70", ["applicationName"] = "*DefaultMac", ["profileName"] = (String)application["DefaultProfileName"] };
+            var mode = this._service.Call("getProfileData", ids)["Layout"]["LayoutModes"][0];
+            ids["modeName"] = (String)mode["ModeName"];
+            ids["workspaceName"] = (String)mode["Workspaces"][0]["Name"];
+            ids["pageName"] = (String)mode["Workspaces"][0]["PressPages"][0]["Name"];
+            this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "0", ["actionType"] = "PressRelease", ["actionName"] = "ShortcutEditor___Button folder___ShortcutFolder" });
+
+            var pluginLog = Path.Combine(this._service.DataDirectory, "Logs", "Plugins", "ShortcutEditor.log");
+            var press = Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "in", "press-1");
+            File.WriteAllText(press, "");
+            WaitUntil(() => File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("Folder opened"), "the folder is opened");
+            // The folder's buttons take the keys, after the key that leaves it.
+            File.WriteAllText(Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "in", "press-2"), "");
+            WaitUntil(() => File.ReadAllText(pluginLog).Contains("Folder button One"), "the folder's first button runs");
+        }
+
+        [Fact]
         public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
         {
             this.ProvidePluginRuntime();
