@@ -34,7 +34,7 @@ namespace Zalbevan
         public const String AdjustmentFolderActionName = "AdjustmentFolder";
         public const String FunctionButtonActionName = "FunctionButton";
         public const String ShiftButtonActionName = "ShiftButton";
-        // The action that opens a plugin's dynamic folder, as the folder wrapper names it (ApplicationActionType.DynamicFolder).
+        // The action that opens a plugin's dynamic folder, as the folder wrapper adds it (PluginWrapperDynamicFolders).
         public const String DynamicFolderActivate = "Button folder";
         public const String DynamicFolderBack = "DynamicFolderBack";
         public const String GenericPageActionGoToPage = "GoToPage";
