@@ -81,6 +81,7 @@ namespace Zalbevan
         public Service.EvteFen2 EvteFen2 => this.evteFen2;
 
         public Service.Devices.Zalbevan7Devices.Zalbevan7DeviceManager Zalbevan7DeviceManager => this.zalbevan7DeviceManager;
+        public Service.Devices.Zalbevan3Devices.Zalbevan3DeviceManager Zalbevan3DeviceManager { get; } // the Block family's manager: nothing created it; its Block page handler is served on /block below
 
         public Service.ZalbevanCloudManager CloudManager => this.cloudManager;
 
@@ -194,6 +195,7 @@ namespace Zalbevan
             this.evteFen1 = new Service.EvteFen1(this.NativeApi, this);
             this.evteFen2 = new Service.EvteFen2(this.NativeApi, this);
             this.zalbevan7DeviceManager = new Service.Devices.Zalbevan7Devices.Zalbevan7DeviceManager(this.NativeApi, this);
+            this.Zalbevan3DeviceManager = new Service.Devices.Zalbevan3Devices.Zalbevan3DeviceManager(this.NativeApi, this);
             this.deviceManager = new Service.Devices.ZalbevanDeviceManager(this.NativeApi, this);
             this.profileConverter = new Service.ApplicationProfileConverterManager(this);
             this.profileManager = new Service.SupportedApplicationManager(this);
@@ -294,6 +296,7 @@ namespace Zalbevan
             this.MultiServer.AddEndpoint(this.PluginManager.RemotePluginMessageHandler, Service.WebSocketMultiServer.RemotePluginDomainName, Service.WebSocketMultiServer.RemotePluginHandlerPath);
             this.MultiServer.AddEndpoint(new Service.SynapseServerMessageHandler(this.nativeApi, this), Service.WebSocketMultiServer.SynapseDomainName, Service.WebSocketMultiServer.SynapseHandlerPath);
             this.MultiServer.AddEndpoint(new Service.DeviceControlMessageHandler(this.nativeApi, this), Service.WebSocketMultiServer.DeviceControlDomainName, Service.WebSocketMultiServer.DeviceControlHandlerPath);
+            this.MultiServer.AddEndpoint(this.Zalbevan3DeviceManager.BlockMessageHandler, "Block", Service.Devices.Zalbevan3Devices.BlockMessageHandler.RootPath); // the server starts the handler (Zalbevan3DeviceManager.Start would start it twice)
             // Port 0 lets the server pick a free port, which it records under PortFileName.
             this.MultiServer.Start(0, Service.WebSocketMultiServer.PortFileName);
 
@@ -470,6 +473,7 @@ namespace Zalbevan
 
             this.ActionExecutor.Stop();
             this.Zalbevan7DeviceManager.Stop();
+            this.Zalbevan3DeviceManager.Stop();
 
             this.EvteFen2.Stop();
             this.EvteFen1.Stop();

@@ -315,7 +315,8 @@ namespace EvteFen.Devices.Zalbevan3Devices
             // fails.
             this.ClientMap[deviceId] = request.ClientId;
 
-            if (!this.DeviceManager.ConnectDevice(deviceId, productId, serialNumber, firmwareVersion))
+            // ConnectDevice takes the firmware version before the serial number (they were passed the other way round).
+            if (!this.DeviceManager.ConnectDevice(deviceId, productId, firmwareVersion, serialNumber))
             {
                 this.ClientMap.Remove(deviceId);
                 return false;
