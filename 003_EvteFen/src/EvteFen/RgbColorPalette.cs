@@ -10,8 +10,6 @@ namespace EvteFen
     /// </summary>
     public class RgbColorPalette
     {
-        private readonly Int32 _colors;
-
         /// <summary>
         /// Lazy&lt;T&gt; creates the shared instance on first access of Instance, and by default
         /// only once even under concurrent first access.
@@ -20,7 +18,7 @@ namespace EvteFen
 
         public static RgbColorPalette Instance => _instance.Value;
 
-        public Int32 Count => this._colors;
+        public Int32 Count => this.NormalColors.Length; // the palette's size (the field it read was never set)
 
         /// <summary>
         /// Index order here defines the palette. Reordering or inserting entries without doing the
