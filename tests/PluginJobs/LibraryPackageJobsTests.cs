@@ -16,8 +16,9 @@ namespace Zalbevan.Tests.PluginJobs
     /// <summary>
     /// Library packages and the marketplace, each on a service of its own: a package left in the service's shared data
     /// folder (Zalbevan/) installed when it starts; a plugin reinstalled from the marketplace that the cloud stand-in
-    /// (stubs/Cloud) serves from a folder made for the test, once the update check found its newer version. In the
-    /// ConfigApi collection: one service at a time.
+    /// (stubs/Cloud) serves from a folder made for the test, once the update check found its newer version; a marketplace
+    /// plugin listed with the installed application its patterns match (a bundle in the Applications folder of the service's
+    /// home). In the ConfigApi collection: one service at a time.
     /// </summary>
     [Collection("ConfigApi")]
     public sealed class LibraryPackageJobsTests
@@ -82,11 +83,59 @@ namespace Zalbevan.Tests.PluginJobs
             Directory.Delete(rootDirectory, true);
         }
 
-        /// <summary>The service with its cloud address pointed at the cloud stand-in (the service takes it from its environment).</summary>
-        private static ConfigApiService StartWithCloud(String rootDirectory, String cloudBaseUrl)
+        [Fact]
+        public void MarketplacePlugin_OfAnInstalledApplication_IsListedWithIt()
+        {
+            var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-pluginjobs-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var marketplaceDirectory = Path.Combine(rootDirectory, "cloud", "marketplace");
+            Directory.CreateDirectory(marketplaceDirectory);
+            PluginPackageFile.CreateVirtual(marketplaceDirectory, "ZbJobsPainter", moreYaml: "applicationBundleNames:\n  - com\\.example\\.zbpainter\n");
+            PluginPackageFile.CreateVirtual(marketplaceDirectory, "ZbJobsSculptor", moreYaml: "applicationBundleNames:\n  - com\\.example\\.zbsculptor\n");
+            Directory.Delete(Path.Combine(marketplaceDirectory, "ZbJobsPainter-1.0.0"), true);
+            Directory.Delete(Path.Combine(marketplaceDirectory, "ZbJobsSculptor-1.0.0"), true);
+
+            // The painter's bundle in the Applications folder of the service's home; no sculptor is installed.
+            var home = Path.Combine(rootDirectory, "home");
+            var contents = Path.Combine(home, "Applications", "ZbPainter.app", "Contents");
+            Directory.CreateDirectory(contents);
+            File.WriteAllText(Path.Combine(contents, "Info.plist"),
+                "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>" +
+                "<key>CFBundleIdentifier</key><string>com.example.zbpainter</string><key>CFBundleShortVersionString</key><string>2.1</string>" +
+                "<key>CFBundleDisplayName</key><string>ZbPainter</string></dict></plist>");
+
+            using (var cloud = new CloudServer(Path.Combine(rootDirectory, "cloud"), Path.Combine(rootDirectory, "inbox")))
+            {
+                cloud.Start(FreePort());
+                using (var service = StartWithCloud(Path.Combine(rootDirectory, "service"), cloud.BaseUrl, home))
+                {
+                    // The marketplace list comes after the service's start.
+                    var stopwatch = Stopwatch.StartNew();
+                    JArray listed;
+                    while ((listed = (JArray)service.Call("getPluginsForInstalledApplications")).Count == 0)
+                    {
+                        Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"no plugin listed for the installed applications. Output:\n{service.Output}");
+                        Thread.Sleep(200);
+                    }
+
+                    var item = Assert.Single(listed);
+                    Assert.Equal("ZbJobsPainter", (String)item["PluginInfo"]["Name"]);
+                    Assert.Equal(("ZbPainter", "com.example.zbpainter"), ((String)item["ApplicationInfo"]["DisplayName"], (String)item["ApplicationInfo"]["BundleName"]));
+                }
+            }
+
+            Directory.Delete(rootDirectory, true);
+        }
+
+        /// <summary>
+        /// The service with its cloud address pointed at the cloud stand-in and, if given, its own home folder (the service
+        /// takes both from its environment).
+        /// </summary>
+        private static ConfigApiService StartWithCloud(String rootDirectory, String cloudBaseUrl, String home = null)
         {
             var before = Environment.GetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable);
+            var homeBefore = Environment.GetEnvironmentVariable("HOME");
             Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, cloudBaseUrl);
+            Environment.SetEnvironmentVariable("HOME", home ?? homeBefore);
             try
             {
                 return new ConfigApiService(rootDirectory);
@@ -94,6 +143,7 @@ namespace Zalbevan.Tests.PluginJobs
             finally
             {
                 Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, before);
+                Environment.SetEnvironmentVariable("HOME", homeBefore);
             }
         }
 

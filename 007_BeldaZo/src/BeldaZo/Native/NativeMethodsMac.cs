@@ -1376,7 +1376,8 @@ namespace BeldaZo.Native
             String[] applicationPaths = {
                 "/Applications",
                 "/System/Applications",
-                "~/Applications"
+                // The user's own Applications folder (.NET doesn't expand "~", which named a folder of the working directory).
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Applications")
             };
 
             for (var i = 0; i < applicationPaths.Length; i++)
