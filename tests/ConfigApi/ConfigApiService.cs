@@ -45,8 +45,8 @@ namespace Zalbevan.Tests.ConfigApi
         {
         }
 
-        /// <summary>A service on the data an earlier one left in that folder (it keeps the folder).</summary>
-        internal ConfigApiService(String rootDirectory)
+        /// <summary>A service on the data an earlier one left in that folder (it keeps the folder), with these environment variables of its own.</summary>
+        internal ConfigApiService(String rootDirectory, IReadOnlyDictionary<String, String> environment = null)
         {
             this.KeepFiles = Directory.Exists(rootDirectory);
             this.RootDirectory = rootDirectory;
@@ -72,6 +72,10 @@ namespace Zalbevan.Tests.ConfigApi
             startInfo.Environment[Helpers.TempDirectoryVariable] = this.TempDirectory;
             startInfo.Environment[Helpers.CommonDataDirectoryVariable] = Path.Combine(this.RootDirectory, "common");
             startInfo.Environment["ZALBEVAN_NATIVE_SERVICE_PORT"] = GetFreePort().ToString();
+            foreach (var variable in environment ?? new Dictionary<String, String>())
+            {
+                startInfo.Environment[variable.Key] = variable.Value;
+            }
 
             this._process = Process.Start(startInfo);
             this._process.OutputDataReceived += (sender, e) => this.AddOutput(e.Data);

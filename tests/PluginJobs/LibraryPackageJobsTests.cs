@@ -1,6 +1,7 @@
 namespace Zalbevan.Tests.PluginJobs
 {
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
@@ -132,19 +133,13 @@ namespace Zalbevan.Tests.PluginJobs
         /// </summary>
         private static ConfigApiService StartWithCloud(String rootDirectory, String cloudBaseUrl, String home = null)
         {
-            var before = Environment.GetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable);
-            var homeBefore = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, cloudBaseUrl);
-            Environment.SetEnvironmentVariable("HOME", home ?? homeBefore);
-            try
+            var environment = new Dictionary<String, String> { [global::EvteFen.ServiceHelpers.CloudBaseUrlVariable] = cloudBaseUrl };
+            if (home != null)
             {
-                return new ConfigApiService(rootDirectory);
+                environment["HOME"] = home;
             }
-            finally
-            {
-                Environment.SetEnvironmentVariable(global::EvteFen.ServiceHelpers.CloudBaseUrlVariable, before);
-                Environment.SetEnvironmentVariable("HOME", homeBefore);
-            }
+
+            return new ConfigApiService(rootDirectory, environment);
         }
 
         private static void WaitForVersion(ConfigApiService service, String pluginName, String version)
