@@ -74,14 +74,15 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         protected override Boolean DoSend(Byte[] data)
         {
-            // Data shorter than 13 bytes is rejected. A first byte of 0x55 selects the
-            // long-message path.
-            if (this._midiDevice == null || data.Length < 13)
+            // Data shorter than 3 bytes is rejected. A first byte 'V' selects the long-message path
+            // (as Zalbevan1Device frames its long messages; the check was 13 bytes and 0x55, which
+            // dropped every message the device sends).
+            if (this._midiDevice == null || data.Length < 3)
             {
                 return false;
             }
 
-            if (data[0] == 0x55)
+            if (data[0] == 'V')
             {
                 this._midiDevice.SendLongMessage(data);
             }

@@ -230,12 +230,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         private void SendDiscoveryEvent(Int32 pid, Int32 inputDeviceIndex, Int32 outputDeviceIndex)
         {
-            // The key follows the form pid=<pid>-<in>-<out>; pid 5 with ports 0 and 1 gives
-            // "pid=5-0-1". Setting it here is what marks a console as connected.
-            this._initialDeviceId = $"pid={pid}-{inputDeviceIndex}-{outputDeviceIndex}";
+            // The key follows the form LD<pid>-<in>-<out>; pid 1 with ports 0 and 1 gives
+            // "LD1-0-1". Setting it here is what marks a console as connected.
+            // (The key began "pid=", but Zalbevan1Device takes its type from an "LD1"/"LD2" prefix, and
+            // MidiAdapter reads the ports as "<in>:<out>", not "<in>-<out>": neither could be read.)
+            this._initialDeviceId = $"LD{pid}-{inputDeviceIndex}-{outputDeviceIndex}";
             var available = true;
             var deviceId = this._initialDeviceId;
-            var info = $"{inputDeviceIndex}-{outputDeviceIndex}";
+            var info = $"{inputDeviceIndex}:{outputDeviceIndex}";
             this.SendDiscoveryEvent(available, deviceId, info);
         }
 

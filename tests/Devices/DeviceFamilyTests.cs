@@ -9,6 +9,10 @@ namespace Zalbevan.Tests.Devices
 
     using BeldaZo.Native;
 
+    using MacFrameworks;
+
+    using NativeInteropMac.IOKit;
+
     using NativeMac.Native;
 
     using Newtonsoft.Json.Linq;
@@ -21,12 +25,13 @@ namespace Zalbevan.Tests.Devices
     using global::EvteFen.Devices.Zalbevan3Devices;
 
     /// <summary>
-    /// The Block family (Zalbevan3): its page connects to the running service's multi-server on
-    /// /block, where the family's device manager finds the page's device by its model and takes
-    /// its button input. (The test plays the Block page.)
+    /// The device families other than the extended one, as the running service finds them: the
+    /// Block family (Zalbevan3), whose page connects to the multi-server on /block (the test plays
+    /// the Block page), and the original family (Zalbevan1), found by its USB serial device and its
+    /// MIDI ports (the native layer's stand-ins).
     /// </summary>
     [Collection(nameof(Zalbevan.Tests.Service.ServiceStartTests))]
-    public class BlockDeviceTests
+    public class DeviceFamilyTests
     {
         [Fact]
         public void TheBlockPageStartsItsDeviceAndAPressReachesTheFamilysManager()
@@ -80,6 +85,47 @@ namespace Zalbevan.Tests.Devices
             finally
             {
                 nativeApi.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheOriginalFamilysDeviceIsFoundOverMidiLitAndItsPressReachesTheService()
+        {
+            DeployPrimaryPlugins();
+            var portTarget = Path.GetTempFileName();
+            SerialPortIOKit.Plug("zb-ld1", DeviceHelpers.ZalbevanVendorId, 0x0001, "/dev/cu.usbmodemZBLD1", portTarget);
+            var midi = CoreMidi.Midi.AddDevice("Zalbevan Live");
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+                var presses = new BlockingCollection<DeviceButtonEventArgs>();
+                service.EvteFen1.DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
+
+                Assert.True(SpinWait.SpinUntil(() => service.StateManager.GetDeviceStates().OfType<global::EvteFen.Devices.Zalbevan1Devices.DeviceState10>().Any(), TimeSpan.FromSeconds(20)), "no device state");
+                Assert.Equal(DeviceType.Zalbevan1, service.EvteFen1.DeviceManager.GetDevices().Single().Type);
+                // The service asks for its firmware version, and its device state sets the mode LEDs (custom mode: LED 1).
+                Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-76-8C"));
+                Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-01-"));
+
+                // A button press (0xDA) of button 3; the first message after an unanswered request only ends its wait.
+                for (var i = 0; i < 2 && presses.Count == 0; i++)
+                {
+                    midi.Source.Receive(new Byte[] { 0xDA, 0x03, 0x7F });
+                    Thread.Sleep(300);
+                }
+
+                Assert.True(presses.TryTake(out var press, TimeSpan.FromSeconds(5)), "no button event");
+                Assert.Equal(DeviceType.Zalbevan1, press.DeviceType);
+            }
+            finally
+            {
+                nativeApi.Stop();
+                CoreMidi.Midi.RemoveDevice(midi);
+                SerialPortIOKit.Unplug("zb-ld1");
+                File.Delete(portTarget);
             }
         }
 
