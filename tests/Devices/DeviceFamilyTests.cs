@@ -22,6 +22,7 @@ namespace Zalbevan.Tests.Devices
     using Xunit;
 
     using global::EvteFen.Devices;
+    using global::EvteFen.Devices.Zalbevan1Devices;
     using global::EvteFen.Devices.Zalbevan3Devices;
 
     /// <summary>
@@ -89,7 +90,7 @@ namespace Zalbevan.Tests.Devices
         }
 
         [Fact]
-        public void TheOriginalFamilysDeviceIsFoundOverMidiLitAndItsPressReachesTheService()
+        public void TheOriginalFamilysDeviceIsFoundOverMidiAndAPressRunsTheKeysAction()
         {
             DeployPrimaryPlugins();
             var portTarget = Path.GetTempFileName();
@@ -104,21 +105,47 @@ namespace Zalbevan.Tests.Devices
                 var presses = new BlockingCollection<DeviceButtonEventArgs>();
                 service.EvteFen1.DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
 
-                Assert.True(SpinWait.SpinUntil(() => service.StateManager.GetDeviceStates().OfType<global::EvteFen.Devices.Zalbevan1Devices.DeviceState10>().Any(), TimeSpan.FromSeconds(20)), "no device state");
+                DeviceState10 deviceState = null;
+                Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState10>().FirstOrDefault())?.ProfileState != null, TimeSpan.FromSeconds(20)), "no device state");
                 Assert.Equal(DeviceType.Zalbevan1, service.EvteFen1.DeviceManager.GetDevices().Single().Type);
                 // The service asks for its firmware version, and its device state sets the mode LEDs (custom mode: LED 1).
                 Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-76-8C"));
                 Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-01-"));
 
-                // A button press (0xDA) of button 3; the first message after an unanswered request only ends its wait.
-                for (var i = 0; i < 2 && presses.Count == 0; i++)
+                // The Clock key gets the play/pause command; the device presses it (0xDA). The first message after an
+                // unanswered request only ends that request's wait, so the press is repeated until the service has it.
+                var profileState = (ProfileState10)deviceState.ProfileState;
+                Assert.True(((ProfileLayoutMode10)profileState.LayoutMode).TryGetWorkspace(ProfileState10.GetWorkspaceIndex(false, profileState.CustomMode), out var workspace));
+                workspace.SetPressActionName(DeviceControlCode.Clock, "DefaultMac___playpause");
+                var recorded = new BlockingCollection<MacHostEntry>();
+                Action<MacHostEntry> record = recorded.Add;
+                MacHost.Recorded += record;
+                try
                 {
-                    midi.Source.Receive(new Byte[] { 0xDA, 0x03, 0x7F });
-                    Thread.Sleep(300);
-                }
+                    for (var i = 0; i < 3 && presses.Count == 0; i++)
+                    {
+                        midi.Source.Receive(new Byte[] { 0xDA, (Byte)DeviceControlCode.Clock, 0x7F });
+                        Thread.Sleep(300);
+                    }
 
-                Assert.True(presses.TryTake(out var press, TimeSpan.FromSeconds(5)), "no button event");
-                Assert.Equal(DeviceType.Zalbevan1, press.DeviceType);
+                    Assert.True(presses.TryTake(out var press, TimeSpan.FromSeconds(5)), "no button event");
+                    Assert.Equal((DeviceType.Zalbevan1, (Int32)DeviceControlCode.Clock), (press.DeviceType, press.ControlId));
+                    // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
+                    var deadline = DateTime.UtcNow.AddSeconds(10);
+                    while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
+                    {
+                        if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
+                        {
+                            return;
+                        }
+                    }
+
+                    Assert.Fail("the key's action did not run");
+                }
+                finally
+                {
+                    MacHost.Recorded -= record;
+                }
             }
             finally
             {
