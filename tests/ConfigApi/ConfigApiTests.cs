@@ -339,7 +339,9 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.Equal(4278190335u, (UInt32)this._service.Call("getProfileActionColor", this.Ids(application, profile, new { actionName = command })));
             Assert.True((Boolean)this._service.Call("setProfileActionMetadata", this.Ids(application, profile, new { actionName = command, metadataName = "note" }), new { text = "hello" }));
             Assert.Equal("hello", (String)this._service.Call("getProfileActionMetadata", this.Ids(application, profile, new { actionName = command, metadataName = "note" }))["text"]);
-            Assert.NotEmpty(this._service.Call("getRgbColorPalette")["NormalColors"]);
+            var palette = this._service.Call("getRgbColorPalette");
+            Assert.NotEmpty(palette["NormalColors"]);
+            Assert.Equal(palette["NormalColors"].Count(), (Int32)palette["Count"]);
 
             Assert.True((Boolean)this._service.Call("setProfileActionImage", this.Ids(application, profile, new { actionName = command, image = RedSquarePng })));
             Assert.Equal(RedSquarePng, (String)this._service.Call("getProfileActionImage", this.Ids(application, profile, new { actionName = command })));
