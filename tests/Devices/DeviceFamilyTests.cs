@@ -4,7 +4,6 @@ namespace Zalbevan.Tests.Devices
     using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
-    using System.Runtime.CompilerServices;
     using System.Threading;
 
     using BeldaZo.Native;
@@ -37,7 +36,7 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void TheBlockPageStartsItsDeviceAndAPressReachesTheFamilysManager()
         {
-            DeployPrimaryPlugins();
+            Service.ServiceStartTests.DeployPrimaryPlugins();
             var nativeApi = new NativeAppMac(new NativeGui());
             nativeApi.Start();
             try
@@ -92,7 +91,7 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void TheOriginalFamilysDeviceIsFoundOverMidiAndAPressRunsTheKeysAction()
         {
-            DeployPrimaryPlugins();
+            Service.ServiceStartTests.DeployPrimaryPlugins();
             var portTarget = Path.GetTempFileName();
             SerialPortIOKit.Plug("zb-ld1", DeviceHelpers.ZalbevanVendorId, 0x0001, "/dev/cu.usbmodemZBLD1", portTarget);
             var midi = CoreMidi.Midi.AddDevice("Zalbevan Live");
@@ -153,20 +152,6 @@ namespace Zalbevan.Tests.Devices
                 CoreMidi.Midi.RemoveDevice(midi);
                 SerialPortIOKit.Unplug("zb-ld1");
                 File.Delete(portTarget);
-            }
-        }
-
-        /// <summary>The primary plugins where the service loads them (as DeviceServiceTests puts them).</summary>
-        private static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
-        {
-            var hostDirectory = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFilePath), "..", "..", "ServiceHost"));
-            foreach (var (name, assembly) in new[] { ("Generic", "GenericPlugin.dll"), ("DefaultMac", "DefaultMacPlugin.dll") })
-            {
-                var packageDirectory = Path.Combine(AppContext.BaseDirectory, "PluginsDefault", name);
-                Directory.CreateDirectory(Path.Combine(packageDirectory, "bin", "mac"));
-                Directory.CreateDirectory(Path.Combine(packageDirectory, "metadata"));
-                File.Copy(Path.Combine(AppContext.BaseDirectory, assembly), Path.Combine(packageDirectory, "bin", "mac", assembly), true);
-                File.Copy(Path.Combine(hostDirectory, "Plugins", name, "metadata", "LibraryPackage.yaml"), Path.Combine(packageDirectory, "metadata", "LibraryPackage.yaml"), true);
             }
         }
     }

@@ -4,7 +4,6 @@ namespace Zalbevan.Tests.Devices
     using System.Collections.Concurrent;
     using System.IO;
     using System.Linq;
-    using System.Runtime.CompilerServices;
     using System.Threading;
 
     using BeldaZo.Native;
@@ -28,7 +27,7 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void TheServiceRendersTheDevicesPageAndAPressRunsTheKeysAction()
         {
-            DeployPrimaryPlugins();
+            Service.ServiceStartTests.DeployPrimaryPlugins();
             var agentDirectory = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent");
             var imagesFile = Path.Combine(agentDirectory, "out", "images");
             IoHelpers.DeleteFile(imagesFile);
@@ -82,7 +81,7 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void ADeviceFoundInItsFirmwareUpdateModeIsTakenOutOfItAndStreams()
         {
-            DeployPrimaryPlugins();
+            Service.ServiceStartTests.DeployPrimaryPlugins();
             var dfuFile = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent", "in", "dfu");
             Directory.CreateDirectory(Path.GetDirectoryName(dfuFile));
             File.WriteAllText(dfuFile, "");
@@ -113,7 +112,7 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void TheServiceStartsTheScreenSaverManagerWithTheScreenSaversItFound()
         {
-            DeployPrimaryPlugins();
+            Service.ServiceStartTests.DeployPrimaryPlugins();
             var nativeApi = new NativeAppMac(new NativeGui());
             nativeApi.Start();
             try
@@ -129,20 +128,6 @@ namespace Zalbevan.Tests.Devices
             finally
             {
                 nativeApi.Stop();
-            }
-        }
-
-        /// <summary>The primary plugins where the service loads them (as ServiceHost/deploy-plugins.targets puts them).</summary>
-        private static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
-        {
-            var hostDirectory = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFilePath), "..", "..", "ServiceHost"));
-            foreach (var (name, assembly) in new[] { ("Generic", "GenericPlugin.dll"), ("DefaultMac", "DefaultMacPlugin.dll") })
-            {
-                var packageDirectory = Path.Combine(AppContext.BaseDirectory, "PluginsDefault", name);
-                Directory.CreateDirectory(Path.Combine(packageDirectory, "bin", "mac"));
-                Directory.CreateDirectory(Path.Combine(packageDirectory, "metadata"));
-                File.Copy(Path.Combine(AppContext.BaseDirectory, assembly), Path.Combine(packageDirectory, "bin", "mac", assembly), true);
-                File.Copy(Path.Combine(hostDirectory, "Plugins", name, "metadata", "LibraryPackage.yaml"), Path.Combine(packageDirectory, "metadata", "LibraryPackage.yaml"), true);
             }
         }
     }

@@ -5,7 +5,6 @@ namespace Zalbevan.Tests.PluginJobs
     using System.IO;
     using System.Linq;
     using System.Net.WebSockets;
-    using System.Runtime.CompilerServices;
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
@@ -34,7 +33,7 @@ namespace Zalbevan.Tests.PluginJobs
         {
             var directory = Directory.CreateTempSubdirectory("zb-apps-check-").FullName;
             var package = PluginPackageFile.CreateVirtual(directory, "ZbJobsCloseApp", moreYaml: "requireApplicationCloseOnInstall: true\napplicationBundleNames:\n  - com.example.zbjobs.editor\n");
-            DeployPrimaryPlugins();
+            Service.ServiceStartTests.DeployPrimaryPlugins();
             var nativeApi = new NativeAppMac(new NativeGui());
             nativeApi.Start();
             try
@@ -56,20 +55,6 @@ namespace Zalbevan.Tests.PluginJobs
             {
                 nativeApi.Stop();
                 Directory.Delete(directory, true);
-            }
-        }
-
-        /// <summary>The primary plugins where the service loads them (as ServiceHost/deploy-plugins.targets puts them).</summary>
-        private static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
-        {
-            var hostDirectory = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFilePath), "..", "..", "ServiceHost"));
-            foreach (var (name, assembly) in new[] { ("Generic", "GenericPlugin.dll"), ("DefaultMac", "DefaultMacPlugin.dll") })
-            {
-                var packageDirectory = Path.Combine(AppContext.BaseDirectory, "PluginsDefault", name);
-                Directory.CreateDirectory(Path.Combine(packageDirectory, "bin", "mac"));
-                Directory.CreateDirectory(Path.Combine(packageDirectory, "metadata"));
-                File.Copy(Path.Combine(AppContext.BaseDirectory, assembly), Path.Combine(packageDirectory, "bin", "mac", assembly), true);
-                File.Copy(Path.Combine(hostDirectory, "Plugins", name, "metadata", "LibraryPackage.yaml"), Path.Combine(packageDirectory, "metadata", "LibraryPackage.yaml"), true);
             }
         }
 

@@ -198,7 +198,7 @@ namespace Zalbevan.Tests.Service
         /// The primary plugins where the service loads them, as the start program's build puts them
         /// (ServiceHost/deploy-plugins.targets): PluginsDefault/name/bin/mac and its metadata.
         /// </summary>
-        private static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
+        internal static void DeployPrimaryPlugins([CallerFilePath] String sourceFilePath = "")
         {
             var hostDirectory = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFilePath), "..", "..", "ServiceHost"));
             foreach (var (name, assembly) in new[] { ("Generic", "GenericPlugin.dll"), ("DefaultMac", "DefaultMacPlugin.dll") })
