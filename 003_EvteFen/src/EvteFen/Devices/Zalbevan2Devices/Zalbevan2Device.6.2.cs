@@ -17,20 +17,20 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.DrawDisplay(display, bitmapBuilder.ToArray(), 0, 0, width, height, false);
         }
 
-        private static bool ValidateDataLength(Int32 expectedSize, ref PacketWrapper response)
+        private bool ValidateDataLength(Int32 expectedSize, ref Packet response)
         {
             // An exact byte count is required; shorter and longer replies are both rejected with a
             // warning.
-            if (response.RawData.Data.Length != expectedSize)
+            if (response.RawArgs.Data.Length != expectedSize)
             {
-                Tracer.Warning($"Invalid response. Length: {response.RawData.Data.Length} Expect: {expectedSize}");
+                Tracer.Warning($"Invalid response. Length: {response.RawArgs.Data.Length} Expect: {expectedSize}");
                 return false;
             }
 
             return true;
         }
 
-        private class FlashModeController
+        private class FlashModeState
         {
             private Zalbevan2Device device;
 
@@ -52,7 +52,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             public Boolean IsFlashMode { get => this.flashMode; set => this.flashMode = value; }
 
-            public FlashModeController()
+            public FlashModeState()
             {
                 this.responses = new ConcurrentDictionary<Int32, Byte[]>();
                 this.responseSignal = new ManualResetEvent(false);
@@ -157,7 +157,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     this.device.RaiseErrorEvent($"{this.logPrefix}SendMessage(). Send failure");
                     return null;
                 }
-                this.device.outputMessageHandler?.Invoke(this, new DeviceRawDataEventArgs(-1, this.device.Type, this.device.DeviceId, data));
+                this.device.RawDataDispatched?.Invoke(this, new DeviceRawDataEventArgs(-1, this.device.Type, this.device.DeviceId, data));
 
                 // Return immediately for messages with zero timeout
                 if (timeout == 0)
@@ -184,7 +184,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
                     // Index 0 is the device's ready event, which ends the wait as a close. Index 1
                     // is the shared response signal.
-                    Int32 num3 = WaitHandle.WaitAny(new WaitHandle[2] { this.device.readyEvent, this.responseSignal }, (Int32)num2);
+                    Int32 num3 = WaitHandle.WaitAny(new WaitHandle[2] { this.device.connectionSignal, this.responseSignal }, (Int32)num2);
                     if (num3 == 0)
                     {
                         Tracer.Trace($"{this.logPrefix}SendMessage(). Closed (Id: 0x{messageId})");
@@ -297,7 +297,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 }
 
                 // Raise DataReceived event to allow additional raw data processing
-                this.device.inputMessageHandler?.Invoke(this, e);
+                this.device.RawDataReceived?.Invoke(this, e);
 
                 // The first byte holds the message length. A buffer whose length matches it holds
                 // exactly one message.
@@ -559,6 +559,38 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 this.FingerNumber = fingerNumber;
                 this.X = x;
                 this.Y = y;
+            }
+        }
+
+        // The fields and constructor of MessageTransport (Zalbevan2Device.7.cs), which this copy
+        // keeps in its own channel class; taken from Zalbevan2Device.6.cs.
+        private partial class MessageTransport
+        {
+            private const int ResponseTimeoutMs = 2500;
+
+            private const int SessionTimeoutMs = 30000;
+
+            private Zalbevan2Device device;
+
+            private string label;
+
+            private BackgroundQueueEx<Zalbevan2Device.MessageTransport.Request> commandQueue;
+
+            private readonly Zalbevan2DeviceMessageSender messageSender;
+
+            private readonly ConcurrentDictionary<int, byte[]> responseCache;
+
+            private readonly ManualResetEvent readyEvent;
+
+            private int sequence;
+
+            private bool isConnected;
+
+            public MessageTransport()
+            {
+                this.messageSender = new Zalbevan2DeviceMessageSender();
+                this.responseCache = new ConcurrentDictionary<int, byte[]>();
+                this.readyEvent = new ManualResetEvent(false);
             }
         }
     }
