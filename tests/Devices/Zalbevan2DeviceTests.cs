@@ -1,0 +1,61 @@
+namespace Zalbevan.Tests.Devices
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.IO;
+    using System.Threading;
+
+    using BeldaZo.Native;
+
+    using NativeMac.Native;
+
+    using Xunit;
+
+    using Zalbevan2Simulator;
+
+    /// <summary>
+    /// The touch console family (Zalbevan2) as the running service finds it on its emulator path: the
+    /// stand-in device's runtime port file is found, the service connects to its websocket and its
+    /// loopback is answered; the authentication that follows needs the device's secret salt, a hidden
+    /// value, so the device is refused and not listed.
+    /// </summary>
+    [Collection(nameof(Zalbevan.Tests.Service.ServiceStartTests))]
+    public class Zalbevan2DeviceTests
+    {
+        [Fact]
+        public void ADeviceOnTheEmulatorPathIsConnectedButNotListedWithoutPassingItsAuthentication()
+        {
+            Service.ServiceStartTests.DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            var received = new BlockingCollection<(Byte Command, Boolean Answered)>();
+            var rawInput = 0;
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+                service.EvteFen2.DeviceManager.InputMessageEvent += (_, _) => Interlocked.Increment(ref rawInput);
+
+                using (var device = new SimulatedDevice(Path.Combine(Helpers.GetZalbevanDataDirectory(), Constants.ZalbevanEmulatorFolder)))
+                {
+                    device.Received += (message, answered) => received.Add((message[1], answered));
+
+                    // Loopback answered (its reply reaches the device's input), then the challenge, left unanswered.
+                    Assert.True(received.TryTake(out var first, TimeSpan.FromSeconds(20)), "the service did not connect");
+                    Assert.Equal((SimulatedDevice.LoopbackCommand, true), first);
+                    Assert.True(received.TryTake(out var second, TimeSpan.FromSeconds(10)), "no authentication challenge");
+                    Assert.Equal((SimulatedDevice.AuthenticationCommand, false), second);
+                    Assert.True(rawInput > 0, "the loopback reply did not reach the device");
+
+                    // The refused device is tried again while its port file is there, and never listed.
+                    Assert.True(SpinWait.SpinUntil(() => received.Count >= 2, TimeSpan.FromSeconds(10)), "not tried again");
+                    Assert.False(service.EvteFen2.DeviceManager.HasDevices());
+                }
+            }
+            finally
+            {
+                nativeApi.Stop();
+            }
+        }
+    }
+}
