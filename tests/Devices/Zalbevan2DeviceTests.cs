@@ -45,7 +45,8 @@ namespace Zalbevan.Tests.Devices
                     Assert.Equal((SimulatedDevice.LoopbackCommand, true), first);
                     Assert.True(received.TryTake(out var second, TimeSpan.FromSeconds(10)), "no authentication challenge");
                     Assert.Equal((SimulatedDevice.AuthenticationCommand, false), second);
-                    Assert.True(rawInput > 0, "the loopback reply did not reach the device");
+                    // (The first connection may be another in-process service's, an earlier test's whose discovery still watches the folder.)
+                    Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref rawInput) > 0, TimeSpan.FromSeconds(10)), "the loopback reply did not reach the device");
 
                     // The refused device is tried again while its port file is there, and never listed.
                     Assert.True(SpinWait.SpinUntil(() => received.Count >= 2, TimeSpan.FromSeconds(10)), "not tried again");
