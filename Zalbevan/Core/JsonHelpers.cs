@@ -23,7 +23,7 @@ namespace Zalbevan
         {
             this.TypeNameHandling = TypeNameHandling.Auto;
             this.NullValueHandling = NullValueHandling.Ignore;
-            this.ContractResolver = new EnumKeyResolver();
+            this.ContractResolver = EnumKeyResolver.Instance;
         }
 
         /// <summary>
@@ -32,10 +32,13 @@ namespace Zalbevan
         /// </summary>
         private sealed class EnumKeyResolver : DefaultContractResolver
         {
+            // One for all settings: Json.NET keeps the contracts it resolves in the resolver (deep copies make new settings).
+            public static readonly EnumKeyResolver Instance = new EnumKeyResolver();
+
             protected override JsonDictionaryContract CreateDictionaryContract(Type objectType)
             {
                 var contract = base.CreateDictionaryContract(objectType);
-                var keyType = Nullable.GetUnderlyingType(contract.DictionaryKeyType ?? typeof(Object)) ?? contract.DictionaryKeyType;
+                var keyType = contract.DictionaryKeyType;
                 if (keyType?.IsEnum == true)
                 {
                     contract.DictionaryKeyResolver = key => Enum.TryParse(keyType, key, out var value) ? value.ToString() : key;
