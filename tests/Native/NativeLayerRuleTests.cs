@@ -130,6 +130,43 @@ namespace Zalbevan.Tests.Native
             }
         }
 
+        [Fact]
+        public void CameraRawDetailPanelSlidersAreItsTenFieldsInOrder()
+        {
+            const Int32 PhotoshopProcessId = 7303;
+            // The Detail panel: four sharpening and six noise-reduction fields, each showing its place.
+            var dialog = new AXElement("AXWindow", "Camera Raw")
+                .Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
+                .Add(new AXElement("AXColorWell", identifier: "AXColorWell").Set("AXEnabled", true));
+            for (var i = 0; i < 10; i++)
+            {
+                dialog.Add(new AXElement("AXTextField", identifier: "check_box_3").Set("AXValue", i.ToString(), settable: true));
+            }
+
+            dialog.Add(new AXElement("AXButton", identifier: "done_button"));
+
+            MacAccessibility.AddApplication(PhotoshopProcessId, new AXElement("AXApplication", "Adobe Photoshop").Add(dialog));
+            var plugin = (PhotoshopExamplePlugin)PluginLoader.CreatePlugin(typeof(PhotoshopExamplePlugin).Assembly, this._nativeApi);
+            Assert.True(plugin.TryLoad());
+            var photoshop = NSWorkspace.SharedWorkspace.LaunchApplication(PhotoshopProcessId, "com.adobe.Photoshop", "Adobe Photoshop", "/Applications/Adobe Photoshop.app");
+            try
+            {
+                for (var i = 0; i < 100 && !plugin.CameraRaw.IsOpen(); i++)
+                {
+                    Thread.Sleep(50);
+                }
+
+                Assert.Equal(3f, plugin.CameraRaw.GetValue("SharpeningMasking"));
+                Assert.Equal(4f, plugin.CameraRaw.GetValue("NoiseReductionLuminance"));
+                Assert.Equal(9f, plugin.CameraRaw.GetValue("NoiseReductionColorContrast"));
+            }
+            finally
+            {
+                photoshop.Terminate();
+                plugin.Unload();
+            }
+        }
+
         private static Byte[] MakeWave(Int32 samples)
         {
             using (var stream = new MemoryStream())

@@ -438,23 +438,25 @@ namespace Zalbevan.PhotoshopPlugin
                     case ControlElements.SharpeningMasking:
                         return index + 3;
 
+                    // The noise-reduction sliders follow the four sharpening ones (+4 to +9 of the run of 10, as
+                    // CameraRawMac.2 has them; they were one field short, Luminance on Masking's field).
                     case ControlElements.NoiseReductionLuminance:
-                        return index + 3;
-
-                    case ControlElements.NoiseReductionLuminanceDetail:
                         return index + 4;
 
-                    case ControlElements.NoiseReductionLuminanceContrast:
+                    case ControlElements.NoiseReductionLuminanceDetail:
                         return index + 5;
 
-                    case ControlElements.NoiseReductionColor:
+                    case ControlElements.NoiseReductionLuminanceContrast:
                         return index + 6;
 
-                    case ControlElements.NoiseReductionColorDetail:
+                    case ControlElements.NoiseReductionColor:
                         return index + 7;
 
-                    case ControlElements.NoiseReductionColorContrast:
+                    case ControlElements.NoiseReductionColorDetail:
                         return index + 8;
+
+                    case ControlElements.NoiseReductionColorContrast:
+                        return index + 9;
 
                     default:
                         return -1;
