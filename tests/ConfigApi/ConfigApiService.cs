@@ -99,6 +99,9 @@ namespace Zalbevan.Tests.ConfigApi
 
             this.Port = Int32.Parse(File.ReadAllText(portFile).Trim());
             this._socket.ConnectAsync(new Uri($"ws://127.0.0.1:{this.Port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(20));
+            // websocket-sharp's server drops a connection whose first message comes in while it opens the
+            // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
+            Thread.Sleep(500);
             Task.Run(this.ReceiveLoopAsync);
         }
 

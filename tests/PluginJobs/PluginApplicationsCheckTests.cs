@@ -69,6 +69,9 @@ namespace Zalbevan.Tests.PluginJobs
             public ApiClient(Int32 port)
             {
                 Assert.True(this._socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(20)));
+                // websocket-sharp's server drops a connection whose first message comes in while it opens the
+                // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
+                Thread.Sleep(500);
                 Task.Run(this.ReceiveAsync);
             }
 
