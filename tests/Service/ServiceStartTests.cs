@@ -61,6 +61,41 @@ namespace Zalbevan.Tests.Service
         }
 
         /// <summary>
+        /// The start program as the README starts it (ConfigApiService starts ServiceHost): it logs the
+        /// service's components started, and SIGTERM stops the service and ends the program.
+        /// </summary>
+        [Fact]
+        public void TheStartProgramRunsTheServiceUntilSigterm()
+        {
+            var root = Directory.CreateTempSubdirectory("zb-servicehost-").FullName;
+            var log = Path.Combine(root, "data", "ZalbevanService.log");
+            String ReadLog()
+            {
+                using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+                return reader.ReadToEnd();
+            }
+
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(root, "data"));
+                File.WriteAllText(Path.Combine(root, "data", "EnableLogging"), "");
+                using (new ConfigApi.ConfigApiService(root))
+                {
+                    Assert.True(SpinWait.SpinUntil(() => ReadLog().Contains("Evtefen started"), TimeSpan.FromSeconds(30)));
+                    Assert.Contains("Zalbevan service host: the service is running", ReadLog());
+                }
+
+                var text = ReadLog();
+                Assert.Contains("Evtefen has stopped", text);
+                Assert.Contains("Zalbevan service host: stopped", text);
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        /// <summary>
         /// A websocket client reads the service state from the API on the port the service wrote.
         /// </summary>
         [Fact]
