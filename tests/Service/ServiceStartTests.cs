@@ -113,21 +113,31 @@ namespace Zalbevan.Tests.Service
                 using var client = new ClientWebSocket();
                 client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
                 Assert.Equal(WebSocketState.Open, client.State);
+                // websocket-sharp's server drops a connection whose first message comes in while it opens the
+                // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
+                Thread.Sleep(500);
 
                 var request = Encoding.UTF8.GetBytes("{\"Id\":7,\"Name\":\"GetServiceState\"}");
                 client.SendAsync(request, WebSocketMessageType.Text, true, CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
 
                 var buffer = new Byte[1 << 20];
-                var count = 0;
-                WebSocketReceiveResult received;
+                JObject response;
                 do
                 {
-                    received = client.ReceiveAsync(new ArraySegment<Byte>(buffer, count, buffer.Length - count), new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token).Result;
-                    count += received.Count;
-                }
-                while (!received.EndOfMessage);
+                    // Events the service pushes (id 0) come between.
+                    var count = 0;
+                    WebSocketReceiveResult received;
+                    do
+                    {
+                        received = client.ReceiveAsync(new ArraySegment<Byte>(buffer, count, buffer.Length - count), new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token).Result;
+                        count += received.Count;
+                    }
+                    while (!received.EndOfMessage);
 
-                var response = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, count));
+                    response = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, count));
+                }
+                while (response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>() == 0);
+
                 Assert.Equal(7, response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>());
                 Assert.Null(response.GetValue("Error", StringComparison.OrdinalIgnoreCase)?.ToObject<Object>());
             }
