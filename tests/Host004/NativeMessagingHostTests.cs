@@ -83,7 +83,7 @@ namespace Zalbevan.Tests.Host004
             return buffer;
         }
 
-        private static void RunWithHost(Action<WebExtensionChannel, Process> test)
+        private static void RunWithHost(Action<WebExtensionChannel, Process, ZalbevanMessageServer> test)
         {
             var server = new ZalbevanMessageServer();
             var channel = new WebExtensionChannel();
@@ -94,7 +94,7 @@ namespace Zalbevan.Tests.Host004
             try
             {
                 Assert.True(Task.Run(() => { while (channel.ClientIds.Length == 0) { Task.Delay(50).Wait(); } }).Wait(TimeSpan.FromSeconds(20)), "the host did not attach to the web-extension channel");
-                test(channel, host);
+                test(channel, host, server);
             }
             finally
             {
@@ -110,7 +110,7 @@ namespace Zalbevan.Tests.Host004
         [Fact]
         public void BrowserFrameReachesTheServiceAndServiceMessageComesBackAsFrame()
         {
-            RunWithHost((channel, host) =>
+            RunWithHost((channel, host, server) =>
             {
                 WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"OpenTab\",\"Parameters\":{\"url\":\"https://example.test/\"}}");
                 Assert.True(channel.Requests.TryTake(out var request, TimeSpan.FromSeconds(10)));
@@ -132,7 +132,7 @@ namespace Zalbevan.Tests.Host004
         public void BadFramesAreNotRelayed()
         {
             // A frame that is no JSON shape is rejected by the reader, which then stops reading: the next frame is not relayed either.
-            RunWithHost((channel, host) =>
+            RunWithHost((channel, host, server) =>
             {
                 WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"Unbalanced\"");
                 WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"AfterRejection\"}");
@@ -140,12 +140,36 @@ namespace Zalbevan.Tests.Host004
             });
 
             // JSON that is not a request ends the host, as any failed deserialization in its client does.
-            RunWithHost((channel, host) =>
+            RunWithHost((channel, host, server) =>
             {
                 WriteFrame(host.StandardInput.BaseStream, "[1,2]");
                 Assert.True(host.WaitForExit(10000));
                 Assert.Equal(0, host.ExitCode);
                 Assert.Empty(channel.Requests);
+            });
+        }
+
+        [Fact]
+        public void HostEndsWhenTheServiceStops()
+        {
+            // The client's loss of the service stops the host (a graceful stop of at most 3 s, then exit code 0).
+            RunWithHost((channel, host, server) =>
+            {
+                server.Stop();
+                Assert.True(host.WaitForExit(15000), "the host outlived the service");
+                Assert.Equal(0, host.ExitCode);
+            });
+        }
+
+        [Fact]
+        public void HostEndsOnCtrlC()
+        {
+            // Ctrl+C (SIGINT) ends the host's wait: it cleans up and returns 0 (without its handler SIGINT gives 130).
+            RunWithHost((channel, host, server) =>
+            {
+                Process.Start("kill", $"-INT {host.Id}").WaitForExit();
+                Assert.True(host.WaitForExit(15000), "the host did not end on Ctrl+C");
+                Assert.Equal(0, host.ExitCode);
             });
         }
 
