@@ -79,6 +79,32 @@ namespace Zalbevan.Tests.Plugins
         }
 
         [Fact]
+        public void AppleScriptFileActionCallsItsSubroutineWithTheArguments()
+        {
+            var recorded = new BlockingCollection<MacHostEntry>();
+            Action<MacHostEntry> record = recorded.Add;
+            MacHost.Recorded += record;
+            var plugin = this.LoadDefaultPlugin();
+            var scriptPath = Path.Combine(Path.GetTempPath(), $"zb-{Guid.NewGuid():N}.scpt");
+            File.WriteAllText(scriptPath, "on Greet(a, b)\nend Greet");
+            try
+            {
+                var parameters = new ActionEditorActionParameters();
+                parameters.Parameters["applescript-filepath"] = scriptPath;
+                parameters.Parameters["applescript-subroutine"] = "Greet";
+                parameters.Parameters["applescript-arguments"] = "Hello, \"World\"";
+                Assert.True(plugin.ExecuteCommand("ExecuteAppleScript", null, parameters));
+                Assert.NotNull(WaitForNew(recorded, "NSAppleScript.Execute", $"tell (load script (POSIX file \"{scriptPath}\")) to Greet(\"Hello\", \"\\\"World\\\"\")"));
+            }
+            finally
+            {
+                MacHost.Recorded -= record;
+                plugin.TryUnload();
+                File.Delete(scriptPath);
+            }
+        }
+
+        [Fact]
         public void GenericPluginSendsAKeyboardKey()
         {
             var recorded = new BlockingCollection<MacHostEntry>();
