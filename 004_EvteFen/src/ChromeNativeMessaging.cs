@@ -134,7 +134,6 @@ namespace EvteFen
 
                         // A failed connection is not fatal. The handler is still created, but the
                         // main logging system is left uninitialized.
-                        localClient.ChannelName = WebExtensionPlugin.GetChannelName(Constants.BrowserName);
                         if (localClient.Connect(Constants.BrowserName))
                         {
                             // Initialize the main logging system after connection is established

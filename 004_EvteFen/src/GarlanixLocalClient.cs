@@ -315,6 +315,9 @@ namespace EvteFen
         {
             try
             {
+                // The client attaches to the service's channel of this browser (browserName was read nowhere).
+                ChannelName = WebExtensionPlugin.GetChannelName(browserName);
+
                 // When already connected, base.Connect is skipped, but the watchdog start is still
                 // attempted and is guarded against starting twice.
                 if (IsConnected || base.Connect(ServiceStrings.MessageServerName, "GENERIC_SERVER"))
