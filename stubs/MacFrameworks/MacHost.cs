@@ -1,12 +1,14 @@
 // Stand-in for the macOS host itself (window server, HID system, workspace, pasteboard, audio, MIDI and
 // USB hardware, accessibility server) under the Apple framework stand-ins of this project.
-// What the program asks of the OS is kept in MacHost's record; a run or a test reads it and plays the
-// OS's part (launching applications, sleeping, locking the screen, plugging devices) through MacHost.
+// What the program asks of the OS is kept in MacHost's record (a run reads it in <temp dir>/MacHost.record);
+// a test reads it and plays the OS's part (launching applications, sleeping, locking the screen, plugging
+// devices) through MacHost.
 namespace MacFrameworks
 {
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Threading;
 
@@ -52,9 +54,27 @@ namespace MacFrameworks
             lock (_record)
             {
                 _record.Add(entry);
+                AppendToRecordFile(entry);
             }
 
             Recorded?.Invoke(entry);
+        }
+
+        /// <summary>
+        /// A run (the service in a process of its own) reads the record from the file MacHost.record in the program's
+        /// temp directory (ZALBEVAN_TEMP_DIRECTORY, else $TMPDIR/Zalbevan), one entry a line.
+        /// </summary>
+        private static void AppendToRecordFile(MacHostEntry entry)
+        {
+            try
+            {
+                var directory = Environment.GetEnvironmentVariable("ZALBEVAN_TEMP_DIRECTORY") is { Length: > 0 } temp ? temp : Path.Combine(Path.GetTempPath(), "Zalbevan");
+                Directory.CreateDirectory(directory);
+                File.AppendAllText(Path.Combine(directory, "MacHost.record"), $"{DateTime.Now:HH:mm:ss.fff} {entry}\n");
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+            }
         }
 
         public static MacHostEntry[] Entries
