@@ -180,10 +180,14 @@ namespace Zalbevan.Tests.Native
                 Assert.Equal("resumed", NativeAppMacFixture.Next(events));
                 Foundation.NSDistributedNotificationCenter.DefaultCenter.PostNotificationName("com.apple.screenIsLocked");
                 Assert.Equal("locked", NativeAppMacFixture.Next(events));
+
+                // The service stops listening: nothing more is reported.
+                systemEvents.StopListening();
+                NSWorkspace.Notifications.Post(NSWorkspace.Notifications.WillSleepName);
+                Assert.False(events.TryTake(out _, 300));
             }
             finally
             {
-                systemEvents.StopListening();
                 ((IDisposable)systemEvents).Dispose();
             }
         }

@@ -16,6 +16,8 @@ namespace Zalbevan
 
         private NSObject _unlockedObserver;
 
+        private NSObject[] _workspaceObservers;
+
         private EventHandler<NSNotificationEventArgs> _powerOffHandler;
 
         private EventHandler<NSNotificationEventArgs> _sleepDisplayHandler;
@@ -49,11 +51,16 @@ namespace Zalbevan
             this._wakeDisplayHandler += this.OnWake;
             this._powerOffHandler += this.OnSessionEnding;
 
-            NSWorkspace.Notifications.ObserveWillSleep(this._sleepSysHandler);
-            NSWorkspace.Notifications.ObserveScreensDidSleep(this._sleepDisplayHandler);
-            NSWorkspace.Notifications.ObserveDidWake(this._wakeSysHandler);
-            NSWorkspace.Notifications.ObserveScreensDidWake(this._wakeDisplayHandler);
-            NSWorkspace.Notifications.ObserveWillPowerOff(this._powerOffHandler);
+            // The observers' tokens are kept: StopListening removes the observers by them (taking the handlers out
+            // of the fields left the observers, with the handlers they were given, reporting after it).
+            this._workspaceObservers = new[]
+            {
+                NSWorkspace.Notifications.ObserveWillSleep(this._sleepSysHandler),
+                NSWorkspace.Notifications.ObserveScreensDidSleep(this._sleepDisplayHandler),
+                NSWorkspace.Notifications.ObserveDidWake(this._wakeSysHandler),
+                NSWorkspace.Notifications.ObserveScreensDidWake(this._wakeDisplayHandler),
+                NSWorkspace.Notifications.ObserveWillPowerOff(this._powerOffHandler),
+            };
 
             // Screen lock/unlock via distributed notification center
             var d = NSDistributedNotificationCenter.DefaultCenter;
@@ -69,6 +76,8 @@ namespace Zalbevan
             this._wakeSysHandler -= this.OnWake;
             this._wakeDisplayHandler -= this.OnWake;
             this._powerOffHandler -= this.OnSessionEnding;
+            Array.ForEach(this._workspaceObservers ?? new NSObject[0], observer => observer.Dispose());
+            this._workspaceObservers = null;
 
             // Distributed notifications
             var d = NSDistributedNotificationCenter.DefaultCenter;
