@@ -11,14 +11,10 @@ namespace Zalbevan
     {
         public const String GenericPluginName = EvteFen.ServiceStrings.GenericPluginName;
 
-        public const String GenericActionGroupName = "Generic";
-
         /// <summary>Joins group names into a path: "Audio" + separator + "Mix" is the subgroup Mix of Audio.</summary>
         public const String SubgroupSeparator = "###";
 
         public const String EmptyGroupDisplayName = "";
-
-        public const String PrimaryWorkspaceDisplayName = "Primary";
 
         /// <summary>The first characters of the name of a profile action that holds in all applications.</summary>
         public const String ProfileActionGlobalProperty = EvteFen.ServiceStrings.ProfileActionGlobalIndicator;
@@ -75,8 +71,6 @@ namespace Zalbevan
 
         // Folders and files
         public const String ApplicationName = "Zalbevan";
-        public const String IconsDirectoryName = "Icons";
-        public const String SoundsDirectoryName = "Sounds";
         public const String DefaultProfileFileName = "Default";
         public const String ZalbevanPackageResourcesDirectoryName = "Localization";
         public const String ZalbevanPackageLocalizationStringsFileExtension = ".xliff";

@@ -8,20 +8,11 @@ namespace Zalbevan
     /// </summary>
     public static class Constants
     {
-        // Configuration window channel, its events and request parameters
-        public const String ConfigurationWindowChannelName = "zalbevanConfig";
-        public const String StateAddedEvent = "stateAdded";
-        public const String StateChangedEvent = "stateChanged";
-        public const String StateRemovedEvent = "deviceRemoved";
-        public const String StateSynchronizedEvent = "deviceSyncRequest";
-        public const String FollowActiveWorkspaceChangedEvent = "followActiveApplicationModeChanged";
+        // Request parameters
         public const String Action = "action";
         public const String Color = "color";
-        public const String ColorQueryKey = "color";
         public const String Image = "image";
         public const String ImagePath = "imagePath";
-        public const String InMessageImageQueryKey = "image";
-        public const String FilePathQueryKey = "filePath";
         public const String McuId = "mcuId";
 
         // Action names
@@ -60,7 +51,6 @@ namespace Zalbevan
         public const String ZalbevanDevicePartialSubnetIpv4 = "192.168.";
         public const String ZalbevanDevicePartialSubnetIpv4Suffix = ".2";
         public const Int32 ZalbevanDevicePort = 6260;
-        public const String ZalbevanDevicePartialBluetoothName = "Zalbevan";
 
         // Overlay window on macOS
         public const Int32 MaximumWindowLevel = 2147483631;
@@ -68,9 +58,8 @@ namespace Zalbevan
         public const Double OverlayMacPositionScalerHeight = 0.2;
         public const Double OverlayMacPositionScalerWidth = 0.5;
 
-        // macOS keyboard input source property and the autostart page
+        // macOS keyboard input source property
         public const String TISPropertyLocalizedName = "TISPropertyLocalizedName";
-        public const String UrlSetupAutoLaunchFailed = "https://support.zalbevan.example/autostart";
 
         /// <summary>What is assumed of a device whose information is not known.</summary>
         public static class DefaultDeviceInfo
@@ -79,16 +68,6 @@ namespace Zalbevan
             public const Int32 DisplayRefreshIntervalInMilliseconds = 1000 / 60;
         }
 
-        public static class ConfigurationWindowParameterNames
-        {
-            public const String ApplicationName = "applicationName";
-            public const String OriginalApplicationProfile = "originalApplicationProfile";
-            public const String CopyExisting = "copyExisting";
-            public const String MakeDefault = "makeDefault";
-            public const String NativeApplicationProcess = "nativeApplicationProcess";
-            public const String NativeApplicationsType = "nativeApplicationsType";
-            public const String AppInsightsEventName = "appInsightsEventName";
-        }
 
         public static class Events
         {
@@ -96,7 +75,6 @@ namespace Zalbevan
             public const String FirmwareUpdateAvailable = "firmwareUpdateAvailable";
             public const String FirmwareUpdateProgress = "firmwareUpdateProgress";
             public const String FirmwareUpdateCompleted = "firmwareUpdateCompleted";
-            public const String UserStatusChanged = "userStateChanged";
         }
 
         public static class Actions

@@ -6,7 +6,6 @@ namespace Zalbevan
     public enum Registry64Hive
     {
         CurrentUser,
-        HKEY_CURRENT_USER = CurrentUser,
         LocalMachine,
         HKEY_LOCAL_MACHINE = LocalMachine
     }

@@ -2,7 +2,7 @@ namespace Zalbevan
 {
     using System;
 
-    /// <summary>The service's paths and the marketplace's addresses (relative to the cloud base address).</summary>
+    /// <summary>The service's paths.</summary>
     public static class ServiceConstants
     {
         /// <summary>The folder, next to the binaries, of the plugins that come with the service.</summary>
@@ -15,13 +15,5 @@ namespace Zalbevan
         public const String PathApplicationProfilesJson = @"ApplicationProfiles[./\\]([^/\\]+)[./\\](\d+)[./\\](Windows|Mac)\.json$";
 
         public const String PATH_DEFAULT_ACTION_SYMBOL_IMAGE = "DefaultActionSymbol.png";
-
-        public const String PACKAGE_INFORMATION_URL_DEFAULT = "api/marketplace/packages";
-
-        public const String PACKAGE_INFORMATION_URL_ALPHA = "api/marketplace/prereleases/packages";
-
-        public const String PACKAGE_INFORMATION_DETAIL_URL = "/";
-
-        public const String PACKAGE_DOWNLOAD_USER_AGENT_HEADER = "ZalbevanService";
     }
 }

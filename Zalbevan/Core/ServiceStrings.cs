@@ -12,7 +12,6 @@ namespace EvteFen
     {
         // Message server and channels
         public const String MessageServerName = "ZalbevanMessageServer";
-        public const String ChannelClientPrefix = "GENERIC_SERVER";
         public const String PluginManagementChannelName = "Zalbevan.PluginManagementMessageHandler";
         public const String EventSourcesChannelName = "event-sources";
 
@@ -101,7 +100,6 @@ namespace EvteFen
         public const String DeviceLockAction = "Lock";
         public const String DynamicButtonPageAction = "DynamicButtonPage";
         public const String DynamicFolderAction = "dynamic_folder_execute";
-        public const String DynamicFolderId = "dynamicaction";
         public const String ActionReference = "ActionReference";
         public const String AdjustmentAsCommand = "AdjustmentAsCommand";
         public const String AdjustmentAsCommandFolder = "AdjustmentAsCommandFolder";
@@ -114,24 +112,6 @@ namespace EvteFen
         public const String ProfileActionGlobalIndicator = "$";
         public const String ProfileActionSuperGroupSeparator = "/";
         public const String LegacyProfileActionParameterPrefix = "LegacyProfileActionParameter";
-
-        // Plugin localization files
-        public const String MetadataTag = "PluginInfo";
-        public const String DisplayNameTag = "DisplayName";
-        public const String DescriptionTag = "Description";
-        public const String AuthorTag = "Author";
-        public const String CopyrightTag = "Copyright";
-        public const String LicenseTag = "License";
-        public const String LicenseUrlTag = "LicenseUrl";
-        public const String HomePageUrlTag = "HomePageUrl";
-        public const String SupportPageUrlTag = "SupportPageUrl";
-        public const String MoreContentUrlTag = "MoreContentUrl";
-        public const String AdditionalLocTstrings = "AdditionalStrings";
-        public const String ExtraStringsFile = "strings.txt";
-        public const String CommandsGroup = "DynamicCommands";
-        public const String AdjustmentsGroup = "DynamicAdjustments";
-        public const String DisplayNameSuffix = "_displayname";
-        public const String DescriptionSuffix = "_description";
 
         // Messages
         public const String PluginMetadataReadingFailedFor = "Failed to read plugin metadata for ";

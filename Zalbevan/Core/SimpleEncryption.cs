@@ -35,21 +35,6 @@ namespace Zalbevan
             return Encoding.UTF8.GetString(data);
         }
 
-        public static Boolean TryReadStringFromFile(String filePath, out String text, UInt32 key)
-        {
-            try
-            {
-                text = ReadStringFromFile(filePath, key);
-                return true;
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            {
-                Tracer.Warning(ex, $"Cannot read '{filePath}'");
-                text = null;
-                return false;
-            }
-        }
-
         // XOR with an xorshift32 stream seeded by the key (0 would stay 0, so it gets a fixed seed).
         private static void Mix(Byte[] data, UInt32 key)
         {

@@ -264,13 +264,6 @@ namespace Zalbevan
         public static Boolean TryGetEnumValue<T>(this String value, out T result)
             where T : struct
             => Enum.TryParse(value, true, out result) && Enum.IsDefined(typeof(T), result);
-
-        public static String ToStringAndClear(this StringBuilder builder)
-        {
-            var text = builder.ToString();
-            builder.Clear();
-            return text;
-        }
     }
 
     public static class ArrayExtensions

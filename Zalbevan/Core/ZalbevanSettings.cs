@@ -35,10 +35,6 @@ namespace Zalbevan
 
         private const String LastSeenDeviceName = "LastSeenDevice";
 
-        private const String LastSeenOriginalFamilyDeviceName = "LastSeenOriginalFamilyDevice";
-
-        private const String LastSeenExtendedFamilyDeviceName = "LastSeenExtendedFamilyDevice";
-
         private const String OverlayEnabledName = "OverlayEnabled";
 
         private const String AlwaysShowEncoderPageName = "AlwaysShowEncoderPage";
@@ -111,23 +107,8 @@ namespace Zalbevan
 
         public DeviceType GetLastSeenDevice() => this.Get(LastSeenDeviceName, DeviceType.Unknown);
 
-        public DeviceType GetLastSeenAlkuperainenDevice() => this.Get(LastSeenOriginalFamilyDeviceName, DeviceType.Unknown);
-
-        public DeviceType GetLastSeenExtendedFamilyDevice() => this.Get(LastSeenExtendedFamilyDeviceName, DeviceType.Unknown);
-
-        /// <summary>Remembers the device type seen last, overall and within its family.</summary>
-        public void SetLastSeenDevice(DeviceType deviceType)
-        {
-            this.Set(LastSeenDeviceName, deviceType);
-            if (deviceType.IsZalbevanOriginalFamily())
-            {
-                this.Set(LastSeenOriginalFamilyDeviceName, deviceType);
-            }
-            else if (deviceType.IsZalbevanExtendedFamily())
-            {
-                this.Set(LastSeenExtendedFamilyDeviceName, deviceType);
-            }
-        }
+        /// <summary>Remembers the device type seen last.</summary>
+        public void SetLastSeenDevice(DeviceType deviceType) => this.Set(LastSeenDeviceName, deviceType);
 
         public Boolean GetOverlayEnabled() => this.Get(OverlayEnabledName, true);
 

@@ -93,27 +93,13 @@ namespace Zalbevan
 
         /// <summary>Enum values are matched by name (any case) or by number; a number must name a defined value.</summary>
         public T GetRequiredParameterEnum<T>(String parameterName) where T : struct, Enum
-            => TryParseEnum<T>(this.GetRequiredParameterString(parameterName), false, out var result) ? result : throw this.GetParameterException(parameterName);
+            => TryParseEnum<T>(this.GetRequiredParameterString(parameterName), out var result) ? result : throw this.GetParameterException(parameterName);
 
         public T GetParameterEnum<T>(String parameterName, T defaultValue) where T : struct, Enum
-            => this.TryGetParameter(parameterName, out var value) && TryParseEnum<T>(value, false, out var result) ? result : defaultValue;
+            => this.TryGetParameter(parameterName, out var value) && TryParseEnum<T>(value, out var result) ? result : defaultValue;
 
-        /// <summary>Flags take a combination: "A, B" or a number.</summary>
-        public T GetRequiredParameterFlagsEnum<T>(String parameterName) where T : struct, Enum
-            => TryParseEnum<T>(this.GetRequiredParameterString(parameterName), true, out var result) ? result : throw this.GetParameterException(parameterName);
-
-        public T GetParameterFlagsEnum<T>(String parameterName, T defaultValue) where T : struct, Enum
-            => this.TryGetParameter(parameterName, out var value) && TryParseEnum<T>(value, true, out var result) ? result : defaultValue;
-
-        private static Boolean TryParseEnum<T>(String value, Boolean flags, out T result) where T : struct, Enum
-        {
-            if (!Enum.TryParse(value?.Trim(), true, out result))
-            {
-                return false;
-            }
-
-            return flags || Enum.IsDefined(typeof(T), result);
-        }
+        private static Boolean TryParseEnum<T>(String value, out T result) where T : struct, Enum
+            => Enum.TryParse(value?.Trim(), true, out result) && Enum.IsDefined(typeof(T), result);
 
         public T GetDataAsObject<T>()
         {

@@ -81,10 +81,6 @@ namespace Zalbevan
             return false;
         }
 
-        /// <summary>The message name of an event raised by a method "OnXxx": "Xxx".</summary>
-        protected String GetMessageName(String methodName)
-            => methodName != null && methodName.Length > 2 && methodName.StartsWith("On", StringComparison.Ordinal) && Char.IsUpper(methodName[2]) ? methodName.Substring(2) : methodName;
-
         public void SetClientType(String clientId, String clientType) => this.SetClientType(clientId, clientType, true);
 
         internal void SetClientType(String clientId, String clientType, Boolean overwrite)

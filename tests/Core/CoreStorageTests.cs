@@ -35,9 +35,7 @@ namespace Zalbevan.Tests.Core
             var reloaded = new ZalbevanSettings(filePath);
             Assert.Equal(150, reloaded.Get("ScaleFactor", 100, SettingsCategory.Device));
             Assert.Equal(100, reloaded.Get("ScaleFactor", 100));
-            Assert.Equal(DeviceType.Zalbevan2, reloaded.GetLastSeenAlkuperainenDevice());
-            Assert.Equal(DeviceType.Unknown, reloaded.GetLastSeenExtendedFamilyDevice());
-            Assert.True(reloaded.Get("ScaleFactor", true, SettingsCategory.Device));
+            Assert.Equal(DeviceType.Zalbevan2, reloaded.GetLastSeenDevice());
         }
 
         [Fact]

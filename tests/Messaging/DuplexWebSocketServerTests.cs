@@ -50,8 +50,7 @@ namespace Zalbevan.Tests.Messaging
                 Assert.True(answers.TryTake(out var unknown, TimeSpan.FromSeconds(10)));
                 Assert.Equal(nameof(ZalbevanErrorCodes.NotSupported), unknown.Value<String>("ErrorCode"));
 
-                Assert.True(handler.TrySendRequestAndGetObject(new DuplexWebSocketRequest("Answer"), out Int32 answer));
-                Assert.Equal(42, answer);
+                Assert.Equal(42, handler.SendRequest(new DuplexWebSocketRequest("Answer")).GetDataAsObject<Int32>());
             }
             finally
             {

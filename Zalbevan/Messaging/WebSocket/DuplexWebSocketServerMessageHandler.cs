@@ -75,12 +75,6 @@ namespace EvteFen
             return session.Connection.SendAndReceive(request, session.Send, timeout, out response);
         }
 
-        public Boolean TrySendRequestAndGetObject<T>(DuplexWebSocketRequest request, out T value)
-        {
-            value = default;
-            return this.TrySendRequest(request, out var response) && response.TryGetDataAsObject(out value);
-        }
-
         internal WebSocketBehavior CreateBehavior() => new Behavior(this);
 
         private void Process(Session session, ZalbevanMessageBase message)
