@@ -6,13 +6,6 @@ namespace Garlanix.LocalConnection
 
     // The raw binary channel of the local transport (frames of bytes, no message format) under the names that Garlanix.LocalConnection callers use.
 
-    public class GarlanixConnectionClientConnectedEventArgs : EventArgs
-    {
-        public GarlanixConnectionClientConnectedEventArgs(String clientId) => this.ClientId = clientId;
-
-        public String ClientId { get; }
-    }
-
     public class GarlanixConnectionClientDisconnectedEventArgs : EventArgs
     {
         public GarlanixConnectionClientDisconnectedEventArgs(String clientId) => this.ClientId = clientId;
@@ -56,37 +49,10 @@ namespace Garlanix.LocalConnection
             this._client.Disconnected += this.RaiseClientDisconnected;
         }
 
-        public Boolean IsConnected => this._client.IsConnected;
-
         public Boolean Connect(String serverName) => this._client.Connect(serverName);
 
         public Boolean Disconnect() => this._client.Disconnect();
 
         public override Boolean SendMessageAsync(Byte[] message) => this._client.Send(message);
-    }
-
-    public class GarlanixConnectionRawServer : GarlanixConnectionRawBase
-    {
-        private readonly LocalPipeListener _listener = new LocalPipeListener();
-
-        public GarlanixConnectionRawServer()
-        {
-            this._listener.ClientConnected += clientId => this.ClientConnected?.Invoke(this, new GarlanixConnectionClientConnectedEventArgs(clientId));
-            this._listener.ClientDisconnected += this.RaiseClientDisconnected;
-            this._listener.MessageReceived += this.RaiseMessageReceived;
-        }
-
-        public event EventHandler<GarlanixConnectionClientConnectedEventArgs> ClientConnected;
-
-        public Boolean IsListening => this._listener.IsListening;
-
-        public Boolean Start(String serverName) => this._listener.Start(serverName);
-
-        public Boolean Stop() => this._listener.Stop();
-
-        /// <summary>Sends to every connected client.</summary>
-        public override Boolean SendMessageAsync(Byte[] message) => this._listener.SendToAll(message);
-
-        public Boolean SendMessageAsync(String clientId, Byte[] message) => this._listener.Send(clientId, message);
     }
 }
