@@ -101,7 +101,16 @@ namespace AppKit
     {
         private readonly List<NSRunningApplication> _applications = new List<NSRunningApplication>();
 
+        private readonly NSRunningApplication _finder = new NSRunningApplication(100, "com.apple.finder", "Finder", "/System/Library/CoreServices/Finder.app");
+
         private NSRunningApplication _frontmost;
+
+        /// <summary>A Mac always runs the Finder: it is in front when the program starts and when the application in front quits.</summary>
+        public NSWorkspace()
+        {
+            this._applications.Add(this._finder);
+            this._frontmost = this._finder;
+        }
 
         public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
 
@@ -150,12 +159,11 @@ namespace AppKit
                 this._applications.Remove(application);
             }
 
+            Notifications.Post(Notifications.DidTerminateApplicationName, application);
             if (ReferenceEquals(this._frontmost, application))
             {
-                this._frontmost = null;
+                this.ActivateApplication(this._finder);
             }
-
-            Notifications.Post(Notifications.DidTerminateApplicationName, application);
         }
 
         public static class Notifications
