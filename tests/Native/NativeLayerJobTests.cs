@@ -104,8 +104,11 @@ namespace Zalbevan.Tests.Native
             Assert.Equal("com.example.editor", this._nativeApi.GetNativeMethods().GetActiveProcessName());
             Assert.Contains(this._nativeApi.GetNativeMethods().GetRunningApplications(), a => a.BundleName == "com.example.editor" && a.DisplayName == "Editor");
 
+            // It quits: the Finder comes to the front again.
             application.Terminate();
-            Assert.Equal("exited com.example.editor", NativeAppMacFixture.Next(events));
+            var quit = new[] { NativeAppMacFixture.Next(events), NativeAppMacFixture.Next(events) };
+            Assert.Contains("exited com.example.editor", quit);
+            Assert.Contains("activated com.apple.finder", quit);
         }
 
         [Fact]
@@ -259,8 +262,9 @@ namespace Zalbevan.Tests.Native
             overlay.Create(new List<Byte[]> { MakePng(SkiaSharp.SKColors.Blue) }, null);
 
             overlay.Show("Volume", icon, "50 %", 0);
-            Assert.NotNull(MacHost.WaitFor("NSWindow.OrderFront", "OverlayPanel"));
-            Assert.NotNull(MacHost.WaitFor("SKCanvasView.Paint"));
+            // Centred near the bottom of the 1440x900 point screen, its 320x72 points painted at the screen's scale 2.
+            Assert.NotNull(MacHost.WaitFor("NSWindow.OrderFront", "OverlayPanel at 560,144 size 320x72"));
+            Assert.NotNull(MacHost.WaitFor("SKCanvasView.Paint", "640x144"));
 
             overlay.Hide();
             Assert.NotNull(MacHost.WaitFor("NSWindow.OrderOut", "OverlayPanel"));
