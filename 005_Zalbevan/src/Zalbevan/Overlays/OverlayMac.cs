@@ -22,7 +22,9 @@ namespace Zalbevan.Overlays
 
         public OverlayMac(List<Byte[]> secondaryIcons, Stream fontStream) : base(secondaryIcons, fontStream, (Single)NSScreen.Screens[0].BackingScaleFactor)
         {
-            var rect = new CGRect(0, 0, this.Size.Width, this.Size.Height);
+            // The panel is sized in points: Size is in pixels (CalculatePosition centres Size / scale factor), and a
+            // panel of Size points was twice too large on a Retina screen and off centre.
+            var rect = new CGRect(0, 0, this.Size.Width / this.ScaleFactor, this.Size.Height / this.ScaleFactor);
 
             // Create the drawing canvas and background window
             this.CanvasView = new SKCanvasView(rect);
