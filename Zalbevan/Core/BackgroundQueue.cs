@@ -25,19 +25,6 @@ namespace Zalbevan
 
         public String Name { get; }
 
-        public Int32 Count
-        {
-            get
-            {
-                lock (this.SyncObject)
-                {
-                    return this.Items.Count;
-                }
-            }
-        }
-
-        public Boolean IsRunning => this._thread != null;
-
         protected Object SyncObject { get; } = new Object();
 
         /// <summary>Items waiting to be processed, oldest first; used under SyncObject.</summary>

@@ -19,8 +19,6 @@ namespace Zalbevan
         /// <summary>The first characters of the name of a profile action that holds in all applications.</summary>
         public const String ProfileActionGlobalProperty = EvteFen.ServiceStrings.ProfileActionGlobalIndicator;
 
-        public const String Reset = "Reset";
-
         // Action names of the generic plugin
         public const String CommandActionName = "Command";
         public const String AdjustmentActionName = "Adjustment";
@@ -70,7 +68,6 @@ namespace Zalbevan
         public const String EvteFenAssemblyName = "EvteFen";
 
         // Folders and files
-        public const String ApplicationName = "Zalbevan";
         public const String DefaultProfileFileName = "Default";
         public const String ZalbevanPackageResourcesDirectoryName = "Localization";
         public const String ZalbevanPackageLocalizationStringsFileExtension = ".xliff";

@@ -12,11 +12,6 @@ namespace Zalbevan
         {
         }
 
-        public ConcurrentDictionaryNoCase(IEnumerable<KeyValuePair<String, T>> collection)
-            : base(collection, StringComparer.OrdinalIgnoreCase)
-        {
-        }
-
         public Boolean Remove(String key) => key != null && this.TryRemove(key, out _);
     }
 
@@ -24,11 +19,6 @@ namespace Zalbevan
     public class StringDictionaryNoCase : DictionaryNoCase<String>
     {
         public StringDictionaryNoCase()
-        {
-        }
-
-        public StringDictionaryNoCase(IDictionary<String, String> dictionary)
-            : base(dictionary)
         {
         }
     }

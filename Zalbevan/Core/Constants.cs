@@ -13,7 +13,6 @@ namespace Zalbevan
         public const String Color = "color";
         public const String Image = "image";
         public const String ImagePath = "imagePath";
-        public const String McuId = "mcuId";
 
         // Action names
         public const String ActionNameSeparator = "$@";
@@ -28,8 +27,6 @@ namespace Zalbevan
         public const String EncoderCycle2Name = "EncoderCycle2";
         public const String EncoderStepsName = "EncoderSteps";
         public const String ManifestFileGenericPluginName = "Generic";
-        public const String StandardAPINamespace = "Zalbevan.PluginApi";
-        public const String StandardUIAPINamespaceDot = "Zalbevan.PluginApi.UI.";
 
         // Adjustment-as-command navigation page: the keys after the first one (which shows the action name)
         public const Int32 DecreaseAdjustmentKeyId = 1;
@@ -69,13 +66,6 @@ namespace Zalbevan
         }
 
 
-        public static class Events
-        {
-            public const String ZalbevanUpdateAvailable = "zalbevanUpdateAvailable";
-            public const String FirmwareUpdateAvailable = "firmwareUpdateAvailable";
-            public const String FirmwareUpdateProgress = "firmwareUpdateProgress";
-            public const String FirmwareUpdateCompleted = "firmwareUpdateCompleted";
-        }
 
         public static class Actions
         {

@@ -26,11 +26,6 @@ namespace Zalbevan
             : base(StringComparer.OrdinalIgnoreCase)
         {
         }
-
-        public HashSetNoCase(IEnumerable<String> collection)
-            : base(collection, StringComparer.OrdinalIgnoreCase)
-        {
-        }
     }
 
     public static class DictionaryExtensions

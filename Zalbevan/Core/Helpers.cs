@@ -213,13 +213,6 @@ namespace Zalbevan
             }
         }
 
-        public static void FreeUnusedProcessMemory()
-        {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            GC.Collect();
-        }
-
         /// <summary>Ends the process at once (used by the service's crash tests).</summary>
         public static void PerformServiceCrash()
         {

@@ -21,8 +21,6 @@ namespace Zalbevan
 
         public FastMemoryCacheNoCase(Int32 capacity) => this._capacity = capacity;
 
-        public Int32 Count => this._entries.Count;
-
         public Boolean TryGetValue(String key, ref T value)
         {
             if (key != null && this._entries.TryGetValue(key, out var entry))

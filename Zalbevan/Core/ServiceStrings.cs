@@ -111,7 +111,6 @@ namespace EvteFen
         public const String AddonTag = "Addon";
         public const String ProfileActionGlobalIndicator = "$";
         public const String ProfileActionSuperGroupSeparator = "/";
-        public const String LegacyProfileActionParameterPrefix = "LegacyProfileActionParameter";
 
         // Messages
         public const String PluginMetadataReadingFailedFor = "Failed to read plugin metadata for ";
@@ -132,8 +131,6 @@ namespace EvteFen
 
         private const String AdjustmentAsCommandPrefix = AdjustmentAsCommand + ActionString.PluginNamePartSeparator;
 
-        private const String AdjustmentAsCommandFolderPrefix = AdjustmentAsCommandFolder + ActionString.PluginNamePartSeparator;
-
         // Plugins
 
         /// <summary>The name of the default plugin of the platform the service runs on.</summary>
@@ -148,8 +145,6 @@ namespace EvteFen
 
         public static Boolean IsGenericPlugin(ActionString actionString) => actionString != null && IsGenericPluginName(actionString.PluginName);
 
-        public static Boolean IsGenericPlugin(String actionString) => !String.IsNullOrEmpty(actionString) && IsGenericPlugin(new ActionString(actionString));
-
         public static Boolean IsDefaultPlugin(ActionString actionString) => actionString != null && IsDefaultPluginName(actionString.PluginName);
 
         public static Boolean HasPluginName(ActionString actionString, String pluginName) => actionString != null && actionString.HasPluginName(pluginName);
@@ -161,13 +156,9 @@ namespace EvteFen
 
         public static Boolean IsProfileAction(ActionString actionString) => actionString != null && actionString.ActionName.EqualsNoCase(ProfileAction);
 
-        public static Boolean IsProfileAction(String actionString) => !String.IsNullOrEmpty(actionString) && IsProfileAction(new ActionString(actionString));
-
         public static Boolean IsMacroAction(ActionString actionString)
             => actionString != null && (actionString.ActionName.EqualsNoCase(Macro) || actionString.ActionName.EqualsNoCase(MacroAction)
                 || actionString.ActionName.EqualsNoCase(MacroCommand) || actionString.ActionName.EqualsNoCase(MacroAdjustment));
-
-        public static Boolean IsMacroAction(String actionString) => !String.IsNullOrEmpty(actionString) && IsMacroAction(new ActionString(actionString));
 
         // Adjustments used as commands: the adjustment's action name behind the plugin name AdjustmentAsCommand
         // (see ServiceHelpers.CreateAdjustmentAsCommandActionName).
@@ -175,8 +166,6 @@ namespace EvteFen
         public static Boolean IsAdjustmentAsCommand(String actionString) => actionString.StartsWithNoCase(AdjustmentAsCommandPrefix);
 
         public static Boolean IsAdjustmentAsCommand(ActionString actionString) => actionString != null && actionString.PluginName.EqualsNoCase(AdjustmentAsCommand);
-
-        public static Boolean IsAdjustmentAsCommandFolder(String actionString) => actionString.StartsWithNoCase(AdjustmentAsCommandFolderPrefix);
 
         public static Boolean IsAdjustmentAsCommandFolder(ActionString actionString) => actionString != null && actionString.PluginName.EqualsNoCase(AdjustmentAsCommandFolder);
 
@@ -212,12 +201,6 @@ namespace EvteFen
             }
 
             return actionString;
-        }
-
-        public static ActionString ExtractAdjustmentAsCommand(ActionString actionString)
-        {
-            var actionName = actionString?.ToString();
-            return ExtractAdjustmentAsCommand(actionString, ref actionName);
         }
     }
 }

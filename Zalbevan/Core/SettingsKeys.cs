@@ -5,10 +5,6 @@ namespace Zalbevan
     /// <summary>Names of settings in ZalbevanSettings.</summary>
     public static class SettingsKeys
     {
-        public const String ServiceAutoStart = "ServiceAutoStart";
-        public const String LastTimeUpdateAvailable = "LastTimeUpdateAvailable";
-        public const String EnableTemporaryLogsForManagedCrashOnStartup = "EnableTemporaryLogsForManagedCrashOnStartup";
-        public const String TEST_UseManagedConfigurationWindow = "TEST_UseManagedConfigurationWindow";
         public const String Deck70TouchButtonImageFormat = "Deck70TouchButtonImageFormat";
     }
 

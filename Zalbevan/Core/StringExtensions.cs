@@ -114,8 +114,6 @@ namespace Zalbevan
             return result.Append(value, start, value.Length - start).ToString();
         }
 
-        public static String Format(String format, params Object[] args) => String.Format(CultureInfo, format, args);
-
         /// <summary>Parses hexadecimal digits, with or without a leading "0x".</summary>
         public static Boolean TryParseHex(String text, out Int32 value)
         {

@@ -26,8 +26,6 @@ namespace Zalbevan
 
         private TimeSpan _lastStep;
 
-        public TimeSpan Elapsed => this._stopwatch.Elapsed;
-
         public Double TotalMilliseconds => this._stopwatch.Elapsed.TotalMilliseconds;
 
         public Double TotalSeconds => this._stopwatch.Elapsed.TotalSeconds;

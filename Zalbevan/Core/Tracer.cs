@@ -71,14 +71,6 @@ namespace Zalbevan
             }
         }
 
-        public static void Verbose(String format, params Object[] args)
-        {
-            if (IsVerboseEnabled())
-            {
-                Write("VRB", format, args, null);
-            }
-        }
-
         public static void Trace(String message) => WriteIfEnabled("TRC", message, null, null);
 
         public static void Trace(String message, TraceType traceType)
@@ -99,17 +91,11 @@ namespace Zalbevan
 
         public static void Trace(String format, params Object[] args) => WriteIfEnabled("TRC", format, args, null);
 
-        public static void Trace(Exception exception) => WriteIfEnabled("TRC", null, null, exception);
-
         public static void Trace(Exception exception, String message) => WriteIfEnabled("TRC", message, null, exception);
-
-        public static void Trace(Exception exception, String format, params Object[] args) => WriteIfEnabled("TRC", format, args, exception);
 
         public static void Warning(String message) => Write("WRN", message, null, null);
 
         public static void Warning(String format, params Object[] args) => Write("WRN", format, args, null);
-
-        public static void Warning(Exception exception) => Write("WRN", null, null, exception);
 
         public static void Warning(Exception exception, String message) => Write("WRN", message, null, exception);
 
@@ -123,11 +109,7 @@ namespace Zalbevan
 
         public static void Error(Exception exception, String message) => Write("ERR", message, null, exception);
 
-        public static void Error(Exception exception, String format, params Object[] args) => Write("ERR", format, args, exception);
-
         public static void Fatal(String message) => Write("FTL", message, null, null);
-
-        public static void Fatal(Exception exception, String message) => Write("FTL", message, null, exception);
 
         public static String GetDataDirectory()
         {

@@ -4,14 +4,10 @@ namespace Zalbevan
 
     /// <summary>
     /// The error codes that the service answers its clients with (in ZalbevanException and error responses).
-    /// Success is 0 under each of the names the code uses for it.
     /// </summary>
     public enum ZalbevanErrorCodes
     {
-        None = 0,
         Success = 0,
-        OK = 0,
-        Ok = 0,
         AccessDenied = 1000,
         ActionEditorCopyPasteOperationParameterNull,
         ActionEditorPluginTemplateActionCreateSupport,
@@ -30,13 +26,9 @@ namespace Zalbevan
         DeviceNotSupported,
         DuplicateDeviceId,
         ErrorProtocolVersionMismatch,
-        Fail,
-        Failed,
-        Failure,
         FileNotFound,
         ForbiddenOperation,
         GeneralError,
-        Generic,
         GenericError,
         HttpError,
         InconsistentMarketplaceResponse,
@@ -50,7 +42,6 @@ namespace Zalbevan
         InvalidParameter,
         InvalidParameterValue,
         InvalidPluginActionMessageData,
-        InvalidRequest,
         InvalidState,
         InvalidValueType,
         LDS_OPERATION_FAILED,
@@ -75,8 +66,6 @@ namespace Zalbevan
         RequestFailed,
         ServiceOperationFailed,
         SessionReferenceInUse,
-        UnavailableAction,
-        Unexpected,
         Unknown,
         UnknownError,
         UnknownMethod,

@@ -52,18 +52,6 @@ namespace Zalbevan
         public ZalbevanException GetParameterException(String parameterName)
             => new ZalbevanException($"Missing or invalid parameter '{parameterName}' in message '{this.Name}'", ZalbevanErrorCodes.InvalidParameter, null);
 
-        /// <summary>True and the value when the parameter is present; otherwise value stays as it was.</summary>
-        public Boolean TryGetParameterString(String parameterName, ref String value)
-        {
-            if (!this.TryGetParameter(parameterName, out var found))
-            {
-                return false;
-            }
-
-            value = found;
-            return true;
-        }
-
         private Boolean TryGetParameter(String parameterName, out String value)
         {
             value = null;
@@ -87,9 +75,6 @@ namespace Zalbevan
 
         public Int32 GetRequiredParameterInt32(String parameterName)
             => Int32.TryParse(this.GetRequiredParameterString(parameterName), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : throw this.GetParameterException(parameterName);
-
-        public UInt32 GetRequiredParameterUInt32(String parameterName)
-            => UInt32.TryParse(this.GetRequiredParameterString(parameterName), NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : throw this.GetParameterException(parameterName);
 
         /// <summary>Enum values are matched by name (any case) or by number; a number must name a defined value.</summary>
         public T GetRequiredParameterEnum<T>(String parameterName) where T : struct, Enum

@@ -73,7 +73,6 @@ namespace Zalbevan.Tests.Core
             merging.EnqueueEx(-1, cancelOpposite);
             merging.EnqueueEx(2, cancelOpposite);
             merging.RemoveAndEnqueue(3, item => item == 2);
-            Assert.Equal(1, merging.Count);
             merging.Start();
             Assert.True(states.TryTake(out var state, 5000));
             Assert.Equal(3, state);
