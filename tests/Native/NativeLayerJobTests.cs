@@ -93,22 +93,22 @@ namespace Zalbevan.Tests.Native
         {
             var processEvents = this._nativeApi.GetNativeProcessEvents();
             var events = new BlockingCollection<String>();
-            processEvents.ProcessStarted += (sender, e) => events.Add("started " + e.ProcessName);
-            processEvents.ProcessActivated += (sender, e) => events.Add("activated " + e.ProcessName);
-            processEvents.ProcessExited += (sender, e) => events.Add("exited " + e.ProcessName);
+            processEvents.ProcessStarted += (sender, e) => events.Add($"started {e.Status} {e.ProcessName}");
+            processEvents.ProcessActivated += (sender, e) => events.Add($"activated {e.Status} {e.ProcessName}");
+            processEvents.ProcessExited += (sender, e) => events.Add($"exited {e.Status} {e.ProcessName}");
 
             var application = NSWorkspace.SharedWorkspace.LaunchApplication(4242, "com.example.editor", "Editor", "/Applications/Editor.app");
             var launched = new[] { NativeAppMacFixture.Next(events), NativeAppMacFixture.Next(events) };
-            Assert.Contains("started com.example.editor", launched);
-            Assert.Contains("activated com.example.editor", launched);
+            Assert.Contains("started Started com.example.editor", launched);
+            Assert.Contains("activated Activated com.example.editor", launched);
             Assert.Equal("com.example.editor", this._nativeApi.GetNativeMethods().GetActiveProcessName());
             Assert.Contains(this._nativeApi.GetNativeMethods().GetRunningApplications(), a => a.BundleName == "com.example.editor" && a.DisplayName == "Editor");
 
             // It quits: the Finder comes to the front again.
             application.Terminate();
             var quit = new[] { NativeAppMacFixture.Next(events), NativeAppMacFixture.Next(events) };
-            Assert.Contains("exited com.example.editor", quit);
-            Assert.Contains("activated com.apple.finder", quit);
+            Assert.Contains("exited Exited com.example.editor", quit);
+            Assert.Contains("activated Activated com.apple.finder", quit);
         }
 
         [Fact]

@@ -62,7 +62,8 @@ public class NativeProcessEvents : INativeProcessEvents, IDisposable
                 var handler = this.ProcessActivated;
                 if (handler != null)
                 {
-                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs(e.Application.ProcessIdentifier, NativeProcessStatus.Started, null, e.Application.BundleIdentifier));
+                    // Each event tells its own status (activation and exit told Started too).
+                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs(e.Application.ProcessIdentifier, NativeProcessStatus.Activated, null, e.Application.BundleIdentifier));
                 }
             }
         );
@@ -73,7 +74,7 @@ public class NativeProcessEvents : INativeProcessEvents, IDisposable
                 var handler = this.ProcessExited;
                 if (handler != null)
                 {
-                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs(e.Application.ProcessIdentifier, NativeProcessStatus.Started, null, e.Application.BundleIdentifier));
+                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs(e.Application.ProcessIdentifier, NativeProcessStatus.Exited, null, e.Application.BundleIdentifier));
                 }
             }
         );
