@@ -86,14 +86,6 @@ namespace Zalbevan.Overlays
             var s = this.ScaleFactor;
             canvas.Clear(SKColors.Transparent);
 
-            // The view's surface may have more pixels than the panel's size (a view sized in points on
-            // a Retina screen): the content fills it.
-            var surfaceScale = (Single)canvas.DeviceClipBounds.Width / this.Size.Width;
-            if (surfaceScale > 0 && Math.Abs(surfaceScale - 1) > 0.01f)
-            {
-                canvas.Scale(surfaceScale);
-            }
-
             using (var background = new SKPaint { Color = new SKColor(0x20, 0x20, 0x20, 0xF0), IsAntialias = true })
             {
                 canvas.DrawRoundRect(new SKRect(0, 0, this.Size.Width, this.Size.Height), CornerRadiusInPoints * s, CornerRadiusInPoints * s, background);
