@@ -65,8 +65,6 @@ namespace Zalbevan
             public const Int32 DisplayRefreshIntervalInMilliseconds = 1000 / 60;
         }
 
-
-
         public static class Actions
         {
             public const String ActivateTouchPage = "ActivateTouchPage";
