@@ -3,6 +3,7 @@ namespace Zalbevan.Tests.Messaging
     using System;
     using System.Collections.Concurrent;
     using System.IO;
+    using System.Threading;
 
     using global::EvteFen;
     using Newtonsoft.Json.Linq;
@@ -41,6 +42,9 @@ namespace Zalbevan.Tests.Messaging
                     }
                 };
                 client.Connect();
+                // websocket-sharp's server drops a connection whose first message comes in while it opens the
+                // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
+                Thread.Sleep(500);
 
                 client.Send("{\"Name\":\"Greet\",\"SequenceNumber\":1,\"Parameters\":{\"name\":\"Ada\"}}");
                 Assert.True(answers.TryTake(out var greeting, TimeSpan.FromSeconds(10)));
