@@ -6,13 +6,9 @@ namespace Zalbevan.Tests.Devices
     using System.Linq;
     using System.Threading;
 
-    using BeldaZo.Native;
-
     using MacFrameworks;
 
     using NativeInteropMac.IOKit;
-
-    using NativeMac.Native;
 
     using Newtonsoft.Json.Linq;
 
@@ -36,13 +32,8 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void TheBlockPageStartsItsDeviceAndAPressReachesTheFamilysManager()
         {
-            Service.ServiceStartTests.DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
-            try
+            Service.ServiceStartTests.RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
                 var presses = new BlockingCollection<DeviceButtonEventArgs>();
                 service.Zalbevan3DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
 
@@ -81,74 +72,67 @@ namespace Zalbevan.Tests.Devices
 
                 // The page closed: its device goes.
                 Assert.True(SpinWait.SpinUntil(() => !service.Zalbevan3DeviceManager.HasDevices(), TimeSpan.FromSeconds(10)), "device not disconnected");
-            }
-            finally
-            {
-                nativeApi.Stop();
-            }
+            });
         }
 
         [Fact]
         public void TheOriginalFamilysDeviceIsFoundOverMidiAndAPressRunsTheKeysAction()
         {
-            Service.ServiceStartTests.DeployPrimaryPlugins();
             var portTarget = Path.GetTempFileName();
             SerialPortIOKit.Plug("zb-ld1", DeviceHelpers.ZalbevanVendorId, 0x0001, "/dev/cu.usbmodemZBLD1", portTarget);
             var midi = CoreMidi.Midi.AddDevice("Zalbevan Live");
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
             try
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
-                var presses = new BlockingCollection<DeviceButtonEventArgs>();
-                service.EvteFen1.DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
-
-                DeviceState10 deviceState = null;
-                Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState10>().FirstOrDefault())?.ProfileState != null, TimeSpan.FromSeconds(20)), "no device state");
-                Assert.Equal(DeviceType.Zalbevan1, service.EvteFen1.DeviceManager.GetDevices().Single().Type);
-                // The service asks for its firmware version, and its device state sets the mode LEDs (custom mode: LED 1).
-                Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-76-8C"));
-                Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-01-"));
-
-                // The Clock key gets the play/pause command; the device presses it (0xDA). The first message after an
-                // unanswered request only ends that request's wait, so the press is repeated until the service has it.
-                var profileState = (ProfileState10)deviceState.ProfileState;
-                Assert.True(((ProfileLayoutMode10)profileState.LayoutMode).TryGetWorkspace(ProfileState10.GetWorkspaceIndex(false, profileState.CustomMode), out var workspace));
-                workspace.SetPressActionName(DeviceControlCode.Clock, "DefaultMac___playpause");
-                var recorded = new BlockingCollection<MacHostEntry>();
-                Action<MacHostEntry> record = recorded.Add;
-                MacHost.Recorded += record;
-                try
+                Service.ServiceStartTests.RunService(service =>
                 {
-                    for (var i = 0; i < 3 && presses.Count == 0; i++)
-                    {
-                        midi.Source.Receive(new Byte[] { 0xDA, (Byte)DeviceControlCode.Clock, 0x7F });
-                        Thread.Sleep(300);
-                    }
+                    var presses = new BlockingCollection<DeviceButtonEventArgs>();
+                    service.EvteFen1.DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
 
-                    Assert.True(presses.TryTake(out var press, TimeSpan.FromSeconds(5)), "no button event");
-                    Assert.Equal((DeviceType.Zalbevan1, (Int32)DeviceControlCode.Clock), (press.DeviceType, press.ControlId));
-                    // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
-                    var deadline = DateTime.UtcNow.AddSeconds(10);
-                    while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
+                    DeviceState10 deviceState = null;
+                    Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState10>().FirstOrDefault())?.ProfileState != null, TimeSpan.FromSeconds(20)), "no device state");
+                    Assert.Equal(DeviceType.Zalbevan1, service.EvteFen1.DeviceManager.GetDevices().Single().Type);
+                    // The service asks for its firmware version, and its device state sets the mode LEDs (custom mode: LED 1).
+                    Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-76-8C"));
+                    Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-01-"));
+
+                    // The Clock key gets the play/pause command; the device presses it (0xDA). The first message after an
+                    // unanswered request only ends that request's wait, so the press is repeated until the service has it.
+                    var profileState = (ProfileState10)deviceState.ProfileState;
+                    Assert.True(((ProfileLayoutMode10)profileState.LayoutMode).TryGetWorkspace(ProfileState10.GetWorkspaceIndex(false, profileState.CustomMode), out var workspace));
+                    workspace.SetPressActionName(DeviceControlCode.Clock, "DefaultMac___playpause");
+                    var recorded = new BlockingCollection<MacHostEntry>();
+                    Action<MacHostEntry> record = recorded.Add;
+                    MacHost.Recorded += record;
+                    try
                     {
-                        if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
+                        for (var i = 0; i < 3 && presses.Count == 0; i++)
                         {
-                            return;
+                            midi.Source.Receive(new Byte[] { 0xDA, (Byte)DeviceControlCode.Clock, 0x7F });
+                            Thread.Sleep(300);
                         }
-                    }
 
-                    Assert.Fail("the key's action did not run");
-                }
-                finally
-                {
-                    MacHost.Recorded -= record;
-                }
+                        Assert.True(presses.TryTake(out var press, TimeSpan.FromSeconds(5)), "no button event");
+                        Assert.Equal((DeviceType.Zalbevan1, (Int32)DeviceControlCode.Clock), (press.DeviceType, press.ControlId));
+                        // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
+                        var deadline = DateTime.UtcNow.AddSeconds(10);
+                        while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
+                        {
+                            if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
+                            {
+                                return;
+                            }
+                        }
+
+                        Assert.Fail("the key's action did not run");
+                    }
+                    finally
+                    {
+                        MacHost.Recorded -= record;
+                    }
+                });
             }
             finally
             {
-                nativeApi.Stop();
                 CoreMidi.Midi.RemoveDevice(midi);
                 SerialPortIOKit.Unplug("zb-ld1");
                 File.Delete(portTarget);

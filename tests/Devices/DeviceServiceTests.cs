@@ -6,11 +6,7 @@ namespace Zalbevan.Tests.Devices
     using System.Linq;
     using System.Threading;
 
-    using BeldaZo.Native;
-
     using MacFrameworks;
-
-    using NativeMac.Native;
 
     using Xunit;
 
@@ -27,49 +23,45 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void TheServiceRendersTheDevicesPageAndAPressRunsTheKeysAction()
         {
-            Service.ServiceStartTests.DeployPrimaryPlugins();
             var agentDirectory = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent");
             var imagesFile = Path.Combine(agentDirectory, "out", "images");
             IoHelpers.DeleteFile(imagesFile);
             var recorded = new BlockingCollection<MacHostEntry>();
             Action<MacHostEntry> record = recorded.Add;
             MacHost.Recorded += record;
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
             try
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
-
-                DeviceState70 deviceState = null;
-                Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState70>().FirstOrDefault()) != null, TimeSpan.FromSeconds(20)), "no device state");
-                var device = service.Zalbevan7DeviceManager.GetDevices().OfType<Zalbevan70Device>().Single();
-                Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 != null && device.IsStreaming(), TimeSpan.FromSeconds(10)), "device not streaming");
-
-                // Key 1 (control 0) gets the play/pause command; its image reaches the device.
-                var imagesBefore = File.Exists(imagesFile) ? Int32.Parse(File.ReadAllText(imagesFile)) : 0;
-                Assert.True(deviceState.ProfileState7.TryGetPage(ProfileLayoutWorkspace7PageType.Touch, out var page));
-                Assert.True(page.SetActionName(0, DeviceControlActionType.Button, "DefaultMac___playpause"));
-                service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
-                Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image sent");
-
-                File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
-                var deadline = DateTime.UtcNow.AddSeconds(10);
-                while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
+                Service.ServiceStartTests.RunService(service =>
                 {
-                    // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
-                    if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
-                    {
-                        return;
-                    }
-                }
+                    DeviceState70 deviceState = null;
+                    Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState70>().FirstOrDefault()) != null, TimeSpan.FromSeconds(20)), "no device state");
+                    var device = service.Zalbevan7DeviceManager.GetDevices().OfType<Zalbevan70Device>().Single();
+                    Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 != null && device.IsStreaming(), TimeSpan.FromSeconds(10)), "device not streaming");
 
-                Assert.Fail("the key's action did not run");
+                    // Key 1 (control 0) gets the play/pause command; its image reaches the device.
+                    var imagesBefore = File.Exists(imagesFile) ? Int32.Parse(File.ReadAllText(imagesFile)) : 0;
+                    Assert.True(deviceState.ProfileState7.TryGetPage(ProfileLayoutWorkspace7PageType.Touch, out var page));
+                    Assert.True(page.SetActionName(0, DeviceControlActionType.Button, "DefaultMac___playpause"));
+                    service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image sent");
+
+                    File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
+                    var deadline = DateTime.UtcNow.AddSeconds(10);
+                    while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
+                    {
+                        // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
+                        if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
+                        {
+                            return;
+                        }
+                    }
+
+                    Assert.Fail("the key's action did not run");
+                });
             }
             finally
             {
                 MacHost.Recorded -= record;
-                nativeApi.Stop();
             }
         }
 
@@ -81,26 +73,22 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void ADeviceFoundInItsFirmwareUpdateModeIsTakenOutOfItAndStreams()
         {
-            Service.ServiceStartTests.DeployPrimaryPlugins();
             var dfuFile = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent", "in", "dfu");
             Directory.CreateDirectory(Path.GetDirectoryName(dfuFile));
             File.WriteAllText(dfuFile, "");
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
             try
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
-
-                Assert.True(SpinWait.SpinUntil(() => service.StateManager.GetDeviceStates().OfType<DeviceState70>().Any(), TimeSpan.FromSeconds(20)), "no device state");
-                Assert.False(File.Exists(dfuFile), "the device did not come up in DFU mode");
-                var device = service.Zalbevan7DeviceManager.GetDevices().OfType<Zalbevan70Device>().Single();
-                Assert.True(SpinWait.SpinUntil(device.IsStreaming, TimeSpan.FromSeconds(10)), $"device not streaming: {device.DeviceState}");
+                Service.ServiceStartTests.RunService(service =>
+                {
+                    Assert.True(SpinWait.SpinUntil(() => service.StateManager.GetDeviceStates().OfType<DeviceState70>().Any(), TimeSpan.FromSeconds(20)), "no device state");
+                    Assert.False(File.Exists(dfuFile), "the device did not come up in DFU mode");
+                    var device = service.Zalbevan7DeviceManager.GetDevices().OfType<Zalbevan70Device>().Single();
+                    Assert.True(SpinWait.SpinUntil(device.IsStreaming, TimeSpan.FromSeconds(10)), $"device not streaming: {device.DeviceState}");
+                });
             }
             finally
             {
                 IoHelpers.DeleteFile(dfuFile);
-                nativeApi.Stop();
             }
         }
 
@@ -112,23 +100,13 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void TheServiceStartsTheScreenSaverManagerWithTheScreenSaversItFound()
         {
-            Service.ServiceStartTests.DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
-            try
+            Service.ServiceStartTests.RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
-
                 Assert.Equal(
                     new[] { "Blank Screen Saver", "Game of Life", "LED: rainbow", "Starfield" },
                     service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().Select(s => s.DisplayName));
                 Assert.Equal(typeof(Zalbevan.Devices.Zalbevan2Devices.BlankScreenSaver).FullName, service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().First().Name);
-            }
-            finally
-            {
-                nativeApi.Stop();
-            }
+            });
         }
     }
 }

@@ -5,10 +5,6 @@ namespace Zalbevan.Tests.Devices
     using System.IO;
     using System.Threading;
 
-    using BeldaZo.Native;
-
-    using NativeMac.Native;
-
     using Xunit;
 
     using Zalbevan2Simulator;
@@ -25,15 +21,10 @@ namespace Zalbevan.Tests.Devices
         [Fact]
         public void ADeviceOnTheEmulatorPathIsConnectedButNotListedWithoutPassingItsAuthentication()
         {
-            Service.ServiceStartTests.DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
             var received = new BlockingCollection<(Byte Command, Boolean Answered)>();
             var rawInput = 0;
-            try
+            Service.ServiceStartTests.RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
                 service.EvteFen2.DeviceManager.InputMessageEvent += (_, _) => Interlocked.Increment(ref rawInput);
 
                 using (var device = new SimulatedDevice(Path.Combine(Helpers.GetZalbevanDataDirectory(), Constants.ZalbevanEmulatorFolder)))
@@ -52,11 +43,7 @@ namespace Zalbevan.Tests.Devices
                     Assert.True(SpinWait.SpinUntil(() => received.Count >= 2, TimeSpan.FromSeconds(10)), "not tried again");
                     Assert.False(service.EvteFen2.DeviceManager.HasDevices());
                 }
-            }
-            finally
-            {
-                nativeApi.Stop();
-            }
+            });
         }
     }
 }

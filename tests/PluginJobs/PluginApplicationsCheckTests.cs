@@ -11,10 +11,6 @@ namespace Zalbevan.Tests.PluginJobs
 
     using AppKit;
 
-    using BeldaZo.Native;
-
-    using NativeMac.Native;
-
     using Newtonsoft.Json.Linq;
 
     using Xunit;
@@ -33,27 +29,24 @@ namespace Zalbevan.Tests.PluginJobs
         {
             var directory = Directory.CreateTempSubdirectory("zb-apps-check-").FullName;
             var package = PluginPackageFile.CreateVirtual(directory, "ZbJobsCloseApp", moreYaml: "requireApplicationCloseOnInstall: true\napplicationBundleNames:\n  - com.example.zbjobs.editor\n");
-            Service.ServiceStartTests.DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
             try
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
-                var editor = NSWorkspace.SharedWorkspace.LaunchApplication(4711, "com.example.zbjobs.editor", "ZbJobs Editor", "/Applications/ZbJobs Editor.app");
-                using var client = new ApiClient(Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim()));
+                Service.ServiceStartTests.RunService(service =>
+                {
+                    var editor = NSWorkspace.SharedWorkspace.LaunchApplication(4711, "com.example.zbjobs.editor", "ZbJobs Editor", "/Applications/ZbJobs Editor.app");
+                    using var client = new ApiClient(Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim()));
 
-                // The check reads the package file that the plugin name parameter names.
-                var applications = client.Call("startPluginApplicationsCheck", new JObject { ["pluginName"] = package });
-                Assert.Equal("com.example.zbjobs.editor", (String)applications.Single()["BundleName"]);
+                    // The check reads the package file that the plugin name parameter names.
+                    var applications = client.Call("startPluginApplicationsCheck", new JObject { ["pluginName"] = package });
+                    Assert.Equal("com.example.zbjobs.editor", (String)applications.Single()["BundleName"]);
 
-                editor.Terminate();
-                var changed = client.NextEvent(global::EvteFen.ServiceStrings.OnPluginApplicationsToCloseListChanged);
-                Assert.Empty(changed["Data"]["Applications"]);
+                    editor.Terminate();
+                    var changed = client.NextEvent(global::EvteFen.ServiceStrings.OnPluginApplicationsToCloseListChanged);
+                    Assert.Empty(changed["Data"]["Applications"]);
+                });
             }
             finally
             {
-                nativeApi.Stop();
                 Directory.Delete(directory, true);
             }
         }

@@ -30,16 +30,10 @@ namespace Zalbevan.Tests.Service
         [Fact]
         public void TheServiceStartsAnswersPingOnTheControlBusAndStopsWhenAskedTo()
         {
-            DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
-            try
+            RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
                 using var stopped = new ManualResetEventSlim(false);
                 service.Stopped += (sender, e) => stopped.Set();
-
-                Assert.True(service.Start());
                 Assert.True(service.IsStarted);
 
                 using var client = new ZalbevanMessageSimpleClient { ChannelName = "ControlBus", MessageTimeout = 10 };
@@ -53,11 +47,7 @@ namespace Zalbevan.Tests.Service
                 Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("StopService"), out _));
                 Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)));
                 Assert.False(service.IsStarted);
-            }
-            finally
-            {
-                nativeApi.Stop();
-            }
+            });
         }
 
         /// <summary>
@@ -101,14 +91,8 @@ namespace Zalbevan.Tests.Service
         [Fact]
         public void TheServiceStateIsReadOverTheWebsocketApi()
         {
-            DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
-            try
+            RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
-
                 var port = Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim());
                 using var client = new ClientWebSocket();
                 client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
@@ -140,11 +124,7 @@ namespace Zalbevan.Tests.Service
 
                 Assert.Equal(7, response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>());
                 Assert.Null(response.GetValue("Error", StringComparison.OrdinalIgnoreCase)?.ToObject<Object>());
-            }
-            finally
-            {
-                nativeApi.Stop();
-            }
+            });
         }
 
         /// <summary>
@@ -153,13 +133,8 @@ namespace Zalbevan.Tests.Service
         [Fact]
         public void ScreenLockAndUnlockFromTheNativeLayerReachTheService()
         {
-            DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
-            try
+            RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
                 Assert.False(service.IsSystemLocked);
 
                 Foundation.NSDistributedNotificationCenter.DefaultCenter.PostNotificationName("com.apple.screenIsLocked");
@@ -167,11 +142,7 @@ namespace Zalbevan.Tests.Service
 
                 Foundation.NSDistributedNotificationCenter.DefaultCenter.PostNotificationName("com.apple.screenIsUnlocked");
                 Assert.True(SpinWait.SpinUntil(() => !service.IsSystemLocked, TimeSpan.FromSeconds(10)));
-            }
-            finally
-            {
-                nativeApi.Stop();
-            }
+            });
         }
 
         /// <summary>
@@ -181,13 +152,8 @@ namespace Zalbevan.Tests.Service
         [Fact]
         public void SleepAndWakeFromTheNativeLayerReachTheService()
         {
-            DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
-            try
+            RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
                 var discovery = service.EvteFen2.DeviceManager.DiscoveryManager;
                 var mediaTypes = discovery.GetMediaTypes();
                 Assert.NotEqual(global::EvteFen.Devices.DeviceDiscoveryMediaType.None, mediaTypes);
@@ -197,11 +163,7 @@ namespace Zalbevan.Tests.Service
 
                 AppKit.NSWorkspace.Notifications.Post(AppKit.NSWorkspace.Notifications.DidWakeName);
                 Assert.True(SpinWait.SpinUntil(() => discovery.GetMediaTypes() == mediaTypes, TimeSpan.FromSeconds(10)));
-            }
-            finally
-            {
-                nativeApi.Stop();
-            }
+            });
         }
 
         private class ServiceStatus
@@ -217,14 +179,8 @@ namespace Zalbevan.Tests.Service
         [Fact]
         public void TheServiceStateIsReadOverTheMessageServer()
         {
-            DeployPrimaryPlugins();
-            var nativeApi = new NativeAppMac(new NativeGui());
-            nativeApi.Start();
-            try
+            RunService(service =>
             {
-                using var service = new EvteFen(nativeApi);
-                Assert.True(service.Start());
-
                 using var client = new ZalbevanMessageSimpleClient { ChannelName = global::EvteFen.MessageChannelNames.Core, MessageTimeout = 10 };
                 Assert.True(client.Connect(global::EvteFen.ServiceStrings.MessageServerName, "service test"));
                 Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetServiceStatus"), out var answer));
@@ -232,6 +188,23 @@ namespace Zalbevan.Tests.Service
                 Assert.Equal(Helpers.ZalbevanSoftwareVersion.ToString(), status.Version);
                 Assert.True(status.Uptime >= 0);
                 client.Disconnect();
+            });
+        }
+
+        /// <summary>
+        /// The start program's path in this process: the primary plugins deployed, the native layer and the
+        /// service started; the test runs on the started service, which then stops, and the native layer with it.
+        /// </summary>
+        internal static void RunService(Action<EvteFen> test)
+        {
+            DeployPrimaryPlugins();
+            var nativeApi = new NativeAppMac(new NativeGui());
+            nativeApi.Start();
+            try
+            {
+                using var service = new EvteFen(nativeApi);
+                Assert.True(service.Start());
+                test(service);
             }
             finally
             {
