@@ -1,6 +1,7 @@
 namespace Zalbevan.Tests.Native
 {
     using System;
+    using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
 
@@ -37,26 +38,8 @@ namespace Zalbevan.Tests.Native
                 slider.Actions = new[] { "AXConfirm" };
             }
 
-            var dialog = new AXElement("AXWindow", "Camera Raw")
-                .Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
-                .Add(new AXElement("AXColorWell", identifier: "AXColorWell").Set("AXEnabled", true));
-            foreach (var slider in sliders)
+            WithCameraRaw(this._nativeApi, PhotoshopProcessId, sliders, plugin =>
             {
-                dialog.Add(slider);
-            }
-
-            MacAccessibility.AddApplication(PhotoshopProcessId, new AXElement("AXApplication", "Adobe Photoshop").Add(dialog));
-
-            var plugin = (PhotoshopExamplePlugin)PluginLoader.CreatePlugin(typeof(PhotoshopExamplePlugin).Assembly, this._nativeApi);
-            Assert.True(plugin.TryLoad());
-            var photoshop = NSWorkspace.SharedWorkspace.LaunchApplication(PhotoshopProcessId, "com.adobe.Photoshop", "Adobe Photoshop", "/Applications/Adobe Photoshop.app");
-            try
-            {
-                for (var i = 0; i < 100 && !plugin.CameraRaw.IsOpen(); i++)
-                {
-                    Thread.Sleep(50);
-                }
-
                 Assert.True(plugin.CameraRaw.IsOpen());
                 Assert.Equal(0.5f, plugin.CameraRaw.GetValue("Exposure"));
 
@@ -64,6 +47,36 @@ namespace Zalbevan.Tests.Native
                 Assert.Equal("+1,25", sliders[2].Get("AXValue"));
                 Assert.NotNull(MacHost.WaitFor("AXUIElementPerformAction", "AXConfirm"));
                 Assert.NotNull(MacHost.WaitFor("CGEventPost", "KeyDown keycode=36"));
+            });
+        }
+
+        /// <summary>
+        /// Photoshop runs with a Camera Raw dialog of these fields, and the Photoshop plugin example is loaded;
+        /// the test runs on the plugin once it finds the dialog open (or has waited 5 s).
+        /// </summary>
+        internal static void WithCameraRaw(INativeApi nativeApi, Int32 processId, IEnumerable<AXElement> fields, Action<PhotoshopExamplePlugin> test)
+        {
+            var dialog = new AXElement("AXWindow", "Camera Raw")
+                .Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
+                .Add(new AXElement("AXColorWell", identifier: "AXColorWell").Set("AXEnabled", true));
+            foreach (var field in fields)
+            {
+                dialog.Add(field);
+            }
+
+            MacAccessibility.AddApplication(processId, new AXElement("AXApplication", "Adobe Photoshop").Add(dialog));
+
+            var plugin = (PhotoshopExamplePlugin)PluginLoader.CreatePlugin(typeof(PhotoshopExamplePlugin).Assembly, nativeApi);
+            Assert.True(plugin.TryLoad());
+            var photoshop = NSWorkspace.SharedWorkspace.LaunchApplication(processId, "com.adobe.Photoshop", "Adobe Photoshop", "/Applications/Adobe Photoshop.app");
+            try
+            {
+                for (var i = 0; i < 100 && !plugin.CameraRaw.IsOpen(); i++)
+                {
+                    Thread.Sleep(50);
+                }
+
+                test(plugin);
             }
             finally
             {

@@ -6,13 +6,9 @@ namespace Zalbevan.Tests.Native
     using System.Linq;
     using System.Threading;
 
-    using AppKit;
-
     using MacFrameworks;
 
     using Xunit;
-
-    using Zalbevan.PhotoshopPlugin;
 
     /// <summary>
     /// The rules and error paths the native layer's jobs rest on.
@@ -91,80 +87,42 @@ namespace Zalbevan.Tests.Native
         [Fact]
         public void CameraRawOffItsBasicPanelOrUntrustedGivesNoValueAndTellsTheUser()
         {
-            const Int32 PhotoshopProcessId = 7302;
             // The dialog shows another panel: fewer slider fields than the basic panel's 13.
-            var dialog = new AXElement("AXWindow", "Camera Raw")
-                .Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
-                .Add(new AXElement("AXColorWell", identifier: "AXColorWell").Set("AXEnabled", true));
-            for (var i = 0; i < 5; i++)
-            {
-                dialog.Add(new AXElement("AXTextField", identifier: "check_box_3").Set("AXValue", "10", settable: true));
-            }
-
-            dialog.Add(new AXElement("AXButton", identifier: "done_button"));
-
-            MacAccessibility.AddApplication(PhotoshopProcessId, new AXElement("AXApplication", "Adobe Photoshop").Add(dialog));
-            var plugin = (PhotoshopExamplePlugin)PluginLoader.CreatePlugin(typeof(PhotoshopExamplePlugin).Assembly, this._nativeApi);
-            Assert.True(plugin.TryLoad());
-            var photoshop = NSWorkspace.SharedWorkspace.LaunchApplication(PhotoshopProcessId, "com.adobe.Photoshop", "Adobe Photoshop", "/Applications/Adobe Photoshop.app");
+            var fields = Enumerable.Range(0, 5)
+                .Select(i => new AXElement("AXTextField", identifier: "check_box_3").Set("AXValue", "10", settable: true))
+                .Append(new AXElement("AXButton", identifier: "done_button"));
             try
             {
-                for (var i = 0; i < 100 && !plugin.CameraRaw.IsOpen(); i++)
+                CameraRawAccessibilityTests.WithCameraRaw(this._nativeApi, 7302, fields, plugin =>
                 {
-                    Thread.Sleep(50);
-                }
+                    Assert.Equal(0f, plugin.CameraRaw.GetValue("Exposure"));
+                    Assert.NotNull(MacHost.WaitFor("NSUserNotificationCenter.Deliver", "ID_NavigateToCameraRawBasic_Title"));
 
-                Assert.Equal(0f, plugin.CameraRaw.GetValue("Exposure"));
-                Assert.NotNull(MacHost.WaitFor("NSUserNotificationCenter.Deliver", "ID_NavigateToCameraRawBasic_Title"));
-
-                // The user takes the service's accessibility trust away.
-                MacHost.AccessibilityTrusted = false;
-                Assert.False(plugin.CameraRaw.IsOpen());
-                Assert.NotNull(MacHost.WaitFor("NSUserNotificationCenter.Deliver", "ID_AXNotSupported_Title"));
+                    // The user takes the service's accessibility trust away.
+                    MacHost.AccessibilityTrusted = false;
+                    Assert.False(plugin.CameraRaw.IsOpen());
+                    Assert.NotNull(MacHost.WaitFor("NSUserNotificationCenter.Deliver", "ID_AXNotSupported_Title"));
+                });
             }
             finally
             {
                 MacHost.AccessibilityTrusted = true;
-                photoshop.Terminate();
-                plugin.Unload();
             }
         }
 
         [Fact]
         public void CameraRawDetailPanelSlidersAreItsTenFieldsInOrder()
         {
-            const Int32 PhotoshopProcessId = 7303;
             // The Detail panel: four sharpening and six noise-reduction fields, each showing its place.
-            var dialog = new AXElement("AXWindow", "Camera Raw")
-                .Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
-                .Add(new AXElement("AXColorWell", identifier: "AXColorWell").Set("AXEnabled", true));
-            for (var i = 0; i < 10; i++)
+            var fields = Enumerable.Range(0, 10)
+                .Select(i => new AXElement("AXTextField", identifier: "check_box_3").Set("AXValue", i.ToString(), settable: true))
+                .Append(new AXElement("AXButton", identifier: "done_button"));
+            CameraRawAccessibilityTests.WithCameraRaw(this._nativeApi, 7303, fields, plugin =>
             {
-                dialog.Add(new AXElement("AXTextField", identifier: "check_box_3").Set("AXValue", i.ToString(), settable: true));
-            }
-
-            dialog.Add(new AXElement("AXButton", identifier: "done_button"));
-
-            MacAccessibility.AddApplication(PhotoshopProcessId, new AXElement("AXApplication", "Adobe Photoshop").Add(dialog));
-            var plugin = (PhotoshopExamplePlugin)PluginLoader.CreatePlugin(typeof(PhotoshopExamplePlugin).Assembly, this._nativeApi);
-            Assert.True(plugin.TryLoad());
-            var photoshop = NSWorkspace.SharedWorkspace.LaunchApplication(PhotoshopProcessId, "com.adobe.Photoshop", "Adobe Photoshop", "/Applications/Adobe Photoshop.app");
-            try
-            {
-                for (var i = 0; i < 100 && !plugin.CameraRaw.IsOpen(); i++)
-                {
-                    Thread.Sleep(50);
-                }
-
                 Assert.Equal(3f, plugin.CameraRaw.GetValue("SharpeningMasking"));
                 Assert.Equal(4f, plugin.CameraRaw.GetValue("NoiseReductionLuminance"));
                 Assert.Equal(9f, plugin.CameraRaw.GetValue("NoiseReductionColorContrast"));
-            }
-            finally
-            {
-                photoshop.Terminate();
-                plugin.Unload();
-            }
+            });
         }
 
         private static Byte[] MakeWave(Int32 samples)
