@@ -10,6 +10,9 @@ namespace Zalbevan
     {
         private const DeviceType OriginalFamily = DeviceType.Zalbevan1 | DeviceType.Zalbevan1a | DeviceType.Zalbevan2 | DeviceType.BlackLabel | DeviceType.Rainbow;
 
+        private const DeviceType BlockFamily = DeviceType.Zalbevan3 | DeviceType.ZalbevanRazer | DeviceType.ZalbevanWow | DeviceType.RaiderMolly
+            | DeviceType.HyperblockEmu | DeviceType.HyperblockEmuWindowed;
+
         private const DeviceType CtFamily = DeviceType.ZalbevanCt | DeviceType.ZalbevanLive | DeviceType.ZalbevanLiveS
             | DeviceType.Zalbevan5 | DeviceType.Zalbevan20 | DeviceType.Wheel
             | DeviceType.IxtelinStreamController | DeviceType.IxtelinStreamControllerX | DeviceType.IxtelinStreamControllerPro | DeviceType.IxtelinStreamControllerPlus;
@@ -27,6 +30,8 @@ namespace Zalbevan
         public static Boolean IsSingleDeviceOrNone(this DeviceType deviceType) => deviceType == DeviceType.None || deviceType.IsSingleDevice();
 
         public static Boolean IsZalbevanOriginalFamily(this DeviceType deviceType) => IsInFamily(deviceType, OriginalFamily);
+
+        public static Boolean IsZalbevanBlockFamily(this DeviceType deviceType) => IsInFamily(deviceType, BlockFamily);
 
         public static Boolean IsZalbevanCtFamily(this DeviceType deviceType) => IsInFamily(deviceType, CtFamily);
 

@@ -19,9 +19,9 @@ namespace EvteFen
         static SupportedDevices()
         {
             extendedFamilyDeviceTypes = new List<DeviceType> { DeviceType.Zalbevan70, DeviceType.Zalbevan71, DeviceType.Zalbevan72 };
-            deviceTypes = new List<DeviceType> { DeviceType.Zalbevan1, DeviceType.Zalbevan1a, DeviceType.ZalbevanCt, DeviceType.ZalbevanLive, DeviceType.IxtelinStreamController, DeviceType.ZalbevanLiveS, DeviceType.IxtelinStreamControllerX };
+            deviceTypes = new List<DeviceType> { DeviceType.Zalbevan1, DeviceType.Zalbevan2, DeviceType.Zalbevan3, DeviceType.ZalbevanCt, DeviceType.ZalbevanLive, DeviceType.IxtelinStreamController, DeviceType.ZalbevanLiveS, DeviceType.IxtelinStreamControllerX };
             deviceTypes.AddRange(extendedFamilyDeviceTypes);
-            deviceModels = new Dictionary<DeviceType, String> { [DeviceType.ZalbevanLive] = "Zalbevan Live", [DeviceType.IxtelinStreamController] = "Ixtelin Stream Controller" };
+            deviceModels = new Dictionary<DeviceType, String> { [DeviceType.Zalbevan3] = "Zalbevan Live", [DeviceType.IxtelinStreamController] = "Ixtelin Stream Controller" };
         }
 
         /// <summary>
@@ -71,14 +71,19 @@ namespace EvteFen
         }
 
         /// <summary>
-        /// Families are tested in the order original, CT, extended, and the first match decides. A
-        /// type in none of them throws rather than returning null.
+        /// Families are tested in the order original, Block, CT, extended, and the first match
+        /// decides. A type in none of them throws rather than returning null.
         /// </summary>
         public static ProfileLayout CreateProfileLayout(DeviceType deviceType, ApplicationMode[] modes, ApplicationProfileFlags profileFlags)
         {
             if (deviceType.IsZalbevanOriginalFamily())
             {
                 return new Devices.Zalbevan1Devices.ProfileLayout10(deviceType, modes, profileFlags);
+            }
+
+            if (deviceType.IsZalbevanBlockFamily())
+            {
+                return new Devices.Zalbevan3Devices.ProfileLayout30(deviceType, modes, profileFlags);
             }
 
             if (deviceType.IsZalbevanCtFamily())
@@ -101,6 +106,11 @@ namespace EvteFen
                 return new Devices.Zalbevan1Devices.ProfileLayoutMode10(deviceType, modeName);
             }
 
+            if (deviceType.IsZalbevanBlockFamily())
+            {
+                return new Devices.Zalbevan3Devices.ProfileLayoutMode30(deviceType, modeName);
+            }
+
             if (deviceType.IsZalbevanCtFamily())
             {
                 return new ProfileLayoutMode20(deviceType, modeName);
@@ -119,6 +129,11 @@ namespace EvteFen
             if (zalbevanDeviceInfo.Type.IsZalbevanOriginalFamily())
             {
                 return new Devices.Zalbevan1Devices.DeviceState10(nativeApi, evteFen, zalbevanDeviceInfo, deviceMode);
+            }
+
+            if (zalbevanDeviceInfo.Type.IsZalbevanBlockFamily())
+            {
+                return new Devices.Zalbevan3Devices.DeviceState30(nativeApi, evteFen, zalbevanDeviceInfo, deviceMode);
             }
 
             if (zalbevanDeviceInfo.Type.IsZalbevanCtFamily())
@@ -157,6 +172,11 @@ namespace EvteFen
                 return new Devices.Zalbevan1Devices.ProfileState10(evteFen, activeApplication, modeName, profile, layoutMode);
             }
 
+            if (deviceType.IsZalbevanBlockFamily())
+            {
+                return new Devices.Zalbevan3Devices.ProfileState30(evteFen, activeApplication, modeName, profile, layoutMode);
+            }
+
             if (deviceType.IsZalbevanCtFamily())
             {
                 return new Devices.Zalbevan2Devices.ProfileState20(evteFen, activeApplication, modeName, profile, layoutMode);
@@ -190,7 +210,8 @@ namespace EvteFen
             switch (deviceType)
             {
                 case DeviceType.Zalbevan1:
-                case DeviceType.Zalbevan1a:
+                case DeviceType.Zalbevan2:
+                case DeviceType.Zalbevan3:
                     return 0;
                 // For ZalbevanCt the count methods give 12 touch keys, 6 encoders, 8 round buttons,
                 // 12 square buttons and 1 wheel, and HasLeds gives true.
@@ -219,7 +240,8 @@ namespace EvteFen
             switch (deviceType)
             {
                 case DeviceType.Zalbevan1:
-                case DeviceType.Zalbevan1a:
+                case DeviceType.Zalbevan2:
+                case DeviceType.Zalbevan3:
                     return 0;
                 case DeviceType.ZalbevanCt:
                 case DeviceType.ZalbevanLive:
@@ -247,7 +269,8 @@ namespace EvteFen
             switch (deviceType)
             {
                 case DeviceType.Zalbevan1:
-                case DeviceType.Zalbevan1a:
+                case DeviceType.Zalbevan2:
+                case DeviceType.Zalbevan3:
                     return 0;
                 case DeviceType.ZalbevanCt:
                 case DeviceType.ZalbevanLive:
@@ -273,7 +296,8 @@ namespace EvteFen
             switch (deviceType)
             {
                 case DeviceType.Zalbevan1:
-                case DeviceType.Zalbevan1a:
+                case DeviceType.Zalbevan2:
+                case DeviceType.Zalbevan3:
                     return 0;
                 case DeviceType.ZalbevanCt:
                     return 12;
@@ -298,7 +322,8 @@ namespace EvteFen
             switch (deviceType)
             {
                 case DeviceType.Zalbevan1:
-                case DeviceType.Zalbevan1a:
+                case DeviceType.Zalbevan2:
+                case DeviceType.Zalbevan3:
                     return 0;
                 case DeviceType.ZalbevanCt:
                     return 1;
@@ -324,7 +349,8 @@ namespace EvteFen
             switch (deviceType)
             {
                 case DeviceType.Zalbevan1:
-                case DeviceType.Zalbevan1a:
+                case DeviceType.Zalbevan2:
+                case DeviceType.Zalbevan3:
                     return false;
                 case DeviceType.ZalbevanCt:
                 case DeviceType.ZalbevanLive:

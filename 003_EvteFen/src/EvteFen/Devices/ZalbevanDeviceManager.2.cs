@@ -4,6 +4,7 @@ namespace EvteFen.Devices
     using System.Collections.Generic;
     using EvteFen.Devices.Zalbevan1Devices;
     using EvteFen.Devices.Zalbevan2Devices;
+    using EvteFen.Devices.Zalbevan3Devices;
     using EvteFen.Devices.Zalbevan7Devices;
     using EvteFen = global::Zalbevan.EvteFen;
 
@@ -15,6 +16,8 @@ namespace EvteFen.Devices
 
         private readonly Zalbevan2DeviceManager _deviceManager2;
 
+        private readonly Zalbevan3DeviceManager _deviceManager3;
+
         private readonly Zalbevan7DeviceManager _deviceManager7;
 
         private readonly Dictionary<DeviceType, Int32> connectedDeviceTypeCounts = new();
@@ -22,6 +25,8 @@ namespace EvteFen.Devices
         public Zalbevan1DeviceManager DeviceManager1 => this._deviceManager1;
 
         public Zalbevan2DeviceManager DeviceManager2 => this._deviceManager2;
+
+        public Zalbevan3DeviceManager DeviceManager3 => this._deviceManager3;
 
         public Zalbevan7DeviceManager DeviceManager7 => this._deviceManager7;
 
@@ -36,6 +41,7 @@ namespace EvteFen.Devices
             // subscribes to them and does not create them.
             this._deviceManager1 = this.EvteFen.EvteFen1.DeviceManager;
             this._deviceManager2 = this.EvteFen.EvteFen2.DeviceManager;
+            this._deviceManager3 = this.EvteFen.Zalbevan3DeviceManager;
             this._deviceManager7 = this.EvteFen.Zalbevan7DeviceManager;
         }
 
@@ -53,7 +59,7 @@ namespace EvteFen.Devices
 
                         // Update connected device type counters
                         this.connectedDeviceTypeCounts.Clear();
-                        // The initial counts come from what the three family managers report now.
+                        // The initial counts come from what the family managers report now.
                         // Later changes arrive only through the handlers registered below.
                         foreach (var deviceInfo in this.EnumerateDevices())
                         {
@@ -73,6 +79,11 @@ namespace EvteFen.Devices
                         this.DeviceManager2.ButtonEvent += this.OnDeviceButtonEvent;
                         this.DeviceManager2.EncoderEvent += this.OnDeviceEncoderEvent;
                         this.DeviceManager2.TouchEvent += this.OnDeviceTouchEvent;
+
+                        this.DeviceManager3.DeviceConnected += this.OnDeviceConnected;
+                        this.DeviceManager3.DeviceDisconnected += this.OnDeviceDisconnected;
+                        this.DeviceManager3.ButtonEvent += this.OnDeviceButtonEvent;
+                        this.DeviceManager3.EncoderEvent += this.OnDeviceEncoderEvent;
 
                         this.DeviceManager7.DeviceConnected += this.OnDeviceConnected;
                         this.DeviceManager7.DeviceDisconnected += this.OnDeviceDisconnected;
@@ -130,6 +141,11 @@ namespace EvteFen.Devices
                         this.DeviceManager2.ButtonEvent -= this.OnDeviceButtonEvent;
                         this.DeviceManager2.EncoderEvent -= this.OnDeviceEncoderEvent;
                         this.DeviceManager2.TouchEvent -= this.OnDeviceTouchEvent;
+
+                        this.DeviceManager3.DeviceConnected -= this.OnDeviceConnected;
+                        this.DeviceManager3.DeviceDisconnected -= this.OnDeviceDisconnected;
+                        this.DeviceManager3.ButtonEvent -= this.OnDeviceButtonEvent;
+                        this.DeviceManager3.EncoderEvent -= this.OnDeviceEncoderEvent;
 
                         this.DeviceManager7.DeviceConnected -= this.OnDeviceConnected;
                         this.DeviceManager7.DeviceDisconnected -= this.OnDeviceDisconnected;
@@ -225,7 +241,7 @@ namespace EvteFen.Devices
         }
 
         /// <summary>
-        /// The three families are queried lazily in the order 1, 2, 7, and again on each
+        /// The families are queried lazily in the order 1, 2, 3, 7, and again on each
         /// enumeration.
         /// </summary>
         public IEnumerable<DeviceInfo> EnumerateDevices()
@@ -236,6 +252,11 @@ namespace EvteFen.Devices
             }
 
             foreach (var device in this.DeviceManager2.EnumerateDevices())
+            {
+                yield return device;
+            }
+
+            foreach (var device in this.DeviceManager3.EnumerateDevices())
             {
                 yield return device;
             }
@@ -254,6 +275,11 @@ namespace EvteFen.Devices
             }
 
             foreach (var device in this.DeviceManager2.EnumerateDevices(deviceType))
+            {
+                yield return device;
+            }
+
+            foreach (var device in this.DeviceManager3.EnumerateDevices(deviceType))
             {
                 yield return device;
             }
@@ -300,7 +326,7 @@ namespace EvteFen.Devices
         }
 
         /// <summary>
-        /// Families are searched in the order 1, 2, 7, and the first match wins. deviceInfo is null
+        /// Families are searched in the order 1, 2, 3, 7, and the first match wins. deviceInfo is null
         /// when no family knows the id.
         /// </summary>
         public Boolean TryGetDevice(String deviceId, out DeviceInfo deviceInfo)
@@ -314,6 +340,12 @@ namespace EvteFen.Devices
             if (this.DeviceManager2.TryGetDevice(deviceId, out var deviceInfo2))
             {
                 deviceInfo = deviceInfo2;
+                return true;
+            }
+
+            if (this.DeviceManager3.TryGetDevice(deviceId, out var deviceInfo3))
+            {
+                deviceInfo = deviceInfo3;
                 return true;
             }
 
@@ -335,6 +367,7 @@ namespace EvteFen.Devices
             return
                 this.DeviceManager1.GetDeviceCount()
                 + this.DeviceManager2.GetDeviceCount()
+                + this.DeviceManager3.GetDeviceCount()
                 + this.DeviceManager7.GetDeviceCount();
         }
 
@@ -343,6 +376,7 @@ namespace EvteFen.Devices
             return
                 this.DeviceManager1.GetDeviceCount(deviceType)
                 + this.DeviceManager2.GetDeviceCount(deviceType)
+                + this.DeviceManager3.GetDeviceCount(deviceType)
                 + this.DeviceManager7.GetDeviceCount(deviceType);
         }
 
