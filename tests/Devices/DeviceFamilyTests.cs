@@ -76,6 +76,59 @@ namespace Zalbevan.Tests.Devices
         }
 
         [Fact]
+        public void APressOnABlockKeyRunsTheActionThePageAssignedToIt()
+        {
+            var recorded = new BlockingCollection<MacHostEntry>();
+            Action<MacHostEntry> record = recorded.Add;
+            MacHost.Recorded += record;
+            try
+            {
+                Service.ServiceStartTests.RunService(service =>
+                {
+                    var port = File.ReadAllText(Path.Combine(Helpers.GetZalbevanTempDirectory(), global::EvteFen.WebSocketMultiServer.PortFileName)).Trim();
+                    var answers = new BlockingCollection<JObject>();
+                    using var page = new WebSocket($"ws://127.0.0.1:{port}{BlockMessageHandler.RootPath}");
+                    page.OnMessage += (_, e) =>
+                    {
+                        var message = JObject.Parse(e.Data);
+                        if (message.Value<String>("Type") != "Event")
+                        {
+                            answers.Add(message);
+                        }
+                    };
+                    page.Connect();
+                    Thread.Sleep(500);
+                    JToken Call(String name, JObject parameters)
+                    {
+                        parameters["deviceId"] = "block-1";
+                        page.Send(new JObject { ["Name"] = name, ["SequenceNumber"] = 1, ["Parameters"] = parameters }.ToString());
+                        Assert.True(answers.TryTake(out var answer, TimeSpan.FromSeconds(10)), name + " not answered");
+                        return answer["Data"];
+                    }
+
+                    Assert.True((Boolean)Call("StartDevice", new JObject { ["ProductId"] = "Zalbevan Live", ["SerialNumber"] = "S1", ["FirmwareVersion"] = "1.2" }));
+                    // Key 2 has no action: its press runs nothing. Key 1 gets the play/pause command, and its press runs it.
+                    Assert.True((Boolean)Call("ButtonEvent", new JObject { ["controlId"] = 2, ["eventType"] = "press" }));
+                    Assert.True((Boolean)Call("AssignControlAction", new JObject { ["controlId"] = 1, ["actionType"] = "Press", ["actionName"] = "DefaultMac___playpause" }));
+                    Assert.True((Boolean)Call("ButtonEvent", new JObject { ["controlId"] = 1, ["eventType"] = "press" }));
+
+                    // The first key event posted is the play key's (NX_KEYTYPE_PLAY, 16) press, as a system-defined media key event.
+                    MacHostEntry posted;
+                    do
+                    {
+                        Assert.True(recorded.TryTake(out posted, TimeSpan.FromSeconds(10)), "the key's action did not run");
+                    }
+                    while (posted.Kind != "CGEventPost");
+                    Assert.Contains("data1=0x100A00", posted.Detail);
+                });
+            }
+            finally
+            {
+                MacHost.Recorded -= record;
+            }
+        }
+
+        [Fact]
         public void TheOriginalFamilysDeviceIsFoundOverMidiAndAPressRunsTheKeysAction()
         {
             var portTarget = Path.GetTempFileName();
