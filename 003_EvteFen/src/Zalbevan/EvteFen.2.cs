@@ -81,7 +81,7 @@ namespace Zalbevan
         public Service.EvteFen2 EvteFen2 => this.evteFen2;
 
         public Service.Devices.Zalbevan7Devices.Zalbevan7DeviceManager Zalbevan7DeviceManager => this.zalbevan7DeviceManager;
-        public Service.Devices.Zalbevan3Devices.Zalbevan3DeviceManager Zalbevan3DeviceManager { get; } // the Block family's manager: nothing created it; its Block page handler is served on /block below
+        public Service.Devices.Zalbevan3Devices.Zalbevan3DeviceManager Zalbevan3DeviceManager { get; } // the Block family's manager (a family of the device manager); its Block page handler is served on /block below
 
         public Service.ZalbevanCloudManager CloudManager => this.cloudManager;
 
