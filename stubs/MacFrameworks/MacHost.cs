@@ -2,7 +2,7 @@
 // USB hardware, accessibility server) under the Apple framework stand-ins of this project.
 // What the program asks of the OS is kept in MacHost's record (a run reads it in <temp dir>/MacHost.record);
 // a test reads it and plays the OS's part (launching applications, sleeping, locking the screen, plugging
-// devices) through MacHost.
+// devices) through MacHost; a run is given these events through MacHostInbox.
 namespace MacFrameworks
 {
     using System;
@@ -41,6 +41,7 @@ namespace MacFrameworks
             // The main thread's run loop: AppKit work and notifications run here, one at a time.
             _mainThread = new Thread(RunMainLoop) { IsBackground = true, Name = "MacHost main run loop" };
             _mainThread.Start();
+            MacHostInbox.Start();
         }
 
         /// <summary>Raised for each new record entry.</summary>
@@ -68,14 +69,17 @@ namespace MacFrameworks
         {
             try
             {
-                var directory = Environment.GetEnvironmentVariable("ZALBEVAN_TEMP_DIRECTORY") is { Length: > 0 } temp ? temp : Path.Combine(Path.GetTempPath(), "Zalbevan");
-                Directory.CreateDirectory(directory);
-                File.AppendAllText(Path.Combine(directory, "MacHost.record"), $"{DateTime.Now:HH:mm:ss.fff} {entry}\n");
+                Directory.CreateDirectory(TempDirectory);
+                File.AppendAllText(Path.Combine(TempDirectory, "MacHost.record"), $"{DateTime.Now:HH:mm:ss.fff} {entry}\n");
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
             }
         }
+
+        /// <summary>The program's temp directory: ZALBEVAN_TEMP_DIRECTORY, else $TMPDIR/Zalbevan.</summary>
+        internal static String TempDirectory
+            => Environment.GetEnvironmentVariable("ZALBEVAN_TEMP_DIRECTORY") is { Length: > 0 } temp ? temp : Path.Combine(Path.GetTempPath(), "Zalbevan");
 
         public static MacHostEntry[] Entries
         {
