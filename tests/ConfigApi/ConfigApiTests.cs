@@ -4,6 +4,7 @@ namespace Zalbevan.Tests.ConfigApi
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
+    using System.IO.Compression;
     using System.Linq;
     using System.Threading;
 
@@ -66,6 +67,27 @@ namespace Zalbevan.Tests.ConfigApi
 
             Assert.Equal(RedSquarePng, (String)this._service.Call("getApplicationIcon", new { deviceType = DeviceType, applicationName = application }));
             Assert.True(File.Exists(Path.Combine(this.ApplicationDirectory(application), "display", "icon.png")));
+        }
+
+        [Fact]
+        public void ApplicationWithAnIconAndADescription_ItsProfileIsExportedWithBothAndDuplicated()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-iconic.app", "Iconic");
+            Assert.True((Boolean)this._service.Call("setApplicationIcon", new { deviceType = DeviceType, applicationName = application, icon = RedSquarePng }));
+            Assert.True((Boolean)this._service.Call("modifyApplication", new { applicationName = application, displayName = "Iconic App", description = "kept by the test" }));
+            Assert.Equal("kept by the test", (String)JObject.Parse(File.ReadAllText(Path.Combine(this.ApplicationDirectory(application), "ApplicationInfo.json")))["Description"]);
+
+            var archive = Path.Combine(this._service.RootDirectory, "iconic.lzip");
+            Assert.True((Boolean)this._service.Call("exportApplicationProfile", this.Ids(application, profile, new { fileName = archive })));
+            using (var zip = ZipFile.OpenRead(archive))
+            using (var info = new StreamReader(zip.GetEntry("app/info.json").Open()))
+            {
+                Assert.NotNull(zip.GetEntry("app/display/icon.png"));
+                Assert.Equal("kept by the test", (String)JObject.Parse(info.ReadToEnd())["Description"]);
+            }
+
+            var copy = (String)this._service.Call("duplicateApplicationProfile", this.Ids(application, profile, new { displayName = "Iconic copy", description = "c" }));
+            Assert.True(File.Exists(this.ProfileFile(application, copy)));
         }
 
         [Fact]

@@ -291,6 +291,7 @@ namespace EvteFen
                 if (application.TryGetIcon(out var applicationIcon))
                 {
                     var iconFilePath = tempDirectory.MakeFilePath("app/display/icon.png");
+                    IoHelpers.EnsureFileDirectoryExists(iconFilePath);
                     applicationIcon.SaveToFile(iconFilePath);
                 }
 

@@ -80,6 +80,7 @@ namespace EvteFen
                 {
                     Name = this.Name,
                     DisplayName = this.DisplayName,
+                    Description = this.Description,
                     DeviceType = this.DeviceType,
                     NativePluginName = this.NativePluginName,
                     ProcessOrBundleName = this.ProcessOrBundleName,
