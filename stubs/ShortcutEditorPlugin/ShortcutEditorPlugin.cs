@@ -3,7 +3,7 @@
 // "shortcut". The service runs the recording of that control (its action-editor session). It also fills a dynamic
 // button page of its own and has a dynamic folder (no plugin of the tree has either): the service gives the page to
 // the configuration window and opens the folder on a device; the folder notes its opening and its buttons in the
-// plugin's log.
+// plugin's log, as it does the URL callbacks (zalbevan://plugin/ShortcutEditor/url/...) it receives.
 namespace ShortcutEditorPlugin
 {
     using System;
@@ -23,6 +23,7 @@ namespace ShortcutEditorPlugin
             var page = new PluginDynamicButtonPage(this.Name, "Shortcuts", "Shortcut keys");
             page.SetActionNames(DeviceControlActionType.PressAction, new[] { ActionString.ToString(this.Name, nameof(SendShortcut)) });
             this.DynamicButtonPages.Add(page);
+            this.ServiceEvents.UrlCallbackReceived += (sender, e) => this.Log.Info($"URL callback {e.Payload}");
         }
     }
 

@@ -142,6 +142,15 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void Catalogue_ListsADisabledPluginOnce()
+        {
+            this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsListedOnce", minimumVersion: "99.0.0"), "ZbJobsListedOnce");
+
+            var plugins = (JArray)this._service.Call("getPlugins", new { deviceType = DeviceType });
+            Assert.False((Boolean)plugins.Single(plugin => (String)plugin["Name"] == "ZbJobsListedOnce")["IsEnabled"]);
+        }
+
+        [Fact]
         public void PluginThatCrashedOnLoad_IsListedDisabled_AndIsEnabledAgain()
         {
             this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
@@ -174,6 +183,58 @@ namespace Zalbevan.Tests.PluginJobs
                 Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("DisallowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out _), "DisallowUnsafePlugins failed");
                 WaitUntil(() => this.FindPlugin("ZbJobsUnsafe") is JObject plugin && (Boolean)plugin["IsEnabled"], "the approved plugin is listed enabled");
             }
+        }
+
+        [Fact]
+        public void DeveloperMode_SetByTheUrlOrTheControlBus_IsReadTheSameByBothAndByTheServiceState()
+        {
+            using var controlBus = new ZalbevanMessageSimpleClient { ChannelName = "ControlBus", MessageTimeout = 10 };
+            Assert.True(controlBus.Connect(global::EvteFen.ControlBus.GetServerName(), "plugin jobs test"));
+            Boolean Send(String command, String enabled = null)
+            {
+                var request = new ZalbevanMessageRequest(command);
+                if (enabled != null)
+                {
+                    request.Parameters["enabled"] = enabled;
+                }
+
+                Assert.True(controlBus.SendAndReceiveMessage(request, out var response), $"{command} failed");
+                return (Boolean)JToken.FromObject(response.Data)["IsDeveloperMode"];
+            }
+
+            this.ProcessUrl("zalbevan://developer/profile-on");
+            WaitUntil(() => Send("GetDeveloperMode"), "the control bus reads developer mode on, set by the URL");
+            Assert.True((Boolean)this._service.Call("getServiceState")["IsDeveloperMode"]);
+
+            Assert.False(Send("SetDeveloperMode", "false"));
+            Assert.False((Boolean)this._service.Call("getServiceState")["IsDeveloperMode"]);
+        }
+
+        [Fact]
+        public void DeveloperPluginLinkedWhileTheServiceRuns_IsLoadedByAReload_AndItsUninstallRemovesTheLink()
+        {
+            PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsLinked");
+            var buildDirectory = Path.Combine(this._service.RootDirectory, "ZbJobsLinked-1.0.0");
+            var link = Path.Combine(this._service.DataDirectory, "Plugins", "ZbJobsLinked.lplug");
+            Directory.CreateDirectory(Path.GetDirectoryName(link));
+            File.WriteAllText(link, buildDirectory);
+
+            this.ProcessUrl("zalbevan://plugin/ZbJobsLinked/reload");
+            WaitUntil(() => this.FindPlugin("ZbJobsLinked") != null, "the linked plugin is listed");
+            Assert.True((Boolean)this._service.Call("uninstallPlugin", new { pluginName = "ZbJobsLinked" }));
+            WaitUntil(() => !File.Exists(link), "the uninstall removes the link");
+            Assert.True(Directory.Exists(buildDirectory));
+        }
+
+        [Fact]
+        public void PluginUrlCallback_ReachesThePlugin()
+        {
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+
+            // Sent again until it arrives: the plugin may still be reloading from an earlier install of the same package.
+            var pluginLog = Path.Combine(this._service.DataDirectory, "Logs", "Plugins", "ShortcutEditor.log");
+            WaitUntil(() => (Boolean)this._service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ShortcutEditor/url/zbjobs-callback" })
+                && File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("URL callback zbjobs-callback"), "the plugin receives the URL callback");
         }
 
         [Fact]

@@ -82,12 +82,16 @@ namespace EvteFen
         {
             Tracer.Trace($"{nameof(this.LoadSecondaryPlugin)}: \"{pluginName}\", Calling");
             String path;
-            if ((path = this.GetDeveloperPluginDirectoryPath(pluginName)) != null ||
-                InstalledPlugins.TryGetPluginDirectoryPath(pluginName, out path))
+            var isDeveloperPlugin = (path = this.GetDeveloperPluginDirectoryPath(pluginName)) != null;
+            if (isDeveloperPlugin || InstalledPlugins.TryGetPluginDirectoryPath(pluginName, out path))
             {
                 if (!this.TryLoadPlugin(path, true, out plugin, out loadException))
                 {
                     return false;
+                }
+                if (isDeveloperPlugin && this.TryGetDeveloperPluginLinkFilePath(pluginName, out var pluginLinkFilePath))
+                {
+                    this.AddDeveloperPlugin(plugin.Name, pluginLinkFilePath);
                 }
                 if (!plugin.HasNoApplication)
                 {

@@ -68,7 +68,7 @@ namespace EvteFen
 
         public bool IsPluginProtectionEnabled => this.featureEnabled;
 
-        public bool IsDeveloperMode => this.approvalState.IsDeveloperMode;
+        public bool IsDeveloperMode => ServiceHelpers.IsDeveloperMode;
 
         public event EventHandler<DeveloperModeChangedEventArgs> DeveloperModeChanged
         {
@@ -296,6 +296,7 @@ namespace EvteFen
             {
                 if (this.approvalState.SetDeveloperMode(isDeveloperMode))
                 {
+                    UrlProtocolHandler.PersistDeveloperMode(isDeveloperMode);
                     // A true result alone is not trusted. Reloads start only if the mode now reads
                     // back as the requested value.
                     if (this.IsDeveloperMode == isDeveloperMode)

@@ -210,11 +210,11 @@ namespace EvteFen
             switch (arguments[1].ToLowerInvariant())
             {
                 case "on":
-                    PersistDeveloperMode(true);
+                    this.EvteFen.PluginManager.SetDeveloperMode(true);
                     return;
 
                 case "off":
-                    PersistDeveloperMode(false);
+                    this.EvteFen.PluginManager.SetDeveloperMode(false);
                     return;
             }
 
@@ -267,7 +267,7 @@ namespace EvteFen
 
         private Boolean ExecutePlugin(String url, String argument)
         {
-            var match = Regex.Match(argument, @"^([:\w\.]+)/(install|reinstall|uninstall|reload|unload)(?:/([\s\S]*))?$", RegexOptions.IgnoreCase);
+            var match = Regex.Match(argument, @"^([:\w\.]+)/(install|reinstall|uninstall|reload|unload|localization-reset|localization|url|editor)(?:/([\s\S]*))?$", RegexOptions.IgnoreCase);
             if (!match.Success)
             {
                 Tracer.Error("Invalid plugin action format.");

@@ -41,13 +41,9 @@ namespace EvteFen
         private object GetPlugins(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
-            var allEnabledPlugins = evteFen.PluginManager.GetPlugins(deviceType).Select(plugin => new PluginInfoModel(plugin, evteFen));
-            var allDisabledPlugins = evteFen.PluginManager.GetDisabledPlugins(deviceType).Select(plugin => new PluginInfoModel(plugin, evteFen));
 
-            // Enabled plugins come first in the returned list, followed by disabled ones.
-            var plugins = allEnabledPlugins.ToList();
-            plugins.AddRange(allDisabledPlugins);
-            return plugins;
+            // Enabled plugins come first in the returned list, followed by disabled ones (GetPlugins holds both).
+            return evteFen.PluginManager.GetPlugins(deviceType).OrderBy(plugin => plugin is DisabledPlugin).Select(plugin => new PluginInfoModel(plugin, evteFen)).ToList();
         }
 
         [WebSocketServerMethod]
