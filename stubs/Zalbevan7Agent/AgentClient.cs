@@ -10,6 +10,8 @@ namespace Zalbevan7Agent
 
     using Newtonsoft.Json.Linq;
 
+    using SkiaSharp;
+
     using Zalbevan;
 
     /// <summary>
@@ -56,12 +58,16 @@ namespace Zalbevan7Agent
 
         private Int32 _imageCount;
 
+        /// <summary>The device's screen as drawn so far (black at the start).</summary>
+        private readonly SKBitmap _screen = new SKBitmap(Columns * KeySize, Rows * KeySize);
+
         public AgentClient()
         {
             var directory = Path.Combine(Helpers.GetZalbevanTempDirectory(), "Zalbevan7Agent");
             this._inputDirectory = Path.Combine(directory, "in");
             this._outputDirectory = Path.Combine(directory, "out");
             this.ChannelName = Channel;
+            this._screen.Erase(SKColors.Black);
         }
 
         /// <summary>Raised when the service asks the wrapper to stop or goes away.</summary>
@@ -268,11 +274,51 @@ namespace Zalbevan7Agent
                 return;
             }
 
-            var format = (data.Value<String>("ImageFormat") ?? data.Value<String>("imageFormat") ?? "png").ToLowerInvariant();
             lock (this._lock)
             {
-                this.WriteOutput($"display.{format}", Convert.FromBase64String(image));
+                this.Draw(data.Value<Int32>("X"), data.Value<Int32>("Y"), data.Value<Int32>("Width"), data.Value<Int32>("Height"), data.Value<String>("ImageFormat"), Convert.FromBase64String(image));
+                using (var png = this._screen.Encode(SKEncodedImageFormat.Png, 100))
+                {
+                    this.WriteOutput("screen.png", png.ToArray());
+                }
+
                 this.WriteOutput("images", Encoding.ASCII.GetBytes($"{++this._imageCount}"));
+            }
+        }
+
+        /// <summary>
+        /// Puts an image at its place on the screen: raw pixels row by row (Bgr888: bytes B, G, R; Bgr565: 16-bit
+        /// little-endian, blue in the high bits), or an encoded image (PNG, JPEG) drawn into the area.
+        /// </summary>
+        private void Draw(Int32 x, Int32 y, Int32 width, Int32 height, String format, Byte[] bytes)
+        {
+            var pixelSize = format == "Bgr565" ? 2 : 3;
+            if (bytes.Length != width * height * pixelSize)
+            {
+                using var decoded = SKBitmap.Decode(bytes);
+                using var canvas = new SKCanvas(this._screen);
+                if (decoded != null)
+                {
+                    canvas.DrawBitmap(decoded, new SKRect(x, y, x + width, y + height));
+                }
+
+                return;
+            }
+
+            for (var row = 0; row < height; row++)
+            {
+                for (var column = 0; column < width; column++)
+                {
+                    var i = (row * width + column) * pixelSize;
+                    var value = pixelSize == 2 ? bytes[i] | bytes[i + 1] << 8 : 0;
+                    var color = pixelSize == 3
+                        ? new SKColor(bytes[i + 2], bytes[i + 1], bytes[i])
+                        : new SKColor((Byte)((value & 0x1F) << 3), (Byte)((value >> 5 & 0x3F) << 2), (Byte)((value >> 11) << 3));
+                    if (x + column < this._screen.Width && y + row < this._screen.Height)
+                    {
+                        this._screen.SetPixel(x + column, y + row, color);
+                    }
+                }
             }
         }
 
