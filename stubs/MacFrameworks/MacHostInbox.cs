@@ -44,7 +44,13 @@ namespace MacFrameworks
             {
             }
 
-            _timer = new Timer(_ => ReadFolder(), null, 200, 200);
+            // One pass at a time: the next one is 200 ms after the end of the last.
+            _timer = new Timer(_ =>
+            {
+                ReadFolder();
+                _timer.Change(200, Timeout.Infinite);
+            });
+            _timer.Change(200, Timeout.Infinite);
         }
 
         private static void ReadFolder()
