@@ -1,6 +1,6 @@
 // Stand-in for Apple's Core Graphics framework (.NET for macOS binding and the Quartz event functions):
-// geometry, and Quartz events. A posted event is not delivered to any application: it is kept in
-// MacHost's record ("CGEventPost").
+// geometry, and Quartz events. A posted event is kept in MacHost's record ("CGEventPost"); a key press also
+// goes to the application in front, whose accessibility tree may show a panel for it (MacAccessibility).
 namespace CoreGraphics
 {
     using System;
@@ -198,6 +198,10 @@ namespace CoreGraphics
             }
 
             MacHost.Record("CGEventPost", this.Describe() + " tap=" + location);
+            if (this.Type == CGEventType.KeyDown)
+            {
+                MacAccessibility.PressKey(this.KeyCode, this.Flags);
+            }
         }
 
         public String Describe()
