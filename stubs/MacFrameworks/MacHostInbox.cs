@@ -5,6 +5,8 @@
 //   front NAME               the application NAME (bundle identifier or name) comes to the front; one that doesn't
 //                            run is launched first, as NAME (bundle identifier and name), from /Applications/NAME.app
 //   quit NAME                the running application NAME quits
+//   launch NAME FILE         the application NAME (bundle identifier; its name is its tree's title) is launched with
+//                            the accessibility tree of FILE (MacAccessibility.ReadTree)
 //   sleep | wake             the machine goes to sleep or wakes
 //   lock | unlock            the screen is locked or unlocked
 //   usb-plug ID VID PID [PORT]   a USB serial device (ids in hex) is plugged in: /dev/cu.usbmodemID links to PORT
@@ -112,6 +114,14 @@ namespace MacFrameworks
                         workspace.ActivateApplication(application);
                     }
 
+                    break;
+
+                case "launch":
+                    var tree = MacAccessibility.ReadTree(rest.Substring(arguments[0].Length).Trim());
+                    var processIdentifier = Interlocked.Increment(ref _nextProcessIdentifier);
+                    MacAccessibility.AddApplication(processIdentifier, tree);
+                    var name = tree.Get("AXTitle") as String ?? arguments[0];
+                    workspace.LaunchApplication(processIdentifier, arguments[0], name, $"/Applications/{name}.app");
                     break;
 
                 case "quit":
