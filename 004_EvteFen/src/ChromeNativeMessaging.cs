@@ -58,6 +58,14 @@ namespace EvteFen
                         }
                     };
 
+                    // The self-checks log through Logger, which nothing else starts; the delayed-logging check
+                    // starts it itself, as what it checks.
+                    if (args.Length > 0 && args[0].StartsWith("test-", StringComparison.OrdinalIgnoreCase) && !args[0].Equals("test-delayed-logging", StringComparison.OrdinalIgnoreCase))
+                    {
+                        Log.InitializeLogging();
+                        Logger.InitializeLogging();
+                    }
+
                     // Check for connection resilience test tools first
                     // Check for test commands
                     if (args.Length > 0 && args[0].Equals(ConnectionResilienceConstants.TestCommands.GarlanixServiceDisconnection, StringComparison.OrdinalIgnoreCase))

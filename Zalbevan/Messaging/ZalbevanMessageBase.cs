@@ -16,6 +16,25 @@ namespace Zalbevan
     }
 
     /// <summary>
+    /// Writes the message type by name; reads it by name (any case) or number. A type this side does not know (the
+    /// browser extension's "plugin_action", say) is read as the message class's own type, not refused.
+    /// </summary>
+    public class ZalbevanMessageTypeConverter : Newtonsoft.Json.Converters.StringEnumConverter
+    {
+        public override Object ReadJson(JsonReader reader, Type objectType, Object existingValue, JsonSerializer serializer)
+        {
+            try
+            {
+                return base.ReadJson(reader, objectType, existingValue, serializer);
+            }
+            catch (JsonSerializationException)
+            {
+                return existingValue ?? default(ZalbevanMessageType);
+            }
+        }
+    }
+
+    /// <summary>
     /// One message of the message server: a name (the method or event), string parameters and an optional
     /// data object. Every parameter travels as a string; the typed getters parse it with the invariant culture.
     /// A missing or unparsable required parameter throws the parameter exception (InvalidParameter).
@@ -31,7 +50,7 @@ namespace Zalbevan
             this.Name = name;
         }
 
-        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+        [JsonConverter(typeof(ZalbevanMessageTypeConverter))]
         public ZalbevanMessageType Type { get; set; }
 
         public String Name { get; set; }

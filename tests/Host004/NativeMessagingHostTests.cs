@@ -37,7 +37,7 @@ namespace Zalbevan.Tests.Host004
             }
         }
 
-        internal static Process StartHost(String argument = "chrome-extension://test/")
+        internal static Process StartHost(String argument = "chrome-extension://test/", String dataDirectory = null)
         {
             var hostPath = typeof(global::EvteFen.ChromeNativeMessaging).Assembly.Location;
             var startInfo = new ProcessStartInfo("dotnet")
@@ -49,6 +49,11 @@ namespace Zalbevan.Tests.Host004
             };
             startInfo.ArgumentList.Add(hostPath);
             startInfo.ArgumentList.Add(argument);
+            if (dataDirectory != null)
+            {
+                startInfo.Environment[Tracer.DataDirectoryVariable] = dataDirectory;
+            }
+
             return Process.Start(startInfo);
         }
 
@@ -177,17 +182,24 @@ namespace Zalbevan.Tests.Host004
         [InlineData("test-cross-platform-compatibility")]
         [InlineData("test-type-initialization-exception")]
         [InlineData("test-type-initialization-exception-safety")]
-        [InlineData("test-plugin-communication")]
+        [InlineData("test-plugin-communication", "Test 4: Error conditions and edge cases")]
         [InlineData("test-delayed-logging")]
         [InlineData("test-garlanix-service-disconnection")]
-        public void SelfCheckCommandPasses(String command)
+        public void SelfCheckCommandPasses(String command, String lastLogLine = null)
         {
-            using var host = StartHost(command);
+            // The plugin-communication check's messages (a type such as "plugin_action") are read, so it gets to its last test.
+            var dataDirectory = Directory.CreateTempSubdirectory("zb-host004-").FullName;
+            File.WriteAllText(Path.Combine(dataDirectory, "EnableLogging"), "");
+            using var host = StartHost(command, dataDirectory);
             host.StandardInput.Close();
             host.StandardOutput.ReadToEndAsync();
             host.StandardError.ReadToEndAsync();
             Assert.True(host.WaitForExit(60000), command + " did not end");
             Assert.Equal(0, host.ExitCode);
+            if (lastLogLine != null)
+            {
+                Assert.Contains(lastLogLine, File.ReadAllText(Path.Combine(dataDirectory, "EvteFen.NativeMessagingHost.log")));
+            }
         }
     }
 }
