@@ -38,9 +38,15 @@ namespace Zalbevan.Tests.Devices
                     var device = service.Zalbevan7DeviceManager.GetDevices().OfType<Zalbevan70Device>().Single();
                     Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 != null && device.IsStreaming(), TimeSpan.FromSeconds(10)), "device not streaming");
 
-                    // Key 1 (control 0) gets the play/pause command; its image reaches the device.
-                    var imagesBefore = File.Exists(imagesFile) ? Int32.Parse(File.ReadAllText(imagesFile)) : 0;
+                    // With nothing assigned, the keys are drawn with the no-mapping image.
                     Assert.True(deviceState.ProfileState7.TryGetPage(ProfileLayoutWorkspace7PageType.Touch, out var page));
+                    Assert.True(page.SetActionName(0, DeviceControlActionType.Button, null));
+                    var imagesBefore = File.Exists(imagesFile) ? Int32.Parse(File.ReadAllText(imagesFile)) : 0;
+                    service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image of the unassigned keys sent");
+
+                    // Key 1 (control 0) gets the play/pause command; its image reaches the device.
+                    imagesBefore = Int32.Parse(File.ReadAllText(imagesFile));
                     Assert.True(page.SetActionName(0, DeviceControlActionType.Button, "DefaultMac___playpause"));
                     service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
                     Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image sent");
