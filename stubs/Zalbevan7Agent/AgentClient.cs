@@ -29,11 +29,20 @@ namespace Zalbevan7Agent
         /// <summary>The Zalbevan70's product id, by which the service knows the kind of device.</summary>
         public const Int32 ProductId = 0x4004;
 
-        private const Int32 Columns = 3;
+        /// <summary>
+        /// The screen is a strip of 480 x 116 pixels (the service's draw engine draws on such a canvas, with
+        /// 116-pixel key images): keys 1 to 4 show on it, each in the middle of a quarter of the strip;
+        /// keys 5 to 9 have no screen.
+        /// </summary>
+        private const Int32 ScreenWidth = 480;
 
-        private const Int32 Rows = 3;
+        private const Int32 ScreenHeight = 116;
 
-        private const Int32 KeySize = 90;
+        private const Int32 KeySize = 116;
+
+        private const Int32 ScreenKeys = 4;
+
+        private const Int32 Keys = 9;
 
         private const Int32 Streaming = 160;
 
@@ -59,7 +68,7 @@ namespace Zalbevan7Agent
         private Int32 _imageCount;
 
         /// <summary>The device's screen as drawn so far (black at the start).</summary>
-        private readonly SKBitmap _screen = new SKBitmap(Columns * KeySize, Rows * KeySize);
+        private readonly SKBitmap _screen = new SKBitmap(ScreenWidth, ScreenHeight);
 
         public AgentClient()
         {
@@ -195,8 +204,8 @@ namespace Zalbevan7Agent
 
         private static Object CreateDeviceInfo()
         {
-            var keys = Enumerable.Range(0, Columns * Rows)
-                .Select(i => new { Shape = "Rectangle", Location = new { X = i % Columns * KeySize, Y = i / Columns * KeySize, Width = KeySize, Height = KeySize } })
+            var keys = Enumerable.Range(0, ScreenKeys)
+                .Select(i => new { Shape = "Rectangle", Location = new { X = i * ScreenWidth / ScreenKeys + (ScreenWidth / ScreenKeys - KeySize) / 2, Y = 0, Width = KeySize, Height = KeySize } })
                 .ToArray();
             return new
             {
@@ -206,13 +215,13 @@ namespace Zalbevan7Agent
                 SerialNumber = "STANDIN0001",
                 FirmwareVersion = "1.0.0",
                 MaxImageFps = 30,
-                MaxImageSize = Columns * KeySize * Rows * KeySize * 4,
-                DisplayArea = new { Shape = "Rectangle", Location = new { X = 0, Y = 0, Width = Columns * KeySize, Height = Rows * KeySize } },
+                MaxImageSize = ScreenWidth * ScreenHeight * 4,
+                DisplayArea = new { Shape = "Rectangle", Location = new { X = 0, Y = 0, Width = ScreenWidth, Height = ScreenHeight } },
                 ButtonsAreas = keys,
                 KeepAliveTimeoutMin = 5,
                 KeepAliveTimeoutMax = 300,
-                ImageWidth = Columns * KeySize,
-                ImageHeight = Rows * KeySize,
+                ImageWidth = ScreenWidth,
+                ImageHeight = ScreenHeight,
             };
         }
 
@@ -346,7 +355,7 @@ namespace Zalbevan7Agent
             foreach (var file in files)
             {
                 File.Delete(file);
-                if (this._isConnected && Int32.TryParse(Path.GetFileName(file).Substring("press-".Length), out var key) && key >= 1 && key <= Columns * Rows)
+                if (this._isConnected && Int32.TryParse(Path.GetFileName(file).Substring("press-".Length), out var key) && key >= 1 && key <= Keys)
                 {
                     this.SendDeviceEvent("ButtonPressed", key);
                     this.SendDeviceEvent("ButtonReleased", key);
