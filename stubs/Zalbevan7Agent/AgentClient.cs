@@ -7,6 +7,7 @@ namespace Zalbevan7Agent
     using System.Linq;
     using System.Text;
     using System.Threading;
+    using System.Threading.Tasks;
 
     using Newtonsoft.Json.Linq;
 
@@ -358,7 +359,10 @@ namespace Zalbevan7Agent
                 if (this._isConnected && Int32.TryParse(Path.GetFileName(file).Substring("press-".Length), out var key) && key >= 1 && key <= Keys)
                 {
                     this.SendDeviceEvent("ButtonPressed", key);
-                    this.SendDeviceEvent("ButtonReleased", key);
+
+                    // The key is held a moment, as a finger holds it: the service hands each event on by itself,
+                    // and a release sent at once could overtake the press (the key then stays drawn as pressed).
+                    Task.Delay(100).ContinueWith(_ => this.SendDeviceEvent("ButtonReleased", key));
                 }
             }
         }
