@@ -1,9 +1,10 @@
 // A plugin made for the tests (it stands for a third-party plugin whose action editor records a keyboard shortcut;
 // no plugin of the tree has a keyboard-key control): one command whose action editor has the keyboard-key control
-// "shortcut". The service runs the recording of that control (its action-editor session). It also fills a dynamic
-// button page of its own and has a dynamic folder (no plugin of the tree has either): the service gives the page to
-// the configuration window and opens the folder on a device; the folder notes its opening and its buttons in the
-// plugin's log.
+// "shortcut" and a text box "name", which the plugin fills in when the shortcut changes; it lists one item in any list
+// box of that editor. The service runs the recording of that control and passes the editor's events on (its
+// action-editor session). It also fills a dynamic button page of its own and has a dynamic folder (no plugin of the
+// tree has either): the service gives the page to the configuration window and opens the folder on a device; the
+// folder notes its opening and its buttons in the plugin's log.
 namespace ShortcutEditorPlugin
 {
     using System;
@@ -30,10 +31,21 @@ namespace ShortcutEditorPlugin
     {
         public const String ShortcutControlName = "shortcut";
 
+        public const String NameControlName = "name";
+
         public SendShortcut()
         {
             this.DisplayName = "Send Shortcut";
             this.ActionEditor.AddControl(new ActionEditorKeyboardKey(ShortcutControlName, "Shortcut"));
+            this.ActionEditor.AddControl(new ActionEditorTextbox(NameControlName, "Name"));
+            this.ActionEditor.ControlValueChanged += (sender, e) =>
+            {
+                if (e.ControlName == ShortcutControlName)
+                {
+                    e.ActionEditorState.SetValue(NameControlName, "Send " + e.ActionEditorState.GetControlValue(ShortcutControlName));
+                }
+            };
+            this.ActionEditor.ListboxItemsRequested += (sender, e) => e.AddItem("us", "U.S.", null);
         }
     }
 

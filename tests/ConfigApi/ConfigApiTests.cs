@@ -346,7 +346,15 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("setProfileActionImage", this.Ids(application, profile, new { actionName = command, image = RedSquarePng })));
             Assert.Equal(RedSquarePng, (String)this._service.Call("getProfileActionImage", this.Ids(application, profile, new { actionName = command })));
             var icon = this._service.Call("getActionIcon", this.Ids(application, profile, new { actionName = command }))["Icon"];
-            Assert.Equal(80, (Int32)this._service.Call("renderActionIcon", new { width = 80, height = 80 }, icon)["Width"]);
+            // Drawn with a red image on its upper half, the icon shows the image there and its background colour beside it.
+            var drawn = (JObject)icon.DeepClone();
+            ((JArray)drawn["Items"]).Add(new JObject { ["itemType"] = "image", ["width"] = 1, ["height"] = 0.5, ["image"] = RedSquarePng });
+            var rendered = this._service.Call("renderActionIcon", new { width = 80, height = 80 }, drawn);
+            Assert.Equal(80, (Int32)rendered["Width"]);
+            using (var pixels = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String((String)rendered["Data"])))
+            {
+                Assert.Equal((SkiaSharp.SKColors.Red, new SkiaSharp.SKColor((UInt32)icon["BackgroundColor"])), (pixels.GetPixel(40, 20), pixels.GetPixel(2, 20)));
+            }
 
             // The action's own icons (one per state for a multi-state one) are kept in the profile's icon folder, which goes with the last.
             icon["BackgroundColor"] = 4278255360u;

@@ -177,22 +177,6 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
-        public void ActionEditorSession_OfADefaultPluginAction_ReportsControlValuesAndListBoxItemsUntilItIsFinished()
-        {
-            const String action = "DefaultMac___ExecuteAppleScript";
-            var states = new[] { new { Name = "applescript-subroutine", Value = "Main" } };
-
-            Assert.IsType<JArray>(this._service.Call("reportProfileActionEditorStarted", new { actionName = action }));
-            Assert.IsType<JArray>(this._service.Call("reportProfileActionControlValueChanged", new { actionName = action, controlName = "applescript-subroutine" }, states));
-            var items = this._service.Call("getProfileActionListboxItems", new { actionName = action, controlName = "applescript-subroutine" }, states);
-            Assert.Equal("applescript-subroutine", (String)items["ControlName"]);
-
-            Assert.True((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
-            // The session is over: a second finish of the same editor is ignored.
-            Assert.False((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
-        }
-
-        [Fact]
         public void ActionEditorSession_OfAKeyboardKeyControl_RecordsTheShortcutTheUserTypes()
         {
             const String action = "ShortcutEditor___SendShortcut";
@@ -213,7 +197,16 @@ namespace Zalbevan.Tests.PluginJobs
             Assert.Equal((action, "shortcut", "C"), ((String)recorded["Data"]["ActionName"], (String)recorded["Data"]["ControlName"], (String)recorded["Data"]["DisplayName"]));
             WaitUntil(() => (String)this._service.Call("getProfileActionControlPropertyValue", new { actionName = action, controlName = "shortcut", controlValue = "", propertyName = "status" }) == "false", "the recording is over");
 
+            // The plugin answers a change of the shortcut with the new value of its name, and fills its list boxes.
+            var states = new[] { new { Name = "shortcut", Value = "C" } };
+            var messages = this._service.Call("reportProfileActionControlValueChanged", new { actionName = action, controlName = "shortcut" }, states);
+            Assert.Contains(messages, message => (String)message["ControlName"] == "name" && (String)message["Value"] == "Send C");
+            var items = this._service.Call("getProfileActionListboxItems", new { actionName = action, controlName = "layout" }, states);
+            Assert.Equal("U.S.", (String)items["Items"].Single()["DisplayName"]);
+
             Assert.True((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
+            // The session is over: a second finish of the same editor is ignored.
+            Assert.False((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
         }
 
         [Fact]

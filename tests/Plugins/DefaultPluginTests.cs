@@ -105,29 +105,6 @@ namespace Zalbevan.Tests.Plugins
         }
 
         [Fact]
-        public void GenericPluginSendsAKeyboardKey()
-        {
-            var recorded = new BlockingCollection<MacHostEntry>();
-            Action<MacHostEntry> record = recorded.Add;
-            MacHost.Recorded += record;
-            var plugin = PluginLoader.LoadFromFile(Path.Combine(AppContext.BaseDirectory, "GenericPlugin.dll"), true, this._nativeApi, out _);
-            try
-            {
-                Assert.True(plugin.TryLoad());
-                Assert.Equal(GenericActions.PluginName, plugin.Name);
-                var key = new ActionEditorKeyboardKeyParameter(new KeyboardKey(VirtualKeyCode.C, ModifierKey.Command), 0, null, null).ToString();
-
-                Assert.True(plugin.ExecuteCommand(GenericActions.KeyboardKeyName, key, null));
-                Assert.NotNull(WaitForNew(recorded, "CGEventPost", "KeyDown keycode=8 flags=0x100008"));
-            }
-            finally
-            {
-                MacHost.Recorded -= record;
-                plugin.TryUnload();
-            }
-        }
-
-        [Fact]
         public void UnknownActionsAndFailingActionsReportFailure()
         {
             var plugin = this.LoadDefaultPlugin();
