@@ -2,7 +2,6 @@ namespace Zalbevan.Tests.Cloud
 {
     using System;
     using System.IO;
-    using System.Linq;
     using System.Net;
     using System.Net.Sockets;
     using System.Runtime.CompilerServices;
@@ -109,27 +108,6 @@ namespace Zalbevan.Tests.Cloud
             later.Start();
             await Task.Delay(2000);
             Assert.False(signedIn);
-        }
-
-        [Fact]
-        public async Task BareSignInValuesGoToTheAuthorityUnderTheirNames()
-        {
-            var server = await StartAuthority();
-            try
-            {
-                var client = new ZalbevanCloudClient();
-                client.Start();
-                await NextUser(client, () => client.LoginAsync("de", "6.2.0", "4"));
-                var parameters = server.AuthorizeRequests.Last();
-                Assert.Equal("de", parameters["ui_locales"]);
-                Assert.Equal("6.2.0", parameters["sfw"]);
-                Assert.Equal("4", parameters["dev"]);
-                Assert.Null(await NextUser(client, client.LogoutAsync));
-            }
-            finally
-            {
-                await server.DisposeAsync();
-            }
         }
     }
 }

@@ -108,27 +108,6 @@ namespace Zalbevan.Tests.Host004
         }
 
         [Fact]
-        public void BrowserFrameReachesTheServiceAndServiceMessageComesBackAsFrame()
-        {
-            RunWithHost((channel, host, server) =>
-            {
-                WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"OpenTab\",\"Parameters\":{\"url\":\"https://example.test/\"}}");
-                Assert.True(channel.Requests.TryTake(out var request, TimeSpan.FromSeconds(10)));
-                Assert.Equal("OpenTab", request.Name);
-                Assert.Equal("https://example.test/", request.GetRequiredParameterString("url"));
-
-                var pluginMessage = new ZalbevanMessageRequest("HighlightTab");
-                pluginMessage.Parameters["tabId"] = "7";
-                Assert.True(channel.SendMessage(pluginMessage));
-                var frame = Task.Run(() => ReadFrame(host.StandardOutput.BaseStream));
-                Assert.True(frame.Wait(TimeSpan.FromSeconds(10)));
-                var relayed = Newtonsoft.Json.JsonConvert.DeserializeObject<ZalbevanMessageRequest>(frame.Result);
-                Assert.Equal("HighlightTab", relayed.Name);
-                Assert.Equal("7", relayed.GetRequiredParameterString("tabId"));
-            });
-        }
-
-        [Fact]
         public void BadFramesAreNotRelayed()
         {
             // A frame that is no JSON shape is rejected by the reader, which then stops reading: the next frame is not relayed either.

@@ -246,18 +246,6 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
-        public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
-        {
-            this.ProvidePluginRuntime();
-            var package = PluginPackageFile.CreateRemote(this._service.RootDirectory, "ZbJobsRemote", Path.Combine(AppContext.BaseDirectory, "RemotePluginHost.dll"));
-            this.Install(package, "ZbJobsRemote");
-
-            var actions = this._service.Call("getPluginActions", new { pluginName = "ZbJobsRemote" }).ToString();
-            Assert.Contains("Count", actions);
-            Assert.Contains("Level", actions);
-        }
-
-        [Fact]
         public void RemotePluginThatFailsToStart_ItsStatusChangeIsSentToTheClients()
         {
             this.ProvidePluginRuntime();

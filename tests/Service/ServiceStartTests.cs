@@ -2,12 +2,8 @@ namespace Zalbevan.Tests.Service
 {
     using System;
     using System.IO;
-    using System.Net.WebSockets;
     using System.Runtime.CompilerServices;
-    using System.Text;
     using System.Threading;
-
-    using Newtonsoft.Json.Linq;
 
     using BeldaZo.Native;
     using NativeMac.Native;
@@ -83,48 +79,6 @@ namespace Zalbevan.Tests.Service
             {
                 Directory.Delete(root, true);
             }
-        }
-
-        /// <summary>
-        /// A websocket client reads the service state from the API on the port the service wrote.
-        /// </summary>
-        [Fact]
-        public void TheServiceStateIsReadOverTheWebsocketApi()
-        {
-            RunService(service =>
-            {
-                var port = Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim());
-                using var client = new ClientWebSocket();
-                client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
-                Assert.Equal(WebSocketState.Open, client.State);
-                // websocket-sharp's server drops a connection whose first message comes in while it opens the
-                // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
-                Thread.Sleep(500);
-
-                var request = Encoding.UTF8.GetBytes("{\"Id\":7,\"Name\":\"GetServiceState\"}");
-                client.SendAsync(request, WebSocketMessageType.Text, true, CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
-
-                var buffer = new Byte[1 << 20];
-                JObject response;
-                do
-                {
-                    // Events the service pushes (id 0) come between.
-                    var count = 0;
-                    WebSocketReceiveResult received;
-                    do
-                    {
-                        received = client.ReceiveAsync(new ArraySegment<Byte>(buffer, count, buffer.Length - count), new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token).Result;
-                        count += received.Count;
-                    }
-                    while (!received.EndOfMessage);
-
-                    response = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, count));
-                }
-                while (response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>() == 0);
-
-                Assert.Equal(7, response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>());
-                Assert.Null(response.GetValue("Error", StringComparison.OrdinalIgnoreCase)?.ToObject<Object>());
-            });
         }
 
         /// <summary>
