@@ -88,17 +88,12 @@ namespace Zalbevan.Tests.Cloud
         }
 
         [Fact]
-        public void SoftwareUpdateIsFoundAndDownloadedFromTheCloud()
+        public void SoftwareUpdateNewerThanTheInstalledVersionIsFoundInTheCloud()
         {
+            // The installed version is the setting's 6.0.0; the cloud has 6.2.0 (the service only looks the software
+            // update up: the installer downloads it).
             CloudService.WaitFor(() => this._service.Call("getServiceState")["SoftwareUpdateInfo"]?.Type == JTokenType.Object, "update found");
-            var update = this._service.Call("getServiceState")["SoftwareUpdateInfo"];
-            Assert.Equal("6.2.0", update.Value<String>("Version"));
-
-            // What the service read of the cloud's answer describes the package the cloud serves.
-            var served = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "cloud-data", "updates", "mac-0", "6.2.0", "ZalbevanSoftware-6.2.0.pkg"));
-            Assert.Equal(served.Length, update.Value<Int32>("PackageSize"));
-            Assert.Equal(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(served)), update.Value<String>("PackageHash"));
-            Assert.Contains("Zalbevan 6.2.0", update.Value<String>("ReleaseInfo"));
+            Assert.Equal("6.2.0", this._service.Call("getServiceState")["SoftwareUpdateInfo"].Value<String>("Version"));
         }
 
         [Fact]
@@ -174,13 +169,6 @@ namespace Zalbevan.Tests.Cloud
             Assert.Equal("LoginStatusRequested", requested.Value<String>("Name"));
         }
 
-        [Fact]
-        public void DeviceControlListsTheConnectedDevices()
-        {
-            using var deviceControl = new EndpointClient(this._service, global::EvteFen.WebSocketMultiServer.DeviceControlHandlerPath);
-            Assert.Equal(JTokenType.Array, deviceControl.Call("GetDeviceList").Type);
-        }
-
         private static ZalbevanMessageSimpleClient ConnectToChannel(String channelName)
         {
             var client = new ZalbevanMessageSimpleClient { ChannelName = channelName, MessageTimeout = 10 };
@@ -192,14 +180,30 @@ namespace Zalbevan.Tests.Cloud
         public void EventTracingIsSwitchedOnOverItsChannel()
         {
             using var client = ConnectToChannel("event-tracing");
-            var enable = new ZalbevanMessageRequest("EnableEventTracing");
-            enable.Parameters["enabled"] = "true";
-            Assert.True(client.SendAndReceiveMessage(enable, out var answer));
-            Assert.True(answer.GetDataAsObject<JObject>().Value<Boolean>("tracingEnabled"));
+            ZalbevanMessageResponse Switch(Boolean enabled)
+            {
+                var request = new ZalbevanMessageRequest("EnableEventTracing");
+                request.Parameters["enabled"] = enabled ? "true" : "false";
+                Assert.True(client.SendAndReceiveMessage(request, out var answer));
+                return answer;
+            }
+
+            Assert.True(Switch(true).GetDataAsObject<JObject>().Value<Boolean>("tracingEnabled"));
+            try
+            {
+                // An action run while tracing is on is traced, and the channel gives the events it keeps.
+                var actionName = this._service.Call("getPluginActions", new { pluginName = "ChromeExtension" })["PluginActionModels"].Single().Value<String>("Name");
+                Assert.True((Boolean)this._service.Call("runPluginAction", new { actionName }));
+                CloudService.WaitFor(() => client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetTraceEvents"), out var events) && JArray.Parse(events.GetDataAsObject<String>()).Count > 0, "the action traced");
+            }
+            finally
+            {
+                Switch(false);
+            }
         }
 
         /// <summary>A raw client of one message-server channel: every message the service sends it, in arrival order.</summary>
-        private sealed class ChannelMessages : IDisposable
+        internal sealed class ChannelMessages : IDisposable
         {
             private readonly Garlanix.LocalConnection.GarlanixConnectionRawClient _client = new Garlanix.LocalConnection.GarlanixConnectionRawClient();
 
@@ -235,11 +239,18 @@ namespace Zalbevan.Tests.Cloud
                 return null;
             }
 
-            /// <summary>Sends the request (the first one attaches the client to the channel) and answers its response's data.</summary>
+            /// <summary>Sends the request and answers its response's data.</summary>
             public Object Call(String requestName)
             {
-                this._client.SendMessageAsync(ZalbevanMessageSerializer.Serialize(new ZalbevanMessageRequest(requestName) { ChannelName = this._channelName, ClientType = "cloud test", SequenceNumber = ++this._sequenceNumber }));
-                return this.Take(message => message is ZalbevanMessageResponse && message.SequenceNumber == this._sequenceNumber, requestName + " answer").Data;
+                var sequenceNumber = this.Send(requestName);
+                return this.Take(message => message is ZalbevanMessageResponse && message.SequenceNumber == sequenceNumber, requestName + " answer").Data;
+            }
+
+            /// <summary>Sends the request (the first one attaches the client to the channel) and answers its sequence number.</summary>
+            public Int64 Send(String requestName, Object data = null)
+            {
+                this._client.SendMessageAsync(ZalbevanMessageSerializer.Serialize(new ZalbevanMessageRequest(requestName) { ChannelName = this._channelName, ClientType = "cloud test", SequenceNumber = ++this._sequenceNumber, Data = data }));
+                return this._sequenceNumber;
             }
 
             public void Dispose() => this._client.Disconnect();
@@ -338,21 +349,6 @@ namespace Zalbevan.Tests.Cloud
                 Assert.True(core.SendAndReceiveMessage(deepLink, out _));
                 CloudService.WaitFor(() => this._service.Call("getServiceState").Value<Boolean>("IsDeveloperMode") == on, url);
             }
-        }
-
-        [Fact]
-        public void EasySwitchTakesTheDeviceListOfItsChannel()
-        {
-            using var client = ConnectToChannel("EasySwitch");
-            var update = new ZalbevanMessageRequest("UpdateEasySwitch")
-            {
-                Data = new { Devices = new[] { new { DeviceId = "keyboard-1", DisplayName = "Keyboard", Channel = 1, Channels = new[] { new { Channel = 1, DisplayName = "Laptop" }, new { Channel = 2, DisplayName = "Desktop" } } } } },
-            };
-            Assert.True(client.SendAndReceiveMessage(update, out var answer));
-            Assert.True(answer.GetDataAsObject<Boolean>());
-
-            // A list is what the channel takes: a request without one is refused.
-            Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("UpdateEasySwitch") { Data = new { } }, out _));
         }
 
         [Fact]

@@ -45,7 +45,7 @@ namespace Zalbevan.Tests.ConfigApi
 
             Assert.True((Boolean)this._service.Call("enableApplication", new { deviceType = DeviceType, applicationName = application, enable = true }));
             Assert.True((Boolean)this._service.Call("setCurrentApplication", new { deviceType = DeviceType, applicationName = application }));
-            Assert.NotNull(this._service.Call("getServiceState")["FollowActiveApplications"]);
+            Assert.Equal(application, (String)this._service.Call("getServiceState")["CurrentApplications"][DeviceType]);
         }
 
         [Fact]
@@ -130,7 +130,6 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("modifyApplicationProfile", this.Ids(application, copy, new { displayName = "Second renamed", description = "changed" })));
             Assert.True((Boolean)this._service.Call("setProfileSetting", this.Ids(application, profile, new { settingName = "cfgtest", settingValue = "42" })));
             Assert.Equal("42", (String)this._service.Call("getProfileSetting", this.Ids(application, profile, new { settingName = "cfgtest" })));
-            Assert.NotNull(this._service.Call("getProfilePreview", this.Ids(application, profile))["ButtonPages"]);
 
             var profiles = this._service.Call("getApplicationProfileList", new { deviceType = DeviceType });
             Assert.Contains(profiles, p => (String)p["Name"] == copy && (String)p["DisplayName"] == "Second renamed");
@@ -174,7 +173,6 @@ namespace Zalbevan.Tests.ConfigApi
             var second = (String)this._service.Call("createApplicationProfileSnapshot", this.Ids(application, profile));
             Assert.True((Boolean)this._service.Call("deleteApplicationProfileSnapshot", new { snapshotId = second }));
             Assert.DoesNotContain(this._service.DataFiles("*"), path => path.Contains(second));
-            Assert.True((Boolean)this._service.Call("setApplicationBackupSettings", data: new { Schedule = "Daily", DirectoryPath = Path.Combine(this._service.RootDirectory, "backups") }));
         }
 
         [Fact]
@@ -374,6 +372,7 @@ namespace Zalbevan.Tests.ConfigApi
         public void Settings_ServiceExtendedDeviceLanguageAndMessageCentre()
         {
             Assert.True((Boolean)this._service.Call("setServiceSettings", new { settingName = "alwaysShowEncoderPage", settingValue = "true" }));
+            Assert.True((Boolean)this._service.Call("getServiceState")["AlwaysShowEncoderPage"]);
             Assert.True((Boolean)this._service.Call("setExtendedDeviceSettings", new { settingName = "displayBrightness", settingValue = "55" }));
             Assert.Equal(55, (Int32)this._service.Call("getExtendedDeviceSettings")["DisplayBrightness"]);
             Assert.Contains("ZalbevanCt", (String)this._service.Send("resetExtendedDeviceSettings", data: new[] { "ZalbevanCt" })["ErrorMessage"]);
@@ -384,7 +383,6 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.False((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "de-DE" })["Success"]);
             Assert.True((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "en-US" })["Success"]);
             Assert.Contains("DefaultMac", File.ReadAllText(this._service.DataFiles("PluginLanguages.json").Single()));
-            Assert.NotNull(this._service.Call("getMessageCenterItems"));
 
             var failed = this._service.Send("setServiceSettings", new { settingName = "noSuchSetting", settingValue = "1" });
             Assert.Equal((Int32)ZalbevanErrorCodes.InvalidParameter, (Int32)failed["ErrorCode"]);

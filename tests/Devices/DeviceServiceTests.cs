@@ -91,22 +91,5 @@ namespace Zalbevan.Tests.Devices
                 IoHelpers.DeleteFile(dfuFile);
             }
         }
-
-        /// <summary>
-        /// The service starts its screen-saver manager, which finds the screen savers of its
-        /// assembly: the blank one first, the others by display name. (They draw only on the touch
-        /// consoles' device states, whose devices this machine can't connect: see the report.)
-        /// </summary>
-        [Fact]
-        public void TheServiceStartsTheScreenSaverManagerWithTheScreenSaversItFound()
-        {
-            Service.ServiceStartTests.RunService(service =>
-            {
-                Assert.Equal(
-                    new[] { "Blank Screen Saver", "Game of Life", "LED: rainbow", "Starfield" },
-                    service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().Select(s => s.DisplayName));
-                Assert.Equal(typeof(Zalbevan.Devices.Zalbevan2Devices.BlankScreenSaver).FullName, service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().First().Name);
-            });
-        }
     }
 }

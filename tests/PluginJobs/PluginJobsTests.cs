@@ -162,18 +162,16 @@ namespace Zalbevan.Tests.PluginJobs
         {
             this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsUnsafe"), "ZbJobsUnsafe");
 
-            using (var pluginManagement = new ZalbevanMessageSimpleClient { ChannelName = ServiceStrings.PluginManagementChannelName })
-            {
-                Assert.True(pluginManagement.Connect(ServiceStrings.MessageServerName, "PluginJobsTests"), "no connection to the message server");
-                // The developer profile of the service: a setting in the service's settings file.
-                this.ProcessUrl("zalbevan://developer/profile-on");
-                WaitUntil(() => this._service.DataFiles("Settings.json").Any(IsDeveloperModeOn), "developer mode is on in the settings");
+            // The developer profile of the service: a setting in the service's settings file.
+            this.ProcessUrl("zalbevan://developer/profile-on");
+            WaitUntil(() => this._service.DataFiles("Settings.json").Any(IsDeveloperModeOn), "developer mode is on in the settings");
 
-                Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("AllowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out var allowed), "AllowUnsafePlugins failed");
-                Assert.True((Boolean)JToken.FromObject(allowed.Data), "AllowUnsafePlugins answered false");
-                Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("DisallowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out _), "DisallowUnsafePlugins failed");
-                WaitUntil(() => this.FindPlugin("ZbJobsUnsafe") is JObject plugin && (Boolean)plugin["IsEnabled"], "the approved plugin is listed enabled");
-            }
+            // The outcome of an approval is told to the plugin management clients: the installed plugin is allowed, an unknown one not.
+            using var pluginManagement = new Cloud.CloudServiceTests.ChannelMessages(ServiceStrings.PluginManagementChannelName);
+            pluginManagement.Send("AllowUnsafePlugins", new[] { "ZbJobsUnsafe", "ZbJobsNoSuchPlugin" });
+            var outcome = (JObject)pluginManagement.Take(message => message.Name == ServiceStrings.UnsafePluginAllowedEvent, "the approval's outcome").Data;
+            Assert.Equal(new[] { "ZbJobsUnsafe" }, outcome["allowedPaths"].Values<String>());
+            Assert.Equal(new[] { "ZbJobsNoSuchPlugin" }, outcome["notAllowedPaths"].Values<String>());
         }
 
         [Fact]

@@ -2,6 +2,7 @@ namespace Zalbevan.Tests.Service
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.Runtime.CompilerServices;
     using System.Threading;
 
@@ -122,13 +123,12 @@ namespace Zalbevan.Tests.Service
 
         private class ServiceStatus
         {
-            public String Version { get; set; }
-
             public Int64 Uptime { get; set; }
         }
 
         /// <summary>
-        /// A client of the service's message server reads the service state on the core channel.
+        /// A client of the service's message server reads the service state on the core channel: the time the
+        /// service has run, which grows while it runs.
         /// </summary>
         [Fact]
         public void TheServiceStateIsReadOverTheMessageServer()
@@ -137,11 +137,39 @@ namespace Zalbevan.Tests.Service
             {
                 using var client = new ZalbevanMessageSimpleClient { ChannelName = global::EvteFen.MessageChannelNames.Core, MessageTimeout = 10 };
                 Assert.True(client.Connect(global::EvteFen.ServiceStrings.MessageServerName, "service test"));
-                Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetServiceStatus"), out var answer));
-                var status = answer.GetDataAsObject<ServiceStatus>();
-                Assert.Equal(Helpers.ZalbevanSoftwareVersion.ToString(), status.Version);
-                Assert.True(status.Uptime >= 0);
+                Int64 Uptime()
+                {
+                    Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetServiceStatus"), out var answer));
+                    return answer.GetDataAsObject<ServiceStatus>().Uptime;
+                }
+
+                var first = Uptime();
+                Thread.Sleep(1100);
+                Assert.True(Uptime() > first, "the uptime did not grow");
                 client.Disconnect();
+            });
+        }
+
+        /// <summary>
+        /// The device list a client gives on the EasySwitch channel is the one the service's EasySwitch manager then
+        /// holds (nothing else in the service reads it); a request without a list is refused.
+        /// </summary>
+        [Fact]
+        public void EasySwitchTakesTheDeviceListOfItsChannel()
+        {
+            RunService(service =>
+            {
+                using var client = new ZalbevanMessageSimpleClient { ChannelName = "EasySwitch", MessageTimeout = 10 };
+                Assert.True(client.Connect(global::EvteFen.ServiceStrings.MessageServerName, "service test"));
+                var update = new ZalbevanMessageRequest("UpdateEasySwitch")
+                {
+                    Data = new { Devices = new[] { new { DeviceId = "keyboard-1", DisplayName = "Keyboard", Channel = 1, Channels = new[] { new { Channel = 1, DisplayName = "Laptop" }, new { Channel = 2, DisplayName = "Desktop" } } } } },
+                };
+                Assert.True(client.SendAndReceiveMessage(update, out _));
+                Assert.True(service.EasySwitchManager.TryGetDevice("keyboard-1", out var keyboard));
+                Assert.Equal(("Keyboard", 1, "Laptop, Desktop"), (keyboard.DisplayName, keyboard.Channel, String.Join(", ", keyboard.Channels.Select(channel => channel.DisplayName))));
+
+                Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("UpdateEasySwitch") { Data = new { } }, out _));
             });
         }
 

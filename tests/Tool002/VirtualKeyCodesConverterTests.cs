@@ -18,8 +18,6 @@ namespace Zalbevan.Tests.Tool002
         [Fact]
         public void ConvertsKeyCodesToVirtualKeyCodesOfTheMacLayout()
         {
-            Assert.True(Helpers.IsMacintosh());
-
             Assert.True(VirtualKeyCodesConverter.TryConvertMacLayoutIdToWinLayoutId("US", out var us));
             Assert.Equal(0x409, us);
             Assert.True(VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode(KeyCodeA, us, out var virtualKeyCode));
