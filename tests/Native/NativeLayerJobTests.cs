@@ -297,22 +297,29 @@ namespace Zalbevan.Tests.Native
             }
         }
 
+        /// <summary>
+        /// Through the service's configuration API, on a service whose user has a home folder of the test's own (the
+        /// launch agent goes into the home's Library/LaunchAgents).
+        /// </summary>
         [Fact]
         public void AutostartWritesAndRemovesTheLaunchAgent()
         {
-            var service = this._nativeApi.GetNativeService();
-            var plistPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "LaunchAgents", "com.garlanix.pluginservice.launch.plist");
-            service.EnableServiceAutoStartup(false);
-            Assert.False(service.IsServiceAutoStartupEnabled());
+            var root = Path.Combine(Path.GetTempPath(), "zb-autostart-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var plistPath = Path.Combine(root, "home", "Library", "LaunchAgents", "com.garlanix.pluginservice.launch.plist");
+            Directory.CreateDirectory(Path.Combine(root, "home"));
+            using (var service = new ConfigApi.ConfigApiService(root, new Dictionary<String, String> { ["HOME"] = Path.Combine(root, "home") }) { KeepFiles = false })
+            {
+                Assert.False((Boolean)service.Call("getServiceState")["ServiceAutoStartupEnabled"]);
 
-            service.EnableServiceAutoStartup(true);
-            Assert.True(service.IsServiceAutoStartupEnabled());
-            var plist = File.ReadAllText(plistPath);
-            Assert.Contains(Path.Combine("Zalbevan Service", "Zalbevan Service.app"), plist);
-            Assert.DoesNotContain("##TARGET-PROCESS-PATH##", plist);
+                service.Call("enableServiceAutoStartup", new { enable = true });
+                Assert.True((Boolean)service.Call("getServiceState")["ServiceAutoStartupEnabled"]);
+                var plist = File.ReadAllText(plistPath);
+                Assert.Contains(Path.Combine("Zalbevan Service", "Zalbevan Service.app"), plist);
+                Assert.DoesNotContain("##TARGET-PROCESS-PATH##", plist);
 
-            service.EnableServiceAutoStartup(false);
-            Assert.False(File.Exists(plistPath));
+                service.Call("enableServiceAutoStartup", new { enable = false });
+                Assert.False(File.Exists(plistPath));
+            }
         }
 
         [Fact]
