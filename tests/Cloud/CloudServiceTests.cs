@@ -26,7 +26,7 @@ namespace Zalbevan.Tests.Cloud
         {
             this.InboxDirectory = Directory.CreateTempSubdirectory("zb-cloud-inbox-").FullName;
             this.Cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "cloud-data"), this.InboxDirectory);
-            this.Cloud.Start(CloudSignInTests.FreePort());
+            this.Cloud.Start(ConfigApiService.FreePort());
             this.SignIn = CloudSignInTests.StartAuthority().Result;
 
             // The service's process inherits these (ConfigApiService starts it with this process's environment).
@@ -58,9 +58,6 @@ namespace Zalbevan.Tests.Cloud
 
         public ConfigApiService Service { get; }
 
-        public static void WaitFor(Func<Boolean> condition, String what, Int32 seconds = 30)
-            => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(seconds)), what);
-
         public void Dispose()
         {
             this.Service.Dispose();
@@ -80,11 +77,11 @@ namespace Zalbevan.Tests.Cloud
         public void AccountUrlsSignTheUserInAndOutThroughTheCloudSignIn()
         {
             this._service.Call("processZalbevanUrl", new { url = "zalbevan://account/login" });
-            CloudService.WaitFor(() => (this._service.Call("getUserInfo") as JObject)?.Value<String>("Id") == "5b0c3f52-8d0e-4c55-9a4e-2f6a1c7d9e10", "signed in", 60);
+            this._service.WaitUntil(() => (this._service.Call("getUserInfo") as JObject)?.Value<String>("Id") == "5b0c3f52-8d0e-4c55-9a4e-2f6a1c7d9e10", "signed in", 60);
             Assert.Equal("Sample User", this._service.Call("getUserInfo").Value<String>("DisplayName"));
 
             this._service.Call("processZalbevanUrl", new { url = "zalbevan://account/logout" });
-            CloudService.WaitFor(() => (this._service.Call("getUserInfo") as JObject) == null, "signed out");
+            this._service.WaitUntil(() => (this._service.Call("getUserInfo") as JObject) == null, "signed out");
         }
 
         [Fact]
@@ -92,7 +89,7 @@ namespace Zalbevan.Tests.Cloud
         {
             // The installed version is the setting's 6.0.0; the cloud has 6.2.0 (the service only looks the software
             // update up: the installer downloads it).
-            CloudService.WaitFor(() => this._service.Call("getServiceState")["SoftwareUpdateInfo"]?.Type == JTokenType.Object, "update found");
+            this._service.WaitUntil(() => this._service.Call("getServiceState")["SoftwareUpdateInfo"]?.Type == JTokenType.Object, "update found");
             Assert.Equal("6.2.0", this._service.Call("getServiceState")["SoftwareUpdateInfo"].Value<String>("Version"));
         }
 
@@ -101,17 +98,17 @@ namespace Zalbevan.Tests.Cloud
         {
             // Installing from the marketplace needs a signed-in user.
             this._service.Call("loginUser");
-            CloudService.WaitFor(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
+            this._service.WaitUntil(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
 
             Assert.True((Boolean)this._service.Call("installLibraryPackageFromMarketplace", new { packageUrl = "SamplePlugin" }));
-            CloudService.WaitFor(() => File.Exists(Path.Combine(this._service.DataDirectory, "Plugins", "SamplePlugin", "metadata", "LibraryPackage.yaml")), "package installed", 60);
+            this._service.WaitUntil(() => File.Exists(Path.Combine(this._service.DataDirectory, "Plugins", "SamplePlugin", "metadata", "LibraryPackage.yaml")), "package installed", 60);
         }
 
         [Fact]
         public void MarketplacePluginIsInstalledByItsCloudIdAndItsEndToldToTheClient()
         {
             this._service.Call("loginUser");
-            CloudService.WaitFor(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
+            this._service.WaitUntil(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
 
             Assert.True((Boolean)this._service.Call("installPluginFromMarketplace", new { cloudPluginId = "SamplePlugin" }));
             JObject finished;
@@ -124,14 +121,14 @@ namespace Zalbevan.Tests.Cloud
             Assert.Contains(this._service.Call("getPlugins", new { deviceType = "ZalbevanCt" }), plugin => (String)plugin["Name"] == "SamplePlugin");
         }
 
-        /// <summary>A client of one endpoint of the service's multi-server: answers and events apart.</summary>
-        private sealed class EndpointClient : IDisposable
+        /// <summary>A client of one endpoint of the multi-server of the service of that temporary directory: answers and events apart.</summary>
+        internal sealed class EndpointClient : IDisposable
         {
             private readonly WebSocket _socket;
 
-            public EndpointClient(ConfigApiService service, String path)
+            public EndpointClient(String temporaryDirectory, String path)
             {
-                var port = File.ReadAllText(Path.Combine(service.TempDirectory, global::EvteFen.WebSocketMultiServer.PortFileName)).Trim();
+                var port = File.ReadAllText(Path.Combine(temporaryDirectory, global::EvteFen.WebSocketMultiServer.PortFileName)).Trim();
                 this._socket = new WebSocket($"ws://127.0.0.1:{port}{path}");
                 this._socket.OnMessage += (sender, e) =>
                 {
@@ -161,7 +158,7 @@ namespace Zalbevan.Tests.Cloud
         [Fact]
         public void SynapseReportsItsLoginAndIsAskedForItWhenALoginStarts()
         {
-            using var synapse = new EndpointClient(this._service, global::EvteFen.WebSocketMultiServer.SynapseHandlerPath);
+            using var synapse = new EndpointClient(this._service.TempDirectory, global::EvteFen.WebSocketMultiServer.SynapseHandlerPath);
             Assert.True((Boolean)synapse.Call("LoginStatus", new JObject { ["enabled"] = "true", ["extCode"] = "partner-code" }));
 
             this._service.Call("loginUser");
@@ -194,7 +191,7 @@ namespace Zalbevan.Tests.Cloud
                 // An action run while tracing is on is traced, and the channel gives the events it keeps.
                 var actionName = this._service.Call("getPluginActions", new { pluginName = "ChromeExtension" })["PluginActionModels"].Single().Value<String>("Name");
                 Assert.True((Boolean)this._service.Call("runPluginAction", new { actionName }));
-                CloudService.WaitFor(() => client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetTraceEvents"), out var events) && JArray.Parse(events.GetDataAsObject<String>()).Count > 0, "the action traced");
+                this._service.WaitUntil(() => client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetTraceEvents"), out var events) && JArray.Parse(events.GetDataAsObject<String>()).Count > 0, "the action traced");
             }
             finally
             {
@@ -257,10 +254,10 @@ namespace Zalbevan.Tests.Cloud
         }
 
         /// <summary>The event source of that name once the event-sources channel lists it (the service registers its sources last at start).</summary>
-        private static JToken ListedEventSource(ChannelMessages eventSources, String name)
+        private JToken ListedEventSource(ChannelMessages eventSources, String name)
         {
             JToken source = null;
-            CloudService.WaitFor(() => (source = ((JObject)eventSources.Call("GetEventSources"))["EventSources"].FirstOrDefault(item => item.Value<String>("Name") == name)) != null, name + " listed");
+            this._service.WaitUntil(() => (source = ((JObject)eventSources.Call("GetEventSources"))["EventSources"].FirstOrDefault(item => item.Value<String>("Name") == name)) != null, name + " listed");
             return source;
         }
 
@@ -290,7 +287,7 @@ namespace Zalbevan.Tests.Cloud
 
                 // A request no handler method takes is passed to the extension's plugin, which logs it.
                 var pluginLog = Path.Combine(this._service.DataDirectory, "Logs", "Plugins", "ChromeExtension.log");
-                CloudService.WaitFor(() => File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("Browser message PageLoaded: [tabId, 7]"), "request passed to the plugin");
+                this._service.WaitUntil(() => File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("Browser message PageLoaded: [tabId, 7]"), "request passed to the plugin");
 
                 // The plugin's message goes back to the browser as a frame.
                 var actionName = this._service.Call("getPluginActions", new { pluginName = "ChromeExtension" })["PluginActionModels"].Single().Value<String>("Name");
@@ -347,7 +344,7 @@ namespace Zalbevan.Tests.Cloud
                 var deepLink = new ZalbevanMessageRequest("ProcessDeepLink");
                 deepLink.Parameters[global::EvteFen.MessageCommands.DeepLinkUrl] = url;
                 Assert.True(core.SendAndReceiveMessage(deepLink, out _));
-                CloudService.WaitFor(() => this._service.Call("getServiceState").Value<Boolean>("IsDeveloperMode") == on, url);
+                this._service.WaitUntil(() => this._service.Call("getServiceState").Value<Boolean>("IsDeveloperMode") == on, url);
             }
         }
 
@@ -377,13 +374,13 @@ namespace Zalbevan.Tests.Cloud
             var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-telemetry-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(Path.Combine(rootDirectory, "data"));
             using var cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "cloud-data"), Path.Combine(rootDirectory, "inbox"));
-            cloud.Start(CloudSignInTests.FreePort());
+            cloud.Start(ConfigApiService.FreePort());
             File.WriteAllText(Path.Combine(rootDirectory, "data", "Settings.json"), $"{{ \"Telemetry\": {{ \"SendToScarif\": true }}, \"Service\": {{ \"TelemetryBaseUrl\": \"{cloud.BaseUrl}\" }} }}");
             var telemetryDirectory = Path.Combine(rootDirectory, "data", "Telemetry");
             using (var service = new ConfigApiService(rootDirectory) { KeepFiles = true })
             {
                 // The service's start writes what it reports (overlay, autostart) into a telemetry file.
-                CloudService.WaitFor(() => Directory.Exists(telemetryDirectory) && Directory.GetFiles(telemetryDirectory, "*.scarif").Length > 0, "telemetry file written");
+                service.WaitUntil(() => Directory.Exists(telemetryDirectory) && Directory.GetFiles(telemetryDirectory, "*.scarif").Length > 0, "telemetry file written");
             }
 
             var batches = Directory.GetFiles(Path.Combine(rootDirectory, "inbox", "telemetry"), "*.body").Select(File.ReadAllText).ToArray();

@@ -2,8 +2,6 @@ namespace Zalbevan.Tests.Cloud
 {
     using System;
     using System.IO;
-    using System.Net;
-    using System.Net.Sockets;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Threading.Tasks;
@@ -22,15 +20,6 @@ namespace Zalbevan.Tests.Cloud
     {
         [DllImport("libc", SetLastError = true)]
         private static extern Int32 setenv(String name, String value, Int32 overwrite);
-
-        internal static Int32 FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static async Task<ZalbevanUserData> NextUser(ZalbevanCloudClient client, Func<Task> action)
         {
@@ -66,7 +55,7 @@ namespace Zalbevan.Tests.Cloud
         internal static async Task<SignInServer> StartAuthority()
         {
             var server = new SignInServer(AuthorityDirectory, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
-            await server.StartAsync(FreePort());
+            await server.StartAsync(ConfigApi.ConfigApiService.FreePort());
             Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, server.BaseUrl);
             return server;
         }

@@ -1,11 +1,9 @@
 namespace Zalbevan.Tests.ConfigApi
 {
     using System;
-    using System.Diagnostics;
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
-    using System.Threading;
 
     using Xunit;
 
@@ -27,28 +25,23 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)service.Call("setApplicationBackupSettings", data: new { Schedule = "Daily", DirectoryPath = directory }));
             Assert.Equal("Daily", (String)service.Call("getServiceState")["ApplicationBackupSettings"]["Schedule"]);
 
-            var stopwatch = Stopwatch.StartNew();
-            while (!Directory.Exists(directory) || Directory.GetFiles(directory, "*.zip").Length == 0)
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(120), "no backup within 120 s");
-                Thread.Sleep(500);
-            }
+            service.WaitUntil(() => Directory.Exists(directory) && Directory.GetFiles(directory, "*.zip").Length > 0, "a backup", 120);
 
             // The service may still be writing the archive: it is read once it opens whole.
             var archivePath = Directory.GetFiles(directory, "*.zip").Single();
             ZipArchive archive = null;
-            while (archive == null)
+            service.WaitUntil(() =>
             {
                 try
                 {
                     archive = ZipFile.OpenRead(archivePath);
+                    return true;
                 }
                 catch (Exception ex) when (ex is IOException || ex is InvalidDataException)
                 {
-                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(120), ex.Message);
-                    Thread.Sleep(500);
+                    return false;
                 }
-            }
+            }, "the whole backup archive", 120);
 
             using (archive)
             {

@@ -71,7 +71,7 @@ namespace Zalbevan.Tests.ConfigApi
             startInfo.Environment["ZALBEVAN_DATA_DIRECTORY"] = this.DataDirectory;
             startInfo.Environment[Helpers.TempDirectoryVariable] = this.TempDirectory;
             startInfo.Environment[Helpers.CommonDataDirectoryVariable] = Path.Combine(this.RootDirectory, "common");
-            startInfo.Environment["ZALBEVAN_NATIVE_SERVICE_PORT"] = GetFreePort().ToString();
+            startInfo.Environment["ZALBEVAN_NATIVE_SERVICE_PORT"] = FreePort().ToString();
             foreach (var variable in environment ?? new Dictionary<String, String>())
             {
                 startInfo.Environment[variable.Key] = variable.Value;
@@ -98,11 +98,14 @@ namespace Zalbevan.Tests.ConfigApi
             }
 
             this.Port = Int32.Parse(File.ReadAllText(portFile).Trim());
-            this._socket.ConnectAsync(new Uri($"ws://127.0.0.1:{this.Port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(20));
-            // websocket-sharp's server drops a connection whose first message comes in while it opens the
-            // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
-            Thread.Sleep(500);
-            Task.Run(this.ReceiveLoopAsync);
+            this.Connect();
+        }
+
+        /// <summary>A client of the API of a service started in this process (tests/Service's RunService), on the port it wrote.</summary>
+        internal ConfigApiService(Int32 port)
+        {
+            this.Port = port;
+            this.Connect();
         }
 
         public String RootDirectory { get; }
@@ -181,6 +184,17 @@ namespace Zalbevan.Tests.ConfigApi
             throw new TimeoutException($"no event '{name}' within {timeoutMilliseconds} ms");
         }
 
+        /// <summary>Waits until the condition holds, asking every 200 ms, at most the seconds given.</summary>
+        public void WaitUntil(Func<Boolean> condition, String what, Int32 seconds = 30)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(seconds), $"not within {seconds} s: {what}. Output:\n{this.Output}");
+                Thread.Sleep(200);
+            }
+        }
+
         /// <summary>Every file under the service's data directory whose name matches the pattern.</summary>
         public String[] DataFiles(String pattern) => Directory.GetFiles(this.DataDirectory, pattern, SearchOption.AllDirectories);
 
@@ -194,7 +208,7 @@ namespace Zalbevan.Tests.ConfigApi
             {
             }
 
-            if (!this._process.HasExited)
+            if (this._process != null && !this._process.HasExited)
             {
                 // SIGTERM: the start program stops the service as it does for a system stop.
                 Process.Start("kill", $"-TERM {this._process.Id}")?.WaitForExit();
@@ -204,10 +218,10 @@ namespace Zalbevan.Tests.ConfigApi
                 }
             }
 
-            this._process.Dispose();
+            this._process?.Dispose();
             try
             {
-                if (!this.KeepFiles)
+                if (!this.KeepFiles && this.RootDirectory != null)
                 {
                     Directory.Delete(this.RootDirectory, true);
                 }
@@ -215,6 +229,15 @@ namespace Zalbevan.Tests.ConfigApi
             catch (Exception)
             {
             }
+        }
+
+        private void Connect()
+        {
+            this._socket.ConnectAsync(new Uri($"ws://127.0.0.1:{this.Port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(20));
+            // websocket-sharp's server drops a connection whose first message comes in while it opens the
+            // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
+            Thread.Sleep(500);
+            Task.Run(this.ReceiveLoopAsync);
         }
 
         private async Task ReceiveLoopAsync()
@@ -268,7 +291,7 @@ namespace Zalbevan.Tests.ConfigApi
             }
         }
 
-        private static Int32 GetFreePort()
+        internal static Int32 FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

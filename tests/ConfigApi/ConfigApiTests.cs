@@ -72,12 +72,7 @@ namespace Zalbevan.Tests.ConfigApi
         public void DeviceApplications_AreResetToTheDefaultApplication_NoDeviceTypeIsRefused()
         {
             // The extended family's stand-in device (started with the service) is connected: its state takes the default application again.
-            var stopwatch = Stopwatch.StartNew();
-            while (!this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"))
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), "the Zalbevan70 stand-in device did not connect");
-                Thread.Sleep(200);
-            }
+            this._service.WaitUntil(() => this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"), "the Zalbevan70 stand-in device connects");
 
             var (application, _) = this.CreateApplication("cfgtest-reset.app", "Reset", "Zalbevan70");
             Assert.Equal((Int32)ZalbevanErrorCodes.InvalidData, (Int32)this._service.Send("resetDeviceApplicationProfiles", data: Array.Empty<String>())["ErrorCode"]);

@@ -37,35 +37,15 @@ namespace Zalbevan.Tests.Devices
                 var presses = new BlockingCollection<DeviceButtonEventArgs>();
                 service.Zalbevan3DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
 
-                var port = File.ReadAllText(Path.Combine(Helpers.GetZalbevanTempDirectory(), global::EvteFen.WebSocketMultiServer.PortFileName)).Trim();
-                var answers = new BlockingCollection<JObject>();
-                using (var page = new WebSocket($"ws://127.0.0.1:{port}{BlockMessageHandler.RootPath}"))
+                using (var page = new Cloud.CloudServiceTests.EndpointClient(Helpers.GetZalbevanTempDirectory(), BlockMessageHandler.RootPath))
                 {
-                    page.OnMessage += (_, e) =>
-                    {
-                        var message = JObject.Parse(e.Data);
-                        if (message.Value<String>("Type") != "Event")
-                        {
-                            answers.Add(message);
-                        }
-                    };
-                    page.Connect();
-                    // The server drops a connection whose first message comes while it opens the session (see CloudServiceTests).
-                    Thread.Sleep(500);
-                    JToken Call(String name, JObject parameters)
-                    {
-                        page.Send(new JObject { ["Name"] = name, ["SequenceNumber"] = 1, ["Parameters"] = parameters }.ToString());
-                        Assert.True(answers.TryTake(out var answer, TimeSpan.FromSeconds(10)), name + " not answered");
-                        return answer["Data"];
-                    }
-
                     // A model the service doesn't support is refused; a supported one is connected with its serial number.
-                    Assert.False((Boolean)Call("StartDevice", new JObject { ["deviceId"] = "block-0", ["ProductId"] = "Toaster", ["SerialNumber"] = "S0", ["FirmwareVersion"] = "1.0" }));
-                    Assert.True((Boolean)Call("StartDevice", new JObject { ["deviceId"] = "block-1", ["ProductId"] = "Zalbevan Live", ["SerialNumber"] = "S1", ["FirmwareVersion"] = "1.2" }));
+                    Assert.False((Boolean)page.Call("StartDevice", new JObject { ["deviceId"] = "block-0", ["ProductId"] = "Toaster", ["SerialNumber"] = "S0", ["FirmwareVersion"] = "1.0" }));
+                    Assert.True((Boolean)page.Call("StartDevice", new JObject { ["deviceId"] = "block-1", ["ProductId"] = "Zalbevan Live", ["SerialNumber"] = "S1", ["FirmwareVersion"] = "1.2" }));
                     var device = service.Zalbevan3DeviceManager.GetDevices().Single();
                     Assert.Equal(("block-1", "S1", "1.2"), (device.DeviceId, device.SerialNumberString, device.FirmwareVersionString));
 
-                    Assert.True((Boolean)Call("ButtonEvent", new JObject { ["deviceId"] = "block-1", ["controlId"] = 4, ["eventType"] = "press" }));
+                    Assert.True((Boolean)page.Call("ButtonEvent", new JObject { ["deviceId"] = "block-1", ["controlId"] = 4, ["eventType"] = "press" }));
                     Assert.True(presses.TryTake(out var press, TimeSpan.FromSeconds(5)), "no button event");
                     Assert.Equal(("block-1", 4), (press.DeviceId, press.ControlId));
                 }
@@ -114,16 +94,7 @@ namespace Zalbevan.Tests.Devices
                         Assert.True(presses.TryTake(out var press, TimeSpan.FromSeconds(5)), "no button event");
                         Assert.Equal((DeviceType.Zalbevan1, (Int32)DeviceControlCode.Clock), (press.DeviceType, press.ControlId));
                         // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
-                        var deadline = DateTime.UtcNow.AddSeconds(10);
-                        while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
-                        {
-                            if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
-                            {
-                                return;
-                            }
-                        }
-
-                        Assert.Fail("the key's action did not run");
+                        Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10"));
                     }
                     finally
                     {

@@ -46,17 +46,8 @@ namespace Zalbevan.Tests.Devices
                     Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image sent");
 
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
-                    var deadline = DateTime.UtcNow.AddSeconds(10);
-                    while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
-                    {
-                        // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
-                        if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
-                        {
-                            return;
-                        }
-                    }
-
-                    Assert.Fail("the key's action did not run");
+                    // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
+                    Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10"));
                 });
             }
             finally

@@ -24,10 +24,7 @@ namespace Zalbevan.Tests.Native
             // A port of its own, so that other runs on this machine don't take the helper's connection.
             if (Environment.GetEnvironmentVariable(NativeServiceWebSocketMessageHandler.PortVariable) == null)
             {
-                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                listener.Start();
-                Environment.SetEnvironmentVariable(NativeServiceWebSocketMessageHandler.PortVariable, ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString());
-                listener.Stop();
+                Environment.SetEnvironmentVariable(NativeServiceWebSocketMessageHandler.PortVariable, ConfigApi.ConfigApiService.FreePort().ToString());
             }
 
             this.NativeApi = new NativeAppMac(new NativeGui());

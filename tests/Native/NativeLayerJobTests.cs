@@ -353,7 +353,7 @@ namespace Zalbevan.Tests.Native
             }
         }
 
-        private static void WriteWave(String path, Double seconds)
+        internal static void WriteWave(String path, Double seconds)
         {
             const Int32 SampleRate = 8000;
             var samples = (Int32)(SampleRate * seconds);

@@ -55,7 +55,7 @@ namespace Zalbevan.Tests.Native
         public void PausedSoundResumesAndStoppedSoundReportsNoEnd()
         {
             var wavePath = Path.Combine(Path.GetTempPath(), $"zb-sound-{Guid.NewGuid():N}.wav");
-            File.WriteAllBytes(wavePath, MakeWave(samples: 8000));
+            NativeLayerJobTests.WriteWave(wavePath, 1);
             try
             {
                 using (var player = this._nativeApi.CreateNativeSoundPlayer())
@@ -123,29 +123,6 @@ namespace Zalbevan.Tests.Native
                 Assert.Equal(4f, plugin.CameraRaw.GetValue("NoiseReductionLuminance"));
                 Assert.Equal(9f, plugin.CameraRaw.GetValue("NoiseReductionColorContrast"));
             });
-        }
-
-        private static Byte[] MakeWave(Int32 samples)
-        {
-            using (var stream = new MemoryStream())
-            using (var writer = new BinaryWriter(stream))
-            {
-                writer.Write("RIFF"u8.ToArray());
-                writer.Write(36 + samples);
-                writer.Write("WAVEfmt "u8.ToArray());
-                writer.Write(16);
-                writer.Write((Int16)1);
-                writer.Write((Int16)1);
-                writer.Write(8000);
-                writer.Write(8000);
-                writer.Write((Int16)1);
-                writer.Write((Int16)8);
-                writer.Write("data"u8.ToArray());
-                writer.Write(samples);
-                writer.Write(new Byte[samples]);
-                writer.Flush();
-                return stream.ToArray();
-            }
         }
     }
 }

@@ -34,24 +34,14 @@ namespace Zalbevan.Tests.PluginJobs
             using (var service = new ConfigApiService(rootDirectory) { KeepFiles = false })
             {
                 service.Call("installPluginFromFile", new { fileName = PluginPackageFile.CreateRemote(rootDirectory, "ZbJobsActions", Path.Combine(AppContext.BaseDirectory, "RemotePluginHost.dll")) });
-                var stopwatch = Stopwatch.StartNew();
-                String[] actionNames;
-                while ((actionNames = ActionNames(service, "ZbJobsActions")).Length < 2)
-                {
-                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"the remote plugin's actions are not listed. Output:\n{service.Output}");
-                    Thread.Sleep(200);
-                }
+                String[] actionNames = null;
+                service.WaitUntil(() => (actionNames = ActionNames(service, "ZbJobsActions")).Length >= 2, "the remote plugin's actions are listed");
 
                 Assert.True((Boolean)service.Call("runPluginAction", new { actionName = actionNames.Single(name => name.Contains("Count")) }));
                 Assert.True((Boolean)service.Call("runPluginAction", new { actionName = actionNames.Single(name => name.Contains("Level")), diff = 3 }));
 
                 var log = Path.Combine(dataDirectory, "Plugins", "ZbJobsActions", "actions.log");
-                stopwatch.Restart();
-                while (!File.Exists(log) || File.ReadAllLines(log).Length < 2)
-                {
-                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"the host did not run both actions ({String.Join(", ", actionNames)}). Output:\n{service.Output}");
-                    Thread.Sleep(200);
-                }
+                service.WaitUntil(() => File.Exists(log) && File.ReadAllLines(log).Length >= 2, $"the host runs both actions ({String.Join(", ", actionNames)})");
 
                 var lines = File.ReadAllLines(log);
                 Assert.Contains(lines, line => line.StartsWith("executeCommand Count") && line.EndsWith("count=1"));

@@ -33,33 +33,18 @@ namespace Zalbevan.Tests.PluginJobs
 
             using (var service = new ConfigApiService(rootDirectory) { KeepFiles = false })
             {
-                WaitForVersion(service, "1.0.0");
+                LibraryPackageJobsTests.WaitForVersion(service, "ZbJobsDev", "1.0.0");
 
                 var metadataPath = Path.Combine(buildDirectory, "metadata", "LibraryPackage.yaml");
                 File.WriteAllText(metadataPath, File.ReadAllText(metadataPath).Replace("version: 1.0.0", "version: 1.0.1"));
                 Assert.True((Boolean)service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ZbJobsDev/reload" }));
-                WaitForVersion(service, "1.0.1");
+                LibraryPackageJobsTests.WaitForVersion(service, "ZbJobsDev", "1.0.1");
 
                 // Uninstalled, the developer's plugin loses its link; its folder stays the developer's.
                 Assert.True((Boolean)service.Call("uninstallPlugin", new { pluginName = "ZbJobsDev" }));
-                var stopwatch = Stopwatch.StartNew();
-                while (File.Exists(Path.Combine(pluginsDirectory, "ZbJobsDev.lplug")))
-                {
-                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"the link is not removed. Output:\n{service.Output}");
-                    Thread.Sleep(200);
-                }
+                service.WaitUntil(() => !File.Exists(Path.Combine(pluginsDirectory, "ZbJobsDev.lplug")), "the link is removed");
 
                 Assert.True(File.Exists(metadataPath));
-            }
-        }
-
-        private static void WaitForVersion(ConfigApiService service, String version)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (!((JArray)service.Call("getPlugins", new { deviceType = "ZalbevanCt" })).OfType<JObject>().Any(plugin => "ZbJobsDev".Equals((String)plugin["Name"]) && version.Equals((String)plugin["Version"])))
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"ZbJobsDev {version} is not listed. Output:\n{service.Output}");
-                Thread.Sleep(200);
             }
         }
     }

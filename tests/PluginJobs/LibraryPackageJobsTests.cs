@@ -36,12 +36,7 @@ namespace Zalbevan.Tests.PluginJobs
 
             using (var service = new ConfigApiService(rootDirectory) { KeepFiles = false })
             {
-                var stopwatch = Stopwatch.StartNew();
-                while (!((JArray)service.Call("getPlugins", new { deviceType = "ZalbevanCt" })).OfType<JObject>().Any(plugin => "ZbJobsDropped".Equals((String)plugin["Name"])))
-                {
-                    Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"the dropped package's plugin is not listed. Output:\n{service.Output}");
-                    Thread.Sleep(200);
-                }
+                WaitForVersion(service, "ZbJobsDropped", "1.0.0");
 
                 Assert.False(File.Exists(package));
                 Assert.Contains(service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsDropped" + Path.DirectorySeparatorChar));
@@ -59,7 +54,7 @@ namespace Zalbevan.Tests.PluginJobs
 
             using (var cloud = new CloudServer(Path.Combine(rootDirectory, "cloud"), Path.Combine(rootDirectory, "inbox")))
             {
-                cloud.Start(FreePort());
+                cloud.Start(ConfigApiService.FreePort());
                 var service = StartWithCloud(Path.Combine(rootDirectory, "service"), cloud.BaseUrl);
                 using (service)
                 {
@@ -106,17 +101,12 @@ namespace Zalbevan.Tests.PluginJobs
 
             using (var cloud = new CloudServer(Path.Combine(rootDirectory, "cloud"), Path.Combine(rootDirectory, "inbox")))
             {
-                cloud.Start(FreePort());
+                cloud.Start(ConfigApiService.FreePort());
                 using (var service = StartWithCloud(Path.Combine(rootDirectory, "service"), cloud.BaseUrl, home))
                 {
                     // The marketplace list comes after the service's start.
-                    var stopwatch = Stopwatch.StartNew();
-                    JArray listed;
-                    while ((listed = (JArray)service.Call("getPluginsForInstalledApplications")).Count == 0)
-                    {
-                        Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"no plugin listed for the installed applications. Output:\n{service.Output}");
-                        Thread.Sleep(200);
-                    }
+                    JArray listed = null;
+                    service.WaitUntil(() => (listed = (JArray)service.Call("getPluginsForInstalledApplications")).Count > 0, "a plugin listed for the installed applications");
 
                     var item = Assert.Single(listed);
                     Assert.Equal("ZbJobsPainter", (String)item["PluginInfo"]["Name"]);
@@ -142,23 +132,8 @@ namespace Zalbevan.Tests.PluginJobs
             return new ConfigApiService(rootDirectory, environment);
         }
 
-        private static void WaitForVersion(ConfigApiService service, String pluginName, String version)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (!((JArray)service.Call("getPlugins", new { deviceType = "ZalbevanCt" })).OfType<JObject>().Any(plugin => pluginName.Equals((String)plugin["Name"]) && version.Equals((String)plugin["Version"])))
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"{pluginName} {version} is not listed. Output:\n{service.Output}");
-                Thread.Sleep(200);
-            }
-        }
-
-        private static Int32 FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        /// <summary>Waits until the catalogue lists the plugin in that version.</summary>
+        internal static void WaitForVersion(ConfigApiService service, String pluginName, String version)
+            => service.WaitUntil(() => ((JArray)service.Call("getPlugins", new { deviceType = "ZalbevanCt" })).OfType<JObject>().Any(plugin => pluginName.Equals((String)plugin["Name"]) && version.Equals((String)plugin["Version"])), $"{pluginName} {version} is listed");
     }
 }

@@ -293,15 +293,7 @@ namespace Zalbevan.Tests.PluginJobs
         /// <summary>The URL handler runs the URL in its queue; its result shows in the catalogue and the files.</summary>
         private void ProcessUrl(String url) => Assert.True((Boolean)this._service.Call("processZalbevanUrl", new { url }));
 
-        private void WaitUntil(Func<Boolean> condition, String what)
-        {
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"not within 30 s: {what}. Output:\n{this._service.Output}");
-                System.Threading.Thread.Sleep(200);
-            }
-        }
+        private void WaitUntil(Func<Boolean> condition, String what) => this._service.WaitUntil(condition, what);
 
         /// <summary>The plugin's entry in the catalogue (loaded plugins first, then disabled ones); null when it is not listed.</summary>
         private JObject FindPlugin(String pluginName)

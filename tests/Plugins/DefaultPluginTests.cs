@@ -33,7 +33,7 @@ namespace Zalbevan.Tests.Plugins
         /// <summary>
         /// Waits for what the stand-ins record from now on.
         /// </summary>
-        private static MacHostEntry WaitForNew(BlockingCollection<MacHostEntry> recorded, String kind, String detailPart)
+        internal static MacHostEntry WaitForNew(BlockingCollection<MacHostEntry> recorded, String kind, String detailPart)
         {
             var until = DateTime.UtcNow.AddSeconds(10);
             while (recorded.TryTake(out var entry, until - DateTime.UtcNow > TimeSpan.Zero ? until - DateTime.UtcNow : TimeSpan.Zero))

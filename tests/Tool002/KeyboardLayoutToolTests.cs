@@ -5,9 +5,7 @@ namespace Zalbevan.Tests.Tool002
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
-    using System.Net;
     using System.Net.Http;
-    using System.Net.Sockets;
     using System.Runtime.CompilerServices;
     using System.Threading;
 
@@ -33,10 +31,7 @@ namespace Zalbevan.Tests.Tool002
             Directory.CreateDirectory(this._directoryPath);
             File.Copy(Path.Combine(AppContext.BaseDirectory, ExeFileName), Path.Combine(this._directoryPath, ExeFileName));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = ConfigApi.ConfigApiService.FreePort();
 
             this._siteAddress = $"http://127.0.0.1:{port}/";
             this._site = Process.Start(new ProcessStartInfo("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Path.Combine(RootDirectoryPath(), "stubs", "LayoutSite", "site")}\"")
