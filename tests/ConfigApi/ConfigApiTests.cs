@@ -355,7 +355,7 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.Equal(4278255360u, (UInt32)this._service.Call("getActionIcon", this.Ids(application, profile, new { actionName = command }))["Icon"]["BackgroundColor"]);
             Assert.True((Boolean)this._service.Call("setMultiStateActionIcons", this.Ids(application, profile, new { actionName = command }), new JObject { ["On"] = icon, ["Off"] = icon }));
             var iconDirectory = Path.Combine(this.ProfileDirectory(application, profile), "ActionIcons");
-            Assert.Equal(3, Directory.GetFiles(iconDirectory).Length);
+            Assert.Equal(new[] { command, command + "~~~Off", command + "~~~On" }, Directory.GetFiles(iconDirectory).Select(Path.GetFileNameWithoutExtension).OrderBy(name => name, StringComparer.Ordinal));
             Assert.True((Boolean)this._service.Call("deleteMultiStateActionIcons", this.Ids(application, profile, new { actionName = command })));
             Assert.True((Boolean)this._service.Call("deleteActionIcon", this.Ids(application, profile, new { actionName = command })));
             Assert.False(Directory.Exists(iconDirectory));

@@ -15,7 +15,8 @@ namespace Zalbevan.Tests.PluginJobs
     /// <summary>
     /// Running a plugin action on demand (the configuration API's RunPluginAction, open to test clients where the
     /// service's test network host resolves: the setting points it at this machine), on a service of its own: a remote
-    /// plugin's command and adjustment, run in its host process, which records them in its plugin folder.
+    /// plugin's command and adjustment, run in its host process, which records them in its plugin folder, and the
+    /// generic plugin's key action, which the service posts to macOS (the Mac stand-in's record).
     /// In the ConfigApi collection: one service at a time.
     /// </summary>
     [Collection("ConfigApi")]
@@ -39,13 +40,22 @@ namespace Zalbevan.Tests.PluginJobs
 
                 Assert.True((Boolean)service.Call("runPluginAction", new { actionName = actionNames.Single(name => name.Contains("Count")) }));
                 Assert.True((Boolean)service.Call("runPluginAction", new { actionName = actionNames.Single(name => name.Contains("Level")), diff = 3 }));
+                // An action is found by its name in any case.
+                Assert.True((Boolean)service.Call("runPluginAction", new { actionName = actionNames.Single(name => name.Contains("Level")).ToLowerInvariant(), diff = 1 }));
 
                 var log = Path.Combine(dataDirectory, "Plugins", "ZbJobsActions", "actions.log");
-                service.WaitUntil(() => File.Exists(log) && File.ReadAllLines(log).Length >= 2, $"the host runs both actions ({String.Join(", ", actionNames)})");
+                service.WaitUntil(() => File.Exists(log) && File.ReadAllLines(log).Length >= 3, $"the host runs the actions ({String.Join(", ", actionNames)})");
 
                 var lines = File.ReadAllLines(log);
                 Assert.Contains(lines, line => line.StartsWith("executeCommand Count") && line.EndsWith("count=1"));
                 Assert.Contains(lines, line => line.StartsWith("executeAdjustment Level") && line.EndsWith("level=3"));
+                Assert.Contains(lines, line => line.StartsWith("executeAdjustment Level") && line.EndsWith("level=4"));
+
+                // The generic plugin's key action, with the key as the action editor keeps it, posts the shortcut to macOS.
+                var shortcut = new ActionEditorKeyboardKeyParameter(new KeyboardKey(VirtualKeyCode.C, ModifierKey.Command), 0, null, null).ToString();
+                Assert.True((Boolean)service.Call("runPluginAction", new { actionName = ActionString.ToString(GenericActions.PluginName, GenericActions.KeyboardKeyName, shortcut) }));
+                var record = Path.Combine(service.TempDirectory, "MacHost.record");
+                service.WaitUntil(() => File.Exists(record) && File.ReadAllText(record).Contains("KeyDown keycode=8 flags=0x100008"), "the shortcut is posted");
             }
         }
 

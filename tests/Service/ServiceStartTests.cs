@@ -40,6 +40,9 @@ namespace Zalbevan.Tests.Service
                 ping.Parameters[global::EvteFen.MessageCommands.CommandParameterDelay] = "150";
                 Assert.True(client.SendAndReceiveMessage(ping, out var pong));
                 Assert.Equal(300, pong.GetDataAsObject<Int32>());
+                // A request the control bus has no method for is answered with the error that says so.
+                Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("NoSuchCommand"), out var unknown));
+                Assert.Equal(ZalbevanErrorCodes.NotSupported, unknown.ErrorCode);
 
                 Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("StopService"), out _));
                 Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)));
