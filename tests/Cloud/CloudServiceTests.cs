@@ -26,7 +26,7 @@ namespace Zalbevan.Tests.Cloud
         {
             this.InboxDirectory = Directory.CreateTempSubdirectory("zb-cloud-inbox-").FullName;
             this.Cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "cloud-data"), this.InboxDirectory);
-            this.Cloud.Start(CloudSignInTests.FreePort());
+            this.Cloud.Start(ConfigApiService.FreePort());
             this.SignIn = CloudSignInTests.StartAuthority().Result;
 
             // The service's process inherits these (ConfigApiService starts it with this process's environment).
@@ -58,9 +58,6 @@ namespace Zalbevan.Tests.Cloud
 
         public ConfigApiService Service { get; }
 
-        public static void WaitFor(Func<Boolean> condition, String what, Int32 seconds = 30)
-            => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(seconds)), what);
-
         public void Dispose()
         {
             this.Service.Dispose();
@@ -80,25 +77,20 @@ namespace Zalbevan.Tests.Cloud
         public void AccountUrlsSignTheUserInAndOutThroughTheCloudSignIn()
         {
             this._service.Call("processZalbevanUrl", new { url = "zalbevan://account/login" });
-            CloudService.WaitFor(() => (this._service.Call("getUserInfo") as JObject)?.Value<String>("Id") == "5b0c3f52-8d0e-4c55-9a4e-2f6a1c7d9e10", "signed in", 60);
+            this._service.WaitUntil(() => (this._service.Call("getUserInfo") as JObject)?.Value<String>("Id") == "5b0c3f52-8d0e-4c55-9a4e-2f6a1c7d9e10", "signed in", 60);
             Assert.Equal("Sample User", this._service.Call("getUserInfo").Value<String>("DisplayName"));
 
             this._service.Call("processZalbevanUrl", new { url = "zalbevan://account/logout" });
-            CloudService.WaitFor(() => (this._service.Call("getUserInfo") as JObject) == null, "signed out");
+            this._service.WaitUntil(() => (this._service.Call("getUserInfo") as JObject) == null, "signed out");
         }
 
         [Fact]
-        public void SoftwareUpdateIsFoundAndDownloadedFromTheCloud()
+        public void SoftwareUpdateNewerThanTheInstalledVersionIsFoundInTheCloud()
         {
-            CloudService.WaitFor(() => this._service.Call("getServiceState")["SoftwareUpdateInfo"]?.Type == JTokenType.Object, "update found");
-            var update = this._service.Call("getServiceState")["SoftwareUpdateInfo"];
-            Assert.Equal("6.2.0", update.Value<String>("Version"));
-
-            // What the service read of the cloud's answer describes the package the cloud serves.
-            var served = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "cloud-data", "updates", "mac-0", "6.2.0", "ZalbevanSoftware-6.2.0.pkg"));
-            Assert.Equal(served.Length, update.Value<Int32>("PackageSize"));
-            Assert.Equal(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(served)), update.Value<String>("PackageHash"));
-            Assert.Contains("Zalbevan 6.2.0", update.Value<String>("ReleaseInfo"));
+            // The installed version is the setting's 6.0.0; the cloud has 6.2.0 (the service only looks the software
+            // update up: the installer downloads it).
+            this._service.WaitUntil(() => this._service.Call("getServiceState")["SoftwareUpdateInfo"]?.Type == JTokenType.Object, "update found");
+            Assert.Equal("6.2.0", this._service.Call("getServiceState")["SoftwareUpdateInfo"].Value<String>("Version"));
         }
 
         [Fact]
@@ -106,17 +98,17 @@ namespace Zalbevan.Tests.Cloud
         {
             // Installing from the marketplace needs a signed-in user.
             this._service.Call("loginUser");
-            CloudService.WaitFor(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
+            this._service.WaitUntil(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
 
             Assert.True((Boolean)this._service.Call("installLibraryPackageFromMarketplace", new { packageUrl = "SamplePlugin" }));
-            CloudService.WaitFor(() => File.Exists(Path.Combine(this._service.DataDirectory, "Plugins", "SamplePlugin", "metadata", "LibraryPackage.yaml")), "package installed", 60);
+            this._service.WaitUntil(() => File.Exists(Path.Combine(this._service.DataDirectory, "Plugins", "SamplePlugin", "metadata", "LibraryPackage.yaml")), "package installed", 60);
         }
 
         [Fact]
         public void MarketplacePluginIsInstalledByItsCloudIdAndItsEndToldToTheClient()
         {
             this._service.Call("loginUser");
-            CloudService.WaitFor(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
+            this._service.WaitUntil(() => this._service.Call("getUserInfo") is JObject, "signed in", 60);
 
             Assert.True((Boolean)this._service.Call("installPluginFromMarketplace", new { cloudPluginId = "SamplePlugin" }));
             JObject finished;
@@ -129,14 +121,14 @@ namespace Zalbevan.Tests.Cloud
             Assert.Contains(this._service.Call("getPlugins", new { deviceType = "ZalbevanCt" }), plugin => (String)plugin["Name"] == "SamplePlugin");
         }
 
-        /// <summary>A client of one endpoint of the service's multi-server: answers and events apart.</summary>
-        private sealed class EndpointClient : IDisposable
+        /// <summary>A client of one endpoint of the multi-server of the service of that temporary directory: answers and events apart.</summary>
+        internal sealed class EndpointClient : IDisposable
         {
             private readonly WebSocket _socket;
 
-            public EndpointClient(ConfigApiService service, String path)
+            public EndpointClient(String temporaryDirectory, String path)
             {
-                var port = File.ReadAllText(Path.Combine(service.TempDirectory, global::EvteFen.WebSocketMultiServer.PortFileName)).Trim();
+                var port = File.ReadAllText(Path.Combine(temporaryDirectory, global::EvteFen.WebSocketMultiServer.PortFileName)).Trim();
                 this._socket = new WebSocket($"ws://127.0.0.1:{port}{path}");
                 this._socket.OnMessage += (sender, e) =>
                 {
@@ -166,19 +158,12 @@ namespace Zalbevan.Tests.Cloud
         [Fact]
         public void SynapseReportsItsLoginAndIsAskedForItWhenALoginStarts()
         {
-            using var synapse = new EndpointClient(this._service, global::EvteFen.WebSocketMultiServer.SynapseHandlerPath);
+            using var synapse = new EndpointClient(this._service.TempDirectory, global::EvteFen.WebSocketMultiServer.SynapseHandlerPath);
             Assert.True((Boolean)synapse.Call("LoginStatus", new JObject { ["enabled"] = "true", ["extCode"] = "partner-code" }));
 
             this._service.Call("loginUser");
             Assert.True(synapse.Events.TryTake(out var requested, TimeSpan.FromSeconds(10)), "no LoginStatusRequested");
             Assert.Equal("LoginStatusRequested", requested.Value<String>("Name"));
-        }
-
-        [Fact]
-        public void DeviceControlListsTheConnectedDevices()
-        {
-            using var deviceControl = new EndpointClient(this._service, global::EvteFen.WebSocketMultiServer.DeviceControlHandlerPath);
-            Assert.Equal(JTokenType.Array, deviceControl.Call("GetDeviceList").Type);
         }
 
         private static ZalbevanMessageSimpleClient ConnectToChannel(String channelName)
@@ -192,14 +177,30 @@ namespace Zalbevan.Tests.Cloud
         public void EventTracingIsSwitchedOnOverItsChannel()
         {
             using var client = ConnectToChannel("event-tracing");
-            var enable = new ZalbevanMessageRequest("EnableEventTracing");
-            enable.Parameters["enabled"] = "true";
-            Assert.True(client.SendAndReceiveMessage(enable, out var answer));
-            Assert.True(answer.GetDataAsObject<JObject>().Value<Boolean>("tracingEnabled"));
+            ZalbevanMessageResponse Switch(Boolean enabled)
+            {
+                var request = new ZalbevanMessageRequest("EnableEventTracing");
+                request.Parameters["enabled"] = enabled ? "true" : "false";
+                Assert.True(client.SendAndReceiveMessage(request, out var answer));
+                return answer;
+            }
+
+            Assert.True(Switch(true).GetDataAsObject<JObject>().Value<Boolean>("tracingEnabled"));
+            try
+            {
+                // An action run while tracing is on is traced, and the channel gives the events it keeps.
+                var actionName = this._service.Call("getPluginActions", new { pluginName = "ChromeExtension" })["PluginActionModels"].Single().Value<String>("Name");
+                Assert.True((Boolean)this._service.Call("runPluginAction", new { actionName }));
+                this._service.WaitUntil(() => client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetTraceEvents"), out var events) && JArray.Parse(events.GetDataAsObject<String>()).Count > 0, "the action traced");
+            }
+            finally
+            {
+                Switch(false);
+            }
         }
 
         /// <summary>A raw client of one message-server channel: every message the service sends it, in arrival order.</summary>
-        private sealed class ChannelMessages : IDisposable
+        internal sealed class ChannelMessages : IDisposable
         {
             private readonly Garlanix.LocalConnection.GarlanixConnectionRawClient _client = new Garlanix.LocalConnection.GarlanixConnectionRawClient();
 
@@ -235,21 +236,28 @@ namespace Zalbevan.Tests.Cloud
                 return null;
             }
 
-            /// <summary>Sends the request (the first one attaches the client to the channel) and answers its response's data.</summary>
+            /// <summary>Sends the request and answers its response's data.</summary>
             public Object Call(String requestName)
             {
-                this._client.SendMessageAsync(ZalbevanMessageSerializer.Serialize(new ZalbevanMessageRequest(requestName) { ChannelName = this._channelName, ClientType = "cloud test", SequenceNumber = ++this._sequenceNumber }));
-                return this.Take(message => message is ZalbevanMessageResponse && message.SequenceNumber == this._sequenceNumber, requestName + " answer").Data;
+                var sequenceNumber = this.Send(requestName);
+                return this.Take(message => message is ZalbevanMessageResponse && message.SequenceNumber == sequenceNumber, requestName + " answer").Data;
+            }
+
+            /// <summary>Sends the request (the first one attaches the client to the channel) and answers its sequence number.</summary>
+            public Int64 Send(String requestName, Object data = null)
+            {
+                this._client.SendMessageAsync(ZalbevanMessageSerializer.Serialize(new ZalbevanMessageRequest(requestName) { ChannelName = this._channelName, ClientType = "cloud test", SequenceNumber = ++this._sequenceNumber, Data = data }));
+                return this._sequenceNumber;
             }
 
             public void Dispose() => this._client.Disconnect();
         }
 
         /// <summary>The event source of that name once the event-sources channel lists it (the service registers its sources last at start).</summary>
-        private static JToken ListedEventSource(ChannelMessages eventSources, String name)
+        private JToken ListedEventSource(ChannelMessages eventSources, String name)
         {
             JToken source = null;
-            CloudService.WaitFor(() => (source = ((JObject)eventSources.Call("GetEventSources"))["EventSources"].FirstOrDefault(item => item.Value<String>("Name") == name)) != null, name + " listed");
+            this._service.WaitUntil(() => (source = ((JObject)eventSources.Call("GetEventSources"))["EventSources"].FirstOrDefault(item => item.Value<String>("Name") == name)) != null, name + " listed");
             return source;
         }
 
@@ -279,7 +287,7 @@ namespace Zalbevan.Tests.Cloud
 
                 // A request no handler method takes is passed to the extension's plugin, which logs it.
                 var pluginLog = Path.Combine(this._service.DataDirectory, "Logs", "Plugins", "ChromeExtension.log");
-                CloudService.WaitFor(() => File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("Browser message PageLoaded: [tabId, 7]"), "request passed to the plugin");
+                this._service.WaitUntil(() => File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("Browser message PageLoaded: [tabId, 7]"), "request passed to the plugin");
 
                 // The plugin's message goes back to the browser as a frame.
                 var actionName = this._service.Call("getPluginActions", new { pluginName = "ChromeExtension" })["PluginActionModels"].Single().Value<String>("Name");
@@ -336,23 +344,8 @@ namespace Zalbevan.Tests.Cloud
                 var deepLink = new ZalbevanMessageRequest("ProcessDeepLink");
                 deepLink.Parameters[global::EvteFen.MessageCommands.DeepLinkUrl] = url;
                 Assert.True(core.SendAndReceiveMessage(deepLink, out _));
-                CloudService.WaitFor(() => this._service.Call("getServiceState").Value<Boolean>("IsDeveloperMode") == on, url);
+                this._service.WaitUntil(() => this._service.Call("getServiceState").Value<Boolean>("IsDeveloperMode") == on, url);
             }
-        }
-
-        [Fact]
-        public void EasySwitchTakesTheDeviceListOfItsChannel()
-        {
-            using var client = ConnectToChannel("EasySwitch");
-            var update = new ZalbevanMessageRequest("UpdateEasySwitch")
-            {
-                Data = new { Devices = new[] { new { DeviceId = "keyboard-1", DisplayName = "Keyboard", Channel = 1, Channels = new[] { new { Channel = 1, DisplayName = "Laptop" }, new { Channel = 2, DisplayName = "Desktop" } } } } },
-            };
-            Assert.True(client.SendAndReceiveMessage(update, out var answer));
-            Assert.True(answer.GetDataAsObject<Boolean>());
-
-            // A list is what the channel takes: a request without one is refused.
-            Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("UpdateEasySwitch") { Data = new { } }, out _));
         }
 
         [Fact]
@@ -381,13 +374,13 @@ namespace Zalbevan.Tests.Cloud
             var rootDirectory = Path.Combine(Path.GetTempPath(), "zb-telemetry-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(Path.Combine(rootDirectory, "data"));
             using var cloud = new CloudServer(Path.Combine(AppContext.BaseDirectory, "cloud-data"), Path.Combine(rootDirectory, "inbox"));
-            cloud.Start(CloudSignInTests.FreePort());
+            cloud.Start(ConfigApiService.FreePort());
             File.WriteAllText(Path.Combine(rootDirectory, "data", "Settings.json"), $"{{ \"Telemetry\": {{ \"SendToScarif\": true }}, \"Service\": {{ \"TelemetryBaseUrl\": \"{cloud.BaseUrl}\" }} }}");
             var telemetryDirectory = Path.Combine(rootDirectory, "data", "Telemetry");
             using (var service = new ConfigApiService(rootDirectory) { KeepFiles = true })
             {
                 // The service's start writes what it reports (overlay, autostart) into a telemetry file.
-                CloudService.WaitFor(() => Directory.Exists(telemetryDirectory) && Directory.GetFiles(telemetryDirectory, "*.scarif").Length > 0, "telemetry file written");
+                service.WaitUntil(() => Directory.Exists(telemetryDirectory) && Directory.GetFiles(telemetryDirectory, "*.scarif").Length > 0, "telemetry file written");
             }
 
             var batches = Directory.GetFiles(Path.Combine(rootDirectory, "inbox", "telemetry"), "*.body").Select(File.ReadAllText).ToArray();

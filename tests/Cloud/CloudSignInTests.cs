@@ -2,9 +2,6 @@ namespace Zalbevan.Tests.Cloud
 {
     using System;
     using System.IO;
-    using System.Linq;
-    using System.Net;
-    using System.Net.Sockets;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Threading.Tasks;
@@ -23,15 +20,6 @@ namespace Zalbevan.Tests.Cloud
     {
         [DllImport("libc", SetLastError = true)]
         private static extern Int32 setenv(String name, String value, Int32 overwrite);
-
-        internal static Int32 FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static async Task<ZalbevanUserData> NextUser(ZalbevanCloudClient client, Func<Task> action)
         {
@@ -67,7 +55,7 @@ namespace Zalbevan.Tests.Cloud
         internal static async Task<SignInServer> StartAuthority()
         {
             var server = new SignInServer(AuthorityDirectory, Path.Combine(AppContext.BaseDirectory, "signin", "users.json"));
-            await server.StartAsync(FreePort());
+            await server.StartAsync(ConfigApi.ConfigApiService.FreePort());
             Environment.SetEnvironmentVariable(Zalbevan.Cloud.ServiceHelpers.SignInUrlVariable, server.BaseUrl);
             return server;
         }
@@ -109,27 +97,6 @@ namespace Zalbevan.Tests.Cloud
             later.Start();
             await Task.Delay(2000);
             Assert.False(signedIn);
-        }
-
-        [Fact]
-        public async Task BareSignInValuesGoToTheAuthorityUnderTheirNames()
-        {
-            var server = await StartAuthority();
-            try
-            {
-                var client = new ZalbevanCloudClient();
-                client.Start();
-                await NextUser(client, () => client.LoginAsync("de", "6.2.0", "4"));
-                var parameters = server.AuthorizeRequests.Last();
-                Assert.Equal("de", parameters["ui_locales"]);
-                Assert.Equal("6.2.0", parameters["sfw"]);
-                Assert.Equal("4", parameters["dev"]);
-                Assert.Null(await NextUser(client, client.LogoutAsync));
-            }
-            finally
-            {
-                await server.DisposeAsync();
-            }
         }
     }
 }

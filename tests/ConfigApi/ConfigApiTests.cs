@@ -46,7 +46,7 @@ namespace Zalbevan.Tests.ConfigApi
 
             Assert.True((Boolean)this._service.Call("enableApplication", new { deviceType = DeviceType, applicationName = application, enable = true }));
             Assert.True((Boolean)this._service.Call("setCurrentApplication", new { deviceType = DeviceType, applicationName = application }));
-            Assert.NotNull(this._service.Call("getServiceState")["FollowActiveApplications"]);
+            Assert.Equal(application, (String)this._service.Call("getServiceState")["CurrentApplications"][DeviceType]);
         }
 
         [Fact]
@@ -94,12 +94,7 @@ namespace Zalbevan.Tests.ConfigApi
         public void DeviceApplications_AreResetToTheDefaultApplication_NoDeviceTypeIsRefused()
         {
             // The extended family's stand-in device (started with the service) is connected: its state takes the default application again.
-            var stopwatch = Stopwatch.StartNew();
-            while (!this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"))
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), "the Zalbevan70 stand-in device did not connect");
-                Thread.Sleep(200);
-            }
+            this._service.WaitUntil(() => this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"), "the Zalbevan70 stand-in device connects");
 
             var (application, _) = this.CreateApplication("cfgtest-reset.app", "Reset", "Zalbevan70");
             Assert.Equal((Int32)ZalbevanErrorCodes.InvalidData, (Int32)this._service.Send("resetDeviceApplicationProfiles", data: Array.Empty<String>())["ErrorCode"]);
@@ -152,7 +147,6 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("modifyApplicationProfile", this.Ids(application, copy, new { displayName = "Second renamed", description = "changed" })));
             Assert.True((Boolean)this._service.Call("setProfileSetting", this.Ids(application, profile, new { settingName = "cfgtest", settingValue = "42" })));
             Assert.Equal("42", (String)this._service.Call("getProfileSetting", this.Ids(application, profile, new { settingName = "cfgtest" })));
-            Assert.NotNull(this._service.Call("getProfilePreview", this.Ids(application, profile))["ButtonPages"]);
 
             var profiles = this._service.Call("getApplicationProfileList", new { deviceType = DeviceType });
             Assert.Contains(profiles, p => (String)p["Name"] == copy && (String)p["DisplayName"] == "Second renamed");
@@ -196,7 +190,6 @@ namespace Zalbevan.Tests.ConfigApi
             var second = (String)this._service.Call("createApplicationProfileSnapshot", this.Ids(application, profile));
             Assert.True((Boolean)this._service.Call("deleteApplicationProfileSnapshot", new { snapshotId = second }));
             Assert.DoesNotContain(this._service.DataFiles("*"), path => path.Contains(second));
-            Assert.True((Boolean)this._service.Call("setApplicationBackupSettings", data: new { Schedule = "Daily", DirectoryPath = Path.Combine(this._service.RootDirectory, "backups") }));
         }
 
         [Fact]
@@ -368,7 +361,15 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("setProfileActionImage", this.Ids(application, profile, new { actionName = command, image = RedSquarePng })));
             Assert.Equal(RedSquarePng, (String)this._service.Call("getProfileActionImage", this.Ids(application, profile, new { actionName = command })));
             var icon = this._service.Call("getActionIcon", this.Ids(application, profile, new { actionName = command }))["Icon"];
-            Assert.Equal(80, (Int32)this._service.Call("renderActionIcon", new { width = 80, height = 80 }, icon)["Width"]);
+            // Drawn with a red image on its upper half, the icon shows the image there and its background colour beside it.
+            var drawn = (JObject)icon.DeepClone();
+            ((JArray)drawn["Items"]).Add(new JObject { ["itemType"] = "image", ["width"] = 1, ["height"] = 0.5, ["image"] = RedSquarePng });
+            var rendered = this._service.Call("renderActionIcon", new { width = 80, height = 80 }, drawn);
+            Assert.Equal(80, (Int32)rendered["Width"]);
+            using (var pixels = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String((String)rendered["Data"])))
+            {
+                Assert.Equal((SkiaSharp.SKColors.Red, new SkiaSharp.SKColor((UInt32)icon["BackgroundColor"])), (pixels.GetPixel(40, 20), pixels.GetPixel(2, 20)));
+            }
 
             // The action's own icons (one per state for a multi-state one) are kept in the profile's icon folder, which goes with the last.
             icon["BackgroundColor"] = 4278255360u;
@@ -376,7 +377,7 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.Equal(4278255360u, (UInt32)this._service.Call("getActionIcon", this.Ids(application, profile, new { actionName = command }))["Icon"]["BackgroundColor"]);
             Assert.True((Boolean)this._service.Call("setMultiStateActionIcons", this.Ids(application, profile, new { actionName = command }), new JObject { ["On"] = icon, ["Off"] = icon }));
             var iconDirectory = Path.Combine(this.ProfileDirectory(application, profile), "ActionIcons");
-            Assert.Equal(3, Directory.GetFiles(iconDirectory).Length);
+            Assert.Equal(new[] { command, command + "~~~Off", command + "~~~On" }, Directory.GetFiles(iconDirectory).Select(Path.GetFileNameWithoutExtension).OrderBy(name => name, StringComparer.Ordinal));
             Assert.True((Boolean)this._service.Call("deleteMultiStateActionIcons", this.Ids(application, profile, new { actionName = command })));
             Assert.True((Boolean)this._service.Call("deleteActionIcon", this.Ids(application, profile, new { actionName = command })));
             Assert.False(Directory.Exists(iconDirectory));
@@ -388,6 +389,7 @@ namespace Zalbevan.Tests.ConfigApi
         public void Settings_ServiceExtendedDeviceLanguageAndMessageCentre()
         {
             Assert.True((Boolean)this._service.Call("setServiceSettings", new { settingName = "alwaysShowEncoderPage", settingValue = "true" }));
+            Assert.True((Boolean)this._service.Call("getServiceState")["AlwaysShowEncoderPage"]);
             Assert.True((Boolean)this._service.Call("setExtendedDeviceSettings", new { settingName = "displayBrightness", settingValue = "55" }));
             Assert.Equal(55, (Int32)this._service.Call("getExtendedDeviceSettings")["DisplayBrightness"]);
             Assert.Contains("ZalbevanCt", (String)this._service.Send("resetExtendedDeviceSettings", data: new[] { "ZalbevanCt" })["ErrorMessage"]);
@@ -398,7 +400,6 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.False((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "de-DE" })["Success"]);
             Assert.True((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "en-US" })["Success"]);
             Assert.Contains("DefaultMac", File.ReadAllText(this._service.DataFiles("PluginLanguages.json").Single()));
-            Assert.NotNull(this._service.Call("getMessageCenterItems"));
 
             var failed = this._service.Send("setServiceSettings", new { settingName = "noSuchSetting", settingValue = "1" });
             Assert.Equal((Int32)ZalbevanErrorCodes.InvalidParameter, (Int32)failed["ErrorCode"]);

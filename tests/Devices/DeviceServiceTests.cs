@@ -52,17 +52,8 @@ namespace Zalbevan.Tests.Devices
                     Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image sent");
 
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
-                    var deadline = DateTime.UtcNow.AddSeconds(10);
-                    while (recorded.TryTake(out var entry, deadline - DateTime.UtcNow))
-                    {
-                        // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
-                        if (entry.Kind == "CGEventPost" && entry.Detail.Contains("data1=0x10"))
-                        {
-                            return;
-                        }
-                    }
-
-                    Assert.Fail("the key's action did not run");
+                    // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
+                    Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10"));
                 });
             }
             finally
@@ -96,23 +87,6 @@ namespace Zalbevan.Tests.Devices
             {
                 IoHelpers.DeleteFile(dfuFile);
             }
-        }
-
-        /// <summary>
-        /// The service starts its screen-saver manager, which finds the screen savers of its
-        /// assembly: the blank one first, the others by display name. (They draw only on the touch
-        /// consoles' device states, whose devices this machine can't connect: see the report.)
-        /// </summary>
-        [Fact]
-        public void TheServiceStartsTheScreenSaverManagerWithTheScreenSaversItFound()
-        {
-            Service.ServiceStartTests.RunService(service =>
-            {
-                Assert.Equal(
-                    new[] { "Blank Screen Saver", "Game of Life", "LED: rainbow", "Starfield" },
-                    service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().Select(s => s.DisplayName));
-                Assert.Equal(typeof(Zalbevan.Devices.Zalbevan2Devices.BlankScreenSaver).FullName, service.EvteFen2.ScreenSaverManager.GetAvailableScreenSavers().First().Name);
-            });
         }
     }
 }

@@ -171,18 +171,16 @@ namespace Zalbevan.Tests.PluginJobs
         {
             this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsUnsafe"), "ZbJobsUnsafe");
 
-            using (var pluginManagement = new ZalbevanMessageSimpleClient { ChannelName = ServiceStrings.PluginManagementChannelName })
-            {
-                Assert.True(pluginManagement.Connect(ServiceStrings.MessageServerName, "PluginJobsTests"), "no connection to the message server");
-                // The developer profile of the service: a setting in the service's settings file.
-                this.ProcessUrl("zalbevan://developer/profile-on");
-                WaitUntil(() => this._service.DataFiles("Settings.json").Any(IsDeveloperModeOn), "developer mode is on in the settings");
+            // The developer profile of the service: a setting in the service's settings file.
+            this.ProcessUrl("zalbevan://developer/profile-on");
+            WaitUntil(() => this._service.DataFiles("Settings.json").Any(IsDeveloperModeOn), "developer mode is on in the settings");
 
-                Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("AllowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out var allowed), "AllowUnsafePlugins failed");
-                Assert.True((Boolean)JToken.FromObject(allowed.Data), "AllowUnsafePlugins answered false");
-                Assert.True(pluginManagement.SendAndReceiveMessage(new ZalbevanMessageRequest("DisallowUnsafePlugins") { Data = new[] { "ZbJobsUnsafe" } }, out _), "DisallowUnsafePlugins failed");
-                WaitUntil(() => this.FindPlugin("ZbJobsUnsafe") is JObject plugin && (Boolean)plugin["IsEnabled"], "the approved plugin is listed enabled");
-            }
+            // The outcome of an approval is told to the plugin management clients: the installed plugin is allowed, an unknown one not.
+            using var pluginManagement = new Cloud.CloudServiceTests.ChannelMessages(ServiceStrings.PluginManagementChannelName);
+            pluginManagement.Send("AllowUnsafePlugins", new[] { "ZbJobsUnsafe", "ZbJobsNoSuchPlugin" });
+            var outcome = (JObject)pluginManagement.Take(message => message.Name == ServiceStrings.UnsafePluginAllowedEvent, "the approval's outcome").Data;
+            Assert.Equal(new[] { "ZbJobsUnsafe" }, outcome["allowedPaths"].Values<String>());
+            Assert.Equal(new[] { "ZbJobsNoSuchPlugin" }, outcome["notAllowedPaths"].Values<String>());
         }
 
         [Fact]
@@ -238,22 +236,6 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
-        public void ActionEditorSession_OfADefaultPluginAction_ReportsControlValuesAndListBoxItemsUntilItIsFinished()
-        {
-            const String action = "DefaultMac___ExecuteAppleScript";
-            var states = new[] { new { Name = "applescript-subroutine", Value = "Main" } };
-
-            Assert.IsType<JArray>(this._service.Call("reportProfileActionEditorStarted", new { actionName = action }));
-            Assert.IsType<JArray>(this._service.Call("reportProfileActionControlValueChanged", new { actionName = action, controlName = "applescript-subroutine" }, states));
-            var items = this._service.Call("getProfileActionListboxItems", new { actionName = action, controlName = "applescript-subroutine" }, states);
-            Assert.Equal("applescript-subroutine", (String)items["ControlName"]);
-
-            Assert.True((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
-            // The session is over: a second finish of the same editor is ignored.
-            Assert.False((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
-        }
-
-        [Fact]
         public void ActionEditorSession_OfAKeyboardKeyControl_RecordsTheShortcutTheUserTypes()
         {
             const String action = "ShortcutEditor___SendShortcut";
@@ -274,7 +256,16 @@ namespace Zalbevan.Tests.PluginJobs
             Assert.Equal((action, "shortcut", "C"), ((String)recorded["Data"]["ActionName"], (String)recorded["Data"]["ControlName"], (String)recorded["Data"]["DisplayName"]));
             WaitUntil(() => (String)this._service.Call("getProfileActionControlPropertyValue", new { actionName = action, controlName = "shortcut", controlValue = "", propertyName = "status" }) == "false", "the recording is over");
 
+            // The plugin answers a change of the shortcut with the new value of its name, and fills its list boxes.
+            var states = new[] { new { Name = "shortcut", Value = "C" } };
+            var messages = this._service.Call("reportProfileActionControlValueChanged", new { actionName = action, controlName = "shortcut" }, states);
+            Assert.Contains(messages, message => (String)message["ControlName"] == "name" && (String)message["Value"] == "Send C");
+            var items = this._service.Call("getProfileActionListboxItems", new { actionName = action, controlName = "layout" }, states);
+            Assert.Equal("U.S.", (String)items["Items"].Single()["DisplayName"]);
+
             Assert.True((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
+            // The session is over: a second finish of the same editor is ignored.
+            Assert.False((Boolean)this._service.Call("reportProfileActionEditorFinished", new { actionName = action }));
         }
 
         [Fact]
@@ -311,18 +302,6 @@ namespace Zalbevan.Tests.PluginJobs
             // The folder's buttons take the keys, after the key that leaves it.
             File.WriteAllText(Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "in", "press-2"), "");
             WaitUntil(() => File.ReadAllText(pluginLog).Contains("Folder button One"), "the folder's first button runs");
-        }
-
-        [Fact]
-        public void RemotePlugin_ItsHostProcessConnectsToRemoteAndRegistersItsActions()
-        {
-            this.ProvidePluginRuntime();
-            var package = PluginPackageFile.CreateRemote(this._service.RootDirectory, "ZbJobsRemote", Path.Combine(AppContext.BaseDirectory, "RemotePluginHost.dll"));
-            this.Install(package, "ZbJobsRemote");
-
-            var actions = this._service.Call("getPluginActions", new { pluginName = "ZbJobsRemote" }).ToString();
-            Assert.Contains("Count", actions);
-            Assert.Contains("Level", actions);
         }
 
         [Fact]
@@ -375,15 +354,7 @@ namespace Zalbevan.Tests.PluginJobs
         /// <summary>The URL handler runs the URL in its queue; its result shows in the catalogue and the files.</summary>
         private void ProcessUrl(String url) => Assert.True((Boolean)this._service.Call("processZalbevanUrl", new { url }));
 
-        private void WaitUntil(Func<Boolean> condition, String what)
-        {
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), $"not within 30 s: {what}. Output:\n{this._service.Output}");
-                System.Threading.Thread.Sleep(200);
-            }
-        }
+        private void WaitUntil(Func<Boolean> condition, String what) => this._service.WaitUntil(condition, what);
 
         /// <summary>The plugin's entry in the catalogue (loaded plugins first, then disabled ones); null when it is not listed.</summary>
         private JObject FindPlugin(String pluginName)

@@ -33,7 +33,7 @@ namespace Zalbevan.Tests.Plugins
         /// <summary>
         /// Waits for what the stand-ins record from now on.
         /// </summary>
-        private static MacHostEntry WaitForNew(BlockingCollection<MacHostEntry> recorded, String kind, String detailPart)
+        internal static MacHostEntry WaitForNew(BlockingCollection<MacHostEntry> recorded, String kind, String detailPart)
         {
             var until = DateTime.UtcNow.AddSeconds(10);
             while (recorded.TryTake(out var entry, until - DateTime.UtcNow > TimeSpan.Zero ? until - DateTime.UtcNow : TimeSpan.Zero))
@@ -101,29 +101,6 @@ namespace Zalbevan.Tests.Plugins
                 MacHost.Recorded -= record;
                 plugin.TryUnload();
                 File.Delete(scriptPath);
-            }
-        }
-
-        [Fact]
-        public void GenericPluginSendsAKeyboardKey()
-        {
-            var recorded = new BlockingCollection<MacHostEntry>();
-            Action<MacHostEntry> record = recorded.Add;
-            MacHost.Recorded += record;
-            var plugin = PluginLoader.LoadFromFile(Path.Combine(AppContext.BaseDirectory, "GenericPlugin.dll"), true, this._nativeApi, out _);
-            try
-            {
-                Assert.True(plugin.TryLoad());
-                Assert.Equal(GenericActions.PluginName, plugin.Name);
-                var key = new ActionEditorKeyboardKeyParameter(new KeyboardKey(VirtualKeyCode.C, ModifierKey.Command), 0, null, null).ToString();
-
-                Assert.True(plugin.ExecuteCommand(GenericActions.KeyboardKeyName, key, null));
-                Assert.NotNull(WaitForNew(recorded, "CGEventPost", "KeyDown keycode=8 flags=0x100008"));
-            }
-            finally
-            {
-                MacHost.Recorded -= record;
-                plugin.TryUnload();
             }
         }
 

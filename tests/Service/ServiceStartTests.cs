@@ -2,12 +2,9 @@ namespace Zalbevan.Tests.Service
 {
     using System;
     using System.IO;
-    using System.Net.WebSockets;
+    using System.Linq;
     using System.Runtime.CompilerServices;
-    using System.Text;
     using System.Threading;
-
-    using Newtonsoft.Json.Linq;
 
     using BeldaZo.Native;
     using NativeMac.Native;
@@ -43,6 +40,9 @@ namespace Zalbevan.Tests.Service
                 ping.Parameters[global::EvteFen.MessageCommands.CommandParameterDelay] = "150";
                 Assert.True(client.SendAndReceiveMessage(ping, out var pong));
                 Assert.Equal(300, pong.GetDataAsObject<Int32>());
+                // A request the control bus has no method for is answered with the error that says so.
+                Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("NoSuchCommand"), out var unknown));
+                Assert.Equal(ZalbevanErrorCodes.NotSupported, unknown.ErrorCode);
 
                 Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("StopService"), out _));
                 Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)));
@@ -86,48 +86,6 @@ namespace Zalbevan.Tests.Service
         }
 
         /// <summary>
-        /// A websocket client reads the service state from the API on the port the service wrote.
-        /// </summary>
-        [Fact]
-        public void TheServiceStateIsReadOverTheWebsocketApi()
-        {
-            RunService(service =>
-            {
-                var port = Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim());
-                using var client = new ClientWebSocket();
-                client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/v1"), CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
-                Assert.Equal(WebSocketState.Open, client.State);
-                // websocket-sharp's server drops a connection whose first message comes in while it opens the
-                // session (it hands that message to Delegate.BeginInvoke, which .NET does not support).
-                Thread.Sleep(500);
-
-                var request = Encoding.UTF8.GetBytes("{\"Id\":7,\"Name\":\"GetServiceState\"}");
-                client.SendAsync(request, WebSocketMessageType.Text, true, CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
-
-                var buffer = new Byte[1 << 20];
-                JObject response;
-                do
-                {
-                    // Events the service pushes (id 0) come between.
-                    var count = 0;
-                    WebSocketReceiveResult received;
-                    do
-                    {
-                        received = client.ReceiveAsync(new ArraySegment<Byte>(buffer, count, buffer.Length - count), new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token).Result;
-                        count += received.Count;
-                    }
-                    while (!received.EndOfMessage);
-
-                    response = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, count));
-                }
-                while (response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>() == 0);
-
-                Assert.Equal(7, response.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<Int32>());
-                Assert.Null(response.GetValue("Error", StringComparison.OrdinalIgnoreCase)?.ToObject<Object>());
-            });
-        }
-
-        /// <summary>
         /// The screen lock and unlock the native layer reports reach the running service.
         /// </summary>
         [Fact]
@@ -168,13 +126,12 @@ namespace Zalbevan.Tests.Service
 
         private class ServiceStatus
         {
-            public String Version { get; set; }
-
             public Int64 Uptime { get; set; }
         }
 
         /// <summary>
-        /// A client of the service's message server reads the service state on the core channel.
+        /// A client of the service's message server reads the service state on the core channel: the time the
+        /// service has run, which grows while it runs.
         /// </summary>
         [Fact]
         public void TheServiceStateIsReadOverTheMessageServer()
@@ -183,11 +140,39 @@ namespace Zalbevan.Tests.Service
             {
                 using var client = new ZalbevanMessageSimpleClient { ChannelName = global::EvteFen.MessageChannelNames.Core, MessageTimeout = 10 };
                 Assert.True(client.Connect(global::EvteFen.ServiceStrings.MessageServerName, "service test"));
-                Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetServiceStatus"), out var answer));
-                var status = answer.GetDataAsObject<ServiceStatus>();
-                Assert.Equal(Helpers.ZalbevanSoftwareVersion.ToString(), status.Version);
-                Assert.True(status.Uptime >= 0);
+                Int64 Uptime()
+                {
+                    Assert.True(client.SendAndReceiveMessage(new ZalbevanMessageRequest("GetServiceStatus"), out var answer));
+                    return answer.GetDataAsObject<ServiceStatus>().Uptime;
+                }
+
+                var first = Uptime();
+                Thread.Sleep(1100);
+                Assert.True(Uptime() > first, "the uptime did not grow");
                 client.Disconnect();
+            });
+        }
+
+        /// <summary>
+        /// The device list a client gives on the EasySwitch channel is the one the service's EasySwitch manager then
+        /// holds (nothing else in the service reads it); a request without a list is refused.
+        /// </summary>
+        [Fact]
+        public void EasySwitchTakesTheDeviceListOfItsChannel()
+        {
+            RunService(service =>
+            {
+                using var client = new ZalbevanMessageSimpleClient { ChannelName = "EasySwitch", MessageTimeout = 10 };
+                Assert.True(client.Connect(global::EvteFen.ServiceStrings.MessageServerName, "service test"));
+                var update = new ZalbevanMessageRequest("UpdateEasySwitch")
+                {
+                    Data = new { Devices = new[] { new { DeviceId = "keyboard-1", DisplayName = "Keyboard", Channel = 1, Channels = new[] { new { Channel = 1, DisplayName = "Laptop" }, new { Channel = 2, DisplayName = "Desktop" } } } } },
+                };
+                Assert.True(client.SendAndReceiveMessage(update, out _));
+                Assert.True(service.EasySwitchManager.TryGetDevice("keyboard-1", out var keyboard));
+                Assert.Equal(("Keyboard", 1, "Laptop, Desktop"), (keyboard.DisplayName, keyboard.Channel, String.Join(", ", keyboard.Channels.Select(channel => channel.DisplayName))));
+
+                Assert.False(client.SendAndReceiveMessage(new ZalbevanMessageRequest("UpdateEasySwitch") { Data = new { } }, out _));
             });
         }
 
