@@ -21,6 +21,14 @@ namespace Zalbevan.Tests.Service
     public class ServiceStartTests
     {
         /// <summary>
+        /// The services, stand-ins and clients of the tests keep their data in a folder of the test run, not in
+        /// the data directory of whoever runs them; it is set when the test assembly loads, before any test runs.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void UseADataDirectoryOfTheTestRun()
+            => Environment.SetEnvironmentVariable(Tracer.DataDirectoryVariable, Directory.CreateTempSubdirectory("zb-data-").FullName);
+
+        /// <summary>
         /// The start program's path: native layer, service, Start; then a client of the control bus
         /// pings the running service and stops it, and the service reports it stopped.
         /// </summary>
