@@ -87,9 +87,10 @@ namespace EvteFen
             return TryListen(0, out var freePort) ? freePort : port;
         }
 
-        /// <summary>The action name of an adjustment used as a command (see ServiceStrings.IsAdjustmentAsCommand).</summary>
+        /// <summary>The action name of an adjustment used as a command: "AdjustmentAsCommand___Command___" followed by the
+        /// adjustment's action name, which is thus its action parameter (see ServiceStrings.IsAdjustmentAsCommand).</summary>
         public static String CreateAdjustmentAsCommandActionName(String adjustmentActionName)
-            => ServiceStrings.AdjustmentAsCommand + ActionString.PluginNamePartSeparator + adjustmentActionName;
+            => ActionString.ToString(ServiceStrings.AdjustmentAsCommand, ServiceStrings.Command, adjustmentActionName);
 
         public static String CreateAdjustmentAsCommandFolderActionName(String folderActionName)
             => ServiceStrings.AdjustmentAsCommandFolder + ActionString.PluginNamePartSeparator + folderActionName;

@@ -129,7 +129,7 @@ namespace EvteFen
         public const String UpdateAvailableTitle = "Update available";
         public const String UpdateAvailableMessage = "A new version of the Zalbevan software is available.";
 
-        private const String AdjustmentAsCommandPrefix = AdjustmentAsCommand + ActionString.PluginNamePartSeparator;
+        private const String AdjustmentAsCommandPrefix = AdjustmentAsCommand + ActionString.PluginNamePartSeparator + Command + ActionString.PluginNamePartSeparator;
 
         // Plugins
 
@@ -160,8 +160,8 @@ namespace EvteFen
             => actionString != null && (actionString.ActionName.EqualsNoCase(Macro) || actionString.ActionName.EqualsNoCase(MacroAction)
                 || actionString.ActionName.EqualsNoCase(MacroCommand) || actionString.ActionName.EqualsNoCase(MacroAdjustment));
 
-        // Adjustments used as commands: the adjustment's action name behind the plugin name AdjustmentAsCommand
-        // (see ServiceHelpers.CreateAdjustmentAsCommandActionName).
+        // Adjustments used as commands: the adjustment's action name is the action parameter of AdjustmentAsCommand___Command,
+        // where the callers read it (see ServiceHelpers.CreateAdjustmentAsCommandActionName).
 
         public static Boolean IsAdjustmentAsCommand(String actionString) => actionString.StartsWithNoCase(AdjustmentAsCommandPrefix);
 

@@ -54,6 +54,11 @@ namespace Zalbevan.Tests.Devices
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
                     // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
                     Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10"));
+
+                    // Key 1 as the volume adjustment used as a command: its press opens the adjustment's keys on the device.
+                    Assert.True(page.SetActionName(0, DeviceControlActionType.Button, global::EvteFen.ServiceHelpers.CreateAdjustmentAsCommandActionName("DefaultMac___volume")));
+                    File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
+                    Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 is ProfileState70AdjustmentAsCommand, TimeSpan.FromSeconds(10)), "the adjustment's keys are not shown");
                 });
             }
             finally
