@@ -151,6 +151,9 @@ namespace Zalbevan.Tests.Host004
             // Ctrl+C (SIGINT) ends the host's wait: it cleans up and returns 0 (without its handler SIGINT gives 130).
             RunWithHost((channel, host, server) =>
             {
+                // A relayed frame tells that the host reads its input, after its Ctrl+C handler is set.
+                WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"TabActivated\"}");
+                Assert.True(channel.Requests.TryTake(out _, TimeSpan.FromSeconds(10)), "the host did not relay a frame");
                 Process.Start("kill", $"-INT {host.Id}").WaitForExit();
                 Assert.True(host.WaitForExit(15000), "the host did not end on Ctrl+C");
                 Assert.Equal(0, host.ExitCode);
