@@ -159,7 +159,8 @@ namespace Zalbevan.Tests.PluginJobs
             var crashReports = Path.Combine(this._service.DataDirectory, "PluginCrashReports");
             Directory.CreateDirectory(crashReports);
             File.WriteAllText(Path.Combine(crashReports, "ShortcutEditorPlugin.dll.loading"), "");
-            this.ProcessUrl("zalbevan://plugin/ShortcutEditor/reload");
+            // Its assembly is written anew (as its developer's build writes it): the service reloads the plugin.
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll"), this._service.DataFiles("ShortcutEditorPlugin.dll").Single(), true);
             WaitUntil(() => this.FindPlugin("ShortcutEditor") is JObject plugin && !(Boolean)plugin["IsEnabled"], "the crashed plugin is listed disabled");
 
             Assert.True((Boolean)this._service.Call("enablePlugin", new { pluginName = "ShortcutEditor" }));

@@ -7,8 +7,8 @@ namespace EvteFen
     /// <summary>
     /// A plugin as the plugin manager holds it: the plugin object, the metadata of its package, the
     /// assembly load context it was loaded into (none for virtual and disabled plugins), its log, its
-    /// condition and its default action icon. An unloadable plugin's package is watched: a change of
-    /// its assemblies raises <see cref="PluginChanged"/>, on which the manager reloads it.
+    /// condition and its default action icon. An unloadable plugin's assembly folder is watched: a change
+    /// of its assemblies raises <see cref="PluginChanged"/>, on which the manager reloads it.
     /// </summary>
     public sealed class PluginContext
     {
@@ -97,7 +97,8 @@ namespace EvteFen
 
         private void WatchPackage()
         {
-            var directoryPath = this.Plugin.PluginPackage?.PluginPackageDirectoryPath;
+            // The package folder is set on the plugin only after its context is made: the folder of its assembly is watched.
+            var directoryPath = Path.GetDirectoryName(this.Plugin.AssemblyFilePath);
             if (!this.IsUnloadable || this._assemblyLoadContext == null || String.IsNullOrEmpty(directoryPath) || !Directory.Exists(directoryPath))
             {
                 return;
