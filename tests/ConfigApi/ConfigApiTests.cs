@@ -401,6 +401,13 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.True((Boolean)this._service.Call("setCurrentPluginLanguage", new { pluginName = "DefaultMac", language = "en-US" })["Success"]);
             Assert.Contains("DefaultMac", File.ReadAllText(this._service.DataFiles("PluginLanguages.json").Single()));
 
+            // A package URL without its version is refused: an item of the message centre, told to the client, which removes it.
+            Assert.True((Boolean)this._service.Call("processZalbevanUrl", new { url = "zalbevan://install/package:plugin" }));
+            var item = (String)this._service.NextEvent("messageCenterItemAdded")["Data"]["Name"];
+            Assert.Equal(CommonStrings.UrlArgumentsNotValid, (String)this._service.Call("getMessageCenterItems").Single(i => (String)i["Name"] == item)["Message"]);
+            Assert.True((Boolean)this._service.Call("removeMessageCenterItem", new { id = item }));
+            Assert.DoesNotContain(this._service.Call("getMessageCenterItems"), i => (String)i["Name"] == item);
+
             var failed = this._service.Send("setServiceSettings", new { settingName = "noSuchSetting", settingValue = "1" });
             Assert.Equal((Int32)ZalbevanErrorCodes.InvalidParameter, (Int32)failed["ErrorCode"]);
             var noDevice = this._service.Send("setDeviceSettings", new { deviceId = "no-such-device" }, new { backlightLevel = 3 });
