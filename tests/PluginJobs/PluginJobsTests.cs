@@ -47,15 +47,7 @@ namespace Zalbevan.Tests.PluginJobs
             var parsed = this._service.Call("parsePluginPackageFile", new { fileName = package });
             Assert.Equal(("ZbJobsInstall (made by the plugin job tests)", "1.0.0"), ((String)parsed["DisplayName"], (String)parsed["Version"]));
 
-            Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = package }));
-            WaitUntil(() => this.FindPlugin("ZbJobsInstall") != null, "the installed plugin is listed");
-            // The installation's end is told to the websocket client that asked for it (the event carries its client id).
-            JObject finished;
-            do
-            {
-                finished = this._service.NextEvent(ServiceStrings.OnPluginInstallationFinished);
-            }
-            while ((String)finished["Data"]["PluginName"] != "ZbJobsInstall");
+            var finished = this.Install(package, "ZbJobsInstall");
             Assert.Equal(0, (Int32)finished["Data"]["ErrorCode"]);
             Assert.Contains(this._service.DataFiles("LibraryPackage.yaml"), path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsInstall" + Path.DirectorySeparatorChar));
 
@@ -230,10 +222,9 @@ namespace Zalbevan.Tests.PluginJobs
         {
             this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
 
-            // Sent again until it arrives: the plugin may still be reloading from an earlier install of the same package.
             var pluginLog = Path.Combine(this._service.DataDirectory, "Logs", "Plugins", "ShortcutEditor.log");
-            WaitUntil(() => (Boolean)this._service.Call("processZalbevanUrl", new { url = "zalbevan://plugin/ShortcutEditor/url/zbjobs-callback" })
-                && File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("URL callback zbjobs-callback"), "the plugin receives the URL callback");
+            this.ProcessUrl("zalbevan://plugin/ShortcutEditor/url/zbjobs-callback");
+            WaitUntil(() => File.Exists(pluginLog) && File.ReadAllText(pluginLog).Contains("URL callback zbjobs-callback"), "the plugin receives the URL callback");
         }
 
         [Fact]
@@ -274,10 +265,7 @@ namespace Zalbevan.Tests.PluginJobs
         {
             this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
 
-            // The plugin may still be reloading from an earlier install of the same package: asked again until it answers.
-            JToken pages = null;
-            WaitUntil(() => this._service.Send("getDynamicButtonPages", new { pluginName = "ShortcutEditor", modeName = "Default" }) is var answer && !(Boolean)answer["Failed"] && (pages = answer["Data"]).Any(), "the plugin's pages are given");
-            var page = pages.Single();
+            var page = this._service.Call("getDynamicButtonPages", new { pluginName = "ShortcutEditor", modeName = "Default" }).Single();
             Assert.Equal(("ShortcutEditor", "Shortcuts", "Shortcut keys"), ((String)page["PluginName"], (String)page["Name"], (String)page["DisplayName"]));
         }
 
@@ -309,7 +297,8 @@ namespace Zalbevan.Tests.PluginJobs
         public void RemotePluginThatFailsToStart_ItsStatusChangeIsSentToTheClients()
         {
             this.ProvidePluginRuntime();
-            this.Install(PluginPackageFile.CreateRemote(this._service.RootDirectory, "ZbJobsNoHost", Path.Combine(this._service.RootDirectory, "missing", "Host.dll")), "ZbJobsNoHost");
+            // Its status changes while it is installed: the events are read from the install request on.
+            Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = PluginPackageFile.CreateRemote(this._service.RootDirectory, "ZbJobsNoHost", Path.Combine(this._service.RootDirectory, "missing", "Host.dll")) }));
 
             JObject changed;
             do
@@ -345,11 +334,22 @@ namespace Zalbevan.Tests.PluginJobs
             }
         }
 
-        /// <summary>Installs the package from its file and waits until the catalogue lists its plugin.</summary>
-        private void Install(String packagePath, String pluginName)
+        /// <summary>
+        /// Installs the package from its file and waits until the service tells this client that the installation ended
+        /// (the event carries its client id; a plugin installed before goes and the new one is loaded by then), then until
+        /// the catalogue lists its plugin. Answers that event.
+        /// </summary>
+        private JObject Install(String packagePath, String pluginName)
         {
             Assert.True((Boolean)this._service.Call("installPluginFromFile", new { fileName = packagePath }));
+            JObject finished;
+            do
+            {
+                finished = this._service.NextEvent(ServiceStrings.OnPluginInstallationFinished, 30000);
+            }
+            while ((String)finished["Data"]["PluginName"] != pluginName);
             WaitUntil(() => this.FindPlugin(pluginName) != null, $"the installed plugin {pluginName} is listed");
+            return finished;
         }
 
         /// <summary>The URL handler runs the URL in its queue; its result shows in the catalogue and the files.</summary>
