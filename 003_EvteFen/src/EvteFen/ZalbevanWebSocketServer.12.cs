@@ -8,6 +8,7 @@ namespace EvteFen
 
     using EvteFen.Devices.Zalbevan1Devices;
     using EvteFen.Devices.Zalbevan2Devices;
+    using EvteFen.Devices.Zalbevan3Devices;
     using EvteFen.Devices.Zalbevan7Devices;
 
     using WebSocketSharp;
@@ -112,8 +113,9 @@ namespace EvteFen
                 this.SoftwareVersionString = $"{this.SoftwareVersion} (v{Helpers.ZalbevanSoftwareVersion})";
                 this.SoftwareCopyright = Helpers.ZalbevanSoftwareCopyrightString;
 
-                // Connected consoles from the three device managers are appended in a fixed order:
-                // family 1, then family 2, then family 7. The client receives them in that order.
+                // Connected consoles from the four device managers are appended in a fixed order:
+                // family 1, then family 2, then family 7, then the Block family (3). The client
+                // receives them in that order.
                 var connectedZalbevan1Devices = evteFen.EvteFen1.DeviceManager.GetDevices();
                 for (var i = 0; i < connectedZalbevan1Devices.Length; i++)
                 {
@@ -140,6 +142,8 @@ namespace EvteFen
                     }
                     this.ConnectedDevices.Add(new ZalbevanDeviceInfoModel(device));
                 }
+
+                this.ConnectedDevices.AddRange(evteFen.Zalbevan3DeviceManager.GetDevices().Select(device => new ZalbevanDeviceInfoModel(device)));
 
                 var lastSeenDevice = ZalbevanSettings.Instance.GetLastSeenDevice(evteFen);
                 this.LastSeenDevice = lastSeenDevice.ToString();
@@ -180,6 +184,11 @@ namespace EvteFen
 
                         case DeviceState7 state7:
                             DeviceStates.Add(new DeviceState70Model(state7));
+                            break;
+
+                        // The Block family's state has nothing beyond the common model.
+                        case DeviceState30 state30:
+                            this.DeviceStates.Add(new DeviceStateModel(state30));
                             break;
 
                         default:
