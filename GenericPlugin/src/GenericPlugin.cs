@@ -5,7 +5,8 @@ namespace Zalbevan.GenericPlugin
 
     /// <summary>
     /// The generic plugin. It declares the generic actions (GenericActions); the service runs
-    /// macros, navigation, folders and haptics itself, and the plugin runs keys and pauses.
+    /// macros, navigation, folders and haptics itself, and the plugin runs keys and pauses, and
+    /// its action classes (ProcessActions.cs): opening a path, a keystroke, a text.
     /// </summary>
     public class GenericPlugin : SystemPlugin
     {
@@ -20,6 +21,11 @@ namespace Zalbevan.GenericPlugin
         }
 
         public override Boolean IsHiddenPlugin => true;
+
+        /// <summary>
+        /// The native layer of the plugin that runs an action class.
+        /// </summary>
+        internal static INativeMethods GetNativeMethods(Plugin plugin) => ((GenericPlugin)plugin).NativeMethods;
 
         public override void Load()
         {

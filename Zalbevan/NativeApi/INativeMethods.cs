@@ -88,6 +88,11 @@ namespace Zalbevan
 
         NativeApplication GetNativeApplication(String applicationPath);
 
+        /// <summary>
+        /// Opens a file or folder as the desktop does: a folder in a window, a file in its application.
+        /// </summary>
+        void OpenPath(String path);
+
         // Clipboard
 
         void ClipboardSetText(String text);

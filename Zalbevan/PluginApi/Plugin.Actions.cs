@@ -58,11 +58,16 @@ namespace Zalbevan
         public PluginAction[] GetPluginActions(String modeName, Boolean isCommand)
             => this.GetActions().Where(a => a.IsCommand == isCommand && (String.IsNullOrEmpty(modeName) || a.IsModeSupported(modeName))).ToArray();
 
+        /// <summary>
+        /// An action is found by its name in any case; of two names that differ in case only (the
+        /// generic plugin's command and Command), the one written as asked is taken.
+        /// </summary>
         public Boolean TryGetAction(String actionName, out PluginAction action)
         {
             lock (this._actionsLock)
             {
-                action = this._actions.FirstOrDefault(a => String.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase));
+                action = this._actions.FirstOrDefault(a => String.Equals(a.Name, actionName, StringComparison.Ordinal))
+                    ?? this._actions.FirstOrDefault(a => String.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase));
             }
 
             return action != null;
@@ -96,8 +101,8 @@ namespace Zalbevan
         }
 
         /// <summary>
-        /// Adds an action; an action of the same name is replaced. With raiseEvent the service is
-        /// told that the plugin's actions changed.
+        /// Adds an action; an action of the same name (written the same, see TryGetAction) is
+        /// replaced. With raiseEvent the service is told that the plugin's actions changed.
         /// </summary>
         public void AddAction(PluginAction action, Boolean raiseEvent)
         {
@@ -171,7 +176,7 @@ namespace Zalbevan
             action.CheckNullArgument(nameof(action));
             lock (this._actionsLock)
             {
-                this._actions.RemoveAll(a => String.Equals(a.Name, action.Name, StringComparison.OrdinalIgnoreCase));
+                this._actions.RemoveAll(a => String.Equals(a.Name, action.Name, StringComparison.Ordinal));
                 this._actions.Add(action);
             }
 

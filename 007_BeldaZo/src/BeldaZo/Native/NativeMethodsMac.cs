@@ -1853,6 +1853,25 @@ namespace BeldaZo.Native
         /// <returns></returns>
         public NativeApplication GetNativeApplication(String applicationPath) => this.GetApplication(applicationPath);
 
+        /// <summary>
+        /// Opens the file or folder with /usr/bin/open, as the Finder does (a folder in a Finder
+        /// window, a file in its application). The path is the task's one argument: no shell reads it.
+        /// </summary>
+        public void OpenPath(String path)
+        {
+            try
+            {
+#pragma warning disable CA1416
+                using var task = new NSTask { LaunchPath = "/usr/bin/open", Arguments = new[] { path } };
+                task.Launch();
+#pragma warning restore CA1416
+            }
+            catch (Exception ex)
+            {
+                Tracer.Warning(ex, $"NativeMethodsMac.OpenPath '{path}'");
+            }
+        }
+
         #endregion
 
         #region Operating system information
