@@ -44,7 +44,7 @@ namespace Zalbevan.GenericPlugin
 
     /// <summary>
     /// Sends a character as its key (with Shift where the character needs it); its parameter is
-    /// the character's code ("65" for A). A character that no key gives is typed.
+    /// the character's code ("65" for A).
     /// </summary>
     public class KeystrokeCommand : ActionEditorCommand
     {
@@ -70,17 +70,7 @@ namespace Zalbevan.GenericPlugin
                 return false;
             }
 
-            var nativeMethods = GenericPlugin.GetNativeMethods(this.Plugin);
-            var character = (Char)code;
-            if (KeyboardExtensions.GetKeyboardKey(character, ModifierKey.None).VirtualKeyCode == VirtualKeyCode.None)
-            {
-                nativeMethods.SendChar(character);
-            }
-            else
-            {
-                nativeMethods.SendKeyboardShortcut(character);
-            }
-
+            GenericPlugin.GetNativeMethods(this.Plugin).SendKeyboardShortcut((Char)code);
             return true;
         }
     }
