@@ -47,7 +47,7 @@ namespace Zalbevan
         public const String GenericDeviceMacroCommandName = "DeviceMacroCommand";
         public const String GenericDeviceMacroAdjustment = "DeviceMacroAdjustment";
         public const String GenericDeviceMacroAdjustmentDescending = "DeviceMacroAdjustmentDescending";
-        public const String GenericProfileActionName = "ProfileAction";
+        public const String GenericProfileActionName = EvteFen.ServiceStrings.ProfileAction;
         public const String GenericProfileModeAction = "ProfileMode";
         public const String GenericMultiActionName = "MultiAction";
         public const String GenericCancelMultiActionName = "CancelMultiAction";

@@ -108,7 +108,7 @@ namespace EvteFen
         public const String HapticName = "Haptic";
         public const String ConstantIntegerName = "ConstantInteger";
         public const String AxisStatusName = "AxisStatus";
-        public const String AddonTag = "Addon";
+        public const String AddonTag = ProfileAction;
         public const String ProfileActionGlobalIndicator = "$";
         public const String ProfileActionSuperGroupSeparator = "/";
 

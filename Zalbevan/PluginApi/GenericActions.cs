@@ -68,6 +68,7 @@ namespace Zalbevan
             new PluginAction(true, CommandPauseName, "Pause", "Waits before the next step of a macro", null, true, false, null, MacroSuperGroupName, DeviceType.All),
             new PluginAction(true, CommandName, "Command", "Runs a command of the profile", null, true, false, null, MacroSuperGroupName, DeviceType.All),
             new PluginAction(false, AdjustmentName, "Adjustment", "Turns an adjustment of the profile", null, true, false, null, MacroSuperGroupName, DeviceType.All),
+            new PluginAction(true, CommonStrings.GenericProfileActionName, "Profile Action", "Runs an action the profile made from a template", null, true, false, null, DesktopSuperGroupName, DeviceType.All),
             new PluginAction(true, MacroCommandName, "Macro", "Runs a macro", MacroName, true, false, null, MacroSuperGroupName, DeviceType.All),
             new PluginAction(false, MacroAdjustmentName, "Macro Adjustment", "Turns a macro adjustment", MacroName, true, false, null, MacroSuperGroupName, DeviceType.All),
             new PluginAction(true, PageChangeName, "Change Page", "Opens a page (mode/workspace/page)", null, true, false, null, NavigationSuperGroupName, DeviceType.All),
