@@ -100,6 +100,46 @@ namespace Zalbevan.Tests.Devices
                     }
                     while (posted.Kind != "CGEventPost");
                     Assert.Contains("data1=0x100A00", posted.Detail);
+
+                    // The service state answers while the page runs: the Block device is listed, and so is its state.
+                    using (var api = new ConfigApi.ConfigApiService(Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim())))
+                    {
+                        var state = api.Call("getServiceState");
+                        Assert.Contains(state["ConnectedDevices"], device => (String)device["DeviceId"] == "block-1" && (String)device["SerialNumber"] == "S1");
+                        Assert.Contains(state["DeviceStates"], device => (String)device["DeviceId"] == "block-1" && (String)device["ProfileName"] != null);
+                    }
+
+                    // Anything else the page assigns becomes a command of the generic plugin, made on the profile: a
+                    // character is sent as its key (A: key code 0, with the left Shift), a text is typed as is, and an
+                    // existing folder is opened.
+                    var folder = Directory.CreateTempSubdirectory("zb-block-").FullName;
+                    try
+                    {
+                        Assert.True((Boolean)Call("AssignControlAction", new JObject { ["controlId"] = 1, ["actionType"] = "Press", ["actionName"] = "A" }));
+                        Assert.True((Boolean)Call("ButtonEvent", new JObject { ["controlId"] = 1, ["eventType"] = "press" }));
+                        Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "KeyDown keycode=0 flags=0x20002"));
+
+                        Assert.True((Boolean)Call("AssignControlAction", new JObject { ["controlId"] = 2, ["actionType"] = "Press", ["actionName"] = "hello world" }));
+                        Assert.True((Boolean)Call("ButtonEvent", new JObject { ["controlId"] = 2, ["eventType"] = "press" }));
+                        var typed = "";
+                        while (typed != "hello world" && Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", " text=") is { } keyDown)
+                        {
+                            typed += keyDown.Detail.Substring(keyDown.Detail.IndexOf(" text=") + 6, 1);
+                        }
+
+                        Assert.Equal("hello world", typed);
+
+                        Assert.True((Boolean)Call("AssignControlAction", new JObject { ["controlId"] = 3, ["actionType"] = "Press", ["actionName"] = folder }));
+                        Assert.True((Boolean)Call("ButtonEvent", new JObject { ["controlId"] = 3, ["eventType"] = "press" }));
+                        Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "NSTask.Launch", "/usr/bin/open " + folder));
+                    }
+                    finally
+                    {
+                        Directory.Delete(folder);
+                    }
+
+                    // The page's command (a path, above) did not take the place of the macros' Command.
+                    Assert.Equal("Runs a command of the profile", service.PluginManager.GetPluginAction(GenericActions.PluginName, GenericActions.CommandName).Description);
                 });
             }
             finally
