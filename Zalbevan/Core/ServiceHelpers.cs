@@ -92,8 +92,11 @@ namespace EvteFen
         public static String CreateAdjustmentAsCommandActionName(String adjustmentActionName)
             => ActionString.ToString(ServiceStrings.AdjustmentAsCommand, ServiceStrings.Command, adjustmentActionName);
 
+        /// <summary>The action name of a key of an adjustment used as a command: "AdjustmentAsCommandFolder___Command___" followed by
+        /// the key's code, the device id and the code's parameters, which are thus its action parameter, where ActionExecutor and
+        /// ServiceTelemetrySender read them (see ServiceStrings.IsAdjustmentAsCommandFolder).</summary>
         public static String CreateAdjustmentAsCommandFolderActionName(String folderActionName)
-            => ServiceStrings.AdjustmentAsCommandFolder + ActionString.PluginNamePartSeparator + folderActionName;
+            => ActionString.ToString(ServiceStrings.AdjustmentAsCommandFolder, ServiceStrings.Command, folderActionName);
 
         private static Boolean TryListen(Int32 port, out Int32 boundPort)
         {

@@ -1,11 +1,15 @@
 namespace EvteFen;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Timers;
 using Zalbevan;
+using Zalbevan.ServiceRepresentation;
+using EvteFen.Devices.Zalbevan7Devices;
 using Microsoft.Data.Sqlite;
 using Timer = System.Timers.Timer;
 
@@ -31,6 +35,10 @@ public class ActionExecutor {
     private readonly DictionaryNoCase<RegisteredActionEntry> _registeredActions = [];
     private const String CoreRegisteredActionIdPrefix = "@RegisteredAction";
     private SqliteConnection? _registeredActionConnection;
+    /// <summary>
+    /// The adjustment that a device shows as keys, with its reset action, by device id (see ExecuteAdjustmentAsCommandFolderAction).
+    /// </summary>
+    private readonly ConcurrentDictionary<String, (String Adjustment, String Reset)> _adjustmentAsCommandFolders = new();
 
     internal ActionExecutor(EvteFen service, PluginUseTracker dataBase) {
         this._service = service;
@@ -249,6 +257,11 @@ public class ActionExecutor {
             parameter.SetActionString(new ActionString(parameter.ActionString.ActionParameter));
         }
 
+        // The keys of an adjustment used as a command
+        if (ServiceStrings.IsAdjustmentAsCommandFolder(parameter.ActionString)) {
+            return this.ExecuteAdjustmentAsCommandFolderAction(parameter.ActionString.ActionParameter ?? "");
+        }
+
         // Workaround: support for the deprecated profile action command prefix
         if (parameter.ActionString.ActionName.StartsWith((Char)EmbeddedData.GetIntValue(118)) && !ServiceStrings.IsGenericPlugin(parameter.ActionString)) {
             parameter.SetActionString(new ActionString(CommonStrings.GenericPluginName, parameter.ActionString.ActionName, parameter.ActionString.ActionParameter));
@@ -405,6 +418,57 @@ public class ActionExecutor {
                 parameter.DeviceState.CallContextualWheelAdjustmentFallback(adjustmentName);
             }
         }
+    }
+
+    /// <summary>
+    /// Takes what the keys of an adjustment used as a command send (ProfileState70AdjustmentAsCommand, ProfileState20AdjustmentAsCommand):
+    /// the key's code, the device's id and the code's parameters. AddAdjustment keeps the device's adjustment and reset action
+    /// ("|adjustment|reset", or the touch consoles' "AAC_reset/adjustment"), RemoveAdjustment forgets them; the step keys turn the
+    /// adjustment by -1 and +1 and the reset key runs its reset action, as a dial does; the exit key goes back as the device's back
+    /// action does. The other keys do nothing here.
+    /// </summary>
+    private Boolean ExecuteAdjustmentAsCommandFolderAction(String folderAction) {
+        var deviceState = this._service.StateManager.GetDeviceStates()
+            .Where(state => folderAction.Length > 0 && folderAction.Substring(1).StartsWith(state.DeviceInfo.DeviceId, StringComparison.Ordinal))
+            .OrderByDescending(state => state.DeviceInfo.DeviceId.Length).FirstOrDefault();
+        if (deviceState == null) {
+            Tracer.Warning($"Could not find the device of the adjustment-as-command key action = '{folderAction}'");
+            return false;
+        }
+
+        var deviceId = deviceState.DeviceInfo.DeviceId;
+        var parameters = folderAction.Substring(1 + deviceId.Length);
+        var code = (ActionCode)folderAction[0];
+        switch (code) {
+            case ActionCode.AddAdjustment: {
+                    // The reset name may be empty: it is split off at the separator next to it.
+                    var touchConsole = parameters.StartsWith(HelpersSidechannel.FolderActionNamePrefix, StringComparison.Ordinal);
+                    var separator = touchConsole ? parameters.IndexOf('/') : parameters.LastIndexOf('|');
+                    this._adjustmentAsCommandFolders[deviceId] = touchConsole
+                        ? (parameters.Substring(separator + 1), parameters.Substring(HelpersSidechannel.FolderActionNamePrefix.Length, separator - HelpersSidechannel.FolderActionNamePrefix.Length))
+                        : (parameters.Substring(1, separator - 1), parameters.Substring(separator + 1));
+                    break;
+                }
+            case ActionCode.RemoveAdjustment:
+                this._adjustmentAsCommandFolders.TryRemove(deviceId, out _);
+                break;
+            case ActionCode.SelectPrevAction:
+            case ActionCode.SelectNextAction:
+                if (this._adjustmentAsCommandFolders.TryGetValue(deviceId, out var folder)) {
+                    deviceState.SendAction(folder.Adjustment, code == ActionCode.SelectNextAction ? 1 : -1);
+                }
+                break;
+            case ActionCode.ResetAction:
+                if (this._adjustmentAsCommandFolders.TryGetValue(deviceId, out folder)) {
+                    deviceState.SendAction(folder.Reset, 0);
+                }
+                break;
+            case ActionCode.ExitNavigation:
+                deviceState.CallActionFallback(new ActionString(CommonStrings.GenericPluginName, CommonStrings.GenericPageActionBack), 0);
+                break;
+        }
+
+        return true;
     }
 
     private Boolean ExecuteGenericAction(ExecutionRequest parameter, Plugin plugin) {
