@@ -24,6 +24,6 @@ namespace EvteFen
         Folders = 0x4000,
         Plugin = 0x8000,
         Actions = 0x10000,
-        WheelButton = 0x20000,
+        WheelButton = ActionImage, // an action's icon or image changed (ApplicationProfiles): the action-image bit that the device states read
     }
 }
