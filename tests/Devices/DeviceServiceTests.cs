@@ -51,6 +51,10 @@ namespace Zalbevan.Tests.Devices
                     service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
                     Assert.True(SpinWait.SpinUntil(() => File.Exists(imagesFile) && Int32.Parse(File.ReadAllText(imagesFile)) > imagesBefore, TimeSpan.FromSeconds(10)), "no image sent");
 
+                    // A new icon of the key's action, green with a red "Play", is shown on the key (x 2..118 of the screen) without a press.
+                    Assert.True(deviceState.ApplicationProfile.SetActionIcon("DefaultMac___playpause", global::EvteFen.ActionIcon.Create("Play", new BitmapColor(255, 0, 0), new BitmapColor(0, 255, 0))));
+                    Assert.True(SpinWait.SpinUntil(() => ScreenPixel(Path.Combine(agentDirectory, "out", "screen.png"), 10, 10) == SkiaSharp.SKColors.Lime, TimeSpan.FromSeconds(10)), "the new icon is not shown");
+
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
                     // The play key (NX_KEYTYPE_PLAY, 16) posted as a system-defined media key event.
                     Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10"));
@@ -59,11 +63,29 @@ namespace Zalbevan.Tests.Devices
                     Assert.True(page.SetActionName(0, DeviceControlActionType.Button, global::EvteFen.ServiceHelpers.CreateAdjustmentAsCommandActionName("DefaultMac___volume")));
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
                     Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 is ProfileState70AdjustmentAsCommand, TimeSpan.FromSeconds(10)), "the adjustment's keys are not shown");
+
+                    // Its step-forward key (3) turns the volume up (NX_KEYTYPE_SOUND_UP, 0), its step-back key (2) down (NX_KEYTYPE_SOUND_DOWN, 1),
+                    // and its exit key (5) brings the page back.
+                    File.WriteAllText(Path.Combine(agentDirectory, "in", "press-3"), "");
+                    Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0xA00"));
+                    File.WriteAllText(Path.Combine(agentDirectory, "in", "press-2"), "");
+                    Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10A00"));
+                    File.WriteAllText(Path.Combine(agentDirectory, "in", "press-5"), "");
+                    Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 is not ProfileState70AdjustmentAsCommand, TimeSpan.FromSeconds(10)), "the page is not back");
                 });
             }
             finally
             {
                 MacHost.Recorded -= record;
+            }
+        }
+
+        /// <summary>The colour of a pixel of the device's screen as the stand-in wrote it last (none while it writes it).</summary>
+        private static SkiaSharp.SKColor? ScreenPixel(String screenFile, Int32 x, Int32 y)
+        {
+            using (var screen = File.Exists(screenFile) ? SkiaSharp.SKBitmap.Decode(screenFile) : null)
+            {
+                return screen?.GetPixel(x, y);
             }
         }
 
