@@ -63,6 +63,10 @@ namespace Zalbevan.Tests.Devices
                     Assert.True(page.SetActionName(0, DeviceControlActionType.Button, global::EvteFen.ServiceHelpers.CreateAdjustmentAsCommandActionName("DefaultMac___volume")));
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
                     Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 is ProfileState70AdjustmentAsCommand, TimeSpan.FromSeconds(10)), "the adjustment's keys are not shown");
+                    // They are drawn as what they do: the adjustment's name, '-' (flat), '+' (as wide as high) and, volume having no reset, an empty key.
+                    var screenFile = Path.Combine(agentDirectory, "out", "screen.png");
+                    SkiaSharp.SKRectI[] faces = null;
+                    Assert.True(SpinWait.SpinUntil(() => (faces = ScreenFaces(screenFile)) is [{ Width: > 30 }, { Width: > 3, Height: < 5 }, { Width: > 3 } plus, { IsEmpty: true }] && Math.Abs(plus.Width - plus.Height) < 3, TimeSpan.FromSeconds(10)), "the adjustment's keys show " + String.Join(" ", faces ?? []));
 
                     // Its step-forward key (3) turns the volume up (NX_KEYTYPE_SOUND_UP, 0), its step-back key (2) down (NX_KEYTYPE_SOUND_DOWN, 1),
                     // and its exit key (5) brings the page back.
@@ -72,6 +76,8 @@ namespace Zalbevan.Tests.Devices
                     Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10A00"));
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-5"), "");
                     Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 is not ProfileState70AdjustmentAsCommand, TimeSpan.FromSeconds(10)), "the page is not back");
+                    // The page comes back with the adjustment's name on its key.
+                    Assert.True(SpinWait.SpinUntil(() => (faces = ScreenFaces(screenFile)) is [{ Width: > 30 }, { IsEmpty: true }, { IsEmpty: true }, { IsEmpty: true }], TimeSpan.FromSeconds(10)), "the page's keys show " + String.Join(" ", faces ?? []));
                 });
             }
             finally
@@ -86,6 +92,19 @@ namespace Zalbevan.Tests.Devices
             using (var screen = File.Exists(screenFile) ? SkiaSharp.SKBitmap.Decode(screenFile) : null)
             {
                 return screen?.GetPixel(x, y);
+            }
+        }
+
+        /// <summary>The bounds of the white of each of the four screen keys (120 pixels wide) as the stand-in wrote the screen last (none while it writes it).</summary>
+        private static SkiaSharp.SKRectI[] ScreenFaces(String screenFile)
+        {
+            using (var screen = File.Exists(screenFile) ? SkiaSharp.SKBitmap.Decode(screenFile) : null)
+            {
+                return screen == null ? null : Enumerable.Range(0, 4).Select(key =>
+                {
+                    var white = (from x in Enumerable.Range(key * 120, 120) from y in Enumerable.Range(0, screen.Height) where screen.GetPixel(x, y).Red > 128 && screen.GetPixel(x, y).Blue > 128 select (x, y)).ToList();
+                    return white.Count == 0 ? SkiaSharp.SKRectI.Empty : new SkiaSharp.SKRectI(white.Min(p => p.x), white.Min(p => p.y), white.Max(p => p.x) + 1, white.Max(p => p.y) + 1);
+                }).ToArray();
             }
         }
 

@@ -421,11 +421,18 @@ public class ActionExecutor {
     }
 
     /// <summary>
+    /// The adjustment and reset action of the device that an adjustment-as-command key action (code, device id, parameters) names.
+    /// </summary>
+    internal (String Adjustment, String Reset) GetAdjustmentAsCommandFolder(String folderAction)
+        => this._adjustmentAsCommandFolders.Where(folder => folderAction?.Length > 0 && folderAction.Substring(1).StartsWith(folder.Key, StringComparison.Ordinal))
+            .OrderByDescending(folder => folder.Key.Length).FirstOrDefault().Value;
+
+    /// <summary>
     /// Takes what the keys of an adjustment used as a command send (ProfileState70AdjustmentAsCommand, ProfileState20AdjustmentAsCommand):
     /// the key's code, the device's id and the code's parameters. AddAdjustment keeps the device's adjustment and reset action
     /// ("|adjustment|reset", or the touch consoles' "AAC_reset/adjustment"), RemoveAdjustment forgets them; the step keys turn the
     /// adjustment by -1 and +1 and the reset key runs its reset action, as a dial does; the exit key goes back as the device's back
-    /// action does. The other keys do nothing here.
+    /// action does; a change of the adjustment's image draws the device's keys again. The other keys do nothing here.
     /// </summary>
     private Boolean ExecuteAdjustmentAsCommandFolderAction(String folderAction) {
         var deviceState = this._service.StateManager.GetDeviceStates()
@@ -447,6 +454,8 @@ public class ActionExecutor {
                     this._adjustmentAsCommandFolders[deviceId] = touchConsole
                         ? (parameters.Substring(separator + 1), parameters.Substring(HelpersSidechannel.FolderActionNamePrefix.Length, separator - HelpersSidechannel.FolderActionNamePrefix.Length))
                         : (parameters.Substring(1, separator - 1), parameters.Substring(separator + 1));
+                    // The keys are named alike for every adjustment: the images drawn for an earlier one are dropped.
+                    deviceState.ClearImageCache();
                     break;
                 }
             case ActionCode.RemoveAdjustment:
@@ -465,6 +474,10 @@ public class ActionExecutor {
                 break;
             case ActionCode.ExitNavigation:
                 deviceState.CallActionFallback(new ActionString(CommonStrings.GenericPluginName, CommonStrings.GenericPageActionBack), 0);
+                break;
+            case ActionCode.AddAdjustmentSetActionImage:
+                deviceState.ClearImageCache();
+                deviceState.RedrawDevice();
                 break;
         }
 

@@ -220,6 +220,7 @@ namespace EvteFen
                 return defaultValue;
             }
 
+            actionString = ServiceStrings.ExtractAdjustmentAsCommand(actionString, ref actionName);
             if ((applicationProfile == null) || actionString.IsNoAction())
             {
                 return null;
@@ -293,6 +294,21 @@ namespace EvteFen
         public static String GetSpecialActionDisplayName(EvteFen evteFen, ApplicationProfile applicationProfile, ActionString actionString)
         {
             String newPageName = String.Empty;
+
+            // The keys of an adjustment used as a command (ProfileState70AdjustmentAsCommand) are named by what they do.
+            if (ServiceStrings.IsAdjustmentAsCommandFolder(actionString))
+            {
+                String adjustment = evteFen.ActionExecutor.GetAdjustmentAsCommandFolder(actionString.ActionParameter).Adjustment;
+                return (Devices.Zalbevan7Devices.ActionCode)(actionString.ActionParameter?.FirstOrDefault() ?? '\0') switch
+                {
+                    Devices.Zalbevan7Devices.ActionCode.ShowActionName => ApplicationProfileImages.GetActionDisplayName(evteFen, applicationProfile, adjustment, PluginImageSize.None, null),
+                    Devices.Zalbevan7Devices.ActionCode.SelectPrevAction => "-",
+                    Devices.Zalbevan7Devices.ActionCode.SelectNextAction => "+",
+                    Devices.Zalbevan7Devices.ActionCode.ResetAction => evteFen.PluginManager.GetPluginAction(adjustment)?.GetResetDisplayName(),
+                    Devices.Zalbevan7Devices.ActionCode.DoAction => " ",
+                    _ => null,
+                };
+            }
 
             switch (actionString.ActionName)
             {
