@@ -24,8 +24,8 @@ namespace EvteFen
         Copy,
         Cut,
         Paste,
-        Move,
-        COPY_THEN_DELETE,
+        Move = Cut,
+        COPY_THEN_DELETE = Cut,
     }
 
     public static class ProfileActionCopyPasteOperationExtensions
