@@ -129,9 +129,9 @@ namespace EvteFen
 
         private static String CombineActionGroup(String groupName, String targetGroupName, JsonProfileReader transfer, String pastedGroupName)
         {
-            var pasteState = new PasteState { text = pastedGroupName };
+            var pasteState = new PasteState { text = targetGroupName };
             var callSite = new CallSiteHolder { callSites = transfer };
-            var defaultGroup = new DefaultGroupHolder { key = targetGroupName };
+            var defaultGroup = new DefaultGroupHolder { key = pastedGroupName };
             return CombineActionGroup(groupName, ref pasteState, ref callSite, ref defaultGroup);
         }
 
