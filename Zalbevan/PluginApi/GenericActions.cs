@@ -34,9 +34,13 @@ namespace Zalbevan
         /// </summary>
         public const String AdjustmentName = global::EvteFen.ServiceStrings.CommandAdjustment;
 
-        public const String MacroCommandName = global::EvteFen.ServiceStrings.MacroCommand;
+        /// <summary>
+        /// The generic plugin's macro action, which ApplicationProfileMacro.GetActionName gives the
+        /// macro's name as its parameter (Generic___MacroCommand___name), as ActionExecutor reads it.
+        /// </summary>
+        public const String MacroCommandName = PluginName + ActionString.PluginNamePartSeparator + global::EvteFen.ServiceStrings.MacroCommand;
 
-        public const String MacroAdjustmentName = global::EvteFen.ServiceStrings.MacroAdjustment;
+        public const String MacroAdjustmentName = PluginName + ActionString.PluginNamePartSeparator + global::EvteFen.ServiceStrings.MacroAdjustment;
 
         /// <summary>
         /// Waits the parameter's milliseconds (between the steps of a macro).
@@ -69,8 +73,8 @@ namespace Zalbevan
             new PluginAction(true, CommandName, "Command", "Runs a command of the profile", null, true, false, null, MacroSuperGroupName, DeviceType.All),
             new PluginAction(false, AdjustmentName, "Adjustment", "Turns an adjustment of the profile", null, true, false, null, MacroSuperGroupName, DeviceType.All),
             new PluginAction(true, CommonStrings.GenericProfileActionName, "Profile Action", "Runs an action the profile made from a template", null, true, false, null, DesktopSuperGroupName, DeviceType.All),
-            new PluginAction(true, MacroCommandName, "Macro", "Runs a macro", MacroName, true, false, null, MacroSuperGroupName, DeviceType.All),
-            new PluginAction(false, MacroAdjustmentName, "Macro Adjustment", "Turns a macro adjustment", MacroName, true, false, null, MacroSuperGroupName, DeviceType.All),
+            new PluginAction(true, CommonStrings.GenericMacroCommandName, "Macro", "Runs a macro", MacroName, true, false, null, MacroSuperGroupName, DeviceType.All),
+            new PluginAction(false, CommonStrings.GenericMacroAdjustment, "Macro Adjustment", "Turns a macro adjustment", MacroName, true, false, null, MacroSuperGroupName, DeviceType.All),
             new PluginAction(true, PageChangeName, "Change Page", "Opens a page (mode/workspace/page)", null, true, false, null, NavigationSuperGroupName, DeviceType.All),
             new PluginAction(true, WorkspaceChangeName, "Change Workspace", "Opens a workspace (mode/workspace)", null, true, false, null, NavigationSuperGroupName, DeviceType.All),
             new PluginAction(true, GenericFolderActionName, "Open Folder", "Opens a folder of the profile", null, true, false, null, NavigationSuperGroupName, DeviceType.All),

@@ -147,7 +147,7 @@ namespace EvteFen
 
         public static Boolean IsInSuperGroup(this ApplicationProfileMacro macro, String superGroupName)
         {
-            return superGroupName.EqualsNoCase(macro.SuperGroupName);
+            return superGroupName.EqualsNoCase(macro.SuperGroupName ?? GenericActions.MacroSuperGroupName);
         }
 
         /// <summary>

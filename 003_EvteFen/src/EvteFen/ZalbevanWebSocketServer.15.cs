@@ -459,12 +459,9 @@ namespace EvteFen
             /// </summary>
             private static String FixSuperGroupName(String superGroupName)
             {
-                if (!superGroupName.EqualsNoCase(GenericActions.MacroSuperGroupName))
+                if (!superGroupName.EqualsNoCase(GenericActions.MidiSuperGroupName))
                 {
-                    if (!superGroupName.EqualsNoCase(GenericActions.MidiSuperGroupName))
-                    {
-                        return GenericActions.MacroSuperGroupName;
-                    }
+                    return GenericActions.MacroSuperGroupName;
                 }
                 return GenericActions.MidiSuperGroupName;
             }
