@@ -334,6 +334,24 @@ namespace Zalbevan.Tests.ConfigApi
             Assert.Contains("Copied command", this._service.Call("getProfileActions", this.Ids(application, target, new { superGroupName = "Super" })).ToString());
             Assert.Contains("Copied command", File.ReadAllText(this.ProfileFile(application, target)));
 
+            // A cut moves its item: out of the profile into the other one, or into the new group of the same
+            // profile; a copied group lands under the target group.
+            JToken Find(String profileName, String displayName) => this._service.Call("getProfileActions", this.Ids(application, profileName, new { superGroupName = "Desktop" }))["ProfileActions"].SingleOrDefault(item => (String)item["DisplayName"] == displayName);
+            foreach (var text in new[] { "Cut text", "Moved text", "Grouped text" })
+            {
+                this._service.Call("createProfileAction", this.Ids(application, profile, new { templateActionName = "Generic___sendtext", displayName = text, description = "d", groupName = "Texts" }), new Dictionary<String, String> { ["text"] = text });
+            }
+
+            this._service.Call("copyProfileActions", this.Ids(application, profile, new { operation = "Cut" }), new[] { (String)Find(profile, "Cut text")["Name"] });
+            this._service.Call("pasteProfileActions", this.Ids(application, target, new { superGroupName = "Desktop", groupName = "Cut" }));
+            Assert.Equal(new[] { null, "Cut" }, new[] { (String)Find(profile, "Cut text")?["GroupName"], (String)Find(target, "Cut text")?["GroupName"] });
+            this._service.Call("copyProfileActions", this.Ids(application, profile, new { operation = "Cut" }), new[] { (String)Find(profile, "Moved text")["Name"] });
+            this._service.Call("pasteProfileActions", this.Ids(application, profile, new { superGroupName = "Desktop", groupName = "Moved" }));
+            Assert.Equal("Moved", (String)Find(profile, "Moved text")["GroupName"]);
+            this._service.Call("copyProfileActionGroup", this.Ids(application, profile, new { superGroupName = "Desktop", groupName = "Texts", operation = "Copy" }));
+            this._service.Call("pasteProfileActions", this.Ids(application, target, new { superGroupName = "Desktop", groupName = "Group pasted" }));
+            Assert.Equal("Group pasted###Texts", (String)Find(target, "Grouped text")["GroupName"]);
+
             var macro = (String)this._service.Call("createMacroCommand", this.Ids(application, profile), new { DisplayName = "Copied macro", GroupName = "Macros" });
             Assert.True((Boolean)this._service.Call("copyMacro", this.Ids(application, profile, new { macroName = macro })));
             Assert.Equal("Copied macro", (String)this._service.Call("getCopiedMacro")["DisplayName"]);
@@ -342,6 +360,14 @@ namespace Zalbevan.Tests.ConfigApi
             var macros = this._service.Call("getMacroList", this.Ids(application, target));
             Assert.Contains(macros["MacroCommands"], m => (String)m["Name"] == pasted && (String)m["DisplayName"] == "Copied macro");
             Assert.Contains("Copied macro", File.ReadAllText(this.ProfileFile(application, target)));
+
+            // A macro is copied by the name and super group that the profile's actions list gives it, alone and with its group.
+            var listed = this._service.Call("getProfileActions", this.Ids(application, profile, new { superGroupName = "" }))["Macros"].Single();
+            this._service.Call("copyProfileActions", this.Ids(application, profile, new { operation = "Copy" }), new[] { (String)listed["Name"] });
+            this._service.Call("pasteProfileActions", this.Ids(application, target, new { superGroupName = (String)listed["SuperGroupName"], groupName = "Listed" }));
+            this._service.Call("copyProfileActionGroup", this.Ids(application, profile, new { superGroupName = (String)listed["SuperGroupName"], groupName = "Macros", operation = "Copy" }));
+            this._service.Call("pasteProfileActions", this.Ids(application, target, new { superGroupName = (String)listed["SuperGroupName"], groupName = "Listed group" }));
+            Assert.Equal(new[] { "Listed", "Listed group###Macros", "Pasted" }, this._service.Call("getProfileActions", this.Ids(application, target, new { superGroupName = "" }))["Macros"].Where(item => (String)item["SuperGroupName"] == (String)listed["SuperGroupName"]).Select(item => (String)item["GroupName"]).OrderBy(name => name, StringComparer.Ordinal));
         }
 
         [Fact]
