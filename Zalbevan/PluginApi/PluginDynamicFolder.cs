@@ -41,11 +41,11 @@ namespace Zalbevan
     /// </summary>
     public abstract class PluginDynamicFolder
     {
-        public const String NavigateUpActionName = "NavigateUp";
+        public const String NavigateUpActionName = CommonStrings.GenericPluginName + ActionString.PluginNamePartSeparator + CommonStrings.DynamicFolderBack;
 
-        public const String NavigateLeftActionName = "NavigateLeft";
+        public const String NavigateLeftActionName = CommonStrings.GenericPluginName + ActionString.PluginNamePartSeparator + CommonStrings.GenericPageActionGoToPreviousPage;
 
-        public const String NavigateRightActionName = "NavigateRight";
+        public const String NavigateRightActionName = CommonStrings.GenericPluginName + ActionString.PluginNamePartSeparator + CommonStrings.GenericPageActionGoToNextPage;
 
         private Action<String, String, DeviceControlType> _actionNamesChanged;
 
