@@ -57,7 +57,7 @@ namespace Zalbevan
         public const String GenericUnlockAppName = "UnlockApplication";
         public const String GenericLockDefaultAppName = "LockDefaultApplication";
         public const String GenericFollowAppName = "FollowActiveApplication";
-        public const String GenericActivateAppAction = "ActivateApplication";
+        public const String GenericActivateAppAction = GenericActions.ActivatePluginApplicationName;
         public const String GenericConfigurationAction = "OpenConfiguration";
         public const String GenericZalbevanAppAction = "OpenZalbevanApplication";
         public const String GenericSleepName = "Sleep";
