@@ -62,7 +62,7 @@ namespace Zalbevan
 
         private static Func<IEnumerable<PluginInfo>> _getActivatablePlugins;
 
-        private static readonly PluginAction[] Actions =
+        private static readonly PluginAction[] Actions = new[]
         {
             new PluginAction(true, KeyboardKeyName, "Keyboard Key", "Sends a key with modifiers", null, true, false, null, DesktopSuperGroupName, DeviceType.All),
             new PluginAction(true, CommandPauseName, "Pause", "Waits before the next step of a macro", null, true, false, null, MacroSuperGroupName, DeviceType.All),
@@ -76,7 +76,18 @@ namespace Zalbevan
             new PluginAction(true, GenericFolderActionName, "Open Folder", "Opens a folder of the profile", null, true, false, null, NavigationSuperGroupName, DeviceType.All),
             new PluginAction(true, HapticName, "Haptic", "Plays a haptic waveform", null, true, false, null, DesktopSuperGroupName, DeviceType.All),
             new PluginAction(true, ActivatePluginApplicationName, "Activate Application", "Activates or starts a plugin's application", "Applications", true, false, null, DesktopSuperGroupName, DeviceType.All),
-        };
+        }
+        // The generic actions the service runs itself once it finds them here (ActionExecutor, the device states' fallbacks).
+        .Concat(new[]
+        {
+            CommonStrings.GenericPageActionGoToNextPage, CommonStrings.GenericPageActionGoToPreviousPage, CommonStrings.GenericPageActionGoToFirstPage, CommonStrings.GenericPageActionGoToLastPage,
+            CommonStrings.GenericPageActionBack, CommonStrings.DynamicFolderBack, CommonStrings.GenericProfileModeAction, CommonStrings.GenericZalbevanAppAction, CommonStrings.GenericConfigurationAction,
+            CommonStrings.GenericLockUnlockActionName, CommonStrings.GenericUnlockAppName, CommonStrings.GenericLockDefaultAppName, CommonStrings.GenericFollowAppName,
+            CommonStrings.GenericDeviceMacroName, CommonStrings.GenericDeviceMacroCommandName, "Keyboard.Mode",
+        }.Select(name => new PluginAction(true, name, null, null, null, true, false, null, NavigationSuperGroupName, DeviceType.All)))
+        .Concat(new[] { CommonStrings.GenericDeviceMacroAdjustment, CommonStrings.GenericDeviceMacroAdjustmentDescending }
+            .Select(name => new PluginAction(false, name, null, null, null, true, false, null, MacroSuperGroupName, DeviceType.All)))
+        .ToArray();
 
         /// <summary>
         /// Gives the generic actions the plugins whose applications can be activated.
