@@ -4,8 +4,8 @@
 // box of that editor. The service runs the recording of that control and passes the editor's events on (its
 // action-editor session). It also fills a dynamic button page of its own and has a dynamic folder (no plugin of the
 // tree has either): the service gives the page to the configuration window and opens the folder on a device; the
-// folder notes its opening and its buttons in the plugin's log, as it does the URL callbacks
-// (zalbevan://plugin/ShortcutEditor/url/...) it receives.
+// folder notes its opening, closing and its buttons in the plugin's log, as it does the URL callbacks
+// (zalbevan://plugin/ShortcutEditor/url/...) it receives; its button Two turns button One green.
 namespace ShortcutEditorPlugin
 {
     using System;
@@ -53,6 +53,8 @@ namespace ShortcutEditorPlugin
 
     public class ShortcutFolder : PluginDynamicFolder
     {
+        private Boolean _twoRun;
+
         public ShortcutFolder() => this.DisplayName = "Shortcut folder";
 
         // Its navigation (the key that leaves it) on the keys, ahead of its buttons.
@@ -66,6 +68,33 @@ namespace ShortcutEditorPlugin
             return true;
         }
 
-        public override void RunCommand(String actionParameter) => this.Plugin.Log.Info($"Folder button {actionParameter}");
+        public override Boolean Deactivate()
+        {
+            this.Plugin.Log.Info("Folder closed");
+            return true;
+        }
+
+        public override void RunCommand(String actionParameter)
+        {
+            this.Plugin.Log.Info($"Folder button {actionParameter}");
+            if (actionParameter == "Two")
+            {
+                this._twoRun = true;
+                this.CommandImageChanged("One");
+            }
+        }
+
+        // Once button Two has run, button One is green.
+        public override BitmapImage GetCommandImage(String actionParameter, PluginImageSize imageSize)
+        {
+            if (actionParameter != "One" || !this._twoRun)
+            {
+                return null;
+            }
+
+            using var builder = new BitmapBuilder(imageSize);
+            builder.Clear(new BitmapColor(0, 255, 0));
+            return builder.ToImage();
+        }
     }
 }

@@ -270,9 +270,10 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
-        public void DynamicFolder_IsOpenedOnTheDeviceByItsKey_AndItsButtonRuns()
+        public void DynamicFolder_IsOpenedOnTheDeviceByItsKey_ItsButtonRuns_ItsImageChangeIsDrawn_AndItsBackKeyLeavesIt()
         {
             this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "PhotoshopExample", Path.Combine(AppContext.BaseDirectory, "PhotoshopPluginExample.dll")), "PhotoshopExample");
             WaitUntil(() => this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"), "the Zalbevan70 stand-in device is connected");
 
             // The device shows the default application's profile: its first key gets the action that opens the folder.
@@ -283,6 +284,11 @@ namespace Zalbevan.Tests.PluginJobs
             ids["workspaceName"] = (String)mode["Workspaces"][0]["Name"];
             ids["pageName"] = (String)mode["Workspaces"][0]["PressPages"][0]["Name"];
             this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "0", ["actionType"] = "PressRelease", ["actionName"] = "ShortcutEditor___Button folder___ShortcutFolder" });
+            // Its second key activates the Photoshop example's application.
+            this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "1", ["actionType"] = "PressRelease", ["actionName"] = "Generic___ActivatePluginApplication___PhotoshopExample" });
+            // Both keys show their names in full, on two lines (the lower half of each key is lit).
+            WaitUntil(() => this.ScreenShows(screen => new[] { 2, 122 }.All(left => Enumerable.Range(0, 116 * 56).Any(i => screen.GetPixel(left + i % 116, 60 + i / 116).Red > 128))), "the page is drawn");
+            var pageBefore = File.ReadAllBytes(this.ScreenFile);
 
             var pluginLog = Path.Combine(this._service.DataDirectory, "Logs", "Plugins", "ShortcutEditor.log");
             var press = Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "in", "press-1");
@@ -291,6 +297,29 @@ namespace Zalbevan.Tests.PluginJobs
             // The folder's buttons take the keys, after the key that leaves it.
             File.WriteAllText(Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "in", "press-2"), "");
             WaitUntil(() => File.ReadAllText(pluginLog).Contains("Folder button One"), "the folder's first button runs");
+            // Its second button turns the first one green and tells the service so: the first button's key is redrawn.
+            File.WriteAllText(Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "in", "press-3"), "");
+            WaitUntil(() => this.ScreenShows(screen => screen.GetPixel(130, 10) == SkiaSharp.SKColors.Lime), "the folder's image change is drawn");
+
+            // Its back key shows the page from before and deactivates the folder.
+            File.WriteAllText(press, "");
+            WaitUntil(() => File.ReadAllBytes(this.ScreenFile).SequenceEqual(pageBefore) && File.ReadAllText(pluginLog).Contains("Folder closed"), "the back key leaves the folder");
+
+            // The second key activates Photoshop, once it runs behind the Finder.
+            var record = Path.Combine(this._service.TempDirectory, "MacHost.record");
+            File.WriteAllText(Path.Combine(this._service.TempDirectory, "MacHost", "in", "photoshop"), "front com.adobe.Photoshop\nfront com.apple.finder\n");
+            WaitUntil(() => File.ReadAllText(record).Contains("In: front com.apple.finder"), "Photoshop runs behind the Finder");
+            File.WriteAllText(Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "in", "press-2"), "");
+            WaitUntil(() => File.ReadAllText(record).Contains("NSRunningApplication.Activate: com.adobe.Photoshop"), "the key activates Photoshop");
+        }
+
+        private String ScreenFile => Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "out", "screen.png");
+
+        /// <summary>Whether the Zalbevan70 stand-in's screen (keys 1 to 4, 120 pixels wide each), as it wrote it last, passes the test.</summary>
+        private Boolean ScreenShows(Func<SkiaSharp.SKBitmap, Boolean> test)
+        {
+            using var screen = File.Exists(this.ScreenFile) ? SkiaSharp.SKBitmap.Decode(this.ScreenFile) : null;
+            return screen != null && test(screen);
         }
 
         [Fact]
