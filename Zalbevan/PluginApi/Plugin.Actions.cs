@@ -38,11 +38,14 @@ namespace Zalbevan
         /// </summary>
         public IEnumerable<PluginAction> Commands => this.GetActions().Where(a => a.IsCommand);
 
+        /// <summary>
+        /// The plugin's actions, each adjustment with a reset followed by its reset command.
+        /// </summary>
         public PluginAction[] GetActions()
         {
             lock (this._actionsLock)
             {
-                return this._actions.ToArray();
+                return this._actions.SelectMany(a => a.HasReset ? new[] { a, a.CreateResetAction() } : new[] { a }).ToArray();
             }
         }
 
@@ -64,11 +67,9 @@ namespace Zalbevan
         /// </summary>
         public Boolean TryGetAction(String actionName, out PluginAction action)
         {
-            lock (this._actionsLock)
-            {
-                action = this._actions.FirstOrDefault(a => String.Equals(a.Name, actionName, StringComparison.Ordinal))
-                    ?? this._actions.FirstOrDefault(a => String.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase));
-            }
+            var actions = this.GetActions();
+            action = actions.FirstOrDefault(a => String.Equals(a.Name, actionName, StringComparison.Ordinal))
+                ?? actions.FirstOrDefault(a => String.Equals(a.Name, actionName, StringComparison.OrdinalIgnoreCase));
 
             return action != null;
         }
@@ -265,7 +266,8 @@ namespace Zalbevan
         {
             try
             {
-                if (this.TryGetAction(actionName, out var action))
+                // A reset command (listed with its adjustment) runs the adjustment's reset below.
+                if (!PluginAction.IsResetAction(actionName) && this.TryGetAction(actionName, out var action))
                 {
                     switch (action)
                     {

@@ -3,8 +3,8 @@
 // endpoint named by ZALBEVAN_SERVER_URL: it introduces itself with InitConnection (plugin name and the
 // connection id the service handed over), answers the service's requests for its action list, runs its
 // command and adjustment, answers their texts, and ends when the service confirms the plugin's stop.
-// Its plugin has one command ("Count", counts its runs) and one adjustment ("Level", sums its ticks); each
-// run is written to actions.log in the plugin's folder.
+// Its plugin has one command ("Count", counts its runs) and one adjustment ("Level", sums its ticks; its
+// reset, the command "$Reset$Level", sets it back to 0); each run is written to actions.log in the plugin's folder.
 namespace RemotePluginHost
 {
     using System;
@@ -140,6 +140,11 @@ namespace RemotePluginHost
                         ["Commands"] = new JArray(new JObject { ["Name"] = "Count", ["DisplayName"] = "Count", ["Description"] = "Counts its runs", ["GroupName"] = "Remote" }),
                         ["Adjustments"] = new JArray(new JObject { ["Name"] = "Level", ["DisplayName"] = "Level", ["Description"] = "Sums its ticks", ["GroupName"] = "Remote", ["HasReset"] = true }),
                     };
+                    break;
+                case "executeCommand" when "$Reset$Level".Equals((String)parameters["actionId"]):
+                    _level = 0;
+                    Log($"executeCommand $Reset$Level {(String)parameters["actionParameter"]} level={_level}");
+                    response["Data"] = true;
                     break;
                 case "executeCommand":
                     _count++;

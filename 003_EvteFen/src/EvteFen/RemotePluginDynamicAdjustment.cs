@@ -21,6 +21,10 @@ public class RemotePluginDynamicAdjustment : PluginDynamicAdjustment
 
     protected override void ApplyAdjustment(String actionParameter, Int32 diff) => this.remotePluginMessageHandler.ExecuteAdjustment(this.pluginName, this.Name, actionParameter, diff);
     /// <summary>
+    /// The reset is sent to the plugin as the command named after the adjustment ($Reset$Name).
+    /// </summary>
+    protected override void RunCommand(String actionParameter) => this.remotePluginMessageHandler.ExecuteCommand(this.pluginName, this.GetResetActionName(), actionParameter);
+    /// <summary>
     /// Returns false, so encoder events get no custom handling here; turns reach the plugin only
     /// through ApplyAdjustment.
     /// </summary>
