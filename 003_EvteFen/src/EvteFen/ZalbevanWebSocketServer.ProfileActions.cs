@@ -28,12 +28,21 @@ namespace EvteFen
 
             /// <summary>
             /// The template entry of a plugin's profile action: the plugin action (with the
-            /// parameter) offered as a template for new profile actions.
+            /// parameter) offered as a template for new profile actions. The action is named as
+            /// the plugin declares it (without the plugin's name): the plugin that declares a
+            /// profile action of that name gives it.
             /// </summary>
             public static Action2 CreateProfileActionModel(EvteFen service, String actionName, PluginActionParameter parameter)
             {
-                var pluginAction = service?.PluginManager.GetPluginAction(actionName);
-                return pluginAction == null ? null : new CommandActionModel(new ActionString(actionName).PluginName, pluginAction, parameter);
+                foreach (var plugin in service.PluginManager.Plugins)
+                {
+                    if (plugin.TryGetAction(actionName, out var pluginAction) && pluginAction.IsProfileAction && pluginAction.Name == actionName)
+                    {
+                        return new CommandActionModel(plugin.Name, pluginAction, parameter);
+                    }
+                }
+
+                return null;
             }
         }
 
@@ -61,16 +70,17 @@ namespace EvteFen
         {
             foreach (var action in plugin.GetActions().Where(a => !a.IsProfileAction))
             {
-                var parameters = action.HasParameter ? this.evteFen.PluginManager.GetActionParameters(plugin, action.Name) : null;
+                // A reset command is given the parameters of the adjustment it resets.
+                var parameters = action.HasParameter ? this.evteFen.PluginManager.GetActionParameters(plugin, action.GetAdjustmentNameOfResetCommand()) : null;
                 if (parameters == null || parameters.Length == 0)
                 {
-                    yield return new CommandActionModel(plugin.Name, action, null);
+                    yield return CreatePluginActionModel(action, null, plugin);
                     continue;
                 }
 
                 foreach (var parameter in parameters)
                 {
-                    yield return new CommandActionModel(plugin.Name, action, parameter);
+                    yield return CreatePluginActionModel(action, parameter, plugin);
                 }
             }
         }
