@@ -6,8 +6,8 @@ namespace Zalbevan.Tests.PluginJobs
 
     /// <summary>
     /// A plugin package file made for the jobs: a zip (.lplug4) holding metadata/LibraryPackage.yaml and, for a
-    /// virtual plugin, its action list virtual/actions.json (one command with a shortcut), for a native one its
-    /// assembly; not signed.
+    /// virtual plugin, its action list virtual/actions.json (one command with a shortcut, one adjustment with its two
+    /// shortcuts and a reset shortcut), for a native one its assembly; not signed.
     /// </summary>
     internal static class PluginPackageFile
     {
@@ -25,7 +25,8 @@ namespace Zalbevan.Tests.PluginJobs
             => Create(directory, pluginName, version, "pluginType: virtual\n" + (minimumVersion == null ? "" : $"minimumZalbevanVersion: {minimumVersion}\n") + moreYaml,
                 "{ \"Languages\": [ \"en-US\" ], \"GroupNames\": [ \"Tests\" ], " +
                 "\"Commands\": [ { \"Name\": \"Hello\", \"DisplayName\": \"Hello\", \"GroupName\": \"Tests\", \"Shortcuts\": { \"en-US\": \"Ctrl+H\" } } ], " +
-                "\"Adjustments\": [] }");
+                "\"Adjustments\": [ { \"Name\": \"Zoom\", \"DisplayName\": \"Zoom\", \"GroupName\": \"Tests\", \"ShortcutsLeft\": { \"en-US\": \"Ctrl+J\" }, " +
+                "\"ShortcutsRight\": { \"en-US\": \"Ctrl+K\" }, \"ShortcutsReset\": { \"en-US\": \"Ctrl+L\" } } ] }");
 
         /// <summary>A library package of another kind: its metadata and one file of its content.</summary>
         public static String CreateLibrary(String directory, String type, String name, String contentFileName)
