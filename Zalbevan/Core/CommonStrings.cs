@@ -31,7 +31,7 @@ namespace Zalbevan
         // The action that opens a plugin's dynamic folder, as the folder wrapper adds it (PluginWrapperDynamicFolders).
         public const String DynamicFolderActivate = "Button folder";
         public const String DynamicFolderBack = "DynamicFolderBack";
-        public const String GenericPageActionGoToPage = "GoToPage";
+        public const String GenericPageActionGoToPage = EvteFen.ServiceStrings.DeviceChangePageKey;
         public const String GenericPageActionGoToNextPage = "GoToNextPage";
         public const String GenericPageActionGoToPreviousPage = "GoToPreviousPage";
         public const String GenericPageActionGoToFirstPage = "GoToFirstPage";
