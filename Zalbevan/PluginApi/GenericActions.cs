@@ -41,7 +41,7 @@ namespace Zalbevan
         /// <summary>
         /// Waits the parameter's milliseconds (between the steps of a macro).
         /// </summary>
-        public const String CommandPauseName = "Pause";
+        public const String CommandPauseName = CommonStrings.GenericSleepName;
 
         public const String HapticName = global::EvteFen.ServiceStrings.HapticName;
 
