@@ -168,7 +168,7 @@ namespace EvteFen
                 }
             }
 
-            if (actionString.ActionName.EqualsNoCase(ServiceStrings.Macro) || actionName.EqualsNoCase(ServiceStrings.MacroAction))
+            if (actionString.ActionName.EqualsNoCase(ServiceStrings.Macro) || actionString.ActionName.EqualsNoCase(ServiceStrings.MacroCommand) || actionName.EqualsNoCase(ServiceStrings.MacroAction))
             {
                 if (applicationProfile.TryGetMacroAction(actionString.ActionParameter, out ApplicationProfileMacro macro) && (macro is ApplicationProfileMacroMultiCommand multiCommandAction))
                 {
