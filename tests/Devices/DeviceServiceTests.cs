@@ -6,6 +6,8 @@ namespace Zalbevan.Tests.Devices
     using System.Linq;
     using System.Threading;
 
+    using AppKit;
+
     using MacFrameworks;
 
     using Xunit;
@@ -72,6 +74,87 @@ namespace Zalbevan.Tests.Devices
                     Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x10A00"));
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-5"), "");
                     Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 is not ProfileState70AdjustmentAsCommand, TimeSpan.FromSeconds(10)), "the page is not back");
+
+                    // The generic actions on the keys. Key 1 (green) changes to a second page, whose key 1 (the previous page, blue) brings page 1 back.
+                    var screen = Path.Combine(agentDirectory, "out", "screen.png");
+                    void Press(Int32 key) => File.WriteAllText(Path.Combine(agentDirectory, "in", $"press-{key}"), "");
+                    String Generic(String action, String parameter = null) => ActionString.ToString(GenericActions.PluginName, action, parameter);
+                    var profileState = deviceState.ProfileState7;
+                    var page2 = ((ProfileLayout7)deviceState.ApplicationProfile.Layout).CreatePage(profileState.ModeName, profileState.WorkspaceName, ProfileLayoutWorkspace7PageType.Touch, "Page 2");
+                    foreach (var (key, onPage, color) in new[] { (Generic(GenericActions.PageChangeName, $"{profileState.ModeName}/{profileState.WorkspaceName}/{page2.Name}"), page, new BitmapColor(0, 255, 0)), (Generic(CommonStrings.GenericPageActionGoToPreviousPage), page2, new BitmapColor(0, 0, 255)) })
+                    {
+                        Assert.True(onPage.SetActionName(0, DeviceControlActionType.Button, key));
+                        Assert.True(deviceState.ApplicationProfile.SetActionIcon(key, global::EvteFen.ActionIcon.Create("Go", new BitmapColor(255, 0, 0), color)));
+                    }
+
+                    foreach (var face in new[] { SkiaSharp.SKColors.Blue, SkiaSharp.SKColors.Lime })
+                    {
+                        Press(1);
+                        Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screen, 10, 10) == face, TimeSpan.FromSeconds(10)), $"the page of key 1 {face} is not shown");
+                    }
+
+                    // A macro of volume up, the offered pause of 300 ms and play: the two keys are posted at least 300 ms apart.
+                    var macro = new global::EvteFen.ApplicationProfileMacroCommand { Actions = { "DefaultMac___volup", Generic(GenericActions.CommandPauseName, "300"), "DefaultMac___playpause" } };
+                    deviceState.ApplicationProfile.InsertMacroAction(macro, "Macros");
+                    Assert.True(page.SetActionName(1, DeviceControlActionType.Button, Generic(GenericActions.MacroCommandName, macro.Name)));
+                    Press(2);
+                    Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x100A00"));
+                    var lines = File.ReadAllLines(Path.Combine(Helpers.GetZalbevanTempDirectory(), "MacHost.record"));
+                    TimeSpan Posted(String key) => TimeSpan.Parse(lines.Last(line => line.Contains(key)).Substring(0, 12));
+                    Assert.True(Posted("data1=0x100A00 ") - Posted("data1=0xA00 ") >= TimeSpan.FromMilliseconds(300), "no pause");
+
+                    // A multi-state macro's key shows its next state's image (red, blue) after each press.
+                    var toggle = new global::EvteFen.ApplicationProfileMacroMultiCommand { DisplayName = "Toggle", States = { new() { Name = "one", Actions = { "DefaultMac___volup" } }, new() { Name = "two", Actions = { "DefaultMac___volup" } } } };
+                    deviceState.ApplicationProfile.InsertMacroAction(toggle, "Macros");
+                    var toggleKey = Generic(GenericActions.MacroCommandName, toggle.Name);
+                    Assert.True(page.SetActionName(1, DeviceControlActionType.Button, toggleKey));
+                    foreach (var (state, color) in new[] { ("one", new BitmapColor(255, 0, 0)), ("two", new BitmapColor(0, 0, 255)) })
+                    {
+                        using var builder = new BitmapBuilder(90, 90);
+                        builder.Clear(color);
+                        Assert.True(deviceState.ApplicationProfile.SetActionImage(toggleKey, state, builder.ToImage()));
+                    }
+
+                    service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
+                    Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screen, 130, 10) == SkiaSharp.SKColors.Red, TimeSpan.FromSeconds(10)), "the macro's key does not show its first state");
+                    foreach (var face in new[] { SkiaSharp.SKColors.Blue, SkiaSharp.SKColors.Red })
+                    {
+                        Press(2);
+                        Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screen, 130, 10) == face, TimeSpan.FromSeconds(10)), $"the macro's key does not show {face}");
+                    }
+
+                    // The profile-mode key makes the mode current (the generic plugin given one here).
+                    var generic = service.PluginManager.GetPlugin(GenericActions.PluginName);
+                    generic.SetModes(new[] { new PluginMode(GenericActions.PluginName, "Other", "Other", null, false) });
+                    Assert.True(page.SetActionName(1, DeviceControlActionType.Button, Generic(CommonStrings.GenericProfileModeAction, "Other")));
+                    Press(2);
+                    Assert.True(SpinWait.SpinUntil(() => generic.CurrentModeOrSubmode?.Name == "Other", TimeSpan.FromSeconds(10)), "the profile mode is not set");
+
+                    // The lock/unlock key (2) locks the application, which Back (key 3) unlocks; locked again, an application
+                    // brought to the front doesn't switch the device, and a second press unlocks, so that the device follows it.
+                    using var api = new ConfigApi.ConfigApiService(Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim()));
+                    api.Call("createNewApplicationProfile", new { deviceType = "Zalbevan70", processOrBundleName = "com.example.zb7.editor", applicationDisplayName = "Editor", profileDisplayName = "Editor" });
+                    Assert.True(page.SetActionName(1, DeviceControlActionType.Button, Generic(CommonStrings.GenericLockUnlockActionName)));
+                    Assert.True(page.SetActionName(2, DeviceControlActionType.Button, Generic(CommonStrings.GenericPageActionBack)));
+                    var application = deviceState.Application.Name;
+                    Press(2);
+                    api.WaitUntil(() => (String)api.Call("getServiceState")["LockedApplications"]["Zalbevan70"] == application, "the application is not locked", 10);
+                    Press(3);
+                    api.WaitUntil(() => !api.Call("getServiceState")["LockedApplications"].HasValues, "Back does not unlock", 10);
+                    Press(2);
+                    api.WaitUntil(() => api.Call("getServiceState")["LockedApplications"].HasValues, "the application is not locked again", 10);
+                    var editor = NSWorkspace.SharedWorkspace.LaunchApplication(4712, "com.example.zb7.editor", "Editor", "/Applications/Editor.app");
+                    try
+                    {
+                        api.WaitUntil(() => (String)api.Call("getServiceState")["CurrentApplications"]["Zalbevan70"] == "com.example.zb7.editor", "the editor is not in front", 10);
+                        Assert.Equal(application, deviceState.Application.Name);
+                        Press(2);
+                        Assert.True(SpinWait.SpinUntil(() => deviceState.Application.Name == "com.example.zb7.editor", TimeSpan.FromSeconds(10)), "not unlocked");
+                    }
+                    finally
+                    {
+                        editor.Terminate();
+                    }
                 });
             }
             finally
