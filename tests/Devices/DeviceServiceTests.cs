@@ -102,7 +102,7 @@ namespace Zalbevan.Tests.Devices
                     // A macro of volume up, the offered pause of 300 ms and play: the two keys are posted at least 300 ms apart.
                     var macro = new global::EvteFen.ApplicationProfileMacroCommand { Actions = { "DefaultMac___volup", Generic(GenericActions.CommandPauseName, "300"), "DefaultMac___playpause" } };
                     deviceState.ApplicationProfile.InsertMacroAction(macro, "Macros");
-                    Assert.True(page.SetActionName(1, DeviceControlActionType.Button, Generic(GenericActions.MacroCommandName, macro.Name)));
+                    Assert.True(page.SetActionName(1, DeviceControlActionType.Button, macro.GetActionName()));
                     Press(2);
                     Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x100A00"));
                     var lines = File.ReadAllLines(Path.Combine(Helpers.GetZalbevanTempDirectory(), "MacHost.record"));
@@ -112,7 +112,7 @@ namespace Zalbevan.Tests.Devices
                     // A multi-state macro's key shows its next state's image (red, blue) after each press.
                     var toggle = new global::EvteFen.ApplicationProfileMacroMultiCommand { DisplayName = "Toggle", States = { new() { Name = "one", Actions = { "DefaultMac___volup" } }, new() { Name = "two", Actions = { "DefaultMac___volup" } } } };
                     deviceState.ApplicationProfile.InsertMacroAction(toggle, "Macros");
-                    var toggleKey = Generic(GenericActions.MacroCommandName, toggle.Name);
+                    var toggleKey = toggle.GetActionName();
                     Assert.True(page.SetActionName(1, DeviceControlActionType.Button, toggleKey));
                     foreach (var (state, color) in new[] { ("one", new BitmapColor(255, 0, 0)), ("two", new BitmapColor(0, 0, 255)) })
                     {
