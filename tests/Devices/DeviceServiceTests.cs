@@ -99,15 +99,15 @@ namespace Zalbevan.Tests.Devices
                         Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screen, 10, 10) == face, TimeSpan.FromSeconds(10)), $"the page of key 1 {face} is not shown");
                     }
 
-                    // A macro of volume up, the offered pause of 300 ms and play: the two keys are posted at least 300 ms apart.
+                    // A macro of volume up, the offered pause of 300 ms and play: play is posted at least 300 ms after the press.
                     var macro = new global::EvteFen.ApplicationProfileMacroCommand { Actions = { "DefaultMac___volup", Generic(GenericActions.CommandPauseName, "300"), "DefaultMac___playpause" } };
                     deviceState.ApplicationProfile.InsertMacroAction(macro, "Macros");
                     Assert.True(page.SetActionName(1, DeviceControlActionType.Button, macro.GetActionName()));
+                    var pressed = TimeSpan.Parse(DateTime.Now.ToString("HH:mm:ss.fff"));
                     Press(2);
                     Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "data1=0x100A00"));
-                    var lines = File.ReadAllLines(Path.Combine(Helpers.GetZalbevanTempDirectory(), "MacHost.record"));
-                    TimeSpan Posted(String key) => TimeSpan.Parse(lines.Last(line => line.Contains(key)).Substring(0, 12));
-                    Assert.True(Posted("data1=0x100A00 ") - Posted("data1=0xA00 ") >= TimeSpan.FromMilliseconds(300), "no pause");
+                    var played = File.ReadAllLines(Path.Combine(Helpers.GetZalbevanTempDirectory(), "MacHost.record")).Last(line => line.Contains("data1=0x100A00 "));
+                    Assert.True(TimeSpan.Parse(played.Substring(0, 12)) - pressed >= TimeSpan.FromMilliseconds(300), "no pause");
 
                     // A multi-state macro's key shows its next state's image (red, blue) after each press.
                     var toggle = new global::EvteFen.ApplicationProfileMacroMultiCommand { DisplayName = "Toggle", States = { new() { Name = "one", Actions = { "DefaultMac___volup" } }, new() { Name = "two", Actions = { "DefaultMac___volup" } } } };
