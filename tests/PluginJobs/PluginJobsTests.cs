@@ -265,7 +265,10 @@ namespace Zalbevan.Tests.PluginJobs
         {
             this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
 
-            var page = this._service.Call("getDynamicButtonPages", new { pluginName = "ShortcutEditor", modeName = "Default" }).Single();
+            // The plugin fills its page as it loads, which may end after the catalogue lists it.
+            JToken Pages() => this._service.Call("getDynamicButtonPages", new { pluginName = "ShortcutEditor", modeName = "Default" });
+            WaitUntil(() => Pages().Any(), "the plugin's page is given");
+            var page = Pages().Single();
             Assert.Equal(("ShortcutEditor", "Shortcuts", "Shortcut keys"), ((String)page["PluginName"], (String)page["Name"], (String)page["DisplayName"]));
         }
 
