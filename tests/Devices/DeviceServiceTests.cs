@@ -82,7 +82,6 @@ namespace Zalbevan.Tests.Devices
                     Assert.True(SpinWait.SpinUntil(() => (faces = ScreenFaces(screenFile)) is [{ Width: > 30 }, { IsEmpty: true }, { IsEmpty: true }, { IsEmpty: true }], TimeSpan.FromSeconds(10)), "the page's keys show " + String.Join(" ", faces ?? []));
 
                     // The generic actions on the keys. Key 1 (green) changes to a second page, whose key 1 (the previous page, blue) brings page 1 back.
-                    var screen = Path.Combine(agentDirectory, "out", "screen.png");
                     void Press(Int32 key) => File.WriteAllText(Path.Combine(agentDirectory, "in", $"press-{key}"), "");
                     String Generic(String action, String parameter = null) => ActionString.ToString(GenericActions.PluginName, action, parameter);
                     var profileState = deviceState.ProfileState7;
@@ -96,7 +95,7 @@ namespace Zalbevan.Tests.Devices
                     foreach (var face in new[] { SkiaSharp.SKColors.Blue, SkiaSharp.SKColors.Lime })
                     {
                         Press(1);
-                        Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screen, 10, 10) == face, TimeSpan.FromSeconds(10)), $"the page of key 1 {face} is not shown");
+                        Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screenFile, 10, 10) == face, TimeSpan.FromSeconds(10)), $"the page of key 1 {face} is not shown");
                     }
 
                     // A macro of volume up, the offered pause of 300 ms and play: play is posted at least 300 ms after the press.
@@ -122,11 +121,11 @@ namespace Zalbevan.Tests.Devices
                     }
 
                     service.StateManager.RedrawDevices(DeviceType.Zalbevan70);
-                    Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screen, 130, 10) == SkiaSharp.SKColors.Red, TimeSpan.FromSeconds(10)), "the macro's key does not show its first state");
+                    Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screenFile, 130, 10) == SkiaSharp.SKColors.Red, TimeSpan.FromSeconds(10)), "the macro's key does not show its first state");
                     foreach (var face in new[] { SkiaSharp.SKColors.Blue, SkiaSharp.SKColors.Red })
                     {
                         Press(2);
-                        Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screen, 130, 10) == face, TimeSpan.FromSeconds(10)), $"the macro's key does not show {face}");
+                        Assert.True(SpinWait.SpinUntil(() => ScreenPixel(screenFile, 130, 10) == face, TimeSpan.FromSeconds(10)), $"the macro's key does not show {face}");
                     }
 
                     // The profile-mode key makes the mode current (the generic plugin given one here).
