@@ -81,6 +81,16 @@ namespace Zalbevan.Tests.Devices
                     // The page comes back with the adjustment's name on its key.
                     Assert.True(SpinWait.SpinUntil(() => (faces = ScreenFaces(screenFile)) is [{ Width: > 30 }, { IsEmpty: true }, { IsEmpty: true }, { IsEmpty: true }], TimeSpan.FromSeconds(10)), "the page's keys show " + String.Join(" ", faces ?? []));
 
+                    // A virtual plugin's adjustment with a parameter (Zoom) and a reset: its reset key reads the reset as listed, "Zoom" as key 1.
+                    using var api = new ConfigApi.ConfigApiService(Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim()));
+                    api.Call("installPluginFromFile", new { fileName = PluginJobs.PluginPackageFile.CreateVirtual(Helpers.GetZalbevanDataDirectory(), "ZbDevices") });
+                    api.WaitUntil(() => !(Boolean)api.Send("getPluginActions", new { pluginName = "ZbDevices" })["Failed"], "the virtual plugin's actions are not listed", 10);
+                    Assert.True(page.SetActionName(0, DeviceControlActionType.Button, global::EvteFen.ServiceHelpers.CreateAdjustmentAsCommandActionName("ZbDevices___DynamicAdjustment___Zoom")));
+                    File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
+                    Assert.True(SpinWait.SpinUntil(() => (faces = ScreenFaces(screenFile)) is [{ Width: > 30 } zoom, _, _, { } reset] && reset.Size == zoom.Size, TimeSpan.FromSeconds(10)), "the adjustment's keys show " + String.Join(" ", faces ?? []));
+                    File.WriteAllText(Path.Combine(agentDirectory, "in", "press-5"), "");
+                    Assert.True(SpinWait.SpinUntil(() => deviceState.ProfileState7 is not ProfileState70AdjustmentAsCommand, TimeSpan.FromSeconds(10)), "the page is not back");
+
                     // The generic actions on the keys. Key 1 (green) changes to a second page, whose key 1 (the previous page, blue) brings page 1 back.
                     void Press(Int32 key) => File.WriteAllText(Path.Combine(agentDirectory, "in", $"press-{key}"), "");
                     String Generic(String action, String parameter = null) => ActionString.ToString(GenericActions.PluginName, action, parameter);
@@ -137,7 +147,6 @@ namespace Zalbevan.Tests.Devices
 
                     // The lock/unlock key (2) locks the application, which Back (key 3) unlocks; locked again, an application
                     // brought to the front doesn't switch the device, and a second press unlocks, so that the device follows it.
-                    using var api = new ConfigApi.ConfigApiService(Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim()));
                     api.Call("createNewApplicationProfile", new { deviceType = "Zalbevan70", processOrBundleName = "com.example.zb7.editor", applicationDisplayName = "Editor", profileDisplayName = "Editor" });
                     Assert.True(page.SetActionName(1, DeviceControlActionType.Button, Generic(CommonStrings.GenericLockUnlockActionName)));
                     Assert.True(page.SetActionName(2, DeviceControlActionType.Button, Generic(CommonStrings.GenericPageActionBack)));

@@ -299,12 +299,15 @@ namespace EvteFen
             if (ServiceStrings.IsAdjustmentAsCommandFolder(actionString))
             {
                 String adjustment = evteFen.ActionExecutor.GetAdjustmentAsCommandFolder(actionString.ActionParameter).Adjustment;
+                ActionString adjustmentString = new ActionString(adjustment);
                 return (Devices.Zalbevan7Devices.ActionCode)(actionString.ActionParameter?.FirstOrDefault() ?? '\0') switch
                 {
                     Devices.Zalbevan7Devices.ActionCode.ShowActionName => ApplicationProfileImages.GetActionDisplayName(evteFen, applicationProfile, adjustment, PluginImageSize.None, null),
                     Devices.Zalbevan7Devices.ActionCode.SelectPrevAction => "-",
                     Devices.Zalbevan7Devices.ActionCode.SelectNextAction => "+",
-                    Devices.Zalbevan7Devices.ActionCode.ResetAction => evteFen.PluginManager.GetPluginAction(adjustment)?.GetResetDisplayName(),
+                    Devices.Zalbevan7Devices.ActionCode.ResetAction => evteFen.PluginManager.GetPluginAction(adjustmentString) is { } pluginAction
+                        ? (evteFen.PluginManager.GetPlugin(adjustmentString.PluginName).GetActionParameter(pluginAction.Name, adjustmentString.ActionParameter)?.GetDisplayName(pluginAction.CreateResetAction()) ?? pluginAction.GetResetDisplayName())
+                        : null,
                     Devices.Zalbevan7Devices.ActionCode.DoAction => " ",
                     _ => null,
                 };
