@@ -351,6 +351,10 @@ namespace Zalbevan.Tests.ConfigApi
             this._service.Call("copyProfileActionGroup", this.Ids(application, profile, new { superGroupName = "Desktop", groupName = "Texts", operation = "Copy" }));
             this._service.Call("pasteProfileActions", this.Ids(application, target, new { superGroupName = "Desktop", groupName = "Group pasted" }));
             Assert.Equal("Group pasted###Texts", (String)Find(target, "Grouped text")["GroupName"]);
+            // A cut onto a name the target already holds (the copied group's item) leaves the source all the same.
+            this._service.Call("copyProfileActions", this.Ids(application, profile, new { operation = "Cut" }), new[] { (String)Find(profile, "Grouped text")["Name"] });
+            this._service.Call("pasteProfileActions", this.Ids(application, target, new { superGroupName = "Desktop", groupName = "Cut again" }));
+            Assert.Null(Find(profile, "Grouped text"));
 
             var macro = (String)this._service.Call("createMacroCommand", this.Ids(application, profile), new { DisplayName = "Copied macro", GroupName = "Macros" });
             Assert.True((Boolean)this._service.Call("copyMacro", this.Ids(application, profile, new { macroName = macro })));

@@ -278,9 +278,10 @@ namespace EvteFen
                         }
                         else
                         {
+                            var actionName = ppa.ProfileAction2.Name;
                             if (PasteProfileAction2(ap, groupNameEffective, guid, ppa))
                             {
-                                apo!.DeleteProfileAction(ppa.ProfileAction2.Name);
+                                apo!.DeleteProfileAction(actionName);
                                 count++;
                             }
                         }
