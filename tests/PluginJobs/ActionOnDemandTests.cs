@@ -66,6 +66,8 @@ namespace Zalbevan.Tests.PluginJobs
                 service.Call("createProfileAdjustment", new JObject(ids) { ["actionName"] = actionNames.Single(name => name.EndsWith("___Level")), ["parameterName"] = "", ["displayName"] = "Level", ["description"] = "d" });
                 var templates = service.Call("getPluginProfileData2", new JObject(ids) { ["pluginName"] = GenericActions.PluginName })["ProfileActionTemplates"];
                 Assert.Equal(new[] { "Generic___command", "Generic___keystroke", "Generic___sendtext" }, templates.Select(template => (String)(template as JObject)?["Name"]).OrderBy(name => name, StringComparer.Ordinal));
+                // The profile's own lists give the default plugin's template once (the default plugin is no additional plugin).
+                Assert.Single(service.Call("getProfileData2", ids)["ProfileActionTemplates"], template => (String)template["Name"] == "DefaultMac___ExecuteAppleScript");
 
                 // The generic plugin's key action, with the key as the action editor keeps it, posts the shortcut to macOS.
                 var shortcut = new ActionEditorKeyboardKeyParameter(new KeyboardKey(VirtualKeyCode.C, ModifierKey.Command), 0, null, null).ToString();

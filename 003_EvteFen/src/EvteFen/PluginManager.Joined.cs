@@ -156,11 +156,11 @@ namespace EvteFen
 
         /// <summary>
         /// A plugin whose actions every profile of the device type may use besides those of its
-        /// application's plugin: a visible plugin that serves no application (the default plugin among
-        /// them), other than the generic plugin, that supports the device type.
+        /// application's plugin: a visible plugin that serves no application, other than the generic
+        /// and the default plugin, that supports the device type.
         /// </summary>
         private Boolean IsAdditionalPlugin(Plugin plugin, DeviceType deviceType)
-            => !plugin.IsHiddenPlugin && plugin.HasNoApplication && !ServiceStrings.IsGenericPlugin(plugin) && this.IsPluginSupportedByDevice(plugin, deviceType);
+            => !plugin.IsHiddenPlugin && plugin.HasNoApplication && !ServiceStrings.IsGenericPlugin(plugin) && !ServiceStrings.IsDefaultPlugin(plugin) && this.IsPluginSupportedByDevice(plugin, deviceType);
 
         /// <summary>
         /// A disabled plugin is listed (so that its state can be shown and changed) when the load asks
