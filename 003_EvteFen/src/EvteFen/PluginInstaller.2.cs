@@ -314,8 +314,8 @@ public class PluginInstaller : EvteFenManagerBase
     {
         this._packageDownloader = new PluginInstallerPackageDownloader(evteFen);
         // Requests that IsSameAs an already queued one are collapsed, so repeated clicks do not
-        // queue the same install twice.
-        this._operationsQueue = new BackgroundQueueUnique<InstallationRequest>(this.ProcessBackgroundQueueItem, "LW_PluginInstaller", (a, b) => a.IsSameAs(b));
+        // queue the same install twice. Each operation holds the plugin manager, so that no reload of a plugin runs inside it.
+        this._operationsQueue = new BackgroundQueueUnique<InstallationRequest>(request => { lock (this.EvteFen.PluginManager) { this.ProcessBackgroundQueueItem(request); } }, "LW_PluginInstaller", (a, b) => a.IsSameAs(b));
         this.ApplicationsToClose = new PluginApplicationsToClose(evteFen);
     }
 

@@ -4,6 +4,7 @@ namespace EvteFen
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using System.Runtime.CompilerServices;
 
     public partial class PluginManager
     {
@@ -40,6 +41,10 @@ namespace EvteFen
             this.ReloadSecondaryPlugin(e.PluginName);
         }
 
+        // One reload at a time, and none inside an operation of the installer, which holds the manager as well: a load of
+        // the plugin between the installer's removal of it and its load of the new copy finds its files gone or half copied,
+        // or the crash marker of the other load, and leaves the plugin disabled.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public Boolean ReloadSecondaryPlugin(String pluginName)
         {
             Tracer.Trace($"{nameof(this.ReloadSecondaryPlugin)}: PluginName=\"{pluginName}\", Calling");
