@@ -164,12 +164,15 @@ namespace Zalbevan.Tests.PluginJobs
         {
             this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsUnsafe"), "ZbJobsUnsafe");
 
-            // The developer profile of the service: a setting in the service's settings file.
+            // The developer profile of the service: a setting in the service's settings file. The plugin management clients
+            // are told once the service has reloaded its plugins for it (the tests after this one find them loaded).
+            using var pluginManagement = new Cloud.CloudServiceTests.ChannelMessages(ServiceStrings.PluginManagementChannelName);
+            pluginManagement.Call("GetDeveloperMode");
             this.ProcessUrl("zalbevan://developer/profile-on");
             WaitUntil(() => this._service.DataFiles("Settings.json").Any(IsDeveloperModeOn), "developer mode is on in the settings");
+            pluginManagement.Take(message => message.Name == ServiceStrings.DeveloperModeChanged, "the change of developer mode");
 
             // The outcome of an approval is told to the plugin management clients: the installed plugin is allowed, an unknown one not.
-            using var pluginManagement = new Cloud.CloudServiceTests.ChannelMessages(ServiceStrings.PluginManagementChannelName);
             pluginManagement.Send("AllowUnsafePlugins", new[] { "ZbJobsUnsafe", "ZbJobsNoSuchPlugin" });
             var outcome = (JObject)pluginManagement.Take(message => message.Name == ServiceStrings.UnsafePluginAllowedEvent, "the approval's outcome").Data;
             Assert.Equal(new[] { "ZbJobsUnsafe" }, outcome["allowedPaths"].Values<String>());
@@ -265,10 +268,7 @@ namespace Zalbevan.Tests.PluginJobs
         {
             this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
 
-            // The plugin fills its page as it loads, which may end after the catalogue lists it.
-            JToken Pages() => this._service.Call("getDynamicButtonPages", new { pluginName = "ShortcutEditor", modeName = "Default" });
-            WaitUntil(() => Pages().Any(), "the plugin's page is given");
-            var page = Pages().Single();
+            var page = this._service.Call("getDynamicButtonPages", new { pluginName = "ShortcutEditor", modeName = "Default" }).Single();
             Assert.Equal(("ShortcutEditor", "Shortcuts", "Shortcut keys"), ((String)page["PluginName"], (String)page["Name"], (String)page["DisplayName"]));
         }
 
