@@ -84,7 +84,7 @@ namespace Zalbevan.Tests.Devices
                     // A virtual plugin's adjustment with a parameter (Zoom) and a reset: its reset key reads the reset as listed, "Zoom" as key 1.
                     using var api = new ConfigApi.ConfigApiService(Int32.Parse(File.ReadAllText(global::EvteFen.ZalbevanWebSocketServer.GetPortFileName()).Trim()));
                     api.Call("installPluginFromFile", new { fileName = PluginJobs.PluginPackageFile.CreateVirtual(Helpers.GetZalbevanDataDirectory(), "ZbDevices") });
-                    api.WaitUntil(() => !(Boolean)api.Send("getPluginActions", new { pluginName = "ZbDevices" })["Failed"], "the virtual plugin's actions are not listed", 10);
+                    api.WaitUntil(() => !(Boolean)api.Send("getPluginActions", new { pluginName = "ZbDevices" })["Failed"], "the virtual plugin's actions are listed");
                     Assert.True(page.SetActionName(0, DeviceControlActionType.Button, global::EvteFen.ServiceHelpers.CreateAdjustmentAsCommandActionName("ZbDevices___DynamicAdjustment___Zoom")));
                     File.WriteAllText(Path.Combine(agentDirectory, "in", "press-1"), "");
                     Assert.True(SpinWait.SpinUntil(() => (faces = ScreenFaces(screenFile)) is [{ Width: > 30 } zoom, _, _, { } reset] && reset.Size == zoom.Size, TimeSpan.FromSeconds(10)), "the adjustment's keys show " + String.Join(" ", faces ?? []));
