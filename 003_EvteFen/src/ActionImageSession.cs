@@ -95,6 +95,10 @@ internal sealed class ActionImageSession : IDisposable
         {
             Tracer.Error($"Connection to MultiIconRenderer failed. serverName={this.BinaryServerName}");
             this._binaryClient.Disconnect();
+            lock (this._updateGate)
+            {
+                this._stopped = true;
+            }
             return false;
         }
 

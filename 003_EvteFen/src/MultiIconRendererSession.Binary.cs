@@ -57,12 +57,15 @@ internal sealed class MultiIconRendererSession : IDisposable
             this._sessionStopped = false;
         }
 
-        // The stopped flag is already false here; if connecting fails the method returns without
-        // setting it back, so a later Start returns false.
+        // If connecting fails, the stopped flag is set back, so a later Start can try again.
         if (!this._binaryServer.Connect(this.BinaryServerName))
         {
             Tracer.Error("Failed to connect to Binary Client " + this.BinaryServerName);
             this._binaryServer.Disconnect();
+            lock (_threadSynchronization)
+            {
+                this._sessionStopped = true;
+            }
             return false;
         }
 
