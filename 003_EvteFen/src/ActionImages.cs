@@ -7,8 +7,8 @@ using EvteFen;
 
 internal static class ActionImages
 {
-    private static readonly ConcurrentDictionary<Int64, Byte[]> _unknownImagesCache = new();
-    private static readonly ConcurrentDictionary<Int64, Byte[]> _emptyImagesCache = new();
+    private static readonly ConcurrentDictionary<(Int64, BitmapImageFormat), Byte[]> _unknownImagesCache = new();
+    private static readonly ConcurrentDictionary<(Int64, BitmapImageFormat), Byte[]> _emptyImagesCache = new();
 
     #region ActionImage
 
@@ -173,7 +173,7 @@ internal static class ActionImages
 
     /// <summary>
     /// Returns null for the idle view so nothing is drawn there. Otherwise the unknown image is
-    /// cached per size hash. Concurrent first calls may build it twice, and the last write wins.
+    /// cached per size hash and format. Concurrent first calls may build it twice, and the last write wins.
     /// </summary>
     public static BitmapImage? GetUnknownBitmap(BitmapImageSize imageSize, ActionImageBuilderFlags flags, BitmapImageFormat format)
     {
@@ -184,13 +184,13 @@ internal static class ActionImages
 
         // The cached bytes are wrapped in a new image on every call, so callers never share one
         // BitmapImage instance.
-        if (ActionImages._unknownImagesCache.TryGetValue(imageSize.Hash, out var unknownImageData))
+        if (ActionImages._unknownImagesCache.TryGetValue((imageSize.Hash, format), out var unknownImageData))
         {
             return BitmapImage.FromArray(unknownImageData);
         }
 
         unknownImageData = Zalbevan.ActionImageBuilder.GetUnknownImage(imageSize.ToPluginImageSize(), false, false, format);
-        ActionImages._unknownImagesCache[imageSize.Hash] = unknownImageData;
+        ActionImages._unknownImagesCache[(imageSize.Hash, format)] = unknownImageData;
         return BitmapImage.FromArray(unknownImageData);
     }
 
@@ -199,13 +199,13 @@ internal static class ActionImages
     /// </summary>
     public static BitmapImage GetEmptyBitmap(BitmapImageSize imageSize, BitmapImageFormat format)
     {
-        if (ActionImages._emptyImagesCache.TryGetValue(imageSize.Hash, out var emptyImageData))
+        if (ActionImages._emptyImagesCache.TryGetValue((imageSize.Hash, format), out var emptyImageData))
         {
             return BitmapImage.FromArray(emptyImageData);
         }
 
         emptyImageData = Zalbevan.ActionImageBuilder.GetEmptyImage(imageSize.ToPluginImageSize(), false, format);
-        ActionImages._emptyImagesCache[imageSize.Hash] = emptyImageData;
+        ActionImages._emptyImagesCache[(imageSize.Hash, format)] = emptyImageData;
         return BitmapImage.FromArray(emptyImageData);
     }
 
