@@ -1330,6 +1330,7 @@ public class ActionExecutor {
 
                 // Check the clickRateLimit value
                 if (!AdjustmentClickRateLimiter.IsValidClickRateLimit(clickRateLimit)) {
+                    this.ExecuteAction(adjustmentString, clicks);
                     return true;
                 }
 
