@@ -1602,7 +1602,7 @@ namespace EvteFen
 
                     if (!AdjustmentClickRateLimiter.IsValidClickRateLimit(clickRateLimit))
                     {
-                        return true;
+                        clickRateLimit = DefaultAdjustmentClickRateLimit;
                     }
 
                     var adjustmentName = adjustmentString.ToString();
