@@ -34,7 +34,7 @@ namespace EvteFen
         }
 
         public void AddControl(Int32 controlIndex, Int32 x, Int32 y)
-            => this._controls[controlIndex] = new AnimatedImageControl(controlIndex, new CanvasArea(x, y, this.Frames.Width, this.Frames.Height, CanvasShape.Ellipse));
+            => this._controls[controlIndex] = new AnimatedImageControl(controlIndex, new CanvasArea(x, y, this.Frames.Width, this.Frames.Height, CanvasShape.Rectangle));
 
         public void RemoveControl(Int32 controlIndex)
             => this._controls.Remove(controlIndex);
