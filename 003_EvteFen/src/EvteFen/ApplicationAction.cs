@@ -106,6 +106,7 @@ namespace EvteFen
             this.ResetCommandName = pluginAction.HasReset
                     ? ActionString.ToString(pluginName, pluginAction.GetResetActionName(), pluginActionParameter.Value)
                     : null;
+            this.ProfileActionType = pluginAction.ProfileActionType;
         }
 
         /// <summary>

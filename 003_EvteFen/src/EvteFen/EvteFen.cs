@@ -237,6 +237,8 @@ namespace EvteFen
 
             // Same logic for both types of parameters: is there a reset command for this action
             this.ResetCommandName = pluginAction.HasReset ? ActionString.ToString(pluginName, pluginAction.GetResetActionName(), pluginActionParameter.Value) : null;
+
+            this.ProfileActionType = pluginAction.ProfileActionType;
         }
 
         /// <summary>
