@@ -80,18 +80,18 @@ namespace EvteFen
                 // skipped to avoid a duplicate key in PluginActions.
                 if (ServiceStrings.IsDefaultPluginName(nativePluginName)) { continue; }
                 if (this.PluginActions.ContainsKey(nativePluginName)) { continue; }
-                if (!evteFen.PluginManager.TryGetPlugin(nativePluginName, out Plugin plugin)) { continue; }
+                if (!evteFen.PluginManager.TryGetPlugin(nativePluginName, out Plugin plugin) || plugin.Modes.Length == 0) { continue; }
 
-                // Additional plugins always use their first mode. The TryGetPlugin check guards
-                // against unknown names, but not against a plugin with no modes.
+                // Additional plugins always use their first mode. Unknown names and plugins with
+                // no modes are skipped.
                 this.AddPluginActions(deviceType, plugin, plugin.Modes[0]);
             }
 
             this.ProfileCommands.AddRange(applicationProfile.ProfileCommands);
             this.ProfileAdjustments.AddRange(applicationProfile.ProfileAdjustments);
-            // Only the command-type profile actions are wrapped here. No matching step exists for
-            // adjustment-type profile actions.
+            // Command-type and adjustment-type profile actions are wrapped into their own lists.
             this.ProfileCommands.AddRange(applicationProfile.ProfileActions.Where(a => a.IsCommand).Select(a => new ApplicationAction(a)));
+            this.ProfileAdjustments.AddRange(applicationProfile.ProfileActions.Where(a => !a.IsCommand).Select(a => new ApplicationAction(a)));
 
             // When no native mode matches, the mode name is null, and GetUserActions then skips
             // mode filtering and returns every macro.
