@@ -98,7 +98,7 @@ namespace EvteFen
                     continue;
                 }
 
-                if (evteFen.PluginManager.TryGetPlugin(pluginName, out var plugin))
+                if (evteFen.PluginManager.TryGetPlugin(pluginName, out var plugin) && (plugin.Modes.Length > 0))
                 {
                     // Additional plugins always use their first mode, not the layout's mode name.
                     this.AddPluginActions(deviceType, plugin, plugin.Modes[0]);
@@ -109,10 +109,10 @@ namespace EvteFen
             this.ProfileCommands.AddRange(applicationProfile.ProfileCommands);
             this.ProfileAdjustments.AddRange(applicationProfile.ProfileAdjustments);
 
-            // Only profile actions that are commands are wrapped here, so ProfileAdjustments holds
-            // just the profile's own adjustments.
+            // Profile actions are wrapped into the commands or the adjustments by their kind.
             var profileActions = applicationProfile.ProfileActions.Where(a => a.IsCommand).Select(a => new ApplicationAction(a));
             this.ProfileCommands.AddRange(profileActions);
+            this.ProfileAdjustments.AddRange(applicationProfile.ProfileActions.Where(a => !a.IsCommand).Select(a => new ApplicationAction(a)));
 
             // The mode name is null when there is no native plugin or mode, and then macros are
             // not filtered by mode.
