@@ -54,17 +54,17 @@ namespace EvteFen
 
         private IEnumerable<ApplicationAction> GetTouchPageLinks()
         {
-            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.TouchPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetTouchPage(mode, workspace).DisplayName, "Touch page", "SelectTouchPage");
+            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.TouchPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetTouchPage(mode, workspace).DisplayName, "SelectTouchPage", "Touch page");
         }
 
         private IEnumerable<ApplicationAction> GetEncoderPageLinks()
         {
-            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.EncoderPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetEncoderPage(mode, workspace).DisplayName, "Encoder page", "SelectEncoderPage");
+            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.EncoderPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetEncoderPage(mode, workspace).DisplayName, "SelectEncoderPage", "Encoder page");
         }
 
         private IEnumerable<ApplicationAction> GetWheelPageLinks()
         {
-            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.WheelPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetWheelPage(mode, workspace).DisplayName, "Wheel page", "SelectWheelPage");
+            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.WheelPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetWheelPage(mode, workspace).DisplayName, "SelectWheelPage", "Wheel page");
         }
 
         private IEnumerable<ApplicationAction> GetPageLinks(Func<ProfileLayoutWorkspace20, IEnumerable<string>> pageNamesSelector, Func<ProfileLayout20, string, string, string> displayNameSelector, string actionName, string category)
