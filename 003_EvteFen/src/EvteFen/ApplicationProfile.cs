@@ -2033,7 +2033,7 @@ namespace EvteFen
                    + separator
                    + fileName.GetKnuthHash().ToString(StringResources.Lookup(55985))
                    + separator
-                   + fileName.GetHashCode().ToString(StringResources.Lookup(55973))
+                   + new string(fileName.Reverse().ToArray()).GetKnuthHash().ToString(StringResources.Lookup(55973))
                    + extension;
         }
 
@@ -2057,10 +2057,11 @@ namespace EvteFen
             var result = false;
             foreach (var fileInfo in enumerateFiles(oldActionName))
             {
-                // Replaces every occurrence of the old name in the full path, including any
-                // directory part that happens to contain it; the target is overwritten if it
-                // exists.
-                var newFilePath = fileInfo.FullName.Replace(oldActionName, newActionName);
+                // Replaces the encoded old name in the file name with the encoded new name; the
+                // target is overwritten if it exists.
+                var oldFileName = FixLongFileName(IoHelpers.ReplaceInvalidFileNameChars(oldActionName), "");
+                var newFileName = FixLongFileName(IoHelpers.ReplaceInvalidFileNameChars(newActionName), "");
+                var newFilePath = Path.Combine(fileInfo.DirectoryName, fileInfo.Name.ReplaceNoCase(oldFileName, newFileName));
                 result |= IoHelpers.MoveFile(fileInfo.FullName, newFilePath, true);
             }
             return result;
@@ -2236,9 +2237,8 @@ namespace EvteFen
                 || (applicationInfo.DeviceType.IsZalbevanCtFamily() && !(Layout is ProfileLayout20)))
             {
                 Tracer.Warning($"Creating new layout for device type {applicationInfo.DeviceType}, application '{applicationInfo.Name}', profile '{Name}'.");
-                // Fix assigns Layout directly, without SetLayout, so the new layout is not
-                // subscribed to Modified.
-                Layout = SupportedDevices.CreateProfileLayout(applicationInfo.DeviceType, applicationInfo.Modes, default(ApplicationProfileFlags));
+                // SetLayout moves the Modified subscription from the old layout to the new one.
+                SetLayout(SupportedDevices.CreateProfileLayout(applicationInfo.DeviceType, applicationInfo.Modes, default(ApplicationProfileFlags)));
                 isFixed = true;
             }
 
@@ -2339,6 +2339,8 @@ namespace EvteFen
                 // metadata paths resolve next to the loaded file rather than to the default
                 // profile directory.
                 applicationProfile._profileDirectoryPath = Path.GetDirectoryName(profileInfoFilePath);
+                applicationProfile._actionColors.Clear();
+                applicationProfile.LoadActionColors();
                 Tracer.Verbose($"Profile loaded from file '{profileInfoFilePath}'.");
                 return true;
             }
