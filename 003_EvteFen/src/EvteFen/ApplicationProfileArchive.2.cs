@@ -231,9 +231,9 @@ namespace EvteFen
                     // The version is derived from the current local time. The third part counts
                     // days since 2024-01-01, and the fourth counts 5-second slots within the day,
                     // ranging from 0 to 17280. For example, 10 days and 10:00:00 after that date
-                    // gives 1.0.10.7200. Convert.ToInt32 rounds to the nearest value, so these
-                    // numbers are rounded rather than truncated.
-                    var daysSinceBase = Convert.ToInt32((now - new DateTime(2024, 1, 1)).TotalDays);
+                    // gives 1.0.10.7200. The day count is truncated, while the slot number is
+                    // rounded to the nearest value by Convert.ToInt32.
+                    var daysSinceBase = (Int32)Math.Floor((now - new DateTime(2024, 1, 1)).TotalDays);
                     var secondsSlot = Convert.ToInt32(now.TimeOfDay.TotalSeconds / 5.0);
                     metadata.Version = $"1.0.{daysSinceBase}.{secondsSlot}";
                     LibraryPackageMetadata.WriteToDirectory(libraryPackageMetadata, temporaryDirectory.DirectoryPath);

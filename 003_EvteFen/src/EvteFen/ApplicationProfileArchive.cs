@@ -301,7 +301,7 @@ namespace EvteFen
                     Name = profile.Name,
                     DisplayName = profile.DisplayName,
                     Description = profile.Description,
-                    Version = $@"{(DateTime.Now - new DateTime(2020, 1, 1)).TotalDays:##}.{DateTime.Now.TimeOfDay.TotalSeconds / 10:000}"
+                    Version = $@"{Math.Floor((DateTime.Now - new DateTime(2020, 1, 1)).TotalDays):##}.{DateTime.Now.TimeOfDay.TotalSeconds / 10:000}"
                 };
                 packageMetadata.WriteToDirectory(tempDirectory.DirectoryPath);
 
