@@ -186,10 +186,6 @@ namespace EvteFen
                 ConvertPageControls(touchPage);
             }
 
-            foreach (var touchPage in mode.TouchPages) {
-                ConvertPageControls(touchPage);
-            }
-
             foreach (var encoderPage in mode.EncoderPages) {
                 ConvertPageControls(encoderPage);
             }
@@ -281,8 +277,8 @@ namespace EvteFen
 
         /// <summary>
         /// Only actions whose parameter starts with Mode=Imported_ are converted, compared without
-        /// regard to case. The new parameter is "Mode=" plus the text after the first five
-        /// characters. For example, "Mode=Imported_A" gives "Mode=Imported_A". Any other action
+        /// regard to case. The new parameter is "Mode=" plus the text after the Mode=Imported_
+        /// prefix. For example, "Mode=Imported_A" gives "Mode=A". Any other action
         /// gives false and a null output.
         /// </summary>
         internal static Boolean TryConvertAction(String actionString, out String convertedString)
@@ -299,7 +295,7 @@ namespace EvteFen
                     break;
                 }
 
-                convertedString = ActionString.ToString(action.PluginName, action.ActionName, "Mode=" + action.ActionParameter.Substring(5));
+                convertedString = ActionString.ToString(action.PluginName, action.ActionName, "Mode=" + action.ActionParameter.Substring("Mode=Imported_".Length));
 
                 return true;
             }
