@@ -157,10 +157,6 @@ public abstract class ApplicationProfileConverter
         {
             ConvertPageActions(modeButtonsPage);
         }
-        foreach (var modeButtonsPage in modePage.TouchPages)
-        {
-            ConvertPageActions(modeButtonsPage);
-        }
         foreach (var modeEncodersPage in modePage.EncoderPages)
         {
             ConvertPageActions(modeEncodersPage);
