@@ -162,7 +162,7 @@ namespace EvteFen
 
             if (evteFen.PluginManager.TryGetPluginActionCurrentStateName(actionString, applicationProfile, out String stateName))
             {
-                if (applicationProfile.TryGetActionImage(actionName, stateName, out BitmapImage actionImage))
+                if ((applicationProfile != null) && applicationProfile.TryGetActionImage(actionName, stateName, out BitmapImage actionImage))
                 {
                     return actionImage;
                 }
@@ -170,7 +170,7 @@ namespace EvteFen
 
             if (actionString.ActionName.EqualsNoCase(ServiceStrings.Macro) || actionString.ActionName.EqualsNoCase(ServiceStrings.MacroCommand) || actionName.EqualsNoCase(ServiceStrings.MacroAction))
             {
-                if (applicationProfile.TryGetMacroAction(actionString.ActionParameter, out ApplicationProfileMacro macro) && (macro is ApplicationProfileMacroMultiCommand multiCommandAction))
+                if ((applicationProfile != null) && applicationProfile.TryGetMacroAction(actionString.ActionParameter, out ApplicationProfileMacro macro) && (macro is ApplicationProfileMacroMultiCommand multiCommandAction))
                 {
                     ApplicationProfileMacroMultiCommandState multiCommandState = null;
                     stateName = actionString.ActionState;
@@ -203,7 +203,7 @@ namespace EvteFen
                 return pluginImage;
             }
 
-            if (actionString.ActionName.EqualsNoCase(ServiceStrings.ProfileAction) && applicationProfile.TryGetProfileAction(actionString.ActionParameter, out ApplicationProfileAction profileAction))
+            if (actionString.ActionName.EqualsNoCase(ServiceStrings.ProfileAction) && (applicationProfile != null) && applicationProfile.TryGetProfileAction(actionString.ActionParameter, out ApplicationProfileAction profileAction))
             {
                 return ApplicationProfileImages.GetActionImage(evteFen, profileState?.Profile, profileState, profileAction.TemplateActionName, preferredImageSize);
             }
