@@ -213,14 +213,14 @@ namespace EvteFen
                 return null;
             }
 
-            if (evteFen.PluginManager.TryGetPluginActionCurrentStateName(parsedActionString, applicationProfile, out var profileActionState) && applicationProfile.TryGetActionImage(actionName, profileActionState, out var profileActualActionImage))
+            if (evteFen.PluginManager.TryGetPluginActionCurrentStateName(parsedActionString, applicationProfile, out var profileActionState) && applicationProfile?.TryGetActionImage(actionName, profileActionState, out var profileActualActionImage) == true)
             {
                 return profileActualActionImage;
             }
 
             if (parsedActionString.ActionName.EqualsNoCase("encoder_press") || actionName.EqualsNoCase(StringResources.GetString(2738)))
             {
-                if (applicationProfile.TryGetMacroAction(parsedActionString.ActionParameter, out var applicationProfileMacro))
+                if (applicationProfile?.TryGetMacroAction(parsedActionString.ActionParameter, out var applicationProfileMacro) == true)
                 {
                     ApplicationProfileMacroMultiCommand applicationProfileMacroMultiCommand = applicationProfileMacro as ApplicationProfileMacroMultiCommand;
                     if (applicationProfileMacroMultiCommand != null)
@@ -264,7 +264,7 @@ namespace EvteFen
                 return pluginImage;
             }
 
-            if (parsedActionString.ActionName.EqualsNoCase("profile_action") && applicationProfile.TryGetProfileAction(parsedActionString.ActionParameter, out var profileAction))
+            if (parsedActionString.ActionName.EqualsNoCase("profile_action") && applicationProfile?.TryGetProfileAction(parsedActionString.ActionParameter, out var profileAction) == true)
             {
                 // The template action is resolved through the whole lookup again, against the
                 // profile of profileState.
