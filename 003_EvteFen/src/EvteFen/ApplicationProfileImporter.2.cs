@@ -111,10 +111,9 @@ namespace EvteFen
             }
             else
             {
-                // valid is set whenever XML was extracted, even if the profile built from it is
-                // null.
+                // valid is set only when a profile was built from the extracted XML.
                 applicationProfile = ApplicationProfileImporter.GetProfileFromConfigurationXml(layoutFileXml, deviceType);
-                valid = true;
+                valid = applicationProfile != null;
             }
 
             return valid;
@@ -166,8 +165,8 @@ namespace EvteFen
             // Load XML configuration file
 
             this.pluginConfig = new PluginConfiguration2();
-            // A parse failure returns null rather than throwing, and the caller still reports the
-            // import as valid.
+            // A parse failure returns null rather than throwing, and the caller reports the import
+            // as not valid.
             if (!this.pluginConfig.LoadXml(configXml))
             {
                 Tracer.Warning("Failed to parse XML in profile file.");
@@ -509,30 +508,30 @@ namespace EvteFen
                                 wheelPage.Parameters[ProfileLayoutWheelPage.C_BackgroundImageIndexKey] = replacementCommand;
                             }
                         }
+                    }
 
-                        if (wheelPage.Parameters.TryGetValue(ProfileLayoutWheelPage.C_ButtonsKey, out var actionString))
+                    if (wheelPage.Parameters.TryGetValue(ProfileLayoutWheelPage.C_ButtonsKey, out var actionString))
+                    {
+                        // Empty entries are dropped here, so a rejoined list can be shorter
+                        // than the original.
+                        var actions = actionString.Split(CommonConsts.UnicodeSeparatorChars, StringSplitOptions.RemoveEmptyEntries);
+                        var changed = false;
+
+                        for (var index = 0; index < actions.Length; index++)
                         {
-                            // Empty entries are dropped here, so a rejoined list can be shorter
-                            // than the original.
-                            var actions = actionString.Split(CommonConsts.UnicodeSeparatorChars, StringSplitOptions.RemoveEmptyEntries);
-                            var changed = false;
-
-                            for (var index = 0; index < actions.Length; index++)
+                            if (this.TryGetReplacement(actions[index], out var replacementCommand))
                             {
-                                if (this.TryGetReplacement(actions[index], out var replacementCommand))
-                                {
-                                    actions[index] = replacementCommand;
-                                    this.replacementCount++;
-                                    changed = true;
-                                }
+                                actions[index] = replacementCommand;
+                                this.replacementCount++;
+                                changed = true;
                             }
+                        }
 
-                            // The parameter is rewritten only when something was replaced, which
-                            // leaves the original text, empty entries included, intact otherwise.
-                            if (changed)
-                            {
-                                wheelPage.Parameters[ProfileLayoutWheelPage.C_ButtonsKey] = String.Join(CommonConsts.UnicodeSeparator, actions);
-                            }
+                        // The parameter is rewritten only when something was replaced, which
+                        // leaves the original text, empty entries included, intact otherwise.
+                        if (changed)
+                        {
+                            wheelPage.Parameters[ProfileLayoutWheelPage.C_ButtonsKey] = String.Join(CommonConsts.UnicodeSeparator, actions);
                         }
                     }
                 }
