@@ -102,7 +102,7 @@ namespace EvteFen
             // Import profile
             applicationProfile = GetProfileFromConfigurationXml(xml, deviceType);
 
-            return true;
+            return applicationProfile != null;
         }
 
         private static String GetLayoutFileXml(String layoutFilePath)
@@ -510,7 +510,7 @@ namespace EvteFen
                         if (wheelPage.Parameters.TryGetValue(s, out var listValue))
                         {
                             var replacementMade = false;
-                            var actions = listValue.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            var actions = listValue.Split(new[] { " AND ", "," }, StringSplitOptions.RemoveEmptyEntries);
 
                             for (var i = 0; i < actions.Length; i++)
                             {
