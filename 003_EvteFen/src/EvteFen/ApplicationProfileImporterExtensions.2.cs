@@ -43,8 +43,8 @@ namespace EvteFen
 
             // Names that mean no action or start with '_' belong to the generic action set, so the
             // given plugin is ignored for them; otherwise a null plugin name falls back to
-            // "Zalbevan". An empty name reaches actionName[0] and throws, because the empty check
-            // only happens on the next line.
+            // "Zalbevan". IsNoAction also takes an empty name, so actionName[0] is read only for a
+            // name that is not empty.
             var actionPluginName = !GenericActionNames.IsNoAction(actionName) && actionName[0] != '_' ? pluginName ?? "Zalbevan" : GenericActions.PluginName;
 
             return ActionString.ToString(actionPluginName, String.IsNullOrEmpty(actionName) ? "No Action" : actionName, actionParameter ?? "");
