@@ -37,7 +37,7 @@ namespace EvteFen
         {
             if (actionName.EqualsNoCase("MakeKeyCursorUpDown"))
             {
-                actionName = "KeyCursorLeftDown";
+                actionName = "KeyCursorUpDown";
             }
             else if (actionName.EqualsNoCase("MakeKeyCursorDownDown"))
             {
