@@ -283,7 +283,7 @@ namespace EvteFen
 
         /// <summary>
         /// A parse error is logged and leaves profileCollection as the empty dictionary set above,
-        /// so the result is still true, with nothing to apply for that mode.
+        /// and the result is false, as for a missing file.
         /// </summary>
         private bool TryLoadLayoutFile(string layoutImportFilePath,out Dictionary<DeviceControl,DeviceLayoutItem> profileCollection)
         {
@@ -301,6 +301,7 @@ namespace EvteFen
             catch (Exception ex)
             {
                 Tracer.Error(ex,$"Exception thrown while deserialising '{layoutImportFilePath}'");
+                return false;
             }
 
             return profileCollection != null;

@@ -274,6 +274,7 @@ public class ApplicationProfilePlusLayoutsImporter
         {
             // A read or parse error is logged and leaves the empty dictionary in place.
             Tracer.Error(exception, "ApplicationProfilePlusLayoutsImporter.TryLoadLayoutFile failed. The file: " + fileName + ".");
+            return false;
         }
 
         return layoutDictionary != null;
