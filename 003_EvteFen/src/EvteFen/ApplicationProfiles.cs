@@ -2329,7 +2329,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
         }
 
         // Longer names become "<length>_<Knuth hash hex>_<string hash hex><extension>".
-        return $"{fileName.Length}_{fileName.GetKnuthHash():X}_{fileName.GetHashCode():X}{fileExtension}";
+        return $"{fileName.Length}_{fileName.GetKnuthHash():X}_{new String(fileName.Reverse().ToArray()).GetKnuthHash():X}{fileExtension}";
     }
 
     /// <summary>
@@ -2355,17 +2355,19 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
     }
 
     /// <summary>
-    /// Every file that the enumerator yields for the old name is moved to a path in which the old
-    /// name is replaced by the new one, overwriting any existing target. Returns true if at least
-    /// one move succeeded.
+    /// Every file that the enumerator yields for the old name is moved to a path in which the
+    /// file name's encoded old name is replaced by the encoded new one, overwriting any existing
+    /// target. Returns true if at least one move succeeded.
     /// </summary>
     private Boolean RenameAllFiles(String oldActionName, String newActionName, Func<String, IEnumerable<FileInfo>> enumerateAllFiles)
     {
         var result = false;
+        var oldFileName = this.FixLongFileName(IoHelpers.ReplaceInvalidFileNameChars(oldActionName), "");
+        var newFileName = this.FixLongFileName(IoHelpers.ReplaceInvalidFileNameChars(newActionName), "");
         foreach (var file in enumerateAllFiles.Invoke(oldActionName))
         {
             var oldFullName = file.FullName;
-            var newFullName = oldFullName.Replace(oldActionName, newActionName);
+            var newFullName = Path.Combine(file.DirectoryName, file.Name.Replace(oldFileName, newFileName));
             result |= IoHelpers.MoveFile(oldFullName, newFullName, overwriteTarget: true);
         }
 
@@ -2555,7 +2557,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
         if (this.Layout == null || (applicationInfo.DeviceType.IsZalbevanOriginalFamily() && !(this.Layout is ProfileLayout10)) || (applicationInfo.DeviceType.IsZalbevanCtFamily() && !(this.Layout is ProfileLayout20)))
         {
             Tracer.Warning($"Unexpected profile layout format for device type '{applicationInfo.DeviceType}', application '{applicationInfo.Name}', profile '{this.Name}'. Creating a new layout.");
-            this.Layout = SupportedDevices.CreateProfileLayout(applicationInfo.DeviceType, applicationInfo.Modes, default);
+            this.SetLayout(SupportedDevices.CreateProfileLayout(applicationInfo.DeviceType, applicationInfo.Modes, default));
             modified = true;
         }
 
@@ -2663,6 +2665,8 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
             }
 
             applicationProfile._overrideProfileDirectoryPath = Path.GetDirectoryName(profileInfoFilePath);
+            applicationProfile._actionColors.Clear();
+            applicationProfile.LoadActionColors();
 
             Tracer.Verbose($"LoadFromFile: ApplicationProfile succesfully initialized from path {profileInfoFilePath}");
         }
