@@ -197,7 +197,7 @@ namespace EvteFen
                 reader.ReadUInt64();
 
                 // 7. Validate message size; return false if longer than the buffer
-                if (messageSize < 0 || buffer.Length < DefaultSize + messageSize)
+                if (messageSize < 0 || buffer.Length - DefaultSize < messageSize)
                 {
                     // A size larger than the remaining bytes is rejected; extra trailing bytes
                     // beyond the declared size are ignored.

@@ -161,7 +161,7 @@ namespace EvteFen
                     return false;
                 }
 
-                if (messageBytes.Length < EmptyMessageSize + messagePayloadSize)
+                if (messageBytes.Length - EmptyMessageSize < messagePayloadSize)
                 {
                     return false;
                 }
