@@ -42,7 +42,10 @@ namespace EvteFen
                 while (this.imageCache.Count >= 74)
                 {
                     var kvp = this.imageCache.ElementAtOrDefault(Helpers.Random.Next(0, this.imageCache.Count));
-                    this.imageCache.TryRemove(kvp.Key, out _);
+                    if (kvp.Key != null)
+                    {
+                        this.imageCache.TryRemove(kvp.Key, out _);
+                    }
                 }
 
                 // The image is stored as bytes and rebuilt on every read, so callers never share
@@ -53,7 +56,7 @@ namespace EvteFen
             {
                 // An invalid image evicts any earlier image stored under the same key instead of
                 // being cached.
-                this.RemoveImage(key);
+                this.imageCache.TryRemove(key, out _);
             }
         }
 
