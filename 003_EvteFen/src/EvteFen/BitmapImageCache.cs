@@ -38,14 +38,14 @@ namespace EvteFen
                 while (this._imageByActionName.Count >= 73)
                 {
                     var imageEntry = this._imageByActionName.ElementAtOrDefault(Helpers.Random.Next(0, this._imageByActionName.Count));
-                    this._imageByActionName.TryRemove(imageEntry.Key, out _);
+                    if (imageEntry.Key != null) this._imageByActionName.TryRemove(imageEntry.Key, out _);
                 }
                 // Stored as bytes; TryGetImage builds a new BitmapImage from them on every hit.
                 this._imageByActionName[key] = bitmapImage.ToArray();
             }
             else
             {
-                this.RemoveImage(key);
+                this._imageByActionName.TryRemove(key, out _);
             }
         }
 
