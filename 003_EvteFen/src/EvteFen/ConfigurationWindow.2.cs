@@ -381,6 +381,7 @@ namespace EvteFen
             else
             {
                 this._running.Remove(configurationWindowType);
+                this._ready.Remove(configurationWindowType);
 
                 if (result)
                 {

@@ -24,8 +24,8 @@ namespace EvteFen
         private readonly HashSet<ConfigurationWindowType> runningConfigurationWindowTypes;
 
         /// <summary>
-        /// A type enters this set only through OnReadyMessageReceived. Start and Stop empty it, so
-        /// every app must report ready again after a restart of this service.
+        /// A type enters this set only through OnReadyMessageReceived. Start, Stop and the app's exit
+        /// take it out, so every app must report ready again after a restart of this service or itself.
         /// </summary>
         private readonly HashSet<ConfigurationWindowType> readyConfigurationWindowTypes;
 
@@ -380,6 +380,7 @@ namespace EvteFen
             else
             {
                 this.runningConfigurationWindowTypes.Remove(configurationWindowType);
+                this.readyConfigurationWindowTypes.Remove(configurationWindowType);
                 if (flag)
                 {
                     SentryErrorMonitoring.AddBreadcrumb("stopped", "ConfigurationWindow.StateChange", new[]
