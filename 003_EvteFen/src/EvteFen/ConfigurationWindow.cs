@@ -299,7 +299,7 @@ namespace EvteFen
             // The event is manual-reset, so a Set that comes before the wait still satisfies it. A
             // Ready for any type releases the wait.
             this.Ready += Signal;
-            this.Open();
+            this.Open(configurationWindowType);
             // Blocks the calling thread. Ready handlers run through BeginInvoke, so the signal
             // comes from another thread.
             Boolean flag = readyEvent.WaitOne(timeout);
