@@ -417,7 +417,7 @@ namespace EvteFen
                             for (var i = 0; i < profileTouchPage.Controls.Length; i++)
                             {
                                 var control = profileTouchPage.Controls[i];
-                                var buttonModel = new NavigationButtonModel(control.ControlCode, control.ActionName, control.FallbackActionName, "touch page navigation", "touch page navigation", "C:\\Users\\jdoe\\Desktop\\Navigation.png", isSwitchingAllowed: control.AllowSwitching);
+                                var buttonModel = new NavigationButtonModel(control.ControlCode, control.ActionName, control.FallbackActionName, "touch page navigation", "touch page navigation", String.Empty, isSwitchingAllowed: control.AllowSwitching);
                                 touchPage.Controls[i] = buttonModel;
                             }
 
@@ -437,7 +437,7 @@ namespace EvteFen
                             for (var i = 0; i < profileEncoderPage.Controls.Length; i++)
                             {
                                 var control = profileEncoderPage.Controls[i];
-                                var encoderModel = new NavigationEncoderModel(control.ControlCode, control.PressActionName, control.FallbackPressActionName, control.RotateActionName, control.FallbackRotateActionName, "encoderpage navigation", "encoderpage navigation", "C:\\Users\\jdoe\\Desktop\\Navigation.png", isPressSwitchingAllowed: control.AllowPressSwitching, isRotateSwitchingAllowed: control.AllowRotateSwitching);
+                                var encoderModel = new NavigationEncoderModel(control.ControlCode, control.PressActionName, control.FallbackPressActionName, control.RotateActionName, control.FallbackRotateActionName, "encoderpage navigation", "encoderpage navigation", String.Empty, isPressSwitchingAllowed: control.AllowPressSwitching, isRotateSwitchingAllowed: control.AllowRotateSwitching);
 
                                 encoderPage.Controls[i] = encoderModel;
                             }
