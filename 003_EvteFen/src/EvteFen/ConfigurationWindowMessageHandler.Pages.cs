@@ -270,7 +270,7 @@ namespace EvteFen
             // Telemetry is sent whether or not the change succeeded. A page number of -1 marks
             // families without page indexes.
             ServiceTelemetrySender.ButtonMap(profileLayout.DeviceType, controlIndex, actionType.ToString(), actionName, pageNumber: -1);
-            return modified ? this.GetEncoderPageModel(profileLayout, modeName, workspaceName) : (object)null;
+            return modified ? GetEncoderPageModel(profileLayout, modeName, workspaceName) : (object)null;
         }
 
         private EncoderPageModel GetEncoderPageModel(ProfileLayout20 profileLayout, string modeName, string pageName)
