@@ -372,7 +372,7 @@ public partial class ContextualWheel : EvteFenManagerBase
 
         // Subscribers and the message handler only hear about changes that involve an active state
         // on either side.
-        if (oldState.IsActive() || newState.IsActive())
+        if (oldState?.IsActive() == true || newState?.IsActive() == true)
         {
             Tracer.Trace($"IsActive: {oldState?.IsActive()}, ApplicationName: {oldState?.ApplicationName}, AdjustmentName: {oldState?.AdjustmentName} -> IsActive: {newState?.IsActive()}, ApplicationName: {newState?.ApplicationName}, AdjustmentName: {newState?.AdjustmentName}");
 
