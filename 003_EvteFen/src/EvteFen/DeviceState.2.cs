@@ -617,14 +617,14 @@ public abstract class DeviceState
     }
 
     /// <summary>
-    /// Every cached state using the replaced profile name takes the new profile, whatever its
-    /// device type; only the redraw is limited to this device type.
+    /// Every cached state using the replaced profile name of the same application and device type
+    /// takes the new profile; only the redraw is limited to this device type.
     /// </summary>
     void OnApplicationProfileReplaced(Object sender, ApplicationProfileReplacedEventArgs e)
     {
         foreach (ProfileState profileState in this.GetProfileStates())
         {
-            if (profileState.Profile.Name.EqualsNoCase(e.ProfileName) && this._evteFen.ProfileManager.TryGetApplicationProfile(e.DeviceType, e.ApplicationName, e.ProfileName, out ApplicationProfile newApplicationProfile))
+            if (e.DeviceType == this.DeviceInfo.Type && profileState.Profile.ApplicationName.EqualsNoCase(e.ApplicationName) && profileState.Profile.Name.EqualsNoCase(e.ProfileName) && this._evteFen.ProfileManager.TryGetApplicationProfile(e.DeviceType, e.ApplicationName, e.ProfileName, out ApplicationProfile newApplicationProfile))
             {
                 profileState.ReplaceApplicationProfile(newApplicationProfile);
             }
@@ -659,7 +659,7 @@ public abstract class DeviceState
     /// </summary>
     public void ReplaceApplicationProfile(ApplicationProfile newApplicationProfile)
     {
-        Boolean updateActiveApplicationProfile = this.ProfileState.Profile.Name.EqualsNoCase(newApplicationProfile.Name);
+        Boolean updateActiveApplicationProfile = newApplicationProfile.DeviceType == this.DeviceInfo.Type && this.ProfileState.Profile.ApplicationName.EqualsNoCase(newApplicationProfile.ApplicationName) && this.ProfileState.Profile.Name.EqualsNoCase(newApplicationProfile.Name);
 
         this.DeleteApplicationProfileStates(newApplicationProfile.ApplicationName);
 
@@ -703,8 +703,8 @@ public abstract class DeviceState
     public void GoToSleep()
     {
         // Runs on a background task so the caller never blocks on sleepLock. IsSleeping is set
-        // under sleepLock before OnGoToSleep is started on its own task, so a second GoToSleep
-        // returns early even while the first OnGoToSleep is still running.
+        // and OnGoToSleep runs under sleepLock, so a second GoToSleep returns early and a
+        // WakeUp waits until OnGoToSleep has finished.
         _ = Helpers.StartNewTask(() =>
         {
             Boolean lockTaken = false;
@@ -726,7 +726,7 @@ public abstract class DeviceState
 
                 this.IsSleeping = true;
 
-                _ = Helpers.StartNewTask(() => this.OnGoToSleep());
+                this.OnGoToSleep();
             }
             catch (Exception ex)
             {
@@ -744,14 +744,14 @@ public abstract class DeviceState
 
     public void WakeUp()
     {
-        // WakeUp takes wakeUpLock, not sleepLock, so a wake can run concurrently with a sleep
-        // request. Unlike GoToSleep, OnWakeUp runs inline and IsSleeping is cleared only after it
+        // WakeUp takes sleepLock, so a wake cannot run concurrently with a sleep request.
+        // OnWakeUp runs inline and IsSleeping is cleared only after it
         // returns, so if OnWakeUp throws the device stays marked as sleeping and a later WakeUp
         // retries.
         _ = Helpers.StartNewTask(() =>
         {
             Boolean lockTaken = false;
-            Monitor.TryEnter(this.wakeUpLock, Timeout.Infinite, ref lockTaken);
+            Monitor.TryEnter(this.sleepLock, Timeout.Infinite, ref lockTaken);
             if (!lockTaken)
             {
                 Tracer.Warning("WakeUp timeout reached while waiting for lock");
@@ -773,7 +773,7 @@ public abstract class DeviceState
             }
             finally
             {
-                Monitor.Exit(this.wakeUpLock);
+                Monitor.Exit(this.sleepLock);
             }
 
         });
