@@ -650,14 +650,14 @@ namespace EvteFen
         }
 
         /// <summary>
-        /// Cached states are matched by profile name only. The redraw is limited to changes for
+        /// Cached states are matched by device type, application name and profile name. The redraw is limited to changes for
         /// this device type.
         /// </summary>
         private void OnApplicationProfileReplaced(Object a, ApplicationProfileReplacedEventArgs b)
         {
             foreach (var profileState in this.GetProfileStates())
             {
-                if (this._evteFen.ProfileManager.TryGetApplicationProfile(b.DeviceType, b.ApplicationName, b.ProfileName, out var replacedProfile) && profileState.Profile.Name.EqualsNoCase(b.ProfileName))
+                if (b.DeviceType == this.DeviceInfo.Type && profileState.Profile.ApplicationName.EqualsNoCase(b.ApplicationName) && this._evteFen.ProfileManager.TryGetApplicationProfile(b.DeviceType, b.ApplicationName, b.ProfileName, out var replacedProfile) && profileState.Profile.Name.EqualsNoCase(b.ProfileName))
                 {
                     profileState.ReplaceApplicationProfile(replacedProfile);
                 }
@@ -696,7 +696,7 @@ namespace EvteFen
         /// </summary>
         public void ReplaceApplicationProfile(ApplicationProfile newApplicationProfile)
         {
-            var isCurrentState = this.ProfileState.Profile.Name.EqualsNoCase(newApplicationProfile.Name);
+            var isCurrentState = newApplicationProfile.DeviceType == this.DeviceInfo.Type && this.ProfileState.Profile.ApplicationName.EqualsNoCase(newApplicationProfile.ApplicationName) && this.ProfileState.Profile.Name.EqualsNoCase(newApplicationProfile.Name);
 
             this.DeleteApplicationProfileStates(newApplicationProfile.ApplicationName);
 
@@ -769,12 +769,12 @@ namespace EvteFen
                         return;
                     }
 
-                    // IsSleeping is set before OnGoToSleep starts on its own task, and the lock is
-                    // released without waiting for it. A second GoToSleep therefore returns at
-                    // once, even while the first sleep is still running.
+                    // IsSleeping is set before OnGoToSleep runs, and the lock is held until it
+                    // returns. A second GoToSleep therefore returns at once after waiting for the
+                    // lock.
                     this.IsSleeping = true;
 
-                    Helpers.StartNewTask(this.OnGoToSleep);
+                    this.OnGoToSleep();
                 }
                 catch (Exception e)
                 {
@@ -790,8 +790,8 @@ namespace EvteFen
         protected virtual void OnGoToSleep() { }
 
         /// <summary>
-        /// Wake-up also runs on a background task and polls its own lock in 100 ms slices. That
-        /// lock is a different object from the sleep lock.
+        /// Wake-up also runs on a background task and polls the sleep lock in 100 ms slices, so it
+        /// never overlaps a running sleep.
         /// </summary>
         public void WakeUp()
         {
@@ -801,7 +801,7 @@ namespace EvteFen
 
                 while (!lockTaken)
                 {
-                    Monitor.TryEnter(this._wakeUpLock, 100, ref lockTaken);
+                    Monitor.TryEnter(this._goToSleepLock, 100, ref lockTaken);
 
                     if (!lockTaken)
                     {
@@ -827,7 +827,7 @@ namespace EvteFen
                 }
                 finally
                 {
-                    Monitor.Exit(this._wakeUpLock);
+                    Monitor.Exit(this._goToSleepLock);
                 }
             });
         }
