@@ -547,6 +547,10 @@ namespace EvteFen
                 foreach (var deviceType in SupportedDevices.DeviceTypes)
                 {
                     var application = this._profileManager.GetApplicationByPluginName(deviceType, e.Plugin.Name);
+                    if (application == null)
+                    {
+                        continue;
+                    }
                     var lockedApplicationState = this.GetApplicationState(deviceType);
                     if (!application.Name.EqualsNoCase(lockedApplicationState.Application.Name))
                     {
@@ -712,7 +716,7 @@ namespace EvteFen
             this._lockedApplicationDictionary[deviceType] = applicationName;
             var isDefaultApplicationLocked = this.IsDefaultApplication(applicationName);
             Tracer.Trace($"Zalbevan.DeviceStateManager.LockApplication(): Application locked: applicationName: '{applicationName}', isDefaultApplicationLocked: {isDefaultApplicationLocked}, deviceType: {deviceType}");
-            this.ApplicationLockChanged(this, new ApplicationLockChangedEventArgs(deviceType, applicationName, isDefaultApplicationLocked));
+            this.ApplicationLockChanged?.Invoke(this, new ApplicationLockChangedEventArgs(deviceType, applicationName, isDefaultApplicationLocked));
             return this.ForceApplicationState(deviceType, application, null);
         }
         public bool UnlockApplication(DeviceType deviceType)
@@ -721,7 +725,7 @@ namespace EvteFen
             // would otherwise still refuse applications other than the locked one.
             this._lockedApplicationDictionary.Remove(deviceType);
             Tracer.Trace($"Zalbevan.DeviceStateManager.UnlockApplication(): Application unlocked: deviceType: {deviceType}");
-            this.ApplicationLockChanged(this, new ApplicationLockChangedEventArgs(deviceType, null, false));
+            this.ApplicationLockChanged?.Invoke(this, new ApplicationLockChangedEventArgs(deviceType, null, false));
             if (this.GetFollowActiveApplicationMode(deviceType))
             {
                 this.ResetApplicationState(deviceType);
@@ -956,9 +960,12 @@ namespace EvteFen
                 }
                 foreach (var lockedApplicationPair in this._lockedApplicationStateDictionary)
                 {
-                    // Every device type in this dictionary is expected to have a non-null state by
-                    // the time this runs. Entries created as null in Start and OnDeviceConnected
-                    // are filled when the state is first set.
+                    // Entries created as null in Start and OnDeviceConnected are filled when the
+                    // state is first set. Entries still null have no application to verify.
+                    if (lockedApplicationPair.Value == null)
+                    {
+                        continue;
+                    }
                     var applicationName = lockedApplicationPair.Value.Application.Name;
                     if (!(this._profileManager.GetApplication(lockedApplicationPair.Key, applicationName)?.IsEnabled ?? false))
                     {
