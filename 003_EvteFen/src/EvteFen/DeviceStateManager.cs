@@ -682,6 +682,10 @@ public class DeviceStateManager
             {
                 // Get the hidden plugin SupportedApplication object:
                 var pluginApplication = this._profileManager.GetApplicationByPluginName(zalbevanDeviceType, pluginName);
+                if (pluginApplication is null)
+                {
+                    continue;
+                }
                 // Verify if the specified device has an application state for the specified/hidden plugin application:
                 var applicationState = this.GetApplicationState(zalbevanDeviceType);
                 // A plugin mode change only matters for device types currently showing that
@@ -1104,8 +1108,12 @@ public class DeviceStateManager
             }
 
             // Verify the application names of all application states:
-            foreach (var applicationState in this._applicationStates)
+            foreach (var applicationState in this._applicationStates.ToList())
             {
+                if (applicationState.Value is null)
+                {
+                    continue;
+                }
                 var applicationName = applicationState.Value.Application.Name;
                 if (this._profileManager.GetApplication(applicationState.Key, applicationName)?.IsEnabled != true)
                 {
