@@ -69,6 +69,15 @@ namespace EvteFen.Devices.Zalbevan1Devices
             this._backgroundTask.Stop();
             this._device.ButtonEvent -= this.OnButtonEvent;
             this._device.EncoderEvent -= this.OnEncoderEvent;
+            lock (this._holdTimers)
+            {
+                foreach (var timer in this._holdTimers.Values)
+                {
+                    timer.Dispose();
+                }
+
+                this._holdTimers.Clear();
+            }
         }
 
         protected override void OnRedrawDevice()
@@ -231,7 +240,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
             }
 
             // process custom button outside the secondary function mode (toggle custom mode)
-            if (isPress && DeviceControlCode.Custom == controlCode && !this._secondaryFunctionModeActive)
+            if (isPress && DeviceControlCode.Custom == controlCode && !this._secondaryFunctionModeActive && !this.KeyboardMode)
             {
                 this.ProfileState10.CustomMode = !this.ProfileState10.CustomMode;
                 this._device.SwitchLed(Zalbevan1Led.Custom, this.ProfileState10.CustomMode);
