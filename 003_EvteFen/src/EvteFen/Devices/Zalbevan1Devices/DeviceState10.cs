@@ -67,6 +67,14 @@ namespace EvteFen.Devices.Zalbevan1Devices
             this._encoderTask.Stop();
             this._device.EncoderEvent -= this.OnEncoderEvent;
             this._device.ButtonEvent -= this.OnButtonEvent;
+            lock (this._timers)
+            {
+                foreach (var timer in this._timers.Values)
+                {
+                    timer.Dispose();
+                }
+                this._timers.Clear();
+            }
         }
 
         protected override void OnRedrawDevice()
