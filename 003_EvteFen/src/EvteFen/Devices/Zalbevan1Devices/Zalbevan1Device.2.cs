@@ -34,7 +34,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
             private set => this._sub_type = value;
         }
 
-        public Boolean IsConnected => this.Adapter.IsConnected;
+        public Boolean IsConnected => this.Adapter?.IsConnected == true;
 
         public DeviceDiscoveryMediaType MediaType => this._media_type;
 
@@ -362,6 +362,13 @@ namespace EvteFen.Devices.Zalbevan1Devices
                 return;
             }
 
+            // Cleared and reset before the send, so only replies to this query wake the loop below.
+            if (expectedStatuses.Length > 0)
+            {
+                this._short_messages.Clear();
+                this._short_message_received_event.Reset();
+            }
+
             this.Adapter.Send(new[] { status, data1, data2 });
 
             // With no expected statuses the call only sends and returns; replies that arrive later
@@ -371,19 +378,21 @@ namespace EvteFen.Devices.Zalbevan1Devices
                 return;
             }
 
-            // Reset before waiting, so only replies that arrive after the send wake this loop.
             // Each wait allows 142 ms, and a gap longer than that throws TimeoutException. The
-            // loop ends once the reply table holds at least as many entries as expected statuses.
-            this._short_message_received_event.Reset();
-
+            // event is reset after each reply, and the loop ends once every expected status is in
+            // the reply table.
             do
             {
                 if (this._short_message_received_event.WaitOne(142) == false)
                 {
                     throw new TimeoutException();
                 }
+
+                this._short_message_received_event.Reset();
             }
-            while (this._short_messages.Count < expectedStatuses.Length);
+            while (Array.TrueForAll(expectedStatuses, this._short_messages.ContainsKey) == false);
+
+            this._short_message_received_event.Set();
 
             foreach (var expectedStatus in expectedStatuses)
             {
