@@ -33,7 +33,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
 
         public DeviceAdapter Adapter { get; private set; }
 
-        public Boolean IsConnected => this.Adapter.IsConnected;
+        public Boolean IsConnected => this.Adapter?.IsConnected == true;
 
         public DeviceDiscoveryMediaType MediaType { get; }
 
@@ -361,14 +361,18 @@ namespace EvteFen.Devices.Zalbevan1Devices
                 return;
             }
 
+            if (expectedStatuses.Length > 0)
+            {
+                this.ShortMessages.Clear();
+                this.SendMRE.Reset();
+            }
+
             this.Adapter.Send(new[] { status, data1, data2 });
 
             if (expectedStatuses.Length == 0)
             {
                 return;
             }
-
-            this.SendMRE.Reset();
 
             while (true)
             {
@@ -379,8 +383,11 @@ namespace EvteFen.Devices.Zalbevan1Devices
                     throw new TimeoutException();
                 }
 
-                if (this.ShortMessages.Count >= expectedStatuses.Length)
+                this.SendMRE.Reset();
+
+                if (Array.TrueForAll(expectedStatuses, this.ShortMessages.ContainsKey))
                 {
+                    this.SendMRE.Set();
                     break;
                 }
             }
