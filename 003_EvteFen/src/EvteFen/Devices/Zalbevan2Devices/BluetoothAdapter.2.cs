@@ -204,9 +204,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             Buffer.BlockCopy(this.nativeMessageBuffer, i, this.nativeMessageBuffer, 0, this.nativeMessageBufferIndex);
                         }
                         Tracer.Error($"[BT]:[READ]:WRONG_SOF!!! dropped {i} bytes");
-                        // Returns after shifting the junk out; parsing resumes with the next
-                        // incoming data, not within this call.
-                        return;
+                        // Parsing continues within this call after shifting the junk out.
+                        continue;
                     }
 
                     if (this.nativeMessageBufferIndex < 2)
