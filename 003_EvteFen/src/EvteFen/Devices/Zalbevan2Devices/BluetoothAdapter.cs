@@ -183,8 +183,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     if (start > 0)
                     {
                         Tracer.Error($"BluetoothAdapter.OnDataReceived. Skipped {start} bytes of data.");
-                        // The remaining bytes are shifted to the front, but they are only parsed
-                        // when the next packet arrives.
+                        // The remaining bytes are shifted to the front and parsed on the next
+                        // pass of the loop.
                         this._length -= start;
 
                         // Remove invalid data.
@@ -195,7 +195,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         }
 
                         Tracer.Error($"Invalid data. Skipped {start} bytes of data.");
-                        return;
+                        continue;
                     }
 
                     // With fewer bytes than a header, the data is kept until more arrives.
