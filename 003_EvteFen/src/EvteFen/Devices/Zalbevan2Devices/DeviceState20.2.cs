@@ -419,6 +419,9 @@ public partial class DeviceState20 : DeviceState
 
     protected override void OnPluginDynamicPageActionsChanged(String dynamicPagePluginName, String dynamicPageName)
     {
+        if (this._profileState == null)
+            return;
+
         var redrawFlags = DrawFlags.None;
         // Each loop stops at the first dynamic page that matches, because one match is enough to
         // set its flag.

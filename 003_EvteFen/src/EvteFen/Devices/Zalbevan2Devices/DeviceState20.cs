@@ -498,6 +498,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// </summary>
         protected override void OnPluginDynamicPageActionsChanged(string dynamicPagePluginName, string dynamicPageName)
         {
+            if (_profileState == null)
+            {
+                return;
+            }
+
             var redrawFlags = DrawFlagSet.None;
 
             foreach (var touchPageName in _profileState.GetWorkspace().TouchPageNames)
