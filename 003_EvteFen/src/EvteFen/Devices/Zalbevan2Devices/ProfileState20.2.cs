@@ -424,7 +424,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             var workspace = this.GetWorkspace();
-            if (workspace == null || !workspace.TouchPageNames.ContainsNoCase(pageName))
+            if (workspace != null && !workspace.TouchPageNames.ContainsNoCase(pageName))
             {
                 this.TouchPageName = workspace.TouchPageNames[0];
             }
@@ -440,7 +440,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             var workspace = this.GetWorkspace();
-            if (workspace == null || !workspace.EncoderPageNames.ContainsNoCase(pageName))
+            if (workspace != null && !workspace.EncoderPageNames.ContainsNoCase(pageName))
             {
                 this.EncoderPageName = workspace.EncoderPageNames[0];
             }
@@ -457,7 +457,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             var workspace = this.GetWorkspace();
-            if (workspace == null || !workspace.WheelPageNames.ContainsNoCase(pageName))
+            if (workspace != null && !workspace.WheelPageNames.ContainsNoCase(pageName))
             {
                 this.WheelPageName = workspace.WheelPageNames[0];
             }
