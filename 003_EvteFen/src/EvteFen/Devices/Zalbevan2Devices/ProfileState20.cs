@@ -427,7 +427,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             var ws = this.GetWorkspace();
-            if (ws == null || !ws.TouchPageNames.ContainsNoCase(pageName))
+            if (ws != null && !ws.TouchPageNames.ContainsNoCase(pageName))
             {
                 this.TouchPageName = ws.TouchPageNames[0];
             }
@@ -444,7 +444,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             var ws = this.GetWorkspace();
-            if (ws == null || !ws.EncoderPageNames.ContainsNoCase(pageName))
+            if (ws != null && !ws.EncoderPageNames.ContainsNoCase(pageName))
             {
                 this.EncoderPageName = ws.EncoderPageNames[0];
             }
@@ -460,7 +460,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             var ws = this.GetWorkspace();
-            if (ws == null || !ws.WheelPageNames.ContainsNoCase(pageName))
+            if (ws != null && !ws.WheelPageNames.ContainsNoCase(pageName))
             {
                 this.WheelPageName = ws.WheelPageNames[0];
             }
@@ -513,7 +513,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // Integer division maps coordinates to a row-major index with 5 per row. For
                 // example, x = 170 and y = 60 gives row 1 and column (170 - 62) / 54 = 2, so index
                 // 7. The range check below rejects anything outside the device's count.
-                buttonIndex = ((y / 54) * 5) + ((x - 62) / 54);
+                if (x >= 62 && x < 62 + (5 * 54))
+                {
+                    buttonIndex = ((y / 54) * 5) + ((x - 62) / 54);
+                }
             }
             else
             {
