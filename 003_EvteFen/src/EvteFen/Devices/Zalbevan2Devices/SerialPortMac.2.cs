@@ -86,18 +86,20 @@ namespace EvteFen.Devices.Zalbevan2Devices
         private void PollDataReceived()
         {
             // Ends on cancellation, on a null or closed port, or on a negative byte count.
-            while (!this._cancellationTokenSource.IsCancellationRequested)
+            var cancellationTokenSource = this._cancellationTokenSource;
+            var serialPort = this._serialPort;
+            while (!cancellationTokenSource.IsCancellationRequested)
             {
-                if (this._serialPort == null || !this._serialPort.IsOpen)
+                if (serialPort == null || !serialPort.IsOpen)
                 {
                     return;
                 }
 
                 try
                 {
-                    // The null-conditional covers Close running on another thread between the
-                    // check above and this read.
-                    var bytesToRead = this._serialPort?.BytesToRead ?? 0;
+                    // Close running on another thread between the check above and this read
+                    // surfaces as an exception handled below.
+                    var bytesToRead = serialPort.BytesToRead;
                     if (bytesToRead < 0)
                     {
                         break;
@@ -112,7 +114,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
                     // Reads exactly the pending count, so the call normally returns without
                     // waiting; the ReadTimeout still bounds it.
-                    var bytesRead = this._serialPort?.Read(this._readData, 0, bytesToRead) ?? 0;
+                    var bytesRead = serialPort.Read(this._readData, 0, bytesToRead);
                     if (bytesRead > 0)
                     {
                         this.InvokeDataReceived(this._readData, 0, bytesRead);
@@ -126,7 +128,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     Tracer.Warning($"IO Exception: {e.GetType()}; {e.Message}");
                     // An IO failure means the port is unusable; Close cancels the token, which
                     // ends this loop on its next check.
-                    this.Close();
+                    if (ReferenceEquals(serialPort, this._serialPort))
+                    {
+                        this.Close();
+                    }
+                    return;
                 }
                 catch (Exception e)
                 {

@@ -84,17 +84,19 @@ namespace EvteFen.Devices.Zalbevan2Devices
         }
         private void PollDataReceived()
         {
-            while(!this._cts.IsCancellationRequested)
+            var cts = this._cts;
+            var port = this._port;
+            while(!cts.IsCancellationRequested)
             {
-                if(this._port == null || !this._port.IsOpen)
+                if(port == null || !port.IsOpen)
                 {
                     return;
                 }
                 try
                 {
-                    // _port is read again here because Close can set it to null while the loop
-                    // runs.
-                    var bytesToRead = this._port?.BytesToRead ?? 0;
+                    // A Close on another thread between the check above and this read throws,
+                    // and the loop then ends on the cancelled token.
+                    var bytesToRead = port.BytesToRead;
                     if(bytesToRead < 0)
                     {
                         break;
@@ -106,7 +108,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         this._buffer = new Byte[NumericExtensions.NextPowerOf2(bytesToRead)];
                     }
                     // A read that times out after 94 ms is ignored, and the loop tries again.
-                    var actual = this._port?.Read(this._buffer, 0, bytesToRead) ?? 0;
+                    var actual = port.Read(this._buffer, 0, bytesToRead);
                     if(actual > 0)
                     {
                         // Only the first actual bytes are valid, and the same buffer is
@@ -121,8 +123,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 {
                     Tracer.Warning($"SerialPortMac.PollDataReceived error.  type: {ex.GetType()}   message:{ex.Message}  reconnecting...");
                     // Close cancels the token and clears _port, so the loop ends on its next
-                    // check.
-                    this.Close();
+                    // check. A port that a later Open replaced is left to that Open.
+                    if (ReferenceEquals(port, this._port))
+                    {
+                        this.Close();
+                    }
                     continue;
                 }
                 catch (Exception ex)
