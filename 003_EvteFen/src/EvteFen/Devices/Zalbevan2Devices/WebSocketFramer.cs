@@ -199,6 +199,13 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         }
 
                         var bytesConsumed = messageStart + dataPayloadLen;
+                        if (bytesConsumed > this._buffer.Length)
+                        {
+                            Tracer.Error($"Frame of {bytesConsumed} bytes cannot fit in the internal buffer, dropped startFlag.");
+                            i += 1;
+                            this._length -= 1;
+                            continue;
+                        }
                         // An incomplete frame stays buffered from i and is moved to the front
                         // below.
                         if (this._length < bytesConsumed)
