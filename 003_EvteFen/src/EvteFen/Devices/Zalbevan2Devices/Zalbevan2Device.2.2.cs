@@ -160,9 +160,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     Thread.Sleep(EmbeddedData.GetIntValue(159));
                 }
                 // With no reply, the model is guessed from substrings of DeviceId. The first
-                // matching test wins, so "Live" also catches "Live_S", "IxtelinStreamController"
-                // also catches its "X" variant, and "293" also catches "293V3"; the later branches
-                // in each group are never reached.
+                // matching test wins, so the broader "Live", "IxtelinStreamController" and "293"
+                // tests exclude "Live_S", the "X" variant and "293V3", which their own branches
+                // handle.
                 if (null == HardwareInfo)
                 {
                     // We will default to create the appropriate hardware info manually
@@ -170,7 +170,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
                     if (DeviceId.IsZalbevanDevice())
                     {
-                        if (DeviceId.ContainsNoCase(@"Live"))
+                        if (DeviceId.ContainsNoCase(@"Live") && !DeviceId.ContainsNoCase(@"Live_S"))
                         {
                             HardwareInfo = new Zalbevan2DeviceHardwareInfo(1);
                         }
@@ -182,7 +182,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         {
                             HardwareInfo = new Zalbevan2DeviceHardwareInfo((byte)EmbeddedData.GetIntValue(13));
                         }
-                        else if (DeviceId.ContainsNoCase(@"IxtelinStreamController"))
+                        else if (DeviceId.ContainsNoCase(@"IxtelinStreamController") && !DeviceId.ContainsNoCase(@"IxtelinStreamControllerX"))
                         {
                             HardwareInfo = new Zalbevan2DeviceHardwareInfo((byte)EmbeddedData.GetIntValue(19));
                         }
@@ -193,7 +193,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     }
                     else if (DeviceId.ContainsNoCase(@"StreamDock"))
                     {
-                        if (DeviceId.ContainsNoCase(@"293"))
+                        if (DeviceId.ContainsNoCase(@"293") && !DeviceId.ContainsNoCase(@"293V3"))
                         {
                             HardwareInfo = new Zalbevan2DeviceHardwareInfo((byte)EmbeddedData.GetIntValue(18));
                         }

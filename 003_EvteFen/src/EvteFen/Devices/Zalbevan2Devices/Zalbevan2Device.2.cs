@@ -165,7 +165,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             {
                                 this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x09);
                             }
-                            else if (this.DeviceId.ContainsNoCase("Zalbevan Live S"))
+                            else if (this.DeviceId.ContainsNoCase("Zalbevan Live S") && !this.DeviceId.ContainsNoCase("Zalbevan Live S BEMA"))
                             {
                                 this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x0D);
                             }
