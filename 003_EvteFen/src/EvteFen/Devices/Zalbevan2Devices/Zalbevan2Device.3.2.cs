@@ -429,10 +429,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
             // byte 0. Example: index 0x02 with register 0x11223344 gives 0x11003302.
             value = (value & 0xFF00FF00) | (UInt32)(this.vibraWaveformIndex & 0xFF);
 
-            // OR-ing 0xEF after the mask sets bits in byte 0 as well, so the stored low byte is
-            // the index combined with 0xEF rather than the index alone.
-            value |= 0x000000EF;
-
             if (!this.WriteConfigurationRegister(0x02, value))
             {
                 Tracer.Warning("Could not update haptic feedback vibration index");
