@@ -167,7 +167,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             // Overwrite temporary backlight level with stored level
-            deviceConfiguration = (deviceConfiguration & 0xff) | ((uint)(this.backlightLevel & 0xff) << 0x08);
+            deviceConfiguration = (deviceConfiguration & 0xffff00ff) | ((uint)(this.backlightLevel & 0xff) << 0x08);
             deviceConfiguration |= 0xFB;
 
             if (!this.WriteConfigurationRegister(0x02, deviceConfiguration))
