@@ -149,11 +149,19 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 Tracer.Verbose($"{this.logPrefix}Send (Id: 0x{messageId}): {data.GetExtract(93)}");
                 // The signal is reset before sending so that a set left over from an earlier reply
                 // does not wake this wait immediately.
-                this.responseSignal.Reset();
+                this.ResetResponseSignal();
+
+                // Add poll item to the SendMessagePool
+                if (timeout != 0)
+                {
+                    this.responses[messageId] = null;
+                }
+
                 // A null adapter gives a null result, which is not treated as a failure here.
                 var success = this.device.Adapter?.Send(data);
                 if (success == false)
                 {
+                    this.responses.TryRemove(messageId, out _);
                     this.device.RaiseErrorEvent($"{this.logPrefix}SendMessage(). Send failure");
                     return null;
                 }
@@ -165,9 +173,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     Tracer.Verbose($"{this.logPrefix}SendMessage(). Processed with zero timeout");
                     return null;
                 }
-
-                // Add poll item to the SendMessagePool
-                this.responses[messageId] = null;
 
                 long num = DateTime.Now.GetTotalMilliseconds();
                 Byte[] value;
@@ -197,9 +202,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         return null;
                     }
 
-                    // The shared signal is reset before checking, because it may have been set for
-                    // another message id. If this id has no data yet, the loop waits again.
-                    this.responseSignal.Reset();
+                    // The shared signal is reset before checking, unless a reply is still waiting to
+                    // be taken, because it may have been set for another message id. If this id has
+                    // no data yet, the loop waits again.
+                    this.ResetResponseSignal();
                     if (!this.responses.TryGetValue(messageId, out value))
                     {
                         continue;
@@ -218,6 +224,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
                 void RaiseSendError()
                 {
+                    this.responses.TryRemove(messageId, out _);
                     this.device.RaiseErrorEvent($"{this.logPrefix}SendMessage() timeout. Id: 0x{messageId}. Timeout: {timeout}");
                 }
             }
@@ -326,7 +333,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         }
 
                         // User input or valid incoming protocol message
-                        this.OnWebSocketMessage(e);
+                        var message = new Byte[b];
+                        Buffer.BlockCopy(e.Data, num, message, 0, b);
+                        this.OnWebSocketMessage(new DeviceRawDataEventArgs(-1, this.device.Type, this.device.DeviceId, message));
 
                         // Increment the index
                         num += b;
@@ -365,6 +374,22 @@ namespace EvteFen.Devices.Zalbevan2Devices
             /// collide.
             /// </summary>
             private Int32 GetMessageId(Byte[] data) => (data[1] << 8) | data[2];
+
+            private void ResetResponseSignal()
+            {
+                lock (this.syncLock)
+                {
+                    foreach (var pending in this.responses.Values)
+                    {
+                        if (pending != null)
+                        {
+                            return;
+                        }
+                    }
+
+                    this.responseSignal.Reset();
+                }
+            }
         }
 
         /// <summary>
