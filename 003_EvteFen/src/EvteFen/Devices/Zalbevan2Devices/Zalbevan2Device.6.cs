@@ -159,9 +159,17 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 }));
                 // The event is reset before sending so that a signal left over from an earlier
                 // exchange cannot end this wait early.
-                this.responseEvent.Reset();
+                this.ResetResponseEvent();
+                // The slot must exist before the reply is handled, because AddResponse stores a
+                // reply only when it can remove an existing slot for that id. Replies to
+                // unregistered ids are dropped.
+                if (context.timeoutMs != 0)
+                {
+                    this.pendingResponses[context.messageId] = null;
+                }
                 if (this.owner.Adapter?.Send(message) == false)
                 {
+                    this.pendingResponses.TryRemove(context.messageId, out _);
                     this.owner.RaiseErrorEvent(this.logPrefix + global::StringResources.GetString(83377));
                     return null;
                 }
@@ -175,10 +183,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     Tracer.Verbose(this.logPrefix + global::StringResources.GetString(83330));
                     return null;
                 }
-                // The slot must exist before the reply is handled, because AddResponse stores a
-                // reply only when it can remove an existing slot for that id. Replies to
-                // unregistered ids are dropped.
-                this.pendingResponses[context.messageId] = null;
                 long startTime = DateTime.Now.GetTotalMilliseconds();
                 byte[] response;
                 do
@@ -207,7 +211,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         this.RaiseTimeoutError(ref context);
                         return null;
                     }
-                    this.responseEvent.Reset();
+                    // Not reset while a reply waits to be taken, since it may be another sender's.
+                    this.ResetResponseEvent();
                 }
                 while (!this.pendingResponses.TryGetValue(context.messageId, out response) || response == null);
                 this.pendingResponses.TryRemove(context.messageId, out _);
@@ -331,7 +336,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             {
                                 break;
                             }
-                            this.OnWebSocketMessage(e);
+                            byte[] record = new byte[(int)b];
+                            Buffer.BlockCopy(e.Data, num, record, 0, (int)b);
+                            this.OnWebSocketMessage(new DeviceRawDataEventArgs(-1L, this.owner.Type, this.owner.DeviceId, record));
                             num += (int)b;
                         }
                     }
@@ -379,6 +386,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             private void RaiseTimeoutError(ref Zalbevan2Device.FlashModeState.SendContext context)
             {
+                this.pendingResponses.TryRemove(context.messageId, out _);
                 this.owner.RaiseErrorEvent(string.Concat(new string[]
                 {
                     this.logPrefix,
@@ -388,6 +396,21 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     context.timeoutMs.ToString(),
                     global::StringResources.GetString(82984)
                 }));
+            }
+            
+            private void ResetResponseEvent()
+            {
+                lock (this.lockObject)
+                {
+                    foreach (byte[] pending in this.pendingResponses.Values)
+                    {
+                        if (pending != null)
+                        {
+                            return;
+                        }
+                    }
+                    this.responseEvent.Reset();
+                }
             }
             
             private Zalbevan2Device owner;
