@@ -97,15 +97,19 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // for this very reply and leave the wait to time out.
                 this.responseReady.Reset();
 
-                var request = this.AddRequest(binaryMessage, timeout);
-                if (request is null)
+                // Set while still holding the lock that RequestHandler takes before it runs a
+                // request, so the handler always sees the flag and stores the reply.
+                DeviceRequest request;
+                lock (this.messageSender)
                 {
-                    return null;
-                }
+                    request = this.AddRequest(binaryMessage, timeout);
+                    if (request is null)
+                    {
+                        return null;
+                    }
 
-                // Set after the request is already queued; if the handler reaches it first, no
-                // reply is stored and the wait ends only by timeout or the device's ready event.
-                request.RequiresResponse = true;
+                    request.RequiresResponse = true;
+                }
                 var sequenceNumber = request.SequenceNumber;
 
                 // Index 0 is the device's ready event, index 1 is the reply signal; WaitAny
