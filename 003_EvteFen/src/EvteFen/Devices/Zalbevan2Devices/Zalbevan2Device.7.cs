@@ -164,7 +164,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             /// <summary>
             /// Returns null if the message is rejected, the transport is not running, the
-            /// connection signal fires, or no signal arrives within one 500 ms wait.
+            /// connection signal fires, or no signal arrives within one wait of the timeout.
             /// </summary>
             public byte[] SendAndReceive(byte[] binaryMessage, int timeout = 2500)
             {
@@ -176,12 +176,15 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // signal.
                 this.readyEvent.Reset();
 
-                request = this.AddRequest(binaryMessage, timeout);
-                if (request == null)
+                lock (this.messageSender)
                 {
-                    return null;
+                    request = this.AddRequest(binaryMessage, timeout);
+                    if (request == null)
+                    {
+                        return null;
+                    }
+                    request.RequiresResponse = true;
                 }
-                request.RequiresResponse = true;
 
                 var sn = request.SequenceNumber;
 
@@ -195,9 +198,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // cache.
                 do
                 {
-                    // Each wait is 500 ms whatever the timeout argument is. The timeout only goes
-                    // to the device call and the error text.
-                    i = WaitHandle.WaitAny(handles, 500);
+                    // Each wait lasts up to the timeout argument, which also goes to the device
+                    // call and the error text, and at least 500 ms, so a send with a zero timeout
+                    // still waits for the queue to pass it to the device.
+                    i = WaitHandle.WaitAny(handles, Math.Max(timeout, 500));
                     switch (i)
                     {
                         case 0:
@@ -399,11 +403,15 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         }
                         Tracer.Warning($"DrawMemoryImage failed after upload {
                             displayType}, forcing full draw");
+                        this.messageSender.UpdateImage(displayType, 0, x, y, width, height, bytes);
+                        this.messageSender.DrawDisplay(displayType, 0);
                         return;
                     }
 
                     Tracer.Warning($"UploadMemoryImage failed {
                         displayType}, forcing full draw");
+                    this.messageSender.UpdateImage(displayType, 0, x, y, width, height, bytes);
+                    this.messageSender.DrawDisplay(displayType, 0);
                 }
                 }
                 catch (Exception ex) { Tracer.Warning(ex, "DrawDisplay exception"); }
