@@ -47,7 +47,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         public static Boolean IsPadButton(this Zalbevan2DeviceControlCode controlCode)
         {
-            return controlCode >= Zalbevan2DeviceControlCode.PadButton1 && controlCode <= Zalbevan2DeviceControlCode.PadButton8;
+            return controlCode >= Zalbevan2DeviceControlCode.PadButton1 && controlCode <= Zalbevan2DeviceControlCode.PadButton15;
         }
 
         public static Int32 GetPadButtonIndex(this Zalbevan2DeviceControlCode controlCode)
