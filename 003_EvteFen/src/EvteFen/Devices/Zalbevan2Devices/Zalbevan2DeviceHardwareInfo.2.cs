@@ -100,7 +100,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.deviceType = deviceType;
         }
 
-        public Zalbevan2DeviceHardwareInfo(Zalbevan2DeviceHardwareInfo that, Byte deviceType) : this(that.Message13)
+        public Zalbevan2DeviceHardwareInfo(Zalbevan2DeviceHardwareInfo that, Byte deviceType) : this(that.Message13.CreateDeepCopy(true))
         {
             this.deviceType = deviceType;
         }
