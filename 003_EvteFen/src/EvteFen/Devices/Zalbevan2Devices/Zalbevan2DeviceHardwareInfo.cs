@@ -79,6 +79,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// Reparses the other instance's stored reply, then replaces its device type.
         /// </summary>
         public Zalbevan2DeviceHardwareInfo(Zalbevan2DeviceHardwareInfo that, Byte deviceType)
-            : this(that.Message13) => this.DeviceType = deviceType;
+            : this(that.Message13.CreateDeepCopy(true)) => this.DeviceType = deviceType;
     }
 }
