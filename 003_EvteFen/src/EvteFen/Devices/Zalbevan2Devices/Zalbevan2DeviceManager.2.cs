@@ -267,7 +267,7 @@ public class Zalbevan2DeviceManager : EvteFenManagerBase
     public Boolean HasContextualWheelDevices()
     {
         const DeviceType deviceTypes = DeviceType.ZalbevanCt | DeviceType.ZalbevanLive | DeviceType.ZalbevanLiveS;
-        return this.HasDevices(deviceTypes);
+        return this._devices.Values.Any(device => (device.Type & deviceTypes) != 0);
     }
 
     public Zalbevan2Device GetDeviceByMcuId(String deviceMcuId)
@@ -417,7 +417,7 @@ public class Zalbevan2DeviceManager : EvteFenManagerBase
     private Zalbevan2Device ConnectDevice(DeviceDiscoveryEventArgs args)
     {
         // This check is done before the connecting lock and is only a fast path. The in-progress
-        // list below is what stops concurrent attempts.
+        // list below, with this check repeated under its lock, is what stops concurrent attempts.
         if (this._devices.ContainsKey(args.DeviceId))
         {
             Tracer.Warning("Zalbevan2DeviceManager.ConnectDevice: device already connected.");
@@ -428,7 +428,7 @@ public class Zalbevan2DeviceManager : EvteFenManagerBase
         // finally block, on success, on failure and on early return alike.
         lock (this._connectingDeviceIds)
         {
-            if (this._connectingDeviceIds.ContainsNoCase(args.DeviceId))
+            if (this._connectingDeviceIds.ContainsNoCase(args.DeviceId) || this._devices.ContainsKey(args.DeviceId))
             {
                 Tracer.Warning("Zalbevan2DeviceManager.ConnectDevice: device already being connected.");
                 return null;
