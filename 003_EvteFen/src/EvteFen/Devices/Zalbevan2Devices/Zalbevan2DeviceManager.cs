@@ -249,7 +249,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             return deviceType;
         }
 
-        public bool HasContextualWheelDevices() => this.HasDevices(DeviceType.Wheel | DeviceType.Zalbevan1 | DeviceType.ZalbevanLiveS);
+        public bool HasContextualWheelDevices() => this.HasDevices(DeviceType.Wheel) || this.HasDevices(DeviceType.Zalbevan1) || this.HasDevices(DeviceType.ZalbevanLiveS);
 
         /// <summary>
         /// Returns null when no device has that MCU id, compared ignoring case.
@@ -410,7 +410,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             lock (this._openingDevices)  {
-                if (this._openingDevices.ContainsNoCase(e.DeviceId)) {
+                if (this._openingDevices.ContainsNoCase(e.DeviceId) || this._devices.ContainsKey(e.DeviceId)) {
                     Tracer.Warning("EvteFenBase.ConnectDevice(): Aready is opening! Skip opening.");
                     return null;
                 }
