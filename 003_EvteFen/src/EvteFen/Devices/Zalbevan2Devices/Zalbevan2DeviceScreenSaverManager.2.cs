@@ -65,7 +65,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
             if (isNameValidOrEmpty)
             {
-                var screenSaverinfo = this._availableScreenSaverInfos.FirstOrDefault();
+                var screenSaverinfo = this._availableScreenSaverInfos.FirstOrDefault(x => x.Name.EqualsNoCase(screenSaverName));
                 if (screenSaverinfo == null)
                 {
                     Tracer.Warning($"Zalbevan2DeviceScreenSaverManager.SetScreenSaverName() Could not use {screenSaverName} as screen saver name because there were no available screen saver info.");
