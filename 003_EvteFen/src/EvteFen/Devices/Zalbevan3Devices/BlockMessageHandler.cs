@@ -298,10 +298,10 @@ namespace EvteFen.Devices.Zalbevan3Devices
             var firmwareVersion = request.GetRequiredParameterString("FirmwareVersion");
             var primaryScreenHWnd = request.GetParameterInt32("PrimaryScreenHWnd", -1);
 
-            // DeviceMap is keyed by client Id, so this checks whether the device Id is already a
-            // value there; a second page opening the same device is rejected with an exception
+            // ClientMap is keyed by device Id, so this checks whether the device Id is already
+            // registered there; a second page opening the same device is rejected with an exception
             // instead of taking over the routing.
-            if (this.DeviceMap.ContainsKey(deviceId))
+            if (this.ClientMap.ContainsKey(deviceId))
             {
                 // Tohle se možná v dřívějších verzích někdy stávalo. V posledních verzích ne.
                 // Pokud se náhodou zkusí otevřít web stránka podruhé, tak se to zde pokusí zamítnout.
