@@ -94,9 +94,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
 
         public void StartPaused()
         {
-            // The engine starts with isPaused false, but the timer is not started until Resume or
-            // the first DoDrawImages pass, so nothing is throttled until then.
-            this.isPaused = false;
+            // The engine starts paused: queued images are held and the timer is not started until
+            // Resume.
+            this.isPaused = true;
             this.drawControlsTask.Start();
             this.drawImagesTask.Start();
             this.ImageCache.Start();
@@ -191,9 +191,16 @@ namespace EvteFen.Devices.Zalbevan7Devices
             lock (this.syncLock)
             {
                 this.pendingRedraws.Set(buttonToRedraw, true);
-                // Unlike the page path, this keeps the caller's array itself rather than copying
-                // it, so later changes by the caller affect what gets drawn.
-                this.pressedButtons = buttonsPressed;
+                // As in the page path, the array is copied into the existing one, and a null state
+                // is treated as every button pressed.
+                if (buttonsPressed == null)
+                {
+                    this.pressedButtons.SetAll(true);
+                }
+                else
+                {
+                    this.pressedButtons.CopyFrom(buttonsPressed);
+                }
                 this.currentApplicationName = applicationName;
             }
 
@@ -266,7 +273,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 this.canvasRenderer.Draw(this.drawAreaImages);
             }
 
-            this.animatedImages.Resume();
+            if (!this.isPaused && !this.isWizardMode)
+            {
+                this.animatedImages.Resume();
+            }
         }
 
         private Boolean TryDrawActionImage(Int32 buttonIndex, Boolean isPressed, CanvasArea area, String actionString, ActionImageBuilderFlags flags, out Byte[] imageBytes)
@@ -300,6 +310,8 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 {
                     // A pressed key is shrunk to 20/21 of its size and centred. For example, 116 ×
                     // 116 becomes 110 × 110 at offset (3, 3), leaving a black border.
+                    // A copy is shrunk, so the image that is being added to the cache keeps its size.
+                    image = BitmapImage.FromArray(image.ToArray());
                     image.Resize(image.Width * 20 / 21, image.Height * 20 / 21);
                     builder.DrawImage(image, (builder.Width - image.Width) / 2, (builder.Height - image.Height) / 2);
                 }
