@@ -184,7 +184,14 @@ namespace EvteFen.Devices.Zalbevan7Devices
             lock (this._drawControlsLock)
             {
                 this._buttonsToDraw.Set(buttonToRedraw, true);
-                this._buttonsPressed = buttonsPressed;
+                if (buttonsPressed is null)
+                {
+                    this._buttonsPressed.SetAll(true);
+                }
+                else
+                {
+                    this._buttonsPressed.CopyFrom(buttonsPressed);
+                }
                 this._applicationName = applicationName;
             }
 
@@ -255,7 +262,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 this._imageToDeviceQueue.Draw(this._newImagesInQueue);
             }
 
-            this._animatedImageCtrlList.Resume();
+            if (!this._paused && !this._wizardMode)
+            {
+                this._animatedImageCtrlList.Resume();
+            }
         }
 
         private Boolean TryDrawActionImage(Int32 buttonId, Boolean isButtonPressed, CanvasArea buttonArea, String actionName, ActionImageBuilderFlags imageBuiilderFlags, out Byte[] imageData)
@@ -284,8 +294,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
                     {
                         // Multiplying before dividing keeps precision; when the margin is odd, the
                         // extra pixel goes to the right and bottom.
-                        actionImage.Resize(actionImage.Width * _pressedScaleNominator / _pressedScaleDenominator, actionImage.Height * _pressedScaleNominator / _pressedScaleDenominator);
-                        _ = bitmap.DrawImage(actionImage, (bitmap.Width - actionImage.Width) / 2, (bitmap.Height - actionImage.Height) / 2);
+                        // A copy is shrunk, so an image shared with the cache keeps its size.
+                        var pressedImage = BitmapImage.FromArray(actionImage.ToArray());
+                        pressedImage.Resize(pressedImage.Width * _pressedScaleNominator / _pressedScaleDenominator, pressedImage.Height * _pressedScaleNominator / _pressedScaleDenominator);
+                        _ = bitmap.DrawImage(pressedImage, (bitmap.Width - pressedImage.Width) / 2, (bitmap.Height - pressedImage.Height) / 2);
                     }
                     else
                     {
