@@ -91,11 +91,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 //
                 if (x == controlAssignment)
                 {
-                    // The press and rotate name maps are not touched here, so
-                    // TryGetPressActionName and TryGetRotateActionName keep the names from the
-                    // last full page update.
                     controlAssignment.PressActionAssignment = pressActionAssignment;
                     controlAssignment.RotateActionAssignment = rotateActionAssignment;
+                    this.controlIdToPressActionNameMap[controlAssignment.ControlId] = pressActionAssignment?.ActionName;
+                    this.controlIdToRotateActionNameMap[controlAssignment.ControlId] = rotateActionAssignment?.ActionName;
                 }
             }
         }

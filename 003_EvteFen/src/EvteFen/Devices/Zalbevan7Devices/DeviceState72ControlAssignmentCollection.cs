@@ -85,6 +85,8 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 // Changes the shared instance in place, so holders of it see the new actions.
                 controlAssignment.PressActionAssignment = pressActionAssignment;
                 controlAssignment.RotateActionAssignment = rotateActionAssignment;
+                this._controlIdPressActionNames[controlAssignment.ControlId] = pressActionAssignment?.ActionName;
+                this._controlIdRotateActionNames[controlAssignment.ControlId] = rotateActionAssignment?.ActionName;
             }
         }
 
