@@ -371,7 +371,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
 
             foreach (var pageName in pageNames)
             {
-                if (!this.TryGetPage(pageType, pageName, out var page))
+                var page = this.GetPages(pageType).FirstOrDefault(item => item.Name.EqualsNoCase(pageName)
+                    && !newOrder.Any(added => ReferenceEquals(added, item)));
+                if (page == null)
                 {
                     Tracer.Warning($"Workspace page '{this.Name}': Cannot set page order. "
                         + $"Page '{pageName}' does not exist.");
