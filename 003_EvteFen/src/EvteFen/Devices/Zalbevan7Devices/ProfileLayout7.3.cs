@@ -204,13 +204,15 @@ public class ProfileLayout7 : ProfileLayout
             return false;
         }
 
-        // When the name is not found, nothing is removed, yet the shortcut actions below are still
-        // cleared and the workspace saved, and the method returns true.
+        // When the name is not found, nothing is removed or saved, and the method returns false.
         int index = pages.FindIndex(a => a.Name.EqualsNoCase(pageName));
-        if (index >= 0)
+        if (index < 0)
         {
-            pages.RemoveAt(index);
+            Tracer.Warning("Failed to delete page");
+            return false;
         }
+
+        pages.RemoveAt(index);
 
         // Actions that take the deleted page name as their parameter are dropped across the
         // layout, so no control keeps pointing at the removed page.
@@ -256,7 +258,7 @@ public class ProfileLayout7 : ProfileLayout
 
         // Workspace pages are saved as a single page item, while folder pages are saved as folder
         // items.
-        this.Save(ProfileLayout70ItemTypes.Page, pageName);
+        this.Save(pageType == ProfileLayoutWorkspace7PageType.Folder ? ProfileLayout70ItemTypes.Folder : ProfileLayout70ItemTypes.Page, pageName);
 
         return true;
     }
