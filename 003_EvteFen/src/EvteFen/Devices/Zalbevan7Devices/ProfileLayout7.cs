@@ -216,13 +216,15 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 return false;
             }
 
-            // An unknown name is not an error: the cleanup and save below still run and the call
-            // returns true.
+            // An unknown name removes, clears and saves nothing, and the call returns false.
             var pageIndex = pages.FindIndex(a => a.Name.EqualsNoCase(pageName));
-            if (pageIndex >= 0)
+            if (pageIndex < 0)
             {
-                pages.RemoveAt(pageIndex);
+                Tracer.Warning($"Page {pageName} in workspace {modeName}.{workspaceName} not found");
+                return false;
             }
+
+            pages.RemoveAt(pageIndex);
 
             // Drops the page actions whose parameter is this page name, so no control is left
             // pointing at a page that no longer exists.
@@ -265,7 +267,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
             page.DisplayName = displayName;
             page.Description = description;
 
-            this.Save(ProfileLayout70ItemTypes.Workspace, pageName);
+            this.Save(ProfileLayout70ItemTypes.Workspace, workspaceName);
 
             return true;
         }
@@ -327,7 +329,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 return false;
             }
 
-            this.Save(ProfileLayout70ItemTypes.Workspace, pageName);
+            this.Save(ProfileLayout70ItemTypes.Workspace, workspaceName);
 
             return true;
         }
