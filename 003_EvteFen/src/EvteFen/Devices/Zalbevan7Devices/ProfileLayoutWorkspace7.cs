@@ -109,10 +109,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
                     return false;
                 }
             }
-            // A repeated name matches the same page twice and pushes another page out, so the
-            // counts differ whether the repeat comes from the input or from two pages sharing a
-            // name. For example, with pages A and B and input A, A, the new list holds A twice.
-            if (pages.Count != this.GetPages(pageType).Count)
+            // A repeated name matches the same page twice and pushes another page out, so a page
+            // appears twice in the new list whether the repeat comes from the input or from two pages
+            // sharing a name. For example, with pages A and B and input A, A, the new list holds A twice.
+            if (pages.Count != this.GetPages(pageType).Count || pages.Distinct().Count() != pages.Count)
             {
                 Tracer.Warning("Profile layout: Unable to set page order as there are multiple pages with the same name.");
                 return false;
