@@ -49,10 +49,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
             var pageName = "";
             switch (pageType)
             {
-                case ProfileLayoutWorkspace7PageType.PressPage:
+                case ProfileLayoutWorkspace7PageType.Press:
                     pageName = this.PressPageName;
                     break;
-                case ProfileLayoutWorkspace7PageType.RotatePage:
+                case ProfileLayoutWorkspace7PageType.Rotate:
                     pageName = this.RotatePageName;
                     break;
                 default: throw ProfileLayoutWorkspace7.GetInvalidPageTypeException(pageType);
@@ -73,10 +73,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
 
             switch (pageType)
             {
-                case ProfileLayoutWorkspace7PageType.PressPage:
+                case ProfileLayoutWorkspace7PageType.Press:
                     this.PressPageName = pageName;
                     break;
-                case ProfileLayoutWorkspace7PageType.RotatePage:
+                case ProfileLayoutWorkspace7PageType.Rotate:
                     this.RotatePageName = pageName;
                     break;
                 default: throw ProfileLayoutWorkspace7.GetInvalidPageTypeException(pageType);
@@ -275,7 +275,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
                     // Ensures PressPages[0] exists for the name fallback below.
                     if (workspace.PressPages.Count == 0)
                     {
-                        workspace.PressPages.Add(new ProfileLayoutPage7("Home", deviceType, ProfileLayoutWorkspace7PageType.PressPage));
+                        workspace.PressPages.Add(new ProfileLayoutPage7("Home", deviceType, ProfileLayoutWorkspace7PageType.Press));
                     }
                     // └──────  Workspace press pages
                 }
@@ -299,7 +299,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
                     // Ensures RotatePages[0] exists for the name fallback below.
                     if (workspace.RotatePages.Count == 0)
                     {
-                        workspace.RotatePages.Add(new ProfileLayoutPage7("Home", deviceType, ProfileLayoutWorkspace7PageType.RotatePage));
+                        workspace.RotatePages.Add(new ProfileLayoutPage7("Home", deviceType, ProfileLayoutWorkspace7PageType.Rotate));
                     }
                     // └──────  Workspace rotate pages
                 }
@@ -313,12 +313,12 @@ namespace EvteFen.Devices.Zalbevan7Devices
             // The previous page name is kept only if it exists in the new workspace. Otherwise the
             // first page is used.
             this.PressPageName = (numberOfTouchButtons == 0) ? null
-                               : (string.IsNullOrEmpty(pressPageName) || !_workspace.PageExists(ProfileLayoutWorkspace7PageType.PressPage, pressPageName))
+                               : (string.IsNullOrEmpty(pressPageName) || !_workspace.PageExists(ProfileLayoutWorkspace7PageType.Press, pressPageName))
                                ? _workspace.PressPages[0].Name
                                : pressPageName;
 
             this.RotatePageName = numberOfEncoders == 0 ? null
-                                : (string.IsNullOrEmpty(rotatePageName) || !_workspace.PageExists(ProfileLayoutWorkspace7PageType.RotatePage, rotatePageName))
+                                : (string.IsNullOrEmpty(rotatePageName) || !_workspace.PageExists(ProfileLayoutWorkspace7PageType.Rotate, rotatePageName))
                                 ? _workspace.RotatePages[0].Name
                                 : rotatePageName;
         }
