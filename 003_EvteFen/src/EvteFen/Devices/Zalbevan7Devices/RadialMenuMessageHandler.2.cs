@@ -62,7 +62,7 @@ public class RadialMenuMessageHandler : EvteFenMessageHandler
 
         // The duplicate check runs after the image size is applied, so a rejected second start
         // still changes ImageWidth and ImageHeight on the current device.
-        if (this._deviceClients.ContainsKey(deviceId))
+        if (this._deviceClientIds.ContainsKey(deviceId))
         {
             throw new ZalbevanException($"Client ID `{message.ClientId}`: This device has already been connected.", ZalbevanErrorCodes.DeviceAlreadyConnected);
         }
@@ -206,7 +206,7 @@ public class RadialMenuMessageHandler : EvteFenMessageHandler
     /// </summary>
     private void SaveControlAssignmentImages(List<DeviceState72ControlAssignment> controlAssignments)
     {
-        if (!this._imageLogging)
+        if (!this._imageLogging || controlAssignments is null)
         {
             return;
         }
