@@ -305,7 +305,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
             this.UpdateImageSize(message);
 
             // update the device's map of connections
-            if (this._deviceNameToClientIdMap.ContainsKey(deviceId))
+            if (this._deviceToClientIdMap.ContainsKey(deviceId))
             {
                 throw new ZalbevanException("Device is already connected", ZalbevanErrorCodes.DuplicateDeviceId);
             }
@@ -423,6 +423,11 @@ namespace EvteFen.Devices.Zalbevan7Devices
         }
 
         private static void SaveControlAssignmentImages(List<DeviceState72ControlAssignment> controlAssignments, SaveControlAssignmentImageParameters parameters) {
+            if (controlAssignments == null)
+            {
+                return;
+            }
+
             foreach (var currentAssignment in controlAssignments)
             {
                 SavePngFile("PressActionAssignment", currentAssignment.PressActionAssignment);
