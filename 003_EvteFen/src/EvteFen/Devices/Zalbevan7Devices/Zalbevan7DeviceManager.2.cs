@@ -677,6 +677,8 @@ public class Zalbevan7DeviceManager : EvteFenManagerBase
             if (this.IsSleeping(deviceInfo.DeviceType))
             {
                 Tracer.Error($"{nameof(Zalbevan7DeviceManager)}.{nameof(this.ProcessDeviceConnectedEvent)}: Sleeping, device approaching");
+                device.Close();
+                device.Dispose();
                 return false;
             }
 

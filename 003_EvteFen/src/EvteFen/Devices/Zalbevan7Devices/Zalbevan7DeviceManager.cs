@@ -634,6 +634,8 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 if (this.IsSleeping(deviceInfo.DeviceType))
                 {
                     Tracer.Error($"{nameof(Zalbevan7DeviceManager)}.{nameof(this.ProcessDeviceConnectedEvent)}: Device reconnected in sleep mode.");
+                    device.Close();
+                    device.Dispose();
                     return false;
                 }
 
