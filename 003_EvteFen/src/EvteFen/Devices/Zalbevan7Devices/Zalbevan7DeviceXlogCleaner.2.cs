@@ -122,13 +122,16 @@ namespace EvteFen.Devices.Zalbevan7Devices
 
                         if (this._xLogDirectoryInfo.Exists)
                         {
-                            // Only the first match is tried on each pass; after a successful
-                            // delete, continue goes back to the outer 60 s wait instead of
-                            // deleting the next file at once.
+                            // One file, the first that can be deleted, goes on each pass; after a
+                            // successful delete, continue goes back to the outer 60 s wait instead
+                            // of deleting the next file at once.
                             foreach (FileInfo fileInfo in this._xLogDirectoryInfo.EnumerateFiles(Zalbevan7DeviceXlogCleaner.XLogFileSearchPattern, SearchOption.TopDirectoryOnly))
                             {
                                 deleted = IoHelpers.DeleteFile(fileInfo.FullName);
-                                break;
+                                if (deleted)
+                                {
+                                    break;
+                                }
                             }
 
                             if (deleted)

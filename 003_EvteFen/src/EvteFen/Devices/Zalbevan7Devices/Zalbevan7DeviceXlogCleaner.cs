@@ -116,7 +116,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
                             foreach (var fileInfo in this._xlogDirectory.EnumerateFiles("Mx*.xlog", SearchOption.TopDirectoryOnly))
                             {
                                 deleted = IoHelpers.DeleteFile(fileInfo.FullName);
-                                break;
+                                if (deleted)
+                                {
+                                    break;
+                                }
                             }
 
                             if (deleted)
