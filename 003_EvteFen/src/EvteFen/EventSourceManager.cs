@@ -556,7 +556,7 @@ namespace EvteFen
         private void RaisePluginEvent(PluginEventSourceEvent args)
         {
             this.LogPluginEvent(args.PluginName, args.EventSourceName ?? DefaultPluginEventSourceName, args.EventName, "");
-            this.RaisePluginEvent(args.PluginName, args.EventSourceName, args.EventName);
+            this.RaisePluginEvent(args.PluginName, args.EventSourceName ?? DefaultPluginEventSourceName, args.EventName);
         }
 
         private void RaisePluginEvent(String pluginName, String eventSourceName, String eventName)
@@ -714,15 +714,16 @@ namespace EvteFen
 
         private void LogAndRaisePluginAdjustmentValueLimitReachedEvent(PluginAdjustmentValueChangedEventArgs args, String text)
         {
-            const String eventName = "AdjustmentValueLimitReached";
+            // Raised as the automatic item that the default source lists for bounded adjustments.
+            const String eventName = EventSourceManager.PluginAdjustmentValueChangedEventName;
 
-            // The plugin name comes from the action name, not from a plugin object. The raised
-            // source name is built from the event name, so plugin "Foo" raises on
-            // "Foo.EventSource.AdjustmentValueLimitReached".
+            // The plugin name comes from the action name, not from a plugin object. The event is
+            // raised on the plugin's default source, so plugin "Foo" raises on
+            // "Foo.EventSource.Default".
             var pluginName = new ActionString(args.ActionName).PluginName;
 
-            this.LogPluginEvent(pluginName, EventSourceManager.AdjustmentValueLimitReachedEventName, eventName, text);
-            this.RaisePluginEvent(pluginName, EventSourceManager.AdjustmentValueLimitReachedEventName, eventName);
+            this.LogPluginEvent(pluginName, EventSourceManager.DefaultPluginEventSourceName, eventName, text);
+            this.RaisePluginEvent(pluginName, EventSourceManager.DefaultPluginEventSourceName, eventName);
         }
 
         internal static EventSourceItem CreateAdjustmentEventSourceItem()
