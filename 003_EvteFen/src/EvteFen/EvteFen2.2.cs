@@ -33,9 +33,9 @@ namespace EvteFen
 
                 var discoveryMediaType = DeviceDiscoveryMediaType.Usb;
 
-                // HTTP discovery is added only when the setting reads false; the setting defaults
-                // to true, so by default only USB is enumerated.
-                if (!ZalbevanSettings.Instance.Get("EnumerateHttpDevices", true, GetType().Name))
+                // HTTP discovery is added only when the setting reads true; the setting defaults
+                // to true, so by default both USB and HTTP are enumerated.
+                if (ZalbevanSettings.Instance.Get("EnumerateHttpDevices", true, GetType().Name))
                 {
                     Tracer.Trace($"{nameof(this.Start)}: adding HTTP device discovery");
                     discoveryMediaType = discoveryMediaType | DeviceDiscoveryMediaType.HTTP;
