@@ -23,7 +23,7 @@ namespace EvteFen
         public static String GetPluginDirectoryPath(String pluginName)
         {
             var rootDirectoryPath = ServiceStrings.IsSystemPluginName(pluginName) ? _binaryDirectoryPath : _dataDirectoryPath;
-            return Path.Combine(rootDirectoryPath, pluginName);
+            return IoHelpers.CombinePathSafe(rootDirectoryPath, pluginName);
         }
 
         public static String GetPluginMetadataFilePath(String pluginName)
