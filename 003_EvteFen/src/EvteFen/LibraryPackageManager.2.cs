@@ -510,7 +510,7 @@ namespace EvteFen
             try
             {
                 Tracer.Trace($"Downloading package information for package "+packageName+"...");
-                var apiUrl = $"{ServiceHelpers.GetCloudBaseUrl()}/api/marketplace/{this._prereleaseKeyQuery}/packages/{packageName}/{this._zalbevanVersionQuery}";
+                var apiUrl = $"{ServiceHelpers.GetCloudBaseUrl()}/api/marketplace/packages/{packageName}/{this._zalbevanVersionQuery}{this._prereleaseKeyQuery}";
                 var packageInfoItemJson = this.ApiDownloader.GetStringAsync(apiUrl).Result;
                 packageInfo = JsonHelpers.DeserializeAnyObject<MarketplacePackageInfo.PackageInfo>(packageInfoItemJson);
                 if (string.IsNullOrEmpty(packageInfo?.PackageName) || packageInfo.Type.ContainsNoCase("Error"))
@@ -663,7 +663,7 @@ namespace EvteFen
             {
                 var cloudBaseUrl = ServiceHelpers.GetCloudBaseUrl();
                 Tracer.Trace($"Updating marketplace info from '{cloudBaseUrl}' with '{this._prereleaseKeyQuery}'.");
-                var marketplaceInfoUrl = $"{cloudBaseUrl}/api/marketplace/packages?{this._prereleaseKeyQuery}&{this._zalbevanVersionQuery}";
+                var marketplaceInfoUrl = $"{cloudBaseUrl}/api/marketplace/packages{this._zalbevanVersionQuery}{this._prereleaseKeyQuery}";
                 var marketplaceInfoJson = this.ApiDownloader.GetStringAsync(marketplaceInfoUrl).Result?.Trim();
                 if (marketplaceInfoJson == null || marketplaceInfoJson.Length < 3)
                 {
