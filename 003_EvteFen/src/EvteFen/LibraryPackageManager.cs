@@ -623,10 +623,9 @@ namespace EvteFen
                 var url = $"{ServiceHelpers.GetCloudBaseUrl()}/temp/package?agent={this._cloudUserAgent}&package={packageId}&applicationName={this._zalbevanUserAgent}";
                 var json = HttpDownloader.Instance.GetStringAsync(url, 5000).Result;
                 packageInfo = JsonHelpers.DeserializeAnyObject<MarketplacePackageInfo.PackageInfo>(json);
-                // Success requires a package name, and any type containing "ApplicationProfile" is
-                // refused here. Otherwise the same JSON is read again as a status reply, only for
-                // logging.
-                if (!string.IsNullOrEmpty(packageInfo?.PackageName) && !packageInfo.Type.ContainsNoCase("ApplicationProfile"))
+                // Success requires a package name. Otherwise the same JSON is read again as a
+                // status reply, only for logging.
+                if (!string.IsNullOrEmpty(packageInfo?.PackageName))
                 {
                     return true;
                 }
