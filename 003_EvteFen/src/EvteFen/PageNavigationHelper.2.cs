@@ -125,7 +125,11 @@ namespace EvteFen
                             needSave = true;
                         }
                     }
-                    else if (page.Controls.Length > prevPageControlIndex)
+                    else if (page.Controls.Length > prevPageControlIndex
+                        // Existing action may be assigned by user: don't override!
+                        && (page.Controls[prevPageControlIndex].PressAction.IsNoAction()
+                            || page.Controls[prevPageControlIndex].PressAction.EqualsNoCase(PrevPageActionName)
+                            || page.Controls[prevPageControlIndex].PressAction.EqualsNoCase(NextPageActionName)))
                     {
                         page.Controls[prevPageControlIndex].PressAction = PrevPageActionName;
                         needSave = true;
