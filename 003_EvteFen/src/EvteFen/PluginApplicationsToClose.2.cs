@@ -88,7 +88,7 @@ namespace EvteFen
 
             this.clientId = clientId;
 
-            return this.applicationsToClose;
+            return new List<NativeApplication>(this.applicationsToClose);
         }
 
         public void Cancel(String clientId)
@@ -165,7 +165,7 @@ namespace EvteFen
             // reordered scan does not count as a change.
             if (!applications.SequenceEqualInAnyOrder(this.applicationsToClose, this.applicationEqualityComparer))
             {
-                this.AplicationListChanged?.BeginInvoke(this, new PluginApplicationsToCloseEventArgs(this.clientId, applications));
+                this.AplicationListChanged?.BeginInvoke(this, new PluginApplicationsToCloseEventArgs(this.clientId, new List<NativeApplication>(applications)));
                 this.applicationsToClose = applications;
 
                 this.timer.Start();
@@ -260,12 +260,8 @@ namespace EvteFen
             Boolean IEqualityComparer<NativeApplication>.Equals(NativeApplication x, NativeApplication y)
                 => x.GetExecutablePathOrBundleName().EqualsNoCase(y.GetExecutablePathOrBundleName());
 
-            /// <summary>
-            /// The hash comes from the object, not from the compared path, so two applications that
-            /// compare equal can still hash differently.
-            /// </summary>
             Int32 IEqualityComparer<NativeApplication>.GetHashCode(NativeApplication obj)
-                => obj.GetHashCode();
+                => StringComparer.OrdinalIgnoreCase.GetHashCode(obj.GetExecutablePathOrBundleName() ?? String.Empty);
         }
     }
 }

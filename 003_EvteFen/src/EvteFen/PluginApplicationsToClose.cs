@@ -91,9 +91,9 @@ namespace EvteFen
                 this.updateAppsBackgroundTask.Start();
             }
 
-            // This is the same instance that Cancel later clears, so a caller holding it sees it
-            // emptied.
-            return this.applicationsToClose;
+            // A copy is returned, so Cancel clearing the tracked list leaves the caller's list
+            // intact.
+            return new List<NativeApplication>(this.applicationsToClose);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace EvteFen
                 var handler = this.AplicationListChanged;
                 if (handler != null)
                 {
-                    Helpers.BeginInvoke(handler, this, new PluginApplicationsToCloseEventArgs(this.clientId, updatedList));
+                    Helpers.BeginInvoke(handler, this, new PluginApplicationsToCloseEventArgs(this.clientId, new List<NativeApplication>(updatedList)));
                 }
 
                 // The new list becomes the baseline for the next comparison.
@@ -299,7 +299,7 @@ namespace EvteFen
             public bool Equals(NativeApplication a, NativeApplication b) => a.GetExecutablePathOrBundleName().EqualsNoCase(b.GetExecutablePathOrBundleName());
 #pragma warning restore CS8766
 
-            public int GetHashCode(NativeApplication obj) => obj.GetHashCode();
+            public int GetHashCode(NativeApplication obj) => StringComparer.OrdinalIgnoreCase.GetHashCode(obj.GetExecutablePathOrBundleName() ?? string.Empty);
         }
     }
 }
