@@ -711,6 +711,7 @@ public class PluginInstaller : EvteFenManagerBase
                 || pluginContext.InvokeInstall() == false)
             {
                 this.ReportError(clientId, PluginInstallationOperation.Install, pluginName, actualPluginName, ZalbevanErrorCodes.PluginInstallationFailed, "Plugin installer failed", null, null, pluginMetadata.Version);
+                pluginContext?.Unload();
                 installationDirectoryPath.DeleteDirectory();
                 return false;
             }
