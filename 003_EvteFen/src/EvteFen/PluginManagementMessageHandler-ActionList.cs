@@ -111,6 +111,8 @@ namespace EvteFen
             {
                 var pluginName = pluginFound.Name;
                 var isGenericPlugin = ServiceStrings.IsGenericPlugin(pluginFound);
+                var actionsStart = actionsToAdd.Count;
+                var commandsStart = commandsToAdd.Count;
 
                 // Hidden actions and actions not for all devices are skipped. For a generic plugin
                 // the listed demo names are skipped too. Names equal to, or starting with, the
@@ -188,8 +190,8 @@ namespace EvteFen
                     actionsList.AddRange(actionParameters.Where(p => !p.IsHidden && p.SupportedDevices == DeviceType.All).Select(p => new ActionInfo(pluginName, action, p)));
                 }
 
-                this.TranslateActions(pluginFound, actionsToAdd);
-                this.TranslateActions(pluginFound, commandsToAdd);
+                this.TranslateActions(pluginFound, actionsToAdd.GetRange(actionsStart, actionsToAdd.Count - actionsStart));
+                this.TranslateActions(pluginFound, commandsToAdd.GetRange(commandsStart, commandsToAdd.Count - commandsStart));
             }
             catch (Exception e)
             {
