@@ -219,9 +219,10 @@ public partial class ConfigurationWindowMessageHandler : EvteFenMessageHandler
 
             try
             {
-                // Uses the parent culture, so a specific name such as "de-DE" shows the neutral
-                // language's names ("German", "Deutsch") rather than the regional ones.
-                var culture = new CultureInfo(name).Parent;
+                // Uses the parent culture of a specific name, so "de-DE" shows the neutral
+                // language's names ("German", "Deutsch"), a neutral name its own.
+                var culture = new CultureInfo(name);
+                culture = culture.IsNeutralCulture ? culture : culture.Parent;
                 this.DisplayName = culture.DisplayName.FirstCharToUpper();
                 this.EnglishName = culture.EnglishName.FirstCharToUpper();
                 this.NativeName = culture.NativeName.FirstCharToUpper();

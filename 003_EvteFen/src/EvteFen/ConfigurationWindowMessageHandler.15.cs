@@ -140,7 +140,8 @@ namespace EvteFen
 
                 try
                 {
-                    CultureInfo parentCulture = new CultureInfo(name).Parent;
+                    CultureInfo parentCulture = new CultureInfo(name);
+                    parentCulture = parentCulture.IsNeutralCulture ? parentCulture : parentCulture.Parent;
                     this.DisplayName = parentCulture.DisplayName.FirstCharToUpper();
                     this.EnglishName = parentCulture.EnglishName.FirstCharToUpper();
                     this.NativeName = parentCulture.NativeName.FirstCharToUpper();

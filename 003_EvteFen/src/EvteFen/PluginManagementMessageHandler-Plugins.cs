@@ -161,6 +161,7 @@ namespace EvteFen
                     this.SupportedApplicationLanguages = virtualPlugin.SupportedApplicationLanguages.ToArray();
                     // Adds only languages not yet in the map, so an entry built from plugin
                     // localization is kept.
+                    this.LanguageInfo ??= new Dictionary<String, LanguageInfoModel>();
                     foreach (var language in virtualPlugin.SupportedApplicationLanguages)
                     {
                         if (!this.LanguageInfo.ContainsKey(language))
@@ -206,9 +207,10 @@ namespace EvteFen
                 this.Name = name;
                 try
                 {
-                    // Names come from the parent culture. For "en-US" that is "en". For a neutral
-                    // name such as "en" the parent is the invariant culture.
-                    var cultureInfo = new CultureInfo(name).Parent;
+                    // Names come from the neutral language: the parent culture for a regional
+                    // name such as "en-US", the culture itself for a neutral name such as "en".
+                    var cultureInfo = new CultureInfo(name);
+                    cultureInfo = cultureInfo.IsNeutralCulture ? cultureInfo : cultureInfo.Parent;
                     this.DisplayName = cultureInfo.DisplayName.FirstCharToUpper();
                     this.EnglishName = cultureInfo.EnglishName.FirstCharToUpper();
                     this.NativeName = cultureInfo.NativeName.FirstCharToUpper();

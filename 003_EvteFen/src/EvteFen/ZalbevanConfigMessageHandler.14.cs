@@ -140,10 +140,11 @@ namespace EvteFen
                 this.Name = name;
                 try
                 {
-                    // Names come from the parent culture, so "de-DE" is described as its neutral
+                    // Names come from the neutral language, so "de-DE" is described as its neutral
                     // language rather than the regional one. Only CultureNotFoundException is
                     // caught; a null name throws out of the constructor.
-                    var culture = (new CultureInfo(name)).Parent;
+                    var culture = new CultureInfo(name);
+                    culture = culture.IsNeutralCulture ? culture : culture.Parent;
                     this.DisplayName = culture.DisplayName.FirstCharToUpper();
                     this.EnglishName = culture.EnglishName.FirstCharToUpper();
                     this.NativeName = culture.NativeName.FirstCharToUpper();
