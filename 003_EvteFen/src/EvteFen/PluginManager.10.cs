@@ -389,7 +389,11 @@ public partial class PluginManager
 
         private void OnKeyboardShortcutModified(Object sender, NativeKeyboardShortcutEventArgs e) => this.SendValueChanged(e);
 
-        private void OnKeyboardShortcutCanceled(Object sender, EventArgs e) => this.SendRecordingStatus();
+        private void OnKeyboardShortcutCanceled(Object sender, EventArgs e)
+        {
+            this.isRecording = false;
+            this.SendRecordingStatus();
+        }
 
         private void SendValueChanged(NativeKeyboardShortcutEventArgs e)
         {
@@ -445,7 +449,11 @@ public partial class PluginManager
             this.SendRecordingStatus();
         }
 
-        private void OnUnicodeCharacterRecordingCanceled(Object sender, EventArgs e) => this.SendRecordingStatus();
+        private void OnUnicodeCharacterRecordingCanceled(Object sender, EventArgs e)
+        {
+            this.isRecording = false;
+            this.SendRecordingStatus();
+        }
 
         private Boolean TryGetBooleanPropertyValue(String propertyValue, out Boolean boolValue)
         {
