@@ -248,9 +248,9 @@ public partial class PluginManager
     
     public Boolean IsPluginSupportedByDevice(Plugin plugin, DeviceType deviceType)
     {
-        // Any device type other than None is accepted. Only null, None and hidden plugins are
-        // rejected.
-        return plugin is not null && deviceType != DeviceType.None && !plugin.IsHiddenPlugin;
+        // Accepted only when the plugin supports the given device type. Null, None and hidden
+        // plugins are rejected.
+        return plugin is not null && deviceType != DeviceType.None && plugin.IsSupportedByAnyDevice(deviceType) && !plugin.IsHiddenPlugin;
     }
 
     private void OnLanguageChanged(Object s, LanguageChangedEventArgs state)
