@@ -202,6 +202,11 @@ namespace EvteFen
             var assetFolder = Helpers.IsWindows() ? "Win" : "Mac";
 
             var plugin = this.GetPlugin(pluginName);
+            if (plugin == null)
+            {
+                return profileTemplates.ToArray();
+            }
+
             var profileTemplateFilePaths = plugin.Assembly.FindFiles(@"((?<AssetFolder>Win|Mac)/)?"
                 + "(?<DeviceTypeFolder>DeviceType[0-9]{1,3})/(?<ProfileName>.+)\\.lp5profiletemplate");
             if (profileTemplateFilePaths != null)
@@ -211,7 +216,7 @@ namespace EvteFen
                     var match = Regex.Match(profileTemplateFilePath, @"((?<AssetFolder>Win|Mac)/)?(?<DeviceTypeFolder>DeviceType[0-9]{1,3})/(?<ProfileName>.+)\.lp5profiletemplate");
                     // A path that doesn't match the pattern is skipped rather than treated as an
                     // error, so stray embedded files never stop the listing.
-                    if (!match.Success || match.Groups.Count != 18)
+                    if (!match.Success || match.Groups.Count != 5)
                     {
                         continue;
                     }
