@@ -108,6 +108,10 @@ namespace EvteFen
             var profileInfoList = new List<ApplicationProfileInfo>();
 
             var plugin = this.GetPlugin(pluginName);
+            if (plugin == null)
+            {
+                return profileInfoList.ToArray();
+            }
 
             // Any platform other than Windows is treated as "Mac" when matching the OS group.
             var os = Helpers.IsWindows() ? "Windows" : "Mac";
