@@ -186,7 +186,7 @@ namespace EvteFen
 
                 foreach (var plugin in this.plugins.Values)
                 {
-                    this.ExtractLocalizableStrings(plugin, "PluginInstallStatuses");
+                    this.ExtractLocalizableStrings(plugin, plugin.PluginPackage.PluginPackageDirectoryPath);
                 }
 
                 // The keys are copied to an array because UnloadPlugin removes entries from the

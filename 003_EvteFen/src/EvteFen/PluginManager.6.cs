@@ -17,7 +17,7 @@ namespace EvteFen
                 this.evteFen.LocalizationManager.LanguageChanged -= this.OnLanguageChanged;
                 foreach (Plugin plugin in this.pluginsByName.Values)
                 {
-                    this.ExtractLocalizableStrings(plugin, "Plugins.LoadPlugin");
+                    this.ExtractLocalizableStrings(plugin, plugin.PluginPackage.PluginPackageDirectoryPath);
                 }
 
                 foreach (String pluginName in this.pluginsByName.Keys.ToArray())
@@ -399,7 +399,7 @@ namespace EvteFen
             if (ExecuteLoad(plugin.TryLoad, system, timeout))
             {
                 Tracer.Trace("Loading plugin, Finished: Success, Time=" + (timeElapsed.TotalMilliseconds) + "ms");
-                ExtractLocalizableStrings(plugin, "Plugin.Load");
+                ExtractLocalizableStrings(plugin, plugin.PluginPackage.PluginPackageDirectoryPath);
                 return true;
             }
             context.Log.Error("Loading plugin, Finished: Plugin.Load() failed Time=" + (timeElapsed.TotalMilliseconds) + "ms");
