@@ -106,10 +106,10 @@ namespace EvteFen
                     if (ActionIcon.TryReadFromFile(iconFile, out actionIcon))
                     {
                         var colors = this.GetAllPluginBitmapColors(info.actionString.PluginName);
-                        // Item3 is used for both the background and the image color, and Item2 for
+                        // Item3 is used for the background, Item1 for the image color, and Item2 for
                         // the text color.
                         actionIcon.BackgroundColor = colors.Item3;
-                        actionIcon.SetImageColor(colors.Item3);
+                        actionIcon.SetImageColor(colors.Item1);
                         actionIcon.SetTextColor(colors.Item2);
                         return true;
                     }
@@ -476,6 +476,7 @@ namespace EvteFen
 
             private void OnKeyboardShortcutCanceled(Object sender, EventArgs e)
             {
+                this.isRecording = false;
                 this.SendRecordingStatus();
             }
 
@@ -531,6 +532,7 @@ namespace EvteFen
 
             private void OnUnicodeCharacterRecordingCanceled(Object sender, EventArgs e)
             {
+                this.isRecording = false;
                 this.SendRecordingStatus();
             }
 

@@ -229,7 +229,7 @@ namespace EvteFen
                 // argument.
                 var colors = this.GetAllPluginBitmapColors(actionString.PluginName);
                 icon.BackgroundColor = colors.background;
-                icon.SetImageColor(colors.background);
+                icon.SetImageColor(colors.foreground);
                 icon.SetTextColor(colors.text);
                 return true;
             }
