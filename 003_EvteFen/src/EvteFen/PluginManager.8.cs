@@ -407,8 +407,13 @@ namespace EvteFen
                 return new List<ActionEditorMessage>();
             }
 
-            // Sessions from any earlier editor are dropped before the ones for this editor are
-            // registered.
+            // Sessions from any earlier editor are stopped and dropped before the ones for this
+            // editor are registered.
+            foreach (var previousSession in this.actionEditorSessions.Values)
+            {
+                previousSession.Stop();
+            }
+
             this.actionEditorSessions.Clear();
 
             // Is there any custom controls in the Action Editor?

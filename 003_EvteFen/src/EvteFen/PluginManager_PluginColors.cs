@@ -262,8 +262,12 @@ namespace EvteFen
                 return new List<ActionEditorMessage>();
             }
 
-            // Sessions from a previous editor start are discarded without being stopped; only
-            // InvokeActionEditorFinishedEvent stops them.
+            // Sessions from a previous editor start are stopped and discarded.
+            foreach (var wrapper in actionEditorSessions.Values)
+            {
+                wrapper.Stop();
+            }
+
             actionEditorSessions.Clear();
             if (action.ActionEditor.TryInvokeMethod("ActionEditorRuntimeOnly", out IEnumerable<ActionEditorControlBase> controls))
             {
