@@ -95,6 +95,8 @@ namespace EvteFen
                 folder.Value.Unload();
             }
             this._folders.Clear();
+            this._folders2.Clear();
+            this._folders3.Clear();
         }
 
         public Boolean TryGetButtonDisplayName(String actionParameter, PluginImageSize imageSize, out String displayName)
