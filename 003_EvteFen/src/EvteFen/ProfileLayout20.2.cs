@@ -535,6 +535,11 @@ namespace EvteFen
         public Boolean ChangeWorkspacePageOrder(String modeName, String workspaceName, ProfileLayoutWorkspace20PageType pageType, String[] pageNamesInNewOrder)
         {
             var workspace = this.GetWorkspace(modeName, workspaceName);
+            if (workspace == null)
+            {
+                return false;
+            }
+
             var pageNames = workspace.GetPageNames(pageType);
 
             // The count is checked first so that a list that is too long or too short is refused
