@@ -458,6 +458,11 @@ namespace EvteFen
         public Boolean ChangeWorkspacePageOrder(String modeName, String workspaceName, ProfileLayoutWorkspace20PageType pageType, String[] pageNamesInNewOrder)
         {
             var ws = this.GetWorkspace(modeName, workspaceName);
+            if (ws == null)
+            {
+                return false;
+            }
+
             var oldOrder = ws.GetPageNames(pageType);
             // Old [P1, P2] with new [p2, P1] passes, since names compare case-insensitively after
             // sorting. New [P1, P1] fails, because the sorted lists differ. Names are stored as
