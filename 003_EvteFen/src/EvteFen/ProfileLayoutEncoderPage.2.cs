@@ -285,9 +285,9 @@ namespace EvteFen
         /// With Fn held, the Fn variant of the slot is read instead of the plain one. No fallback
         /// to the plain action happens when the Fn slot is empty.
         /// </summary>
-        public string GetPressAction(Int32 controlIndex, Boolean isFnPressed) => this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.FnPress : DeviceControlActionType.Press);
+        public string GetPressAction(Int32 controlIndex, Boolean isFnPressed) => this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.FnPressAction : DeviceControlActionType.PressAction);
 
-        public string GetRotateAction(Int32 controlIndex, Boolean isFnPressed) => this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.FnRotate : DeviceControlActionType.Rotate);
+        public string GetRotateAction(Int32 controlIndex, Boolean isFnPressed) => this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.FnRotateAction : DeviceControlActionType.RotateAction);
 
         public Boolean SetAction(Int32 controlIndex, DeviceControlActionType actionType, string action)
         {

@@ -69,12 +69,12 @@ namespace EvteFen
 
         public String? GetPressAction(Int32 controlIndex, Boolean isFnPressed)
         {
-            return this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.PressFn : DeviceControlActionType.Press);
+            return this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.FnPressAction : DeviceControlActionType.PressAction);
         }
 
         public String? GetRotateAction(Int32 controlIndex, Boolean isFnPressed)
         {
-            return this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.RotateFn : DeviceControlActionType.Rotate);
+            return this.GetAction(controlIndex, isFnPressed ? DeviceControlActionType.FnRotateAction : DeviceControlActionType.RotateAction);
         }
 
         public Boolean SetAction(Int32 controlIndex, DeviceControlActionType actionType, String action)
