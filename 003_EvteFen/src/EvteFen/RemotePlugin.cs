@@ -242,6 +242,10 @@ public sealed class RemotePlugin : Plugin
         if (!this.initializationWaitHandle.WaitOne(5 * 1000))
         {
             this.OnFailConnection();
+            this.remotePluginProcess.KeepRunning = false;
+            this.remotePluginProcess.OutputDataReceived -= this.OnProcessOutputReceived;
+            this.remotePluginProcess.ErrorDataReceived -= this.OnProcessErrorReceived;
+            this.remotePluginProcess.Stop();
 
             return;
         }
