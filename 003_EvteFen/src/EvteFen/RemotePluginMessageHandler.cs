@@ -114,6 +114,10 @@ namespace EvteFen
         internal void ExecuteCommand(String pluginName, String actionId, String actionParameter)
         {
             var request = this.CreateRequest(pluginName, RemoteCommand.ExecuteCommand);
+            if (request == null)
+            {
+                return;
+            }
 
             request.Parameters[RemotePluginMessageProperty.ActionId] = actionId;
             request.Parameters[RemotePluginMessageProperty.ActionParameter] = actionParameter;
@@ -124,6 +128,10 @@ namespace EvteFen
         internal void ExecuteAdjustment(String pluginName, String adjustmentId, String actionParameter, Int32 ticks)
         {
             var request = this.CreateRequest(pluginName, RemoteCommand.ExecuteAdjustment);
+            if (request == null)
+            {
+                return;
+            }
 
             request.Parameters[RemotePluginMessageProperty.AdjustmentId] = adjustmentId;
             request.Parameters[RemotePluginMessageProperty.ActionParameter] = actionParameter;
@@ -154,6 +162,10 @@ namespace EvteFen
             }
 
             var request = this.CreateRequest(pluginName, RemoteCommand.GetActionText);
+            if (request == null)
+            {
+                return null;
+            }
 
             request.Parameters[RemotePluginMessageProperty.ActionId] = actionId;
             request.Parameters[RemotePluginMessageProperty.ActionParameter] = actionParameter;
@@ -199,6 +211,10 @@ namespace EvteFen
             }
 
             var request = this.CreateRequest(pluginName, RemoteCommand.GetActionImage);
+            if (request == null)
+            {
+                return null;
+            }
 
             request.Parameters[RemotePluginMessageProperty.ActionId] = actionId;
             request.Parameters[RemotePluginMessageProperty.ActionParameter] = actionParameter;
