@@ -559,6 +559,7 @@ namespace EvteFen
         /// </summary>
         public bool StartFirmwareUpdate(string deviceMcuIdString)
         {
+            var flashingClaimed = false;
             try
             {
                 Tracer.Trace($"Starting the firmware update for {deviceMcuIdString}");
@@ -619,6 +620,7 @@ namespace EvteFen
                     }
 
                     this._flashingInProgress = true;
+                    flashingClaimed = true;
                 }
 
                 // Report
@@ -645,11 +647,11 @@ namespace EvteFen
                 this._flashingWorker.Progress += this.OnFirmwareUpdateProgress;
                 this._flashingWorker.AlmostCompleted += this.OnFirmwareAlmostUpdateCompleted;
                 this._flashingWorker.Completed += this.OnFirmwareUpdateCompleted;
-                // The continuation runs whatever the outcome. task.Result throws if the worker
-                // task faulted, in which case the cleanup below is skipped.
+                // The continuation runs whatever the outcome. A faulted or canceled worker task
+                // counts as a failed update, and the cleanup below still runs.
                 this._flashingWorker.StartUpdateAsync(deviceMcuId, flashImage).ContinueWith(task =>
                 {
-                    var success = task.Result;
+                    var success = task.Status == TaskStatus.RanToCompletion && task.Result;
 
                     this._firmwareUpdateLogFileWriter?.WriteLine();
                     this._firmwareUpdateLogFileWriter?.WriteLine($"Update succeeded: {success}");
@@ -696,6 +698,17 @@ namespace EvteFen
             catch (Exception ex)
             {
                 Tracer.Warning(ex, "Failed to start firmware update");
+
+                if (flashingClaimed)
+                {
+                    this._firmwareUpdateLogFileWriter?.Close();
+                    this._firmwareUpdateLogFileWriter = null;
+
+                    lock (this._flashingLock)
+                    {
+                        this._flashingInProgress = false;
+                    }
+                }
 
                 // FlashingFinished can also be reached from OnFirmwareAlmostUpdateCompleted and
                 // from the continuation, so it may be called more than once per update.
