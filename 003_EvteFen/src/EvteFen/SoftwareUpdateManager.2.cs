@@ -771,9 +771,9 @@ namespace EvteFen
                 var flashImage = File.ReadAllBytes(updateInfo.PackageFilePath);
 
                 Tracer.Trace($"{flashImage.Length:N0}#BB");
-                // This is an exact comparison, unlike the size check in VerifyPackageSizeAndHash.
-                // With a PackageSize of 0, any non-empty image is rejected here.
-                if (updateInfo.PackageSize != flashImage.Length)
+                // Like the size check in VerifyPackageSizeAndHash, a PackageSize of zero or less
+                // skips the comparison.
+                if (updateInfo.PackageSize > 0 && updateInfo.PackageSize != flashImage.Length)
                 {
                     Tracer.Warning("Image file size mismatch");
                     return null;

@@ -527,6 +527,7 @@ namespace EvteFen
         // On return, the firmware update has been started
         public Boolean StartFirmwareUpdate(String deviceMcuIdString)
         {
+            var ownsUpdate = false;
             try
             {
                 Tracer.Trace($"{nameof(this.StartFirmwareUpdate)}( {deviceMcuIdString} )");
@@ -591,6 +592,7 @@ namespace EvteFen
                     }
 
                     this._updateInProgress = true;
+                    ownsUpdate = true;
                 }
 
                 // One report object is shared by all updates. It is only valid because
@@ -679,6 +681,15 @@ namespace EvteFen
             catch (Exception exception)
             {
                 Tracer.Warning(exception, "Exception performing firmware update");
+                if (ownsUpdate)
+                {
+                    this._firmwareUpdateLogWriter?.Close();
+                    this._firmwareUpdateLogWriter = null;
+                    lock (this._updateLock)
+                    {
+                        this._updateInProgress = false;
+                    }
+                }
             }
 
             // Reached only after an exception. The early returns above exit before the device
@@ -739,7 +750,7 @@ namespace EvteFen
                 var data = File.ReadAllBytes(info.PackageFilePath);
                 Tracer.Trace($"{data.Length:N0} bytes returned by File.ReadAllBytes()");
 
-                if (info.PackageSize == data.Length)
+                if ((info.PackageSize <= 0) || (info.PackageSize == data.Length))
                 {
                     return data;
                 }
