@@ -290,7 +290,10 @@ namespace EvteFen
             // A default application already saved on disk is reused instead of being rebuilt from
             // the plugin.
             if (SupportedApplication.TryLoad(this._evteFen, deviceType, defaultApplicationName, out application)) {
-                this._supportedApplications.Add(application);
+                lock (this._defaultApplicationLock) {
+                    this.AttachEvents(application);
+                    this._supportedApplications.Add(application);
+                }
                 Tracer.Trace("AddDefaultApplication: Supported application loaded from disk.");
                 return application;
             }
@@ -311,7 +314,10 @@ namespace EvteFen
             application = new SupportedApplication(defaultApplicationName, SupportedApplication.GetDisplayName(plugin), deviceType, plugin, null, applicationProfile);
             application.Save();
             applicationProfile.SaveFile();
-            this._supportedApplications.Add(application);
+            lock (this._defaultApplicationLock) {
+                this.AttachEvents(application);
+                this._supportedApplications.Add(application);
+            }
             Tracer.Trace("AddDefaultApplication: Supported application added.");
             return application;
         }
@@ -769,6 +775,11 @@ namespace EvteFen
                 // profile is loaded. AddApplication saves it again.
                 newApplication.Save();
                 applicationProfile = newApplication.LoadProfile(this._evteFen, applicationProfile.GetProfileInfoFilePath());
+                if (applicationProfile == null) {
+                    IoHelpers.DeleteDirectory(SupportedApplicationHelpers.GetApplicationDirectoryPath(deviceType, applicationName));
+                    this.ReportProfileImport(null, profileFileName, ZalbevanErrorCodes.ProfileLoadFailure, profileDisplayName);
+                    return null;
+                }
                 // The success report is sent before AddApplication, so it is sent even when adding
                 // fails.
                 this.ReportProfileImport(applicationProfile, profileFileName);
