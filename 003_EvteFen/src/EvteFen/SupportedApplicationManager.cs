@@ -471,7 +471,12 @@ public class SupportedApplicationManager
         // Before creating anything, an application already saved on disk is loaded and reused.
         if (SupportedApplication.TryLoad(this.service, deviceType, defaultApplicationName, out application))
         {
-            this.applicationList.Add(application);
+            this.AttachEvents(application);
+            lock (this.ListLock)
+            {
+                this.applicationList.Add(application);
+            }
+
             Tracer.Trace("AddDefaultApplication(): An application already existed");
             return application;
         }
@@ -491,7 +496,12 @@ public class SupportedApplicationManager
         // The application is saved before its profile file.
         application.Save();
         profile.SaveFile();
-        this.applicationList.Add(application);
+        this.AttachEvents(application);
+        lock (this.ListLock)
+        {
+            this.applicationList.Add(application);
+        }
+
         Tracer.Trace("AddDefaultApplication(): Default application created");
 
         return application;
