@@ -224,7 +224,7 @@ namespace EvteFen
                     break;
 
                 case "edit":
-                    var pathElements = query.SplitCsv('/');
+                    var pathElements = pathStructure.Path[(1..^0)];
                     var editUid = pathElements.Length > 0 ? pathElements[0] : null;
                     var actionId = pathElements.Length > 1 ? pathElements[1] : null;
                     if (!plugin.TryGetDynamicAction(editUid, out var pluginDynamicAction) || !pluginDynamicAction.TryInvokeBooleanMethod("OnWantsToEditFromUrlLaunch", actionId))
