@@ -207,7 +207,7 @@ namespace EvteFen
             ExtractResourceFile("java_script/WebExtensionEventSource.js", "json/WebExtensionEventSource.js");
             ExtractResourceFile("java_script/background.js", "json/background_service_worker.js");
 
-            // The event source is read from tempDir, one level above the folder the helper writes
+            // The event source is read from tempDir, the same folder the helper writes
             // into. A failed read only logs a warning, so Start still goes on to subscribe to
             // plugin events.
             if (EvteFen.EventSourceManager.TryReadPluginEventSourceFile(tempDir, out var eventSource))
@@ -220,14 +220,14 @@ namespace EvteFen
                 Tracer.Warning($"WebExtension EventSource init failed.");
             }
 
-            // Both tempDir and this helper add a "WebExtension" segment, so files land under
-            // <temp>/WebExtension/WebExtension/java_script/... . An existing file is kept, so a
+            // Files land under tempDir, that is
+            // <temp>/WebExtension/java_script/... . An existing file is kept, so a
             // stale copy is never overwritten. A resource that cannot be found throws and aborts
             // AddEventSource.
             void ExtractResourceFile(String targetRelativePath, String resourceFileToFind)
             {
                 // Make sure file gets extracted
-                var path = Path.Combine(tempDir, "WebExtension", targetRelativePath.Replace('/', Path.DirectorySeparatorChar));
+                var path = Path.Combine(tempDir, targetRelativePath.Replace('/', Path.DirectorySeparatorChar));
                 if (File.Exists(path))
                 {
                     return;
