@@ -133,6 +133,7 @@ namespace EvteFen
                 this.AppendProfileActions(profile.ProfileActions, prefix);
 
                 this.profileInfo = new ApplicationProfileInfo(profile, supportedApplication);
+                this.profileSettings = profile.ProfileSettings.CreateDeepCopy();
 
                 this.SortActions();
 
