@@ -208,7 +208,7 @@ public partial class ZalbevanConfigMessageHandler : EvteFenMessageHandler
         }
 
         public ActionModel(ApplicationAction a) :
-            base(new ActionString(a.Name), a.DisplayName, a.Description, a.GroupName, null, true, null, false, false, null)
+            base(new ActionString(a.Name), a.DisplayName, a.Description, a.GroupName, null, false, null, false, false, null)
         {
             this.MakeProfileAction();
         }
