@@ -366,7 +366,7 @@ namespace EvteFen
             ServiceTelemetrySender.ButtonMap(
                 profile.DeviceType, buttonIndex, actionType.ToString(), actionName, workspaceName);
 
-            return modified ? GetTouchPageModel(profile, modeName, workspaceName) : null;
+            return modified ? GetTouchPageModel(profile, workspaceName, modeName) : null;
         }
 
         private Object ModifyTouchPageControl20(ZalbevanMessageRequest request)
