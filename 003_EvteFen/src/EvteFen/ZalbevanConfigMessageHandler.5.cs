@@ -37,7 +37,7 @@ namespace EvteFen
 
             // Returns null when the layout reports no change, so the client receives null rather
             // than the page for a rejected edit.
-            return GetEncoderPageModel(profileLayout, modeName, workspaceName);
+            return GetEncoderPageModel(profileLayout, workspaceName, modeName);
         }
 
         private EncoderPageModel GetEncoderPageModel(ProfileLayout20 profileLayout, String modeName, String workspaceName)
