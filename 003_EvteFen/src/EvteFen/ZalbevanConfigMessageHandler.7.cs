@@ -347,8 +347,8 @@ namespace EvteFen {
                     // On a cross-profile move, the source macro is deleted only if the paste
                     // produced a name and the source profile can still be found. Otherwise the
                     // result is a copy that is still reported as pasted.
-                    if (macroName != null && copiedProfileInfo != null) {
-                        if (this.EvteFen.ProfileManager.TryGetApplicationProfile(copiedProfileInfo.DeviceType, copiedProfileInfo.ApplicationName, copiedProfileInfo.Name, out ApplicationProfile sourceProfile)) {
+                    if (macroName != null) {
+                        if (copiedProfileInfo != null && this.EvteFen.ProfileManager.TryGetApplicationProfile(copiedProfileInfo.DeviceType, copiedProfileInfo.ApplicationName, copiedProfileInfo.Name, out ApplicationProfile sourceProfile)) {
                             sourceProfile.DeleteMacroAction(entry.Macro.Name);
                         }
                         macroNames.Add(macroName);

@@ -626,9 +626,9 @@ namespace EvteFen
                     }
 
                     var macroName = PasteMacro(ap, groupName, macro);
-                    if (macroName != null && activeProfileInfo != null)
+                    if (macroName != null)
                     {
-                        if (evteFen.ProfileManager.TryGetApplicationProfile(activeProfileInfo.DeviceType, activeProfileInfo.ApplicationName, activeProfileInfo.Name, out var apSource))
+                        if (activeProfileInfo != null && evteFen.ProfileManager.TryGetApplicationProfile(activeProfileInfo.DeviceType, activeProfileInfo.ApplicationName, activeProfileInfo.Name, out var apSource))
                         {
                             apSource.DeleteMacroAction(macro.Macro.Name);
                         }
