@@ -34,6 +34,7 @@ namespace EvteFen
             private Dictionary<DeviceType, String> lockedApplicationMap = new Dictionary<DeviceType, String>();
             private List<String> bluetoothDeviceList = new List<String>();
             private List<ZalbevanMessageCenterItem> messageCenterItems = new List<ZalbevanMessageCenterItem>();
+            private String soundsDirectoryPath;
 
             public Boolean AlwaysShowEncoderPage
             {
@@ -65,12 +66,12 @@ namespace EvteFen
             {
                 get
                 {
-                    return this.releaseChannel;
+                    return this.soundsDirectoryPath;
                 }
 
                 set
                 {
-                    this.releaseChannel = value;
+                    this.soundsDirectoryPath = value;
                 }
             }
 
