@@ -119,7 +119,7 @@ namespace EvteFen
                 this.Name = request?.Name ?? "";
                 // Converts elapsed ticks to milliseconds, since one tick is 100 ns. For example,
                 // 25,000,000 ticks elapsed gives a ResponseTime of 2500.
-                this.ResponseTime = (DateTime.Now.Ticks - request.CreatedTicks) / 10000;
+                this.ResponseTime = (DateTime.Now.Ticks - (request?.CreatedTicks ?? DateTime.Now.Ticks)) / 10000;
             }
 
             public WebSocketResponse(WebSocketRequest request, Object data)

@@ -297,7 +297,7 @@ namespace EvteFen
         {
             try
             {
-                Tracer.Warning($"{nameof(this.GetErrorResponse)}() failed! (RequestId: {request.Id}, Request: {request.Name})", ex);
+                Tracer.Warning($"{nameof(this.GetErrorResponse)}() failed! (RequestId: {request?.Id}, Request: {request?.Name})", ex);
 
                 // Get error code
                 var errorCode = -1;
