@@ -161,8 +161,8 @@ namespace EvteFen
             String sourceGuid = "";
             // Only the last segment of the copied group name is kept and placed under the target
             // group. For a copied group of three segments, two are dropped.
-            var tempSplit = transfer.GroupName.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
-            var tempGroupName = String.IsNullOrEmpty(transfer.GroupName) ? groupName : ApplicationProfileActionGroup.Combine(groupName, tempSplit[tempSplit.Length-1]);
+            var tempSplit = transfer.GroupName?.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
+            var tempGroupName = String.IsNullOrEmpty(transfer.GroupName) ? groupName : ApplicationProfileActionGroup.Combine(groupName, tempSplit![tempSplit.Length-1]);
 
             // first counts the non-empty entries and count counts the ones that landed. Any
             // difference makes the request fail after the loop.
