@@ -147,10 +147,12 @@ namespace EvteFen
 
                 // The profile state found above may still be null here when no device currently
                 // holds this profile.
-                var image = ApplicationProfileImages.CreateActionImage(evteFen, profile, profileState, actionName, imageSize, 0, flags);
-                // An action with no image gets the embedded fallback string, so every requested
-                // name always has an entry in the result.
-                actionImages[actionName] = image?.ToBase64String() ?? embeddedResourceBase64;
+                using (var image = ApplicationProfileImages.CreateActionImage(evteFen, profile, profileState, actionName, imageSize, 0, flags))
+                {
+                    // An action with no image gets the embedded fallback string, so every requested
+                    // name always has an entry in the result.
+                    actionImages[actionName] = image?.ToBase64String() ?? embeddedResourceBase64;
+                }
             }
 
             return actionImages;
