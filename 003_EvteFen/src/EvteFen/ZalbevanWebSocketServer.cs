@@ -552,7 +552,7 @@ namespace EvteFen
                         {
                             mappings[pair.Key] = new ActionString(plugin.PackageName, deviceActionName).ToString();
                         }
-                        else if (!mappings[pair.Key].Equals(deviceActionName))
+                        else if (!mappings[pair.Key].Equals(new ActionString(plugin.PackageName, deviceActionName).ToString()))
                         {
                             throw new ZalbevanException("Action already mapped for: " + pair.Key);
                         }
