@@ -186,6 +186,13 @@ internal class EvteFenClient
         return false;
       }
 
+      // A disconnect or an undecodable reply also ends the wait, but is not a success.
+      if (this._messageReceived == "Disconnected; response took too long" || this._messageReceived == "Unknown error")
+      {
+        Tracer.Error("Plugin request failed: " + this._messageReceived);
+        return false;
+      }
+
       return true;
     }
 
