@@ -69,17 +69,22 @@ internal sealed class JsonProfileWriter : IDisposable
 
 	public Boolean Close() 
 	{
-		if (this._jsonWriter != null)
+		try
 		{
-			this._jsonWriter.WriteEndArray();
-			this._jsonWriter.WriteEndObject();
+			if (this._jsonWriter != null)
+			{
+				this._jsonWriter.WriteEndArray();
+				this._jsonWriter.WriteEndObject();
+			}
 		}
+		finally
+		{
+			(this._jsonWriter as IDisposable)?.Dispose();
+			this._jsonWriter = null;
 
-		(this._jsonWriter as IDisposable)?.Dispose();
-		this._jsonWriter = null;
-
-		this._streamWriter?.Dispose();
-		this._streamWriter = null;
+			this._streamWriter?.Dispose();
+			this._streamWriter = null;
+		}
 
 		if (this._numWritten == 0)
 		{
