@@ -179,13 +179,13 @@ internal sealed class ProfileWriter : IDisposable
     }
 
     /// <summary>
-    /// The array and object are closed only if Create got as far as making the writer. If no
+    /// The array and object are closed only if Create got as far as opening the array. If no
     /// actions were written, including after a failed Create, the file is deleted and false is
     /// returned, so no reader sees an empty clipboard.
     /// </summary>
     public Boolean Close()
     {
-        if (this.Writer is { })
+        if (this.Writer is { } && this.Writer.WriteState == WriteState.Array)
         {
             this.Writer.WriteEndArray();                                                              // Close serialized array
             this.Writer.WriteEndObject();                                                             // }
