@@ -181,7 +181,7 @@ internal sealed class ProfileLayout20Upgrader : EvteFen.ApplicationProfileConver
 
     private static void FixMacroSuperGroups<T>(System.Collections.Generic.List<T> macros, ref ProfileLayout20Upgrader.ConversionState state) where T : EvteFen.ApplicationProfileMacro
     {
-        foreach (EvteFen.ApplicationProfileMacroCommandBase command in state.Profile.MacroCommands)
+        foreach (T command in macros)
         {
             // Empty names go to the generic macro group, and "Midi" in any case goes to the MIDI
             // group. A name matching the MIDI group name only when case is ignored is rewritten to
