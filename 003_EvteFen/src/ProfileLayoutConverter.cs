@@ -202,8 +202,8 @@ internal sealed class ProfileLayoutConverter : ApplicationProfileConverter
         void MakeSureOnlySupportedModesAreUsed<T>(List<T> macros)
             where T : ApplicationProfileMacro
         {
-            // This iterates profile.MacroCommands whatever is passed in.
-            foreach (var macro in profile.MacroCommands)
+            // This iterates the macros that are passed in.
+            foreach (var macro in macros)
             {
                 if (macro.SuperGroupName.IsNullOrEmpty())
                 {
