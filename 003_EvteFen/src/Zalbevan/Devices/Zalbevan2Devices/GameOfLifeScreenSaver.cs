@@ -12,6 +12,8 @@ namespace Zalbevan.Devices.Zalbevan2Devices
     {
         private readonly System.Timers.Timer _timer;
         private readonly GameOfLifeGrid _gameOfLifeGrid;
+        private readonly object _timerLock = new object();
+        private bool _running;
 
         public GameOfLifeScreenSaver()
             : base()
@@ -32,11 +34,19 @@ namespace Zalbevan.Devices.Zalbevan2Devices
 
             this._gameOfLifeGrid.Reset();
 
-            this._timer.Start();
+            lock (this._timerLock)
+            {
+                this._running = true;
+                this._timer.Start();
+            }
             // Blocks the worker until Stop cancels the token; all drawing happens in the timer
             // callback meanwhile.
             cancellationToken.WaitHandle.WaitOne();
-            this._timer.Stop();
+            lock (this._timerLock)
+            {
+                this._running = false;
+                this._timer.Stop();
+            }
         }
 
         private void UpdateDisplay()
@@ -52,7 +62,13 @@ namespace Zalbevan.Devices.Zalbevan2Devices
 
             this._gameOfLifeGrid.Advance();
 
-            this._timer.Start();
+            lock (this._timerLock)
+            {
+                if (this._running)
+                {
+                    this._timer.Start();
+                }
+            }
         }
 
         /// <summary>
