@@ -109,11 +109,16 @@ namespace Zalbevan.Devices.Zalbevan2Devices
         {
             if (!this._isDisposed)
             {
+                this._cancellationTokenSource?.Cancel();
+
+                if (this._saveScreenTask != null && Task.WaitAny(new[] { this._saveScreenTask }, 1000) == 0)
+                {
+                    this._saveScreenTask.Dispose();
+                }
+                this._saveScreenTask = null;
+
                 this._cancellationTokenSource?.Dispose();
                 this._cancellationTokenSource = null;
-
-                this._saveScreenTask?.Dispose();
-                this._saveScreenTask = null;
 
                 this.Dispose(true);
 
