@@ -164,11 +164,16 @@ namespace Zalbevan.Devices.Zalbevan2Devices
             // base has released its token source and task.
             if (!this.Disposed)
             {
+                this.CancellationTokenSource?.Cancel();
+
+                if (this.saverTask != null && Task.WaitAny(new[] { this.saverTask }, 1000) == 0)
+                {
+                    this.saverTask.Dispose();
+                }
+                this.saverTask = null;
+
                 this.CancellationTokenSource?.Dispose();
                 this.CancellationTokenSource = null;
-
-                this.saverTask?.Dispose();
-                this.saverTask = null;
 
                 this.Dispose(true);
 
@@ -241,7 +246,10 @@ namespace Zalbevan.Devices.Zalbevan2Devices
 
             this.Grid.Advance();
 
-            this.Timer.Start();
+            if (!this.CancellationToken.IsCancellationRequested)
+            {
+                this.Timer.Start();
+            }
         }
 
         private class GameOfLifeBoard
