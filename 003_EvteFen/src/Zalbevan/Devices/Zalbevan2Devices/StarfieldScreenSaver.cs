@@ -11,6 +11,7 @@ namespace Zalbevan.Devices.Zalbevan2Devices
     public class StarfieldBuilder {
         private readonly BitmapBuilder BitmapBuilder;
         private readonly Star[] Stars = new Star[1024];
+        private readonly float ViewScale;
         private readonly Random Random = new Random();
         private const int width = 1000;
         private const int height = 2000;
@@ -19,6 +20,7 @@ namespace Zalbevan.Devices.Zalbevan2Devices
         public StarfieldBuilder(int width, int height)
         {
             this.BitmapBuilder = new BitmapBuilder(width, height);
+            this.ViewScale = width / 2000f;
             for (var i = 0; i < this.Stars.Length; i++)
             {
                 this.Stars[i] = new Star(
@@ -76,10 +78,11 @@ namespace Zalbevan.Devices.Zalbevan2Devices
             float py = 2000f * star.Y / star.Z;
             // Stars grow from size 0 at depth 2000 to full radius as they approach.
             float scale = (2000f - star.Z) / 2000f;
-            this.BitmapBuilder.Translate(960, 960);
-            this.BitmapBuilder.Translate(px, py);
+            this.BitmapBuilder.ResetMatrix();
+            this.BitmapBuilder.TranslateToCenter();
+            this.BitmapBuilder.Translate(px * this.ViewScale, py * this.ViewScale);
             this.BitmapBuilder.Scale(scale, scale);
-            this.BitmapBuilder.FillCircle(540, 540, radius, BitmapColor.White);
+            this.BitmapBuilder.FillCircle(0, 0, radius, BitmapColor.White);
             // Transforms are reset per star so each star's translate and scale do not add up.
             this.BitmapBuilder.ResetMatrix();
         }
