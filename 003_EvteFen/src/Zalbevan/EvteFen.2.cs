@@ -242,9 +242,9 @@ namespace Zalbevan
 
         /// <summary>
         /// Returns false without starting if already started or if PluginManager.Start fails. In
-        /// the failure case, every component started before it stays running. IsStarted stays
-        /// false, so a later Stop returns early and does not stop them. IsStarted is set only at
-        /// the very end, so handlers that check it ignore events until startup completes.
+        /// the failure case, the components started before it are stopped again and IsStarted
+        /// stays false. IsStarted is set only at the very end, so handlers that check it ignore
+        /// events until startup completes.
         /// </summary>
         public bool Start()
         {
@@ -330,6 +330,25 @@ namespace Zalbevan
 
             if (!result)
             {
+                this.LocalizationManager.LanguageChanged -= this.OnLanguageChanged;
+                this.UrlProtocolHandler.Stop();
+                this.ConfigurationWindow.Stop();
+                this.LocalizationManager.StopPluginLocalization();
+                this.ActionExecutor.Stop();
+                this.Zalbevan7DeviceManager.Stop();
+                this.EvteFen2.Stop();
+                this.EvteFen1.Stop();
+                this.DeviceManager.Stop();
+                this.multiServer.Stop();
+                this.LibraryPackageManager.Stop();
+                this.nativeSystemEvents.StopListening();
+                this.nativeSystemEvents.SystemLockChanged -= this.OnSystemLockChanged;
+                this.nativeSystemEvents.SessionEnding -= this.OnSessionEnding;
+                if (!string.IsNullOrEmpty(this.temporaryPauseHooksFilePath))
+                {
+                    IoHelpers.DeleteFile(this.temporaryPauseHooksFilePath);
+                    this.temporaryPauseHooksFilePath = null;
+                }
                 return false;
             }
 

@@ -451,10 +451,29 @@ namespace Zalbevan
             timer.AddStep(nameof(this.ActionExecutor));
 
             this.LocalizationManager.StartPluginLocalization();
-            // On failure, Start returns with the earlier components already started and IsStarted
-            // left false.
+            // On failure, the components started so far are stopped again and IsStarted stays
+            // false.
             if (!this.PluginManager.Start())
             {
+                this.LocalizationManager.LanguageChanged -= this.OnLanguageChanged;
+                this.UrlProtocolHandler.Stop();
+                this.ConfigurationWindow.Stop();
+                this.LocalizationManager.StopPluginLocalization();
+                this.ActionExecutor.Stop();
+                this.Zalbevan7DeviceManager.Stop();
+                this.EvteFen2.Stop();
+                this.EvteFen1.Stop();
+                this.DeviceManager.Stop();
+                this.LibraryPackageManager.Stop();
+                this.NativeSystemEvents.StopListening();
+                this.NativeSystemEvents.SystemLockChanged -= this.OnSystemLockChanged;
+                this.NativeSystemEvents.SessionEnding -= this.OnSessionEnding;
+                if (String.IsNullOrEmpty(this.ConfigurationWindowDataFilePath) == false)
+                {
+                    IoHelpers.DeleteFile(this.ConfigurationWindowDataFilePath);
+                    this.ConfigurationWindowDataFilePath = null;
+                }
+                SentryErrorMonitoring.EndSession();
                 return false;
             }
             timer.AddStep(nameof(this.PluginManager));
