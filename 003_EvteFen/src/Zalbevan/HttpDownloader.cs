@@ -100,7 +100,7 @@ namespace Zalbevan
                 {
                     var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
                     var authHeader = $"{this._storageAccountName}:{signature}";
-                    request.Headers.Authorization = new AuthenticationHeaderValue("SharedKey", authHeader);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("SharedKeyLite", authHeader);
                 }
             }
 
@@ -156,9 +156,12 @@ namespace Zalbevan
         /// </summary>
         public void CancelAsync(Object userState)
         {
-            if (this._cancellationTokenSources.TryGetValueSafe(userState, out var cancellationTokenSource))
+            lock (this._cancellationTokenSources)
             {
-                cancellationTokenSource?.Cancel();
+                if (this._cancellationTokenSources.TryGetValueSafe(userState, out var cancellationTokenSource))
+                {
+                    cancellationTokenSource?.Cancel();
+                }
             }
         }
 
@@ -195,7 +198,10 @@ namespace Zalbevan
                         // Reusing a userState that is still in progress replaces the earlier
                         // source, so after that only the newer download can be cancelled through
                         // this key.
-                        this._cancellationTokenSources[userState] = cancellationTokenSource;
+                        lock (this._cancellationTokenSources)
+                        {
+                            this._cancellationTokenSources[userState] = cancellationTokenSource;
+                        }
                     }
 
                     // ResponseHeadersRead returns as soon as the headers arrive, so the body is
@@ -310,7 +316,10 @@ namespace Zalbevan
                 {
                     // The cancellation entry is removed on success, failure and cancel alike, so
                     // the dictionary does not keep finished downloads.
-                    this._cancellationTokenSources.Remove(userState);
+                    lock (this._cancellationTokenSources)
+                    {
+                        this._cancellationTokenSources.Remove(userState);
+                    }
                 }
             }
         }
