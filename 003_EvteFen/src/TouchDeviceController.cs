@@ -1076,7 +1076,7 @@ class TouchDeviceController
             return;
         }
 
-        if (encoder < 0 || encoder > 2)
+        if (encoder < 0 || encoder >= EncoderCount)
         {
             return;
         }

@@ -1008,8 +1008,8 @@ internal class Zalbevan2Renderer
             return;
         }
 
-        // Upper bound uses greater-than, so the embedded value itself passes this check.
-        if (encoderIndex < 0 || encoderIndex > EmbeddedData.GetIntValue(9))
+        // Upper bound is exclusive, so the embedded value itself fails this check.
+        if (encoderIndex < 0 || encoderIndex >= EmbeddedData.GetIntValue(9))
         {
             return;
         }
