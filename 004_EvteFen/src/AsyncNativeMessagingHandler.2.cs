@@ -41,6 +41,9 @@ namespace EvteFen
         private Task _batchProcessingTask;
         private readonly DateTime _startTime;
 
+        // Set by ReadSingleMessageAsync when the input can no longer supply a frame.
+        private Boolean _inputEnded;
+
         // Volatile ensures visibility of flags written under lock by background threads
         private volatile Boolean _disposed;
         private volatile Boolean _started;
@@ -125,7 +128,9 @@ namespace EvteFen
             }
 
             // Start concurrent processing tasks
-            this._readingTask = this.ReadMessagesAsync(this._cancellationTokenSource.Token);
+            // Frames already waiting are read synchronously, so the read loop starts on the thread
+            // pool and Start returns at once.
+            this._readingTask = Task.Run(() => this.ReadMessagesAsync(this._cancellationTokenSource.Token));
             this._processingTask = this.ProcessIncomingMessagesAsync(this._cancellationTokenSource.Token);
             this._batchProcessingTask = Task.CompletedTask; // No additional batch processing needed
             _ = Task.Run(() => this.MonitorPerformanceAsync(this._cancellationTokenSource.Token), this._cancellationTokenSource.Token);
@@ -235,14 +240,16 @@ namespace EvteFen
 
                 try
                 {
-                    // A null result ends this stream for good. Rejected lengths, truncated bodies,
-                    // failed validation and end of input all stop reading, and ReadMessagesAsync
-                    // then completes the channel.
+                    // A null result skips a rejected frame; only the end of input stops reading,
+                    // and ReadMessagesAsync then completes the channel.
                     Message = await this.ReadSingleMessageAsync(cancellationToken);
                     if (Message == null)
                     {
-                        // Stream ended or message was rejected
-                        yield break;
+                        if (this._inputEnded)
+                        {
+                            yield break;
+                        }
+                        continue;
                     }
                 }
                 catch (OperationCanceledException)
@@ -296,6 +303,7 @@ namespace EvteFen
                 // A partial header at the end of input also counts as end of input.
                 if (!await this.TryReadBytesAsync(this._inputStream, HeaderBuffer, 4, cancellationToken))
                 {
+                    this._inputEnded = true;
                     return null; // Stream ended normally
                 }
 
@@ -336,6 +344,7 @@ namespace EvteFen
                 if (!await this.TryReadBytesAsync(this._inputStream, MessageBuffer, MessageLength, cancellationToken))
                 {
                     Log.Error($"AsyncNativeMessagingHandler: Failed to read complete message of length {MessageLength}");
+                    this._inputEnded = true;
                     return null;
                 }
 

@@ -82,6 +82,10 @@ namespace EvteFen
         private Task _writeTask;
         private readonly DateTime _startTime;
         /// <summary>
+        /// Set by ReadSingleMessageAsync when the input stream can no longer supply a frame.
+        /// </summary>
+        private Boolean _inputEnded;
+        /// <summary>
         /// Volatile because it is read from the read loop, client callbacks and write paths on
         /// other threads without a lock.
         /// </summary>
@@ -345,8 +349,8 @@ namespace EvteFen
         /// </summary>
         private async IAsyncEnumerable<Byte[]> ReadMessageStreamAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
-            // Yields one validated payload per frame and stops for good on the first null result,
-            // since shouldContinue never turns true again after a null.
+            // Yields one validated payload per frame and stops for good once the input stream has
+            // ended; rejected frames are skipped.
             Byte[] message = null;
             var shouldContinue = true;
             
@@ -359,11 +363,10 @@ namespace EvteFen
                 try
                 {
                     // ReadSingleMessageAsync returns null for end of stream and for every rejected
-                    // frame, so any rejected frame also ends the enumeration and, with it, the
-                    // read loop.
+                    // frame; only the end of stream ends the enumeration and the read loop.
                     message = await this.ReadSingleMessageAsync(cancellationToken);
                     
-                    if (message == null)
+                    if (message == null && this._inputEnded)
                     {
                         shouldContinue = false;
                     }
@@ -434,6 +437,7 @@ namespace EvteFen
                 {
                     // Covers both a clean end of stream and a header cut short, because
                     // TryReadBytesAsync returns false in both cases.
+                    this._inputEnded = true;
                     return null; // End of stream
                 }
                 
@@ -477,6 +481,7 @@ namespace EvteFen
                 if (!await this.TryReadBytesAsync(this._inputStream, messageBuffer, messageLength, cancellationToken))
                 {
                     Logger.Error($@"[ERROR] Failed to read message body: expected {messageLength} bytes");
+                    this._inputEnded = true;
                     return null;
                 }
                 
