@@ -197,7 +197,7 @@ namespace EvteFen
 
         /// <summary>
         /// Deserialization here only confirms the bytes parse. The parsed request is not used
-        /// further, and a throwing parse has already ended the process.
+        /// further, and a throwing parse is logged and reported as false.
         /// </summary>
         private void OnMessageReceived(object sender, MessageReceivedEventArgs args)
         {
@@ -293,46 +293,45 @@ namespace EvteFen
                     else
                     {
                         wasConnected = true;
+                    }
 
-                        // This branch runs on the first tick where IsConnected is true again after
-                        // an outage. A reconnect attempt happens only then, not while the
-                        // connection is still down.
-                        if (disconnectCount != 0)
+                    // This branch runs on every tick while IsConnected is false, so a
+                    // reconnect is attempted while the connection is still down.
+                    if (!wasConnected)
+                    {
+                        // An outage that spans 5 or more ticks (about 5 seconds at
+                        // ReconnectDelay 1000) ends the process with exit code 0 instead of
+                        // reconnecting.
+                        if (disconnectCount >= MaxChannelDisconnects)
                         {
-                            // An outage that spanned 5 or more ticks (about 5 seconds at
-                            // ReconnectDelay 1000) ends the process with exit code 0 instead of
-                            // reconnecting.
-                            if (disconnectCount >= MaxChannelDisconnects)
-                            {
-                                Logger.Trace("Maximum channel disconnects reached, terminating service");
-                                Environment.Exit(0);
-                            }
+                            Logger.Trace("Maximum channel disconnects reached, terminating service");
+                            Environment.Exit(0);
+                        }
 
-                            // Attempt to reconnect
-                            try
+                        // Attempt to reconnect
+                        try
+                        {
+                            if (this.Connect(ServiceStrings.MessageServerName, "watchdog"))
                             {
-                                if (this.Connect(ServiceStrings.MessageServerName, "watchdog"))
-                                {
-                                    Logger.Trace($"Reconnected to server");
-                                    disconnectCount = 0;  // Reset on successful reconnection
-                                    reconnectFailures = 0;
-                                    // Both counters reset only on a successful reconnect. The
-                                    // continue skips the failure count below.
-                                    continue;
-                                }
+                                Logger.Trace($"Reconnected to server");
+                                disconnectCount = 0;  // Reset on successful reconnection
+                                reconnectFailures = 0;
+                                // Both counters reset only on a successful reconnect. The
+                                // continue skips the failure count below.
+                                continue;
                             }
-                            catch (Exception ex)
-                            {
-                                Logger.Error(ex, $"Failed to reconnect to server");
-                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error(ex, $"Failed to reconnect to server");
+                        }
 
-                            // Failures build up across separate outages until a success resets
-                            // them. The fifth failed attempt ends the process.
-                            if (++reconnectFailures >= MaxRetries)
-                            {
-                                Logger.Error("Failed to reconnect after multiple attempts, terminating service");
-                                Environment.Exit(0);
-                            }
+                        // Failures build up across separate outages until a success resets
+                        // them. The fifth failed attempt ends the process.
+                        if (++reconnectFailures >= MaxRetries)
+                        {
+                            Logger.Error("Failed to reconnect after multiple attempts, terminating service");
+                            Environment.Exit(0);
                         }
                     }
                 }
@@ -388,8 +387,8 @@ namespace EvteFen
                 if (TryDeserializeMessage<ZalbevanMessageRequest>(rawMessage, out var request))
                 {
                     // The timeout is measured only after the call returns, and nothing is
-                    // cancelled. On a slow or false result the same request is preprocessed again,
-                    // so listeners can receive MessageReceived twice for one message.
+                    // cancelled. A slow call is only logged; on a false result the same request is
+                    // preprocessed again.
                     if (!this.TryPreProcessRequestWithTimeout(request, out var response))
                     {
                         Logger.Error("[SendMessage][SUB_2] Retrying preprocessing without timeout...");
@@ -577,8 +576,7 @@ namespace EvteFen
 
         /// <summary>
         /// Elapsed time is checked only after TryPreProcessRequest returns. A call that blocks is
-        /// never interrupted. The check only changes the return value to false when it took more
-        /// than 5 seconds.
+        /// never interrupted. The check only logs when it took more than 5 seconds.
         /// </summary>
         private bool TryPreProcessRequestWithTimeout(ZalbevanMessageRequest request, out object response)
         {
@@ -596,7 +594,7 @@ namespace EvteFen
                 if (elapsed > timeout)
                 {
                     Logger.Error($"TryPreProcessRequest took {elapsed.TotalSeconds:F2} seconds which exceeds timeout of {timeout.TotalSeconds} seconds");
-                    return false;
+                    return success;
                 }
 
                 return success;
@@ -769,9 +767,8 @@ namespace EvteFen
         }
 
         /// <summary>
-        /// Any deserialization exception ends the process through TerminateImmediately. Callers'
-        /// "fallback" branches therefore run only when deserialization returns normally. A true
-        /// result can still hold null, for example for the JSON text null.
+        /// Any deserialization exception is logged and false is returned, so callers' "fallback"
+        /// branches can run. A true result can still hold null, for example for the JSON text null.
         /// </summary>
         private bool TryDeserializeMessage<T>(string rawMessage, out T request)
         {
@@ -783,7 +780,6 @@ namespace EvteFen
             catch (Exception ex)
             {
                 Logger.Error(ex, $"Error deserializing message to {typeof(T).FullName}");
-                TerminateImmediately("Message deserialization error in macOS environment");
                 request = default(T);
                 return false;
             }
