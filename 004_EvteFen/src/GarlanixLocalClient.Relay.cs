@@ -9,8 +9,8 @@ namespace EvteFen
     {
         /// <summary>
         /// Relays one browser message to the service: the frame's JSON is read as a request and sent to the
-        /// client's channel (the browser's web-extension channel). Text that is not a request takes the client's
-        /// deserialization path, which ends the host.
+        /// client's channel (the browser's web-extension channel). Text that is not a request is logged and
+        /// dropped.
         /// </summary>
         public Boolean SendToService(Byte[] message)
         {

@@ -706,13 +706,12 @@ namespace EvteFen
                 
                 var processingDuration = DateTime.UtcNow - startTime;
                 // The limit is checked only after the call has returned; a slow call is never
-                // interrupted. A slow call that succeeded still returns false, and SendMessage
-                // then runs TryPreProcessRequest again on the same request, raising
-                // MessageReceived a second time.
+                // interrupted. A slow call is logged and its own result is returned, so the
+                // request is not processed a second time.
                 if (processingDuration > processingTimeout)
                 {
                     Log.Error($"[GarlanixLocalClient.ProcessRequestWithTimeout] TIMEOUT: Message processing took {processingDuration.TotalSeconds:F1}s (limit: {processingTimeout.TotalSeconds}s)");
-                    return false;
+                    return result;
                 }
                 
                 return result;
@@ -897,8 +896,8 @@ namespace EvteFen
             catch (Exception ex)
             {
                 Log.Error(ex, "[GarlanixLocalClient.TrySerializeMessage] JSON serialization failed");
-                // As with deserialization, a serialization failure ends the process, and false
-                // comes back only if termination had already begun.
+                // A serialization failure ends the process, and false comes back only if
+                // termination had already begun.
                 TerminateImmediately($"[GarlanixLocalClient.TrySerializeMessage] Plugin terminating due to JSON serialization failure.");
                 messageString = null;
                 return false;
@@ -918,10 +917,8 @@ namespace EvteFen
             catch (Exception ex)
             {
                 Log.Error(ex, $"[GarlanixLocalClient.TryDeserializeMessage] JSON deserialization failed for type {typeof(T).FullName}");
-                // Any deserialization failure ends the process here, so a false return is seen
-                // only when termination was already under way; the fallbacks in SendMessage depend
-                // on that case.
-                TerminateImmediately("[GarlanixLocalClient.TryDeserializeMessage] Plugin terminating due to JSON deserialization failure.");
+                // A deserialization failure returns false so that the fallbacks in SendMessage
+                // can run.
                 messageObject = default;
                 return false;
             }
