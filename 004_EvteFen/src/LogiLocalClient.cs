@@ -274,8 +274,8 @@ namespace EvteFen
 
         /// <summary>
         /// Decodes the event bytes as UTF-8 and deserializes them as a request, keeping the result
-        /// only for the success check. A deserialization error already ends the process inside
-        /// TryDeserializeMessage, and any other exception here also triggers TerminateImmediately.
+        /// only for the success check. A JSON mismatch is logged as a failed deserialization, and any
+        /// other exception here triggers TerminateImmediately.
         /// </summary>
         private void OnMessageReceived(Object sender, MessageReceivedEventArgs args)
         {
@@ -872,8 +872,9 @@ namespace EvteFen
         }
 
         /// <summary>
-        /// Deserializes with the shared settings. Any exception, malformed JSON included, ends the
-        /// process through TerminateImmediately, and false with a default value is returned only
+        /// Deserializes with the shared settings. Malformed or mismatched JSON is logged and yields
+        /// false with a default value, so callers can try other forms. Any other exception ends the
+        /// process through TerminateImmediately, and false with a default value is then returned only
         /// when termination was already under way. A JSON null literal yields true with a null
         /// object.
         /// </summary>
@@ -883,6 +884,12 @@ namespace EvteFen
             {
                 obj = JsonConvert.DeserializeObject<T>(text, SerializerSettings.This);
                 return true;
+            }
+            catch (JsonException jsonEx)
+            {
+                Logger.Error(jsonEx, $"JSON content does not match type: {typeof(T).FullName}");
+                obj = default(T);
+                return false;
             }
             catch (Exception ex)
             {
