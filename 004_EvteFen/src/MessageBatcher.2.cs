@@ -179,7 +179,9 @@ namespace EvteFen
 
         private async Task FlushCurrentBatchAsync(CancellationToken cancellationToken)
         {
-            if (this.disposed)
+            // Final flushes at shutdown pass a token that cannot be cancelled, so they still run
+            // once disposal has started.
+            if (this.disposed && cancellationToken.CanBeCanceled)
             {
                 return;
             }
