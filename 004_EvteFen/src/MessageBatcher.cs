@@ -57,12 +57,15 @@ namespace EvteFen
                 // retrying until CompareExchange confirms no other thread replaced the field in
                 // between, so concurrent adds are never lost.
                 var currentHandler = this._batchHandler;
+                Func<IReadOnlyList<BatchedMessage>, Task> previousHandler;
                 Func<IReadOnlyList<BatchedMessage>, Task> newHandler;
                 do
                 {
-                    newHandler = (Func<IReadOnlyList<BatchedMessage>, Task>)Delegate.Combine(currentHandler, value);
+                    previousHandler = currentHandler;
+                    newHandler = (Func<IReadOnlyList<BatchedMessage>, Task>)Delegate.Combine(previousHandler, value);
+                    currentHandler = Interlocked.CompareExchange(ref this._batchHandler, newHandler, previousHandler);
                 }
-                while ((object)(currentHandler = Interlocked.CompareExchange(ref this._batchHandler, newHandler, currentHandler)) != currentHandler);
+                while ((object)currentHandler != previousHandler);
             }
 
             remove
@@ -232,12 +235,19 @@ namespace EvteFen
 
                     try
                     {
-                        if (this._batchHandler != null)
+                        var handler = this._batchHandler;
+                        if (handler != null)
                         {
-                            // Invoking a multicast Func runs every subscriber but awaits only the
-                            // Task returned by the last one. Exceptions are logged and swallowed
-                            // so a failed batch does not end the reader loop.
-                            await this._batchHandler(batchToProcess);
+                            // Runs every subscriber and awaits the Tasks returned by all of them.
+                            // Exceptions are logged and swallowed so a failed batch does not end
+                            // the reader loop.
+                            var tasks = new List<Task>();
+                            foreach (Func<IReadOnlyList<BatchedMessage>, Task> subscriber in handler.GetInvocationList())
+                            {
+                                tasks.Add(subscriber(batchToProcess));
+                            }
+
+                            await Task.WhenAll(tasks);
                         }
                     }
                     catch (Exception ex)
@@ -314,9 +324,6 @@ namespace EvteFen
                 return;
             }
 
-            // Set before anything else so that repeated Dispose calls return at once.
-            this._disposed = true;
-
             try
             {
                 // Stops the timer first, then completes the writer so that later AddMessageAsync
@@ -333,6 +340,9 @@ namespace EvteFen
             }
             finally
             {
+                // Set once the final flush has run so that repeated Dispose calls return at once.
+                this._disposed = true;
+
                 // Disposed in finally so that both are released even when the flush above throws
                 // or times out.
                 this._processingGate?.Dispose();
