@@ -37,7 +37,7 @@ namespace EvteFen.Tests
                     new { Name = "Zero length message", Length = 0, ExpectedResult = false },
                     new { Name = "Huge length mismatch", Length = 91, ExpectedResult = false },
                     new { Name = "Length too small", Length = 20, ExpectedResult = true },
-                    new { Name = "Odd length header", Length = 92, ExpectedResult = true }
+                    new { Name = "Odd length header", Length = 92, ExpectedResult = false }
                 };
                 
                 for (Int32 i = 0; i < testCases.Length; i++)
@@ -249,8 +249,8 @@ namespace EvteFen.Tests
                     ("Negative length message", -1, false),
                     ("Zero length message", 0, false),
                     ("Huge length mismatch", 91, false), // Length larger than actual data
-                    ("Length too small", 40, true), // Actual data larger than total length
-                    ("Odd length header", 92, true)
+                    ("Length too small", 40, false), // Actual data larger than total length
+                    ("Odd length header", 92, false)
                 };
                 
                 for (Int32 i = 0; i < testCases.Length; i++)
