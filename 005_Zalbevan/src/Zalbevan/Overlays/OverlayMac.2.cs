@@ -39,7 +39,7 @@ public class OverlayMac : OverlayBase
         var screenWidth = screen.Frame.Width;
         var screenHeight = screen.Frame.Height;
         var screenScaleFactor = screen.BackingScaleFactor;
-        var widthScreenPercentFactor = this.Size.Width / 100;
+        var widthScreenPercentFactor = this.Size.Width / 2;
         // The top of the overlay is placed at a fixed fraction of screen height, less that
         // fraction of the overlay height converted from pixels to points.
         var overlayFreePosition = (Int32)((Double)screenHeight * OverlayBase.OFFSET_HEIGHT_FACTOR) - (Int32)(OverlayBase.OFFSET_HEIGHT_FACTOR * this.Size.Height / (Double)screenScaleFactor);
