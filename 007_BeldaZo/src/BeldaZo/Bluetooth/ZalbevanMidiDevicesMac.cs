@@ -178,7 +178,7 @@ namespace BeldaZo.Bluetooth {
             if (device != null) {
                 // The enum member name is the dictionary key, so the members "name" and "offline"
                 // must keep their lowercase spelling to match the CoreMIDI property keys.
-                result = device.GetDictionaryProperties(true).ValueForKey((NSString)type.ToString()).ToString();
+                result = device.GetDictionaryProperties(true).ValueForKey((NSString)type.ToString())?.ToString();
             }
             return result;
         }
