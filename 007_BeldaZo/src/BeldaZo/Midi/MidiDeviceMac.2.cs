@@ -71,14 +71,14 @@ namespace BeldaZo.Midi
 		private void Connect(Int32 inDeviceIndex, Int32 outDeviceIndex)
 		{
 			// Connect port In
-			if (!CreateMidiPort(this._midiClient, MidiPortType.In, out this._midiInPort))
+			if (!CreateMidiPort(this._midiClient, MidiPortType.INPUT, out this._midiInPort))
 			{
 				throw new Exception("Failed to create MIDI input port");
 			}
 
 			this._midiInPort.MessageReceived += this.PortIn_MessageReceived;
 
-			if (!GetEndPoint(MidiPortType.In, CoreMidi.Midi.GetDevice(inDeviceIndex), out this._midiInEndPoint, out var error))
+			if (!GetEndPoint(MidiPortType.INPUT, CoreMidi.Midi.GetDevice(inDeviceIndex), out this._midiInEndPoint, out var error))
 			{
 				throw new Exception("Failed to connect to MidiInEndPoint: " + error);
 			}
@@ -89,12 +89,12 @@ namespace BeldaZo.Midi
 			}
 
 			// Connect port Out
-			if (!CreateMidiPort(this._midiClient, MidiPortType.Out, out this._midiOutPort))
+			if (!CreateMidiPort(this._midiClient, MidiPortType.OUTPUT, out this._midiOutPort))
 			{
 				throw new Exception("Failed to create MIDI output port" + error);
 			}
 
-			if (!GetEndPoint(MidiPortType.Out, CoreMidi.Midi.GetDevice(outDeviceIndex), out this._midiOutEndPoint, out error))
+			if (!GetEndPoint(MidiPortType.OUTPUT, CoreMidi.Midi.GetDevice(outDeviceIndex), out this._midiOutEndPoint, out error))
 			{
 				throw new Exception("Failed to connect to MidiOutEndPoint: " + error);
 			}
@@ -205,11 +205,11 @@ namespace BeldaZo.Midi
 			port = null;
 			switch (type)
 			{
-				case MidiPortType.In:
+				case MidiPortType.INPUT:
 					port = client.CreateInputPort("PortIn");
 					break;
 
-				case MidiPortType.Out:
+				case MidiPortType.OUTPUT:
 					port = client.CreateOutputPort("PortOut");
 					break;
 			}
@@ -232,11 +232,11 @@ namespace BeldaZo.Midi
 			var destination = entity?.GetDestination(0);
 			switch (type)
 			{
-				case MidiPortType.In:
+				case MidiPortType.INPUT:
 					endPoint = source;
 					break;
 
-				case MidiPortType.Out:
+				case MidiPortType.OUTPUT:
 					endPoint = destination;
 					break;
 			}
