@@ -184,11 +184,15 @@ namespace BeldaZo.Midi
             {
                 if (disposing)
                 {
+                    var portIn = this._portIn;
+                    var portOut = this._portOut;
+                    var endpointIn = this._endpointIn;
+                    var endpointOut = this._endpointOut;
                     this.Close();
-                    this._portIn?.Dispose();
-                    this._portOut?.Dispose();
-                    this._endpointIn?.Dispose();
-                    this._endpointOut?.Dispose();
+                    portIn?.Dispose();
+                    portOut?.Dispose();
+                    endpointIn?.Dispose();
+                    endpointOut?.Dispose();
                 }
 
                 this._disposed = true;
