@@ -706,9 +706,13 @@ namespace BeldaZo.Native {
                                     }
                                 } continue;
                         }
-                        // Every other requested attribute takes a "" placeholder that keeps its
-                        // position.
-                        list.Add("");
+                        // Every other requested attribute adds its string value, or a "" placeholder
+                        // that keeps its position when the value is not a string.
+                        var strVal = "";
+                        if (at == AXValueType.String) {
+                            this.GetStringAttribute(axUIElementPtr, el.Description, out strVal);
+                        }
+                        list.Add(strVal ?? "");
                     }
                 }
             }
@@ -841,10 +845,13 @@ namespace BeldaZo.Native {
             var err = this.GetAttributePtr(axUIElementPtr, attributeName, out attributeValueRef);
 
             if (err == AXError.kAXErrorSuccess) {
-                // The result is read through NSValue and cast to NSNumber. A value of another
-                // class makes the cast throw, and this method has no catch.
+                // The result is read through NSValue and converted to NSNumber. A value of another
+                // class leaves value as false.
                 var nsValue = NSValue.ValueFromPointer(attributeValueRef);
-                value = ((NSNumber)nsValue.NonretainedObjectValue).BoolValue;
+                var number = nsValue.NonretainedObjectValue as NSNumber;
+                if (number != null) {
+                    value = number.BoolValue;
+                }
             }
 
             return err;
