@@ -255,6 +255,18 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void Zalbevan70TouchPage_NotInTheWorkspace_IsNotReportedDeleted()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-delete70.app", "Delete", "Zalbevan70");
+            var ids = new JObject { ["deviceType"] = "Zalbevan70", ["applicationName"] = application, ["profileName"] = profile, ["modeName"] = ModeName };
+            ids["workspaceName"] = (String)this._service.Call("getProfileData", ids)["Layout"]["LayoutModes"][0]["Workspaces"][0]["Name"];
+            var created = (String)this._service.Call("createTouchPage", new JObject(ids) { ["displayName"] = "Second" })["Name"];
+
+            // A misspelt page name deletes nothing, and the call says so.
+            Assert.False((Boolean)this._service.Call("deleteTouchPage", new JObject(ids) { ["pageName"] = created + "x" }));
+        }
+
+        [Fact]
         public void ProfileActionsAndMacros_AreCreatedInGroups()
         {
             var (application, profile) = this.CreateApplication("cfgtest-actions.app", "Actions");
