@@ -56,6 +56,29 @@ namespace Zalbevan.Tests.Devices
         }
 
         [Fact]
+        public void ASecondPageStartingTheSameBlockDeviceLeavesItsEventsWithTheFirstPage()
+        {
+            Service.ServiceStartTests.RunService(service =>
+            {
+                using var first = new Cloud.CloudServiceTests.EndpointClient(Helpers.GetZalbevanTempDirectory(), BlockMessageHandler.RootPath);
+                using var second = new Cloud.CloudServiceTests.EndpointClient(Helpers.GetZalbevanTempDirectory(), BlockMessageHandler.RootPath);
+                var start = new JObject { ["deviceId"] = "block-1", ["ProductId"] = "Zalbevan Live", ["SerialNumber"] = "S1", ["FirmwareVersion"] = "1.2" };
+                Assert.True((Boolean)first.Call("StartDevice", start));
+                Assert.NotEqual(true, (Boolean?)second.Call("StartDevice", start));
+
+                // The device's adjustment events still go to the page that started it.
+                Assert.True((Boolean)first.Call("StartAdjustment", new JObject { ["deviceId"] = "block-1", ["controlId"] = 1 }));
+                JObject started;
+                do
+                {
+                    Assert.True(first.Events.TryTake(out started, TimeSpan.FromSeconds(10)), "no adjustmentStarted event");
+                }
+                while (started.Value<String>("Name") != "adjustmentStarted");
+                Assert.Single(service.Zalbevan3DeviceManager.GetDevices());
+            });
+        }
+
+        [Fact]
         public void APressOnABlockKeyRunsTheActionThePageAssignedToIt()
         {
             var recorded = new BlockingCollection<MacHostEntry>();
