@@ -225,5 +225,49 @@ namespace Zalbevan.Tests.Devices
                 File.Delete(portTarget);
             }
         }
+
+        [Fact]
+        public void InKeyboardModeTheOriginalFamilysCustomKeyIsTheDownArrow()
+        {
+            var portTarget = Path.GetTempFileName();
+            SerialPortIOKit.Plug("zb-ld1", DeviceHelpers.ZalbevanVendorId, 0x0001, "/dev/cu.usbmodemZBLD1", portTarget);
+            var midi = CoreMidi.Midi.AddDevice("Zalbevan Live");
+            try
+            {
+                Service.ServiceStartTests.RunService(service =>
+                {
+                    DeviceState10 deviceState = null;
+                    Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState10>().FirstOrDefault())?.ProfileState != null, TimeSpan.FromSeconds(20)), "no device state");
+                    Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-01-"));
+                    var profileState = (ProfileState10)deviceState.ProfileState;
+                    var customMode = profileState.CustomMode;
+                    deviceState.KeyboardMode = true;
+
+                    var recorded = new BlockingCollection<MacHostEntry>();
+                    Action<MacHostEntry> record = recorded.Add;
+                    MacHost.Recorded += record;
+                    try
+                    {
+                        // A reply status first: it ends the wait of the unanswered firmware request and is no key.
+                        midi.Source.Receive(new Byte[] { 0xDE, 0x00, 0x00 });
+                        midi.Source.Receive(new Byte[] { 0xDA, (Byte)DeviceControlCode.Custom, 0x7F });
+                        Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "KeyDown keycode=125"));
+                        Assert.Equal(customMode, profileState.CustomMode);
+                        midi.Source.Receive(new Byte[] { 0x6D, (Byte)DeviceControlCode.Custom, 0x00 });
+                        Assert.NotNull(Plugins.DefaultPluginTests.WaitForNew(recorded, "CGEventPost", "KeyUp keycode=125"));
+                    }
+                    finally
+                    {
+                        MacHost.Recorded -= record;
+                    }
+                });
+            }
+            finally
+            {
+                CoreMidi.Midi.RemoveDevice(midi);
+                SerialPortIOKit.Unplug("zb-ld1");
+                File.Delete(portTarget);
+            }
+        }
     }
 }
