@@ -225,6 +225,18 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void EncoderPageRotateAction_IsShownInTheProfilePreview()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-preview.app", "Preview");
+            var workspace = this._service.Call("getProfileData", this.Ids(application, profile))["Layout"]["LayoutModes"][0]["Workspaces"][0];
+            var encoderPage = (String)workspace["EncoderPageNames"][0];
+            this._service.Call("modifyEncoderPageControl", this.Ids(application, profile, new { modeName = ModeName, pageName = encoderPage, controlIndex = 1, actionType = "RotateAction", actionName = "DefaultMac___alttab" }));
+
+            var preview = this._service.Call("getProfilePreview", this.Ids(application, profile));
+            Assert.Equal("DefaultMac___alttab", (String)preview["EncoderPages"][1]["ActionName"]);
+        }
+
+        [Fact]
         public void RoundSquareAndZalbevan70TouchPages_GetTheirActionsAndAreSaved()
         {
             var (application, profile) = this.CreateApplication("cfgtest-round.app", "Round");
