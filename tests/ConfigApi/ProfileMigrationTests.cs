@@ -52,6 +52,28 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void MacroAdjustmentWithoutSuperGroup_IsPutIntoTheMacrosAtStart()
+        {
+            String root;
+            String profileFile;
+            using (var first = new ConfigApiService())
+            {
+                first.KeepFiles = true;
+                root = first.RootDirectory;
+                var ids = new { deviceType = "ZalbevanCt", applicationName = "cfgtest-dial.app", profileName = (String)first.Call("createNewApplicationProfile", new { deviceType = "ZalbevanCt", processOrBundleName = "cfgtest-dial.app", applicationDisplayName = "Dial", profileDisplayName = "Old dial" }) };
+                first.Call("createMacroAdjustment", ids, new { DisplayName = "Old adjustment", GroupName = "Macros" });
+                profileFile = Path.Combine(first.DataDirectory, "Applications", "ZalbevanCt", "cfgtest-dial.app", "Profiles", ids.profileName, "ProfileInfo.json");
+            }
+
+            // The adjustment was saved without a super group; the converters give it the macros' one.
+            using (var second = new ConfigApiService(root))
+            {
+                second.KeepFiles = false;
+                Assert.Equal("Macros", (String)JObject.Parse(File.ReadAllText(profileFile))["MacroAdjustments"][0]["SuperGroupName"]);
+            }
+        }
+
+        [Fact]
         public void ProfileArchiveWaitingInTheImportFolder_IsImportedAtStart()
         {
             var root = Path.Combine(Path.GetTempPath(), "zb-configapi-" + Guid.NewGuid().ToString("N").Substring(0, 8));
