@@ -399,6 +399,22 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void CutMacro_IsPastedIntoAnotherProfileAndBack()
+        {
+            var (application, profile) = this.CreateApplication("cfgtest-cutmacro.app", "Source");
+            var target = (String)this._service.Call("duplicateApplicationProfile", this.Ids(application, profile, new { displayName = "Target", description = "t" }));
+            var macro = (String)this._service.Call("createMacroCommand", this.Ids(application, profile), new { DisplayName = "Cut macro", GroupName = "Macros" });
+            Assert.True((Boolean)this._service.Call("copyMacro", this.Ids(application, profile, new { macroName = macro })));
+
+            // The cut takes the macro out of its profile; the clipboard keeps it for a second paste.
+            var pasted = (String)this._service.Call("pasteMacros", this.Ids(application, target, new { groupName = "Pasted", sameGroup = true })).Single();
+            Assert.Equal(pasted, (String)this._service.Call("getMacroList", this.Ids(application, target))["MacroCommands"].Single()["Name"]);
+            Assert.Empty(this._service.Call("getMacroList", this.Ids(application, profile))["MacroCommands"]);
+            var back = (String)this._service.Call("pasteMacros", this.Ids(application, profile, new { groupName = "Back", sameGroup = true })).Single();
+            Assert.Equal(back, (String)this._service.Call("getMacroList", this.Ids(application, profile))["MacroCommands"].Single()["Name"]);
+        }
+
+        [Fact]
         public void ActionColoursMetadataImagesAndIcons_AreSetAndReadBack()
         {
             var (application, profile) = this.CreateApplication("cfgtest-icons.app", "Icons");
