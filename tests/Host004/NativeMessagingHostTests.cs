@@ -115,21 +115,16 @@ namespace Zalbevan.Tests.Host004
         [Fact]
         public void BadFramesAreNotRelayed()
         {
-            // A frame that is no JSON shape is rejected by the reader, which then stops reading: the next frame is not relayed either.
+            // A frame that is no JSON shape is rejected by the reader, and JSON that is not a request by the client;
+            // neither is relayed, and the host goes on reading: the next frame is relayed.
             RunWithHost((channel, host, server) =>
             {
                 WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"Unbalanced\"");
-                WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"AfterRejection\"}");
-                Assert.False(channel.Requests.TryTake(out _, TimeSpan.FromSeconds(3)));
-            });
-
-            // JSON that is not a request ends the host, as any failed deserialization in its client does.
-            RunWithHost((channel, host, server) =>
-            {
                 WriteFrame(host.StandardInput.BaseStream, "[1,2]");
-                Assert.True(host.WaitForExit(10000));
-                Assert.Equal(0, host.ExitCode);
-                Assert.Empty(channel.Requests);
+                WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"AfterRejection\"}");
+                Assert.True(channel.Requests.TryTake(out var request, TimeSpan.FromSeconds(10)), "the frame after the rejected ones was not relayed");
+                Assert.Equal("AfterRejection", request.Name);
+                Assert.False(host.HasExited);
             });
         }
 
