@@ -273,6 +273,17 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void PluginWithoutModes_InANewProfile_TheProfileIsStillGiven()
+        {
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+            var profile = (String)this._service.Call("createNewApplicationProfile", new { deviceType = DeviceType, processOrBundleName = "zbjobs-additional.app", applicationDisplayName = "Additional", profileDisplayName = "With a plugin" });
+
+            // A new profile takes the installed plugin, which has no modes of its own, as an additional plugin.
+            var data = this._service.Call("getProfileData", new { deviceType = DeviceType, applicationName = "zbjobs-additional.app", profileName = profile });
+            Assert.Contains("ShortcutEditor", data["AdditionalNativePluginNames"].Select(name => (String)name));
+        }
+
+        [Fact]
         public void DynamicFolder_IsOpenedOnTheDeviceByItsKey_ItsButtonRuns_ItsImageChangeIsDrawn_AndItsBackKeyLeavesIt()
         {
             this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
