@@ -74,6 +74,27 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void MetadataOfAnActionWithALongName_IsReadBackAfterARestart()
+        {
+            // The name is too long for a file name, so its metadata file is named by its length and hashes.
+            var ids = new JObject { ["deviceType"] = "ZalbevanCt", ["applicationName"] = "cfgtest-long.app", ["actionName"] = "DefaultMac___alttab___" + new String('x', 300), ["metadataName"] = "note" };
+            String root;
+            using (var first = new ConfigApiService())
+            {
+                first.KeepFiles = true;
+                root = first.RootDirectory;
+                ids["profileName"] = (String)first.Call("createNewApplicationProfile", new { deviceType = "ZalbevanCt", processOrBundleName = "cfgtest-long.app", applicationDisplayName = "Long", profileDisplayName = "Long names" });
+                Assert.True((Boolean)first.Call("setProfileActionMetadata", ids, new { text = "hello" }));
+            }
+
+            using (var second = new ConfigApiService(root))
+            {
+                second.KeepFiles = false;
+                Assert.Equal("hello", (String)second.Call("getProfileActionMetadata", ids)["text"]);
+            }
+        }
+
+        [Fact]
         public void ProfileArchiveWaitingInTheImportFolder_IsImportedAtStart()
         {
             var root = Path.Combine(Path.GetTempPath(), "zb-configapi-" + Guid.NewGuid().ToString("N").Substring(0, 8));
