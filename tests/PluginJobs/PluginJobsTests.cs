@@ -117,6 +117,16 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void PluginOfOneDeviceType_IsOfferedAsAnAdditionalPluginForThatTypeOnly()
+        {
+            this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsCtOnly", moreYaml: "supportedDevices:\n  - ZalbevanCt\n"), "ZbJobsCtOnly");
+
+            Boolean IsOffered(String deviceType) => this._service.Call("getAdditionalNativePlugins", new { deviceType }).Any(plugin => (String)plugin["Name"] == "ZbJobsCtOnly");
+            Assert.True(IsOffered(DeviceType));
+            Assert.False(IsOffered("Zalbevan70"));
+        }
+
+        [Fact]
         public void PluginPackage_ForANewerSoftwareVersion_IsListedDisabled_AndIsEnabledOnceItRunsOnThisVersion()
         {
             var package = PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsTooNew", minimumVersion: "99.0.0");
