@@ -70,6 +70,21 @@ namespace Zalbevan.Tests.ConfigApi
         }
 
         [Fact]
+        public void DefaultApplicationMadeAtTheStart_ItsNewProfileIsToldToTheClients()
+        {
+            var defaultApplication = this._service.Call("getApplicationData", new { deviceType = DeviceType }).Single(a => (String)a["Name"] == "*DefaultMac");
+            var copy = (String)this._service.Call("duplicateApplicationProfile", this.Ids("*DefaultMac", (String)defaultApplication["Profiles"][0]["Name"], new { displayName = "Default copy", description = "d" }));
+
+            JObject changed;
+            do
+            {
+                changed = this._service.NextEvent("applicationProfileChanged");
+            }
+            while ((String)changed["Data"]["ProfileName"] != copy);
+            Assert.Equal("*DefaultMac", (String)changed["Data"]["ApplicationName"]);
+        }
+
+        [Fact]
         public void ApplicationWithAnIconAndADescription_ItsProfileIsExportedWithBothAndDuplicated()
         {
             var (application, profile) = this.CreateApplication("cfgtest-iconic.app", "Iconic");
