@@ -337,6 +337,32 @@ namespace Zalbevan.Tests.PluginJobs
             WaitUntil(() => File.ReadAllText(record).Contains("NSRunningApplication.Activate: com.adobe.Photoshop"), "the key activates Photoshop");
         }
 
+        [Fact]
+        public void ActionIconTemplateOfAPlugin_ItsImageIsDrawnInThePluginsForegroundColour()
+        {
+            // The template of the plugin's command holds one image: a square that the service colours.
+            var package = PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll"));
+            var square = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\"><rect width=\"10\" height=\"10\"/></svg>"));
+            using (var zip = System.IO.Compression.ZipFile.Open(package, System.IO.Compression.ZipArchiveMode.Update))
+            using (var template = new StreamWriter(zip.CreateEntry("metadata/actionicons/SendShortcut.json").Open()))
+            {
+                template.Write("{ \"Items\": [ { \"itemType\": \"image\", \"image\": \"" + square + "\" } ] }");
+            }
+
+            this.Install(package, "ShortcutEditor");
+            WaitUntil(() => this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"), "the Zalbevan70 stand-in device is connected");
+            var application = this._service.Call("getApplicationList", new { deviceType = "Zalbevan70" }).Single(item => (String)item["Name"] == "*DefaultMac");
+            var ids = new JObject { ["deviceType"] = "Zalbevan70", ["applicationName"] = "*DefaultMac", ["profileName"] = (String)application["DefaultProfileName"] };
+            var mode = this._service.Call("getProfileData", ids)["Layout"]["LayoutModes"][0];
+            ids["modeName"] = (String)mode["ModeName"];
+            ids["workspaceName"] = (String)mode["Workspaces"][0]["Name"];
+            ids["pageName"] = (String)mode["Workspaces"][0]["PressPages"][0]["Name"];
+            this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "2", ["actionType"] = "PressRelease", ["actionName"] = "ShortcutEditor___SendShortcut" });
+
+            // The third key shows the square in white, the foreground colour of a plugin that sets none.
+            WaitUntil(() => this.ScreenShows(screen => screen.GetPixel(300, 58) == SkiaSharp.SKColors.White), "the command's icon is drawn");
+        }
+
         private String ScreenFile => Path.Combine(this._service.TempDirectory, "Zalbevan7Agent", "out", "screen.png");
 
         /// <summary>Whether the Zalbevan70 stand-in's screen (keys 1 to 4, 120 pixels wide each), as it wrote it last, passes the test.</summary>
