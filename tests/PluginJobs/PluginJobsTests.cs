@@ -206,12 +206,22 @@ namespace Zalbevan.Tests.PluginJobs
                 return (Boolean)JToken.FromObject(response.Data)["IsDeveloperMode"];
             }
 
+            // A change of the mode reloads the plugins in the background; the plugin management clients are told once it is
+            // over (the tests after this one find the plugins loaded). Turning on a mode that is on reloads nothing.
+            using var pluginManagement = new Cloud.CloudServiceTests.ChannelMessages(ServiceStrings.PluginManagementChannelName);
+            pluginManagement.Call("GetDeveloperMode");
+            var wasOn = Send("GetDeveloperMode");
             this.ProcessUrl("zalbevan://developer/profile-on");
             WaitUntil(() => Send("GetDeveloperMode"), "the control bus reads developer mode on, set by the URL");
             Assert.True((Boolean)this._service.Call("getServiceState")["IsDeveloperMode"]);
+            if (!wasOn)
+            {
+                pluginManagement.Take(message => message.Name == ServiceStrings.DeveloperModeChanged, "the reload for developer mode on");
+            }
 
             Assert.False(Send("SetDeveloperMode", "false"));
             Assert.False((Boolean)this._service.Call("getServiceState")["IsDeveloperMode"]);
+            pluginManagement.Take(message => message.Name == ServiceStrings.DeveloperModeChanged, "the reload for developer mode off");
         }
 
         [Fact]
