@@ -413,7 +413,7 @@ namespace BeldaZo.Native
                 return false;
             }
 
-            if (GetType(valuePtr) != ValueType.CFString)
+            if (GetTypeAndRelease(valuePtr) != ValueType.CFString)
             {
                 return false;
             }
@@ -470,7 +470,7 @@ namespace BeldaZo.Native
                             Tracer.Error("Failed getting value string");
                             
                         } 
-                        else if (GetType(ptr) == ValueType.CFString) 
+                        else if (GetTypeAndRelease(ptr) == ValueType.CFString) 
                         {
                             if (this.GetStringAttribute(descriptor.Pointer.Ptr, attribute, out stringValue) != AXError.kAXErrorSuccess) 
                             {
@@ -898,9 +898,12 @@ namespace BeldaZo.Native
                             {
                                 var objType = cases[i];
 
-                                // Attributes whose copy fails are skipped. The value is not
-                                // type-checked here, so a non-string value goes through
-                                // NSString.FromHandle as it is.
+                                // Attributes whose copy fails or whose value is not a string
+                                // are skipped.
+                                GetAttributePtr(rootPtr, objType.Description, out var rawPtr);
+                                if (GetTypeAndRelease(rawPtr) != ValueType.CFString)
+                                    continue;
+
                                 if (GetStringAttribute(rootPtr, objType.Description, out var value) != AXError.kAXErrorSuccess)
                                     continue;
 
@@ -971,7 +974,7 @@ namespace BeldaZo.Native
                 {
                     var valuePtr = IntPtr.Zero;
                     GetAttributePtr(axUIElementPtr, attribute.Description, out valuePtr);
-                    var typeT = GetType(valuePtr);
+                    var typeT = GetTypeAndRelease(valuePtr);
 
                     // The value is copied and typed before this filter, so even unrequested
                     // attributes cost a native call each.
@@ -1023,6 +1026,8 @@ namespace BeldaZo.Native
                     // Empty when the copy failed. Otherwise it is the raw CF type ID, printed for
                     // diagnosis alongside the ValueType class.
                     var typeID = valuePtr == IntPtr.Zero ? "" : GetTypeID(valuePtr).ToString();
+                    if (valuePtr != IntPtr.Zero)
+                        CFRelease(valuePtr);
                     
                     bool b;
 
@@ -1087,6 +1092,8 @@ namespace BeldaZo.Native
                 // The result only reflects the copy. The value is converted whatever its type, so
                 // callers that need a real string check GetType first.
                 value = NSString.FromHandle(valuePtr);
+                if (valuePtr != IntPtr.Zero)
+                    CFRelease(valuePtr);
             }
             return success;
         }
@@ -1139,6 +1146,14 @@ namespace BeldaZo.Native
             return AXUIElementCopyAttributeValue(axUIElementPtr, new CFString(attribute).Handle, ref value);
         }
 
+        private ValueType GetTypeAndRelease(IntPtr valuePtr)
+        {
+            var type = GetType(valuePtr);
+            if (valuePtr != IntPtr.Zero)
+                CFRelease(valuePtr);
+            return type;
+        }
+
         private AXError GetBoolAttribute(IntPtr axUIElementPtr, string attribute, out bool value)
         {
             var valuePtr = IntPtr.Zero;
@@ -1151,6 +1166,8 @@ namespace BeldaZo.Native
                 NSNumber nsValueTemp2 = (NSNumber)nsValueTemp.NonretainedObjectValue;
 
                 value = nsValueTemp2.BoolValue;
+                if (valuePtr != IntPtr.Zero)
+                    CFRelease(valuePtr);
             }
 
             return success;
