@@ -86,9 +86,12 @@ namespace BeldaZo.Native
                     return false;
                 }
 
-                // The path is percent-escaped before it becomes a URL, so spaces and other
+                // The path is turned into a file URL, so spaces and other
                 // reserved characters survive.
-                var url = new NSUrl(Uri.EscapeDataString(filePath));
+                var url = NSUrl.FromFilename(filePath);
+
+                // release the previous native player so it stops and no longer reports back
+                this.ReleasePlayer();
 
                 // configures audio system for playback of local file
                 this._player = new AVAudioPlayer(url, fileType, out var error);
@@ -125,6 +128,8 @@ namespace BeldaZo.Native
 
             try
             {
+                this.ReleasePlayer();
+
                 // configures audio system for playback of stream
                 this._player = new AVAudioPlayer(
                     NSData.FromStream(stream),
@@ -318,6 +323,17 @@ namespace BeldaZo.Native
                 Tracer.Error(e);
 
                 return false;
+            }
+        }
+
+        private void ReleasePlayer()
+        {
+            if (this._player != null)
+            {
+                this._player.FinishedPlaying -= this.OnPlaybackStopped;
+                this._player.Stop();
+                this._player.Dispose();
+                this._player = null;
             }
         }
 
