@@ -73,6 +73,7 @@ namespace BeldaZo.Native
                 }
                 else
                 {
+                    this.ReleasePlayer();
                     var url = NSUrl.FromFilename(filePath);
                     this._player = new AVAudioPlayer(url, fileExtension, out var error);
                     // Throwing sends the native error into the catch, so it is logged and false is
@@ -106,6 +107,7 @@ namespace BeldaZo.Native
 
             try
             {
+                this.ReleasePlayer();
                 this._player = new AVAudioPlayer(NSData.FromStream(stream), fileFormat.GetDisplayName(), out var error);
                 if (error != null)
                 {
@@ -294,6 +296,17 @@ namespace BeldaZo.Native
             {
                 Tracer.Error(ex);
                 return false;
+            }
+        }
+
+        private void ReleasePlayer()
+        {
+            if (this._player != null)
+            {
+                this._player.FinishedPlaying -= this.OnPlaybackStopped;
+                this._player.Stop();
+                this._player.Dispose();
+                this._player = null;
             }
         }
 
