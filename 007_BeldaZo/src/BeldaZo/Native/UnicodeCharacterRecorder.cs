@@ -43,7 +43,7 @@ namespace BeldaZo.Native
                     28 => true,
                     29 => true,
                     30 => true,
-                    29283 => true,
+                    31 => true,
                     32 => true,
                     34 => true,
                     35 => true,
@@ -76,9 +76,9 @@ namespace BeldaZo.Native
             {
                 var modifiers = ParseModifierFlags(e.ModifierFlags);
 
-                // Period gives the continue marker with any modifiers, so a converted period is
-                // never recorded as text.
-                if (virtualKeyCode == VirtualKeyCode.OemPeriod)
+                // Period gives the continue marker only with Win held; plain period goes on to the
+                // text path.
+                if (virtualKeyCode == VirtualKeyCode.OemPeriod && modifiers.HasFlag(ModifierKey.Win))
                 {
                     this.CharacterRecorded?.Invoke(this, new NativeKeyboardUnicodeCharacterEventArgs(ContinueCharacter));
                     return;
