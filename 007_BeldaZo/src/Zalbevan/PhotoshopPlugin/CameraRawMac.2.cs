@@ -314,9 +314,9 @@ namespace Zalbevan.PhotoshopPlugin
                 }
             }
 
-            // If the list ends inside a run shorter than count, startIndex still holds that run's
-            // start. A caller cannot tell this case from a full match.
-            return startIndex;
+            // If the list ends inside a run shorter than count, -1 is returned as when no run
+            // was found.
+            return currentCount == count ? startIndex : -1;
         }
 
         private int GetIndex(List<List<string>> attributeList, ControlElements element, CameraRawToolType type)
@@ -812,7 +812,7 @@ namespace Zalbevan.PhotoshopPlugin
 
                     // Both checks here search the role column, the same field as the AXTextField
                     // constant. The run lengths, 13 and 16, match the ones GetIndex uses.
-                    if (FindConsecutiveAttributes(attributeList, 0, AttrRole, AttrRoleRightBoundOffset) != -1)
+                    if (FindConsecutiveAttributes(attributeList, 0, AttrSubRole, AttrRoleRightBoundOffset) != -1)
                     {
                         return true;
                     }
@@ -824,7 +824,7 @@ namespace Zalbevan.PhotoshopPlugin
                     Tracer.Error("Camera Raw: Unable to find the requested element.");
                     return false;
                 case CameraRawToolType.Basic:
-                    if (FindConsecutiveAttributes(attributeList, 0, AttrRole, AttrRoleLeftBoundOffset) == -1)
+                    if (FindConsecutiveAttributes(attributeList, 0, AttrSubRole, AttrRoleLeftBoundOffset) == -1)
                     {
                         nativeGui.ShowBalloonTip(
                             PluginResources.GetPluginResourceString("Zalbevan.Photoshop.Plugin.Balloon.BasicTitle"),
@@ -879,8 +879,8 @@ namespace Zalbevan.PhotoshopPlugin
 
         /// <summary>
         /// Reads the field text and parses it as a float after cleaning it up. A sign written as
-        /// the Unicode minus "−" is not accepted by AllowLeadingSign, so negative values fail to
-        /// parse and return 0. Only isNegative records them.
+        /// the Unicode minus "−" is turned into "-" so AllowLeadingSign accepts it. isNegative
+        /// also records it.
         /// </summary>
         private float GetValue(DisposablePointer disposablePtr)
         {
@@ -892,6 +892,7 @@ namespace Zalbevan.PhotoshopPlugin
             // isNegative is shared state. It is set here and later steers the decimal separator in
             // SetValue, so a read must happen before a write for the flag to match the field.
             isNegative = valueString.Contains("−");
+            valueString = valueString.Replace("−", "-");
             valueString = valueString.Trim('%');
             // The decimal comma is turned into a point so the invariant-culture parse accepts it.
             // Example: "1,50%" becomes "1.50" and parses to 1.5.

@@ -257,8 +257,8 @@ namespace Zalbevan.PhotoshopPlugin
         /// <summary>
         /// Returns the start of the first run of sizeOfSeries consecutive children that each report
         /// exactly one attribute equal to expectedValue. Any other child resets the run. A run
-        /// still open when the list ends is returned even if it is shorter. With sizeOfSeries 3,
-        /// [x, c, c, c, y] gives 1 and [x, y, c] gives 2.
+        /// still open when the list ends counts only when it is complete. With sizeOfSeries 3,
+        /// [x, c, c, c, y] gives 1 and [x, y, c] gives -1.
         /// </summary>
         private Int32 FindConsecutiveAttributes(List<List<string>> listOfLists, Int32 attributePosition, String expectedValue, Int32 sizeOfSeries)
         {
@@ -287,7 +287,7 @@ namespace Zalbevan.PhotoshopPlugin
                 }
             }
 
-            return index;
+            return num == sizeOfSeries ? index : -1;
         }
 
         /// <summary>
@@ -987,6 +987,9 @@ namespace Zalbevan.PhotoshopPlugin
 
                 // The dialog shows positive values with '+', so it is stripped before parsing.
                 valueString = valueString.Trim('+');
+
+                // A negative value may be shown with the Unicode minus, which the parse does not take.
+                valueString = valueString.Replace('−', '-');
 
                 // Comma decimals become dots for the invariant parse, so "+0,50" reads as 0.5.
                 valueString = valueString.Replace(',', '.');
