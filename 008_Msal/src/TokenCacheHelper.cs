@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 
@@ -21,10 +22,18 @@ internal static class TokenCacheHelper
         // is loaded from null.
         lock (_FileLock)
         {
-            // Reading the cache file
-            args.TokenCache.DeserializeMsalV3(File.Exists(_FilePath)
-                ? ProtectedDataHelper.Unprotect(File.ReadAllBytes(_FilePath), _Entropy)
-                : null);
+            try
+            {
+                // Reading the cache file
+                args.TokenCache.DeserializeMsalV3(File.Exists(_FilePath)
+                    ? ProtectedDataHelper.Unprotect(File.ReadAllBytes(_FilePath), _Entropy)
+                    : null);
+            }
+            catch (Exception)
+            {
+                // An unreadable file leaves the cache empty.
+                args.TokenCache.DeserializeMsalV3(null);
+            }
         }
     }
 

@@ -22,11 +22,20 @@ internal static partial class TokenCachePersistence
     {
         lock (TokenCachePersistence.fileLock)
         {
-            // A missing file passes null, which starts from an empty cache.
-            args.TokenCache.DeserializeMsalV3(
-                File.Exists(TokenCachePersistence.filePath)
-                ? ProtectedDataHelper.Unprotect(File.ReadAllBytes(TokenCachePersistence.filePath), TokenCachePersistence.TokenCacheEntropy)
-                : null);
+            try
+            {
+                // A missing file passes null, which starts from an empty cache.
+                args.TokenCache.DeserializeMsalV3(
+                    File.Exists(TokenCachePersistence.filePath)
+                    ? ProtectedDataHelper.Unprotect(File.ReadAllBytes(TokenCachePersistence.filePath), TokenCachePersistence.TokenCacheEntropy)
+                    : null);
+            }
+            catch (Exception ex)
+            {
+                // A file that cannot be opened or read starts from an empty cache as well.
+                Tracer.Warning(ex, "The token cache cannot be read");
+                args.TokenCache.DeserializeMsalV3(null);
+            }
         }
     }
 
