@@ -66,11 +66,11 @@ namespace Zalbevan.Cloud.Msal
 
         public void CreatePublicClientApplication()
         {
-            // The tenant domain is passed where a client id is usually expected, and the redirect
-            // uses a custom scheme rather than the RedirectUri constant.
-            this._publicClientApp = PublicClientApplicationBuilder.Create(this._authorityDomain)
+            // The client id matches the environment, and the redirect uses the RedirectUri
+            // loopback constant required by the system browser flow.
+            this._publicClientApp = PublicClientApplicationBuilder.Create(ServiceHelpers.IsProduction ? LiveClientId : StagingClientId)
                                                                   .WithB2CAuthority(this._authority)
-                                                                  .WithRedirectUri("zalbevanupdateplugin://auth")
+                                                                  .WithRedirectUri(RedirectUri)
                                                                   .WithLogging(Log, LogLevel.Info, false)
                                                                   .Build();
             if (this._publicClientApp == null)
@@ -182,9 +182,9 @@ namespace Zalbevan.Cloud.Msal
         [SuppressMessage("Design", "CA1031:Do not catch general exception types", Justification = "All exceptions must be handled")]
         public async Task<NativeAuthenticationResult> AcquireTokenFromCache()
         {
-            // Filters cached accounts by the redirect-scheme string. With no match, FirstOrDefault
+            // Filters cached accounts by the user flow policy. With no match, FirstOrDefault
             // passes null to the silent request.
-            var accounts = await this._publicClientApp.GetAccountsAsync("zalbevanupdateplugin://auth");
+            var accounts = await this._publicClientApp.GetAccountsAsync(Authority);
             var authenticationResult = await this._publicClientApp.AcquireTokenSilent(this._scopes, accounts.FirstOrDefault()).ExecuteAsync();
 
             // Failures of the silent request surface as exceptions from ExecuteAsync; this branch
