@@ -189,7 +189,15 @@ namespace Zalbevan.Cloud.Msal
         {
             // Only accounts for this policy are considered, and the first one is used.
             var account = await this.client.GetAccountsAsync(NativeAuthenticator.Policy);
-            var authResult = await this.client.AcquireTokenSilent(this.scopes, account.FirstOrDefault()).ExecuteAsync();
+            AuthenticationResult authResult;
+            try
+            {
+                authResult = await this.client.AcquireTokenSilent(this.scopes, account.FirstOrDefault()).ExecuteAsync();
+            }
+            catch (MsalUiRequiredException)
+            {
+                authResult = null;
+            }
             if (authResult == null)
             {
                 Tracer.Warning("AcquireTokenSilent: Failed to get auth token silently");
