@@ -63,6 +63,10 @@ namespace Zalbevan.Tests.Cloud
         [Fact]
         public async Task SignInThroughTheAuthorityPersistsTheTokenCacheForTheNextStart()
         {
+            // A token cache that cannot be opened (protected with another key) is started afresh.
+            var cacheFile = Path.Combine(Helpers.GetZalbevanDataDirectory(), "CloudTokenCache.bin");
+            File.WriteAllBytes(cacheFile, new Byte[64]);
+
             var server = await StartAuthority();
             ZalbevanUserData user;
             try
@@ -81,7 +85,6 @@ namespace Zalbevan.Tests.Cloud
             }
 
             // The cache file is written protected (no token in plain text) ...
-            var cacheFile = Path.Combine(Helpers.GetZalbevanDataDirectory(), "CloudTokenCache.bin");
             Assert.DoesNotContain("refresh_token", File.ReadAllText(cacheFile));
 
             // ... and the next start signs the user in from it, with the authority gone.

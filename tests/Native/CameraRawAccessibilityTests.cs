@@ -30,7 +30,7 @@ namespace Zalbevan.Tests.Native
             const Int32 PhotoshopProcessId = 7301;
             var sliders = Enumerable.Range(0, 13)
                 .Select(i => new AXElement("AXTextField", identifier: "check_box_3")
-                    .Set("AXValue", i == 2 ? "+0,50" : "0", settable: true)
+                    .Set("AXValue", i == 2 ? "+0,50" : i == 3 ? "\u221220" : "0", settable: true)
                     .Set("AXFocused", false, settable: true))
                 .ToArray();
             foreach (var slider in sliders)
@@ -42,6 +42,7 @@ namespace Zalbevan.Tests.Native
             {
                 Assert.True(plugin.CameraRaw.IsOpen());
                 Assert.Equal(0.5f, plugin.CameraRaw.GetValue("Exposure"));
+                Assert.Equal(-20f, plugin.CameraRaw.GetValue("Contrast"));
 
                 plugin.CameraRaw.SetValue("Exposure", 1.25f, 2, true);
                 Assert.Equal("+1,25", sliders[2].Get("AXValue"));

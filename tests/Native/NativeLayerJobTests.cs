@@ -81,6 +81,12 @@ namespace Zalbevan.Tests.Native
 
                 NativeAppMacFixture.UserTypesKey(9, 0, "v", "U.S.");
                 Assert.Equal('v', NativeAppMacFixture.Next(characters));
+
+                // The letter O and a plain period are text too.
+                NativeAppMacFixture.UserTypesKey(31, 0, "o", "U.S.");
+                NativeAppMacFixture.UserTypesKey(47, 0, ".", "U.S.");
+                Assert.Equal('o', NativeAppMacFixture.Next(characters));
+                Assert.Equal('.', NativeAppMacFixture.Next(characters));
             }
             finally
             {

@@ -75,6 +75,11 @@ namespace Zalbevan.Tests.Native
 
                     Assert.True(player.Stop());
                     Assert.Equal(NativeSoundPlayerPlaybackState.Stopped, player.GetPlaybackState());
+
+                    // A sound loaded while one plays replaces it: the first one stops and reports no end either.
+                    Assert.True(player.Play());
+                    Assert.True(player.Load(wavePath));
+                    Assert.Equal(NativeSoundPlayerPlaybackState.Stopped, player.GetPlaybackState());
                     Assert.False(stopped.TryTake(out _, 1200));
                 }
             }
@@ -93,6 +98,9 @@ namespace Zalbevan.Tests.Native
                 .Append(new AXElement("AXButton", identifier: "done_button"));
             try
             {
+                // The same fields last in the dialog.
+                CameraRawAccessibilityTests.WithCameraRaw(this._nativeApi, 7304, fields.SkipLast(1), plugin => Assert.Equal(0f, plugin.CameraRaw.GetValue("Exposure")));
+
                 CameraRawAccessibilityTests.WithCameraRaw(this._nativeApi, 7302, fields, plugin =>
                 {
                     Assert.Equal(0f, plugin.CameraRaw.GetValue("Exposure"));
