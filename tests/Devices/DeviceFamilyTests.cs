@@ -171,8 +171,11 @@ namespace Zalbevan.Tests.Devices
             }
         }
 
-        [Fact]
-        public void TheOriginalFamilysDeviceIsFoundOverMidiAndAPressRunsTheKeysAction()
+        /// <summary>
+        /// The original family's console (its USB serial port and its MIDI device) is plugged in while the service runs;
+        /// the test runs once the service has the console's device state.
+        /// </summary>
+        private static void WithTheOriginalFamilysConsole(Action<Zalbevan.EvteFen, CoreMidi.MidiDevice, DeviceState10> test)
         {
             var portTarget = Path.GetTempFileName();
             SerialPortIOKit.Plug("zb-ld1", DeviceHelpers.ZalbevanVendorId, 0x0001, "/dev/cu.usbmodemZBLD1", portTarget);
@@ -181,11 +184,26 @@ namespace Zalbevan.Tests.Devices
             {
                 Service.ServiceStartTests.RunService(service =>
                 {
-                    var presses = new BlockingCollection<DeviceButtonEventArgs>();
-                    service.EvteFen1.DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
-
                     DeviceState10 deviceState = null;
                     Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState10>().FirstOrDefault())?.ProfileState != null, TimeSpan.FromSeconds(20)), "no device state");
+                    test(service, midi, deviceState);
+                });
+            }
+            finally
+            {
+                CoreMidi.Midi.RemoveDevice(midi);
+                SerialPortIOKit.Unplug("zb-ld1");
+                File.Delete(portTarget);
+            }
+        }
+
+        [Fact]
+        public void TheOriginalFamilysDeviceIsFoundOverMidiAndAPressRunsTheKeysAction()
+        {
+            WithTheOriginalFamilysConsole((service, midi, deviceState) =>
+                {
+                    var presses = new BlockingCollection<DeviceButtonEventArgs>();
+                    service.EvteFen1.DeviceManager.ButtonEvent += (_, e) => presses.Add(e);
                     Assert.Equal(DeviceType.Zalbevan1, service.EvteFen1.DeviceManager.GetDevices().Single().Type);
                     // The service asks for its firmware version, and its device state sets the mode LEDs (custom mode: LED 1).
                     Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-76-8C"));
@@ -217,27 +235,13 @@ namespace Zalbevan.Tests.Devices
                         MacHost.Recorded -= record;
                     }
                 });
-            }
-            finally
-            {
-                CoreMidi.Midi.RemoveDevice(midi);
-                SerialPortIOKit.Unplug("zb-ld1");
-                File.Delete(portTarget);
-            }
         }
 
         [Fact]
         public void InKeyboardModeTheOriginalFamilysCustomKeyIsTheDownArrow()
         {
-            var portTarget = Path.GetTempFileName();
-            SerialPortIOKit.Plug("zb-ld1", DeviceHelpers.ZalbevanVendorId, 0x0001, "/dev/cu.usbmodemZBLD1", portTarget);
-            var midi = CoreMidi.Midi.AddDevice("Zalbevan Live");
-            try
-            {
-                Service.ServiceStartTests.RunService(service =>
+            WithTheOriginalFamilysConsole((service, midi, deviceState) =>
                 {
-                    DeviceState10 deviceState = null;
-                    Assert.True(SpinWait.SpinUntil(() => (deviceState = service.StateManager.GetDeviceStates().OfType<DeviceState10>().FirstOrDefault())?.ProfileState != null, TimeSpan.FromSeconds(20)), "no device state");
                     Assert.NotNull(MacHost.WaitFor("MIDISend", "Zalbevan Live: DD-01-"));
                     var profileState = (ProfileState10)deviceState.ProfileState;
                     var customMode = profileState.CustomMode;
@@ -261,13 +265,6 @@ namespace Zalbevan.Tests.Devices
                         MacHost.Recorded -= record;
                     }
                 });
-            }
-            finally
-            {
-                CoreMidi.Midi.RemoveDevice(midi);
-                SerialPortIOKit.Unplug("zb-ld1");
-                File.Delete(portTarget);
-            }
         }
     }
 }

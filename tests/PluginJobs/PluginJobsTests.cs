@@ -303,20 +303,28 @@ namespace Zalbevan.Tests.PluginJobs
             Assert.Contains("ShortcutEditor", data["AdditionalNativePluginNames"].Select(name => (String)name));
         }
 
-        [Fact]
-        public void DynamicFolder_IsOpenedOnTheDeviceByItsKey_ItsButtonRuns_ItsImageChangeIsDrawn_AndItsBackKeyLeavesIt()
+        /// <summary>
+        /// Once the Zalbevan70 stand-in device is connected: the ids of the first page of its default application's profile.
+        /// </summary>
+        private JObject DefaultApplicationsFirstPageOnTheZalbevan70()
         {
-            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
-            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "PhotoshopExample", Path.Combine(AppContext.BaseDirectory, "PhotoshopPluginExample.dll")), "PhotoshopExample");
             WaitUntil(() => this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"), "the Zalbevan70 stand-in device is connected");
-
-            // The device shows the default application's profile: its first key gets the action that opens the folder.
             var application = this._service.Call("getApplicationList", new { deviceType = "Zalbevan70" }).Single(item => (String)item["Name"] == "*DefaultMac");
             var ids = new JObject { ["deviceType"] = "Zalbevan70", ["applicationName"] = "*DefaultMac", ["profileName"] = (String)application["DefaultProfileName"] };
             var mode = this._service.Call("getProfileData", ids)["Layout"]["LayoutModes"][0];
             ids["modeName"] = (String)mode["ModeName"];
             ids["workspaceName"] = (String)mode["Workspaces"][0]["Name"];
             ids["pageName"] = (String)mode["Workspaces"][0]["PressPages"][0]["Name"];
+            return ids;
+        }
+
+        [Fact]
+        public void DynamicFolder_IsOpenedOnTheDeviceByItsKey_ItsButtonRuns_ItsImageChangeIsDrawn_AndItsBackKeyLeavesIt()
+        {
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "ShortcutEditor", Path.Combine(AppContext.BaseDirectory, "ShortcutEditorPlugin.dll")), "ShortcutEditor");
+            this.Install(PluginPackageFile.CreateNative(this._service.RootDirectory, "PhotoshopExample", Path.Combine(AppContext.BaseDirectory, "PhotoshopPluginExample.dll")), "PhotoshopExample");
+            // The device shows the default application's profile: its first key gets the action that opens the folder.
+            var ids = this.DefaultApplicationsFirstPageOnTheZalbevan70();
             this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "0", ["actionType"] = "PressRelease", ["actionName"] = "ShortcutEditor___Button folder___ShortcutFolder" });
             // Its second key activates the Photoshop example's application.
             this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "1", ["actionType"] = "PressRelease", ["actionName"] = "Generic___ActivatePluginApplication___PhotoshopExample" });
@@ -360,13 +368,7 @@ namespace Zalbevan.Tests.PluginJobs
             }
 
             this.Install(package, "ShortcutEditor");
-            WaitUntil(() => this._service.Call("getServiceState")["ConnectedDevices"].Any(device => (String)device["Name"] == "Zalbevan70"), "the Zalbevan70 stand-in device is connected");
-            var application = this._service.Call("getApplicationList", new { deviceType = "Zalbevan70" }).Single(item => (String)item["Name"] == "*DefaultMac");
-            var ids = new JObject { ["deviceType"] = "Zalbevan70", ["applicationName"] = "*DefaultMac", ["profileName"] = (String)application["DefaultProfileName"] };
-            var mode = this._service.Call("getProfileData", ids)["Layout"]["LayoutModes"][0];
-            ids["modeName"] = (String)mode["ModeName"];
-            ids["workspaceName"] = (String)mode["Workspaces"][0]["Name"];
-            ids["pageName"] = (String)mode["Workspaces"][0]["PressPages"][0]["Name"];
+            var ids = this.DefaultApplicationsFirstPageOnTheZalbevan70();
             this._service.Call("modifyTouchPageControl", new JObject(ids) { ["controlIndex"] = "2", ["actionType"] = "PressRelease", ["actionName"] = "ShortcutEditor___SendShortcut" });
 
             // The third key shows the square in white, the foreground colour of a plugin that sets none.
