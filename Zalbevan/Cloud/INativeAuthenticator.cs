@@ -4,7 +4,7 @@ namespace Zalbevan.Cloud
     using System.Threading.Tasks;
 
     /// <summary>
-    /// The platform's sign-in (008_Msal's NativeAuthenticator), which ZalbevanCloudClient loads by name.
+    /// The platform's sign-in (Zalbevan.Msal's NativeAuthenticator), which ZalbevanCloudClient loads by name.
     /// CreatePublicClientApplication runs before any other member.
     /// </summary>
     public interface INativeAuthenticator

@@ -9,7 +9,7 @@ namespace Zalbevan.Cloud
     using Newtonsoft.Json.Linq;
 
     /// <summary>
-    /// The service's client of the cloud sign-in. It loads the platform's INativeAuthenticator (008_Msal),
+    /// The service's client of the cloud sign-in. It loads the platform's INativeAuthenticator (Zalbevan.Msal),
     /// signs in again from the token cache at start, signs in through the browser on LoginAsync and out on
     /// LogoutAsync, and reports the user taken from the ID token through LoginStatusChanged.
     /// </summary>
