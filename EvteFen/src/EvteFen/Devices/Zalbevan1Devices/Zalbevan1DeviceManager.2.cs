@@ -63,13 +63,13 @@ namespace EvteFen.Devices.Zalbevan1Devices
             this.DiscoveryManager.Stop();
             // Each panel gets a disconnect event before it is closed and disposed, so listeners
             // can still read its type and id.
-            foreach (Zalbevan1Device Zalbevan1Device in this.devices.Values)
+            foreach (Zalbevan1Device device in this.devices.Values)
             {
                 // -1 is passed as the first argument for every connect and disconnect event from
                 // this manager.
-                this.DeviceDisconnected?.Invoke(this, new DeviceDisconnectedEventArgs(-1L, Zalbevan1Device.Type, Zalbevan1Device.DeviceId));
-                Zalbevan1Device.Close();
-                Zalbevan1Device.Dispose();
+                this.DeviceDisconnected?.Invoke(this, new DeviceDisconnectedEventArgs(-1L, device.Type, device.DeviceId));
+                device.Close();
+                device.Dispose();
             }
             this.devices.Clear();
             Tracer.Trace("Stopped Zalbevan1 DeviceManager");
@@ -115,18 +115,18 @@ namespace EvteFen.Devices.Zalbevan1Devices
         public DeviceType GetDeviceTypes()
         {
             DeviceType deviceType = default(DeviceType);
-            foreach (Zalbevan1Device Zalbevan1Device in this.devices.Values)
+            foreach (Zalbevan1Device device in this.devices.Values)
             {
                 // Builds the union of all connected panel types; with no panels it returns the
                 // default, zero value.
-                deviceType |= Zalbevan1Device.Type;
+                deviceType |= device.Type;
             }
             return deviceType;
         }
 
-        private void OnDiscoveryEvent(object a, DeviceDiscoveryEventArgs b)
+        private void OnDiscoveryEvent(object sender, DeviceDiscoveryEventArgs e)
         {
-            if (b.IsDiscovered)
+            if (e.IsDiscovered)
             {
                 // Only one panel is connected at a time: the first discovered id is recorded
                 // before connecting, so later discoveries are logged and dropped while it stays in
@@ -135,8 +135,8 @@ namespace EvteFen.Devices.Zalbevan1Devices
                 {
                     // Recorded even if the connect below fails, so a failed panel still blocks
                     // others until a lost event or discovery stop removes it.
-                    this.discoveredDevices[b.DeviceId] = b;
-                    this.ConnectDevice(b);
+                    this.discoveredDevices[e.DeviceId] = e;
+                    this.ConnectDevice(e);
                     return;
                 }
                 Tracer.Warning("Multiple devices not supported, ignoring other devices...");
@@ -148,40 +148,39 @@ namespace EvteFen.Devices.Zalbevan1Devices
                 // only against each other.
                 lock (this.discoveredDevices)
                 {
-                    DeviceDiscoveryEventArgs deviceDiscoveryEventArgs;
-                    this.discoveredDevices.TryRemove(b.DeviceId, out deviceDiscoveryEventArgs);
+                    this.discoveredDevices.TryRemove(e.DeviceId, out _);
                 }
                 // Runs even when the id never connected; DisconnectDevice then just logs a
                 // warning.
-                this.DisconnectDevice(b.DeviceId);
+                this.DisconnectDevice(e.DeviceId);
             }
         }
 
-        private Zalbevan1Device ConnectDevice(DeviceDiscoveryEventArgs a)
+        private Zalbevan1Device ConnectDevice(DeviceDiscoveryEventArgs discovery)
         {
-            Zalbevan1Device Zalbevan1Device;
+            Zalbevan1Device device;
             DeviceAdapter deviceAdapter;
             Zalbevan1Device result;
             // Guards against a second discovery of the same id opening the hardware twice.
-            if (this.devices.ContainsKey(a.DeviceId))
+            if (this.devices.ContainsKey(discovery.DeviceId))
             {
-                Tracer.Warning("Attempt to connect already connected Zalbevan1 device, ignoring: " + a.DeviceId);
+                Tracer.Warning("Attempt to connect already connected Zalbevan1 device, ignoring: " + discovery.DeviceId);
                 result = null;
             }
             else
             {
                 try
                 {
-                    Tracer.Trace("Connecting to Zalbevan1 device: " + a.DeviceId + "...");
-                    Zalbevan1Device = new Zalbevan1Device(base.NativeApi, a.MediaType, a.DeviceId);
+                    Tracer.Trace("Connecting to Zalbevan1 device: " + discovery.DeviceId + "...");
+                    device = new Zalbevan1Device(base.NativeApi, discovery.MediaType, discovery.DeviceId);
                     // The adapter type is built by reflection, so its constructor must take
                     // exactly type, id, connection data and native API in this order; any other
                     // signature yields null or an exception.
-                    deviceAdapter = (a.AdapterType.CreateInstance(new object[]
+                    deviceAdapter = (discovery.AdapterType.CreateInstance(new object[]
                     {
-                        Zalbevan1Device.Type,
-                        Zalbevan1Device.DeviceId,
-                        a.ConnectionData,
+                        device.Type,
+                        device.DeviceId,
+                        discovery.ConnectionData,
                         this.NativeApi
                     }) as DeviceAdapter);
                     if (deviceAdapter == null)
@@ -193,26 +192,26 @@ namespace EvteFen.Devices.Zalbevan1Devices
                     {
                         // On a failed open the device is disposed here because it was never added
                         // to the map, so nothing else would release it.
-                        if (!Zalbevan1Device.Open(deviceAdapter))
+                        if (!device.Open(deviceAdapter))
                         {
-                            Zalbevan1Device.Dispose();
+                            device.Dispose();
                             result = null;
                         }
                         else
                         {
                             // Added to the map before the handlers are attached and the connect
                             // event is raised, so listeners can already find it through GetDevice.
-                            this.devices.TryAdd(a.DeviceId, Zalbevan1Device);
-                            Tracer.Trace("Connected to Zalbevan1 device: " + a.DeviceId + ".");
+                            this.devices.TryAdd(discovery.DeviceId, device);
+                            Tracer.Trace("Connected to Zalbevan1 device: " + discovery.DeviceId + ".");
                             // The adapter's own disconnect notice drives DisconnectDevice. This
                             // handler is never detached, so it relies on the adapter being
                             // released with the device.
                             deviceAdapter.DeviceDisconnected += this.OnDeviceDisconnected;
-                            Zalbevan1Device.ButtonEvent += this.OnDeviceButtonEvent;
-                            Zalbevan1Device.EncoderEvent += this.OnDeviceEncoderEvent;
-                            Zalbevan.ZalbevanSettings.Instance.SetLastSeenDevice(Zalbevan1Device.Type);
-                            this.DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(-1L, Zalbevan1Device.Type, Zalbevan1Device.DeviceId));
-                            result = Zalbevan1Device;
+                            device.ButtonEvent += this.OnDeviceButtonEvent;
+                            device.EncoderEvent += this.OnDeviceEncoderEvent;
+                            Zalbevan.ZalbevanSettings.Instance.SetLastSeenDevice(device.Type);
+                            this.DeviceConnected?.Invoke(this, new DeviceConnectedEventArgs(-1L, device.Type, device.DeviceId));
+                            result = device;
                         }
                     }
                 }
@@ -227,48 +226,48 @@ namespace EvteFen.Devices.Zalbevan1Devices
             return result;
         }
 
-        private void OnDeviceButtonEvent(object a, DeviceButtonEventArgs b)
+        private void OnDeviceButtonEvent(object sender, DeviceButtonEventArgs e)
         {
             EventHandler<DeviceButtonEventArgs> eventHandler = this.ButtonEvent;
             if (eventHandler == null)
             {
                 return;
             }
-            eventHandler(this, b);
+            eventHandler(this, e);
         }
 
-        private void OnDeviceEncoderEvent(object a, DeviceEncoderEventArgs b)
+        private void OnDeviceEncoderEvent(object sender, DeviceEncoderEventArgs e)
         {
             EventHandler<DeviceEncoderEventArgs> eventHandler = this.EncoderEvent;
             if (eventHandler == null)
             {
                 return;
             }
-            eventHandler(this, b);
+            eventHandler(this, e);
         }
 
-        private void OnDeviceDisconnected(object a, DeviceEventArgs b)
+        private void OnDeviceDisconnected(object sender, DeviceEventArgs e)
         {
-            this.DisconnectDevice(b.DeviceId);
+            this.DisconnectDevice(e.DeviceId);
         }
 
         public void DisconnectDevice(string deviceId)
         {
             Tracer.Trace("Disconnecting device: " + deviceId + "...");
-            Zalbevan1Device Zalbevan1Device;
-            if (this.TryGetDevice(deviceId, out Zalbevan1Device))
+            Zalbevan1Device device;
+            if (this.TryGetDevice(deviceId, out device))
             {
                 Helpers.IsMacintosh();
                 // Removed from the map before listeners are told, so a repeated disconnect for the
                 // same id only hits the warning path.
                 this.devices.TryRemove(deviceId, out _);
                 Tracer.Trace("Removed device: " + deviceId + "...");
-                Zalbevan1Device.ButtonEvent -= this.OnDeviceButtonEvent;
-                Zalbevan1Device.EncoderEvent -= this.OnDeviceEncoderEvent;
+                device.ButtonEvent -= this.OnDeviceButtonEvent;
+                device.EncoderEvent -= this.OnDeviceEncoderEvent;
                 // Raised before Close so handlers can still use the device.
-                this.DeviceDisconnected?.Invoke(this, new DeviceDisconnectedEventArgs(-1L, Zalbevan1Device.Type, Zalbevan1Device.DeviceId));
-                Zalbevan1Device.Close();
-                Zalbevan1Device.Dispose();
+                this.DeviceDisconnected?.Invoke(this, new DeviceDisconnectedEventArgs(-1L, device.Type, device.DeviceId));
+                device.Close();
+                device.Dispose();
                 Tracer.Trace("Disconnected device: " + deviceId + "...");
                 return;
             }
@@ -282,41 +281,40 @@ namespace EvteFen.Devices.Zalbevan1Devices
 
         public Zalbevan1Device GetDevice(string deviceId)
         {
-            Zalbevan1Device Zalbevan1Device;
-            if (this.TryGetDevice(deviceId, out Zalbevan1Device))
+            Zalbevan1Device device;
+            if (this.TryGetDevice(deviceId, out device))
             {
-                return Zalbevan1Device;
+                return device;
             }
             Tracer.Trace("Device not found: " + deviceId);
             return null;
         }
 
-        private void OnDiscoveryStopped(object a, DeviceDiscoveryManagerEventArgs b)
+        private void OnDiscoveryStopped(object sender, DeviceDiscoveryManagerEventArgs e)
         {
-            Tracer.Trace("Zalbevan1 discovery stopped, " + b.MediaType + ".");
-            List<string> list = new List<string>();
+            Tracer.Trace("Zalbevan1 discovery stopped, " + e.MediaType + ".");
+            List<string> deviceIds = new List<string>();
             // Collected first and removed afterwards, so the map is not changed in the same pass
             // that reads it.
             foreach (KeyValuePair<string, DeviceDiscoveryEventArgs> keyValuePair in this.discoveredDevices)
             {
-                if (keyValuePair.Value.MediaType == b.MediaType)
+                if (keyValuePair.Value.MediaType == e.MediaType)
                 {
-                    list.Add(keyValuePair.Key);
+                    deviceIds.Add(keyValuePair.Key);
                 }
             }
             Tracer.Trace(string.Concat(new object[]
             {
-                list.Count,
+                deviceIds.Count,
                 " devices of type ",
-                b.MediaType,
+                e.MediaType,
                 "."
             }));
             // Clearing these entries lets a later discovery connect a panel again. Connected
             // devices stay open and in the device map.
-            foreach (string key in list)
+            foreach (string key in deviceIds)
             {
-                DeviceDiscoveryEventArgs deviceDiscoveryEventArgs;
-                this.discoveredDevices.TryRemove(key, out deviceDiscoveryEventArgs);
+                this.discoveredDevices.TryRemove(key, out _);
             }
             Tracer.Trace("Device discovery, stopped...");
         }
