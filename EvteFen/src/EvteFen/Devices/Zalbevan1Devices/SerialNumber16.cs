@@ -107,53 +107,53 @@ namespace EvteFen.Devices.Zalbevan1Devices
         /// The parameters come in byte-position order: major, minor, year, week, computer id,
         /// sequence, batch.
         /// </summary>
-        private void Pack(byte a, byte b, byte c, byte d, byte e, UInt16 f, UInt16 g)
+        private void Pack(byte versionMajor, byte versionMinor, byte year, byte weekNumber, byte computerId, UInt16 sequenceNumber, UInt16 batchNumber)
         {
             this.Value = new Byte[Length]; // Empty sequence
             this.Value[_structureVersionPosition] = this.StructureVersion;
-            this.Value[_deviceVersionMajorPosition] = a;
-            this.Value[_deviceVersionMinorPosition] = b;
-            this.Value[_yearPosition] = c;
-            this.Value[_weekNumberPosition] = d;
-            this.Value[_computerIdPosition] = e;
-            this.Value[_sequenceNumberPositionHi] = ExtractHighByte(f);
-            this.Value[_sequenceNumberPositionLo] = ExtractLowByte(f);
-            this.Value[_batchNumberPositionHi] = ExtractHighByte(g);
-            this.Value[_batchNumberPositionLo] = ExtractLowByte(g);
+            this.Value[_deviceVersionMajorPosition] = versionMajor;
+            this.Value[_deviceVersionMinorPosition] = versionMinor;
+            this.Value[_yearPosition] = year;
+            this.Value[_weekNumberPosition] = weekNumber;
+            this.Value[_computerIdPosition] = computerId;
+            this.Value[_sequenceNumberPositionHi] = ExtractHighByte(sequenceNumber);
+            this.Value[_sequenceNumberPositionLo] = ExtractLowByte(sequenceNumber);
+            this.Value[_batchNumberPositionHi] = ExtractHighByte(batchNumber);
+            this.Value[_batchNumberPositionLo] = ExtractLowByte(batchNumber);
         }
 
-        private void Unpack(byte[] a)
+        private void Unpack(byte[] data)
         {
-            if (a.Length != Length)
+            if (data.Length != Length)
             {
                 throw new ArgumentException();
             }
 
-            this.DeviceVersionMajor = a[_deviceVersionMajorPosition];
-            this.DeviceVersionMinor = a[_deviceVersionMinorPosition];
-            this.Year = a[_yearPosition];
-            this.WeekNumber = a[_weekNumberPosition];
-            this.ComputerId = a[_computerIdPosition];
-            this.SequenceNumber = CombineBytes(a[_sequenceNumberPositionHi], a[_sequenceNumberPositionLo]);
-            this.BatchNumber = CombineBytes(a[_batchNumberPositionHi], a[_batchNumberPositionLo]);
+            this.DeviceVersionMajor = data[_deviceVersionMajorPosition];
+            this.DeviceVersionMinor = data[_deviceVersionMinorPosition];
+            this.Year = data[_yearPosition];
+            this.WeekNumber = data[_weekNumberPosition];
+            this.ComputerId = data[_computerIdPosition];
+            this.SequenceNumber = CombineBytes(data[_sequenceNumberPositionHi], data[_sequenceNumberPositionLo]);
+            this.BatchNumber = CombineBytes(data[_batchNumberPositionHi], data[_batchNumberPositionLo]);
         }
 
-        internal static byte ExtractHighByte(ushort a)
+        internal static byte ExtractHighByte(ushort value)
         {
-            return (byte)((a & 0xff00) >> 8);
+            return (byte)((value & 0xff00) >> 8);
         }
 
-        internal static byte ExtractLowByte(ushort a)
+        internal static byte ExtractLowByte(ushort value)
         {
-            return (byte)(a & 0xff);
+            return (byte)(value & 0xff);
         }
 
         /// <summary>
         /// Reverses ExtractHighByte and ExtractLowByte: (0x12, 0x34) gives 0x1234.
         /// </summary>
-        internal static ushort CombineBytes(byte a, byte b)
+        internal static ushort CombineBytes(byte high, byte low)
         {
-            return (ushort)((a << 8) | b);
+            return (ushort)((high << 8) | low);
         }
 
         /// <summary>
