@@ -5,7 +5,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
     public class BluetoothDiscovery : DeviceDiscovery
     {
-        private INativeBluetooth _bt;
+        private INativeBluetooth _nativeBluetooth;
         /// <summary>
         /// Case-insensitive keys make addresses that differ only in letter case share one
         /// timestamp.
@@ -21,35 +21,35 @@ namespace EvteFen.Devices.Zalbevan2Devices
             // Detaches from any previous native object first so handlers are never attached twice.
             this.OnStop();
 
-            this._bt = this._nativeApi.GetNativeBluetooth();
+            this._nativeBluetooth = this._nativeApi.GetNativeBluetooth();
             // Without native Bluetooth no events are ever raised by this discovery.
-            if (this._bt == null)
+            if (this._nativeBluetooth == null)
             {
                 Tracer.Warning("No bluetooth available");
                 return;
             }
 
-            this._bt.DeviceConnected += this.OnBluetoothDeviceConnected;
-            this._bt.DeviceDisconnected += this.OnBluetoothDeviceDisconnected;
-            this._bt.StartListening();
+            this._nativeBluetooth.DeviceConnected += this.OnBluetoothDeviceConnected;
+            this._nativeBluetooth.DeviceDisconnected += this.OnBluetoothDeviceDisconnected;
+            this._nativeBluetooth.StartListening();
         }
 
         protected override void OnStop()
         {
-            if (this._bt != null)
+            if (this._nativeBluetooth != null)
             {
-                this._bt.StopListening();
-                this._bt.DeviceDisconnected -= this.OnBluetoothDeviceDisconnected;
-                this._bt.DeviceConnected -= this.OnBluetoothDeviceConnected;
-                this._bt = null;
+                this._nativeBluetooth.StopListening();
+                this._nativeBluetooth.DeviceDisconnected -= this.OnBluetoothDeviceDisconnected;
+                this._nativeBluetooth.DeviceConnected -= this.OnBluetoothDeviceConnected;
+                this._nativeBluetooth = null;
             }
         }
 
-        private void OnBluetoothDeviceConnected(Object a, NativeBluetoothConnectedEventArgs b)
+        private void OnBluetoothDeviceConnected(Object sender, NativeBluetoothConnectedEventArgs e)
         {
             // Only devices whose name starts with "Zalbevan CT", ignoring case, are reported;
             // unnamed devices are ignored.
-            if ((String.IsNullOrEmpty(b.Name)) || (!b.Name.StartsWithNoCase("Zalbevan CT")))
+            if ((String.IsNullOrEmpty(e.Name)) || (!e.Name.StartsWithNoCase("Zalbevan CT")))
             {
                 return;
             }
@@ -58,7 +58,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             String address;
             lock (this._connectedDevices)
             {
-                address = b.BluetoothAddress;
+                address = e.BluetoothAddress;
                 if (this._connectedDevices.TryGetValue(address, out var time))
                 {
                     var elapsedSinceConnect = DateTime.Now - time;
@@ -74,18 +74,18 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 this._connectedDevices[address] = DateTime.Now;
             }
             
-            Tracer.Trace($"Device access granted: BT address [{address}], name [{b.Name}], signal strength [{b.RawSignalStrengthInDBm} dB]");
+            Tracer.Trace($"Device access granted: BT address [{address}], name [{e.Name}], signal strength [{e.RawSignalStrengthInDBm} dB]");
             Tracer.Trace($"Adding device: BT address [{address}]");
             this.SendDiscoveryEvent(true, address, address);
             Tracer.Trace($"Added device: BT address [{address}]");
         }
 
-        private void OnBluetoothDeviceDisconnected(Object a, NativeBluetoothDisconnectedEventArgs b)
+        private void OnBluetoothDeviceDisconnected(Object sender, NativeBluetoothDisconnectedEventArgs e)
         {
-            Tracer.Trace($"Device access removed: BT address [{b.BluetoothAddress}]");
+            Tracer.Trace($"Device access removed: BT address [{e.BluetoothAddress}]");
             // Disconnects pass no name or time filter, and the address stays in _connectedDevices.
-            this.SendDiscoveryEvent(false, b.BluetoothAddress, b.BluetoothAddress);
-            Tracer.Trace($"Removed device: BT address [{b.BluetoothAddress}]");
+            this.SendDiscoveryEvent(false, e.BluetoothAddress, e.BluetoothAddress);
+            Tracer.Trace($"Removed device: BT address [{e.BluetoothAddress}]");
         }
     }
 }
