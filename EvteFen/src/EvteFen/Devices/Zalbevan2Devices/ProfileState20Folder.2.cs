@@ -41,21 +41,21 @@ namespace EvteFen.Devices.Zalbevan2Devices
             var profileLayoutWorkspace = new ProfileLayoutWorkspace20();
 
             var profilePage = (ProfileLayoutButtonPage)null;
-            var num = 0;
+            var actionCount = 0;
             foreach (var actionName in commandFolder.GetActionNames(DeviceControlActionType.Button))
             {
                 // The page size is fixed at 15 whatever the device; example: 31 actions give Pages
                 // 1 to 3, with the last holding one.
-                if (num % 15 == 0)
+                if (actionCount % 15 == 0)
                 {
-                    profilePage = new ProfileLayoutButtonPage(ButtonPageManager.ClassicPageId, $"Page {(num / 15) + 1}");
+                    profilePage = new ProfileLayoutButtonPage(ButtonPageManager.ClassicPageId, $"Page {(actionCount / 15) + 1}");
                     profileLayoutMode.TouchPages.Add(profilePage);
                     profileLayoutWorkspace.TouchPageNames.Add(profilePage.Name);
                 }
-                profilePage.Controls[num % 15].PressAction = actionName;
-                ++num;
+                profilePage.Controls[actionCount % 15].PressAction = actionName;
+                ++actionCount;
             }
-            Tracer.Trace($"{num} actions on {profileLayoutMode.TouchPages.Count} touch pages.");
+            Tracer.Trace($"{actionCount} actions on {profileLayoutMode.TouchPages.Count} touch pages.");
 
             var encoderPage = new ProfileLayoutEncoderPage(20, "Classic");
             profileLayoutMode.EncoderPages.Add(encoderPage);
@@ -63,13 +63,13 @@ namespace EvteFen.Devices.Zalbevan2Devices
             
             // Control 0 is reserved for back, so additional actions start at control 1.
             encoderPage.Controls[ 0 ].PressAction = ActionString.ToString("__back", (String)null);
-            var num2 = 1;
+            var encoderControlIndex = 1;
             foreach (var actionName in commandFolder.GetAdditionalActionNames(DeviceControlActionType.Button))
             {
-                encoderPage.Controls[num2].PressAction = actionName;
-                ++num2;
+                encoderPage.Controls[encoderControlIndex].PressAction = actionName;
+                ++encoderControlIndex;
                 // Stops before writing past the encoder page's controls.
-                if (num2 >= encoderPage.Controls.Length)
+                if (encoderControlIndex >= encoderPage.Controls.Length)
                 {
                     break;
                 }
@@ -81,7 +81,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 encoderPage.Controls[ 9 ].PressAction = ActionString.ToString("__left", (String)null);
                 encoderPage.Controls[ 19 ].PressAction = ActionString.ToString("__right", (String)null);
             }
-            Tracer.Trace($"{num2} actions on {profileLayoutMode.EncoderPages.Count} encoder pages.");
+            Tracer.Trace($"{encoderControlIndex} actions on {profileLayoutMode.EncoderPages.Count} encoder pages.");
 
             var wheelPage = new ProfileLayoutWheelPage("Classic", null, "Classic");
             profileLayoutMode.WheelPages.Add(wheelPage);
