@@ -99,18 +99,18 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // Device-specific names are preferred, then the generic list; a null from both
                 // yields no actions.
                 var actionNames = dynamicFolder.GetButtonPressActionNames(deviceType) ?? dynamicFolder.GetButtonPressActionNames() ?? Array.Empty<String>();
-                var num = 0;
+                var actionIndex = 0;
                 foreach (var actionName in actionNames)
                 {
                     // Example: with 15 buttons, action 15 starts "Page 2" at control 0.
-                    if (num % numberOfButtons == 0)
+                    if (actionIndex % numberOfButtons == 0)
                     {
-                        profilePage = new ProfileLayoutButtonPage(ButtonPageManager.ClassicPageId, $"Page {(num / numberOfButtons) + 1}");
+                        profilePage = new ProfileLayoutButtonPage(ButtonPageManager.ClassicPageId, $"Page {(actionIndex / numberOfButtons) + 1}");
                         profileLayoutMode.TouchPages.Add(profilePage);
                         profileLayoutWorkspace.TouchPageNames.Add(profilePage.Name);
                     }
-                    profilePage.Controls[num % numberOfButtons].PressAction = actionName;
-                    ++num;
+                    profilePage.Controls[actionIndex % numberOfButtons].PressAction = actionName;
+                    ++actionIndex;
                 }
             }
             if (profileLayoutMode.TouchPages.Count == 0)
@@ -155,10 +155,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 //clear out old wheel pages
                 profileLayoutMode.WheelPages.Clear();
                 profileLayoutWorkspace.WheelPageNames.Clear();
-                var strings = dynamicFolder.GetWheelToolNames(deviceType) ?? dynamicFolder.GetWheelToolNames() ?? Array.Empty<String>();
-                foreach (var str2 in strings)
+                var toolNames = dynamicFolder.GetWheelToolNames(deviceType) ?? dynamicFolder.GetWheelToolNames() ?? Array.Empty<String>();
+                foreach (var toolName in toolNames)
                 {
-                    var profileLayoutWheelPage = new ProfileLayoutWheelPage(str2, null, str2);
+                    var profileLayoutWheelPage = new ProfileLayoutWheelPage(toolName, null, toolName);
                     profileLayoutMode.WheelPages.Add(profileLayoutWheelPage);
                     profileLayoutWorkspace.WheelPageNames.Add(profileLayoutWheelPage.Name);
                 }
