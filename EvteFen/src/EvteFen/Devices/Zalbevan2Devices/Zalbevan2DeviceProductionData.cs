@@ -240,10 +240,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             // configuration
-            var tmp = text.Split(new[] { ',', '^', }, StringSplitOptions.RemoveEmptyEntries);
-            for (var i = 0; i < tmp.Length; i++)
+            var entries = text.Split(new[] { ',', '^', }, StringSplitOptions.RemoveEmptyEntries);
+            for (var i = 0; i < entries.Length; i++)
             {
-                var line = tmp[i];
+                var line = entries[i];
                 if (line.Trim().Length == 0)
                 {
                     continue;
