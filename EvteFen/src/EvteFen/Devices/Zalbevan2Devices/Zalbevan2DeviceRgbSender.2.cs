@@ -173,17 +173,17 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         public void SendAll(bool resetAfterSend = true)
         {
-            byte FixColor(byte a)
+            byte FixColor(byte channel)
             {
                 // Brightness at or above the SetBrightness upper bound passes the colour through
                 // unchanged. Lower values scale each channel in proportion and round it back to a
                 // byte.
                 if (brightness < EmbeddedData.GetIntValue(0) || brightness >= EmbeddedData.GetIntValue(55))
                 {
-                    return a;
+                    return channel;
                 }
 
-                return (byte)Math.Round(brightness * (float)a / EmbeddedData.GetFloatValue(2));
+                return (byte)Math.Round(brightness * (float)channel / EmbeddedData.GetFloatValue(2));
             }
 
             // Checked before samples, so an unsupported device type returns silently instead of

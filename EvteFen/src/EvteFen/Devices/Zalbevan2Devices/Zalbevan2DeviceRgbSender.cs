@@ -190,18 +190,18 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             // Local function
 
-            Byte FixColor(Byte a)
+            Byte FixColor(Byte channel)
             {
                 // At 94 or above the colour passes through unchanged. Below that it scales
                 // linearly, so 0 gives black.
                 if (_brightness < 0 || _brightness >= 94)
                 {
-                    return a;
+                    return channel;
                 }
 
                 // For example, brightness 47 with a channel of 200 gives 100. With a channel of
                 // 255 it gives 127.5, which Math.Round turns into 128.
-                return (Byte)Math.Round(_brightness * (Single)a / 94f);
+                return (Byte)Math.Round(_brightness * (Single)channel / 94f);
             }
         }
 
