@@ -319,9 +319,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // 15,000,000 ticks is 1500 ms, logged as "1.50 sec". Telemetry is sent only when
                 // the device connects on this path, not when it connects through the timer.
                 var curTime = DateTime.Now;
-                var tt = (curTime.Ticks - device.DeviceDetectedTicks) / 10000L;
-                ServiceTelemetrySender.DeviceConnect(device, tt);
-                Tracer.Warning($"EvteFenBase.OnDiscoveryEvent(): Device was connected in {(float)tt / 1000.0F:0.00} sec");
+                var connectTime = (curTime.Ticks - device.DeviceDetectedTicks) / TimeSpan.TicksPerMillisecond;
+                ServiceTelemetrySender.DeviceConnect(device, connectTime);
+                Tracer.Warning($"EvteFenBase.OnDiscoveryEvent(): Device was connected in {(float)connectTime / 1000.0F:0.00} sec");
             }
             else {
                 // The entry is removed before disconnecting, so the timer cannot reconnect the
