@@ -40,7 +40,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
         private readonly ConcurrentDictionaryNoCase<DeviceDiscoveryEventArgs> discoveredDevices = new ConcurrentDictionaryNoCase<DeviceDiscoveryEventArgs>();
 
         public Zalbevan1DeviceManager(INativeApi nativeApi)
-            : base(nativeApi, (EvteFen)null)
+            : base(nativeApi, null)
         {
             this.discoveryManager = new DeviceDiscoveryManager(nativeApi);
         }
