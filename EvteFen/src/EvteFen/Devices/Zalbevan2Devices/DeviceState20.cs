@@ -2197,7 +2197,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         {
             if (e.DidButtonStateChange())
             {
-                var buttonIndex = this.DeviceInfo.Type.IsZalbevan60() ? (Zalbevan2DeviceControlCode)e.ControlId - Zalbevan2DeviceControlCode.Button1 : (int)e.ControlId;
+                var buttonIndex = this.DeviceInfo.Type.IsZalbevan60() ? (Zalbevan2DeviceControlCode)e.ControlId - Zalbevan2DeviceControlCode.Button1 : e.ControlId;
                 _buttonAnimator.RequestTouchButtonDraw(_buttonRotation, buttonIndex, e.IsPress());
             }
 
