@@ -62,7 +62,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             profileLayoutWorkspace.EncoderPageNames.Add(encoderPage.Name);
             
             // Control 0 is reserved for back, so additional actions start at control 1.
-            encoderPage.Controls[ 0 ].PressAction = ActionString.ToString("__back", (String)null);
+            encoderPage.Controls[ 0 ].PressAction = ActionString.ToString("__back", null);
             var encoderControlIndex = 1;
             foreach (var actionName in commandFolder.GetAdditionalActionNames(DeviceControlActionType.Button))
             {
@@ -78,8 +78,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
             // at controls 9 and 19; they appear only when there is more than one touch page.
             if (profileLayoutMode.TouchPages.Count > 1)
             {
-                encoderPage.Controls[ 9 ].PressAction = ActionString.ToString("__left", (String)null);
-                encoderPage.Controls[ 19 ].PressAction = ActionString.ToString("__right", (String)null);
+                encoderPage.Controls[ 9 ].PressAction = ActionString.ToString("__left", null);
+                encoderPage.Controls[ 19 ].PressAction = ActionString.ToString("__right", null);
             }
             Tracer.Trace($"{encoderControlIndex} actions on {profileLayoutMode.EncoderPages.Count} encoder pages.");
 
