@@ -44,12 +44,12 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         public int GetDx(Zalbevan2DeviceDisplayType displayType)
         {
-            return this.GetDelta( (int)(this._deltas[this.GetIndex(displayType)] & 0x0F));
+            return this.GetDelta( this._deltas[this.GetIndex(displayType)] & 0x0F);
         }
 
         public int GetDy(Zalbevan2DeviceDisplayType displayType)
         {
-            return this.GetDelta((int)((this._deltas[this.GetIndex(displayType)] >> 4) & 0x0F)) ;
+            return this.GetDelta((this._deltas[this.GetIndex(displayType)] >> 4) & 0x0F) ;
         }
 
         public void ChangeDx(Zalbevan2DeviceDisplayType displayType, int delta)
