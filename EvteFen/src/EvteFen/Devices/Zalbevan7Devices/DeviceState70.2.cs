@@ -531,8 +531,8 @@ namespace EvteFen.Devices.Zalbevan7Devices
                     // engine reads this bit array to pick the pressed or normal image.
                     this._buttonPressImages.Set(deviceButtonEvent.ControlId, press);
                     this.RequestButtonRedraw(deviceButtonEvent.ControlId, press
-                        ? $"{nameof(DeviceState70)}.{nameof(this.OnButtonEvent)}() touch button pressed display pressed image, buttonID={(Zalbevan70DeviceControl)deviceButtonEvent.ControlId} ({(int)deviceButtonEvent.ControlId})"
-                        : $"{nameof(DeviceState70)}.{nameof(this.OnButtonEvent)}() touch button released display normal image, buttonID={(Zalbevan70DeviceControl)deviceButtonEvent.ControlId} ({(int)deviceButtonEvent.ControlId})");
+                        ? $"{nameof(DeviceState70)}.{nameof(this.OnButtonEvent)}() touch button pressed display pressed image, buttonID={(Zalbevan70DeviceControl)deviceButtonEvent.ControlId} ({deviceButtonEvent.ControlId})"
+                        : $"{nameof(DeviceState70)}.{nameof(this.OnButtonEvent)}() touch button released display normal image, buttonID={(Zalbevan70DeviceControl)deviceButtonEvent.ControlId} ({deviceButtonEvent.ControlId})");
                 }
             }
         }
