@@ -544,8 +544,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// A valid coordinate still yields null when the current touch page is missing or has no
         /// item at that index.
         /// </summary>
-        public ProfileLayoutButton GetTouchButton(Int32 x, Int32 y) => this.TryGetTouchButtonIndex(x, y, out var i) && this.TryGetTouchButton(i, out var b)
-            ? b
+        public ProfileLayoutButton GetTouchButton(Int32 x, Int32 y) => this.TryGetTouchButtonIndex(x, y, out var buttonIndex) && this.TryGetTouchButton(buttonIndex, out var button)
+            ? button
             : null;
 
         public String GetTouchButtonActionName(Int32 x, Int32 y) => this.GetTouchButton(x, y)?.PressAction;
