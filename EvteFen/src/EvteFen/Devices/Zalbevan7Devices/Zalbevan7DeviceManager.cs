@@ -688,7 +688,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
                 {
                     // Even if TryRemove fails, the device is still closed and disposed, and true
                     // is returned.
-                    if (!this._devices.TryRemove(deviceId, out var d))
+                    if (!this._devices.TryRemove(deviceId, out _))
                     {
                         Tracer.Error($"{nameof(Zalbevan7DeviceManager)}.{nameof(this.ProcessDeviceDisconnectedEvent)}: Failed to remove device from list of devices!");
                     }
