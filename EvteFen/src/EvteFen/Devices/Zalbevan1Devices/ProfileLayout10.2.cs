@@ -97,9 +97,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
             var isCustomMode = IsCustomMode(workspaceName);
             var workspaceIndex = ProfileState10.GetWorkspaceIndex(isFnPressed, isCustomMode);
             // Index is 0 to 3 from GetWorkspaceIndex, always within the mode's workspace array.
-            var layoutWorkspace = layoutMode.Workspaces[workspaceIndex];
-
-            return layoutWorkspace;
+            return layoutMode.Workspaces[workspaceIndex];
         }
 
         public ProfileLayoutWorkspace10 GetWorkspace(string modeName, bool isFnPressed, bool isCustomMode)
@@ -110,9 +108,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
             }
 
             var workspaceIndex = ProfileState10.GetWorkspaceIndex(isFnPressed, isCustomMode);
-            var layoutWorkspace = layoutMode.Workspaces[workspaceIndex];
-
-            return layoutWorkspace;
+            return layoutMode.Workspaces[workspaceIndex];
         }
 
 
