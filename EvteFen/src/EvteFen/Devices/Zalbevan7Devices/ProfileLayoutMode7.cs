@@ -37,8 +37,7 @@ using EvteFen = global::Zalbevan.EvteFen;
          {
              return Enumerable.Empty<ProfileLayoutPage7>();
          }
-         var pages = workspace.GetPages(pageType);
-         return pages;
+         return workspace.GetPages(pageType);
      }
 
      /// <summary>
