@@ -580,8 +580,8 @@ namespace EvteFen.Devices.Zalbevan1Devices
                     // off, _prevTs and _prevControlCode are left unchanged.
                     if ((isDial && this._allowDialAcceleration) || (isMouse && this._allowMouseAcceleration) || (isKbd && this._allowKbdAcceleration))
                     {
-                        var ts = DateTime.Now; // ticks
-                        var tsv = ts.Ticks;
+                        var now = DateTime.Now;
+                        var nowTicks = now.Ticks;
 
                         // modify +/- difference on same events
                         if (this._prevControlCode == controlCode)
@@ -589,7 +589,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
                             // Converts the tick gap to the value compared with the thresholds
                             // below. Faster turns get the larger factor, and a medium gap doubles
                             // the clicks, for example 3 clicks become 6.
-                            var diffMs = (tsv - this._prevTs) / EmbeddedData.GetInt(189);
+                            var diffMs = (nowTicks - this._prevTs) / EmbeddedData.GetInt(189);
 
                             if (diffMs < EmbeddedData.GetInt(231))
                             {
@@ -611,7 +611,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
 
                         // The time is updated on every tracked event, so the gap is always
                         // measured from the previous turn, not from the start of the run.
-                        this._prevTs = tsv;
+                        this._prevTs = nowTicks;
                     }
 
                     // finally enqueue or update event in queue
