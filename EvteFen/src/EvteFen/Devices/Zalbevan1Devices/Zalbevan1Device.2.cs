@@ -465,9 +465,9 @@ namespace EvteFen.Devices.Zalbevan1Devices
         {
             this.SendShortMessage(0xDD, 0x76, 0x8C, 0xDE);
 
-            var res = this.GetShortMessage(0xDE);
+            var response = this.GetShortMessage(0xDE);
 
-            return $"{res.Data2}.{res.Data1}";
+            return $"{response.Data2}.{response.Data1}";
         }
 
         public Byte[] GetSerialNumber()
