@@ -79,8 +79,8 @@ public class ProfileState70DynamicFolder : ProfileState7
         // always have a target.
         if (deviceWorkSpace.PressPages.Count == 0)
         {
-            ProfileLayoutPage7 touchPage6 = new ProfileLayoutPage7("PreDevice", deviceType, ProfileLayoutWorkspace7PageType.Press);
-            deviceWorkSpace.PressPages.Add(touchPage6);
+            ProfileLayoutPage7 fallbackPage = new ProfileLayoutPage7("PreDevice", deviceType, ProfileLayoutWorkspace7PageType.Press);
+            deviceWorkSpace.PressPages.Add(fallbackPage);
         }
 
         Tracer.Trace($"{deviceWorkSpace.PressPages.Count} touch pages.");
