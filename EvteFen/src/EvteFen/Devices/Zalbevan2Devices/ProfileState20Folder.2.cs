@@ -46,13 +46,13 @@ namespace EvteFen.Devices.Zalbevan2Devices
             {
                 // The page size is fixed at 15 whatever the device; example: 31 actions give Pages
                 // 1 to 3, with the last holding one.
-                if (actionCount % 15 == 0)
+                if (actionCount % SupportedDevices.NumberOfButtons == 0)
                 {
-                    profilePage = new ProfileLayoutButtonPage(ButtonPageManager.ClassicPageId, $"Page {(actionCount / 15) + 1}");
+                    profilePage = new ProfileLayoutButtonPage(ButtonPageManager.ClassicPageId, $"Page {(actionCount / SupportedDevices.NumberOfButtons) + 1}");
                     profileLayoutMode.TouchPages.Add(profilePage);
                     profileLayoutWorkspace.TouchPageNames.Add(profilePage.Name);
                 }
-                profilePage.Controls[actionCount % 15].PressAction = actionName;
+                profilePage.Controls[actionCount % SupportedDevices.NumberOfButtons].PressAction = actionName;
                 ++actionCount;
             }
             Tracer.Trace($"{actionCount} actions on {profileLayoutMode.TouchPages.Count} touch pages.");
