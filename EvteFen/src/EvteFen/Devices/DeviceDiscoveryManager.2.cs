@@ -58,7 +58,7 @@ namespace EvteFen.Devices
         public DeviceDiscoveryMediaType GetMediaTypes()
         {
             // With no running discoveries this returns zero, the empty media type set.
-            var mediaTypes = (DeviceDiscoveryMediaType)0;
+            var mediaTypes = DeviceDiscoveryMediaType.None;
             foreach (var discovery in this._discoveries)
             {
                 mediaTypes |= discovery.MediaType;
