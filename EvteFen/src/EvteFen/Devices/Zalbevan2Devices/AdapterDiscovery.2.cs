@@ -58,11 +58,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // because it can get rediscovered later. For example jump to new wifi network and back.
                 this._pingEndpoints.Clear();
                 // Endpoints known before but missing from the fresh scan become ping candidates.
-                foreach (var knownEndpoints in this._knownEndpoints)
+                foreach (var knownEndpoint in this._knownEndpoints)
                 {
-                    if (!newEndpoints.Contains(knownEndpoints))
+                    if (!newEndpoints.Contains(knownEndpoint))
                     {
-                        this._pingEndpoints.Add(knownEndpoints);
+                        this._pingEndpoints.Add(knownEndpoint);
                     }
                 }
                 Tracer.Verbose($"Detected {this._pingEndpoints.Count} endpoints to ping");
