@@ -167,6 +167,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this._discoveryOnBusy.Set(true);
         }
 
-        private String GetDeviceId(NativeUsbDevice a) => $"{a.SerialPortName}.{a.DeviceId}";
+        private String GetDeviceId(NativeUsbDevice device) => $"{device.SerialPortName}.{device.DeviceId}";
     }
 }

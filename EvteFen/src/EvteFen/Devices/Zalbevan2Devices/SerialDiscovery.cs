@@ -150,7 +150,7 @@ public class SerialDiscovery : DeviceDiscovery
     /// <summary>
     /// For example, port "COM3" with DeviceId "7" gives "COM3_7". Keys compare case-insensitively.
     /// </summary>
-    private String GetDeviceId(NativeUsbDevice a) => a.SerialPortName + "_" + a.DeviceId;
+    private String GetDeviceId(NativeUsbDevice device) => device.SerialPortName + "_" + device.DeviceId;
 
     private void OnDevice(String id, NativeUsbDevice device)
     {
