@@ -90,13 +90,13 @@ namespace EvteFen.Devices.Zalbevan2Devices
             var port = Path.GetExtension(file);
             // An extension that is missing or not numeric is rejected. TryParse still accepts
             // values outside the port range, which make the IPEndPoint constructor throw.
-            if (String.IsNullOrEmpty(port) || !port.StartsWith(".") || !Int32.TryParse(port.Substring(1), out var p))
+            if (String.IsNullOrEmpty(port) || !port.StartsWith(".") || !Int32.TryParse(port.Substring(1), out var portNumber))
             {
                 Tracer.Trace("Port number missing");
                 return null;
             }
 
-            return new IPEndPoint(IPAddress.Loopback, p);
+            return new IPEndPoint(IPAddress.Loopback, portNumber);
         }
     }
 }
