@@ -94,7 +94,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     var time = now.Ticks;
                     if (this._lastControlId == controlId)
                     {
-                        var deltaT = (time - this._lastTimeStamp) / 10000;
+                        var deltaT = (time - this._lastTimeStamp) / TimeSpan.TicksPerMillisecond;
                         // A repeat on the same control within 150 ms counts 19 times, and one
                         // within 300 ms counts twice. Example: one click 100 ms after the last
                         // becomes 19 clicks.
