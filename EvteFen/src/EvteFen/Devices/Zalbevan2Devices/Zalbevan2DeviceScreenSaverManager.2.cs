@@ -16,9 +16,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         private const String SettingsEntryTimeout = "ScreenSaverTimeout";
 
-        private Zalbevan2DeviceManager Zalbevan2DeviceManager;
+        private Zalbevan2DeviceManager _deviceManager;
 
-        private DeviceStateManager StateManager;
+        private DeviceStateManager _stateManager;
 
         private readonly List<ScreenSaverInfo> _availableScreenSaverInfos;
 
@@ -104,18 +104,18 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         public void Start()
         {
-            this.Zalbevan2DeviceManager = this.EvteFen.EvteFen2.DeviceManager;
-            this.StateManager = this.EvteFen.StateManager;
+            this._deviceManager = this.EvteFen.EvteFen2.DeviceManager;
+            this._stateManager = this.EvteFen.StateManager;
             this._availableScreenSaverInfos.Clear();
             var type = typeof(ScreenSaver).FullName;
-            foreach (var t in Assembly.GetExecutingAssembly().GetClasses(type))
+            foreach (var screenSaverType in Assembly.GetExecutingAssembly().GetClasses(type))
             {
                 try
                 {
-                    Tracer.Trace($"Zalbevan2DeviceScreenSaverManager.Start() Detected screen saver {t.Name}");
+                    Tracer.Trace($"Zalbevan2DeviceScreenSaverManager.Start() Detected screen saver {screenSaverType.Name}");
                     // The instance is created only to read its name and display name, then
                     // disposed.
-                    if (t.CreateInstance() is ScreenSaver screenSaver)
+                    if (screenSaverType.CreateInstance() is ScreenSaver screenSaver)
                     {
                         this._availableScreenSaverInfos.Add(new ScreenSaverInfo(screenSaver.Name, screenSaver.GetDisplayName()));
                         screenSaver.Dispose();
@@ -129,7 +129,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 {
                     // A type that throws during construction is logged and skipped, so one broken
                     // saver does not stop discovery of the others.
-                    Tracer.Warning(ex, $"Zalbevan2DeviceScreenSaverManager.Start() Exception thrown while instantiating screen saver {t.Name}");
+                    Tracer.Warning(ex, $"Zalbevan2DeviceScreenSaverManager.Start() Exception thrown while instantiating screen saver {screenSaverType.Name}");
                 }
             }
             var blankScreenSaverName = typeof(BlankScreenSaver).FullName;
@@ -137,9 +137,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
             // pickers list the blank option at the top.
             this._availableScreenSaverInfos.Sort((a, b) => a.Name.EqualsNoCase(blankScreenSaverName) ? -1 : b.Name.EqualsNoCase(blankScreenSaverName) ? 1 : a.DisplayName.CompareTo(b.DisplayName));
             Tracer.Trace($"Zalbevan2DeviceScreenSaverManager.Start() Found {this._availableScreenSaverInfos.Count} screen savers");
-            this.StateManager.DeviceStateAdded += this.OnDeviceStateAdded;
-            this.StateManager.DeviceStateRemoved += this.OnDeviceStateRemoved;
-            this.StateManager.ResetScreenSaverRequest += this.OnResetScreenSaverRequest;
+            this._stateManager.DeviceStateAdded += this.OnDeviceStateAdded;
+            this._stateManager.DeviceStateRemoved += this.OnDeviceStateRemoved;
+            this._stateManager.ResetScreenSaverRequest += this.OnResetScreenSaverRequest;
             // The timeout is stored in seconds and Interval takes milliseconds: the default 600
             // gives 600000 ms.
             this._timer.Interval = this.ScreenSaverTimeout * 1000;
@@ -153,9 +153,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this._timer.Stop();
             // Handlers are detached so a later Start does not subscribe them twice.
             this._timer.Elapsed -= this.OnTimerElapsed;
-            this.StateManager.DeviceStateAdded -= this.OnDeviceStateAdded;
-            this.StateManager.DeviceStateRemoved -= this.OnDeviceStateRemoved;
-            this.StateManager.ResetScreenSaverRequest -= this.OnResetScreenSaverRequest;
+            this._stateManager.DeviceStateAdded -= this.OnDeviceStateAdded;
+            this._stateManager.DeviceStateRemoved -= this.OnDeviceStateRemoved;
+            this._stateManager.ResetScreenSaverRequest -= this.OnResetScreenSaverRequest;
             this.StopScreenSaver();
             this._availableScreenSaverInfos.Clear();
         }
@@ -186,7 +186,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             {
                 // The countdown only runs while enabled with a non-empty name and at least one
                 // device state, so there is no idle timeout without panels.
-                if (this.IsEnabled && this.StateManager.HasDeviceStates())
+                if (this.IsEnabled && this._stateManager.HasDeviceStates())
                 {
                     this._timer.Start();
                 }
@@ -214,7 +214,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 var screenSaverClass = Assembly.GetExecutingAssembly().GetClass(this.ScreenSaverName);
                 foreach (var deviceState in this.GetDeviceStates())
                 {
-                    var device = this.Zalbevan2DeviceManager.GetDevice(deviceState.DeviceInfo.DeviceId);
+                    var device = this._deviceManager.GetDevice(deviceState.DeviceInfo.DeviceId);
                     // A fresh instance is created per panel, so each running saver owns one
                     // ScreenSaverDevice. When creation fails, that panel stays in software mode
                     // with no saver.
@@ -301,7 +301,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// Only DeviceState20 entries take part in screen saving; other device states are left
         /// untouched.
         /// </summary>
-        private IEnumerable<DeviceState> GetDeviceStates() => this.StateManager.GetDeviceStates().Where(x => x is DeviceState20);
+        private IEnumerable<DeviceState> GetDeviceStates() => this._stateManager.GetDeviceStates().Where(x => x is DeviceState20);
     }
 
 }
