@@ -63,7 +63,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         public Zalbevan2DeviceFirmwareUpdater(Zalbevan2DeviceManager zalbevan2DeviceManager)
         {
             _zalbevanDeviceManager = zalbevan2DeviceManager;            
-            _progressTimer.Elapsed += (a, b) => OnProgressTimerElapsed();
+            _progressTimer.Elapsed += (sender, e) => OnProgressTimerElapsed();
         }
 
         /// <summary>
@@ -156,11 +156,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // bytes 00 10 00 00 give 0x1000, which is 4096. An image shorter than 20 bytes
                 // throws IndexOutOfRangeException here, and the catch block reports that as error
                 // 1.
-                int check = (_flashImage[19] << 24) | (_flashImage[18] << 16) | (_flashImage[17] << 8) | _flashImage[16];
+                int storedSize = (_flashImage[19] << 24) | (_flashImage[18] << 16) | (_flashImage[17] << 8) | _flashImage[16];
 
                 Trace("flash image size is " + _flashImage.Length);
 
-                if (check != _flashImage.Length)
+                if (storedSize != _flashImage.Length)
                 {
                     InvokeError(19, "wrong flash file size");
                     return false;
