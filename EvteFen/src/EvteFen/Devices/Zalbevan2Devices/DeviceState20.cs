@@ -1857,9 +1857,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// </summary>
         protected override void OnContextualWheelAdjustmentFallback(string adjustmentName)
         {
-            if (ProfileState20AdjustmentAsCommand.TryCreate(_evteFen, this, adjustmentName, out var commandAsAdjustment))
+            if (ProfileState20AdjustmentAsCommand.TryCreate(_evteFen, this, adjustmentName, out var adjustmentAsCommand))
             {
-                this.PushProfileState(commandAsAdjustment);
+                this.PushProfileState(adjustmentAsCommand);
                 this.RequestDraw(DrawFlagSet.Buttons, "ShowAdjustmentAsACommand");
             }
         }
