@@ -587,11 +587,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         public ActionString GetEncoderPressActionString(Int32 x, Int32 y)
         {
-            var s = this.GetEncoderPressActionName(x, y);
+            var actionName = this.GetEncoderPressActionName(x, y);
             // Always return null if it's NoAction.
-            return ActionString.IsNoAction(s)
+            return ActionString.IsNoAction(actionName)
                 ? null
-                : new ActionString(s);
+                : new ActionString(actionName);
         }
 
         // -----------------------------------------------------------------
