@@ -561,7 +561,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// </summary>
         public void ResetMidiDevices(byte disableMidiByte = 0)
         {   
-            bool IsZalbevan2Device(string a) => a.EqualsNoCase("2- Zalbevan") || a.EqualsNoCase("Zalbevan Live") || a.EqualsNoCase("Ixtelin");
+            bool IsZalbevan2Device(string deviceName) => deviceName.EqualsNoCase("2- Zalbevan") || deviceName.EqualsNoCase("Zalbevan Live") || deviceName.EqualsNoCase("Ixtelin");
 
             try {
                 Tracer.Trace("EvteFen::ResetMidiDevices(): Start reset Zalbevan midi devices");
