@@ -35,7 +35,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
 
         protected override Boolean OnOpen()
         {
-            String Format(CanvasArea a) => $"Shape={a.Shape} at {a.Location.X}, {a.Location.Y} size {a.Location.Width}, {a.Location.Height}";
+            String Format(CanvasArea area) => $"Shape={area.Shape} at {area.Location.X}, {area.Location.Y} size {area.Location.Width}, {area.Location.Height}";
 
             // The display and keep-alive limits are only traced when the device reports them as
             // positive.

@@ -69,7 +69,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
         {
             // Logging...
 
-            String Format(CanvasArea a) => $"Shape: {a.Shape} X: {a.Location.X} Y: {a.Location.Y} Width: {a.Location.Width} Height: {a.Location.Height}";
+            String Format(CanvasArea area) => $"Shape: {area.Shape} X: {area.Location.X} Y: {area.Location.Y} Width: {area.Location.Width} Height: {area.Location.Height}";
 
             if (this.DeviceInfo?.MaxImageSize > 0)
             {
