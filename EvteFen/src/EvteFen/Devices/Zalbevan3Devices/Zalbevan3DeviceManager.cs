@@ -193,7 +193,7 @@ namespace EvteFen.Devices.Zalbevan3Devices
 
                 // A failed remove is only logged. The disconnect event, Close and Dispose still
                 // run, because the device was already found above.
-                if (!this._devices.TryRemove(deviceId, out var deviceNotUsed))
+                if (!this._devices.TryRemove(deviceId, out _))
                 {
                     Tracer.Error("Unable to remove device from collection of connected devices");
                 }
