@@ -94,11 +94,11 @@ namespace EvteFen.Devices.Zalbevan7Devices
 
             // Without a workspace, every mode and workspace is searched in order and the first
             // page with this type and name is returned.
-            foreach (var l in this.LayoutModes)
+            foreach (var mode in this.LayoutModes)
             {
                 // Every layout mode here is expected to be a ProfileLayoutMode7; any other mode
                 // type makes this cast throw.
-                var layoutMode = (ProfileLayoutMode7)l;
+                var layoutMode = (ProfileLayoutMode7)mode;
                 foreach (var workspace in layoutMode.Workspaces)
                 {
                     if (workspace.TryGetPage(pageType, pageName, out page))
@@ -354,9 +354,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
         {
             var count = 0;
 
-            foreach (var l in this.LayoutModes)
+            foreach (var mode in this.LayoutModes)
             {
-                var layoutMode = (ProfileLayoutMode7)l;
+                var layoutMode = (ProfileLayoutMode7)mode;
                 layoutMode.ReplaceAction(predicate, newActionName, ref count);
             }
 
@@ -377,9 +377,9 @@ namespace EvteFen.Devices.Zalbevan7Devices
         {
             var count = 0;
 
-            foreach (var l in this.LayoutModes)
+            foreach (var mode in this.LayoutModes)
             {
-                var layoutMode = (ProfileLayoutMode7)l;
+                var layoutMode = (ProfileLayoutMode7)mode;
                 layoutMode.ForEachAction(func, ref count);
             }
 
