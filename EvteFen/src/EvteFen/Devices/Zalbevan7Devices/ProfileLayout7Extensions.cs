@@ -100,7 +100,7 @@ using EvteFen = global::Zalbevan.EvteFen;
          var profileAction = control.PressAction;
          // The page name is resolved before the profile action is deleted, while its FolderName
          // parameter can still be read.
-         var pageName = profile.TryGetProfileAction(profileAction, out var pa) && pa.ActionParameters.TryGetString(ProfileLayout7Extensions.FolderNameProperty, out var folderName) ? folderName : new ActionString(profileAction).ActionParameter;
+         var pageName = profile.TryGetProfileAction(profileAction, out var folderAction) && folderAction.ActionParameters.TryGetString(ProfileLayout7Extensions.FolderNameProperty, out var folderName) ? folderName : new ActionString(profileAction).ActionParameter;
 
          profile.DeleteProfileAction(profileAction);
 
