@@ -205,7 +205,7 @@ namespace EvteFen.Devices.Zalbevan7Devices
             // never outlives a new press action.
             if (deviceType.IsZalbevan72())
             {
-                control.RotateAction = ServiceStrings.TryGetAdjustmentAsCommandActionName(actionName, out var as72Command) ? as72Command : null;
+                control.RotateAction = ServiceStrings.TryGetAdjustmentAsCommandActionName(actionName, out var adjustmentName) ? adjustmentName : null;
             }
             return true;
         }
