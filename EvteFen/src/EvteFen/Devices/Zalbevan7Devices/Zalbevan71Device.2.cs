@@ -220,8 +220,8 @@ namespace EvteFen.Devices.Zalbevan7Devices
                     break;
                 case Zalbevan7DeviceSettingName.ClicksMultiplier:
                 {
-                    var multi = this.DeviceSettings.GetClicksMultiplier(e.ControlId);
-                    this.UpdateClicksMultiplier(e.ControlId, multi);
+                    var multiplier = this.DeviceSettings.GetClicksMultiplier(e.ControlId);
+                    this.UpdateClicksMultiplier(e.ControlId, multiplier);
                     break;
                 }
             }
