@@ -24,7 +24,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
         private Boolean                                 _has_potentiometer                       = true;
         private Boolean                                 _has_wheel                               = true;
         private Byte[]                                  _long_message;
-        private readonly ManualResetEvent               _lomg_message_received_event            = new ManualResetEvent(true);
+        private readonly ManualResetEvent               _long_message_received_event            = new ManualResetEvent(true);
 
         private INativeApi NativeApi => this._native_api;
 
@@ -209,11 +209,11 @@ namespace EvteFen.Devices.Zalbevan1Devices
             }
         }
 
-        private void OnShortMessageReceived(Byte byte0, Byte byte1, Byte byte2)
+        private void OnShortMessageReceived(Byte status, Byte data1, Byte data2)
         {
             Tracer.Verbose("OnShortMessageReceived");
 
-            switch (byte0)
+            switch (status)
             {
                 // Press, release and encoder statuses are input, not replies, so they are kept out
                 // of the reply table.
@@ -223,7 +223,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
                     break;
 
                 default:
-                    this._short_messages[byte0] = new ShortMessage { Status = byte0, Data1 = byte1, Data2 = byte2 };
+                    this._short_messages[status] = new ShortMessage { Status = status, Data1 = data1, Data2 = data2 };
                     break;
             }
 
@@ -236,9 +236,9 @@ namespace EvteFen.Devices.Zalbevan1Devices
                 return;
             }
 
-            var controlCode = (DeviceControlCode)byte1;
+            var controlCode = (DeviceControlCode)data1;
 
-            switch (byte0)
+            switch (status)
             {
                 case 0xDA: // button pressed
                     this.RaiseButtonEvent(controlCode, true);
@@ -267,11 +267,11 @@ namespace EvteFen.Devices.Zalbevan1Devices
 
             // 0x01 raises a clockwise step and 0xDC a counter-clockwise one. Any other value
             // raises nothing but can still set the skip marker below.
-            if (byte2 == 0x01)
+            if (data2 == 0x01)
             {
                 this.RaiseEncoderEvent(controlCode, true);
             }
-            else if (byte2 == 0xDC)
+            else if (data2 == 0xDC)
             {
                 this.RaiseEncoderEvent(controlCode, false);
             }
@@ -406,7 +406,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
 
             this._long_message = payload;
 
-            this._lomg_message_received_event.Set();
+            this._long_message_received_event.Set();
         }
 
         private Byte[] SendLongMessage(Byte[] payload, Int32 expectedResultLength)
@@ -422,7 +422,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
             // block the next reader.
             if (expectedResultLength > 0)
             {
-                this._lomg_message_received_event.Reset();
+                this._long_message_received_event.Reset();
             }
 
             Tracer.Verbose($"SendLongMessage request length {payload.Length}");
@@ -435,7 +435,7 @@ namespace EvteFen.Devices.Zalbevan1Devices
             }
 
             // A single wait of 189 ms; a reply that arrives later counts as a timeout.
-            if (this._lomg_message_received_event.WaitOne(189) == false)
+            if (this._long_message_received_event.WaitOne(189) == false)
             {
                 throw new TimeoutException();
             }
