@@ -416,7 +416,7 @@ namespace EvteFen
         /// longer matches the current profile, so the early return is skipped and the cached state
         /// is rebuilt.
         /// </summary>
-        private void OnDefaultProfileChanged(Object a, ApplicationProfileChangedEventArgs b)
+        private void OnDefaultProfileChanged(Object sender, ApplicationProfileChangedEventArgs e)
         {
             this.OnApplicationStateChanged(this.Application, this.ModeName);
         }
@@ -515,87 +515,87 @@ namespace EvteFen
             return result;
         }
 
-        private void OnApplicationProfileLayoutModified(Object a, ApplicationProfileLayoutModifiedEventArgs b)
+        private void OnApplicationProfileLayoutModified(Object sender, ApplicationProfileLayoutModifiedEventArgs e)
         {
-            Tracer.Verbose($"OnApplicationProfileLayoutModified: ElementType:{b.ElementType}, ElementName:\"{b.ElementName}\"");
+            Tracer.Verbose($"OnApplicationProfileLayoutModified: ElementType:{e.ElementType}, ElementName:\"{e.ElementName}\"");
 
-            OnApplicationProfileLayoutModified(b.ElementType, b.ElementName);
+            OnApplicationProfileLayoutModified(e.ElementType, e.ElementName);
         }
 
         protected virtual void OnApplicationProfileLayoutModified(Object elementType, String? elementName) { }
 
-        private void OnPluginActionImageChanged(Object a, PluginActionImageChangedEventArgs b)
+        private void OnPluginActionImageChanged(Object sender, PluginActionImageChangedEventArgs e)
         {
             // Supress the most common events
-            if (Tracer.IsVerboseEnabled() && !b.ActionName.EqualsNoCase("Adjustment") && !b.ActionName.StartsWithNoCase("Encrypted"))
+            if (Tracer.IsVerboseEnabled() && !e.ActionName.EqualsNoCase("Adjustment") && !e.ActionName.StartsWithNoCase("Encrypted"))
             {
-                Tracer.Verbose($"OnPluginActionImageChanged: {b.ActionName} - AffectsAllParameters: {b.AffectsAllParameters}");
+                Tracer.Verbose($"OnPluginActionImageChanged: {e.ActionName} - AffectsAllParameters: {e.AffectsAllParameters}");
             }
 
-            this.OnPluginActionImageChanged(b.ActionName, b.AffectsAllParameters);
+            this.OnPluginActionImageChanged(e.ActionName, e.AffectsAllParameters);
         }
 
         protected virtual void OnPluginActionImageChanged(String? actionName, Boolean affectsAllParameters) { }
 
-        private void OnPluginAdjustmentValueChanged(Object a, PluginAdjustmentValueChangedEventArgs b)
+        private void OnPluginAdjustmentValueChanged(Object sender, PluginAdjustmentValueChangedEventArgs e)
         {
-            Tracer.Verbose($"OnPluginAdjustmentValueChanged: {b.ActionName} - AffectsAllParameters: false");
+            Tracer.Verbose($"OnPluginAdjustmentValueChanged: {e.ActionName} - AffectsAllParameters: false");
 
-            this.OnPluginAdjustmentValueChanged(b.ActionName);
+            this.OnPluginAdjustmentValueChanged(e.ActionName);
         }
 
         protected virtual void OnPluginAdjustmentValueChanged(String? actionName) { }
 
-        private void OnPluginDynamicPageActionsChanged(Object a, PluginDynamicPageActionsChangedEventArgs b)
+        private void OnPluginDynamicPageActionsChanged(Object sender, PluginDynamicPageActionsChangedEventArgs e)
         {
-            Tracer.Verbose($"OnPluginDynamicPageActionsChanged: {b.PluginName}:{b.PageName}");
+            Tracer.Verbose($"OnPluginDynamicPageActionsChanged: {e.PluginName}:{e.PageName}");
 
-            this.OnPluginDynamicPageActionsChanged(b.PluginName, b.PageName);
+            this.OnPluginDynamicPageActionsChanged(e.PluginName, e.PageName);
         }
 
         protected virtual void OnPluginDynamicPageActionsChanged(String? pluginName, String? pageName) { }
 
-        private void OnPluginDynamicFolderActionNamesChanged(Object a, PluginDynamicFolderActionNamesChangedEventArgs b)
+        private void OnPluginDynamicFolderActionNamesChanged(Object sender, PluginDynamicFolderActionNamesChangedEventArgs e)
         {
-            Tracer.Verbose($"OnPluginDynamicFolderActionNamesChanged: {b.PluginName} : {b.DynamicFolderName} : {b.DeviceControlTypes}");
+            Tracer.Verbose($"OnPluginDynamicFolderActionNamesChanged: {e.PluginName} : {e.DynamicFolderName} : {e.DeviceControlTypes}");
 
-            this.OnPluginDynamicFolderActionNamesChanged(b.PluginName, b.DynamicFolderName, b.DeviceControlTypes);
+            this.OnPluginDynamicFolderActionNamesChanged(e.PluginName, e.DynamicFolderName, e.DeviceControlTypes);
         }
 
         protected virtual void OnPluginDynamicFolderActionNamesChanged(String pluginName, String dynamicFolderName, DeviceControlType deviceControlTypes) { }
 
-        private void OnPluginStatusChanged(Object a, PluginStatusChangedEventArgs b)
+        private void OnPluginStatusChanged(Object sender, PluginStatusChangedEventArgs e)
         {
-            Tracer.Verbose($"OnPluginStatusChanged: {b.PluginStatus.PluginName} - {b.PluginStatus.Status} - {b.PluginStatus.Message}");
+            Tracer.Verbose($"OnPluginStatusChanged: {e.PluginStatus.PluginName} - {e.PluginStatus.Status} - {e.PluginStatus.Message}");
 
-            this.OnPluginStatusChanged(b.PluginStatus);
+            this.OnPluginStatusChanged(e.PluginStatus);
         }
 
         protected virtual void OnPluginStatusChanged(PluginStatusMessage pluginStatusMessage) { }
 
-        private void OnPluginLoaded(Object a, PluginLoadedEventArgs b)
+        private void OnPluginLoaded(Object sender, PluginLoadedEventArgs e)
         {
-            Tracer.Verbose($"OnPluginLoaded: {b.PluginName} plugin");
+            Tracer.Verbose($"OnPluginLoaded: {e.PluginName} plugin");
 
-            this.OnPluginLoaded(b.PluginName);
+            this.OnPluginLoaded(e.PluginName);
         }
 
         protected virtual void OnPluginLoaded(String pluginName) { }
 
-        private void OnPluginUnloaded(Object a, PluginUnloadedEventArgs b)
+        private void OnPluginUnloaded(Object sender, PluginUnloadedEventArgs e)
         {
-            Tracer.Verbose($"OnPluginUnloaded: {b.PluginName} plugin");
+            Tracer.Verbose($"OnPluginUnloaded: {e.PluginName} plugin");
 
-            this.OnPluginUnloaded(b.PluginName);
+            this.OnPluginUnloaded(e.PluginName);
         }
 
         protected virtual void OnPluginUnloaded(String pluginName) { }
 
-        private void OnPluginActionsChanged(Object a, PluginActionsChangedEventArgs b)
+        private void OnPluginActionsChanged(Object sender, PluginActionsChangedEventArgs e)
         {
-            Tracer.Verbose($"OnPluginActionsChanged: {b.PluginName} PluginName, CommandsModified: {b.CommandsModified}, AdjustmentsModified: {b.AdjustmentsModified}");
+            Tracer.Verbose($"OnPluginActionsChanged: {e.PluginName} PluginName, CommandsModified: {e.CommandsModified}, AdjustmentsModified: {e.AdjustmentsModified}");
 
-            this.OnPluginActionsChanged(b.PluginName, b.CommandsModified, b.AdjustmentsModified);
+            this.OnPluginActionsChanged(e.PluginName, e.CommandsModified, e.AdjustmentsModified);
         }
 
         protected virtual void OnPluginActionsChanged(String pluginName, Boolean commandsModified, Boolean adjustmentsModified) { }
@@ -604,22 +604,22 @@ namespace EvteFen
         /// A null plugin name means the change applies to every plugin. Otherwise only a plugin
         /// used by the current profile triggers the callback.
         /// </summary>
-        private void OnPluginLanguageChanged(Object a, LanguageChangedEventArgs b)
+        private void OnPluginLanguageChanged(Object sender, LanguageChangedEventArgs e)
         {
-            if (b.PluginName == null || this.ApplicationProfile.HasPlugin(b.PluginName))
+            if (e.PluginName == null || this.ApplicationProfile.HasPlugin(e.PluginName))
             {
-                Tracer.Verbose($"OnPluginLanguageChanged: Language changed callback invoked for plugin {b.PluginName}");
+                Tracer.Verbose($"OnPluginLanguageChanged: Language changed callback invoked for plugin {e.PluginName}");
 
                 this.OnPluginLanguageChanged();
             }
         }
 
         protected virtual void OnPluginLanguageChanged() { }
-        private void OnApplicationLockChanged(Object a, ApplicationLockChangedEventArgs b)
+        private void OnApplicationLockChanged(Object sender, ApplicationLockChangedEventArgs e)
         {
             // An empty or null application name means the lock change applies to every
             // application.
-            if (String.IsNullOrEmpty(b.ApplicationName) || b.ApplicationName.EqualsNoCase(this.Application.Name))
+            if (String.IsNullOrEmpty(e.ApplicationName) || e.ApplicationName.EqualsNoCase(this.Application.Name))
             {
                 Tracer.Verbose("OnApplicationLockChanged: Application lock changed callback invoked");
 
@@ -629,21 +629,21 @@ namespace EvteFen
 
         protected virtual void OnApplicationLockChanged() { }
 
-        private void OnFollowActiveApplicationModeChanged(Object a, FollowActiveApplicationModeChangedEventArgs b)
+        private void OnFollowActiveApplicationModeChanged(Object sender, FollowActiveApplicationModeChangedEventArgs e)
         {
-            if (b.DeviceType == this.DeviceInfo.Type)
+            if (e.DeviceType == this.DeviceInfo.Type)
             {
                 Tracer.Verbose($"OnFollowActiveApplicationModeChanged:");
 
-                this.OnFollowActiveApplicationModeChanged(b.FollowActiveApplication);
+                this.OnFollowActiveApplicationModeChanged(e.FollowActiveApplication);
             }
         }
 
         protected virtual void OnFollowActiveApplicationModeChanged(Boolean followActiveApplication) { }
 
-        private void OnApplicationProfileChanged(Object a, ApplicationProfileChangedEventArgs b)
+        private void OnApplicationProfileChanged(Object sender, ApplicationProfileChangedEventArgs e)
         {
-            if (b.DeviceType == this.DeviceInfo.Type)
+            if (e.DeviceType == this.DeviceInfo.Type)
             {
                 this.RedrawDevice();
             }
@@ -653,27 +653,27 @@ namespace EvteFen
         /// Cached states are matched by device type, application name and profile name. The redraw is limited to changes for
         /// this device type.
         /// </summary>
-        private void OnApplicationProfileReplaced(Object a, ApplicationProfileReplacedEventArgs b)
+        private void OnApplicationProfileReplaced(Object sender, ApplicationProfileReplacedEventArgs e)
         {
             foreach (var profileState in this.GetProfileStates())
             {
-                if (b.DeviceType == this.DeviceInfo.Type && profileState.Profile.ApplicationName.EqualsNoCase(b.ApplicationName) && this._evteFen.ProfileManager.TryGetApplicationProfile(b.DeviceType, b.ApplicationName, b.ProfileName, out var replacedProfile) && profileState.Profile.Name.EqualsNoCase(b.ProfileName))
+                if (e.DeviceType == this.DeviceInfo.Type && profileState.Profile.ApplicationName.EqualsNoCase(e.ApplicationName) && this._evteFen.ProfileManager.TryGetApplicationProfile(e.DeviceType, e.ApplicationName, e.ProfileName, out var replacedProfile) && profileState.Profile.Name.EqualsNoCase(e.ProfileName))
                 {
                     profileState.ReplaceApplicationProfile(replacedProfile);
                 }
             }
 
-            if (b.DeviceType == this.DeviceInfo.Type)
+            if (e.DeviceType == this.DeviceInfo.Type)
             {
                 this.RedrawDevice();
             }
         }
 
-        private void OnContextualWheelAdjustmentChanged(Object a, ContextualWheelAdjustmentChangedEventArgs b)
+        private void OnContextualWheelAdjustmentChanged(Object sender, ContextualWheelAdjustmentChangedEventArgs e)
         {
             Tracer.Verbose($"OnContextualWheelAdjustmentChanged:");
 
-            this.OnContextualWheelAdjustmentChanged(b.ActionNames);
+            this.OnContextualWheelAdjustmentChanged(e.ActionNames);
         }
 
         protected virtual void OnContextualWheelAdjustmentChanged(List<String> actionNames) { }
@@ -682,11 +682,11 @@ namespace EvteFen
         /// Both the adjustment and the command image are refreshed when the wheel stops. They are
         /// sent as changes that do not affect all parameters.
         /// </summary>
-        private void OnContextualWheelRotationStopped(Object a, ContextualWheelRotationStoppedEventArgs b)
+        private void OnContextualWheelRotationStopped(Object sender, ContextualWheelRotationStoppedEventArgs e)
         {
-            this.OnPluginActionImageChanged(b.AdjustmentName, false);
+            this.OnPluginActionImageChanged(e.AdjustmentName, false);
 
-            this.OnPluginActionImageChanged(b.CommandName, false);
+            this.OnPluginActionImageChanged(e.CommandName, false);
         }
 
         /// <summary>
