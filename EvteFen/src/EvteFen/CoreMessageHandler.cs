@@ -39,10 +39,10 @@ namespace EvteFen
             return true;
         }
 
-        private Object PerformHandshake(ZalbevanMessageRequest a)
+        private Object PerformHandshake(ZalbevanMessageRequest request)
         {
-            var minimumProtocolVersion = a.GetRequiredParameterInt32(MessageCommands.CommandParameterMinimumProtocolVersion);
-            var maximumProtocolVersion = a.GetRequiredParameterInt32(MessageCommands.CommandParameterMaximumProtocolVersion);
+            var minimumProtocolVersion = request.GetRequiredParameterInt32(MessageCommands.CommandParameterMinimumProtocolVersion);
+            var maximumProtocolVersion = request.GetRequiredParameterInt32(MessageCommands.CommandParameterMaximumProtocolVersion);
 
             // A client range of 2..3 or 0..0 is rejected, and 0..1 or 1..5 is accepted. An
             // inverted range such as 3..0 can never include 1, so it is rejected too.
@@ -68,7 +68,7 @@ namespace EvteFen
             };
         }
 
-        private Object GetServiceStatus(ZalbevanMessageRequest a)
+        private Object GetServiceStatus(ZalbevanMessageRequest request)
         {
             return new
             {
@@ -78,14 +78,14 @@ namespace EvteFen
             };
         }
 
-        private Object GetLoggingStatus(ZalbevanMessageRequest a)
+        private Object GetLoggingStatus(ZalbevanMessageRequest request)
         {
             return this.CreateLoggingStatusResponse();
         }
 
-        private Object SetLoggingStatus(ZalbevanMessageRequest a)
+        private Object SetLoggingStatus(ZalbevanMessageRequest request)
         {
-            var enabled = a.GetEnabled();
+            var enabled = request.GetEnabled();
             Tracer.EnableLogFilePermanently(enabled);
             // The reply reads the log state back instead of echoing the request, so it shows what
             // actually took effect.
@@ -101,14 +101,14 @@ namespace EvteFen
             };
         }
 
-        private Object GetOverlaySettings(ZalbevanMessageRequest a)
+        private Object GetOverlaySettings(ZalbevanMessageRequest request)
         {
             return this.CreateOverlaySettingsResponse();
         }
 
-        private Object SetOverlaySettings(ZalbevanMessageRequest a)
+        private Object SetOverlaySettings(ZalbevanMessageRequest request)
         {
-            var enabled = a.GetEnabled();
+            var enabled = request.GetEnabled();
             this.EvteFen.Overlay72.IsEnabled = enabled;
 
             return this.CreateOverlaySettingsResponse();
@@ -122,14 +122,14 @@ namespace EvteFen
             };
         }
 
-        private void OnConfigurationWindowOpenRequested(Object a, EventArgs b)
+        private void OnConfigurationWindowOpenRequested(Object sender, EventArgs e)
         {
             this.SendEvent(MessageCommands.SendConfigurationWindow);
         }
 
-        private Object SetLoginInfo(ZalbevanMessageRequest a)
+        private Object SetLoginInfo(ZalbevanMessageRequest request)
         {
-            if (a.GetRequiredParameterBoolean(MessageCommands.CommandParameterIsLoggedIn))
+            if (request.GetRequiredParameterBoolean(MessageCommands.CommandParameterIsLoggedIn))
             {
                 // Only the flag is read from the request. The user is set with empty strings, not
                 // with details from the client.
@@ -143,11 +143,11 @@ namespace EvteFen
             return true;
         }
 
-        private Object SetMarketplaceAccess(ZalbevanMessageRequest a)
+        private Object SetMarketplaceAccess(ZalbevanMessageRequest request)
         {
             // The url is optional and may be null. Marketplace info is refreshed only when the
             // helper returns true, but the reply is true either way.
-            var url = a.GetParameterString("url", null);
+            var url = request.GetParameterString("url", null);
 
             var rc = ServiceHelpers.SetMarketplaceUrlFromClient(url);
             Tracer.Trace(nameof(this.SetMarketplaceAccess) + ": url = " + url);
@@ -160,19 +160,19 @@ namespace EvteFen
             return true;
         }
 
-        private void OnUserAccountLoginRequested(Object a, EventArgs b)
+        private void OnUserAccountLoginRequested(Object sender, EventArgs e)
         {
             this.SendEvent(MessageCommands.RequestLogin);
         }
 
-        private void OnUserAccountLogoutRequested(Object a, EventArgs b)
+        private void OnUserAccountLogoutRequested(Object sender, EventArgs e)
         {
             this.SendEvent(MessageCommands.RequestLogout);
         }
 
-        private void OnOverlaySettingsChanged(Object a, OverlaySettingsChangedEventArgs b)
+        private void OnOverlaySettingsChanged(Object sender, OverlaySettingsChangedEventArgs e)
         {
-            this.SendEvent(MessageCommands.RequestOverlaySettings, b);
+            this.SendEvent(MessageCommands.RequestOverlaySettings, e);
         }
 
         private void RequestLoginInfo()
@@ -180,15 +180,15 @@ namespace EvteFen
             this.SendEvent(MessageCommands.Login);
         }
 
-        private Object GetTelemetryStatus(ZalbevanMessageRequest a)
+        private Object GetTelemetryStatus(ZalbevanMessageRequest request)
         {
             return this.CreateTelemetryStatusResponse();
         }
 
-        private Object SetTelemetryStatus(ZalbevanMessageRequest a)
+        private Object SetTelemetryStatus(ZalbevanMessageRequest request)
         {
-            var enabled = a.GetEnabled();
-            var region = a.GetRegion();
+            var enabled = request.GetEnabled();
+            var region = request.GetRegion();
 
             // Telemetry is switched before the region is stored. A null or empty region leaves the
             // stored value unchanged.
@@ -210,7 +210,7 @@ namespace EvteFen
             };
         }
 
-        private Object StopService(ZalbevanMessageRequest a)
+        private Object StopService(ZalbevanMessageRequest request)
         {
             // Stopping by message is refused while the Zalbevan Application is installed. Otherwise
             // the stop is requested without awaiting, as on the control bus.
@@ -223,12 +223,12 @@ namespace EvteFen
             return true;
         }
 
-        private Object ProcessDeepLink(ZalbevanMessageRequest a)
+        private Object ProcessDeepLink(ZalbevanMessageRequest request)
         {
-            var url = a.GetRequiredParameterString(MessageCommands.DeepLinkUrl);
+            var url = request.GetRequiredParameterString(MessageCommands.DeepLinkUrl);
 
             // This passes the caller's client id and false, unlike the control-bus ExecuteUrl.
-            return this.EvteFen.UrlProtocolHandler.ExecuteUrl(url, a.ClientId, false);
+            return this.EvteFen.UrlProtocolHandler.ExecuteUrl(url, request.ClientId, false);
         }
     }
 }

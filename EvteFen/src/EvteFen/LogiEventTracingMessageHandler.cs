@@ -14,14 +14,14 @@ namespace EvteFen
             this._eventTracer = evteFen.LogiEventTracer;
         }
 
-        private Object EnableEventTracing(ZalbevanMessageRequest a)
+        private Object EnableEventTracing(ZalbevanMessageRequest request)
         {
             // Both flags default to false, so a request carrying neither turns off tracing and
             // logging.
-            var isTracingEnabled = a.GetParameterBoolean("enabled", false);
+            var isTracingEnabled = request.GetParameterBoolean("enabled", false);
             this._eventTracer.EnableTracing(isTracingEnabled);
 
-            var isLoggingEnabled = a.GetParameterBoolean("eventLogging", false);
+            var isLoggingEnabled = request.GetParameterBoolean("eventLogging", false);
             this._eventTracer.EnableLogging(isLoggingEnabled);
 
             return new
@@ -31,7 +31,7 @@ namespace EvteFen
             };
         }
 
-        private Object GetTraceEvents(ZalbevanMessageRequest a)
+        private Object GetTraceEvents(ZalbevanMessageRequest request)
         {
             // Events go out as the tracer's JSON string. The reply is null when they cannot be
             // read.
@@ -40,7 +40,7 @@ namespace EvteFen
                 : null;
         }
 
-        private Object ClearTraceEvents(ZalbevanMessageRequest a)
+        private Object ClearTraceEvents(ZalbevanMessageRequest request)
         {
             return this._eventTracer.ClearEvents();
         }
