@@ -36,7 +36,7 @@ namespace EvteFen
             // Events go out as the tracer's JSON string. The reply is null when they cannot be
             // read.
             return this._eventTracer.TryGetEvents(out var eventsJsonString)
-                ? (Object)eventsJsonString
+                ? eventsJsonString
                 : null;
         }
 
