@@ -142,9 +142,9 @@ namespace EvteFen
         /// Key layout is name###size###rotation###flags, such as "X###1###0###2", with enums
         /// written as integers.
         /// </summary>
-        private String GetKey(String a, PluginImageSize b, BitmapRotation c, ActionImageBuilderFlags d)
-            => $"{a}{PARAMETER_SEPARATOR}{(Int32)b}{PARAMETER_SEPARATOR}{(Int32)c}{PARAMETER_SEPARATOR}{(Int32)d}";
+        private String GetKey(String actionName, PluginImageSize imageSize, BitmapRotation bitmapRotation, ActionImageBuilderFlags flags)
+            => $"{actionName}{PARAMETER_SEPARATOR}{(Int32)imageSize}{PARAMETER_SEPARATOR}{(Int32)bitmapRotation}{PARAMETER_SEPARATOR}{(Int32)flags}";
 
-        private Boolean IsDynamicAction(String a) => a.ContainsNoCase(ServiceStrings.DynamicFolderId);
+        private Boolean IsDynamicAction(String actionName) => actionName.ContainsNoCase(ServiceStrings.DynamicFolderId);
     }
 }

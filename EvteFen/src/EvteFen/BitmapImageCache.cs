@@ -134,13 +134,13 @@ namespace EvteFen
             }
         }
 
-        private String GetKey(String a, PluginImageSize b, BitmapRotation c, ActionImageBuilderFlags d)
+        private String GetKey(String actionName, PluginImageSize imageSize, BitmapRotation bitmapRotation, ActionImageBuilderFlags flags)
         {
             // Flags are written as eight hex digits. For example, size 2, rotation 1 and flags 10
             // give "Act:2:1:0000000A".
-            return $"{a}:{(Int32)b}:{(Int32)c}:{(Int32)d:X8}";
+            return $"{actionName}:{(Int32)imageSize}:{(Int32)bitmapRotation}:{(Int32)flags:X8}";
         }
 
-        private Boolean IsDynamicAction(String a) => a.ContainsNoCase("dynamicaction");
+        private Boolean IsDynamicAction(String actionName) => actionName.ContainsNoCase("dynamicaction");
     }
 }
