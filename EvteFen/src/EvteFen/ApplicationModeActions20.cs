@@ -54,52 +54,52 @@ namespace EvteFen
 
         private IEnumerable<ApplicationAction> GetTouchPageLinks()
         {
-            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.TouchPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetTouchPage(mode, workspace).DisplayName, "SelectTouchPage", "Touch page");
+            return this.GetPageLinks((ProfileLayoutWorkspace20 workspace) => workspace.TouchPageNames, (ProfileLayout20 layout, string mode, string pageName) => layout.GetTouchPage(mode, pageName).DisplayName, "SelectTouchPage", "Touch page");
         }
 
         private IEnumerable<ApplicationAction> GetEncoderPageLinks()
         {
-            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.EncoderPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetEncoderPage(mode, workspace).DisplayName, "SelectEncoderPage", "Encoder page");
+            return this.GetPageLinks((ProfileLayoutWorkspace20 workspace) => workspace.EncoderPageNames, (ProfileLayout20 layout, string mode, string pageName) => layout.GetEncoderPage(mode, pageName).DisplayName, "SelectEncoderPage", "Encoder page");
         }
 
         private IEnumerable<ApplicationAction> GetWheelPageLinks()
         {
-            return this.GetPageLinks((ProfileLayoutWorkspace20 w) => w.WheelPageNames, (ProfileLayout20 layout, string mode, string workspace) => layout.GetWheelPage(mode, workspace).DisplayName, "SelectWheelPage", "Wheel page");
+            return this.GetPageLinks((ProfileLayoutWorkspace20 workspace) => workspace.WheelPageNames, (ProfileLayout20 layout, string mode, string pageName) => layout.GetWheelPage(mode, pageName).DisplayName, "SelectWheelPage", "Wheel page");
         }
 
         private IEnumerable<ApplicationAction> GetPageLinks(Func<ProfileLayoutWorkspace20, IEnumerable<string>> pageNamesSelector, Func<ProfileLayout20, string, string, string> displayNameSelector, string actionName, string category)
         {
-            return this.ForEachWorkspace(delegate (ProfileLayoutWorkspace20 w, List<ApplicationAction> actions)
+            return this.ForEachWorkspace(delegate (ProfileLayoutWorkspace20 workspace, List<ApplicationAction> actions)
             {
-                foreach (string pageName in pageNamesSelector(w))
+                foreach (string pageName in pageNamesSelector(workspace))
                 {
                     // The parameter is Mode.Workspace.Page. For example, mode "Edit", workspace
                     // "Main" and page "P1" give "Edit.Main.P1".
-                    string value = Zalbevan.ActionString.ToString(actionName, string.Format("{0}.{1}.{2}", this._layoutMode20.ModeName, w.Name, pageName));
-                    string candidate = displayNameSelector(this._layout20, this._layoutMode20.ModeName, pageName);
+                    string pageActionName = Zalbevan.ActionString.ToString(actionName, string.Format("{0}.{1}.{2}", this._layoutMode20.ModeName, workspace.Name, pageName));
+                    string displayName = displayNameSelector(this._layout20, this._layoutMode20.ModeName, pageName);
                     // Page actions are grouped under their workspace's display name.
-                    actions.Add(new ApplicationAction(value, candidate, "", w.DisplayName, category, true));
+                    actions.Add(new ApplicationAction(pageActionName, displayName, "", workspace.DisplayName, category, true));
                 }
             });
         }
 
         private IEnumerable<ApplicationAction> ForEachWorkspace(Action<ProfileLayoutWorkspace20, List<ApplicationAction>> generateActions)
         {
-            List<ApplicationAction> list = new List<ApplicationAction>();
+            List<ApplicationAction> actions = new List<ApplicationAction>();
             try
             {
                 // A failure in one workspace stops the loop but keeps the actions already added.
                 // The returned list is never null.
                 foreach (ProfileLayoutWorkspace20 workspace in this._layoutMode20.Workspaces)
                 {
-                    generateActions(workspace, list);
+                    generateActions(workspace, actions);
                 }
             }
             catch (Exception inner)
             {
                 Tracer.Warning(inner, "GetWorkspaceLinks");
             }
-            return list;
+            return actions;
         }
 
         public override Dictionary<string, string> GetActionImages90()
@@ -114,7 +114,7 @@ namespace EvteFen
             return actionImages;
         }
 
-        private void AddEntry(ProfileLayoutWorkspace20 w, List<ApplicationAction> actions)
+        private void AddEntry(ProfileLayoutWorkspace20 workspace, List<ApplicationAction> actions)
         {
             // The parameter is Mode.Workspace, for example "Edit.Main". Page actions extend it
             // with a third part.
@@ -122,9 +122,9 @@ namespace EvteFen
             {
                 this._layoutMode20.ModeName,
                 ".",
-                w.Name
+                workspace.Name
             });
-            ApplicationAction item = new ApplicationAction(Zalbevan.ActionString.ToString("SelectWorkspace", actionParameters), w.DisplayName, w.Description, "", "Workspace", true);
+            ApplicationAction item = new ApplicationAction(Zalbevan.ActionString.ToString("SelectWorkspace", actionParameters), workspace.DisplayName, workspace.Description, "", "Workspace", true);
             actions.Add(item);
         }
 
