@@ -59,21 +59,21 @@ namespace EvteFen
                                                       .ToList();
 
                 // Add actions with parameters:
-                foreach (var a in pluginActions.Where(a => a.HasParameter))
+                foreach (var pluginAction in pluginActions.Where(a => a.HasParameter))
                 {
-                    String actionName = a.Name;
+                    String actionName = pluginAction.Name;
 
                     // A reset action should use the name of the adjustment command:
-                    if (a.IsResetAction())
+                    if (pluginAction.IsResetAction())
                     {
                         // Parameters are looked up under the adjustment's name, so a reset action
                         // gets the same parameter set as its adjustment.
-                        actionName = a.GetAdjustmentNameOfResetCommand();
+                        actionName = pluginAction.GetAdjustmentNameOfResetCommand();
                     }
 
                     // A null result counts as no parameters, so the action adds no entries.
                     var actionParameters = this._evteFen.PluginManager.GetActionParameters(plugin, actionName, deviceType) ?? new PluginActionParameter[0];
-                    var pluginParameters = actionParameters.Select(p => new ApplicationAction(plugin.Name, a, p));
+                    var pluginParameters = actionParameters.Select(p => new ApplicationAction(plugin.Name, pluginAction, p));
 
                     if (pluginParameters == null)
                     {
