@@ -48,13 +48,13 @@ namespace EvteFen
         /// </summary>
         public static Boolean TryGetConfigurationWindowType(String processName, out ConfigurationWindowType configurationWindowType)
         {
-            foreach (KeyValuePair<ConfigurationWindowType, String> keyValuePair1 in ConfigurationWindow.processNameDictionary)
+            foreach (KeyValuePair<ConfigurationWindowType, String> entry in ConfigurationWindow.processNameDictionary)
             {
-                if (!processName.EqualsNoCase(keyValuePair1.Value))
+                if (!processName.EqualsNoCase(entry.Value))
                 {
                     continue;
                 }
-                configurationWindowType = keyValuePair1.Key;
+                configurationWindowType = entry.Key;
                 return true;
             }
             configurationWindowType = default;
@@ -71,9 +71,9 @@ namespace EvteFen
         /// </summary>
         public static Boolean IsConfigurationWindowProcess(String processName, ConfigurationWindowType configurationWindowType)
         {
-            if (ConfigurationWindow.processNameDictionary.TryGetValue(configurationWindowType, out String processName2))
+            if (ConfigurationWindow.processNameDictionary.TryGetValue(configurationWindowType, out String knownProcessName))
             {
-                return processName.EqualsNoCase(processName2);
+                return processName.EqualsNoCase(knownProcessName);
             }
             return false;
         }
@@ -224,12 +224,12 @@ namespace EvteFen
                 case ConfigurationWindowType.Logi:
                     // Logi is not launched here. Opening it is left to OpenRequested subscribers,
                     // called asynchronously. With no subscriber the request is dropped.
-                    EventHandler<ConfigurationWindowEventArgs> eventHandler1 = this.OpenRequested;
-                    if (eventHandler1 == null)
+                    EventHandler<ConfigurationWindowEventArgs> eventHandler = this.OpenRequested;
+                    if (eventHandler == null)
                     {
                         break;
                     }
-                    Helpers.BeginInvoke(eventHandler1, this, new ConfigurationWindowEventArgs(ConfigurationWindowType.Logi));
+                    Helpers.BeginInvoke(eventHandler, this, new ConfigurationWindowEventArgs(ConfigurationWindowType.Logi));
                     break;
             }
         }
@@ -302,10 +302,10 @@ namespace EvteFen
             this.Open(configurationWindowType);
             // Blocks the calling thread. Ready handlers run through BeginInvoke, so the signal
             // comes from another thread.
-            Boolean flag = readyEvent.WaitOne(timeout);
+            Boolean isReady = readyEvent.WaitOne(timeout);
             this.Ready -= Signal;
-            Tracer.Trace($"Wait finished: {flag}");
-            return flag;
+            Tracer.Trace($"Wait finished: {isReady}");
+            return isReady;
             void Signal(Object sender, EventArgs e)
             {
                 readyEvent.Set();
@@ -360,10 +360,10 @@ namespace EvteFen
         /// </summary>
         private void CheckRunning(ConfigurationWindowType configurationWindowType)
         {
-            Boolean flag = this.runningConfigurationWindowTypes.Contains(configurationWindowType);
+            Boolean wasRunning = this.runningConfigurationWindowTypes.Contains(configurationWindowType);
             if (this.IsConfigurationWindowRunning(configurationWindowType))
             {
-                if (!flag)
+                if (!wasRunning)
                 {
                     this.runningConfigurationWindowTypes.Add(configurationWindowType);
                     SentryErrorMonitoring.AddBreadcrumb("running", "ConfigurationWindow.StateChange", new[]
@@ -381,16 +381,16 @@ namespace EvteFen
             {
                 this.runningConfigurationWindowTypes.Remove(configurationWindowType);
                 this.readyConfigurationWindowTypes.Remove(configurationWindowType);
-                if (flag)
+                if (wasRunning)
                 {
                     SentryErrorMonitoring.AddBreadcrumb("stopped", "ConfigurationWindow.StateChange", new[]
                     {
                         "Configuration", configurationWindowType.ToString()
                     });
-                    EventHandler<ConfigurationWindowEventArgs> eventHandler2 = this.Stopped;
-                    if (eventHandler2 != null)
+                    EventHandler<ConfigurationWindowEventArgs> eventHandler = this.Stopped;
+                    if (eventHandler != null)
                     {
-                        Helpers.BeginInvoke(eventHandler2, this, new ConfigurationWindowEventArgs(configurationWindowType));
+                        Helpers.BeginInvoke(eventHandler, this, new ConfigurationWindowEventArgs(configurationWindowType));
                     }
                 }
             }
@@ -409,10 +409,10 @@ namespace EvteFen
                 if (this.activeConfigurationWindowType != ConfigurationWindowType.None)
                 {
                     ProcessActivationLogger.Instance.WriteConfigurationWindow(this.activeConfigurationWindowType.ToString(), false);
-                    EventHandler<ConfigurationWindowEventArgs> eventHandler3 = this.Deactivated;
-                    if (eventHandler3 != null)
+                    EventHandler<ConfigurationWindowEventArgs> eventHandler = this.Deactivated;
+                    if (eventHandler != null)
                     {
-                        Helpers.BeginInvoke(eventHandler3, this, new ConfigurationWindowEventArgs(this.activeConfigurationWindowType));
+                        Helpers.BeginInvoke(eventHandler, this, new ConfigurationWindowEventArgs(this.activeConfigurationWindowType));
                     }
                     this.activeConfigurationWindowType = ConfigurationWindowType.None;
                 }
@@ -430,10 +430,10 @@ namespace EvteFen
                         // Makes later Open() and Activate() target the app the user last used.
                         this.lastActivatedConfigurationWindowType = configurationWindowType;
                         ProcessActivationLogger.Instance.WriteConfigurationWindow(configurationWindowType.ToString(), true);
-                        EventHandler<ConfigurationWindowEventArgs> eventHandler1 = this.Activated;
-                        if (eventHandler1 != null)
+                        EventHandler<ConfigurationWindowEventArgs> eventHandler = this.Activated;
+                        if (eventHandler != null)
                         {
-                            Helpers.BeginInvoke(eventHandler1, this, new ConfigurationWindowEventArgs(configurationWindowType));
+                            Helpers.BeginInvoke(eventHandler, this, new ConfigurationWindowEventArgs(configurationWindowType));
                         }
                     }
                     result = true;
