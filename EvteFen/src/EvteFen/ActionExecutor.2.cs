@@ -1166,19 +1166,19 @@ public class ActionExecutor {
                     currentSteps = clicksRotated;
                 }
 
-                if (this._adjustmentStepsCurrentCounters.TryGetValue(adjustmentName, out var currentSteps2)) {
-                    currentSteps2 += Math.Abs(clicksRotated);
+                if (this._adjustmentStepsCurrentCounters.TryGetValue(adjustmentName, out var totalSteps)) {
+                    totalSteps += Math.Abs(clicksRotated);
                 }
                 else {
-                    currentSteps2 = Math.Abs(clicksRotated);
+                    totalSteps = Math.Abs(clicksRotated);
                 }
 
                 var returnValue = false;
-                // currentSteps2 counts the total clicks in both directions since the last release,
+                // totalSteps counts the total clicks in both directions since the last release,
                 // and currentSteps keeps the signed net. Example with threshold 3: clicks +2 then
-                // -1 give currentSteps2 = 3 and currentSteps = 1, so 1 / 3 = 0 is raised to the
+                // -1 give totalSteps = 3 and currentSteps = 1, so 1 / 3 = 0 is raised to the
                 // sign of the latest click, -1.
-                if (currentSteps2 >= clickRateLimit) {
+                if (totalSteps >= clickRateLimit) {
                     // Get number of steps
                     clicksToExecute = currentSteps / clickRateLimit;
                     if (clicksToExecute == 0) {
@@ -1188,11 +1188,11 @@ public class ActionExecutor {
                     returnValue = true;
 
                     // Remove steps
-                    currentSteps2 = currentSteps2 % clickRateLimit;
+                    totalSteps = totalSteps % clickRateLimit;
                     currentSteps = 0;
                 }
 
-                this._adjustmentStepsCurrentCounters[adjustmentName] = currentSteps2;
+                this._adjustmentStepsCurrentCounters[adjustmentName] = totalSteps;
                 this._adjustmentStepsCounters[adjustmentName] = currentSteps;
 
                 // The timer is restarted whether or not a click was released, so the idle window
