@@ -147,8 +147,8 @@ namespace EvteFen
                         continue;
                     }
 
-                    var applicationAction2 = new ApplicationAction(GenericActions.PluginName, action);
-                    applicationActions.Add(applicationAction2);
+                    var parameterlessAction = new ApplicationAction(GenericActions.PluginName, action);
+                    applicationActions.Add(parameterlessAction);
                 }
 
                 // In action groups, add a reset for every action parameter that has a reset and for generic actions without parameters (KeyBack, etc...)
@@ -175,8 +175,8 @@ namespace EvteFen
                             continue;
                         }
 
-                        var applicationAction2 = new ApplicationAction(GenericActions.PluginName, action.CreateResetAction());
-                        applicationActions.Add(applicationAction2);
+                        var parameterlessResetAction = new ApplicationAction(GenericActions.PluginName, action.CreateResetAction());
+                        applicationActions.Add(parameterlessResetAction);
                     }
                 }
 
