@@ -240,10 +240,10 @@ namespace EvteFen
         {
             var convertedCount = 0;
             var addCount = 0;
-            this.ForEachProfile((applicationInfo, gUIDDirectoryPath) =>
+            this.ForEachProfile((applicationInfo, guidDirectoryPath) =>
             {
                 addCount++;
-                if (this.ConvertProfile(applicationInfo, gUIDDirectoryPath, false))
+                if (this.ConvertProfile(applicationInfo, guidDirectoryPath, false))
                 {
                     convertedCount++;
                 }
@@ -276,15 +276,15 @@ namespace EvteFen
             //Application GUID
             //Device Type
             //Has childern?
-            foreach (var gUIDDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
+            foreach (var guidDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
             {
-                foreach (var deviceTypeDirectoryInfo in gUIDDirectoryInfo.EnumerateDirectories())
+                foreach (var deviceTypeDirectoryInfo in guidDirectoryInfo.EnumerateDirectories())
                 {
-                    if (deviceTypeDirectoryInfo.TryGetDirectoryInfo("data.lp5", out var childDirectoryInfo2))
+                    if (deviceTypeDirectoryInfo.TryGetDirectoryInfo("data.lp5", out var dataDirectoryInfo))
                     {
-                        if (!childDirectoryInfo2.HasDirectories())
+                        if (!dataDirectoryInfo.HasDirectories())
                         {
-                            info.PathsToDelete.Add(childDirectoryInfo2.FullName);
+                            info.PathsToDelete.Add(dataDirectoryInfo.FullName);
                         }
                     }
                 }
@@ -296,9 +296,9 @@ namespace EvteFen
 
             //Application GUID
             //Has childern?
-            foreach (var gUIDDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
+            foreach (var guidDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
             {
-                foreach (var deviceTypeDirectoryInfo in gUIDDirectoryInfo.EnumerateDirectories())
+                foreach (var deviceTypeDirectoryInfo in guidDirectoryInfo.EnumerateDirectories())
                 {
                     if (!deviceTypeDirectoryInfo.HasDirectories())
                     {
@@ -310,11 +310,11 @@ namespace EvteFen
             DeleteDirectories(ref info);
 
             //Application GUID
-            foreach (var gUIDDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
+            foreach (var guidDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
             {
-                if (!gUIDDirectoryInfo.HasDirectories())
+                if (!guidDirectoryInfo.HasDirectories())
                 {
-                    info.PathsToDelete.Add(gUIDDirectoryInfo.FullName);
+                    info.PathsToDelete.Add(guidDirectoryInfo.FullName);
                 }
             }
 
@@ -338,9 +338,9 @@ namespace EvteFen
                     continue;
                 }
 
-                foreach (var gUIDDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
+                foreach (var guidDirectoryInfo in applicationsDirectoryInfo.EnumerateDirectories())
                 {
-                    var applicationConfigFilePath = gUIDDirectoryInfo.Combine(ApplicationConstants.ApplicationConfigurationFileName);
+                    var applicationConfigFilePath = guidDirectoryInfo.Combine(ApplicationConstants.ApplicationConfigurationFileName);
                     if (!File.Exists(applicationConfigFilePath))
                     {
                         continue;
@@ -351,7 +351,7 @@ namespace EvteFen
                         continue;
                     }
 
-                    if (!gUIDDirectoryInfo.TryGetDirectoryInfo("Profiles", out var profilesDirectoryInfo))
+                    if (!guidDirectoryInfo.TryGetDirectoryInfo("Profiles", out var profilesDirectoryInfo))
                     {
                         continue;
                     }
