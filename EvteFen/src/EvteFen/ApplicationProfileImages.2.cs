@@ -47,7 +47,7 @@ namespace EvteFen
 
         public static BitmapImage CreateActionImage(EvteFen evteFen, DeviceState deviceState, String actionName, PluginImageSize imageSize, BitmapRotation bitmapRotation, ActionImageBuilderFlags flags)
         {
-            BitmapImageCache bitmapImageCache = (flags.HasFlag(ActionImageBuilderFlags.UseImageCache) && (deviceState is Service.Devices.Zalbevan2Devices.DeviceState20 deviceState2)) ? deviceState2.ImageCache : null;
+            BitmapImageCache bitmapImageCache = (flags.HasFlag(ActionImageBuilderFlags.UseImageCache) && (deviceState is Service.Devices.Zalbevan2Devices.DeviceState20 deviceState20)) ? deviceState20.ImageCache : null;
 
             if ((bitmapImageCache != null) && bitmapImageCache.TryGetImage(actionName, imageSize, bitmapRotation, flags, out BitmapImage bitmapImage))
             {
@@ -241,9 +241,9 @@ namespace EvteFen
                 return macroAction.DisplayName;
             }
 
-            if (actionString.ActionName.EqualsNoCase(ServiceStrings.DynamicFolderAction) && evteFen.PluginManager.TryGetDynamicFolder(actionString.PluginName, actionString.ActionParameter, out PluginWrapperDynamicFolder df))
+            if (actionString.ActionName.EqualsNoCase(ServiceStrings.DynamicFolderAction) && evteFen.PluginManager.TryGetDynamicFolder(actionString.PluginName, actionString.ActionParameter, out PluginWrapperDynamicFolder dynamicFolder))
             {
-                return df.DisplayName;
+                return dynamicFolder.DisplayName;
             }
 
             String displayName = ApplicationProfileImages.GetSpecialActionDisplayName(evteFen, applicationProfile, actionString);
@@ -273,8 +273,7 @@ namespace EvteFen
             trimmedActionName = ActionString.ToString(actionString.PluginName, PluginAction.RemoveResetPrefix(actionString.ActionName), actionString.ActionParameter);
             prefix = "Reset ";
 
-            var displayName2 = Process() ?? defaultValue;
-            return displayName2;
+            return Process() ?? defaultValue;
 
             String Process()
             {
