@@ -199,31 +199,31 @@ namespace EvteFen
             this.ImportFnPage(profileLayout20.SquarePage, this._conf.SquarePage);
 
             // Create replacements names
-            foreach (var pluginLayout2 in this._conf.PluginLayouts)
+            foreach (var pluginLayout in this._conf.PluginLayouts)
             {
                 // The Home mode is not converted into a layout mode; only the Round and Square
                 // pages above are filled from the fixed legacy pages.
-                if (pluginLayout2.PluginModeName.EqualsNoCase(ServiceStrings.HomeModeName))
+                if (pluginLayout.PluginModeName.EqualsNoCase(ServiceStrings.HomeModeName))
                 {
                     continue;
                 }
 
                 // Fixed
-                var modeName = pluginLayout2.PluginModeName;
+                var modeName = pluginLayout.PluginModeName;
 
                 // Create Layout Mode
                 var layoutMode20 = SupportedDevices.CreateProfileLayoutMode(this._deviceType, modeName);
 
                 // Create import table
-                var touchPages = this.ImportTouchPages(pluginLayout2);
-                var encoderPages = this.ImportEncoderPages(pluginLayout2);
-                var wheelPages = this.ImportWheelPages(pluginLayout2);
+                var touchPages = this.ImportTouchPages(pluginLayout);
+                var encoderPages = this.ImportEncoderPages(pluginLayout);
+                var wheelPages = this.ImportWheelPages(pluginLayout);
 
                 // Add layout mode to profile
                 profileLayout20.AddLayoutMode(layoutMode20);
 
                 // Add all workspaces to new layout mode
-                foreach (var workspace in pluginLayout2.Workspaces)
+                foreach (var workspace in pluginLayout.Workspaces)
                 {
                     // Create new workspace
                     var profileLayoutWorkspace20 = new ProfileLayoutWorkspace20()
@@ -444,9 +444,9 @@ namespace EvteFen
 
         private String MakeActionString(String value)
         {
-            CombinedString cs = new CombinedString(value);
+            CombinedString combinedString = new CombinedString(value);
             // String1 is used as the action name and String2 as its parameter.
-            return this.MakeActionString(cs.String1, cs.String2);
+            return this.MakeActionString(combinedString.String1, combinedString.String2);
         }
 
         private String MakeActionString(String actionName, String actionParameter)
@@ -495,19 +495,19 @@ namespace EvteFen
                     // parameters. Other wheel templates are left as imported.
                     if (wheelPage.TemplateName.ContainsNoCase("PageCommandsWheelTemplate"))
                     {
-                        const String p = "selectedValue";
-                        if (wheelPage.Parameters.TryGetValue(p, out var value))
+                        const String selectedValueKey = "selectedValue";
+                        if (wheelPage.Parameters.TryGetValue(selectedValueKey, out var value))
                         {
                             if (this.TryGetReplacement(value, out var newValue))
                             {
                                 this._replacementMade++;
-                                wheelPage.Parameters[p] = newValue;
+                                wheelPage.Parameters[selectedValueKey] = newValue;
                             }
                         }
 
-                        const String s = "dialsActionNames";
+                        const String dialsActionNamesKey = "dialsActionNames";
 
-                        if (wheelPage.Parameters.TryGetValue(s, out var listValue))
+                        if (wheelPage.Parameters.TryGetValue(dialsActionNamesKey, out var listValue))
                         {
                             var replacementMade = false;
                             var actions = listValue.Split(new[] { " AND ", "," }, StringSplitOptions.RemoveEmptyEntries);
@@ -525,7 +525,7 @@ namespace EvteFen
                             // The stored string is rewritten only when at least one entry matched.
                             if (replacementMade)
                             {
-                                wheelPage.Parameters[s] = String.Join(" AND ", actions);
+                                wheelPage.Parameters[dialsActionNamesKey] = String.Join(" AND ", actions);
                             }
                         }
                     }
