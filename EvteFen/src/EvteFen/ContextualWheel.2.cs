@@ -335,8 +335,8 @@ namespace EvteFen
                 }
                 // The mode comes from the plugin's current mode or submode at activation time, so
                 // a mode switch inside the application takes effect only on the next activation.
-                var modeName = !string.IsNullOrEmpty(pluginName) && this.EvteFen.PluginManager.TryGetPlugin(pluginName, out var plugin2)
-                    ? plugin2.CurrentModeOrSubmode?.Name
+                var modeName = !string.IsNullOrEmpty(pluginName) && this.EvteFen.PluginManager.TryGetPlugin(pluginName, out var activatedPlugin)
+                    ? activatedPlugin.CurrentModeOrSubmode?.Name
                     : null;
 
                 this.SaveState(applicationName, modeName);
