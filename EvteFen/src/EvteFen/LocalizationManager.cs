@@ -280,8 +280,8 @@ namespace EvteFen
                 do
                 {
                     comparand = original;
-                    EventHandler<LanguageChangedEventArgs> value2 = (EventHandler<LanguageChangedEventArgs>)Delegate.Combine(comparand, value);
-                    original = Interlocked.CompareExchange(ref this.languageChanged, value2, comparand);
+                    EventHandler<LanguageChangedEventArgs> combined = (EventHandler<LanguageChangedEventArgs>)Delegate.Combine(comparand, value);
+                    original = Interlocked.CompareExchange(ref this.languageChanged, combined, comparand);
 
                 }
                 while (original != comparand);
@@ -294,8 +294,8 @@ namespace EvteFen
                 do
                 {
                     comparand = original;
-                    EventHandler<LanguageChangedEventArgs> value2 = (EventHandler<LanguageChangedEventArgs>)Delegate.Remove(comparand, value);
-                    original = Interlocked.CompareExchange(ref this.languageChanged, value2, comparand);
+                    EventHandler<LanguageChangedEventArgs> remaining = (EventHandler<LanguageChangedEventArgs>)Delegate.Remove(comparand, value);
+                    original = Interlocked.CompareExchange(ref this.languageChanged, remaining, comparand);
                 }
                 while (original != comparand);
             }
@@ -310,8 +310,8 @@ namespace EvteFen
                 do
                 {
                     comparand = original;
-                    EventHandler<LanguageChangedEventArgs> value2 = (EventHandler<LanguageChangedEventArgs>)Delegate.Combine(comparand, value);
-                    original = Interlocked.CompareExchange(ref this.zalbevanLanguageChanged, value2, comparand);
+                    EventHandler<LanguageChangedEventArgs> combined = (EventHandler<LanguageChangedEventArgs>)Delegate.Combine(comparand, value);
+                    original = Interlocked.CompareExchange(ref this.zalbevanLanguageChanged, combined, comparand);
 
                 }
                 while (original != comparand);
@@ -323,8 +323,8 @@ namespace EvteFen
                 do
                 {
                     comparand = original;
-                    EventHandler<LanguageChangedEventArgs> value2 = (EventHandler<LanguageChangedEventArgs>)Delegate.Remove(comparand, value);
-                    original = Interlocked.CompareExchange(ref this.zalbevanLanguageChanged, value2, comparand);
+                    EventHandler<LanguageChangedEventArgs> remaining = (EventHandler<LanguageChangedEventArgs>)Delegate.Remove(comparand, value);
+                    original = Interlocked.CompareExchange(ref this.zalbevanLanguageChanged, remaining, comparand);
                 }
                 while (original != comparand);
             }
