@@ -19,9 +19,9 @@ namespace EvteFen
         // VARS
         //#######################################################################################
 
-        private readonly DictionaryNoCase<KeyboardKey[]> m_shortcuts1 = new DictionaryNoCase<KeyboardKey[]>();
-        private readonly DictionaryNoCase<KeyboardKey[]> m_shortcuts2 = new DictionaryNoCase<KeyboardKey[]>();
-        private readonly DictionaryNoCase<KeyboardKey[]> m_shortcuts3 = new DictionaryNoCase<KeyboardKey[]>();
+        private readonly DictionaryNoCase<KeyboardKey[]> m_shortcutsLeft = new DictionaryNoCase<KeyboardKey[]>();
+        private readonly DictionaryNoCase<KeyboardKey[]> m_shortcutsRight = new DictionaryNoCase<KeyboardKey[]>();
+        private readonly DictionaryNoCase<KeyboardKey[]> m_shortcutsReset = new DictionaryNoCase<KeyboardKey[]>();
         private VirtualPluginApplication m_application;
         private Int32 m_maxPendingAdjustments;
         private readonly Timer m_adjustTimer = new Timer();
@@ -88,26 +88,26 @@ namespace EvteFen
         {
             this.m_application = application ?? throw new ArgumentNullException(nameof(application));
             this.RemoveAllParameters();
-            this.m_shortcuts1.Clear();
-            this.m_shortcuts2.Clear();
-            this.m_shortcuts3.Clear();
+            this.m_shortcutsLeft.Clear();
+            this.m_shortcutsRight.Clear();
+            this.m_shortcutsReset.Clear();
             foreach (VirtualPluginAdjustment action in actions)
             {
                 if (action.OperatingSystem.HasFlag(Helpers.GetOperatingSystem()))
                 {
-                    if (action.TryGetAnyShortcuts(shortcutSelector, out KeyboardKeyCollection keyCombination1, out KeyboardKeyCollection keyCombination2, out KeyboardKeyCollection keyCombination3))
+                    if (action.TryGetAnyShortcuts(shortcutSelector, out KeyboardKeyCollection shortcutsLeft, out KeyboardKeyCollection shortcutsRight, out KeyboardKeyCollection shortcutsReset))
                     {
-                        // The reset shortcut is optional; only actions with a third combination
+                        // The reset shortcut is optional; only actions with a reset combination
                         // offer a reset.
-                        Boolean hasReset = keyCombination3 != null;
+                        Boolean hasReset = shortcutsReset != null;
                         this.AddParameter(action.Name, action.DisplayName, action.GroupName).SetDescription(action.Description).SetHasReset(hasReset);
                         // Parameters are keyed by action name, so a later action with the same
                         // name (ignoring case) overwrites an earlier one's shortcuts.
-                        this.m_shortcuts1[action.Name] = keyCombination1?.ToArray();
-                        this.m_shortcuts2[action.Name] = keyCombination2?.ToArray();
+                        this.m_shortcutsLeft[action.Name] = shortcutsLeft?.ToArray();
+                        this.m_shortcutsRight[action.Name] = shortcutsRight?.ToArray();
                         if (hasReset)
                         {
-                            this.m_shortcuts3[action.Name] = keyCombination3?.ToArray();
+                            this.m_shortcutsReset[action.Name] = shortcutsReset?.ToArray();
                         }
                     }
                     else
@@ -116,7 +116,7 @@ namespace EvteFen
                     }
                 }
             }
-            Tracer.Trace(this.m_shortcuts1.Count + "/" + actions.Count + " actions loaded into virtual plugin adjustment");
+            Tracer.Trace(this.m_shortcutsLeft.Count + "/" + actions.Count + " actions loaded into virtual plugin adjustment");
             this.ParametersChanged();
         }
 
@@ -128,7 +128,7 @@ namespace EvteFen
         {
             // Pressing the dial sends the reset shortcut once; actions without one have no entry
             // and send nothing.
-            this.m_application.ExecuteShortcuts(this.m_shortcuts3, actionParameter, 1);
+            this.m_application.ExecuteShortcuts(this.m_shortcutsReset, actionParameter, 1);
         }
 
         //#############################################
@@ -177,8 +177,8 @@ namespace EvteFen
                     // Exactly one step is sent per tick, so the interval spaces the shortcuts out.
                     Int32 diff = Math.Sign(this.m_pendingAdjustments);
                     this.m_pendingAdjustments -= diff;
-                    // Positive steps use the second combination and negative ones the first.
-                    this.m_application.ExecuteShortcuts((diff >= 0) ? this.m_shortcuts2 : this.m_shortcuts1, this.m_lastAdjustmentName, diff);
+                    // Positive steps use the right combination and negative ones the left.
+                    this.m_application.ExecuteShortcuts((diff >= 0) ? this.m_shortcutsRight : this.m_shortcutsLeft, this.m_lastAdjustmentName, diff);
                 }
 
                 // disable repeater if pending diffs == 0
