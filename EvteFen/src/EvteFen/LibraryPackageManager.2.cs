@@ -882,14 +882,14 @@ namespace EvteFen
             }
             // check only if version in marketplace is newer
             // otherwise plugins and plugin frameworks will get installed over themselves continuosly
-            if (System.Version.TryParse(packageInfo.Version, out var v1)) {
-                if (System.Version.TryParse(version, out var v2)) {
-                    if (v1 > v2) {
+            if (System.Version.TryParse(packageInfo.Version, out var marketplaceVersion)) {
+                if (System.Version.TryParse(version, out var installedVersion)) {
+                    if (marketplaceVersion > installedVersion) {
                         if (!this.TryDownloadPackageInformation(name, out _)) {
                             Tracer.Verbose($"Package {name} information download failed.");
                             return;
                         }
-                        Tracer.Trace($"Newer version in Marketplace Old={v2} New={v1}");
+                        Tracer.Trace($"Newer version in Marketplace Old={installedVersion} New={marketplaceVersion}");
                         updatedItems.Add(new LibraryPackageInfo(packageInfo));
                     }
                 }
