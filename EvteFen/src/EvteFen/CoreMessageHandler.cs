@@ -149,10 +149,10 @@ namespace EvteFen
             // helper returns true, but the reply is true either way.
             var url = request.GetParameterString("url", null);
 
-            var rc = ServiceHelpers.SetMarketplaceUrlFromClient(url);
+            var urlChanged = ServiceHelpers.SetMarketplaceUrlFromClient(url);
             Tracer.Trace(nameof(this.SetMarketplaceAccess) + ": url = " + url);
 
-            if (rc)
+            if (urlChanged)
             {
                 this.EvteFen.LibraryPackageManager.RequestMarketplaceInfoUpdate();
             }
