@@ -85,7 +85,7 @@ namespace EvteFen
             }
         }
 
-        private void OnTimerElapsed(Object obj, ElapsedEventArgs args)
+        private void OnTimerElapsed(Object sender, ElapsedEventArgs args)
         {
             // Timer ticks can run on pool threads, so this shares the lock with Reset to keep the
             // two from interleaving their state changes.
