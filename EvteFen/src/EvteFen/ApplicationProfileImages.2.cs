@@ -316,23 +316,23 @@ namespace EvteFen
             {
                 case ServiceStrings.Command:
                 case ServiceStrings.MacroCommand:
-                    ApplicationProfileMacroCommandBase cmd = applicationProfile.GetMacroCommand(actionString.ActionParameter);
-                    if (cmd == null)
+                    ApplicationProfileMacroCommandBase macroCommand = applicationProfile.GetMacroCommand(actionString.ActionParameter);
+                    if (macroCommand == null)
                     {
                         return null;
                     }
 
-                    return cmd.DisplayName;
+                    return macroCommand.DisplayName;
 
                 case ServiceStrings.CommandAdjustment:
                 case ServiceStrings.MacroAdjustment:
-                    ApplicationProfileMacroAdjustment cmdAdj = applicationProfile.GetMacroAdjustment(actionString.ActionParameter);
-                    if (cmdAdj == null)
+                    ApplicationProfileMacroAdjustment macroAdjustment = applicationProfile.GetMacroAdjustment(actionString.ActionParameter);
+                    if (macroAdjustment == null)
                     {
                         return null;
                     }
 
-                    return cmdAdj.DisplayName;
+                    return macroAdjustment.DisplayName;
 
                 case ServiceStrings.WorkspaceAction:
                     return GenericActions.TrySplitWorkspaceChangeParameter(actionString.ActionParameter, out String modeName, out String workspaceName)
