@@ -172,7 +172,7 @@ public class ActionExecutor {
 
                         // The image change is raised for the action with no parameter, so every
                         // placement of the lock toggle is refreshed.
-                        this.OnPluginActionImageChanged(ActionString.ToString(parameter.ActionString.PluginName, parameter.ActionString.ActionName, (String?)null), true);
+                        this.OnPluginActionImageChanged(ActionString.ToString(parameter.ActionString.PluginName, parameter.ActionString.ActionName, null), true);
                         return true;
                     }
                 case CommonStrings.GenericUnlockAppName:
@@ -1041,7 +1041,7 @@ public class ActionExecutor {
         }
 
         public RegisteredActionEntry(String actionName, Dictionary<String, String> parameters)
-            : this(ActionString.ToString(CoreRegisteredActionIdPrefix, Helpers.NewGuid(), (String?)null), actionName, parameters) { }
+            : this(ActionString.ToString(CoreRegisteredActionIdPrefix, Helpers.NewGuid(), null), actionName, parameters) { }
     }
 
     public sealed class AdjustmentClickRateLimiter : IDisposable {
