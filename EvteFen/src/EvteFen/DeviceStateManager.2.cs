@@ -1329,7 +1329,7 @@ namespace EvteFen
                 {
                     // Extended-family devices switch mode in place and keep their states and
                     // profile states, so no snapshot is taken.
-                    this._syncDeviceType = (DeviceType)(isSyncMode ? deviceType : 0);
+                    this._syncDeviceType = isSyncMode ? deviceType : DeviceType.None;
                     foreach (var deviceInfo in this._evteFen.DeviceManager.EnumerateDevices(deviceType))
                     {
                         var deviceState = this._evteFen.StateManager.GetDeviceState(deviceInfo.DeviceId);
@@ -1391,7 +1391,7 @@ namespace EvteFen
                         this._evteFen.StateManager.RemoveDeviceState(deviceId);
                     }
                     // Cleared before re-adding, so the new states are created in normal mode.
-                    this._syncDeviceType = (DeviceType)0;
+                    this._syncDeviceType = DeviceType.None;
                     foreach (var deviceInfo in this._evteFen.DeviceManager.EnumerateDevices(deviceType))
                     {
                         deviceState = this._evteFen.StateManager.AddDeviceState(deviceInfo, applicationName);
