@@ -56,12 +56,12 @@ namespace EvteFen
 			for (int i = 0; i < this._frames.Length; i++)
 			{
 				BitmapImageFrame bitmapImageFrame = this._frames[i];
-				int num = bitmapImageFrame.Duration;
-				if (num < AnimatedImageFrames.MinimumFrameDuration)
+				int frameDuration = bitmapImageFrame.Duration;
+				if (frameDuration < AnimatedImageFrames.MinimumFrameDuration)
 				{
-					num = AnimatedImageFrames.MinimumFrameDuration;
+					frameDuration = AnimatedImageFrames.MinimumFrameDuration;
 				}
-				this._totalDurationMs += num;
+				this._totalDurationMs += frameDuration;
 				this._framesTimesAccumulative[i] = this._totalDurationMs;
 			}
 			Tracer.Trace($"TimeElapsed[{timeElapsed:n0}] Frames[{this._frames.Length:n0}] Size {width}x{height}");
@@ -71,10 +71,10 @@ namespace EvteFen
 		{
 			// Wraps time so the animation loops. With a total of 360, now = 1000 gives 280, which
 			// is the third frame.
-			int num = Convert.ToInt32(now % this._totalDurationMs);
+			int imageTime = Convert.ToInt32(now % this._totalDurationMs);
 			for (int i = 0; i < this._framesTimesAccumulative.Length; i++)
 			{
-				if (num < this._framesTimesAccumulative[i])
+				if (imageTime < this._framesTimesAccumulative[i])
 				{
 					frame = this._frames[i];
 					return true;
