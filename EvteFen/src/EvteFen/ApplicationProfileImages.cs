@@ -479,7 +479,7 @@ namespace EvteFen
 
         public static Boolean TryGetActionProfileBackgroundColor(EvteFen evteFen, ProfileState profileState, String actionName, out UInt32 color)
         {
-            var flag = false;
+            var found = false;
             color = 0U;
             if (!ActionString.TryGetNonEmptyAction(actionName, out var actionString))
             {
@@ -498,22 +498,22 @@ namespace EvteFen
             if (applicationProfile.TryGetActionIcon(actionName, out var actionIcon))
             {
                 color = actionIcon.BackgroundColor.ARGB;
-                flag = true;
+                found = true;
             }
             else if (applicationProfile.TryGetActionColor(actionName, null, out color))
             {
-                flag = true;
+                found = true;
             }
             else if (profileState.TryGetMacroMultiCommandState(actionName, out var multiCommandState) && applicationProfile.TryGetActionColor(actionName, multiCommandState.Name, out color))
             {
-                flag = true;
+                found = true;
             }
-            else if (evteFen.PluginManager.TryGetPluginActionCurrentStateName(actionString, applicationProfile, out var str) && applicationProfile.TryGetActionColor(actionName, str, out color))
+            else if (evteFen.PluginManager.TryGetPluginActionCurrentStateName(actionString, applicationProfile, out var stateName) && applicationProfile.TryGetActionColor(actionName, stateName, out color))
             {
-                flag = true;
+                found = true;
             }
 
-            return flag;
+            return found;
         }
 
         public static UInt32 GetActionBackgroundColor(EvteFen evteFen, ProfileState profileState, String actionName, UInt32 defaultColor)
