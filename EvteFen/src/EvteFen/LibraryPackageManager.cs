@@ -707,7 +707,7 @@ namespace EvteFen
             UpdateMarketplaceInfoFromMarketplaceAsync();
         }
 
-        private void OnMarketplaceUpdateRetry(object obj)
+        private void OnMarketplaceUpdateRetry(object state)
         {
             lock (_marketplaceLock)
             {
