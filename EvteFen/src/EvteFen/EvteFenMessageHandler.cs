@@ -10,8 +10,7 @@ namespace EvteFen
         {
             get
             {
-                EvteFen result = this.evteFen;
-                return result;
+                return this.evteFen;
             }
             private set
             {
@@ -22,8 +21,7 @@ namespace EvteFen
         {
             get
             {
-                INativeApi result = this.nativeApi;
-                return result;
+                return this.nativeApi;
             }
             private set
             {
