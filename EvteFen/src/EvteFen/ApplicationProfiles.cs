@@ -2823,8 +2823,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
         using (var extractDirectory = new TemporaryDirectory())
         {
             var embeddedFilePath = plugin.Assembly.ExtractFileToDirectory(assemblyEmbeddedProfilePath, extractDirectory.DirectoryPath);
-            var result = TryLoadFromArchive(embeddedFilePath, deviceType, out applicationProfile, out applicationInfo);
-            return result;
+            return TryLoadFromArchive(embeddedFilePath, deviceType, out applicationProfile, out applicationInfo);
         }
     }
 
