@@ -23,8 +23,8 @@ namespace EvteFen
 
                     message = $"{LocalizationManager.Instance.GetString("EVTEFEN_CONVERTER_NEEDNATIVEPLUGIN")}"
                               + $":\n{message}";
-                    var center = this.EvteFen.MessageCenter;
-                    center.AddItem(ZalbevanMessageCenterItemSeverity.Information, message, null, null);
+                    var messageCenter = this.EvteFen.MessageCenter;
+                    messageCenter.AddItem(ZalbevanMessageCenterItemSeverity.Information, message, null, null);
                 }
             }
 
@@ -42,8 +42,8 @@ namespace EvteFen
             var plugin = this.GetPlugin(nativePluginName);
             // Only plugins that are found and marked HasNoApplication are converted. An unknown
             // plugin name leaves the profile unchanged.
-            var angry = (plugin is null) || (plugin.HasNoApplication == false);
-            if (angry)
+            var isSkipped = (plugin is null) || (plugin.HasNoApplication == false);
+            if (isSkipped)
             {
                 return false;
             }
@@ -66,14 +66,14 @@ namespace EvteFen
             // folder. It never overwrites an existing copy and runs only after a successful
             // conversion.
             var providerDir = Path.GetDirectoryName(Path.GetDirectoryName(profileDirectoryPath));
-            var filepathAssembledsrc = Path.Combine(providerDir, "Assembled.cs");
-            var filepathAssembly = Path.Combine(profileDirectoryPath, "Assembled.cs");
-            if (File.Exists(filepathAssembledsrc))
+            var sourceFilePath = Path.Combine(providerDir, "Assembled.cs");
+            var targetFilePath = Path.Combine(profileDirectoryPath, "Assembled.cs");
+            if (File.Exists(sourceFilePath))
             {
-                if (!File.Exists(filepathAssembly))
+                if (!File.Exists(targetFilePath))
                 {
                     Tracer.Trace("Copy Assembled.cs");
-                    IoHelpers.CopyFile(filepathAssembledsrc, filepathAssembly, false);
+                    IoHelpers.CopyFile(sourceFilePath, targetFilePath, false);
                 }
             }
 
