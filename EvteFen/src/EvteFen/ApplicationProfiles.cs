@@ -59,9 +59,9 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
     /// </summary>
     public Boolean TryGetActionColor(String actionName, String stateName, out UInt32 color)
     {
-        if (this._actionColors.TryGetValueSafe(GetActionAndStateName(actionName, stateName), out var c))
+        if (this._actionColors.TryGetValueSafe(GetActionAndStateName(actionName, stateName), out var storedColor))
         {
-            return Zalbevan.BitmapColor.IsValid(color = c);
+            return Zalbevan.BitmapColor.IsValid(color = storedColor);
         }
 
         return (color = default) != default;
