@@ -647,7 +647,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
     private String GetActionImageFilePathWithoutParameterHashing(String actionName, String stateName)
     {
         actionName = GetActionAndStateName(actionName, stateName);
-        var fileName = this.FixLongFileName(actionName.ReplaceInvalidFileNameChars(), ".png");
+        var fileName = this.FixLongFileName(actionName.ReplaceInvalidFileNameChars(), ActionImageFileExtension);
         return Path.Combine(this.GetActionImageDirectoryPath(), fileName);
     }
 
@@ -755,7 +755,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
             yield break;
         }
 
-        foreach (var fileInfo in this.EnumerateAllFiles(actionImagesDirectoryInfo, actionName, ".png"))
+        foreach (var fileInfo in this.EnumerateAllFiles(actionImagesDirectoryInfo, actionName, ActionImageFileExtension))
         {
             yield return fileInfo;
         }
@@ -844,7 +844,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
         actionName.CheckNullOrEmptyArgument(nameof(actionName));
 
         actionName = IoHelpers.ReplaceInvalidFileNameChars(actionName);
-        var fileName = this.FixLongFileName(actionName, ".json");
+        var fileName = this.FixLongFileName(actionName, ActionMetadataFileExtension);
 
         return Path.Combine(this.GetActionMetadataDirectoryPath(metadataName), fileName);
     }
@@ -863,7 +863,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
         actionName = IoHelpers.ReplaceInvalidFileNameChars(actionName);
         // Searches all subfolders for "<sanitized action>.json" and yields each file's parent
         // folder name, which is the metadata name.
-        var actionFilesWithExtension = actionMetadataDirectory.GetFiles(actionName + ".json", SearchOption.AllDirectories);
+        var actionFilesWithExtension = actionMetadataDirectory.GetFiles(actionName + ActionMetadataFileExtension, SearchOption.AllDirectories);
 
         for (var i = 0; i < actionFilesWithExtension.Length; i++)
         {
@@ -940,7 +940,7 @@ public partial class ApplicationProfile : ApplicationProfileInfo, IDisposable
             yield break;
         }
 
-        foreach (var fileInfo in this.EnumerateAllFiles(actionMetadataDirectory, actionName, ".json"))
+        foreach (var fileInfo in this.EnumerateAllFiles(actionMetadataDirectory, actionName, ActionMetadataFileExtension))
         {
             yield return fileInfo;
         }
