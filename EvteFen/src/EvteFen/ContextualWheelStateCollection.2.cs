@@ -31,6 +31,6 @@ namespace EvteFen
         /// Joined with a semicolon, e.g. "App" and "Edit" give "App;Edit"; a null part becomes
         /// empty, so a null mode and an empty mode share a key.
         /// </summary>
-        private String GetKey(String a, String b) => a + ";" + b;
+        private String GetKey(String applicationName, String modeName) => applicationName + ";" + modeName;
     }
 }
