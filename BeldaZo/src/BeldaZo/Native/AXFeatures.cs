@@ -636,29 +636,29 @@ namespace BeldaZo.Native
             AXUIElementCopyActionNames(axUIElementPtr, ref names);
 
             var actionList = Foundation.NSArray.ArrayFromHandle<NSObject>(names);
-            IntPtr test = IntPtr.Zero;
-            IntPtr test2 = IntPtr.Zero;
-            AXError success = AXUIElementCopyAttributeValue(axUIElementPtr, new CFString("AXTitle").Handle, ref test);
-            AXError suc = AXUIElementCopyAttributeValue(axUIElementPtr, new CFString("AXDescription").Handle, ref test2);
+            IntPtr titlePtr = IntPtr.Zero;
+            IntPtr descriptionPtr = IntPtr.Zero;
+            AXError titleError = AXUIElementCopyAttributeValue(axUIElementPtr, new CFString("AXTitle").Handle, ref titlePtr);
+            AXError descriptionError = AXUIElementCopyAttributeValue(axUIElementPtr, new CFString("AXDescription").Handle, ref descriptionPtr);
 
-            NSObject nsTest = null;
-            NSObject nsTest2 = null;
+            NSObject title = null;
+            NSObject description = null;
 
             // Each attribute is printed only when its copy succeeded with a non-zero value.
             // Otherwise that part prints empty.
-            if (success == AXError.kAXErrorSuccess && test != IntPtr.Zero)
+            if (titleError == AXError.kAXErrorSuccess && titlePtr != IntPtr.Zero)
             {
-                nsTest = new NSObject();
-                nsTest.Handle = test;
+                title = new NSObject();
+                title.Handle = titlePtr;
             }
-            if (suc == AXError.kAXErrorSuccess && test2 != IntPtr.Zero)
+            if (descriptionError == AXError.kAXErrorSuccess && descriptionPtr != IntPtr.Zero)
             {
-                nsTest2 = new NSObject();
-                nsTest2.Handle = test2;
+                description = new NSObject();
+                description.Handle = descriptionPtr;
             }
             
             
-            Console.WriteLine("AXTitle : " + nsTest?.Description + " AXDescription:" + nsTest2?.Description);
+            Console.WriteLine("AXTitle : " + title?.Description + " AXDescription:" + description?.Description);
             foreach (var element in actionList)
             {
                 Console.WriteLine(element.Description);
@@ -809,8 +809,8 @@ namespace BeldaZo.Native
         {
             var children = new CFString("AXChildren");
             IntPtr childPtr = IntPtr.Zero;
-            IntPtr temp = IntPtr.Zero;
-            String tempString;
+            IntPtr child = IntPtr.Zero;
+            String childParentDescription;
             String parentValue;
             AXError success;
             
@@ -834,25 +834,25 @@ namespace BeldaZo.Native
             
             for (int i = 0 ; i < arr.Length; i ++)
             {
-                temp = CFArrayGetValueAtIndex(childPtr, i);
+                child = CFArrayGetValueAtIndex(childPtr, i);
                 
-                if(CheckAttributes(temp ,attributes, out tempString ))
+                if(CheckAttributes(child ,attributes, out childParentDescription ))
                 {
                     // A descriptor without a parent entry matches on its other attributes alone.
                     // With one, the value must equal parentDescription exactly (case-sensitive),
                     // unlike the case-insensitive comparison of the other attributes. At the top
                     // level parentDescription defaults to "".
                     if(!attributes.TryGetValue(AXAttribute.kAXParentAttribute,out parentValue))
-                        return new DisposablePointer(temp);
+                        return new DisposablePointer(child);
 
                     if (parentValue == parentDescription)
-                        return new DisposablePointer(temp);
+                        return new DisposablePointer(child);
                 }
 
-                // tempString is whatever CheckAttributes read from this child's parent attribute.
-                // It becomes the parentDescription compared for this child's own children, so a
-                // parent-constrained match is judged against a value read one level up.
-                var retPointer = FindElementPointerByAttribures(temp, attributes, tempString);
+                // childParentDescription is whatever CheckAttributes read from this child's parent
+                // attribute. It becomes the parentDescription compared for this child's own children,
+                // so a parent-constrained match is judged against a value read one level up.
+                var retPointer = FindElementPointerByAttribures(child, attributes, childParentDescription);
                     
                 if (retPointer.Ptr != IntPtr.Zero)
                     return retPointer;
@@ -896,24 +896,24 @@ namespace BeldaZo.Native
 
                             for (int i = 0 ; i < cases.Length; i++)
                             {
-                                var objType = cases[i];
+                                var attributeName = cases[i];
 
                                 // Attributes whose copy fails or whose value is not a string
                                 // are skipped.
-                                GetAttributePtr(rootPtr, objType.Description, out var rawPtr);
+                                GetAttributePtr(rootPtr, attributeName.Description, out var rawPtr);
                                 if (GetTypeAndRelease(rawPtr) != ValueType.CFString)
                                     continue;
 
-                                if (GetStringAttribute(rootPtr, objType.Description, out var value) != AXError.kAXErrorSuccess)
+                                if (GetStringAttribute(rootPtr, attributeName.Description, out var value) != AXError.kAXErrorSuccess)
                                     continue;
 
                                 // This only records the parent value if the scan reaches that
                                 // attribute before the loop breaks on a match, so
                                 // parentDescription can stay "".
-                                if (objType.Description == AXAttribute.kAXParentAttribute.ToString())
+                                if (attributeName.Description == AXAttribute.kAXParentAttribute.ToString())
                                     parentDescription = value;
 
-                                if (key.ToString() != objType.Description)
+                                if (key.ToString() != attributeName.Description)
                                     continue;
 
                                 if (value.ToLower() != attrib.Value.ToLower())
@@ -974,7 +974,7 @@ namespace BeldaZo.Native
                 {
                     var valuePtr = IntPtr.Zero;
                     GetAttributePtr(axUIElementPtr, attribute.Description, out valuePtr);
-                    var typeT = GetTypeAndRelease(valuePtr);
+                    var valueType = GetTypeAndRelease(valuePtr);
 
                     // The value is copied and typed before this filter, so even unrequested
                     // attributes cost a native call each.
@@ -991,7 +991,7 @@ namespace BeldaZo.Native
                         case "AXDescription":
                         case "AXHelp":
                         case "AXRoleDescription":
-                            if (typeT == ValueType.CFString)
+                            if (valueType == ValueType.CFString)
                             {
                                 GetStringAttribute(axUIElementPtr, attribute.Description, out var value);
                                 interestedAttrib.Add(value);
@@ -1022,14 +1022,14 @@ namespace BeldaZo.Native
                 foreach (var attribute in attributeList)
                 {
                     GetAttributePtr(axUIElementPtr, attribute.Description, out var valuePtr);
-                    var a = GetType(valuePtr);
+                    var valueType = GetType(valuePtr);
                     // Empty when the copy failed. Otherwise it is the raw CF type ID, printed for
                     // diagnosis alongside the ValueType class.
                     var typeID = valuePtr == IntPtr.Zero ? "" : GetTypeID(valuePtr).ToString();
                     if (valuePtr != IntPtr.Zero)
                         CFRelease(valuePtr);
                     
-                    bool b;
+                    bool boolValue;
 
                     switch (attribute.Description)
                     {
@@ -1041,23 +1041,23 @@ namespace BeldaZo.Native
                         case "AXDescription":
                         case "AXHelp":
                         case "AXRoleDescription":
-                            if (a == ValueType.CFString)
+                            if (valueType == ValueType.CFString)
                             {
                                 GetStringAttribute(axUIElementPtr, attribute.Description, out var value);
-                                Console.WriteLine($"{attribute.Description} , Atrribute value : {value} , ValueType:{a}, Value typeID:{typeID}");
+                                Console.WriteLine($"{attribute.Description} , Atrribute value : {value} , ValueType:{valueType}, Value typeID:{typeID}");
                                 break;
                             }
-                            Console.WriteLine($"{attribute.Description}, ValueType: {a}, Value typeID:{typeID}");
+                            Console.WriteLine($"{attribute.Description}, ValueType: {valueType}, Value typeID:{typeID}");
                             break;
                         case "AXEnabled":
                         case "AXFocused":
                             // These two attributes are read as booleans. A failed read prints
                             // false.
-                            GetBoolAttribute(axUIElementPtr, attribute.Description, out b);
-                            Console.WriteLine($"{attribute.Description} , Atrribute value : {b} , ValueType:{a}, Value typeID:{typeID}");
+                            GetBoolAttribute(axUIElementPtr, attribute.Description, out boolValue);
+                            Console.WriteLine($"{attribute.Description} , Atrribute value : {boolValue} , ValueType:{valueType}, Value typeID:{typeID}");
                             break;
                         default:
-                            Console.WriteLine($"{attribute.Description}, ValueType: {a}, Value typeID:{typeID}");
+                            Console.WriteLine($"{attribute.Description}, ValueType: {valueType}, Value typeID:{typeID}");
                             break;
                     }
                     
@@ -1161,11 +1161,11 @@ namespace BeldaZo.Native
             var success = GetAttributePtr(axUIElementPtr, attribute, out valuePtr);
             if (success == AXError.kAXErrorSuccess)
             {
-                var nsValueTemp = NSValue.ValueFromPointer(valuePtr);
+                var nsValue = NSValue.ValueFromPointer(valuePtr);
 
-                NSNumber nsValueTemp2 = (NSNumber)nsValueTemp.NonretainedObjectValue;
+                NSNumber number = (NSNumber)nsValue.NonretainedObjectValue;
 
-                value = nsValueTemp2.BoolValue;
+                value = number.BoolValue;
                 if (valuePtr != IntPtr.Zero)
                     CFRelease(valuePtr);
             }
