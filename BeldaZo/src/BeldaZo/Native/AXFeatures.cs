@@ -892,11 +892,10 @@ namespace BeldaZo.Native
                                 continue;
 
                             passed = false;
-                            var cases = attribNames;
 
-                            for (int i = 0 ; i < cases.Length; i++)
+                            for (int i = 0 ; i < attribNames.Length; i++)
                             {
-                                var attributeName = cases[i];
+                                var attributeName = attribNames[i];
 
                                 // Attributes whose copy fails or whose value is not a string
                                 // are skipped.
