@@ -49,7 +49,7 @@ namespace BeldaZo.Native
         private DisposablePointer rootPointer;
 #endregion
 
-#region AX_Features_Wrreba_Partially_Managet
+#region AX_Features_Partially_Wrapped
 
         [DllImport(HIServicesFramework)]
         private static extern bool AXAPIEnabled();
