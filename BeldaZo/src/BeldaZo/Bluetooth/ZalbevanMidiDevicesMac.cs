@@ -51,9 +51,9 @@ namespace BeldaZo.Bluetooth {
             }
         }
 
-        private bool CreateMidiClient(out MidiClient client, string str)
+        private bool CreateMidiClient(out MidiClient client, string name)
         {
-            client = new MidiClient(str);
+            client = new MidiClient(name);
             return client != null;
         }
 
@@ -268,9 +268,9 @@ namespace BeldaZo.Bluetooth {
         /// empty or non-numeric value leaves offline at 0, so such devices are treated as online.
         /// </summary>
         public static bool IsOnline(int inDeviceIndex) {
-            var Text = ZalbevanMidiDevicesMac.GetMidiProperty(ZalbevanMidiDevicesMac.MidiPropertyType.offline, Midi.GetDevice(inDeviceIndex));
+            var offlineText = ZalbevanMidiDevicesMac.GetMidiProperty(ZalbevanMidiDevicesMac.MidiPropertyType.offline, Midi.GetDevice(inDeviceIndex));
             int offline;
-            int.TryParse(Text, out offline);
+            int.TryParse(offlineText, out offline);
 
             // IF THE OFFLINE VALUE IS NOT '1 (True)' WE ARE ONLINE.
 
