@@ -83,23 +83,23 @@ namespace BeldaZo.Midi
 
             // The index is cast to a handle for GetDevice; if no device comes back, GetEndPoint
             // fails with "Device is null!".
-            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeIn, CoreMidi.Midi.GetDevice((IntPtr)inDeviceIndex), out this._endpointIn, out var s))
+            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeIn, CoreMidi.Midi.GetDevice((IntPtr)inDeviceIndex), out this._endpointIn, out var error))
             {
-                throw new Exception("Get endpointIn failed! " + s);
+                throw new Exception("Get endpointIn failed! " + error);
             }
-            if (!this.ConnectPortToEndPoint(this._portIn, this._endpointIn, out s))
+            if (!this.ConnectPortToEndPoint(this._portIn, this._endpointIn, out error))
             {
-                throw new Exception("Connecting Midi input port failed! " + s);
+                throw new Exception("Connecting Midi input port failed! " + error);
             }
 
             if (!this.CreateMidiPort(this._midiClient, ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeOut, out this._portOut))
             {
-                throw new Exception("Create MidiPortOut failed! " + s);
+                throw new Exception("Create MidiPortOut failed! " + error);
             }
             // The output endpoint is only looked up, not connected; Send addresses it directly.
-            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeOut, CoreMidi.Midi.GetDevice((IntPtr)outDeviceIndex), out this._endpointOut, out s))
+            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeOut, CoreMidi.Midi.GetDevice((IntPtr)outDeviceIndex), out this._endpointOut, out error))
             {
-                throw new Exception("Get endpointOut failed! " + s);
+                throw new Exception("Get endpointOut failed! " + error);
             }
         }
 
@@ -233,19 +233,19 @@ namespace BeldaZo.Midi
         /// Only the device's first entity and its first source or destination are used; a device
         /// whose ports sit elsewhere fails with "Endpoint is null!".
         /// </summary>
-        private Boolean GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType porttype, MidiDevice device, out MidiEndpoint endpoint, out String s)
+        private Boolean GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType porttype, MidiDevice device, out MidiEndpoint endpoint, out String error)
         {
             endpoint = null;
 
             if (device == null)
             {
-                s = "Device is null!";
+                error = "Device is null!";
                 return false;
             }
-            s = "";
-            var me = device.GetEntity((IntPtr)0);
-            var source = me?.GetSource((IntPtr)0);
-            var destination = me?.GetDestination((IntPtr)0);
+            error = "";
+            var entity = device.GetEntity((IntPtr)0);
+            var source = entity?.GetSource((IntPtr)0);
+            var destination = entity?.GetDestination((IntPtr)0);
 
             switch (porttype)
             {
@@ -259,25 +259,25 @@ namespace BeldaZo.Midi
 
             if (endpoint == null)
             {
-                s = "Endpoint is null!";
+                error = "Endpoint is null!";
                 return false;
             }
             return true;
         }
 
         /// <summary>
-        /// s carries the CoreMIDI error name for the caller's exception message, and is empty on
+        /// error carries the CoreMIDI error name for the caller's exception message, and is empty on
         /// success.
         /// </summary>
-        private Boolean ConnectPortToEndPoint(MidiPort port, MidiEndpoint endpoint, out String s)
+        private Boolean ConnectPortToEndPoint(MidiPort port, MidiEndpoint endpoint, out String error)
         {
-            var res = port.ConnectSource(endpoint);
-            if (res != MidiError.Ok)
+            var midiError = port.ConnectSource(endpoint);
+            if (midiError != MidiError.Ok)
             {
-                s = res.ToString();
+                error = midiError.ToString();
                 return false;
             }
-            s = "";
+            error = "";
             return true;
         }
     }
