@@ -54,8 +54,7 @@ namespace BeldaZo.Native
                 Tracer.Warning($"Error converting macOS keyboard layout with ID: {layoutId}, name: {e.KeyboardLayoutName} to a Windows layout");
             }
 
-            var virtualKeyCode = default(VirtualKeyCode);
-            if (!VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, out virtualKeyCode))
+            if (!VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, out var virtualKeyCode))
             {
                 Tracer.Warning("Error converting key code");
                 return;

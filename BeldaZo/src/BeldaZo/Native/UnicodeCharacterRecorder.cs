@@ -69,10 +69,9 @@ namespace BeldaZo.Native
 
             // The result is ignored, and the scan-code conversion is attempted either way.
             VirtualKeyCodesConverter.TryConvertMacLayoutIdToWinLayoutId(e.KeyboardLayoutId, out var keyboardLayoutId);
-            var virtualKeyCode = default(VirtualKeyCode);
             // If conversion fails, the marker checks are skipped and the key is judged by its text
             // alone.
-            if (VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, out virtualKeyCode))
+            if (VirtualKeyCodesConverter.TryConvertScanCodeToVirtualKeyCode((UInt32)e.KeyCode, keyboardLayoutId, out var virtualKeyCode))
             {
                 var modifiers = ParseModifierFlags(e.ModifierFlags);
 
