@@ -479,8 +479,8 @@ namespace BeldaZo.Native
 
         public void SendKeyboardShortcut(Char keyChar, ModifierKey modifierKeys = ModifierKey.None)
         {
-            var lower = Char.IsUpper(keyChar);
-            if (lower)
+            var isUpper = Char.IsUpper(keyChar);
+            if (isUpper)
             {
                 Char.ToLower(keyChar);
             }
@@ -525,9 +525,9 @@ namespace BeldaZo.Native
         {
             // Posts at once on the caller's thread, bypassing keyEventQueue. It is not ordered
             // against events still waiting in that queue.
-            using (var ke = new KeyEvent(key.VirtualKeyCode, key.ModifierKey))
+            using (var keyEvent = new KeyEvent(key.VirtualKeyCode, key.ModifierKey))
             {
-                ke.Post();
+                keyEvent.Post();
             }
         }
 
@@ -612,9 +612,9 @@ namespace BeldaZo.Native
         {
             // Each event is disposed as it is posted, which is why the list is cleared afterwards
             // instead of reused.
-            foreach (var ke in this.keyEvents)
+            foreach (var keyEvent in this.keyEvents)
             {
-                this.SendKeyboardShortcut(ke);
+                this.SendKeyboardShortcut(keyEvent);
             }
             this.keyEvents.Clear();
         }
@@ -858,9 +858,9 @@ namespace BeldaZo.Native
             var (eventBtnDown, _) = this.GetCGEventTypeUpdDown(mouseButton);
 
             // A fresh event is created only to read the cursor position and is released at once.
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             var evt = NativeMac.CGEventCreateMouseEvent(IntPtr.Zero, eventBtnDown, pt, cgMouseButton);
             NativeMac.CGEventPost(CGEventTapLocation.HID, evt);
@@ -872,9 +872,9 @@ namespace BeldaZo.Native
             var cgMouseButton = this.GetCGMouseButton(mouseButton);
             var (_, eventBtnUp) = this.GetCGEventTypeUpdDown(mouseButton);
 
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             var evt = NativeMac.CGEventCreateMouseEvent(IntPtr.Zero, eventBtnUp, pt, cgMouseButton);
             NativeMac.CGEventPost(CGEventTapLocation.HID, evt);
@@ -888,9 +888,9 @@ namespace BeldaZo.Native
                 // The throwaway event exists only to read the cursor position and is released
                 // straight away. The offset is in global display points, where a positive dy moves
                 // the cursor down.
-                var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-                var pt = NativeMac.CGEventGetLocation(pwrEvt);
-                NativeMac.CFReleaseWithCheck(pwrEvt);
+                var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+                var pt = NativeMac.CGEventGetLocation(locationEvent);
+                NativeMac.CFReleaseWithCheck(locationEvent);
 
                 var newPt = new NativeMac.CGPoint(pt.x, pt.y);
                 newPt.x += dx;
@@ -947,9 +947,9 @@ namespace BeldaZo.Native
             var cgMouseButton = this.GetCGMouseButton(mouseButton);
             var (eventBtnDown, eventBtnUp) = this.GetCGEventTypeUpdDown(mouseButton);
 
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             // Down and up share the point read once above, so a cursor moved in between doesn't
             // split the click.
@@ -967,9 +967,9 @@ namespace BeldaZo.Native
             var cgMouseButton = this.GetCGMouseButton(mouseButton);
             var (eventBtnDown, eventBtnUp) = this.GetCGEventTypeUpdDown(mouseButton);
 
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             // One event is reused for all four posts and only its type changes. Every down and up
             // therefore carries click state 2 at the same point.
