@@ -749,7 +749,7 @@ namespace BeldaZo.Native
             // data1 puts the key type in the upper 16 bits and the down/up code in the low bits.
             // For example, PLAY (16) pressed gives (16 << 16) | 0xa00 = 0x100A00. The same down/up
             // code is also used as the modifier flags.
-            var data1 = (IntPtr)(UInt32)((key << 0x10) | (isDown ? NX_KEYDOWN : NX_KEYUP));
+            var data1 = (IntPtr)((key << 0x10) | (isDown ? NX_KEYDOWN : NX_KEYUP));
 
             var evt = NSEvent.OtherEvent(
                 NSEventType.SystemDefined,
