@@ -1017,27 +1017,27 @@ namespace BeldaZo.Native
             var lines = stdout.Split('\n');
             foreach (var line in lines)
             {
-                var segs = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 // Only rows that split into exactly 16 fields are used, so headers and rows in
                 // other layouts are skipped. Field 8 is compared with the process ID. The text
                 // after the first '.' of field 3 is read as the port.
-                if (segs.Length != 16)
+                if (fields.Length != 16)
                 {
                     continue;
                 }
 
                 // A 16-field row with a non-numeric field 8 throws instead of being skipped, so
                 // one such row fails the whole call.
-                if (!Int32.TryParse(segs[8], out var startPort))
+                if (!Int32.TryParse(fields[8], out var rowProcessId))
                 {
                     throw new FormatException();
                 }
-                if (startPort != app.ProcessIdentifier)
+                if (rowProcessId != app.ProcessIdentifier)
                 {
                     continue;
                 }
-                var index = segs[3].IndexOf(".");
-                if (!Int32.TryParse(segs[3].Remove(0, index + 1), out var port))
+                var index = fields[3].IndexOf(".");
+                if (!Int32.TryParse(fields[3].Remove(0, index + 1), out var port))
                 {
                     throw new FormatException();
                 }
@@ -1184,7 +1184,7 @@ namespace BeldaZo.Native
         {
             try
             {
-                NativeProcess res = null;
+                NativeProcess activeProcess = null;
 
                 // For the sake of consistent output, we will get app details on main threads.
                 this.RunOnMainThread(() =>
@@ -1193,14 +1193,14 @@ namespace BeldaZo.Native
                     // is returned.
                     var app = NSWorkspace.SharedWorkspace.FrontmostApplication;
                     var executableName = app.ExecutableUrl?.AbsoluteString;
-                    res = new NativeProcess(app.ProcessIdentifier, -1, app.BundleIdentifier, executableName);
+                    activeProcess = new NativeProcess(app.ProcessIdentifier, -1, app.BundleIdentifier, executableName);
                 });
-                if (res == null)
+                if (activeProcess == null)
                 {
                     Tracer.Error("Error getting Active Process.");
                 }
 
-                return res;
+                return activeProcess;
             }
             catch (Exception e)
             {
@@ -1217,19 +1217,19 @@ namespace BeldaZo.Native
         {
             try
             {
-                String res = null;
+                String activeProcessName = null;
 
                 // For the sake of consistent output, we will get app details on main threads.
                 this.RunOnMainThread(() =>
                 {
-                    res = NSWorkspace.SharedWorkspace.FrontmostApplication.BundleIdentifier;
+                    activeProcessName = NSWorkspace.SharedWorkspace.FrontmostApplication.BundleIdentifier;
                 });
-                if (res == null)
+                if (activeProcessName == null)
                 {
                     Tracer.Error("Error getting Active Process name.");
                 }
 
-                return res;
+                return activeProcessName;
             }
             catch (Exception e)
             {
