@@ -1398,7 +1398,7 @@ namespace BeldaZo.Native
             {
                 // Recursion stops past level 3. /Applications is level 0, so /Applications/A/B/C
                 // at level 3 is still searched. Bundles are never descended into.
-                if (level > 3)
+                if (level > MaxFolderSearchLevel)
                 {
                     return false;
                 }
@@ -1458,7 +1458,7 @@ namespace BeldaZo.Native
         {
             try
             {
-                if (level > 3)
+                if (level > MaxFolderSearchLevel)
                 {
                     return false;
                 }
