@@ -72,7 +72,7 @@ namespace BeldaZo.Native
 
         private readonly NSString iconFileKey;
 
-        private readonly NSString bundleNameKey;
+        private readonly NSString bundleShortVersionKey;
 
         private readonly NSString bundleDisplayNameKey;
 
@@ -86,7 +86,7 @@ namespace BeldaZo.Native
             // The keys are held as NSString so they can look up entries in bundle info
             // dictionaries.
             this.iconFileKey = new NSString(ApplicationBundleIconFileKey);
-            this.bundleNameKey = new NSString(ApplicationBundleVersionKey);
+            this.bundleShortVersionKey = new NSString(ApplicationBundleVersionKey);
             this.bundleDisplayNameKey = new NSString(ApplicationBundleDisplayNameKey);
             // The queue starts with the object, so events enqueued from then on are posted in
             // order on its own thread.
@@ -1500,9 +1500,9 @@ namespace BeldaZo.Native
             {
                 var bundle = new NSBundle(applicationPath);
 
-                var windowTitleKey = bundle.BundleIdentifier;
+                var bundleIdentifier = bundle.BundleIdentifier;
                 // A bundle identifier is required; bundles without one are skipped.
-                if (windowTitleKey.IsNullOrEmpty())
+                if (bundleIdentifier.IsNullOrEmpty())
                 {
                     Tracer.Warning($"Cannot get application details: {applicationPath}, empty window title");
                     return null;
@@ -1516,22 +1516,22 @@ namespace BeldaZo.Native
                     return null;
                 }
 
-                if (!applicationDictionary.TryGetValue(this.bundleNameKey, out var cFBundleShortVersionString))
+                if (!applicationDictionary.TryGetValue(this.bundleShortVersionKey, out var cFBundleShortVersionString))
                 {
-                    Tracer.Warning($"ERROR: Can not get CFBundleShortVersionString value: {this.bundleNameKey}");
+                    Tracer.Warning($"ERROR: Can not get CFBundleShortVersionString value: {this.bundleShortVersionKey}");
                     return null;
                 }
 
-                if (!applicationDictionary.TryGetValue(this.bundleDisplayNameKey, out var cFBundleVersion))
+                if (!applicationDictionary.TryGetValue(this.bundleDisplayNameKey, out var cFBundleDisplayName))
                 {
-                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleShortVersionString {this.bundleNameKey} value: {cFBundleShortVersionString}");
-                    // When the bundleDisplayNameKey entry is missing, the bundleNameKey value
-                    // stands in for it.
-                    cFBundleVersion = cFBundleShortVersionString;
+                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleShortVersionString {this.bundleShortVersionKey} value: {cFBundleShortVersionString}");
+                    // When the bundleDisplayNameKey entry is missing, the bundleShortVersionKey
+                    // value stands in for it.
+                    cFBundleDisplayName = cFBundleShortVersionString;
                 }
 
-                var windowClassName = cFBundleVersion.Description;
-                var friendlyApplicationName = cFBundleShortVersionString.Description;
+                var displayName = cFBundleDisplayName.Description;
+                var shortVersion = cFBundleShortVersionString.Description;
 
                 // A missing icon doesn't reject the application; iconBytes may then be null.
                 if (!this.TryGetApplicationIcon(bundle, out var iconBytes))
@@ -1541,15 +1541,15 @@ namespace BeldaZo.Native
                 }
 
                 String value;
-                // The bundleDisplayNameKey value is preferred, and the bundleNameKey value is the
-                // fallback.
-                if (!String.IsNullOrEmpty(windowClassName))
+                // The bundleDisplayNameKey value is preferred, and the bundleShortVersionKey value
+                // is the fallback.
+                if (!String.IsNullOrEmpty(displayName))
                 {
-                    value = windowClassName;
+                    value = displayName;
                 }
-                else if (!String.IsNullOrEmpty(friendlyApplicationName))
+                else if (!String.IsNullOrEmpty(shortVersion))
                 {
-                    value = friendlyApplicationName;
+                    value = shortVersion;
                 }
                 else
                 {
@@ -1558,7 +1558,7 @@ namespace BeldaZo.Native
                 }
 
                 var fileName = bundle.BundlePath;
-                return new NativeApplication(value, String.Empty, windowTitleKey, iconBytes, fileName, value,
+                return new NativeApplication(value, String.Empty, bundleIdentifier, iconBytes, fileName, value,
                     fileName + "/Contents/Info.plist");
             }
             catch (Exception ex)
