@@ -1904,12 +1904,12 @@ namespace BeldaZo.Native
 
         public String ClipboardGetText()
         {
-            String res = null;
+            String text = null;
             this.RunOnMainThread(() =>
             {
-                res = NSPasteboard.GeneralPasteboard.GetStringForType(NSPasteboard.NSPasteboardTypeString);
+                text = NSPasteboard.GeneralPasteboard.GetStringForType(NSPasteboard.NSPasteboardTypeString);
             });
-            return res;
+            return text;
         }
 
         private NSRunningApplication GetFinderApplication()
@@ -1997,8 +1997,8 @@ namespace BeldaZo.Native
         {
             try
             {
-                var p = Process.GetCurrentProcess();
-                Tracer.Trace($"FreeUnusedProcessMemory called! Memory used: {p.WorkingSet64 / (1024 * 1024)} MB");
+                var process = Process.GetCurrentProcess();
+                Tracer.Trace($"FreeUnusedProcessMemory called! Memory used: {process.WorkingSet64 / (1024 * 1024)} MB");
 
                 var gcStopwatch = System.Environment.TickCount64;
 
@@ -2008,11 +2008,11 @@ namespace BeldaZo.Native
                 GC.WaitForPendingFinalizers();
                 // Process values are snapshots, so Refresh is needed for WorkingSet64 to show the
                 // figure after collection. Megabytes are whole numbers from integer division.
-                p.Refresh();
+                process.Refresh();
 
                 gcStopwatch = Environment.TickCount64 - gcStopwatch;
 
-                Tracer.Trace($"Garbage collection finished! Memory used: {p.WorkingSet64 / (1024 * 1024)} MB. Process took: {gcStopwatch} miliseconds");
+                Tracer.Trace($"Garbage collection finished! Memory used: {process.WorkingSet64 / (1024 * 1024)} MB. Process took: {gcStopwatch} miliseconds");
             }
             catch (Exception ex)
             {
@@ -2028,9 +2028,9 @@ namespace BeldaZo.Native
         {
             // Events added but never sent are disposed here. The queue is stopped before it is
             // disposed.
-            foreach (var ke in this.keyEvents)
+            foreach (var keyEvent in this.keyEvents)
             {
-                ke.Dispose();
+                keyEvent.Dispose();
             }
             this.temporaryDirectory.Dispose();
             this.keyEventQueue?.Stop();
