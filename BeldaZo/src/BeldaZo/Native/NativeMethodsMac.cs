@@ -1914,8 +1914,7 @@ namespace BeldaZo.Native
 
         private NSRunningApplication GetFinderApplication()
         {
-            var finder = NSRunningApplication.GetRunningApplications("com.apple.finder").FirstOrDefault();
-            return finder;
+            return NSRunningApplication.GetRunningApplications("com.apple.finder").FirstOrDefault();
         }
 
         public void ClipboardClear() => this.RunOnMainThread(() => NSPasteboard.GeneralPasteboard.ClearContents());
