@@ -296,14 +296,14 @@ namespace Zalbevan.PhotoshopPlugin
         /// group. The Is…ControlElement checks run in order and the first match wins, so each
         /// control must belong to exactly one group.
         /// </summary>
-        private Int32 GetIndex(List<List<string>> childrenATTRIBUTES, ControlElements ControlElement, CameraRawToolType cameraRawToolType)
+        private Int32 GetIndex(List<List<string>> childrenAttributes, ControlElements controlElement, CameraRawToolType cameraRawToolType)
         {
             var index = -1;
             Int32 sizeOfSeries;
 
             #region Basic
 
-            if (this.IsBasicControlElement(ControlElement))
+            if (this.IsBasicControlElement(controlElement))
             {
                 if (cameraRawToolType == CameraRawToolType.Unsupported)
                 {
@@ -317,13 +317,13 @@ namespace Zalbevan.PhotoshopPlugin
                     ? 16
                     : 13;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
                 if (index == -1)
                 {
                     return -1;
                 }
 
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.Temperature:
                         return index + 0;
@@ -381,7 +381,7 @@ namespace Zalbevan.PhotoshopPlugin
             #endregion
 
             #region ToneCurve
-            if (this.IsToneCurveControlElement(ControlElement))
+            if (this.IsToneCurveControlElement(controlElement))
             {
                 if (cameraRawToolType != CameraRawToolType.Standard)
                 {
@@ -390,9 +390,9 @@ namespace Zalbevan.PhotoshopPlugin
 
                 sizeOfSeries = 4;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
 
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.ToneCurveHighlights:
                         return index;
@@ -413,7 +413,7 @@ namespace Zalbevan.PhotoshopPlugin
             #endregion
 
             #region Details
-            if (this.IsDetailControlElement(ControlElement))
+            if (this.IsDetailControlElement(controlElement))
             {
                 if (cameraRawToolType != CameraRawToolType.Standard)
                 {
@@ -422,9 +422,9 @@ namespace Zalbevan.PhotoshopPlugin
 
                 sizeOfSeries = 10;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
 
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.SharpeningAmount:
                         return index;
@@ -465,7 +465,7 @@ namespace Zalbevan.PhotoshopPlugin
             #endregion
 
             #region HSL
-            if (this.IsHSLControlElement(ControlElement))
+            if (this.IsHSLControlElement(controlElement))
             {
                 if (cameraRawToolType != CameraRawToolType.Standard)
                 {
@@ -474,12 +474,12 @@ namespace Zalbevan.PhotoshopPlugin
 
                 sizeOfSeries = 8;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
 
                 // The run holds eight sliders, one per colour. Hue, saturation and luminance of a
                 // colour share the same offset, and the value goes to whichever set is currently
                 // listed.
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.HueReds:
                     case ControlElements.SaturationReds:
@@ -528,7 +528,7 @@ namespace Zalbevan.PhotoshopPlugin
             #endregion
 
             #region Split Toning
-            if (this.IsSplitToningControlElement(ControlElement))
+            if (this.IsSplitToningControlElement(controlElement))
             {
                 if (cameraRawToolType != CameraRawToolType.Standard)
                 {
@@ -537,9 +537,9 @@ namespace Zalbevan.PhotoshopPlugin
 
                 sizeOfSeries = 5;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
 
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.SplitToningHighlightsHue:
                         return index;
@@ -563,7 +563,7 @@ namespace Zalbevan.PhotoshopPlugin
             #endregion
 
             #region Lens Corrections
-            if (this.IsLensCorrectionsControlElement(ControlElement))
+            if (this.IsLensCorrectionsControlElement(controlElement))
             {
                 if (cameraRawToolType != CameraRawToolType.Standard)
                 {
@@ -572,9 +572,9 @@ namespace Zalbevan.PhotoshopPlugin
 
                 sizeOfSeries = 5;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
 
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.LensCorrectionsDistortionAmount:
                         return index;
@@ -598,7 +598,7 @@ namespace Zalbevan.PhotoshopPlugin
             #endregion
 
             #region Effects
-            if (this.IsEffectControlElement(ControlElement))
+            if (this.IsEffectControlElement(controlElement))
             {
                 if (cameraRawToolType != CameraRawToolType.Standard)
                 {
@@ -607,9 +607,9 @@ namespace Zalbevan.PhotoshopPlugin
 
                 sizeOfSeries = 8;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
 
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.GrainAmount:
                         return index;
@@ -642,7 +642,7 @@ namespace Zalbevan.PhotoshopPlugin
             #endregion
 
             #region Calibration
-            if (this.IsCalibrationControlElement(ControlElement))
+            if (this.IsCalibrationControlElement(controlElement))
             {
                 if (cameraRawToolType != CameraRawToolType.Standard)
                 {
@@ -651,9 +651,9 @@ namespace Zalbevan.PhotoshopPlugin
 
                 sizeOfSeries = 7;
 
-                index = this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", sizeOfSeries);
+                index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
 
-                switch (ControlElement)
+                switch (controlElement)
                 {
                     case ControlElements.CalibrationShadowsTint:
                         return index;
@@ -884,11 +884,11 @@ namespace Zalbevan.PhotoshopPlugin
             // Both attributes are requested, but the run search only counts children that return
             // exactly one of them. Positions in this list are child positions under RootPtr, which
             // is why GetIndex's result is used directly as a one-step path below.
-            var childrenATTRIBUTES = this._accessibilityFeatures.GetChildrenAtributes(this._accessibilityFeatures.RootPtr.Ptr, new List<string> { "AXIdentifier", "AXEnabled" });
+            var childrenAttributes = this._accessibilityFeatures.GetChildrenAtributes(this._accessibilityFeatures.RootPtr.Ptr, new List<string> { "AXIdentifier", "AXEnabled" });
 
-            var camerRawToolType = this.CheckCameraRawToolType(childrenATTRIBUTES); //Check Camera Raw window type
+            var cameraRawToolType = this.CheckCameraRawToolType(childrenAttributes); //Check Camera Raw window type
 
-            var activePanel = this.CheckPanelValidity(childrenATTRIBUTES, camerRawToolType, elementNameID);
+            var activePanel = this.CheckPanelValidity(childrenAttributes, cameraRawToolType, elementNameID);
 
             if (!activePanel)
             {
@@ -897,7 +897,7 @@ namespace Zalbevan.PhotoshopPlugin
 
             var index = -1;
 
-            index = GetIndex(childrenATTRIBUTES, elementNameID, camerRawToolType); //obtain control element index
+            index = GetIndex(childrenAttributes, elementNameID, cameraRawToolType); //obtain control element index
 
             if (index == -1)
             {
@@ -910,14 +910,14 @@ namespace Zalbevan.PhotoshopPlugin
         }
 
         //check if element being adjusted is in the active camera raw window
-        private Boolean CheckPanelValidity(List<List<string>> childrenATTRIBUTES, CameraRawToolType camerRawToolType, ControlElements elementNameID)
+        private Boolean CheckPanelValidity(List<List<string>> childrenAttributes, CameraRawToolType cameraRawToolType, ControlElements elementNameID)
         {
-            switch (camerRawToolType)
+            switch (cameraRawToolType)
             {
                 case CameraRawToolType.Standard:
                     if (this.IsBasicControlElement(elementNameID))
                     {
-                        if (this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", 13) != -1)
+                        if (this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", 13) != -1)
                         {
                             return true;
                         }
@@ -930,7 +930,7 @@ namespace Zalbevan.PhotoshopPlugin
                     }
                     return true;
                 case CameraRawToolType.GroupLayout:
-                    if (this.FindConsecutiveAttributes(childrenATTRIBUTES, 0, "check_box_3", 16) == -1)
+                    if (this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", 16) == -1)
                     {
                         this._nativeGui.ShowBalloonTip("ID_NavigateToCameraRawBasic_Title", "ID_NavigateToCameraRawBasic_Text", BalloonTipIcon.Error);
                         Tracer.Error("INVALID CAMERA RAW TOOL SELECTED");
