@@ -263,7 +263,7 @@ namespace Zalbevan.PhotoshopPlugin
         private Int32 FindConsecutiveAttributes(List<List<string>> listOfLists, Int32 attributePosition, String expectedValue, Int32 sizeOfSeries)
         {
             var index = -1;
-            var num = 0;
+            var runLength = 0;
 
             for (var i = 0; i < listOfLists.Count; i++)
             {
@@ -272,22 +272,22 @@ namespace Zalbevan.PhotoshopPlugin
                 if (listOfLists[i].Count == 1 && listOfLists[i][attributePosition] == expectedValue)
                 {
                     index = index == -1 ? i : index;
-                    num++;
+                    runLength++;
                 }
                 else
                 {
                     index = -1;
-                    num = 0;
+                    runLength = 0;
                 }
 
                 // Stopping here means the first complete run wins, even if a longer run follows.
-                if (num == sizeOfSeries)
+                if (runLength == sizeOfSeries)
                 {
                     break;
                 }
             }
 
-            return num == sizeOfSeries ? index : -1;
+            return runLength == sizeOfSeries ? index : -1;
         }
 
         /// <summary>
