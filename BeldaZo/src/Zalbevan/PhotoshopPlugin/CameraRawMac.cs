@@ -218,7 +218,7 @@ namespace Zalbevan.PhotoshopPlugin
 
             this._nativeMethodsMac = new NativeMethodsMac(null);
 
-            this._photoshopApplication.ApplicationActivated += (a, b) => OnPhotoshopActivated();
+            this._photoshopApplication.ApplicationActivated += (sender, e) => OnPhotoshopActivated();
 
             this._accessibilityFeatures = new AXFeatures(this.GetProcessId(this._photoshopApplication), this._cameraRawElementsRelativePath);
         }
