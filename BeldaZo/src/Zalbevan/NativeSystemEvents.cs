@@ -63,9 +63,9 @@ namespace Zalbevan
             };
 
             // Screen lock/unlock via distributed notification center
-            var d = NSDistributedNotificationCenter.DefaultCenter;
-            this._lockedObserver = d.AddObserver(new NSString("com.apple.screenIsLocked"), this.OnScreenLocked);
-            this._unlockedObserver = d.AddObserver(new NSString("com.apple.screenIsUnlocked"), this.OnScreenUnlocked);
+            var center = NSDistributedNotificationCenter.DefaultCenter;
+            this._lockedObserver = center.AddObserver(new NSString("com.apple.screenIsLocked"), this.OnScreenLocked);
+            this._unlockedObserver = center.AddObserver(new NSString("com.apple.screenIsUnlocked"), this.OnScreenUnlocked);
         }
 
         public void StopListening()
@@ -80,9 +80,9 @@ namespace Zalbevan
             this._workspaceObservers = null;
 
             // Distributed notifications
-            var d = NSDistributedNotificationCenter.DefaultCenter;
-            d.RemoveObserver(this._lockedObserver);
-            d.RemoveObserver(this._unlockedObserver);
+            var center = NSDistributedNotificationCenter.DefaultCenter;
+            center.RemoveObserver(this._lockedObserver);
+            center.RemoveObserver(this._unlockedObserver);
 
             this._lockedObserver?.Dispose();
             this._unlockedObserver?.Dispose();
