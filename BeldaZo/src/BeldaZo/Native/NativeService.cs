@@ -23,7 +23,7 @@ public class NativeService : INativeService
 
     private String GetLaunchAgentPlistFullPath()
     {
-        // On macOS, Personal resolves to the home directory, so this gives ~/Library/LaunchAgents.
+        // UserProfile is the home directory, so this gives ~/Library/LaunchAgents.
         var userLaunchAgentDirectoryFullPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "LaunchAgents");
 
         return Path.Combine(userLaunchAgentDirectoryFullPath, _plistFileName);
