@@ -3,7 +3,6 @@ namespace Zalbevan.Overlays
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.Runtime.InteropServices;
 
     using AppKit;
 
@@ -36,7 +35,7 @@ namespace Zalbevan.Overlays
         {
             // Center the overlay horizontally on the primary display
             var size = NSScreen.Screens[0].Frame;
-            var scaleFactor = (NFloat)NSScreen.Screens[0].BackingScaleFactor;
+            var scaleFactor = NSScreen.Screens[0].BackingScaleFactor;
             return new SKPoint((Int32)(size.Width / 2) - (Int32)(this.Size.Width / 2 / scaleFactor), (Single)((Int32)(size.Height * Constants.OverlayMacPositionScalerHeight) - (Int32)(Constants.OverlayMacPositionScalerWidth * this.Size.Height / scaleFactor)));
         }
 
