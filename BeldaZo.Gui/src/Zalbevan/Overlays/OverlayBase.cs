@@ -83,30 +83,30 @@ namespace Zalbevan.Overlays
                 return;
             }
 
-            var s = this.ScaleFactor;
+            var scale = this.ScaleFactor;
             canvas.Clear(SKColors.Transparent);
 
             using (var background = new SKPaint { Color = new SKColor(0x20, 0x20, 0x20, 0xF0), IsAntialias = true })
             {
-                canvas.DrawRoundRect(new SKRect(0, 0, this.Size.Width, this.Size.Height), CornerRadiusInPoints * s, CornerRadiusInPoints * s, background);
+                canvas.DrawRoundRect(new SKRect(0, 0, this.Size.Width, this.Size.Height), CornerRadiusInPoints * scale, CornerRadiusInPoints * scale, background);
             }
 
-            var left = PaddingInPoints * s;
+            var left = PaddingInPoints * scale;
             if (this._primaryIcon != null)
             {
-                var top = (this.Size.Height - PrimaryIconInPoints * s) / 2;
-                canvas.DrawBitmap(this._primaryIcon, new SKRect(left, top, left + PrimaryIconInPoints * s, top + PrimaryIconInPoints * s));
-                left += (PrimaryIconInPoints + PaddingInPoints) * s;
+                var top = (this.Size.Height - PrimaryIconInPoints * scale) / 2;
+                canvas.DrawBitmap(this._primaryIcon, new SKRect(left, top, left + PrimaryIconInPoints * scale, top + PrimaryIconInPoints * scale));
+                left += (PrimaryIconInPoints + PaddingInPoints) * scale;
             }
 
-            var maxWidth = this.Size.Width - left - PaddingInPoints * s;
+            var maxWidth = this.Size.Width - left - PaddingInPoints * scale;
             var hasSecondLine = !String.IsNullOrEmpty(this._secondaryText) || this.GetSecondaryIcon() != null;
 
-            using (var primaryFont = new SKFont(this._typeface, PrimaryFontInPoints * s))
-            using (var secondaryFont = new SKFont(this._typeface, SecondaryFontInPoints * s))
+            using (var primaryFont = new SKFont(this._typeface, PrimaryFontInPoints * scale))
+            using (var secondaryFont = new SKFont(this._typeface, SecondaryFontInPoints * scale))
             using (var textPaint = new SKPaint { Color = SKColors.White, IsAntialias = true })
             {
-                var primaryBaseline = hasSecondLine ? this.Size.Height * 0.45f : (this.Size.Height + PrimaryFontInPoints * s * 0.7f) / 2;
+                var primaryBaseline = hasSecondLine ? this.Size.Height * 0.45f : (this.Size.Height + PrimaryFontInPoints * scale * 0.7f) / 2;
                 canvas.DrawText(Fit(this._primaryText, primaryFont, maxWidth), left, primaryBaseline, primaryFont, textPaint);
 
                 if (hasSecondLine)
@@ -116,13 +116,13 @@ namespace Zalbevan.Overlays
                     var icon = this.GetSecondaryIcon();
                     if (icon != null)
                     {
-                        var top = secondaryBaseline - SecondaryIconInPoints * s * 0.85f;
-                        canvas.DrawBitmap(icon, new SKRect(secondLeft, top, secondLeft + SecondaryIconInPoints * s, top + SecondaryIconInPoints * s));
-                        secondLeft += (SecondaryIconInPoints + PaddingInPoints / 2) * s;
+                        var top = secondaryBaseline - SecondaryIconInPoints * scale * 0.85f;
+                        canvas.DrawBitmap(icon, new SKRect(secondLeft, top, secondLeft + SecondaryIconInPoints * scale, top + SecondaryIconInPoints * scale));
+                        secondLeft += (SecondaryIconInPoints + PaddingInPoints / 2) * scale;
                     }
 
                     textPaint.Color = new SKColor(0xC8, 0xC8, 0xC8);
-                    canvas.DrawText(Fit(this._secondaryText ?? "", secondaryFont, this.Size.Width - secondLeft - PaddingInPoints * s), secondLeft, secondaryBaseline, secondaryFont, textPaint);
+                    canvas.DrawText(Fit(this._secondaryText ?? "", secondaryFont, this.Size.Width - secondLeft - PaddingInPoints * scale), secondLeft, secondaryBaseline, secondaryFont, textPaint);
                 }
             }
 
