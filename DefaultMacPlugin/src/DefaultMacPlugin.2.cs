@@ -49,7 +49,7 @@ namespace Zalbevan.DefaultMacPlugin
 
         public override void Unload() => base.Unload();
 
-        private void ActivateAcivityMonitor() => AppleScript.TryRun("tell application \"Activity Monitor\" to activate");
+        private void ActivateActivityMonitor() => AppleScript.TryRun("tell application \"Activity Monitor\" to activate");
 
         private void ActivateSystemPreferences() => AppleScript.TryRun("tell application \"System Preferences\" to activate");
 
@@ -106,7 +106,7 @@ namespace Zalbevan.DefaultMacPlugin
                     break;
 
                 case CommandNames.OpenActivityMonitor:
-                    ActivateAcivityMonitor();
+                    ActivateActivityMonitor();
                     break;
 
                 // Unknown command names are only traced, so a misspelled name fails quietly.

@@ -12,7 +12,7 @@ namespace Zalbevan.DefaultMacPlugin
     {
         private readonly NativeMac.Native.SystemFeatures SystemFeatures;
 
-        private void ActivateAcivityMonitor()
+        private void ActivateActivityMonitor()
             => AppleScript.TryRun("tell application \"Activity Monitor\" to activate");
 
         private void ActivateSystemPreferences()
@@ -75,7 +75,7 @@ namespace Zalbevan.DefaultMacPlugin
                     this.NativeMethods.SendKeyboardShortcut(VirtualKeyCode.Tab, ModifierKey.Alt);
                     break;
                 case "activityMonitor":
-                    this.ActivateAcivityMonitor();
+                    this.ActivateActivityMonitor();
                     break;
                 case "finder":
                     this.OpenFinderWindow();
