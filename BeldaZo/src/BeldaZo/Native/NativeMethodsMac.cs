@@ -494,25 +494,25 @@ namespace BeldaZo.Native
         {
             // Volume and track keys become system media events. MediaStop has no case and goes out
             // as an ordinary key.
-            switch ((int)virtualKeyCode)
+            switch (virtualKeyCode)
             {
                 // Multimedia keys handled by SendMultimediaKey().
-                case (int)VirtualKeyCode.VolumeUp:
+                case VirtualKeyCode.VolumeUp:
                     this.SendMultimediaKey(NX_KEYTYPE.SOUND_UP);
                     break;
-                case (int)VirtualKeyCode.VolumeDown:
+                case VirtualKeyCode.VolumeDown:
                     this.SendMultimediaKey(NX_KEYTYPE.SOUND_DOWN);
                     break;
-                case (int)VirtualKeyCode.VolumeMute:
+                case VirtualKeyCode.VolumeMute:
                     this.SendMultimediaKey(NX_KEYTYPE.MUTE);
                     break;
-                case (int)VirtualKeyCode.MediaPlayPause:
+                case VirtualKeyCode.MediaPlayPause:
                     this.SendMultimediaKey(NX_KEYTYPE.PLAY);
                     break;
-                case (int)VirtualKeyCode.MediaNextTrack:
+                case VirtualKeyCode.MediaNextTrack:
                     this.SendMultimediaKey(NX_KEYTYPE.NEXT);
                     break;
-                case (int)VirtualKeyCode.MediaPrevTrack:
+                case VirtualKeyCode.MediaPrevTrack:
                     this.SendMultimediaKey(NX_KEYTYPE.PREVIOUS);
                     break;
                 default:
@@ -770,29 +770,29 @@ namespace BeldaZo.Native
             // case here, so it reaches the default and sends nothing.
             if (this.IsVirtualKeyMultimediaKey(virtualKeyCode) && isPressed)
             {
-                switch ((int)virtualKeyCode)
+                switch (virtualKeyCode)
                 {
                     // Unmapped keys.
                     default:
                         return;
 
                     // Multimedia keys mapped to Mac function keys.
-                    case (int)VirtualKeyCode.VolumeUp:
+                    case VirtualKeyCode.VolumeUp:
                         this.SendMultimediaKey(NX_KEYTYPE.SOUND_UP);
                         break;
-                    case (int)VirtualKeyCode.VolumeDown:
+                    case VirtualKeyCode.VolumeDown:
                         this.SendMultimediaKey(NX_KEYTYPE.SOUND_DOWN);
                         break;
-                    case (int)VirtualKeyCode.VolumeMute:
+                    case VirtualKeyCode.VolumeMute:
                         this.SendMultimediaKey(NX_KEYTYPE.MUTE);
                         break;
-                    case (int)VirtualKeyCode.MediaPlayPause:
+                    case VirtualKeyCode.MediaPlayPause:
                         this.SendMultimediaKey(NX_KEYTYPE.PLAY);
                         break;
-                    case (int)VirtualKeyCode.MediaNextTrack:
+                    case VirtualKeyCode.MediaNextTrack:
                         this.SendMultimediaKey(NX_KEYTYPE.NEXT);
                         break;
-                    case (int)VirtualKeyCode.MediaPrevTrack:
+                    case VirtualKeyCode.MediaPrevTrack:
                         this.SendMultimediaKey(NX_KEYTYPE.PREVIOUS);
                         break;
                 }
