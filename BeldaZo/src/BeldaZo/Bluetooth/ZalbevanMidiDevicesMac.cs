@@ -251,8 +251,7 @@ namespace BeldaZo.Bluetooth {
             }
         }
 
-        private static IEnumerable<MidiEndpoint> GetDestinationsForDevice(MidiDevice source) { 
-            MidiDevice device = source;
+        private static IEnumerable<MidiEndpoint> GetDestinationsForDevice(MidiDevice device) { 
             for (int i = 0; i < device.EntityCount; i++)
             {
                 MidiEntity entity = device.GetEntity(i);
