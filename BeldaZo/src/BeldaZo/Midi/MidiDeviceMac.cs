@@ -213,17 +213,17 @@ namespace BeldaZo.Midi
         /// Returns false when the port type is neither In nor Out or creation returned null;
         /// Connect turns false into an exception.
         /// </summary>
-        private Boolean CreateMidiPort(MidiClient cl, ZalbevanMidiDevicesMac.MidiPortType porttype, out MidiPort port)
+        private Boolean CreateMidiPort(MidiClient client, ZalbevanMidiDevicesMac.MidiPortType porttype, out MidiPort port)
         {
             port = null;
 
             switch (porttype)
             {
                 case ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeIn:
-                    port = cl.CreateInputPort("InputPort");
+                    port = client.CreateInputPort("InputPort");
                     break;
                 case ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeOut:
-                    port = cl.CreateOutputPort("OutPort");
+                    port = client.CreateOutputPort("OutPort");
                     break;
             }
             return port != null;
