@@ -72,7 +72,7 @@ namespace BeldaZo.Native
 
         private readonly NSString iconFileKey;
 
-        private readonly NSString bundleNameKey;
+        private readonly NSString bundleShortVersionKey;
 
         private readonly NSString bundleDisplayNameKey;
 
@@ -86,7 +86,7 @@ namespace BeldaZo.Native
             // The keys are held as NSString so they can look up entries in bundle info
             // dictionaries.
             this.iconFileKey = new NSString(ApplicationBundleIconFileKey);
-            this.bundleNameKey = new NSString(ApplicationBundleVersionKey);
+            this.bundleShortVersionKey = new NSString(ApplicationBundleVersionKey);
             this.bundleDisplayNameKey = new NSString(ApplicationBundleDisplayNameKey);
             // The queue starts with the object, so events enqueued from then on are posted in
             // order on its own thread.
@@ -479,8 +479,8 @@ namespace BeldaZo.Native
 
         public void SendKeyboardShortcut(Char keyChar, ModifierKey modifierKeys = ModifierKey.None)
         {
-            var lower = Char.IsUpper(keyChar);
-            if (lower)
+            var isUpper = Char.IsUpper(keyChar);
+            if (isUpper)
             {
                 Char.ToLower(keyChar);
             }
@@ -494,25 +494,25 @@ namespace BeldaZo.Native
         {
             // Volume and track keys become system media events. MediaStop has no case and goes out
             // as an ordinary key.
-            switch ((int)virtualKeyCode)
+            switch (virtualKeyCode)
             {
                 // Multimedia keys handled by SendMultimediaKey().
-                case (int)VirtualKeyCode.VolumeUp:
+                case VirtualKeyCode.VolumeUp:
                     this.SendMultimediaKey(NX_KEYTYPE.SOUND_UP);
                     break;
-                case (int)VirtualKeyCode.VolumeDown:
+                case VirtualKeyCode.VolumeDown:
                     this.SendMultimediaKey(NX_KEYTYPE.SOUND_DOWN);
                     break;
-                case (int)VirtualKeyCode.VolumeMute:
+                case VirtualKeyCode.VolumeMute:
                     this.SendMultimediaKey(NX_KEYTYPE.MUTE);
                     break;
-                case (int)VirtualKeyCode.MediaPlayPause:
+                case VirtualKeyCode.MediaPlayPause:
                     this.SendMultimediaKey(NX_KEYTYPE.PLAY);
                     break;
-                case (int)VirtualKeyCode.MediaNextTrack:
+                case VirtualKeyCode.MediaNextTrack:
                     this.SendMultimediaKey(NX_KEYTYPE.NEXT);
                     break;
-                case (int)VirtualKeyCode.MediaPrevTrack:
+                case VirtualKeyCode.MediaPrevTrack:
                     this.SendMultimediaKey(NX_KEYTYPE.PREVIOUS);
                     break;
                 default:
@@ -525,9 +525,9 @@ namespace BeldaZo.Native
         {
             // Posts at once on the caller's thread, bypassing keyEventQueue. It is not ordered
             // against events still waiting in that queue.
-            using (var ke = new KeyEvent(key.VirtualKeyCode, key.ModifierKey))
+            using (var keyEvent = new KeyEvent(key.VirtualKeyCode, key.ModifierKey))
             {
-                ke.Post();
+                keyEvent.Post();
             }
         }
 
@@ -612,9 +612,9 @@ namespace BeldaZo.Native
         {
             // Each event is disposed as it is posted, which is why the list is cleared afterwards
             // instead of reused.
-            foreach (var ke in this.keyEvents)
+            foreach (var keyEvent in this.keyEvents)
             {
-                this.SendKeyboardShortcut(ke);
+                this.SendKeyboardShortcut(keyEvent);
             }
             this.keyEvents.Clear();
         }
@@ -749,7 +749,7 @@ namespace BeldaZo.Native
             // data1 puts the key type in the upper 16 bits and the down/up code in the low bits.
             // For example, PLAY (16) pressed gives (16 << 16) | 0xa00 = 0x100A00. The same down/up
             // code is also used as the modifier flags.
-            var data1 = (IntPtr)(UInt32)((key << 0x10) | (isDown ? NX_KEYDOWN : NX_KEYUP));
+            var data1 = (IntPtr)((key << 0x10) | (isDown ? NX_KEYDOWN : NX_KEYUP));
 
             var evt = NSEvent.OtherEvent(
                 NSEventType.SystemDefined,
@@ -770,29 +770,29 @@ namespace BeldaZo.Native
             // case here, so it reaches the default and sends nothing.
             if (this.IsVirtualKeyMultimediaKey(virtualKeyCode) && isPressed)
             {
-                switch ((int)virtualKeyCode)
+                switch (virtualKeyCode)
                 {
                     // Unmapped keys.
                     default:
                         return;
 
                     // Multimedia keys mapped to Mac function keys.
-                    case (int)VirtualKeyCode.VolumeUp:
+                    case VirtualKeyCode.VolumeUp:
                         this.SendMultimediaKey(NX_KEYTYPE.SOUND_UP);
                         break;
-                    case (int)VirtualKeyCode.VolumeDown:
+                    case VirtualKeyCode.VolumeDown:
                         this.SendMultimediaKey(NX_KEYTYPE.SOUND_DOWN);
                         break;
-                    case (int)VirtualKeyCode.VolumeMute:
+                    case VirtualKeyCode.VolumeMute:
                         this.SendMultimediaKey(NX_KEYTYPE.MUTE);
                         break;
-                    case (int)VirtualKeyCode.MediaPlayPause:
+                    case VirtualKeyCode.MediaPlayPause:
                         this.SendMultimediaKey(NX_KEYTYPE.PLAY);
                         break;
-                    case (int)VirtualKeyCode.MediaNextTrack:
+                    case VirtualKeyCode.MediaNextTrack:
                         this.SendMultimediaKey(NX_KEYTYPE.NEXT);
                         break;
-                    case (int)VirtualKeyCode.MediaPrevTrack:
+                    case VirtualKeyCode.MediaPrevTrack:
                         this.SendMultimediaKey(NX_KEYTYPE.PREVIOUS);
                         break;
                 }
@@ -858,9 +858,9 @@ namespace BeldaZo.Native
             var (eventBtnDown, _) = this.GetCGEventTypeUpdDown(mouseButton);
 
             // A fresh event is created only to read the cursor position and is released at once.
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             var evt = NativeMac.CGEventCreateMouseEvent(IntPtr.Zero, eventBtnDown, pt, cgMouseButton);
             NativeMac.CGEventPost(CGEventTapLocation.HID, evt);
@@ -872,9 +872,9 @@ namespace BeldaZo.Native
             var cgMouseButton = this.GetCGMouseButton(mouseButton);
             var (_, eventBtnUp) = this.GetCGEventTypeUpdDown(mouseButton);
 
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             var evt = NativeMac.CGEventCreateMouseEvent(IntPtr.Zero, eventBtnUp, pt, cgMouseButton);
             NativeMac.CGEventPost(CGEventTapLocation.HID, evt);
@@ -888,9 +888,9 @@ namespace BeldaZo.Native
                 // The throwaway event exists only to read the cursor position and is released
                 // straight away. The offset is in global display points, where a positive dy moves
                 // the cursor down.
-                var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-                var pt = NativeMac.CGEventGetLocation(pwrEvt);
-                NativeMac.CFReleaseWithCheck(pwrEvt);
+                var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+                var pt = NativeMac.CGEventGetLocation(locationEvent);
+                NativeMac.CFReleaseWithCheck(locationEvent);
 
                 var newPt = new NativeMac.CGPoint(pt.x, pt.y);
                 newPt.x += dx;
@@ -947,9 +947,9 @@ namespace BeldaZo.Native
             var cgMouseButton = this.GetCGMouseButton(mouseButton);
             var (eventBtnDown, eventBtnUp) = this.GetCGEventTypeUpdDown(mouseButton);
 
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             // Down and up share the point read once above, so a cursor moved in between doesn't
             // split the click.
@@ -967,9 +967,9 @@ namespace BeldaZo.Native
             var cgMouseButton = this.GetCGMouseButton(mouseButton);
             var (eventBtnDown, eventBtnUp) = this.GetCGEventTypeUpdDown(mouseButton);
 
-            var pwrEvt = NativeMac.CGEventCreate(IntPtr.Zero);
-            var pt = NativeMac.CGEventGetLocation(pwrEvt);
-            NativeMac.CFReleaseWithCheck(pwrEvt);
+            var locationEvent = NativeMac.CGEventCreate(IntPtr.Zero);
+            var pt = NativeMac.CGEventGetLocation(locationEvent);
+            NativeMac.CFReleaseWithCheck(locationEvent);
 
             // One event is reused for all four posts and only its type changes. Every down and up
             // therefore carries click state 2 at the same point.
@@ -1017,27 +1017,27 @@ namespace BeldaZo.Native
             var lines = stdout.Split('\n');
             foreach (var line in lines)
             {
-                var segs = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 // Only rows that split into exactly 16 fields are used, so headers and rows in
                 // other layouts are skipped. Field 8 is compared with the process ID. The text
                 // after the first '.' of field 3 is read as the port.
-                if (segs.Length != 16)
+                if (fields.Length != 16)
                 {
                     continue;
                 }
 
                 // A 16-field row with a non-numeric field 8 throws instead of being skipped, so
                 // one such row fails the whole call.
-                if (!Int32.TryParse(segs[8], out var startPort))
+                if (!Int32.TryParse(fields[8], out var rowProcessId))
                 {
                     throw new FormatException();
                 }
-                if (startPort != app.ProcessIdentifier)
+                if (rowProcessId != app.ProcessIdentifier)
                 {
                     continue;
                 }
-                var index = segs[3].IndexOf(".");
-                if (!Int32.TryParse(segs[3].Remove(0, index + 1), out var port))
+                var index = fields[3].IndexOf(".");
+                if (!Int32.TryParse(fields[3].Remove(0, index + 1), out var port))
                 {
                     throw new FormatException();
                 }
@@ -1184,7 +1184,7 @@ namespace BeldaZo.Native
         {
             try
             {
-                NativeProcess res = null;
+                NativeProcess activeProcess = null;
 
                 // For the sake of consistent output, we will get app details on main threads.
                 this.RunOnMainThread(() =>
@@ -1193,14 +1193,14 @@ namespace BeldaZo.Native
                     // is returned.
                     var app = NSWorkspace.SharedWorkspace.FrontmostApplication;
                     var executableName = app.ExecutableUrl?.AbsoluteString;
-                    res = new NativeProcess(app.ProcessIdentifier, -1, app.BundleIdentifier, executableName);
+                    activeProcess = new NativeProcess(app.ProcessIdentifier, -1, app.BundleIdentifier, executableName);
                 });
-                if (res == null)
+                if (activeProcess == null)
                 {
                     Tracer.Error("Error getting Active Process.");
                 }
 
-                return res;
+                return activeProcess;
             }
             catch (Exception e)
             {
@@ -1217,19 +1217,19 @@ namespace BeldaZo.Native
         {
             try
             {
-                String res = null;
+                String activeProcessName = null;
 
                 // For the sake of consistent output, we will get app details on main threads.
                 this.RunOnMainThread(() =>
                 {
-                    res = NSWorkspace.SharedWorkspace.FrontmostApplication.BundleIdentifier;
+                    activeProcessName = NSWorkspace.SharedWorkspace.FrontmostApplication.BundleIdentifier;
                 });
-                if (res == null)
+                if (activeProcessName == null)
                 {
                     Tracer.Error("Error getting Active Process name.");
                 }
 
-                return res;
+                return activeProcessName;
             }
             catch (Exception e)
             {
@@ -1398,7 +1398,7 @@ namespace BeldaZo.Native
             {
                 // Recursion stops past level 3. /Applications is level 0, so /Applications/A/B/C
                 // at level 3 is still searched. Bundles are never descended into.
-                if (level > 3)
+                if (level > MaxFolderSearchLevel)
                 {
                     return false;
                 }
@@ -1458,7 +1458,7 @@ namespace BeldaZo.Native
         {
             try
             {
-                if (level > 3)
+                if (level > MaxFolderSearchLevel)
                 {
                     return false;
                 }
@@ -1500,9 +1500,9 @@ namespace BeldaZo.Native
             {
                 var bundle = new NSBundle(applicationPath);
 
-                var windowTitleKey = bundle.BundleIdentifier;
+                var bundleIdentifier = bundle.BundleIdentifier;
                 // A bundle identifier is required; bundles without one are skipped.
-                if (windowTitleKey.IsNullOrEmpty())
+                if (bundleIdentifier.IsNullOrEmpty())
                 {
                     Tracer.Warning($"Cannot get application details: {applicationPath}, empty window title");
                     return null;
@@ -1516,22 +1516,22 @@ namespace BeldaZo.Native
                     return null;
                 }
 
-                if (!applicationDictionary.TryGetValue(this.bundleNameKey, out var cFBundleShortVersionString))
+                if (!applicationDictionary.TryGetValue(this.bundleShortVersionKey, out var cFBundleShortVersionString))
                 {
-                    Tracer.Warning($"ERROR: Can not get CFBundleShortVersionString value: {this.bundleNameKey}");
+                    Tracer.Warning($"ERROR: Can not get CFBundleShortVersionString value: {this.bundleShortVersionKey}");
                     return null;
                 }
 
-                if (!applicationDictionary.TryGetValue(this.bundleDisplayNameKey, out var cFBundleVersion))
+                if (!applicationDictionary.TryGetValue(this.bundleDisplayNameKey, out var cFBundleDisplayName))
                 {
-                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleShortVersionString {this.bundleNameKey} value: {cFBundleShortVersionString}");
-                    // When the bundleDisplayNameKey entry is missing, the bundleNameKey value
-                    // stands in for it.
-                    cFBundleVersion = cFBundleShortVersionString;
+                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleShortVersionString {this.bundleShortVersionKey} value: {cFBundleShortVersionString}");
+                    // When the bundleDisplayNameKey entry is missing, the bundleShortVersionKey
+                    // value stands in for it.
+                    cFBundleDisplayName = cFBundleShortVersionString;
                 }
 
-                var windowClassName = cFBundleVersion.Description;
-                var friendlyApplicationName = cFBundleShortVersionString.Description;
+                var displayName = cFBundleDisplayName.Description;
+                var shortVersion = cFBundleShortVersionString.Description;
 
                 // A missing icon doesn't reject the application; iconBytes may then be null.
                 if (!this.TryGetApplicationIcon(bundle, out var iconBytes))
@@ -1541,15 +1541,15 @@ namespace BeldaZo.Native
                 }
 
                 String value;
-                // The bundleDisplayNameKey value is preferred, and the bundleNameKey value is the
-                // fallback.
-                if (!String.IsNullOrEmpty(windowClassName))
+                // The bundleDisplayNameKey value is preferred, and the bundleShortVersionKey value
+                // is the fallback.
+                if (!String.IsNullOrEmpty(displayName))
                 {
-                    value = windowClassName;
+                    value = displayName;
                 }
-                else if (!String.IsNullOrEmpty(friendlyApplicationName))
+                else if (!String.IsNullOrEmpty(shortVersion))
                 {
-                    value = friendlyApplicationName;
+                    value = shortVersion;
                 }
                 else
                 {
@@ -1558,7 +1558,7 @@ namespace BeldaZo.Native
                 }
 
                 var fileName = bundle.BundlePath;
-                return new NativeApplication(value, String.Empty, windowTitleKey, iconBytes, fileName, value,
+                return new NativeApplication(value, String.Empty, bundleIdentifier, iconBytes, fileName, value,
                     fileName + "/Contents/Info.plist");
             }
             catch (Exception ex)
@@ -1904,18 +1904,17 @@ namespace BeldaZo.Native
 
         public String ClipboardGetText()
         {
-            String res = null;
+            String text = null;
             this.RunOnMainThread(() =>
             {
-                res = NSPasteboard.GeneralPasteboard.GetStringForType(NSPasteboard.NSPasteboardTypeString);
+                text = NSPasteboard.GeneralPasteboard.GetStringForType(NSPasteboard.NSPasteboardTypeString);
             });
-            return res;
+            return text;
         }
 
         private NSRunningApplication GetFinderApplication()
         {
-            var finder = NSRunningApplication.GetRunningApplications("com.apple.finder").FirstOrDefault();
-            return finder;
+            return NSRunningApplication.GetRunningApplications("com.apple.finder").FirstOrDefault();
         }
 
         public void ClipboardClear() => this.RunOnMainThread(() => NSPasteboard.GeneralPasteboard.ClearContents());
@@ -1997,8 +1996,8 @@ namespace BeldaZo.Native
         {
             try
             {
-                var p = Process.GetCurrentProcess();
-                Tracer.Trace($"FreeUnusedProcessMemory called! Memory used: {p.WorkingSet64 / (1024 * 1024)} MB");
+                var process = Process.GetCurrentProcess();
+                Tracer.Trace($"FreeUnusedProcessMemory called! Memory used: {process.WorkingSet64 / (1024 * 1024)} MB");
 
                 var gcStopwatch = System.Environment.TickCount64;
 
@@ -2008,11 +2007,11 @@ namespace BeldaZo.Native
                 GC.WaitForPendingFinalizers();
                 // Process values are snapshots, so Refresh is needed for WorkingSet64 to show the
                 // figure after collection. Megabytes are whole numbers from integer division.
-                p.Refresh();
+                process.Refresh();
 
                 gcStopwatch = Environment.TickCount64 - gcStopwatch;
 
-                Tracer.Trace($"Garbage collection finished! Memory used: {p.WorkingSet64 / (1024 * 1024)} MB. Process took: {gcStopwatch} miliseconds");
+                Tracer.Trace($"Garbage collection finished! Memory used: {process.WorkingSet64 / (1024 * 1024)} MB. Process took: {gcStopwatch} miliseconds");
             }
             catch (Exception ex)
             {
@@ -2028,9 +2027,9 @@ namespace BeldaZo.Native
         {
             // Events added but never sent are disposed here. The queue is stopped before it is
             // disposed.
-            foreach (var ke in this.keyEvents)
+            foreach (var keyEvent in this.keyEvents)
             {
-                ke.Dispose();
+                keyEvent.Dispose();
             }
             this.temporaryDirectory.Dispose();
             this.keyEventQueue?.Stop();
