@@ -268,14 +268,14 @@ namespace Zalbevan.Tests.Cloud
             var webExtensionEvents = ListedEventSource(eventSources, "WebExtension___Default")["Events"].Select(item => item.Value<String>("Name")).ToArray();
 
             // The browser starts the 004 host, which attaches to the service's channel of the Chrome extension.
-            using var host = Tests.Host004.NativeMessagingHostTests.StartHost();
+            using var host = Tests.NativeMessagingHost.NativeMessagingHostTests.StartHost();
             try
             {
                 var browser = host.StandardInput.BaseStream;
-                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"TabActivated\",\"Parameters\":{\"pageUrl\":\"https://example.test/\",\"pageTitle\":\"Example\"}}");
-                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"CursorChanged\",\"Parameters\":{\"cursor\":\"Zoom-In\"}}");
-                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"TabUrlChanged\",\"Parameters\":{\"pageUrl\":\"https://example.test/next\",\"pageTitle\":\"Next\"}}");
-                Tests.Host004.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"PageLoaded\",\"Parameters\":{\"tabId\":\"7\"}}");
+                Tests.NativeMessagingHost.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"TabActivated\",\"Parameters\":{\"pageUrl\":\"https://example.test/\",\"pageTitle\":\"Example\"}}");
+                Tests.NativeMessagingHost.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"CursorChanged\",\"Parameters\":{\"cursor\":\"Zoom-In\"}}");
+                Tests.NativeMessagingHost.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"TabUrlChanged\",\"Parameters\":{\"pageUrl\":\"https://example.test/next\",\"pageTitle\":\"Next\"}}");
+                Tests.NativeMessagingHost.NativeMessagingHostTests.WriteFrame(browser, "{\"Name\":\"PageLoaded\",\"Parameters\":{\"tabId\":\"7\"}}");
 
                 // Each frame raises its event of the web extension's event source, which lists it.
                 foreach (var eventName in new[] { "TabActivated", "Tab_Cursor_zoomIn", "TabUrlChanged" })
@@ -292,7 +292,7 @@ namespace Zalbevan.Tests.Cloud
                 // The plugin's message goes back to the browser as a frame.
                 var actionName = this._service.Call("getPluginActions", new { pluginName = "ChromeExtension" })["PluginActionModels"].Single().Value<String>("Name");
                 Assert.True((Boolean)this._service.Call("runPluginAction", new { actionName }));
-                var frame = System.Threading.Tasks.Task.Run(() => Tests.Host004.NativeMessagingHostTests.ReadFrame(host.StandardOutput.BaseStream));
+                var frame = System.Threading.Tasks.Task.Run(() => Tests.NativeMessagingHost.NativeMessagingHostTests.ReadFrame(host.StandardOutput.BaseStream));
                 Assert.True(frame.Wait(TimeSpan.FromSeconds(20)), "no frame to the browser");
                 Assert.Equal("ReloadTab", JObject.Parse(frame.Result).Value<String>("Name"));
             }

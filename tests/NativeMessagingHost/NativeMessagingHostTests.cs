@@ -1,4 +1,4 @@
-namespace Zalbevan.Tests.Host004
+namespace Zalbevan.Tests.NativeMessagingHost
 {
     using System;
     using System.Collections.Concurrent;

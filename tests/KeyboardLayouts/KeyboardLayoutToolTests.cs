@@ -1,4 +1,4 @@
-namespace Zalbevan.Tests.Tool002
+namespace Zalbevan.Tests.KeyboardLayouts
 {
     using System;
     using System.Diagnostics;
