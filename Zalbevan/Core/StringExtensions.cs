@@ -297,9 +297,9 @@ namespace Zalbevan
                 return first == null && second == null;
             }
 
-            var a = first.Select(s => s?.ToUpperInvariant()).OrderBy(s => s, StringComparer.Ordinal);
-            var b = second.Select(s => s?.ToUpperInvariant()).OrderBy(s => s, StringComparer.Ordinal);
-            return a.SequenceEqual(b);
+            var firstSorted = first.Select(s => s?.ToUpperInvariant()).OrderBy(s => s, StringComparer.Ordinal);
+            var secondSorted = second.Select(s => s?.ToUpperInvariant()).OrderBy(s => s, StringComparer.Ordinal);
+            return firstSorted.SequenceEqual(secondSorted);
         }
     }
 
