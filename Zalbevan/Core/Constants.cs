@@ -36,7 +36,7 @@ namespace Zalbevan
 
         // Files and settings sections
         // A developer plugin's link file in the plugins folder (it names the plugin's folder): the plugin manager loads
-        // the "*.lplug" links at its start (PluginManager.5.cs), its other copy the "*.lplug4" ones (PluginManager.5.2.cs).
+        // the "*.lplug" links at its start, and its copy left out of the build the "*.lplug4" ones.
         public const String DEVICE_LINK_FILE_EXTENSION = ".lplug";
         public const String HIDDEN_DEVICE_LINK_FILE_EXTENSION = ".lplug4";
         public const String ForceDevModeFileName = "ForceDevMode";
