@@ -281,7 +281,7 @@ namespace AppKit
         private NSEvent(NSEventType type, NSEventModifierMask flags, Int16 subtype, IntPtr data1, IntPtr data2)
         {
             this.Type = type;
-            var cgEvent = new CGEvent(type, (Int64)flags, subtype, (Int64)data1, (Int64)data2);
+            var cgEvent = new CGEvent(type, (Int64)flags, subtype, data1, data2);
             this.CGEvent = cgEvent.Handle;
         }
 

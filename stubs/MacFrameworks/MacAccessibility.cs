@@ -220,7 +220,7 @@ namespace MacFrameworks
                 {
                     JsonValueKind.String => value.GetString(),
                     JsonValueKind.Number => value.TryGetInt32(out var number) ? number : value.GetDouble(),
-                    _ => (Object)value.GetBoolean(),
+                    _ => value.GetBoolean(),
                 }, attribute.Item2);
             }
 
