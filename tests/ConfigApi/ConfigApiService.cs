@@ -68,10 +68,10 @@ namespace Zalbevan.Tests.ConfigApi
                 UseShellExecute = false,
             };
             startInfo.ArgumentList.Add(Path.Combine(hostDirectory, "ZalbevanService.dll"));
-            startInfo.Environment["ZALBEVAN_DATA_DIRECTORY"] = this.DataDirectory;
+            startInfo.Environment[Tracer.DataDirectoryVariable] = this.DataDirectory;
             startInfo.Environment[Helpers.TempDirectoryVariable] = this.TempDirectory;
             startInfo.Environment[Helpers.CommonDataDirectoryVariable] = Path.Combine(this.RootDirectory, "common");
-            startInfo.Environment["ZALBEVAN_NATIVE_SERVICE_PORT"] = FreePort().ToString();
+            startInfo.Environment[global::BeldaZo.Native.NativeServiceWebSocketMessageHandler.PortVariable] = FreePort().ToString();
             foreach (var variable in environment ?? new Dictionary<String, String>())
             {
                 startInfo.Environment[variable.Key] = variable.Value;

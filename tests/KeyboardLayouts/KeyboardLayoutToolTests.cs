@@ -158,7 +158,7 @@ namespace Zalbevan.Tests.KeyboardLayouts
             };
             startInfo.Environment["ZALBEVAN_KBDLAYOUT_URL"] = this._siteAddress;
             startInfo.Environment["MONO_REGISTRY_PATH"] = Path.Combine(this._directoryPath, "registry");
-            startInfo.Environment["ZALBEVAN_DATA_DIRECTORY"] = Path.Combine(this._directoryPath, "data");
+            startInfo.Environment[Tracer.DataDirectoryVariable] = Path.Combine(this._directoryPath, "data");
 
             using (var process = Process.Start(startInfo))
             {
