@@ -52,7 +52,7 @@ namespace Zalbevan
         /// </summary>
         public static IEnumerable<String> EnumerateProfileFileNames(DeviceType deviceType, String templateName = null)
         {
-            var baseName = String.IsNullOrEmpty(templateName) ? "Default" : templateName;
+            var baseName = String.IsNullOrEmpty(templateName) ? CommonStrings.DefaultProfileFileName : templateName;
             if (deviceType != DeviceType.None)
             {
                 yield return $"{baseName}_{deviceType}{PluginPackage.ProfileFileExtension}";
