@@ -1,4 +1,4 @@
-namespace Zalbevan.Tests.Tool002
+namespace Zalbevan.Tests.KeyboardLayouts
 {
     using System;
     using System.Diagnostics;
@@ -158,7 +158,7 @@ namespace Zalbevan.Tests.Tool002
             };
             startInfo.Environment["ZALBEVAN_KBDLAYOUT_URL"] = this._siteAddress;
             startInfo.Environment["MONO_REGISTRY_PATH"] = Path.Combine(this._directoryPath, "registry");
-            startInfo.Environment["ZALBEVAN_DATA_DIRECTORY"] = Path.Combine(this._directoryPath, "data");
+            startInfo.Environment[Tracer.DataDirectoryVariable] = Path.Combine(this._directoryPath, "data");
 
             using (var process = Process.Start(startInfo))
             {
