@@ -139,7 +139,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Combine((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Combine(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
@@ -150,7 +150,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Remove((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Remove(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
@@ -168,7 +168,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Combine((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Combine(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
@@ -179,7 +179,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Remove((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Remove(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
