@@ -502,11 +502,11 @@ namespace EvteFen
                 }
 
                 // Final fallback: try to construct ZalbevanMessageRequest from fragmented data
-                var request2 = GetZalbevanMessageFallback(message);
+                var fallbackRequest = GetZalbevanMessageFallback(message);
                 
-                if (request2 != null)
+                if (fallbackRequest != null)
                 {
-                    if (!TryPreProcessRequest(request2, out var fallbackResponse2))
+                    if (!TryPreProcessRequest(fallbackRequest, out var emergencyResponse))
                     {
                         Log.Error($"[GarlanixLocalClient.SendMessage] Emergency fallback ProcessRequest failed - EventBridge message dropped");
                     }
@@ -668,11 +668,11 @@ namespace EvteFen
             try
             {
                 // Pass the request through directly
-                if (TrySerializeMessage(request, out var str))
+                if (TrySerializeMessage(request, out var serialized))
                 {
                     // Every subscriber of MessageReceived gets these bytes, including
                     // OnMessageReceived, which decodes them again.
-                    var bytes = Encoding.UTF8.GetBytes(str);
+                    var bytes = Encoding.UTF8.GetBytes(serialized);
                     // A local snapshot, so an unsubscribe on another thread cannot change the
                     // delegate between the null check and the call.
                     var eventHandler = MessageReceivedEventHandler;
