@@ -315,7 +315,7 @@ namespace EvteFen
         {
             try
             {
-                // The client attaches to the service's channel of this browser (browserName was read nowhere).
+                // The client attaches to the service's channel of this browser.
                 ChannelName = WebExtensionPlugin.GetChannelName(browserName);
 
                 // When already connected, base.Connect is skipped, but the watchdog start is still
@@ -436,14 +436,14 @@ namespace EvteFen
 
             try
             {
-                // STEP 1: Validate input message
+                // Validate input message
                 if (message == null || message.Length == 0)
                 {
                     Log.Error("[GarlanixLocalClient.SendMessage] Received null or empty message - returning without processing");
                     return;
                 }
                 
-                // STEP 2: Convert bytes to string for analysis and processing
+                // Convert bytes to string for analysis and processing
                 String messageString;
                 // Encoding.UTF8 turns invalid byte sequences into U+FFFD rather than throwing, so
                 // such text moves on to the JSON check.
@@ -462,7 +462,7 @@ namespace EvteFen
                     return;
                 }
                 
-                // STEP 3: Simple JSON validation
+                // Simple JSON validation
                 if (!IsValidJsonStructure(messageString))
                 {
                     // Math.Min keeps Substring in range. A 20-character message is logged whole,
@@ -471,7 +471,7 @@ namespace EvteFen
                     return; // Drop invalid EventBridge messages (prevents garbled/accumulated data)
                 }
                 
-                // STEP 4: Process message with timeout protection
+                // Process message with timeout protection
                 if (TryDeserializeMessage(messageString, out request))
                 {
                     // Use timeout protection to detect slow processing
@@ -488,7 +488,7 @@ namespace EvteFen
                     return;
                 }
 
-                // STEP 5: Deserialization failed - try escape sequence processing as fallback
+                // Deserialization failed - try escape sequence processing as fallback
                 String processedMessage = ProcessEscapedJson(messageString);
                 
                 // A null from ProcessEscapedJson skips straight to the raw-byte fallback.
@@ -941,20 +941,20 @@ namespace EvteFen
 
             try
             {
-                // Plan A: Synchronous Exit (preferred for clean shutdown)
+                // First a synchronous Exit (preferred for clean shutdown)
                 System.Environment.Exit(0);
             }
             catch (Exception)
             {
                 try
                 {
-                    // Plan B: Immediate kill
+                    // Then an immediate kill
                     var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
                     currentProcess.Kill();
                 }
                 catch
                 {
-                    // Plan C: Last resort
+                    // Last resort
                     Environment.FailFast("[GarlanixLocalClient.TerminateImmediately] Emergency termination");
                 }
             }
