@@ -277,7 +277,7 @@ namespace EvteFen
                     Log.Error(ReadException, "AsyncNativeMessagingHandler: Error reading from Chrome stream");
                     try
                     {
-                        await Task.Delay(100, cancellationToken);
+                        await Task.Delay(ConnectionResilienceConstants.RetryIntervals.RetryDelayMs, cancellationToken);
                     }
                     catch (OperationCanceledException)
                     {

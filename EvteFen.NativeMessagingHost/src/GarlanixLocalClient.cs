@@ -696,7 +696,7 @@ namespace EvteFen
         private Boolean TryPreProcessRequestWithTimeout(ZalbevanMessageRequest request, out object response)
         {
             // 5 s is compared with wall-clock time measured using DateTime.UtcNow.
-            var processingTimeout = TimeSpan.FromSeconds(5); // 5 second timeout for message processing
+            var processingTimeout = TimeSpan.FromSeconds(ConnectionResilienceConstants.Timeouts.SendMessageSeconds); // 5 second timeout for message processing
             var startTime = DateTime.UtcNow;
             
             try
