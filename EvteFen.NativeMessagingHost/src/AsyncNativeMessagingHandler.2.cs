@@ -657,7 +657,7 @@ namespace EvteFen
             {
                 await foreach (var Message in this._outgoingReader.ReadAllAsync(cancellationToken))
                 {
-                    var StartTime = Stopwatch.StartNew();
+                    var HandlingStopwatch = Stopwatch.StartNew();
 
                     try
                     {
@@ -673,7 +673,7 @@ namespace EvteFen
                     }
                     finally
                     {
-                        StartTime.Stop();
+                        HandlingStopwatch.Stop();
                     }
                 }
             }

@@ -680,7 +680,7 @@ namespace EvteFen
                 // read, or throws when the token is cancelled.
                 await foreach (var message in this._messageReader.ReadAllAsync(cancellationToken))
                 {
-                    var startTime = Stopwatch.StartNew();
+                    var handlingStopwatch = Stopwatch.StartNew();
                     
                     try
                     {
@@ -698,7 +698,7 @@ namespace EvteFen
                     }
                     finally
                     {
-                        startTime.Stop();
+                        handlingStopwatch.Stop();
                     }
                 }
             }
