@@ -41,7 +41,7 @@ namespace EvteFen
             {
                 try
                 {
-                    // Step 1: Initialize components
+                    // Initialize components
                     chromeChecker = new SimpleChromeChecker();
 
                     // Add global exception handler that stays active to catch any delayed exceptions
@@ -116,10 +116,10 @@ namespace EvteFen
                     using (var inputStream = ConsoleStreamManager.ConfigureInputStream())
                     using (var outputStream = ConsoleStreamManager.ConfigureOutputStream())
                     {
-                        // Step 2: Initialize Garlanix Service client and connect to service
+                        // Initialize Garlanix Service client and connect to service
                         localClient = new GarlanixLocalClient();
 
-                        // Step 3: Create the shutdown signal awaited until Chrome disconnects or the user cancels
+                        // Create the shutdown signal awaited until Chrome disconnects or the user cancels
                         var connectionEstablished = new TaskCompletionSource<Boolean>();
 
                         // Subscribe to Garlanix Service disconnection events for graceful shutdown
@@ -149,7 +149,7 @@ namespace EvteFen
                             Log.Trace("Connected to Garlanix Plugin Service");
                         }
 
-                        // Step 6: Create message handler with timeout parameters
+                        // Create message handler
                         handler = new(localClient, inputStream!, outputStream!);
 
                         // Browser messages go on to the service's web-extension channel
@@ -205,7 +205,7 @@ namespace EvteFen
             }
             finally
             {
-                // Step 7: Perform graceful cleanup
+                // Perform graceful cleanup
                 await PerformGracefulCleanupAsync(handler!, chromeChecker!, localClient!);
             }
         }
@@ -223,7 +223,7 @@ namespace EvteFen
             {
                 Log.Error("Detected EvteFen has exited - terminating application immediately");
 
-                // Step 1: Start graceful shutdown with timeout
+                // Start graceful shutdown with timeout
                 var shutdownTask = PerformGracefulShutdownAsync(handler, chromeChecker, localClient);
                 var timeoutTask = Task.Delay(TimeSpan.FromSeconds(3)); // 3 second timeout
 
@@ -237,7 +237,7 @@ namespace EvteFen
             }
             finally
             {
-                // Step 2: Exit whether shutdown completed, timed out or failed
+                // Exit whether shutdown completed, timed out or failed
                 await ForceTerminationWithCrashSuppressionAsync();
             }
         }
