@@ -115,13 +115,13 @@ namespace EvteFen.Tests
 
                 // Using blocks dispose in reverse order, so the handler is disposed before both
                 // streams and the client it was given.
-                using (var logiClient = new GarlanixLocalClient())
+                using (var client = new GarlanixLocalClient())
                 {
                     Logger.Trace("  4. Testing plugin communication functionality...");
 
-                    using (var outputStream = new MemoryStream())
                     using (var inputStream = new MemoryStream())
-                    using (var plugin = new AsyncNativeMessagingHandler(logiClient, outputStream, inputStream))
+                    using (var outputStream = new MemoryStream())
+                    using (var handler = new AsyncNativeMessagingHandler(client, inputStream, outputStream))
                     {
                         Logger.Trace("  6. Testing Calbelia plugin startup...");
                         Logger.Trace("     ✅ Calbelia client is instantiated");
@@ -151,7 +151,7 @@ namespace EvteFen.Tests
 
                 Logger.Trace("  1. Testing safe JSON object usage (no static dependencies)...");
 
-                using (var logiClient = new GarlanixLocalClient())
+                using (var client = new GarlanixLocalClient())
                 {
                     // Test that we can create and use objects without static initialization issues
                     var testObj = new { TestProperty = "test", Number = 42 };
@@ -268,17 +268,17 @@ namespace EvteFen.Tests
         {
             Logger.Trace("  1. Testing plugin communication path safety...");
 
-            using (var logiClient = new GarlanixLocalClient())
-            using (var outputStream = new MemoryStream())
+            using (var client = new GarlanixLocalClient())
             using (var inputStream = new MemoryStream())
-            using (var plugin = new AsyncNativeMessagingHandler(logiClient, outputStream, inputStream))
+            using (var outputStream = new MemoryStream())
+            using (var handler = new AsyncNativeMessagingHandler(client, inputStream, outputStream))
             {
                 // The input stream is empty, so Start runs against a source that has nothing to
                 // read. StopAsync is awaited before the using block disposes the handler and its
                 // streams.
-                plugin.Start();
+                handler.Start();
 
-                await plugin.StopAsync();
+                await handler.StopAsync();
             }
 
             Logger.Trace("  2. Plugin communication path safety test completed successfully");
@@ -293,7 +293,7 @@ namespace EvteFen.Tests
             {
                 Logger.Trace("  1. Testing TypeInitializationException handling...");
 
-                // Simulate the exact error scenario from the original issue
+                // Simulate the exact original error scenario
                 var typeInitException = new TypeInitializationException("ZalbevanShared.LocalServer.LogiPluginServiceTransaction", new Exception("JSON initialization failed"));
 
                 // Log the exception (this should work with our improved logging)
@@ -302,14 +302,14 @@ namespace EvteFen.Tests
                 Logger.Trace("  2. Testing that the plugin handles errors without crashing...");
 
                 // Test that the plugin can handle the exception without crashing
-                using (var logiClient = new GarlanixLocalClient())
+                using (var client = new GarlanixLocalClient())
                 {
                     // Null is passed on purpose. Any exception type counts as handled, and only
                     // its type name is logged. A call that returns normally also passes.
                     try
                     {
                         // This should trigger error handling rather than crash
-                        logiClient.SendMessage(null);
+                        client.SendMessage(null);
                     }
                     catch (Exception ex)
                     {
@@ -343,13 +343,13 @@ namespace EvteFen.Tests
 
                 // The handler is declared last, so it is disposed first, before the client and the
                 // streams it uses.
-                using (var outputStream = new MemoryStream())
                 using (var inputStream = new MemoryStream())
-                using (var logiClient = new GarlanixLocalClient())
-                using (var plugin = new AsyncNativeMessagingHandler(logiClient, outputStream, inputStream))
+                using (var outputStream = new MemoryStream())
+                using (var client = new GarlanixLocalClient())
+                using (var handler = new AsyncNativeMessagingHandler(client, inputStream, outputStream))
                 {
-                    // Start the plugin
-                    plugin.Start();
+                    // Start the handler
+                    handler.Start();
 
                     // Test transactions that previously caused TypeInitializationException
                     var testTransactions = new object[]
@@ -401,8 +401,8 @@ namespace EvteFen.Tests
                             // Each message is sent twice: once straight through the client and
                             // once through the handler. A failure in the first send skips the
                             // second for that transaction.
-                            logiClient.SendMessage(messageBytes);
-                            await plugin.SendMessageAsync(messageBytes);
+                            client.SendMessage(messageBytes);
+                            await handler.SendMessageAsync(messageBytes);
 
                             // The number is 1-based to match the order of the payloads above.
                             Logger.Trace($"  ✅ Transaction {i + 1} processed without TypeInitializationException");
@@ -421,8 +421,8 @@ namespace EvteFen.Tests
                         }
                     }
 
-                    // Stop the plugin
-                    await plugin.StopAsync();
+                    // Stop the handler
+                    await handler.StopAsync();
 
                     // This line is reached even if every transaction threw a
                     // non-type-initialization exception.
