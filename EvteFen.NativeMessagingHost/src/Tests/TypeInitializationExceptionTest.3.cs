@@ -54,8 +54,8 @@ namespace EvteFen.Tests
                 Logger.Trace("Testing ServiceStrings access (PluginApi dependency)");
                 try
                 {
-                    var locale = ServiceStrings.MessageServerName;
-                    Logger.Trace($"ServiceStrings accessed successfully: {locale}");
+                    var serverName = ServiceStrings.MessageServerName;
+                    Logger.Trace($"ServiceStrings accessed successfully: {serverName}");
                 }
                 catch (Exception ex)
                 {
