@@ -1,6 +1,6 @@
 /*
- * The parts of PluginCommunicationTest that its chosen copy calls but does not hold: the load test (as the
- * other copy has it) and the exception report.
+ * The parts of PluginCommunicationTest that RunTestAsync calls besides the tests in PluginCommunicationTest.cs:
+ * the load test and the exception report.
  */
 using System;
 using System.Text;
