@@ -621,11 +621,11 @@ namespace EvteFen
         {
             try
             {
-                var str = Encoding.UTF8.GetString(fallbackMessage).Replace("\\", "").Trim();
-                var jsonContent = str;
-                if (str.StartsWith("\"") && str.EndsWith("\""))
+                var cleanedText = Encoding.UTF8.GetString(fallbackMessage).Replace("\\", "").Trim();
+                var jsonContent = cleanedText;
+                if (cleanedText.StartsWith("\"") && cleanedText.EndsWith("\""))
                 {
-                    jsonContent = str.Substring(1, str.Length - 2);
+                    jsonContent = cleanedText.Substring(1, cleanedText.Length - 2);
                 }
 
                 if (this.TryDeserializeMessage(jsonContent, out ZalbevanMessageRequest request))
@@ -651,10 +651,10 @@ namespace EvteFen
         {
             try
             {
-                if (this.TrySerializeMessage(request, out var text))
+                if (this.TrySerializeMessage(request, out var serialized))
                 {
-                    var obj = Encoding.UTF8.GetBytes(text);
-                    this.MessageReceived?.Invoke(this, new MessageReceivedEventArgs(obj));
+                    var bytes = Encoding.UTF8.GetBytes(serialized);
+                    this.MessageReceived?.Invoke(this, new MessageReceivedEventArgs(bytes));
                 }
                 response = null;
                 return true;
