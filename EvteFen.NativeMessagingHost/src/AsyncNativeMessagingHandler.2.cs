@@ -32,9 +32,9 @@ namespace EvteFen
         private readonly MessageBatcher _messageBatcher;
         private readonly SemaphoreSlim _writeSemaphore = new SemaphoreSlim(1, 1);
         private readonly CancellationTokenSource _cancellationTokenSource;
-        private readonly Channel<Byte[]> _outgoingMessageChannel;
-        private readonly ChannelWriter<Byte[]> _outgoingWriter;
-        private readonly ChannelReader<Byte[]> _outgoingReader;
+        private readonly Channel<Byte[]> _incomingMessageChannel;
+        private readonly ChannelWriter<Byte[]> _incomingWriter;
+        private readonly ChannelReader<Byte[]> _incomingReader;
 
         private Task _processingTask;
         private Task _readingTask;
@@ -88,9 +88,9 @@ namespace EvteFen
             // Only ReadMessagesAsync writes to this channel and only ProcessIncomingMessagesAsync
             // reads it, which keeps the SingleReader and SingleWriter options valid. A
             // maxQueueSize below 1 makes BoundedChannelOptions throw.
-            this._outgoingMessageChannel = Channel.CreateBounded<Byte[]>(ChannelOptions);
-            this._outgoingWriter = this._outgoingMessageChannel.Writer;
-            this._outgoingReader = this._outgoingMessageChannel.Reader;
+            this._incomingMessageChannel = Channel.CreateBounded<Byte[]>(ChannelOptions);
+            this._incomingWriter = this._incomingMessageChannel.Writer;
+            this._incomingReader = this._incomingMessageChannel.Reader;
 
             // Initialize message batcher
             this._messageBatcher = new MessageBatcher(batchSize, TimeSpan.FromMilliseconds(batchDelayMs), maxQueueSize);
@@ -151,7 +151,7 @@ namespace EvteFen
             this._cancellationTokenSource.Cancel();
 
             // Complete the channel to stop accepting new messages
-            this._outgoingWriter.TryComplete();
+            this._incomingWriter.TryComplete();
 
             // Wait for active tasks to complete with timeout
             try
@@ -206,12 +206,12 @@ namespace EvteFen
                     // WaitToWriteAsync returns false once StopAsync or Dispose has completed the
                     // channel. With DropOldest a full channel never blocks WriteAsync; the oldest
                     // unprocessed message is discarded instead.
-                    if (!await this._outgoingWriter.WaitToWriteAsync(cancellationToken))
+                    if (!await this._incomingWriter.WaitToWriteAsync(cancellationToken))
                     {
                         break;
                     }
 
-                    await this._outgoingWriter.WriteAsync(Message, cancellationToken);
+                    await this._incomingWriter.WriteAsync(Message, cancellationToken);
                 }
             }
             catch (OperationCanceledException)
@@ -224,7 +224,7 @@ namespace EvteFen
             }
             finally
             {
-                this._outgoingWriter.TryComplete();
+                this._incomingWriter.TryComplete();
             }
         }
 
@@ -655,7 +655,7 @@ namespace EvteFen
         {
             try
             {
-                await foreach (var Message in this._outgoingReader.ReadAllAsync(cancellationToken))
+                await foreach (var Message in this._incomingReader.ReadAllAsync(cancellationToken))
                 {
                     var HandlingStopwatch = Stopwatch.StartNew();
 
@@ -867,7 +867,7 @@ namespace EvteFen
                 this._isChromeConnected = false;
 
                 this._cancellationTokenSource.Cancel();
-                this._outgoingWriter.TryComplete();
+                this._incomingWriter.TryComplete();
 
                 // Don't wait for completion in dispose to avoid deadlocks
                 // Just cleanup streams and resources
