@@ -197,7 +197,7 @@ namespace EvteFen
         /// <summary>
         /// Counts consecutive 1000 ms watchdog ticks while disconnected, not exceptions.
         /// </summary>
-        private const Int32 MaxSilentErrors = 5; // Max consecutive errors before exit
+        private const Int32 MaxDisconnectedTicks = 5; // Max consecutive disconnected ticks before exit
         /// <summary>
         /// Shared by the watchdog's recovery limit and by AttemptReconnectionAsync's attempt count.
         /// </summary>
@@ -379,7 +379,7 @@ namespace EvteFen
                         
                         // The flag check avoids a second exit while TerminateImmediately is
                         // already shutting the process down.
-                        if (connectionFailureCount >= MaxSilentErrors && !_isTerminating)
+                        if (connectionFailureCount >= MaxDisconnectedTicks && !_isTerminating)
                         {
                             Log.Trace("[GarlanixLocalClient.StartChannelWatchdog] Connection lost permanently; terminating...");
                             // Exits directly with code 0 without setting _isTerminating, unlike
