@@ -103,7 +103,7 @@ namespace EvteFen
 
                         // Completed by Chrome disconnection or Ctrl+C. Awaiting it keeps the
                         // streams open until one of them fires.
-                        var tcs = new TaskCompletionSource<Boolean>();
+                        var shutdownSignal = new TaskCompletionSource<Boolean>();
 
                         // AI-dev : Register GarlanixService disconnection handler to prevent cascading failures
                         garlanixLocalClient.GarlanixServiceDisconnected += (sender, e) =>
@@ -141,7 +141,7 @@ namespace EvteFen
                         {
                             // TrySetResult is used because Chrome disconnection and Ctrl+C can
                             // both fire; whichever comes second is ignored instead of throwing.
-                            tcs.TrySetResult(true); // true = Chrome stopped, initiate cleanup
+                            shutdownSignal.TrySetResult(true); // true = Chrome stopped, initiate cleanup
 
                             _ = Task.Run(async () =>
                             {
@@ -158,13 +158,13 @@ namespace EvteFen
                             // Setting Cancel keeps the runtime from killing the process on Ctrl+C,
                             // so Start can return normally and its finally block runs the cleanup.
                             e.Cancel = true;
-                            tcs.TrySetResult(true);
+                            shutdownSignal.TrySetResult(true);
                         };
 
                         asyncNativeMessagingHandler.Start();
 
                         // AI-dev : Wait for shutdown signal
-                        await tcs.Task;
+                        await shutdownSignal.Task;
 
                         // Returning here disposes both console streams before the finally block
                         // runs the cleanup, so the handler is stopped after its streams are

@@ -120,7 +120,7 @@ namespace EvteFen
                         localClient = new GarlanixLocalClient();
 
                         // Create the shutdown signal awaited until Chrome disconnects or the user cancels
-                        var connectionEstablished = new TaskCompletionSource<Boolean>();
+                        var shutdownSignal = new TaskCompletionSource<Boolean>();
 
                         // Subscribe to Garlanix Service disconnection events for graceful shutdown
                         localClient.GarlanixServiceDisconnected += (sender, e) =>
@@ -166,7 +166,7 @@ namespace EvteFen
                             Log.Trace("Chrome disconnected - signaling graceful shutdown");
                             // TrySetResult is used because Chrome disconnection and Ctrl+C can
                             // both fire, and a second SetResult would throw.
-                            connectionEstablished.TrySetResult(false); // Signal graceful shutdown
+                            shutdownSignal.TrySetResult(false); // Signal graceful shutdown
 
                             // Exit shortly after the shutdown signal
                             _ = Task.Run(async () =>
@@ -185,14 +185,14 @@ namespace EvteFen
                             // Setting Cancel keeps the runtime from ending the process at once, so
                             // Start returns normally and its finally block disposes everything.
                             e.Cancel = true;
-                            connectionEstablished.TrySetResult(false);
+                            shutdownSignal.TrySetResult(false);
                         };
 
                         // Start the handler without awaiting it
                         handler.Start(CancellationToken.None);
 
                         // Wait until Chrome disconnects or the user cancels
-                        await connectionEstablished.Task;
+                        await shutdownSignal.Task;
                         return 0;
                     }
                 }
