@@ -31,7 +31,7 @@ namespace EvteFen
             {
                 // Starts at the current time, so the grace period is measured from construction if
                 // no match is ever found.
-                var chromeLostFocusAtUTC = DateTime.UtcNow;
+                var chromeLastSeenAtUtc = DateTime.UtcNow;
 
                 // Cancellation is seen either here or when the Task.Delay below throws
                 // OperationCanceledException, which is caught quietly so a requested stop ends the
@@ -47,15 +47,15 @@ namespace EvteFen
                         {
                             // A single match restarts the clock, so the host exits only after
                             // empty polls have run continuously for longer than the grace period.
-                            chromeLostFocusAtUTC = DateTime.UtcNow;
+                            chromeLastSeenAtUtc = DateTime.UtcNow;
                         }
                         else
                         {
-                            var chromeFocusLostDuration = DateTime.UtcNow - chromeLostFocusAtUTC;
+                            var timeSinceChromeSeen = DateTime.UtcNow - chromeLastSeenAtUtc;
 
-                            if (chromeFocusLostDuration.TotalMilliseconds > Constants.kChromeProcessCheckGracePeriodMilliseconds)
+                            if (timeSinceChromeSeen.TotalMilliseconds > Constants.kChromeProcessCheckGracePeriodMilliseconds)
                             {
-                                Log.Error($"[CHROME PROCESS CHECKER] No Chrome process has had focus for at least {chromeFocusLostDuration.TotalMilliseconds}ms. Terminating host process because it is no longer needed.");
+                                Log.Error($"[CHROME PROCESS CHECKER] No Chrome process has had focus for at least {timeSinceChromeSeen.TotalMilliseconds}ms. Terminating host process because it is no longer needed.");
                                 // simply return causes the tasks to get interrupted mid tick and dispose to be called even though the object is still used
                                 // we have no other way right now but to immediately terminate the host executable because we got stuck in the system
                                 Environment.Exit(0);
