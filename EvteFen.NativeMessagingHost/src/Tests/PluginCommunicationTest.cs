@@ -77,7 +77,7 @@ namespace EvteFen.Tests
                 // Serializes to
                 // {"type":"plugin_action","payload":{"pluginId":"garlanix-timer","actionId":"reset"}},
                 // which is logged and then sent as UTF-8 bytes to both the client and the handler.
-                var expectedMessage = JsonConvert.SerializeObject(new
+                var originalMessage = JsonConvert.SerializeObject(new
                 {
                     type = "plugin_action",
                     payload = new
@@ -88,8 +88,8 @@ namespace EvteFen.Tests
                 });
 
                 // Test message serialization
-                var testData = Encoding.UTF8.GetBytes(expectedMessage);
-                Logger.Trace($"üìù Test 1: Original message: {expectedMessage}");
+                var testData = Encoding.UTF8.GetBytes(originalMessage);
+                Logger.Trace($"üìù Test 1: Original message: {originalMessage}");
                 Logger.Trace("üì® Test 1: GarlanixLocalClient send/receive");
 
                 // Test the GarlanixLocalClient with actual message serialization/deserialization
