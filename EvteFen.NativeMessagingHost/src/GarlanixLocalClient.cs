@@ -886,11 +886,11 @@ namespace EvteFen
         /// <summary>
         /// Serializes to JSON an object using the client serializer settings
         /// </summary>
-        private Boolean TrySerializeMessage(Object json, out String messageString)
+        private Boolean TrySerializeMessage(Object message, out String messageString)
         {
             try
             {
-                messageString = JsonConvert.SerializeObject(json, ClientJsonSettings.This);
+                messageString = JsonConvert.SerializeObject(message, ClientJsonSettings.This);
                 return true;
             }
             catch (Exception ex)

@@ -855,11 +855,11 @@ namespace EvteFen
         /// TerminateImmediately; false with null text is returned only when termination was already
         /// under way.
         /// </summary>
-        private Boolean TrySerializeMessage(Object obj, out String text)
+        private Boolean TrySerializeMessage(Object message, out String text)
         {
             try
             {
-                text = JsonConvert.SerializeObject(obj, SerializerSettings.This);
+                text = JsonConvert.SerializeObject(message, SerializerSettings.This);
                 return true;
             }
             catch (Exception ex)
@@ -878,24 +878,24 @@ namespace EvteFen
         /// when termination was already under way. A JSON null literal yields true with a null
         /// object.
         /// </summary>
-        private Boolean TryDeserializeMessage<T>(String text, out T obj)
+        private Boolean TryDeserializeMessage<T>(String text, out T messageObject)
         {
             try
             {
-                obj = JsonConvert.DeserializeObject<T>(text, SerializerSettings.This);
+                messageObject = JsonConvert.DeserializeObject<T>(text, SerializerSettings.This);
                 return true;
             }
             catch (JsonException jsonEx)
             {
                 Logger.Error(jsonEx, $"JSON content does not match type: {typeof(T).FullName}");
-                obj = default(T);
+                messageObject = default(T);
                 return false;
             }
             catch (Exception ex)
             {
                 Logger.Error(ex, $"Critical error during JSON deserialization for type: {typeof(T).FullName}");
                 this.TerminateImmediately("Production JSON deserialization failed");
-                obj = default(T);
+                messageObject = default(T);
                 return false;
             }
         }
