@@ -41,7 +41,7 @@ namespace EvteFen
             {
                 try
                 {
-                    // Step 1: Initialize components
+                    // Initialize components
                     chromeChecker = new SimpleChromeChecker();
 
                     // Add global exception handler that stays active to catch any delayed exceptions
@@ -116,11 +116,11 @@ namespace EvteFen
                     using (var inputStream = ConsoleStreamManager.ConfigureInputStream())
                     using (var outputStream = ConsoleStreamManager.ConfigureOutputStream())
                     {
-                        // Step 2: Initialize Garlanix Service client and connect to service
+                        // Initialize Garlanix Service client and connect to service
                         localClient = new GarlanixLocalClient();
 
-                        // Step 3: Create the shutdown signal awaited until Chrome disconnects or the user cancels
-                        var connectionEstablished = new TaskCompletionSource<Boolean>();
+                        // Create the shutdown signal awaited until Chrome disconnects or the user cancels
+                        var shutdownSignal = new TaskCompletionSource<Boolean>();
 
                         // Subscribe to Garlanix Service disconnection events for graceful shutdown
                         localClient.GarlanixServiceDisconnected += (sender, e) =>
@@ -149,7 +149,7 @@ namespace EvteFen
                             Log.Trace("Connected to Garlanix Plugin Service");
                         }
 
-                        // Step 6: Create message handler with timeout parameters
+                        // Create message handler
                         handler = new(localClient, inputStream!, outputStream!);
 
                         // Browser messages go on to the service's web-extension channel
@@ -166,7 +166,7 @@ namespace EvteFen
                             Log.Trace("Chrome disconnected - signaling graceful shutdown");
                             // TrySetResult is used because Chrome disconnection and Ctrl+C can
                             // both fire, and a second SetResult would throw.
-                            connectionEstablished.TrySetResult(false); // Signal graceful shutdown
+                            shutdownSignal.TrySetResult(false); // Signal graceful shutdown
 
                             // Exit shortly after the shutdown signal
                             _ = Task.Run(async () =>
@@ -185,14 +185,14 @@ namespace EvteFen
                             // Setting Cancel keeps the runtime from ending the process at once, so
                             // Start returns normally and its finally block disposes everything.
                             e.Cancel = true;
-                            connectionEstablished.TrySetResult(false);
+                            shutdownSignal.TrySetResult(false);
                         };
 
                         // Start the handler without awaiting it
                         handler.Start(CancellationToken.None);
 
                         // Wait until Chrome disconnects or the user cancels
-                        await connectionEstablished.Task;
+                        await shutdownSignal.Task;
                         return 0;
                     }
                 }
@@ -205,7 +205,7 @@ namespace EvteFen
             }
             finally
             {
-                // Step 7: Perform graceful cleanup
+                // Perform graceful cleanup
                 await PerformGracefulCleanupAsync(handler!, chromeChecker!, localClient!);
             }
         }
@@ -223,7 +223,7 @@ namespace EvteFen
             {
                 Log.Error("Detected EvteFen has exited - terminating application immediately");
 
-                // Step 1: Start graceful shutdown with timeout
+                // Start graceful shutdown with timeout
                 var shutdownTask = PerformGracefulShutdownAsync(handler, chromeChecker, localClient);
                 var timeoutTask = Task.Delay(TimeSpan.FromSeconds(3)); // 3 second timeout
 
@@ -237,7 +237,7 @@ namespace EvteFen
             }
             finally
             {
-                // Step 2: Exit whether shutdown completed, timed out or failed
+                // Exit whether shutdown completed, timed out or failed
                 await ForceTerminationWithCrashSuppressionAsync();
             }
         }

@@ -139,7 +139,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Combine((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Combine(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
@@ -150,7 +150,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Remove((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler>(ref this.GarlanixServiceDisconnectedEventHandler, (EventHandler)Delegate.Remove(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
@@ -168,7 +168,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Combine((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Combine(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
@@ -179,7 +179,7 @@ namespace EvteFen
                 do
                 {
                     comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Remove((Delegate)comparand, (Delegate)value), comparand);
+                    eventHandler = Interlocked.CompareExchange<EventHandler<MessageReceivedEventArgs>>(ref this.MessageReceivedEventHandler, (EventHandler<MessageReceivedEventArgs>)Delegate.Remove(comparand, value), comparand);
                 }
                 while (eventHandler != comparand);
             }
@@ -197,7 +197,7 @@ namespace EvteFen
         /// <summary>
         /// Counts consecutive 1000 ms watchdog ticks while disconnected, not exceptions.
         /// </summary>
-        private const Int32 MaxSilentErrors = 5; // Max consecutive errors before exit
+        private const Int32 MaxDisconnectedTicks = 5; // Max consecutive disconnected ticks before exit
         /// <summary>
         /// Shared by the watchdog's recovery limit and by AttemptReconnectionAsync's attempt count.
         /// </summary>
@@ -315,7 +315,7 @@ namespace EvteFen
         {
             try
             {
-                // The client attaches to the service's channel of this browser (browserName was read nowhere).
+                // The client attaches to the service's channel of this browser.
                 ChannelName = WebExtensionPlugin.GetChannelName(browserName);
 
                 // When already connected, base.Connect is skipped, but the watchdog start is still
@@ -379,7 +379,7 @@ namespace EvteFen
                         
                         // The flag check avoids a second exit while TerminateImmediately is
                         // already shutting the process down.
-                        if (connectionFailureCount >= MaxSilentErrors && !_isTerminating)
+                        if (connectionFailureCount >= MaxDisconnectedTicks && !_isTerminating)
                         {
                             Log.Trace("[GarlanixLocalClient.StartChannelWatchdog] Connection lost permanently; terminating...");
                             // Exits directly with code 0 without setting _isTerminating, unlike
@@ -436,14 +436,14 @@ namespace EvteFen
 
             try
             {
-                // STEP 1: Validate input message
+                // Validate input message
                 if (message == null || message.Length == 0)
                 {
                     Log.Error("[GarlanixLocalClient.SendMessage] Received null or empty message - returning without processing");
                     return;
                 }
                 
-                // STEP 2: Convert bytes to string for analysis and processing
+                // Convert bytes to string for analysis and processing
                 String messageString;
                 // Encoding.UTF8 turns invalid byte sequences into U+FFFD rather than throwing, so
                 // such text moves on to the JSON check.
@@ -462,7 +462,7 @@ namespace EvteFen
                     return;
                 }
                 
-                // STEP 3: Simple JSON validation
+                // Simple JSON validation
                 if (!IsValidJsonStructure(messageString))
                 {
                     // Math.Min keeps Substring in range. A 20-character message is logged whole,
@@ -471,7 +471,7 @@ namespace EvteFen
                     return; // Drop invalid EventBridge messages (prevents garbled/accumulated data)
                 }
                 
-                // STEP 4: Process message with timeout protection
+                // Process message with timeout protection
                 if (TryDeserializeMessage(messageString, out request))
                 {
                     // Use timeout protection to detect slow processing
@@ -488,7 +488,7 @@ namespace EvteFen
                     return;
                 }
 
-                // STEP 5: Deserialization failed - try escape sequence processing as fallback
+                // Deserialization failed - try escape sequence processing as fallback
                 String processedMessage = ProcessEscapedJson(messageString);
                 
                 // A null from ProcessEscapedJson skips straight to the raw-byte fallback.
@@ -502,11 +502,11 @@ namespace EvteFen
                 }
 
                 // Final fallback: try to construct ZalbevanMessageRequest from fragmented data
-                var request2 = GetZalbevanMessageFallback(message);
+                var fallbackRequest = GetZalbevanMessageFallback(message);
                 
-                if (request2 != null)
+                if (fallbackRequest != null)
                 {
-                    if (!TryPreProcessRequest(request2, out var fallbackResponse2))
+                    if (!TryPreProcessRequest(fallbackRequest, out var emergencyResponse))
                     {
                         Log.Error($"[GarlanixLocalClient.SendMessage] Emergency fallback ProcessRequest failed - EventBridge message dropped");
                     }
@@ -668,11 +668,11 @@ namespace EvteFen
             try
             {
                 // Pass the request through directly
-                if (TrySerializeMessage(request, out var str))
+                if (TrySerializeMessage(request, out var serialized))
                 {
                     // Every subscriber of MessageReceived gets these bytes, including
                     // OnMessageReceived, which decodes them again.
-                    var bytes = Encoding.UTF8.GetBytes(str);
+                    var bytes = Encoding.UTF8.GetBytes(serialized);
                     // A local snapshot, so an unsubscribe on another thread cannot change the
                     // delegate between the null check and the call.
                     var eventHandler = MessageReceivedEventHandler;
@@ -696,7 +696,7 @@ namespace EvteFen
         private Boolean TryPreProcessRequestWithTimeout(ZalbevanMessageRequest request, out object response)
         {
             // 5 s is compared with wall-clock time measured using DateTime.UtcNow.
-            var processingTimeout = TimeSpan.FromSeconds(5); // 5 second timeout for message processing
+            var processingTimeout = TimeSpan.FromSeconds(ConnectionResilienceConstants.Timeouts.SendMessageSeconds); // 5 second timeout for message processing
             var startTime = DateTime.UtcNow;
             
             try
@@ -886,11 +886,11 @@ namespace EvteFen
         /// <summary>
         /// Serializes to JSON an object using the client serializer settings
         /// </summary>
-        private Boolean TrySerializeMessage(Object json, out String messageString)
+        private Boolean TrySerializeMessage(Object message, out String messageString)
         {
             try
             {
-                messageString = JsonConvert.SerializeObject(json, ClientJsonSettings.This);
+                messageString = JsonConvert.SerializeObject(message, ClientJsonSettings.This);
                 return true;
             }
             catch (Exception ex)
@@ -941,20 +941,20 @@ namespace EvteFen
 
             try
             {
-                // Plan A: Synchronous Exit (preferred for clean shutdown)
+                // First a synchronous Exit (preferred for clean shutdown)
                 System.Environment.Exit(0);
             }
             catch (Exception)
             {
                 try
                 {
-                    // Plan B: Immediate kill
+                    // Then an immediate kill
                     var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
                     currentProcess.Kill();
                 }
                 catch
                 {
-                    // Plan C: Last resort
+                    // Last resort
                     Environment.FailFast("[GarlanixLocalClient.TerminateImmediately] Emergency termination");
                 }
             }
