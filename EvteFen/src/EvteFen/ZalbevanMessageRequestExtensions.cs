@@ -32,7 +32,7 @@ namespace EvteFen
 
         public static ActionEditorActionParameters GetDataAsActionParameters(this ZalbevanMessageRequest request)
         {
-            return ZalbevanMessageRequestExtensions.GetActionParameters(((ZalbevanMessageBase)request).GetDataAsStringDictionary());
+            return ZalbevanMessageRequestExtensions.GetActionParameters(request.GetDataAsStringDictionary());
         }
 
         /// <summary>
@@ -41,17 +41,17 @@ namespace EvteFen
         /// </summary>
         public static ActionEditorActionParameters GetActionParameters(Dictionary<String, String> data)
         {
-            var requestData = new ActionEditorActionParameters((IReadOnlyDictionary<String, String>)data);
+            var requestData = new ActionEditorActionParameters(data);
             if (requestData.Count != 0)
             {
                 return requestData;
             }
-            throw new ZalbevanException(StringResources.GetString(908), (ZalbevanErrorCodes)NumericConstants.azw(159), (Exception)null);
+            throw new ZalbevanException(StringResources.GetString(908), (ZalbevanErrorCodes)NumericConstants.azw(159), null);
         }
 
         public static ActionEditorControlState[] GetDataAsActionEditorControlStates(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetDataAsArray<ActionEditorControlState>();
+            return request.GetDataAsArray<ActionEditorControlState>();
         }
 
         /// <summary>
@@ -60,16 +60,16 @@ namespace EvteFen
         /// </summary>
         public static String[] GetDataAsNonEmptyStringArray(this ZalbevanMessageRequest request)
         {
-            var strings = ((ZalbevanMessageBase)request).GetDataAsStringArray();
+            var strings = request.GetDataAsStringArray();
             switch (strings)
             {
                 // The null and empty cases share one message. The null-element check runs only
                 // after the length check has passed.
                 case null:
                 case String[] when strings.Length == 0:
-                    throw new ZalbevanException(StringResources.GetString(879), (ZalbevanErrorCodes)NumericConstants.azw(159), (Exception)null);
+                    throw new ZalbevanException(StringResources.GetString(879), (ZalbevanErrorCodes)NumericConstants.azw(159), null);
                 case String[] when strings.Any(item => item == null):
-                    throw new ZalbevanException(StringResources.GetString(842), (ZalbevanErrorCodes)NumericConstants.azw(159), (Exception)null);
+                    throw new ZalbevanException(StringResources.GetString(842), (ZalbevanErrorCodes)NumericConstants.azw(159), null);
                 default:
                     return strings;
             }
@@ -81,14 +81,14 @@ namespace EvteFen
         /// </summary>
         public static String[] GetDataAsPackageIdArray(this ZalbevanMessageRequest request)
         {
-            var strings = ((ZalbevanMessageBase)request).GetDataAsStringArray();
+            var strings = request.GetDataAsStringArray();
             switch (strings)
             {
                 case null:
                 case String[] when strings.Length == 0:
-                    throw new ZalbevanException(StringResources.GetString(635), (ZalbevanErrorCodes)NumericConstants.azw(159), (Exception)null);
+                    throw new ZalbevanException(StringResources.GetString(635), (ZalbevanErrorCodes)NumericConstants.azw(159), null);
                 case String[] when strings.Any(item => item == null):
-                    throw new ZalbevanException(StringResources.GetString(558), (ZalbevanErrorCodes)NumericConstants.azw(159), (Exception)null);
+                    throw new ZalbevanException(StringResources.GetString(558), (ZalbevanErrorCodes)NumericConstants.azw(159), null);
                 default:
                     return strings;
             }
@@ -105,7 +105,7 @@ namespace EvteFen
             {
                 return deviceType;
             }
-            throw ((ZalbevanMessageBase)request).GetParameterException(StringResources.GetString(506));
+            throw request.GetParameterException(StringResources.GetString(506));
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace EvteFen
         {
             DeviceType deviceType = request.GetDeviceTypeOrNone();
             if (!deviceType.IsSingleDeviceOrNone())
-                throw ((ZalbevanMessageBase)request).GetParameterException(StringResources.GetString(1848));
+                throw request.GetParameterException(StringResources.GetString(1848));
             return deviceType;
         }
 
@@ -127,7 +127,7 @@ namespace EvteFen
         /// </summary>
         public static DeviceType GetDeviceTypeOrNone(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(1822), ((DeviceType)NumericConstants.azw(0)).ToString()).ToDeviceType((DeviceType)NumericConstants.azw(0));
+            return request.GetParameterString(StringResources.GetString(1822), ((DeviceType)NumericConstants.azw(0)).ToString()).ToDeviceType((DeviceType)NumericConstants.azw(0));
         }
 
         /// <summary>
@@ -139,42 +139,42 @@ namespace EvteFen
           DeviceType defaultDeviceType)
         {
             DeviceType result = default;
-            return !((ZalbevanMessageBase)request).GetParameterString("deviceType", "").TryParseDeviceType(out result) ? defaultDeviceType : result;
+            return !request.GetParameterString("deviceType", "").TryParseDeviceType(out result) ? defaultDeviceType : result;
         }
 
         public static String GetApplicationName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(1026));
+            return request.GetRequiredParameterString(StringResources.GetString(1026));
         }
 
         public static String GetOptionalApplicationName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(1042), (String)null);
+            return request.GetParameterString(StringResources.GetString(1042), null);
         }
 
         public static String GetProfileName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(31419));
+            return request.GetRequiredParameterString(StringResources.GetString(31419));
         }
 
         public static String GetOptionalProfileName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(31415), (String)null);
+            return request.GetParameterString(StringResources.GetString(31415), null);
         }
 
         public static String GetModeName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(31185));
+            return request.GetRequiredParameterString(StringResources.GetString(31185));
         }
 
         public static String GetWorkspaceName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(31144));
+            return request.GetRequiredParameterString(StringResources.GetString(31144));
         }
 
         public static String GetPageName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(30877));
+            return request.GetRequiredParameterString(StringResources.GetString(30877));
         }
 
         /// <summary>
@@ -183,27 +183,27 @@ namespace EvteFen
         /// </summary>
         public static Int32 GetPageIndex(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterInt32(StringResources.GetString(32418), -1);
+            return request.GetParameterInt32(StringResources.GetString(32418), -1);
         }
 
         public static ProfileLayoutWorkspace20PageType GetPageType(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterEnum<ProfileLayoutWorkspace20PageType>(StringResources.GetString(31972));
+            return request.GetRequiredParameterEnum<ProfileLayoutWorkspace20PageType>(StringResources.GetString(31972));
         }
 
         public static Int32 GetControlIndex(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterInt32(StringResources.GetString(31987));
+            return request.GetRequiredParameterInt32(StringResources.GetString(31987));
         }
 
         public static DeviceControlActionType GetActionType(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterEnum<DeviceControlActionType>(StringResources.GetString(31745));
+            return request.GetRequiredParameterEnum<DeviceControlActionType>(StringResources.GetString(31745));
         }
 
         public static String GetActionName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(31774));
+            return request.GetRequiredParameterString(StringResources.GetString(31774));
         }
 
         public static ActionString GetActionString(this ZalbevanMessageRequest request)
@@ -213,12 +213,12 @@ namespace EvteFen
 
         public static String GetActionParameter(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(29381));
+            return request.GetRequiredParameterString(StringResources.GetString(29381));
         }
 
         public static String GetOptionalActionParameter(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(29397), (String)null);
+            return request.GetParameterString(StringResources.GetString(29397), null);
         }
 
         /// <summary>
@@ -226,57 +226,57 @@ namespace EvteFen
         /// </summary>
         public static Int32 GetDiff(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterInt32(StringResources.GetString(29349), NumericConstants.azw(0));
+            return request.GetParameterInt32(StringResources.GetString(29349), NumericConstants.azw(0));
         }
 
         public static Int32 GetNumberOfTicks(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterInt32(StringResources.GetString(28849), NumericConstants.azw(0));
+            return request.GetParameterInt32(StringResources.GetString(28849), NumericConstants.azw(0));
         }
 
         public static String GetTemplateName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(28803));
+            return request.GetRequiredParameterString(StringResources.GetString(28803));
         }
 
         public static String GetTemplateActionName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(28830));
+            return request.GetRequiredParameterString(StringResources.GetString(28830));
         }
 
         public static String GetParameterName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(28771));
+            return request.GetRequiredParameterString(StringResources.GetString(28771));
         }
 
         public static String GetParameterValue(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(28742));
+            return request.GetRequiredParameterString(StringResources.GetString(28742));
         }
 
         public static String GetParameterQuery(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(28759));
+            return request.GetRequiredParameterString(StringResources.GetString(28759));
         }
 
         public static String GetMacroName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(30468));
+            return request.GetRequiredParameterString(StringResources.GetString(30468));
         }
 
         public static String GetDisplayName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(30085));
+            return request.GetRequiredParameterString(StringResources.GetString(30085));
         }
 
         public static String GetDescription(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(30097));
+            return request.GetRequiredParameterString(StringResources.GetString(30097));
         }
 
         public static String GetPluginName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(29841));
+            return request.GetRequiredParameterString(StringResources.GetString(29841));
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace EvteFen
         /// </summary>
         public static PluginImageSize GetImageSize(this ZalbevanMessageRequest request)
         {
-            var imageSize = ((ZalbevanMessageBase)request).GetRequiredParameterEnum<PluginImageSize>(StringResources.GetString(29806));
+            var imageSize = request.GetRequiredParameterEnum<PluginImageSize>(StringResources.GetString(29806));
             // Subtracting the offset turns the three remapped sizes into cases 0, 1 and 2. Keep
             // those case labels in step with the offset if it changes.
             switch ((Int32)imageSize - NumericConstants.azw(1))
@@ -304,12 +304,12 @@ namespace EvteFen
 
         public static Int32 GetWidth(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterInt32(StringResources.GetString(27506));
+            return request.GetRequiredParameterInt32(StringResources.GetString(27506));
         }
 
         public static Int32 GetHeight(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterInt32(StringResources.GetString(27508));
+            return request.GetRequiredParameterInt32(StringResources.GetString(27508));
         }
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace EvteFen
         /// </summary>
         public static Boolean GetAddBorder(this ZalbevanMessageRequest request, PluginImageSize imageSize)
         {
-            return ((ZalbevanMessageBase)request).GetParameterBoolean(StringResources.GetString(28650), NumericConstants.azw(1) == (Int32)imageSize);
+            return request.GetParameterBoolean(StringResources.GetString(28650), NumericConstants.azw(1) == (Int32)imageSize);
         }
 
         /// <summary>
@@ -331,7 +331,7 @@ namespace EvteFen
         {
             try
             {
-                String requiredParameterString = ((ZalbevanMessageBase)request).GetRequiredParameterString(parameterName);
+                String requiredParameterString = request.GetRequiredParameterString(parameterName);
                 BitmapImage output;
                 // A decode failure is routed into the same catch block, so both failure kinds
                 // produce one error shape.
@@ -344,53 +344,53 @@ namespace EvteFen
             catch (Exception ex)
             {
                 Tracer.Warning(ex, StringResources.GetString(28657));
-                throw ((ZalbevanMessageBase)request).GetParameterException(parameterName);
+                throw request.GetParameterException(parameterName);
             }
         }
 
         public static String GetUserName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(28239));
+            return request.GetRequiredParameterString(StringResources.GetString(28239));
         }
 
         public static String GetUserId(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(27788));
+            return request.GetRequiredParameterString(StringResources.GetString(27788));
         }
 
         public static String GetUserDisplayName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25406));
+            return request.GetRequiredParameterString(StringResources.GetString(25406));
         }
 
         public static String GetPassword(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25358));
+            return request.GetRequiredParameterString(StringResources.GetString(25358));
         }
 
         public static String GetAccountType(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25349));
+            return request.GetRequiredParameterString(StringResources.GetString(25349));
         }
 
         public static String GetAccountId(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25361));
+            return request.GetRequiredParameterString(StringResources.GetString(25361));
         }
 
         public static String GetSerialNumber(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25327));
+            return request.GetRequiredParameterString(StringResources.GetString(25327));
         }
 
         public static String GetFileName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25338));
+            return request.GetRequiredParameterString(StringResources.GetString(25338));
         }
 
         public static String GetFilePath(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25037));
+            return request.GetRequiredParameterString(StringResources.GetString(25037));
         }
 
         /// <summary>
@@ -402,59 +402,59 @@ namespace EvteFen
             String filePath = request.GetFilePath();
             if (!IoHelpers.FileExists(filePath))
             {
-                throw new ZalbevanException(StringResources.GetString(25028), (ZalbevanErrorCodes)NumericConstants.azw(9), (Exception)null);
+                throw new ZalbevanException(StringResources.GetString(25028), (ZalbevanErrorCodes)NumericConstants.azw(9), null);
             }
             return filePath;
         }
 
         public static String GetDirectoryPath(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(24884));
+            return request.GetRequiredParameterString(StringResources.GetString(24884));
         }
 
         public static String GetProcessOrBundleName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(24599));
+            return request.GetRequiredParameterString(StringResources.GetString(24599));
         }
 
         public static String GetApplicationDisplayName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(26619));
+            return request.GetRequiredParameterString(StringResources.GetString(26619));
         }
 
         public static String GetProfileDisplayName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(26572));
+            return request.GetRequiredParameterString(StringResources.GetString(26572));
         }
 
         public static String GetDynamicPageName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(26185));
+            return request.GetRequiredParameterString(StringResources.GetString(26185));
         }
 
         public static String GetDynamicPagePluginName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(26201));
+            return request.GetRequiredParameterString(StringResources.GetString(26201));
         }
 
         public static String GetDeviceId(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(26147));
+            return request.GetRequiredParameterString(StringResources.GetString(26147));
         }
 
         public static String GetDeviceMcuId(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(26137));
+            return request.GetRequiredParameterString(StringResources.GetString(26137));
         }
 
         public static String GetSettingName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25874));
+            return request.GetRequiredParameterString(StringResources.GetString(25874));
         }
 
         public static String GetSettingValue(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(25838));
+            return request.GetRequiredParameterString(StringResources.GetString(25838));
         }
 
         /// <summary>
@@ -468,7 +468,7 @@ namespace EvteFen
             Boolean result;
             if (!Boolean.TryParse(settingValue, out result))
             {
-                throw new ZalbevanException(StringResources.GetString(25806) + settingValue + StringResources.GetString(23497), (ZalbevanErrorCodes)NumericConstants.azw(159), (Exception)null);
+                throw new ZalbevanException(StringResources.GetString(25806) + settingValue + StringResources.GetString(23497), (ZalbevanErrorCodes)NumericConstants.azw(159), null);
             }
             return result;
         }
@@ -483,14 +483,14 @@ namespace EvteFen
             Int32 result;
             if (!Int32.TryParse(settingValue, out result))
             {
-                throw new ZalbevanException(StringResources.GetString(23464) + settingValue + StringResources.GetString(23426), (ZalbevanErrorCodes)NumericConstants.azw(159), (Exception)null);
+                throw new ZalbevanException(StringResources.GetString(23464) + settingValue + StringResources.GetString(23426), (ZalbevanErrorCodes)NumericConstants.azw(159), null);
             }
             return result;
         }
 
         public static String GetDefaultValue(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(23249), (String)null);
+            return request.GetParameterString(StringResources.GetString(23249), null);
         }
 
         /// <summary>
@@ -498,12 +498,12 @@ namespace EvteFen
         /// </summary>
         public static Boolean GetEnable(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterBoolean(StringResources.GetString(23171));
+            return request.GetRequiredParameterBoolean(StringResources.GetString(23171));
         }
 
         public static Boolean GetEnabled(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterBoolean(StringResources.GetString(23172));
+            return request.GetRequiredParameterBoolean(StringResources.GetString(23172));
         }
 
         /// <summary>
@@ -512,42 +512,42 @@ namespace EvteFen
         /// </summary>
         public static String GetRegion(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(23196), String.Empty);
+            return request.GetParameterString(StringResources.GetString(23196), String.Empty);
         }
 
         public static String GetSnapshotId(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(24491));
+            return request.GetRequiredParameterString(StringResources.GetString(24491));
         }
 
         public static String GetOldName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(24511));
+            return request.GetRequiredParameterString(StringResources.GetString(24511));
         }
 
         public static String GetNewName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(24092));
+            return request.GetRequiredParameterString(StringResources.GetString(24092));
         }
 
         public static String GetGroupName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(24084));
+            return request.GetRequiredParameterString(StringResources.GetString(24084));
         }
 
         public static String GetOptionalGroupName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(24034), (String)null);
+            return request.GetParameterString(StringResources.GetString(24034), null);
         }
 
         public static String GetSuperGroupName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(24056));
+            return request.GetRequiredParameterString(StringResources.GetString(24056));
         }
 
         public static String GetOptionalSuperGroupName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(24009), (String)null);
+            return request.GetParameterString(StringResources.GetString(24009), null);
         }
 
         /// <summary>
@@ -556,12 +556,12 @@ namespace EvteFen
         /// </summary>
         public static DeviceMode GetDeviceMode(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(23738)).ParseDeviceMode((DeviceMode)NumericConstants.azw(0));
+            return request.GetRequiredParameterString(StringResources.GetString(23738)).ParseDeviceMode((DeviceMode)NumericConstants.azw(0));
         }
 
         public static String GetActionLibraryName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(21411));
+            return request.GetRequiredParameterString(StringResources.GetString(21411));
         }
 
         /// <summary>
@@ -571,56 +571,56 @@ namespace EvteFen
         public static LibraryPackageType GetLibraryPackageType(this ZalbevanMessageRequest request)
         {
             LibraryPackageType result;
-            if (((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(21425)).TryGetLibraryPackageType(out result))
+            if (request.GetRequiredParameterString(StringResources.GetString(21425)).TryGetLibraryPackageType(out result))
             {
                 return result;
             }
-            throw ((ZalbevanMessageBase)request).GetParameterException(StringResources.GetString(21425));
+            throw request.GetParameterException(StringResources.GetString(21425));
         }
 
         public static String GetLibraryPackageName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(21382));
+            return request.GetRequiredParameterString(StringResources.GetString(21382));
         }
 
         public static String GetStateName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetParameterString(StringResources.GetString(21371), (String)null);
+            return request.GetParameterString(StringResources.GetString(21371), null);
         }
 
         public static String GetControlName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(21361));
+            return request.GetRequiredParameterString(StringResources.GetString(21361));
         }
 
         public static String GetControlValue(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(21325));
+            return request.GetRequiredParameterString(StringResources.GetString(21325));
         }
 
         public static String GetMetadataName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(21021));
+            return request.GetRequiredParameterString(StringResources.GetString(21021));
         }
 
         public static String GetPropertyName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(20968));
+            return request.GetRequiredParameterString(StringResources.GetString(20968));
         }
 
         public static String GetPropertyValue(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(20692));
+            return request.GetRequiredParameterString(StringResources.GetString(20692));
         }
 
         public static Int32 GetClicks(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterInt32(StringResources.GetString(22373));
+            return request.GetRequiredParameterInt32(StringResources.GetString(22373));
         }
 
         public static String GetLanguage(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(22398));
+            return request.GetRequiredParameterString(StringResources.GetString(22398));
         }
 
         /// <summary>
@@ -630,21 +630,21 @@ namespace EvteFen
         public static ProfileActionCopyPasteOperation GetCopyPasteOperation(this ZalbevanMessageRequest request)
         {
             ProfileActionCopyPasteOperation result;
-            if (ProfileClipboardFile.TryParseOperationName(((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(22389)), out result))
+            if (ProfileClipboardFile.TryParseOperationName(request.GetRequiredParameterString(StringResources.GetString(22389)), out result))
             {
                 return result;
             }
-            throw ((ZalbevanMessageBase)request).GetParameterException(StringResources.GetString(22389));
+            throw request.GetParameterException(StringResources.GetString(22389));
         }
 
         public static ConfigurationWindowType GetConfigurationWindowType(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterEnum<ConfigurationWindowType>(StringResources.GetString(22343));
+            return request.GetRequiredParameterEnum<ConfigurationWindowType>(StringResources.GetString(22343));
         }
 
         public static String GetBrowserName(this ZalbevanMessageRequest request)
         {
-            return ((ZalbevanMessageBase)request).GetRequiredParameterString(StringResources.GetString(22319));
+            return request.GetRequiredParameterString(StringResources.GetString(22319));
         }
 
         /// <summary>
@@ -653,7 +653,7 @@ namespace EvteFen
         /// </summary>
         public static Boolean TryParseConfigurationWindowType(this ZalbevanMessageRequest request, out ConfigurationWindowType configurationWindowType)
         {
-            return Enum.TryParse<ConfigurationWindowType>(((ZalbevanMessageBase)request).ClientId, out configurationWindowType);
+            return Enum.TryParse<ConfigurationWindowType>(request.ClientId, out configurationWindowType);
         }
     }
 }
