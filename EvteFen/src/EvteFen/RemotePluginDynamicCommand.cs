@@ -28,9 +28,9 @@ public class RemotePluginDynamicCommand : PluginDynamicCommand
 
     protected override BitmapImage GetCommandImage(String actionParameter, PluginImageSize imageSize)
     {
-        var array = this.remotePluginMessageHandler.GetActionImage(this.pluginName, Name, actionParameter);
+        var imageData = this.remotePluginMessageHandler.GetActionImage(this.pluginName, Name, actionParameter);
 
         // Null means the plugin sent no image.
-        return array is null ? null : BitmapImage.FromArray(array);
+        return imageData is null ? null : BitmapImage.FromArray(imageData);
     }
 }

@@ -156,9 +156,9 @@ namespace EvteFen
 
         internal String GetActionText(String pluginName, String actionId, String actionParameter)
         {
-            if (this.ActionTextCache.TryGetValue(GetCacheKey(pluginName, actionId, actionParameter), out var text))
+            if (this.ActionTextCache.TryGetValue(GetCacheKey(pluginName, actionId, actionParameter), out var cachedText))
             {
-                return text;
+                return cachedText;
             }
 
             var request = this.CreateRequest(pluginName, RemoteCommand.GetActionText);
@@ -170,13 +170,13 @@ namespace EvteFen
             request.Parameters[RemotePluginMessageProperty.ActionId] = actionId;
             request.Parameters[RemotePluginMessageProperty.ActionParameter] = actionParameter;
             // Failure to get a reply gives null, which is still stored in the cache below.
-            var text2 = this.TrySendRequest(request, out var response) ? response.GetDataAsObject<ActionTextResponse>().Text : null;
+            var actionText = this.TrySendRequest(request, out var response) ? response.GetDataAsObject<ActionTextResponse>().Text : null;
 
             // The key is rebuilt rather than reused; both calls must produce the same string so
             // the lookup above finds this entry.
-            this.ActionTextCache[GetCacheKey(pluginName, actionId, actionParameter)] = text2;
+            this.ActionTextCache[GetCacheKey(pluginName, actionId, actionParameter)] = actionText;
 
-            return text2;
+            return actionText;
         }
 
         private void ActionTextChanged(DuplexWebSocketEvent message)
@@ -205,9 +205,9 @@ namespace EvteFen
 
         internal Byte[] GetActionImage(String pluginName, String actionId, String actionParameter)
         {
-            if (this.ActionImageCache.TryGetValue(GetCacheKey(pluginName, actionId, actionParameter), out var image))
+            if (this.ActionImageCache.TryGetValue(GetCacheKey(pluginName, actionId, actionParameter), out var cachedImage))
             {
-                return image;
+                return cachedImage;
             }
 
             var request = this.CreateRequest(pluginName, RemoteCommand.GetActionImage);
@@ -219,11 +219,11 @@ namespace EvteFen
             request.Parameters[RemotePluginMessageProperty.ActionId] = actionId;
             request.Parameters[RemotePluginMessageProperty.ActionParameter] = actionParameter;
             // Failure to get a reply gives null, which is still stored in the cache below.
-            var image2 = this.TrySendRequest(request, out var response) ? response.GetDataAsObject<ActionImageResponse>().Image : null;
+            var actionImage = this.TrySendRequest(request, out var response) ? response.GetDataAsObject<ActionImageResponse>().Image : null;
 
-            this.ActionImageCache[GetCacheKey(pluginName, actionId, actionParameter)] = image2;
+            this.ActionImageCache[GetCacheKey(pluginName, actionId, actionParameter)] = actionImage;
 
-            return image2;
+            return actionImage;
         }
 
         private void ActionImageChanged(DuplexWebSocketEvent message)
