@@ -43,14 +43,12 @@ namespace EvteFen
         private String GetProfileStateName(String applicationName, String modeName)
         {
             // The key joins both names with a colon, e.g. "App" and "Edit" give "App:Edit".
-            var id = applicationName + ":" + modeName;
-            return id;
+            return applicationName + ":" + modeName;
         }
 
         private String GetProfileStateName(ProfileState profileState)
         {
-            var id = this.GetProfileStateName(profileState.Application.Name, profileState.ModeName);
-            return id;
+            return this.GetProfileStateName(profileState.Application.Name, profileState.ModeName);
         }
 
         /// <summary>

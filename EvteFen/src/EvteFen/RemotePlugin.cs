@@ -89,7 +89,7 @@ public sealed class RemotePlugin : Plugin
 
     #endregion
 
-    #region contructor
+    #region constructor
 
     public RemotePlugin(
         String pluginPackageDirectoryPath,
@@ -145,9 +145,7 @@ public sealed class RemotePlugin : Plugin
                 : Path.Combine(dotnetRootDirectoryPath, "dotnet");
         }
 
-        var retval = File.Exists(filePath);
-
-        return retval;
+        return File.Exists(filePath);
     }
 
     /// <summary>
