@@ -228,16 +228,16 @@ namespace EvteFen
         }
 
         // Enqueue with already constructed arguments
-        private static void EnqueueControlEventData(DeviceInfo a, ActionString b, Int32 c, Int32 d, String e, String f, ScarifTelemetryEventId g, Int32 h = 1)
+        private static void EnqueueControlEventData(DeviceInfo deviceInfo, ActionString actionString, Int32 controlId, Int32 pageIndex, String applicationName, String profileDisplayName, ScarifTelemetryEventId eventId, Int32 totalClicks = 1)
         {
-            var registerEventData = new RegisterEventData(a, b, c, d, e, f, g, h);
+            var registerEventData = new RegisterEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, eventId, totalClicks);
             EventQueue.Enqueue(registerEventData);
         }
 
         // Process RegisterEventData added into the EventQueue (called asynchronously)
-        private static void ProcessRegisterEventData(RegisterEventData x)
+        private static void ProcessRegisterEventData(RegisterEventData registerEventData)
         {
-            UpdateCounter(x.DeviceInfo, x.ActionString, x.ControlId, x.PageIndex, x.ApplicationName, x.ProfileDisplayName, x.EventId, x.TotalClicks);
+            UpdateCounter(registerEventData.DeviceInfo, registerEventData.ActionString, registerEventData.ControlId, registerEventData.PageIndex, registerEventData.ApplicationName, registerEventData.ProfileDisplayName, registerEventData.EventId, registerEventData.TotalClicks);
         }
 
         /// <summary>
@@ -493,7 +493,7 @@ namespace EvteFen
             ScarifTelemetry.Instance.CreateEvent(ScarifTelemetryEventCategory.Application, ScarifTelemetryEventId.PluginNotLoaded)
                 .AddProperty("FileName", fileName)
                 .AddProperty("FileVersion", fileVersion)
-                .AddNumericProperty("FileSize", (Int32)(fileSize / 1L))
+                .AddNumericProperty("FileSize", (Int32)fileSize)
                 .AddProperty("Architecture", RuntimeInformation.FrameworkDescription)
                 .AddProperty("ProductVersion", productVersion)
                 .AddProperty("CompanyName", companyName)
