@@ -179,11 +179,11 @@ namespace EvteFen
         /// The newer button handler is tried first. The legacy handler runs only if the newer one
         /// returns false. An exception in either one yields false.
         /// </summary>
-        public Boolean TryProcessButtonEvent(String actionParameter, DeviceButtonEvent2 buttonEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessButtonEvent2(actionParameter, buttonEvent) || this._pluginDynamicFolder.ProcessButtonEvent(actionParameter, new DeviceButtonEvent(buttonEvent)), out var flag) && flag;
+        public Boolean TryProcessButtonEvent(String actionParameter, DeviceButtonEvent2 buttonEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessButtonEvent2(actionParameter, buttonEvent) || this._pluginDynamicFolder.ProcessButtonEvent(actionParameter, new DeviceButtonEvent(buttonEvent)), out var processed) && processed;
 
-        public Boolean TryProcessEncoderEvent(String actionParameter, DeviceEncoderEvent encoderEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessEncoderEvent(actionParameter, encoderEvent), out var flag) && flag;
+        public Boolean TryProcessEncoderEvent(String actionParameter, DeviceEncoderEvent encoderEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessEncoderEvent(actionParameter, encoderEvent), out var processed) && processed;
 
-        public Boolean TryProcessTouchEvent(String actionParameter, DeviceTouchEvent touchEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessTouchEvent(actionParameter, touchEvent), out var flag) && flag;
+        public Boolean TryProcessTouchEvent(String actionParameter, DeviceTouchEvent touchEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessTouchEvent(actionParameter, touchEvent), out var processed) && processed;
 
         /// <summary>
         /// The parameterless overloads use the layout of DeviceType.Zalbevan3.
