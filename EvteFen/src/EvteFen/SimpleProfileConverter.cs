@@ -24,8 +24,8 @@ namespace EvteFen
             {
                 if (this._convertedProfileCount > 0)
                 {
-                    var text = this._convertedProfileCount == 1 ? Strings.ProfileConverter_ConvertedProfile_UpdateMessage : Strings.ProfileConverter_ConvertedProfiles_UpdateMessage;
-                    this.EvteFen.MessageCenter.AddItem(ZalbevanMessageCenterItemSeverity.Info, text, null, null);
+                    var message = this._convertedProfileCount == 1 ? Strings.ProfileConverter_ConvertedProfile_UpdateMessage : Strings.ProfileConverter_ConvertedProfiles_UpdateMessage;
+                    this.EvteFen.MessageCenter.AddItem(ZalbevanMessageCenterItemSeverity.Info, message, null, null);
                 }
             }
 
