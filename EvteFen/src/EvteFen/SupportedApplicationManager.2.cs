@@ -702,12 +702,12 @@ namespace EvteFen
                     return null;
                 }
             }
-            catch (Exception ex2) {
+            catch (Exception ex) {
                 String profileFileName = Path.GetFileName(profileFilePath);
                 // This is the outer failure, before a profile was built or after cleanup failed,
                 // so only the file name and display name are reported.
                 this.ReportProfileImport(null, profileFileName, ZalbevanErrorCodes.ProfileLastStep, profileDisplayName);
-                Tracer.Warning(ex2, "Failed to import application profile");
+                Tracer.Warning(ex, "Failed to import application profile");
                 return null;
             }
         }
@@ -790,10 +790,10 @@ namespace EvteFen
                 Tracer.Trace("ImportNewApplicationProfile: Successfully imported application profile " + applicationProfile.Name + ".");
                 return applicationProfile.Name;
             }
-            catch (Exception ex2) {
+            catch (Exception ex) {
                 String profileFileName = Path.GetFileName(profileFilePath);
                 this.ReportProfileImport(null, profileFileName, ZalbevanErrorCodes.ProfileLastStep, profileDisplayName);
-                Tracer.Warning(ex2, "ImportNewApplicationProfile: Failed to import application profile");
+                Tracer.Warning(ex, "ImportNewApplicationProfile: Failed to import application profile");
                 return null;
             }
         }
@@ -887,11 +887,11 @@ namespace EvteFen
                 Tracer.Warning("Could not load profile preview");
                 return false;
             }
-            var ret = profile.TryGetPreview(this._evteFen, out profilePreview);
+            var hasPreview = profile.TryGetPreview(this._evteFen, out profilePreview);
             // The template profile exists only to build the preview. It is deleted whether or not
             // the preview succeeded.
             profile.Delete();
-            return ret;
+            return hasPreview;
         }
 
         public String CreateApplicationProfileSnapshot(DeviceType deviceType, String applicationName, String profileName)
@@ -1068,9 +1068,9 @@ namespace EvteFen
             if (this._supportedApplications.Any(a => a.DeviceType == deviceType)) {
                 return;
             }
-            List<SupportedApplication> list = new List<SupportedApplication>();
-            SupportedApplicationLoader.Load(this._evteFen, deviceType, list);
-            foreach (SupportedApplication supportedApplication in list) {
+            List<SupportedApplication> loadedApplications = new List<SupportedApplication>();
+            SupportedApplicationLoader.Load(this._evteFen, deviceType, loadedApplications);
+            foreach (SupportedApplication supportedApplication in loadedApplications) {
                 this.AttachEvents(supportedApplication);
                 this._supportedApplications.Add(supportedApplication);
             }
@@ -1081,12 +1081,12 @@ namespace EvteFen
             var unloadApplications = this._supportedApplications.Where(a => a.DeviceType == deviceType);
             // The matches are copied first, because removing from the list while enumerating the
             // lazy Where would throw.
-            List<SupportedApplication> list = new List<SupportedApplication>();
+            List<SupportedApplication> removedApplications = new List<SupportedApplication>();
             foreach (var unloadApplication in unloadApplications) {
                 this.DetachEvents(unloadApplication);
-                list.Add(unloadApplication);
+                removedApplications.Add(unloadApplication);
             }
-            foreach (SupportedApplication supportedApplication in list) {
+            foreach (SupportedApplication supportedApplication in removedApplications) {
                 this._supportedApplications.Remove(supportedApplication);
             }
         }

@@ -1171,9 +1171,9 @@ public class SupportedApplicationManager
             return false;
         }
 
-        var flag = applicationProfile.TryGetPreview(this.service, out profilePreview);
+        var hasPreview = applicationProfile.TryGetPreview(this.service, out profilePreview);
         applicationProfile.Delete();
-        return flag;
+        return hasPreview;
     }
 
     /// <summary>
@@ -1450,9 +1450,9 @@ public class SupportedApplicationManager
             return;
         }
 
-        var list = new List<SupportedApplication>();
-        SupportedApplicationLoader.Load(this.service, deviceType, list);
-        foreach (var item in list)
+        var loadedApplications = new List<SupportedApplication>();
+        SupportedApplicationLoader.Load(this.service, deviceType, loadedApplications);
+        foreach (var item in loadedApplications)
         {
             this.AttachEvents(item);
             this.applicationList.Add(item);
@@ -1462,19 +1462,19 @@ public class SupportedApplicationManager
     public void UnloadApplications(DeviceType deviceType)
     {
         var applicationList = this.applicationList.Where(a => a.DeviceType == deviceType);
-        var list = new List<SupportedApplication>();
+        var removedApplications = new List<SupportedApplication>();
         // Matches are copied into a separate list before removal. Removing from applicationList
         // while the lazy Where query still walks it would make the enumerator throw
         // InvalidOperationException.
         foreach (var supportedApplication in applicationList)
         {
             this.DetachEvents(supportedApplication);
-            list.Add(supportedApplication);
+            removedApplications.Add(supportedApplication);
         }
 
         // Only objects collected above are removed, so a second pass never sees a half-modified
         // list.
-        foreach (var item in list)
+        foreach (var item in removedApplications)
         {
             this.applicationList.Remove(item);
         }
