@@ -71,7 +71,7 @@ namespace EvteFen
         private Object CreateAction(ZalbevanMessageRequest request)
         {
             var actionName = request.GetTemplateActionName();
-            var parms = request.GetDataAsActionParameters();
+            var parameters = request.GetDataAsActionParameters();
             var pluginAction = this.EvteFen.PluginManager.GetPluginAction(actionName);
             if (pluginAction == null
                 || pluginAction.IsProfileAction == false
@@ -80,7 +80,7 @@ namespace EvteFen
                 throw new ZalbevanException(ServiceStrings.UnableCreateAction, ZalbevanErrorCodes.ZalbevanMetadataError);
             }
 
-            var serializedParams = JsonHelpers.SerializeAnyObject(parms);
+            var serializedParams = JsonHelpers.SerializeAnyObject(parameters);
             return new { actionName = actionName, serializedParams = serializedParams };
         }
 
