@@ -89,16 +89,16 @@ namespace EvteFen
 
         private Object GetDeviceList(DuplexWebSocketRequest _)
         {
-            List<DeviceInfo> list = new List<DeviceInfo>();
+            List<DeviceInfo> deviceInfos = new List<DeviceInfo>();
 
             Zalbevan2Device[] devices = this.EvteFen.EvteFen2.DeviceManager.GetDevices(_synapseDeviceTypes);
             for (Int32 i = 0; i < devices.Length; i++)
             {
                 Zalbevan2Device device = devices[i];
-                list.Add(new DeviceInfo(device));
+                deviceInfos.Add(new DeviceInfo(device));
             }
 
-            return list;
+            return deviceInfos;
         }
 
         private void OnDeviceConnected(Object sender, DeviceConnectedEventArgs args)
@@ -480,9 +480,9 @@ namespace EvteFen
                 this.NumberOfLeds = device.CreateRgbSender().Count;
             }
 
-            private Int32 ParseInt32(String str, Int32 defaultValue)
+            private Int32 ParseInt32(String value, Int32 defaultValue)
             {
-                return Int32.TryParse(str, out Int32 num) ? num : defaultValue;
+                return Int32.TryParse(value, out Int32 parsedValue) ? parsedValue : defaultValue;
             }
         }
 
