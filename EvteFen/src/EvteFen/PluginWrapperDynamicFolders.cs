@@ -10,9 +10,9 @@ namespace EvteFen
         /// The three maps hold the same wrapper under three different keys: the folder name, its
         /// command name and its adjustment name. All keys are case-insensitive.
         /// </summary>
-        private readonly DictionaryNoCase<PluginWrapperDynamicFolder> _folders = new DictionaryNoCase<PluginWrapperDynamicFolder>();
-        private readonly DictionaryNoCase<PluginWrapperDynamicFolder> _folders2 = new DictionaryNoCase<PluginWrapperDynamicFolder>();
-        private readonly DictionaryNoCase<PluginWrapperDynamicFolder> _folders3 = new DictionaryNoCase<PluginWrapperDynamicFolder>();
+        private readonly DictionaryNoCase<PluginWrapperDynamicFolder> _foldersByName = new DictionaryNoCase<PluginWrapperDynamicFolder>();
+        private readonly DictionaryNoCase<PluginWrapperDynamicFolder> _foldersByCommandName = new DictionaryNoCase<PluginWrapperDynamicFolder>();
+        private readonly DictionaryNoCase<PluginWrapperDynamicFolder> _foldersByAdjustmentName = new DictionaryNoCase<PluginWrapperDynamicFolder>();
 
         public event EventHandler<PluginDynamicFolderActionNamesChangedEventArgs> ActionNamesChanged;
 
@@ -26,13 +26,13 @@ namespace EvteFen
             this._plugin = plugin;
         }
 
-        public IReadOnlyDictionary<String, PluginWrapperDynamicFolder> GetFolders() => this._folders;
+        public IReadOnlyDictionary<String, PluginWrapperDynamicFolder> GetFolders() => this._foldersByName;
 
-        public Boolean TryGetFolder(String folderName, out PluginWrapperDynamicFolder folder) => this._folders.TryGetValueSafe(folderName, out folder);
+        public Boolean TryGetFolder(String folderName, out PluginWrapperDynamicFolder folder) => this._foldersByName.TryGetValueSafe(folderName, out folder);
 
-        public Boolean TryGetFolderByCommandName(String folderName, out PluginWrapperDynamicFolder folder) => this._folders2.TryGetValueSafe(folderName, out folder);
+        public Boolean TryGetFolderByCommandName(String folderName, out PluginWrapperDynamicFolder folder) => this._foldersByCommandName.TryGetValueSafe(folderName, out folder);
 
-        public Boolean TryGetFolderByAdjustmentName(String folderName, out PluginWrapperDynamicFolder folder) => this._folders3.TryGetValueSafe(folderName, out folder);
+        public Boolean TryGetFolderByAdjustmentName(String folderName, out PluginWrapperDynamicFolder folder) => this._foldersByAdjustmentName.TryGetValueSafe(folderName, out folder);
 
         /// <summary>
         /// This yields one DynamicFolder action per loaded folder. It is lazy, so it reflects the
@@ -40,7 +40,7 @@ namespace EvteFen
         /// </summary>
         public IEnumerable<ApplicationAction> GetButtonActions()
         {
-            foreach (var folder in this._folders)
+            foreach (var folder in this._foldersByName)
             {
                 yield return new ApplicationAction(this._plugin.Name, ApplicationActionType.DynamicFolder, folder.Key, folder.Value.DisplayName, folder.Value.Description, folder.Value.GroupName, SuperGroups.GetSuperGroupName(this._plugin.Name), true);
             }
@@ -64,9 +64,9 @@ namespace EvteFen
                         // A name, command name or adjustment name that is already present makes
                         // Add throw. The catch below logs that as a warning, and the loop goes on
                         // with the next folder.
-                        this._folders.Add(folder.Name, item);
-                        this._folders2.Add(folder.CommandName, item);
-                        this._folders3.Add(folder.AdjustmentName, item);
+                        this._foldersByName.Add(folder.Name, item);
+                        this._foldersByCommandName.Add(folder.CommandName, item);
+                        this._foldersByAdjustmentName.Add(folder.AdjustmentName, item);
                         // Each folder exposes two actions: its command name here and its
                         // adjustment name below. The two calls differ only in the first argument.
                         this._plugin.AddAction(new PluginAction(true, folder.CommandName, folder.DisplayName, "", folder.GroupName, true, false, null, null, DeviceType.All), true);
@@ -82,7 +82,7 @@ namespace EvteFen
                 }
             }
             // The shared open-folder action is added only when at least one folder loaded.
-            if (this._folders.Count > 0)
+            if (this._foldersByName.Count > 0)
             {
                 this._plugin.AddAction(new PluginAction(true, "Button folder", "Open button folders", "", "Actions", true, false, null, SuperGroups.GetSuperGroupName(this._plugin.Name), DeviceHelpers.GetDevicesWithDisplay()), true);
             }
@@ -90,13 +90,13 @@ namespace EvteFen
 
         public virtual void Unload()
         {
-            foreach (var folder in this._folders)
+            foreach (var folder in this._foldersByName)
             {
                 folder.Value.Unload();
             }
-            this._folders.Clear();
-            this._folders2.Clear();
-            this._folders3.Clear();
+            this._foldersByName.Clear();
+            this._foldersByCommandName.Clear();
+            this._foldersByAdjustmentName.Clear();
         }
 
         public Boolean TryGetButtonDisplayName(String actionParameter, PluginImageSize imageSize, out String displayName)
