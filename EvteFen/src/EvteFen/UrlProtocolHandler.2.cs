@@ -167,7 +167,7 @@ namespace EvteFen
             }
             catch(ZalbevanException ex)
             {
-                this.RaiseErrorProcessingUrl((ZalbevanErrorCodes)ex.ErrorCode, ex.Message, request);
+                this.RaiseErrorProcessingUrl(ex.ErrorCode, ex.Message, request);
             }
             catch (Exception ex)
             {

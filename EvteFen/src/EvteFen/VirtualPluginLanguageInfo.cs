@@ -47,7 +47,7 @@ namespace EvteFen
             }
             this.OtherOsFullLanguageCode = this.IsSecondaryOperatingSystem ? this.LanguageCode : "*" + this.LanguageCode;
             this.OperatingSystem = this.IsSecondaryOperatingSystem ? secondaryOperatingSystem : primaryOperatingSystem;
-            this.IsWindows = (Int32)this.OperatingSystem == (Int32)ZalbevanOperatingSystem.Windows;
+            this.IsWindows = this.OperatingSystem == ZalbevanOperatingSystem.Windows;
             CultureInfo cultureInfo = GetCultureInfo(this.LanguageCode);
             // An unknown culture falls back to the raw code for EnglishName, and NativeName stays
             // null.
