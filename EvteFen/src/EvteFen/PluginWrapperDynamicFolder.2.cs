@@ -11,7 +11,7 @@ namespace EvteFen
     public class PluginWrapperDynamicFolder : PluginWrapperBase
     {
         private readonly PluginDynamicFolder _pluginDynamicFolder;
-        private readonly DeviceType _pluginSupportedDeviceEnum = (DeviceType)UInt32.MaxValue;
+        private readonly DeviceType _pluginSupportedDeviceEnum = DeviceType.All;
         private readonly ZalbevanOperatingSystem _pluginSupportedOs = ZalbevanOperatingSystem.macOS | ZalbevanOperatingSystem.Windows;
         private Plugin _plugin;
         private int _activateCount;

@@ -11,7 +11,7 @@ namespace EvteFen
     public class PluginWrapperDynamicFolder : PluginWrapperBase
     {
         private readonly PluginDynamicFolder _pluginDynamicFolder;
-        private readonly DeviceType _supportedDevices = (DeviceType)UInt32.MaxValue;
+        private readonly DeviceType _supportedDevices = DeviceType.All;
         private readonly ZalbevanOperatingSystem _supportedOs;
 
         private Int32 _activeCount;

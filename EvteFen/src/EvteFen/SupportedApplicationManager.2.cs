@@ -55,7 +55,7 @@ namespace EvteFen
             lock (this._defaultApplicationLock) {
                 // UInt32.MaxValue means "all device types", so the whole list is returned with no
                 // filtering.
-                if (deviceType != (DeviceType)UInt32.MaxValue) {
+                if (deviceType != DeviceType.All) {
                     // An application matches when all of its device-type bits are inside the
                     // requested mask. Example: a mask of 0b0110 matches an application of 0b0010
                     // (0b0110 & 0b0010 = 0b0010), but not one of 0b1010 (the result 0b0010 differs
@@ -590,7 +590,7 @@ namespace EvteFen
             }
             // Passing null to ChangeExtension strips the extension, so the name is the file name
             // without it, in lower case.
-            return Path.ChangeExtension(processOrBundleName, (String)null).ToLower();
+            return Path.ChangeExtension(processOrBundleName, null).ToLower();
         }
 
         public Boolean ExportApplicationProfile(DeviceType deviceType, String applicationName, String profileName, String archiveFileName, Boolean overwrite)

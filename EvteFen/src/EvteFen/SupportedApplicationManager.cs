@@ -224,7 +224,7 @@ public class SupportedApplicationManager
             // are in that mask. Example: with mask 0b0110, type 0b0010 is kept (0b0010 & 0b0110 =
             // 0b0010), but type 0b1000 is dropped (result 0). An application whose DeviceType is
             // zero passes every mask.
-            return deviceType != (DeviceType)UInt32.MaxValue
+            return deviceType != DeviceType.All
                 ? this.applicationList.Where(a => ((Int32)a.DeviceType & (Int32)deviceType) == (Int32)a.DeviceType)
                 : this.applicationList;
         }
