@@ -11,8 +11,8 @@ namespace EvteFen
     public class PluginWrapperDynamicFolder : PluginWrapperBase
     {
         private readonly PluginDynamicFolder _pluginDynamicFolder;
-        private readonly DeviceType _pluginSupportedDeviceEnum = DeviceType.All;
-        private readonly ZalbevanOperatingSystem _pluginSupportedOs = ZalbevanOperatingSystem.macOS | ZalbevanOperatingSystem.Windows;
+        private readonly DeviceType _supportedDevices = DeviceType.All;
+        private readonly ZalbevanOperatingSystem _supportedOs = ZalbevanOperatingSystem.macOS | ZalbevanOperatingSystem.Windows;
         private Plugin _plugin;
         private int _activateCount;
         private Boolean _hasPagination;
@@ -31,9 +31,9 @@ namespace EvteFen
 
         public String GroupName => this._pluginDynamicFolder.GroupName;
 
-        public DeviceType SupportedDevices => this._pluginSupportedDeviceEnum;
+        public DeviceType SupportedDevices => this._supportedDevices;
 
-        public ZalbevanOperatingSystem SupportedOs => this._pluginSupportedOs;
+        public ZalbevanOperatingSystem SupportedOs => this._supportedOs;
 
         public IEnumerable<String> SupportedModes => this._pluginDynamicFolder.SupportedModes;
 
@@ -44,8 +44,8 @@ namespace EvteFen
             this._pluginDynamicFolder = pluginDynamicFolder;
             // Devices the folder lists as unsupported are masked out of its supported set. The
             // field initializer of all bits set is always replaced here.
-            this._pluginSupportedDeviceEnum = (this._pluginDynamicFolder.SupportedDevices & ~this._pluginDynamicFolder.UnsupportedDevices);
-            this._pluginSupportedOs = this._pluginDynamicFolder.SupportedOs;
+            this._supportedDevices = (this._pluginDynamicFolder.SupportedDevices & ~this._pluginDynamicFolder.UnsupportedDevices);
+            this._supportedOs = this._pluginDynamicFolder.SupportedOs;
         }
 
         public Boolean Init(Plugin plugin, Action<String, String, DeviceControlType> actionActionNamesChanged, Action<String, String, String> actionImageChanged, Action<String, String, String> actionAdjustmentValueChanged)
