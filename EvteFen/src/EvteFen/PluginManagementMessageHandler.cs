@@ -270,10 +270,10 @@ namespace EvteFen
         {
             if (request.Data != null)
             {
-                var o = request.GetDataAsObject<ActionParametersRequest>();
-                if (o?.ActionParameters.IsNullOrEmpty() == false)
+                var parametersRequest = request.GetDataAsObject<ActionParametersRequest>();
+                if (parametersRequest?.ActionParameters.IsNullOrEmpty() == false)
                 {
-                    return o.ActionParameters;
+                    return parametersRequest.ActionParameters;
                 }
             }
 

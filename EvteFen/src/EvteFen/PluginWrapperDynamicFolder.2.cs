@@ -162,12 +162,12 @@ namespace EvteFen
 
             // Older path. It is used only when the structured value is null or the call fails, and
             // it wraps the returned string.
-            if (!this.TryCallSafe<String>(() => this._pluginDynamicFolder.GetAdjustmentValue(actionParameter), out var s) || s == null)
+            if (!this.TryCallSafe<String>(() => this._pluginDynamicFolder.GetAdjustmentValue(actionParameter), out var adjustmentString) || adjustmentString == null)
             {
                 return false;
             }
 
-            adjustmentValue = new PluginAdjustmentValue(s);
+            adjustmentValue = new PluginAdjustmentValue(adjustmentString);
             return true;
         }
 

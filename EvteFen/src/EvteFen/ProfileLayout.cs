@@ -191,8 +191,8 @@ public abstract class ProfileLayout
 
         this.ForEachAssignedAction((String actionName, out String modifiedActionName) =>
         {
-            var ps = new ActionString(actionName);
-            pluginNames.Add(ps.PluginName);
+            var actionString = new ActionString(actionName);
+            pluginNames.Add(actionString.PluginName);
 
             modifiedActionName = null;            // Just get the plugins, don't do any modifications
             return false;

@@ -52,9 +52,9 @@ namespace EvteFen
         {
             if (this.RuntimeType is PluginRuntimeType.Url)
             {
-                var s = Helpers.GetZalbevanDataDirectory();
+                var dataDirectoryPath = Helpers.GetZalbevanDataDirectory();
 
-                this.DirectoryPath = Path.Combine(s, "PluginData", "remote");
+                this.DirectoryPath = Path.Combine(dataDirectoryPath, "PluginData", "remote");
                 this.FilePath = Path.Combine(this.DirectoryPath, "remote.exe");
 
                 return;
