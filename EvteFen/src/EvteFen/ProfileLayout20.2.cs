@@ -678,9 +678,9 @@ namespace EvteFen
 
                 // Only bound slots that pass the predicate are rewritten. Empty slots are skipped
                 // before the predicate is called, so it never receives null.
-                control.ForEachAction((t, p) =>
+                control.ForEachAction((type, propertyInfo) =>
                 {
-                    var action = control.GetAction(p);
+                    var action = control.GetAction(propertyInfo);
                     if (action == null)
                     {
                         return;
@@ -691,7 +691,7 @@ namespace EvteFen
                         return;
                     }
 
-                    control.SetAction(p, newActionName);
+                    control.SetAction(propertyInfo, newActionName);
                     replaced++;
                 });
             }
@@ -747,9 +747,9 @@ namespace EvteFen
             {
                 var control = controls[index];
 
-                control.ForEachAction((t, p) =>
+                control.ForEachAction((type, propertyInfo) =>
                 {
-                    var action = control.GetAction(p);
+                    var action = control.GetAction(propertyInfo);
                     if (String.IsNullOrEmpty(action))
                     {
                         return;
@@ -758,7 +758,7 @@ namespace EvteFen
                     // func decides whether the action is rewritten, and only rewrites are counted.
                     if (func(action, out var newAction))
                     {
-                        control.SetAction(p, newAction);
+                        control.SetAction(propertyInfo, newAction);
                         count++;
                     }
                 });
@@ -850,9 +850,9 @@ namespace EvteFen
             {
                 var control = controls[index];
 
-                control.ForEachAction((t, p) =>
+                control.ForEachAction((type, propertyInfo) =>
                 {
-                    var action = control.GetAction(p);
+                    var action = control.GetAction(propertyInfo);
 
                     if (!shouldActionBeUnassigned(action, modeName))
                     {
@@ -866,7 +866,7 @@ namespace EvteFen
 
                     Tracer.Warning($"Plugin action '{action}' has been unassigned due to the plugin no longer declaring the action in the plugin manifest.");
 
-                    control.SetAction(p, null);
+                    control.SetAction(propertyInfo, null);
                     modified = true;
                 });
             }
