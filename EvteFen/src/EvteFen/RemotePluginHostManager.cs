@@ -209,7 +209,7 @@ namespace EvteFen
             var elapsed = new TimeElapsed();
             // Counts the directories created and the files written. Files skipped because their
             // size already matches are not counted.
-            var dne = 0;
+            var writtenEntryCount = 0;
             try
             {
                 Tracer.Trace($"===> RemotePluginHostManager.Download('{url}'); creating directory '{targetFolder}'");
@@ -268,7 +268,7 @@ namespace EvteFen
                                 if (outputPath.EndsWith(Path.DirectorySeparatorChar) || entry.EntryType == TarEntryType.Directory)
                                 {
                                     IoHelpers.CreateDirectory(outputPath);
-                                    dne++;
+                                    writtenEntryCount++;
                                 }
                                 else if (entry.EntryType == TarEntryType.RegularFile)
                                 {
@@ -320,7 +320,7 @@ namespace EvteFen
                                             File.SetUnixFileMode(outputPath, entry.Mode);
                                         }
 
-                                        dne++;
+                                        writtenEntryCount++;
                                     }
                                 }
                             }
@@ -330,13 +330,13 @@ namespace EvteFen
                         // failure.
                         if (cancellationToken.IsCancellationRequested)
                         {
-                            Tracer.Trace($"??? RemotePluginHostManager.Download; download cancelled @{dne:N0}");
+                            Tracer.Trace($"??? RemotePluginHostManager.Download; download cancelled @{writtenEntryCount:N0}");
                             IoHelpers.DeleteDirectory(targetFolder);
                             result = false;
                         }
                         else
                         {
-                            Tracer.Trace($"?== RemotePluginHostManager.Download; completed tarball extraction ({dne:N0} files)");
+                            Tracer.Trace($"?== RemotePluginHostManager.Download; completed tarball extraction ({writtenEntryCount:N0} files)");
                             result = true;
                         }
                     }
@@ -344,7 +344,7 @@ namespace EvteFen
             }
             catch (Exception ex)
             {
-                Tracer.Error(ex, $"=== RemotePluginHostManager.Download, Exception @{dne:N0} ");
+                Tracer.Error(ex, $"=== RemotePluginHostManager.Download, Exception @{writtenEntryCount:N0} ");
                 IoHelpers.DeleteDirectory(targetFolder);
                 result = false;
             }

@@ -176,10 +176,10 @@ namespace EvteFen
                 {
                     // A leading '<' on a language code is stripped, so "<en-US" and "en-US" count
                     // as one language; duplicates are dropped ignoring case.
-                    String languageCode2 = languageCode.StartsWith('<') ? languageCode.Substring(1, languageCode.Length - 1) : languageCode;
-                    if (!this.SupportedApplicationLanguages.ContainsNoCase(languageCode2))
+                    String strippedLanguageCode = languageCode.StartsWith('<') ? languageCode.Substring(1, languageCode.Length - 1) : languageCode;
+                    if (!this.SupportedApplicationLanguages.ContainsNoCase(strippedLanguageCode))
                     {
-                        this.SupportedApplicationLanguages.Add(languageCode2);
+                        this.SupportedApplicationLanguages.Add(strippedLanguageCode);
                     }
                 }
                 // A stored language the reloaded file no longer lists falls back to null, so the
