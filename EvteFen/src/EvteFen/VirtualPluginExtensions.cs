@@ -43,10 +43,10 @@ namespace EvteFen
         /// strings.txt is optional. The group is still written, so it is empty when the file is
         /// absent.
         /// </summary>
-        public static void WriteAdditionalStrings(this XliffFileWriter xliffFileWriter, String localizatonDirectoryPath)
+        public static void WriteAdditionalStrings(this XliffFileWriter xliffFileWriter, String localizationDirectoryPath)
         {
             xliffFileWriter.WriteStartGroup("AdditionalStrings");
-            var stringsFilePath = Path.Combine(localizatonDirectoryPath, "strings.txt");
+            var stringsFilePath = Path.Combine(localizationDirectoryPath, "strings.txt");
             if (File.Exists(stringsFilePath))
             {
                 using (var streamReader = new StreamReader(stringsFilePath))

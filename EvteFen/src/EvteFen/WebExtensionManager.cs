@@ -383,11 +383,11 @@ public class WebExtensionManager : EvteFenManagerBase
         }
     }
 
-    private void InvokeWebExtensionInstallationFinishedEvent(WebExtension webExtension, PluginInstallationOperation operation, Boolean isSucessful)
+    private void InvokeWebExtensionInstallationFinishedEvent(WebExtension webExtension, PluginInstallationOperation operation, Boolean isSuccessful)
     {
         // The event args take the client id before it is cleared below, so the clearing does not
         // affect this report.
-        this.WebExtensionInstallationFinished?.BeginInvoke(this, new WebExtensionInstallationFinishedEventArgs(webExtension.OperationClientId, webExtension, operation, isSucessful));
+        this.WebExtensionInstallationFinished?.BeginInvoke(this, new WebExtensionInstallationFinishedEventArgs(webExtension.OperationClientId, webExtension, operation, isSuccessful));
 
         webExtension.OperationClientId = null;
     }
