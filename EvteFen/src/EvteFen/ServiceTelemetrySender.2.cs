@@ -209,7 +209,7 @@ namespace EvteFen
                 Int32 controlId,
                 String applicationName = null,
                 String profileDisplayName = null,
-                Int32 pageIndex = -1)
+                Int32 pageIndex = NoPageIndex)
         {
             EnqueueControlEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, ScarifTelemetryEventId.ButtonClick);
         }
@@ -222,7 +222,7 @@ namespace EvteFen
                 Int32 totalClicks,
                 String applicationName = null,
                 String profileDisplayName = null,
-                Int32 pageIndex = -1)
+                Int32 pageIndex = NoPageIndex)
         {
             EnqueueControlEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, ScarifTelemetryEventId.EncoderRotation, totalClicks);
         }
@@ -398,7 +398,7 @@ namespace EvteFen
                 String defaultTaskName,
                 String mappedTaskId,
                 String workspaceName = null,
-                Int32 pageIndex = -1)
+                Int32 pageIndex = NoPageIndex)
         {
             var telemetryEvent = ScarifTelemetry.Instance.CreateEvent(ScarifTelemetryEventCategory.Service, ScarifTelemetryEventId.ApplicationButtonMap)
                 .AddProperty("DeviceType", ScarifTelemetry.GetDeviceHexIdString(deviceType))
@@ -406,7 +406,7 @@ namespace EvteFen
                 .AddProperty("TaskName", defaultTaskName);
             // An empty mapped task id is sent as null.
             telemetryEvent.AddProperty("TaskId", String.IsNullOrEmpty(mappedTaskId) ? null : mappedTaskId);
-            if (pageIndex > -1)
+            if (pageIndex > NoPageIndex)
             {
                 telemetryEvent.AddNumericProperty("PageIndex", pageIndex);
             }

@@ -194,12 +194,12 @@ namespace EvteFen
         /// <summary>
         /// A pageIndex of -1 means no page. Any negative index leaves page_index out of the event.
         /// </summary>
-        public static void RegisterButtonClick(DeviceInfo deviceInfo, ActionString actionString, Int32 controlId, String applicationName = null, String profileDisplayName = null, Int32 pageIndex = -1)
+        public static void RegisterButtonClick(DeviceInfo deviceInfo, ActionString actionString, Int32 controlId, String applicationName = null, String profileDisplayName = null, Int32 pageIndex = NoPageIndex)
         {
             EnqueueControlEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, ScarifTelemetryEventId.Button);
         }
 
-        public static void RegisterEncoderRotation(DeviceInfo deviceInfo, ActionString actionString, Int32 controlId, Int32 totalClicks, String applicationName = null, String profileDisplayName = null, Int32 pageIndex = -1)
+        public static void RegisterEncoderRotation(DeviceInfo deviceInfo, ActionString actionString, Int32 controlId, Int32 totalClicks, String applicationName = null, String profileDisplayName = null, Int32 pageIndex = NoPageIndex)
         {
             EnqueueControlEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, ScarifTelemetryEventId.EncoderRotate, totalClicks);
         }
@@ -380,7 +380,7 @@ namespace EvteFen
 
         }
 
-        public static void ButtonMap(DeviceType deviceType, Int32 controlId, String defaultTaskName, String mappedTaskId, String workspaceName = null, Int32 pageIndex = -1)
+        public static void ButtonMap(DeviceType deviceType, Int32 controlId, String defaultTaskName, String mappedTaskId, String workspaceName = null, Int32 pageIndex = NoPageIndex)
         {
 
             var deviceId = ScarifTelemetry.GetDeviceHexIdString(deviceType); // Do not use the string from device.DeviceId. It has the device serial number embedded.
@@ -391,7 +391,7 @@ namespace EvteFen
             // An empty mappedTaskId is sent as null.
             telemetryEvent.AddProperty("action_name", String.IsNullOrEmpty(mappedTaskId) ? null : mappedTaskId);
 
-            if (pageIndex > -1)
+            if (pageIndex > NoPageIndex)
             {
                 telemetryEvent.AddNumericProperty("page_index", pageIndex);
             }
