@@ -334,8 +334,8 @@ public class SupportedApplicationManager
             // requires the application to be enabled.
             var application2 = this.applicationList.FirstOrDefault(a => a.DeviceType == deviceType && StringExtensions.EqualsNoCase(a.ProcessOrBundleName, processName));
             // A null application yields a null flag, which GetValueOrDefault turns into false.
-            var flag = application2?.IsEnabled;
-            if (flag.GetValueOrDefault())
+            var isEnabled = application2?.IsEnabled;
+            if (isEnabled.GetValueOrDefault())
             {
                 application = application2;
                 return true;
@@ -362,8 +362,8 @@ public class SupportedApplicationManager
     {
         if (this.service.PluginManager.TryGetPlugin(application.NativePluginName, out var plugin))
         {
-            var flag = plugin.ClientApplication?.IsProcessNameSupportedProxy(processName);
-            return flag.GetValueOrDefault();
+            var isSupported = plugin.ClientApplication?.IsProcessNameSupportedProxy(processName);
+            return isSupported.GetValueOrDefault();
         }
 
         return false;
@@ -546,8 +546,8 @@ public class SupportedApplicationManager
     {
         // A missing application gives a null flag, so it fails and logs like a rejected profile
         // name.
-        var flag = this.GetApplication(deviceType, applicationName)?.SetDefaultProfile(profileName);
-        if (flag.GetValueOrDefault())
+        var setResult = this.GetApplication(deviceType, applicationName)?.SetDefaultProfile(profileName);
+        if (setResult.GetValueOrDefault())
         {
             return true;
         }
@@ -558,8 +558,8 @@ public class SupportedApplicationManager
 
     public Boolean IsApplicationEnabled(DeviceType deviceType, String applicationName)
     {
-        var flag = this.GetApplication(deviceType, applicationName)?.IsEnabled;
-        return flag.GetValueOrDefault();
+        var isEnabled = this.GetApplication(deviceType, applicationName)?.IsEnabled;
+        return isEnabled.GetValueOrDefault();
     }
 
     /// <summary>
@@ -1072,11 +1072,11 @@ public class SupportedApplicationManager
     {
         if (profile.HasNativePlugin)
         {
-            var flag = !profile.NativePluginName.EqualsNoCase(ServiceStrings.DefaultPluginNameWin);
-            if (flag)
+            var isNotWindowsDefaultPlugin = !profile.NativePluginName.EqualsNoCase(ServiceStrings.DefaultPluginNameWin);
+            if (isNotWindowsDefaultPlugin)
             {
-                var flag2 = !profile.NativePluginName.EqualsNoCase(ServiceStrings.DefaultPluginNameMac);
-                if (flag2)
+                var isNotMacDefaultPlugin = !profile.NativePluginName.EqualsNoCase(ServiceStrings.DefaultPluginNameMac);
+                if (isNotMacDefaultPlugin)
                 {
                     if (!this.service.PluginManager.TryGetPlugin(profile.NativePluginName, out var _))
                     {
@@ -1227,15 +1227,15 @@ public class SupportedApplicationManager
     {
         try
         {
-            Boolean flag = true;
+            Boolean success = true;
             Tracer.Trace("DeleteApplicationProfileSnapshots(" + snapshotIds.Length + ")");
             for (int i = 0; i < snapshotIds.Length; i++)
             {
                 var snapshotId = snapshotIds[i];
-                flag &= this.DeleteApplicationProfileSnapshot(snapshotId);
+                success &= this.DeleteApplicationProfileSnapshot(snapshotId);
             }
 
-            return flag;
+            return success;
         }
         catch (Exception ex)
         {
@@ -1496,13 +1496,13 @@ public class SupportedApplicationManager
 
         // Only the application shown in the configuration window is re-announced, with its default
         // profile name after the reset, or null if it has none.
-        String text = configurationWindowState?.ApplicationName;
-        if (text != null)
+        String applicationName = configurationWindowState?.ApplicationName;
+        if (applicationName != null)
         {
             this.SendApplicationDefaultProfileChangedEvent(
                 deviceType,
-                text,
-                this.GetDefaultApplicationProfile(deviceType, text)?.Name);
+                applicationName,
+                this.GetDefaultApplicationProfile(deviceType, applicationName)?.Name);
         }
     }
 
@@ -1520,8 +1520,8 @@ public class SupportedApplicationManager
         {
             if (this.TryGetApplication(deviceType, applicationName, out var _))
             {
-                var flag = this.RemoveApplication(deviceType, applicationName);
-                if (flag)
+                var removed = this.RemoveApplication(deviceType, applicationName);
+                if (removed)
                 {
                     applicationRemovedCount++;
                 }
