@@ -144,30 +144,30 @@ namespace EvteFen {
     /// again replaces the earlier entry.
     /// </summary>
     public class ProfileStateList : IEnumerable<ProfileState> {
-        private readonly DictionaryNoCase<ProfileState> list = new DictionaryNoCase<ProfileState>();
+        private readonly DictionaryNoCase<ProfileState> states = new DictionaryNoCase<ProfileState>();
 
         public Boolean TryGetValue(String applicationName, String modeName, out ProfileState profileState) {
             var profileStateName = this.GetProfileStateName(applicationName, modeName);
 
-            return this.list.TryGetValue(profileStateName, out profileState);
+            return this.states.TryGetValue(profileStateName, out profileState);
         }
 
         public void Add(ProfileState profileState) {
             var profileStateName = this.GetProfileStateName(profileState);
 
-            this.list[profileStateName] = profileState;
+            this.states[profileStateName] = profileState;
         }
 
         public Boolean Remove(ProfileState profileState) {
             var profileStateName = this.GetProfileStateName(profileState);
 
-            return this.list.Remove(profileStateName);
+            return this.states.Remove(profileStateName);
         }
 
         public Boolean Remove(String applicationName, String modeName) {
             var profileStateName = this.GetProfileStateName(applicationName, modeName);
 
-            return this.list.Remove(profileStateName);
+            return this.states.Remove(profileStateName);
         }
 
         public void Clear() {
@@ -183,11 +183,11 @@ namespace EvteFen {
         }
 
         public IEnumerator<ProfileState> GetEnumerator() {
-            return this.list.Values.GetEnumerator();
+            return this.states.Values.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator() {
-            return this.list.Values.GetEnumerator();
+            return this.states.Values.GetEnumerator();
         }
     }
 
