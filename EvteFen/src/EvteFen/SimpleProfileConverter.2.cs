@@ -29,11 +29,11 @@ namespace EvteFen
             // for exactly one profile.
             if (!SilentMode && this._profilesConverted > 0)
             {
-                var text = this._profilesConverted == 1
+                var message = this._profilesConverted == 1
                     ? "Profile modified"
                     : "Profiles modified";
 
-                this.EvteFen.MessageCenter.AddItem(ZalbevanMessageCenterItemSeverity.Error, text, null, null);
+                this.EvteFen.MessageCenter.AddItem(ZalbevanMessageCenterItemSeverity.Error, message, null, null);
             }
 
             return true;
