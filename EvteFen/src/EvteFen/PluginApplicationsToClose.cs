@@ -126,7 +126,7 @@ namespace EvteFen
             }
         }
         
-        private void OnTimerElapsed(object o, ElapsedEventArgs e)
+        private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             this.Signal();
         }
