@@ -172,14 +172,14 @@ namespace EvteFen
             return this.TryGetFolderByCommandName(actionString.ActionName, out var folder) && folder.TryProcessTouchEvent(actionString.ActionParameter, touchEvent);
         }
 
-        private void OnActionNamesChanged(String name1, String name2, DeviceControlType controlType) => this.ActionNamesChanged?.BeginInvoke(this, new PluginDynamicFolderActionNamesChangedEventArgs(name1, name2, controlType));
+        private void OnActionNamesChanged(String pluginName, String dynamicFolderName, DeviceControlType controlType) => this.ActionNamesChanged?.BeginInvoke(this, new PluginDynamicFolderActionNamesChangedEventArgs(pluginName, dynamicFolderName, controlType));
 
         /// <summary>
-        /// The last argument is true when no image size is given, that is when imageSize is null or
-        /// empty.
+        /// The last argument is true when no action parameter is given, that is when actionParameter
+        /// is null or empty: the image of every parameter changed.
         /// </summary>
-        private void OnActionImageChanged(String name1, String name2, String imageSize) => this.ActionImageChanged?.BeginInvoke(this, new ActionImageChangedEventArgs(name1, name2, imageSize, String.IsNullOrEmpty(imageSize)));
+        private void OnActionImageChanged(String pluginName, String actionName, String actionParameter) => this.ActionImageChanged?.BeginInvoke(this, new ActionImageChangedEventArgs(pluginName, actionName, actionParameter, String.IsNullOrEmpty(actionParameter)));
 
-        private void OnAdjustmentValueChanged(String name1, String name2, String imageSize) => this.AdjustmentValueChanged?.BeginInvoke(this, new AdjustmentValueChangedEventArgs(name1, name2, imageSize, String.IsNullOrEmpty(imageSize), null));
+        private void OnAdjustmentValueChanged(String pluginName, String actionName, String actionParameter) => this.AdjustmentValueChanged?.BeginInvoke(this, new AdjustmentValueChangedEventArgs(pluginName, actionName, actionParameter, String.IsNullOrEmpty(actionParameter), null));
     }
 }
