@@ -99,11 +99,10 @@ namespace EvteFen
 
             foreach (var workspace in layoutMode.Workspaces)
             {
-                // This is the last valid index, not the count; a workspace with one page gives 0,
-                // so that page gets neither prev nor next.
-                var pageCount = workspace.TouchPageNames.Count - 1;
+                // A workspace with one page gives 0, so that page gets neither prev nor next.
+                var lastPageIndex = workspace.TouchPageNames.Count - 1;
 
-                for (var pageIndex = 0; pageIndex <= pageCount; pageIndex++)
+                for (var pageIndex = 0; pageIndex <= lastPageIndex; pageIndex++)
                 {
                     if (!getTouchPage(pageIndex, out var page))
                     {
@@ -137,7 +136,7 @@ namespace EvteFen
 
                     // With both indexes at 0, the next assignment here overwrites the prev action
                     // written just above on middle pages.
-                    if (pageIndex < pageCount && page.Controls.Length > nextPageControlIndex)
+                    if (pageIndex < lastPageIndex && page.Controls.Length > nextPageControlIndex)
                     {
                         var originalNextPageAction = page.Controls[nextPageControlIndex].PressAction;
 
@@ -160,7 +159,7 @@ namespace EvteFen
 
                     // This change on the last page sets no needSave flag, so it is saved only when
                     // an earlier branch already asked for a save.
-                    if (pageCount == pageIndex
+                    if (lastPageIndex == pageIndex
                         && page.Controls.Length > nextPageControlIndex
                         && page.Controls[nextPageControlIndex].PressAction.EqualsNoCase(NextPageActionName))
                     {

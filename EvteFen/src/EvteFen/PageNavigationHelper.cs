@@ -113,11 +113,10 @@ namespace EvteFen
                 // Every page but the first gets the "prev" action
                 // and every page but the last one gets "next".
                 var pageIdx = 0;
-                // Despite its name, this is the last index, and the loop bound is inclusive: 3
-                // pages give 2, covering indexes 0 to 2. An empty list gives -1, and the loop does
-                // not run.
-                var pageCount = workspace.TouchPageNames.Count - 1;
-                for (; pageIdx <= pageCount; pageIdx++)
+                // The loop bound is inclusive: 3 pages give 2, covering indexes 0 to 2. An empty
+                // list gives -1, and the loop does not run.
+                var lastPageIndex = workspace.TouchPageNames.Count - 1;
+                for (; pageIdx <= lastPageIndex; pageIdx++)
                 {
                     Boolean modified = false;
                     // A name with no matching page is skipped but still counts as a position, so
@@ -144,7 +143,7 @@ namespace EvteFen
 
                     // A "next" action on the last page is cleared, as there
                     // is no page after it to navigate to.
-                    if (pageIdx < pageCount)
+                    if (pageIdx < lastPageIndex)
                     {
                         if (currentPage.Controls.Length > nextPageControlIndex)
                         {
