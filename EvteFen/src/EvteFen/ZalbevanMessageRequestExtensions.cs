@@ -331,15 +331,15 @@ namespace EvteFen
         {
             try
             {
-                String requiredParameterString = request.GetRequiredParameterString(parameterName);
-                BitmapImage output;
+                String imageBase64 = request.GetRequiredParameterString(parameterName);
+                BitmapImage image;
                 // A decode failure is routed into the same catch block, so both failure kinds
                 // produce one error shape.
-                if (!BitmapImage.TryCreateFromBase64String(requiredParameterString, out output))
+                if (!BitmapImage.TryCreateFromBase64String(imageBase64, out image))
                 {
                     throw new Exception();
                 }
-                return output;
+                return image;
             }
             catch (Exception ex)
             {
