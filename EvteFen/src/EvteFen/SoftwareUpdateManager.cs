@@ -98,14 +98,14 @@ namespace EvteFen
         public Dictionary<String, SoftwareUpdateInfo> GetFirmwareUpdateInfo()
         {
             // False lists only devices whose firmware is older than the cached package.
-            var check_force = false;  // enable to always return update info
+            var forForcedUpdate = false;  // enable to always return update info
             var editions = new Dictionary<String, SoftwareUpdateInfo>();
 
             var devices = this.EvteFen.EvteFen2.DeviceManager.GetDevices();
             for (var i = 0; i < devices.Length; i++)
             {
                 var device = devices[i];
-                var updateInfo = this.GetFirmwareUpdateInfo(device, check_force);
+                var updateInfo = this.GetFirmwareUpdateInfo(device, forForcedUpdate);
                 if (updateInfo == null)
                 {
                     continue;
