@@ -173,13 +173,13 @@ namespace EvteFen {
         public void Clear() {
         }
 
-        private String GetProfileStateName(String a, String b) {
+        private String GetProfileStateName(String applicationName, String modeName) {
             // Joins as "name+mode", so names that themselves contain '+' can map to the same key.
-            return a + "+" + b;
+            return applicationName + "+" + modeName;
         }
 
-        private String GetProfileStateName(ProfileState a) {
-            return this.GetProfileStateName(a.Application.Name, a.ModeName);
+        private String GetProfileStateName(ProfileState profileState) {
+            return this.GetProfileStateName(profileState.Application.Name, profileState.ModeName);
         }
 
         public IEnumerator<ProfileState> GetEnumerator() {
