@@ -143,7 +143,7 @@ namespace EvteFen
                     }
                     else
                     {
-                        // Rename the file so we know it has been sent (a swept .scarif file too: replacing ".temp" kept its name, and it was sent again)
+                        // Rename the file so we know it has been sent (a swept .scarif file too, which replacing ".temp" would leave under its name, to be sent again)
                         IoHelpers.MoveFile(filePath, Path.ChangeExtension(filePath, ScarifTelemetry.TMP_FILE_EXTENSION), true);
                     }
 
