@@ -99,7 +99,7 @@ namespace EvteFen
         {
             // False lists only devices whose firmware is older than the cached package.
             var forForcedUpdate = false;  // enable to always return update info
-            var editions = new Dictionary<String, SoftwareUpdateInfo>();
+            var updateInfos = new Dictionary<String, SoftwareUpdateInfo>();
 
             var devices = this.EvteFen.EvteFen2.DeviceManager.GetDevices();
             for (var i = 0; i < devices.Length; i++)
@@ -113,10 +113,10 @@ namespace EvteFen
 
                 // Keyed by MCU ID string, so if two devices share one, the later device replaces
                 // the earlier.
-                editions[device.McuIdString] = updateInfo;
+                updateInfos[device.McuIdString] = updateInfo;
             }
 
-            return editions;
+            return updateInfos;
         }
 
         // NOTE: this function is expected to return NULL when no update is available!
