@@ -11,8 +11,8 @@ namespace EvteFen
     public class PluginWrapperDynamicFolder : PluginWrapperBase
     {
         private readonly PluginDynamicFolder _pluginDynamicFolder;
-        private readonly DeviceType _pluginSupportedDeviceEnum = (DeviceType)UInt32.MaxValue;
-        private readonly ZalbevanOperatingSystem _pluginSupportedOs = ZalbevanOperatingSystem.macOS | ZalbevanOperatingSystem.Windows;
+        private readonly DeviceType _supportedDevices = DeviceType.All;
+        private readonly ZalbevanOperatingSystem _supportedOs = ZalbevanOperatingSystem.macOS | ZalbevanOperatingSystem.Windows;
         private Plugin _plugin;
         private int _activateCount;
         private Boolean _hasPagination;
@@ -31,9 +31,9 @@ namespace EvteFen
 
         public String GroupName => this._pluginDynamicFolder.GroupName;
 
-        public DeviceType SupportedDevices => this._pluginSupportedDeviceEnum;
+        public DeviceType SupportedDevices => this._supportedDevices;
 
-        public ZalbevanOperatingSystem SupportedOs => this._pluginSupportedOs;
+        public ZalbevanOperatingSystem SupportedOs => this._supportedOs;
 
         public IEnumerable<String> SupportedModes => this._pluginDynamicFolder.SupportedModes;
 
@@ -44,8 +44,8 @@ namespace EvteFen
             this._pluginDynamicFolder = pluginDynamicFolder;
             // Devices the folder lists as unsupported are masked out of its supported set. The
             // field initializer of all bits set is always replaced here.
-            this._pluginSupportedDeviceEnum = (this._pluginDynamicFolder.SupportedDevices & ~this._pluginDynamicFolder.UnsupportedDevices);
-            this._pluginSupportedOs = this._pluginDynamicFolder.SupportedOs;
+            this._supportedDevices = (this._pluginDynamicFolder.SupportedDevices & ~this._pluginDynamicFolder.UnsupportedDevices);
+            this._supportedOs = this._pluginDynamicFolder.SupportedOs;
         }
 
         public Boolean Init(Plugin plugin, Action<String, String, DeviceControlType> actionActionNamesChanged, Action<String, String, String> actionImageChanged, Action<String, String, String> actionAdjustmentValueChanged)
@@ -162,12 +162,12 @@ namespace EvteFen
 
             // Older path. It is used only when the structured value is null or the call fails, and
             // it wraps the returned string.
-            if (!this.TryCallSafe<String>(() => this._pluginDynamicFolder.GetAdjustmentValue(actionParameter), out var s) || s == null)
+            if (!this.TryCallSafe<String>(() => this._pluginDynamicFolder.GetAdjustmentValue(actionParameter), out var adjustmentString) || adjustmentString == null)
             {
                 return false;
             }
 
-            adjustmentValue = new PluginAdjustmentValue(s);
+            adjustmentValue = new PluginAdjustmentValue(adjustmentString);
             return true;
         }
 
@@ -179,11 +179,11 @@ namespace EvteFen
         /// The newer button handler is tried first. The legacy handler runs only if the newer one
         /// returns false. An exception in either one yields false.
         /// </summary>
-        public Boolean TryProcessButtonEvent(String actionParameter, DeviceButtonEvent2 buttonEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessButtonEvent2(actionParameter, buttonEvent) || this._pluginDynamicFolder.ProcessButtonEvent(actionParameter, new DeviceButtonEvent(buttonEvent)), out var flag) && flag;
+        public Boolean TryProcessButtonEvent(String actionParameter, DeviceButtonEvent2 buttonEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessButtonEvent2(actionParameter, buttonEvent) || this._pluginDynamicFolder.ProcessButtonEvent(actionParameter, new DeviceButtonEvent(buttonEvent)), out var processed) && processed;
 
-        public Boolean TryProcessEncoderEvent(String actionParameter, DeviceEncoderEvent encoderEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessEncoderEvent(actionParameter, encoderEvent), out var flag) && flag;
+        public Boolean TryProcessEncoderEvent(String actionParameter, DeviceEncoderEvent encoderEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessEncoderEvent(actionParameter, encoderEvent), out var processed) && processed;
 
-        public Boolean TryProcessTouchEvent(String actionParameter, DeviceTouchEvent touchEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessTouchEvent(actionParameter, touchEvent), out var flag) && flag;
+        public Boolean TryProcessTouchEvent(String actionParameter, DeviceTouchEvent touchEvent) => this.TryCallSafe<Boolean>(() => this._pluginDynamicFolder.ProcessTouchEvent(actionParameter, touchEvent), out var processed) && processed;
 
         /// <summary>
         /// The parameterless overloads use the layout of DeviceType.Zalbevan3.

@@ -209,7 +209,7 @@ namespace EvteFen
                 Int32 controlId,
                 String applicationName = null,
                 String profileDisplayName = null,
-                Int32 pageIndex = -1)
+                Int32 pageIndex = NoPageIndex)
         {
             EnqueueControlEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, ScarifTelemetryEventId.ButtonClick);
         }
@@ -222,22 +222,22 @@ namespace EvteFen
                 Int32 totalClicks,
                 String applicationName = null,
                 String profileDisplayName = null,
-                Int32 pageIndex = -1)
+                Int32 pageIndex = NoPageIndex)
         {
             EnqueueControlEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, ScarifTelemetryEventId.EncoderRotation, totalClicks);
         }
 
         // Enqueue with already constructed arguments
-        private static void EnqueueControlEventData(DeviceInfo a, ActionString b, Int32 c, Int32 d, String e, String f, ScarifTelemetryEventId g, Int32 h = 1)
+        private static void EnqueueControlEventData(DeviceInfo deviceInfo, ActionString actionString, Int32 controlId, Int32 pageIndex, String applicationName, String profileDisplayName, ScarifTelemetryEventId eventId, Int32 totalClicks = 1)
         {
-            var registerEventData = new RegisterEventData(a, b, c, d, e, f, g, h);
+            var registerEventData = new RegisterEventData(deviceInfo, actionString, controlId, pageIndex, applicationName, profileDisplayName, eventId, totalClicks);
             EventQueue.Enqueue(registerEventData);
         }
 
         // Process RegisterEventData added into the EventQueue (called asynchronously)
-        private static void ProcessRegisterEventData(RegisterEventData x)
+        private static void ProcessRegisterEventData(RegisterEventData registerEventData)
         {
-            UpdateCounter(x.DeviceInfo, x.ActionString, x.ControlId, x.PageIndex, x.ApplicationName, x.ProfileDisplayName, x.EventId, x.TotalClicks);
+            UpdateCounter(registerEventData.DeviceInfo, registerEventData.ActionString, registerEventData.ControlId, registerEventData.PageIndex, registerEventData.ApplicationName, registerEventData.ProfileDisplayName, registerEventData.EventId, registerEventData.TotalClicks);
         }
 
         /// <summary>
@@ -398,7 +398,7 @@ namespace EvteFen
                 String defaultTaskName,
                 String mappedTaskId,
                 String workspaceName = null,
-                Int32 pageIndex = -1)
+                Int32 pageIndex = NoPageIndex)
         {
             var telemetryEvent = ScarifTelemetry.Instance.CreateEvent(ScarifTelemetryEventCategory.Service, ScarifTelemetryEventId.ApplicationButtonMap)
                 .AddProperty("DeviceType", ScarifTelemetry.GetDeviceHexIdString(deviceType))
@@ -406,7 +406,7 @@ namespace EvteFen
                 .AddProperty("TaskName", defaultTaskName);
             // An empty mapped task id is sent as null.
             telemetryEvent.AddProperty("TaskId", String.IsNullOrEmpty(mappedTaskId) ? null : mappedTaskId);
-            if (pageIndex > -1)
+            if (pageIndex > NoPageIndex)
             {
                 telemetryEvent.AddNumericProperty("PageIndex", pageIndex);
             }
@@ -493,7 +493,7 @@ namespace EvteFen
             ScarifTelemetry.Instance.CreateEvent(ScarifTelemetryEventCategory.Application, ScarifTelemetryEventId.PluginNotLoaded)
                 .AddProperty("FileName", fileName)
                 .AddProperty("FileVersion", fileVersion)
-                .AddNumericProperty("FileSize", (Int32)(fileSize / 1L))
+                .AddNumericProperty("FileSize", (Int32)fileSize)
                 .AddProperty("Architecture", RuntimeInformation.FrameworkDescription)
                 .AddProperty("ProductVersion", productVersion)
                 .AddProperty("CompanyName", companyName)
