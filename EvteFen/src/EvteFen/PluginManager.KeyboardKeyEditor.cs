@@ -9,7 +9,7 @@ namespace EvteFen
         /// <summary>
         /// The property names the configuration window sets on a keyboard key control of an action
         /// editor (and the one it is told back), and the characters the recording reacts to. The names are those
-        /// the other copy of this session (PluginManager.8.2.cs) uses in plain sight.
+        /// the other copy of this session (PluginManager.ActionEditorSession.2.cs) uses in plain sight.
         /// </summary>
         private partial class ActionEditorSession
         {

@@ -71,7 +71,7 @@ namespace EvteFen
 
         private Type FindWheelToolInAssembly(String wheelToolName, Assembly assembly)
         {
-            // By base type, as the versions PluginManager_PluginColors.cs and .8.2.cs look them up: no wheel tool lives in
+            // By base type, as the versions PluginManager_PluginColors.cs and PluginManager.ActionEditorSession.2.cs look them up: no wheel tool lives in
             // the API namespace constants (StandardAPINamespace, StandardUIAPINamespaceDot) name.
             return assembly?.GetClass(wheelToolName, typeof(WheelTool).FullName);
         }

@@ -4,7 +4,7 @@ namespace EvteFen
     using System.Collections.Generic;
 
     /// <summary>
-    /// The state that the helpers of the copy, paste and image steps (ZalbevanWebSocketServer.11.cs)
+    /// The state that the helpers of the copy, paste and image steps (ZalbevanWebSocketServer.WizardAndCopySteps.cs)
     /// take by reference, and the forms their callers use, which put the callers' values into that
     /// state.
     /// </summary>

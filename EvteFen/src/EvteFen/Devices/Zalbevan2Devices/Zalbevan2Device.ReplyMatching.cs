@@ -587,8 +587,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
         }
 
-        // The fields and constructor of MessageTransport (Zalbevan2Device.7.cs), which this copy
-        // keeps in its own channel class; taken from Zalbevan2Device.6.cs.
+        // The fields and constructor of MessageTransport (Zalbevan2Device.MessageTransport.cs), which this copy
+        // keeps in its own channel class; taken from Zalbevan2Device.ReplyMatching.2.cs.
         private partial class MessageTransport
         {
             private const int ResponseTimeoutMs = 2500;
