@@ -31,52 +31,52 @@ namespace EvteFen
 				Plugin plugin = (string.IsNullOrEmpty(profile.NativePluginName) ? null : evteFen.PluginManager.GetPlugin(profile.NativePluginName));
 				// With a native plugin, only modes whose names that plugin accepts as widget modes
 				// are shown. Without one, every layout mode is kept.
-				foreach (ProfileLayoutMode10 item in plugin == null ? profileLayout.LayoutModes : profileLayout.LayoutModes.Where((ProfileLayoutMode mode) => Zalbevan10WebSocket.IsValidWidgetModeName(mode.ModeName, plugin)).ToList())
+				foreach (ProfileLayoutMode10 layoutMode in plugin == null ? profileLayout.LayoutModes : profileLayout.LayoutModes.Where((ProfileLayoutMode mode) => Zalbevan10WebSocket.IsValidWidgetModeName(mode.ModeName, plugin)).ToList())
 				{
 					// Each mode holds four workspaces indexed by (secondary, lock). The primary
 					// and secondary of the same lock state are paired so each control carries both
 					// action names.
-					ProfileLayoutWorkspace10 workspace = item.Workspaces[ProfileState10.GetWorkspaceIndex(false, false)];
-					ProfileLayoutWorkspace10 secondaryWorkspace = item.Workspaces[ProfileState10.GetWorkspaceIndex(true, false)];
-					ProfileLayoutWorkspace10 lockWorkspace = item.Workspaces[ProfileState10.GetWorkspaceIndex(false, true)];
-					ProfileLayoutWorkspace10 lockSecondaryWorkspace = item.Workspaces[ProfileState10.GetWorkspaceIndex(true, true)];
+					ProfileLayoutWorkspace10 workspace = layoutMode.Workspaces[ProfileState10.GetWorkspaceIndex(false, false)];
+					ProfileLayoutWorkspace10 secondaryWorkspace = layoutMode.Workspaces[ProfileState10.GetWorkspaceIndex(true, false)];
+					ProfileLayoutWorkspace10 lockWorkspace = layoutMode.Workspaces[ProfileState10.GetWorkspaceIndex(false, true)];
+					ProfileLayoutWorkspace10 lockSecondaryWorkspace = layoutMode.Workspaces[ProfileState10.GetWorkspaceIndex(true, true)];
 					// A mode with a parent mode name is a sub-mode. It is listed with that flag
 					// and named by its application display name, not "Lock" or "Modifier".
-					bool flag = item.ParentModeName != null;
-					Modes.Add(new ModeModel(item, flag));
-					ConvertProfileLayoutToUiModel(item, workspace, secondaryWorkspace, false, flag);
+					bool isSubMode = layoutMode.ParentModeName != null;
+					Modes.Add(new ModeModel(layoutMode, isSubMode));
+					ConvertProfileLayoutToUiModel(layoutMode, workspace, secondaryWorkspace, false, isSubMode);
 					// Sub-modes get only their normal workspace pair; the lock pair is built only
 					// for top-level modes, whose parent mode name is null.
-					if (!flag)
+					if (!isSubMode)
 					{
-						ConvertProfileLayoutToUiModel(item, lockWorkspace, lockSecondaryWorkspace, true, false);
+						ConvertProfileLayoutToUiModel(layoutMode, lockWorkspace, lockSecondaryWorkspace, true, false);
 					}
 				}
 				return;
 			}
 			if (profile.DeviceType.IsZalbevanCtFamily())
 			{
-				ProfileLayout20 profileLayout2 = profile.Layout as ProfileLayout20;
-				if (profileLayout2 == null)
+				ProfileLayout20 ctLayout = profile.Layout as ProfileLayout20;
+				if (ctLayout == null)
 				{
 					Tracer.Error("Using empty profile layout on the Zalbevan Ct");
-					profileLayout2 = new ProfileLayout20(application.DeviceType, application.Modes, ApplicationProfileFlags.None);
+					ctLayout = new ProfileLayout20(application.DeviceType, application.Modes, ApplicationProfileFlags.None);
 				}
-				RoundPage = new TouchPageModel(profileLayout2.RoundPage);
-				SquarePage = new TouchPageModel(profileLayout2.SquarePage);
-				Plugin plugin2 = (string.IsNullOrEmpty(profile.NativePluginName) ? null : evteFen.PluginManager.GetPlugin(profile.NativePluginName));
-				List<ProfileLayoutMode> list = ((plugin2 == null) ? profileLayout2.LayoutModes : profileLayout2.LayoutModes.Where((ProfileLayoutMode mode) => Zalbevan20WebSocket.IsValidWidgetModeName(mode.ModeName, plugin2)).ToList());
+				RoundPage = new TouchPageModel(ctLayout.RoundPage);
+				SquarePage = new TouchPageModel(ctLayout.SquarePage);
+				Plugin ctPlugin = (string.IsNullOrEmpty(profile.NativePluginName) ? null : evteFen.PluginManager.GetPlugin(profile.NativePluginName));
+				List<ProfileLayoutMode> ctModes = ((ctPlugin == null) ? ctLayout.LayoutModes : ctLayout.LayoutModes.Where((ProfileLayoutMode mode) => Zalbevan20WebSocket.IsValidWidgetModeName(mode.ModeName, ctPlugin)).ToList());
 				// Navigation actions carry the mode name as a prefix only when more than one mode
 				// survives the filter, so a single-mode profile shows plain page names.
-				bool flag2 = list.Count > 1;
-				foreach (ProfileLayoutMode20 item2 in list)
+				bool hasMultipleCtModes = ctModes.Count > 1;
+				foreach (ProfileLayoutMode20 ctMode in ctModes)
 				{
-					Modes.Add(new ModeModel(item2));
-					Workspaces.AddRange(item2.Workspaces.Select((ProfileLayoutWorkspace20 workspace) => new WorkspaceModel(item2.ModeName, workspace)));
-					TouchPages.AddRange(item2.TouchPages.Select((ProfileLayoutButtonPage page) => new TouchPageModel(page, profile.DeviceType)));
-					EncoderPages.AddRange(item2.EncoderPages.Select((ProfileLayoutEncoderPage page) => new EncoderPageModel(page)));
-					WheelPages.AddRange(item2.WheelPages.Select((ProfileLayoutWheelPage page) => new WheelPageModel(page)));
-					AppendNavigationActions(item2, flag2, profile.DeviceType);
+					Modes.Add(new ModeModel(ctMode));
+					Workspaces.AddRange(ctMode.Workspaces.Select((ProfileLayoutWorkspace20 workspace) => new WorkspaceModel(ctMode.ModeName, workspace)));
+					TouchPages.AddRange(ctMode.TouchPages.Select((ProfileLayoutButtonPage page) => new TouchPageModel(page, profile.DeviceType)));
+					EncoderPages.AddRange(ctMode.EncoderPages.Select((ProfileLayoutEncoderPage page) => new EncoderPageModel(page)));
+					WheelPages.AddRange(ctMode.WheelPages.Select((ProfileLayoutWheelPage page) => new WheelPageModel(page)));
+					AppendNavigationActions(ctMode, hasMultipleCtModes, profile.DeviceType);
 				}
 				return;
 			}
@@ -86,28 +86,28 @@ namespace EvteFen
 			{
 				throw new ZalbevanException($"Application profiles is not supported for the device {profile.DeviceType}", ZalbevanErrorCodes.DeviceDoesNotSupportFunctionality);
 			}
-			ProfileLayout7 profileLayout3 = profile.Layout as ProfileLayout7;
-			if (profileLayout3 == null)
+			ProfileLayout7 extendedLayout = profile.Layout as ProfileLayout7;
+			if (extendedLayout == null)
 			{
 				Tracer.Error("Using empty profile layout on the Zalbevan Rise");
-				profileLayout3 = new ProfileLayout7(application.DeviceType, application.Modes, ApplicationProfileFlags.None);
+				extendedLayout = new ProfileLayout7(application.DeviceType, application.Modes, ApplicationProfileFlags.None);
 			}
 			// This family has no round or square page in its layout, so empty placeholder pages
 			// with zero controls are sent instead.
 			RoundPage = new TouchPageModel("Round", 0);
 			SquarePage = new TouchPageModel("Square", 0);
-			Plugin plugin3 = (string.IsNullOrEmpty(profile.NativePluginName) ? null : evteFen.PluginManager.GetPlugin(profile.NativePluginName));
-			List<ProfileLayoutMode> list2 = ((plugin3 == null) ? profileLayout3.LayoutModes : profileLayout3.LayoutModes.Where((ProfileLayoutMode mode) => Zalbevan7WebSocket.IsValidWidgetModeName(mode.ModeName, plugin3)).ToList());
+			Plugin extendedPlugin = (string.IsNullOrEmpty(profile.NativePluginName) ? null : evteFen.PluginManager.GetPlugin(profile.NativePluginName));
+			List<ProfileLayoutMode> extendedModes = ((extendedPlugin == null) ? extendedLayout.LayoutModes : extendedLayout.LayoutModes.Where((ProfileLayoutMode mode) => Zalbevan7WebSocket.IsValidWidgetModeName(mode.ModeName, extendedPlugin)).ToList());
 			// Same rule as the Ct family: the mode prefix is used only when several modes are
 			// listed.
-			bool flag3 = list2.Count > 1;
-			foreach (ProfileLayoutMode7 item3 in list2)
+			bool hasMultipleExtendedModes = extendedModes.Count > 1;
+			foreach (ProfileLayoutMode7 extendedMode in extendedModes)
 			{
-				Modes.Add(new ModeModel(item3));
-				Workspaces.AddRange(item3.Workspaces.Select((ProfileLayoutWorkspace7 workspace) => new WorkspaceModel(item3.ModeName, workspace)));
-				TouchPages.AddRange(item3.GetPages(ProfileLayoutWorkspace7PageType.DisplayPage).Select((ProfileLayoutPage7 page) => new TouchPageModel(page)));
-				EncoderPages.AddRange(item3.GetPages(ProfileLayoutWorkspace7PageType.EncoderPage).Select((ProfileLayoutPage7 page) => new EncoderPageModel(page)));
-				AppendNavigationActions(item3, flag3);
+				Modes.Add(new ModeModel(extendedMode));
+				Workspaces.AddRange(extendedMode.Workspaces.Select((ProfileLayoutWorkspace7 workspace) => new WorkspaceModel(extendedMode.ModeName, workspace)));
+				TouchPages.AddRange(extendedMode.GetPages(ProfileLayoutWorkspace7PageType.DisplayPage).Select((ProfileLayoutPage7 page) => new TouchPageModel(page)));
+				EncoderPages.AddRange(extendedMode.GetPages(ProfileLayoutWorkspace7PageType.EncoderPage).Select((ProfileLayoutPage7 page) => new EncoderPageModel(page)));
+				AppendNavigationActions(extendedMode, hasMultipleExtendedModes);
 			}
 		}
 
@@ -215,8 +215,8 @@ namespace EvteFen
 					string actionName = item.Name;
 					// A reset action has no parameter list of its own, so it borrows the
 					// parameters of the adjustment it resets.
-					bool flag = item.IsResetAction();
-					if (flag)
+					bool isResetAction = item.IsResetAction();
+					if (isResetAction)
 					{
 						actionName = item.GetAdjustmentNameOfResetCommand();
 					}
@@ -230,7 +230,7 @@ namespace EvteFen
 					}
 					// For virtual plugin resets, the delay-hint slider parameter is dropped from
 					// the borrowed list.
-					if (flag && plugin is VirtualPlugin)
+					if (isResetAction && plugin is VirtualPlugin)
 					{
 						actionParameters = actionParameters.Where((PluginActionParameter parameter) => parameter.Type != PluginActionParameterType.DelayHintSlider).ToArray();
 					}
