@@ -259,14 +259,14 @@ namespace EvteFen
             /// </summary>
             public Boolean TryGetDataAsObject<TObject>(out TObject value)
             {
-                TObject tObject = default(TObject);
+                TObject result = default(TObject);
                 value = default(TObject);
                 try
                 {
-                    Object obj = this.Data;
-                    if (obj is TObject)
+                    Object requestData = this.Data;
+                    if (requestData is TObject)
                     {
-                        tObject = (TObject)obj;
+                        result = (TObject)requestData;
                     }
                     else
                     {
@@ -275,12 +275,12 @@ namespace EvteFen
                         {
                             // ToObject may throw on a shape mismatch. The catch below turns that
                             // into a false return instead of letting it escape.
-                            tObject = jObject.ToObject<TObject>();
+                            result = jObject.ToObject<TObject>();
                         }
                     }
-                    if (tObject != null)
+                    if (result != null)
                     {
-                        value = tObject;
+                        value = result;
                         return true;
                     }
                 }
@@ -405,13 +405,13 @@ namespace EvteFen
             /// </summary>
             public Boolean TryGetParameterInt32(String parameterName, out Int32 value)
             {
-                if (this.TryGetParameterString(parameterName, out var value2))
+                if (this.TryGetParameterString(parameterName, out var valueString))
                 {
-                    if (Int32.TryParse(value2, out value))
+                    if (Int32.TryParse(valueString, out value))
                     {
                         return true;
                     }
-                    Tracer.Warning("[WebSocketRequest.TryGetParameterInt32] Could not parse '" + value2 + "' as an Int32.");
+                    Tracer.Warning("[WebSocketRequest.TryGetParameterInt32] Could not parse '" + valueString + "' as an Int32.");
                 }
                 // Failure leaves -1 rather than the 0 that Int32.TryParse sets, matching the
                 // default of GetParameterInt32.
@@ -431,13 +431,13 @@ namespace EvteFen
             /// </summary>
             public Boolean TryGetParameterUInt32(String parameterName, out UInt32 value)
             {
-                if (this.TryGetParameterString(parameterName, out var value2))
+                if (this.TryGetParameterString(parameterName, out var valueString))
                 {
-                    if (UInt32.TryParse(value2, out value))
+                    if (UInt32.TryParse(valueString, out value))
                     {
                         return true;
                     }
-                    Tracer.Warning("[WebSocketRequest.TryGetParameterUInt32] Could not parse '" + value2 + "' as an UInt32.");
+                    Tracer.Warning("[WebSocketRequest.TryGetParameterUInt32] Could not parse '" + valueString + "' as an UInt32.");
                 }
                 value = 0u;
                 return false;
@@ -456,13 +456,13 @@ namespace EvteFen
             /// </summary>
             public Boolean TryGetParameterBoolean(String parameterName, out Boolean value)
             {
-                if (this.TryGetParameterString(parameterName, out var value2))
+                if (this.TryGetParameterString(parameterName, out var valueString))
                 {
-                    if (Boolean.TryParse(value2, out value))
+                    if (Boolean.TryParse(valueString, out value))
                     {
                         return true;
                     }
-                    Tracer.Warning("[WebSocketRequest.TryGetParameterBoolean] Could not parse '" + value2 + "' as an Boolean.");
+                    Tracer.Warning("[WebSocketRequest.TryGetParameterBoolean] Could not parse '" + valueString + "' as an Boolean.");
                 }
                 value = false;
                 return false;
