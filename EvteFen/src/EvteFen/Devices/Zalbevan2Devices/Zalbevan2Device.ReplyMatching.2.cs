@@ -326,20 +326,20 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     }
                     else
                     {
-                        int num = global::NumericConstants.azw(0);
-                        while (num < e.Data.Length)
+                        int offset = global::NumericConstants.azw(0);
+                        while (offset < e.Data.Length)
                         {
-                            byte b = e.Data[num];
+                            byte messageLength = e.Data[offset];
                             // A zero length would never advance the walk, and a length running
                             // past the data would read outside it. Either one ends the walk.
-                            if (b == 0 || num + (int)b > e.Data.Length)
+                            if (messageLength == 0 || offset + (int)messageLength > e.Data.Length)
                             {
                                 break;
                             }
-                            byte[] record = new byte[(int)b];
-                            Buffer.BlockCopy(e.Data, num, record, 0, (int)b);
+                            byte[] record = new byte[(int)messageLength];
+                            Buffer.BlockCopy(e.Data, offset, record, 0, (int)messageLength);
                             this.OnWebSocketMessage(new DeviceRawDataEventArgs(-1L, this.owner.Type, this.owner.DeviceId, record));
-                            num += (int)b;
+                            offset += (int)messageLength;
                         }
                     }
                 }

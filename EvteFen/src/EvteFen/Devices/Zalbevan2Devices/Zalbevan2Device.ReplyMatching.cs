@@ -174,14 +174,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     return null;
                 }
 
-                long num = DateTime.Now.GetTotalMilliseconds();
-                Byte[] value;
+                long startTime = DateTime.Now.GetTotalMilliseconds();
+                Byte[] response;
                 while (true)
                 {
                     // The remaining time is recomputed on every pass, so wake-ups for other ids do
                     // not extend the total wait beyond the timeout.
-                    long num2 = timeout - (DateTime.Now.GetTotalMilliseconds() - num);
-                    if (num2 <= 0)
+                    long remainingTime = timeout - (DateTime.Now.GetTotalMilliseconds() - startTime);
+                    if (remainingTime <= 0)
                     {
                         RaiseSendError();
                         return null;
@@ -189,14 +189,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
                     // Index 0 is the device's ready event, which ends the wait as a close. Index 1
                     // is the shared response signal.
-                    Int32 num3 = WaitHandle.WaitAny(new WaitHandle[2] { this.device.connectionSignal, this.responseSignal }, (Int32)num2);
-                    if (num3 == 0)
+                    Int32 signalIndex = WaitHandle.WaitAny(new WaitHandle[2] { this.device.connectionSignal, this.responseSignal }, (Int32)remainingTime);
+                    if (signalIndex == 0)
                     {
                         Tracer.Trace($"{this.logPrefix}SendMessage(). Closed (Id: 0x{messageId})");
                         return null;
                     }
 
-                    if (WaitHandle.WaitTimeout == num3)
+                    if (WaitHandle.WaitTimeout == signalIndex)
                     {
                         RaiseSendError();
                         return null;
@@ -206,12 +206,12 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     // be taken, because it may have been set for another message id. If this id has
                     // no data yet, the loop waits again.
                     this.ResetResponseSignal();
-                    if (!this.responses.TryGetValue(messageId, out value))
+                    if (!this.responses.TryGetValue(messageId, out response))
                     {
                         continue;
                     }
 
-                    if (value != null)
+                    if (response != null)
                     {
                         break;
                     }
@@ -219,8 +219,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
                 // The entry is removed so the id can be reused when the counter wraps.
                 this.responses.TryRemove(messageId, out _);
-                Tracer.Verbose($"{this.logPrefix}Response (Id: 0x{messageId}). Length: {value.Length}. Data: {value.GetExtract(93)}");
-                return value;
+                Tracer.Verbose($"{this.logPrefix}Response (Id: 0x{messageId}). Length: {response.Length}. Data: {response.GetExtract(93)}");
+                return response;
 
                 void RaiseSendError()
                 {
@@ -230,18 +230,18 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
 
             // Function is called by receiving thread callback
-            private void AddResponse(Byte[] raiseDataReceivedEvent)
+            private void AddResponse(Byte[] response)
             {
                 lock (this.syncLock)
                 {
-                    Tracer.Verbose($"{this.logPrefix}AddResponse(). Length: {raiseDataReceivedEvent.Length}. Data: {raiseDataReceivedEvent.GetExtract(93)}");
+                    Tracer.Verbose($"{this.logPrefix}AddResponse(). Length: {response.Length}. Data: {response.GetExtract(93)}");
 
                     // Handle multi-part response
-                    if (raiseDataReceivedEvent[1] == 0xB3)
+                    if (response[1] == 0xB3)
                     {
-                        if (raiseDataReceivedEvent.Length == 253)
+                        if (response.Length == 253)
                         {
-                            var part = raiseDataReceivedEvent[3];
+                            var part = response[3];
                             // A part is accepted only if its 83-byte slice fits after the 4-byte
                             // header. Part N lands at offset 4 + (N - 1) * 83, so part 1 goes to
                             // offset 4 and part 2 to offset 87. A part number of 0 is rejected
@@ -252,7 +252,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                                 return;
                             }
 
-                            Buffer.BlockCopy(raiseDataReceivedEvent, 4, this.responseBuffer, 4 + ((part - 1) * 83), 83);
+                            Buffer.BlockCopy(response, 4, this.responseBuffer, 4 + ((part - 1) * 83), 83);
                             this.bufferOffset += 1;
                             // Parts are counted, not tracked by number, so a repeated part also
                             // counts toward the total. The reply is complete only once four parts
@@ -265,25 +265,25 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             // The 4-byte header is taken from the part that completes the set. The
                             // shared buffer then replaces the incoming array, so the waiter
                             // receives this buffer rather than a copy.
-                            Buffer.BlockCopy(raiseDataReceivedEvent, 0, this.responseBuffer, 0, 4);
-                            raiseDataReceivedEvent = this.responseBuffer;
+                            Buffer.BlockCopy(response, 0, this.responseBuffer, 0, 4);
+                            response = this.responseBuffer;
                         }
                         else
                         {
-                            Tracer.Warning($"Invalid response length: {raiseDataReceivedEvent.Length}");
+                            Tracer.Warning($"Invalid response length: {response.Length}");
                             return;
                         }
                     }
 
-                    Int32 num2 = this.GetMessageId(raiseDataReceivedEvent);
+                    Int32 messageId = this.GetMessageId(response);
                     // A reply is stored only if a sender registered its id and is still waiting.
                     // Replies nobody waits for, or that arrive after the waiter gave up, are
                     // dropped. Removing and re-adding under the lock swaps the null placeholder
                     // for the data.
-                    if (this.responses.TryRemove(num2, out _))
+                    if (this.responses.TryRemove(messageId, out _))
                     {
-                        this.responses.TryAdd(num2, raiseDataReceivedEvent);
-                        Tracer.Verbose($"{this.logPrefix}AddResponse(). Id: 0x{num2}, pool count: {this.responses.Count}");
+                        this.responses.TryAdd(messageId, response);
+                        Tracer.Verbose($"{this.logPrefix}AddResponse(). Id: 0x{messageId}, pool count: {this.responses.Count}");
                         this.responseSignal.Set();
                     }
                 }
@@ -316,29 +316,29 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 else
                 {
                     // Check whether the data contists of multiple messages: user input and/or incoming protocol messages
-                    Int32 num = 0;
+                    Int32 offset = 0;
                     // Each message starts with its own length byte. A zero length would never
                     // advance the index, and a length running past the buffer means a truncated
                     // message, so parsing stops at either.
-                    while (num < e.Data.Length)
+                    while (offset < e.Data.Length)
                     {
                         // Get the message length
-                        Byte b = e.Data[num];
+                        Byte messageLength = e.Data[offset];
 
                         // Check for invalid messages
-                        if (b == 0 || num + b > e.Data.Length)
+                        if (messageLength == 0 || offset + messageLength > e.Data.Length)
                         {
                             // Invalid message, exit parsing
                             break;
                         }
 
                         // User input or valid incoming protocol message
-                        var message = new Byte[b];
-                        Buffer.BlockCopy(e.Data, num, message, 0, b);
+                        var message = new Byte[messageLength];
+                        Buffer.BlockCopy(e.Data, offset, message, 0, messageLength);
                         this.OnWebSocketMessage(new DeviceRawDataEventArgs(-1, this.device.Type, this.device.DeviceId, message));
 
                         // Increment the index
-                        num += b;
+                        offset += messageLength;
                     }
                 }
             }
@@ -525,14 +525,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     try
                     {
                         DateTime dateTime = DateTime.Now;
-                        var num = dateTime.Ticks;
+                        var nowTicks = dateTime.Ticks;
                         this.expiredFingers.Clear();
                         foreach (var item in this.pressStartTimes)
                         {
                             Int32 key = item.Key;
                             // Every finger past its deadline fires once. Removal below ensures it
                             // does not fire again until it is restarted.
-                            if (num > item.Value)
+                            if (nowTicks > item.Value)
                             {
                                 this.expiredFingers.Add(key);
                                 // The handler runs while the lock is held, so it must not block on
