@@ -62,9 +62,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// This must list the same types that EventQueueHandler's switch handles; a type missing
         /// here or there falls out of step.
         /// </summary>
-        private Boolean IsDeviceEvent(Byte a)
+        private Boolean IsDeviceEvent(Byte eventType)
         {
-            switch (a)
+            switch (eventType)
             {
                 case DeviceEventType.Button:
                 case DeviceEventType.EncoderRotate:
@@ -81,14 +81,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
             }
         }
 
-        private void EventQueueHandler(DeviceRawDataEventArgs a)
+        private void EventQueueHandler(DeviceRawDataEventArgs e)
         {
-            var packet = new Packet { RawArgs = a };
+            var packet = new Packet { RawArgs = e };
 
-            Tracer.Verbose($"Zalbevan2Device.EventQueueHandler() - DeviceId: {DeviceId}, Length: {a.Data.Length}, Data: {a.Data.GetExtract()}.");
+            Tracer.Verbose($"Zalbevan2Device.EventQueueHandler() - DeviceId: {DeviceId}, Length: {e.Data.Length}, Data: {e.Data.GetExtract()}.");
 
             // The type byte sits at index 1, and payload bytes start at index 3.
-            var type = a.Data[1];
+            var type = e.Data[1];
 
             switch (type)
             {
@@ -101,7 +101,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         return;
                     }
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.Button");
-                    OnButtonEvent(a);
+                    OnButtonEvent(e);
                     break;
                 }
 
@@ -112,7 +112,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         return;
                     }
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.EncoderRotate");
-                    OnEncoderEvent(a);
+                    OnEncoderEvent(e);
                     break;
                 }
 
@@ -123,7 +123,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         return;
                     }
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.TouchDown");
-                    OnTouchDownEvent(ItemIdentifier.TouchPanel, a);
+                    OnTouchDownEvent(ItemIdentifier.TouchPanel, e);
                     break;
                 }
 
@@ -134,7 +134,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         return;
                     }
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.TouchUp");
-                    OnTouchUpEvent(ItemIdentifier.TouchPanel, a);
+                    OnTouchUpEvent(ItemIdentifier.TouchPanel, e);
                     break;
                 }
 
@@ -147,7 +147,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.TouchDisplayDown");
                     // Sensor id 0 selects screenTouchTracker, and ItemIdentifier.TouchPanel
                     // selects activeSlot.
-                    OnTouchDownEvent(0, a);
+                    OnTouchDownEvent(0, e);
                     break;
                 }
 
@@ -158,7 +158,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         return;
                     }
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.TouchDisplayUp");
-                    OnTouchUpEvent(0, a);
+                    OnTouchUpEvent(0, e);
                     break;
                 }
 
@@ -166,10 +166,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 {
                     // The text starts at offset 3 and needs at least one byte. For example, a
                     // 10-byte packet yields 7 characters.
-                    if (a.Data.Length > 3)
+                    if (e.Data.Length > 3)
                     {
                         // Prepare data ...
-                        var text = Encoding.ASCII.GetString(a.Data, 3, a.Data.Length - 3);
+                        var text = Encoding.ASCII.GetString(e.Data, 3, e.Data.Length - 3);
 
                         Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.Trace");
                         Tracer.Warning($"Zalbevan2Device.EventQueueHandler() - TRACE EVENT: '{text}'");
@@ -178,7 +178,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         if (h != null)
                         {
                             // Publish event ...
-                            Helpers.BeginInvoke(h, this, new DeviceTraceEventArgs(a, text));
+                            Helpers.BeginInvoke(h, this, new DeviceTraceEventArgs(e, text));
                         }
                     }
                     break;
@@ -195,7 +195,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     if (h != null)
                     {
                         // Publish event ...
-                        Helpers.BeginInvoke(h, this, new ZalbevanDeviceMidiShortEventArgs(a, a.Data[3], a.Data[4], a.Data[5], a.Data[6]));
+                        Helpers.BeginInvoke(h, this, new ZalbevanDeviceMidiShortEventArgs(e, e.Data[3], e.Data[4], e.Data[5], e.Data[6]));
                     }
                     break;
                 }
@@ -209,7 +209,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     if (h != null)
                     {
                         // Publish event ...
-                        h(this, a);
+                        h(this, e);
                     }
                     break;
                 }
@@ -239,11 +239,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.screenTouchTracker.Clear();
         }
 
-        private void OnButtonEvent(DeviceRawDataEventArgs a)
+        private void OnButtonEvent(DeviceRawDataEventArgs e)
         {
-            var buttonId = a.Data[3];
+            var buttonId = e.Data[3];
             // Only 0x00 means pressed; any other value is handled as release.
-            var buttonStatePressed = a.Data[4] == 0x00;
+            var buttonStatePressed = e.Data[4] == 0x00;
             Tracer.Verbose($"Zalbevan2Device.OnButtonEvent() - ControlId: {buttonId} ({buttonId}), ButtonState.Press: {buttonStatePressed}.");
 
             switch (buttonStatePressed)
@@ -251,10 +251,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 case true:
                 {
                     this.ButtonEvent2?.Invoke(this,
-                        new DeviceButtonEventArgs(a, buttonId, DeviceButtonEventType.Press, -1));
+                        new DeviceButtonEventArgs(e, buttonId, DeviceButtonEventType.Press, -1));
                     // The repeater starts after Press is raised. Stop later returns the click
                     // count that goes out with Up.
-                    this.buttonRepeater.Start(a.TimeStamp, buttonId, null);
+                    this.buttonRepeater.Start(e.TimeStamp, buttonId, null);
                 }
                 break;
 
@@ -263,27 +263,28 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     var clicks = this.buttonRepeater.Stop(buttonId);
 
                     this.ButtonEvent2?.Invoke(this,
-                        new DeviceButtonEventArgs(a, buttonId, DeviceButtonEventType.Up, clicks));
+                        new DeviceButtonEventArgs(e, buttonId, DeviceButtonEventType.Up, clicks));
                 }
                 break;
             }
         }
 
-        private void OnButtonPressRepeaterEvent(UInt64 a, Boolean b, Boolean c, Int32 d, Object e)
+        private void OnButtonPressRepeaterEvent(UInt64 buttonId, Boolean isHeld, Boolean isRepeating, Int32 tickCount, Object state)
         {
-            // The repeat flag wins over the down flag; a callback with neither set throws.
-            var buttonType = b ? DeviceButtonEventType.Repeat : c ? DeviceButtonEventType.Down : throw new InvalidOperationException();
-            // The button id arrives in a and is cast to Int32. The timestamp is wall-clock ticks,
+            // A held button gives Repeat (the repeater sets isHeld on every tick, so Down is not
+            // raised here); a callback with neither flag set throws.
+            var buttonType = isHeld ? DeviceButtonEventType.Repeat : isRepeating ? DeviceButtonEventType.Down : throw new InvalidOperationException();
+            // The button id is cast to Int32. The timestamp is wall-clock ticks,
             // not the device timestamp.
-            this.ButtonEvent2?.Invoke(this, new DeviceButtonEventArgs(DateTime.Now.Ticks, Type, DeviceId, (Int32)a, buttonType, d));
+            this.ButtonEvent2?.Invoke(this, new DeviceButtonEventArgs(DateTime.Now.Ticks, Type, DeviceId, (Int32)buttonId, buttonType, tickCount));
         }
 
-        private void OnEncoderEvent(DeviceRawDataEventArgs a)
+        private void OnEncoderEvent(DeviceRawDataEventArgs e)
         {
-            var id     = a.Data[3];
+            var id     = e.Data[3];
             // Only 0x01 counts as +1; every other value counts as -1.
-            var clicks = a.Data[4] == 0x01 ? 1 : -1;
-            this.encoderQueue.EnqueueOrUpdate(a.TimeStamp, id, clicks);
+            var clicks = e.Data[4] == 0x01 ? 1 : -1;
+            this.encoderQueue.EnqueueOrUpdate(e.TimeStamp, id, clicks);
             this.encoderTask.Signal();
         }
 
@@ -331,16 +332,16 @@ namespace EvteFen.Devices.Zalbevan2Devices
             return ItemIdentifier.TouchPanel == sensorId;
         }
 
-        private void OnTouchDownEvent(Int32 sensorId, DeviceRawDataEventArgs a)
+        private void OnTouchDownEvent(Int32 sensorId, DeviceRawDataEventArgs e)
         {
-            this.GetTouchData(sensorId, a, out var uid, out var x, out var y);
+            this.GetTouchData(sensorId, e, out var uid, out var x, out var y);
 
             var downHandler = this.TouchEvent2;
             if (downHandler != null)
             {
                 // Down is raised asynchronously and before the tracking lock, so it goes out for
                 // every packet, even repeats for a finger already down.
-                Helpers.BeginInvoke(downHandler, this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.Down, uid, x, y, 0, 0));
+                Helpers.BeginInvoke(downHandler, this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Down, uid, x, y, 0, 0));
             }
 
             // The activeSlot lock guards both trackers, so all touch-down and touch-up handling is
@@ -349,7 +350,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             {
                 var t2 = this.GetTouchInfo(sensorId);
 
-                var now = a.TimeStamp;
+                var now = e.TimeStamp;
                 // FingerT1 of 0 means this uid is not down. A first down records the start and
                 // last-move point, counts the finger and starts its long-press timer. Later downs
                 // for the same uid act as moves.
@@ -368,10 +369,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     var moveHandler = this.TouchEvent2;
                     if (moveHandler != null)
                     {
-                        Helpers.BeginInvoke(moveHandler, this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.Move, uid, x, y, 0, 0));
+                        Helpers.BeginInvoke(moveHandler, this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Move, uid, x, y, 0, 0));
                     }
 
-                    t2.StartLongPressTimer(a.TimeStamp, uid);
+                    t2.StartLongPressTimer(e.TimeStamp, uid);
                 }
                 else if (now - t2.FingerTM[uid] > 0.1 * 1000 * 1000 * 10)
                 {
@@ -379,7 +380,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     var dX = x - t2.FingerXM[uid];
                     var dY = y - t2.FingerYM[uid];
 
-                    TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.Slide, uid, x, y, dX, dY));
+                    TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Slide, uid, x, y, dX, dY));
 
                     t2.FingerTM[uid] = now;
                     t2.FingerXM[uid] = x;
@@ -394,14 +395,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(-1, Type, DeviceId, uid, type, x, y, sensorId, 0, 0));
         }
 
-        private void OnTouchUpEvent(Int32 sensorId, DeviceRawDataEventArgs a)
+        private void OnTouchUpEvent(Int32 sensorId, DeviceRawDataEventArgs e)
         {
-            this.GetTouchData(sensorId, a, out var uid, out var x, out var y);
+            this.GetTouchData(sensorId, e, out var uid, out var x, out var y);
 
             var upHandler = this.TouchEvent2;
             if (upHandler != null)
             {
-                Helpers.BeginInvoke(upHandler, this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.Up, uid, x, y, 0, 0));
+                Helpers.BeginInvoke(upHandler, this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Up, uid, x, y, 0, 0));
             }
 
             lock (this.activeSlot)
@@ -444,7 +445,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             {
                                 t2.FingerT2[uid] = 0;
 
-                                this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.TouchMulti, uid, tx, ty, 0, 0));
+                                this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.TouchMulti, uid, tx, ty, 0, 0));
                             }
                             else
                             {
@@ -453,19 +454,19 @@ namespace EvteFen.Devices.Zalbevan2Devices
                                 t2.FingerX2[uid] = tx;
                                 t2.FingerY2[uid] = ty;
 
-                                this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.Tap, uid, tx, ty, 0, 0));
+                                this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Tap, uid, tx, ty, 0, 0));
                             }
                         }
                         else
                         {
                             // Equal movement on both axes (dX == dY) counts as vertical.
                             var swipeType = dX > dY ? DeviceTouchEventType.SwipeHorizontal : DeviceTouchEventType.SwipeVertical;
-                            this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(a, sensorId, swipeType, uid, tx, ty, deltaX, deltaY));
+                            this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, swipeType, uid, tx, ty, deltaX, deltaY));
                         }
                     }
                     else if (2 == t2.FingersDown && dX < this.packetSize && dY < this.packetSize)
                     {
-                        this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.TouchDouble, uid, tx, ty, 0, 0));
+                        this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.TouchDouble, uid, tx, ty, 0, 0));
                     }
                 }
                 else
@@ -474,7 +475,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     // finger; the tracker's timer reports separately.
                     if (1 == t2.FingersDown && dX < this.packetSize && dY < this.packetSize)
                     {
-                        this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(a, sensorId, DeviceTouchEventType.LongPress, uid, tx, ty, 0, 0));
+                        this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.LongPress, uid, tx, ty, 0, 0));
                     }
                 }
 
