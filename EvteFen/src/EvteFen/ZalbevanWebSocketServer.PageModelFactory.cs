@@ -165,15 +165,15 @@ namespace EvteFen
 			for (int i = 0; i < Zalbevan1DeviceControls.EncoderControlCodes.Length; i++)
 			{
 				DeviceControlCode deviceControlCode = Zalbevan1DeviceControls.EncoderControlCodes[i];
-				string actionDisplayName;
-				string actionDisplayName2;
-				string actionDisplayName3; 
-				string actionDisplayName4;
-				workspace.TryGetPressActionName(deviceControlCode, out actionDisplayName2);
-				secondaryWorkspace.TryGetPressActionName(deviceControlCode, out actionDisplayName3);
-				workspace.TryGetRotateActionName(deviceControlCode, out actionDisplayName);
-				secondaryWorkspace.TryGetRotateActionName(deviceControlCode, out actionDisplayName4);
-				encoderPage.Controls[i] = new EncoderControl(deviceControlCode, actionDisplayName2, actionDisplayName3, actionDisplayName, actionDisplayName4);
+				string rotateActionName;
+				string pressActionName;
+				string fnPressActionName; 
+				string fnRotateActionName;
+				workspace.TryGetPressActionName(deviceControlCode, out pressActionName);
+				secondaryWorkspace.TryGetPressActionName(deviceControlCode, out fnPressActionName);
+				workspace.TryGetRotateActionName(deviceControlCode, out rotateActionName);
+				secondaryWorkspace.TryGetRotateActionName(deviceControlCode, out fnRotateActionName);
+				encoderPage.Controls[i] = new EncoderControl(deviceControlCode, pressActionName, fnPressActionName, rotateActionName, fnRotateActionName);
 			}
 			return encoderPage;
 		}
