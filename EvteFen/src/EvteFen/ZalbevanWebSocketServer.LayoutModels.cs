@@ -746,21 +746,21 @@ namespace EvteFen
                 DeviceType deviceType)
                 : this(page)
             {
-                int indexByControlId;
-                int indexByControlId2;
+                int prevPageControlIndex;
+                int nextPageControlIndex;
                 // When the device type has no navigation control indexes, the page is returned
                 // without any read-only controls.
                 if (!PageNavigationHelper.TryGetTouchPagesNavigationControlIndexes(
                         deviceType,
-                        out indexByControlId,
-                        out indexByControlId2))
+                        out prevPageControlIndex,
+                        out nextPageControlIndex))
                 {
                     return;
                 }
                 // The previous and next page buttons are locked only if they still hold their
                 // navigation actions, so users cannot remove the way between touch pages.
-                this.MarkControlReadOnly(indexByControlId, PageNavigationHelper.PrevPageActionName);
-                this.MarkControlReadOnly(indexByControlId2, PageNavigationHelper.NextPageActionName);
+                this.MarkControlReadOnly(prevPageControlIndex, PageNavigationHelper.PrevPageActionName);
+                this.MarkControlReadOnly(nextPageControlIndex, PageNavigationHelper.NextPageActionName);
             }
 
             public TouchPageModel(EvteFen.Devices.Zalbevan7Devices.ProfileLayoutPage7 page)
