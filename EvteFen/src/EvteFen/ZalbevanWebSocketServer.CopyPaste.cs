@@ -51,12 +51,12 @@ namespace EvteFen
                 }
                 else if (ppa.ProfileAction1.SuperGroupName == null)
                 {
-                    var temp = new ActionString(ppa.ProfileAction1.Name);
-                    if (temp.IsValid)
+                    var actionString = new ActionString(ppa.ProfileAction1.Name);
+                    if (actionString.IsValid)
                     {
                         // Generic and default plugins share the desktop super group. Other actions
                         // are grouped by their plugin name in lower case.
-                        ppa.ProfileAction1.SuperGroupName = (ServiceStrings.IsGenericPlugin(temp) || ServiceStrings.IsDefaultPlugin(temp)) ? GenericActions.DesktopSuperGroupName : temp.PluginName.ToLower();
+                        ppa.ProfileAction1.SuperGroupName = (ServiceStrings.IsGenericPlugin(actionString) || ServiceStrings.IsDefaultPlugin(actionString)) ? GenericActions.DesktopSuperGroupName : actionString.PluginName.ToLower();
                     }
                 }
             }
