@@ -253,25 +253,25 @@ public partial class PluginManager
         return plugin is not null && deviceType != DeviceType.None && plugin.IsSupportedByAnyDevice(deviceType) && !plugin.IsHiddenPlugin;
     }
 
-    private void OnLanguageChanged(Object s, LanguageChangedEventArgs state)
+    private void OnLanguageChanged(Object sender, LanguageChangedEventArgs e)
     {
         // A language change for a single plugin is ignored here; only a change without a plugin
         // name goes on.
-        if (!String.IsNullOrEmpty(state.PluginName))
+        if (!String.IsNullOrEmpty(e.PluginName))
         {
             return;
         }
 
-        foreach (var p in this.Plugins)
+        foreach (var plugin in this.Plugins)
         {
-            var ps = p.PluginStatus;
+            var pluginStatus = plugin.PluginStatus;
             // Only statuses other than Normal are raised again.
-            if (ps.Status == PluginStatus.Normal)
+            if (pluginStatus.Status == PluginStatus.Normal)
             {
                 continue;
             }
 
-            this.pluginStatusChangedHandler?.Invoke(this, new PluginStatusChangedEventArgs(ps));
+            this.pluginStatusChangedHandler?.Invoke(this, new PluginStatusChangedEventArgs(pluginStatus));
         }
     }
 
