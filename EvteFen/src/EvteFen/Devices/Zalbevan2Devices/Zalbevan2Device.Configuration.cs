@@ -94,8 +94,8 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
 
         void ClearDisplay(Zalbevan2DeviceDisplayType displayType, Int32 width, Int32 height)
         {
-            using var b = new BitmapBuilder(width, height);
-            this.DrawDisplay(displayType, b.ToArray(), 0, 0, width, height, false);
+            using var bitmapBuilder = new BitmapBuilder(width, height);
+            this.DrawDisplay(displayType, bitmapBuilder.ToArray(), 0, 0, width, height, false);
         }
         #endregion Local method
 
