@@ -303,17 +303,17 @@ namespace EvteFen
                 var errorCode = -1;
                 // The error code stays -1 unless the exception is an ZalbevanException or a
                 // RequestException.
-                var wsx = ex as ZalbevanException;
-                if (wsx != null)
+                var zalbevanException = ex as ZalbevanException;
+                if (zalbevanException != null)
                 {
-                    errorCode = (Int32)wsx.ErrorCode;
+                    errorCode = (Int32)zalbevanException.ErrorCode;
                 }
                 else
                 {
-                    var ex1 = ex as RequestException;
-                    if (ex1 != null)
+                    var requestException = ex as RequestException;
+                    if (requestException != null)
                     {
-                        errorCode = ex1.ErrorCode;
+                        errorCode = requestException.ErrorCode;
                     }
                 }
 
