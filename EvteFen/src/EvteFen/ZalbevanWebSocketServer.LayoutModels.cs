@@ -543,11 +543,10 @@ namespace EvteFen
                 string displayName)
                 : base(name)
             {
-                string[] obj = new string[1]
+                this.touchPageNames = new string[1]
                 {
                     touchPageName
                 };
-                this.touchPageNames = obj;
                 this.encoderPageNames = new string[1]
                 {
                     encoderPageName
@@ -557,18 +556,18 @@ namespace EvteFen
             }
 
             public WorkspaceModel(string modeName, ProfileLayoutWorkspace20 workspace)
-                : base((ProfileLayoutItem)workspace)
+                : base(workspace)
             {
-                this.touchPageNames = workspace.TouchPageNames.ToArray<string>();
-                this.encoderPageNames = workspace.EncoderPageNames.ToArray<string>();
-                this.wheelPageNames = workspace.WheelPageNames.ToArray<string>();
+                this.touchPageNames = workspace.TouchPageNames.ToArray();
+                this.encoderPageNames = workspace.EncoderPageNames.ToArray();
+                this.wheelPageNames = workspace.WheelPageNames.ToArray();
                 this.modeName = modeName;
             }
 
             public WorkspaceModel(
                 string modeName,
                 EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7 workspace)
-                : base((ProfileLayoutItem)workspace)
+                : base(workspace)
             {
                 this.touchPageNames = workspace.GetPageNames(
                     EvteFen.Devices.Zalbevan7Devices.ProfileLayoutWorkspace7PageType.Grid);
@@ -656,7 +655,7 @@ namespace EvteFen
             public ControlContainer(ProfileLayoutItem page, IEnumerable<TControl> controls)
                 : base(page)
             {
-                this.controls = System.Linq.Enumerable.ToArray<TControl>(controls);
+                this.controls = controls.ToArray();
                 // Renumbers every control by its position in the page, replacing any id a control
                 // constructor set; for three controls the ids become 0, 1 and 2. This throws on a
                 // null element, so the sequence must not yield null controls.
@@ -712,7 +711,7 @@ namespace EvteFen
             /// afterwards, so the final Id is the index within the page.
             /// </summary>
             public ButtonControl(EvteFen.Devices.Zalbevan7Devices.ProfileLayoutControl7 control)
-                : this((DeviceControlCode)control.ControlId, control.PressAction, (string)null)
+                : this((DeviceControlCode)control.ControlId, control.PressAction, null)
             {
             }
         }
@@ -731,9 +730,7 @@ namespace EvteFen
 
             public TouchPageModel(
                 ProfileLayoutButtonPage page)
-                : base((ProfileLayoutItem)page, Enumerable.Select<ProfileLayoutButton, ZalbevanWebSocketServer.ButtonControl>(
-                    (IEnumerable<ProfileLayoutButton>)page.Controls,
-                    (Func<ProfileLayoutButton, ZalbevanWebSocketServer.ButtonControl>)(x => new ZalbevanWebSocketServer.ButtonControl(x))))
+                : base(page, page.Controls.Select(x => new ZalbevanWebSocketServer.ButtonControl(x)))
             {
             }
 
@@ -764,9 +761,7 @@ namespace EvteFen
             }
 
             public TouchPageModel(EvteFen.Devices.Zalbevan7Devices.ProfileLayoutPage7 page)
-                : base((ProfileLayoutItem)page, Enumerable.Select<EvteFen.Devices.Zalbevan7Devices.ProfileLayoutControl7, ZalbevanWebSocketServer.ButtonControl>(
-                    (IEnumerable<EvteFen.Devices.Zalbevan7Devices.ProfileLayoutControl7>)page.Controls,
-                    (Func<EvteFen.Devices.Zalbevan7Devices.ProfileLayoutControl7, ZalbevanWebSocketServer.ButtonControl>)(x => new ZalbevanWebSocketServer.ButtonControl(x))))
+                : base(page, page.Controls.Select(x => new ZalbevanWebSocketServer.ButtonControl(x)))
             {
             }
 
@@ -824,7 +819,7 @@ namespace EvteFen
             /// FnRotateAction stays null.
             /// </summary>
             public EncoderControl(ProfileLayoutEncoder encoder)
-                : base((ProfileLayoutButton)encoder)
+                : base(encoder)
             {
                 this.rotateAction = encoder.RotateAction;
             }
@@ -846,21 +841,17 @@ namespace EvteFen
             /// type.
             /// </summary>
             public EncoderControl(EvteFen.Devices.Zalbevan7Devices.ProfileLayoutControl7 control)
-                : base((DeviceControlCode)control.ControlId, (string)null, (string)null)
+                : base((DeviceControlCode)control.ControlId, null, null)
             {
                 this.rotateAction = control.RotateAction;
-                this.fnRotateAction = (string)null;
+                this.fnRotateAction = null;
             }
         }
 
         private partial class EncoderPageModel : ZalbevanWebSocketServer.ControlContainer<ZalbevanWebSocketServer.EncoderControl>
         {
             public EncoderPageModel(ProfileLayoutEncoderPage page)
-                : base(
-                    (ProfileLayoutItem)page,
-                    System.Linq.Enumerable.Select<ProfileLayoutEncoder, ZalbevanWebSocketServer.EncoderControl>(
-                        (IEnumerable<ProfileLayoutEncoder>)page.Controls,
-                        (Func<ProfileLayoutEncoder, ZalbevanWebSocketServer.EncoderControl>)(x => new ZalbevanWebSocketServer.EncoderControl(x))))
+                : base(page, page.Controls.Select(x => new ZalbevanWebSocketServer.EncoderControl(x)))
             {
             }
             public EncoderPageModel(int quantity)
