@@ -482,8 +482,8 @@ namespace EvteFen
                 this.webSocketServer.Start();
 
                 var portFilename = GetPortFileName();
-                var text = this.Port.ToString();
-                IoHelpers.WriteTextFile(portFilename, text);
+                var portText = this.Port.ToString();
+                IoHelpers.WriteTextFile(portFilename, portText);
 
                 // A leftover copy-paste temp file from an earlier run is deleted before any client
                 // can connect.

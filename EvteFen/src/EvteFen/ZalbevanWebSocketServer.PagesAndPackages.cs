@@ -586,13 +586,13 @@ namespace EvteFen
         private Object GetAllLibraryPackagesContent(WebSocketRequest request)
         {
             var type = request.GetLibraryPackageType();
-            var list = new List<LibraryPackageContent>();
+            var packageContents = new List<LibraryPackageContent>();
             foreach (var packageInfo in this.evteFen.LibraryPackageManager.GetLibraryPackageList(type))
             {
                 var packageContent = this.evteFen.LibraryPackageManager.GetLibraryPackageContent(type, packageInfo.Name);
-                list.Add(packageContent);
+                packageContents.Add(packageContent);
             }
-            return list;
+            return packageContents;
         }
 
         [WebSocketServerMethod]

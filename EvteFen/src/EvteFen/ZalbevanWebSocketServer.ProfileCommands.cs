@@ -49,13 +49,13 @@ namespace EvteFen
         [WebSocketServerMethod]
         private Object GetMacroList(WebSocketRequest request)
         {
-            dynamic obj = new ExpandoObject();
+            dynamic macroList = new ExpandoObject();
             ApplicationProfile profile = this.GetApplicationProfile(request);
-            obj.MacroGroups = profile.MacroCommands.Select(x => x.GroupName).Concat(profile.MacroAdjustments.Select(x => x.GroupName)).Distinct().OrderBy(x => x);
-            obj.MacroCommands = profile.MacroCommands.OrderBy(x => x.DisplayName);
-            obj.MacroAdjustments = profile.MacroAdjustments.OrderBy(x => x.DisplayName);
+            macroList.MacroGroups = profile.MacroCommands.Select(x => x.GroupName).Concat(profile.MacroAdjustments.Select(x => x.GroupName)).Distinct().OrderBy(x => x);
+            macroList.MacroCommands = profile.MacroCommands.OrderBy(x => x.DisplayName);
+            macroList.MacroAdjustments = profile.MacroAdjustments.OrderBy(x => x.DisplayName);
 
-            return obj;
+            return macroList;
         }
 
         [WebSocketServerMethod]

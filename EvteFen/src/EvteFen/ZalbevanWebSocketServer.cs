@@ -279,27 +279,27 @@ namespace EvteFen
             var deviceType = request.GetDeviceType();
 
             var apps = this.evteFen.ProfileManager.GetApplications(deviceType).ToList();
-            var list = new List<ApplicationListItem>();
-            foreach (var x in apps)
+            var applicationItems = new List<ApplicationListItem>();
+            foreach (var application in apps)
             {
-                list.Add(new ApplicationListItem(x, this.evteFen));
+                applicationItems.Add(new ApplicationListItem(application, this.evteFen));
             }
-            return list.OrderBy(x => x.DisplayName);
+            return applicationItems.OrderBy(x => x.DisplayName);
         }
 
         [WebSocketServerMethod]
         private Object GetApplicationProfileList(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
-            var list = new List<ApplicationProfileInfo>();
+            var profileInfos = new List<ApplicationProfileInfo>();
 
             SupportedApplicationHelpers.ForEachProfile(this.evteFen.ProfileManager.GetApplications(deviceType), 
                 (app, profile) =>
                 {
-                    list.Add(new ApplicationProfileInfo(profile, app));
+                    profileInfos.Add(new ApplicationProfileInfo(profile, app));
                 });
             
-            return list.OrderBy(x => x.DisplayName);
+            return profileInfos.OrderBy(x => x.DisplayName);
         }
 
         [WebSocketServerMethod]
