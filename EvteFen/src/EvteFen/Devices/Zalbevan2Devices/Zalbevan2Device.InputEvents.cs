@@ -174,11 +174,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.Trace");
                         Tracer.Warning($"Zalbevan2Device.EventQueueHandler() - TRACE EVENT: '{text}'");
 
-                        var h = this.TraceEvent2;
-                        if (h != null)
+                        var handler = this.TraceEvent2;
+                        if (handler != null)
                         {
                             // Publish event ...
-                            Helpers.BeginInvoke(h, this, new DeviceTraceEventArgs(e, text));
+                            Helpers.BeginInvoke(handler, this, new DeviceTraceEventArgs(e, text));
                         }
                     }
                     break;
@@ -191,11 +191,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         return;
                     }
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.MIDI");
-                    var h = this.MidiEvent2;
-                    if (h != null)
+                    var handler = this.MidiEvent2;
+                    if (handler != null)
                     {
                         // Publish event ...
-                        Helpers.BeginInvoke(h, this, new ZalbevanDeviceMidiShortEventArgs(e, e.Data[3], e.Data[4], e.Data[5], e.Data[6]));
+                        Helpers.BeginInvoke(handler, this, new ZalbevanDeviceMidiShortEventArgs(e, e.Data[3], e.Data[4], e.Data[5], e.Data[6]));
                     }
                     break;
                 }
@@ -205,11 +205,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     // Unknown types reach UnhandledRawData synchronously, unlike the BeginInvoke
                     // used for trace and MIDI.
                     Tracer.Warning($"Zalbevan2Device.EventQueueHandler() - UNKNOWN EVENT DATA! Type: {type}");
-                    var h = this.UnhandledRawData;
-                    if (h != null)
+                    var handler = this.UnhandledRawData;
+                    if (handler != null)
                     {
                         // Publish event ...
-                        h(this, e);
+                        handler(this, e);
                     }
                     break;
                 }
@@ -307,11 +307,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     {
                         Tracer.Verbose($"Zalbevan2Device.ProcessEncoderEvents() - EncoderId: {(Zalbevan2DeviceControlCode)item.ControlId} ({item.ControlId}), Clicks: {item.Clicks}.");
 
-                        var h = this.EncoderEvent2;
-                        if (h != null)
+                        var handler = this.EncoderEvent2;
+                        if (handler != null)
                         {
                             // Publish event ...
-                            h(this, new DeviceEncoderEventArgs(item.TimeStamp, Type, DeviceId, item.ControlId, item.Clicks));
+                            handler(this, new DeviceEncoderEventArgs(item.TimeStamp, Type, DeviceId, item.ControlId, item.Clicks));
                         }
                     }
                 }
@@ -348,23 +348,23 @@ namespace EvteFen.Devices.Zalbevan2Devices
             // serialized across both sensors.
             lock (this.activeSlot)
             {
-                var t2 = this.GetTouchInfo(sensorId);
+                var touchTracker = this.GetTouchInfo(sensorId);
 
                 var now = e.TimeStamp;
                 // FingerT1 of 0 means this uid is not down. A first down records the start and
                 // last-move point, counts the finger and starts its long-press timer. Later downs
                 // for the same uid act as moves.
-                if (t2.FingerT1[uid] == 0)
+                if (touchTracker.FingerT1[uid] == 0)
                 {
-                    ++t2.FingersDown;
+                    ++touchTracker.FingersDown;
 
-                    t2.FingerX1[uid] = x;
-                    t2.FingerY1[uid] = y;
-                    t2.FingerT1[uid] = now;
+                    touchTracker.FingerX1[uid] = x;
+                    touchTracker.FingerY1[uid] = y;
+                    touchTracker.FingerT1[uid] = now;
 
-                    t2.FingerXM[uid] = x;
-                    t2.FingerYM[uid] = y;
-                    t2.FingerTM[uid] = now;
+                    touchTracker.FingerXM[uid] = x;
+                    touchTracker.FingerYM[uid] = y;
+                    touchTracker.FingerTM[uid] = now;
 
                     var moveHandler = this.TouchEvent2;
                     if (moveHandler != null)
@@ -372,19 +372,19 @@ namespace EvteFen.Devices.Zalbevan2Devices
                         Helpers.BeginInvoke(moveHandler, this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Move, uid, x, y, 0, 0));
                     }
 
-                    t2.StartLongPressTimer(e.TimeStamp, uid);
+                    touchTracker.StartLongPressTimer(e.TimeStamp, uid);
                 }
-                else if (now - t2.FingerTM[uid] > 0.1 * 1000 * 1000 * 10)
+                else if (now - touchTracker.FingerTM[uid] > 0.1 * 1000 * 1000 * 10)
                 {
                     // The delta is taken from the last reported point, not from the start point.
-                    var dX = x - t2.FingerXM[uid];
-                    var dY = y - t2.FingerYM[uid];
+                    var dX = x - touchTracker.FingerXM[uid];
+                    var dY = y - touchTracker.FingerYM[uid];
 
                     TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Slide, uid, x, y, dX, dY));
 
-                    t2.FingerTM[uid] = now;
-                    t2.FingerXM[uid] = x;
-                    t2.FingerYM[uid] = y;
+                    touchTracker.FingerTM[uid] = now;
+                    touchTracker.FingerXM[uid] = x;
+                    touchTracker.FingerYM[uid] = y;
                 }
             }
         }
@@ -407,14 +407,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             lock (this.activeSlot)
             {
-                var t2 = this.GetTouchInfo(sensorId);
+                var touchTracker = this.GetTouchInfo(sensorId);
 
-                t2.StopLongPressTimer(uid);
+                touchTracker.StopLongPressTimer(uid);
 
                 // Start point recorded at the first down; tx/ty below is the midpoint, e.g. x1 =
                 // 100, x = 140 gives 120.
-                var x1 = t2.FingerX1[uid];
-                var y1 = t2.FingerY1[uid];
+                var x1 = touchTracker.FingerX1[uid];
+                var y1 = touchTracker.FingerY1[uid];
 
                 var deltaX = x - x1;
                 var deltaY = y - y1;
@@ -425,14 +425,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 var tx = (x + x1) / 2;
                 var ty = (y + y1) / 2;
 
-                // FingerT1 was stored from a.TimeStamp, so this comparison needs both in DateTime
+                // FingerT1 was stored from e.TimeStamp, so this comparison needs both in DateTime
                 // ticks.
                 var now = DateTime.Now;
-                var t1 = now.Ticks;
+                var nowTicks = now.Ticks;
 
-                if (t1 - t2.FingerT1[uid] < this.longPressTime)
+                if (nowTicks - touchTracker.FingerT1[uid] < this.longPressTime)
                 {
-                    if (1 == t2.FingersDown)
+                    if (1 == touchTracker.FingersDown)
                     {
                         // Movement below packetSize on both axes counts as stationary; anything
                         // larger is a swipe.
@@ -441,18 +441,18 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             // A second tap within doubleTapTime of the stored tap time gives
                             // TouchMulti. Resetting FingerT2 to 0 makes a third tap count as a
                             // fresh single tap.
-                            if (t1 - t2.FingerT2[uid] < this.doubleTapTime)
+                            if (nowTicks - touchTracker.FingerT2[uid] < this.doubleTapTime)
                             {
-                                t2.FingerT2[uid] = 0;
+                                touchTracker.FingerT2[uid] = 0;
 
                                 this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.TouchMulti, uid, tx, ty, 0, 0));
                             }
                             else
                             {
-                                t2.FingerT2[uid] = t1;
+                                touchTracker.FingerT2[uid] = nowTicks;
 
-                                t2.FingerX2[uid] = tx;
-                                t2.FingerY2[uid] = ty;
+                                touchTracker.FingerX2[uid] = tx;
+                                touchTracker.FingerY2[uid] = ty;
 
                                 this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Tap, uid, tx, ty, 0, 0));
                             }
@@ -464,7 +464,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, swipeType, uid, tx, ty, deltaX, deltaY));
                         }
                     }
-                    else if (2 == t2.FingersDown && dX < this.packetSize && dY < this.packetSize)
+                    else if (2 == touchTracker.FingersDown && dX < this.packetSize && dY < this.packetSize)
                     {
                         this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.TouchDouble, uid, tx, ty, 0, 0));
                     }
@@ -473,15 +473,15 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 {
                     // On release after longPressTime, LongPress is raised only for one stationary
                     // finger; the tracker's timer reports separately.
-                    if (1 == t2.FingersDown && dX < this.packetSize && dY < this.packetSize)
+                    if (1 == touchTracker.FingersDown && dX < this.packetSize && dY < this.packetSize)
                     {
                         this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.LongPress, uid, tx, ty, 0, 0));
                     }
                 }
 
                 // Clearing FingerT1 marks the uid as up, so its next down starts tracking again.
-                --t2.FingersDown;
-                t2.FingerT1[uid] = 0;
+                --touchTracker.FingersDown;
+                touchTracker.FingerT1[uid] = 0;
             }
         }
 
