@@ -526,26 +526,26 @@ namespace EvteFen
         private void CopyMacro(ApplicationProfile ap, ApplicationProfileMacro macro, Int32 groupLength)
         {
             var macroName = macro.GetActionName();
-            var m = new CopiedMacro();
+            var copiedMacro = new CopiedMacro();
             // A deep copy keeps later edits to the profile out of the buffer.
-            m.Macro = macro.CreateDeepCopy<ApplicationProfileMacro>(true);
-            m.Macro.SupportedModes = null;
-            m.Macro.GroupName = m.Macro.GroupName.Substring(groupLength);
+            copiedMacro.Macro = macro.CreateDeepCopy<ApplicationProfileMacro>(true);
+            copiedMacro.Macro.SupportedModes = null;
+            copiedMacro.Macro.GroupName = copiedMacro.Macro.GroupName.Substring(groupLength);
 
-            m.Image = ap.GetActionImage(macroName, null);
+            copiedMacro.Image = ap.GetActionImage(macroName, null);
             if (macro is ApplicationProfileMacroMultiCommand multi)
             {
                 var count = multi.States.Count;
                 // State images are stored by index, in the same order as States. PasteMacro relies
                 // on that order.
-                m.StateImages = new BitmapImage[count];
+                copiedMacro.StateImages = new BitmapImage[count];
                 for (var j = 0; j < count; j++)
                 {
-                    m.StateImages[j] = ap.GetActionImage(macroName, multi.States[j].Name);
+                    copiedMacro.StateImages[j] = ap.GetActionImage(macroName, multi.States[j].Name);
                 }
             }
 
-            copiedMacros.Add(m);
+            copiedMacros.Add(copiedMacro);
         }
 
         [WebSocketServerMethod]

@@ -75,9 +75,9 @@ namespace EvteFen
             }
 
             var mapping = new Dictionary<String, ActionIcon>();
-            foreach (var m in monoAction.States)
+            foreach (var state in monoAction.States)
             {
-                var stateName = m.Name;
+                var stateName = state.Name;
                 ActionIcon icon;
                 var stateActionString = actionString.WithStateName(stateName);
                 if (profile.TryGetActionIcon(stateActionString, out icon))
@@ -88,14 +88,14 @@ namespace EvteFen
                 {
                     mapping[stateName] = icon;
                 }
-                else if (this.TryGetDefaultActionIcon(profile, stateActionString, m.DisplayName, size: size, actionIcon: out icon))
+                else if (this.TryGetDefaultActionIcon(profile, stateActionString, state.DisplayName, size: size, actionIcon: out icon))
                 {
                     mapping[stateName] = icon;
                 }
                 else
                 {
                     var colors = this.evteFen.PluginManager.GetAllPluginBitmapColors(actionString.PluginName);
-                    mapping[stateName] = ActionIcon.Create(m.DisplayName, colors.Item2, colors.Item3);
+                    mapping[stateName] = ActionIcon.Create(state.DisplayName, colors.Item2, colors.Item3);
                 }
             }
             return new { ActionName = actionName, Icon = mapping };
