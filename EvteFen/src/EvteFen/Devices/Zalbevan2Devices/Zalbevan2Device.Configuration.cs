@@ -182,7 +182,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
                 Tracer.Warning($"Unexpected answer length: {result?.Length}");
                 return null;
             }
-            this.firmwareVersionBytes = result.SubArray(3);
+            this.firmwareVersionBytes = result.SubArray(MessageHeaderLength);
         }
 
         // The nine bytes after the header hold three major.minor.build triples: 'T' at 0-2, 'B' at
@@ -217,7 +217,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
             return null;
         }
 
-        return mcuId.SubArray(3, 12);
+        return mcuId.SubArray(MessageHeaderLength, 12);
     }
 
     public Zalbevan2DeviceHardwareInfo GetHardwareInfo()
