@@ -349,14 +349,14 @@ namespace EvteFen
             // The lookup runs only while the cached field is null. Once set, the same instance is
             // returned without another lookup. While it stays null, every call looks it up again
             // and logs the error again.
-            if (this.cachedPlugin == null)
+            if (this.genericPlugin == null)
             {
-                if (!this.TryGetPlugin(CommonStrings.GenericPluginName, out this.cachedPlugin))
+                if (!this.TryGetPlugin(CommonStrings.GenericPluginName, out this.genericPlugin))
                 {
                     Tracer.Error(global::StringResources.GetString(44400));
                 }
             }
-            return this.cachedPlugin;
+            return this.genericPlugin;
         }
 
         /// <summary>

@@ -16,37 +16,37 @@ namespace EvteFen
         private void LoadPluginColors()
         {
             // The path is kept so that SavePluginColors writes back to the same file.
-            this.lastKnownName = ServiceHelpers.GetUserSettingsFilePath("plugin_colors.json");
+            this.pluginColorsFilePath = ServiceHelpers.GetUserSettingsFilePath("plugin_colors.json");
 
             // On a failed read the three maps keep their current contents.
-            if (JsonHelpers.TryDeserializeAnyObjectFromFile<ColorSettings>(this.lastKnownName, out var allPluginColors))
+            if (JsonHelpers.TryDeserializeAnyObjectFromFile<ColorSettings>(this.pluginColorsFilePath, out var allPluginColors))
             {
                 // Each map is cleared first, so the file replaces what is in memory rather than
                 // merging with it.
-                this.concurrentUintMapE.Clear();
-                this.concurrentUintMapE.AddRange(allPluginColors.TextColors);
+                this.textColors.Clear();
+                this.textColors.AddRange(allPluginColors.TextColors);
 
-                this.concurrentUintMapD.Clear();
-                this.concurrentUintMapD.AddRange(allPluginColors.ForegroundColors);
+                this.foregroundColors.Clear();
+                this.foregroundColors.AddRange(allPluginColors.ForegroundColors);
 
                 this.backgroundColors.Clear();
                 this.backgroundColors.AddRange(allPluginColors.BackgroundColors);
 
-                Tracer.Trace($"{this.concurrentUintMapD.Count}{StringResources.GetString(51277)}{this.concurrentUintMapE.Count}{StringResources.GetString(51277)}{this.backgroundColors.Count}{StringResources.GetString(51267)}{this.lastKnownName}{StringResources.GetString(51449)}");
+                Tracer.Trace($"{this.foregroundColors.Count}{StringResources.GetString(51277)}{this.textColors.Count}{StringResources.GetString(51277)}{this.backgroundColors.Count}{StringResources.GetString(51267)}{this.pluginColorsFilePath}{StringResources.GetString(51449)}");
             }
             else
             {
-                Tracer.Error("Could not load plugin colors from " + this.lastKnownName + " (ignoring error)");
+                Tracer.Error("Could not load plugin colors from " + this.pluginColorsFilePath + " (ignoring error)");
             }
         }
 
         private void SavePluginColors()
         {
-            var allPluginColors = new ColorSettings(this.concurrentUintMapD, this.concurrentUintMapE, this.backgroundColors);
+            var allPluginColors = new ColorSettings(this.foregroundColors, this.textColors, this.backgroundColors);
             // A failed write is only logged. The in-memory colours stay as they are.
-            if (!JsonHelpers.SerializeAnyObjectToFile(allPluginColors, this.lastKnownName))
+            if (!JsonHelpers.SerializeAnyObjectToFile(allPluginColors, this.pluginColorsFilePath))
             {
-                Tracer.Error("Could not save plugin colors to " + this.lastKnownName + " (ignoring error)");
+                Tracer.Error("Could not save plugin colors to " + this.pluginColorsFilePath + " (ignoring error)");
             }
         }
 
@@ -66,7 +66,7 @@ namespace EvteFen
             return metadata != null;
         }
 
-        public bool IsPluginProtectionEnabled => this.featureEnabled;
+        public bool IsPluginProtectionEnabled => this.isPluginProtectionEnabled;
 
         public bool IsDeveloperMode => ServiceHelpers.IsDeveloperMode;
 

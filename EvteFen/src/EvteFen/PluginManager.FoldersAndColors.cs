@@ -301,22 +301,22 @@ namespace EvteFen
             {
                 var defaultPluginName = StringResources.GetString(54793);
 
-                // With no lastKnownName file, the default plugin's user colors are seeded and
+                // With no plugin colors file, the default plugin's user colors are seeded and
                 // saved at once.
-                if (!IoHelpers.FileExists(lastKnownName))
+                if (!IoHelpers.FileExists(pluginColorsFilePath))
                 {
-                    concurrentUintMapD[defaultPluginName] = uint.MaxValue;
-                    concurrentUintMapE[defaultPluginName] = uint.MaxValue;
+                    foregroundColors[defaultPluginName] = uint.MaxValue;
+                    textColors[defaultPluginName] = uint.MaxValue;
                     backgroundColors[defaultPluginName] = (uint)NumericConstants.azw(170);
                     SavePluginColors();
                 }
-                else if (concurrentUintMapD.TryGetValue(defaultPluginName, out var userForegroundColor)
+                else if (foregroundColors.TryGetValue(defaultPluginName, out var userForegroundColor)
                     && userForegroundColor == uint.MaxValue
                     && backgroundColors.TryGetValue(defaultPluginName, out var userBackgroundColor)
                     && userBackgroundColor == (uint)NumericConstants.azw(170)
-                    && !concurrentUintMapE.ContainsKey(defaultPluginName))
+                    && !textColors.ContainsKey(defaultPluginName))
                 {
-                    concurrentUintMapE[defaultPluginName] = uint.MaxValue;
+                    textColors[defaultPluginName] = uint.MaxValue;
                     SavePluginColors();
                 }
             }
@@ -330,9 +330,9 @@ namespace EvteFen
                 var backgroundColor = BitmapColor.GetValidColor(plugin.Info.BackgroundColor, (uint)NumericConstants.azw(170));
                 var textColor = BitmapColor.GetValidColor(plugin.Info.TextColor, uint.MaxValue);
 
-                concurrentUintMapA[pluginName] = foregroundColor;
-                concurrentUintMapB[pluginName] = textColor;
-                concurrentUintMapC[pluginName] = backgroundColor;
+                pluginForegroundColors[pluginName] = foregroundColor;
+                pluginTextColors[pluginName] = textColor;
+                pluginBackgroundColors[pluginName] = backgroundColor;
             }
 
             // Subscribed after the cache is filled. Load and unload events then clear a plugin's
@@ -364,11 +364,11 @@ namespace EvteFen
             return new PluginColors
             {
                 PluginName = pluginName,
-                PluginForegroundColor = concurrentUintMapA.TryGetValue(pluginName, out color) ? color : uint.MaxValue,
-                PluginTextColor = concurrentUintMapB.TryGetValue(pluginName, out color) ? color : uint.MaxValue,
-                PluginBackgroundColor = concurrentUintMapC.TryGetValue(pluginName, out color) ? color : (uint)NumericConstants.azw(170),
-                UserForegroundColor = concurrentUintMapD.TryGetValue(pluginName, out color) ? color : 0,
-                UserTextColor = concurrentUintMapE.TryGetValue(pluginName, out color) ? color : 0,
+                PluginForegroundColor = pluginForegroundColors.TryGetValue(pluginName, out color) ? color : uint.MaxValue,
+                PluginTextColor = pluginTextColors.TryGetValue(pluginName, out color) ? color : uint.MaxValue,
+                PluginBackgroundColor = pluginBackgroundColors.TryGetValue(pluginName, out color) ? color : (uint)NumericConstants.azw(170),
+                UserForegroundColor = foregroundColors.TryGetValue(pluginName, out color) ? color : 0,
+                UserTextColor = textColors.TryGetValue(pluginName, out color) ? color : 0,
                 UserBackgroundColor = backgroundColors.TryGetValue(pluginName, out color) ? color : 0,
             };
         }
@@ -381,8 +381,8 @@ namespace EvteFen
         {
             pluginName.CheckNullOrEmptyArgument(StringResources.GetString(51827));
 
-            concurrentUintMapD[pluginName] = userForegroundColor;
-            concurrentUintMapE[pluginName] = userTextColor;
+            foregroundColors[pluginName] = userForegroundColor;
+            textColors[pluginName] = userTextColor;
             backgroundColors[pluginName] = userBackgroundColor;
 
             SavePluginColors();
@@ -395,7 +395,7 @@ namespace EvteFen
 
             // Non-short-circuit | makes all three removals run. The save happens only if at least
             // one entry existed.
-            if (concurrentUintMapD.Remove(pluginName) | concurrentUintMapE.Remove(pluginName) | backgroundColors.Remove(pluginName))
+            if (foregroundColors.Remove(pluginName) | textColors.Remove(pluginName) | backgroundColors.Remove(pluginName))
             {
                 SavePluginColors();
             }
@@ -427,19 +427,19 @@ namespace EvteFen
         /// </summary>
         public bool TryGetPluginForegroundColor(string pluginName, out uint color)
         {
-            if (concurrentUintMapD.TryGetValueSafe(pluginName, out color) && BitmapColor.IsValid(color))
+            if (foregroundColors.TryGetValueSafe(pluginName, out color) && BitmapColor.IsValid(color))
             {
                 return true;
             }
 
             color = 0;
 
-            if (!concurrentUintMapA.TryGetValueSafe(pluginName, out color) && TryGetPlugin(pluginName, out var plugin))
+            if (!pluginForegroundColors.TryGetValueSafe(pluginName, out color) && TryGetPlugin(pluginName, out var plugin))
             {
                 color = plugin.Info.ForegroundColor;
                 // The raw Info value is cached even if invalid. Later calls then return false
                 // without reading Info again.
-                concurrentUintMapA[pluginName] = color;
+                pluginForegroundColors[pluginName] = color;
             }
 
             return BitmapColor.IsValid(color);
@@ -466,17 +466,17 @@ namespace EvteFen
         {
             // Same lookup order as the foreground color: a valid user text color first, then the
             // cached or Info text color.
-            if (concurrentUintMapE.TryGetValueSafe(pluginName, out color) && BitmapColor.IsValid(color))
+            if (textColors.TryGetValueSafe(pluginName, out color) && BitmapColor.IsValid(color))
             {
                 return true;
             }
 
             color = 0;
 
-            if (!concurrentUintMapB.TryGetValueSafe(pluginName, out color) && TryGetPlugin(pluginName, out var plugin))
+            if (!pluginTextColors.TryGetValueSafe(pluginName, out color) && TryGetPlugin(pluginName, out var plugin))
             {
                 color = plugin.Info.TextColor;
-                concurrentUintMapB[pluginName] = color;
+                pluginTextColors[pluginName] = color;
             }
 
             return BitmapColor.IsValid(color);
@@ -510,10 +510,10 @@ namespace EvteFen
 
             color = 0;
 
-            if (!concurrentUintMapC.TryGetValueSafe(pluginName, out color) && TryGetPlugin(pluginName, out var plugin))
+            if (!pluginBackgroundColors.TryGetValueSafe(pluginName, out color) && TryGetPlugin(pluginName, out var plugin))
             {
                 color = plugin.Info.BackgroundColor;
-                concurrentUintMapC[pluginName] = color;
+                pluginBackgroundColors[pluginName] = color;
             }
 
             return BitmapColor.IsValid(color);
@@ -551,9 +551,9 @@ namespace EvteFen
         /// </summary>
         private void RemovePluginColors(string pluginName)
         {
-            concurrentUintMapA.Remove(pluginName);
-            concurrentUintMapB.Remove(pluginName);
-            concurrentUintMapC.Remove(pluginName);
+            pluginForegroundColors.Remove(pluginName);
+            pluginTextColors.Remove(pluginName);
+            pluginBackgroundColors.Remove(pluginName);
         }
     }
 }
