@@ -175,10 +175,10 @@ namespace EvteFen
         {
             Tracer.Trace($"EvteFen.OnGetOnlineFileContentRequest: {e.PluginName} / {e.FileName}");
 
-            var plg = this.GetPluginWithRetries(e.PluginName);
+            var loadedPlugin = this.GetPluginWithRetries(e.PluginName);
 
             // When the plugin never appears, nothing is downloaded and no reply is sent.
-            if (plg == null)
+            if (loadedPlugin == null)
             {
                 return;
             }
@@ -194,7 +194,7 @@ namespace EvteFen
             Tracer.Trace($"EvteFen.OnGetOnlineFileContentRequest: Returned {result?.Length}");
             // The handler is looked up by name on the plugin's service events, and the returned
             // value is ignored.
-            _ = plg.ServiceEvents.InvokeMethod("OnOnlineFileContentReceived", new OnlineFileContentReceivedEventArgs(e.PluginName, e.FileName, result));
+            _ = loadedPlugin.ServiceEvents.InvokeMethod("OnOnlineFileContentReceived", new OnlineFileContentReceivedEventArgs(e.PluginName, e.FileName, result));
         }
 
         private Plugin GetPluginWithRetries(string pluginName)

@@ -507,12 +507,12 @@ namespace EvteFen
         private bool TryGetActionEditorActionAndState(string actionString, ActionEditorControlState[] stateFromService, out ActionEditorAction actionEditorAction, out ActionEditorState actionEditorState)
         {
             actionEditorAction = null;
-            var   actionStringCd = new ActionString(actionString);
+            var parsedActionString = new ActionString(actionString);
             // Null when no plugin is loaded under the name in the action string.
-            var   pluginCd       = this.GetPlugin(actionStringCd.PluginName);
-            if (pluginCd != null)
+            var plugin = this.GetPlugin(parsedActionString.PluginName);
+            if (plugin != null)
             {
-                actionEditorAction = pluginCd.GetActionEditorAction(actionStringCd.ActionName);
+                actionEditorAction = plugin.GetActionEditorAction(parsedActionString.ActionName);
                 if (actionEditorAction != null)
                 {
                     // Every event gets a fresh state built from the service's control values, so
