@@ -485,7 +485,7 @@ namespace EvteFen
             }
             // Remembers the source profile so a later paste with sameGroup can move or delete from
             // it.
-            activeProfileInfo = new ApplicationProfileInfo(ap, null);
+            copiedMacrosSourceProfileInfo = new ApplicationProfileInfo(ap, null);
 
             copiedMacros.Clear();
             // Passing the macro's own group length makes its stored group empty, so it lands
@@ -505,7 +505,7 @@ namespace EvteFen
             {
                 throw new ZalbevanException($"{groupName} not found!", ZalbevanErrorCodes.NotFound);
             }
-            activeProfileInfo = new ApplicationProfileInfo(ap, null);
+            copiedMacrosSourceProfileInfo = new ApplicationProfileInfo(ap, null);
 
             // Stripping the copied group's prefix keeps subgroups relative. With group "Tools", a
             // macro in "Tools/Sub" keeps "/Sub" (Substring(5)), which is recombined with the
@@ -609,7 +609,7 @@ namespace EvteFen
             // moved, and elsewhere they are inserted and then deleted from the source.
             if (sameGroup)
             {
-                var sameProfile = ap.IsSameAs(activeProfileInfo!);
+                var sameProfile = ap.IsSameAs(copiedMacrosSourceProfileInfo!);
                 for (var i = 0; i < macros.Count; i++)
                 {
                     var macro = macros[i];
@@ -628,7 +628,7 @@ namespace EvteFen
                     var macroName = PasteMacro(ap, groupName, macro);
                     if (macroName != null)
                     {
-                        if (activeProfileInfo != null && evteFen.ProfileManager.TryGetApplicationProfile(activeProfileInfo.DeviceType, activeProfileInfo.ApplicationName, activeProfileInfo.Name, out var apSource))
+                        if (copiedMacrosSourceProfileInfo != null && evteFen.ProfileManager.TryGetApplicationProfile(copiedMacrosSourceProfileInfo.DeviceType, copiedMacrosSourceProfileInfo.ApplicationName, copiedMacrosSourceProfileInfo.Name, out var apSource))
                         {
                             apSource.DeleteMacroAction(macro.Macro.Name);
                         }
@@ -641,7 +641,7 @@ namespace EvteFen
                 {
                     // Forgetting the source after a cross-profile cut means a repeated paste
                     // cannot delete from it again.
-                    activeProfileInfo = null;
+                    copiedMacrosSourceProfileInfo = null;
                 }
             }
             else

@@ -62,7 +62,7 @@ namespace EvteFen
             var profile = this.GetApplicationProfile(request);
 
             // Kept as the active profile for later requests on this connection.
-            this.activeProfileInfo2 = new ApplicationProfileInfo(profile, app);
+            this.activeProfileInfo = new ApplicationProfileInfo(profile, app);
 
             // Remember that this profile belonged to this device
             ZalbevanSettings.Instance.SetLastSeenDevice(profile.DeviceType);

@@ -348,8 +348,8 @@ namespace EvteFen
 		private void SendProfileActionImagesChangedEvent(string changedPluginName)
 		{
 			// Send updated action images for actions of active profile.
-			if (this.activeProfileInfo2 == null ||
-				this.evteFen.ProfileManager.TryGetApplicationProfile(this.activeProfileInfo2, out ApplicationProfile currentApplicationProfile) == false)
+			if (this.activeProfileInfo == null ||
+				this.evteFen.ProfileManager.TryGetApplicationProfile(this.activeProfileInfo, out ApplicationProfile currentApplicationProfile) == false)
 			{
 				return;
 			}
@@ -363,7 +363,7 @@ namespace EvteFen
 				pluginNames.AddRangeUnique(currentApplicationProfile.GetPluginActionNames(changedPluginName));
 				pluginNames.AddRangeUnique(this.evteFen.PluginManager.GetPluginActionNames(changedPluginName));
 
-				this.SendEvent("profileActionImagesChanged", new ProfileActionImagesChangedEventArgs(this.activeProfileInfo2, pluginNames));
+				this.SendEvent("profileActionImagesChanged", new ProfileActionImagesChangedEventArgs(this.activeProfileInfo, pluginNames));
 			}
 			catch (Exception e)
 			{

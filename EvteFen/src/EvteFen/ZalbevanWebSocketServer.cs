@@ -28,8 +28,8 @@ namespace EvteFen
         private readonly String embeddedResourceBase64;
 
         private String editedActionName = "";
+        private ApplicationProfileInfo copiedMacrosSourceProfileInfo;
         private ApplicationProfileInfo activeProfileInfo;
-        private ApplicationProfileInfo activeProfileInfo2;
 
         #region Websocket WebSocketRequest Methods
 
