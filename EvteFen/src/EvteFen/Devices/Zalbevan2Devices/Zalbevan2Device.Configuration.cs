@@ -293,7 +293,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
     public Zalbevan2DeviceRgbSender CreateRgbSender()
     {
         // Single mode follows the disposed state.
-        return this.CreateRgbSender(this.isDisposed);
+        return this.CreateRgbSender(this.isLegacyApi);
     }
 
     public Boolean ReadConfigurationRegister(Byte register, out UInt32 value)

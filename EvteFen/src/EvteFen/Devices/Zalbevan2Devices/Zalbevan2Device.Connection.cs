@@ -121,9 +121,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     
                     // Set to true exactly when the level is below 9, which the trace reports as
                     // the legacy API.
-                    this.isDisposed = this.ApiLevel < 9;
+                    this.isLegacyApi = this.ApiLevel < 9;
                     
-                    Tracer.Trace($"Device.Open: Legacy API={this.isDisposed}");
+                    Tracer.Trace($"Device.Open: Legacy API={this.isLegacyApi}");
 
                     // Forces direct drawing below API 9. The Live and Live S branches below
                     // reassign IsDirectDraw, but both still yield true at these levels.

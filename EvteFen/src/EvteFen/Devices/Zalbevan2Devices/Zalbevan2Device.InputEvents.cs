@@ -18,7 +18,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         protected virtual void Dispose(Boolean disposing)
         {
             // The flag makes Dispose idempotent, so later calls do nothing.
-            if (!isDisposed2)
+            if (!isDisposed)
             {
                 if (disposing)
                 {
@@ -42,7 +42,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     this.encoderQueue.Dispose();
                 }
 
-                isDisposed2 = true;
+                isDisposed = true;
             }
         }
 
@@ -146,7 +146,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     }
                     Tracer.Verbose("Zalbevan2Device.EventQueueHandler() - EventType.TouchDisplayDown");
                     // Sensor id 0 selects screenTouchTracker, and ItemIdentifier.TouchPanel
-                    // selects activeSlot.
+                    // selects touchPanelTracker.
                     OnTouchDownEvent(0, e);
                     break;
                 }
@@ -227,7 +227,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         {
             this.buttonRepeater = new DevicePressEventRepeater(OnButtonPressRepeaterEvent);
 
-            this.activeSlot          = new TouchTracker(ItemIdentifier.TouchPanel, OnLongPressTimerEvent);
+            this.touchPanelTracker   = new TouchTracker(ItemIdentifier.TouchPanel, OnLongPressTimerEvent);
             this.screenTouchTracker  = new TouchTracker(0,                         OnLongPressTimerEvent);
         }
 
@@ -235,7 +235,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         {
             this.buttonRepeater.Clear();
 
-            this.activeSlot.Clear();
+            this.touchPanelTracker.Clear();
             this.screenTouchTracker.Clear();
         }
 
@@ -324,7 +324,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         private TouchTracker GetTouchInfo(Int32 sensorId)
         {
-            return IsTouchPanel(sensorId) ? this.activeSlot : this.screenTouchTracker;
+            return IsTouchPanel(sensorId) ? this.touchPanelTracker : this.screenTouchTracker;
         }
 
         private Boolean IsTouchPanel(Int32 sensorId)
@@ -344,9 +344,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 Helpers.BeginInvoke(downHandler, this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Down, uid, x, y, 0, 0));
             }
 
-            // The activeSlot lock guards both trackers, so all touch-down and touch-up handling is
+            // The touchPanelTracker lock guards both trackers, so all touch-down and touch-up handling is
             // serialized across both sensors.
-            lock (this.activeSlot)
+            lock (this.touchPanelTracker)
             {
                 var touchTracker = this.GetTouchInfo(sensorId);
 
@@ -405,7 +405,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 Helpers.BeginInvoke(upHandler, this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.Up, uid, x, y, 0, 0));
             }
 
-            lock (this.activeSlot)
+            lock (this.touchPanelTracker)
             {
                 var touchTracker = this.GetTouchInfo(sensorId);
 
@@ -434,9 +434,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 {
                     if (1 == touchTracker.FingersDown)
                     {
-                        // Movement below packetSize on both axes counts as stationary; anything
+                        // Movement below tapMovementLimit on both axes counts as stationary; anything
                         // larger is a swipe.
-                        if (dX < this.packetSize && dY < this.packetSize)
+                        if (dX < this.tapMovementLimit && dY < this.tapMovementLimit)
                         {
                             // A second tap within doubleTapTime of the stored tap time gives
                             // TouchMulti. Resetting FingerT2 to 0 makes a third tap count as a
@@ -464,7 +464,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                             this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, swipeType, uid, tx, ty, deltaX, deltaY));
                         }
                     }
-                    else if (2 == touchTracker.FingersDown && dX < this.packetSize && dY < this.packetSize)
+                    else if (2 == touchTracker.FingersDown && dX < this.tapMovementLimit && dY < this.tapMovementLimit)
                     {
                         this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.TouchDouble, uid, tx, ty, 0, 0));
                     }
@@ -473,7 +473,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 {
                     // On release after longPressTime, LongPress is raised only for one stationary
                     // finger; the tracker's timer reports separately.
-                    if (1 == touchTracker.FingersDown && dX < this.packetSize && dY < this.packetSize)
+                    if (1 == touchTracker.FingersDown && dX < this.tapMovementLimit && dY < this.tapMovementLimit)
                     {
                         this.TouchEvent2?.Invoke(this, new DeviceTouchEventArgs(e, sensorId, DeviceTouchEventType.LongPress, uid, tx, ty, 0, 0));
                     }

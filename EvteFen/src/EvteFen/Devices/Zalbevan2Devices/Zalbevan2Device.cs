@@ -12,7 +12,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         private readonly Random random = new();
 
-        private Boolean isDisposed;
+        private Boolean isLegacyApi;
 
         private Boolean isInitialized;
 
@@ -95,7 +95,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
         /// </summary>
         private const Int32 ResponseTimeoutMs = 2500;
 
-        private Boolean isDisposed2;
+        private Boolean isDisposed;
 
         private BackgroundQueue<DeviceRawDataEventArgs> eventQueue;
 
@@ -105,11 +105,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
         private BackgroundTask encoderTask;
 
-        private TouchTracker activeSlot;
+        private TouchTracker touchPanelTracker;
 
         private TouchTracker screenTouchTracker;
 
-        private readonly Int32 packetSize = 155;
+        private readonly Int32 tapMovementLimit = 155;
 
         private readonly Int32 longPressTime = 248;
 
