@@ -157,7 +157,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 }
             }
 
-            public void Send(byte[] binaryMessage, int timeout = 2500)
+            public void Send(byte[] binaryMessage, int timeout = ResponseTimeoutMs)
             {
                 this.AddRequest(binaryMessage, timeout);
             }
@@ -166,10 +166,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
             /// Returns null if the message is rejected, the transport is not running, the
             /// connection signal fires, or no signal arrives within one wait of the timeout.
             /// </summary>
-            public byte[] SendAndReceive(byte[] binaryMessage, int timeout = 2500)
+            public byte[] SendAndReceive(byte[] binaryMessage, int timeout = ResponseTimeoutMs)
             {
                 Request request;
-                byte[] error;
+                byte[] response;
 
                 // The event is reset before enqueueing so a signal left over from an earlier
                 // response is discarded. Resetting after enqueueing could wipe this request's own
@@ -186,13 +186,12 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     request.RequiresResponse = true;
                 }
 
-                var sn = request.SequenceNumber;
+                var sequenceNumber = request.SequenceNumber;
 
                 // WaitAny reports the lowest signaled index, so a disconnect wins over a ready
                 // response.
                 WaitHandle[] handles = new WaitHandle[2] { this.device.connectionSignal, this.readyEvent };
-                int i;
-                bool resposeReceived;
+                int signalIndex;
                 // readyEvent is shared by all requests, so a wake-up may belong to another
                 // sequence number. The loop keeps waiting until this number's entry is in the
                 // cache.
@@ -201,30 +200,29 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     // Each wait lasts up to the timeout argument, which also goes to the device
                     // call and the error text, and at least 500 ms, so a send with a zero timeout
                     // still waits for the queue to pass it to the device.
-                    i = WaitHandle.WaitAny(handles, Math.Max(timeout, 500));
-                    switch (i)
+                    signalIndex = WaitHandle.WaitAny(handles, Math.Max(timeout, 500));
+                    switch (signalIndex)
                     {
                         case 0:
                             Tracer.Trace($"Pipe disconnected during SendAndReceive, id: {
-                                this.label}, sn: {sn}");
+                                this.label}, sn: {sequenceNumber}");
                             return null;
 
                         case 1:
                             break;
 
-                        // 258 is WaitHandle.WaitTimeout.
-                        case 258: // Timeout
+                        case WaitHandle.WaitTimeout:
                             this.device.RaiseErrorEvent(
                                     $"SendAndReceive timeout, handled in thread: {
-                                    this.label}, sn: {sn}, timeout: {timeout}");
+                                    this.label}, sn: {sequenceNumber}, timeout: {timeout}");
                             return null;
                     }
-                } while (!(resposeReceived = this.responseCache.TryRemove(sn, out error)));
+                } while (!this.responseCache.TryRemove(sequenceNumber, out response));
 
-                return error;
+                return response;
             }
 
-            private Request AddRequest(byte[] binaryMessage, int timeout = 2500)
+            private Request AddRequest(byte[] binaryMessage, int timeout = ResponseTimeoutMs)
             {
                 // Messages shorter than 13 bytes are rejected. A null message throws here.
                 if (binaryMessage.Length < 13)
