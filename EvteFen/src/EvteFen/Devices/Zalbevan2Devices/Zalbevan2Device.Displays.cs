@@ -26,8 +26,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 return false;
             }
 
-            int mapSize;
-            int haptic_offset;
+            int buttonX;
             Zalbevan2DeviceMessageRequest message = null;
 
             if (deviceType.IsZalbevan50())
@@ -41,11 +40,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // 174 = 174.
                 for (int i = 0; i < 0x3E; i++)
                 {
-                    mapSize = 0x3E + ((i % 5) * 174);
+                    buttonX = 0x3E + ((i % 5) * 174);
 
-                    int button_offset = ((i / 5) * 174);
-                    message.Append16(mapSize, true);
-                    message.Append16(button_offset, true);
+                    int buttonY = ((i / 5) * 174);
+                    message.Append16(buttonX, true);
+                    message.Append16(buttonY, true);
                     message.Append16(174, true);
                     message.Append16(174, true);
                 }
@@ -60,10 +59,10 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // 0x48 + 1 * 174 = 246 and a button offset of 174.
                 for (int i = 0; i < 0xBF; i++)
                 {
-                    haptic_offset = 0x48 + ((i % 4) * 174);
-                    int button_offset = ((i / 4) * 174);
-                    message.Append16(haptic_offset, true);
-                    message.Append16(button_offset, true);
+                    buttonX = 0x48 + ((i % 4) * 174);
+                    int buttonY = ((i / 4) * 174);
+                    message.Append16(buttonX, true);
+                    message.Append16(buttonY, true);
                     message.Append16(174, true);
                     message.Append16(174, true);
                 }
