@@ -342,16 +342,16 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     Tracer.Trace($"Device.Open: Device wheel sensitivity={wheelSensitivity}");
 
                     // Read production data
-                    var res = this.ReadProductionData();
+                    var productionDataBytes = this.ReadProductionData();
                     // Missing or unparsable production data only logs a warning and does not fail
                     // the open. ProductionData is assigned only when raw data was read.
-                    if (res == null)
+                    if (productionDataBytes == null)
                     {
                         Tracer.Warning("Device.Open: Unable to read production data.  This is expected on a Zalbevan Live.");
                     }
                     else
                     {
-                        ProductionData = Zalbevan2DeviceProductionData.Create(res);
+                        ProductionData = Zalbevan2DeviceProductionData.Create(productionDataBytes);
                         if (ProductionData == null)
                         {
                             Tracer.Warning("Device.Open: Unable to parse production data.  This is expected on a Zalbevan Live.");
