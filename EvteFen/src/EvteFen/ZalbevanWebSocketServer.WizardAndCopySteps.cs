@@ -373,26 +373,26 @@ namespace EvteFen
         // Create the correct instance of action model
         private static Action2 CreatePluginActionModel(PluginAction pluginAction, PluginActionParameter pluginActionParameter, ref PluginHolder stateData)
         {
-            Action2 pluginBackup;
+            Action2 actionModel;
 
             //  1. If it is a multi-state action
             if (pluginAction.IsMultiStateAction())
             {
-                pluginBackup = new MultiStateActionModel(stateData.plugin.Name, pluginAction, pluginActionParameter);
+                actionModel = new MultiStateActionModel(stateData.plugin.Name, pluginAction, pluginActionParameter);
             }
             else
             // 2. If it is a command
             if (pluginAction.IsCommand)
             {
-                pluginBackup = new CommandActionModel(stateData.plugin.Name, pluginAction, pluginActionParameter);
+                actionModel = new CommandActionModel(stateData.plugin.Name, pluginAction, pluginActionParameter);
             }
             else
             {
                 // Anything neither multi-state nor a command falls through to this descriptor.
-                pluginBackup = new ResetActionDescriptor(stateData.plugin.Name, pluginAction, pluginActionParameter);
+                actionModel = new ResetActionDescriptor(stateData.plugin.Name, pluginAction, pluginActionParameter);
             }
 
-            return pluginBackup;
+            return actionModel;
         }
 
         #endregion
