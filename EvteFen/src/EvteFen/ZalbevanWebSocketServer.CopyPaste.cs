@@ -116,19 +116,19 @@ namespace EvteFen
         [WebSocketServerMethod]
         private Object PasteProfileActions(WebSocketRequest request)
         {
-            var ap = GetApplicationProfile(request);
-            var guid = request.GetSuperGroupName();
+            var profile = GetApplicationProfile(request);
+            var superGroupName = request.GetSuperGroupName();
 
-            var action = false;
-            var bypassInternal = false;
+            var isCut = false;
+            var isOperationGiven = false;
             // An "operation" parameter that parses overrides the operation stored with the
             // transfer. An unparseable value falls back to the stored one.
             if (request.TryGetParameterString("operation", out var operationName))
             {
                 if (CopyPasteTempFile.TryParseOperationName(operationName, out ProfileActionCopyPasteOperation operation))
                 {
-                    action         = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == operation;
-                    bypassInternal = true;
+                    isCut            = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == operation;
+                    isOperationGiven = true;
                 }
             }
 
@@ -140,56 +140,56 @@ namespace EvteFen
                 throw new RequestException("Failed to open transfer area", ZalbevanErrorCodes.NotFound);
             }
 
-            if (!bypassInternal)
+            if (!isOperationGiven)
             {
-                action = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == transfer.Operation;
+                isCut = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == transfer.Operation;
             }
 
-            ApplicationProfile? apo = null;
+            ApplicationProfile? sourceProfile = null;
             // A cut needs the source profile to delete from. If it cannot be found, the paste goes
             // on as a plain copy and the source keeps its items.
-            if (action && evteFen.ProfileManager.TryGetApplicationProfile(transfer.ProfileInfo.DeviceType, transfer.ProfileInfo.ApplicationName, transfer.ProfileInfo.Name, out apo) == false)
+            if (isCut && evteFen.ProfileManager.TryGetApplicationProfile(transfer.ProfileInfo.DeviceType, transfer.ProfileInfo.ApplicationName, transfer.ProfileInfo.Name, out sourceProfile) == false)
             {
                 Tracer.Error("Could not obtain source ApplicationProfile!");
-                action = false;
+                isCut = false;
             }
 
             // Within the same profile a cut becomes a move, so the item keeps its name instead of
             // being inserted and then deleted.
-            var sameProfile = ap.IsSameAs(transfer.ProfileInfo);
+            var sameProfile = profile.IsSameAs(transfer.ProfileInfo);
 
-            String sourceGuid = "";
+            String sourceSuperGroupName = "";
             // Only the last segment of the copied group name is kept and placed under the target
             // group. For a copied group of three segments, two are dropped.
-            var tempSplit = transfer.GroupName?.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
-            var tempGroupName = String.IsNullOrEmpty(transfer.GroupName) ? groupName : ApplicationProfileActionGroup.Combine(groupName, tempSplit![tempSplit.Length-1]);
+            var copiedGroupNameTokens = transfer.GroupName?.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
+            var pastedGroupName = String.IsNullOrEmpty(transfer.GroupName) ? groupName : ApplicationProfileActionGroup.Combine(groupName, copiedGroupNameTokens![copiedGroupNameTokens.Length-1]);
 
-            // first counts the non-empty entries and count counts the ones that landed. Any
+            // entryCount counts the non-empty entries and pastedCount the ones that landed. Any
             // difference makes the request fail after the loop.
-            var first = 0;
-            var count = 0;
+            var entryCount = 0;
+            var pastedCount = 0;
             while (transfer.TryReadProfileAction(out var ppa))
             {
                 if (ppa.ProfileMacro != null || ppa.ProfileAction1 != null || ppa.ProfileAction2 != null)
                 {
-                    first++;
+                    entryCount++;
                 }
 
                 // Only the last entry's super group is kept. It is reported as modified when a
                 // same-profile paste goes to another super group.
-                sourceGuid = ppa.GetSuperGroupName();
+                sourceSuperGroupName = ppa.GetSuperGroupName();
                 if (ppa.ProfileMacro != null)
                 {
-                    ppa.ProfileMacro.SuperGroupName = guid;
+                    ppa.ProfileMacro.SuperGroupName = superGroupName;
 
-                    var groupNameEffective = CombineActionGroup(ppa.ProfileMacro.GroupName, groupName, transfer, tempGroupName);
-                    if (action)
+                    var groupNameEffective = CombineActionGroup(ppa.ProfileMacro.GroupName, groupName, transfer, pastedGroupName);
+                    if (isCut)
                     {
                         if (sameProfile)
                         {
-                            if (ap.MoveMacroAction(ppa.ProfileMacro.Name, groupNameEffective, guid) == true)
+                            if (profile.MoveMacroAction(ppa.ProfileMacro.Name, groupNameEffective, superGroupName) == true)
                             {
-                                count++;
+                                pastedCount++;
                             }
                             continue;
                         }
@@ -198,123 +198,123 @@ namespace EvteFen
                             // The name is read before pasting so the deletion targets the name the
                             // item had in the source.
                             var macroName = ppa.ProfileMacro.Name;
-                            if (PasteProfileMacro(ap, groupNameEffective, guid, ppa))
+                            if (PasteProfileMacro(profile, groupNameEffective, superGroupName, ppa))
                             {
                                 // The source item is deleted only after the paste succeeded, so a
-                                // failed paste never loses it. apo is non-null here because action
+                                // failed paste never loses it. sourceProfile is non-null here because isCut
                                 // is cleared when the lookup fails.
-                                apo!.DeleteMacroAction(macroName);
-                                count++;
+                                sourceProfile!.DeleteMacroAction(macroName);
+                                pastedCount++;
                             }
                             continue;
                         }
                     }
 
-                    if (PasteProfileMacro(ap, groupNameEffective, guid, ppa))
+                    if (PasteProfileMacro(profile, groupNameEffective, superGroupName, ppa))
                     {
-                        count++;
+                        pastedCount++;
                     }
                 }
                 else if (ppa.ProfileAction1 != null)
                 {
-                    ppa.ProfileAction1.SuperGroupName = guid;
-                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction1.GroupName, groupName, transfer, tempGroupName);
-                    if (action)
+                    ppa.ProfileAction1.SuperGroupName = superGroupName;
+                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction1.GroupName, groupName, transfer, pastedGroupName);
+                    if (isCut)
                     {
                         if (sameProfile)
                         {
                             if (ppa.ProfileAction1.IsCommand)
                             {
-                                if (ap.MoveProfileCommand(ppa.ProfileAction1.Name, groupNameEffective, guid) == true)
+                                if (profile.MoveProfileCommand(ppa.ProfileAction1.Name, groupNameEffective, superGroupName) == true)
                                 {
-                                    count++;
+                                    pastedCount++;
                                 }
                             }
                             else
                             {
-                                if (ap.MoveProfileAdjustment(ppa.ProfileAction1.Name, groupNameEffective, guid) == true)
+                                if (profile.MoveProfileAdjustment(ppa.ProfileAction1.Name, groupNameEffective, superGroupName) == true)
                                 {
-                                    count++;
+                                    pastedCount++;
                                 }
                             }
                         }
                         else
                         {
-                            if (PasteProfileAction1(ap, groupNameEffective, guid, ppa))
+                            if (PasteProfileAction1(profile, groupNameEffective, superGroupName, ppa))
                             {
                                 if (ppa.ProfileAction1.IsCommand)
                                 {
-                                    apo!.DeleteProfileCommand(ppa.ProfileAction1.Name);
+                                    sourceProfile!.DeleteProfileCommand(ppa.ProfileAction1.Name);
                                 }
                                 else
                                 {
-                                    apo!.DeleteProfileAdjustment(ppa.ProfileAction1.Name);
+                                    sourceProfile!.DeleteProfileAdjustment(ppa.ProfileAction1.Name);
                                 }
 
-                                count++;
+                                pastedCount++;
                             }
                         }
                         continue;
                     }
-                    if (PasteProfileAction1(ap, groupNameEffective, guid, ppa))
+                    if (PasteProfileAction1(profile, groupNameEffective, superGroupName, ppa))
                     {
-                        count++;
+                        pastedCount++;
                     }
                 }
                 else if (ppa.ProfileAction2 != null)
                 {
-                    ppa.ProfileAction2.SuperGroupName = guid;
-                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction2.GroupName, groupName, transfer, tempGroupName);
-                    if (action)
+                    ppa.ProfileAction2.SuperGroupName = superGroupName;
+                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction2.GroupName, groupName, transfer, pastedGroupName);
+                    if (isCut)
                     {
                         if (sameProfile)
                         {
                             // Counts as a success when at least one action was moved.
-                            var actions = ap.MoveProfileAction(ppa.ProfileAction2.Name, groupNameEffective, guid);
+                            var actions = profile.MoveProfileAction(ppa.ProfileAction2.Name, groupNameEffective, superGroupName);
                             if (actions.Any())
                             {
-                                count++;
+                                pastedCount++;
                             }
                         }
                         else
                         {
                             var actionName = ppa.ProfileAction2.Name;
-                            if (PasteProfileAction2(ap, groupNameEffective, guid, ppa))
+                            if (PasteProfileAction2(profile, groupNameEffective, superGroupName, ppa))
                             {
-                                apo!.DeleteProfileAction(actionName);
-                                count++;
+                                sourceProfile!.DeleteProfileAction(actionName);
+                                pastedCount++;
                             }
                         }
                         continue;
                     }
-                    if (PasteProfileAction2(ap, groupNameEffective, guid, ppa))
+                    if (PasteProfileAction2(profile, groupNameEffective, superGroupName, ppa))
                     {
-                        count++;
+                        pastedCount++;
                     }
                 }
             }
 
-            Tracer.Trace($"{count} of {first}");
-            if (count == 0)
+            Tracer.Trace($"{pastedCount} of {entryCount}");
+            if (pastedCount == 0)
             {
                 throw new RequestException("Paste operation failed", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
             }
 
-            if (first != count)
+            if (entryCount != pastedCount)
             {
-                throw new RequestException("Paste operation count mismatch", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
+                throw new RequestException("Paste operation pastedCount mismatch", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
             }
 
-            var modified = new PasteResult();
-            modified.ModifiedSuperGroupNames.Add(guid);
+            var pasteResult = new PasteResult();
+            pasteResult.ModifiedSuperGroupNames.Add(superGroupName);
             // A move between super groups changes both, so the caller must reload the source as
             // well.
-            if (sameProfile == true && sourceGuid.EqualsNoCase(guid) == false)
+            if (sameProfile == true && sourceSuperGroupName.EqualsNoCase(superGroupName) == false)
             {
-                modified.ModifiedSuperGroupNames.Add(sourceGuid);
+                pasteResult.ModifiedSuperGroupNames.Add(sourceSuperGroupName);
             }
 
-            return modified;
+            return pasteResult;
         }
 
         /// <summary>
