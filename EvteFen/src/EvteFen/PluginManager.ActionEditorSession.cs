@@ -339,7 +339,7 @@ public partial class PluginManager
             {
                 // The shown value is cleared first, and then the host is told that recording is
                 // on.
-                this.SendValueChanged((String)null, null);
+                this.SendValueChanged(null, null);
                 this.SendRecordingStatus();
             }
         }

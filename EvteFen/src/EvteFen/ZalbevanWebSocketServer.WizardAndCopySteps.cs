@@ -292,7 +292,7 @@ namespace EvteFen
                 stateData.state.AddColor(name, color);
             }
 
-            if (stateData.profile.TryGetActionImage(value, (string)null, out BitmapImage image))
+            if (stateData.profile.TryGetActionImage(value, null, out BitmapImage image))
             {
                 stateData.state.AddImage(name, image);
             }
