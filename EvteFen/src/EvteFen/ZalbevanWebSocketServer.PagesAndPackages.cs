@@ -24,10 +24,10 @@ namespace EvteFen
 
             // The Boolean picks one of the two workspaces of the mode. Both are fetched and passed
             // to the factory, which receives them in that order (false first, then true).
-            var workspace0 = profileLayout.GetWorkspace(modeName, false, isCustomMode);
-            var workspace1 = profileLayout.GetWorkspace(modeName, true, isCustomMode);
+            var workspace = profileLayout.GetWorkspace(modeName, false, isCustomMode);
+            var secondaryWorkspace = profileLayout.GetWorkspace(modeName, true, isCustomMode);
 
-            return PageModelFactory.CreateButtonPageModel(modeName, workspace0, workspace1, isCustomMode);
+            return PageModelFactory.CreateButtonPageModel(modeName, workspace, secondaryWorkspace, isCustomMode);
         }
 
 
@@ -270,10 +270,10 @@ namespace EvteFen
         {
             var isCustomMode = ProfileLayout10.IsCustomMode(modeName);
 
-            var workspace0 = profileLayout.GetWorkspace(modeName, false, isCustomMode);
-            var workspace1 = profileLayout.GetWorkspace(modeName, true, isCustomMode);
+            var workspace = profileLayout.GetWorkspace(modeName, false, isCustomMode);
+            var secondaryWorkspace = profileLayout.GetWorkspace(modeName, true, isCustomMode);
 
-            return PageModelFactory.CreateEncoderPageModel(modeName, workspace0, workspace1, isCustomMode);
+            return PageModelFactory.CreateEncoderPageModel(modeName, workspace, secondaryWorkspace, isCustomMode);
         }
 
         [WebSocketServerMethod]
