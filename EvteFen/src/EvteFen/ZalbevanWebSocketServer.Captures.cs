@@ -25,34 +25,34 @@ namespace EvteFen
 
         private struct CopySessionHolder
         {
-            public JsonProfileWriter item;
+            public JsonProfileWriter writer;
         }
 
         private struct ActionCopyState
         {
-            public String name;
+            public String copiedGroupName;
         }
 
         private struct ActionLookupContext
         {
-            public String name;
+            public String copiedGroupName;
             public ApplicationProfile profile;
-            public ProfileActionData state;
+            public ProfileActionData actionData;
         }
 
         private struct PasteState
         {
-            public String text;
+            public String targetGroupName;
         }
 
         private struct CallSiteHolder
         {
-            public JsonProfileReader callSites;
+            public JsonProfileReader transfer;
         }
 
         private struct DefaultGroupHolder
         {
-            public String key;
+            public String pastedGroupName;
         }
 
         private struct MacroPasteState
@@ -82,7 +82,7 @@ namespace EvteFen
 
         private struct EventPayloadHolder
         {
-            public Object language;
+            public Object payload;
         }
 
         private struct PluginHolder
@@ -93,45 +93,45 @@ namespace EvteFen
         private void WriteProfileMacroAction(ApplicationProfileMacro profileMacro, ApplicationProfile profile, JsonProfileWriter writer, ref String groupName)
         {
             var context = new CopyProfileActionsContext { profile = profile };
-            var session = new CopySessionHolder { item = writer };
-            var copyState = new ActionCopyState { name = groupName };
+            var session = new CopySessionHolder { writer = writer };
+            var copyState = new ActionCopyState { copiedGroupName = groupName };
             this.WriteProfileMacroAction(profileMacro, ref context, ref session, ref copyState);
         }
 
         private void WriteProfileActionEntry(ApplicationAction profileAction, ApplicationProfile profile, JsonProfileWriter writer, ref String groupName)
         {
             var context = new CopyProfileActionsContext { profile = profile };
-            var session = new CopySessionHolder { item = writer };
-            var copyState = new ActionCopyState { name = groupName };
+            var session = new CopySessionHolder { writer = writer };
+            var copyState = new ActionCopyState { copiedGroupName = groupName };
             this.WriteProfileActionEntry(profileAction, ref context, ref session, ref copyState);
         }
 
         private void WriteApplicationProfileAction(ApplicationProfileAction profileAction, ApplicationProfile profile, JsonProfileWriter writer, ref String groupName)
         {
             var context = new CopyProfileActionsContext { profile = profile };
-            var session = new CopySessionHolder { item = writer };
-            var copyState = new ActionCopyState { name = groupName };
+            var session = new CopySessionHolder { writer = writer };
+            var copyState = new ActionCopyState { copiedGroupName = groupName };
             this.WriteApplicationProfileAction(profileAction, ref context, ref session, ref copyState);
         }
 
         /// <summary>The group of a copied action relative to the copied group.</summary>
         private static String ExtractSubgroupName(String groupName, ApplicationProfile profile, String copiedGroupName)
         {
-            var context = new ActionLookupContext { name = copiedGroupName, profile = profile };
+            var context = new ActionLookupContext { copiedGroupName = copiedGroupName, profile = profile };
             return ExtractSubgroupName(groupName, ref context);
         }
 
         private static void CopyActionMetadata(String actionName, String stateName, ProfileActionData actionData, ApplicationProfile profile)
         {
-            var context = new ActionLookupContext { profile = profile, state = actionData };
+            var context = new ActionLookupContext { profile = profile, actionData = actionData };
             CopyActionMetadata(actionName, stateName, ref context);
         }
 
         private static String CombineActionGroup(String groupName, String targetGroupName, JsonProfileReader transfer, String pastedGroupName)
         {
-            var pasteState = new PasteState { text = targetGroupName };
-            var callSite = new CallSiteHolder { callSites = transfer };
-            var defaultGroup = new DefaultGroupHolder { key = pastedGroupName };
+            var pasteState = new PasteState { targetGroupName = targetGroupName };
+            var callSite = new CallSiteHolder { transfer = transfer };
+            var defaultGroup = new DefaultGroupHolder { pastedGroupName = pastedGroupName };
             return CombineActionGroup(groupName, ref pasteState, ref callSite, ref defaultGroup);
         }
 

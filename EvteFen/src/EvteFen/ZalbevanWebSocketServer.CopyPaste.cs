@@ -14,7 +14,7 @@ namespace EvteFen
         /// are made relative to the profile, a super group is filled in when missing, and metadata
         /// is gathered for the action and for each of its states.
         /// </summary>
-        private void PopulateProfileActionCopy(ProfileActionData ppa, ApplicationProfile ap, String actionName, String stateName)
+        private void PopulateProfileActionCopy(ProfileActionData ppa, ApplicationProfile ap, String actionName, String copiedGroupName)
         {
             if (ppa.ProfileMacro != null)
             {
@@ -24,15 +24,15 @@ namespace EvteFen
 
             if (ppa.ProfileMacro != null)
             {
-                ppa.ProfileMacro.GroupName = ExtractSubgroupName(ppa.ProfileMacro.GroupName, ap, stateName);
+                ppa.ProfileMacro.GroupName = ExtractSubgroupName(ppa.ProfileMacro.GroupName, ap, copiedGroupName);
             }
             else if (ppa.ProfileAction1 != null)
             {
-                ppa.ProfileAction1.GroupName = ExtractSubgroupName(ppa.ProfileAction1.GroupName, ap, stateName);
+                ppa.ProfileAction1.GroupName = ExtractSubgroupName(ppa.ProfileAction1.GroupName, ap, copiedGroupName);
             }
             else if (ppa.ProfileAction2 != null)
             {
-                ppa.ProfileAction2.GroupName = ExtractSubgroupName(ppa.ProfileAction2.GroupName, ap, stateName);
+                ppa.ProfileAction2.GroupName = ExtractSubgroupName(ppa.ProfileAction2.GroupName, ap, copiedGroupName);
             }
 
             if (ppa.ProfileMacro != null)

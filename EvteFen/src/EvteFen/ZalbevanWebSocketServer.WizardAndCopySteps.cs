@@ -236,8 +236,8 @@ namespace EvteFen
             // A deep copy keeps later edits to the written action from reaching the source
             // profile.
             actionModel.ProfileMacro = profileMacro.CreateDeepCopy(true);
-            this.PopulateProfileActionCopy(actionModel, stateData.profile, profileMacro.GetActionName(), copyStateData.name);
-            profileStateData.item.WriteProfileAction(actionModel);
+            this.PopulateProfileActionCopy(actionModel, stateData.profile, profileMacro.GetActionName(), copyStateData.copiedGroupName);
+            profileStateData.writer.WriteProfileAction(actionModel);
         }
 
         private void WriteProfileActionEntry(ApplicationAction profileAction, ref CopyProfileActionsContext stateData, ref CopySessionHolder profileStateData, ref ActionCopyState copyStateData)
@@ -245,8 +245,8 @@ namespace EvteFen
             var actionModel = new ProfileActionData();
 
             actionModel.ProfileAction1 = profileAction.CreateDeepCopy(true);
-            this.PopulateProfileActionCopy(actionModel, stateData.profile, profileAction.Name, copyStateData.name);
-            profileStateData.item.WriteProfileAction(actionModel);
+            this.PopulateProfileActionCopy(actionModel, stateData.profile, profileAction.Name, copyStateData.copiedGroupName);
+            profileStateData.writer.WriteProfileAction(actionModel);
         }
 
         private void WriteApplicationProfileAction(ApplicationProfileAction profileAction, ref CopyProfileActionsContext stateData, ref CopySessionHolder profileStateData, ref ActionCopyState copyStateData)
@@ -254,27 +254,27 @@ namespace EvteFen
             var actionModel = new ProfileActionData();
 
             actionModel.ProfileAction2 = profileAction.CreateDeepCopy(true);
-            this.PopulateProfileActionCopy(actionModel, stateData.profile, profileAction.Name, copyStateData.name);
-            profileStateData.item.WriteProfileAction(actionModel);
+            this.PopulateProfileActionCopy(actionModel, stateData.profile, profileAction.Name, copyStateData.copiedGroupName);
+            profileStateData.writer.WriteProfileAction(actionModel);
         }
 
-        private static string ExtractSubgroupName(string value, ref ActionLookupContext stateData)
+        private static string ExtractSubgroupName(string groupName, ref ActionLookupContext stateData)
         {
-            // With no plugin name in the context the result is always an empty string.
-            if (!string.IsNullOrEmpty(stateData.name))
+            // With no copied group name in the context the result is always an empty string.
+            if (!string.IsNullOrEmpty(stateData.copiedGroupName))
             {
-                var pluginPrefix = stateData.name + CommonStrings.SubgroupSeparator;
-                var nameTokens = value.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
-                // A value equal to the plugin name itself is not stripped; a value starting with
-                // the name plus separator yields everything after that prefix, keeping any further
-                // separators.
-                if (value.StartsWithExactly(pluginPrefix) && !value.EqualsExactly(stateData.name))
+                var copiedGroupPrefix = stateData.copiedGroupName + CommonStrings.SubgroupSeparator;
+                var nameTokens = groupName.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
+                // A group name equal to the copied group name itself is not stripped; one starting
+                // with that name plus separator yields everything after that prefix, keeping any
+                // further separators.
+                if (groupName.StartsWithExactly(copiedGroupPrefix) && !groupName.EqualsExactly(stateData.copiedGroupName))
                 {
-                    return value.Substring(pluginPrefix.Length);
+                    return groupName.Substring(copiedGroupPrefix.Length);
                 }
 
-                // Otherwise only the last separator-delimited token is returned; a value with no
-                // separator comes back whole.
+                // Otherwise only the last separator-delimited token is returned; a group name with
+                // no separator comes back whole.
                 return nameTokens[nameTokens.Length - 1];
             }
 
@@ -285,37 +285,37 @@ namespace EvteFen
         /// Colour, image and each metadata entry are copied only when present on the source action;
         /// missing ones are skipped, not cleared.
         /// </summary>
-        private static void CopyActionMetadata(string value, string name, ref ActionLookupContext stateData)
+        private static void CopyActionMetadata(string actionName, string stateName, ref ActionLookupContext stateData)
         {
-            if (stateData.profile.TryGetActionColor(value, null, out uint color))
+            if (stateData.profile.TryGetActionColor(actionName, null, out uint color))
             {
-                stateData.state.AddColor(name, color);
+                stateData.actionData.AddColor(stateName, color);
             }
 
-            if (stateData.profile.TryGetActionImage(value, null, out BitmapImage image))
+            if (stateData.profile.TryGetActionImage(actionName, null, out BitmapImage image))
             {
-                stateData.state.AddImage(name, image);
+                stateData.actionData.AddImage(stateName, image);
             }
 
-            foreach (var metadataKey in stateData.profile.EnumerateActionMetadataNames(value))
+            foreach (var metadataKey in stateData.profile.EnumerateActionMetadataNames(actionName))
             {
-                if (stateData.profile.TryGetActionMetadata(value, metadataKey, out var metadataValue))
+                if (stateData.profile.TryGetActionMetadata(actionName, metadataKey, out var metadataValue))
                 {
-                    stateData.state.AddMetadata(name, metadataKey, metadataValue);
+                    stateData.actionData.AddMetadata(stateName, metadataKey, metadataValue);
                 }
             }
         }
 
         private static string CombineActionGroup(string name, ref PasteState pasteState, ref CallSiteHolder callSiteHolder, ref DefaultGroupHolder defaultGroupHolder)
         {
-            // When the call site's group name does not end with this name, the action falls into
-            // the default group instead of the pasted group text.
-            if (callSiteHolder.callSites.GroupName.EndsWithExactly(name) == false)
+            // When the transfer's group name does not end with this name, the action goes under
+            // the pasted group instead of the target group.
+            if (callSiteHolder.transfer.GroupName.EndsWithExactly(name) == false)
             {
-                return ApplicationProfileActionGroup.Combine(defaultGroupHolder.key, name);
+                return ApplicationProfileActionGroup.Combine(defaultGroupHolder.pastedGroupName, name);
             }
 
-            return ApplicationProfileActionGroup.Combine(pasteState.text, name);
+            return ApplicationProfileActionGroup.Combine(pasteState.targetGroupName, name);
         }
 
         private void PasteProfileActions2(List<string> actionNames, ref MacroPasteState stateData)
@@ -367,7 +367,7 @@ namespace EvteFen
 
         private void SendActionEvent(ref EventPayloadHolder stateData)
         {
-            this.SendEvent(EventNameProfileRestoredEvents, stateData.language);
+            this.SendEvent(EventNameProfileRestoredEvents, stateData.payload);
         }
 
         // Create the correct instance of action model
