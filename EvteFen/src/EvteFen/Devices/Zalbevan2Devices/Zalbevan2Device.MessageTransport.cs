@@ -68,8 +68,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 private readonly Zalbevan2DeviceDisplayType displayType;
                 private readonly byte[] imageBytes;
                 private readonly bool partialDraw;
-                private readonly int x2;
-                private readonly int y2;
+                private readonly int x;
+                private readonly int y;
                 private readonly int width;
                 private readonly int height;
                 private readonly long rect;
@@ -77,8 +77,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 public Zalbevan2DeviceDisplayType DisplayType => this.displayType;
                 public byte[] ImageBytes => this.imageBytes;
                 public bool PartialDraw => this.partialDraw;
-                public int X => this.x2;
-                public int Y => this.y2;
+                public int X => this.x;
+                public int Y => this.y;
                 public int Width => this.width;
                 public int Height => this.height;
                 public long Rect => this.rect;
@@ -99,8 +99,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     : this(displayType, image)
                 {
                     this.partialDraw = true;
-                    this.x2 = x;
-                    this.y2 = y;
+                    this.x = x;
+                    this.y = y;
                     this.width = width;
                     this.height = height;
                     // Packs the region into one key: height from bit 0, width from bit 27, y from

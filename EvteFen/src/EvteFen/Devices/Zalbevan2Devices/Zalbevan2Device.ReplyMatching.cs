@@ -566,17 +566,17 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             private Int32 fingerNumber;
 
-            private Int32 x2;
+            private Int32 x;
 
-            private Int32 y2;
+            private Int32 y;
 
             public Zalbevan2DeviceControlCode ControlCode { get => this.controlCode; private set => this.controlCode = value; }
 
             public Int32 FingerNumber { get => this.fingerNumber; private set => this.fingerNumber = value; }
 
-            public Int32 X { get => this.x2; private set => this.x2 = value; }
+            public Int32 X { get => this.x; private set => this.x = value; }
 
-            public Int32 Y { get => this.y2; private set => this.y2 = value; }
+            public Int32 Y { get => this.y; private set => this.y = value; }
 
             public void Set(Zalbevan2DeviceControlCode controlCode, Int32 fingerNumber, Int32 x, Int32 y)
             {
