@@ -448,18 +448,18 @@ namespace EvteFen
                 Tracer.Trace("WebSocketServer: Starting up");
                 // 9000 is the preferred port. The helper either returns it or a free port, and
                 // returns 0 when neither can be obtained.
-                callbackSetter.callbackId = 9000;
+                callbackSetter.port = 9000;
 
-                callbackSetter.callbackId = ServiceHelpers.GetFixedOrFreeTcpPort(callbackSetter.callbackId);
+                callbackSetter.port = ServiceHelpers.GetFixedOrFreeTcpPort(callbackSetter.port);
                 // With no port available the server is not created and no event handlers are
                 // attached. Port then stays 0.
-                if (callbackSetter.callbackId == 0)
+                if (callbackSetter.port == 0)
                 {
                     Tracer.Warning("WebSocket server: Could not allocate port");
                     return;
                 }
 
-                Tracer.Trace($"WebSocket server: Try listening on port #{callbackSetter.callbackId}");
+                Tracer.Trace($"WebSocket server: Try listening on port #{callbackSetter.port}");
 
                 // From here on isRunning holds whether WebSocket logging is enabled, not whether
                 // the server is listening. The catch block resets it to false on failure.
@@ -470,7 +470,7 @@ namespace EvteFen
                 IoHelpers.DeleteDirectory(this.logDirectory);
 
                 // Binding to the loopback address limits the API to clients on the same machine.
-                this.webSocketServer = new WebSocketServer(IPAddress.Loopback, callbackSetter.callbackId);
+                this.webSocketServer = new WebSocketServer(IPAddress.Loopback, callbackSetter.port);
                 this.webSocketServer.Log.EnableTraces();
                 // All API traffic goes through the single path /api/v1. The callback setter
                 // configures each new ApiBehavior session so that it can reach this server.

@@ -44,7 +44,7 @@ namespace EvteFen
         {
             public ZalbevanWebSocketServer server;
 
-            public Int32 callbackId;
+            public Int32 port;
 
             public void ConfigureCallbacks(ApiBehavior behavior)
                 => behavior.SetCallbacks(this.server.ProcessMessage, this.server.OnApiClientClosed, ConnectionLimit);
