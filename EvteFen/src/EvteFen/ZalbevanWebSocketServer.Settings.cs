@@ -577,13 +577,13 @@ namespace EvteFen
 
 		private bool IsWizardModePossible()
 		{
-			bool result = evteFen.EvteFen2.DeviceManager.HasDevices();
-			if (result == false)
+			bool hasDevices = evteFen.EvteFen2.DeviceManager.HasDevices();
+			if (hasDevices == false)
 			{
 				Tracer.Warning("User tried to set device image, but device was not connected yet.");
 			}
 
-			return result;
+			return hasDevices;
 		}
 
 		private void UnsubscribeWizardDevice(string deviceId)
