@@ -484,14 +484,14 @@ namespace EvteFen
             var deviceType = request.GetDeviceType();
             var dataItems = request.GetDataAsArray<ApplicationEnableRequest>();
 
-            Boolean ret = true;
+            Boolean allEnabled = true;
             for (int i = 0; i < dataItems.Length; i++)
             {
                 var dataItem = dataItems[i];
-                ret &= this.evteFen.ProfileManager.EnableApplication(deviceType, dataItem.ApplicationName, dataItem.Enable);
+                allEnabled &= this.evteFen.ProfileManager.EnableApplication(deviceType, dataItem.ApplicationName, dataItem.Enable);
             }
 
-            return ret;
+            return allEnabled;
         }
 
         [WebSocketServerMethod]
