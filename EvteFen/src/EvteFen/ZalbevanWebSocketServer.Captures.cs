@@ -135,10 +135,10 @@ namespace EvteFen
             return CombineActionGroup(groupName, ref pasteState, ref callSite, ref defaultGroup);
         }
 
-        private void PasteProfileActions2(ApplicationProfile profile, List<String> actionNames)
+        private void PasteProfileActionPlugins(ApplicationProfile profile, List<String> actionNames)
         {
             var state = new MacroPasteState { profile = profile };
-            this.PasteProfileActions2(actionNames, ref state);
+            this.PasteProfileActionPlugins(actionNames, ref state);
         }
 
         private void CopyActionImage(DeviceControlActionType controlActionType, ApplicationProfile profile, ApplicationModeActions modeActions, ProfileLayoutEncoder encoder)

@@ -337,14 +337,14 @@ namespace EvteFen
             if (ppa.ProfileMacro is ApplicationProfileMacroCommand command)
             {
                 // Copy actions
-                PasteProfileActions2(apo, command.Actions);
+                PasteProfileActionPlugins(apo, command.Actions);
             }
             else if (ppa.ProfileMacro is ApplicationProfileMacroMultiCommand multiCommand)
             {
                 foreach (var state in multiCommand.States)
                 {
                     // Copy actions
-                    PasteProfileActions2(apo, state.Actions);
+                    PasteProfileActionPlugins(apo, state.Actions);
                 }
 
                 return true;
@@ -352,10 +352,10 @@ namespace EvteFen
             else if (ppa.ProfileMacro is ApplicationProfileMacroAdjustment adjustment)
             {
                 // Copy actions
-                PasteProfileActions2(apo, adjustment.ActionsBefore);
-                PasteProfileActions2(apo, adjustment.ActionsLeft);
-                PasteProfileActions2(apo, adjustment.ActionsRight);
-                PasteProfileActions2(apo, adjustment.ActionsReset);
+                PasteProfileActionPlugins(apo, adjustment.ActionsBefore);
+                PasteProfileActionPlugins(apo, adjustment.ActionsLeft);
+                PasteProfileActionPlugins(apo, adjustment.ActionsRight);
+                PasteProfileActionPlugins(apo, adjustment.ActionsReset);
 
                 return true;
             }

@@ -318,7 +318,7 @@ namespace EvteFen
             return ApplicationProfileActionGroup.Combine(pasteState.targetGroupName, name);
         }
 
-        private void PasteProfileActions2(List<string> actionNames, ref MacroPasteState stateData)
+        private void PasteProfileActionPlugins(List<string> actionNames, ref MacroPasteState stateData)
         {
             foreach (var actionName in actionNames)
             {
