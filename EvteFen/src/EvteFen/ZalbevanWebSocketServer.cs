@@ -28,8 +28,8 @@ namespace EvteFen
         private readonly String embeddedResourceBase64;
 
         private String editedActionName = "";
+        private ApplicationProfileInfo copiedMacrosSourceProfileInfo;
         private ApplicationProfileInfo activeProfileInfo;
-        private ApplicationProfileInfo activeProfileInfo2;
 
         #region Websocket WebSocketRequest Methods
 
@@ -75,9 +75,9 @@ namespace EvteFen
             }
 
             var mapping = new Dictionary<String, ActionIcon>();
-            foreach (var m in monoAction.States)
+            foreach (var state in monoAction.States)
             {
-                var stateName = m.Name;
+                var stateName = state.Name;
                 ActionIcon icon;
                 var stateActionString = actionString.WithStateName(stateName);
                 if (profile.TryGetActionIcon(stateActionString, out icon))
@@ -88,14 +88,14 @@ namespace EvteFen
                 {
                     mapping[stateName] = icon;
                 }
-                else if (this.TryGetDefaultActionIcon(profile, stateActionString, m.DisplayName, size: size, actionIcon: out icon))
+                else if (this.TryGetDefaultActionIcon(profile, stateActionString, state.DisplayName, size: size, actionIcon: out icon))
                 {
                     mapping[stateName] = icon;
                 }
                 else
                 {
                     var colors = this.evteFen.PluginManager.GetAllPluginBitmapColors(actionString.PluginName);
-                    mapping[stateName] = ActionIcon.Create(m.DisplayName, colors.Item2, colors.Item3);
+                    mapping[stateName] = ActionIcon.Create(state.DisplayName, colors.Item2, colors.Item3);
                 }
             }
             return new { ActionName = actionName, Icon = mapping };
@@ -279,27 +279,27 @@ namespace EvteFen
             var deviceType = request.GetDeviceType();
 
             var apps = this.evteFen.ProfileManager.GetApplications(deviceType).ToList();
-            var list = new List<ApplicationListItem>();
-            foreach (var x in apps)
+            var applicationItems = new List<ApplicationListItem>();
+            foreach (var application in apps)
             {
-                list.Add(new ApplicationListItem(x, this.evteFen));
+                applicationItems.Add(new ApplicationListItem(application, this.evteFen));
             }
-            return list.OrderBy(x => x.DisplayName);
+            return applicationItems.OrderBy(x => x.DisplayName);
         }
 
         [WebSocketServerMethod]
         private Object GetApplicationProfileList(WebSocketRequest request)
         {
             var deviceType = request.GetDeviceType();
-            var list = new List<ApplicationProfileInfo>();
+            var profileInfos = new List<ApplicationProfileInfo>();
 
             SupportedApplicationHelpers.ForEachProfile(this.evteFen.ProfileManager.GetApplications(deviceType), 
                 (app, profile) =>
                 {
-                    list.Add(new ApplicationProfileInfo(profile, app));
+                    profileInfos.Add(new ApplicationProfileInfo(profile, app));
                 });
             
-            return list.OrderBy(x => x.DisplayName);
+            return profileInfos.OrderBy(x => x.DisplayName);
         }
 
         [WebSocketServerMethod]
@@ -484,14 +484,14 @@ namespace EvteFen
             var deviceType = request.GetDeviceType();
             var dataItems = request.GetDataAsArray<ApplicationEnableRequest>();
 
-            Boolean ret = true;
+            Boolean allEnabled = true;
             for (int i = 0; i < dataItems.Length; i++)
             {
                 var dataItem = dataItems[i];
-                ret &= this.evteFen.ProfileManager.EnableApplication(deviceType, dataItem.ApplicationName, dataItem.Enable);
+                allEnabled &= this.evteFen.ProfileManager.EnableApplication(deviceType, dataItem.ApplicationName, dataItem.Enable);
             }
 
-            return ret;
+            return allEnabled;
         }
 
         [WebSocketServerMethod]

@@ -1,462 +1,263 @@
 namespace EvteFen.Devices.Zalbevan2Devices
 {
     using System;
+    using System.IO;
+    using System.Security.Cryptography;
     using System.Threading;
-    using Zalbevan;
 
     public partial class Zalbevan2Device : DeviceInfo, IDisposable
     {
+        #region Private Fields
+
+        private readonly INativeApi nativeApi;
+        private readonly Random random = new Random();
+
+        private BackgroundQueue<DeviceRawDataEventArgs> eventQueue;
+
+        private Boolean isInitialized;
+        private Boolean isDisposed;
+        private Boolean isClosing;
+
+        private DevicePressEventRepeater buttonPressRepeater = null;
+        private readonly Zalbevan2DeviceEncoderEventQueue encoderQueue = new Zalbevan2DeviceEncoderEventQueue();
+        private readonly Boolean isImageLoggingEnabled;
+        private readonly String logDirectory;
         /// <summary>
-        /// This is the same test Close uses to decide whether there is anything to tear down.
+        /// Holds one register value per EndPoint member, sized by the Count member of that enum.
         /// </summary>
-        private Boolean _isClosed => this.Type == DeviceType.None;
+        private readonly UInt32[] configRegisters = new UInt32[(Int32)EndPoint.Count];
+        /// <summary>
+        /// Created unsignaled, so anything waiting on it blocks until it is set.
+        /// </summary>
+        private readonly ManualResetEvent readyEvent = new ManualResetEvent(false);
+        private readonly DeviceChannel transport = new DeviceChannel();
+        private readonly FlashModeController flashController = new FlashModeController();
+        private readonly Zalbevan2DeviceMessageSender messageSender = new Zalbevan2DeviceMessageSender();
 
-        public Boolean Open(DeviceAdapter adapter, Boolean rawConnection)
+        private BackgroundTask encoderTask;
+        private TouchTracker repeatState;
+        private TouchTracker releaseState;
+
+        private Zalbevan2DeviceSubType subType;
+        private readonly DeviceDiscoveryMediaType mediaType;
+        private DeviceAdapter adapter;
+        private Zalbevan2DeviceHardwareInfo hardwareInfo;
+        private Zalbevan2DeviceProductionData productionData;
+
+        private Boolean usbConnected;
+        private Boolean bluetoothConnected;
+        private Boolean hasWheel;
+        private Int64 deviceDetectedTicks;
+        private Boolean ColorComponents;
+        private Boolean useRgb888;
+
+        private Byte[] firmwareVersionBytes;
+        private Int32 vibraWaveformIndex;
+        private Boolean advancedHapticsEnabled;
+        private const Int32 MaxAttempts = 6;
+        /// <summary>
+        /// Starts at MaxAttempts, so the initial backlight level is 6.
+        /// </summary>
+        private Int32 backlightLevel = MaxAttempts;
+        private System.Timers.Timer backlightTimer;
+        private readonly MD5 md5Hasher = MD5.Create();
+        private Int32 apiLevel = 1;
+        private Boolean directDraw = true;
+        private Boolean directFullDraw = false;
+        /// <summary>
+        /// Works out to 2500 milliseconds.
+        /// </summary>
+        private const Int32 TimeoutMilliseconds = 1000 * 2 + 500;
+
+        private readonly Int32 screenWidth;
+        private readonly Int32 tapTimeout;
+        private readonly Int32 doubleTapTimeout;
+
+        #endregion
+
+        #region Public Properties
+
+        public Zalbevan2DeviceSubType SubType
         {
-            // Recorded before Close, which does not touch this field.
-            this.isInitialized = rawConnection;
-            // Tears down any earlier session's tasks, transport and adapter before reuse. It does
-            // nothing while Type is None.
-            this.Close();
-            this.Adapter = adapter;
-            this.IsUsbConnection = this.MediaType == DeviceDiscoveryMediaType.USB || this.MediaType == DeviceDiscoveryMediaType.UsbViaRawUsbProtocol;
-            Tracer.Trace($"Device.Open: this.IsUsbConnection={this.IsUsbConnection}");
-            this.IsBluetoothConnection = this.MediaType == DeviceDiscoveryMediaType.Bt;
-            Tracer.Trace($"Device.Open: this.IsBluetoothConnection={this.IsBluetoothConnection}");
-            var opened = false;
+            get => this.subType;
+            private set => this.subType = value;
+        }
 
+        public DeviceDiscoveryMediaType MediaType => this.mediaType;
+
+        public DeviceAdapter Adapter
+        {
+            get => this.adapter;
+            private set => this.adapter = value;
+        }
+
+        public Zalbevan2DeviceHardwareInfo HardwareInfo
+        {
+            get => this.hardwareInfo;
+            private set => this.hardwareInfo = value;
+        }
+
+        public Zalbevan2DeviceMessageSender MessageSender => this.messageSender;
+
+        /// <summary>
+        /// A device with a wheel also has to resolve to the Zalbevan2 type; in every case only a USB
+        /// connection qualifies.
+        /// </summary>
+        public Boolean IsFlashDriveAvailable
+        {
+            get
+            {
+                if (this.HasWheel)
+                {
+                    return Zalbevan.Helpers.GetTypeByDeviceSubType(this.SubType) == DeviceType.Zalbevan2 && this.MediaType == DeviceDiscoveryMediaType.Usb;
+                }
+
+                return this.MediaType == DeviceDiscoveryMediaType.Usb;
+            }
+        }
+
+        /// <summary>
+        /// Follows the same rule as IsFlashDriveAvailable: USB only, and a device with a wheel must
+        /// also resolve to the Zalbevan2 type.
+        /// </summary>
+        public Boolean IsBluetoothAvailable
+        {
+            get
+            {
+                if (this.HasWheel)
+                {
+                    return Zalbevan.Helpers.GetTypeByDeviceSubType(this.SubType) == DeviceType.Zalbevan2 && this.MediaType == DeviceDiscoveryMediaType.Usb;
+                }
+
+                return this.MediaType == DeviceDiscoveryMediaType.Usb;
+            }
+        }
+
+        /// <summary>
+        /// MIDI depends only on the discovery media type, not on the live connection flags.
+        /// </summary>
+        public Boolean IsMidiAvailable => this.MediaType == DeviceDiscoveryMediaType.Usb;
+
+        public Boolean IsUsbConnection
+        {
+            get => this.usbConnected;
+            private set => this.usbConnected = value;
+        }
+
+        public Boolean IsBluetoothConnection
+        {
+            get => this.bluetoothConnected;
+            private set => this.bluetoothConnected = value;
+        }
+
+        /// <summary>
+        /// Null until hardware info has been read.
+        /// </summary>
+        public Byte[] McuId => this.HardwareInfo?.McuId;
+
+        public String McuIdString => this.HardwareInfo?.McuIdString;
+
+        public Boolean HasWheel
+        {
+            get => this.hasWheel;
+            internal set => this.hasWheel = value;
+        }
+
+        public Int64 DeviceDetectedTicks
+        {
+            get => this.deviceDetectedTicks;
+            internal set => this.deviceDetectedTicks = value;
+        }
+
+        /// <summary>
+        /// Reported by the device; UseRgb888ImageFormat can be set on its own, whatever this
+        /// returns.
+        /// </summary>
+        public Boolean IsRgb888ImageFormatSupported
+        {
+            get => this.ColorComponents;
+            private set => this.ColorComponents = value;
+        }
+
+        public Boolean UseRgb888ImageFormat
+        {
+            get => this.useRgb888;
+            set => this.useRgb888 = value;
+        }
+
+        public Zalbevan2DeviceProductionData ProductionData
+        {
+            get => this.productionData;
+            private set => this.productionData = value;
+        }
+
+        #endregion
+
+        #region Public Events
+
+        public event EventHandler<DeviceRawDataEventArgs> InputMessageEvent;
+        public event EventHandler<DeviceRawDataEventArgs> OutputMessageEvent;
+        public event EventHandler<DeviceButtonEventArgs> ButtonEvent;
+        public event EventHandler<DeviceEncoderEventArgs> EncoderEvent;
+        public event EventHandler<DeviceTouchEventArgs> TouchEvent;
+        public event EventHandler<DeviceMidiEventArgs> MidiEvent;
+        public event EventHandler<DeviceErrorEventArgs> ErrorEvent;
+        public event EventHandler<DeviceTraceEventArgs> TraceEvent;
+        public event EventHandler<DeviceRawDataEventArgs> UnknownEvent;
+
+        #endregion
+
+        #region Constructor
+
+        public Zalbevan2Device(INativeApi nativeApi, DeviceDiscoveryMediaType mediaType, String deviceId) : base()
+        {
+            this.nativeApi = nativeApi;
+
+            this.mediaType = mediaType;
+            this.DeviceId = deviceId;
+            // DeviceModel starts as the device id and is the only model value set here.
+            this.DeviceModel = deviceId.ToString();
+            this.CreateEventHelpers();
+
+            // The DirectDraw setting defaults to true when it is missing.
+            this.IsDirectDraw = ZalbevanSettings.Instance.Get("DirectDraw", true);
+
+            Tracer.Trace($"Zalbevan2Device constructor ({this.MediaType}: {deviceId}): this.IsDirectDraw = {this.IsDirectDraw}");
+
+            // A failure while checking or preparing image logging is only traced; construction
+            // continues, and logDirectory stays null if the failure came before it was set.
             try
             {
-                if (this.Adapter.Connect() == false)
+                this.isImageLoggingEnabled = Tracer.IsImageLoggingEnabled();
+                if (this.isImageLoggingEnabled)
                 {
-                    Tracer.Error($"Device.Open: failed to connect ({this.MediaType}) to [{this.DeviceId}].");
-                    return false;
-                }
+                    Tracer.Trace($"Zalbevan2Device constructor, _logMessages = {this.isImageLoggingEnabled}");
 
-                Tracer.Trace($"Device.Open: connected ({this.MediaType}) to [{this.DeviceId}].");
+                    // Remove old directory and log new files to it.
+                    this.logDirectory = Path.Combine(Tracer.GetLogFileDirectory(), "protocol", IoHelpers.ReplaceInvalidFileNameChars(deviceId));
+                    // The per-device protocol folder is cleared on every construction, so protocol
+                    // logs from an earlier run of the same device id are lost.
+                    IoHelpers.DeleteDirectory(this.logDirectory);
 
-                // Type leaves None here, so from this point a failure goes through Close's full
-                // teardown instead of its early return.
-                this.Type = DeviceType.PluginEmbeddedDevice;
-                // Open resets this signal once connected, and Close sets it.
-                this.connectionSignal.Reset();
-
-                // Set the message sender delegate
-                this.MessageSender.SetActions(this.messageTransport.Send, this.messageTransport.SendAndReceive);
-
-                // The background workers all start before the non-raw branch, so the device
-                // queries below run with them in place.
-                this.encoderTask = new BackgroundTask(ProcessEncoderEvents, "EncoderEvents: " + DeviceId);
-
-                this.encoderTask.Start();
-
-                this.messageTransport.Start(this);
-                this.flashState.Start(this);
-
-                this.eventQueue = new BackgroundQueue<DeviceRawDataEventArgs>(EventQueueHandler, "EventQueue: " + DeviceId);
-                this.eventQueue.Start();
-            
-                if (!rawConnection)
-                {
-                    // Authenticate with the hardware.
-                    var loopback = Loopback();
-
-                    // The loopback result is only traced; a failure here does not stop the open.
-                    Tracer.Trace($"Device.Open: Loopback()={loopback}");
-
-                    if (Authenticate() == false)
-                    {
-                        // The throw lands in the catch below, which closes the device and returns
-                        // false.
-                        throw new Exception(RaiseErrorEvent("Failed to authenticate device [" + this.DeviceId + "]."));
-                    }
-
-                    Tracer.Trace($"Device.Open: Authenticated.");
-                    
-                    // A null firmware reply becomes "0.0.0", so the parse below still has a string
-                    // to work on.
-                    this.FirmwareVersionString = this.GetFirmwareVersion((Char)132)?.ToString() ?? "0.0.0";
-
-                    Tracer.Trace($"Device.Open: Firmvare version string [" + this.FirmwareVersionString  + "].");
-                    Tracer.Trace($"Device.Open: Boot loader version [{this.GetFirmwareVersion((Char)181)}].");
-                    Tracer.Trace($"Device.Open: Firmware version [{this.GetFirmwareVersion((Char)188)}].");
-                    
-                    try
-                    {
-                        this.FirmwareVersion = new Version(this.FirmwareVersionString);
-                        Tracer.Trace($"Device.Open: Firmware version = [{this.FirmwareVersion}].");
-                    }
-                    catch (Exception ex)
-                    {
-                        Tracer.Warning(ex, "Device.Open: Device firmware version cannot be parsed.");
-                        // An unparsable version leaves FirmwareVersion null, which puts a CT on
-                        // API 1.
-                        this.FirmwareVersion = null;
-                    }
-                    
-                    if (!this.DeviceId.ContainsNoCase("Zalbevan CT"))
-                    {
-                        // If the device is not a Device CT, we always use API 9
-                        this.ApiLevel = 9;
-                    }
-                    else if (null == this.FirmwareVersion)
-                    {
-                        this.ApiLevel = 1;
-                    }
-                    else if (this.FirmwareVersion >= new Version(0, 1, 161))
-                    {
-                        this.ApiLevel = 9;
-                    }
-                    else
-                    {
-                        this.ApiLevel = 1;
-                    }
-
-                    Tracer.Trace($"Device.Open: Remote API level = {this.ApiLevel}");
-                    
-                    // A stored "Api" setting overrides the detected level, and the detected level
-                    // is the default when none is stored.
-                    this.ApiLevel = ZalbevanSettings.Instance.Get("Api", this.ApiLevel);
-                    Tracer.Trace($"Device.Open: Remote API level = {this.ApiLevel}");
-                    
-                    // Set to true exactly when the level is below 9, which the trace reports as
-                    // the legacy API.
-                    this.isDisposed = this.ApiLevel < 9;
-                    
-                    Tracer.Trace($"Device.Open: Legacy API={this.isDisposed}");
-
-                    // Forces direct drawing below API 9. The Live and Live S branches below
-                    // reassign IsDirectDraw, but both still yield true at these levels.
-                    if (this.ApiLevel < 9)
-                    {
-                        this.IsDirectDraw = true;
-                        
-                        Tracer.Trace($"Device.Open: Use advanced graphics={this.IsDirectDraw} (Enforced on Devices with API <9).");
-                    }
-                    
-                    // Read the hardware info.
-                    //
-                    // Retry until the query succeeds, or give up after a while.
-                    //
-                    for (var hardwareInfoRetryCount = 0; hardwareInfoRetryCount < 0x13; hardwareInfoRetryCount++)
-                    {
-                        this.HardwareInfo = this.GetHardwareInfo();
-                        if (this.HardwareInfo != null)
-                        {
-                            break;
-                        }
-
-                        Tracer.Warning($"Device.Open: Retrieving hardware info. Retry {hardwareInfoRetryCount + 1}");
-                        Thread.Sleep(0xAB);
-                    }
-
-                    // Override device type when the hardware info cannot be read
-                    if (this.HardwareInfo == null)
-                    {
-                        Tracer.Error($"Device.Open: Failed to retrieve hardware info. Device hardware info MIGHT not be supported on this device. Attempting to override.");
-
-                        if (DeviceHelpers.IsZalbevanDevice(this.DeviceId))
-                        {
-                            if (this.DeviceId.ContainsNoCase("Zalbevan_Live"))
-                            {
-                                this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x01);
-                            }
-                            else if (this.DeviceId.ContainsNoCase("Zalbevan ConsoleMK"))
-                            {
-                                this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x09);
-                            }
-                            else if (this.DeviceId.ContainsNoCase("Zalbevan Live S") && !this.DeviceId.ContainsNoCase("Zalbevan Live S BEMA"))
-                            {
-                                this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x0D);
-                            }
-                            else if (this.DeviceId.ContainsNoCase("Zalbevan Ixtelin Stream Controller"))
-                            {
-                                this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x13);
-                            }
-                            else if (this.DeviceId.ContainsNoCase("Zalbevan Live S BEMA"))
-                            {
-                                this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x15);
-                            }
-                        }
-                        else if (this.DeviceId.ContainsNoCase("Zalbevan_CT"))
-                        {
-                            if (this.DeviceId.ContainsNoCase("Zalbevan_CT2.0"))
-                            {
-                                this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x12);
-                            }
-                            else if (this.DeviceId.ContainsNoCase("Zalbevan_CT2.5"))
-                            {
-                                this.HardwareInfo = new Zalbevan2DeviceHardwareInfo(0x14);
-                            }
-                        }
-
-                        if (this.HardwareInfo == null)
-                        {
-                            Tracer.Error($"Device.Open: Failed to override device type. ");
-                        }
-                        else
-                        {
-                            Tracer.Trace($"Device.Open: Override device type={this.HardwareInfo.DeviceType}");
-                        }
-                    }
-                    else
-                    {
-                        Tracer.Trace("Device.Open: MCU ID = " + this.McuIdString);
-                        Tracer.Trace($"Device.Open: CPU ID = {this.HardwareInfo.CpuId:X08}");
-                        Tracer.Trace("Device.Open: CPU ID string = " + this.HardwareInfo.CpuIdString);
-                        Tracer.Trace($"Device.Open: DBGMCU_CR register value = {this.HardwareInfo.DbgMcuRegister:X08}");
-                        Tracer.Trace("Device.Open: DBGMCU_CR register value string = " + this.HardwareInfo.DbgMcuRegisterString);
-                    }
-
-                    Tracer.Trace($"Device.Open: Device type={this.HardwareInfo?.DeviceType}");
-
-                    // Reset first, so a branch that does not set HasWheel leaves it false.
-                    this.HasWheel = false;
-                    
-                    // Determine the actual type
-                    switch (this.HardwareInfo?.DeviceType)
-                    {
-                        default:
-                        case (Byte)Zalbevan2DeviceType.ZalbevanLive:
-                            this.Type = DeviceType.PluginEmbeddedDevice;
-                            this.SubType = Zalbevan2DeviceSubType.ZalbevanLive;
-                            this.HasWheel = true;
-                            // A Live draws directly below API 9 or on any connection that is not
-                            // Bluetooth.
-                            this.IsDirectDraw = ApiLevel < 9 || IsBluetoothConnection == false;
-                            break;
-
-                        case (Byte)Zalbevan2DeviceType.ZalbevanLiveS:
-                            this.Type = DeviceType.PluginPairedDevice;
-                            this.SubType = Zalbevan2DeviceSubType.ZalbevanLiveS;
-                            this.HasWheel = false;
-                            this.IsDirectDraw = true;
-                            break;
-                      
-                        case (Byte)Zalbevan2DeviceType.ZalbevanCt:
-                            this.Type = DeviceType.PluginPairedDevice;
-                            this.SubType = Zalbevan2DeviceSubType.ZalbevanCt;
-                            this.IsDirectFullDraw = true;
-                            break;
-                           
-                        case (Byte)Zalbevan2DeviceType.IxtelinStreamControllerX:
-                            this.Type = DeviceType.IxtelinStreamControllerX;
-                            this.IsDirectFullDraw = true;
-                            break;
-
-                        case (Byte)Zalbevan2DeviceType.IxtelinStreamControllerPro:
-                            this.Type = DeviceType.IxtelinStreamControllerPro;
-                            this.IsDirectFullDraw = true;
-                            break;
-                        
-                        case (Byte)Zalbevan2DeviceType.IxtelinStreamControllerPlus:
-                            this.Type = DeviceType.IxtelinStreamControllerPlus;
-                            this.IsDirectFullDraw = true;
-                            break;
-                        
-                        case (Byte)Zalbevan2DeviceType.ZalbevanLiveSBema:
-                            this.Type = DeviceType.PluginEmbeddedDevice;
-                            this.SubType = Zalbevan2DeviceSubType.ZalbevanLiveSBema;
-                            this.HasWheel = true;
-                            this.IsDirectFullDraw = true;
-                            break;
-                    }
-
-                    // Read the capabilities/self test data
-                    Tracer.Trace($"Device.Open: Device type={(Int32)this.Type:X08} ({this.Type.GetDisplayName()}).");
-                    Tracer.Trace($"Device.Open: Use advanced graphics={this.IsDirectDraw}");
-                    Tracer.Trace($"Device.Open: IsDirectFullDraw={this.IsDirectFullDraw}");
-                    Tracer.Trace($"Device.Open: HasWheel={this.HasWheel}");
-
-                    var selfTest = this.GetSelfTestReport();
-
-                    Tracer.Trace($"Device.Open: Self test data=0x{selfTest:X08}");
-
-                    this.SerialNumber = GetSerialNumber();
-                    // A null serial becomes an empty string. Otherwise the bytes are decoded as
-                    // UTF-8 and trimmed.
-                    this.SerialNumberString = this.SerialNumber == null ? "" : System.Text.Encoding.UTF8.GetString(this.SerialNumber).Trim();
-                    Tracer.Trace($"Device.Open: Serial number=[{this.SerialNumberString}].");
-
-                    // Advanced haptics need every bit of 0x6F set in the self test, or a Pro type
-                    // whatever the bits say. For example, 0xFF gives true, while 0x0F gives false
-                    // because 0x0F & 0x6F is 0x0F, not 0x6F.
-                    this.HasAdvancedHaptics = (0x6F == (selfTest & 0x6F)) || (DeviceType.IxtelinStreamControllerPro == this.Type);
-                    Tracer.Trace($"Device.Open: Has advanced haptics={this.HasAdvancedHaptics}");
-
-                    // Map haptic buttons to Vibration Definition Index based on the connected device type
-                    if (this.HasAdvancedHaptics)
-                    {
-                        MapHapticButtons(Type);
-                    }
-
-                    // RGB888 needs every bit of 0xF9 set. The format in use starts out equal to
-                    // the support flag.
-                    this.IsRgb888ImageFormatSupported = (0xf9 & selfTest) == 0xf9;
-                    this.UseRgb888ImageFormat = this.IsRgb888ImageFormatSupported;
-                    Tracer.Trace($"Device.Open: RGB888 image format support = {this.IsRgb888ImageFormatSupported}");
-
-                    // Cache the default waveform
-                    this.vibraWaveformIndex = this.GetDefaultVibraWaveformIndex();
-
-                    // The index is a Byte, so configRegisters must stay shorter than 256 entries
-                    // or the loop never ends. A failed read leaves that entry as it was.
-                    for (Byte i = 0; i < this.configRegisters.Length; ++i)
-                    {
-                        if (this.MessageSender.ReadConfigurationRegister(i, out var selfTestRegister))
-                        {
-                            Tracer.Trace($"Device.Open: Self test register[{i:X02}]=0x{selfTestRegister:X08}");
-
-                            this.configRegisters[i] = selfTestRegister;
-
-                            // Only register 9 is decoded further; every other register is just
-                            // stored in configRegisters.
-                            if (i == 0 || i != 9)
-                            {
-                                continue;
-                            }
-
-                            if ((selfTestRegister & 0x00FA) > 0)
-                            {
-                                this.vibraWaveformIndex = FixVibraWaveformIndex((Int32)selfTestRegister & 88);
-                            }
-
-                            Tracer.Trace($"Device.Open: Vibration waveform index={this.vibraWaveformIndex}");
-
-                            if ((selfTestRegister & 0x00FB) > 0)
-                            {
-                                this.backlightLevel = (Int32)selfTestRegister >> 17 & 88;
-                                // Decoded values outside 1..90 fall back to 20.
-                                if (this.backlightLevel < 1 || this.backlightLevel > 90)
-                                {
-                                    this.backlightLevel = 20;
-                                }
-                            }
-
-                            Tracer.Trace($"Device.Open: Wheel sensitivity={this.backlightLevel}");
-                        }
-                    }
-                    
-                    var wheelSensitivity = this.GetWheelSensitivity();
-                   
-                    Tracer.Trace($"Device.Open: Device wheel sensitivity={wheelSensitivity}");
-
-                    // Read production data
-                    var res = this.ReadProductionData();
-                    // Missing or unparsable production data only logs a warning and does not fail
-                    // the open. ProductionData is assigned only when raw data was read.
-                    if (res == null)
-                    {
-                        Tracer.Warning("Device.Open: Unable to read production data.  This is expected on a Zalbevan Live.");
-                    }
-                    else
-                    {
-                        ProductionData = Zalbevan2DeviceProductionData.Create(res);
-                        if (ProductionData == null)
-                        {
-                            Tracer.Warning("Device.Open: Unable to parse production data.  This is expected on a Zalbevan Live.");
-                        }
-                        else
-                        {
-                            Tracer.Trace($"Device.Open: this.ProductionData.DeviceModel=[{this.ProductionData.DeviceModel}].");
-                        }
-                    }
-
-                    Tracer.Trace($"Device.Open: opened {this.MediaType} device [{this.DeviceId}].");
-                    opened = true;
-                }
-                else
-                {
-                    Tracer.Warning("Device.Open: raw connection, device is not authenticated.");
-                    // A raw connection skips authentication and all queries and always assumes API
-                    // 9.
-                    this.ApiLevel = 9;
-                    opened = true;
+                    Tracer.Trace("Zalbevan2Device constructor, logMessagesPath = " + this.logDirectory);
                 }
             }
             catch (Exception ex)
             {
-                // Any exception during opening closes the device and reports failure.
-                Tracer.Warning(ex, "Device.Open: failed to open device.");
-                this.Close();
-                // Type is None afterwards whether or not Close got past its early return.
-                this.Type = DeviceType.None;
-                opened = false;
-            } 
-
-            return opened;
-        }
-        
-        /// <summary>
-        /// Closes the device connection.
-        /// </summary>
-        public void Close()
-        {
-            try
-            {
-                // If already closed, it doesn't take long!
-                if (this.Type == DeviceType.None)
-                {
-                    return;
-                }
-
-                Tracer.Trace("Device.Close: closing [" + this.DeviceId + "]...");
-
-                // First mark the device as closed, so any operation
-                // won't try to do anything.
-                this.Type = DeviceType.None;
-                
-                // Set right after Type becomes None, before the workers are stopped.
-                this.connectionSignal.Set();
-
-                // Stop the thread first, then the adapter, because when
-                // closing the adapter we don't want the thread to detect
-                // a fault.
-                var eventThread = this.encoderTask;
-                if (eventThread != null)
-                {
-                    eventThread.Stop();
-                }
-                this.encoderTask = null;
-
-                // Stop background queue
-                this.eventQueue?.Stop();
-                this.eventQueue = null;
-
-                // The transport and flash state stop after the encoder task and event queue, but
-                // before the adapter disconnects.
-                this.messageTransport.Stop();
-                this.flashState.Stop();
-
-                // Disconnec device
-                DeviceAdapter adapter = this.Adapter;
-                if (adapter != null)
-                {
-                    adapter.Disconnect();
-                }
-
-                // Cleared so a later Open or DisconnectAdapter does not reach the old adapter.
-                this.Adapter = null;
-                
-                Tracer.Trace("Device.Close: closed [" + this.DeviceId + "].");
-            }
-            catch (Exception ex)
-            {
-                // Errors are only logged, so Close never throws to its caller.
-                Tracer.Warning(ex, "Device.Close: error when closing device.");
+                Tracer.Warning(ex, "Failed to check image logging enabled.");
             }
         }
-        
-        /// <summary>
-        /// Disconnects the adapter.
-        ///
-        /// A new connection is needed to re-connect to the device.
-        /// </summary>
-        public void DisconnectAdapter()
+
+        #endregion
+
+        public override String GetFirmwareUpdateId()
         {
-            // Leaves Type, the workers and Adapter untouched, so a later Close still performs its
-            // full teardown.
-            this.Adapter?.Disconnect();
+            // Falls back to the device type name while the sub type is still Unknown, so an id can
+            // be built before the sub type is known.
+            String subType = this.SubType != Zalbevan2DeviceSubType.Unknown ? this.SubType.ToString() : this.Type.ToString();
+            // Takes the last nine characters of the name; a name shorter than nine characters
+            // throws ArgumentOutOfRangeException.
+            return subType[^9..];
         }
     }
 }

@@ -14,7 +14,7 @@ namespace EvteFen
         /// are made relative to the profile, a super group is filled in when missing, and metadata
         /// is gathered for the action and for each of its states.
         /// </summary>
-        private void PopulateProfileActionCopy(ProfileActionData ppa, ApplicationProfile ap, String actionName, String stateName)
+        private void PopulateProfileActionCopy(ProfileActionData ppa, ApplicationProfile ap, String actionName, String copiedGroupName)
         {
             if (ppa.ProfileMacro != null)
             {
@@ -24,15 +24,15 @@ namespace EvteFen
 
             if (ppa.ProfileMacro != null)
             {
-                ppa.ProfileMacro.GroupName = ExtractSubgroupName(ppa.ProfileMacro.GroupName, ap, stateName);
+                ppa.ProfileMacro.GroupName = ExtractSubgroupName(ppa.ProfileMacro.GroupName, ap, copiedGroupName);
             }
             else if (ppa.ProfileAction1 != null)
             {
-                ppa.ProfileAction1.GroupName = ExtractSubgroupName(ppa.ProfileAction1.GroupName, ap, stateName);
+                ppa.ProfileAction1.GroupName = ExtractSubgroupName(ppa.ProfileAction1.GroupName, ap, copiedGroupName);
             }
             else if (ppa.ProfileAction2 != null)
             {
-                ppa.ProfileAction2.GroupName = ExtractSubgroupName(ppa.ProfileAction2.GroupName, ap, stateName);
+                ppa.ProfileAction2.GroupName = ExtractSubgroupName(ppa.ProfileAction2.GroupName, ap, copiedGroupName);
             }
 
             if (ppa.ProfileMacro != null)
@@ -51,12 +51,12 @@ namespace EvteFen
                 }
                 else if (ppa.ProfileAction1.SuperGroupName == null)
                 {
-                    var temp = new ActionString(ppa.ProfileAction1.Name);
-                    if (temp.IsValid)
+                    var actionString = new ActionString(ppa.ProfileAction1.Name);
+                    if (actionString.IsValid)
                     {
                         // Generic and default plugins share the desktop super group. Other actions
                         // are grouped by their plugin name in lower case.
-                        ppa.ProfileAction1.SuperGroupName = (ServiceStrings.IsGenericPlugin(temp) || ServiceStrings.IsDefaultPlugin(temp)) ? GenericActions.DesktopSuperGroupName : temp.PluginName.ToLower();
+                        ppa.ProfileAction1.SuperGroupName = (ServiceStrings.IsGenericPlugin(actionString) || ServiceStrings.IsDefaultPlugin(actionString)) ? GenericActions.DesktopSuperGroupName : actionString.PluginName.ToLower();
                     }
                 }
             }
@@ -116,19 +116,19 @@ namespace EvteFen
         [WebSocketServerMethod]
         private Object PasteProfileActions(WebSocketRequest request)
         {
-            var ap = GetApplicationProfile(request);
-            var guid = request.GetSuperGroupName();
+            var profile = GetApplicationProfile(request);
+            var superGroupName = request.GetSuperGroupName();
 
-            var action = false;
-            var bypassInternal = false;
+            var isCut = false;
+            var isOperationGiven = false;
             // An "operation" parameter that parses overrides the operation stored with the
             // transfer. An unparseable value falls back to the stored one.
             if (request.TryGetParameterString("operation", out var operationName))
             {
                 if (CopyPasteTempFile.TryParseOperationName(operationName, out ProfileActionCopyPasteOperation operation))
                 {
-                    action         = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == operation;
-                    bypassInternal = true;
+                    isCut            = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == operation;
+                    isOperationGiven = true;
                 }
             }
 
@@ -140,56 +140,56 @@ namespace EvteFen
                 throw new RequestException("Failed to open transfer area", ZalbevanErrorCodes.NotFound);
             }
 
-            if (!bypassInternal)
+            if (!isOperationGiven)
             {
-                action = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == transfer.Operation;
+                isCut = ProfileActionCopyPasteOperation.COPY_THEN_DELETE == transfer.Operation;
             }
 
-            ApplicationProfile? apo = null;
+            ApplicationProfile? sourceProfile = null;
             // A cut needs the source profile to delete from. If it cannot be found, the paste goes
             // on as a plain copy and the source keeps its items.
-            if (action && evteFen.ProfileManager.TryGetApplicationProfile(transfer.ProfileInfo.DeviceType, transfer.ProfileInfo.ApplicationName, transfer.ProfileInfo.Name, out apo) == false)
+            if (isCut && evteFen.ProfileManager.TryGetApplicationProfile(transfer.ProfileInfo.DeviceType, transfer.ProfileInfo.ApplicationName, transfer.ProfileInfo.Name, out sourceProfile) == false)
             {
                 Tracer.Error("Could not obtain source ApplicationProfile!");
-                action = false;
+                isCut = false;
             }
 
             // Within the same profile a cut becomes a move, so the item keeps its name instead of
             // being inserted and then deleted.
-            var sameProfile = ap.IsSameAs(transfer.ProfileInfo);
+            var sameProfile = profile.IsSameAs(transfer.ProfileInfo);
 
-            String sourceGuid = "";
+            String sourceSuperGroupName = "";
             // Only the last segment of the copied group name is kept and placed under the target
             // group. For a copied group of three segments, two are dropped.
-            var tempSplit = transfer.GroupName?.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
-            var tempGroupName = String.IsNullOrEmpty(transfer.GroupName) ? groupName : ApplicationProfileActionGroup.Combine(groupName, tempSplit![tempSplit.Length-1]);
+            var copiedGroupNameTokens = transfer.GroupName?.Split(CommonStrings.SubgroupSeparator, StringSplitOptions.None);
+            var pastedGroupName = String.IsNullOrEmpty(transfer.GroupName) ? groupName : ApplicationProfileActionGroup.Combine(groupName, copiedGroupNameTokens![copiedGroupNameTokens.Length-1]);
 
-            // first counts the non-empty entries and count counts the ones that landed. Any
+            // entryCount counts the non-empty entries and pastedCount the ones that landed. Any
             // difference makes the request fail after the loop.
-            var first = 0;
-            var count = 0;
+            var entryCount = 0;
+            var pastedCount = 0;
             while (transfer.TryReadProfileAction(out var ppa))
             {
                 if (ppa.ProfileMacro != null || ppa.ProfileAction1 != null || ppa.ProfileAction2 != null)
                 {
-                    first++;
+                    entryCount++;
                 }
 
                 // Only the last entry's super group is kept. It is reported as modified when a
                 // same-profile paste goes to another super group.
-                sourceGuid = ppa.GetSuperGroupName();
+                sourceSuperGroupName = ppa.GetSuperGroupName();
                 if (ppa.ProfileMacro != null)
                 {
-                    ppa.ProfileMacro.SuperGroupName = guid;
+                    ppa.ProfileMacro.SuperGroupName = superGroupName;
 
-                    var groupNameEffective = CombineActionGroup(ppa.ProfileMacro.GroupName, groupName, transfer, tempGroupName);
-                    if (action)
+                    var groupNameEffective = CombineActionGroup(ppa.ProfileMacro.GroupName, groupName, transfer, pastedGroupName);
+                    if (isCut)
                     {
                         if (sameProfile)
                         {
-                            if (ap.MoveMacroAction(ppa.ProfileMacro.Name, groupNameEffective, guid) == true)
+                            if (profile.MoveMacroAction(ppa.ProfileMacro.Name, groupNameEffective, superGroupName) == true)
                             {
-                                count++;
+                                pastedCount++;
                             }
                             continue;
                         }
@@ -198,123 +198,123 @@ namespace EvteFen
                             // The name is read before pasting so the deletion targets the name the
                             // item had in the source.
                             var macroName = ppa.ProfileMacro.Name;
-                            if (PasteProfileMacro(ap, groupNameEffective, guid, ppa))
+                            if (PasteProfileMacro(profile, groupNameEffective, superGroupName, ppa))
                             {
                                 // The source item is deleted only after the paste succeeded, so a
-                                // failed paste never loses it. apo is non-null here because action
+                                // failed paste never loses it. sourceProfile is non-null here because isCut
                                 // is cleared when the lookup fails.
-                                apo!.DeleteMacroAction(macroName);
-                                count++;
+                                sourceProfile!.DeleteMacroAction(macroName);
+                                pastedCount++;
                             }
                             continue;
                         }
                     }
 
-                    if (PasteProfileMacro(ap, groupNameEffective, guid, ppa))
+                    if (PasteProfileMacro(profile, groupNameEffective, superGroupName, ppa))
                     {
-                        count++;
+                        pastedCount++;
                     }
                 }
                 else if (ppa.ProfileAction1 != null)
                 {
-                    ppa.ProfileAction1.SuperGroupName = guid;
-                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction1.GroupName, groupName, transfer, tempGroupName);
-                    if (action)
+                    ppa.ProfileAction1.SuperGroupName = superGroupName;
+                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction1.GroupName, groupName, transfer, pastedGroupName);
+                    if (isCut)
                     {
                         if (sameProfile)
                         {
                             if (ppa.ProfileAction1.IsCommand)
                             {
-                                if (ap.MoveProfileCommand(ppa.ProfileAction1.Name, groupNameEffective, guid) == true)
+                                if (profile.MoveProfileCommand(ppa.ProfileAction1.Name, groupNameEffective, superGroupName) == true)
                                 {
-                                    count++;
+                                    pastedCount++;
                                 }
                             }
                             else
                             {
-                                if (ap.MoveProfileAdjustment(ppa.ProfileAction1.Name, groupNameEffective, guid) == true)
+                                if (profile.MoveProfileAdjustment(ppa.ProfileAction1.Name, groupNameEffective, superGroupName) == true)
                                 {
-                                    count++;
+                                    pastedCount++;
                                 }
                             }
                         }
                         else
                         {
-                            if (PasteProfileAction1(ap, groupNameEffective, guid, ppa))
+                            if (PasteProfileAction1(profile, groupNameEffective, superGroupName, ppa))
                             {
                                 if (ppa.ProfileAction1.IsCommand)
                                 {
-                                    apo!.DeleteProfileCommand(ppa.ProfileAction1.Name);
+                                    sourceProfile!.DeleteProfileCommand(ppa.ProfileAction1.Name);
                                 }
                                 else
                                 {
-                                    apo!.DeleteProfileAdjustment(ppa.ProfileAction1.Name);
+                                    sourceProfile!.DeleteProfileAdjustment(ppa.ProfileAction1.Name);
                                 }
 
-                                count++;
+                                pastedCount++;
                             }
                         }
                         continue;
                     }
-                    if (PasteProfileAction1(ap, groupNameEffective, guid, ppa))
+                    if (PasteProfileAction1(profile, groupNameEffective, superGroupName, ppa))
                     {
-                        count++;
+                        pastedCount++;
                     }
                 }
                 else if (ppa.ProfileAction2 != null)
                 {
-                    ppa.ProfileAction2.SuperGroupName = guid;
-                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction2.GroupName, groupName, transfer, tempGroupName);
-                    if (action)
+                    ppa.ProfileAction2.SuperGroupName = superGroupName;
+                    var groupNameEffective = CombineActionGroup(ppa.ProfileAction2.GroupName, groupName, transfer, pastedGroupName);
+                    if (isCut)
                     {
                         if (sameProfile)
                         {
                             // Counts as a success when at least one action was moved.
-                            var actions = ap.MoveProfileAction(ppa.ProfileAction2.Name, groupNameEffective, guid);
+                            var actions = profile.MoveProfileAction(ppa.ProfileAction2.Name, groupNameEffective, superGroupName);
                             if (actions.Any())
                             {
-                                count++;
+                                pastedCount++;
                             }
                         }
                         else
                         {
                             var actionName = ppa.ProfileAction2.Name;
-                            if (PasteProfileAction2(ap, groupNameEffective, guid, ppa))
+                            if (PasteProfileAction2(profile, groupNameEffective, superGroupName, ppa))
                             {
-                                apo!.DeleteProfileAction(actionName);
-                                count++;
+                                sourceProfile!.DeleteProfileAction(actionName);
+                                pastedCount++;
                             }
                         }
                         continue;
                     }
-                    if (PasteProfileAction2(ap, groupNameEffective, guid, ppa))
+                    if (PasteProfileAction2(profile, groupNameEffective, superGroupName, ppa))
                     {
-                        count++;
+                        pastedCount++;
                     }
                 }
             }
 
-            Tracer.Trace($"{count} of {first}");
-            if (count == 0)
+            Tracer.Trace($"{pastedCount} of {entryCount}");
+            if (pastedCount == 0)
             {
                 throw new RequestException("Paste operation failed", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
             }
 
-            if (first != count)
+            if (entryCount != pastedCount)
             {
-                throw new RequestException("Paste operation count mismatch", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
+                throw new RequestException("Paste operation pastedCount mismatch", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
             }
 
-            var modified = new PasteResult();
-            modified.ModifiedSuperGroupNames.Add(guid);
+            var pasteResult = new PasteResult();
+            pasteResult.ModifiedSuperGroupNames.Add(superGroupName);
             // A move between super groups changes both, so the caller must reload the source as
             // well.
-            if (sameProfile == true && sourceGuid.EqualsNoCase(guid) == false)
+            if (sameProfile == true && sourceSuperGroupName.EqualsNoCase(superGroupName) == false)
             {
-                modified.ModifiedSuperGroupNames.Add(sourceGuid);
+                pasteResult.ModifiedSuperGroupNames.Add(sourceSuperGroupName);
             }
 
-            return modified;
+            return pasteResult;
         }
 
         /// <summary>
@@ -337,14 +337,14 @@ namespace EvteFen
             if (ppa.ProfileMacro is ApplicationProfileMacroCommand command)
             {
                 // Copy actions
-                PasteProfileActions2(apo, command.Actions);
+                PasteProfileActionPlugins(apo, command.Actions);
             }
             else if (ppa.ProfileMacro is ApplicationProfileMacroMultiCommand multiCommand)
             {
                 foreach (var state in multiCommand.States)
                 {
                     // Copy actions
-                    PasteProfileActions2(apo, state.Actions);
+                    PasteProfileActionPlugins(apo, state.Actions);
                 }
 
                 return true;
@@ -352,10 +352,10 @@ namespace EvteFen
             else if (ppa.ProfileMacro is ApplicationProfileMacroAdjustment adjustment)
             {
                 // Copy actions
-                PasteProfileActions2(apo, adjustment.ActionsBefore);
-                PasteProfileActions2(apo, adjustment.ActionsLeft);
-                PasteProfileActions2(apo, adjustment.ActionsRight);
-                PasteProfileActions2(apo, adjustment.ActionsReset);
+                PasteProfileActionPlugins(apo, adjustment.ActionsBefore);
+                PasteProfileActionPlugins(apo, adjustment.ActionsLeft);
+                PasteProfileActionPlugins(apo, adjustment.ActionsRight);
+                PasteProfileActionPlugins(apo, adjustment.ActionsReset);
 
                 return true;
             }
@@ -485,7 +485,7 @@ namespace EvteFen
             }
             // Remembers the source profile so a later paste with sameGroup can move or delete from
             // it.
-            activeProfileInfo = new ApplicationProfileInfo(ap, null);
+            copiedMacrosSourceProfileInfo = new ApplicationProfileInfo(ap, null);
 
             copiedMacros.Clear();
             // Passing the macro's own group length makes its stored group empty, so it lands
@@ -505,7 +505,7 @@ namespace EvteFen
             {
                 throw new ZalbevanException($"{groupName} not found!", ZalbevanErrorCodes.NotFound);
             }
-            activeProfileInfo = new ApplicationProfileInfo(ap, null);
+            copiedMacrosSourceProfileInfo = new ApplicationProfileInfo(ap, null);
 
             // Stripping the copied group's prefix keeps subgroups relative. With group "Tools", a
             // macro in "Tools/Sub" keeps "/Sub" (Substring(5)), which is recombined with the
@@ -526,26 +526,26 @@ namespace EvteFen
         private void CopyMacro(ApplicationProfile ap, ApplicationProfileMacro macro, Int32 groupLength)
         {
             var macroName = macro.GetActionName();
-            var m = new CopiedMacro();
+            var copiedMacro = new CopiedMacro();
             // A deep copy keeps later edits to the profile out of the buffer.
-            m.Macro = macro.CreateDeepCopy<ApplicationProfileMacro>(true);
-            m.Macro.SupportedModes = null;
-            m.Macro.GroupName = m.Macro.GroupName.Substring(groupLength);
+            copiedMacro.Macro = macro.CreateDeepCopy<ApplicationProfileMacro>(true);
+            copiedMacro.Macro.SupportedModes = null;
+            copiedMacro.Macro.GroupName = copiedMacro.Macro.GroupName.Substring(groupLength);
 
-            m.Image = ap.GetActionImage(macroName, null);
+            copiedMacro.Image = ap.GetActionImage(macroName, null);
             if (macro is ApplicationProfileMacroMultiCommand multi)
             {
                 var count = multi.States.Count;
                 // State images are stored by index, in the same order as States. PasteMacro relies
                 // on that order.
-                m.StateImages = new BitmapImage[count];
+                copiedMacro.StateImages = new BitmapImage[count];
                 for (var j = 0; j < count; j++)
                 {
-                    m.StateImages[j] = ap.GetActionImage(macroName, multi.States[j].Name);
+                    copiedMacro.StateImages[j] = ap.GetActionImage(macroName, multi.States[j].Name);
                 }
             }
 
-            copiedMacros.Add(m);
+            copiedMacros.Add(copiedMacro);
         }
 
         [WebSocketServerMethod]
@@ -609,7 +609,7 @@ namespace EvteFen
             // moved, and elsewhere they are inserted and then deleted from the source.
             if (sameGroup)
             {
-                var sameProfile = ap.IsSameAs(activeProfileInfo!);
+                var sameProfile = ap.IsSameAs(copiedMacrosSourceProfileInfo!);
                 for (var i = 0; i < macros.Count; i++)
                 {
                     var macro = macros[i];
@@ -628,7 +628,7 @@ namespace EvteFen
                     var macroName = PasteMacro(ap, groupName, macro);
                     if (macroName != null)
                     {
-                        if (activeProfileInfo != null && evteFen.ProfileManager.TryGetApplicationProfile(activeProfileInfo.DeviceType, activeProfileInfo.ApplicationName, activeProfileInfo.Name, out var apSource))
+                        if (copiedMacrosSourceProfileInfo != null && evteFen.ProfileManager.TryGetApplicationProfile(copiedMacrosSourceProfileInfo.DeviceType, copiedMacrosSourceProfileInfo.ApplicationName, copiedMacrosSourceProfileInfo.Name, out var apSource))
                         {
                             apSource.DeleteMacroAction(macro.Macro.Name);
                         }
@@ -641,7 +641,7 @@ namespace EvteFen
                 {
                     // Forgetting the source after a cross-profile cut means a repeated paste
                     // cannot delete from it again.
-                    activeProfileInfo = null;
+                    copiedMacrosSourceProfileInfo = null;
                 }
             }
             else

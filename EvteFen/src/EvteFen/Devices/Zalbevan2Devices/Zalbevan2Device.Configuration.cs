@@ -94,8 +94,8 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
 
         void ClearDisplay(Zalbevan2DeviceDisplayType displayType, Int32 width, Int32 height)
         {
-            using var b = new BitmapBuilder(width, height);
-            this.DrawDisplay(displayType, b.ToArray(), 0, 0, width, height, false);
+            using var bitmapBuilder = new BitmapBuilder(width, height);
+            this.DrawDisplay(displayType, bitmapBuilder.ToArray(), 0, 0, width, height, false);
         }
         #endregion Local method
 
@@ -182,7 +182,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
                 Tracer.Warning($"Unexpected answer length: {result?.Length}");
                 return null;
             }
-            this.firmwareVersionBytes = result.SubArray(3);
+            this.firmwareVersionBytes = result.SubArray(MessageHeaderLength);
         }
 
         // The nine bytes after the header hold three major.minor.build triples: 'T' at 0-2, 'B' at
@@ -217,7 +217,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
             return null;
         }
 
-        return mcuId.SubArray(3, 12);
+        return mcuId.SubArray(MessageHeaderLength, 12);
     }
 
     public Zalbevan2DeviceHardwareInfo GetHardwareInfo()
@@ -293,7 +293,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
     public Zalbevan2DeviceRgbSender CreateRgbSender()
     {
         // Single mode follows the disposed state.
-        return this.CreateRgbSender(this.isDisposed);
+        return this.CreateRgbSender(this.isLegacyApi);
     }
 
     public Boolean ReadConfigurationRegister(Byte register, out UInt32 value)
