@@ -37,24 +37,23 @@
 
         private BitmapImageFormat GetBitmapImageFormat(ZalbevanMessageRequest request)
         {
-            var text = request.GetRequiredParameterString("imageFormat");
+            var formatName = request.GetRequiredParameterString("imageFormat");
             // Matching ignores case, so "PNG" and "png" both select Png. The exception message
             // keeps the caller's original spelling rather than the lowered one.
-            var text2 = text.ToLowerInvariant();
-            string text3 = text2;
-            if (text3 == "jpg")
+            var lowerFormatName = formatName.ToLowerInvariant();
+            if (lowerFormatName == "jpg")
             {
                 return BitmapImageFormat.Jpeg;
             }
-            if (text3 == "png")
+            if (lowerFormatName == "png")
             {
                 return BitmapImageFormat.Png;
             }
-            if (text3 == "rgb565")
+            if (lowerFormatName == "rgb565")
             {
                 return BitmapImageFormat.Rgb565;
             }
-            throw new ZalbevanException("Unsupported bitmap image format: " + text + StringResources.Lookup(23963), ZalbevanErrorCodes.InvalidParameter, null);
+            throw new ZalbevanException("Unsupported bitmap image format: " + formatName + StringResources.Lookup(23963), ZalbevanErrorCodes.InvalidParameter, null);
         }
 
         private object RenderActionIcons(ZalbevanMessageRequest request)
@@ -62,7 +61,7 @@
             // Unlike the other session handlers, sessionId is optional here and is not validated
             // up front, because zero selects the image-returning mode; the session check happens
             // only on the positive branch below.
-            var index = request.GetParameterInt32("sessionId", 0);
+            var sessionId = request.GetParameterInt32("sessionId", 0);
             var bitmapImageFormat = GetBitmapImageFormat(request);
             var idAndStateArray = request.GetDataAsArray<ActionIconRequest>();
             if (idAndStateArray == null || idAndStateArray.Length == 0)
@@ -73,37 +72,37 @@
             // only true; zero, the default when the parameter is absent, or a negative value
             // instead renders each icon here and returns the images to the caller as base64 in
             // request order.
-            var flag = index > 0;
+            var sendToSession = sessionId > 0;
             Tracer.Trace(string.Format("Rendering action icons {0}: sessionId: {1}, number of action icons: {2}, image format: {3}", new object[]
             {
-                flag ? "in session" : "for images",
-                index,
+                sendToSession ? "in session" : "for images",
+                sessionId,
                 idAndStateArray.Length,
                 bitmapImageFormat
             }));
-            if (flag)
+            if (sendToSession)
             {
-                if (!this._manager.HasSession(index))
+                if (!this._manager.HasSession(sessionId))
                 {
-                    throw new ZalbevanException($"The session reference with sessionId={index} does not exist", ZalbevanErrorCodes.InvalidParameter);
+                    throw new ZalbevanException($"The session reference with sessionId={sessionId} does not exist", ZalbevanErrorCodes.InvalidParameter);
                 }
-                this._manager.SendActionIcons(index, idAndStateArray);
+                this._manager.SendActionIcons(sessionId, idAndStateArray);
                 return true;
             }
             else
             {
-                var list = new List<ActionIconData>(idAndStateArray.Length);
+                var results = new List<ActionIconData>(idAndStateArray.Length);
                 foreach (var idAndState in idAndStateArray)
                 {
-                    byte[] source = this._manager.RenderActionIcon(idAndState, bitmapImageFormat);
+                    byte[] iconBytes = this._manager.RenderActionIcon(idAndState, bitmapImageFormat);
                     var item = new ActionIconData
                     {
                         ActionId = idAndState.ActionId,
-                        ActionIcon = source.ToBase64String()
+                        ActionIcon = iconBytes.ToBase64String()
                     };
-                    list.Add(item);
+                    results.Add(item);
                 }
-                return list;
+                return results;
             }
         }
 
@@ -116,10 +115,10 @@
             }
             Tracer.Trace(string.Format("Getting default action icon templates: number of action icon templates: {0}, paths:\r\n{1}", defaultActionNames.Length, string.Join("\r\n", defaultActionNames)));
 
-            var list = new List<ActionIconTemplateEntry>(defaultActionNames.Length);
-            foreach (var text in defaultActionNames)
+            var templates = new List<ActionIconTemplateEntry>(defaultActionNames.Length);
+            foreach (var actionName in defaultActionNames)
             {
-                var actionString = new ActionString(text);
+                var actionString = new ActionString(actionName);
                 ActionIcon actionIcon;
                 // Lookup order: an existing plugin template first, then a freshly created one at
                 // the default image size. If both fail, the entry is still returned with a null
@@ -134,12 +133,12 @@
                 }
                 var item = new ActionIconTemplateEntry
                 {
-                    ActionName = text,
+                    ActionName = actionName,
                     ActionIconTemplate = actionIcon
                 };
-                list.Add(item);
+                templates.Add(item);
             }
-            return list;
+            return templates;
         }
 
         private object StartSession(ZalbevanMessageRequest request)
@@ -160,19 +159,19 @@
 
         private object StopSession(ZalbevanMessageRequest request)
         {
-            var index = request.GetRequiredParameterInt32("sessionId");
-            Tracer.Trace($"Stopping session: sessionId: {index}");
+            var sessionId = request.GetRequiredParameterInt32("sessionId");
+            Tracer.Trace($"Stopping session: sessionId: {sessionId}");
 
             // The existence check comes before StopSession so that an unknown id is reported as
             // InvalidParameter, while a failure on a known session is reported as
             // SessionReferenceInUse.
-            if (!this._manager.HasSession(index))
+            if (!this._manager.HasSession(sessionId))
             {
-                throw new ZalbevanException($"The session reference with sessionId={index} does not exist", ZalbevanErrorCodes.InvalidParameter);
+                throw new ZalbevanException($"The session reference with sessionId={sessionId} does not exist", ZalbevanErrorCodes.InvalidParameter);
             }
-            if (!this._manager.StopSession(index))
+            if (!this._manager.StopSession(sessionId))
             {
-                throw new ZalbevanException($"Could not stop a session for session reference with sessionId={index}", ZalbevanErrorCodes.SessionReferenceInUse);
+                throw new ZalbevanException($"Could not stop a session for session reference with sessionId={sessionId}", ZalbevanErrorCodes.SessionReferenceInUse);
             }
             return true;
         }
@@ -191,9 +190,9 @@
 
             // Customizations and templates are logged only as present or absent, which keeps their
             // contents out of the trace.
-            foreach (var subscriptionData2 in subscriptionData)
+            foreach (var entry in subscriptionData)
             {
-                Tracer.Trace($@"· Subscription data: actionId: {subscriptionData2.ActionId}, actionName: {subscriptionData2.ActionName}, actionIconCustomizations: {subscriptionData2.ActionIconCustomizations != null}, actionIconTemplate: {subscriptionData2.ActionIconTemplate != null}, width: {subscriptionData2.Width}, height: {subscriptionData2.Height}, isActive: {subscriptionData2.IsActive}");
+                Tracer.Trace($@"· Subscription data: actionId: {entry.ActionId}, actionName: {entry.ActionName}, actionIconCustomizations: {entry.ActionIconCustomizations != null}, actionIconTemplate: {entry.ActionIconTemplate != null}, width: {entry.Width}, height: {entry.Height}, isActive: {entry.IsActive}");
             }
 
             // The whole array is handed over in one call; a false result fails the entire request
