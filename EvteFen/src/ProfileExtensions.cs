@@ -8,11 +8,11 @@ static class ProfileExtensions {
         // The generic and default plugins always come first; later names are added only if not
         // already present, ignoring case.
         var pluginNames = new List<string> {CommonStrings.GenericPluginName, ServiceStrings.GetDefaultPluginName()};
-        if (!string.IsNullOrEmpty((string)profile.NativePluginName)) {
-            pluginNames.AddUniqueNoCase((string)profile.NativePluginName);
+        if (!string.IsNullOrEmpty(profile.NativePluginName)) {
+            pluginNames.AddUniqueNoCase(profile.NativePluginName);
         }
         var additionalPluginNames = pluginManager.GetAdditionalPluginNames(profile.DeviceType);
-        pluginNames.AddRangeUniqueNoCase((IEnumerable<string>)additionalPluginNames);
+        pluginNames.AddRangeUniqueNoCase(additionalPluginNames);
         return pluginNames.ToArray();
     }
     public static bool           GetActionSymbolsBase64Strings(this ApplicationProfile profile, PluginManager pluginManager, out DictionaryNoCase<string> actionSymbols) {
@@ -53,7 +53,7 @@ static class ProfileExtensions {
     private static IEnumerable<ActionSymbolEntry> EnumeratePluginActionSymbols(Plugin plugin) {
         if (plugin == null) yield break;
         foreach (var action in plugin.EnumerateActions()) {
-            var actionName = (string)action.Name;
+            var actionName = action.Name;
             // A parameterized action yields one entry per parameter, or a single parameterless
             // entry when it reports no parameters.
             if (action.HasParameter) {
