@@ -35,22 +35,22 @@ namespace Zalbevan
         }
 
         /// <summary>
-        /// Searches only between the first occurrence of text1 and the first of text2; if text2
-        /// comes before the end of text1, the length is negative and Substring throws.
+        /// Searches only between the first occurrence of startText and the first of endText; if endText
+        /// comes before the end of startText, the length is negative and Substring throws.
         /// </summary>
-        public static Boolean TryGetSubstringMatches(String text, String text1, String text2, String pattern, out MatchCollection matches)
+        public static Boolean TryGetSubstringMatches(String text, String startText, String endText, String pattern, out MatchCollection matches)
         {
-            Int32 index1 = text.IndexOf(text1);
-            Int32 index2 = text.IndexOf(text2);
+            Int32 startIndex = text.IndexOf(startText);
+            Int32 endIndex = text.IndexOf(endText);
 
-            if (index1 < 0 || index2 < 0)
+            if (startIndex < 0 || endIndex < 0)
             {
                 matches = null;
                 return false;
             }
 
-            index1 += text1.Length;
-            text = text.Substring(index1, index2 - index1);
+            startIndex += startText.Length;
+            text = text.Substring(startIndex, endIndex - startIndex);
             matches = Regex.Matches(text, pattern);
             return true;
         }

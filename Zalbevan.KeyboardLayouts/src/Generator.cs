@@ -137,7 +137,7 @@ namespace Zalbevan
                 // Any VK name outside the enum, or a scan code that is not hex, rejects the whole
                 // layout.
                 if (!Enum.TryParse<VirtualKeyCodes>(groups[1].Value, out var vkc) ||
-                    !StringExtensions.TryParseHex(groups[2].Value, out var sc0))
+                    !StringExtensions.TryParseHex(groups[2].Value, out var scanCode))
                 {
                     Console.WriteLine($"Cannot parse '{groups[0].Value}'");
                     return false;
@@ -146,7 +146,7 @@ namespace Zalbevan
                 // Only the first PK entry for a virtual key is kept; later duplicates are ignored.
                 if (vkcToSc[(Int32)vkc] == 0)
                 {
-                    vkcToSc[(Int32)vkc] = (UInt16)sc0;
+                    vkcToSc[(Int32)vkc] = (UInt16)scanCode;
                 }
             }
 
