@@ -188,11 +188,11 @@ namespace Zalbevan.Cloud.Msal
         public async Task<NativeAuthenticationResult> AcquireTokenFromCache()
         {
             // Only accounts for this policy are considered, and the first one is used.
-            var account = await this.client.GetAccountsAsync(NativeAuthenticator.Policy);
+            var accounts = await this.client.GetAccountsAsync(NativeAuthenticator.Policy);
             AuthenticationResult authResult;
             try
             {
-                authResult = await this.client.AcquireTokenSilent(this.scopes, account.FirstOrDefault()).ExecuteAsync();
+                authResult = await this.client.AcquireTokenSilent(this.scopes, accounts.FirstOrDefault()).ExecuteAsync();
             }
             catch (MsalUiRequiredException)
             {
