@@ -35,9 +35,9 @@ namespace Zalbevan
 
                 // The add accessor only accepts a delegate of the event's own type, so the
                 // handler's method is rebound to that type first.
-                var delegate2 = HiddenEventSubscriber.RebindDelegate<TEventArgs>(eventHandler, eventInfo.EventHandlerType);
-                eventInfo.GetAddMethod(true).Invoke(eventOwner, new Delegate[] { delegate2 });
-                this.handlers.Add(new EventSubscription(eventOwner, eventName, delegate2, tag));
+                var reboundDelegate = HiddenEventSubscriber.RebindDelegate<TEventArgs>(eventHandler, eventInfo.EventHandlerType);
+                eventInfo.GetAddMethod(true).Invoke(eventOwner, new Delegate[] { reboundDelegate });
+                this.handlers.Add(new EventSubscription(eventOwner, eventName, reboundDelegate, tag));
                 Tracer.Verbose($"HiddenEventSubscriber.Subscribe(): Subscribed to {eventName} in {eventOwner.GetType().FullName} with tag = {tag}");
             }
             catch (Exception ex)
