@@ -119,25 +119,25 @@ internal static class ActionImageRenderer
     /// </summary>
     private static Zalbevan.BitmapColor GetBackgroundColor(ref ActionImageContext context)
     {
-        Zalbevan.BitmapColor b2;
+        Zalbevan.BitmapColor backgroundColor;
         if (context.Flags.HasFlag(Zalbevan.ActionImageBuilderFlags.Transparent))
         {
-            b2 = Zalbevan.BitmapColor.Transparent;
+            backgroundColor = Zalbevan.BitmapColor.Transparent;
         }
         else if (context.Flags.HasFlag(Zalbevan.ActionImageBuilderFlags.InheritedColoring)
-                 && TryGetPluginBackgroundColor(context.Manager, context.ActionName, out var num))
+                 && TryGetPluginBackgroundColor(context.Manager, context.ActionName, out var pluginColor))
         {
-            b2 = new Zalbevan.BitmapColor(num);
+            backgroundColor = new Zalbevan.BitmapColor(pluginColor);
         }
         else if (context.Flags.HasFlag(Zalbevan.ActionImageBuilderFlags.InvertColoring))
         {
-            b2 = Zalbevan.BitmapColor.Black;
+            backgroundColor = Zalbevan.BitmapColor.Black;
         }
         else
         {
-            b2 = Zalbevan.BitmapColor.Transparent;
+            backgroundColor = Zalbevan.BitmapColor.Transparent;
         }
-        return b2;
+        return backgroundColor;
     }
 
     /// <summary>
@@ -356,7 +356,7 @@ internal static class ActionImageRenderer
     }
     public static uint GetActionBackgroundColor(EvteFen.PluginManager manager, string action, uint defaultColor)
     {
-        return !TryGetActionBackgroundColor(manager, action, out var num) ? defaultColor : num;
+        return !TryGetActionBackgroundColor(manager, action, out var color) ? defaultColor : color;
     }
     public static bool TryGetActionBackgroundColor(EvteFen.PluginManager manager, string action, out uint color)
     {
@@ -367,7 +367,7 @@ internal static class ActionImageRenderer
     }
     public static uint GetActionForegroundColor(EvteFen.PluginManager manager, string action, uint defaultColor)
     {
-        return !TryGetActionForegroundColor(manager, action, out var num) ? defaultColor : num;
+        return !TryGetActionForegroundColor(manager, action, out var color) ? defaultColor : color;
     }
     public static bool TryGetActionForegroundColor(EvteFen.PluginManager manager, string action, out uint color)
     {
@@ -376,7 +376,7 @@ internal static class ActionImageRenderer
     }
     public static uint GetActionTextColor(EvteFen.PluginManager manager, string action, uint defaultColor)
     {
-        return !TryGetActionTextColor(manager, action, out var num) ? defaultColor : num;
+        return !TryGetActionTextColor(manager, action, out var color) ? defaultColor : color;
     }
     public static bool TryGetActionTextColor(EvteFen.PluginManager manager, string action, out uint color)
     {
@@ -385,12 +385,12 @@ internal static class ActionImageRenderer
     }
     public static uint GetPluginBackgroundColor(EvteFen.PluginManager manager, string action, uint defaultColor)
     {
-        return !TryGetPluginBackgroundColor(manager, action, out var num) ? defaultColor : num;
+        return !TryGetPluginBackgroundColor(manager, action, out var color) ? defaultColor : color;
     }
     public static Zalbevan.BitmapColor GetPluginBackgroundBitmapColor(EvteFen.PluginManager manager, string action, Zalbevan.BitmapColor defaultColor)
     {
         // Unlike TryGetAction*Color, this does not check the plugin colour with IsValid.
-        return !TryGetPluginBackgroundColor(manager, action, out var num) ? defaultColor : new Zalbevan.BitmapColor(num);
+        return !TryGetPluginBackgroundColor(manager, action, out var color) ? defaultColor : new Zalbevan.BitmapColor(color);
     }
     public static bool TryGetPluginBackgroundColor(EvteFen.PluginManager manager, string action, out uint color)
     {
@@ -409,11 +409,11 @@ internal static class ActionImageRenderer
     }
     public static uint GetPluginForegroundColor(EvteFen.PluginManager manager, string action, uint defaultColor)
     {
-        return !TryGetPluginForegroundColor(manager, action, out var num) ? defaultColor : num;
+        return !TryGetPluginForegroundColor(manager, action, out var color) ? defaultColor : color;
     }
     public static Zalbevan.BitmapColor GetPluginForegroundBitmapColor(EvteFen.PluginManager manager, string action, Zalbevan.BitmapColor defaultColor)
     {
-        return !TryGetPluginForegroundColor(manager, action, out var num) ? defaultColor : new Zalbevan.BitmapColor(num);
+        return !TryGetPluginForegroundColor(manager, action, out var color) ? defaultColor : new Zalbevan.BitmapColor(color);
     }
     public static bool TryGetPluginForegroundColor(EvteFen.PluginManager manager, string action, out uint color)
     {
@@ -431,11 +431,11 @@ internal static class ActionImageRenderer
     }
     public static uint GetPluginTextColor(EvteFen.PluginManager manager, string action, uint defaultColor)
     {
-        return !TryGetPluginTextColor(manager, action, out var num) ? defaultColor : num;
+        return !TryGetPluginTextColor(manager, action, out var color) ? defaultColor : color;
     }
     public static Zalbevan.BitmapColor GetPluginTextBitmapColor(EvteFen.PluginManager manager, string action, Zalbevan.BitmapColor defaultColor)
     {
-        return !TryGetPluginTextColor(manager, action, out var num) ? defaultColor : new Zalbevan.BitmapColor(num);
+        return !TryGetPluginTextColor(manager, action, out var color) ? defaultColor : new Zalbevan.BitmapColor(color);
     }
     public static bool TryGetPluginTextColor(EvteFen.PluginManager manager, string action, out uint color)
     {
