@@ -9,11 +9,11 @@ using EvteFen;
 /// </summary>
 internal static class ActionExtensions
 {
-    public static Boolean TryGetAction(this PluginManager pm, ActionString source, out PluginAction action)
+    public static Boolean TryGetAction(this PluginManager pluginManager, ActionString source, out PluginAction action)
     {
         // The out value must be set on every path, so it starts as null for the early return.
         action = null;
-        if (!pm.TryGetPlugin(source, out var plugin))
+        if (!pluginManager.TryGetPlugin(source, out var plugin))
         {
             return false;
         }
