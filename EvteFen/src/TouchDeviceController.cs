@@ -411,9 +411,9 @@ class TouchDeviceController
 
         // Indexes 0-2 are on the left strip (x 0), 3-5 on the right (x 420). Each is a 90-pixel
         // row, e.g. index 4 gives x 420, y 90.
-        var typeX = index > 2 ? 420 : 0;
-        var typeY = index % 3 * 90;
-        this.DrawDisplay(Zalbevan2DeviceDisplayType.Touch, image, typeX, typeY, this.encoderImageBuilder.ButtonWidth, this.encoderImageBuilder.ButtonHeight);
+        var x = index > 2 ? 420 : 0;
+        var y = index % 3 * 90;
+        this.DrawDisplay(Zalbevan2DeviceDisplayType.Touch, image, x, y, this.encoderImageBuilder.ButtonWidth, this.encoderImageBuilder.ButtonHeight);
 
         return true;
     }
@@ -1063,7 +1063,7 @@ class TouchDeviceController
 
     public void DrawTouchButtonAdjustmentPage(BitmapRotation rotation)
     {
-        for (var i = 0; i < 2; i++)
+        for (var i = 0; i < EncoderCount; i++)
         {
             this.DrawEncoderTouchButton(rotation, i, false);
         }
