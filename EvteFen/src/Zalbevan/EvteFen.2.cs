@@ -51,7 +51,7 @@ namespace Zalbevan
         private readonly LogiEventTracer logiEventTracer;
         private readonly Service.LocalizationManager localizationManager;
         private readonly Service.EvteFenIdleTimer idleTimer;
-        private readonly Service.MacAccessibility macAccessiblity;
+        private readonly Service.MacAccessibility macAccessibility;
         private SleepRequest lastSleepRequest;
 
         public bool IsStarted { get; private set; }
@@ -122,7 +122,7 @@ namespace Zalbevan
 
         public Service.EvteFenIdleTimer IdleTimer => this.idleTimer;
 
-        public Service.MacAccessibility MacAccessibility => this.macAccessiblity;
+        public Service.MacAccessibility MacAccessibility => this.macAccessibility;
 
         private readonly DateTime ServiceStarted = DateTime.Now;
         private readonly Service.Devices.Zalbevan7Devices.Zalbevan7DeviceXlogCleaner zalbevan7cDeviceInternalLogFilesCleanup = new();
@@ -145,7 +145,7 @@ namespace Zalbevan
                 });
             }
 
-            TimeElapsed t = new TimeElapsed();
+            TimeElapsed constructorTimer = new TimeElapsed();
             this.logiEventTracer = new LogiEventTracer(Tracer.GetLogFileDirectory());
 
             Helpers.StartNewTask<bool>(Service.ServiceHelpers.WeAreInside);
@@ -211,8 +211,8 @@ namespace Zalbevan
             this.sleepStateTask = new BackgroundQueueEx<SleepRequest>(this.ProcessSleepRequest, "SleepStateQueue");
             this.eventSourceManager = new Service.EventSourceManager(this.NativeApi, this);
             this.idleTimer = new Service.EvteFenIdleTimer(this);
-            this.macAccessiblity = new Service.MacAccessibility(this.ConfigurationWindow);
-            Tracer.Trace($"The EvteFen constructor has finished in {t.TotalSeconds} seconds");
+            this.macAccessibility = new Service.MacAccessibility(this.ConfigurationWindow);
+            Tracer.Trace($"The EvteFen constructor has finished in {constructorTimer.TotalSeconds} seconds");
         }
 
         /// <summary>
@@ -704,11 +704,11 @@ namespace Zalbevan
 
             try
             {
-                using (var rkey = new Registry64(Registry64Hive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false))
+                using (var runKey = new Registry64(Registry64Hive.HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false))
                 {
-                    if (rkey.ValueExists("EvteFen"))
+                    if (runKey.ValueExists("EvteFen"))
                     {
-                        rkey.DeleteValue("EvteFen");
+                        runKey.DeleteValue("EvteFen");
                     }
                 }
             }
@@ -866,19 +866,19 @@ namespace Zalbevan
         /// that, a request equal to the previous one is ignored. This matters because the merge
         /// step can empty the queue, leaving the worker to see the same value again later.
         /// </summary>
-        private void ProcessSleepRequest(SleepRequest r)
+        private void ProcessSleepRequest(SleepRequest request)
         {
-            if (r == this.lastSleepRequest)
+            if (request == this.lastSleepRequest)
             {
                 return;
             }
 
-            this.lastSleepRequest = r;
+            this.lastSleepRequest = request;
 
             // The two paths use opposite orders. Sleep puts Zalbevan7DeviceManager down first, and
             // WakeUp2 brings it back last, after EvteFen2 and StateManager. Keep the two orders
             // mirrored when adding components.
-            if (r == SleepRequest.Sleep)
+            if (request == SleepRequest.Sleep)
             {
                 this.lastSleepRequest = SleepRequest.Sleep;
 
@@ -886,7 +886,7 @@ namespace Zalbevan
                 this.EvteFen2.GoToSleep();
                 this.StateManager.GoToSleep();
             }
-            else if (r == SleepRequest.WakeUp2)
+            else if (request == SleepRequest.WakeUp2)
             {
                 this.lastSleepRequest = SleepRequest.WakeUp2;
 
