@@ -42,9 +42,9 @@ internal sealed class ProfileReader : IDisposable
             // Read manifest and the start of the action array:
             if (!this.TryReadStartObject()                                                                                           // {
              || !this.TryReadProperty(StringResources.GetString(61403)) || !this.TryReadPropertyValue(JsonToken.String)             //      timestamp
-             || !this.TryReadProperty<String>(StringResources.GetString(61205), out var opName)                                     //      operation
-             || !ProfileClipboardFile.TryParseOperationName(opName, out var op)
-             || !this.TryReadProperty<String>(StringResources.GetString(60100), out var gName)                                     //      group name
+             || !this.TryReadProperty<String>(StringResources.GetString(61205), out var operationName)                              //      operation
+             || !ProfileClipboardFile.TryParseOperationName(operationName, out var operation)
+             || !this.TryReadProperty<String>(StringResources.GetString(60100), out var groupName)                                 //      group name
              || !this.TryReadProperty<ApplicationProfileInfo>(StringResources.GetString(61391), out var info)                      //      profile info
              || !this.TryReadProperty(StringResources.GetString(61155))                                                            //      actions
              || !this.TryReadStartArray())                                                                                         //      [
@@ -56,8 +56,8 @@ internal sealed class ProfileReader : IDisposable
                 return false;
             }
 
-            this.Operation = op;
-            this.GroupName = gName;
+            this.Operation = operation;
+            this.GroupName = groupName;
             this.ProfileInfo = info;
             return true;
         }
