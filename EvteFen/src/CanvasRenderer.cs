@@ -129,18 +129,18 @@ internal sealed class CanvasRenderer : System.IDisposable
             }
 
             // The right edge is inclusive, so a tile at x 10 with width 4 ends at column 13.
-            var tempX = imageX + canvasImage.Area.Location.Width - 1;
+            var lastX = imageX + canvasImage.Area.Location.Width - 1;
 
-            if (tempX > this.CanvasDrawingQueLastX)
+            if (lastX > this.CanvasDrawingQueLastX)
             {
-                this.CanvasDrawingQueLastX = tempX;
+                this.CanvasDrawingQueLastX = lastX;
             }
 
-            var tempY = imageY + canvasImage.Area.Location.Height - 1;
+            var lastY = imageY + canvasImage.Area.Location.Height - 1;
 
-            if (tempY > this.CanvasDrawingQueLastY)
+            if (lastY > this.CanvasDrawingQueLastY)
             {
-                this.CanvasDrawingQueLastY = tempY;
+                this.CanvasDrawingQueLastY = lastY;
             }
 
             this.DrawingBitmapBuilder.DrawImage(canvasImage.ImageBytes, imageX, imageY);
