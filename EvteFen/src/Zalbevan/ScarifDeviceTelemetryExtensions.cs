@@ -64,17 +64,17 @@ namespace Zalbevan
         {
             try
             {
-                var ev = scarifTelemetry.CreateDeviceInfoEvent(telemetryEventCategory, telemetryEventId, device);
+                var telemetryEvent = scarifTelemetry.CreateDeviceInfoEvent(telemetryEventCategory, telemetryEventId, device);
                 // ZalbevanLive and ZalbevanLiveS report "Black". Every other subtype reports
                 // "White".
-                ev.AddProperty("Scarif_DeviceColor", device.SubType == Zalbevan2DeviceSubType.ZalbevanLive || device.SubType == Zalbevan2DeviceSubType.ZalbevanLiveS ? "Black" : "White");
+                telemetryEvent.AddProperty("Scarif_DeviceColor", device.SubType == Zalbevan2DeviceSubType.ZalbevanLive || device.SubType == Zalbevan2DeviceSubType.ZalbevanLiveS ? "Black" : "White");
 
                 using var sha256 = SHA256.Create();
                 // The serial number is sent only as a SHA-256 hash. The 32 bytes become 64
                 // uppercase hex characters, for example {0x0A, 0xFF} gives "0A-FF", then "0AFF".
                 var hash = sha256.ComputeHash(device.SerialNumber);
-                ev.AddProperty("Scarif_DeviceSerialNumSha256", BitConverter.ToString(hash).Replace("-", ""));
-                return ev;
+                telemetryEvent.AddProperty("Scarif_DeviceSerialNumSha256", BitConverter.ToString(hash).Replace("-", ""));
+                return telemetryEvent;
             }
             catch (Exception ex)
             {
