@@ -1,5 +1,5 @@
-// The project's global usings: files of 003 name String/Int32, file and collection types without their usings,
-// and B's `Service.X` names (namespace EvteFen).
+// The project's global usings: its files name String/Int32, file and collection types without their usings,
+// and the root's `Service.X` names (namespace EvteFen).
 global using System;
 global using System.Collections.Generic;
 global using System.IO;
