@@ -43,34 +43,29 @@ internal static class ActionImages
             Customizations = iconCustomizations,
         };
 
-        BitmapImage? image;
         try
         {
             if (!ActionString.TryGetValidAction(action, out var parsedAction))
             {
                 Tracer.Warning($@"ActionString was not valid!, Format: {imageSize}, Action: '{action}'");
-                image = ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
-                return image;
+                return ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
             }
 
             if (parsedAction.IsNoAction())
             {
-                image = ActionImages.GetEmptyBitmap(imageSize, format);
-                return image;
+                return ActionImages.GetEmptyBitmap(imageSize, format);
             }
 
             if (!pluginManager.TryGetPlugin(parsedAction, out var plugin))
             {
                 Tracer.Warning($@"CreateActionImage() No Plugin found for action: '{action}'");
-                image = ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
-                return image;
+                return ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
             }
 
             if (!ActionExtensions.TryGetAction(pluginManager, parsedAction, out var pluginAction))
             {
                 Tracer.Warning($@"CreateActionImage() No Action found: '{action}'");
-                image = ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
-                return image;
+                return ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
             }
 
             // System plugins never get the broken or not-supported markings, whatever their
@@ -87,25 +82,24 @@ internal static class ActionImages
                 }
             }
 
-            var intermediates = new AdjustmentState();
-            intermediates.Adjustment = null;
+            var adjustmentState = new AdjustmentState();
+            adjustmentState.Adjustment = null;
 
             // Adjustment values are looked up only for non-command actions on unlocked requests. A
             // failed lookup is forced back to null so later code can treat null as "no
             // adjustment".
             if (!context.Flags.HasFlag(ActionImageBuilderFlags.Lock)
                 && !pluginAction.IsCommand
-                && !pluginManager.TryGetPluginAdjustmentValue(action, out intermediates.Adjustment))
+                && !pluginManager.TryGetPluginAdjustmentValue(action, out adjustmentState.Adjustment))
             {
-                intermediates.Adjustment = null;
+                adjustmentState.Adjustment = null;
             }
 
             // use icon template
 
             if (iconTemplate != null)
             {
-                image = ActionImages.CreateActionIconImage(iconTemplate, ref context, ref intermediates);
-                return image;
+                return ActionImages.CreateActionIconImage(iconTemplate, ref context, ref adjustmentState);
             }
 
             // default image
@@ -130,16 +124,14 @@ internal static class ActionImages
             // own template or image.
             if (parsedAction.ActionName == TextAction.ActionSymbol || parsedAction.ActionName == TextAction.ActionName)
             {
-                image = ActionImages.CreateImage(EmbeddedResources.ReadImage(SvgTextNames.Primary), ref context, ref intermediates);
-                return image;
+                return ActionImages.CreateImage(EmbeddedResources.ReadImage(SvgTextNames.Primary), ref context, ref adjustmentState);
             }
 
             // The order of fallbacks is: action template, then plugin image (optionally wrapped in
             // the plugin default template), then display name as text, then the unknown image.
             if (pluginManager.TryGetPluginActionIconTemplate(parsedAction, out iconTemplate))
             {
-                image = ActionImages.CreateActionIconImage(iconTemplate, ref context, ref intermediates);
-                return image;
+                return ActionImages.CreateActionIconImage(iconTemplate, ref context, ref adjustmentState);
             }
 
             // use image
@@ -149,25 +141,21 @@ internal static class ActionImages
 
             if (pluginManager.TryGetPluginActionImage(action, imageSize.ToPluginImageSize(), out var pluginActionImage))
             {
-                image = ActionImages.CreateActionImage(pluginActionImage, displayName, pluginIconTemplate, ref context, ref intermediates);
-                return image;
+                return ActionImages.CreateActionImage(pluginActionImage, displayName, pluginIconTemplate, ref context, ref adjustmentState);
             }
 
             if (!String.IsNullOrEmpty(displayName))
             {
-                image = ActionImages.CreateTextImage(displayName, ref context, ref intermediates);
-                return image;
+                return ActionImages.CreateTextImage(displayName, ref context, ref adjustmentState);
             }
 
             Tracer.Warning($@"CreateActionImage() No Action Image Found: Format: {imageSize}, Action: '{action}'");
-            image = ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
-            return image;
+            return ActionImages.GetUnknownBitmap(imageSize, context.Flags, format);
         }
         catch (Exception ex)
         {
             Tracer.Error(ex, $@"CreateActionImage() Exception: '{action}'");
-            image = ActionImages.GetEmptyBitmap(imageSize, format);
-            return image;
+            return ActionImages.GetEmptyBitmap(imageSize, format);
         }
     }
 
@@ -311,13 +299,13 @@ internal static class ActionImages
 
     // CreateActionImage
 
-    private static BitmapImage CreateImage(BitmapImage bitmapImage, ref ImageRequest context, ref AdjustmentState intermediates)
-        => ActionImages.CreateImage(bitmapImage, BitmapColor.Invalid, ref context, ref intermediates);
+    private static BitmapImage CreateImage(BitmapImage bitmapImage, ref ImageRequest context, ref AdjustmentState adjustmentState)
+        => ActionImages.CreateImage(bitmapImage, BitmapColor.Invalid, ref context, ref adjustmentState);
 
     private static BitmapImage CreateImage(BitmapImage bitmapImage,
                                            BitmapColor actionImagesBgColor,
                                            ref ImageRequest context,
-                                           ref AdjustmentState intermediates)
+                                           ref AdjustmentState adjustmentState)
     {
         // Animated images on custom view icons are returned as a plain copy of their bytes, so
         // rotation, colours, adjustment text and flags are not applied to them.
@@ -340,7 +328,7 @@ internal static class ActionImages
             actionImagesBgColor = GetBackgroundColor(ref context);
         }
 
-        return Zalbevan.ActionImageBuilder.GetBitmapImage(bitmapImage, context.ActionName, intermediates.Adjustment?.GetValueString(),
+        return Zalbevan.ActionImageBuilder.GetBitmapImage(bitmapImage, context.ActionName, adjustmentState.Adjustment?.GetValueString(),
             context.ImageSize.ToPluginImageSize(), context.Rotation, GetForegroundColor(ref context), actionImagesBgColor,
             context.Flags, context.Format)
             .ToImage();
@@ -348,12 +336,12 @@ internal static class ActionImages
 
     private static BitmapImage CreateActionIconImage(ActionIcon iconTemplate,
                                                      ref ImageRequest context,
-                                                     ref AdjustmentState intermediates)
+                                                     ref AdjustmentState adjustmentState)
     {
         // Mutates the caller's context by ref, so the AdjustWheel flag also reaches CreateImage
         // and the final bitmap builder. The idle view never shows the wheel, even when an
         // adjustment value exists.
-        if (!context.Flags.HasFlag(ActionImageBuilderFlags.IdleViewIcon) && intermediates.Adjustment is not null)
+        if (!context.Flags.HasFlag(ActionImageBuilderFlags.IdleViewIcon) && adjustmentState.Adjustment is not null)
         {
             context.Flags |= ActionImageBuilderFlags.AdjustWheel;
         }
@@ -371,14 +359,14 @@ internal static class ActionImages
         ActionExtensions.ApplyCustomizations(iconTemplate, context.Customizations);
 
         var bitmapImage = ActionIconBuilder.CreateImage(context.ImageSize.ToPluginImageSize(), iconTemplate, context.Flags);
-        return ActionImages.CreateImage(bitmapImage, iconTemplate.BackgroundColor, ref context, ref intermediates);
+        return ActionImages.CreateImage(bitmapImage, iconTemplate.BackgroundColor, ref context, ref adjustmentState);
     }
 
     private static BitmapImage CreateActionImage(BitmapImage pluginActionImage,
                                                  String? displayName,
                                                  ActionIcon? pluginIconTemplate,
                                                  ref ImageRequest context,
-                                                 ref AdjustmentState intermediates)
+                                                 ref AdjustmentState adjustmentState)
     {
         // When content is disabled, icon-only, drawn as a wheel, or there is no display name, the
         // raw plugin image is used as is. ForceIconTemplate overrides this and wraps the image in
@@ -390,7 +378,7 @@ internal static class ActionImages
         {
             if (!context.Flags.HasFlag(ActionImageBuilderFlags.ForceIconTemplate))
             {
-                return ActionImages.CreateImage(pluginActionImage, ref context, ref intermediates);
+                return ActionImages.CreateImage(pluginActionImage, ref context, ref adjustmentState);
             }
             pluginIconTemplate = ActionIcon.Create(ActionIconType.ImageAndText);
         }
@@ -414,14 +402,14 @@ internal static class ActionImages
         {
             pluginIconTemplate.BackgroundColor = new BitmapColor(actionBackgroundColor);
         }
-        return ActionImages.CreateActionIconImage(pluginIconTemplate, ref context, ref intermediates);
+        return ActionImages.CreateActionIconImage(pluginIconTemplate, ref context, ref adjustmentState);
     }
 
     private static BitmapImage CreateTextImage(String displayName,
                                                ref ImageRequest context,
-                                               ref AdjustmentState intermediates)
+                                               ref AdjustmentState adjustmentState)
         => Zalbevan.ActionImageBuilder.GetTextImage(
-            displayName, context.ActionName, intermediates.Adjustment?.GetValueString(),
+            displayName, context.ActionName, adjustmentState.Adjustment?.GetValueString(),
             context.ImageSize.ToPluginImageSize(), context.Rotation, GetForegroundTextBgColor(ref context),
             GetBackgroundColor(ref context), context.Flags, context.Format)
         .ToImage();
