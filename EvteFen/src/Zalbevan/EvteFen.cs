@@ -231,7 +231,7 @@ namespace Zalbevan
                 });
             }
 
-            TimeElapsed ctor_timer = new TimeElapsed();
+            TimeElapsed constructorTimer = new TimeElapsed();
 
             this.LogiEventTracer = new LogiEventTracer(Tracer.GetLogFileDirectory());
 
@@ -327,7 +327,7 @@ namespace Zalbevan
             // This needs ConfigurationWindow, so it must stay after that constructor call.
             this.MacAccessibility = new MacAccessibility(this.ConfigurationWindow);
 
-            Tracer.Trace($"EvteFen constructed in: {ctor_timer.TotalSeconds:G}s");
+            Tracer.Trace($"EvteFen constructed in: {constructorTimer.TotalSeconds:G}s");
         }
 
         /// <summary>
@@ -940,7 +940,7 @@ namespace Zalbevan
             this.SleepBackgroundQueue.EnqueueEx(SleepRequest.Wake, this.EnqueueSleepState);
         }
 
-        private Boolean EnqueueSleepState(List<SleepRequest> list, SleepRequest state)
+        private Boolean EnqueueSleepState(List<SleepRequest> stateQueue, SleepRequest state)
         {
             // Requests are rejected until Start has set IsStarted at its very end, so sleep, wake
             // or lock events that arrive during startup are dropped.
@@ -957,7 +957,7 @@ namespace Zalbevan
             // request is rejected here. An opposite request is added and then removed together
             // with the pending one, so Sleep followed by Wake leaves the list empty and nothing
             // runs.
-            if (list.Count > 0 && list[list.Count - 1] == state)
+            if (stateQueue.Count > 0 && stateQueue[stateQueue.Count - 1] == state)
             {
                 return false;
             }
@@ -965,13 +965,13 @@ namespace Zalbevan
             // After the check above, the new entry always differs from the one before it. Each
             // pass of the loop therefore removes a pair, and the loop ends with zero or one
             // entries.
-            list.Add(state);
-            while (list.Count > 1)
+            stateQueue.Add(state);
+            while (stateQueue.Count > 1)
             {
-                if (list[list.Count - 1] != list[list.Count - 2])
+                if (stateQueue[stateQueue.Count - 1] != stateQueue[stateQueue.Count - 2])
                 {
-                    list.RemoveAt(list.Count - 1);
-                    list.RemoveAt(list.Count - 1);
+                    stateQueue.RemoveAt(stateQueue.Count - 1);
+                    stateQueue.RemoveAt(stateQueue.Count - 1);
                 }
             }
             return true;
