@@ -74,7 +74,7 @@ class TouchDeviceController
         this.hasWheel = SupportedDevices.HasWheels(this.device.Type);
         this.hasLeds = SupportedDevices.HasLeds(this.device.Type);
 
-        this.drawTask = new BackgroundTask((Action)this.DoDraw, nameof(TouchDeviceController));
+        this.drawTask = new BackgroundTask(this.DoDraw, nameof(TouchDeviceController));
 
         this.touchImageBuilder = new ImageBuilder(this.device.Type.GetTouchDisplayType(), this.device.Type);
 
