@@ -111,7 +111,7 @@ internal class VirtualPluginDynamicAdjustment : PluginDynamicAdjustment
         foreach (var adjustment in adjustments)
         {
             // Adjustments for another operating system are skipped without a warning.
-            if (((Enum)adjustment.OperatingSystem).HasFlag(Helpers.GetOperatingSystem()))
+            if (adjustment.OperatingSystem.HasFlag(Helpers.GetOperatingSystem()))
             {
                 // First try to find both positive and negative shortcuts.
                 if (adjustment.TryGetAnyShortcuts(

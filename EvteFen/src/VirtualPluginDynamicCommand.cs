@@ -38,7 +38,7 @@ internal class VirtualPluginDynamicCommand : PluginDynamicCommand
         {
             // Commands for another operating system are skipped silently, while commands without
             // shortcuts are logged.
-            if (((Enum)command.OperatingSystem).HasFlag(Helpers.GetOperatingSystem()))
+            if (command.OperatingSystem.HasFlag(Helpers.GetOperatingSystem()))
             {
                 if (command.TryGetAnyShortcuts(virtualPluginShortcutSelector, out var keyboardKeys))
                 {
