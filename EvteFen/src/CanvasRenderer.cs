@@ -100,7 +100,7 @@ internal sealed class CanvasRenderer : System.IDisposable
         this.DrawingQueue.Enqueue(new DrawBatch(area, image));
     }
 
-    private void ProcessQueueItem(DrawBatch drawingArea)
+    private void ProcessQueueItem(DrawBatch batch)
     {
         // Bounds start over only when every earlier output has been taken; otherwise the new
         // region is merged with what is still waiting.
@@ -108,12 +108,12 @@ internal sealed class CanvasRenderer : System.IDisposable
         {
             Reset();
         }
-        if (drawingArea.Images.Count == 0)
+        if (batch.Images.Count == 0)
         {
             return;
         }
 
-        foreach (var canvasImage in drawingArea.Images)
+        foreach (var canvasImage in batch.Images)
         {
             var imageX = canvasImage.Area.Location.X;
             var imageY = canvasImage.Area.Location.Y;
