@@ -33,13 +33,13 @@ namespace Zalbevan
         /// </summary>
         public static IReadOnlyList<PluginMultistateDynamicCommandState> GetStates(this PluginAction pluginAction)
         {
-            if (pluginAction is PluginMultistateDynamicCommand distinctState)
+            if (pluginAction is PluginMultistateDynamicCommand multistateDynamicCommand)
             {
-                return distinctState.States;
+                return multistateDynamicCommand.States;
             }
-            if (pluginAction is MultistateActionEditorCommand sharedState)
+            if (pluginAction is MultistateActionEditorCommand multistateActionEditorCommand)
             {
-                return sharedState.States;
+                return multistateActionEditorCommand.States;
             }
             return null;
         }
