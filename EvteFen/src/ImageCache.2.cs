@@ -53,10 +53,10 @@ internal class ImageCache
         var key = this.GetKey(actionIdentifier, size);
         lock (this.imageInfoMap)
         {
-            if (this.imageInfoMap.TryGetValueSafe(key, out var colors))
+            if (this.imageInfoMap.TryGetValueSafe(key, out var imageBytes))
             {
                 // A fresh bitmap is built from the stored bytes on each lookup.
-                image = BitmapImage.FromArray(colors);
+                image = BitmapImage.FromArray(imageBytes);
                 return true;
             }
 
