@@ -49,11 +49,11 @@ namespace Zalbevan
                 }
                 // The handler is rebuilt as the event's own delegate type from the same target and
                 // method, because the reflected add accessor rejects a delegate of any other type.
-                var genericDelegate = CreateHandlerDelegate<TEventArgs>(eventHandler, eventInfo.EventHandlerType);
-                eventInfo.GetAddMethod(true).Invoke(eventOwner, new[] { genericDelegate });
+                var handlerDelegate = CreateHandlerDelegate<TEventArgs>(eventHandler, eventInfo.EventHandlerType);
+                eventInfo.GetAddMethod(true).Invoke(eventOwner, new[] { handlerDelegate });
                 // Recorded only after the add succeeded, so the list holds only handlers that are
                 // attached.
-                this.subscriptions.Add(new EventSubscription(eventOwner, eventName, genericDelegate, tag));
+                this.subscriptions.Add(new EventSubscription(eventOwner, eventName, handlerDelegate, tag));
                 Tracer.Verbose($"HiddenEventSubscriber.Subscribe() {tag} complete.");
             }
             catch (Exception e)
