@@ -100,16 +100,16 @@ namespace Zalbevan
             try
             {
                 Directory.CreateDirectory(this.TelemetryDirectoryPath);
-                var array = new JArray();
+                var eventsArray = new JArray();
                 foreach (var telemetryEvent in events)
                 {
-                    array.Add(telemetryEvent.ToJson());
+                    eventsArray.Add(telemetryEvent.ToJson());
                 }
 
                 // Written under a temporary name first, so the sender never reads a half-written file.
                 var fileName = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}";
                 var temporaryPath = Path.Combine(this.TelemetryDirectoryPath, fileName + ".writing");
-                File.WriteAllText(temporaryPath, array.ToString());
+                File.WriteAllText(temporaryPath, eventsArray.ToString());
                 File.Move(temporaryPath, Path.Combine(this.TelemetryDirectoryPath, fileName + FILE_EXTENSION));
             }
             catch (Exception ex)
