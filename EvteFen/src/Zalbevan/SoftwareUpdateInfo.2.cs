@@ -47,6 +47,6 @@ namespace Zalbevan
         }
 
         public Boolean IsUpdateAvailable(String version) =>
-            SoftwareVersionComparer.CompareVersions(this.Version, version) == 0;
+            SoftwareVersionComparer.CompareVersions(this.Version, version) == VersionComparison.OlderVersionNewRelease;
     }
 }
