@@ -60,7 +60,7 @@ internal sealed class JsonProfileReader : IDisposable
 				|| this.TryReadProperty(CopyPasteTempFile.TimestampKey) == false
 				|| this.TryReadPropertyValue(JsonToken.String) == false
 				|| this.TryReadProperty<String>(CopyPasteTempFile.OperationKey, out var operationName) == false
-				|| CopyPasteTempFile.TryParseOperationName(operationName, out var action) == false
+				|| CopyPasteTempFile.TryParseOperationName(operationName, out var operation) == false
 				|| this.TryReadProperty<String>(CopyPasteTempFile.GroupNameKey, out var groupName) == false
 				|| this.TryReadProperty<ApplicationProfileInfo>(CopyPasteTempFile.ProfileInfoKey, out var profileInfo) == false
 				|| this.TryReadProperty(CopyPasteTempFile.ProfileActionsKey) == false
@@ -72,7 +72,7 @@ internal sealed class JsonProfileReader : IDisposable
 			}
 
 			// set
-			this.Operation = action;
+			this.Operation = operation;
 			this.GroupName = groupName;
 			this.ProfileInfo = profileInfo;
 
