@@ -125,13 +125,13 @@ internal class InstallationManager
     /// Sends "operator:path" and waits for one reply. Returns true whenever some reply or a
     /// disconnect arrives, even "failed" or "unknown"; false only on timeout.
     /// </summary>
-    private Boolean InstallOrUninstallPlugin(String @operator, String path)
+    private Boolean InstallOrUninstallPlugin(String operation, String path)
     {
         // Reset first so a reply left from an earlier command doesn't end this wait at once.
         this._responseWaitHandle.Reset();
 
         // A failed send still waits, so it ends in a timeout unless a disconnect signals.
-        if (this.SendMessage($"{@operator}:{path}") == false)
+        if (this.SendMessage($"{operation}:{path}") == false)
         {
             Tracer.Error("Failed to send message to Installer");
         }
