@@ -122,7 +122,7 @@ internal class InstallationManager
     public Boolean UninstallPlugin(String path) => this.InstallOrUninstallPlugin("uninstall", path);
 
     /// <summary>
-    /// Sends "operator:path" and waits for one reply. Returns true whenever some reply or a
+    /// Sends "operation:path" and waits for one reply. Returns true whenever some reply or a
     /// disconnect arrives, even "failed" or "unknown"; false only on timeout.
     /// </summary>
     private Boolean InstallOrUninstallPlugin(String operation, String path)
