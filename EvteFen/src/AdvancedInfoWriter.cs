@@ -35,7 +35,7 @@ internal sealed class AdvancedInfoWriter
 
         var advancedInfo = new AdvancedInfoWriter();
         advancedInfo.AdditionalPluginNames = pluginNames;
-        var filePath = Path.Combine(directoryPath, LibraryPackageMetadata.MetadataDirectoryName, "AdvancedInfo.json");
+        var filePath = Path.Combine(directoryPath, LibraryPackageMetadata.MetadataDirectoryName, AdvancedInfoWriter.FileName);
         return JsonHelpers.SerializeAnyObjectToFile(advancedInfo, filePath);
     }
 }
