@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 internal static class JsonHelper
 {
-    public static T DeserializeObject<T>(String str) => JsonConvert.DeserializeObject<T>(str, CamelCaseSettings.Instance);
+    public static T DeserializeObject<T>(String json) => JsonConvert.DeserializeObject<T>(json, CamelCaseSettings.Instance);
 
     /// <summary>
     /// Returns default(T) when the file can't be read. Invalid JSON still throws.
