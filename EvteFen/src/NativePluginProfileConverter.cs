@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Zalbevan;
 using EvteFen;
-using EvteFen;
 
 /// <summary>
 /// Points an application profile at the default native plugin of this platform and removes modes and actions that no longer apply.
