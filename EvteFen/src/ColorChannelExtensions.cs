@@ -5,11 +5,11 @@ using System;
 /// </summary>
 internal static class ColorChannelExtensions
 {
-    public static Byte GetA(this UInt32 a) => (Byte)((a >> 24) & 0xFF);
+    public static Byte GetA(this UInt32 argb) => (Byte)((argb >> 24) & 0xFF);
 
-    public static Byte GetR(this UInt32 a) => (Byte)((a >> 16) & 0xFF);
+    public static Byte GetR(this UInt32 argb) => (Byte)((argb >> 16) & 0xFF);
 
-    public static Byte GetG(this UInt32 a) => (Byte)((a >> 8) & 0xFF);
+    public static Byte GetG(this UInt32 argb) => (Byte)((argb >> 8) & 0xFF);
 
-    public static Byte GetB(this UInt32 a) => (Byte)(a  & 0xFF);
+    public static Byte GetB(this UInt32 argb) => (Byte)(argb  & 0xFF);
 }

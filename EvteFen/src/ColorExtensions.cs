@@ -5,11 +5,11 @@ using System;
 /// </summary>
 internal static class ColorExtensions
 {
-    public static Byte GetA(this UInt32 c) => (Byte)(c >> 24 & 0xFF);
+    public static Byte GetA(this UInt32 argb) => (Byte)(argb >> 24 & 0xFF);
 
-    public static Byte GetR(this UInt32 c) => (Byte)(c >> 16 & 0xFF);
+    public static Byte GetR(this UInt32 argb) => (Byte)(argb >> 16 & 0xFF);
 
-    public static Byte GetG(this UInt32 c) => (Byte)(c >> 8 & 0xFF);
+    public static Byte GetG(this UInt32 argb) => (Byte)(argb >> 8 & 0xFF);
 
-    public static Byte GetB(this UInt32 c) => (Byte)(c >> 0 & 0xFF);
+    public static Byte GetB(this UInt32 argb) => (Byte)(argb >> 0 & 0xFF);
 }
