@@ -19,7 +19,7 @@ internal sealed class MultiIconRendererSession : IDisposable
     public String BinaryServerName { get; }
     public BitmapImageFormat BitmapFormat { get; }
 
-    private readonly BinaryChannelClient _binaryServer = new BinaryChannelClient();
+    private readonly BinaryChannelClient _binaryClient = new BinaryChannelClient();
 
     public event EventHandler<MultiIconRendererSessionStoppedEventArgs>? SessionStopped;
 
@@ -58,10 +58,10 @@ internal sealed class MultiIconRendererSession : IDisposable
         }
 
         // If connecting fails, the stopped flag is set back, so a later Start can try again.
-        if (!this._binaryServer.Connect(this.BinaryServerName))
+        if (!this._binaryClient.Connect(this.BinaryServerName))
         {
             Tracer.Error("Failed to connect to Binary Client " + this.BinaryServerName);
-            this._binaryServer.Disconnect();
+            this._binaryClient.Disconnect();
             lock (_threadSynchronization)
             {
                 this._sessionStopped = true;
@@ -74,7 +74,7 @@ internal sealed class MultiIconRendererSession : IDisposable
         // Image-change notifications are attached only after the queue is running so enqueued
         // items are processed.
         this._pluginManager.PluginActionImageChanged += OnPluginActionImageChanged;
-        this._binaryServer.Disconnected += OnBinaryClientDisconnected;
+        this._binaryClient.Disconnected += OnBinaryClientDisconnected;
 
         return true;
     }
@@ -96,7 +96,7 @@ internal sealed class MultiIconRendererSession : IDisposable
 
         // Handlers are detached before the queue stops so no new image-change work is enqueued
         // while it drains.
-        this._binaryServer.Disconnected -= OnBinaryClientDisconnected;
+        this._binaryClient.Disconnected -= OnBinaryClientDisconnected;
         this._pluginManager.PluginActionImageChanged -= OnPluginActionImageChanged;
 
         this._actionIconsQueue.Stop();
@@ -115,7 +115,7 @@ internal sealed class MultiIconRendererSession : IDisposable
         // because the flag check above returns early on a second Stop.
         this.SessionStopped?.Invoke(this, new MultiIconRendererSessionStoppedEventArgs(this.SessionId, this.ClientType));
 
-        this._binaryServer.Disconnect();
+        this._binaryClient.Disconnect();
 
         return true;
     }
@@ -246,7 +246,7 @@ internal sealed class MultiIconRendererSession : IDisposable
                 writer.Write(imageData);
             }
 
-            if (!this._binaryServer.SendMessage(ActionIconChangedMessageId, sendData))
+            if (!this._binaryClient.SendMessage(ActionIconChangedMessageId, sendData))
             {
                 Tracer.Warning($"Session {this.SessionId} Failed to send active icon for action {item.ActionId}");
             }
@@ -258,7 +258,7 @@ internal sealed class MultiIconRendererSession : IDisposable
             // Payload is only the 4-byte action id, in the machine's native byte order from
             // BitConverter.
             BitConverter.GetBytes(actionId).CopyTo(sendData, 0);
-            if (!this._binaryServer.SendMessage(ActionIconClearedMessageId, sendData))
+            if (!this._binaryClient.SendMessage(ActionIconClearedMessageId, sendData))
             {
                 Tracer.Warning($"Session {this.SessionId} Failed to send cleared action {actionId}");
             }
