@@ -80,7 +80,7 @@ internal sealed class CanvasRenderQueue : IDisposable
 
     private void Enqueue(CanvasArea canvasArea, Byte[] bytes) => this._backgroundQueue.Enqueue(new ImageBatch(canvasArea, bytes));
 
-    private void ProcessQueue(ImageBatch item)
+    private void ProcessQueue(ImageBatch batch)
     {
         // The changed region starts fresh only after consumers have drained every earlier image.
         // Until then it keeps growing to cover all regions since the last drain.
@@ -90,12 +90,12 @@ internal sealed class CanvasRenderQueue : IDisposable
         }
 
         // An empty batch produces nothing and does not run the completion callback.
-        if (item.Images.Count == 0)
+        if (batch.Images.Count == 0)
         {
             return;
         }
 
-        foreach (var drawnImage in item.Images)
+        foreach (var drawnImage in batch.Images)
         {
             var drawnImageLeft = drawnImage.Area.Location.X;
             var drawnImageTop = drawnImage.Area.Location.Y;
