@@ -323,9 +323,8 @@ class SupportedApplicationLoader
             var copiedCount = 0;
             foreach (var fileInfo in files)
             {
-                string destinationFilePath;
                 // Overwrite is on, so later runs replace earlier backup copies.
-                if (IoHelpers.CopyFile(fileInfo.FullName, destinationFilePath = Path.Combine(backupDirectoryPath, fileInfo.Name),
+                if (IoHelpers.CopyFile(fileInfo.FullName, Path.Combine(backupDirectoryPath, fileInfo.Name),
                     true))
                 {
                     copiedCount++;
