@@ -100,7 +100,7 @@ internal sealed class CanvasRenderer : System.IDisposable
         this.DrawingQueue.Enqueue(new DrawBatch(area, image));
     }
 
-    private void ProcessQueueItem(DrawBatch drawingArea)
+    private void ProcessQueueItem(DrawBatch batch)
     {
         // Bounds start over only when every earlier output has been taken; otherwise the new
         // region is merged with what is still waiting.
@@ -108,12 +108,12 @@ internal sealed class CanvasRenderer : System.IDisposable
         {
             Reset();
         }
-        if (drawingArea.Images.Count == 0)
+        if (batch.Images.Count == 0)
         {
             return;
         }
 
-        foreach (var canvasImage in drawingArea.Images)
+        foreach (var canvasImage in batch.Images)
         {
             var imageX = canvasImage.Area.Location.X;
             var imageY = canvasImage.Area.Location.Y;
@@ -129,18 +129,18 @@ internal sealed class CanvasRenderer : System.IDisposable
             }
 
             // The right edge is inclusive, so a tile at x 10 with width 4 ends at column 13.
-            var tempX = imageX + canvasImage.Area.Location.Width - 1;
+            var lastX = imageX + canvasImage.Area.Location.Width - 1;
 
-            if (tempX > this.CanvasDrawingQueLastX)
+            if (lastX > this.CanvasDrawingQueLastX)
             {
-                this.CanvasDrawingQueLastX = tempX;
+                this.CanvasDrawingQueLastX = lastX;
             }
 
-            var tempY = imageY + canvasImage.Area.Location.Height - 1;
+            var lastY = imageY + canvasImage.Area.Location.Height - 1;
 
-            if (tempY > this.CanvasDrawingQueLastY)
+            if (lastY > this.CanvasDrawingQueLastY)
             {
-                this.CanvasDrawingQueLastY = tempY;
+                this.CanvasDrawingQueLastY = lastY;
             }
 
             this.DrawingBitmapBuilder.DrawImage(canvasImage.ImageBytes, imageX, imageY);
