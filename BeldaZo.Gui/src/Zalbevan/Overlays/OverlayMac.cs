@@ -36,7 +36,7 @@ namespace Zalbevan.Overlays
             // Center the overlay horizontally on the primary display
             var screenFrame = NSScreen.Screens[0].Frame;
             var scaleFactor = NSScreen.Screens[0].BackingScaleFactor;
-            return new SKPoint((Int32)(screenFrame.Width / 2) - (Int32)(this.Size.Width / 2 / scaleFactor), (Single)((Int32)(screenFrame.Height * Constants.OverlayMacPositionScalerHeight) - (Int32)(Constants.OverlayMacPositionScalerWidth * this.Size.Height / scaleFactor)));
+            return new SKPoint((Int32)(screenFrame.Width / 2) - (Int32)(this.Size.Width / 2 / scaleFactor), (Int32)(screenFrame.Height * Constants.OverlayMacPositionScalerHeight) - (Int32)(Constants.OverlayMacPositionScalerWidth * this.Size.Height / scaleFactor));
         }
 
         private void OnCanvasDraw(Object sender, SKPaintSurfaceEventArgs args)

@@ -83,7 +83,7 @@ namespace BeldaZo.Midi
 
             // The index is cast to a handle for GetDevice; if no device comes back, GetEndPoint
             // fails with "Device is null!".
-            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeIn, CoreMidi.Midi.GetDevice((IntPtr)inDeviceIndex), out this._endpointIn, out var error))
+            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeIn, CoreMidi.Midi.GetDevice(inDeviceIndex), out this._endpointIn, out var error))
             {
                 throw new Exception("Get endpointIn failed! " + error);
             }
@@ -97,7 +97,7 @@ namespace BeldaZo.Midi
                 throw new Exception("Create MidiPortOut failed! " + error);
             }
             // The output endpoint is only looked up, not connected; Send addresses it directly.
-            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeOut, CoreMidi.Midi.GetDevice((IntPtr)outDeviceIndex), out this._endpointOut, out error))
+            if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeOut, CoreMidi.Midi.GetDevice(outDeviceIndex), out this._endpointOut, out error))
             {
                 throw new Exception("Get endpointOut failed! " + error);
             }
@@ -243,9 +243,9 @@ namespace BeldaZo.Midi
                 return false;
             }
             error = "";
-            var entity = device.GetEntity((IntPtr)0);
-            var source = entity?.GetSource((IntPtr)0);
-            var destination = entity?.GetDestination((IntPtr)0);
+            var entity = device.GetEntity(0);
+            var source = entity?.GetSource(0);
+            var destination = entity?.GetDestination(0);
 
             switch (porttype)
             {
