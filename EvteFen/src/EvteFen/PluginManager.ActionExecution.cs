@@ -73,7 +73,7 @@ namespace EvteFen
             {
                 if (!this.TryRunCommand(actionString, null))
                 {
-                    plugin.EnqueueCommand(actionString, (ActionEditorActionParameters)null);
+                    plugin.EnqueueCommand(actionString, null);
                 }
             }
             else if (valueDiff == 0)
@@ -85,7 +85,7 @@ namespace EvteFen
             // Adjustments can be enqueued, or sometimes just immediately evaluated
             else if (!this.TryApplyAdjustment(actionString, null, valueDiff))
             {
-                plugin.EnqueueAdjustment(actionString, (ActionEditorActionParameters)null, valueDiff);
+                plugin.EnqueueAdjustment(actionString, null, valueDiff);
             }
 
             // This is reached on every path except an unresolved plugin or action, which returned

@@ -43,7 +43,7 @@ namespace EvteFen
                     current = eventHandler;
                     eventHandler = Interlocked.CompareExchange(ref this._finished, (EventHandler<UrlProtocolHandlerFinishedEventArgs>)Delegate.Combine(current, value), current);
                 }
-                while ((Object)eventHandler != (Object)current);
+                while (eventHandler != (Object)current);
             }
             remove
             {
@@ -54,7 +54,7 @@ namespace EvteFen
                     current = eventHandler;
                     eventHandler = Interlocked.CompareExchange(ref this._finished, (EventHandler<UrlProtocolHandlerFinishedEventArgs>)Delegate.Remove(current, value), current);
                 }
-                while ((Object)eventHandler != (Object)current);
+                while (eventHandler != (Object)current);
             }
         }
 

@@ -318,7 +318,7 @@ namespace EvteFen
             var deviceMcuId = request.GetDeviceMcuId();
             // The lookup result is cast with "as", so an unknown MCU id and a device of another
             // type both end in a null response rather than an error.
-            var zalbevan = this.evteFen.EvteFen2.DeviceManager.GetDeviceByMcuId(deviceMcuId) as Zalbevan2Device;
+            var zalbevan = this.evteFen.EvteFen2.DeviceManager.GetDeviceByMcuId(deviceMcuId);
             if (zalbevan is null)
             {
                 return null;

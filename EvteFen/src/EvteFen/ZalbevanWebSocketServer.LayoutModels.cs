@@ -163,7 +163,7 @@ namespace EvteFen
 
                 internal bool IsResetParameter(PluginActionParameter x)
                 {
-                    return ((PluginActionBase<PluginActionParameter>)x).HasReset;
+                    return x.HasReset;
                 }
 
                 internal ZalbevanWebSocketServer.ProfileActionModel CreateProfileActionModel4(
@@ -283,7 +283,7 @@ namespace EvteFen
 
                 internal bool IsDeviceSupported3(PluginAction x)
                 {
-                    return ((PluginActionBase<PluginAction>)x).IsDeviceSupported(this.TargetDeviceType);
+                    return x.IsDeviceSupported(this.TargetDeviceType);
                 }
 
                 internal ZalbevanWebSocketServer.Action2 CreateAction(PluginAction action, PluginActionParameter x)
@@ -295,7 +295,7 @@ namespace EvteFen
                     {
                         model = new ZalbevanWebSocketServer.MultiStateActionModel(this.OwnerPlugin.Name, action, x);
                     }
-                    else if (((PluginActionBase<PluginAction>)action).IsCommand)
+                    else if (action.IsCommand)
                     {
                         model = new ZalbevanWebSocketServer.CommandActionModel(this.OwnerPlugin.Name, action, x);
                     }

@@ -345,7 +345,7 @@ namespace EvteFen
                 this.applicationProfile = profile;
                 // profileInfo is set only in this constructor. On the plugin-filtered path
                 // ProfileInfo stays null.
-                this.profileInfo = new ApplicationProfileInfo((ApplicationProfileInfo)profile, application);
+                this.profileInfo = new ApplicationProfileInfo(profile, application);
 
                 // We add all actions (from plugins and extensions) that are supported for the current device type
                 var genericPlugin = this.evteFen.PluginManager.GetGenericPlugin();

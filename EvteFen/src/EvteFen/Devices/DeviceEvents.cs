@@ -285,7 +285,7 @@ namespace EvteFen.Devices
 		/// and Data[low]=0x2C give 0x012C = 300. An index outside Data throws
 		/// IndexOutOfRangeException.
 		/// </summary>
-		public Int32 GetInt(Int32 highByte, Int32 lowByte) => (Int32)this.Data[highByte] << 8 | this.Data[lowByte];
+		public Int32 GetInt(Int32 highByte, Int32 lowByte) => this.Data[highByte] << 8 | this.Data[lowByte];
 	}
 
 	public class DeviceTouchEventArgs : DeviceControlEventArgs

@@ -324,7 +324,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
         {
             // The bit index is masked to 0-31, so an index of 32 selects bit 0.
             var mask = 1 << (bitIndex & 31);
-            return ((Int64)value & mask) > 0;
+            return (value & mask) > 0;
         }
 
         Tracer.Warning("Failed to get configuration register bit");

@@ -372,7 +372,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 (byte)((dy >> 0x08) & 0xff)
             };
 
-            this.Send((byte)opcode, payload);
+            this.Send(opcode, payload);
         }
 
         public void SendKeyboardEvent(byte modifiers, byte key1, byte key2, byte key3)
@@ -385,13 +385,13 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 key2,
                 key3
             };
-            this.Send((byte)opcode, payload);
+            this.Send(opcode, payload);
         }
 
         public byte[] ReadProductionData()
         {
             const int opcode = 0xBF;
-            var result = this.SendAndReceive((byte)opcode, Array.Empty<byte>());
+            var result = this.SendAndReceive(opcode, Array.Empty<byte>());
             // A valid reply is exactly 260 bytes. The first 4 are skipped and the remaining 256
             // are returned.
             if (result is null || result.Length != 0x104)
@@ -418,7 +418,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             data[3] = (byte)(length & 0xff);
 
             //Magic header
-            var header = (int)0x1000101;
+            var header = 0x1000101;
             data[4] = (byte)((header >> 0x18) & 0xff);
             data[5] = (byte)((header >> 0x10) & 0xff);
             data[6] = (byte)((header >> 0x08) & 0xff);
@@ -428,7 +428,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             try
             {
-                var result = this.SendAndReceive((byte)opcode, data);
+                var result = this.SendAndReceive(opcode, data);
                 // Success needs a 4-byte reply whose byte 3 is 1.
                 return result?.Length == 4 && result[0x03] == 0x01;
             }
@@ -446,7 +446,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             data[0] = option;
             try
             {
-                var result = this.SendAndReceive((byte)opcode, data);
+                var result = this.SendAndReceive(opcode, data);
                 // Success needs a 7-byte reply with bytes 3 to 6 all equal to 1.
                 if (result is null || result.Length != 7)
                 {
@@ -500,7 +500,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
             data[0] = 0x01;
             try
             {
-                var result = this.SendAndReceive((byte)opcode, data);
+                var result = this.SendAndReceive(opcode, data);
                 // Success depends only on the reply being 4 bytes long.
                 return (4 == result?.Length);
             }
@@ -525,7 +525,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 const int opcode = 0x71;
                 var data = new byte[1];
                 data[0] = wheelSensitivity;
-                var response= this.SendAndReceive((byte)opcode, data);
+                var response= this.SendAndReceive(opcode, data);
                 return response[0x03];
             }
             catch (Exception e)

@@ -338,7 +338,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // snapshot the loop runs again.
                 current = Interlocked.CompareExchange(ref field, combined, previous);
             }
-            while ((Object)current != (Object)previous);
+            while (current != (Object)previous);
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 var remaining = (T)Delegate.Remove(previous, value);
                 current = Interlocked.CompareExchange(ref field, remaining, previous);
             }
-            while ((Object)current != (Object)previous);
+            while (current != (Object)previous);
         }
     }
 }

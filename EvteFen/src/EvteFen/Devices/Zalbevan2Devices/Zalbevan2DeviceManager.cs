@@ -321,7 +321,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 var curTime = DateTime.Now;
                 var connectTime = (curTime.Ticks - device.DeviceDetectedTicks) / TimeSpan.TicksPerMillisecond;
                 ServiceTelemetrySender.DeviceConnect(device, connectTime);
-                Tracer.Warning($"EvteFenBase.OnDiscoveryEvent(): Device was connected in {(float)connectTime / 1000.0F:0.00} sec");
+                Tracer.Warning($"EvteFenBase.OnDiscoveryEvent(): Device was connected in {connectTime / 1000.0F:0.00} sec");
             }
             else {
                 // The entry is removed before disconnecting, so the timer cannot reconnect the
