@@ -54,7 +54,7 @@ internal class WebExtensionMessageHandler : EvteFenMessageHandler
 
     private void UrlChanged(ZalbevanMessageRequest message)
     {
-        var url = message.GetRequiredParameterString(WebExtensionMessageParameterNames.ParameterNameWindowId);
+        var url = message.GetRequiredParameterString(WebExtensionMessageParameterNames.ParameterNamePageUrl);
         var title = message.GetRequiredParameterString(WebExtensionMessageParameterNames.ParameterNameTitle);
 
         _webExtensionManager.RaiseUrlChangedEvent(new(url, title));

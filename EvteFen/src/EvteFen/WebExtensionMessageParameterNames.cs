@@ -8,7 +8,7 @@ namespace EvteFen
     /// </summary>
     public static class WebExtensionMessageParameterNames
     {
-        public const String ParameterNameWindowId = "pageUrl";
+        public const String ParameterNamePageUrl = "pageUrl";
 
         public const String ParameterNameTitle = "pageTitle";
 
