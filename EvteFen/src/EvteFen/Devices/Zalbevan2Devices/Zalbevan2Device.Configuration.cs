@@ -292,7 +292,7 @@ public partial class Zalbevan2Device : DeviceInfo, IDisposable
 
     public Zalbevan2DeviceRgbSender CreateRgbSender()
     {
-        // Single mode follows the disposed state.
+        // Single mode follows the legacy API flag.
         return this.CreateRgbSender(this.isLegacyApi);
     }
 
