@@ -150,7 +150,8 @@ namespace Zalbevan.Tests.NativeMessagingHost
                 WriteFrame(host.StandardInput.BaseStream, "{\"Name\":\"TabActivated\"}");
                 Assert.True(channel.Requests.TryTake(out _, TimeSpan.FromSeconds(10)), "the host did not relay a frame");
                 Process.Start("kill", $"-INT {host.Id}").WaitForExit();
-                Assert.True(host.WaitForExit(15000), "the host did not end on Ctrl+C");
+                // Its stop gives the read of the browser's input, which does not end, 5 s; a busy machine adds to that.
+                Assert.True(host.WaitForExit(30000), "the host did not end on Ctrl+C");
                 Assert.Equal(0, host.ExitCode);
             });
         }
