@@ -194,7 +194,7 @@ namespace EvteFen
 			return true;
 		}
 
-		// ResetExtendedDeviceSettings: as the left-out edition ConfigurationWindowMessageHandler.3.cs has it.
+		// ResetExtendedDeviceSettings: as the left-out edition ConfigurationWindowMessageHandler.StartStopAndDeviceSettings.cs has it.
 		[WebSocketServerMethod]
 		private object ResetExtendedDeviceSettings(WebSocketRequest request)
 		{
@@ -223,7 +223,7 @@ namespace EvteFen
 			return evteFen.LocalizationManager.SetCurrentLanguage(language);
 		}
 
-		// Get/SetCurrentPluginLanguage: as the left-out edition ConfigurationWindowMessageHandler.11.2.cs has them.
+		// Get/SetCurrentPluginLanguage: as the left-out edition ConfigurationWindowMessageHandler.Settings.2.cs has them.
 		[WebSocketServerMethod]
 		private object GetCurrentPluginLanguage(WebSocketRequest request)
 		{

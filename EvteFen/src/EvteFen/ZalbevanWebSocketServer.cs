@@ -402,7 +402,7 @@ namespace EvteFen
             return this.evteFen.ProfileManager.SetDefaultApplicationProfile(deviceType, applicationName, profileName);
         }
 
-        // Get/SetFollowActiveApplicationMode: as the left-out edition ConfigurationWindowMessageHandler.22.cs has them.
+        // Get/SetFollowActiveApplicationMode: as the left-out edition ConfigurationWindowMessageHandler.2.cs has them.
         [WebSocketServerMethod]
         private Object GetFollowActiveApplicationMode(WebSocketRequest request)
         {
@@ -424,7 +424,7 @@ namespace EvteFen
             return false;
         }
 
-        // ResetDeviceApplicationProfiles: as the left-out edition ConfigurationWindowMessageHandler.9.cs has it.
+        // ResetDeviceApplicationProfiles: as the left-out edition ConfigurationWindowMessageHandler.ProfileData.cs has it.
         [WebSocketServerMethod]
         private Object ResetDeviceApplicationProfiles(WebSocketRequest request)
         {

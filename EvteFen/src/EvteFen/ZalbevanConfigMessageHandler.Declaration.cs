@@ -1,6 +1,0 @@
-namespace EvteFen
-{
-    public partial class ZalbevanConfigMessageHandler : EvteFenMessageHandler
-    {
-    }
-}
