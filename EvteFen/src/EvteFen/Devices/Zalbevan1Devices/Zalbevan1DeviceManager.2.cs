@@ -4,7 +4,6 @@ namespace EvteFen.Devices.Zalbevan1Devices
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
-    using EvteFen = global::Zalbevan.EvteFen;
 
     /// <summary>
     /// Tracks connected panels by device id, ignoring case, and re-raises each panel's button,
