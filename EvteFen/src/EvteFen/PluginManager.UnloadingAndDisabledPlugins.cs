@@ -5,7 +5,7 @@ namespace EvteFen
     using System.Linq;
 
     /// <summary>
-    /// The plugin manager's members that its callers (root B, the installer, URL and websocket
+    /// The plugin manager's members that its callers (the service's composition root, the installer, URL and websocket
     /// handlers, the other slices) use and that this copy of the manager lacks: the remote plugin
     /// endpoint, unloading by name, virtual plugin contexts and the disabled-plugin operations,
     /// written over this copy's collections (disabled plugins are kept among the plugins).
