@@ -241,7 +241,7 @@ namespace EvteFen
             return false;
         }
 
-        private void CategorizePlugins(Boolean logIsEnabled, List<String> pendingNames, List<String> validNames, List<String> unsafeNames, List<String> disabledNames)
+        private void CategorizePlugins(Boolean logIsEnabled, List<String> errorNames, List<String> failedVerificationNames, List<String> unsafeNames, List<String> disabledNames)
         {
             // The header count comes from pluginsByName, while the listing walks PluginContexts.
             var numberDisableAndEnabled = this.pluginsByName.Count(p => p.Value.IsEnabled == logIsEnabled);
@@ -267,10 +267,10 @@ namespace EvteFen
                 switch (disableReason)
                 {
                     case DisabledPluginReason.FailedVerification:
-                        validNames.Add(loadedPlugin.Info.DisplayName);
+                        failedVerificationNames.Add(loadedPlugin.Info.DisplayName);
                         break;
                     case DisabledPluginReason.Error:
-                        pendingNames.Add(loadedPlugin.Info.DisplayName);
+                        errorNames.Add(loadedPlugin.Info.DisplayName);
                         break;
                     case DisabledPluginReason.Unsafe:
                         unsafeNames.Add(loadedPlugin.Info.DisplayName);
