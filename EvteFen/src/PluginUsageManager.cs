@@ -10,11 +10,11 @@ internal class PluginUsageManager : EvteFenManagerBase
     private DateTime lastStartStopEventCreatedDate;
     private bool firstActionExecutedSinceStart;
 
-    private readonly ConcurrentDictionaryNoCase<int> actionExecutionDurations = new ConcurrentDictionaryNoCase<int>();
+    private readonly ConcurrentDictionaryNoCase<int> actionExecutionCounts = new ConcurrentDictionaryNoCase<int>();
 
     private readonly ConcurrentDictionaryNoCase<int> actionLastExecuteTime = new ConcurrentDictionaryNoCase<int>();
 
-    private readonly ConcurrentDictionaryNoCase<int> actionExecutionCounters = new ConcurrentDictionaryNoCase<int>();
+    private readonly ConcurrentDictionaryNoCase<int> actionExecutionMinutes = new ConcurrentDictionaryNoCase<int>();
 
     private readonly object refreshPluginUseLock = new object();
 
@@ -96,13 +96,13 @@ internal class PluginUsageManager : EvteFenManagerBase
             }
         }
 
-        // Only zero-duration calls add to actionExecutionDurations.
+        // Only zero-duration calls add to actionExecutionCounts.
         if (executionDuration == 0)
         {
-            var currentActionDuration = actionExecutionDurations.GetValueSafe(actionId, 0);
-            currentActionDuration += 1;
+            var currentActionCount = actionExecutionCounts.GetValueSafe(actionId, 0);
+            currentActionCount += 1;
 
-            actionExecutionDurations[actionId] = currentActionDuration;
+            actionExecutionCounts[actionId] = currentActionCount;
         }
 
         // Minute is below 64, so each minute of the day gets its own value, e.g. 13:45 gives
@@ -116,11 +116,11 @@ internal class PluginUsageManager : EvteFenManagerBase
         // Minute was changed.
         if (time != lastExecuteTime)
         {
-            var executionCounter = actionExecutionCounters.GetValueSafe(actionId, 0);
+            var executionMinutes = actionExecutionMinutes.GetValueSafe(actionId, 0);
 
-            // Increase execution counter.
-            executionCounter += 1;
-            actionExecutionCounters[actionId] = executionCounter;
+            // Count this minute.
+            executionMinutes += 1;
+            actionExecutionMinutes[actionId] = executionMinutes;
 
             // Save last execution's time information.
             actionLastExecuteTime[actionId] = time;
@@ -136,7 +136,7 @@ internal class PluginUsageManager : EvteFenManagerBase
         lock (this.refreshPluginUseLock)
         {
             // Chech if we have some data.
-            if (this.actionExecutionCounters.Count == 0)
+            if (this.actionExecutionMinutes.Count == 0)
             {
                 return;
             }
@@ -144,15 +144,15 @@ internal class PluginUsageManager : EvteFenManagerBase
             // Send events for each executed action.
             var currTime = this.lastStartStopEventCreatedDate.ToString("yyyyMMdd");
 
-            Tracer.Trace($"Adding plugin use events for {this.actionExecutionCounters.Count} actions of time {currTime}.");
+            Tracer.Trace($"Adding plugin use events for {this.actionExecutionMinutes.Count} actions of time {currTime}.");
 
-            foreach (var actionId in this.actionExecutionCounters.Keys)
+            foreach (var actionId in this.actionExecutionMinutes.Keys)
             {
                 try
                 {
                     var pluginVersion = this.EvteFen.PluginManager.TryGetPlugin(actionId, out var plugin) ? plugin.Info.Version.ToString() : null;
-                    var plugInsExecutionCount = this.actionExecutionDurations.GetValueSafe(actionId, 0);
-                    var plugInsExecutionDuration = this.actionExecutionCounters.GetValueSafe(actionId, 0);
+                    var plugInsExecutionCount = this.actionExecutionCounts.GetValueSafe(actionId, 0);
+                    var plugInsExecutionDuration = this.actionExecutionMinutes.GetValueSafe(actionId, 0);
 
                     Tracer.Trace($"Adding plugin use event, ActionId: {actionId}, Callings: {plugInsExecutionCount}" +
                                  $", Duration: {plugInsExecutionDuration}");
@@ -170,8 +170,8 @@ internal class PluginUsageManager : EvteFenManagerBase
             {
                 // The dictionaries are cleared only after every action was reported, and the date
                 // then moves on to the next collection day.
-                this.actionExecutionDurations.Clear();
-                this.actionExecutionCounters.Clear();
+                this.actionExecutionCounts.Clear();
+                this.actionExecutionMinutes.Clear();
                 this.actionLastExecuteTime.Clear();
 
                 this.lastStartStopEventCreatedDate = DateTime.Now.Date;
