@@ -8,7 +8,7 @@ using EvteFen;
 internal class PluginUsageManager : EvteFenManagerBase
 {
     private DateTime lastStartStopEventCreatedDate;
-    private bool firstActionExecutedSinceStart;
+    private bool isRefreshingPluginUseEvents;
 
     private readonly ConcurrentDictionaryNoCase<int> actionExecutionCounts = new ConcurrentDictionaryNoCase<int>();
 
@@ -68,12 +68,12 @@ internal class PluginUsageManager : EvteFenManagerBase
         var now = DateTime.Now;
 
         // Check if no refresh of plugin use events is running yet.
-        if (this.firstActionExecutedSinceStart == false)
+        if (this.isRefreshingPluginUseEvents == false)
         {
             // Check if 00:00 after service start.
             if (this.lastStartStopEventCreatedDate != now.Date)
             {
-                this.firstActionExecutedSinceStart = true;
+                this.isRefreshingPluginUseEvents = true;
 
                 // Run task in new thread to make execution of IncreaseActionCounter faster.
                 Helpers.StartNewTask(
@@ -89,7 +89,7 @@ internal class PluginUsageManager : EvteFenManagerBase
                         }
                         finally
                         {
-                            this.firstActionExecutedSinceStart = false;
+                            this.isRefreshingPluginUseEvents = false;
                         }
                     },
                     TaskCreationOptions.LongRunning);
