@@ -302,7 +302,7 @@ namespace EvteFen
 
             if (entryCount != pastedCount)
             {
-                throw new RequestException("Paste operation pastedCount mismatch", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
+                throw new RequestException("Paste operation count mismatch", ZalbevanErrorCodes.LDS_OPERATION_FAILED);
             }
 
             var pasteResult = new PasteResult();
