@@ -316,8 +316,7 @@ namespace EvteFen
         private object IsFirmwareUpdateAvailable(WebSocketRequest request)
         {
             var deviceMcuId = request.GetDeviceMcuId();
-            // The lookup result is cast with "as", so an unknown MCU id and a device of another
-            // type both end in a null response rather than an error.
+            // An unknown MCU id gives no device, which ends in a null response rather than an error.
             var zalbevan = this.evteFen.EvteFen2.DeviceManager.GetDeviceByMcuId(deviceMcuId);
             if (zalbevan is null)
             {

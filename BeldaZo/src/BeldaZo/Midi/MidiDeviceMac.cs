@@ -81,8 +81,7 @@ namespace BeldaZo.Midi
 
             this._portIn.MessageReceived += this.PortIn_MessageReceived;
 
-            // The index is cast to a handle for GetDevice; if no device comes back, GetEndPoint
-            // fails with "Device is null!".
+            // If GetDevice finds no device at the index, GetEndPoint fails with "Device is null!".
             if (!this.GetEndPoint(ZalbevanMidiDevicesMac.MidiPortType.kMidiPortTypeIn, CoreMidi.Midi.GetDevice(inDeviceIndex), out this._endpointIn, out var error))
             {
                 throw new Exception("Get endpointIn failed! " + error);
