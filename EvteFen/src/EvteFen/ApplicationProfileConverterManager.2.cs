@@ -240,10 +240,10 @@ namespace EvteFen
         {
             var convertedCount = 0;
             var addCount = 0;
-            this.ForEachProfile((applicationInfo, guidDirectoryPath) =>
+            this.ForEachProfile((applicationInfo, profileDirectoryPath) =>
             {
                 addCount++;
-                if (this.ConvertProfile(applicationInfo, guidDirectoryPath, false))
+                if (this.ConvertProfile(applicationInfo, profileDirectoryPath, false))
                 {
                     convertedCount++;
                 }
