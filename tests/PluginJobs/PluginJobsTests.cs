@@ -117,6 +117,17 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void PluginActionList_GivesThePluginsCommandsAsCommandsAndItsAdjustmentsAsActions()
+        {
+            using var pluginManagement = new Cloud.CloudServiceTests.ChannelMessages(ServiceStrings.PluginManagementChannelName);
+            var sequenceNumber = pluginManagement.Send("GetActions", new[] { "DefaultMac" });
+            var list = (JObject)pluginManagement.Take(message => message.SequenceNumber == sequenceNumber, "the action list").Data;
+            Assert.Contains("DefaultMac___playpause", list["commands"].Select(item => (String)item["Name"]));
+            Assert.Contains("DefaultMac___volume", list["actions"].Select(item => (String)item["Name"]));
+            Assert.DoesNotContain("DefaultMac___playpause", list["actions"].Select(item => (String)item["Name"]));
+        }
+
+        [Fact]
         public void PluginOfOneDeviceType_IsOfferedAsAnAdditionalPluginForThatTypeOnly()
         {
             this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsCtOnly", moreYaml: "supportedDevices:\n  - ZalbevanCt\n"), "ZbJobsCtOnly");

@@ -151,8 +151,8 @@ namespace EvteFen
                     }
 
                     var actionsList = action.IsCommand
-                        ? actionsToAdd
-                        : commandsToAdd;
+                        ? commandsToAdd
+                        : actionsToAdd;
 
                     if (!action.HasParameter)
                     {
@@ -163,12 +163,12 @@ namespace EvteFen
                     var dynamicActions = action.Name;
 
                     // A reset action lists its adjustment's parameter values rather than its own,
-                    // and always goes into actionsToAdd.
+                    // and always goes into commandsToAdd.
                     if (action.IsResetAction())
                     {
                         dynamicActions = action.GetAdjustmentNameOfResetCommand();
 
-                        actionsList = actionsToAdd;
+                        actionsList = commandsToAdd;
                     }
 
                     // Parameter values are looked up in dynamic commands, then in dynamic
