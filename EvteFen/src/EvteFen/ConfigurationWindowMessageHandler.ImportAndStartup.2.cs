@@ -17,8 +17,8 @@ namespace EvteFen
         {
             this.ChannelName = "configuration";
             this.nativeMethods = NativeApi.GetNativeMethods();
-            // The embedded settings file is stored as base64 text, not as raw bytes.
-            this.basePath = EmbeddedResources.ReadBinaryFile("ZalbevanSettings.json").ToBase64String();
+            // The embedded empty image is stored as base64 text, not as raw bytes.
+            this.basePath = EmbeddedResources.ReadBinaryFile("transparent.png").ToBase64String();
         }
 
         #region Message Handling

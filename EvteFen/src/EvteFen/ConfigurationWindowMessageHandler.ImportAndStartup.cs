@@ -23,7 +23,7 @@ namespace EvteFen
             this.ChannelName = Constants.ConfigurationWindowChannelName;
 #pragma warning restore ZALBEVAN001
             this.nativeMethods = NativeApi.GetNativeMethods();
-            this.FallbackImageBase64 = EmbeddedResources.ReadBinaryFile(ResourceFiles.WinStoreApplicationListJson).ToBase64String();
+            this.FallbackImageBase64 = EmbeddedResources.ReadBinaryFile("transparent.png").ToBase64String();
         }
 
         /// <summary>

@@ -432,9 +432,9 @@ namespace EvteFen
             this.evteFen = service;
             this.nativeMethods = this.nativeApi.GetNativeMethods();
 
-            // The certificate is read and base64-encoded once at construction, so every later use
+            // The empty image is read and base64-encoded once at construction, so every later use
             // works on the same in-memory copy.
-            this.embeddedResourceBase64 = EmbeddedResources.ReadBinaryFile("localhost.pfx").ToBase64String();
+            this.embeddedResourceBase64 = EmbeddedResources.ReadBinaryFile("transparent.png").ToBase64String();
         }
 
         internal void Start()
