@@ -285,6 +285,7 @@ namespace EvteFen
             if (type == "all")
             {
                 applicationList.AddRange(this.nativeMethods.GetInstalledApplications());
+                applicationList.AddRange(this.nativeMethods.GetRunningApplications());
             }
             else if (type == "running")
             {
@@ -293,7 +294,6 @@ namespace EvteFen
             else if (type == "installed")
             {
                 applicationList.AddRange(this.nativeMethods.GetInstalledApplications());
-                applicationList.AddRange(this.nativeMethods.GetRunningApplications());
             }
             else
             {
@@ -301,7 +301,7 @@ namespace EvteFen
             }
 
             // Nameless entries are dropped, and entries with the same process or bundle name
-            // collapse to the first one seen. For "installed", that means the installed entry wins
+            // collapse to the first one seen. For "all", that means the installed entry wins
             // over the running one. The query is returned unevaluated: the native lists are
             // already gathered, but the models are built and sorted only when the caller
             // enumerates the result.
