@@ -180,11 +180,11 @@ namespace EvteFen
                     break;
 
                 case StringResources.WheelReverseClicks:
-                    settings.ScrollerReverseClicks = request.GetSettingValueAsBoolean();
+                    settings.WheelReverseClicks = request.GetSettingValueAsBoolean();
                     break;
 
                 case StringResources.ScrollerClicksCountUP:
-                    settings.WheelReverseClicks = request.GetSettingValueAsBoolean();
+                    settings.ScrollerReverseClicks = request.GetSettingValueAsBoolean();
                     break;
 
                 case StringResources.ScrollerClicksMultiplier:
