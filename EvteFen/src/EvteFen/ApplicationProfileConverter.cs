@@ -97,13 +97,13 @@ public abstract class ApplicationProfileConverter
         }
         var modePage = profileLayout20.LayoutModes[0] as LayoutMode20;
 
-        // Matches the default mode name case-insensitively and replaces it with a single "Normal".
+        // Matches the default mode name case-insensitively and replaces it with a single "Default".
         void ConvertMacro(ApplicationProfileMacro macroCommand)
         {
             if (macroCommand.SupportedModes.ContainsNoCase(ServiceStrings.DefaultModeName))
             {
                 macroCommand.SupportedModes.RemoveNoCase(ServiceStrings.DefaultModeName);
-                macroCommand.SupportedModes.Add("Normal");
+                macroCommand.SupportedModes.Add("Default");
             }
         }
 
@@ -232,7 +232,7 @@ public abstract class ApplicationProfileConverter
         if (macroCommand.SupportedModes.ContainsNoCase(ServiceStrings.DefaultModeName))
         {
             macroCommand.SupportedModes.RemoveNoCase(ServiceStrings.DefaultModeName);
-            macroCommand.SupportedModes.Add("Normal");
+            macroCommand.SupportedModes.Add("Default");
         }
     }
 
