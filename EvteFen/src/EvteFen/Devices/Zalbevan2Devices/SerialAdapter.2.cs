@@ -27,6 +27,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             this.Close();
             this.handshakeCompleted = EmbeddedData.GetInt(0) != 0;
+            this.handshakeEvent.Reset();
 
             this.serialPort = new SerialPortWin();
             this.serialPort.ErrorReceived += this.OnErrorReceived;
@@ -39,7 +40,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
             String request = StringResources.GetString2(83138);
             Byte[] requestBytes = Encoding.ASCII.GetBytes(request);
             this.SendSerial(requestBytes, EmbeddedData.GetInt(0), requestBytes.Length);
-            this.handshakeEvent.Reset();
 
             if (!this.handshakeEvent.WaitOne(EmbeddedData.GetInt(237)))
             {

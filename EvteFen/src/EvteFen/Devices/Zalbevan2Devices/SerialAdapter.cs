@@ -32,6 +32,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 this.Close();
             }
             this._useFrames = false;
+            this._serialReady.Reset();
             this._serialPort = new SerialPortWin();
 
             // Add events handlers
@@ -56,7 +57,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             // Send the bytes for the request
             this.SendSerial(buffer, 0, buffer.Length);
-            this._serialReady.Reset();
 
             // Wait up to 5s for the serial port to open
             if (this._serialReady.WaitOne(5 * 1000) == false)
