@@ -72,21 +72,20 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 foreach (var endpoint in this._pingEndpoints)
                 {
                     Tracer.Trace($"Ping adapter at: {endpoint}");
-                    // A 50 ms ping decides the fate of each candidate. A reply drops it from the
-                    // known list and raises a lost event, so the add loop below announces it again
-                    // as a new adapter.
+                    // A 50 ms ping decides the fate of each candidate. A live endpoint stays known
+                    // and raises no event.
                     if (NetworkHelpers.Ping(endpoint.Address, 50))
                     {
                         Tracer.Trace($"Adapter at {endpoint} is live, don't remove");
-                        this._knownEndpoints.Remove(endpoint);
-
-                        this.SendDiscoveryEvent(false, endpoint.ToString(), endpoint);
                     }
                     else
                     {
-                        // A silent endpoint stays known and raises no event, so it is not re-added
-                        // if it comes back.
+                        // A silent endpoint is dropped from the known list and raises a lost event,
+                        // so it is announced again if it comes back.
                         Tracer.Trace($"Adapter at {endpoint} is dead, remove");
+                        this._knownEndpoints.Remove(endpoint);
+
+                        this.SendDiscoveryEvent(false, endpoint.ToString(), endpoint);
                     }
                 }
 
