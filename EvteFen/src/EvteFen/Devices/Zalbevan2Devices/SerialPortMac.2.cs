@@ -40,8 +40,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
 
             this.PortName = portName;
             // Long-running because the loop polls until cancelled instead of using the
-            // DataReceived event.
-            this._readTask = Helpers.StartNewTask(this.PollDataReceived, this._cancellationTokenSource.Token, TaskCreationOptions.LongRunning);
+            // DataReceived event. The loop is handed this Open's token source and port, so a loop
+            // that starts late never takes those of a later Open.
+            var cancellationTokenSource = this._cancellationTokenSource;
+            var serialPort = this._serialPort;
+            this._readTask = Helpers.StartNewTask(() => this.PollDataReceived(cancellationTokenSource, serialPort), cancellationTokenSource.Token, TaskCreationOptions.LongRunning);
         }
 
         public override void Close()
@@ -83,11 +86,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.InvokeErrorReceived(eventArgs);
         }
 
-        private void PollDataReceived()
+        private void PollDataReceived(CancellationTokenSource cancellationTokenSource, SerialPort serialPort)
         {
             // Ends on cancellation, on a null or closed port, or on a negative byte count.
-            var cancellationTokenSource = this._cancellationTokenSource;
-            var serialPort = this._serialPort;
             while (!cancellationTokenSource.IsCancellationRequested)
             {
                 if (serialPort == null || !serialPort.IsOpen)

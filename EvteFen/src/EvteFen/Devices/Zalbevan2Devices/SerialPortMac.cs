@@ -37,8 +37,11 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.PortName = portName;
 
             // Started only after the port is open, because the loop returns as soon as the port is
-            // null or closed.
-            this._receiveTask = Helpers.StartNewTask(this.PollDataReceived, this._cts.Token, TaskCreationOptions.LongRunning);
+            // null or closed. The loop is handed this Open's token source and port, so a loop that
+            // starts late never takes those of a later Open.
+            var cts = this._cts;
+            var port = this._port;
+            this._receiveTask = Helpers.StartNewTask(() => this.PollDataReceived(cts, port), cts.Token, TaskCreationOptions.LongRunning);
         }
 
         public override void Close()
@@ -82,10 +85,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
         {
             this.InvokeErrorReceived(e);
         }
-        private void PollDataReceived()
+        private void PollDataReceived(CancellationTokenSource cts, SerialPort port)
         {
-            var cts = this._cts;
-            var port = this._port;
             while(!cts.IsCancellationRequested)
             {
                 if(port == null || !port.IsOpen)
