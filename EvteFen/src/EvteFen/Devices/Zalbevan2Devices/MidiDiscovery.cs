@@ -1,6 +1,7 @@
 namespace EvteFen.Devices.Zalbevan2Devices
 {
     using System;
+    using System.Runtime.CompilerServices;
     using System.Threading;
     using System.Threading.Tasks;
     using System.Timers;
@@ -169,6 +170,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
             this.OnDeviceDisconnected(this._initialDeviceId, this._initialVid, this._initialPid);
         }
 
+        // The USB event and the timer's poll connect one at a time, so a second arrival during the
+        // detection loop below waits and then finds the console already tracked.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnDeviceConnected(String deviceId, Int32 vid, Int32 pid)
         {
             if (!DeviceHelpers.IsZalbevan1Device(vid, pid))
