@@ -493,9 +493,9 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 lock (this.pressStartTimes)
                 {
                     // Starting again for a finger that is already down replaces its deadline. The
-                    // deadline is now plus 300, in the units of the value passed in, and
+                    // deadline is now plus 300 ms, in DateTime ticks like the value passed in, as
                     // OnTimerElapsed compares it against DateTime.Now.Ticks.
-                    this.pressStartTimes[finger] = now + 300L;
+                    this.pressStartTimes[finger] = now + 300L * TimeSpan.TicksPerMillisecond;
                     this.longPressTimer.Start();
                 }
             }
