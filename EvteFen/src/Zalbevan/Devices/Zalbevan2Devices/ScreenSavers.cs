@@ -502,8 +502,10 @@ namespace Zalbevan.Devices.Zalbevan2Devices
                 _builder.Scale(scale, scale);
                 _builder.FillCircle(5, 5, 40, BitmapColor.White);
 
-                // Clears this star's transforms so they do not stack onto the next star's.
+                // Clears this star's transforms so they do not stack onto the next star's, and
+                // sets the center translation again for it.
                 _builder.ResetMatrix();
+                _builder.TranslateToCenter();
             }
 
             // The lock serialises the shared builder and the star updates. StarfieldScreenSaver's
