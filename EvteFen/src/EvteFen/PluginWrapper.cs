@@ -54,16 +54,15 @@ public class PluginWrapper
 
     public Boolean Unload()
     {
-        // The command queue stops before the folders unload, so no queued command is run against
-        // folders being torn down.
+        // Both queues stop before the folders unload, so no queued command or adjustment is run
+        // against folders being torn down.
         this._commandQueue.Stop();
+        this._adjustmentQueue.Stop();
 
         this.DynamicFolders.AdjustmentValueChanged -= this.OnAdjustmentValueChanged;
         this.DynamicFolders.ActionNamesChanged -= this.OnActionNamesChanged;
         this.DynamicFolders.ActionImageChanged -= this.OnActionImageChanged;
         this.DynamicFolders.Unload();
-
-        this._adjustmentQueue.Stop();
 
         return true;
     }
