@@ -144,6 +144,26 @@ namespace Zalbevan.Tests.PluginJobs
         }
 
         [Fact]
+        public void VirtualPluginsActionList_SavedHalfWrittenOnce_ItsCorrectionIsTakenLater()
+        {
+            this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsEdited"), "ZbJobsEdited");
+            var actionsPath = this._service.DataFiles("actions.json").Single(path => path.Contains(Path.DirectorySeparatorChar + "ZbJobsEdited" + Path.DirectorySeparatorChar));
+            var actions = File.ReadAllText(actionsPath);
+            var log = Path.Combine(this._service.DataDirectory, "ZalbevanService.log");
+            Int32 Failures() => File.ReadAllLines(log).Count(line => line.Contains("TryDeserializeAnyObjectFromFile Failed"));
+
+            // The list is saved half-written: the service fails to read it once.
+            var failures = Failures();
+            File.WriteAllText(actionsPath, actions.Substring(0, actions.Length / 2));
+            WaitUntil(() => Failures() > failures, "the half-written list is not read");
+            Thread.Sleep(1000);
+
+            // The list is saved whole, with its command renamed: the service reads it again.
+            File.WriteAllText(actionsPath, actions.Replace("\"Hello\"", "\"Goodbye\""));
+            WaitUntil(() => this._service.Call("getPluginActions", new { pluginName = "ZbJobsEdited" })["PluginActionModels"].Any(action => ((String)action["Name"]).Contains("Goodbye")), "the corrected list's command is listed");
+        }
+
+        [Fact]
         public void Catalogue_ListsADisabledPluginOnce()
         {
             this.Install(PluginPackageFile.CreateVirtual(this._service.RootDirectory, "ZbJobsListedOnce", minimumVersion: "99.0.0"), "ZbJobsListedOnce");

@@ -165,8 +165,7 @@ namespace EvteFen
         private void LoadShortcutActions()
         {
             // Watching stops and the file list is emptied before loading, so a reload never adds
-            // the same file twice; if loading fails, the file stays unwatched until the next
-            // explicit reload.
+            // the same file twice; the file is watched again whether or not loading succeeds.
             this.m_fileSystemWatchdog.StopWatching();
             this.m_fileSystemWatchdog.RemoveAllFiles();
             if (VirtualPluginActionCollection.TryLoadFromPluginPackageDirectory(this.PluginPackage.PluginPackageDirectoryPath, out VirtualPluginActionCollection actionCollection))
@@ -205,12 +204,12 @@ namespace EvteFen
                 {
                     this.m_virtualAdjustment.UpdateParameters(clientApplication, actionCollection.Adjustments, shortcutSelector);
                 }
-                String filePath = VirtualPluginActionCollection.GetFilePath(this.PluginPackage.PluginPackageDirectoryPath);
-                // Watching restarts only after the shortcuts are applied, so a change event cannot
-                // interleave with a half-built parameter set.
-                this.m_fileSystemWatchdog.AddFile(filePath);
-                this.m_fileSystemWatchdog.StartWatching();
             }
+            String filePath = VirtualPluginActionCollection.GetFilePath(this.PluginPackage.PluginPackageDirectoryPath);
+            // Watching restarts only after the shortcuts are applied, so a change event cannot
+            // interleave with a half-built parameter set; it restarts after a failed load too.
+            this.m_fileSystemWatchdog.AddFile(filePath);
+            this.m_fileSystemWatchdog.StartWatching();
         }
 
         //#############################################

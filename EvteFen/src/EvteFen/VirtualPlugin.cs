@@ -111,9 +111,8 @@ namespace EvteFen
 
         private void LoadShortcutActions()
         {
-            // Watching stops before the reload and restarts only after a successful load. If
-            // loading fails, later edits to the file go unnoticed until another reload is
-            // triggered.
+            // Watching stops before the reload and restarts after it, so later edits to the file
+            // are noticed even when this load fails.
             this.fileSystemWatchdog.StopWatching();
 
             // Clear any previously added files from the watchdog.
@@ -155,12 +154,12 @@ namespace EvteFen
                 {
                     this.virtualAdjustmentDynamicAction.UpdateParameters(virtualPluginApplication, virtualPluginActionCollection.Adjustments, virtualPluginShortcutSelector);
                 }
-
-                // Only the definition file is watched, and it is re-added on each successful load.
-                var filePath = VirtualPluginActionCollection.GetFilePath(this.PluginPackage.PluginPackageDirectoryPath);
-                this.fileSystemWatchdog.AddFile(filePath, null);
-                this.fileSystemWatchdog.StartWatching();
             }
+
+            // Only the definition file is watched, and it is re-added on each load, failed or not.
+            var filePath = VirtualPluginActionCollection.GetFilePath(this.PluginPackage.PluginPackageDirectoryPath);
+            this.fileSystemWatchdog.AddFile(filePath, null);
+            this.fileSystemWatchdog.StartWatching();
         }
 
         /// <summary>
