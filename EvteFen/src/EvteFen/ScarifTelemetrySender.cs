@@ -39,6 +39,7 @@ namespace EvteFen
         {
             this.sendToScarif = ScarifTelemetry.Instance.SendToScarif;
             this.encryptScarifFile = ScarifTelemetry.Instance.EncryptScarifFile;
+            this.useProductionServer = ServiceHelpers.IsProduction;
 
             try
             {
