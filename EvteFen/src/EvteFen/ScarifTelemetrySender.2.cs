@@ -26,6 +26,8 @@ namespace EvteFen
 
         private readonly Boolean _encryptScarifFile;
 
+        private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
+
         private const String PRD_SERVER_URL = "https://telemetry.example";
         private const String CN_SERVER_URL = "https://telemetry-cn.example";
         private const String STG_SERVER_URL = "https://telemetry-stg.example";
@@ -68,10 +70,11 @@ namespace EvteFen
                 return;
             }
 
-            // Waits for the watcher task before the final sweep so both do not handle the same
-            // files at once.
+            // Ends the watcher task's wait and waits for the task before the final sweep so both
+            // do not handle the same files at once.
             if (this._watcherTask != null && !this._watcherTask.IsCompleted)
             {
+                this._cancellation.Cancel();
                 this._watcherTask.Wait();
                 Tracer.Trace($"{nameof(this.Stop)}: Task finished");
             }
@@ -201,8 +204,8 @@ namespace EvteFen
                     // the startup files.
                     watcher.EnableRaisingEvents = true;
 
-                    // Infinite wait
-                    await Task.Delay(Timeout.Infinite).ConfigureAwait(true);
+                    // Waits until Stop cancels it
+                    await Task.Delay(Timeout.Infinite, this._cancellation.Token).ConfigureAwait(true);
                 }
             }
             catch (TaskCanceledException)

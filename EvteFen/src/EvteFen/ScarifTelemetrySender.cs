@@ -28,6 +28,8 @@ namespace EvteFen
 
         private readonly bool encryptScarifFile;
 
+        private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
+
         private const String PRODUCTION_URL = "https://datapipeline.telemetry.example";
         private const String PRODUCTION_CHINA_URL = "https://datapipeline-cn.telemetry.example";
         private const String STAGING_URL = "https://stg-datapipeline.telemetry.example";
@@ -73,6 +75,7 @@ namespace EvteFen
 
             if (this.telemetrySenderTask != null && !this.telemetrySenderTask.IsCompleted)
             {
+                this.cancellation.Cancel();
                 this.telemetrySenderTask.Wait();
                 Tracer.Trace("ScarifTelemetry::Stop() - Task was running but wait completed");
             }
@@ -191,8 +194,8 @@ namespace EvteFen
                     }
                     watcher.EnableRaisingEvents = true;
 
-                    // Keeps the watcher alive. It is disposed only when this await ends.
-                    await Task.Delay(Timeout.Infinite).ConfigureAwait(true);
+                    // Keeps the watcher alive until Stop cancels it. It is disposed only when this await ends.
+                    await Task.Delay(Timeout.Infinite, this.cancellation.Token).ConfigureAwait(true);
                 }
             }
             catch (TaskCanceledException)
