@@ -770,11 +770,11 @@ namespace Zalbevan
 
             if (args.Length == 2 && args[1].EqualsNoCase("--configuration"))
             {
-                this.ConfigurationWindow.Open(ConfigurationWindowType.ProfileAssign);
+                this.ConfigurationWindow.Open(ConfigurationWindowType.Configuration);
             }
             else if (args.Length == 2 && args[1].EqualsNoCase("--migrateAndPinCursor"))
             {
-                this.ConfigurationWindow.Open(ConfigurationWindowType.Configuration);
+                this.ConfigurationWindow.Open(ConfigurationWindowType.ProfileAssign);
             }
         }
 
