@@ -51,6 +51,27 @@ namespace Zalbevan.Tests.Native
             });
         }
 
+        [Fact]
+        public void ToneCurveSliderIsNotFoundOnAPanelWithoutItsRun()
+        {
+            // A panel with three sliders: the run of four tone curve sliders is not there.
+            const Int32 PhotoshopProcessId = 7302;
+            var sliders = Enumerable.Range(0, 3)
+                .Select(i => new AXElement("AXTextField", identifier: "check_box_3")
+                    .Set("AXValue", "+0,50", settable: true)
+                    .Set("AXFocused", false, settable: true))
+                .ToArray();
+
+            WithCameraRaw(this._nativeApi, PhotoshopProcessId, sliders, plugin =>
+            {
+                Assert.True(plugin.CameraRaw.IsOpen());
+                Assert.Equal(0f, plugin.CameraRaw.GetValue("ToneCurveShadows"));
+
+                plugin.CameraRaw.SetValue("ToneCurveShadows", 1.25f, 2, true);
+                Assert.All(sliders, slider => Assert.Equal("+0,50", slider.Get("AXValue")));
+            });
+        }
+
         /// <summary>
         /// Photoshop runs with a Camera Raw dialog of these fields, and the Photoshop plugin example is loaded;
         /// the test runs on the plugin once it finds the dialog open (or has waited 5 s).

@@ -292,9 +292,9 @@ namespace Zalbevan.PhotoshopPlugin
 
         /// <summary>
         /// Maps a control to a child position under the root. Returns -1 for the unsupported
-        /// layout, for any non-basic control outside the standard layout, and for a control in no
-        /// group. The Is…ControlElement checks run in order and the first match wins, so each
-        /// control must belong to exactly one group.
+        /// layout, for any non-basic control outside the standard layout, for a control whose run
+        /// of sliders is not listed, and for a control in no group. The Is…ControlElement checks
+        /// run in order and the first match wins, so each control must belong to exactly one group.
         /// </summary>
         private Int32 GetIndex(List<List<string>> childrenAttributes, ControlElements controlElement, CameraRawToolType cameraRawToolType)
         {
@@ -391,6 +391,10 @@ namespace Zalbevan.PhotoshopPlugin
                 sizeOfSeries = 4;
 
                 index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
+                if (index == -1)
+                {
+                    return -1;
+                }
 
                 switch (controlElement)
                 {
@@ -423,6 +427,10 @@ namespace Zalbevan.PhotoshopPlugin
                 sizeOfSeries = 10;
 
                 index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
+                if (index == -1)
+                {
+                    return -1;
+                }
 
                 switch (controlElement)
                 {
@@ -475,6 +483,10 @@ namespace Zalbevan.PhotoshopPlugin
                 sizeOfSeries = 8;
 
                 index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
+                if (index == -1)
+                {
+                    return -1;
+                }
 
                 // The run holds eight sliders, one per colour. Hue, saturation and luminance of a
                 // colour share the same offset, and the value goes to whichever set is currently
@@ -538,6 +550,10 @@ namespace Zalbevan.PhotoshopPlugin
                 sizeOfSeries = 5;
 
                 index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
+                if (index == -1)
+                {
+                    return -1;
+                }
 
                 switch (controlElement)
                 {
@@ -573,6 +589,10 @@ namespace Zalbevan.PhotoshopPlugin
                 sizeOfSeries = 5;
 
                 index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
+                if (index == -1)
+                {
+                    return -1;
+                }
 
                 switch (controlElement)
                 {
@@ -608,6 +628,10 @@ namespace Zalbevan.PhotoshopPlugin
                 sizeOfSeries = 8;
 
                 index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
+                if (index == -1)
+                {
+                    return -1;
+                }
 
                 switch (controlElement)
                 {
@@ -652,6 +676,10 @@ namespace Zalbevan.PhotoshopPlugin
                 sizeOfSeries = 7;
 
                 index = this.FindConsecutiveAttributes(childrenAttributes, 0, "check_box_3", sizeOfSeries);
+                if (index == -1)
+                {
+                    return -1;
+                }
 
                 switch (controlElement)
                 {
