@@ -374,6 +374,8 @@ namespace Foundation
 
         public void RemoveObserver(NSObject observer)
         {
+            // As the binding: a null observer is refused.
+            ArgumentNullException.ThrowIfNull(observer);
             lock (this._observers)
             {
                 this._observers.RemoveAll(o => ReferenceEquals(o, observer));

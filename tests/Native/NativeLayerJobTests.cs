@@ -202,6 +202,13 @@ namespace Zalbevan.Tests.Native
         }
 
         [Fact]
+        public void SystemEventsThatNeverListenedAreDisposed()
+        {
+            var systemEvents = this._nativeApi.GetNativeSystemEvents();
+            ((IDisposable)systemEvents).Dispose();
+        }
+
+        [Fact]
         public void UsbSerialDevicePluggedInAndOutIsReported()
         {
             var usbEvents = this._nativeApi.GetNativeUsbEvents();

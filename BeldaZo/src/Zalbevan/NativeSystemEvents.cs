@@ -79,10 +79,16 @@ namespace Zalbevan
             Array.ForEach(this._workspaceObservers ?? new NSObject[0], observer => observer.Dispose());
             this._workspaceObservers = null;
 
-            // Distributed notifications
+            // Distributed notifications (none before StartListening or after an earlier StopListening)
             var center = NSDistributedNotificationCenter.DefaultCenter;
-            center.RemoveObserver(this._lockedObserver);
-            center.RemoveObserver(this._unlockedObserver);
+            if (this._lockedObserver != null)
+            {
+                center.RemoveObserver(this._lockedObserver);
+            }
+            if (this._unlockedObserver != null)
+            {
+                center.RemoveObserver(this._unlockedObserver);
+            }
 
             this._lockedObserver?.Dispose();
             this._unlockedObserver?.Dispose();
