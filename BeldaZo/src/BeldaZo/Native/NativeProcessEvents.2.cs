@@ -44,7 +44,7 @@ namespace BeldaZo.Native
                 var handler = this.ProcessActivated;
                 if (handler != null)
                 {
-                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs((UInt32)e.Application.ProcessIdentifier, 0, null, e.Application.BundleIdentifier));
+                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs((UInt32)e.Application.ProcessIdentifier, NativeProcessStatus.Activated, null, e.Application.BundleIdentifier));
                 }
             });
 
@@ -53,7 +53,7 @@ namespace BeldaZo.Native
                 var handler = this.ProcessExited;
                 if (handler != null)
                 {
-                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs((UInt32)e.Application.ProcessIdentifier, 0, null, e.Application.BundleIdentifier));
+                    Helpers.BeginInvoke(handler, this, new NativeProcessEventArgs((UInt32)e.Application.ProcessIdentifier, NativeProcessStatus.Exited, null, e.Application.BundleIdentifier));
                 }
             });
         }
