@@ -1204,11 +1204,12 @@ namespace BeldaZo.Native
                 {
                     continue;
                 }
-                // The port is the text after the last part before ':' in the NAME column, e.g.
-                // "*:8080" gives 8080; a name with no ':' is parsed as it stands, and text that
-                // does not parse throws.
-                var delimiter = columns[8].IndexOf(':');
-                if (Int32.TryParse(columns[8].Remove(0, delimiter + 1), out Int32 tempPort))
+                // The port is the text after the last ':' of the local address, the NAME column up
+                // to any "->", e.g. "*:8080" gives 8080 and "127.0.0.1:52000->10.0.0.1:443" 52000;
+                // a name with no ':' is parsed as it stands, and text that does not parse throws.
+                var localAddress = columns[8].Split(new[] { "->" }, StringSplitOptions.None)[0];
+                var delimiter = localAddress.LastIndexOf(':');
+                if (Int32.TryParse(localAddress.Remove(0, delimiter + 1), out Int32 tempPort))
                 {
                     ports.Add(tempPort);
                 }

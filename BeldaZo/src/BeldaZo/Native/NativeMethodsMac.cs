@@ -1020,7 +1020,7 @@ namespace BeldaZo.Native
                 var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 // Only rows that split into exactly 16 fields are used, so headers and rows in
                 // other layouts are skipped. Field 8 is compared with the process ID. The text
-                // after the first '.' of field 3 is read as the port.
+                // after the last '.' of field 3 is read as the port.
                 if (fields.Length != 16)
                 {
                     continue;
@@ -1036,7 +1036,7 @@ namespace BeldaZo.Native
                 {
                     continue;
                 }
-                var index = fields[3].IndexOf(".");
+                var index = fields[3].LastIndexOf(".");
                 if (!Int32.TryParse(fields[3].Remove(0, index + 1), out var port))
                 {
                     throw new FormatException();
