@@ -1184,13 +1184,14 @@ namespace BeldaZo.Native
                 Tracer.Trace($"Failed to run 'lsof': {stderr}", TraceType.Warning);
                 throw new Exception();
             }
-            // Lines with other than 10 columns, such as the header, are skipped; a row with 10
-            // columns but a PID that cannot be parsed throws.
+            // Lines with other than 10 columns, such as the header, and rows other than TCP sockets
+            // (a file whose path holds a space) are skipped; a row with 10 columns but a PID that
+            // cannot be parsed throws.
             var lines = stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var line in lines)
             {
                 var columns = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                if (columns.Length != 10)
+                if (columns.Length != 10 || columns[7] != "TCP")
                 {
                     continue;
                 }
