@@ -1184,13 +1184,14 @@ namespace BeldaZo.Native
                 Tracer.Trace($"Failed to run 'lsof': {stderr}", TraceType.Warning);
                 throw new Exception();
             }
-            // Lines with other than 10 columns, such as the header, are skipped; a row with 10
-            // columns but a PID that cannot be parsed throws.
+            // Lines with other than 10 columns, such as the header, and rows other than TCP sockets
+            // (a file whose path holds a space) are skipped; a row with 10 columns but a PID that
+            // cannot be parsed throws.
             var lines = stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var line in lines)
             {
                 var columns = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                if (columns.Length != 10)
+                if (columns.Length != 10 || columns[7] != "TCP")
                 {
                     continue;
                 }
@@ -1204,11 +1205,12 @@ namespace BeldaZo.Native
                 {
                     continue;
                 }
-                // The port is the text after the last part before ':' in the NAME column, e.g.
-                // "*:8080" gives 8080; a name with no ':' is parsed as it stands, and text that
-                // does not parse throws.
-                var delimiter = columns[8].IndexOf(':');
-                if (Int32.TryParse(columns[8].Remove(0, delimiter + 1), out Int32 tempPort))
+                // The port is the text after the last ':' of the local address, the NAME column up
+                // to any "->", e.g. "*:8080" gives 8080 and "127.0.0.1:52000->10.0.0.1:443" 52000;
+                // a name with no ':' is parsed as it stands, and text that does not parse throws.
+                var localAddress = columns[8].Split(new[] { "->" }, StringSplitOptions.None)[0];
+                var delimiter = localAddress.LastIndexOf(':');
+                if (Int32.TryParse(localAddress.Remove(0, delimiter + 1), out Int32 tempPort))
                 {
                     ports.Add(tempPort);
                 }
