@@ -167,11 +167,13 @@ namespace Zalbevan.Tests.PluginJobs
             var failures = Failures();
             File.WriteAllText(actionsPath, actions.Substring(0, actions.Length / 2));
             WaitUntil(() => Failures() > failures, "the half-written list is not read");
-            Thread.Sleep(1000);
 
-            // The list is saved whole, with its command renamed: the service reads it again.
-            File.WriteAllText(actionsPath, actions.Replace("\"Hello\"", "\"Goodbye\""));
-            WaitUntil(() => this._service.Call("getPluginActions", new { pluginName = "ZbJobsEdited" })["PluginActionModels"].Any(action => ((String)action["Name"]).Contains("Goodbye")), "the corrected list's command is listed");
+            // The list is saved whole, with its command renamed (again at each look): the service reads it again.
+            WaitUntil(() =>
+            {
+                File.WriteAllText(actionsPath, actions.Replace("\"Hello\"", "\"Goodbye\""));
+                return this._service.Call("getPluginActions", new { pluginName = "ZbJobsEdited" })["PluginActionModels"].Any(action => ((String)action["Name"]).Contains("Goodbye"));
+            }, "the corrected list's command is listed");
         }
 
         [Fact]
