@@ -325,17 +325,23 @@ namespace Zalbevan.Tests.Cloud
             Assert.True(controlBus.SendAndReceiveMessage(install, out _));
             Assert.Contains("Sample Plugin", this._service.NextEvent(global::EvteFen.ServiceStrings.OnInstallPluginFromMarketplaceRequest, 60000).ToString());
 
-            // A test link the service doesn't know ends with the arguments' error.
-            var unknownTest = new ZalbevanMessageRequest("ExecuteUrl");
-            unknownTest.Parameters[global::EvteFen.MessageCommands.Url] = "zalbevan://test/nothing";
-            Assert.True(controlBus.SendAndReceiveMessage(unknownTest, out _));
-            var finished = this._service.NextEvent("urlProtocolHandlerFinished");
-            while (!finished.ToString().Contains("test/nothing"))
+            // A test link the service doesn't know ends with the arguments' error; a developer link that runs ends with success.
+            Int32 ExecuteUrl(String url)
             {
-                finished = this._service.NextEvent("urlProtocolHandlerFinished");
+                var request = new ZalbevanMessageRequest("ExecuteUrl");
+                request.Parameters[global::EvteFen.MessageCommands.Url] = url;
+                Assert.True(controlBus.SendAndReceiveMessage(request, out _));
+                var finished = this._service.NextEvent("urlProtocolHandlerFinished");
+                while (!finished.ToString().Contains(url))
+                {
+                    finished = this._service.NextEvent("urlProtocolHandlerFinished");
+                }
+
+                return finished["Data"].Value<Int32>("ErrorCode");
             }
 
-            Assert.Equal((Int32)ZalbevanErrorCodes.UrlArgumentsNotValid, finished["Data"].Value<Int32>("ErrorCode"));
+            Assert.Equal((Int32)ZalbevanErrorCodes.UrlArgumentsNotValid, ExecuteUrl("zalbevan://test/nothing"));
+            Assert.Equal((Int32)ZalbevanErrorCodes.Success, ExecuteUrl("zalbevan://developer/profile-on"));
 
             // A deep link of the core channel switches the developer profile on and off.
             using var core = ConnectToChannel(global::EvteFen.MessageChannelNames.Core);

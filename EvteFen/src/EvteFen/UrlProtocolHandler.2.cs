@@ -132,6 +132,7 @@ namespace EvteFen
 
                     case "developer":
                         this.ExecuteDeveloper(argument);
+                        success = true;
                         break;
 
                     case "install":
@@ -144,6 +145,7 @@ namespace EvteFen
 
                     case "test":
                         this.ExecuteTest(argument);
+                        success = true;
                         break;
 
                     default:
