@@ -13,10 +13,9 @@ namespace EvteFen
     {
         private readonly Object _syncRoot = new Object();
         /// <summary>
-        /// The interval of 1 fires almost at once; the real idle threshold depends on an interval
-        /// set elsewhere.
+        /// The timer ticks every 1000 ms, so idleness starts a second after the last activity.
         /// </summary>
-        private readonly System.Timers.Timer _timer = new System.Timers.Timer(1);
+        private readonly System.Timers.Timer _timer = new System.Timers.Timer(1000.0);
 
         private DateTime _timestampIdleStart;
 
