@@ -72,14 +72,37 @@ namespace Zalbevan.Tests.Native
             });
         }
 
+        [Fact]
+        public void CameraRawDialogWhoseFirstChildHasOneAttributeIsAdjusted()
+        {
+            // The dialog's first child, a title text, reports its identifier but no AXEnabled.
+            const Int32 PhotoshopProcessId = 7321;
+            var sliders = Enumerable.Range(0, 13)
+                .Select(i => new AXElement("AXTextField", identifier: "check_box_3").Set("AXValue", "+0,50", settable: true))
+                .ToArray();
+
+            WithCameraRaw(this._nativeApi, PhotoshopProcessId, sliders, plugin =>
+            {
+                Assert.Equal(0.5f, plugin.CameraRaw.GetValue("Exposure"));
+                plugin.CameraRaw.ChangeValue("Exposure", 0.25f, -5, 5, 2, true);
+                Assert.Equal("+0,75", sliders[2].Get("AXValue"));
+            }, new AXElement("AXStaticText", identifier: "title_text"));
+        }
+
         /// <summary>
         /// Photoshop runs with a Camera Raw dialog of these fields, and the Photoshop plugin example is loaded;
-        /// the test runs on the plugin once it finds the dialog open (or has waited 5 s).
+        /// the test runs on the plugin once it finds the dialog open (or has waited 5 s). A first child given
+        /// comes before all the others.
         /// </summary>
-        internal static void WithCameraRaw(INativeApi nativeApi, Int32 processId, IEnumerable<AXElement> fields, Action<PhotoshopExamplePlugin> test)
+        internal static void WithCameraRaw(INativeApi nativeApi, Int32 processId, IEnumerable<AXElement> fields, Action<PhotoshopExamplePlugin> test, AXElement firstChild = null)
         {
-            var dialog = new AXElement("AXWindow", "Camera Raw")
-                .Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
+            var dialog = new AXElement("AXWindow", "Camera Raw");
+            if (firstChild != null)
+            {
+                dialog.Add(firstChild);
+            }
+
+            dialog.Add(new AXElement("AXScrollArea", identifier: "AXScrollArea").Set("AXEnabled", true))
                 .Add(new AXElement("AXColorWell", identifier: "AXColorWell").Set("AXEnabled", true));
             foreach (var field in fields)
             {

@@ -745,7 +745,7 @@ namespace Zalbevan.PhotoshopPlugin
         /// </summary>
         private CameraRawToolType CheckCameraRawToolType(List<List<string>> attributeList)
         {
-            bool checkForErrorWindowType1() => attributeList.Count > 0 && attributeList[0].Count > 0
+            bool checkForErrorWindowType1() => attributeList.Count > 0 && attributeList[0].Count > 1
                 && attributeList[0][0] == "Filter" && attributeList[0][1] == "";
             // The guard checks only row 0. With a single row, reading row 1 throws, and GetValue,
             // SetValue and ChangeValue each catch that exception.

@@ -1186,7 +1186,7 @@ namespace Zalbevan.PhotoshopPlugin
 
         private Boolean AdobeCameraRawV15OrNewer(ref List<List<string>> listOfLists)
         {
-            return (listOfLists.Count > 1 && listOfLists[1].Count > 0 && listOfLists[0][1] == "AXRealityKit_com.apple.AXVisualSupport.SystemContext.content-rk-28927.rkassets/Intro/Iris.rkassets");
+            return (listOfLists.Count > 1 && listOfLists[0].Count > 1 && listOfLists[0][1] == "AXRealityKit_com.apple.AXVisualSupport.SystemContext.content-rk-28927.rkassets/Intro/Iris.rkassets");
         }
 
         private enum CameraRawToolType
