@@ -89,6 +89,27 @@ namespace Zalbevan.Tests.Native
             }, new AXElement("AXStaticText", identifier: "title_text"));
         }
 
+        [Fact]
+        public void CameraRawDeltaStartsFromAPercentValueAndLeavesAnUnreadableOne()
+        {
+            const Int32 PhotoshopProcessId = 7322;
+            var sliders = Enumerable.Range(0, 13)
+                .Select(i => new AXElement("AXTextField", identifier: "check_box_3")
+                    .Set("AXValue", i == 3 ? "+20%" : i == 4 ? "" : "0", settable: true))
+                .ToArray();
+
+            WithCameraRaw(this._nativeApi, PhotoshopProcessId, sliders, plugin =>
+            {
+                // Contrast is shown as a percentage; Highlights shows no number that can be read.
+                Assert.Equal(20f, plugin.CameraRaw.GetValue("Contrast"));
+                plugin.CameraRaw.ChangeValue("Contrast", 1, -100, 100, 0, true);
+                Assert.Equal("+21", sliders[3].Get("AXValue"));
+
+                plugin.CameraRaw.ChangeValue("Highlights", 1, -100, 100, 0, true);
+                Assert.Equal("", sliders[4].Get("AXValue"));
+            });
+        }
+
         /// <summary>
         /// Photoshop runs with a Camera Raw dialog of these fields, and the Photoshop plugin example is loaded;
         /// the test runs on the plugin once it finds the dialog open (or has waited 5 s). A first child given

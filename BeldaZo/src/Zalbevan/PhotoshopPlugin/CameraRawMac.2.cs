@@ -860,7 +860,8 @@ namespace Zalbevan.PhotoshopPlugin
                     disposablePtr = GetPtr(element);
                     if (disposablePtr != null)
                     {
-                        return GetValue(disposablePtr);
+                        var value = GetValue(disposablePtr);
+                        return float.IsNaN(value) ? 0 : value;
                     }
                 }
 
@@ -880,13 +881,13 @@ namespace Zalbevan.PhotoshopPlugin
         /// <summary>
         /// Reads the field text and parses it as a float after cleaning it up. A sign written as
         /// the Unicode minus "−" is turned into "-" so AllowLeadingSign accepts it. isNegative
-        /// also records it.
+        /// also records it. A value that cannot be read or parsed gives NaN, not a real 0.
         /// </summary>
         private float GetValue(DisposablePointer disposablePtr)
         {
             if (!axFeatures.TryGetValueFromPtr(disposablePtr.Ptr, true, out var valueString))
             {
-                return 0;
+                return float.NaN;
             }
 
             // isNegative is shared state. It is set here and later steers the decimal separator in
@@ -907,7 +908,7 @@ namespace Zalbevan.PhotoshopPlugin
             }
 
             Tracer.Error("Camera Raw: Value parse failed");
-            return 0;
+            return float.NaN;
         }
 
 
@@ -970,7 +971,7 @@ namespace Zalbevan.PhotoshopPlugin
         /// <summary>
         /// Reads the current value, adds diff, and clamps the result to [minValue, maxValue] before
         /// writing it. Example: a current value of 95, a diff of 10 and a max of 100 write 100.
-        /// Because a failed read returns 0, the step then starts from 0.
+        /// When the current value cannot be read, nothing is written, so the user's setting stays.
         /// </summary>
         public void ChangeValue(string adjustmentName, float diff, float minValue, float maxValue, int numberOfDecimalPoints, bool addPlusToPositive)
         {
@@ -988,7 +989,8 @@ namespace Zalbevan.PhotoshopPlugin
                         prevValue += diff;
                         prevValue = Math.Max(prevValue, minValue);
                         prevValue = Math.Min(prevValue, maxValue);
-                        if (SetValue(disposablePtr, prevValue, numberOfDecimalPoints, addPlusToPositive))
+                        // A failed read (NaN, which the sum and the clamps keep) writes nothing.
+                        if (!float.IsNaN(prevValue) && SetValue(disposablePtr, prevValue, numberOfDecimalPoints, addPlusToPositive))
                         {
                             return;
                         }

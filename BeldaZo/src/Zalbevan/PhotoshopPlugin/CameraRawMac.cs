@@ -990,7 +990,8 @@ namespace Zalbevan.PhotoshopPlugin
                 //check if pointer was obtained
                 if (elementPtr != null)
                 {
-                    return this.GetValue(elementPtr);
+                    var value = this.GetValue(elementPtr);
+                    return Single.IsNaN(value) ? 0.0f : value;
                 }
 
                 Tracer.Trace("ADJUSTMENT KEY NOT FOUND, GetValue");
@@ -1013,8 +1014,9 @@ namespace Zalbevan.PhotoshopPlugin
             {
                 this._controlValueTypePercentage = valueString.Contains("%");
 
-                // The dialog shows positive values with '+', so it is stripped before parsing.
-                valueString = valueString.Trim('+');
+                // The dialog shows positive values with '+' and percentages with '%', so both are
+                // stripped before parsing (the write side sends the number alone).
+                valueString = valueString.Trim('+', '%');
 
                 // A negative value may be shown with the Unicode minus, which the parse does not take.
                 valueString = valueString.Replace('−', '-');
@@ -1031,8 +1033,8 @@ namespace Zalbevan.PhotoshopPlugin
                 Tracer.Error("VALUE CONVERSION ERROR");
             }
 
-            // An unreadable or unparsable value reads as 0.
-            return 0.0f;
+            // An unreadable or unparsable value reads as NaN, so it is not taken for a real 0.
+            return Single.NaN;
         }
 
         //set value to photoshop UI
@@ -1122,14 +1124,16 @@ namespace Zalbevan.PhotoshopPlugin
                     value += diff;
                     value = Math.Max(value, minValue);
                     value = Math.Min(value, maxValue);
-                    // Set it
-                    if (this.SetValue(elementPtr, value, numberOfDecimalPoints, addPlusToPositive))
+                    // Set it, unless the current value could not be read (NaN stays NaN through the
+                    // sum and the clamps), so the user's setting is not overwritten with the delta
+                    if (!Single.IsNaN(value) && this.SetValue(elementPtr, value, numberOfDecimalPoints, addPlusToPositive))
                     {
                         return;
                     }
                 }
 
-                // Reached when no pointer was found and also when the write was refused.
+                // Reached when no pointer was found, when the current value could not be read and
+                // when the write was refused.
                 Tracer.Trace("PTR NOT FOUND, ChangeValue");
             }
             catch (Exception ex)
