@@ -990,7 +990,8 @@ namespace Zalbevan.PhotoshopPlugin
                 //check if pointer was obtained
                 if (elementPtr != null)
                 {
-                    return this.GetValue(elementPtr);
+                    var value = this.GetValue(elementPtr);
+                    return Single.IsNaN(value) ? 0.0f : value;
                 }
 
                 Tracer.Trace("ADJUSTMENT KEY NOT FOUND, GetValue");
@@ -1013,8 +1014,9 @@ namespace Zalbevan.PhotoshopPlugin
             {
                 this._controlValueTypePercentage = valueString.Contains("%");
 
-                // The dialog shows positive values with '+', so it is stripped before parsing.
-                valueString = valueString.Trim('+');
+                // The dialog shows positive values with '+' and percentages with '%', so both are
+                // stripped before parsing (the write side sends the number alone).
+                valueString = valueString.Trim('+', '%');
 
                 // A negative value may be shown with the Unicode minus, which the parse does not take.
                 valueString = valueString.Replace('−', '-');
@@ -1031,8 +1033,8 @@ namespace Zalbevan.PhotoshopPlugin
                 Tracer.Error("VALUE CONVERSION ERROR");
             }
 
-            // An unreadable or unparsable value reads as 0.
-            return 0.0f;
+            // An unreadable or unparsable value reads as NaN, so it is not taken for a real 0.
+            return Single.NaN;
         }
 
         //set value to photoshop UI
@@ -1122,14 +1124,16 @@ namespace Zalbevan.PhotoshopPlugin
                     value += diff;
                     value = Math.Max(value, minValue);
                     value = Math.Min(value, maxValue);
-                    // Set it
-                    if (this.SetValue(elementPtr, value, numberOfDecimalPoints, addPlusToPositive))
+                    // Set it, unless the current value could not be read (NaN stays NaN through the
+                    // sum and the clamps), so the user's setting is not overwritten with the delta
+                    if (!Single.IsNaN(value) && this.SetValue(elementPtr, value, numberOfDecimalPoints, addPlusToPositive))
                     {
                         return;
                     }
                 }
 
-                // Reached when no pointer was found and also when the write was refused.
+                // Reached when no pointer was found, when the current value could not be read and
+                // when the write was refused.
                 Tracer.Trace("PTR NOT FOUND, ChangeValue");
             }
             catch (Exception ex)
@@ -1186,7 +1190,7 @@ namespace Zalbevan.PhotoshopPlugin
 
         private Boolean AdobeCameraRawV15OrNewer(ref List<List<string>> listOfLists)
         {
-            return (listOfLists.Count > 1 && listOfLists[1].Count > 0 && listOfLists[0][1] == "AXRealityKit_com.apple.AXVisualSupport.SystemContext.content-rk-28927.rkassets/Intro/Iris.rkassets");
+            return (listOfLists.Count > 1 && listOfLists[0].Count > 1 && listOfLists[0][1] == "AXRealityKit_com.apple.AXVisualSupport.SystemContext.content-rk-28927.rkassets/Intro/Iris.rkassets");
         }
 
         private enum CameraRawToolType
