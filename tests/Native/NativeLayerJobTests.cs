@@ -153,6 +153,17 @@ namespace Zalbevan.Tests.Native
         }
 
         [Fact]
+        public void ConfigurationWindowOpensTheConfigAppBundle()
+        {
+            this._nativeApi.GetNativeGui().OpenConfigurationWindow();
+
+            var launch = MacHost.WaitFor("NSTask.Launch", "Config.app");
+            Assert.NotNull(launch);
+            var command = launch.Detail.Substring(launch.Detail.IndexOf(" -c ") + 4);
+            Assert.Equal(new[] { "open", "./Zalbevan Config.app", "--args" }, IconUtil.SplitShellWords(command));
+        }
+
+        [Fact]
         public void ClipboardTextGoesThroughThePasteboard()
         {
             var nativeMethods = this._nativeApi.GetNativeMethods();

@@ -169,7 +169,7 @@ namespace BeldaZo.Native
             {
                 var appPath = "Zalbevan Config.app";
                 // The ./ path resolves against the current working directory.
-                var exitCode = this.ShellExecute($"open ./{appPath} $args {arguments}", out var stdout, out var stderr);
+                var exitCode = this.ShellExecute($"open './{appPath}' --args {arguments}", out var stdout, out var stderr);
                 if (exitCode != 0)
                 {
                     Tracer.Trace($"LaunchConfiTool error: {stderr}", TraceType.Error);
