@@ -428,7 +428,8 @@ namespace BeldaZo.Native
         {
             if (Char.IsUpper(keyChar))
             {
-                Char.ToLower(keyChar);
+                keyChar = Char.ToLower(keyChar);
+                modifierKeys |= ModifierKey.Shift;
             }
 
             var keyboardKey = keyChar.GetKeyboardKey(modifierKeys);

@@ -482,7 +482,8 @@ namespace BeldaZo.Native
             var isUpper = Char.IsUpper(keyChar);
             if (isUpper)
             {
-                Char.ToLower(keyChar);
+                keyChar = Char.ToLower(keyChar);
+                modifierKeys |= ModifierKey.Shift;
             }
 
             var keyboardKey = KeyboardExtensions.GetKeyboardKey(keyChar, modifierKeys);
