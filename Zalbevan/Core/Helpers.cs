@@ -52,7 +52,7 @@ namespace Zalbevan
 
         // Keys of a macOS application bundle's Info.plist.
         public const String ApplicationBundleIconFileKey = "CFBundleIconFile";
-        public const String ApplicationBundleVersionKey = "CFBundleShortVersionString";
+        public const String ApplicationBundleNameKey = "CFBundleName";
         public const String ApplicationBundleDisplayNameKey = "CFBundleDisplayName";
 
         /// <summary>The operating system as plugins name it (the macOS one on every OS but Windows).</summary>

@@ -126,7 +126,7 @@ namespace Zalbevan.Tests.Native
             File.WriteAllText(Path.Combine(bundlePath, "Contents", "Info.plist"),
                 "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>" +
                 $"<key>CFBundleIdentifier</key><string>{bundleId}</string><key>CFBundleShortVersionString</key><string>2.1</string>" +
-                "<key>CFBundleDisplayName</key><string>Painter</string><key>CFBundleIconFile</key><string>AppIcon</string></dict></plist>");
+                "<key>CFBundleName</key><string>Painter</string><key>CFBundleDisplayName</key><string>Painter</string><key>CFBundleIconFile</key><string>AppIcon</string></dict></plist>");
             var png = MakePng(SkiaSharp.SKColors.Green, 128);
             var icns = new List<Byte>();
             icns.AddRange("icns"u8.ToArray());
@@ -145,6 +145,15 @@ namespace Zalbevan.Tests.Native
                 Assert.True(BitmapImage.TryCreateFromArray(application.Icon, out var icon));
                 Assert.Equal(128, icon.Width);
                 Assert.NotNull(MacHost.WaitFor("NSTask.Launch", "iconutil -c iconset"));
+
+                // A bundle without a display name goes by its name, not its version.
+                var sculptorPath = Path.Combine(Path.GetDirectoryName(bundlePath), "Sculptor.app");
+                Directory.CreateDirectory(Path.Combine(sculptorPath, "Contents"));
+                File.WriteAllText(Path.Combine(sculptorPath, "Contents", "Info.plist"),
+                    "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>" +
+                    "<key>CFBundleIdentifier</key><string>com.example.sculptor</string><key>CFBundleShortVersionString</key><string>3.0</string>" +
+                    "<key>CFBundleName</key><string>Sculptor</string></dict></plist>");
+                Assert.Equal("Sculptor", this._nativeApi.GetNativeMethods().GetNativeApplication(sculptorPath).DisplayName);
             }
             finally
             {

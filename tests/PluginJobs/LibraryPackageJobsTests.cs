@@ -97,7 +97,7 @@ namespace Zalbevan.Tests.PluginJobs
             File.WriteAllText(Path.Combine(contents, "Info.plist"),
                 "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict>" +
                 "<key>CFBundleIdentifier</key><string>com.example.zbpainter</string><key>CFBundleShortVersionString</key><string>2.1</string>" +
-                "<key>CFBundleDisplayName</key><string>ZbPainter</string></dict></plist>");
+                "<key>CFBundleName</key><string>ZbPainter</string><key>CFBundleDisplayName</key><string>ZbPainter</string></dict></plist>");
 
             using (var cloud = new CloudServer(Path.Combine(rootDirectory, "cloud"), Path.Combine(rootDirectory, "inbox")))
             {

@@ -72,7 +72,7 @@ namespace BeldaZo.Native
 
         private readonly NSString iconFileKey;
 
-        private readonly NSString bundleShortVersionKey;
+        private readonly NSString bundleNameKey;
 
         private readonly NSString bundleDisplayNameKey;
 
@@ -86,7 +86,7 @@ namespace BeldaZo.Native
             // The keys are held as NSString so they can look up entries in bundle info
             // dictionaries.
             this.iconFileKey = new NSString(ApplicationBundleIconFileKey);
-            this.bundleShortVersionKey = new NSString(ApplicationBundleVersionKey);
+            this.bundleNameKey = new NSString(ApplicationBundleNameKey);
             this.bundleDisplayNameKey = new NSString(ApplicationBundleDisplayNameKey);
             // The queue starts with the object, so events enqueued from then on are posted in
             // order on its own thread.
@@ -1517,22 +1517,22 @@ namespace BeldaZo.Native
                     return null;
                 }
 
-                if (!applicationDictionary.TryGetValue(this.bundleShortVersionKey, out var cFBundleShortVersionString))
+                if (!applicationDictionary.TryGetValue(this.bundleNameKey, out var cFBundleName))
                 {
-                    Tracer.Warning($"ERROR: Can not get CFBundleShortVersionString value: {this.bundleShortVersionKey}");
+                    Tracer.Warning($"ERROR: Can not get CFBundleName value: {this.bundleNameKey}");
                     return null;
                 }
 
                 if (!applicationDictionary.TryGetValue(this.bundleDisplayNameKey, out var cFBundleDisplayName))
                 {
-                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleShortVersionString {this.bundleShortVersionKey} value: {cFBundleShortVersionString}");
-                    // When the bundleDisplayNameKey entry is missing, the bundleShortVersionKey
-                    // value stands in for it.
-                    cFBundleDisplayName = cFBundleShortVersionString;
+                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleName {this.bundleNameKey} value: {cFBundleName}");
+                    // When the bundleDisplayNameKey entry is missing, the bundleNameKey value
+                    // stands in for it.
+                    cFBundleDisplayName = cFBundleName;
                 }
 
                 var displayName = cFBundleDisplayName.Description;
-                var shortVersion = cFBundleShortVersionString.Description;
+                var bundleName = cFBundleName.Description;
 
                 // A missing icon doesn't reject the application; iconBytes may then be null.
                 if (!this.TryGetApplicationIcon(bundle, out var iconBytes))
@@ -1542,15 +1542,15 @@ namespace BeldaZo.Native
                 }
 
                 String value;
-                // The bundleDisplayNameKey value is preferred, and the bundleShortVersionKey value
-                // is the fallback.
+                // The bundleDisplayNameKey value is preferred, and the bundleNameKey value is the
+                // fallback.
                 if (!String.IsNullOrEmpty(displayName))
                 {
                     value = displayName;
                 }
-                else if (!String.IsNullOrEmpty(shortVersion))
+                else if (!String.IsNullOrEmpty(bundleName))
                 {
-                    value = shortVersion;
+                    value = bundleName;
                 }
                 else
                 {
