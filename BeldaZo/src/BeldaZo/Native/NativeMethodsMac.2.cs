@@ -291,14 +291,14 @@ namespace BeldaZo.Native
                     task.StandardOutput = stdOutPipe;
                     task.StandardError = stdErrPipe;
                     task.Launch();
-                    // Output is read only after the process exits, so a child that fills a pipe
-                    // buffer can block before it exits.
-                    task.WaitUntilExit();
-
+                    // Both outputs are read while the process runs, so a child that fills a pipe
+                    // buffer is not left waiting for a reader.
+                    var stdErrRead = System.Threading.Tasks.Task.Run(() => stdErrPipe.ReadHandle.ReadDataToEndOfFile().ToString());
                     stdout = stdOutPipe.ReadHandle.ReadDataToEndOfFile().ToString();
+                    task.WaitUntilExit();
                     stdOutPipe.ReadHandle.CloseFile();
                     stdOutPipe.WriteHandle.CloseFile();
-                    stderr = stdErrPipe.ReadHandle.ReadDataToEndOfFile().ToString();
+                    stderr = stdErrRead.Result;
                     stdErrPipe.ReadHandle.CloseFile();
                     stdErrPipe.WriteHandle.CloseFile();
 

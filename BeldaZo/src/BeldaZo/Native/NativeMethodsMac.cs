@@ -347,12 +347,13 @@ namespace BeldaZo.Native
                 task.StandardOutput = outputPipe;
                 task.StandardError = errorPipe;
 
-                // Start the process and wait for exit
+                // Start the process, read both outputs to their end while it runs (a child that
+                // fills a pipe waits for it to be read), and wait for exit
                 task.Launch();
-                task.WaitUntilExit();
-
+                var stderrRead = System.Threading.Tasks.Task.Run(() => errorPipe.ReadHandle.ReadDataToEndOfFile().ToString());
                 stdout = outputPipe.ReadHandle.ReadDataToEndOfFile().ToString();
-                stderr = errorPipe.ReadHandle.ReadDataToEndOfFile().ToString();
+                stderr = stderrRead.Result;
+                task.WaitUntilExit();
 
                 // Cleanup
                 outputPipe.ReadHandle.CloseFile();
