@@ -52,6 +52,21 @@ namespace Zalbevan.Tests.Native
         }
 
         [Fact]
+        public void ModifierReleasedWithAllOthersCanBePressedAgain()
+        {
+            var nativeMethods = (BeldaZo.Native.NativeMethodsMac)this._nativeApi.GetNativeMethods();
+            const String OptionDown = "tell application \"System Events\" to key option down";
+            var before = MacHost.Find("NSAppleScript.Execute").Count(e => e.Detail == OptionDown);
+
+            nativeMethods.SendKeyboardEvent(true, VirtualKeyCode.RightMenu);
+            nativeMethods.ReleaseAllModKeyPresses();
+            nativeMethods.SendKeyboardEvent(true, VirtualKeyCode.RightMenu);
+            nativeMethods.SendKeyboardEvent(false, VirtualKeyCode.RightMenu);
+
+            Assert.Equal(before + 2, MacHost.Find("NSAppleScript.Execute").Count(e => e.Detail == OptionDown));
+        }
+
+        [Fact]
         public void PausedSoundResumesAndStoppedSoundReportsNoEnd()
         {
             var wavePath = Path.Combine(Path.GetTempPath(), $"zb-sound-{Guid.NewGuid():N}.wav");

@@ -157,8 +157,10 @@ namespace BeldaZo.Native
 
         public void ReleaseAllModKeyPresses()
         {
-            // Releases all four modifiers at once to clear any left held down.
+            // Releases all four modifiers at once to clear any left held down, and forgets their
+            // recorded states.
             this.HoldModifierKey(ModifierKey.Shift | ModifierKey.Command | ModifierKey.Control | ModifierKey.Option, false);
+            this.modifierKeyStates.Clear();
         }
 
         [Obsolete]

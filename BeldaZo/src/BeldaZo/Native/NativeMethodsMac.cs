@@ -210,9 +210,11 @@ namespace BeldaZo.Native
 
         public void ReleaseAllModKeyPresses()
         {
-            // Sends key up for all four modifiers whatever their state. modifierKeyStates is not
-            // changed, so keys recorded as down through SendKeyboardEvent stay recorded.
+            // Sends key up for all four modifiers whatever their state, and clears
+            // modifierKeyStates, so keys recorded as down through SendKeyboardEvent are recorded
+            // as up again.
             this.HoldModifierKey(ModifierKey.Shift | ModifierKey.Control | ModifierKey.Alt | ModifierKey.Meta, false);
+            this.modifierKeyStates.Clear();
         }
 
         [Obsolete]
