@@ -72,7 +72,7 @@ namespace BeldaZo.Native
 
         private readonly NSString iconFileKey;
 
-        private readonly NSString bundleShortVersionKey;
+        private readonly NSString bundleNameKey;
 
         private readonly NSString bundleDisplayNameKey;
 
@@ -86,7 +86,7 @@ namespace BeldaZo.Native
             // The keys are held as NSString so they can look up entries in bundle info
             // dictionaries.
             this.iconFileKey = new NSString(ApplicationBundleIconFileKey);
-            this.bundleShortVersionKey = new NSString(ApplicationBundleVersionKey);
+            this.bundleNameKey = new NSString(ApplicationBundleNameKey);
             this.bundleDisplayNameKey = new NSString(ApplicationBundleDisplayNameKey);
             // The queue starts with the object, so events enqueued from then on are posted in
             // order on its own thread.
@@ -169,7 +169,7 @@ namespace BeldaZo.Native
             {
                 var appPath = "Zalbevan Config.app";
                 // The ./ path resolves against the current working directory.
-                var exitCode = this.ShellExecute($"open ./{appPath} $args {arguments}", out var stdout, out var stderr);
+                var exitCode = this.ShellExecute($"open './{appPath}' --args {arguments}", out var stdout, out var stderr);
                 if (exitCode != 0)
                 {
                     Tracer.Trace($"LaunchConfiTool error: {stderr}", TraceType.Error);
@@ -210,9 +210,11 @@ namespace BeldaZo.Native
 
         public void ReleaseAllModKeyPresses()
         {
-            // Sends key up for all four modifiers whatever their state. modifierKeyStates is not
-            // changed, so keys recorded as down through SendKeyboardEvent stay recorded.
+            // Sends key up for all four modifiers whatever their state, and clears
+            // modifierKeyStates, so keys recorded as down through SendKeyboardEvent are recorded
+            // as up again.
             this.HoldModifierKey(ModifierKey.Shift | ModifierKey.Control | ModifierKey.Alt | ModifierKey.Meta, false);
+            this.modifierKeyStates.Clear();
         }
 
         [Obsolete]
@@ -347,12 +349,13 @@ namespace BeldaZo.Native
                 task.StandardOutput = outputPipe;
                 task.StandardError = errorPipe;
 
-                // Start the process and wait for exit
+                // Start the process, read both outputs to their end while it runs (a child that
+                // fills a pipe waits for it to be read), and wait for exit
                 task.Launch();
-                task.WaitUntilExit();
-
+                var stderrRead = System.Threading.Tasks.Task.Run(() => errorPipe.ReadHandle.ReadDataToEndOfFile().ToString());
                 stdout = outputPipe.ReadHandle.ReadDataToEndOfFile().ToString();
-                stderr = errorPipe.ReadHandle.ReadDataToEndOfFile().ToString();
+                stderr = stderrRead.Result;
+                task.WaitUntilExit();
 
                 // Cleanup
                 outputPipe.ReadHandle.CloseFile();
@@ -482,7 +485,8 @@ namespace BeldaZo.Native
             var isUpper = Char.IsUpper(keyChar);
             if (isUpper)
             {
-                Char.ToLower(keyChar);
+                keyChar = Char.ToLower(keyChar);
+                modifierKeys |= ModifierKey.Shift;
             }
 
             var keyboardKey = KeyboardExtensions.GetKeyboardKey(keyChar, modifierKeys);
@@ -1516,22 +1520,22 @@ namespace BeldaZo.Native
                     return null;
                 }
 
-                if (!applicationDictionary.TryGetValue(this.bundleShortVersionKey, out var cFBundleShortVersionString))
+                if (!applicationDictionary.TryGetValue(this.bundleNameKey, out var cFBundleName))
                 {
-                    Tracer.Warning($"ERROR: Can not get CFBundleShortVersionString value: {this.bundleShortVersionKey}");
+                    Tracer.Warning($"ERROR: Can not get CFBundleName value: {this.bundleNameKey}");
                     return null;
                 }
 
                 if (!applicationDictionary.TryGetValue(this.bundleDisplayNameKey, out var cFBundleDisplayName))
                 {
-                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleShortVersionString {this.bundleShortVersionKey} value: {cFBundleShortVersionString}");
-                    // When the bundleDisplayNameKey entry is missing, the bundleShortVersionKey
-                    // value stands in for it.
-                    cFBundleDisplayName = cFBundleShortVersionString;
+                    Tracer.Warning($"ERROR: Can not get cFBundleVersion value: {this.bundleDisplayNameKey}, CFBundleName {this.bundleNameKey} value: {cFBundleName}");
+                    // When the bundleDisplayNameKey entry is missing, the bundleNameKey value
+                    // stands in for it.
+                    cFBundleDisplayName = cFBundleName;
                 }
 
                 var displayName = cFBundleDisplayName.Description;
-                var shortVersion = cFBundleShortVersionString.Description;
+                var bundleName = cFBundleName.Description;
 
                 // A missing icon doesn't reject the application; iconBytes may then be null.
                 if (!this.TryGetApplicationIcon(bundle, out var iconBytes))
@@ -1541,15 +1545,15 @@ namespace BeldaZo.Native
                 }
 
                 String value;
-                // The bundleDisplayNameKey value is preferred, and the bundleShortVersionKey value
-                // is the fallback.
+                // The bundleDisplayNameKey value is preferred, and the bundleNameKey value is the
+                // fallback.
                 if (!String.IsNullOrEmpty(displayName))
                 {
                     value = displayName;
                 }
-                else if (!String.IsNullOrEmpty(shortVersion))
+                else if (!String.IsNullOrEmpty(bundleName))
                 {
-                    value = shortVersion;
+                    value = bundleName;
                 }
                 else
                 {
