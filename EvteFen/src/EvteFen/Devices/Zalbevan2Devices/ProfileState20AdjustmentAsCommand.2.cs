@@ -117,12 +117,12 @@ namespace EvteFen.Devices.Zalbevan2Devices
         }
 
         /// <summary>
-        /// Only changes to the reset action's image are forwarded, compared without regard to case;
+        /// Only changes to the adjustment's image are forwarded, compared without regard to case;
         /// any other name is ignored.
         /// </summary>
         public void OnPluginActionImageChanged(String actionName)
         {
-            if (actionName.EqualsNoCase(this._adjustmentResetActionName))
+            if (actionName.EqualsNoCase(this._adjustmentName))
             {
                 this._deviceState.SendAction(this.GetActionString('d'), ActionStringFlags.None);
             }
