@@ -12,15 +12,14 @@ namespace EvteFen.Devices.Zalbevan2Devices
         {
             switch (displayType)
             {
-                // Center is 400 wide, touch5060 and Right are 360, and Left and ButtonLC5060 are
+                // Center and touch5060 are 360 wide, and Left, Right and ButtonLC5060 are
                 // 60. All five share a height of 270.
                 case Zalbevan2DeviceDisplayType.Center:
                     {
-                        return 400;
+                        return 360;
                     }
 
                 case Zalbevan2DeviceDisplayType.touch5060:
-                case Zalbevan2DeviceDisplayType.Right:
                     {
                         return 360;
                     }
@@ -35,6 +34,7 @@ namespace EvteFen.Devices.Zalbevan2Devices
                     }
 
                 case Zalbevan2DeviceDisplayType.Left:
+                case Zalbevan2DeviceDisplayType.Right:
                 case Zalbevan2DeviceDisplayType.ButtonLC5060:
                     {
                         return 60;
