@@ -5,6 +5,9 @@ namespace Zalbevan.Tests.Devices
     using System.IO;
     using System.Threading;
 
+    using global::EvteFen;
+    using global::EvteFen.Devices.Zalbevan2Devices;
+
     using Xunit;
 
     using Zalbevan2Simulator;
@@ -44,6 +47,16 @@ namespace Zalbevan.Tests.Devices
                     Assert.False(service.EvteFen2.DeviceManager.HasDevices());
                 }
             });
+        }
+
+        [Fact]
+        public void TheTouchPageOfALiveIsTheGridOfItsTouchButtonsBetweenTheSideStrips()
+        {
+            using var builder = new ImageBuilder(DeviceType.ZalbevanLive.GetTouchDisplayType(), DeviceType.ZalbevanLive);
+
+            Assert.Equal(SupportedDevices.GetNumberOfTouchButtons(DeviceType.ZalbevanLive), builder.ButtonCount);
+            // The one 480-pixel-wide touch display: left strip, the touch page, right strip.
+            Assert.Equal(480, Zalbevan2DeviceDisplayType.Left.GetWidth() + builder.Width + Zalbevan2DeviceDisplayType.Right.GetWidth());
         }
     }
 }
