@@ -51,10 +51,10 @@ namespace EvteFen.Devices.Zalbevan7Devices
 				var action = new ActionString(actionName);
 
 				//Registre Click Button Telemetry
-				if (deviceButtonEvent.EventType == DeviceButtonEventType.Click)
+				if (deviceButtonEvent.EventType == DeviceButtonEventType.Press)
 				{
-					// Telemetry counts only Click events. Sending below depends on IsPress, so the
-					// two can differ.
+					// Telemetry counts only Press events, the press edge that the device reports;
+					// releases are not counted.
 					ServiceTelemetrySender.RegisterButtonClick(this.DeviceInfo, action, deviceButtonEvent.ControlId, this.ApplicationProfile.ApplicationName, this.ApplicationProfile.Name);
 				}
 
