@@ -939,8 +939,8 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 return;
             }
 
-            // Report button click
-            if (e.EventType == DeviceButtonEventType.Click)
+            // Report a button press (the device reports no click)
+            if (e.EventType == DeviceButtonEventType.Press)
             {
                 ServiceTelemetrySender.RegisterButtonClick(this.DeviceInfo, actionString, e.ControlId, this.ApplicationProfile.ApplicationName, this.ApplicationProfile.Name, -1);
             }
