@@ -15,10 +15,6 @@ namespace EvteFen.Devices.Zalbevan2Devices
                 // Center and touch5060 are 360 wide, and Left, Right and ButtonLC5060 are
                 // 60. All five share a height of 270.
                 case Zalbevan2DeviceDisplayType.Center:
-                    {
-                        return 360;
-                    }
-
                 case Zalbevan2DeviceDisplayType.touch5060:
                     {
                         return 360;
